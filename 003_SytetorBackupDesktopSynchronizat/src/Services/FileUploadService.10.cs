@@ -1,0 +1,61 @@
+namespace Sytetor.Backup.Desktop.Synchronization.Services
+{
+    /// <summary>
+    /// File upload service.
+    /// </summary>
+    public partial class FileUploadService : ServiceBase<ISynchronizationServiceContext>, IFileUploadService, IExceptionInspector<UploadTask>
+    {
+        #region Methods
+
+        private async Task RefreshRansomwareExtensionsAsync()
+        {
+            // Cleared before the fetch, so a failed refresh leaves an empty set rather than the
+            // previous extensions.
+            _rwDetectedExtensions = new HashSet<string>();
+
+            try
+            {
+                IServiceResponse<IEnumerable<string>> response = await _rwDefinitionParserService.GetDefinitionsSitelistAwait();
+                // A failed or null response throws here and is handled by the catch below.
+                response.ThrowIfFailedOrNull("Invalid response!");
+
+                _rwDetectedExtensions = response.Data.ToHashSet();
+            }
+            catch (Exception ex)
+            {
+                // The failure is logged but not rethrown, so callers carry on with the empty set.
+                Logger.LogError(ex, "Unable to refresh Ransomware Extensions Definitions!");
+            }
+        }
+
+        /// <summary>
+        /// Refreshes to History of the File Upload Service.
+        /// </summary>
+        /// <returns>Service Response</returns>
+        public async Task<IServiceResponse<IEnumerable<SynchronizationInfo>>> RefreshHistoryAwait()
+        {
+            List<UploadTask> currentlyUploading = (await _uploadTaskRepositoryFactory.ScopeAsync(async repository =>
+            {
+                // A progress below 1 counts as unfinished, and cancelled tasks are excluded.
+                return (await repository.QueryLazyAsync(x => x.Progress < 1 && x.Status != TaskStatus.Cancelled)).ToList();
+            })).ToList();
+
+            HashSet<long> currentlyUploadingFileIds = currentlyUploading.Select(currentUpload => currentUpload.FileId).ToHashSet();
+
+            // Active uploads come first, lowest progress first, then history newest first. History
+            // entries whose TaskId matches a FileId of an active upload are skipped, and Union
+            // also drops repeated entries.
+            IEnumerable<SynchronizationInfo> combined = currentlyUploading
+                .Select(Mapper)
+                .OrderBy(x => x.Progress)
+                .Union(_syncHistory.AsEnumerable().Reverse().Where(x => !currentlyUploadingFileIds.Contains((long)x.TaskId)));
+
+            return Context.MessageFactory.CreateServiceResponse<IEnumerable<SynchronizationInfo>>(
+                this,
+                combined.ToList()
+                );
+        }
+
+        #endregion
+    }
+}

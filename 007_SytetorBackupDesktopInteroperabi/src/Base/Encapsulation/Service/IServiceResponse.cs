@@ -1,0 +1,12 @@
+using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
+using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
+
+namespace Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+
+/// <summary>
+/// ReplyFor hides the settable IMessage.ReplyFor, so through this interface it can only be read.
+/// </summary>
+public interface IServiceResponse : IActivityOutput
+{
+    public IMessage ReplyFor { get; }
+}

@@ -1,0 +1,10 @@
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
+
+/// <summary>
+/// Reachability of the cloud service.
+/// </summary>
+public enum CloudServiceStatus
+{
+  Offline,
+  Online
+}

@@ -1,0 +1,34 @@
+using Sytetor.Backup.Desktop.Interoperability.Base.Filter;
+
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.Filter;
+
+/// <summary>
+/// Matches by suffix, so "gz" matches both "a.tar.gz" and "a.targz". Case is ignored.
+/// </summary>
+public class ExtensionFilter : Filter<string[]>, IExtensionFilter
+{
+    public bool IsValid(string extension)
+    {
+        // In Include mode an empty Value rejects every extension. In Exclude mode it accepts every
+        // extension.
+        if (Mode == FilterMode.Include)
+        {
+            foreach (string exp in Value)
+            {
+                if (extension.EndsWith(exp, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+        foreach (string exp in Value)
+        {
+            if (extension.EndsWith(exp, StringComparison.OrdinalIgnoreCase))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+}

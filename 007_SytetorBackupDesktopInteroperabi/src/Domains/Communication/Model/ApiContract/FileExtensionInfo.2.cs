@@ -1,0 +1,7 @@
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract
+{
+    public class FileExtensionInfo
+    {
+     
+    }
+}

@@ -1,0 +1,40 @@
+using Sytetor.Backup.Desktop.Interoperability.Base.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.User.Model;
+
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+
+/// <summary>
+/// Read model of a task. Unlike the create and update requests, it has no TaskSchedulingEnabled
+/// flag, and DatabaseList holds item records rather than names.
+/// </summary>
+public class DatabaseBackupTaskInfo : BaseDto<long>
+{
+    public string TaskName { get; set; }
+    public string TaskDescription { get; set; }
+    public string CronString { get; set; }
+    
+    public DatabaseServerType ServerType { get; set; }
+    public string ServerAddress { get; set; }
+    public string UserName { get; set; }
+    public string Password { get; set; }
+    public string DatabaseFilePath { get; set; }
+    /// <summary>
+    /// Typed as IEnumerable, so the sequence may be deferred. Materialize it before enumerating it
+    /// more than once.
+    /// </summary>
+    public IEnumerable<DatabaseBackupItemInfo> DatabaseList { get; set; }
+    public bool BackupNewDatabases { get; set; }
+    public string BackupTempDirectory { get; set; }
+    
+    public TaskScheduleType ScheduleType { get; set; }
+    
+    public DateTime? StartTime { get; set; }
+    public TaskDailyTimeType DailyTimeType { get; set; }
+    public string Days { get; set; }
+    public TaskWeeklyTimeType WeeklyTimeType { get; set; }
+    public TaskWeeklyTimeDay WeeklyTimeDay { get; set; }
+    public string Months { get; set; }
+    public int Period { get; set; }
+    public TaskPeriodicTimeType PeriodicTimeType { get; set; }
+}

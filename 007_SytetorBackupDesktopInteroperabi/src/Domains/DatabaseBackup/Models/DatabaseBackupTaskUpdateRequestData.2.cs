@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using Sytetor.Backup.Desktop.Interoperability.Base.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
+
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+
+/// <summary>
+/// Update input matching the create request. It has no ServerType, so an update leaves the server
+/// type unchanged.
+/// </summary>
+public class DatabaseBackupTaskUpdateRequestData : BaseDto<long>
+{
+    public string TaskName { get; set; }
+    public string TaskDescription { get; set; }
+    public bool TaskSchedulingEnabled { get; set; }
+    public string CronString { get; set; }
+    public TaskScheduleType ScheduleType { get; set; }
+
+    public string ServerAddress { get; set; }
+    public string UserName { get; set; }
+    public string Password { get; set; }
+    public string DatabaseFilePath { get; set; }
+    public List<string> DatabaseList { get; set; }
+    public bool BackupNewDatabases { get; set; }
+    public string BackupTempDirectory { get; set; }
+    public DateTime? StartTime { get; set; }
+    public TaskDailyTimeType DailyTimeType { get; set; }
+    public string Days { get; set; }
+    public TaskWeeklyTimeType WeeklyTimeType { get; set; }
+    public TaskWeeklyTimeDay WeeklyTimeDay { get; set; }
+    public string Months { get; set; }
+    public int Period { get; set; }
+    public TaskPeriodicTimeType PeriodicTimeType { get; set; }
+}

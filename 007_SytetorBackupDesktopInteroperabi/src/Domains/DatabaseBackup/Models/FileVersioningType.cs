@@ -1,0 +1,14 @@
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models
+{
+    public enum FileVersioningType
+    {
+        /// <summary>
+        /// Normal. Standard backup at certain periods.
+        /// </summary>
+        Normal = 0,
+        /// <summary>
+        /// It is backup that works with the snapshot created by the support of NTFS on Windows-based operating systems.
+        /// </summary>
+        Usn = 1
+    }
+}

@@ -1,0 +1,29 @@
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.User.Model;
+
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN;
+
+/// <summary>
+/// Like DatabaseBackupTaskInfo, but servers come as a USNDbServerData list instead of a single
+/// address and credentials. It also adds TaskSchedulingEnabled.
+/// </summary>
+public class UsnDbBackupTaskInfo
+{
+    public long Id { get; set; }
+    public string TaskName { get; set; }
+    public string TaskDescription { get; set; }
+    public bool TaskSchedulingEnabled { get; set; }
+    public DatabaseServerType ServerType { get; set; }
+    public List<USNDbServerData> USNDbServerDataList { get; set; }
+    public string CronString { get; set; }
+    public TaskScheduleType ScheduleType { get; set; }
+    public string BackupTempDirectory { get; set; }
+    public DateTime? StartTime { get; set; }
+    public TaskDailyTimeType DailyTimeType { get; set; }
+    public string Days { get; set; }
+    public TaskWeeklyTimeType WeeklyTimeType { get; set; }
+    public TaskWeeklyTimeDay WeeklyTimeDay { get; set; }
+    public string Months { get; set; }
+    public int Period { get; set; }
+    public TaskPeriodicTimeType PeriodicTimeType { get; set; }
+}

@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using Sytetor.Backup.Desktop.Interoperability.Base.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
+
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN;
+
+/// <summary>
+/// Create input for a task that can span several servers, each with its own database list.
+/// </summary>
+public class UsnDbBackupTaskRequestData : BaseDto<long>
+{
+    public string TaskName { get; set; }
+    public string TaskDescription { get; set; }
+    public bool TaskSchedulingEnabled { get; set; }
+    public string CronString { get; set; }
+    public TaskScheduleType ScheduleType { get; set; }
+    public DatabaseServerType ServerType { get; set; }
+
+    /// <summary>
+    /// Each entry names one server and the databases to back up on it.
+    /// </summary>
+    public List<USNDbServerData> USNDbServerDataList { get; set; }
+    public string BackupTempDirectory { get; set; }
+    public DateTime? StartTime { get; set; }
+    public TaskDailyTimeType DailyTimeType { get; set; }
+    public string Days { get; set; }
+    public TaskWeeklyTimeType WeeklyTimeType { get; set; }
+    public TaskWeeklyTimeDay WeeklyTimeDay { get; set; }
+    public string Months { get; set; }
+    public int Period { get; set; }
+    public TaskPeriodicTimeType PeriodicTimeType { get; set; }
+}

@@ -1,0 +1,14 @@
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model
+{
+    /// <summary>
+    /// None is the last member, with value 3, so a default-initialized filter is Synced, not None.
+    /// </summary>
+    public enum FilterType
+    {
+        Synced,      
+        NotSynced,      
+        BigFiles,
+        None
+
+    }
+}

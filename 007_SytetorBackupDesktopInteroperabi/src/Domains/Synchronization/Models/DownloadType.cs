@@ -1,0 +1,8 @@
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
+
+public enum DownloadType
+{
+    Version,
+    Signature,
+    Folder
+}

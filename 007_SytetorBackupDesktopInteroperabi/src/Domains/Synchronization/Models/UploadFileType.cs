@@ -1,0 +1,6 @@
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
+public enum UploadFileType
+{
+    BackupFile,
+    BackupFileSignature
+}

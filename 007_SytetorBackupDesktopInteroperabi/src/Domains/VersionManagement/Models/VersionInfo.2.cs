@@ -1,0 +1,24 @@
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Helpers.Standard;
+
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models
+{
+    /// <summary>
+    /// Self is a full copy; Delta versions depend on another version to be restored.
+    /// </summary>
+    public enum VersionType
+    {
+        Self,
+        Base,
+        Shift,
+        Delta,
+    }
+    /// <summary>
+    /// Says whether version content is held in a file or supplied as a stream.
+    /// </summary>
+    public enum VersionContentType
+    {
+        File ,
+        Stream ,
+    }
+}

@@ -1,0 +1,13 @@
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.VSS
+{
+    /// <summary>
+    /// Reads files through a shadow copy, so files locked by other processes can still be read.
+    /// </summary>
+    public interface IVSSHelper
+    {
+        /// <summary>
+        /// The caller owns the returned stream and must dispose it.
+        /// </summary>
+        Stream OpenFile(string path);
+    }
+}

@@ -1,0 +1,12 @@
+namespace Sytetor.Backup.Desktop.Interoperability.Extensions
+{
+    public enum SerializationType
+    {
+        /// <summary>
+        /// None means the value is not serialized.
+        /// </summary>
+        None,
+        Json,
+        Value
+    }
+}

@@ -1,0 +1,78 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using AutoMapper;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.License;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Policy;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using DataAccessModel = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using HostModel = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
+
+namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings;
+
+public partial class CloudApiTypeMappingProfile : Profile
+{
+    public CloudApiTypeMappingProfile()
+    {
+        // Each feature key must be present, or First throws. Keys match case-insensitively. Flags
+        // are true for any value but "0", and a period of "24" gives one day.
+        CreateMap<PolicyInfo, AccountPolicy>()
+            .ForMember(destination => destination.BackupContentOutlookBackupPeriod, options => options.MapFrom(source => TimeSpan.FromHours(int.Parse(source.Features.First(feature => feature.Key.ToLowerInvariant() == "outlook_backup_period").Value))))
+            .ForMember(destination => destination.DatabaseBackupFeature, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "can_user_set_sql").Value != "0"))
+            .ForMember(destination => destination.SchedulerDaemonMode, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "agent_daemon_mode").Value != "0"))
+            .ForMember(destination => destination.SchedulingScheduledAgentRunner, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "scheduled_agent_runner").Value.JsonDeserialize<WorkScheduleItemInfo[]>()));
+        
+        // The "known_folder" key matches case-sensitively. With no such meta, KnownFolder is null.
+        CreateMap<HostModel.Folder.FolderInfo, DataAccessModel.Folder>()
+            .ForMember(destination => destination.IsKnownFolder, memberOptions => memberOptions.MapFrom(source => source.Metas != null && source.Metas.Count > 0 && source.Metas.Any(op => op.Key == "known_folder")))
+            .ForMember(destination => destination.KnownFolder, memberOptions => memberOptions.MapFrom(source => source.Metas == null || source.Metas.Count == 0 || !source.Metas.Any(op => op.Key == "known_folder")
+                ? null
+                : source.Metas.FirstOrDefault(op => op.Key == "known_folder")!.Value));
+        
+        // A whitespace-only name becomes a placeholder holding its zero-padded length, so three
+        // spaces gives "[BLANK_X_0003]".
+        CreateMap<DataAccessModel.Folder, HostModel.Folder.FolderInfo>()
+            .ForMember(destination => destination.Name, options => options.MapFrom(source => string.IsNullOrWhiteSpace(source.Name) ? string.Format("[BLANK_X_{0}]", source.Name.Length.ToString().PadLeft(4, '0')) : source.Name));
+        
+        // True only when IsPostDetectionEncryptionPush holds, IsEncrypted is true and WasEncrypted
+        // is not true. It is null when IsEncrypted is null or that check fails.
+        CreateMap<DataAccessModel.DatabaseBackupItem, HostModel.DatabaseBackup.DatabaseBackupItemRequestInfo>()
+            .ForMember(destination => destination.IsPostDetectionEncryption, options => options.MapFrom(source => IsPostDetectionEncryptionPush(source) && source.IsEncrypted != null ? (bool?)(source.IsEncrypted == true && (source.WasEncrypted == null || source.WasEncrypted == false)) : null));
+        
+        CreateMap<DataAccessModel.DatabaseBackupItem, HostModel.DatabaseBackup.DatabaseBackupItemUpdateReqInfo>()
+            .ForMember(destination => destination.IsPostDetectionEncryption, options => options.MapFrom(source => IsPostDetectionEncryptionPush(source) && source.IsEncrypted != null ? (bool?)(source.IsEncrypted == true && (source.WasEncrypted == null || source.WasEncrypted == false)) : null));
+        
+        // The service numbers days 1 to 7 with 7 for Sunday, so only 7 is remapped; 1 to 6 cast
+        // straight to Monday to Saturday. A null source or list gives null.
+        CreateMap<HostModel.Organization.OrganizationalSettingsInfo, MonitoredFilesBackupSettings>()
+            .ForMember(destination => destination.BackupScheduleWeekDays, options => options.MapFrom(
+                (source, destination) => source == null || source.BackupScheduleWeekDays == null
+                    ? null
+                    : source.BackupScheduleWeekDays.Select(item => item == 7 ? DayOfWeek.Sunday : (DayOfWeek)item)));
+        
+        // Takes the latest CreatedAt or UpdatedAt across all licences. The DateTime.MinValue seed
+        // keeps Max from throwing on an empty list, which yields MinValue.
+        CreateMap<HostModel.License.LicenseInfo, License>()
+            .ForMember(destination => destination.ExpiresAt, options => options.MapFrom(
+                source => new DateTime(
+                    new[] { DateTime.MinValue.Ticks }
+                        .Union(source.Licenses.Select(license => Math.Max(license.CreatedAt.Ticks, license.UpdatedAt.Ticks)))
+                        .Max())));
+        
+        // ToUniversalTime gives a Utc kind, which the zero-offset DateTimeOffset constructor needs
+        // to avoid throwing on Local times.
+        CreateMap<DataAccessModel.DbBackupHistory, HostModel.DatabaseBackup.DatabaseBackupItemHistoryRequestInfo>()
+            .ForMember(destination => destination.StartedAt, options => options.MapFrom(source => new DateTimeOffset(source.StartTime.ToUniversalTime(), TimeSpan.Zero)));
+    }
+
+    private static IEnumerable<string> ToFileExtensions(object[] innerArray)
+    {
+        // Items with a blank name are skipped. Spaces and dots are trimmed before one dot is
+        // prefixed, so " .pdf " gives ".pdf".
+        return innerArray
+            .Where(item => !string.IsNullOrWhiteSpace(((dynamic)item)?.name?.Value as string))
+            .Select(item => string.Format(".{0}", (object)((dynamic)item).name.Value.Trim(' ', '.')));
+    }
+}

@@ -1,0 +1,238 @@
+using Autofac;
+using Microsoft.EntityFrameworkCore;
+using Sytetor.Backup.Desktop.FolderBackup.V2;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Utility;
+using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
+using Sytetor.Backup.Desktop.Interoperability.Base.Mingle;
+using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.Interoperability.Base.Services;
+using Sytetor.Backup.Desktop.Interoperability.Configurations.Configuration.FolderBackup.Model;
+using Sytetor.Backup.Desktop.Interoperability.Communication.ApiContract.File;
+using Sytetor.Backup.Desktop.Interoperability.Communication.SignalR.HubParameter.File;
+using Sytetor.Backup.Desktop.Interoperability.Communication.SignalR.ServerToClient.File;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Utility;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Cryptography.NetCryptography.FileEncryption.Encryptors;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Cryptography.NetCryptography.FileEncryption.Streams;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum.File;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum.FileVersion;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum.Session;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Io;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.IO.Model.Path;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Sytetor.Backup.Desktop.Interoperability.Logging;
+using Sytetor.Backup.Desktop.Interoperability.MessageContexts.Message;
+using Sytetor.Backup.Desktop.Interoperability.Repository.DataAccess.EFCore.Context;
+using System.Diagnostics;
+
+namespace Sytetor.Backup.Desktop.FolderBackup.Components;
+
+/// <summary>
+/// Represents the manager, which is responsible to monitor a file.
+/// </summary>
+public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileManager, IExceptionProcessor<File>
+{
+    /// <summary>
+    /// Ensures that the specified file is in expected state.
+    /// </summary>
+    /// <param name="file">The file to ensure.</param>
+    /// <returns>The fixed version of file.</returns>
+    /// <exception cref="ActivityException"></exception>
+    public async Task<File?> EnsureFileAsync(File? file)
+    {
+        // Return null if the instance is null
+        if (file is null || (file!.ManagedType != File.ManagedFileSystemEntryType.File
+                            && file!.ManagedType != File.ManagedFileSystemEntryType.CloudFile))
+        {
+            // Only File and CloudFile entries are handled here.
+            return null;
+        }
+
+        // Return null if the file is no longer exists
+        if (file.DeletedAt is not null && !System.IO.File.Exists(file!.Path))
+        {
+            // A record marked deleted is dropped only if the file is also gone from disk; a
+            // deleted record whose file still exists continues to be ensured.
+            return null;
+        }
+
+        // Cleared at the start of every pass so only a flag set during this pass is seen
+        // afterwards.
+        file!.ReEnsureNeeded = false;
+        // The counter persists across the recursive retry in the catch block below, capping
+        // retries: once it reaches 3, a processed exception no longer triggers another ensure and
+        // the record is saved as it stands.
+        file!.EnsuresPerformed++;
+
+        if (file!.Parent is null)
+        {
+            // Get the parent folder here
+            file!.Parent = file!.ParentId is not null 
+                ? await _folderRepository.GetAsync(file!.ParentId.Value)
+                : await _folderRepository.FirstOrDefaultAsync(folder => 
+                    EF.Functions.Like(folder.Path, Path.GetDirectoryName(file!.Path)!));
+        }
+
+        // Keeps the existing ParentId when the lookup found no parent, so an unresolved parent
+        // does not erase the link.
+        file!.ParentId = file!.Parent?.Id ?? file!.ParentId;
+
+        // Only ActivityException is caught; any other exception propagates without saving.
+        try
+        {
+            // Re-add the parent folder if it was deleted while the file still exists
+            if (file.Exists() && file!.Parent?.DeletedAt is not null &&
+                file.ChangeDetectedBy != FilesystemChangeDetectionSource.Watcher)
+            {
+                // Resolved lazily from the service scope on first use and cached in the field.
+                _folderManager ??= Context.Services.ServiceScope.Resolve<IFolderManagerV2>();
+                // A parent deleted while the file still exists is re-added, unless the change came
+                // from the watcher.
+                file!.Parent = await _folderManager.AddAsync(file!.Parent);
+            }
+
+            // Fix taken here
+            file = file!.Fix();
+            // Restricted is sticky and never overridden by the parent. Otherwise the file inherits
+            // the parent's status; with no parent it is treated as under a watched parent, and
+            // under a watched parent it becomes Ignored when its path matches the ignore rules.
+            file!.MonitoringStatus = file.MonitoringStatus == File.ManagedFileSystemEntryMonitoringStatus.Restricted
+                ? File.ManagedFileSystemEntryMonitoringStatus.Restricted
+                : (file!.Parent?.MonitoringStatus ?? File.ManagedFileSystemEntryMonitoringStatus.Watched) switch
+                {
+                    // Case of watched parent
+                    File.ManagedFileSystemEntryMonitoringStatus.Watched =>
+                        file!.Path.IsIgnoredFile(true, ignoredFile: true, ignoredFolder: true)
+                            ? File.ManagedFileSystemEntryMonitoringStatus.Ignored
+                            : File.ManagedFileSystemEntryMonitoringStatus.Watched,
+
+                    // Default case
+                    _ => file!.Parent?.MonitoringStatus ?? File.ManagedFileSystemEntryMonitoringStatus.Discovered
+                };
+
+            // Re-Assign the managed type here
+            file!.ManagedType = file.MonitoringStatus != File.ManagedFileSystemEntryMonitoringStatus.Watched
+                ? File.ManagedFileSystemEntryType.CloudFile
+                : File.ManagedFileSystemEntryType.File;
+
+            // Check if the file is watched, and has a cloud backup
+            if (file.CloudId is not null &&
+                file.MonitoringStatus == File.ManagedFileSystemEntryMonitoringStatus.Watched)
+            {
+                // Load the file's cloud information
+                await LoadCloudFileAsync(file);
+
+                // Check synchronization status of a deleted or moved file
+                if (!file.Restored && (file.CloudLastVersion?.StatusId is FileVersionStatus.Deleted or FileVersionStatus.Moved ||
+                                       file.CloudFile?.StatusId is FileVersionStatus.Deleted or FileVersionStatus.Moved))
+                {
+                    // Reached only when one of the two statuses is Deleted or Moved; both must
+                    // agree, e.g. file Deleted with last version Stored is rejected as a critical
+                    // mismatch.
+                    if (file.CloudLastVersion?.StatusId != file.CloudFile?.StatusId)
+                    {
+                        throw Context.MessageFactory.CreateActivityException(this,
+                            ActivityOrigin.Internal,
+                            ActivityDomain.Cloud,
+                            ActivityCharacteristics.Recoverable,
+                            ActivityExceptionType.Critical,
+                            -40900, "",
+                            $"Cloud file and last version statuses don't match! File status: {file.CloudFile?.StatusId}, " +
+                                             $"Last version status: {file.CloudLastVersion?.StatusId}",
+                            null);
+                    }
+                }
+
+                // Fix the sync-status if the file is in normal version
+                if (file.CurrentRecoveryMode is null && file.CloudLastActiveVersion is not null)
+                {
+                    // Local version number and sync time are taken from the last active cloud
+                    // version, so the local record follows the cloud rather than the reverse.
+                    file!.VersionNumber = (int)file.CloudLastActiveVersion.VersionNumber;
+                    file.SynchedAt = file.CloudLastActiveVersion.VersionDate.ToLocalTime();
+                    file = file.Fix();
+                }
+
+                // Check last status
+                if (!file.Restored && file.CloudLastVersion?.StatusId is FileVersionStatus.Deleted or FileVersionStatus.Moved)
+                {
+                    // A cloud-side delete or move marks the local record deleted at the cloud
+                    // version's date, converted to local time.
+                    file!.DeletedAt = file.CloudLastVersion!.VersionDate.ToLocalTime();
+                }
+
+                // Check restore point state
+                if (file!.CurrentRecoveryMode is null && file.CloudLastVersion?.StatusId == FileVersionStatus.Transmitting &&
+                    !file.IsSyncing(out _))
+                {
+                    // A transmitting last version is tolerated only while this file is itself
+                    // syncing; otherwise it is reported as awaiting signature.
+                    throw Context.MessageFactory.CreateActivityException(this,
+                        ActivityOrigin.Internal,
+                        ActivityDomain.FileSystem,
+                        ActivityCharacteristics.Recoverable,
+                        ActivityExceptionType.Domain,
+                        40346, "", "Last version is waiting for signature!",
+                        null);
+                }
+
+                // Check Synchronization status
+                if (!file.Restored && file.SynchedAt != null &&  // <- is synchronized atleast one time.
+                    file.CloudFile?.StatusId is not FileVersionStatus.Deleted and not FileVersionStatus.Moved &&
+                    file.CloudLastBaseVersion?.StatusId != FileVersionStatus.Stored)
+                {
+                    // A file synced at least once and still live in the cloud must have a stored
+                    // base version before it can be ensured.
+                    throw Context.MessageFactory.CreateActivityException(this,
+                        ActivityOrigin.Internal,
+                        ActivityDomain.FileSystem,
+                        ActivityCharacteristics.Recoverable,
+                        ActivityExceptionType.Domain,
+                        40356, "", "base is not created yet, install it first.",
+                        null);
+                }
+            }
+
+            // Handle the exceptions here
+        }
+        catch (ActivityException ex)
+        {
+            // Process the received exception
+            file = await ProcessActivityExceptionAsync(ex.AttachSubject(file));
+
+            // Result in retry if requested
+            if (file is not null && file.EnsuresPerformed < 3)
+            {
+                // Return the ensured file instance
+                return await EnsureFileAsync(file);
+            }
+        }
+
+        // Reached when the exception processor returned null or the retry limit was hit with a
+        // null result; nothing is saved then.
+        if (file is null)
+        {
+            return null;
+        }
+
+        // Save the file
+        var savedFile = file.Id == 0 ? await _fileRepository.CreateAsync(file!) : await _fileRepository.UpdateAsync(file!);
+
+        // Take over the identifier of the saved record
+        file.Id = savedFile?.Id ?? file.Id;
+
+        // Register the file as ensured
+        file.IsEnsured = true;
+
+        // Return the valid file instance
+        return file;
+    }
+}

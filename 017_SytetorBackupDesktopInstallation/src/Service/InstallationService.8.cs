@@ -1,0 +1,76 @@
+using Autofac;
+using Microsoft.Data.Sqlite;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
+using System;
+using System.Threading.Tasks;
+
+namespace Sytetor.Backup.Desktop.InstallationManager.Service
+{
+    public partial class InstallationService : ServiceBase<IInstallationContext>,
+                                      IInstallationService
+    {
+        public async Task<bool> RunFirstInstallationAsync()
+        {
+            try
+            {
+                var installation = _context.Get(_context.LatestInstalationID);
+
+                // Any one of these triggers the upgrade: no record, an older minor version, or a
+                // script that differs in any way.
+                if (installation == null
+                || _context.LatestInstalationMinorVersion < _moduleAttribute.MinorVersion
+                || _context.LatestDatabaseScript != _moduleAttribute.DatabaseScript)
+                {
+                    var response1 = await _serviceManager
+                        .GetService<IBackupService>()
+                        .CreateBackupManuallyAsync();
+
+                    // Upgrade database
+                    await using var databaseConnection = new SqliteConnection(_moduleAttribute.ConnectionString);
+                    // The manual backup above runs before the script, so the data is saved before
+                    // the database changes; if the script fails, the catch returns false.
+                    await databaseConnection.OpenAsync();
+                    await new SqliteCommand(_moduleAttribute.DatabaseScript, databaseConnection)
+                                .ExecuteNonQueryAsync();
+                    // The connection is closed before the full backup runs.
+                    await databaseConnection.CloseAsync();
+
+                    var response2 = await _serviceManager.GetService<IBackupService>().FullBackupAsync();
+
+                    // Each result gets its own folder backup, in turn.
+                    foreach (var response_1 in response2.Result)
+                    {
+                        await _serviceManager
+                            .GetService<IBackupService>()
+                            .FolderBackupAsync(response_1.ID);
+                    }
+                }
+
+                else
+                {
+                    var response = await _serviceManager
+                        .GetService<IBackupService>()
+                        .CreateBackupManuallyAsync();
+                }
+
+                // The record is written only after every step has succeeded. An exception skips
+                // these lines and leaves the old values, so the upgrade branch is checked again on
+                // the next run.
+                _context.LatestInstalationID = Guid.NewGuid();
+                _context.LatestInstalationMinorVersion = _moduleAttribute.MinorVersion;
+                _context.LatestDatabaseScript = _moduleAttribute.DatabaseScript;
+
+                return true;
+            }
+            catch (Exception exception)
+            {
+                Exception(exception);
+            }
+
+            return false;
+        }
+    }
+}

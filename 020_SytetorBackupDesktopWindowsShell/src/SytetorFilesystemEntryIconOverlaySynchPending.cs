@@ -1,0 +1,17 @@
+using System.Runtime.InteropServices;
+using SharpShell.Attributes;
+
+namespace Sytetor.Backup.Desktop.Windows.ShellExtensions
+{
+    /// <summary>
+    /// The overlay icon handler.
+    /// </summary>
+    [ComVisible(true)]
+    [RegistrationName(
+        "             SytetorFilesystemEntryIconOverlaySynchPending")]
+    // Space prepended before icon registration name to have priority lower than that of other icon overly extension :(
+    public class SytetorFilesystemEntryIconOverlaySynchPending : SytetorFilesystemEntryIconOverlayBase
+    {
+        protected override FilesystemEntryInstantSyncStatus InstantSyncStatus => FilesystemEntryInstantSyncStatus.SynchPending;
+    }
+}
