@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -29,8 +30,8 @@ namespace Sytetor.Backup.Desktop.WindowsService
         }
 
         private static readonly object LogLock = new object();
-        private static readonly string ProgramDataDirectoryPath = @"C:\ProgramData\Fabrikam Software\Yedek Dosya\";
-        private static readonly string UpdaterLogPath = ProgramDataDirectoryPath + @"updateLogs.txt";
+        private static readonly string ProgramDataDirectoryPath = ConfigurationManager.AppSettings["ProgramDataDirectoryPath"] ?? @"C:\ProgramData\Fabrikam Software\Yedek Dosya\";
+        private static readonly string UpdaterLogPath = Path.Combine(ProgramDataDirectoryPath, @"updateLogs.txt");
 
         private static readonly string ServiceProcessName = "YedekDosya.exe";
         private static readonly string GuiProcessName = "CloudBackupUI";
