@@ -154,8 +154,8 @@ IResult Records(HttpContext c, string method, string coll, string[] rem, byte[] 
                 return Data(true);
         }
     if (rem is [var view] && method == "GET" && views.TryGetValue(view, out var filter)) return List(coll, Live(coll).Where(filter), q);
-    if (rem is ["upload", var fid] && octet) return Store(coll + "/" + fid, [body], "\"uploaded\"");
-    if (rem is ["upload", var fileId]) return VersionKey(coll, fileId, null) is { } vk ? Data(Operation(vk, "upload")) : Json(404, new JsonObject { ["message"] = "The file has no version to upload." });
+    if (rem is ["upload", var fid] && octet) return Get(coll, fid) != null ? Store(coll + "/" + fid, [body], "\"uploaded\"") : Json(404, new JsonObject { ["message"] = "Not found." });
+    if (rem is ["upload", var fileId]) return VersionKey(coll, fileId, null, latest: true) is { } vk ? Data(Operation(vk, "upload")) : Json(404, new JsonObject { ["message"] = "The file has no version to upload." });
     if (rem is ["download", "metadata", var mf, ..])
         return VersionKey(coll, mf, rem.Length > 3 ? rem[3] : null) is { } mk && blobs.ContainsKey(mk + "/metadata")
             ? Data(new JsonObject { ["uuid"] = NewOp(mk + "/metadata"), ["typeId"] = 1 }) : Json(404, new JsonObject { ["message"] = "No metadata uploaded." });
@@ -298,22 +298,23 @@ IResult UsnRoute(HttpContext c, string[] u, byte[] body)
 
 IResult SignIn(HttpContext c, string p, JsonNode? json)
 {
-    var refused = Json(401, new JsonObject { ["data"] = new JsonObject { ["code"] = 40101, ["error"] = "The email or password is incorrect." } });
+    IResult Refused(string error) => Json(401, new JsonObject { ["data"] = new JsonObject { ["code"] = 40101, ["error"] = error } });
+    var refused = Refused("The email or password is incorrect.");
     var word = p.Split('/')[3];
     switch (word)
     {
         case "login":
             return string.Equals(Str(json?["email"]), user, StringComparison.OrdinalIgnoreCase) && Str(json?["password"]) == password ? Issue() : refused;
         case "refresh" or "refresh-token" when p.StartsWith("security/v2"):
-            return refreshTokens.Remove(Str(json?["token"])) ? Issue() : refused;
+            return refreshTokens.Remove(Str(json?["token"])) ? Issue() : Refused("The refresh token is not valid.");
         case "refresh":
             var current = c.Request.Headers.Authorization.ToString().Replace("Bearer ", "");
-            return tokens.Remove(current) ? Issue() : refused;
+            return tokens.Remove(current) ? Issue() : Refused("The token is not valid.");
         case "forget_password":
             return string.Equals(Str(json?["email"]), user, StringComparison.OrdinalIgnoreCase)
                 ? Data(new JsonObject { ["message"] = "Password reset requested; this stand-in sends no mail." })
                 : Json(404, new JsonObject { ["data"] = new JsonObject { ["error"] = "Unknown user." } });
-        default: return refused; // one-time codes and any other way in
+        default: return Refused("Only the user and password sign-in is accepted."); // one-time codes and any other way in
     }
 }
 
@@ -445,14 +446,14 @@ string NewOp(string key)
     return op;
 }
 
-// The blob key of a file's version: the numbered one, else the last active, else the last.
-string? VersionKey(string coll, string fileId, string? versionNumber)
+// The blob key of a file's version: the numbered one, else the last (uploads) or the last active (downloads).
+string? VersionKey(string coll, string fileId, string? versionNumber, bool latest = false)
 {
     if (Child(coll, "versions") is not { } vc) return null;
     var vs = Children(vc, coll, fileId).OrderBy(v => Num(v["versionNumber"])).ToList();
     var v = versionNumber is { Length: > 0 } && Num(JsonValue.Create(versionNumber)) > 0
         ? vs.FirstOrDefault(x => Str(x["versionNumber"]) == versionNumber)
-        : vs.LastOrDefault(x => Str(x["statusId"]) == "1") ?? vs.LastOrDefault();
+        : (latest ? null : vs.LastOrDefault(x => Str(x["statusId"]) == "1")) ?? vs.LastOrDefault();
     return v == null ? null : $"{vc}/{Str(v["id"])}";
 }
 
