@@ -10,7 +10,7 @@ namespace USNBackup
     /// </summary>
     public class ScenarioManager
     {
-        public NAR_COMPRESSION_TYPE compression_type { get; set; }
+        public ALNEMEX_COMPRESSION_TYPE compression_type { get; set; }
         private int version { get; set; } = 0;
         private int current_indice { get; set; } = 0;
         public List<string> related_files { get; set; } = new List<string>();

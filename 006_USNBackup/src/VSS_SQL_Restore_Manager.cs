@@ -16,6 +16,16 @@ namespace USNBackup
         /// Desired output file directory
         /// </summary>
         public string RestoredDirectory { get; set; }
+
+        public SQLRestoreNameMap()
+        {
+        }
+
+        public SQLRestoreNameMap(string _OriginalName, string _RestoredDir)
+        {
+            OriginalName = _OriginalName;
+            RestoredDirectory = _RestoredDir;
+        }
     }
 
     /// <summary>

@@ -305,7 +305,7 @@ namespace BraleLix {
 		}
 	}
 
-	public class BackupManager
+	public partial class BackupManager
 	{
 		public unsafe Backup_Manager* manager;
 
@@ -365,7 +365,7 @@ namespace BraleLix {
 		}
 	}
 
-	public class RestoreStream
+	public partial class RestoreStream
 	{
 		public unsafe Local_Restore_Ctx* internal_ctx;
 
@@ -443,7 +443,7 @@ namespace BraleLix {
 		}
 	}
 
-	public class SQLBackupManager
+	public partial class SQLBackupManager
 	{
 		public unsafe SQL_Backup_Manager* manager;
 
@@ -491,7 +491,7 @@ namespace BraleLix {
 		public ulong inc;
 	}
 
-	public class AlnemexHasher
+	public partial class AlnemexHasher
 	{
 		public unsafe Alnemex_Streaming_Hash* context;
 
@@ -502,7 +502,7 @@ namespace BraleLix {
 		}
 	}
 
-	public class Helpers
+	public partial class Helpers
 	{
 		public static unsafe void InitUSNNativeLibrary(string log_file_path)
 		{
