@@ -212,7 +212,7 @@ typedef struct Backup_Stream {
     bool hash_real_file, started, ended, terminated;
     Alnemex_Streaming_Hash *hash;
     char *final_hash;
-    uint8_t *pending;
+    uint8_t *pending, *raw;
     size_t pending_len, pending_pos;
 } Backup_Stream;
 
@@ -389,7 +389,8 @@ EXPORT Backup_Stream_Advance_Result read_backup_stream(Backup_Stream *s, void *b
     while (r.write_size < size) {
         if (s->pending_pos == s->pending_len) {
             if (s->ended) break;
-            static uint8_t raw[CHUNK];
+            if (!s->raw && !(s->raw = malloc(CHUNK))) { s->stream_error = SE_MEMORY; break; }
+            uint8_t *raw = s->raw;
             size_t n = fread(raw, 1, CHUNK, s->file);
             if (n == 0 && ferror(s->file)) { s->stream_error = SE_IO; set_error(&s->error_description, "read error on %s", s->file_name); break; }
             r.disk_read_size += n;
@@ -443,7 +444,7 @@ EXPORT void free_backup_stream(Backup_Stream *s)
         if (s->owner->streams[i] == s) s->owner->streams[i] = NULL;
     if (s->file) fclose(s->file);
     if (s->hash) { char hex[40]; alnemex_end_hash_stream(s->hash, hex, sizeof hex); }
-    free(s->guid); free(s->file_name); free(s->error_description); free(s->final_hash); free(s->pending);
+    free(s->guid); free(s->file_name); free(s->error_description); free(s->final_hash); free(s->pending); free(s->raw);
     free(s);
     live_objects--;
 }
