@@ -10,3 +10,10 @@ public interface IServiceResponse : IActivityOutput
 {
     public IMessage ReplyFor { get; }
 }
+
+/// <summary>
+/// Data holds the result, or the onErrorResult value when the response carries an exception.
+/// </summary>
+public interface IServiceResponse<out TResponseData> : IServiceResponse, IActivityOutput<TResponseData>
+{
+}

@@ -10,3 +10,11 @@ public interface IActivityOutput : IMessage
 {
     public bool IsSuccessful { get; }
 }
+
+/// <summary>
+/// Output that carries the activity's result data.
+/// </summary>
+public interface IActivityOutput<out TOutputData> : IActivityOutput
+{
+    public TOutputData Data { get; }
+}

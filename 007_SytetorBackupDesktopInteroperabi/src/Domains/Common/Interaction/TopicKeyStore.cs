@@ -1,11 +1,8 @@
-namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction;
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 
-/// <summary>
-/// Groups the topic keys by domain; each nested enum is its own key space, so equal underlying
-/// values in different enums do not collide.
-/// </summary>
-public static class TopicKeyStore
-{
+// Groups the topic keys by domain; each enum is its own key space, so equal underlying
+// values in different enums do not collide. TopicKeyStore is a namespace, as its users name it
+// in their using directives.
     /// <summary>
     /// List of topics
     /// </summary>
@@ -153,4 +150,3 @@ public static class TopicKeyStore
     {
         DownloadResult
     }
-}
