@@ -5,6 +5,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.EmailBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.EmailBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.EmailBackup.Service
 {

@@ -5,6 +5,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service
 {

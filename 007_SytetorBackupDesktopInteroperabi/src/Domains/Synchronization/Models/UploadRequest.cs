@@ -1,4 +1,5 @@
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models
 {

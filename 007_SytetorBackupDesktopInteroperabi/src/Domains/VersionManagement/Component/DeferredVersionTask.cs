@@ -2,6 +2,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using System;
 using System.Collections.Generic;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Component
 {

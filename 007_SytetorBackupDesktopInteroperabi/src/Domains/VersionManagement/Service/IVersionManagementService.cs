@@ -5,6 +5,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service
 {
