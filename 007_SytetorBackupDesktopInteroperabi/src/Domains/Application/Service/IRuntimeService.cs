@@ -19,7 +19,7 @@ public interface IRuntimeService : IService<IApplicationManagerContext>
   Task<IServiceResponse<bool>> StopApplicationAsync(IServiceRequest<ApplicationStopRequest> request);
   Task<IServiceResponse<LoginResult>> AuthenticateAsync(IServiceRequest<LoginInfo> request);
   Task<IServiceResponse<bool>> ForgotPassword(IServiceRequest<LoginInfo> request);
-  Task<IServiceResponse<bool>> ActivateInstallationAsync(IServiceRequest<Installation> request);
+  Task<IServiceResponse<bool>> ActivateInstallationAsync(IServiceRequest<DataAccess.Model.Installation> request);
   Task<IServiceResponse<bool>> SynchronizeApplicationWithCloudAsync(IServiceRequest request);
   Task<IServiceResponse<ApplicationStatus>> GetApplicationStatusAsync(IServiceRequest request);
   /// <summary>

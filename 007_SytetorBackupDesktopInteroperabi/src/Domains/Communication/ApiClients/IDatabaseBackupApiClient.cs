@@ -9,6 +9,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClien
     using Model.ApiContract.File;
     using Model.ApiContract.ScheduledTask;
     using File = DataAccess.Model.File;
+    using DatabaseBackupItemInfo = Model.ApiContract.DatabaseBackup.DatabaseBackupItemInfo;
+    using DatabaseBackupTaskInfo = Model.ApiContract.DatabaseBackup.DatabaseBackupTaskInfo;
 
     /// <summary>
     /// Cloud calls for database backup tasks, items, history and SQL file versions; every long

@@ -3,6 +3,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Installation;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using FeatureList = Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.FeatureList;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 
@@ -38,7 +39,7 @@ public interface IInstallationApiClient : IServiceClient, IComponent<ICommunicat
     /// </summary>
     /// <param name="installation">An installation entity.</param>
     /// <returns>Installation information received.</returns>
-    Task<InstallationInfo> ReportInstallationAsync(Installation installation);
+    Task<InstallationInfo> ReportInstallationAsync(DataAccess.Model.Installation installation);
 
     /// <summary>
     /// Gets Feature List

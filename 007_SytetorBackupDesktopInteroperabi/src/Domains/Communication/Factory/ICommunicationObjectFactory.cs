@@ -3,6 +3,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.CommunicationModule;
+using Token = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.Token;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Factory;
 
@@ -24,7 +25,9 @@ public interface ICommunicationObjectFactory : IObjectFactory
         string tokenString,
         DateTime tokenGenerationDate,
         long tokenExpiresIn,
-        DateTime? tokenExpireDate = null
+        DateTime? tokenExpireDate = null,
+        string refreshToken = "",
+        int refreshTokenTtl = 0
     );
 
     /// <summary>

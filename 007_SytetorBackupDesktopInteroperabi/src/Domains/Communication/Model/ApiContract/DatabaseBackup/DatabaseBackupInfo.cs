@@ -1,6 +1,7 @@
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Status;
 using Newtonsoft.Json;
+using FileInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileInfo;
 using System;
 using System.Collections.Generic;
 

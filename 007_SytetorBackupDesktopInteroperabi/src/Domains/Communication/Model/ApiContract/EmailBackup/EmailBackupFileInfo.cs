@@ -1,5 +1,6 @@
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
 using Newtonsoft.Json;
+using FileInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileInfo;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.EmailBackup
 {
