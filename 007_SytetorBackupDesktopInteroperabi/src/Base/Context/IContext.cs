@@ -5,7 +5,6 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utili
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Configurator;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 
@@ -25,6 +24,13 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Context
         TObjectFactory ObjectFactory { get; }
         TMessageFactory MessageFactory { get; }
         TEventFactory EventFactory { get; }
+    }
+
+    /// <summary>
+    /// Any context: the common configuration, runtime, services and data, as components read them.
+    /// </summary>
+    public interface IContext : IContext<IGlobalConfiguration, IRuntimeInfo, IServiceStore, IDataCollection>
+    {
     }
 
     /// <summary>

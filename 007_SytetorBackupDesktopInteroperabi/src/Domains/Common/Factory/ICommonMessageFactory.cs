@@ -11,7 +11,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.Factory;
 /// <summary>
 /// Builds logging settings and licensing messages.
 /// </summary>
-public interface ICommonMessageFactory : IMessageFactory, IActivityMessageFactory
+public interface ICommonMessageFactory : IServiceMessageFactory, IMessageFactory, IActivityMessageFactory
 {
   /// <summary>
   /// Each flag enables one log target; they can be combined.
