@@ -9,5 +9,10 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.VSS
         /// The caller owns the returned stream and must dispose it.
         /// </summary>
         Stream OpenFile(string path);
+
+        /// <summary>
+        /// Shared sessions that a backup run opens per volume and releases when it ends.
+        /// </summary>
+        IVssSessionManager SessionManager { get; }
     }
 }
