@@ -1,5 +1,3 @@
-using Sytetor.Backup.Desktop.Interoperability.Base.Parameter;
-
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 
 /// <summary>

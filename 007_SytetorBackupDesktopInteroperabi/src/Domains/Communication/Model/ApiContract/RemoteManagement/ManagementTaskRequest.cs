@@ -11,7 +11,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.Ap
         /// Defaults to local time when the object is constructed, not when it is sent.
         /// </summary>
         public DateTime RequestDate { get; set; } = DateTime.Now;
-        public Common.Model.ManagementTaskSubject TaskSubject { get; set; }
+        public ManagementTaskSubject TaskSubject { get; set; }
         public ManagementTaskAction TaskAction { get; set; }
         public Dictionary<string, object> Parameters { get; set; }
 
