@@ -9,9 +9,9 @@ public class ExtensionFilter : Filter<string[]>, IExtensionFilter
 {
     public bool IsValid(string extension)
     {
-        // In Include mode an empty Value rejects every extension. In Exclude mode it accepts every
+        // In WhiteList mode an empty Value rejects every extension. In BlackList mode it accepts every
         // extension.
-        if (Mode == FilterMode.Include)
+        if (Mode == FilterMode.WhiteList)
         {
             foreach (string exp in Value)
             {

@@ -11,13 +11,13 @@ public class SizeFilter : Filter<long>, ISizeFilter
 
     public bool IsValid(long size)
     {
-        if (Mode == FilterMode.Include)
+        if (Mode == FilterMode.WhiteList)
         {
-            // Example: Include with LessThanOrEqual and Value 100 passes 100 and fails 101.
-            return BoundaryType == FilterNumericBoundaryType.LessThanOrEqual ? size <= Value : size >= Value;
+            // Example: WhiteList with UpperBoundary and Value 100 passes 100 and fails 101.
+            return BoundaryType == FilterNumericBoundaryType.UpperBoundary ? size <= Value : size >= Value;
         }
-        // Exclude flips the side but keeps the comparison inclusive, so a size equal to Value
+        // BlackList flips the side but keeps the comparison inclusive, so a size equal to Value
         // passes in both modes.
-        return BoundaryType == FilterNumericBoundaryType.LessThanOrEqual ? size >= Value : size <= Value;
+        return BoundaryType == FilterNumericBoundaryType.UpperBoundary ? size >= Value : size <= Value;
     }
 }
