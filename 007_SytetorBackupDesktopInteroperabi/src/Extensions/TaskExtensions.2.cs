@@ -1,5 +1,5 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
