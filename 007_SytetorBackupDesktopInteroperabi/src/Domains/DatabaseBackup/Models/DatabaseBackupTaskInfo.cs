@@ -1,6 +1,5 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.User.Model;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 

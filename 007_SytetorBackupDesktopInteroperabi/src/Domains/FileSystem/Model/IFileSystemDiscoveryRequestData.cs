@@ -19,11 +19,11 @@ public interface IFileSystemDiscoveryRequestData:IFileSystemEntryFilterOptions
     /// <summary>
     /// Callback that receives the discovered entries.
     /// </summary>
-    Action<IEnumerable<ManagedFileSystemEntry>> DiscoveryResultProcessor { get; set; }
+    Action<IEnumerable<DataAccess.Model.ManagedFileSystemEntry>> DiscoveryResultProcessor { get; set; }
     /// <summary>
     /// Async supplier of entries from the index.
     /// </summary>
-    Func<Task<IEnumerable<ManagedFileSystemEntry>>> IndexInquiryHandler { get; set; }
+    Func<Task<IEnumerable<DataAccess.Model.ManagedFileSystemEntry>>> IndexInquiryHandler { get; set; }
     bool BlindSaveDiscoveryResults { get; }
     bool ExcludeNonChangedEntriesFromDiscoveryResult { get; }
     IndexAccessType RetrieveDiscoveryResultsAs { get; }

@@ -1,6 +1,6 @@
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model
 {
-    using static ManagedFileSystemEntry;
+    using ManagedFileSystemEntry;
 
     /// <summary>
     /// Defaults describe an unmonitored, local-only, unsynced entry that has no parent or monitored

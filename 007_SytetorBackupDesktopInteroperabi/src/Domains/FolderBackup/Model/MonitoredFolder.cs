@@ -1,6 +1,5 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
-using Sytetor.Backup.Desktop.Interoperability.Domains.IndexDatabase.Model;
 using System;
 using System.Collections.Generic;
 

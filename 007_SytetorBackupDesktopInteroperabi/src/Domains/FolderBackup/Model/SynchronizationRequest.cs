@@ -1,4 +1,3 @@
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model.FileSystemMonitor;
 using System.Collections.Concurrent;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model

@@ -1,7 +1,6 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Logging.Exception;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Logging.Model;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Logging.Service;

@@ -1,7 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Helpers;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authorization;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Stream;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 

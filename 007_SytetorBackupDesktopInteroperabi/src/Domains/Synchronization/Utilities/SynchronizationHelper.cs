@@ -10,6 +10,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOper
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using File = System.IO.File;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Utilities;
 
@@ -41,7 +42,7 @@ public class SynchronizationHelper : ComponentBase<ISynchronizationServiceContex
     /// </summary>
     async Task<ActivityDirective> CanDoCloudWorkAsync()
     {
-        return (await IsCloudActivityAvailableAsync(CloudActivity.PartUpload)).isAvailable
+        return (await IsCloudActivityAvailableAsync(CloudActivity.PartUpload)).checkIsOk
             ? ISynchronizationHelper.PredefinedActivityDirectives.EverythingIsFineGoAhead
             : ISynchronizationHelper.PredefinedActivityDirectives.NoCloudServiceConnectionWaitPlease;
     }
@@ -56,7 +57,7 @@ public class SynchronizationHelper : ComponentBase<ISynchronizationServiceContex
     /// Checks run in a fixed order and the first failure is returned, so the explanation names only
     /// one missing condition.
     /// </summary>
-    public Task<(bool isAvailable, string explanation)> IsCloudActivityAvailableAsync(CloudActivity cloudActivity)
+    public Task<(bool checkIsOk, string resultMessage)> IsCloudActivityAvailableAsync(CloudActivity cloudActivity)
     {
         if (Context.Runtime.CloudServiceStatus != CloudServiceStatus.Online)
             return Task.FromResult((false, "Cloud service is not accessible!"));
@@ -71,14 +72,14 @@ public class SynchronizationHelper : ComponentBase<ISynchronizationServiceContex
         return Task.FromResult((true, "Ok"));
     }
 
-    public async Task<(bool isOk, string reason)> CheckFileAccessibilityAsync(string filePath,
+    public async Task<(bool checkIsOk, string resultMessage)> CheckFileAccessibilityAsync(string filePath,
         string activityDescription, bool throwIfCheckFails = true, bool logIfCheckFails = true)
     {
         return await CheckFileAccessibilityAsync(fileId: null, filePath, activityDescription, throwIfCheckFails,
             logIfCheckFails);
     }
 
-    public async Task<(bool isOk, string reason)> CheckFileAccessibilityAsync(DataAccess.Model.File? file,
+    public async Task<(bool checkIsOk, string resultMessage)> CheckFileAccessibilityAsync(DataAccess.Model.File? file,
         string activityDescription, bool throwIfCheckFails = true, bool logIfCheckFails = true)
     {
         return await CheckFileAccessibilityAsync(file?.Id, file?.Path,

@@ -1,5 +1,4 @@
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Helpers.Standard;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models
 {

@@ -1,5 +1,4 @@
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.User.Model;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN;
 
