@@ -1,6 +1,7 @@
 using System.Collections;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
 using AutoMapper;
 using Autofac;
 

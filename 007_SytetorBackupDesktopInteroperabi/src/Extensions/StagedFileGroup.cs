@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using IOPath = System.IO.Path;
 using IOFile = System.IO.File;
+using FileSystemMonitor = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using System.Diagnostics.CodeAnalysis;
 

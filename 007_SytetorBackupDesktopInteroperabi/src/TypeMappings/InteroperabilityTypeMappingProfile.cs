@@ -12,7 +12,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Share.Models;
 using System.Collections.Generic;
 using ApiContractFolder = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Folder;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Share.Models.Log;
 using System.Text.Json;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Share;
 using Serilog.Events;

@@ -1,4 +1,3 @@
-using Sytetor.Backup.Desktop.Interoperability.Base.Audit.Storage;
 using System.Diagnostics;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit

@@ -6,7 +6,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Notification;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
-using static Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Base.Factory;
 

@@ -37,7 +37,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
         CloudServiceQuotaStatus QuotaStatus { get; set; }
         LocalResourcesStatus ResourcesStatus { get; set; }
         string CloudServiceToken { get; set; }
-        Installation ActiveInstallation { get; set; }
+        DataAccess.Model.Installation ActiveInstallation { get; set; }
         IEnumerable<Folder> ReInstallFolders { get; set; }
         DateTime HeartBeatSendDate { get; set; }
         DateTime UserAttemptedAuthenticationAt { get; set; }

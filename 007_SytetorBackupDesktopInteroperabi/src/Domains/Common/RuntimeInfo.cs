@@ -66,7 +66,7 @@ public class RuntimeInfo : IRuntimeInfo
     public CloudServiceAuthenticationStatus AuthenticationStatus { get; set; }
     public bool HasValidLicense { get; set; }
     public LocalResourcesStatus ResourcesStatus { get; set; }
-    public Installation ActiveInstallation { get; set; }
+    public DataAccess.Model.Installation ActiveInstallation { get; set; }
     public DateTime UserAttemptedAuthenticationAt { get; set; }
     public long MonitorableFileMaxSize { get; set; }
     public string LatestProductVersion { get; set; }

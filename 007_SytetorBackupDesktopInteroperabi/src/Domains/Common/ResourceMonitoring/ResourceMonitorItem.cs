@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Management;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.ResourceMonitoring;
 

@@ -1,16 +1,11 @@
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.Interoperability.Base.Audit.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Audit.Locker;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.EventArgument;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.MessageArgument;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Resources;
 using System.ComponentModel.DataAnnotations;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Lookup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
