@@ -1,11 +1,6 @@
-using MessageProtocol;
 using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
-using Sytetor.Backup.Desktop.Interoperability.Contracts.Proxy;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Agent.Model.Agent;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Filter;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Organizational.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Organizational.Model.Policy;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Security.Attribute;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using System;
@@ -110,7 +105,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
 
         public override ConfigurationCategory Category => ConfigurationCategory.AccountPolicy;
 
-        public override TopicKeyStore.ConfigurationTopic UpdateEventTopicKey => TopicKeyStore.ConfigurationTopic.AccountPolicyUpdated;
+        public override ConfigurationTopic UpdateEventTopicKey => ConfigurationTopic.AccountPolicyUpdated;
 
         /// <summary>
         /// Reports a change if the base comparison finds one or if the monitored files backup

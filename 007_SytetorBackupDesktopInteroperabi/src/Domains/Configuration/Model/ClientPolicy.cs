@@ -1,5 +1,4 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Agent.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Filter;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
@@ -91,7 +90,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
 
         public override ConfigurationCategory Category => ConfigurationCategory.ClientPolicy;
 
-        public override TopicKeyStore.ConfigurationTopic UpdateEventTopicKey => TopicKeyStore.ConfigurationTopic.ClientPolicyUpdated;
+        public override ConfigurationTopic UpdateEventTopicKey => ConfigurationTopic.ClientPolicyUpdated;
 
         protected override bool ApplyInternal(ClientPolicy newConfiguration, out string? resultMessage)
         {

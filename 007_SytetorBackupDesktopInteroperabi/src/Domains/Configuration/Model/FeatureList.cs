@@ -27,7 +27,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
         #region ConfigurationObject
         public override ConfigurationCategory Category => ConfigurationCategory.FeatureList;
 
-        public override TopicKeyStore.ConfigurationTopic UpdateEventTopicKey => TopicKeyStore.ConfigurationTopic.FeatureListUpdated;
+        public override ConfigurationTopic UpdateEventTopicKey => ConfigurationTopic.FeatureListUpdated;
 
         protected override bool ApplyInternal(FeatureList newConfiguration, out string? resultMessage)
         {

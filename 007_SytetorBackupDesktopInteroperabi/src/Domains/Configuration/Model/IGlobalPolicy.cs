@@ -5,7 +5,6 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Files;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 
 #endregion

@@ -14,7 +14,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
     [Serializable]
     public class PolicyFolders : ConfigurationObject<PolicyFolders>, IPolicyFolders
     {
-        [SerializationInstructions(type: SerializationType.Json)]
+        [SerializationInstructions(SerializationType.Json)]
         public IEnumerable<Folder> List { get; set; }
 
         public override ConfigurationCategory Category

@@ -3,6 +3,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Filter;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using FileSystemMonitor = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.FileSystemModule
 {
