@@ -18,6 +18,14 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileS
         Move = 0x2,
         Rename = 0x1,
         Delete = 0x100,
-        All = Create | Modify | Move | Rename | Delete
+        All = Create | Modify | Move | Rename | Delete,
+        /// <summary>
+        /// The names the folder monitor and the folder backup handlers use for the same changes.
+        /// </summary>
+        Created = Create,
+        Changed = Modify,
+        Moved = Move,
+        Renamed = Rename,
+        Deleted = Delete
     }
 }
