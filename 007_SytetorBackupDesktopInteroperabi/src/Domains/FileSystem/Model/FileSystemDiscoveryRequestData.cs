@@ -1,4 +1,3 @@
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Filter;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 
