@@ -26,7 +26,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.Ap
         /// Sent as "is_newly_encrypted". Null means the value is not given.
         /// </summary>
         [JsonProperty("is_newly_encrypted")]
-        public bool? EncryptionStarted { get; set; }
+        public bool? IsPostDetectionEncryption { get; set; }
     }
 
     /// <summary>
@@ -47,7 +47,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.Ap
         [JsonProperty("is_encrypted")]
         public bool? IsEncrypted { get; set; }
         [JsonProperty("is_newly_encrypted")]
-        public bool? EncryptionStarted { get; set; }
+        public bool? IsPostDetectionEncryption { get; set; }
     }
 
     /// <summary>
