@@ -1,0 +1,14 @@
+using Microsoft.Extensions.Configuration;
+
+namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+
+/// <summary>
+/// Client the HTTP log sink posts its batches of log events through; it forwards them to the
+/// service's log store.
+/// </summary>
+public interface ILogApiClient : IServiceClient
+{
+    void Configure(IConfiguration configuration);
+
+    Task<HttpResponseMessage> PostAsync(string requestUri, Stream contentStream, CancellationToken cancellationToken);
+}
