@@ -76,11 +76,12 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models
 
         public async Task<bool> CancelMultipartUploadAsync(string operationId, string uploadId, CancellationToken ct = default)
         {
-            // The client's result is discarded, so this method always reports true once the call
+            // The client returns no result, so this method always reports true once the call
             // returns without throwing.
-            _ = UploadFileType == UploadFileType.File
-                ? await _streamApiClient.CancelMultipartUploadAsync(operationId, uploadId, ct)
-                : await _streamApiClient.CancelMultipartSignatureUploadAsync(operationId, uploadId, ct);
+            if (UploadFileType == UploadFileType.File)
+                await _streamApiClient.CancelMultipartUploadAsync(operationId, uploadId, ct);
+            else
+                await _streamApiClient.CancelMultipartSignatureUploadAsync(operationId, uploadId, ct);
 
             return true;
 

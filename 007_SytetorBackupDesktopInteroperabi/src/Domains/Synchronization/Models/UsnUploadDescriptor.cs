@@ -60,7 +60,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models
             // given.
             return await _streamApiClient.UploadMultipartAsync(
                 operationId: partInfo.OperationId,
-                partContent: partInfo.PartContent,
+                file: partInfo.PartContent,
                 partNumber: partInfo.PartNumber,
                 compressContent: false,
                 ct: ct);

@@ -31,7 +31,7 @@ public class SynchronizationHelper : ComponentBase<ISynchronizationServiceContex
             .WithConditionalStart(CanDoCloudWorkAsync)
             .WithHealthCheck(CheckForCloudConnectionStamina)
             .WithTimeout(TimeSpan.FromMinutes(15))
-            .WithLogging(Logger)
+            .WithLogging(Logger, LogLevel.Debug)
             .Build();
     }
 
@@ -100,7 +100,7 @@ public class SynchronizationHelper : ComponentBase<ISynchronizationServiceContex
         {
             internalCheckResult = (false, "File doesn't exist at specified path: '" + filePath + "'!");
         }
-        else if ((await _uploadTaskRepositoryFactory.ScopeAsync<UploadTask, long>(async repository =>
+        else if ((await ((Func<IRepository<UploadTask, long>>)_uploadTaskRepositoryFactory).ScopeAsync<UploadTask, long>(async repository =>
                 (await repository.QueryLazyAsync(uploadTask =>
                         (uploadTask.Status == FileTransferStatus.Waiting ||
                          uploadTask.Status == FileTransferStatus.InProgress) &&

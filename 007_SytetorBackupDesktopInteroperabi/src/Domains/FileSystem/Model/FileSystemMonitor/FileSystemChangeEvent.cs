@@ -247,11 +247,11 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileS
                 // "Create" wait maximum for 2 secs for entry to be pushed out if it's gone
                 FileSystemChangeTypes.Create => this
                     .Watch(subject => subject.IsFile ? !File.Exists(subject.Path) : !Directory.Exists(subject.Path))
-                    .WaitFor(canceled: true, Setup),
+                    .WaitFor(true, Setup),
                 // "Delete" wait maximum for 2 secs for entry to be pushed out if it has been regenerated
                 FileSystemChangeTypes.Delete => this
                     .Watch(subject => subject.IsFile ? File.Exists(subject.Path) : Directory.Exists(subject.Path))
-                    .WaitFor(canceled: true, Setup),
+                    .WaitFor(true, Setup),
                 _ => false
             };
 
