@@ -3,6 +3,7 @@ using System.Linq;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Configuration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Extensions
 {

@@ -52,7 +52,7 @@ public static class ObjectExtensions
             BandwidthUnit.KBps => bandwidth.Value * kilobyte,
             BandwidthUnit.MBps => bandwidth.Value * megabyte,
             BandwidthUnit.GBps => bandwidth.Value * gigabyte,
-            _ => 0
+            _ => 0UL
         };
         // Converts from bytes per second, so 1024 B/s to Kbps gives 1024 * 8 / 1024 = 8.
         var targetUnitConvertedValue = targetUnit switch

@@ -8,6 +8,7 @@ using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Security.Attribute;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using JsonConverter = System.Text.Json.Serialization.JsonConverter;
@@ -464,7 +465,7 @@ public static class SerializationExtensions
 
                 var serializationInstructionsAttribute = pi.GetCustomAttribute<SerializationInstructionsAttribute>();
                 // Ignored properties produce no entry at all, not even an empty one.
-                if (serializationInstructionsAttribute is not null && serializationInstructionsAttribute.SerializeAs is SerializationType.Ignore) continue;
+                if (serializationInstructionsAttribute is not null && serializationInstructionsAttribute.SerializeAs is SerializationType.None) continue;
 
                 // Null values are kept as an empty, valid entry so the key still exists.
                 if (value is null)

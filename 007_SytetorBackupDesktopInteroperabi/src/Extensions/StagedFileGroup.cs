@@ -51,11 +51,10 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
 
             //**
             //** Check how many files in this group currently exist compared to the file association
-            //** type. If 'All', then all files in the group must exist to continue processing.
-            //** If 'Any', then any file in the group  must exist to continue processing.
+            //** type. If 'FileName', then the files in the group must exist to continue processing.
             //**
             bool exists;
-            if (FileAssociationType == FileGroupAssociationType.All)
+            if (FileAssociationType == FileGroupAssociationType.FileName)
                 exists = FileExtensions.Count(extension => IOFile.Exists(filePath.Replace(fileExtension, extension.Key))) > 1;
             else
                 exists = true;
@@ -82,11 +81,11 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
                     return (FileGroupChangeType)member;
                 case FileSystemMonitor.FileSystemChangeTypes.Rename:
                 case FileSystemMonitor.FileSystemChangeTypes.Move:
-                    // The ternary already yields a FileGroupChangeType, so the outer cast changes
-                    // nothing.
+                    // Renaming the temporary member is a Temporary change; renaming the persistent
+                    // member changes its group properties, which is a Swap.
                     return (FileGroupChangeType)(member == FileGroupMemberType.Temporary
-                        ? FileGroupChangeType.RenameTemporary
-                        : FileGroupChangeType.RenameBackup);
+                        ? FileGroupChangeType.Temporary
+                        : FileGroupChangeType.Swap);
                 default:
                     // Change types not listed above throw instead of returning None.
                     throw new ArgumentOutOfRangeException(nameof(fileChangeType));

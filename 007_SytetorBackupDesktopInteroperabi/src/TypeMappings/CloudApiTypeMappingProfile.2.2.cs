@@ -1,21 +1,12 @@
 using Autofac;
 using AutoMapper;
 using AutoMapper.Configuration.Conventions;
-using Sytetor.Backup.Desktop.Interoperability.Base.Options;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Filter;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Configuration.ApiContractTypeMappings;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.AccessControl;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.AccessControl.Dto;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.MonitoredFiles;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.MonitoredFolders;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Organization;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.LocalStore.Configuration.ApiContractTypeMappings;
-using Sytetor.Backup.Desktop.Interoperability.Domains.SignalR.Configuration.ApiContractTypeMappings;
-using Sytetor.Backup.Desktop.Interoperability.TypeMappings.Dto;
 using System.Linq;
 
 namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings

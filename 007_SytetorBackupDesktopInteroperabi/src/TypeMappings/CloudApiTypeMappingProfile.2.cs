@@ -14,7 +14,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings;
 
 public partial class CloudApiTypeMappingProfile : Profile
 {
-    public CloudApiTypeMappingProfile()
+    private void ConfigureMappings()
     {
         // Each feature key must be present, or First throws. Keys match case-insensitively. Flags
         // are true for any value but "0", and a period of "24" gives one day.

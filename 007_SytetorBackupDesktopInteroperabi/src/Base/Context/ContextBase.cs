@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using System;
 using AutoMapper;
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Base.Context;
 

@@ -14,6 +14,8 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Logging.Model;
 using Serilog.Core;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
+using File = System.IO.File;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
     public interface IRuntimeInfo {

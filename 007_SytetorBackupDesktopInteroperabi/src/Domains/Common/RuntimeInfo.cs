@@ -11,6 +11,7 @@ using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
 using Serilog.Core;
 using Serilog.Events;
+using File = System.IO.File;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 
@@ -147,7 +148,7 @@ public class RuntimeInfo : IRuntimeInfo
 
         // The account policy's monitored-files settings win unless the client policy explicitly
         // overrides organizational backup mode.
-        MonitoredFilesBackupSettings = _globalConfiguration.AccountPolicy.MonitoredFiles ?? _globalConfiguration.ClientPolicy ?? IRuntimeInfo.DefaultMonitoredFilesBackupSettings;
+        MonitoredFilesBackupSettings = _globalConfiguration.AccountPolicy.MonitoredFiles ?? (IMonitoredFilesBackupSettings)_globalConfiguration.ClientPolicy ?? IRuntimeInfo.DefaultMonitoredFilesBackupSettings;
         if ( _globalConfiguration.ClientPolicy.OverrideOrganizationalBackupModeSettings )
         {
             MonitoredFilesBackupSettings = _globalConfiguration.ClientPolicy;
@@ -160,7 +161,7 @@ public class RuntimeInfo : IRuntimeInfo
     {
         // Only an initialized app, a pending start, or an app stopped by the work schedule is
         // subject to the schedule. Any other status is returned unchanged.
-        if ( Application.Status != ApplicationStatus.Initialized && Application.StatusAction != ApplicationAction.Start &&
+        if ( Application.Status != ApplicationStatus.Initialized && Application.StatusAction != ApplicationAction.Run &&
              Application.Status != ApplicationStatus.StoppedDueAccountPolicyWorkSchedule )
         {
             return Application.Status;
@@ -194,7 +195,7 @@ public class RuntimeInfo : IRuntimeInfo
 
         // Online with no pending start gives Running. Offline with no pending stop gives the
         // schedule-stopped status. Otherwise a pending user action keeps the current status.
-        return CurrentWorkSchedule.Mode == RunningMode.Online && Application.StatusAction != ApplicationAction.Start ||
+        return CurrentWorkSchedule.Mode == RunningMode.Online && Application.StatusAction != ApplicationAction.Run ||
                CurrentWorkSchedule.Mode == RunningMode.Offline && Application.StatusAction != ApplicationAction.Stop
             ? CurrentWorkSchedule.Mode != RunningMode.Online ? ApplicationStatus.StoppedDueAccountPolicyWorkSchedule : ApplicationStatus.Running
             : Application.Status;

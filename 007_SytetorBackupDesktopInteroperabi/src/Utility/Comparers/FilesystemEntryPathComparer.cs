@@ -22,7 +22,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Utility.Comparers
 
             // The platform decides case handling: Windows ignores case, other platforms compare
             // ordinally.
-            return (IRuntimeInfo.CurrentPlatformS == PlatformType.Windows)
+            return (IRuntimeInfo.CurrentPlatformS == Platform.Windows)
                 ? string.Compare(x, y, StringComparison.OrdinalIgnoreCase)
                 : string.Compare(x, y, StringComparison.Ordinal);
         }
@@ -33,7 +33,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Utility.Comparers
             x = (x ?? string.Empty).Trim().TrimEnd(Path.PathSeparator).TrimEnd(Path.DirectorySeparatorChar).TrimEnd(Path.AltDirectorySeparatorChar);
             y = (y ?? string.Empty).Trim().TrimEnd(Path.PathSeparator).TrimEnd(Path.DirectorySeparatorChar).TrimEnd(Path.AltDirectorySeparatorChar);
 
-            return (IRuntimeInfo.CurrentPlatformS == PlatformType.Windows)
+            return (IRuntimeInfo.CurrentPlatformS == Platform.Windows)
                 ? string.Equals(x, y, StringComparison.OrdinalIgnoreCase)
                 : string.Equals(x, y, StringComparison.Ordinal);
         }
@@ -49,7 +49,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Utility.Comparers
 
             obj = obj.Trim().TrimEnd(Path.PathSeparator).TrimEnd(Path.DirectorySeparatorChar).TrimEnd(Path.AltDirectorySeparatorChar);
 
-            return (IRuntimeInfo.CurrentPlatformS == PlatformType.Windows)
+            return (IRuntimeInfo.CurrentPlatformS == Platform.Windows)
                 ? obj.GetHashCode(StringComparison.OrdinalIgnoreCase)
                 : obj.GetHashCode(StringComparison.Ordinal);
 

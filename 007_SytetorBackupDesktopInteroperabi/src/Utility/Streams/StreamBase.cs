@@ -175,9 +175,9 @@ public class StreamBase : Stream
             ProceedSignal.Wait(_cancellation.Token);
             ProceedSignal.Reset();
             int numberOfBytesRead = 0;
-            // Only Actual mode counts bytes here; in other modes ExecuteStatisticalProcess records
+            // Only None mode counts bytes here; in other modes ExecuteStatisticalProcess records
             // them and TotalBytesRead stays unchanged.
-            if (Statistics.MonitoringStrategy.StatisticsTypeForReads == DataTransferStatisticsType.Actual)
+            if (Statistics.MonitoringStrategy.StatisticsTypeForReads == DataTransferStatisticsType.None)
             {
                 numberOfBytesRead = await stream.ReadAsync(buffer, offset, count, _cancellation.Token);
                 TotalBytesRead += numberOfBytesRead;
@@ -226,8 +226,8 @@ public class StreamBase : Stream
         {
             ProceedSignal.Wait(_cancellation.Token);
             ProceedSignal.Reset();
-            // As with reads, TotalBytesWritten grows only in Actual mode.
-            if (Statistics.MonitoringStrategy.StatisticsTypeForWrites == DataTransferStatisticsType.Actual)
+            // As with reads, TotalBytesWritten grows only in None mode.
+            if (Statistics.MonitoringStrategy.StatisticsTypeForWrites == DataTransferStatisticsType.None)
             {
                 await stream.WriteAsync(buffer, offset, count, _cancellation.Token);
                 // The full count is added because WriteAsync completes only once all bytes are
@@ -299,13 +299,13 @@ public class StreamBase : Stream
         InnerStream?.Close();
         try
         {
-            ChangeStatus(isSuccessful ? ActivityStatus.Success : ActivityStatus.Failed);
+            ChangeStatus(isSuccessful ? ActivityStatus.Successful : ActivityStatus.Failed);
         }
         catch (Exception exception)
         {
             // An ActivityException from the app side is not logged; others are logged, and closing
             // goes on either way.
-            if (exception is not ActivityException { Origin: ExceptionOrigin.App })
+            if (exception is not ActivityException { Origin: ActivityOrigin.LocalService })
                 IRuntimeInfo.CentralLoggerS.LogError(exception, "Exception at Stream.StatusChanged handler!");
         }
         // Set after the status is reported, so Completion finishes only after the handler has run.

@@ -98,7 +98,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component
         protected virtual bool ShouldPublishEvents()
         {
             // No events are published until the application is past startup.
-            if (Context.Runtime.Application.Status <= RuntimeStatus.Startup) return false;
+            if (Context.Runtime.Application.Status <= Domains.Application.Model.ApplicationStatus.Initializing) return false;
             return Context.Runtime.EventPublishingEnabled;
         }
 

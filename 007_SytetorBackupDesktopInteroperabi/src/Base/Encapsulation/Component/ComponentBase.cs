@@ -178,7 +178,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component
 
                     thread
                         .Watch(subject => subject.IsAlive)
-                        .WaitFor(skipWatch: false);
+                        .WaitFor(false);
                 }
                 else
                 {

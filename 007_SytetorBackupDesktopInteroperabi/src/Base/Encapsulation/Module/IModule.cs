@@ -27,6 +27,7 @@ public enum ModuleStatus
     Faulted,
     Disabled,
     DisabledByRuntime,
+    Busy,
 }
 
 /// <summary>

@@ -32,7 +32,7 @@ public class Activity<TSubjectBase, TSubjectClassification>
     public virtual void End(Action beforeEnd = null) => End(Exception == null, beforeEnd);
 
     public virtual void End(bool isSuccessful, Action beforeEnd = null) =>
-        End(isSuccessful ? ActivityStatus.Completed : ActivityStatus.Failed, beforeEnd);
+        End(isSuccessful ? ActivityStatus.Successful : ActivityStatus.Failed, beforeEnd);
 
     public virtual void End(Exception exception, Action beforeEnd = null)
     {

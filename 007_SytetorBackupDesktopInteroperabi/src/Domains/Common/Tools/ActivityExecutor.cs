@@ -261,7 +261,7 @@ public class ActivityExecutor : ComponentBase
             }
 
             Task<(TResult,bool, Exception, ActivityDirective)> executionTimeoutTask = null;
-            executionTimeoutTask = Task.Run(async () =>
+            executionTimeoutTask = Task.Run<(TResult, bool, Exception, ActivityDirective)>(async () =>
             {
                 try
                 {

@@ -155,7 +155,7 @@ public class AppConfiguration
                                    SslProtocols.Tls or SslProtocols.Tls11 or SslProtocols.Tls12 or SslProtocols.Tls13 => true,
                                    _ => false,
                                })
-                               .Aggregate(SslProtocols.None, (current, sslProtocol) => current | sslProtocol)).Value;
+                               .Aggregate(SslProtocols.None, (current, sslProtocol) => current | sslProtocol));
 
     /// <summary>
     /// Same rule mapped to SecurityProtocolType: empty, None or Default yields SystemDefault.
@@ -182,7 +182,7 @@ public class AppConfiguration
                                                                                                                       SslProtocols.Tls12 => SecurityProtocolType.Tls12,
                                                                                                                       SslProtocols.Tls13 => SecurityProtocolType.Tls13,
                                                                                                                       _ => throw new ArgumentOutOfRangeException(nameof(sslProtocol), sslProtocol, null)
-                                                                                                                  })).Value;
+                                                                                                                  }));
 
     /// <summary>
     /// Null when the list is empty or holds Default, so no application protocols are set for
@@ -190,8 +190,8 @@ public class AppConfiguration
     /// priority order from the global configuration. A null result is not cached and is computed
     /// again on each read.
     /// </summary>
-    private SslApplicationProtocol[] _sslApplicationProtocols;
-    public SslApplicationProtocol[] SslApplicationProtocols =>
+    private System.Net.Security.SslApplicationProtocol[] _sslApplicationProtocols;
+    public System.Net.Security.SslApplicationProtocol[] SslApplicationProtocols =>
         _sslApplicationProtocols ??=
                     SupportedApplicationProtocolsOrdered.Count != 0 &&
                     !SupportedApplicationProtocolsOrdered.Contains(Configuration.Model.SslApplicationProtocol.Default)

@@ -92,25 +92,25 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
             out ComponentExceptionBase exception)
             where TConfigurationPart : Base.Configuration.IConfigurationObject
         {
-            // Each category is routed to its own part. Some parts are applied with saveOnApplied
+            // Each category is routed to its own part. Some parts are applied with fireChangeEvent
             // set to false, which the others leave at its default. An unknown category throws.
             return configurationPart.Category switch
             {
                 ConfigurationCategory.FullConfiguration => Apply(changeSource, configurationPart as GlobalConfiguration, out exception,
-                    saveOnApplied: false),
+                    fireChangeEvent: false),
                 ConfigurationCategory.GlobalPolicy => GlobalPolicy.Apply(changeSource, configurationPart as GlobalPolicy, out exception),
                 ConfigurationCategory.ServiceLicense => ServiceLicense.Apply(changeSource, configurationPart as License,
                     out exception,
-                    saveOnApplied: false),
+                    fireChangeEvent: false),
                 ConfigurationCategory.SystemSettings => SystemSettings.Apply(changeSource, configurationPart as SystemSettings,
                     out exception),
                 ConfigurationCategory.AccountPolicy => AccountPolicy.Apply(changeSource, configurationPart as AccountPolicy,
                     out exception,
-                    saveOnApplied: false),
+                    fireChangeEvent: false),
                 ConfigurationCategory.FeatureList => FeatureList.Apply(changeSource, configurationPart as FeatureList, out exception),
                 ConfigurationCategory.PolicyFolders => PolicyFolders.Apply(changeSource, configurationPart as PolicyFolders,
                     out exception,
-                    saveOnApplied: false),
+                    fireChangeEvent: false),
                 ConfigurationCategory.ClientPolicy => ClientPolicy.Apply(changeSource, configurationPart as ClientPolicy, out exception),
                 ConfigurationCategory.Communication => Communication.Apply(changeSource,
                     configurationPart as CommunicationServiceConfiguration, out exception),

@@ -88,7 +88,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
 
             result += BackupMode switch
             {
-                MonitoredFilesBackupMode.Instant or MonitoredFilesBackupMode.Periodic =>
+                MonitoredFilesBackupMode.Default or MonitoredFilesBackupMode.Periodic =>
                     $"\n{BackupMode} with {BackupPeriod} periods",
                 MonitoredFilesBackupMode.Scheduled =>
                     $"\n{BackupMode} at times {string.Join(", ", BackupSchedule.Select(item => item.ToString()))} on days {string.Join(", ", BackupScheduleDays.Select(item => item.ToString()))} of timezone UTC{(BackupScheduleTimezone == 0 ? "" : (BackupScheduleTimezone > 0 ? "+" : "") + BackupScheduleTimezone)}",
@@ -97,7 +97,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
 
             result += BackupMode switch
             {
-                MonitoredFilesBackupMode.Instant => "",
+                MonitoredFilesBackupMode.Default => "",
                 MonitoredFilesBackupMode.Scheduled or MonitoredFilesBackupMode
                     .Periodic =>
                     "\nInstant backup extensions: " + string.Join(", ",

@@ -79,9 +79,9 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
     public ManagementTask Handle(ManagementTaskRequest managementTaskRequest, CancellationToken cancellationToken = default)
     {
         ManagementTask task = HandleAsync(managementTaskRequest, cancellationToken);
-        // Blocks until the status reaches Cancelled or beyond. The Cancelled value and every
-        // status after it are treated as finished.
-        task.Watch(subject => subject.Status >= ManagementTaskStatus.Cancelled)
+        // Blocks until the task has finished: RanToCompletion, Canceled and Faulted all count as
+        // finished.
+        task.Watch(subject => subject.Status >= TaskStatus.RanToCompletion)
             .WaitFor(true);
         return task;
     }
@@ -97,26 +97,26 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
         CancellationToken cancellationToken = default)
     {
         // Check for duplicated ongoing tasks...
-        if (Tasks.Any(task => task.RequestId == managementTaskRequest.Id && task.Status < ManagementTaskStatus.Cancelled))
+        if (Tasks.Any(task => task.RequestId == managementTaskRequest.Id && task.Status < TaskStatus.RanToCompletion))
         {
             throw _commonContext.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
                 ActivityDomain.Core, ActivityCharacteristics.Execute, ActivityExceptionType.Conflict,
-                details: "The request is already being processed at the moment!");
+                0, string.Empty, exceptionMessage: "The request is already being processed at the moment!");
         }
         
         // Check for ongoing tasks of the same type...
-        if (Tasks.Any(task => task.TaskSubject == managementTaskRequest.TaskSubject && task.TaskAction == managementTaskRequest.TaskAction && task.Status < ManagementTaskStatus.Cancelled))
+        if (Tasks.Any(task => task.TaskSubject == managementTaskRequest.TaskSubject && task.TaskAction == managementTaskRequest.TaskAction && task.Status < TaskStatus.RanToCompletion))
         {
             throw _commonContext.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
                 ActivityDomain.Core, ActivityCharacteristics.Execute, ActivityExceptionType.Conflict,
-                details: "There are other ongoing tasks that of the same type!");
+                0, string.Empty, exceptionMessage: "There are other ongoing tasks that of the same type!");
         }
         
         if (!CanHandle(managementTaskRequest))
         {
             throw _commonContext.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
                 ActivityDomain.Core, ActivityCharacteristics.Execute, ActivityExceptionType.NotImplemented,
-                details: "The requested management task cannot be fulfilled.!");
+                0, string.Empty, exceptionMessage: "The requested management task cannot be fulfilled.!");
         }
 
         // The handler keeps its own source so it can cancel the task itself. The linked token also
@@ -135,7 +135,7 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
         {
             throw _commonContext.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
                 ActivityDomain.Core, ActivityCharacteristics.Execute, ActivityExceptionType.NotImplemented,
-                details: "Couldn't store cancellation data for the task.!");
+                0, string.Empty, exceptionMessage: "Couldn't store cancellation data for the task.!");
         }
 
         if (!_tasks.TryAdd(managementTask.Id, managementTask))
@@ -149,7 +149,7 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
 
             throw _commonContext.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
                 ActivityDomain.Core, ActivityCharacteristics.Execute, ActivityExceptionType.NotImplemented,
-                details: "Couldn't store cancellation data for the task.!");
+                0, string.Empty, exceptionMessage: "Couldn't store cancellation data for the task.!");
         }
         
         return managementTask;
@@ -163,7 +163,7 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
     {
         // Takes the newest task for the request that is still running. If there is none, null is
         // passed on and nothing is cancelled.
-        return CancelAsync(Tasks.OrderByDescending(task => task.RequestDate).FirstOrDefault(task => task.RequestId == managementTaskRequestId && task.Status < ManagementTaskStatus.Cancelled));
+        return CancelAsync(Tasks.OrderByDescending(task => task.RequestDate).FirstOrDefault(task => task.RequestId == managementTaskRequestId && task.Status < TaskStatus.RanToCompletion));
     }
 
     
@@ -178,7 +178,7 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
         if (managementTaskRequest != null && _tasks.TryGetValue(managementTaskRequest.Id, out task))
         {
             // A task that has already finished is returned as it is, without being cancelled.
-            if (task.Status < ManagementTaskStatus.Cancelled)
+            if (task.Status < TaskStatus.RanToCompletion)
             {
                 if (_cancellation.TryGetValue(managementTaskRequest.Id, out var cancellationTokenSource))
                 {
