@@ -22,6 +22,13 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClien
         /// With no token string given, the implementation decides which token to refresh.
         /// </summary>
         Task<IActivityOutput<LoginResultInfo>> RefreshTokenAsync(string? currentTokenString = null);
+        /// <summary>
+        /// Version 1 refresh sends the current token; version 2 sends the refresh token, which
+        /// RefreshRefreshTokenAsync renews itself.
+        /// </summary>
+        Task<IActivityOutput<LoginResultInfo>> RefreshV1TokenAsync(string currentTokenString = null);
+        Task<IActivityOutput<LoginResultInfo>> RefreshV2TokenAsync(string refreshTokenString = null);
+        Task<IActivityOutput<LoginResultInfo>> RefreshRefreshTokenAsync(string refreshTokenString);
         Task<bool> ForgotPasswordAsync(LoginInfo loginInfo);
     }
 }

@@ -1,4 +1,5 @@
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.EmailBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
@@ -20,14 +21,14 @@ public interface IPstFileApiClient : IServiceClient, IComponent<ICommunicationCo
     /// Gets cloud pst files of user.
     /// </summary>
     /// <returns>Pst files of user.</returns>
-    Task<IEnumerable<FileInfo>> GetPstFilesAsync();
+    Task<IEnumerable<EmailBackupFileInfo>> GetPstFilesAsync();
 
     /// <summary>
     /// Gets cloud pst file by file cloud id.
     /// </summary>
     /// <param name="emailBackupFileCloudId">Sytetor backup file CloudId.</param>
     /// <returns>Pst file</returns>
-    Task<FileInfo> GetPstFileAsync(long emailBackupFileCloudId);
+    Task<EmailBackupFileInfo> GetPstFileAsync(long emailBackupFileCloudId);
 
     /// <summary>
     /// Gets cloud pst file versions info by pst file cloud id.
@@ -40,15 +41,17 @@ public interface IPstFileApiClient : IServiceClient, IComponent<ICommunicationCo
     /// Create pst file in cloud.
     /// </summary>
     /// <param name="emailBackupFile">Sytetor backup model of file.</param>
+    /// <param name="scheduleItemId">Cloud id of the schedule item the file belongs to.</param>
     /// <returns>Information of transferred file.</returns>
-    Task<FileInfo> CreatePstFileAsync(File emailBackupFile);
+    Task<EmailBackupFileInfo> CreatePstFileAsync(File emailBackupFile, long scheduleItemId);
 
     /// <summary>
     /// Updates pst file in cloud.
     /// </summary>
     /// <param name="emailBackupFile">Sytetor backup model of file.</param>
+    /// <param name="scheduleItemId">Cloud id of the schedule item the file belongs to.</param>
     /// <returns>Information of transferred file.</returns>
-    Task<FileInfo> UpdatePstFileAsync(File emailBackupFile);
+    Task<EmailBackupFileInfo> UpdatePstFileAsync(File emailBackupFile, long scheduleItemId);
 
     /// <summary>
     /// Deletes file from cloud.
@@ -104,4 +107,18 @@ public interface IPstFileApiClient : IServiceClient, IComponent<ICommunicationCo
     /// <param name="pstFileCloudId">File cloudid for signature</param>
     /// <param name="versionNumber">Version number for singnature</param>
     Task<FileOperationInfo> DownloadPstFileSignatureAsync(long pstFileCloudId, long versionNumber);
+
+    /// <summary>
+    /// Schedule items record, per PST file, whether its backup is enabled and how its last run
+    /// ended.
+    /// </summary>
+    Task<IEnumerable<EmailBackupScheduleItemInfo>> GetPstScheduleItemsAsync();
+    Task<EmailBackupScheduleItemInfo> GetPstScheduleItemAsync(long scheduleItemId);
+    Task<EmailBackupScheduleItemInfo> CreatePstScheduleItemAsync(EmailBackupScheduleItemInfo scheduleItemInfo);
+    Task<EmailBackupScheduleItemInfo> UpdatePstScheduleItemAsync(EmailBackupScheduleItemInfo scheduleItemInfo);
+
+    /// <summary>
+    /// Tells the service that the current e-mail backup session has ended.
+    /// </summary>
+    Task<bool> CompleteScheduleAsync();
 }

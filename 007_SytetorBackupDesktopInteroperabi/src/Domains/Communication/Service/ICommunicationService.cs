@@ -26,6 +26,12 @@ public interface ICommunicationService : IService<ICommunicationContext>
     );
     
     /// <summary>
+    /// Login to cloud service with the refresh token the request carries
+    /// </summary>
+    /// <returns>login result</returns>
+    Task<IServiceResponse<LoginResult>> LoginToCloudServiceByRefreshTokenAsync(IServiceRequest<string> request);
+
+    /// <summary>
     /// Gets cloud service status
     /// </summary>
     Task<IServiceResponse<CloudServiceStatus>> GetCloudServiceStatusAsync(IServiceRequest request);
