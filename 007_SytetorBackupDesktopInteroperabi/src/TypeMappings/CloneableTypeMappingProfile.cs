@@ -3,6 +3,7 @@ using AutoMapper;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 
 namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings

@@ -19,15 +19,15 @@ public partial class CloudApiTypeMappingProfile : Profile
         // Each feature key must be present, or First throws. Keys match case-insensitively. Flags
         // are true for any value but "0", and a period of "24" gives one day.
         CreateMap<PolicyInfo, AccountPolicy>()
-            .ForMember(destination => destination.BackupContentOutlookBackupPeriod, options => options.MapFrom(source => TimeSpan.FromHours(int.Parse(source.Features.First(feature => feature.Key.ToLowerInvariant() == "outlook_backup_period").Value))))
-            .ForMember(destination => destination.DatabaseBackupFeature, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "can_user_set_sql").Value != "0"))
-            .ForMember(destination => destination.SchedulerDaemonMode, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "agent_daemon_mode").Value != "0"))
-            .ForMember(destination => destination.SchedulingScheduledAgentRunner, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "scheduled_agent_runner").Value.JsonDeserialize<WorkScheduleItemInfo[]>()));
+            .ForMember(destination => destination.EmailBackupFrequency, options => options.MapFrom(source => TimeSpan.FromHours(int.Parse(source.Features.First(feature => feature.Key.ToLowerInvariant() == "outlook_backup_period").Value))))
+            .ForMember(destination => destination.AllowDatabaseBackup, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "can_user_set_sql").Value != "0"))
+            .ForMember(destination => destination.AgentDaemonMode, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "agent_daemon_mode").Value != "0"))
+            .ForMember(destination => destination.WorkSchedule, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "scheduled_agent_runner").Value.JsonDeserialize<WorkScheduleItemInfo[]>()));
         
-        // The "known_folder" key matches case-sensitively. With no such meta, KnownFolder is null.
+        // The "known_folder" key matches case-sensitively. With no such meta, KnownFolderPath is null.
         CreateMap<HostModel.Folder.FolderInfo, DataAccessModel.Folder>()
             .ForMember(destination => destination.IsKnownFolder, memberOptions => memberOptions.MapFrom(source => source.Metas != null && source.Metas.Count > 0 && source.Metas.Any(op => op.Key == "known_folder")))
-            .ForMember(destination => destination.KnownFolder, memberOptions => memberOptions.MapFrom(source => source.Metas == null || source.Metas.Count == 0 || !source.Metas.Any(op => op.Key == "known_folder")
+            .ForMember(destination => destination.KnownFolderPath, memberOptions => memberOptions.MapFrom(source => source.Metas == null || source.Metas.Count == 0 || !source.Metas.Any(op => op.Key == "known_folder")
                 ? null
                 : source.Metas.FirstOrDefault(op => op.Key == "known_folder")!.Value));
         
@@ -47,7 +47,7 @@ public partial class CloudApiTypeMappingProfile : Profile
         // The service numbers days 1 to 7 with 7 for Sunday, so only 7 is remapped; 1 to 6 cast
         // straight to Monday to Saturday. A null source or list gives null.
         CreateMap<HostModel.Organization.OrganizationalSettingsInfo, MonitoredFilesBackupSettings>()
-            .ForMember(destination => destination.BackupScheduleWeekDays, options => options.MapFrom(
+            .ForMember(destination => destination.BackupScheduleDays, options => options.MapFrom(
                 (source, destination) => source == null || source.BackupScheduleWeekDays == null
                     ? null
                     : source.BackupScheduleWeekDays.Select(item => item == 7 ? DayOfWeek.Sunday : (DayOfWeek)item)));
@@ -55,7 +55,7 @@ public partial class CloudApiTypeMappingProfile : Profile
         // Takes the latest CreatedAt or UpdatedAt across all licences. The DateTime.MinValue seed
         // keeps Max from throwing on an empty list, which yields MinValue.
         CreateMap<HostModel.License.LicenseInfo, License>()
-            .ForMember(destination => destination.ExpiresAt, options => options.MapFrom(
+            .ForMember(destination => destination.UpdateDate, options => options.MapFrom(
                 source => new DateTime(
                     new[] { DateTime.MinValue.Ticks }
                         .Union(source.Licenses.Select(license => Math.Max(license.CreatedAt.Ticks, license.UpdatedAt.Ticks)))
@@ -64,7 +64,7 @@ public partial class CloudApiTypeMappingProfile : Profile
         // ToUniversalTime gives a Utc kind, which the zero-offset DateTimeOffset constructor needs
         // to avoid throwing on Local times.
         CreateMap<DataAccessModel.DbBackupHistory, HostModel.DatabaseBackup.DatabaseBackupItemHistoryRequestInfo>()
-            .ForMember(destination => destination.StartedAt, options => options.MapFrom(source => new DateTimeOffset(source.StartTime.ToUniversalTime(), TimeSpan.Zero)));
+            .ForMember(destination => destination.StartTime, options => options.MapFrom(source => new DateTimeOffset(source.StartTime.ToUniversalTime(), TimeSpan.Zero)));
     }
 
     private static IEnumerable<string> ToFileExtensions(object[] innerArray)

@@ -55,7 +55,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
                     // The schedule type is stored as a named string parameter on the task. When
                     // the parameter is absent this summary reports Daily, whereas the full task
                     // info below reports Manual for a task with no parameters.
-                    var parameterValue = source.Task.TaskParameters.FirstOrDefault(parameter => parameter.Name == nameof(ScheduleData.TaskScheduleType))?.Value;
+                    var parameterValue = source.Task.TaskParameters.FirstOrDefault(parameter => parameter.Name == nameof(Domains.TaskScheduling.Models.TaskScheduleType))?.Value;
 
                     return parameterValue == null ? Domains.TaskScheduling.Models.TaskScheduleType.Daily : Enum.Parse<Domains.TaskScheduling.Models.TaskScheduleType>(parameterValue);
                 }));
@@ -70,7 +70,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
                 .ForMember(destination => destination.LastExecutionTime, options => options.MapFrom(source => source.Task.TaskSchedule.LastExecutionTime))
                 .ForMember(destination => destination.LastExecutionDuration, options => options.MapFrom(source => TimeSpan.MinValue))
                 .ForMember(destination => destination.NextExecutionTime, options => options.MapFrom(source => source.Task.TaskSchedule.NextExecutionTime))
-                .ForMember(destination => destination.TaskScheduleType, options => options.MapFrom((source, destination) => Enum.Parse<Domains.TaskScheduling.Models.TaskScheduleType>(source.Task.TaskParameters.FirstOrDefault(parameter => parameter.Name == nameof(ScheduleData.TaskScheduleType))?.Value)));
+                .ForMember(destination => destination.TaskScheduleType, options => options.MapFrom((source, destination) => Enum.Parse<Domains.TaskScheduling.Models.TaskScheduleType>(source.Task.TaskParameters.FirstOrDefault(parameter => parameter.Name == nameof(Domains.TaskScheduling.Models.TaskScheduleType))?.Value)));
 
             CreateMap<DatabaseBackupTask, DatabaseBackupTaskInfo>()
                 .ForMember(destination => destination.ServerType, options => options.Ignore())
@@ -85,7 +85,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
                     // TaskScheduleType entry, Enum.Parse receives null and throws.
                     if (parameters.Any())
                     {
-                        scheduleType = Enum.Parse<Domains.TaskScheduling.Models.TaskScheduleType>(parameters.FirstOrDefault(parameter => parameter.Name == nameof(ScheduleData.TaskScheduleType))?.Value);
+                        scheduleType = Enum.Parse<Domains.TaskScheduling.Models.TaskScheduleType>(parameters.FirstOrDefault(parameter => parameter.Name == nameof(Domains.TaskScheduling.Models.TaskScheduleType))?.Value);
                     }
 
                     var destination = new DatabaseBackupTaskInfo()
@@ -124,13 +124,13 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
                         // falls back to the enum default; for a Periodic task a missing parameter
                         // passes null to Enum.Parse, which throws, so a Periodic task must always
                         // carry this parameter.
-                        destination.PeriodicTimeType = (Domains.TaskScheduling.Models.TaskPeriodicTimeType)(scheduleType == Domains.TaskScheduling.Models.TaskScheduleType.Periodic ? Enum.Parse<Domains.TaskScheduling.Models.TaskPeriodicTimeType>(parameters.FirstOrDefault(parameter => parameter.Name == nameof(ScheduleData.TaskPeriodicTimeType))?.Value) : default);
-                        destination.DailyTimeType = (Domains.TaskScheduling.Models.TaskDailyTimeType)(scheduleType == Domains.TaskScheduling.Models.TaskScheduleType.Daily ? Enum.Parse<Domains.TaskScheduling.Models.TaskDailyTimeType>(parameters.FirstOrDefault(parameter => parameter.Name == nameof(ScheduleData.TaskDailyTimeType))?.Value) : default);
-                        // WeeklyTimeType and WeeklyTimeDay fall back to EveryWeek and Monday, not
+                        destination.PeriodicTimeType = (Domains.TaskScheduling.Models.TaskPeriodicTimeType)(scheduleType == Domains.TaskScheduling.Models.TaskScheduleType.Periodic ? Enum.Parse<Domains.TaskScheduling.Models.TaskPeriodicTimeType>(parameters.FirstOrDefault(parameter => parameter.Name == nameof(Domains.TaskScheduling.Models.TaskPeriodicTimeType))?.Value) : default);
+                        destination.DailyTimeType = (Domains.TaskScheduling.Models.TaskDailyTimeType)(scheduleType == Domains.TaskScheduling.Models.TaskScheduleType.Daily ? Enum.Parse<Domains.TaskScheduling.Models.TaskDailyTimeType>(parameters.FirstOrDefault(parameter => parameter.Name == nameof(Domains.TaskScheduling.Models.TaskDailyTimeType))?.Value) : default);
+                        // WeeklyTimeType and WeeklyTimeDay fall back to First and Monday, not
                         // to the enum default, when the schedule is not Weekly; a Weekly task
                         // without these parameters throws on Enum.Parse of null.
-                        destination.WeeklyTimeType = (Domains.TaskScheduling.Models.TaskWeeklyTimeType)(scheduleType == Domains.TaskScheduling.Models.TaskScheduleType.Weekly ? Enum.Parse<Domains.TaskScheduling.Models.TaskWeeklyTimeType>(parameters.FirstOrDefault(parameter => parameter.Name == nameof(ScheduleData.TaskWeeklyTimeType))?.Value) : Domains.TaskScheduling.Models.TaskWeeklyTimeType.EveryWeek);
-                        destination.WeeklyTimeDay = (Domains.TaskScheduling.Models.TaskWeeklyTimeDay)(scheduleType == Domains.TaskScheduling.Models.TaskScheduleType.Weekly ? Enum.Parse<Domains.TaskScheduling.Models.TaskWeeklyTimeDay>(parameters.FirstOrDefault(parameter => parameter.Name == nameof(ScheduleData.TaskWeeklyTimeDay))?.Value) : Domains.TaskScheduling.Models.TaskWeeklyTimeDay.Monday);
+                        destination.WeeklyTimeType = (Domains.TaskScheduling.Models.TaskWeeklyTimeType)(scheduleType == Domains.TaskScheduling.Models.TaskScheduleType.Weekly ? Enum.Parse<Domains.TaskScheduling.Models.TaskWeeklyTimeType>(parameters.FirstOrDefault(parameter => parameter.Name == nameof(Domains.TaskScheduling.Models.TaskWeeklyTimeType))?.Value) : Domains.TaskScheduling.Models.TaskWeeklyTimeType.First);
+                        destination.WeeklyTimeDay = (Domains.TaskScheduling.Models.TaskWeeklyTimeDay)(scheduleType == Domains.TaskScheduling.Models.TaskScheduleType.Weekly ? Enum.Parse<Domains.TaskScheduling.Models.TaskWeeklyTimeDay>(parameters.FirstOrDefault(parameter => parameter.Name == nameof(Domains.TaskScheduling.Models.TaskWeeklyTimeDay))?.Value) : Domains.TaskScheduling.Models.TaskWeeklyTimeDay.Monday);
                     }
 
                     return destination;
@@ -252,7 +252,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
             CreateMap<IExtensionFilter, IEnumerable<FileExtensionInfo>>()
                 .ReverseMap();
 
-            CreateMap<Domains.Configuration.Model.IFeatureList, FeatureList>()
+            CreateMap<Domains.Configuration.Model.IFeatureList, Domains.Communication.Model.ApiContract.Installation.FeatureList>()
                 .ReverseMap();
 
             CreateMap<SharingRequest, ShareRequestInfo>()
