@@ -1,5 +1,6 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
@@ -12,7 +13,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Application.Factory;
 /// <summary>
 /// Builds heartbeats and the request messages that change configuration or application status.
 /// </summary>
-public interface IApplicationManagerMessageFactory : IMessageFactory, IActivityMessageFactory
+public interface IApplicationManagerMessageFactory : IServiceMessageFactory, IMessageFactory, IActivityMessageFactory
 {
   /// <summary>
   /// Async, unlike the other builders here, so the heartbeat may gather data before it is returned.
