@@ -107,14 +107,16 @@ public class DefaultStreamCompressor : ComponentBase<ICommonContext>, IStreamCom
 
 
     /// <summary>
-    /// Zstd uses level 4, and an unknown algorithm throws ArgumentException.
+    /// Zstd uses level 4, and an unknown algorithm throws ArgumentException. Closing the
+    /// compression stream leaves the output open, as Zstd does, so CompressAsync can read its
+    /// length and CloseOutputStream decides.
     /// </summary>
     public Stream CreateCompressionStream(Stream outputStream, CompressionAlgorithm algorithm)
         => algorithm switch
         {
-            CompressionAlgorithm.GZip => new GZipStream(outputStream, CompressionMode.Compress),
+            CompressionAlgorithm.GZip => new GZipStream(outputStream, CompressionMode.Compress, leaveOpen: true),
             CompressionAlgorithm.Zstd => new CompressionStream(outputStream, new ZstdNet.CompressionOptions(4)),
-            CompressionAlgorithm.Lz4 => LZ4Stream.Encode(outputStream),
+            CompressionAlgorithm.Lz4 => LZ4Stream.Encode(outputStream, leaveOpen: true),
             _ => throw new ArgumentException()
         };
 

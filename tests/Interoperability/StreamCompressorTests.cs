@@ -1,0 +1,71 @@
+using System.Reflection;
+using Autofac;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
+using Xunit;
+
+namespace Sytetor.Backup.Desktop.Tests.Interoperability;
+
+public class StreamCompressorTests
+{
+    /// <summary>
+    /// The compressor only needs a context to be resolvable; it never reads it.
+    /// </summary>
+    public class UnusedContext : DispatchProxy
+    {
+        protected override object Invoke(MethodInfo targetMethod, object[] args) => null;
+    }
+
+    private static DefaultStreamCompressor CreateCompressor()
+    {
+        var builder = new ContainerBuilder();
+        builder.RegisterInstance(DispatchProxy.Create<ICommonContext, UnusedContext>()).As<ICommonContext>();
+        return new DefaultStreamCompressor(builder.Build());
+    }
+
+    private static byte[] SampleContent() =>
+        System.Text.Encoding.UTF8.GetBytes(string.Join('\n', Enumerable.Range(0, 5000).Select(line => $"line {line}: backup content")));
+
+    [Theory]
+    [InlineData(CompressionAlgorithm.GZip)]
+    [InlineData(CompressionAlgorithm.Zstd)]
+    [InlineData(CompressionAlgorithm.Lz4)]
+    public async Task CompressedContentDecompressesToTheOriginal(CompressionAlgorithm algorithm)
+    {
+        var compressor = CreateCompressor();
+        var original = SampleContent();
+
+        var compressed = await compressor.CompressAsync(new MemoryStream(original), options => options.Algorithm = algorithm);
+        Assert.True(compressed.Length < original.Length);
+
+        compressed.Seek(0, SeekOrigin.Begin);
+        var decompressed = (MemoryStream)await compressor.DecompressAsync(compressed, options => options.Algorithm = algorithm);
+
+        Assert.Equal(original, decompressed.ToArray());
+    }
+
+    [Fact]
+    public async Task DefaultAlgorithmIsZstd_AndTheCompressedLengthIsReturned()
+    {
+        var compressor = CreateCompressor();
+        var output = new MemoryStream();
+
+        var length = await compressor.CompressAsync(new MemoryStream(SampleContent()), output, options => options.CloseOutputStream = false);
+
+        Assert.Equal(output.Length, length);
+        output.Seek(0, SeekOrigin.Begin);
+        var decompressed = new MemoryStream();
+        await compressor.CreateDecompressionStream(output, CompressionAlgorithm.Zstd).CopyToAsync(decompressed);
+        Assert.Equal(SampleContent(), decompressed.ToArray());
+    }
+
+    [Fact]
+    public async Task ContentIsNotReadableWithAnotherAlgorithm()
+    {
+        var compressor = CreateCompressor();
+        var compressed = await compressor.CompressAsync(new MemoryStream(SampleContent()), options => options.Algorithm = CompressionAlgorithm.Zstd);
+        compressed.Seek(0, SeekOrigin.Begin);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => compressor.DecompressAsync(compressed, options => options.Algorithm = CompressionAlgorithm.GZip));
+    }
+}
