@@ -40,5 +40,15 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model
 
         [NotMapped]
         public int LastLocalBackupDuration { get; set; } // Run-time data
+
+        /// <summary>
+        /// Whether the last run found the database encrypted, and the run before it; null when it
+        /// could not be told.
+        /// </summary>
+        [NotMapped]
+        public bool? IsEncrypted { get; set; } // Run-time data
+
+        [NotMapped]
+        public bool? WasEncrypted { get; set; } // Run-time data
     }
 }
