@@ -107,7 +107,7 @@ public static class FileSystemExtensions
     /// <summary>
     /// The system rules for files that are not backed up: tempFile checks the temporary
     /// extensions, ignoredFile the Office owner files (~$…) and thumbs.db, ignoredFolder a path
-    /// that passes through a folder named by the directory exclusion keywords.
+    /// that holds one of the directory exclusion keywords.
     /// </summary>
     public static bool IsIgnoredFile(this string path, bool tempFile = true, bool ignoredFile = true, bool ignoredFolder = true)
     {
@@ -121,10 +121,8 @@ public static class FileSystemExtensions
         if (ignoredFile && (name.StartsWith("~$") || string.Equals(name, "thumbs.db", StringComparison.OrdinalIgnoreCase)))
             return true;
 
-        return ignoredFolder && (IRuntimeInfo.DirectoryExclusionKeywordsS ?? [])
-            .Any(keyword => Path.GetDirectoryName(path)?
-                .Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
-                .Any(folder => string.Equals(folder, keyword, StringComparison.OrdinalIgnoreCase)) == true);
+        return ignoredFolder && IRuntimeInfo.DirectoryExclusionKeywordsS
+            .Any(keyword => path.Contains(keyword, StringComparison.OrdinalIgnoreCase));
     }
 
     public static bool IsIgnoredFile(this FileSystemInfo fileSystemInfo, bool tempFile = true, bool ignoredFile = true, bool ignoredFolder = true)

@@ -175,6 +175,26 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
         static Platform CurrentPlatformS { get; }
 
         /// <summary>
+        /// Sets the machine paths once, after ConfigurationS is read: the workspace is
+        /// ProgramData/OrganizationName/ProductNameNormalized, temporary files go to the configured
+        /// TempDirectoryPath or the workspace's Temp folder, and paths compare without case only on
+        /// Windows.
+        /// </summary>
+        static IRuntimeInfo() {
+            CurrentPlatformS = OperatingSystem.IsWindows() ? Platform.Windows
+                : OperatingSystem.IsLinux() ? Platform.Linux
+                : OperatingSystem.IsMacOS() ? Platform.MacOs
+                : Platform.Other;
+            PathComparisonStyleS = CurrentPlatformS == Platform.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            ExecutionPathS = AppContext.BaseDirectory;
+            UserProfilesDirectoryPathS = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+            OrganizationWorkspacePathS = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ConfigurationS?.OrganizationName);
+            WorkspacePathS = Path.Join(OrganizationWorkspacePathS, ConfigurationS?.ProductNameNormalized);
+            TempFolderPathS = ConfigurationS?.TempDirectoryPath ?? Path.Join(WorkspacePathS, "Temp");
+            DirectoryExclusionKeywordsS = new List<string>();
+        }
+
+        /// <summary>
         /// Runs once, the first time the static is touched. appsettings.json is resolved against
         /// the builder's default base path and is not optional, so a missing file throws here. If
         /// the AppConfiguration section is absent, the result is null.
