@@ -14,6 +14,8 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Logging.Model;
 using Serilog.Core;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
+using File = System.IO.File;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
     public interface IRuntimeInfo {
@@ -37,7 +39,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
         CloudServiceQuotaStatus QuotaStatus { get; set; }
         LocalResourcesStatus ResourcesStatus { get; set; }
         string CloudServiceToken { get; set; }
-        Installation ActiveInstallation { get; set; }
+        DataAccess.Model.Installation ActiveInstallation { get; set; }
         IEnumerable<Folder> ReInstallFolders { get; set; }
         DateTime HeartBeatSendDate { get; set; }
         DateTime UserAttemptedAuthenticationAt { get; set; }
@@ -171,6 +173,26 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
 
         static string SystemRootPath => string.Empty;
         static Platform CurrentPlatformS { get; }
+
+        /// <summary>
+        /// Sets the machine paths once, after ConfigurationS is read: the workspace is
+        /// ProgramData/OrganizationName/ProductNameNormalized, temporary files go to the configured
+        /// TempDirectoryPath or the workspace's Temp folder, and paths compare without case only on
+        /// Windows.
+        /// </summary>
+        static IRuntimeInfo() {
+            CurrentPlatformS = OperatingSystem.IsWindows() ? Platform.Windows
+                : OperatingSystem.IsLinux() ? Platform.Linux
+                : OperatingSystem.IsMacOS() ? Platform.MacOs
+                : Platform.Other;
+            PathComparisonStyleS = CurrentPlatformS == Platform.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+            ExecutionPathS = AppContext.BaseDirectory;
+            UserProfilesDirectoryPathS = Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile));
+            OrganizationWorkspacePathS = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ConfigurationS?.OrganizationName);
+            WorkspacePathS = Path.Join(OrganizationWorkspacePathS, ConfigurationS?.ProductNameNormalized);
+            TempFolderPathS = ConfigurationS?.TempDirectoryPath ?? Path.Join(WorkspacePathS, "Temp");
+            DirectoryExclusionKeywordsS = new List<string>();
+        }
 
         /// <summary>
         /// Runs once, the first time the static is touched. appsettings.json is resolved against
