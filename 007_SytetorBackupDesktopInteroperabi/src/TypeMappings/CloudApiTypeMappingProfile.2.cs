@@ -65,6 +65,24 @@ public partial class CloudApiTypeMappingProfile : Profile
         // to avoid throwing on Local times.
         CreateMap<DataAccessModel.DbBackupHistory, HostModel.DatabaseBackup.DatabaseBackupItemHistoryRequestInfo>()
             .ForMember(destination => destination.StartTime, options => options.MapFrom(source => new DateTimeOffset(source.StartTime.ToUniversalTime(), TimeSpan.Zero)));
+
+        // Each setting is read from the item with its key, and the members carry the key names. A
+        // missing key makes FirstOrDefault return null, so reading Value throws rather than leaving
+        // the member unset; the periods are whole minutes, or days for pause_days.
+        CreateMap<IEnumerable<HostModel.SystemSettings.SystemSettingsItemInfo>, SystemSettings>()
+            .ForMember(options => options.macos_limit, optionsMember => optionsMember.MapFrom(source => source.FirstOrDefault(settingItem => settingItem.Key == "macos_limit").Value))
+            .ForMember(options => options.linux_limit, optionsMember => optionsMember.MapFrom(source => source.FirstOrDefault(settingItem => settingItem.Key == "linux_limit").Value))
+            .ForMember(options => options.windows_limit, optionsMember => optionsMember.MapFrom(source => source.FirstOrDefault(settingItem => settingItem.Key == "windows_limit").Value))
+            .ForMember(options => options.remaining_quota_limit_for_notification, optionsMember => optionsMember.MapFrom(source => source.FirstOrDefault(settingItem => settingItem.Key == "remaining_quota_limit_for_notification").Value))
+            .ForMember(options => options.installation_version, optionsMember => optionsMember.MapFrom(source => source.FirstOrDefault(settingItem => settingItem.Key == "installation_version").Value))
+            .ForMember(options => options.log_level, optionsMember => optionsMember.MapFrom(source => source.FirstOrDefault(settingItem => settingItem.Key == "log_level").Value))
+            .ForMember(options => options.alert_stand_by_time_after_connection_error, optionsMember => optionsMember.MapFrom(source => TimeSpan.FromMinutes(int.Parse(source.FirstOrDefault(settingItem => settingItem.Key == "alert_stand_by_time_after_connection_error").Value))))
+            .ForMember(options => options.storage_exceed_limit, optionsMember => optionsMember.MapFrom(source => source.FirstOrDefault(settingItem => settingItem.Key == "storage_exceed_limit").Value))
+            .ForMember(options => options.heart_beat_period, optionsMember => optionsMember.MapFrom(source => TimeSpan.FromMinutes(int.Parse(source.FirstOrDefault(settingItem => settingItem.Key == "heart_beat_period").Value))))
+            .ForMember(options => options.max_version_count, optionsMember => optionsMember.MapFrom(source => source.FirstOrDefault(settingItem => settingItem.Key == "max_version_count").Value))
+            .ForMember(options => options.max_file_length, optionsMember => optionsMember.MapFrom(source => source.FirstOrDefault(settingItem => settingItem.Key == "max_file_length").Value))
+            .ForMember(options => options.pause_days, optionsMember => optionsMember.MapFrom(source => TimeSpan.FromDays(int.Parse(source.FirstOrDefault(settingItem => settingItem.Key == "pause_days").Value))))
+            .ForMember(options => options.UpdateDate, optionsMember => optionsMember.MapFrom(source => source.OrderByDescending(settingsItem => settingsItem.UpdatedAt).FirstOrDefault().UpdatedAt));
     }
 
     private static IEnumerable<string> ToFileExtensions(object[] innerArray)
