@@ -6,5 +6,11 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 public enum IndexAccessType
 {
     ByInstance,
-    ByReference
+    ByReference,
+    /// <summary>
+    /// The names the discovery request factory and the discovery service use: whole entries, or
+    /// index entry ids only.
+    /// </summary>
+    FullEntry = ByInstance,
+    ByIndexEntryIdOnly = ByReference
 }

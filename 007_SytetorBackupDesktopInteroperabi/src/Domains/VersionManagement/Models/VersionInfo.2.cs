@@ -19,5 +19,14 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Mode
     {
         File ,
         Stream ,
+        /// <summary>
+        /// The names the version factories, the version manager and the uploaders use: content at
+        /// the version path, or content generated or handed over as a stream (e-mail backup files).
+        /// </summary>
+        Path = File,
+        Generated = Stream,
+        Content = Stream,
+        EmailBackupFile = Stream,
+        Real = Stream,
     }
 }
