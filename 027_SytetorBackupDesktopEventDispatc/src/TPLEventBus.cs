@@ -15,7 +15,7 @@ namespace Sytetor.Backup.Desktop.EventDispatcher.TPL
   /// Each topic is a BufferBlock feeding a BroadcastBlock, so every subscriber whose type filter
   /// matches receives its own clone of each event.
   /// </summary>
-  public class TPLEventBus : IEventBus
+  public class TPLEventBus : IEventBus, IPublisher
   {
 
     private readonly ILifetimeScope _lifetimeScope;
@@ -119,6 +119,26 @@ namespace Sytetor.Backup.Desktop.EventDispatcher.TPL
       }
 
       return Task.CompletedTask;
+    }
+
+    public async Task PublishAsync<TEvent>(TEvent @event, string topicName, Action<Exception>? onError = null) where TEvent : IEvent
+    {
+      try
+      {
+        if (!_eventQueueMap.TryGetValue(topicName, out var queue))
+        {
+          throw new Exception("Event queue not found: " + topicName);
+        }
+
+        if (!await queue.Item1.SendAsync(@event, _cts.Token))
+        {
+          throw new Exception("Event is declined by the queue: " + topicName);
+        }
+      }
+      catch (Exception ex) when (onError is not null)
+      {
+        onError(ex);
+      }
     }
 
     public void ClearMessages()
