@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
@@ -119,6 +120,25 @@ namespace Sytetor.Backup.Desktop.Security.Encryption
             }
         }
 
+        /// Recovers the server's key; a key that differs from the local one is adopted as in RecoverOrRegisterKeyAsync.
+        async Task<bool> IKeyManager.RecoverKeyAsync(CancellationToken ct)
+        {
+            var (status, serverKey) = await RecoverKeyAsync(ct);
+            if (status == KeyRecoveryStatus.Mismatch)
+            {
+                _encryptionKey = serverKey;
+                await NotifyKeyChangedAsync();
+            }
+
+            return status != KeyRecoveryStatus.NotFound;
+        }
+
+        /// True when a key is held, or once the server's key is recovered.
+        public async Task<bool> HasKeyAsync(CancellationToken ct = default)
+        {
+            return _encryptionKey != null || await ((IKeyManager)this).RecoverKeyAsync(ct);
+        }
+
         /// Recovers encryption key from the server.
         /// Returns the result status and the decrypted server key (if available).
         private async Task<(KeyRecoveryStatus Status, byte[] ServerKey)> RecoverKeyAsync(CancellationToken ct)
@@ -163,13 +183,13 @@ namespace Sytetor.Backup.Desktop.Security.Encryption
 
                 return (KeyRecoveryStatus.Recovered, decryptedServerKey);
             }
-            catch (ActivityException activityEx) when (activityEx.Type == ExceptionType.EntityNotFound)
+            catch (ActivityException activityEx) when (activityEx.Type == ActivityExceptionType.NotFound)
             {
                 return (KeyRecoveryStatus.NotFound, null);
             }
         }
 
-        private async Task<bool> RegisterKeyAsync(CancellationToken ct)
+        public async Task<bool> RegisterKeyAsync(CancellationToken ct = default)
         {
             try
             {
