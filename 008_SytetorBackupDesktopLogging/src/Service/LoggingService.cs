@@ -136,7 +136,7 @@ public class LoggingService : ServiceBase<ICommonContext>, ILoggingService
             Context.Configuration.SystemSettings.Update(this, settings =>
             {
                 settings.log_level = request.Data.MinimumLevel;
-            }, startTransaction: true);
+            }, out _);
 
             // Flags are reset before the requested targets are OR-ed in, so a target left
             // unselected is turned off.

@@ -10,7 +10,8 @@ public enum ModuleType
 {
     Core,
     System,
-    Business
+    Business,
+    Mediator,
 }
 
 /// <summary>
@@ -28,6 +29,7 @@ public enum ModuleStatus
     Disabled,
     DisabledByRuntime,
     Busy,
+    Loaded = Idle,
 }
 
 /// <summary>

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Configuration;
+using Serilog.Sinks.Http;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 
@@ -6,7 +7,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClien
 /// Client the HTTP log sink posts its batches of log events through; it forwards them to the
 /// service's log store.
 /// </summary>
-public interface ILogApiClient : IServiceClient
+public interface ILogApiClient : IServiceClient, IHttpClient
 {
     void Configure(IConfiguration configuration);
 

@@ -20,6 +20,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
     {
         None = 0,
         Standard = 1,
-        Professional = 2
+        Professional = 2,
+        Free = 4
     }
 }
