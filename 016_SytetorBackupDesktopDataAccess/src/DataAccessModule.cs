@@ -20,8 +20,8 @@ namespace Sytetor.Backup.Desktop.DataAccess
         {
             Id = Guid.Parse("{FC31DD4A-78D8-4DA4-BBAA-657E5B58F823}");
             Name = "Data Access Module";
-            RequiredLicense = LicenseType.FreeTier;
-            Status = ModuleStatus.Off;
+            RequiredLicense = LicenseType.Free;
+            Status = ModuleStatus.Loaded;
             Type = ModuleType.Core;
             LoadOrder = 1;
 

@@ -1,6 +1,4 @@
-using Sytetor.Backup.Desktop.Interoperability.Base.EventHandler;
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.EventHandler;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Factory;
 
 namespace Sytetor.Backup.Desktop.DataAccess.Context;

@@ -1,6 +1,5 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Factory;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Message;
 
 namespace Sytetor.Backup.Desktop.DataAccess.Context;
 /// <summary>

@@ -1,3 +1,4 @@
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
 using Autofac;
 using Microsoft.EntityFrameworkCore;
 using Sytetor.Backup.Desktop.Interoperability.Base.Context;
@@ -11,6 +12,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFi
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.DataAccess.DatabaseContext
 {
@@ -133,10 +135,10 @@ namespace Sytetor.Backup.Desktop.DataAccess.DatabaseContext
                 .WithOne(h => h.File)
                 .OnDelete(DeleteBehavior.Cascade);
 
-            // New files default to UseFileProperty when no versioning type is set.
+            // New files default to Normal when no versioning type is set.
             modelBuilder.Entity<File>()
                .Property(e => e.FileVersioningType)
-               .HasDefaultValue(FileVersioningType.UseFileProperty);
+               .HasDefaultValue(FileVersioningType.Normal);
 
             // Path, Name and Extension are listed for default update ignorance, so they are looked
             // up through HasDefaultUpdateIgnorance when a File is updated.
@@ -197,10 +199,10 @@ namespace Sytetor.Backup.Desktop.DataAccess.DatabaseContext
                   v => (int)v,
                   v => (FileTransferStatus)v);
 
-            // Upload tasks start as Pending when no status is given.
+            // Upload tasks start as NotTransferring when no status is given.
             modelBuilder.Entity<UploadTask>()
               .Property(e => e.Status)
-              .HasDefaultValue(FileTransferStatus.Pending);
+              .HasDefaultValue(FileTransferStatus.NotTransferring);
 
             // Auto-included navigations are loaded on every query of these entities, so each query
             // of these types also joins the related rows.

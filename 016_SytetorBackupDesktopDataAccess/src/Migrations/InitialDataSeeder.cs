@@ -19,7 +19,7 @@ public class InitialDataSeeder
     {
         //groupId : 0
         var databaseServerTypeCounter = 0;
-        DatabaseServerType.None.GetAll().ToList().ForEach(enumItem =>
+        DatabaseServerType.Unknown.GetAll().ToList().ForEach(enumItem =>
         {
             modelBuilder.Entity<Lookup>().HasData(new Lookup
             {
@@ -35,7 +35,7 @@ public class InitialDataSeeder
 
         //groupId : 1
         var taskTypeCounter = 0;
-        TaskType.None.GetAll().ToList().ForEach(enumItem =>
+        TaskType.DatabaseBackupTask.GetAll().ToList().ForEach(enumItem =>
         {
             modelBuilder.Entity<Lookup>().HasData(new Lookup
             {
@@ -51,7 +51,7 @@ public class InitialDataSeeder
 
         //groupId : 2
         var taskStatusCounter = 0;
-        DatabaseBackupStatus.None.GetAll().ToList().ForEach(enumItem =>
+        DatabaseBackupStatus.Active.GetAll().ToList().ForEach(enumItem =>
         {
             modelBuilder.Entity<Lookup>().HasData(new Lookup
             {
@@ -80,7 +80,7 @@ public class InitialDataSeeder
         await dbSet.AddRangeAsync(
 
             //groupId : 0
-            DatabaseServerType.None.GetAll().Where(enumItem =>
+            DatabaseServerType.Unknown.GetAll().Where(enumItem =>
             {
                 // A row counts as present when both its group and its numeric value match, so
                 // renaming an enum member without changing its number adds no new row. int.Parse
@@ -102,7 +102,7 @@ public class InitialDataSeeder
         await dbSet.AddRangeAsync(
 
             //groupId : 1
-            TaskType.None.GetAll().Where(enumItem =>
+            TaskType.DatabaseBackupTask.GetAll().Where(enumItem =>
             {
                 return !existingLookups.Any(lookup => int.Parse(lookup.Value) == (int)enumItem &&
                                                       lookup.GroupId == 1);
@@ -120,7 +120,7 @@ public class InitialDataSeeder
         await dbSet.AddRangeAsync(
 
             //groupId : 2
-            DatabaseBackupStatus.None.GetAll().Where(enumItem =>
+            DatabaseBackupStatus.Active.GetAll().Where(enumItem =>
             {
                 return !existingLookups.Any(lookup => int.Parse(lookup.Value) == (int)enumItem &&
                                                       lookup.GroupId == 2);

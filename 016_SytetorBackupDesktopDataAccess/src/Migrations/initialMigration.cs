@@ -8,6 +8,11 @@ namespace Sytetor.Backup.Desktop.DataAccess.Migrations
     public partial class initialMigration : Migration
     {
         /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
+        /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
             // Drop order matters if foreign keys are enforced: a table must be dropped before any

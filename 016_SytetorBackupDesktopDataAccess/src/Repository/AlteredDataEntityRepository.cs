@@ -28,7 +28,7 @@ public class AlteredDataEntityRepository<TEntity, TKey>
     /// </summary>
     public async override Task CreateRangeAsync(IEnumerable<TEntity> entities)
     {
-        await EnqueueDatabaseAccessAsync(DataAccessMode.Write, async (dbContext, dbSet) =>
+        await EnqueueDatabaseAccessAsync(DataAccessMode.Modify, async (dbContext, dbSet) =>
         {
             await ProcessEntities(entities, null, dbContext, DefaultDataManipulationOptions);
 
@@ -55,12 +55,12 @@ public class AlteredDataEntityRepository<TEntity, TKey>
             configurator?.Invoke(options);
         }
 
-        await EnqueueDatabaseAccessAsync(DataAccessMode.Write, async (dbContext, dbSet) =>
+        await EnqueueDatabaseAccessAsync(DataAccessMode.Modify, async (dbContext, dbSet) =>
         {
             await ProcessEntities(entities, checkAction, dbContext, options);
 
             return true;
-        }, persist: true);
+        });
     }
 
     private async Task ProcessEntities<TItem>(IEnumerable<TItem> entities,

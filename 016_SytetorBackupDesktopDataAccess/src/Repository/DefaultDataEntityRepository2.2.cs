@@ -72,7 +72,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		{
 			// Access modes are ordered, so a read-write request is refused while the work mode is
 			// read-only. The caller then gets default(TOut): null, false or 0.
-			if (accessMode > IRuntimeInfo.DataRepositoriesWorkModeS)
+			if ((int)accessMode > (int)IRuntimeInfo.DataRepositoriesWorkModeS)
 			{
 				Logger.LogDebug("Data access declined as requested data access mode ({AccessMode}) is higher than the current work mode ({DataRepositoriesWorkModeS})", accessMode, IRuntimeInfo.DataRepositoriesWorkModeS);
 				return default;
@@ -206,7 +206,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<TEntity> GetAsync(TKey id, params string[] navigationPropertyPathsToInclude)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadOnly,
+				DataAccessMode.Read,
 				async (TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
 					// AsNoTracking means the returned entity is detached. Changes to it are stored
@@ -223,7 +223,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<IEnumerable<TEntity>> GetAllAsync(params string[] navigationPropertyPathsToInclude)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadOnly,
+				DataAccessMode.Read,
 				async (TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
 					var result = await IncludeNavigationProperties(dbSet.AsNoTracking(), navigationPropertyPathsToInclude).ToListAsync();
@@ -238,7 +238,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<IEnumerable<TEntity>> QueryAsync(System.Linq.Expressions.Expression<Func<TEntity, bool>> predicate, params string[] navigationPropertyPathsToInclude)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadOnly,
+				DataAccessMode.Read,
 				async (TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
 					var result = await IncludeNavigationProperties(dbSet.AsNoTracking().Where(predicate), navigationPropertyPathsToInclude).ToListAsync();
@@ -253,7 +253,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<IQueryable<TEntity>> GetAllLazyAsync(params string[] navigationPropertyPathsToInclude)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadOnly,
+				DataAccessMode.Read,
 				//do NOT load the entire selection! - lazy
 				(TDatabaseContext dbContext, DbSet<TEntity> dbSet) => Task.FromResult(IncludeNavigationProperties(dbSet.AsNoTracking(), navigationPropertyPathsToInclude)),
 				//keep the returned object alive as it just may be used lazy and as the result will NOT await disposal of the database context exactly after the initial query prepare..
@@ -266,7 +266,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<IQueryable<TEntity>> QueryLazyAsync(System.Linq.Expressions.Expression<Func<TEntity, bool>> predicate, params string[] navigationPropertyPathsToInclude)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadOnly,
+				DataAccessMode.Read,
 				//do NOT load the entire selection! - lazy
 				(TDatabaseContext dbContext, DbSet<TEntity> dbSet) => Task.FromResult(IncludeNavigationProperties(dbSet.AsNoTracking().Where(predicate), navigationPropertyPathsToInclude)),
 				//keep the returned object alive as it just may be used lazy and as the result will NOT await disposal of the database context exactly after the initial query prepare..
@@ -279,7 +279,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<TEntity> FirstOrDefaultAsync(System.Linq.Expressions.Expression<Func<TEntity, bool>> predicate, params string[] navigationPropertyPaths)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadOnly,
+				DataAccessMode.Read,
 				async (TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
 					var result = await IncludeNavigationProperties(dbSet.AsNoTracking(), navigationPropertyPaths).FirstOrDefaultAsync(predicate);
@@ -294,7 +294,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<int> CountAsync(System.Linq.Expressions.Expression<Func<TEntity, bool>> predicate)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadOnly,
+				DataAccessMode.Read,
 				async (TDatabaseContext dbContext, DbSet<TEntity> dbSet) => await dbSet.CountAsync(predicate),
 				//no need to keep the context alive as the handler won't return objects but primitives..
 				false,
@@ -307,7 +307,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<long> SumAsync(System.Linq.Expressions.Expression<Func<TEntity, long>> selector, System.Linq.Expressions.Expression<Func<TEntity, bool>> predicate)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadOnly,
+				DataAccessMode.Read,
 				async (TDatabaseContext dbContext, DbSet<TEntity> dbSet) => await dbSet.Where(predicate).SumAsync(selector),
 				//no need to keep the context alive as the handler won't return objects but primitives..
 				false,
@@ -320,7 +320,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<float> SumAsync(System.Linq.Expressions.Expression<Func<TEntity, float>> selector, System.Linq.Expressions.Expression<Func<TEntity, bool>> predicate)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadOnly,
+				DataAccessMode.Read,
 				async (TDatabaseContext dbContext, DbSet<TEntity> dbSet) => await dbSet.Where(predicate).SumAsync(selector),
 				//no need to keep the context alive as the handler won't return objects but primitives..
 				false,
@@ -351,7 +351,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task CreateRangeAsync(IEnumerable<TEntity> entities)
 		{
 			await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadWrite,
+				DataAccessMode.Modify,
 				(TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
 					foreach (var entity in entities)
@@ -443,7 +443,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 			}
 
 			await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadWrite,
+				DataAccessMode.Modify,
 				(TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
 					foreach (var entity in entities)
@@ -508,7 +508,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<bool> DeleteRangeAsync(IEnumerable<TEntity> entities)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadWrite,
+				DataAccessMode.Modify,
 				(TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
 					// RemoveRange attaches detached entities as Deleted. The result is true
@@ -526,7 +526,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		{
 			// Raw commands may write, so they need read-write mode. They return 0 affected rows
 			// when declined.
-			if (IRuntimeInfo.DataRepositoriesWorkModeS < DataAccessMode.ReadWrite)
+			if ((int)IRuntimeInfo.DataRepositoriesWorkModeS < (int)DataAccessMode.Modify)
 			{
 				Logger.LogDebug("Data access declined as requested data access type is may require an access mode higher than the current work mode ({DataRepositoriesWorkModeS})", IRuntimeInfo.DataRepositoriesWorkModeS);
 				return 0;
@@ -542,7 +542,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		public virtual async Task<IQueryable<TResult>> ExecuteSqlQueryAsync<TResult>(string query, System.Threading.CancellationToken cancellationToken = default)
 		{
 			return await EnqueueDatabaseAccessAsync(
-				DataAccessMode.ReadWrite,
+				DataAccessMode.Modify,
 				(TDatabaseContext dbContext, DbSet<TEntity> dbSet) => Task.FromResult(dbContext.Database.SqlQueryRaw<TResult>(query, Array.Empty<object>())),
 				true,
 				true

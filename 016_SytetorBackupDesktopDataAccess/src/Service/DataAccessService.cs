@@ -12,6 +12,7 @@ using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
 using Sytetor.Backup.Desktop.DataAccess.Migrations;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using TaskExtensions = Sytetor.Backup.Desktop.Interoperability.Extensions.TaskExtensions;
+using File = System.IO.File;
 
 namespace Sytetor.Backup.Desktop.DataAccess.Service;
 
@@ -236,7 +237,7 @@ public class DataAccessService : ServiceBase<IDataAccessContext>, IDataAccessSer
                     "Starting data restore from file.. Source: {Data}, Destination: {PhysicalDatabaseFileLocation}",
                     request.Data, physicalDatabaseFileLocation);
                 Logger.LogDebug("Blocking forthcoming data access requests..");
-                Context.Runtime.DataRepositoriesWorkMode = DataRepositoryWorkMode.SuspendedMode;
+                Context.Runtime.DataRepositoriesWorkMode = DataRepositoryWorkMode.Forbidden;
                 // Repositories are suspended and then given 60 seconds to finish work already in
                 // flight. Only after that are the journal flushed and the file swapped.
                 await Task.Delay(TimeSpan.FromSeconds(60));
@@ -255,7 +256,7 @@ public class DataAccessService : ServiceBase<IDataAccessContext>, IDataAccessSer
                 Logger.LogDebug("Re-locking database files..");
                 await LockDatabaseFilesAsync(Context.MessageFactory.CreateServiceRequest(this));
                 Logger.LogDebug("Lifting the blocking of forthcoming data access requests..");
-                Context.Runtime.DataRepositoriesWorkMode = DataRepositoryWorkMode.Automatic;
+                Context.Runtime.DataRepositoriesWorkMode = DataRepositoryWorkMode.Full;
 
                 Logger.LogDebug("Data restore from file completed..");
 
@@ -263,11 +264,11 @@ public class DataAccessService : ServiceBase<IDataAccessContext>, IDataAccessSer
             }
             catch (Exception ex)
             {
-                // If any step fails, repositories return to automatic mode before the exception is
+                // If any step fails, repositories return to full access before the exception is
                 // rethrown, so data access is not left suspended.
                 Logger.LogError(ex, "Data restore from file exception!");
                 Logger.LogDebug("Lifting the blocking of forthcoming data access requests..");
-                Context.Runtime.DataRepositoriesWorkMode = DataRepositoryWorkMode.Automatic;
+                Context.Runtime.DataRepositoriesWorkMode = DataRepositoryWorkMode.Full;
                 throw;
             }
         });

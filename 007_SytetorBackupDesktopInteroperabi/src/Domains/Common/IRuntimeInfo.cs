@@ -229,7 +229,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
 
         public static ILogger CentralLoggerS { get; protected set; }
 
-        public static DataRepositoryWorkMode DataRepositoriesWorkModeS { get; set; }
+        public static DataRepositoryWorkMode DataRepositoriesWorkModeS { get; set; } = DataRepositoryWorkMode.Full;
 
         DataRepositoryWorkMode DataRepositoriesWorkMode {
             get => DataRepositoriesWorkModeS;
