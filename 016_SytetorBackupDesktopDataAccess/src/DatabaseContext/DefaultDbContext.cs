@@ -73,6 +73,16 @@ namespace Sytetor.Backup.Desktop.DataAccess.DatabaseContext
         protected override void OnConfiguring(DbContextOptionsBuilder options)
             => options.UseSqlite($"Data Source={PhysicalDatabaseFilePath}");
 
+        /// <summary>
+        /// The models' reference-type members and navigations stay optional columns and relations, as the
+        /// migrations and the model snapshot record them, whatever nullability the build annotates.
+        /// </summary>
+        protected override void ConfigureConventions(ModelConfigurationBuilder configurationBuilder)
+        {
+            configurationBuilder.Conventions.Remove(typeof(Microsoft.EntityFrameworkCore.Metadata.Conventions.NonNullableReferencePropertyConvention));
+            configurationBuilder.Conventions.Remove(typeof(Microsoft.EntityFrameworkCore.Metadata.Conventions.NonNullableNavigationConvention));
+        }
+
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {
             base.OnModelCreating(modelBuilder);
