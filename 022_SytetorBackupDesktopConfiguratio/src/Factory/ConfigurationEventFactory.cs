@@ -1,5 +1,4 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
-using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Type;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Factory;

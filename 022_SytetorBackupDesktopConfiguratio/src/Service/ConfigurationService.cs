@@ -24,7 +24,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.SecurityModule;
+using IConfigurationProvider = Sytetor.Backup.Desktop.Configuration.Component.ConfigurationProvider.IConfigurationProvider;
 
 namespace Sytetor.Backup.Desktop.Configuration.Service
 {
@@ -163,8 +163,8 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                 // fallback used for MinFreeSpaceForDatabaseBackup when reading.
                 var clientPolicy = Context.ObjectFactory.CreateClientPolicy(
                     Context.Runtime.Configuration.DefaultLanguageCode,
-                    IRuntimeInfo.DefaultDownloadBandwidth.ConvertTo(BandwidthUnit.KiloBytesPerSecond),
-                    IRuntimeInfo.DefaultUploadBandwidth.ConvertTo(BandwidthUnit.KiloBytesPerSecond),
+                    IRuntimeInfo.DefaultDownloadBandwidth.ConvertTo(BandwidthUnit.KBps),
+                    IRuntimeInfo.DefaultUploadBandwidth.ConvertTo(BandwidthUnit.KBps),
                     0,
                     true,
                     Path.Join(globalPolicy.WorkspacePath, "Database"),
@@ -172,11 +172,11 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                     DateTime.MinValue,
                     false,
                     false,
-                    MonitoredFilesBackupMode.RealTime,
+                    MonitoredFilesBackupMode.Default,
                     TimeSpan.FromMinutes(5),
                     [],
                     null,
-                    Context.ObjectFactory.CreateExtensionFilter("Monitored Files Instant Backup Extension Filter", FilterMode.Whitelist, []),
+                    Context.ObjectFactory.CreateExtensionFilter("Monitored Files Instant Backup Extension Filter", FilterMode.WhiteList, []),
                     false, ConfigurationSource.Default, DateTime.Now, commonDefaultLastRefreshDateOfConfigurationObjects);
 
                 // 21474836480 is 20 × 1024 × 1024 × 1024. These defaults differ from the fallbacks
@@ -212,7 +212,7 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                     false,
                     string.Empty,
                     10485760,
-                    Context.ObjectFactory.CreateExtensionFilter("Default Policy Extension Filter", FilterMode.Blacklist, [
+                    Context.ObjectFactory.CreateExtensionFilter("Default Policy Extension Filter", FilterMode.BlackList, [
                         ".~doc", ".~docx", ".tmp", ".exe", ".dll"
                     ]),
                     true,
@@ -234,23 +234,23 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                         }
                     ],
                     true,
-                    EmailBackupMethod.UploadOrUpdate,
+                    EmailBackupMethod.Automatic,
                     TimeSpan.FromDays(10),
                     true,
                     false,
                     [
                         new WorkScheduleItem
                         {
-                            // The single item from 0 to 24 hours keeps Mode0 in force for the
+                            // The single item from 0 to 24 hours keeps Online in force for the
                             // whole day.
                             From = TimeSpan.FromTicks(0),
                             To = TimeSpan.FromHours(24),
-                            Mode = RunningMode.Mode0
+                            Mode = RunningMode.Online
                         }
                     ],
                     new MonitoredFilesBackupSettings
                     {
-                        BackupMode = MonitoredFilesBackupMode.RealTime,
+                        BackupMode = MonitoredFilesBackupMode.Default,
                         BackupPeriod = TimeSpan.FromMinutes(5)
                     }, ConfigurationSource.Default, DateTime.MinValue, commonDefaultLastRefreshDateOfConfigurationObjects);
 
@@ -287,8 +287,12 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                     LastRefreshDate = commonDefaultLastRefreshDateOfConfigurationObjects
                 };
 
+                // SYTETOR_CLOUD_BASE_URL (e.g. http://127.0.0.1:6800/), when set, points the default
+                // cloud address at that host, as it does every Communication.Constants address.
                 var communicationConfiguration = Context.ObjectFactory?.CreateCommunicationServiceConfiguration(
-                    "http://203.0.113.10:105/product/v1/",
+                    Environment.GetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL") is { Length: > 0 } cloudBaseUrl
+                        ? cloudBaseUrl.TrimEnd('/') + "/product/v1/"
+                        : "http://203.0.113.10:105/product/v1/",
                     "auth",
                     "...",
                     "files",
@@ -369,7 +373,7 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                     TimeSpan.TryParse(globalPolicySection["ApplicationStatusRefreshInterval"], out var applicationStatusRefreshInterval) ? applicationStatusRefreshInterval : TimeSpan.FromSeconds(10),
                     TimeSpan.TryParse(globalPolicySection["ApplicationStatusDeepRefreshInterval"], out var applicationStatusDeepRefreshInterval) ? applicationStatusDeepRefreshInterval : TimeSpan.FromMinutes(5),
                     globalPolicySection["WorkspacePath"].ToValidLocalPathOrNull() ?? Context.Runtime.WorkspacePath,
-                    ConfigurationSource.Database,
+                    ConfigurationSource.Persisted,
                     DateTime.TryParse(globalPolicySection["UpdateDate"], out var globalPolicyUpdateDate) ? globalPolicyUpdateDate : DateTime.Now,
                     DateTime.TryParse(globalPolicySection["LastRefreshDate"], out var globalPolicyLastRefreshDate) ? globalPolicyLastRefreshDate : DateTime.Now);
 
@@ -379,8 +383,8 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                 // the one that falls back to true.
                 var clientPolicy = Context.ObjectFactory.CreateClientPolicy(
                     clientPolicySection["LanguageCode"].ToNullIfEmpty() ?? Context.Runtime.Configuration.DefaultLanguageCode,
-                    clientPolicySection["DownloadBandwidth"].TryJsonDeserialize<Bandwidth>(Logger, $"Global:{nameof(IGlobalConfiguration.ClientPolicy)}:{nameof(IClientPolicy.DownloadBandwidth)}") ?? IRuntimeInfo.DefaultDownloadBandwidth.ConvertTo(BandwidthUnit.KiloBytesPerSecond),
-                    clientPolicySection["UploadBandwidth"].TryJsonDeserialize<Bandwidth>(Logger, $"Global:{nameof(IGlobalConfiguration.ClientPolicy)}:{nameof(IClientPolicy.UploadBandwidth)}") ?? IRuntimeInfo.DefaultUploadBandwidth.ConvertTo(BandwidthUnit.KiloBytesPerSecond),
+                    clientPolicySection["DownloadBandwidth"].TryJsonDeserialize<Bandwidth>(Logger, $"Global:{nameof(IGlobalConfiguration.ClientPolicy)}:{nameof(IClientPolicy.DownloadBandwidth)}") ?? IRuntimeInfo.DefaultDownloadBandwidth.ConvertTo(BandwidthUnit.KBps),
+                    clientPolicySection["UploadBandwidth"].TryJsonDeserialize<Bandwidth>(Logger, $"Global:{nameof(IGlobalConfiguration.ClientPolicy)}:{nameof(IClientPolicy.UploadBandwidth)}") ?? IRuntimeInfo.DefaultUploadBandwidth.ConvertTo(BandwidthUnit.KBps),
                     long.TryParse(clientPolicySection["ActiveInstallationId"], out var activeInstallationId) ? activeInstallationId : 0,
                     bool.TryParse(clientPolicySection["AllowEmailBackupIntervention"], out var allowEmailBackupIntervention) ? allowEmailBackupIntervention : true,
                     clientPolicySection["SqlBackupDirectoryPath"].ToNullIfEmpty() ?? Path.Join(globalPolicy.WorkspacePath, "Database"),
@@ -388,16 +392,16 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                     DateTime.TryParse(clientPolicySection["UsernameChangeDate"], out var usernameChangeDate) ? usernameChangeDate : DateTime.MinValue,
                     bool.TryParse(clientPolicySection["ShellExtensionsEnabled"], out var shellExtensionsEnabled) && shellExtensionsEnabled,
                     bool.TryParse(clientPolicySection["AnotherInstallationDetected"], out var anotherInstallationDetected) && anotherInstallationDetected,
-                    Enum.TryParse<MonitoredFilesBackupMode>(clientPolicySection["MonitoredFilesBackupMode"], out var monitoredFilesBackupMode) ? monitoredFilesBackupMode : MonitoredFilesBackupMode.RealTime,
+                    Enum.TryParse<MonitoredFilesBackupMode>(clientPolicySection["MonitoredFilesBackupMode"], out var monitoredFilesBackupMode) ? monitoredFilesBackupMode : MonitoredFilesBackupMode.Default,
                     TimeSpan.TryParse(clientPolicySection["MonitoredFilesBackupPeriod"], out var monitoredFilesBackupPeriod) ? monitoredFilesBackupPeriod : TimeSpan.FromMinutes(5),
                     !string.IsNullOrWhiteSpace(clientPolicySection["MonitoredFilesBackupSchedule"]) ? clientPolicySection["MonitoredFilesBackupSchedule"].TryJsonDeserialize<TimeSpan[]>(Logger, $"Global:{nameof(IGlobalConfiguration.ClientPolicy)}:{nameof(IClientPolicy.MonitoredFilesBackupSchedule)}") : [],
                     clientPolicySection["MonitoredFilesBackupScheduleDays"].TryJsonDeserialize<DayOfWeek[]>(Logger, $"Global:{nameof(IGlobalConfiguration.ClientPolicy)}:{nameof(IClientPolicy.MonitoredFilesBackupScheduleDays)}"),
                     // If there is no valid extension filter saved in client policy, so it can use the default one
                     string.IsNullOrWhiteSpace(clientPolicySection["MonitoredFilesInstantBackupExtensionsFilter"])
-                        ? Context.ObjectFactory.CreateExtensionFilter("Monitored Files Instant Backup Extension Filter", FilterMode.Whitelist, [])
+                        ? Context.ObjectFactory.CreateExtensionFilter("Monitored Files Instant Backup Extension Filter", FilterMode.WhiteList, [])
                         : clientPolicySection["MonitoredFilesInstantBackupExtensionsFilter"].TryJsonDeserialize<ExtensionFilter>(Logger, $"Global:{nameof(IGlobalConfiguration.ClientPolicy)}:{nameof(IClientPolicy.MonitoredFilesInstantBackupExtensionsFilter)}"),
                     bool.TryParse(clientPolicySection["OverrideOrganizationalBackupModeSettings"], out var overrideOrganizationalBackupModeSettings) && overrideOrganizationalBackupModeSettings,
-                    ConfigurationSource.Database,
+                    ConfigurationSource.Persisted,
                     DateTime.TryParse(clientPolicySection["UpdateDate"], out var clientPolicyUpdateDate) ? clientPolicyUpdateDate : DateTime.Now,
                     DateTime.TryParse(clientPolicySection["LastRefreshDate"], out var clientPolicyLastRefreshDate) ? clientPolicyLastRefreshDate : DateTime.Now);
 
@@ -439,7 +443,7 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                     TimeSpan.TryParse(systemSettingsSection["pause_days"], out var pause_days)
                         ? pause_days
                         : TimeSpan.MinValue,
-                    ConfigurationSource.Database, 
+                    ConfigurationSource.Persisted, 
                     DateTime.TryParse(systemSettingsSection["UpdateDate"], out var systemSettingsUpdateDate) ? systemSettingsUpdateDate : DateTime.MinValue,
                     DateTime.TryParse(systemSettingsSection["LastRefreshDate"], out var systemSettingsLastRefreshDate) ? systemSettingsLastRefreshDate : DateTime.Now);
 
@@ -450,7 +454,7 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                     accountPolicyExtensionFilterSection["Name"],
                     Enum.TryParse<FilterMode>(accountPolicyExtensionFilterSection["Mode"], out var mode)
                         ? mode
-                        : FilterMode.Blacklist,
+                        : FilterMode.BlackList,
                     accountPolicyExtensionFilterSection["Value"].Split(';')
                 );
                 
@@ -524,7 +528,7 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                     bool.TryParse(accountPolicySection["AgentDaemonMode"], out var agentDaemonMode) && agentDaemonMode,
                     accountPolicySection["WorkSchedule"].TryJsonDeserialize<WorkScheduleItem[]>(Logger, $"Global:{nameof(IGlobalConfiguration.AccountPolicy)}:{nameof(IAccountPolicy.WorkSchedule)}"),
                     accountPolicySection["MonitoredFiles"].TryJsonDeserialize<MonitoredFilesBackupSettings>(Logger, $"Global:{nameof(IGlobalConfiguration.AccountPolicy)}:{nameof(IAccountPolicy.MonitoredFiles)}"),
-                    ConfigurationSource.Database,
+                    ConfigurationSource.Persisted,
                     DateTime.TryParse(accountPolicySection["UpdateDate"], out var accountPolicyUpdateDate) ? accountPolicyUpdateDate : DateTime.MinValue,
                     DateTime.TryParse(accountPolicySection["LastRefreshDate"], out var accountPolicyLastRefreshDate) ? accountPolicyLastRefreshDate : DateTime.Now
                 );
@@ -533,7 +537,7 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                 // updated. LastRefreshDate falls back to the current time.
                 var policyFolders = Context.ObjectFactory.CreatePolicyFolders( 
                     policyFoldersSection["List"].TryJsonDeserialize<IEnumerable<Interoperability.Domains.DataAccess.Model.Folder>>(Logger, $"Global:{nameof(IGlobalConfiguration.PolicyFolders)}:{nameof(IPolicyFolders.List)}"),
-                    ConfigurationSource.Database, 
+                    ConfigurationSource.Persisted, 
                     DateTime.TryParse(policyFoldersSection["UpdateDate"], out var policyFoldersUpdateDate) ? policyFoldersUpdateDate : DateTime.MinValue,
                     DateTime.TryParse(policyFoldersSection["LastRefreshDate"], out var policyFoldersLastRefreshDate) ? policyFoldersLastRefreshDate : DateTime.Now);
 
@@ -542,7 +546,7 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                 var featureList = Context.ObjectFactory.CreateFeatureList(
                     featureListSection["AgentFeatures"].TryJsonDeserialize<IEnumerable<ServiceFeature>>(Logger, $"Global:{nameof(IGlobalConfiguration.FeatureList)}:{nameof(IFeatureList.AgentFeatures)}"),
                     featureListSection["InstallationFeatures"].TryJsonDeserialize<IEnumerable<Interoperability.Domains.Installation.Model.InstallationFeature>>(Logger, $"Global:{nameof(IGlobalConfiguration.FeatureList)}:{nameof(IFeatureList.InstallationFeatures)}"),
-                    ConfigurationSource.Database, DateTime.TryParse(featureListSection["UpdateDate"], out var featureListUpdateDate) ? featureListUpdateDate : DateTime.MinValue,
+                    ConfigurationSource.Persisted, DateTime.TryParse(featureListSection["UpdateDate"], out var featureListUpdateDate) ? featureListUpdateDate : DateTime.MinValue,
                     DateTime.TryParse(featureListSection["LastRefreshDate"], out var featureListLastRefreshDate) ? featureListLastRefreshDate : DateTime.Now);
 
                 // Default minimums for the required settings or getting values from resolved configuration
@@ -574,7 +578,7 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                     serviceLicense,
                     communication,
                     fileSystemMonitoring,
-                    ConfigurationSource.Database, 
+                    ConfigurationSource.Persisted, 
                     DateTime.TryParse(globalConfigurationSection["UpdateDate"], out var globalUpdateDate) ? globalUpdateDate : DateTime.Now,
                     DateTime.TryParse(globalConfigurationSection["LastRefreshDate"], out var globalLastRefreshDate) ? globalLastRefreshDate : DateTime.Now);
             });

@@ -120,7 +120,7 @@ public class ConfigurationProvider : Microsoft.Extensions.Configuration.Configur
             else
             {
                 var configuration =
-                    Context.ObjectFactory.CreateConfigurationItem(configurationItem.Key, configurationItem.Value, typeRepresentationValue: "String");
+                    Context.ObjectFactory.CreateConfigurationItem(configurationItem.Key, configurationItem.Value, dataTypeName: "String");
                 
                 newConfigurationItems.Add(configuration);
             }
@@ -130,12 +130,12 @@ public class ConfigurationProvider : Microsoft.Extensions.Configuration.Configur
         // separate new rows.
         if (needUpdateConfigurationItems.Any())
         {
-            _ = await _configurationRepository.UpdateRangeAsync(needUpdateConfigurationItems);
+            await _configurationRepository.UpdateRangeAsync(needUpdateConfigurationItems);
         }
         
         if (newConfigurationItems.Any())
         {
-            _ = await _configurationRepository.CreateRangeAsync(newConfigurationItems);
+            await _configurationRepository.CreateRangeAsync(newConfigurationItems);
         }
 
         // Returns true even when every item was invalid and skipped; Data is not refreshed here,

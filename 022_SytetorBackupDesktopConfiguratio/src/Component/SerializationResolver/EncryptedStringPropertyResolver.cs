@@ -1,3 +1,4 @@
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
 using Autofac;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;

@@ -12,6 +12,7 @@ public enum ModuleType
     System,
     Business,
     Mediator,
+    Platform,
 }
 
 /// <summary>

@@ -21,6 +21,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
         None = 0,
         Standard = 1,
         Professional = 2,
-        Free = 4
+        Free = 4,
+        Connect = 8
     }
 }

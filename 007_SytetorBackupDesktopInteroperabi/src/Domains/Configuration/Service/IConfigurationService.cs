@@ -30,7 +30,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Service
 
         Task<IServiceResponse<IGlobalConfiguration>> GetGlobalConfigurationAsync(IServiceRequest request);
 
-        Task<IServiceResponse<bool>> CreateOrUpdateGlobalConfigurationAsync(IServiceRequest<IGlobalConfiguration> request);
+        Task<IServiceResponse<bool>> CreateOrUpdateGlobalConfigurationAsync(IServiceRequest<IGlobalConfiguration> request, bool allowActiveInstallationReset = false);
 
         /// <summary>
         /// Unlike the other generic members, this one puts no constraint on the type argument.
