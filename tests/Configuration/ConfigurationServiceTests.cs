@@ -1,0 +1,92 @@
+using Autofac;
+using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Security;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Sytetor.Backup.Desktop.Tests.DataAccess;
+using Xunit;
+using DataConfiguration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
+
+namespace Sytetor.Backup.Desktop.Tests.Configuration;
+
+[Collection(CoreCollection.Name)]
+public class ConfigurationServiceTests
+{
+    private static Task<IContainer> StartAsync(bool newDatabase = true)
+        => DataAccessServiceTests.StartAsync(CoreContainer.RegisterConfigurationModule, newDatabase);
+
+    private static async Task<bool> WithKeyAsync(IContainer container)
+        => container.Resolve<IRuntimeInfo>().HasEncryptionKey = await container.Resolve<IKeyManager>().RecoverOrRegisterKeyAsync();
+
+    private static async Task<IGlobalConfiguration?> GetGlobalAsync(IConfigurationService service)
+        => (await service.GetGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).ThrowIfFailed().Data;
+
+    private static async Task SaveAsync(IConfigurationService service, IGlobalConfiguration configuration, bool allowActiveInstallationReset = false)
+        => (await service.CreateOrUpdateGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service, configuration), allowActiveInstallationReset))
+            .ThrowIfFailedOrNot(true);
+
+    [Fact]
+    public async Task DefaultsOfTheFirstStart_ArePersisted_AndSecretsComeBackDecrypted()
+    {
+        Environment.SetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL", "http://127.0.0.1:6800/");
+        await using (var container = await StartAsync())
+        {
+            Assert.True(await WithKeyAsync(container));
+            var service = container.Resolve<IConfigurationService>();
+            Assert.Null(await GetGlobalAsync(service));
+
+            var defaults = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).ThrowIfFailed().Data;
+            Assert.Equal("http://127.0.0.1:6800/product/v1/", defaults.Communication.BaseAddress);
+            ((AccountPolicy)defaults.AccountPolicy).UserInterfacePassword = "lock me";
+            await SaveAsync(service, defaults);
+
+            var stored = await container.Resolve<IDataEntityRepository<DataConfiguration, long>>()
+                .FirstOrDefaultAsync(item => item.Key == "Global:AccountPolicy:UserInterfacePassword");
+            Assert.NotEqual("lock me", stored.Value);
+        }
+
+        await using (var container = await StartAsync(newDatabase: false))
+        {
+            Assert.True(await WithKeyAsync(container));
+            var global = await GetGlobalAsync(container.Resolve<IConfigurationService>());
+            Assert.Equal("lock me", global!.AccountPolicy.UserInterfacePassword);
+            Assert.Equal("http://127.0.0.1:6800/product/v1/", global.Communication.BaseAddress);
+        }
+    }
+
+    [Fact]
+    public async Task StoredActiveInstallation_IsKeptUnlessAResetIsAllowed()
+    {
+        await using var container = await StartAsync();
+        await WithKeyAsync(container);
+        var service = container.Resolve<IConfigurationService>();
+        var configuration = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).Data;
+        ((ClientPolicy)configuration.ClientPolicy).ActiveInstallationId = 42;
+        await SaveAsync(service, configuration);
+
+        ((ClientPolicy)configuration.ClientPolicy).ActiveInstallationId = 0;
+        await SaveAsync(service, configuration);
+        Assert.Equal(42, (await GetGlobalAsync(service))!.ClientPolicy.ActiveInstallationId);
+
+        ((ClientPolicy)configuration.ClientPolicy).ActiveInstallationId = 0;
+        await SaveAsync(service, configuration, allowActiveInstallationReset: true);
+        Assert.Equal(0, (await GetGlobalAsync(service))!.ClientPolicy.ActiveInstallationId);
+    }
+
+    [Fact]
+    public async Task WithoutEncryptionKey_ASecretIsNotStored()
+    {
+        await using var container = await StartAsync();
+        var service = container.Resolve<IConfigurationService>();
+        var configuration = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).Data;
+        ((AccountPolicy)configuration.AccountPolicy).UserInterfacePassword = "lock me";
+
+        await SaveAsync(service, configuration);
+
+        var repository = container.Resolve<IDataEntityRepository<DataConfiguration, long>>();
+        Assert.NotNull(await repository.FirstOrDefaultAsync(item => item.Key == "Global:AccountPolicy:UserInterfaceProtection"));
+        Assert.Null(await repository.FirstOrDefaultAsync(item => item.Key == "Global:AccountPolicy:UserInterfacePassword"));
+    }
+}

@@ -1,0 +1,185 @@
+using System.Security.Cryptography;
+using Autofac;
+using AutoMapper;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using Sytetor.Backup.Desktop.Configuration;
+using Sytetor.Backup.Desktop.Configuration.Component.ConfigurationProvider;
+using Sytetor.Backup.Desktop.Configuration.Context;
+using Sytetor.Backup.Desktop.Configuration.Factory;
+using Sytetor.Backup.Desktop.Configuration.Service;
+using Sytetor.Backup.Desktop.DataAccess;
+using Sytetor.Backup.Desktop.DataAccess.Component;
+using Sytetor.Backup.Desktop.DataAccess.Context;
+using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
+using Sytetor.Backup.Desktop.DataAccess.Repository;
+using Sytetor.Backup.Desktop.DataAccess.Service;
+using Sytetor.Backup.Desktop.DataAccess.TypeMapping;
+using Sytetor.Backup.Desktop.EventDispatcher.TPL;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Logging;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Logging.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Security;
+using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Sytetor.Backup.Desktop.Interoperability.TypeMappings;
+using Sytetor.Backup.Desktop.Logging;
+using Sytetor.Backup.Desktop.Logging.Service;
+using Sytetor.Backup.Desktop.Security.Encryption;
+using Xunit;
+
+namespace Sytetor.Backup.Desktop.Tests;
+
+/// <summary>
+/// Tests of the core parts share the process-wide StaticContext and workspace, so they run one at a time.
+/// </summary>
+[CollectionDefinition(Name)]
+public class CoreCollection
+{
+    public const string Name = "Core parts";
+}
+
+/// <summary>
+/// The agent's container for the core parts, registered as 015's Startup registers them
+/// (RegisterInteroperabilityModule and RegisterDataAccessModule, then RegisterLoggingModule, RegisterSecurityModule,
+/// RegisterConfigurationModule); the host's logging is a plain logger factory.
+/// </summary>
+internal static class CoreContainer
+{
+    static CoreContainer()
+    {
+        // The runtime reads the workspace's organization and product names from appsettings.json
+        // beside the program; the test run gets its own workspace when none is there.
+        var settingsPath = Path.Join(AppContext.BaseDirectory, "appsettings.json");
+        if (!System.IO.File.Exists(settingsPath))
+        {
+            System.IO.File.WriteAllText(settingsPath,
+                """{ "AppConfiguration": { "OrganizationName": "SytetorTests", "ProductName": "Sytetor Backup Tests", "ProductNameNormalized": "SytetorBackupTests" } }""");
+        }
+    }
+
+    public static ContainerBuilder Create(ILoggerFactory? loggerFactory = null)
+    {
+        var builder = new ContainerBuilder();
+        builder.RegisterInstance(loggerFactory ?? LoggerFactory.Create(_ => { })).As<ILoggerFactory>();
+        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
+
+        builder.RegisterType<GlobalConfiguration>().As<IGlobalConfiguration>().SingleInstance();
+        builder.RegisterType<RuntimeInfo>().As<IRuntimeInfo>().SingleInstance();
+        builder.RegisterType<EventFactory>().As<IEventFactory>().SingleInstance();
+        builder.RegisterType<ServiceMessageFactory>().As<IServiceMessageFactory>().SingleInstance();
+        builder.RegisterType<CommonContext>().As<ICommonContext>().SingleInstance();
+        builder.RegisterType<CommonObjectFactory>().As<ICommonObjectFactory>().SingleInstance();
+        builder.RegisterType<CommonEventFactory>().As<ICommonEventFactory>().SingleInstance();
+        builder.RegisterType<CommonMessageFactory>().As<ICommonMessageFactory>().SingleInstance();
+        builder.RegisterType<ServiceStore>().As<IServiceStore>().SingleInstance();
+        builder.RegisterType<DataCollection>().As<IDataCollection>().SingleInstance();
+        builder.RegisterType<LookupCollection>().As<ILookupCollection>().SingleInstance();
+        builder.Register(_ => new MapperConfiguration(config =>
+        {
+            config.AddProfile<InteroperabilityTypeMappingProfile>();
+            config.AddProfile<CloneableTypeMappingProfile>();
+            config.AddProfile<DataAccessTypeMappingProfile>();
+        })).AsSelf().SingleInstance();
+        builder.Register(context => context.Resolve<MapperConfiguration>().CreateMapper()).As<IMapper>().SingleInstance();
+        builder.RegisterInstance(SerializationExtensions.JsonSerializerSettings).As<JsonSerializerSettings>().SingleInstance();
+        builder.RegisterGeneric(typeof(TPLConsumer<>)).As(typeof(IConsumer<>)).InstancePerDependency();
+        builder.RegisterType<TPLEventBus>().As<IEventBus>().As<IPublisher>().SingleInstance();
+        // The common context's lookups are read through the data access repositories.
+        RegisterDataAccessModule(builder);
+        return builder;
+    }
+
+    public static void RegisterLoggingModule(ContainerBuilder builder)
+    {
+        builder.RegisterType<LoggingModule>().As<ILoggingModule>().SingleInstance();
+        builder.RegisterType<LoggingService>().As<ILoggingService>().SingleInstance();
+    }
+
+    public static void RegisterSecurityModule(ContainerBuilder builder)
+    {
+        builder.RegisterType<AesManaged>().As<Aes>().SingleInstance();
+        builder.RegisterType<KeyManager>().As<IKeyManager>().SingleInstance();
+        builder.RegisterType<Aes256Encryption>().As<IEncryptionAlgorithm>().SingleInstance();
+        builder.RegisterType<EncryptionManager>().As<IEncryptionManager>().SingleInstance();
+    }
+
+    public static void RegisterConfigurationModule(ContainerBuilder builder)
+    {
+        builder.RegisterType<ConfigurationModule>().As<IConfigurationModule>().SingleInstance();
+        builder.RegisterType<ConfigurationContext>().As<IConfigurationContext>().SingleInstance();
+        builder.RegisterType<ConfigurationObjectFactory>().As<IConfigurationObjectFactory>().SingleInstance();
+        builder.RegisterType<ConfigurationMessageFactory>().As<IConfigurationMessageFactory>().SingleInstance();
+        builder.RegisterType<ConfigurationEventFactory>().As<IConfigurationEventFactory>().SingleInstance();
+        builder.RegisterType<ConfigurationService>().As<IConfigurationService>().SingleInstance();
+        builder.RegisterType<ConfigurationProvider>().As<Sytetor.Backup.Desktop.Configuration.Component.ConfigurationProvider.IConfigurationProvider>().SingleInstance();
+        builder.RegisterType<DatabaseBackedConfigurationSource>().As<IDatabaseBackedConfigurationSource>().SingleInstance();
+    }
+
+    public static void RegisterDataAccessModule(ContainerBuilder builder)
+    {
+        builder.RegisterType<DataAccessModule>().As<IDataAccessModule>().SingleInstance();
+        builder.RegisterType<DataAccessContext>().As<IDataAccessContext>().SingleInstance();
+        builder.RegisterType<DataAccessObjectFactory>().As<IDataAccessObjectFactory>().SingleInstance();
+        builder.RegisterType<DataAccessMessageFactory>().As<IDataAccessMessageFactory>().SingleInstance();
+        builder.RegisterType<DataAccessEventFactory>().As<IDataAccessEventFactory>().SingleInstance();
+        builder.RegisterType<DataAccessService>().As<IDataAccessService>().SingleInstance();
+        builder.RegisterType<SqliteDatabaseUtility>().As<ISqliteDatabaseUtility>().SingleInstance();
+
+        var dataManipulationOptions = new DataManipulationOptions
+        {
+            KeepConnectionAlive = false,
+            SaveChanges = true,
+            TrackEntityState = false,
+            UpdateReferencedEntities = true,
+            UseNewContextInstance = false,
+            DefaultPropertyIgnoranceEnabled = true
+        };
+        builder.RegisterGeneric(typeof(DefaultDataEntityRepository2<,>)).As(typeof(IRepository<,>))
+            .WithParameter("defaultDataManipulationOptions", dataManipulationOptions).InstancePerDependency();
+        builder.RegisterGeneric(typeof(AlteredDataEntityRepository<,>)).As(typeof(IDataEntityRepository<,>))
+            .WithParameter("defaultDataManipulationOptions", dataManipulationOptions).InstancePerDependency();
+        builder.RegisterType<DefaultDbContext>().AsSelf().As<Microsoft.EntityFrameworkCore.DbContext>().InstancePerDependency();
+        builder.RegisterType<QuartzDbContext>().AsSelf().InstancePerDependency();
+    }
+
+    /// <summary>
+    /// Builds the container and, as the host's build callback does, hands it to StaticContext.
+    /// </summary>
+    public static IContainer Build(ContainerBuilder builder)
+    {
+        var container = builder.Build();
+        StaticContext.AutofacServiceProvider = container;
+        return container;
+    }
+
+    /// <summary>
+    /// Removes the workspace's databases, so the agent starts as on a new machine.
+    /// </summary>
+    public static void DeleteDatabases()
+    {
+        foreach (var name in new[] { "CloudBackup.App.db", "quartz.db" })
+        {
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            System.IO.File.Delete(Path.Join(IRuntimeInfo.WorkspacePathS, "Data", name));
+        }
+    }
+}

@@ -1,0 +1,98 @@
+using Autofac;
+using Microsoft.EntityFrameworkCore;
+using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
+using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Service;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Sytetor.Backup.Desktop.Tests.Encryption;
+using Xunit;
+using DataConfiguration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
+
+namespace Sytetor.Backup.Desktop.Tests.DataAccess;
+
+[Collection(CoreCollection.Name)]
+public class DataAccessServiceTests
+{
+    /// <summary>The agent's data access module over a new workspace database, made ready as at start.</summary>
+    internal static async Task<IContainer> StartAsync(Action<ContainerBuilder>? register = null, bool newDatabase = true)
+    {
+        var builder = CoreContainer.Create();
+        CoreContainer.RegisterSecurityModule(builder);
+        builder.RegisterInstance(new KeyServer()).As<Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients.IAuthenticationApiClient>();
+        register?.Invoke(builder);
+        var container = CoreContainer.Build(builder);
+        if (newDatabase) CoreContainer.DeleteDatabases();
+
+        var dataAccessService = container.Resolve<IDataAccessService>();
+        (await dataAccessService.EnsureDatabaseAsync(dataAccessService.Context.MessageFactory.CreateServiceRequest(dataAccessService)))
+            .ThrowIfFailedOrNot(true, "database not ready");
+        return container;
+    }
+
+    [Fact]
+    public async Task NewDatabase_IsMigratedAndSeeded_AndRepositoriesReadAndWrite()
+    {
+        await using var container = await StartAsync();
+
+        await using (var context = new DefaultDbContext())
+        {
+            Assert.Empty(await context.Database.GetPendingMigrationsAsync());
+            Assert.Equal(5, (await context.Database.GetAppliedMigrationsAsync()).Count());
+        }
+        Assert.True(System.IO.File.Exists(Path.Join(IRuntimeInfo.WorkspacePathS, "Data", "quartz.db")));
+
+        var lookups = container.Resolve<IDataEntityRepository<Lookup, long>>();
+        Assert.Contains(await lookups.GetAllAsync(), lookup => lookup.GroupId == 1 && lookup.EnumerationKey == "DatabaseBackupTask");
+
+        var configurations = container.Resolve<IDataEntityRepository<DataConfiguration, long>>();
+        var created = await configurations.CreateAsync(new DataConfiguration { Key = "[TEST]", Value = "one", DataType = "String" });
+        created.Value = "two";
+        await configurations.UpdateAsync(created);
+        Assert.Equal("two", (await configurations.FirstOrDefaultAsync(c => c.Key == "[TEST]")).Value);
+        Assert.True(await configurations.DeleteAsync(created.Id));
+        Assert.Null(await configurations.FirstOrDefaultAsync(c => c.Key == "[TEST]"));
+    }
+
+    [Fact]
+    public async Task SecondStart_KeepsTheDataAndAddsNoLookupTwice()
+    {
+        int lookupCount;
+        await using (var container = await StartAsync())
+        {
+            lookupCount = (await container.Resolve<IDataEntityRepository<Lookup, long>>().GetAllAsync()).Count();
+            await container.Resolve<IDataEntityRepository<DataConfiguration, long>>().CreateAsync(new DataConfiguration { Key = "[KEPT]", Value = "v" });
+        }
+
+        await using (var container = await StartAsync(newDatabase: false))
+        {
+            Assert.Equal(lookupCount, (await container.Resolve<IDataEntityRepository<Lookup, long>>().GetAllAsync()).Count());
+            Assert.NotNull(await container.Resolve<IDataEntityRepository<DataConfiguration, long>>().FirstOrDefaultAsync(c => c.Key == "[KEPT]"));
+        }
+    }
+
+    [Fact]
+    public async Task SuspendedRepositories_DeclineReadsAndWrites()
+    {
+        await using var container = await StartAsync();
+        var configurations = container.Resolve<IDataEntityRepository<DataConfiguration, long>>();
+        await configurations.CreateAsync(new DataConfiguration { Key = "[HELD]", Value = "v" });
+
+        IRuntimeInfo.DataRepositoriesWorkModeS = DataRepositoryWorkMode.ReadOnly;
+        try
+        {
+            Assert.NotNull(await configurations.FirstOrDefaultAsync(c => c.Key == "[HELD]"));
+            Assert.Null(await configurations.CreateAsync(new DataConfiguration { Key = "[NEW]", Value = "v" }));
+            Assert.Equal(0, await configurations.ExecuteSqlCommandAsync("DELETE FROM Configuration"));
+
+            IRuntimeInfo.DataRepositoriesWorkModeS = DataRepositoryWorkMode.Forbidden;
+            Assert.Null(await configurations.FirstOrDefaultAsync(c => c.Key == "[HELD]"));
+        }
+        finally
+        {
+            IRuntimeInfo.DataRepositoriesWorkModeS = DataRepositoryWorkMode.Full;
+        }
+        Assert.Null(await configurations.FirstOrDefaultAsync(c => c.Key == "[NEW]"));
+    }
+}
