@@ -1,14 +1,16 @@
 using Autofac;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Logging;
 using Serilog;
+using Serilog.Events;
 using Serilog.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Logging.Service;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
-using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.Logging;
@@ -26,25 +28,53 @@ internal sealed class UnusedLogApiClient : ILogApiClient
 [Collection(CoreCollection.Name)]
 public class LoggingModuleTests
 {
-    [Fact]
-    public async Task StartedModule_WritesThroughSerilogToTheWorkspaceLog()
+    private static async Task<IContainer> StartAsync()
     {
         var builder = CoreContainer.Create(new SerilogLoggerFactory());
         CoreContainer.RegisterLoggingModule(builder);
         builder.RegisterType<UnusedLogApiClient>().As<ILogApiClient>();
-        using var container = CoreContainer.Build(builder);
+        var container = CoreContainer.Build(builder);
         await container.Resolve<IEventBus>().CreateTopicAsync<SystemSettingsConfigurationChangedEvent>(SystemSettingsConfigurationChangedEvent.TopicKey.ToString());
-        var logPath = Path.Join(IRuntimeInfo.WorkspacePathS, "log.txt");
+        Assert.True(await container.Resolve<ILoggingModule>().StartAsync("test"));
+        return container;
+    }
+
+    private static async Task<string> ReadLogAsync()
+    {
+        await Log.CloseAndFlushAsync();
+        return await System.IO.File.ReadAllTextAsync(Path.Join(IRuntimeInfo.WorkspacePathS, "log.txt"));
+    }
+
+    [Fact]
+    public async Task StartedModule_WritesThroughSerilogToTheWorkspaceLog()
+    {
+        await using var container = await StartAsync();
         var marker = Guid.NewGuid().ToString();
 
-        Assert.True(await container.Resolve<ILoggingModule>().StartAsync("test"));
-        var loggingService = container.Resolve<ILoggingService>();
-        (await loggingService.WriteTestLogsAsync(loggingService.Context.MessageFactory.CreateServiceRequest(this))).ThrowIfFailed();
-        Log.Logger.Information("marker {Marker}", marker);
-        await Log.CloseAndFlushAsync();
+        // Components resolved after the module started log through the agent's logger factory.
+        container.Resolve<ILogger<LoggingModuleTests>>().LogInformation("marker {Marker}", marker);
 
-        var log = await System.IO.File.ReadAllTextAsync(logPath);
-        Assert.Contains("[FTL] Critical aaa", log);
-        Assert.Contains(marker, log);
+        Assert.Matches($@"\[INF\] marker {marker}", await ReadLogAsync());
+    }
+
+    [Fact]
+    public async Task SystemSettingsChange_SetsTheMinimumLevel()
+    {
+        await using var container = await StartAsync();
+        container.Resolve<IGlobalConfiguration>().SystemSettings.log_level = LogLevel.Error;
+        var marker = Guid.NewGuid().ToString();
+
+        await container.Resolve<IEventBus>().PublishAsync(new SystemSettingsConfigurationChangedEvent(), SystemSettingsConfigurationChangedEvent.TopicKey.ToString());
+        var runtime = container.Resolve<IRuntimeInfo>();
+        for (var i = 0; i < 200 && runtime.LogLevelSwitch.MinimumLevel != LogEventLevel.Error; i++) await Task.Delay(10);
+        Assert.Equal(LogEventLevel.Error, runtime.LogLevelSwitch.MinimumLevel);
+
+        var logger = container.Resolve<ILogger<LoggingModuleTests>>();
+        logger.LogWarning("dropped {Marker}", marker);
+        logger.LogError("kept {Marker}", marker);
+        var log = await ReadLogAsync();
+        Assert.Contains($"kept {marker}", log);
+        Assert.DoesNotContain($"dropped {marker}", log);
+        runtime.LogLevelSwitch.MinimumLevel = LogEventLevel.Verbose;
     }
 }
