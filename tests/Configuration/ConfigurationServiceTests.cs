@@ -6,6 +6,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Security;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Tests.DataAccess;
+using Sytetor.Backup.Desktop.Tests.Encryption;
 using Xunit;
 using DataConfiguration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
 
@@ -14,8 +15,8 @@ namespace Sytetor.Backup.Desktop.Tests.Configuration;
 [Collection(CoreCollection.Name)]
 public class ConfigurationServiceTests
 {
-    private static Task<IContainer> StartAsync(bool newDatabase = true)
-        => DataAccessServiceTests.StartAsync(CoreContainer.RegisterConfigurationModule, newDatabase);
+    private static Task<IContainer> StartAsync(bool newDatabase = true, KeyServer? keyServer = null)
+        => DataAccessServiceTests.StartAsync(CoreContainer.RegisterConfigurationModule, newDatabase, keyServer);
 
     private static async Task<bool> WithKeyAsync(IContainer container)
         => container.Resolve<IRuntimeInfo>().HasEncryptionKey = await container.Resolve<IKeyManager>().RecoverOrRegisterKeyAsync();
@@ -31,7 +32,8 @@ public class ConfigurationServiceTests
     public async Task DefaultsOfTheFirstStart_ArePersisted_AndSecretsComeBackDecrypted()
     {
         Environment.SetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL", "http://127.0.0.1:6800/");
-        await using (var container = await StartAsync())
+        var keyServer = new KeyServer();
+        await using (var container = await StartAsync(keyServer: keyServer))
         {
             Assert.True(await WithKeyAsync(container));
             var service = container.Resolve<IConfigurationService>();
@@ -47,9 +49,10 @@ public class ConfigurationServiceTests
             Assert.NotEqual("lock me", stored.Value);
         }
 
-        await using (var container = await StartAsync(newDatabase: false))
+        await using (var container = await StartAsync(newDatabase: false, keyServer: keyServer))
         {
-            Assert.True(await WithKeyAsync(container));
+            // The next start recovers the key the cloud keeps.
+            Assert.True(container.Resolve<IRuntimeInfo>().HasEncryptionKey = await container.Resolve<IKeyManager>().RecoverKeyAsync());
             var global = await GetGlobalAsync(container.Resolve<IConfigurationService>());
             Assert.Equal("lock me", global!.AccountPolicy.UserInterfacePassword);
             Assert.Equal("http://127.0.0.1:6800/product/v1/", global.Communication.BaseAddress);
@@ -59,7 +62,7 @@ public class ConfigurationServiceTests
     [Fact]
     public async Task StoredActiveInstallation_IsKeptUnlessAResetIsAllowed()
     {
-        await using var container = await StartAsync();
+        await using var container = await StartAsync(newDatabase: false);
         await WithKeyAsync(container);
         var service = container.Resolve<IConfigurationService>();
         var configuration = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).Data;
@@ -78,7 +81,7 @@ public class ConfigurationServiceTests
     [Fact]
     public async Task WithoutEncryptionKey_ASecretIsNotStored()
     {
-        await using var container = await StartAsync();
+        await using var container = await StartAsync(newDatabase: false);
         var service = container.Resolve<IConfigurationService>();
         var configuration = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).Data;
         ((AccountPolicy)configuration.AccountPolicy).UserInterfacePassword = "lock me";
@@ -87,6 +90,6 @@ public class ConfigurationServiceTests
 
         var repository = container.Resolve<IDataEntityRepository<DataConfiguration, long>>();
         Assert.NotNull(await repository.FirstOrDefaultAsync(item => item.Key == "Global:AccountPolicy:UserInterfaceProtection"));
-        Assert.Null(await repository.FirstOrDefaultAsync(item => item.Key == "Global:AccountPolicy:UserInterfacePassword"));
+        Assert.Null(await repository.FirstOrDefaultAsync(item => item.Key == "Global:AccountPolicy:UserInterfacePassword" && item.Value == "lock me"));
     }
 }

@@ -176,10 +176,11 @@ internal static class CoreContainer
     /// </summary>
     public static void DeleteDatabases()
     {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         foreach (var name in new[] { "CloudBackup.App.db", "quartz.db" })
         {
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            System.IO.File.Delete(Path.Join(IRuntimeInfo.WorkspacePathS, "Data", name));
+            var path = Path.Join(IRuntimeInfo.WorkspacePathS, "Data", name);
+            if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
         }
     }
 }

@@ -16,11 +16,11 @@ namespace Sytetor.Backup.Desktop.Tests.DataAccess;
 public class DataAccessServiceTests
 {
     /// <summary>The agent's data access module over a new workspace database, made ready as at start.</summary>
-    internal static async Task<IContainer> StartAsync(Action<ContainerBuilder>? register = null, bool newDatabase = true)
+    internal static async Task<IContainer> StartAsync(Action<ContainerBuilder>? register = null, bool newDatabase = true, KeyServer? keyServer = null)
     {
         var builder = CoreContainer.Create();
         CoreContainer.RegisterSecurityModule(builder);
-        builder.RegisterInstance(new KeyServer()).As<Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients.IAuthenticationApiClient>();
+        builder.RegisterInstance(keyServer ?? new KeyServer()).As<Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients.IAuthenticationApiClient>();
         register?.Invoke(builder);
         var container = CoreContainer.Build(builder);
         if (newDatabase) CoreContainer.DeleteDatabases();
@@ -59,23 +59,24 @@ public class DataAccessServiceTests
     public async Task SecondStart_KeepsTheDataAndAddsNoLookupTwice()
     {
         int lookupCount;
-        await using (var container = await StartAsync())
+        var key = $"[KEPT {Guid.NewGuid()}]";
+        await using (var container = await StartAsync(newDatabase: false))
         {
             lookupCount = (await container.Resolve<IDataEntityRepository<Lookup, long>>().GetAllAsync()).Count();
-            await container.Resolve<IDataEntityRepository<DataConfiguration, long>>().CreateAsync(new DataConfiguration { Key = "[KEPT]", Value = "v" });
+            await container.Resolve<IDataEntityRepository<DataConfiguration, long>>().CreateAsync(new DataConfiguration { Key = key, Value = "v" });
         }
 
         await using (var container = await StartAsync(newDatabase: false))
         {
             Assert.Equal(lookupCount, (await container.Resolve<IDataEntityRepository<Lookup, long>>().GetAllAsync()).Count());
-            Assert.NotNull(await container.Resolve<IDataEntityRepository<DataConfiguration, long>>().FirstOrDefaultAsync(c => c.Key == "[KEPT]"));
+            Assert.NotNull(await container.Resolve<IDataEntityRepository<DataConfiguration, long>>().FirstOrDefaultAsync(c => c.Key == key));
         }
     }
 
     [Fact]
     public async Task SuspendedRepositories_DeclineReadsAndWrites()
     {
-        await using var container = await StartAsync();
+        await using var container = await StartAsync(newDatabase: false);
         var configurations = container.Resolve<IDataEntityRepository<DataConfiguration, long>>();
         await configurations.CreateAsync(new DataConfiguration { Key = "[HELD]", Value = "v" });
 
