@@ -1,3 +1,5 @@
+using System;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
@@ -8,5 +10,1236 @@ namespace Sytetor.Backup.Desktop.DataAccess.Migrations
     [Migration("20210817103029_initialMigration")]
     public partial class initialMigration : Migration
     {
+        /// <inheritdoc />
+        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        {
+#pragma warning disable 612, 618
+            modelBuilder.HasAnnotation("ProductVersion", "7.0.18");
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<string>("DataType")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Key")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Value")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("Configuration", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DatabaseBackupItem", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long?>("BackupFileId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("CloudId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("DatabaseBackupTaskId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("DbName")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("IsBackupEnabled")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("LastErrorMessage")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("LastExecutionTime")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("OriginalPath")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("StatusDate")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("StatusTypeId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("BackupFileId");
+
+                    b.HasIndex("DatabaseBackupTaskId");
+
+                    b.HasIndex("StatusTypeId");
+
+                    b.ToTable("DatabaseBackupItem", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DatabaseBackupTask", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<bool>("BackupNewDbs")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("BackupTempDirectory")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("CloudId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("CompletedAndTotal")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("DatabaseFilePath")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Password")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("ServerAddress")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("ServerTypeId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("StatusTypeId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("TaskId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("UserName")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ServerTypeId");
+
+                    b.HasIndex("StatusTypeId");
+
+                    b.HasIndex("TaskId");
+
+                    b.ToTable("DatabaseBackupTask", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DbBackupHistory", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long>("CloudId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("DatabaseBackupItemId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("Duration")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("Length")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<double>("Progress")
+                        .HasColumnType("REAL");
+
+                    b.Property<long>("RowStatusTypeId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime>("StartTime")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long?>("StatusTypeId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("DatabaseBackupItemId");
+
+                    b.HasIndex("RowStatusTypeId");
+
+                    b.HasIndex("StatusTypeId");
+
+                    b.ToTable("DbBackupHistory", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long?>("CloudId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(10);
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(6);
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(8);
+
+                    b.Property<string>("Extension")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(4);
+
+                    b.Property<int>("FileVersioningType")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasDefaultValue(0)
+                        .HasColumnOrder(26);
+
+                    b.Property<string>("Hash")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(18);
+
+                    b.Property<string>("LastBaseSignatureHash")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(21);
+
+                    b.Property<long>("Length")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(5);
+
+                    b.Property<int>("ManagedType")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(13);
+
+                    b.Property<DateTime?>("ModifiedAt")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(7);
+
+                    b.Property<long?>("MonitoredFolderId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(12);
+
+                    b.Property<int>("MonitoringStatus")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(14);
+
+                    b.Property<string>("Name")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(3);
+
+                    b.Property<long?>("ParentId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(11);
+
+                    b.Property<string>("Path")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(2);
+
+                    b.Property<int>("PersistencyStatus")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(15);
+
+                    b.Property<string>("SignatureHash")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(20);
+
+                    b.Property<string>("SignatureId")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(19);
+
+                    b.Property<DateTime?>("SynchedAt")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(9);
+
+                    b.Property<int>("SynchronizationStatus")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(16);
+
+                    b.Property<int>("Type")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(1);
+
+                    b.Property<Guid?>("Uuid")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(27);
+
+                    b.Property<int>("VersionLimitingLevel")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(25);
+
+                    b.Property<int>("VersionNumber")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(17);
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("Id");
+
+                    b.HasIndex("MonitoredFolderId");
+
+                    b.HasIndex("ParentId");
+
+                    b.HasIndex("DeletedAt", "SynchedAt");
+
+                    b.ToTable("File", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.FileExceptionHistory", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<DateTime>("CreatedDate")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long?>("FileId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Path")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Type")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("FileId");
+
+                    b.ToTable("FileExceptionHistory", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.FileHistory", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<DateTime>("ChangeDate")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("ChangeType")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("FileId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ChangeDate");
+
+                    b.HasIndex("FileId");
+
+                    b.ToTable("FileHistory", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Folder", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long?>("CloudId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(10);
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(6);
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(8);
+
+                    b.Property<bool>("IsKnownFolder")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(18);
+
+                    b.Property<bool>("IsPolicyFolder")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(17);
+
+                    b.Property<bool>("IsServiceFolder")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(19);
+
+                    b.Property<int>("ManagedType")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(13);
+
+                    b.Property<DateTime?>("ModifiedAt")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(7);
+
+                    b.Property<long?>("MonitoredFolderId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(12);
+
+                    b.Property<int>("MonitoringStatus")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(14);
+
+                    b.Property<string>("Name")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(3);
+
+                    b.Property<long?>("ParentId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(11);
+
+                    b.Property<string>("Path")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(2);
+
+                    b.Property<int>("PersistencyStatus")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(15);
+
+                    b.Property<DateTime?>("SynchedAt")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(9);
+
+                    b.Property<int>("SynchronizationStatus")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(16);
+
+                    b.Property<int>("Type")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(1);
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("Id");
+
+                    b.HasIndex("MonitoredFolderId");
+
+                    b.HasIndex("ParentId");
+
+                    b.ToTable("Folder", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long>("CloudId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("InstallationStatus")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("InstallationType")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("LicenseCloudId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("LocalUserName")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("OverwriteExistingFiles")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("Platform")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("SaveAsFolder")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("User")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("Installation", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.KnownUserProfile", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long?>("CloudId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(1);
+
+                    b.Property<DateTime>("CreatedAt")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(13);
+
+                    b.Property<DateTime?>("DeletedAt")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(14);
+
+                    b.Property<long?>("MonitoredDesktopFolderId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(6);
+
+                    b.Property<bool>("MonitorDesktopFolder")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(5);
+
+                    b.Property<long?>("MonitoredDocumentsFolderId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(8);
+
+                    b.Property<bool>("MonitorDocumentsFolder")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(7);
+
+                    b.Property<long?>("MonitoredImagesFolderId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(10);
+
+                    b.Property<bool>("MonitorImagesFolder")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(9);
+
+                    b.Property<string>("UserDnsDomain")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(3);
+
+                    b.Property<string>("UserDomain")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(2);
+
+                    b.Property<string>("UserName")
+                        .IsRequired()
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(4);
+
+                    b.Property<long?>("MonitoredVideosFolderId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(12);
+
+                    b.Property<bool>("MonitorVideosFolder")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(11);
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("MonitoredDesktopFolderId");
+
+                    b.HasIndex("MonitoredDocumentsFolderId");
+
+                    b.HasIndex("MonitoredImagesFolderId");
+
+                    b.HasIndex("MonitoredVideosFolderId");
+
+                    b.ToTable("KnownUserProfile", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Lookup", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<string>("DataType")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("EnumerationKey")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("GroupId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Name")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Value")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("Lookup", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.PartInfo", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<string>("ETag")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("Length")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("PartNumber")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("TaskId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("UploadedAt")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("TaskId");
+
+                    b.ToTable("PartInfo", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.ReinstallTask", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<int>("FilesPage")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long?>("FolderId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("FoldersPage")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("Overwrite")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("Stage")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("FolderId");
+
+                    b.ToTable("ReinstallTasks", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.RestoreData", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long?>("FileId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("Processed")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("RestoreTaskId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("RetryCount")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("Succeded")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("VersionNumber")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("FileId");
+
+                    b.HasIndex("RestoreTaskId");
+
+                    b.ToTable("RestoreData", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.RestoreOrder", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<string>("DatabaseName")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(1);
+
+                    b.Property<int>("DatabaseProgress")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(12);
+
+                    b.Property<string>("Description")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(10);
+
+                    b.Property<int>("DownloadProgress")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(11);
+
+                    b.Property<DateTime?>("EndDate")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(7);
+
+                    b.Property<int>("OverallProgress")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(13);
+
+                    b.Property<string>("Password")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(5);
+
+                    b.Property<string>("ServerAddress")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(3);
+
+                    b.Property<DateTime>("StartDate")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(6);
+
+                    b.Property<int>("Status")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(8);
+
+                    b.Property<int>("Type")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(9);
+
+                    b.Property<string>("UserName")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(4);
+
+                    b.HasKey("Id");
+
+                    b.ToTable("RestoreOrder", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.RestoreOrderItem", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long>("CloudFileId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(2);
+
+                    b.Property<string>("Description")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(9);
+
+                    b.Property<DateTime?>("EndDate")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(4);
+
+                    b.Property<string>("FolderPath")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(6);
+
+                    b.Property<string>("LdfPath")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(8);
+
+                    b.Property<string>("MdfPath")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(7);
+
+                    b.Property<int>("Progress")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(10);
+
+                    b.Property<long>("RestoreOrderId")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(1);
+
+                    b.Property<DateTime>("StartDate")
+                        .HasColumnType("TEXT")
+                        .HasColumnOrder(3);
+
+                    b.Property<int>("Status")
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(5);
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("RestoreOrderId");
+
+                    b.ToTable("RestoreOrderItem", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.RestoreTask", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<DateTime>("Date")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Destination")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("IgnoreNewFiles")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("Overwrite")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("RootPath")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("RestoreTasks", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskBase", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long>("CloudId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Description")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("IsEnabled")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Name")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("StatusTypeId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("TaskScheduleId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("TaskTypeId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("StatusTypeId");
+
+                    b.HasIndex("TaskScheduleId");
+
+                    b.HasIndex("TaskTypeId");
+
+                    b.ToTable("TaskBase", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskParameter", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<string>("DataType")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Name")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("TaskBaseId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Value")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("TaskBaseId");
+
+                    b.ToTable("TaskParameter", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskSchedule", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long>("CloudId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("CronString")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("LastExecutionTime")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("NextExecutionTime")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("TaskSchedule", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TempArchive", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<long?>("ArchiveCloudId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long?>("CloudParentId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("IsUploaded")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("NativePath")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long?>("ParentId")
+                        .HasColumnType("INTEGER");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ParentId");
+
+                    b.ToTable("TempArchive", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.UploadTask", b =>
+                {
+                    b.Property<long>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasColumnOrder(0);
+
+                    b.Property<int>("CurrentPart")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("FileHash")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("FileId")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("OperationId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("OriginalPath")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("PartionLength")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<double>("Progress")
+                        .HasColumnType("REAL");
+
+                    b.Property<string>("SignaturePath")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Status")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("INTEGER")
+                        .HasDefaultValue(0);
+
+                    b.Property<int>("TotalPart")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("UploadId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<long>("VersionLength")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("VersionPath")
+                        .HasColumnType("TEXT");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("FileId");
+
+                    b.ToTable("UploadTasks", (string)null);
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DatabaseBackupItem", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File", "BackupFile")
+                        .WithMany()
+                        .HasForeignKey("BackupFileId");
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DatabaseBackupTask", "DatabaseBackupTask")
+                        .WithMany()
+                        .HasForeignKey("DatabaseBackupTaskId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Lookup", "StatusType")
+                        .WithMany()
+                        .HasForeignKey("StatusTypeId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("BackupFile");
+
+                    b.Navigation("DatabaseBackupTask");
+
+                    b.Navigation("StatusType");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DatabaseBackupTask", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Lookup", "ServerType")
+                        .WithMany()
+                        .HasForeignKey("ServerTypeId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Lookup", "StatusType")
+                        .WithMany()
+                        .HasForeignKey("StatusTypeId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskBase", "Task")
+                        .WithMany()
+                        .HasForeignKey("TaskId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("ServerType");
+
+                    b.Navigation("StatusType");
+
+                    b.Navigation("Task");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DbBackupHistory", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DatabaseBackupItem", "DatabaseBackupItem")
+                        .WithMany()
+                        .HasForeignKey("DatabaseBackupItemId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Lookup", "RowStatusType")
+                        .WithMany()
+                        .HasForeignKey("RowStatusTypeId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Lookup", "StatusType")
+                        .WithMany()
+                        .HasForeignKey("StatusTypeId");
+
+                    b.Navigation("DatabaseBackupItem");
+
+                    b.Navigation("RowStatusType");
+
+                    b.Navigation("StatusType");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Folder", "Parent")
+                        .WithMany()
+                        .HasForeignKey("ParentId");
+
+                    b.Navigation("Parent");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.FileExceptionHistory", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File", "File")
+                        .WithMany("ExceptionHistory")
+                        .HasForeignKey("FileId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.Navigation("File");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Folder", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Folder", "Parent")
+                        .WithMany()
+                        .HasForeignKey("ParentId");
+
+                    b.Navigation("Parent");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.KnownUserProfile", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Folder", null)
+                        .WithMany()
+                        .HasForeignKey("MonitoredDesktopFolderId");
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Folder", null)
+                        .WithMany()
+                        .HasForeignKey("MonitoredDocumentsFolderId");
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Folder", null)
+                        .WithMany()
+                        .HasForeignKey("MonitoredImagesFolderId");
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Folder", null)
+                        .WithMany()
+                        .HasForeignKey("MonitoredVideosFolderId");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.PartInfo", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.UploadTask", null)
+                        .WithMany("PartInfos")
+                        .HasForeignKey("TaskId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.ReinstallTask", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Folder", "Folder")
+                        .WithMany()
+                        .HasForeignKey("FolderId");
+
+                    b.Navigation("Folder");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.RestoreData", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File", "File")
+                        .WithMany()
+                        .HasForeignKey("FileId");
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.RestoreTask", null)
+                        .WithMany("Data")
+                        .HasForeignKey("RestoreTaskId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("File");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.RestoreOrderItem", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.RestoreOrder", "RestoreOrder")
+                        .WithMany("RestoreOrderItems")
+                        .HasForeignKey("RestoreOrderId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("RestoreOrder");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskBase", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Lookup", "StatusType")
+                        .WithMany()
+                        .HasForeignKey("StatusTypeId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskSchedule", "TaskSchedule")
+                        .WithMany()
+                        .HasForeignKey("TaskScheduleId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Lookup", "TaskType")
+                        .WithMany()
+                        .HasForeignKey("TaskTypeId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("StatusType");
+
+                    b.Navigation("TaskSchedule");
+
+                    b.Navigation("TaskType");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskParameter", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskBase", null)
+                        .WithMany("TaskParameters")
+                        .HasForeignKey("TaskBaseId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TempArchive", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TempArchive", "Parent")
+                        .WithMany()
+                        .HasForeignKey("ParentId");
+
+                    b.Navigation("Parent");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.UploadTask", b =>
+                {
+                    b.HasOne("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File", "File")
+                        .WithMany()
+                        .HasForeignKey("FileId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("File");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File", b =>
+                {
+                    b.Navigation("ExceptionHistory");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.RestoreOrder", b =>
+                {
+                    b.Navigation("RestoreOrderItems");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.RestoreTask", b =>
+                {
+                    b.Navigation("Data");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskBase", b =>
+                {
+                    b.Navigation("TaskParameters");
+                });
+
+            modelBuilder.Entity("Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.UploadTask", b =>
+                {
+                    b.Navigation("PartInfos");
+                });
+#pragma warning restore 612, 618
+        }
     }
 }
