@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 
 namespace Sytetor.Backup.Desktop.Communication.ApiClients
 {
-    public class AuthenticationApiClient : ApiClientBase, IAuthenticationApiClient
+    public partial class AuthenticationApiClient : ApiClientBase, IAuthenticationApiClient
     {
         #region Private Fields
 
@@ -42,7 +42,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         public async Task<string> GetEncryptionKeyAsync()
         {
             // Returns null when the response is null or has no secret field.
-            dynamic encryptedSecret = await ApiClient.GetAsync<dynamic>("agent/secret", _emptyQueryParametersCollection, options: options => { options.ExceptionsHandledExternally = true; });
+            dynamic encryptedSecret = await ApiClient.GetAsync<dynamic>("agent/secret", _emptyQueryParametersCollection, configurator: options => { options.ExceptionsHandledExternally = true; });
             var encryptedKey = (string)encryptedSecret?.secret;
 
             return encryptedKey;
@@ -51,7 +51,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         public async Task SetEncryptionKeyAsync(string encryptedKey)
         {
             var generatedSecret = new { Secret = encryptedKey };
-            await ApiClient.PostAsync<object, dynamic>("agent/secret", _emptyQueryParametersCollection, generatedSecret, cancellationToken: _cancellationTokenSource.Token, options: options => { options.HasSecurityCriticalContent = true; options.ExceptionsHandledExternally = true; });
+            await ApiClient.PostAsync<object, dynamic>("agent/secret", _emptyQueryParametersCollection, generatedSecret, ct: _cancellationTokenSource.Token, configurator: options => { options.HasSecurityCriticalContent = true; options.ExceptionsHandledExternally = true; });
         }
 
         public async Task<IActivityOutput<LoginResultInfo>> LoginAsync(LoginInfo loginInfo)
@@ -71,9 +71,9 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
                 // The password path is taken if either the email or the password is non-blank. The
                 // code and key are sent only when both are blank.
                 if (!string.IsNullOrWhiteSpace(loginInfo.Email) || !string.IsNullOrWhiteSpace(loginInfo.Password))
-                    loginResult = await ApiClient.PostAsync<LoginResultInfo, LoginInfo>("", _emptyQueryParametersCollection, loginInfo, cancellationToken: _cancellationTokenSource.Token, options: options => { options.SetExactRequestUri($"{Constants.SecurityBaseAddress}security/v2/auth/login"); options.AllowDataFromFailedResponses = true; options.HasSecurityCriticalContent = true; options.ForbidRetries = true; options.NumberOfRetries = 0; });
+                    loginResult = await ApiClient.PostAsync<LoginResultInfo, LoginInfo>("", _emptyQueryParametersCollection, loginInfo, ct: _cancellationTokenSource.Token, configurator: options => { options.SetExactRequestUri($"{Constants.SecurityBaseAddress}security/v2/auth/login"); options.AllowDataFromFailedResponses = true; options.HasSecurityCriticalContent = true; options.ForbidRetries = true; options.NumberOfRetries = 0; });
                 else
-                    loginResult = await ApiClient.PostAsync<LoginResultInfo, dynamic>("auth/otp", _emptyQueryParametersCollection, otpObject, cancellationToken: _cancellationTokenSource.Token, options: options => { options.SetExactRequestUri($"{Constants.SecurityBaseAddress}security/v2/auth/otp"); options.AllowDataFromFailedResponses = true; options.HasSecurityCriticalContent = true; options.ForbidRetries = true; options.NumberOfRetries = 0; });
+                    loginResult = await ApiClient.PostAsync<LoginResultInfo, dynamic>("auth/otp", _emptyQueryParametersCollection, otpObject, ct: _cancellationTokenSource.Token, configurator: options => { options.SetExactRequestUri($"{Constants.SecurityBaseAddress}security/v2/auth/otp"); options.AllowDataFromFailedResponses = true; options.HasSecurityCriticalContent = true; options.ForbidRetries = true; options.NumberOfRetries = 0; });
 
                 // Any non-null body counts as success. Only a null result becomes a "Login
                 // failed!" error.
@@ -88,7 +88,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
 
         public async Task<IActivityOutput<LoginResultInfo>> RefreshRefreshTokenAsync(string refreshTokenString)
         {
-            var loginResult = await ApiClient.PostAsync<LoginResultInfo, dynamic>("", _emptyQueryParametersCollection, new { Token = refreshTokenString }, cancellationToken: _cancellationTokenSource.Token, options: options => { options.SetExactRequestUri($"{Constants.SecurityBaseAddress}security/v2/auth/refresh-token"); options.AllowDataFromFailedResponses = true; options.HasSecurityCriticalContent = true; });
+            var loginResult = await ApiClient.PostAsync<LoginResultInfo, dynamic>("", _emptyQueryParametersCollection, new { Token = refreshTokenString }, ct: _cancellationTokenSource.Token, configurator: options => { options.SetExactRequestUri($"{Constants.SecurityBaseAddress}security/v2/auth/refresh-token"); options.AllowDataFromFailedResponses = true; options.HasSecurityCriticalContent = true; });
 
             return ((loginResult != null) ? Context.MessageFactory.CreateActivityOutput(this, loginResult) : Context.MessageFactory.CreateActivityOutput(this, loginResult, Context.MessageFactory.CreateComponentException(this, "Login failed!")))!;
         }
@@ -97,7 +97,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             // This call has a stricter rule than login: success needs a non-blank AccessToken. The
             // refresh token goes in the body, and the header access token is set to "".
-            var loginResult = await ApiClient.PostAsync<LoginResultInfo, dynamic>("", _emptyQueryParametersCollection, new {Token = refreshTokenString }, cancellationToken: _cancellationTokenSource.Token, options: options => { options.SetExactRequestUri($"{Constants.SecurityBaseAddress}security/v2/auth/refresh"); options.AccessToken = ""; });
+            var loginResult = await ApiClient.PostAsync<LoginResultInfo, dynamic>("", _emptyQueryParametersCollection, new {Token = refreshTokenString }, ct: _cancellationTokenSource.Token, configurator: options => { options.SetExactRequestUri($"{Constants.SecurityBaseAddress}security/v2/auth/refresh"); options.AccessToken = ""; });
 
             return (!string.IsNullOrWhiteSpace(loginResult?.AccessToken)) ? Context.MessageFactory.CreateActivityOutput(this, loginResult) : Context.MessageFactory.CreateActivityOutput(this, loginResult, Context.MessageFactory.CreateComponentException(this, "Token refresh failed!"));
         }
@@ -106,14 +106,14 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             // There is no body here. The current token travels as the access token option, and
             // "auth/refresh" goes with the "security/v1" base.
-            var loginResult = await ApiClient.PostAsync<LoginResultInfo, string>("auth/refresh", _emptyQueryParametersCollection, null, cancellationToken: _cancellationTokenSource.Token, options: options => { options.AccessToken = currentTokenString; });
+            var loginResult = await ApiClient.PostAsync<LoginResultInfo, string>("auth/refresh", _emptyQueryParametersCollection, null, ct: _cancellationTokenSource.Token, configurator: options => { options.AccessToken = currentTokenString; });
 
             return (!string.IsNullOrWhiteSpace(loginResult?.AccessToken)) ? Context.MessageFactory.CreateActivityOutput(this, loginResult) : Context.MessageFactory.CreateActivityOutput(this, loginResult, Context.MessageFactory.CreateComponentException(this, "Token refresh failed!"));
         }
 
         public async Task<bool> ForgotPasswordAsync(LoginInfo loginInfo)
         {
-            var responseInfo = await ApiClient.PostAsync<ApiResponseInfo, LoginInfo>("auth/forget_password", _emptyQueryParametersCollection, loginInfo, cancellationToken: _cancellationTokenSource.Token, options: options => { options.AllowDataFromFailedResponses = true; });
+            var responseInfo = await ApiClient.PostAsync<ApiResponseInfo, LoginInfo>("auth/forget_password", _emptyQueryParametersCollection, loginInfo, ct: _cancellationTokenSource.Token, configurator: options => { options.AllowDataFromFailedResponses = true; });
 
             Context.MessageFactory.CreateActivityOutput(this, responseInfo);
 

@@ -21,4 +21,19 @@ public static class Constants
     public static string UsnStreamUploadApiBaseAddress = "https://usn-upstream.service.example/usn/v1/";
     public static string NotificationBaseAddress = "https://api.service.example/";
     public static string PublicStreamingBaseAddress = "https://public-stream2.service.example/public-stream/";
+
+    /// <summary>
+    /// SYTETOR_CLOUD_BASE_URL (e.g. http://127.0.0.1:6800/), when set, points every address at that
+    /// one host, each service under its own path.
+    /// </summary>
+    static Constants()
+    {
+        if (Environment.GetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL") is not { Length: > 0 } url) return;
+        var root = url.TrimEnd('/') + "/";
+        ServerBase = SecurityBaseAddress = OrganizationBaseAddress = StreamApiBaseAddress = LicenseValidationBaseAddress = NotificationBaseAddress = root;
+        BackupBaseAddress = root + "product/v1/";
+        DMSApiBaseAddress = root + "dms/v1/";
+        UsnStreamApiBaseAddress = UsnStreamUploadApiBaseAddress = root + "usn/v1/";
+        PublicStreamingBaseAddress = root + "public-stream/";
+    }
 }

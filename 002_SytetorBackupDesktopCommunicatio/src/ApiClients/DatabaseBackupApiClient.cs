@@ -2,7 +2,6 @@ using Autofac;
 using AutoMapper;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Communication.Component.ApiClient;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
@@ -18,6 +17,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using DatabaseBackupItemInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup.DatabaseBackupItemInfo;
+using DatabaseBackupTaskInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup.DatabaseBackupTaskInfo;
 
 namespace Sytetor.Backup.Desktop.Communication.ApiClients
 {

@@ -12,6 +12,8 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiCon
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using FileInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileInfo;
 
 namespace Sytetor.Backup.Desktop.Communication.ApiClients
 {

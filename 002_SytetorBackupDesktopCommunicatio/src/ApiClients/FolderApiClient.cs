@@ -64,7 +64,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
         return await this.ExecuteCloudActivityAsync(folder, CloudActivityMonitoredFolder.Read, async ct =>
         {
             // The reply is deserialized straight into Folder and then mapped again to Folder.
-            var dataAccessModelFolder = await this.ApiClient.GetAsync<Folder>($"{folderCloudId}/", this._emptyQueryParametersCollection, cancellationToken: this._cancellationTokenSource.Token);
+            var dataAccessModelFolder = await this.ApiClient.GetAsync<Folder>($"{folderCloudId}/", this._emptyQueryParametersCollection, ct: this._cancellationTokenSource.Token);
         
             return this._mapper.Map<Folder>(dataAccessModelFolder);
         });
@@ -74,7 +74,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
     {
         return await this.ExecuteCloudActivityAsync(folder, CloudActivityMonitoredFolder.Read, async ct =>
         {
-            return await this.ApiClient.GetAsync<FolderInfo>($"{folderCloudId}/", this._emptyQueryParametersCollection, cancellationToken: this._cancellationTokenSource.Token);
+            return await this.ApiClient.GetAsync<FolderInfo>($"{folderCloudId}/", this._emptyQueryParametersCollection, ct: this._cancellationTokenSource.Token);
         });
     }
 
@@ -82,7 +82,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
     {
         return await this.ExecuteCloudActivityAsync(folder, CloudActivityMonitoredFolder.Read, async ct =>
         {
-            var dataTransferModelFiles = await this.ApiClient.GetAsync<IEnumerable<FileInfo>>($"{folderCloudId}/files/", this._emptyQueryParametersCollection, cancellationToken: this._cancellationTokenSource.Token);
+            var dataTransferModelFiles = await this.ApiClient.GetAsync<IEnumerable<FileInfo>>($"{folderCloudId}/files/", this._emptyQueryParametersCollection, ct: this._cancellationTokenSource.Token);
         
             return this._mapper.Map<IEnumerable<File>>(dataTransferModelFiles);
         });
@@ -93,7 +93,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
         return await this.ExecuteCloudActivityAsync(folder, CloudActivityMonitoredFolder.Read, async ct =>
         {
             // Differs from GetFilesInFolderAsync only by the "all/" path segment.
-            var dataTransferModelFiles = await this.ApiClient.GetAsync<IEnumerable<FileInfo>>($"{folderCloudId}/all/", this._emptyQueryParametersCollection, cancellationToken: this._cancellationTokenSource.Token);
+            var dataTransferModelFiles = await this.ApiClient.GetAsync<IEnumerable<FileInfo>>($"{folderCloudId}/all/", this._emptyQueryParametersCollection, ct: this._cancellationTokenSource.Token);
         
             return this._mapper.Map<IEnumerable<File>>(dataTransferModelFiles);
         });
@@ -103,7 +103,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
     {
         return await this.ExecuteCloudActivityAsync(folder, CloudActivityMonitoredFolder.Read, async ct =>
         {
-            var dataTransferModelItemInfo = await this.ApiClient.GetAsync<IEnumerable<FileSystemItemInfo>>($"{folderCloudId}/items/", this._emptyQueryParametersCollection, cancellationToken: this._cancellationTokenSource.Token);
+            var dataTransferModelItemInfo = await this.ApiClient.GetAsync<IEnumerable<FileSystemItemInfo>>($"{folderCloudId}/items/", this._emptyQueryParametersCollection, ct: this._cancellationTokenSource.Token);
         
             return this._mapper.Map<IEnumerable<FileSystemEntry>>(dataTransferModelItemInfo);
         });
@@ -125,7 +125,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
                     { "perPage", 100 }
                 };
 
-                var dataTransferModelFolders = await this.ApiClient.GetAsync<IEnumerable<Folder>>($"{rootFolderId}/descendants", customQueryParams, cancellationToken: this._cancellationTokenSource.Token);
+                var dataTransferModelFolders = await this.ApiClient.GetAsync<IEnumerable<Folder>>($"{rootFolderId}/descendants", customQueryParams, ct: this._cancellationTokenSource.Token);
         
                 return this._mapper.Map<IEnumerable<Folder>>(dataTransferModelFolders);
             });
@@ -141,7 +141,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
                 { "page", page }
             };
 
-            var dataTransferModelFiles = await this.ApiClient.GetAsync<IEnumerable<FileInfo>>($"{rootFolderId}/descendants/files/", customQueryParams, cancellationToken: this._cancellationTokenSource.Token);
+            var dataTransferModelFiles = await this.ApiClient.GetAsync<IEnumerable<FileInfo>>($"{rootFolderId}/descendants/files/", customQueryParams, ct: this._cancellationTokenSource.Token);
         
             return this._mapper.Map<IEnumerable<File>>(dataTransferModelFiles);
         });
@@ -153,7 +153,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
         {
             var folderDataTransferModel = this._mapper.Map<FolderInfo>(folder);
         
-            var dataTransferModelFolder = await this.ApiClient.PostAsync<FolderInfo>("", this._emptyQueryParametersCollection, folderDataTransferModel, cancellationToken: this._cancellationTokenSource.Token);
+            var dataTransferModelFolder = await this.ApiClient.PostAsync<FolderInfo>("", this._emptyQueryParametersCollection, folderDataTransferModel, ct: this._cancellationTokenSource.Token);
 
             return dataTransferModelFolder;
         });    
@@ -167,7 +167,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
     {
         return await this.ExecuteCloudActivityAsync(folder, CloudActivityMonitoredFolder.Restore, async ct =>
         {
-            await this.ApiClient.DeleteAsync($"{folderCloudId}/restore", this._emptyQueryParametersCollection, cancellationToken: this._cancellationTokenSource.Token);
+            await this.ApiClient.DeleteAsync($"{folderCloudId}/restore", this._emptyQueryParametersCollection, ct: this._cancellationTokenSource.Token);
 
             return true;
         });    
@@ -179,7 +179,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
         {
             // An empty FolderInfo goes as the PUT body, because the id in the path carries the
             // request.
-            var dataTransferModelFolder = await this.ApiClient.PutAsync<FolderInfo>($"{folderCloudId}/activate", this._emptyQueryParametersCollection, new FolderInfo(), cancellationToken: this._cancellationTokenSource.Token, options => this.ConfigureApiRequestDefaultOptions(options));
+            var dataTransferModelFolder = await this.ApiClient.PutAsync<FolderInfo>($"{folderCloudId}/activate", this._emptyQueryParametersCollection, new FolderInfo(), ct: this._cancellationTokenSource.Token, options => this.ConfigureApiRequestDefaultOptions(options));
 
             return dataTransferModelFolder;
         });
@@ -194,7 +194,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
             // The parent is sent by its cloud id, and a folder with no parent sends null.
             model.ParentId = folder.Parent?.CloudId;
         
-            var dataTransferModelFolder = await this.ApiClient.PutAsync<FolderInfo>($"{folder.CloudId}", this._emptyQueryParametersCollection, model, cancellationToken: this._cancellationTokenSource.Token);
+            var dataTransferModelFolder = await this.ApiClient.PutAsync<FolderInfo>($"{folder.CloudId}", this._emptyQueryParametersCollection, model, ct: this._cancellationTokenSource.Token);
 
             return this._mapper.Map<Folder>(dataTransferModelFolder);
         });    
@@ -206,7 +206,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
     /// </summary>
     public async Task<bool> ArchiveFolderAsync(long folderCloudId)
     {
-        await this.ApiClient.PostAsync<string>($"{folderCloudId}/archive/", this._emptyQueryParametersCollection, string.Empty, cancellationToken: this._cancellationTokenSource.Token);
+        await this.ApiClient.PostAsync<string>($"{folderCloudId}/archive/", this._emptyQueryParametersCollection, string.Empty, ct: this._cancellationTokenSource.Token);
 
         return true;    
     }
@@ -215,7 +215,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
     {
         return await this.ExecuteCloudActivityAsync(folder, CloudActivityMonitoredFolder.Delete, async ct =>
         {
-            await this.ApiClient.DeleteAsync($"{folderCloudId}/", this._emptyQueryParametersCollection, cancellationToken: this._cancellationTokenSource.Token);
+            await this.ApiClient.DeleteAsync($"{folderCloudId}/", this._emptyQueryParametersCollection, ct: this._cancellationTokenSource.Token);
 
             return true;
         });    
@@ -228,14 +228,14 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
         var stream = new FileStream(downloadPath ?? folder.Path, FileMode.Create);
 
         // Uses folder.Id in the URL where the other calls use a cloud id.
-        await this.ApiClient.DownloadAsync($"{folder.Id}/download/", this._emptyQueryParametersCollection, stream, true, cancellationToken: this._cancellationTokenSource.Token);
+        await this.ApiClient.DownloadAsync($"{folder.Id}/download/", this._emptyQueryParametersCollection, stream, true, ct: this._cancellationTokenSource.Token);
 
         return true;
     }
 
     public async Task<IEnumerable<Folder>> SubFoldersAsync(long rootFolderCloudId)
     {
-        var dataTransferModelFolders = await this.ApiClient.GetAsync<IEnumerable<Folder>>($"{rootFolderCloudId}/all", this._emptyQueryParametersCollection, cancellationToken: this._cancellationTokenSource.Token);
+        var dataTransferModelFolders = await this.ApiClient.GetAsync<IEnumerable<Folder>>($"{rootFolderCloudId}/all", this._emptyQueryParametersCollection, ct: this._cancellationTokenSource.Token);
         
         return this._mapper.Map<IEnumerable<Folder>>(dataTransferModelFolders);
     }
@@ -245,7 +245,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
         return await this.ExecuteCloudActivityAsync(folder, CloudActivityMonitoredFolder.Trim, async ct =>
         {
             // Like activation, this PUT sends an empty FolderInfo as its body.
-            var dataTransferModelFolder = await this.ApiClient.PutAsync<FolderInfo>($"{folderCloudId}/trim", this._emptyQueryParametersCollection, new FolderInfo(), cancellationToken: this._cancellationTokenSource.Token);
+            var dataTransferModelFolder = await this.ApiClient.PutAsync<FolderInfo>($"{folderCloudId}/trim", this._emptyQueryParametersCollection, new FolderInfo(), ct: this._cancellationTokenSource.Token);
 
             return this._mapper.Map<Folder>(dataTransferModelFolder);
         });    
@@ -262,7 +262,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
                 ParentId = parentCloudId
             };
             
-            var dataTransferModelFolder = await this.ApiClient.PutAsync<FolderInfo, FolderExpandRequestInfo>($"{folderCloudId}/expand", this._emptyQueryParametersCollection, expandRequestDataTransferModel, cancellationToken: this._cancellationTokenSource.Token);
+            var dataTransferModelFolder = await this.ApiClient.PutAsync<FolderInfo, FolderExpandRequestInfo>($"{folderCloudId}/expand", this._emptyQueryParametersCollection, expandRequestDataTransferModel, ct: this._cancellationTokenSource.Token);
 
             return this._mapper.Map<Folder>(dataTransferModelFolder);
         });    

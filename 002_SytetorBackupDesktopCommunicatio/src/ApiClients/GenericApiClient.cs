@@ -28,7 +28,7 @@ public class GenericApiClient : ApiClientBase, IGenericApiClient
         // times, 1 second apart, and treats any non-null reply as reachable.
         var result = await this.ApiClient.GetAsync<string>(string.Empty,
             this._emptyQueryParametersCollection,
-            cancellationToken: this._cancellationTokenSource.Token,
+            ct: this._cancellationTokenSource.Token,
             options =>
             {
                 options.UseDataWrapper = false;

@@ -27,7 +27,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
 
         public async Task<IEnumerable<HeartBeatResponseInfo>> GetHeartBeatsAsync()
         {
-            var response = await ApiClient.GetAsync<IEnumerable<HeartBeatResponseInfo>>("", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+            var response = await ApiClient.GetAsync<IEnumerable<HeartBeatResponseInfo>>("", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
             return response;
         }
 
@@ -35,7 +35,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             // The trailing slash is part of the path; "me/" asks the server for heartbeats
             // belonging to the caller only.
-            var response = await ApiClient.GetAsync<IEnumerable<HeartBeatInfo>>("me/", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+            var response = await ApiClient.GetAsync<IEnumerable<HeartBeatInfo>>("me/", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
             return response;
         }
         
@@ -43,7 +43,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             // The id is formatted into the path, so 42 yields "42/" relative to the heartbeats
             // service path.
-            var response = await ApiClient.GetAsync<HeartBeatInfo>($"{id}/", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+            var response = await ApiClient.GetAsync<HeartBeatInfo>($"{id}/", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
             return response;
         }
         
@@ -51,7 +51,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             // Posts the heartbeat as the request body and returns the server's acknowledgement
             // object.
-            var response = await ApiClient.PostAsync<HeartBeatSendResponseInfo, HeartBeatInfo>("", queryParameters: _emptyQueryParametersCollection, content: heartBeat, cancellationToken: _cancellationTokenSource.Token);
+            var response = await ApiClient.PostAsync<HeartBeatSendResponseInfo, HeartBeatInfo>("", queryParameters: _emptyQueryParametersCollection, requestBody: heartBeat, ct: _cancellationTokenSource.Token);
             return response;
         }
     }

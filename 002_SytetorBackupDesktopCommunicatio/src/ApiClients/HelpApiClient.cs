@@ -28,8 +28,8 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             var response = await ApiClient.PostAsync<HelpSendApiContractResponse, HelpSendApiContract>("",
                 queryParameters: _emptyQueryParametersCollection, 
-                content: helpSendApiContract, cancellationToken: 
-                _cancellationTokenSource.Token, requestOptions: options =>
+                requestBody: helpSendApiContract, ct: 
+                _cancellationTokenSource.Token, configurator: options =>
                 {
                     // The help send endpoint answers with a bare body, so the response is read
                     // without the data wrapper.
@@ -46,8 +46,8 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             var response = await ApiClient.GetAsync<HelpMenuApiContract>("",
                 queryParameters: _emptyQueryParametersCollection, 
-                cancellationToken: 
-                _cancellationTokenSource.Token, requestOptions: options =>
+                ct: 
+                _cancellationTokenSource.Token, configurator: options =>
                 {
                     // The data wrapper stays enabled here, so the help menu response is expected
                     // inside the wrapper, unlike the help send call.

@@ -29,7 +29,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
 
         public async Task<System.Collections.Generic.IEnumerable<InstallationInfo>> GetInstallationsAsync()
         {
-            var response = await ApiClient.GetAsync<System.Collections.Generic.IEnumerable<InstallationInfo>>("", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+            var response = await ApiClient.GetAsync<System.Collections.Generic.IEnumerable<InstallationInfo>>("", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
             return response;
         }
 
@@ -37,13 +37,13 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             // "me" has no trailing slash, unlike the "me/" path in the heartbeat client; keep the
             // form the server expects.
-            var response = await ApiClient.GetAsync<System.Collections.Generic.IEnumerable<InstallationInfo>>("me", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+            var response = await ApiClient.GetAsync<System.Collections.Generic.IEnumerable<InstallationInfo>>("me", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
             return response;
         }
 
         public async Task<InstallationInfo> GetInstallationAsync(long installationCloudId)
         {
-            var response = await ApiClient.GetAsync<InstallationInfo>($"{installationCloudId}", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+            var response = await ApiClient.GetAsync<InstallationInfo>($"{installationCloudId}", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
             return response;
         }
 
@@ -52,7 +52,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
             // The domain installation is mapped to the report contract before sending, so only
             // mapped fields reach the server.
             var content = _mapper.Map<InstallationReport>(installation);
-            var response = await ApiClient.PostAsync<InstallationInfo, InstallationReport>("", queryParameters: _emptyQueryParametersCollection, content: content, cancellationToken: _cancellationTokenSource.Token, requestOptions: options =>
+            var response = await ApiClient.PostAsync<InstallationInfo, InstallationReport>("", queryParameters: _emptyQueryParametersCollection, requestBody: content, ct: _cancellationTokenSource.Token, configurator: options =>
             {
                 // Retries are forbidden because each retried report would post the same
                 // installation again.
@@ -69,7 +69,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             // The contract type and the configuration type share the name FeatureList; the aliases
             // at the top tell them apart, and the mapper converts one into the other.
-            var response = await ApiClient.GetAsync<FeatureListApiContract>($"feature_list/", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+            var response = await ApiClient.GetAsync<FeatureListApiContract>($"feature_list/", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
 
             var mapOfFeatureList = _mapper.Map<FeatureList>(response);
 
@@ -80,7 +80,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             // The response is read as dynamic, so only the version member is used and no contract
             // type is needed.
-            var response = await ApiClient.GetAsync<dynamic>($"version", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token, requestOptions: options =>
+            var response = await ApiClient.GetAsync<dynamic>($"version", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token, configurator: options =>
             {
                 options.ExceptionsHandledExternally = true;
             });
@@ -94,7 +94,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         {
             // The status filter is written into the path string, not into the query parameter
             // collection, which stays empty.
-            var installations = await ApiClient.GetAsync<System.Collections.Generic.List<InstallationInfo>>("?status=1", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+            var installations = await ApiClient.GetAsync<System.Collections.Generic.List<InstallationInfo>>("?status=1", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
             // Returns null when the list is null or empty; otherwise the first installation the
             // server lists is taken as the active one.
             var installationInfo = installations?.FirstOrDefault();

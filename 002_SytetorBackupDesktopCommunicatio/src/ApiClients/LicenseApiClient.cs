@@ -26,14 +26,14 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
 
         public async Task<IEnumerable<LicenseItem>> GetMyLicensesAsync()
         {
-            var response = await ApiClient.GetAsync<LicenseInfo>("", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+            var response = await ApiClient.GetAsync<LicenseInfo>("", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
             // Only the Licenses collection is mapped; a null response throws here before mapping.
             return _mapper.Map<IEnumerable<LicenseItem>>(response.Licenses);
         }
 
         public async Task<License> GetServiceLicenseAsync()
         {
-            var response = await ApiClient.GetAsync<LicenseInfo>("", queryParameters: _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+            var response = await ApiClient.GetAsync<LicenseInfo>("", queryParameters: _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
             // The whole response is mapped into one License, unlike GetMyLicensesAsync which maps
             // only its items.
             return _mapper.Map<License>(response);

@@ -13,7 +13,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Serilog.Sinks.Http;
 
 namespace Sytetor.Backup.Desktop.Communication.ApiClients
 {
@@ -88,7 +87,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
 
                 var eventLogs = Context.Mapper.Map<System.Collections.Generic.IEnumerable<LogItemInfo>>(eventLogsJson);
                 
-                var response = await ApiClient.PostWithoutResponseHandlingAsync<string, System.Collections.Generic.IEnumerable<LogItemInfo>>(requestUri, queryParameters: _emptyQueryParametersCollection, content: eventLogs, cancellationToken: _cancellationTokenSource.Token, requestOptions: ConfigureLogApiRequestDefaultOptions);
+                var response = await ApiClient.PostWithoutResponseHandlingAsync<string, System.Collections.Generic.IEnumerable<LogItemInfo>>(requestUri, queryParameters: _emptyQueryParametersCollection, requestBody: eventLogs, ct: _cancellationTokenSource.Token, configurator: ConfigureLogApiRequestDefaultOptions);
 
                 // A successful send resets both the failure count and the pause state.
                 _numberOfLogSendFailures = 0;

@@ -25,7 +25,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
             // parameters stay empty.
             var queryParameters = Context.Mapper.Map<LogoLicenseVerificationRequest>(licensingQuery);
 
-            var response = await ApiClient.PostAsync<LogoLicenseVerificationResult, LogoLicenseVerificationRequest>("setup", queryParameters: _emptyQueryParametersCollection, content: queryParameters, cancellationToken: _cancellationTokenSource.Token, requestOptions: options =>
+            var response = await ApiClient.PostAsync<LogoLicenseVerificationResult, LogoLicenseVerificationRequest>("setup", queryParameters: _emptyQueryParametersCollection, requestBody: queryParameters, ct: _cancellationTokenSource.Token, configurator: options =>
             {
                 // Data from failed responses is not mapped, and both endpoints return unwrapped
                 // bodies.
@@ -44,7 +44,7 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
             
             // Activation returns the same result contract as verification, so both calls share one
             // mapping to LicensingInfo.
-            var response = await ApiClient.PostAsync<LogoLicenseVerificationResult, LogoLicenseActivationRequest>("advance-the-process", queryParameters: _emptyQueryParametersCollection, content: queryParameters, cancellationToken: _cancellationTokenSource.Token, requestOptions: options =>
+            var response = await ApiClient.PostAsync<LogoLicenseVerificationResult, LogoLicenseActivationRequest>("advance-the-process", queryParameters: _emptyQueryParametersCollection, requestBody: queryParameters, ct: _cancellationTokenSource.Token, configurator: options =>
             {
                 options.AllowDataFromFailedResponses = false;
                 options.UseDataWrapper = false;

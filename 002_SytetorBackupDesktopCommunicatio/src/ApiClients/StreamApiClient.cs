@@ -3,13 +3,11 @@ using System.Linq.Expressions;
 using AutoMapper;
 using Sytetor.Backup.Desktop.Communication.Component.ApiClient;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Contract.Service;
 using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.CommunicationModule;
 using Newtonsoft.Json;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Contract;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Stream;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
@@ -49,7 +47,7 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
         // The file is sent chunked, with a one-hour timeout per request.
         var result = await ApiClient.UploadStreamAsync("upload/" + operationId + "/compressedV2",
             file, compressContent: compressContent, ct: ct,
-            requestConfiguration: options =>
+            configurator: options =>
             {
                 ConfigureStreamApiRequestDefaultOptions(options);
                 options.SendContentChunked = true;
@@ -64,7 +62,7 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
     {
         // The returned upload id is later placed in part, finalize and cancel paths.
         var result = await ApiClient.PostAsync<string>("upload/" + operationId + "/init",
-            additionalQueryParameters: null, content: string.Empty, requestConfiguration: ConfigureStreamApiRequestDefaultOptions,
+            queryParameters: null, requestBody: string.Empty, configurator: ConfigureStreamApiRequestDefaultOptions,
             ct: ct);
         // The body comes back as a quoted string, so the quotes are stripped. For example,
         // "\"abc\"" becomes abc.
@@ -79,7 +77,7 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
         var requestUri =
             $"upload/{partInfo.OperationId}/{partInfo.UploadId}/{partInfo.PartNumber}/{partInfo.PartContent.Length}";
         var result = await ApiClient.UploadStreamAsync(requestUri, partInfo.PartContent, compressContent: false,
-            ct: ct, requestConfiguration: options =>
+            ct: ct, configurator: options =>
             {
                 ConfigureStreamApiRequestDefaultOptions(options);
                 options.SendContentChunked = true;
@@ -97,7 +95,7 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
         var result =
             await ApiClient.PostAsync<string, FinalizeUploadInfo>(
                 "upload/" + info.OperationId + "/finalizeV2", null, info,
-                requestConfiguration: ConfigureStreamApiRequestDefaultOptions, ct: ct);
+                configurator: ConfigureStreamApiRequestDefaultOptions, ct: ct);
 
         Logger.LogDebug("Multipart upload finalization result: {Result}", result);
         // The status is polled every 5 seconds for up to 10 minutes after the first response,
@@ -114,7 +112,7 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
             result =
                 await ApiClient.GetAsync<string>(
                     $"upload/{info.OperationId}/{info.UploadId}/finalizeStatus", null,
-                    requestConfiguration: ConfigureStreamApiRequestDefaultOptions, ct: ct);
+                    configurator: ConfigureStreamApiRequestDefaultOptions, ct: ct);
             Logger.LogDebug("Multipart upload finalization result: {Result}", result);
         }
 
@@ -125,8 +123,8 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
         CancellationToken ct = default)
     {
         await ApiClient.DeleteAsync("upload/" + operationId + "/" + uploadId,
-            additionalQueryParameters: null,
-            requestConfiguration: ConfigureStreamApiRequestDefaultOptions, ct: ct);
+            queryParameters: null,
+            configurator: ConfigureStreamApiRequestDefaultOptions, ct: ct);
     }
 
     public async Task<string> UploadSignatureAsync(string operationId, Stream signature,
@@ -134,7 +132,7 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
     {
         var result = await ApiClient.UploadStreamAsync("upload/" + operationId + "/signature", signature,
             true, ct,
-            requestConfiguration: options =>
+            configurator: options =>
             {
                 ConfigureStreamApiRequestDefaultOptions(options);
                 options.SendContentChunked = true;
@@ -149,7 +147,7 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
     {
         var result = await ApiClient.PostAsync<string>(
             "upload/signature_multipart/" + operationId + "/init",
-            additionalQueryParameters: null, content: string.Empty, requestConfiguration: ConfigureStreamApiRequestDefaultOptions, ct: ct);
+            queryParameters: null, requestBody: string.Empty, configurator: ConfigureStreamApiRequestDefaultOptions, ct: ct);
         return result?.Trim('"');
     }
 
@@ -160,7 +158,7 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
             $"upload/signature_multipart/{partInfo.OperationId}/{partInfo.UploadId}/{partInfo.PartNumber}/{partInfo.PartContent.Length}";
         var result = await ApiClient.UploadStreamAsync(requestUri,
             partInfo.PartContent, compressContent: false,
-            ct: ct, requestConfiguration: options =>
+            ct: ct, configurator: options =>
             {
                 ConfigureStreamApiRequestDefaultOptions(options);
                 options.SendContentChunked = true;
@@ -175,7 +173,7 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
         var result =
             await ApiClient.PostAsync<string, FinalizeUploadInfo>(
                 "upload/signature_multipart/" + info.OperationId + "/finalize", null, info,
-                requestConfiguration: ConfigureStreamApiRequestDefaultOptions, ct: ct);
+                configurator: ConfigureStreamApiRequestDefaultOptions, ct: ct);
         Logger.LogDebug("Completed multipart result: {Result}", result);
         return result.ToLowerInvariant().Contains("success");
     }
@@ -185,15 +183,15 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
     {
         await ApiClient.DeleteAsync(
             "upload/signature_multipart/" + operationId + "/" + uploadId,
-            additionalQueryParameters: null,
-            requestConfiguration: ConfigureStreamApiRequestDefaultOptions, ct: ct);
+            queryParameters: null,
+            configurator: ConfigureStreamApiRequestDefaultOptions, ct: ct);
     }
 
     public async Task TerminateUploadAsync(string operationId, CancellationToken ct = default)
     {
         await ApiClient.DeleteAsync("upload/" + operationId + "/terminate",
-            additionalQueryParameters: null,
-            requestConfiguration: ConfigureStreamApiRequestDefaultOptions, ct: ct);
+            queryParameters: null,
+            configurator: ConfigureStreamApiRequestDefaultOptions, ct: ct);
     }
 
     public async Task<bool> DownloadSignatureAsync(string operationId, string destination,
@@ -204,8 +202,8 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
             await using var stream = new FileStream(destination, FileMode.Create, FileAccess.Write);
             await ApiClient.DownloadAsync("download/signature/" + operationId,
                 null, stream,
-                compressContent: true, ct: ct,
-                requestConfiguration: options =>
+                decompress: true, ct: ct,
+                configurator: options =>
                 {
                     ConfigureStreamApiRequestDefaultOptions(options);
                     options.RequestTimeout = TimeSpan.FromHours(1);
@@ -228,8 +226,8 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
             // downloads.
             await ApiClient.DownloadAsync("download/" + operationId + "/compressed",
                 null, outputStream,
-                compressContent: true, ct: ct,
-                requestConfiguration: ConfigureStreamApiRequestDefaultOptions);
+                decompress: true, ct: ct,
+                configurator: ConfigureStreamApiRequestDefaultOptions);
         }
 
         return File.Exists(destination);
@@ -240,7 +238,7 @@ public class StreamApiClient : ApiClientBase, IStreamApiClient
     {
         return await ApiClient.PostAsync<string, string>(
             $"/public-stream/v1/logs/agent/upload/presigned-url?objectId={fileName}",
-            additionalQueryParameters: null, content: string.Empty, requestConfiguration: options =>
+            queryParameters: null, requestBody: string.Empty, configurator: options =>
             {
                 ConfigureStreamApiRequestDefaultOptions(options);
                 // The exact URI sends this request to the public streaming host instead of the

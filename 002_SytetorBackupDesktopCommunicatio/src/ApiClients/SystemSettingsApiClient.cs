@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using AutoMapper;
 using Sytetor.Backup.Desktop.Communication.Component.ApiClient;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Contract.Service;
 using Autofac;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.CommunicationModule;
@@ -32,7 +31,7 @@ public class SystemSettingsApiClient : ApiClientBase, ISystemSettingsApiClient
         // into a single SystemSettings.
         var systemSettings =
             await ApiClient.GetAsync<IEnumerable<SystemSettingsItemInfo>>(string.Empty,
-                queryParametersCollection: _emptyQueryParametersCollection,
+                queryParameters: _emptyQueryParametersCollection,
                 ct: _cancellationTokenSource.Token);
         return _mapper.Map<SystemSettings>(systemSettings);
     }
@@ -40,8 +39,8 @@ public class SystemSettingsApiClient : ApiClientBase, ISystemSettingsApiClient
     public async Task<SystemSettings?> CreateSystemSettingsAsync(SystemSettings systemSettings)
     {
         var response = await ApiClient.PostAsync(string.Empty,
-            queryParametersCollection: _emptyQueryParametersCollection,
-            content: systemSettings,
+            queryParameters: _emptyQueryParametersCollection,
+            requestBody: systemSettings,
             ct: _cancellationTokenSource.Token);
         return response;
     }
@@ -49,8 +48,8 @@ public class SystemSettingsApiClient : ApiClientBase, ISystemSettingsApiClient
     public async Task<SystemSettings?> UpdateSystemSettingsAsync(SystemSettings systemSettings)
     {
         var response = await ApiClient.PutAsync(string.Empty,
-            queryParametersCollection: _emptyQueryParametersCollection,
-            content: systemSettings,
+            queryParameters: _emptyQueryParametersCollection,
+            requestBody: systemSettings,
             ct: _cancellationTokenSource.Token);
         return response;
     }

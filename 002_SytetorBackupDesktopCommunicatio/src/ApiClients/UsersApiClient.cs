@@ -10,7 +10,6 @@ using Sytetor.Backup.Desktop.Communication.Component.ApiClient;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Organization;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Desktop.Model.Monitoring;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
 
@@ -40,12 +39,12 @@ public class UsersApiClient : ApiClientBase, IUsersApiClient
 
     public async Task<AccountPolicy?> GetMyPolicyAsync()
     {
-        var response = await ApiClient.GetAsync<PolicyInfo>("me/policy", _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+        var response = await ApiClient.GetAsync<PolicyInfo>("me/policy", _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
 
         // The exact request URI bypasses the "users" service path, so this call goes to the base
         // address plus "organization-settings/my-setting".
         response.OrganizationalSettings = await ApiClient.GetAsync<OrganizationalSettingsInfo>("organization-settings/my-setting", 
-            _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token, (ApiRequestOptions options) => options.SetExactRequestUri(ApiClient.BaseAddress + "organization-settings/my-setting"));
+            _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token, (ApiRequestOptions options) => options.SetExactRequestUri(ApiClient.BaseAddress + "organization-settings/my-setting"));
 
         var account = this._mapper.Map<AccountPolicy>(response);
         // The update date is taken from the last heartbeat so the monitored-files date tracks when

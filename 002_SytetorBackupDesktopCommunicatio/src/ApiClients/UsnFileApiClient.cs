@@ -15,8 +15,9 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiCon
 using Newtonsoft.Json;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication;
 using Sytetor.Backup.Desktop.Communication.Component.ApiClient;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients.Options.Request;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using FileInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileInfo;
 
 namespace Sytetor.Backup.Desktop.Communication.ApiClients;
 
@@ -108,7 +109,7 @@ public class UsnFileApiClient : ApiClientBase, IUsnFileApiClient
 
     public async Task<IEnumerable<File>> GetFilesAsync()
     {
-        var response = await ApiClient.GetAsync<IEnumerable<FileInfo>>(string.Empty, _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+        var response = await ApiClient.GetAsync<IEnumerable<FileInfo>>(string.Empty, _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
         return _mapper.Map<IEnumerable<File>>(response);
     }
 
@@ -116,20 +117,20 @@ public class UsnFileApiClient : ApiClientBase, IUsnFileApiClient
     public Task<IEnumerable<FileVersionInfo>> GetFileVersionsAsync(long id)
     {
         return ApiClient.GetAsync<IEnumerable<FileVersionInfo>>($"{id}/versions/", _emptyQueryParametersCollection,
-            cancellationToken: _cancellationTokenSource.Token);
+            ct: _cancellationTokenSource.Token);
     }
 
     public Task<IEnumerable<FileVersionInfo>> GetFileFullVersionsAsync(long id)
     {
         // Same as GetFileVersionsAsync but asks the backend with native_version_number=0.
         return ApiClient.GetAsync<IEnumerable<FileVersionInfo>>($"{id}/versions?native_version_number=0", _emptyQueryParametersCollection,
-            cancellationToken: _cancellationTokenSource.Token);
+            ct: _cancellationTokenSource.Token);
     }
 
     public async Task<bool> RestoreAsycn(long id)
     {
         // Restore is issued as an HTTP DELETE on "{id}/restore".
-        await ApiClient.DeleteAsync($"{id}/restore", _emptyQueryParametersCollection, cancellationToken: _cancellationTokenSource.Token);
+        await ApiClient.DeleteAsync($"{id}/restore", _emptyQueryParametersCollection, ct: _cancellationTokenSource.Token);
         return true;
     }
 
@@ -170,7 +171,7 @@ public class UsnFileApiClient : ApiClientBase, IUsnFileApiClient
     public async Task<PaginationResponse<UsnSqlFileItem>> GetSqlFileItems(UsnSqlFileFilter filter)
     {
         var result = await ApiClient
-            .GetAsync<ApiResponse<IEnumerable<UsnSqlFileItem>, PaginationMeta>>("items", filter.GetQueryString(), cancellationToken: _cancellationTokenSource.Token, (options) =>
+            .GetAsync<ApiResponse<IEnumerable<UsnSqlFileItem>, PaginationMeta>>("items", filter.GetQueryString(), ct: _cancellationTokenSource.Token, (options) =>
             {
                 // In This Case We Want The ApiClient To Exclude Data Wrapper That It Uses By Default For All Requests
                 options.UseDataWrapper = false;

@@ -3,6 +3,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.CommunicationModule;
+using Token = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.Token;
 
 namespace Sytetor.Backup.Desktop.Communication.Factory;
 

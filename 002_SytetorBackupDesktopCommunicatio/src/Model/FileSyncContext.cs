@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Sytetor.Backup.Desktop.Communication.Component.ApiClient;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Communication.Model
 {

@@ -8,7 +8,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Generic;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
 using Sytetor.Backup.Desktop.Communication.Component.TokenManager;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Factory;
@@ -26,7 +25,7 @@ namespace Sytetor.Backup.Desktop.Communication.Service;
 /// Handles cloud sign-in, token storage, reachability checks and process-wide HTTP connection
 /// settings. It also watches application exceptions for persistent unauthorized backend calls.
 /// </summary>
-public class CommunicationService : ServiceBase<ICommunicationContext>, ICommunicationService
+public partial class CommunicationService : ServiceBase<ICommunicationContext>, ICommunicationService
 {
     // Module Dependencies
     private readonly IAuthenticationApiClient _authenticationApiClient;
@@ -110,7 +109,7 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
         if (!string.IsNullOrWhiteSpace(Context.Runtime.CloudServiceToken) &&
             activityException is not null &&
             activityException.Origin == ActivityOrigin.Backend &&
-            activityException.Type == ActivityException.ActivityExceptionType.Unauthorized)
+            activityException.Type == ActivityExceptionType.Unauthorized)
         {
             if (activityException is not null)
             {
@@ -371,6 +370,6 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
     /// </summary>
     public async Task<IServiceResponse<bool>> ClearTokenAsync(IServiceRequest<string> request) =>
         await TryServiceResponseAsync(
-            async () => await _tokenManager.SetTokenAsync(null, data: request.Data)
+            async () => await _tokenManager.SetTokenAsync(null, deleteReason: request.Data)
         );
 }

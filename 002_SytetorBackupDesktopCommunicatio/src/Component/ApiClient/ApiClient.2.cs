@@ -883,7 +883,7 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
 
                 // track inactivity if an inactivity duration is available else don't
                 inStream = apiClientRequest.Preferences.MaxInactivityDuration != default
-                    ? new WatchStream("Unencrypted messages watcher", inStream, apiClientRequest.Preferences.MaxInactivityDuration, token: token)
+                    ? new WatchStream("Unencrypted messages watcher", inStream, apiClientRequest.Preferences.MaxInactivityDuration, cancellationToken: token)
                     : inStream;
 
                 // The connection is completed synchronously, so a finished ValueTask is returned.

@@ -1,4 +1,3 @@
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authorization;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.CommunicationModule;
 
 namespace Sytetor.Backup.Desktop.Communication.Component.ApiClient;

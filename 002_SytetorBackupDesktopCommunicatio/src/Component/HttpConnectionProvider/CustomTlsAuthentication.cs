@@ -2,6 +2,7 @@ using System.Security.Cryptography.X509Certificates;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Org.BouncyCastle.Tls;
+using CertificateRequest = Org.BouncyCastle.Tls.CertificateRequest;
 
 namespace Sytetor.Backup.Desktop.Communication.Component.HttpConnectionProvider;
 

@@ -27,7 +27,7 @@ public interface ITokenManager : IComponent<ICommunicationContext>
     /// <returns>True if operation is successful, false if token is null.</returns>
     Task<bool> SetTokenAsync(
         Token token, 
-        bool persist,
+        bool persist = true,
         string deleteReason = "Token data is null!");
 
     /// <summary>

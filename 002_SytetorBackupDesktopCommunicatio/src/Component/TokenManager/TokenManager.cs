@@ -3,7 +3,6 @@ using System.Net.Security;
 using System.Text;
 using Autofac;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.Communication.Component.ApiClient.AuthenticationApiClient;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;

@@ -13,6 +13,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit
         DatabaseBackup,
         FolderBackup,
         Synchronization,
+        Networking
     }
 
 }

@@ -31,7 +31,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit
         Owned,
         Recoverable,
         UnAuthorized,
-        Unauthorized,
+        Unauthorized = 401,
         UnauthorizedAccess
     }
 }

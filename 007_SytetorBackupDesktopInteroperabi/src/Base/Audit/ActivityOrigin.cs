@@ -10,6 +10,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit
     {
         Cloud,
         LocalUser,
-        LocalService
+        LocalService,
+        Internal, Backend
     }
 }

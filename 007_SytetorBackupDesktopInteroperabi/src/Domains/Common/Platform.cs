@@ -8,5 +8,6 @@ public enum Platform
   Windows,
   Linux,
   MacOs,
-  Other
+  Other,
+  MacOS = MacOs
 }

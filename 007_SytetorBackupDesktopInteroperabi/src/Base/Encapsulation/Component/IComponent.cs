@@ -9,6 +9,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component
         Paused,
         Stopped,
         Faulted,
+        Started = Running
     }
 
     /// <summary>

@@ -28,6 +28,7 @@ public enum ModuleStatus
     Disabled,
     DisabledByRuntime,
     Busy,
+    Default = Idle
 }
 
 /// <summary>

@@ -6,5 +6,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 public enum CloudServiceStatus
 {
   Offline,
-  Online
+  Online,
+  Connected = Online, Disconnected = Offline
 }

@@ -9,5 +9,6 @@ public enum InstallationStatus
   NoInstallation,
   InstallationInProgress,
   Failed,
-  Deactivated
+  Deactivated,
+  InProgress = InstallationInProgress
 }

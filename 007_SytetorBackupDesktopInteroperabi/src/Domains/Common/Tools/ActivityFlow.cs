@@ -11,5 +11,6 @@ public enum ActivityFlow
     Abort,
     Cancel,
     Restart,
-    Throw
+    Throw,
+    RetryTask = Retry, DefaultAction = Proceed
 }

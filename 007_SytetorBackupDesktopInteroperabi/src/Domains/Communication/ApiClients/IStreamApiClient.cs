@@ -44,7 +44,7 @@ public interface IStreamApiClient : IServiceClient, IComponent<ICommunicationCon
     Task<bool> DownloadSignatureAsync(string operationId, string destination, TimeSpan maxInactivityDurationAllowed = default, CancellationToken ct = default);
 
     Task<bool> DownloadVersionAsync(string operationId, string destination,
-        TimeSpan maxInactivityDurationAllowed = default, CancellationToken ct = default);
+        TimeSpan maxInactivityDurationAllowed = default, Action<long>? onBytesWritten = null, CancellationToken ct = default);
 
     Task<string> GetPresignedUplioadUrlAsync(string fileName, CancellationToken ct = default);
 }

@@ -39,7 +39,7 @@ public interface ICommunicationService : IService<ICommunicationContext>
     /// <summary>
     /// Sets token for service authentication
     /// </summary>
-    Task<IServiceResponse<bool>> SetTokenAsync(IServiceRequest<string> request);
+    Task<IServiceResponse<bool>> SetTokenAsync(IServiceRequest<string> request, string refreshToken = "");
 
     /// <summary>
     /// Clears token for service authentication

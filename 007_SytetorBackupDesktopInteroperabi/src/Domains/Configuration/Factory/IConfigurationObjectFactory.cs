@@ -206,6 +206,18 @@ public interface IConfigurationObjectFactory : IObjectFactory
     );
 
     /// <summary>
+    /// Creates token configuration with the refresh token that renews it
+    /// </summary>
+    TokenConfiguration CreateTokenConfiguration(TokenType tokenType, string tokenString, DateTime tokenGenerationDate, DateTime tokenExpireDate,
+        long tokenExpiresIn, ConfigurationSource source, DateTime updateDate, DateTime lastRefreshDate,
+        string refreshTokenString, int refreshTokenTtl, DateTime refreshTokenExpireDate)
+    {
+        var configuration = CreateTokenConfiguration(tokenType, tokenString, tokenGenerationDate, tokenExpireDate, tokenExpiresIn, source, updateDate, lastRefreshDate);
+        (configuration.RefreshTokenString, configuration.RefreshTokenTtl, configuration.RefreshTokenExpireDate) = (refreshTokenString, refreshTokenTtl, refreshTokenExpireDate);
+        return configuration;
+    }
+
+    /// <summary>
     /// Create file system monitoring configuration
     /// </summary>
     FileSystemMonitoringConfiguration CreateFileSystemMonitoringConfiguration(

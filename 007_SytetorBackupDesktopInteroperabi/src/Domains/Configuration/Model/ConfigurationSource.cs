@@ -19,5 +19,6 @@ public enum ConfigurationSource
     /// <summary>
     /// Setting fetched from cloud
     /// </summary>
-    Cloud = 2
+    Cloud = 2,
+    CloudService = Cloud
 }

@@ -5,6 +5,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.Co
     /// </summary>
     public enum TokenType
     {
-        Bearer
+        Bearer,
+        Authentication = Bearer, Sytetor = Bearer
     }
 }

@@ -23,5 +23,6 @@ public enum AuthenticationResult : int
     /// <summary>
     /// OTP option is required True
     /// </summary>
-    OtpRequired = 40103
+    OtpRequired = 40103,
+    OK = Success
 }
