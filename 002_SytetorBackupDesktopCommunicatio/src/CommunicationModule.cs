@@ -30,8 +30,8 @@ namespace Sytetor.Backup.Desktop.Communication
             // Fixed identifier; keep it unchanged so the module is recognised consistently.
             Id = Guid.Parse("{34A63DFF-F4BD-48C3-ADB7-9ACC4954E0D5}");
             Name = "Communication Module";
-            RequiredLicense = LicenseType.Default;
-            Status = ModuleStatus.Default;
+            RequiredLicense = LicenseType.None;
+            Status = ModuleStatus.Idle;
             Type = ModuleType.System;
             LoadOrder = 3;
 
@@ -45,7 +45,7 @@ namespace Sytetor.Backup.Desktop.Communication
         /// </summary>
         protected override async Task<bool> InitializeInternalAsync(object requester)
         {
-            if (Context.Runtime.InstallationStatus == InstallationStatus.InProgress)
+            if (Context.Runtime.InstallationStatus == InstallationStatus.InstallationInProgress)
             {
                 var response = await _communicationService.ClearTokenAsync(Context.MessageFactory.CreateServiceRequest<string>(this, "Re-login is required to perform an installation."));
                 response.ThrowIfFailed("Invalid response!");

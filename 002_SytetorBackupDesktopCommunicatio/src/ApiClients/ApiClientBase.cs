@@ -146,9 +146,9 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
             // The match is case-insensitive on the exception message. Only messages containing
             // "item lock exception" trigger a retry; everything else gets the default flow.
             return exception.Message.ToLowerInvariant().Contains("item lock exception")
-                ? Task.FromResult(new ActivityDirective {SuggestedFlow = ActivityFlow.RetryTask, Comments = "Retry should be performed for Item Locked exceptions."})
+                ? Task.FromResult(new ActivityDirective {SuggestedFlow = ActivityFlow.Retry, Comments = "Retry should be performed for Item Locked exceptions."})
                 : Task.FromResult(new ActivityDirective
-                    { SuggestedFlow = ActivityFlow.DefaultAction, Comments = "Default flow should be performed for unrecognized exceptions." });
+                    { SuggestedFlow = ActivityFlow.Proceed, Comments = "Default flow should be performed for unrecognized exceptions." });
 
         }
     }

@@ -88,25 +88,25 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
            
             // Any backup status other than Active or Deactive adds no isBackupEnabled filter, so
             // items of both states are returned.
-            if (databaseBackupItemRequest.BackupStatusType == BackupStatusType.Deactive)
+            if (databaseBackupItemRequest.BackupStatusType == BackupStatusType.Disabled)
             {
                 queryParams.Add("isBackupEnabled", "0");
-            }else if(databaseBackupItemRequest.BackupStatusType == BackupStatusType.Active)
+            }else if(databaseBackupItemRequest.BackupStatusType == BackupStatusType.Enabled)
             {
                 queryParams.Add("isBackupEnabled", "1");
             }
 
             // Each last-status option sends a fixed set of server status ids, joined with commas.
             // Any other value adds no status filter.
-            if (databaseBackupItemRequest.LastBackupStatusType == LastBackupStatusType.Proceeding)
+            if (databaseBackupItemRequest.LastBackupStatusType == LastBackupStatusType.Running)
             {
                 queryParams.Add("statusIds", 7);
             }
-            else if (databaseBackupItemRequest.LastBackupStatusType == LastBackupStatusType.Problem)
+            else if (databaseBackupItemRequest.LastBackupStatusType == LastBackupStatusType.Failed)
             {
                 queryParams.Add("statusIds", "8,6,10,11,3,5");
             }
-            else if (databaseBackupItemRequest.LastBackupStatusType == LastBackupStatusType.Sucess)
+            else if (databaseBackupItemRequest.LastBackupStatusType == LastBackupStatusType.Successful)
             {
                 queryParams.Add("statusIds", "2,13,15,14,1,9");
             }

@@ -46,7 +46,7 @@ public partial class CommunicationService
                         "Login failed: No token found!");
                 }
 
-                var token = Context.ObjectFactory.CreateToken(TokenType.Sytetor,
+                var token = Context.ObjectFactory.CreateToken(TokenType.Bearer,
                     authenticationResult.Data.AccessToken, DateTime.Now, authenticationResult.Data.ExpiresIn);
 
                 // A blind login always passes true, unlike the password path, which depends on the

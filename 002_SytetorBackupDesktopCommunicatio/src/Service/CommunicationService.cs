@@ -57,7 +57,7 @@ public partial class CommunicationService : ServiceBase<ICommunicationContext>, 
     {
         // A repeated start returns early. The ServicePointManager settings below are process-wide
         // statics and affect every connection in the process.
-        if (Status == ComponentStatus.Started)
+        if (Status == ComponentStatus.Running)
         {
             return true;
         }
@@ -108,7 +108,7 @@ public partial class CommunicationService : ServiceBase<ICommunicationContext>, 
         // Extracting UnauthorizeBackendCalls
         if (!string.IsNullOrWhiteSpace(Context.Runtime.CloudServiceToken) &&
             activityException is not null &&
-            activityException.Origin == ActivityOrigin.Backend &&
+            activityException.Origin == ActivityOrigin.Cloud &&
             activityException.Type == ActivityExceptionType.Unauthorized)
         {
             if (activityException is not null)
@@ -191,7 +191,7 @@ public partial class CommunicationService : ServiceBase<ICommunicationContext>, 
 
                     // Registering token
                     var token = Context.ObjectFactory.CreateToken(
-                        TokenType.Authentication,
+                        TokenType.Bearer,
                         autoAuthenticateResult.Token,
                         DateTime.Now,
                         // Very long period to never follow-up refresh token
@@ -211,7 +211,7 @@ public partial class CommunicationService : ServiceBase<ICommunicationContext>, 
                     // The third slot holds the user's email here, while the password path puts the
                     // server Guid there. The auth type and error are empty.
                     return Context.ObjectFactory.CreateLoginResult(
-                        AuthenticationResult.OK,
+                        AuthenticationResult.Success,
                         string.Empty,
                         autoAuthenticateResult.User.Email,
                         string.Empty
@@ -242,7 +242,7 @@ public partial class CommunicationService : ServiceBase<ICommunicationContext>, 
 
                 // A token is stored only on an OK code. Other codes still return the auth type,
                 // Guid and error, so the caller can act on them.
-                if (authenticationResult.Data.Code == AuthenticationResult.OK)
+                if (authenticationResult.Data.Code == AuthenticationResult.Success)
                 {
                     // An OK answer without an access token is treated as a failure rather than
                     // storing an empty token.
@@ -255,7 +255,7 @@ public partial class CommunicationService : ServiceBase<ICommunicationContext>, 
                     }
 
                     var token = Context.ObjectFactory.CreateToken(
-                        TokenType.Authentication,
+                        TokenType.Bearer,
                         authenticationResult.Data.AccessToken,
                         DateTime.Now,
                         authenticationResult.Data.ExpiresIn,
@@ -297,7 +297,7 @@ public partial class CommunicationService : ServiceBase<ICommunicationContext>, 
                 );
 
                 // Checking result
-                if (authenticationResult.Data.Code == AuthenticationResult.OK)
+                if (authenticationResult.Data.Code == AuthenticationResult.Success)
                 {
                     if (string.IsNullOrWhiteSpace(authenticationResult.Data.AccessToken))
                     {
@@ -308,7 +308,7 @@ public partial class CommunicationService : ServiceBase<ICommunicationContext>, 
                     }
 
                     var token = Context.ObjectFactory.CreateToken(
-                        TokenType.Authentication,
+                        TokenType.Bearer,
                         authenticationResult.Data.AccessToken,
                         DateTime.Now,
                         authenticationResult.Data.ExpiresIn,
@@ -339,8 +339,8 @@ public partial class CommunicationService : ServiceBase<ICommunicationContext>, 
                 // A token is ensured before probing access. A false answer maps to Disconnected.
                 await _tokenManager.EnsureTokenAsync();
                 return (await _genericApiClient.HasSytetorCloudServiceAccessAsync())
-                    ? CloudServiceStatus.Connected
-                    : CloudServiceStatus.Disconnected;
+                    ? CloudServiceStatus.Online
+                    : CloudServiceStatus.Offline;
             }
         );
 
@@ -351,7 +351,7 @@ public partial class CommunicationService : ServiceBase<ICommunicationContext>, 
     {
         // The refresh token defaults to empty when the caller supplies none.
         var token = Context.ObjectFactory.CreateToken(
-            TokenType.Authentication,
+            TokenType.Bearer,
             request.Data,
             DateTime.Now.AddDays(300),
             300,

@@ -614,9 +614,9 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
             // This is thrown only to be caught just below, where it is logged and published. The
             // HTTP verb is mapped to the activity characteristic.
             throw Context.MessageFactory.CreateActivityException(this,
-                ActivityOrigin.Internal,
-                ActivityDomain.Networking,
-                response.ApiRequestMessage.Method == HttpMethod.Get ? ActivityCharacteristics.Read : response.ApiRequestMessage.Method == HttpMethod.Post ? ActivityCharacteristics.Create : response.ApiRequestMessage.Method == HttpMethod.Put ? ActivityCharacteristics.Update : response.ApiRequestMessage.Method == HttpMethod.Delete ? ActivityCharacteristics.Delete : ActivityCharacteristics.Unknown,
+                ActivityOrigin.Cloud,
+                ActivityDomain.Core,
+                response.ApiRequestMessage.Method == HttpMethod.Get ? ActivityCharacteristics.Read : response.ApiRequestMessage.Method == HttpMethod.Post ? ActivityCharacteristics.Create : response.ApiRequestMessage.Method == HttpMethod.Put ? ActivityCharacteristics.Update : response.ApiRequestMessage.Method == HttpMethod.Delete ? ActivityCharacteristics.Delete : default,
                 exceptionType,
                 exceptionCode,
                 $"{response.ApiRequestMessage.Method}:{response.ApiRequestMessage.RequestUri}",
@@ -819,7 +819,7 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
             // plain http, or a recent os without a forced secure provider, goes through the native connection
             await using IHttpConnectionProvider httpConnectionProvider = !BaseAddress.StartsWith("https") ||
                                                                           (Environment.OSVersion.Platform != PlatformID.Win32NT || Environment.OSVersion.Version.Major > 6) &&
-                                                                          Context.Runtime.Configuration.HttpConnectionProvider != HttpConnectionProviderType.Secure
+                                                                          Context.Runtime.Configuration.HttpConnectionProvider != HttpConnectionProviderType.Custom
                 ? new NativeHttpConnectionProvider()
                 : new SecureHttpConnectionProvider();
 
@@ -911,7 +911,7 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
             AllowRenegotiation = true,
             ApplicationProtocols = IRuntimeInfo.ConfigurationS.SslApplicationProtocols?.ToList(),
             EnabledSslProtocols = IRuntimeInfo.ConfigurationS.SslProtocols,
-            CipherSuitesPolicy = IRuntimeInfo.CurrentPlatformS == Platform.MacOS ? null : new CipherSuitesPolicy(IRuntimeInfo.ConfigurationS.CipherSuitesEnabled)
+            CipherSuitesPolicy = IRuntimeInfo.CurrentPlatformS == Platform.MacOs ? null : new CipherSuitesPolicy(IRuntimeInfo.ConfigurationS.CipherSuitesEnabled)
         };
 
         return sslClientAuthenticationOptions;
@@ -923,7 +923,7 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
         // cipher suite is not enabled, or if a non-empty ordered protocol list does not include
         // None. Otherwise the handler keeps the default SSL settings.
         if (IRuntimeInfo.ConfigurationS.CipherSuites.Any(pair => !IRuntimeInfo.ConfigurationS.CipherSuitesEnabled.Contains(pair.Key)) ||
-            (IRuntimeInfo.ConfigurationS.SupportedApplicationProtocolsOrdered.Any() && !IRuntimeInfo.ConfigurationS.SupportedApplicationProtocolsOrdered.Contains(ConfigurationSslApplicationProtocol.None)) ||
+            (IRuntimeInfo.ConfigurationS.SupportedApplicationProtocolsOrdered.Any() && !IRuntimeInfo.ConfigurationS.SupportedApplicationProtocolsOrdered.Contains(ConfigurationSslApplicationProtocol.Default)) ||
             IRuntimeInfo.ConfigurationS.SupportedSslProtocolsOrdered.Any() && !IRuntimeInfo.ConfigurationS.SupportedSslProtocolsOrdered.Contains(System.Security.Authentication.SslProtocols.None)
         )
         {

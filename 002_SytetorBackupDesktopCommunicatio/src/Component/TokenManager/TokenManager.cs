@@ -110,7 +110,7 @@ public class TokenManager: ComponentBase<ICommunicationContext>, ITokenManager
                     issuedAtUtc,
                     token.ExpireDate,
                     token.ExpiresIn,
-                    ConfigurationSource.CloudService,
+                    ConfigurationSource.Cloud,
                     DateTime.Now,
                     DateTime.Now,
                     refreshTokenString ?? token.RefreshToken,

@@ -15,7 +15,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit
         Delete = 8,
         List = 16,
         Execute = 32,
-        Unknown = 0
     }
 
 

@@ -13,7 +13,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit
         DatabaseBackup,
         FolderBackup,
         Synchronization,
-        Networking
     }
 
 }

@@ -10,7 +10,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit
     {
         Cloud,
         LocalUser,
-        LocalService,
-        Internal, Backend
+        LocalService
     }
 }

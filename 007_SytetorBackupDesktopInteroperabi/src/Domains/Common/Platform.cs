@@ -8,6 +8,5 @@ public enum Platform
   Windows,
   Linux,
   MacOs,
-  Other,
-  MacOS = MacOs
+  Other
 }

@@ -9,7 +9,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component
         Paused,
         Stopped,
         Faulted,
-        Started = Running
     }
 
     /// <summary>

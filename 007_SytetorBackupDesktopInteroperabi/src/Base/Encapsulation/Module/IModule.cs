@@ -28,7 +28,6 @@ public enum ModuleStatus
     Disabled,
     DisabledByRuntime,
     Busy,
-    Default = Idle
 }
 
 /// <summary>

@@ -6,6 +6,5 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 public enum CloudServiceStatus
 {
   Offline,
-  Online,
-  Connected = Online, Disconnected = Offline
+  Online
 }

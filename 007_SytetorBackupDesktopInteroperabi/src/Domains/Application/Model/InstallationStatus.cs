@@ -9,6 +9,5 @@ public enum InstallationStatus
   NoInstallation,
   InstallationInProgress,
   Failed,
-  Deactivated,
-  InProgress = InstallationInProgress
+  Deactivated
 }

@@ -11,6 +11,5 @@ public enum ActivityFlow
     Abort,
     Cancel,
     Restart,
-    Throw,
-    RetryTask = Retry, DefaultAction = Proceed
+    Throw
 }

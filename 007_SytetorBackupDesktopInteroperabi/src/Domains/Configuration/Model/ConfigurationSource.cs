@@ -19,6 +19,5 @@ public enum ConfigurationSource
     /// <summary>
     /// Setting fetched from cloud
     /// </summary>
-    Cloud = 2,
-    CloudService = Cloud
+    Cloud = 2
 }

@@ -13,6 +13,5 @@ public enum HttpConnectionProvider
     /// <summary>
     /// create one HttpRequestProvider instance for each context so client can share http client that uses static context
     /// </summary>
-    Custom = 1,
-    Secure = Custom
+    Custom = 1
 }

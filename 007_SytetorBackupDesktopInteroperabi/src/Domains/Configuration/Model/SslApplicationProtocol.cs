@@ -8,8 +8,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
         Default = 0,
         Http11 = 1,
         Http2 = 2,
-        Http3 = 3,
-        None
+        Http3 = 3
     }
 
     /// <summary>
@@ -21,7 +20,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
     {
         None = 0,
         Standard = 1,
-        Professional = 2,
-        Default = None
+        Professional = 2
     }
 }

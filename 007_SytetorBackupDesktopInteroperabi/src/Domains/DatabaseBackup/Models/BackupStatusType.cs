@@ -7,7 +7,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models
         /// </summary>
         All = 0,
         Enabled = 1,
-        Disabled = 2,
-        Active = Enabled, Deactive = Disabled
+        Disabled = 2
     }
 }

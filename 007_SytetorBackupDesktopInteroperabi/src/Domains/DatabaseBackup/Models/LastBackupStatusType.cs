@@ -8,7 +8,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models
         All = 0,
         Successful = 1,
         Running = 2,
-        Failed = 3,
-        Proceeding = Running, Problem = Failed, Sucess = Successful
+        Failed = 3
     }
 }

@@ -5,7 +5,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.Co
     /// </summary>
     public enum TokenType
     {
-        Bearer,
-        Authentication = Bearer, Sytetor = Bearer
+        Bearer
     }
 }

@@ -23,6 +23,5 @@ public enum AuthenticationResult : int
     /// <summary>
     /// OTP option is required True
     /// </summary>
-    OtpRequired = 40103,
-    OK = Success
+    OtpRequired = 40103
 }
