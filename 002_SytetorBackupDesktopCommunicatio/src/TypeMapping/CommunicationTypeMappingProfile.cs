@@ -1,6 +1,8 @@
 using AutoMapper;
 using Sytetor.Backup.Desktop.Communication.Component.ApiClient;
 using System.Net.Http;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using FileInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileInfo;
 
 namespace Sytetor.Backup.Desktop.Communication.TypeMapping
 {
@@ -26,6 +28,15 @@ namespace Sytetor.Backup.Desktop.Communication.TypeMapping
                 .ForMember("ResponseUri", options => options.Ignore())
                 .ForMember("ApiRequestMessage", options => options.Ignore())
                 .ReverseMap();
+
+            // The file record the file API client sends and reads: the cloud's id is the local
+            // file's CloudId; versions travel through the version client.
+            CreateMap<File, FileInfo>(MemberList.None)
+                .ForMember(info => info.Id, options => options.MapFrom(file => file.CloudId))
+                .ForMember(info => info.Versions, options => options.Ignore())
+                .ReverseMap()
+                .ForMember(file => file.Id, options => options.Ignore())
+                .ForMember(file => file.CloudId, options => options.MapFrom(info => info.Id));
         }
     }
 }
