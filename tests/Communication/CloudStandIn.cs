@@ -51,13 +51,14 @@ public class CloudStandIn : IDisposable
     public const string User = "agent@example.local", Password = "s3cret";
     public readonly int Port = FreePort();
     private Process? _process;
+    private readonly string _settings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+    private string? _wroteSettings;
 
     public CloudStandIn()
     {
         Environment.SetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL", $"http://127.0.0.1:{Port}/");
-        var settings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
-        if (!File.Exists(settings)) // the agent's settings file, when the build has not placed it next to the tests
-            File.WriteAllText(settings, """
+        if (!File.Exists(_settings)) // the agent's settings file, when the build has not placed it next to the tests
+            File.WriteAllText(_wroteSettings = _settings, """
                 {"AppConfiguration": {"ProductVersion": "1.0.0", "HttpConnectionProvider": "Default",
                  "SupportedApplicationProtocolsOrdered": ["Default"], "SupportedSslProtocolsOrdered": ["None"],
                  "CipherSuitesConfiguration": {"TLS_AES_256_GCM_SHA384": true}}}
@@ -75,7 +76,8 @@ public class CloudStandIn : IDisposable
         if (!File.Exists(dll))
             Process.Start("dotnet", $"build \"{Path.Combine(root, "stubs/CloudService/CloudService.csproj")}\"")!.WaitForExit();
         _process = Process.Start(new ProcessStartInfo("dotnet",
-            $"\"{dll}\" --user {User} --password {Password} --port {Port} --token-ttl {tokenTtl}") { RedirectStandardOutput = true });
+            $"\"{dll}\" --user {User} --password {Password} --port {Port} --token-ttl {tokenTtl}") { RedirectStandardOutput = true })!;
+        _process.BeginOutputReadLine(); // its log is not needed; reading it keeps the pipe from filling
         for (var waited = 0; waited < 200; waited++, Thread.Sleep(50))
             try { using var client = new TcpClient("127.0.0.1", Port); return; }
             catch (SocketException) { }
@@ -89,7 +91,11 @@ public class CloudStandIn : IDisposable
         _process.WaitForExit();
     }
 
-    public void Dispose() => Stop();
+    public void Dispose()
+    {
+        Stop();
+        if (_wroteSettings != null) File.Delete(_wroteSettings);
+    }
 
     private static int FreePort()
     {
