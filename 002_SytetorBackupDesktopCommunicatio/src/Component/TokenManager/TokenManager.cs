@@ -3,7 +3,6 @@ using System.Net.Security;
 using System.Text;
 using Autofac;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.Communication.Component.ApiClient.AuthenticationApiClient;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
@@ -111,7 +110,7 @@ public class TokenManager: ComponentBase<ICommunicationContext>, ITokenManager
                     issuedAtUtc,
                     token.ExpireDate,
                     token.ExpiresIn,
-                    ConfigurationSource.CloudService,
+                    ConfigurationSource.Cloud,
                     DateTime.Now,
                     DateTime.Now,
                     refreshTokenString ?? token.RefreshToken,
