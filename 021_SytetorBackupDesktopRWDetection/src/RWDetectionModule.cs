@@ -23,7 +23,7 @@ namespace Sytetor.Backup.Desktop.RWDetection
             // The Id is a fixed literal, so every instance reports the same identity.
             Id = Guid.Parse("{4EAC5170-0275-4F51-9E75-AF14B4D8A2AD}");
             Name = "Ransomware Detection Module";
-            RequiredLicense = LicenseType.ECommerce;
+            RequiredLicense = LicenseType.Professional;
             Status = ModuleStatus.Stopped;
 
             _service = service;

@@ -4,6 +4,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction;
+using TopicKeyStore = Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using Sytetor.Backup.Desktop.Interoperability.Domains.RWDetection.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.RWDetection.Model;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
@@ -42,8 +43,8 @@ public class RWDetector: ComponentBase<IRWDetectionServiceContext>, IRWDetector{
     /// extension, within the current window.
     /// </summary>
     private readonly Dictionary<string, int> _suspiciousExtensions = new();
-    private readonly string _feedTopic = TopicKeyStore.RWDetectionTopic.RWFeedReceived.ToString();
-    private readonly string _detectionTopic = TopicKeyStore.RWDetectionTopic.RansomwareDetected.ToString();
+    private readonly string _feedTopic = TopicKeyStore.RWDetectionTopic.RWFeed.ToString();
+    private readonly string _detectionTopic = TopicKeyStore.RWDetectionTopic.RWDetected.ToString();
     private int _totalDeletedCount = 0;
     private int _totalCreatedCount = 0;
 
@@ -95,6 +96,7 @@ public class RWDetector: ComponentBase<IRWDetectionServiceContext>, IRWDetector{
 
             // A known bad extension alerts on any event, create or delete, and skips all counting.
             if (DetectedSet.Contains(extension)){
+                Status = new RWStatus{ Detected = true, Extension = extension, DetectionTime = DateTime.Now };
                 await Context.Publisher.PublishAsync(new RWDetectedEvent{
                     Extension = extension,
                     Date = DateTime.Now,
@@ -137,6 +139,7 @@ public class RWDetector: ComponentBase<IRWDetectionServiceContext>, IRWDetector{
                         // The first hit sets the count to 1, so the alert fires on the fourth hit
                         // and again on every hit after that until the window resets.
                         if (_suspiciousExtensions[extension] > 3){
+                            Status = new RWStatus{ Detected = true, Extension = extension, DetectionTime = DateTime.Now };
                             await Context.Publisher.PublishAsync(new RWDetectedEvent{
                                 Extension = extension,
                                 Date = DateTime.Now,
@@ -176,6 +179,7 @@ public class RWDetector: ComponentBase<IRWDetectionServiceContext>, IRWDetector{
                                 _suspiciousExtensions[createdExtension] += 1;
 
                                 if (_suspiciousExtensions[createdExtension] > 3){
+                                    Status = new RWStatus{ Detected = true, Extension = createdExtension, DetectionTime = DateTime.Now };
                                     await Context.Publisher.PublishAsync(new RWDetectedEvent{
                                         Extension = createdExtension,
                                         Date = DateTime.Now,

@@ -5,7 +5,6 @@ using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.RWDetection.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.RWDetection.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Exception;
 using Sytetor.Backup.Desktop.Interoperability.Domains.RWDetection.Context;
 using Sytetor.Backup.Desktop.RWDetection.Components;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
@@ -69,7 +68,7 @@ namespace Sytetor.Backup.Desktop.RWDetection.Services
 			await _detector.StartAsync();
 
 			//Start the consumer
-			await _rwDetectionConsumer.StartAsync(Interoperability.Domains.Common.Interaction.TopicKeyStore.RWDetectionTopic.RansomWareDetected.ToString(), 1, async fe =>
+			await _rwDetectionConsumer.StartAsync(Interoperability.Domains.Common.Interaction.TopicKeyStore.RWDetectionTopic.RWDetected.ToString(), 1, async fe =>
 			{
 				//Check if api user ransomware extension list is refreshed date have to be updated?
 				if (_extensionRefreshDate < (DateTime.Now - TimeSpan.FromMinutes(1)))
@@ -246,8 +245,8 @@ namespace Sytetor.Backup.Desktop.RWDetection.Services
 		{
 			var notification = Context.ObjectFactory.CreateNotification(this,
 																Interoperability.Domains.Common.Notification.NotificationType.Warning,
-																Interoperability.Domains.Common.Notification.NotificationTarget.Application,
-																Interoperability.Domains.Common.Notification.NotificationPriority.Urgent,
+																Interoperability.Domains.Common.Notification.NotificationTarget.AgentGui,
+																Interoperability.Domains.Common.Notification.NotificationPriority.Critical,
 																"Ransomware detected!",
 																$"Ransomware detected, Extension: {extension}");
 
