@@ -24,9 +24,9 @@ namespace Sytetor.Backup.Desktop.FileSystem
         {
             Id = Guid.Parse("{969F2905-8B1E-47E2-A70D-3211A7499E27}");
             Name = "File System Module";
-            RequiredLicense = LicenseType.Free;
-            Status = ModuleStatus.NotInitialized;
-            Type = ModuleType.FileSystem;
+            RequiredLicense = LicenseType.None;
+            Status = ModuleStatus.Idle;
+            Type = ModuleType.System;
             LoadOrder = 4;
 
             _fileExceptionHistoryService = fileExceptionHistoryService;

@@ -37,27 +37,26 @@ namespace Sytetor.Backup.Desktop.FileSystem.Factory
             ManagedFileSystemEntryProfile? profileToApplyDiscoveryResult = null,
             bool blindSaveDiscoveryResults = false,
             bool excludeNonChangedEntriesFromDiscoveryResult = false,
-            IndexAccessType retrieveDiscoveryResultsAs = IndexAccessType.FullEntry,
+            IndexAccessType retrieveDiscoveryResultsAs = IndexAccessType.ByInstance,
             CancellationToken cancellationToken = default)
         {
-            // Each null argument falls back to a default: file and folder links as entry type,
-            // file as managed type, full monitoring, fully synchronized, managed persistency and
-            // index search as the source. So a caller who passes only a location discovers managed
-            // files from the index.
+            // Each null argument falls back to a default: files and folders as entry type, any
+            // managed type, monitoring, synchronization and persistency status, and the index as
+            // the source. So a caller who passes only a location discovers every indexed entry.
             return new FileSystemDiscoveryRequestData()
             {
                 Location = location,
-                EntryType = entryType ?? FileSystemEntryType.FileAndFolderLinks,
-                ManagedEntryType = managedEntryType ?? Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntryType.File,
+                EntryType = entryType ?? (FileSystemEntryType.File | FileSystemEntryType.Folder),
+                ManagedEntryType = managedEntryType ?? Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntryType.Any,
                 NameFilter = nameFilter,
                 ExtensionFilter = fileExtensionFilter,
                 SizeFilter = sizeFilter,
                 PathFilter = pathFilter,
-                MonitoringStatus = monitoringStatus ?? FileSystemEntryMonitoringStatus.FullMonitoring,
-                SynchronizationStatus = synchronizationStatus ?? FileSystemEntrySynchronizationStatus.FullySynchronized,
-                PersistencyStatus = persistencyStatus ?? FileSystemEntryPersistencyStatus.Managed,
+                MonitoringStatus = monitoringStatus ?? FileSystemEntryMonitoringStatus.Any,
+                SynchronizationStatus = synchronizationStatus ?? FileSystemEntrySynchronizationStatus.Any,
+                PersistencyStatus = persistencyStatus ?? FileSystemEntryPersistencyStatus.Any,
                 IncludeSubEntries = includeSubEntries,
-                DiscoverySource = discoverySource ?? FileSystemEntryDiscoverySource.IndexSearch,
+                DiscoverySource = discoverySource ?? FileSystemEntryDiscoverySource.Index,
                 VerifyPhysicalPresenceOfIndexDiscoveryResults = verifyPhysicalPresenceOfIndexDiscoveryResults,
                 DiscoverPhysicallyIfIndexDiscoveryFails = discoverPhysicallyIfIndexDiscoveryFails,
                 IndexPhysicalDiscoveryResults = indexPhysicalDiscoveryResults,
@@ -159,5 +158,33 @@ namespace Sytetor.Backup.Desktop.FileSystem.Factory
             };
         }
 
+            /// <summary>
+        /// Unset arguments watch every change type in all sub-directories, without merging
+        /// consecutive changes.
+        /// </summary>
+        public IFileSystemMonitoringRequestData CreateMonitoringRequestData(
+            FileSystemEntryReference subject,
+            Interoperability.Domains.FileSystem.Model.FileSystemMonitor.FileSystemChangeTypes? changeTypesOfInterest = null,
+            bool? watchSubDirectories = null,
+            INameFilter nameFilter = null,
+            IExtensionFilter extensionFilter = null,
+            IPathFilter pathFilter = null,
+            ISizeFilter sizeFilter = null,
+            bool? changeMergingEnabled = null,
+            TimeSpan? mergedChangeInterval = null)
+        {
+            return new FileSystemMonitoringRequestData
+            {
+                Subject = subject,
+                ChangeTypesOfInterest = changeTypesOfInterest ?? Interoperability.Domains.FileSystem.Model.FileSystemMonitor.FileSystemChangeTypes.All,
+                WatchSubDirectories = watchSubDirectories ?? true,
+                NameFilter = nameFilter,
+                ExtensionFilter = extensionFilter,
+                PathFilter = pathFilter,
+                SizeFilter = sizeFilter,
+                ConsecutiveChangeMergingEnabled = changeMergingEnabled ?? false,
+                ConsecutiveChangeInterval = mergedChangeInterval ?? TimeSpan.Zero
+            };
+        }
     }
 }

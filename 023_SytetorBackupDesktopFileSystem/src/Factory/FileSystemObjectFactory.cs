@@ -104,7 +104,7 @@ public class FileSystemObjectFactory : ObjectFactory, IFileSystemObjectFactory
                                 {IsKnownFolder = false, IsPolicyFolder = false, Type = FileSystemEntryType.Folder};
                         else
                             fileSystemEntry = new File
-                                {Hash = null, SignatureId = null, SignatureHash = null, VersionNumber = 0, Length = physicalEntry.Length, Type = FileSystemEntryType.File};
+                                {Hash = null, SignatureId = null, SignatureHash = null, VersionNumber = 0, Length = (long)physicalEntry.Length, Type = FileSystemEntryType.File};
 
                     // Identity, cloud link and deletion or sync times always start empty. Only the
                     // name, path, times and length come from the disk.
@@ -113,7 +113,7 @@ public class FileSystemObjectFactory : ObjectFactory, IFileSystemObjectFactory
                     fileSystemEntry.Extension = physicalEntry.Extension;
                     fileSystemEntry.Path = physicalEntry.FullName;
 
-                    fileSystemEntry.ManagedType = ManagedFileSystemEntryType.General;
+                    fileSystemEntry.ManagedType = ManagedFileSystemEntryType.MonitoredChild;
                     fileSystemEntry.MonitoringStatus = entryProfile.MonitoringStatus;
                     fileSystemEntry.PersistencyStatus = entryProfile.PersistencyStatus;
                     fileSystemEntry.SynchronizationStatus = entryProfile.SynchronizationStatus;
@@ -163,7 +163,7 @@ public class FileSystemObjectFactory : ObjectFactory, IFileSystemObjectFactory
                     fileSystemEntry.Extension = physicalFileSystemEntry.Extension;
                     fileSystemEntry.Path = physicalFileSystemEntry.FullName;
 
-                    fileSystemEntry.ManagedType = ManagedFileSystemEntryType.General;
+                    fileSystemEntry.ManagedType = ManagedFileSystemEntryType.MonitoredChild;
                     fileSystemEntry.MonitoringStatus = entryProfile.MonitoringStatus;
                     fileSystemEntry.PersistencyStatus = entryProfile.PersistencyStatus;
                     fileSystemEntry.SynchronizationStatus = entryProfile.SynchronizationStatus;

@@ -38,16 +38,16 @@ public class FileExceptionHistoryService : Sytetor.Backup.Desktop.Interoperabili
 			// Null data is skipped without error rather than failing the caller.
 			if (request.Data == null)
 			{
-				return base.Context.MessageFactory.CreateServiceResponse(this, success: true);
+				return base.Context.MessageFactory.CreateServiceResponse(this, true);
 			}
 			// Records without a file cannot be grouped or mapped to a cloud id in the report, so
 			// they are not stored.
 			if (!request.Data.FileId.HasValue)
 			{
-				return base.Context.MessageFactory.CreateServiceResponse(this, success: true);
+				return base.Context.MessageFactory.CreateServiceResponse(this, true);
 			}
 			await _fileExceptionRepository.CreateAsync(request.Data);
-			return base.Context.MessageFactory.CreateServiceResponse(this, success: true);
+			return base.Context.MessageFactory.CreateServiceResponse(this, true);
 		});
 	}
 	public async Task<Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service.IServiceResponse> ClearAsync(Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service.IServiceRequest request)
@@ -60,7 +60,7 @@ public class FileExceptionHistoryService : Sytetor.Backup.Desktop.Interoperabili
 			string sql = "delete from FileExceptionHistory";
 			await _fileExceptionRepository.ExecuteSqlCommandAsync(sql);
 			base.Logger.LogDebug("Clearing FileExceptionHistory Finished");
-			return base.Context.MessageFactory.CreateServiceResponse(this, success: true);
+			return base.Context.MessageFactory.CreateServiceResponse(this, true);
 		});
 	}
 	/// <summary>

@@ -1,6 +1,7 @@
 using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer;
+using Sytetor.Backup.Desktop.Interoperability.Base.Filter;
 using Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager;
 using Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscoverer;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
@@ -65,8 +66,8 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
         {
             return await TryServiceResponseAsync<bool>(async () =>
             {
-                var filterRequest = Context.MessageFactory.CreateDiscoveryRequestData(request.Data, contains: FileSystemEntryType.Folder | FileSystemEntryType.File,
-                    validationStatus: FileSystemEntryMonitoringStatus.Monitored);
+                var filterRequest = Context.MessageFactory.CreateDiscoveryRequestData(request.Data, entryType: FileSystemEntryType.Folder | FileSystemEntryType.File,
+                    monitoringStatus: FileSystemEntryMonitoringStatus.Monitored);
 
                 var filterQuery = Context.MessageFactory.CreateServiceRequest(this, filterRequest);
                 var filterResult = await GetFileSystemEntriesAsync(filterQuery);
@@ -87,7 +88,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
 
         public async Task<IServiceResponse<ManagedFileSystemEntry>> GetFileSystemEntryAsync(IServiceRequest<FileSystemEntryReference> request)
         {
-            var fileRequest = Context.MessageFactory.CreateDiscoveryRequestData(request.Data, type: FileSystemEntryType.Folder | FileSystemEntryType.File);
+            var fileRequest = Context.MessageFactory.CreateDiscoveryRequestData(request.Data, entryType: FileSystemEntryType.Folder | FileSystemEntryType.File);
 
             return await GetFileSystemEntryAsync(request.Reuse(fileRequest));
         }
@@ -125,9 +126,9 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                         }
 
                         var searchRequest = Context.MessageFactory.CreateDiscoveryRequestData(
-                            path: Context.ObjectFactory.CreateFileSystemEntryReference(root.Key, Context.Runtime.CurrentPlatform),
-                            type: FileSystemEntryType.Folder | FileSystemEntryType.File,
-                            pathFilter: Context.ObjectFactory.CreatePathFilter("GetFileSystemEntriesAsync_byPathList", paths: root.Select(directory => directory.FullName).ToArray()),
+                            location: Context.ObjectFactory.CreateFileSystemEntryReference(root.Key, Context.Runtime.CurrentPlatform),
+                            entryType: FileSystemEntryType.Folder | FileSystemEntryType.File,
+                            pathFilter: Context.ObjectFactory.CreatePathFilter("GetFileSystemEntriesAsync_byPathList", FilterMode.WhiteList, root.Select(directory => directory.FullName).ToArray()),
                             discoverySource: FileSystemEntryDiscoverySource.Index);
 
                         if (request.CancellationToken.IsCancellationRequested)
@@ -188,16 +189,16 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                 // A handler the caller already supplied is kept. The default one reads folders and
                 // files from the index, each in its own repository scope, and filters them with
                 // the same request data. Union also drops entries that compare equal.
-                request.Data.IndexInquiryHandler ??= async () =>
+                request.Data.IndexInquiryHandler ??= (Func<Task<IEnumerable<ManagedFileSystemEntry>>>)(async () =>
                 {
-                    var folders = await _folderRepositoryFactory().ScopeAsync(async repository =>
+                    var folders = await _folderRepositoryFactory.ScopeAsync(async repository =>
                     {
                         var lazyFiles = await repository.GetAllLazyAsync();
 
                         return (await _fileSystemEntryFilterer.FilterFileSystemEntriesAsync(lazyFiles, request.Data)).Cast<Folder>();
                     });
 
-                    var files = await _fileRepositoryFactory().ScopeAsync(async repository =>
+                    var files = await _fileRepositoryFactory.ScopeAsync(async repository =>
                     {
                         var lazyFiles = await repository.GetAllLazyAsync();
 
@@ -205,7 +206,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                     });
 
                     return files.Cast<ManagedFileSystemEntry>().Union(folders);
-                };
+                });
 
                 // Each discovery gets its own entry manager, disposed when this block ends. The
                 // progress handler is attached to that instance only, so it needs no unsubscribe.
@@ -270,7 +271,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                             continue;
                         }
 
-                        fileSystemEntryInspection.SynchStatus = FileSystemEntryDiscoveryStatus.Unchanged;
+                        fileSystemEntryInspection.SynchStatus = FileSystemEntryDiscoveryStatus.Existing;
                         suppressedCount++;
                     }
 
@@ -284,7 +285,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
 
                 // Compaction keeps only the index id and type and clears the path and both entry
                 // references. Callers must look entries up by id afterwards.
-                if (request.Data.RetrieveDiscoveryResultsAs == IndexAccessType.ByIndexEntryIdOnly)
+                if (request.Data.RetrieveDiscoveryResultsAs == IndexAccessType.ByReference)
                 {
                     ExecuteMeasuredTask(() =>
                     {

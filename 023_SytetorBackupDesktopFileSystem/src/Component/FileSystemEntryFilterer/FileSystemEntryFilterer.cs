@@ -11,6 +11,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using LinqKit;
 
 namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer
 {
@@ -64,7 +65,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer
             #endregion
 
             #region Apply entry type filter if selector is specified as filter
-            if (options.EntryType != FileSystemEntryType.All)
+            if (options.EntryType != FileSystemEntryType.Any)
             {
                 var entryTypeFilterValue = (int) options.EntryType;
                 // Flag test: an entry passes when its type shares at least one bit with the
@@ -75,28 +76,28 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer
             #endregion
 
             #region Apply managed entry type filter is specified & target is 'ManagedFileSystemEntry'
-            if (options.ManagedEntryType != ManagedFileSystemEntryType.All)
+            if (options.ManagedEntryType != ManagedFileSystemEntryType.Any)
             {
                 fileSystemEntries = fileSystemEntries.Where(entry => ((int)entry.ManagedType & (int)options.ManagedEntryType) != 0);
             }
             #endregion
 
             #region Apply monitoring status filter is specified & target is 'ManagedFileSystemEntry'
-            if (options.MonitoringStatus != FileSystemEntryMonitoringStatus.All)
+            if (options.MonitoringStatus != FileSystemEntryMonitoringStatus.Any)
             {
                 fileSystemEntries = fileSystemEntries.Where(entry => ((int)entry.MonitoringStatus & (int)options.MonitoringStatus) != 0);
             }
             #endregion
 
             #region Apply persistency status filter is specified & target is 'ManagedFileSystemEntry'
-            if (options.PersistencyStatus != FileSystemEntryPersistencyStatus.All)
+            if (options.PersistencyStatus != FileSystemEntryPersistencyStatus.Any)
             {
                 fileSystemEntries = fileSystemEntries.Where(entry => ((int)entry.PersistencyStatus & (int)options.PersistencyStatus) != 0);
             }
             #endregion
 
             #region Apply synchronization status filter is specified & target is 'ManagedFileSystemEntry'
-            if (options.SynchronizationStatus != FileSystemEntrySynchronizationStatus.All)
+            if (options.SynchronizationStatus != FileSystemEntrySynchronizationStatus.Any)
             {
                 fileSystemEntries = fileSystemEntries.Where(entry => ((int)entry.SynchronizationStatus & (int)options.SynchronizationStatus) != 0);
             }
@@ -106,7 +107,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer
             // A null or empty name list means no name filtering, not an empty result.
             if (options.NameFilter is not null && options.NameFilter.Value.Length > 0)
             {
-                if (options.NameFilter.Mode == FilterMode.In)
+                if (options.NameFilter.Mode == FilterMode.WhiteList)
                 {
                     fileSystemEntries = fileSystemEntries.Where(entry => options.NameFilter.Value.Contains(entry.Name));
                 }
@@ -120,7 +121,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer
             #region Apply path filter | Folder(s), File(s), Drive(s) ...
             if (options.PathFilter is not null && options.PathFilter.Value.Length > 0)
             {
-                if (options.PathFilter.Mode == FilterMode.In)
+                if (options.PathFilter.Mode == FilterMode.WhiteList)
                 {
                     // Sub-entry expansion applies only to inclusion. Exclusion below removes exact
                     // paths only, so entries beneath an excluded folder stay in the result.
@@ -167,7 +168,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer
                     // becomes ".txt" and ";Jpg" becomes ".jpg". Stored extensions are lower-cased
                     // before comparison, so matching ignores case.
                     var extensions = options.ExtensionFilter.Value.Select(extension => string.Format(".{0}", extension.TrimStart(new char[] { ',', ';', '.', ' ' }).ToLower())).ToArray();
-                    if (options.ExtensionFilter.Mode == FilterMode.In)
+                    if (options.ExtensionFilter.Mode == FilterMode.WhiteList)
                     {
                         fileSystemEntries = fileSystemEntries.Where(entry => extensions.Contains(entry.Extension.ToLower()));
                     }
@@ -181,11 +182,11 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer
                 #region Apply size filter if specified & only if target type is 'ManagedFile'
                 if (options.SizeFilter is not null)
                 {
-                    if (options.SizeFilter.Mode == FilterMode.In)
+                    if (options.SizeFilter.Mode == FilterMode.WhiteList)
                     {
                         // In mode with Minimum 1024 keeps entries of 1024 bytes or more. Maximum
                         // keeps 1024 or less.
-                        if (options.SizeFilter.BoundaryType == FilterNumericBoundaryType.Minimum)
+                        if (options.SizeFilter.BoundaryType == FilterNumericBoundaryType.LowerBoundary)
                         {
                             fileSystemEntries = fileSystemEntries.Where(entry => entry.Length >= options.SizeFilter.Value);
                         }
@@ -198,7 +199,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer
                     {
                         // Out mode flips the bound's direction. With Minimum 1024, only entries of
                         // at most 1024 bytes are kept.
-                        if (options.SizeFilter.BoundaryType == FilterNumericBoundaryType.Minimum)
+                        if (options.SizeFilter.BoundaryType == FilterNumericBoundaryType.LowerBoundary)
                         {
                             fileSystemEntries = fileSystemEntries.Where(entry => entry.Length <= options.SizeFilter.Value);
                         }

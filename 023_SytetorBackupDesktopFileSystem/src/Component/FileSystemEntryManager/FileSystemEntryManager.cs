@@ -146,6 +146,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
              *  Record of such matching recognized as FileSystemEntryDescriptor
              */
 
+            IDictionary<string, FileSystemEntryDescriptor>? entryDescriptorDictionary = null;
             //  Informs subscribers about cancellation and returns an empty result
             IEnumerable<FileSystemEntryDescriptor>? Cancel()
             {
@@ -176,7 +177,6 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
             if (cancellationToken.IsCancellationRequested) return Cancel();
 
             //By creating folder and file DTOs from filesystem entries and adding then to list to process
-            IDictionary<string, FileSystemEntryDescriptor>? entryDescriptorDictionary = null;
             // Matching below is an exact key lookup. Stored index paths must therefore have the
             // same form as FileSystemInfo.FullName, under whatever comparer the factory gives the
             // dictionary.
@@ -244,8 +244,8 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                         value.SynchStatus = FileSystemEntryDiscoveryStatus.New;
                     }
                     else if (value.PhysicalEntry is FileInfo fileInfo && value.ManagedEntry!.DeletedAt == null && value.ManagedEntry.ModifiedAt != FileSystemExtensions.DefaultValueForCorruptLastWriteTime && 
-                        (value.ManagedEntry.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.File ||
-                        value.ManagedEntry.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.Excluded) &&
+                        (value.ManagedEntry.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.MonitoredChild ||
+                        value.ManagedEntry.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.Ignored) &&
                         ((value.ManagedEntry.MonitoringStatus == ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.Monitored) == (isIgnored = fileInfo.IsIgnoredFile(true, true)) ||
                         !isIgnored && (value.ManagedEntry.ModifiedAt != (lastWriteTime ??= GetLastWriteTime(value.PhysicalEntry)) ||
                         value.ManagedEntry.Length != fileInfo.Length)))
@@ -260,15 +260,15 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                         value.SynchStatus = FileSystemEntryDiscoveryStatus.Modified;
                     }
                     else if (value.PhysicalEntry is null && value.ManagedEntry!.DeletedAt == null &&
-                        (value.ManagedEntry.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.File ||
-                        value.ManagedEntry.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.Excluded) &&
+                        (value.ManagedEntry.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.MonitoredChild ||
+                        value.ManagedEntry.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.Ignored) &&
                         (value.ManagedEntry.MonitoringStatus == ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.Monitored || value.ManagedEntry.SynchedAt != null || value.ManagedEntry.CloudId != null) &&
-                        value.ManagedEntry.Type != FileSystemEntryModel.FileSystemEntryType.Drive)
+                        value.ManagedEntry.Type != FileSystemEntryModel.FileSystemEntryType.Virtual)
                     {
                         // Reached only for index records with no file on disk that are not
                         // deleted, are files or excluded entries, are not drives, and are
                         // monitored or were synced or uploaded before.
-                        value.SynchStatus = FileSystemEntryDiscoveryStatus.ChangedMissingPhysical;
+                        value.SynchStatus = FileSystemEntryDiscoveryStatus.Deleted;
 
                         // In maintenance mode the record is not stamped deleted. Only records that
                         // already had DeletedAt set then get the Updating index status.
@@ -276,15 +276,15 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                             value.ManagedEntry.DeletedAt = DateTime.Now;
                     }
                     else
-                        value.SynchStatus = FileSystemEntryDiscoveryStatus.Unmodified;
+                        value.SynchStatus = FileSystemEntryDiscoveryStatus.Existing;
 
                     //By adding 'New Filesystem' type to decide further index status
                     value.IndexStatus = value.ManagedEntry is not null ? 
                         (Context.Runtime.Application.IsInMaintenanceMode && value.ManagedEntry.DeletedAt is not null) ||
                         (value.PhysicalEntry is FileInfo && value.ManagedEntry.ModifiedAt != FileSystemExtensions.DefaultValueForCorruptLastWriteTime &&
                          value.ManagedEntry.ModifiedAt < (lastWriteTime ??= GetLastWriteTime(value.PhysicalEntry))) ?
-                        FileSystemEntryIndexStatus.Updating :
-                        FileSystemEntryIndexStatus.Synced :
+                        FileSystemEntryIndexStatus.Modified :
+                        FileSystemEntryIndexStatus.Existing :
                         FileSystemEntryIndexStatus.New;
 
                     var key = value.PhysicalEntry?.FullName ?? value.ManagedEntry?.Path ?? string.Empty;
@@ -371,6 +371,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                 return null;
             }
 
+            bool isMftBasedDiscovery = IRuntimeInfo.ConfigurationS.PreferredFileSystemSearchProvider.ToUpper().Contains("MFT");
             //  Populates index entry with the data of its physical filesystem entry
             void UpdateManagedFileSystemEntry(ManagedFileSystemEntry indexedEntry, FileSystemInfo physicalEntry, ILogger logger)
             {
@@ -430,15 +431,14 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
             }
 
             // Case-insensitive substring match on the configured provider name.
-            bool isMftBasedDiscovery = IRuntimeInfo.ConfigurationS.PreferredFileSystemSearchProvider.ToUpper().Contains("MFT");
 
             //Inspect filesystem entries
             var entryDescriptors = (await InspectFileSystemEntriesAsync(fileSystemEntries,indexInquiryHandler, cancellationToken))?.ToArray();
             
             //Create filesystem entry profile to use when populating entity with entry data
             ManagedFileSystemEntryProfile filesystemEntryProfile = Context.ObjectFactory.CreateManagedFileSystemEntryProfile(monitoringStatus: ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.Monitored,
-                                                                                                                             persistencyStatus: ManagedFileSystemEntryModel.ManagedFileSystemEntryPersistencyStatus.Persisted,
-                                                                                                                             synchronizationStatus: ManagedFileSystemEntryModel.ManagedFileSystemEntrySynchronizationStatus.Unsynced);
+                                                                                                                             persistencyStatus: ManagedFileSystemEntryModel.ManagedFileSystemEntryPersistencyStatus.LocalOnly,
+                                                                                                                             synchronizationStatus: ManagedFileSystemEntryModel.ManagedFileSystemEntrySynchronizationStatus.UnSynched);
 
             //  Cancel operation if requested
             if (cancellationToken.IsCancellationRequested) return Cancel();
@@ -485,7 +485,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                     // marked Updating because the file on disk was newer. After this, only the
                     // relationship step below can raise an entry to Updating, so in non-blind mode
                     // only those entries are saved as modified.
-                    fileSystemEntryDescriptor.IndexStatus = FileSystemEntryIndexStatus.Synced;
+                    fileSystemEntryDescriptor.IndexStatus = FileSystemEntryIndexStatus.Existing;
                 });
             },
             options =>
@@ -501,18 +501,18 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
             {
                 // With no quota left, New and Modified are downgraded to Unmodified. Only entries
                 // missing on disk still propagate changes up and get the Waiting mark.
-                if (Context.Runtime.QuotaStatus == Domains.Application.Model.CloudServiceQuotaStatus.Empty)
+                if (Context.Runtime.QuotaStatus == Domains.Application.Model.CloudServiceQuotaStatus.NoQuota)
                     Logger.LogDebug("No quota available. Only deleted filesystem entries will be processed.");
 
                 //By applying quota and configuration limitiations on to the entries
                 Parallel.ForEach(entryDescriptorsWithManagedEntry!, fileSystemEntryDescriptor =>
                 {
                     if (cancellationToken.IsCancellationRequested) return;
-                    if (Context.Runtime.QuotaStatus == Domains.Application.Model.CloudServiceQuotaStatus.Empty && (fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Modified || 
+                    if (Context.Runtime.QuotaStatus == Domains.Application.Model.CloudServiceQuotaStatus.NoQuota && (fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Modified || 
                                                                                              fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.New))
-                        fileSystemEntryDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Unmodified;
+                        fileSystemEntryDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Existing;
                     
-                    if (fileSystemEntryDescriptor.SynchStatus != FileSystemEntryDiscoveryStatus.Unmodified)
+                    if (fileSystemEntryDescriptor.SynchStatus != FileSystemEntryDiscoveryStatus.Existing)
                     {
                         var parent = fileSystemEntryDescriptor.Parent;
 
@@ -523,7 +523,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                             // it.
                             while (parent != null)
                             {
-                                if (parent.SynchStatus == FileSystemEntryDiscoveryStatus.Unmodified)
+                                if (parent.SynchStatus == FileSystemEntryDiscoveryStatus.Existing)
                                     parent.SynchStatus = FileSystemEntryDiscoveryStatus.Modified;
 
                                 parent = parent.Parent;
@@ -575,13 +575,13 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                         // Such a folder is re-typed and attached to its parent when it is still a
                         // plain Folder or lacks a monitored folder or parent id. It then keeps its
                         // ParentId and is saved as modified.
-                        if (badFolder.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.Folder || badFolder.MonitoredFolderId == null || badFolder.ParentId == null)
+                        if (badFolder.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.MonitoredChild || badFolder.MonitoredFolderId == null || badFolder.ParentId == null)
                         {
-                            badFolder.ManagedType = ManagedFileSystemEntryModel.ManagedFileSystemEntryType.UnintendedMigration;
+                            badFolder.ManagedType = ManagedFileSystemEntryModel.ManagedFileSystemEntryType.Ignored;
                             badFolder.MonitoredFolderId = prohibitedFolderId.Value;
                             badFolder.Parent = goodFolder;
                             badFolder.ParentId = goodFolder.Id;
-                            descriptor.IndexStatus = FileSystemEntryIndexStatus.Updating;
+                            descriptor.IndexStatus = FileSystemEntryIndexStatus.Modified;
                             healed = true;
                         }
                     }
@@ -596,7 +596,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                         (descriptor.ManagedEntry.Parent == null || descriptor.ManagedEntry.ParentId == null))
                     {
                         descriptor.ManagedEntry.Parent = descriptor.Parent?.ManagedEntry as Domains.DataAccess.Model.Folder;
-                        descriptor.IndexStatus = descriptor.ManagedEntry.Id == 0 ? FileSystemEntryIndexStatus.New : FileSystemEntryIndexStatus.Updating;
+                        descriptor.IndexStatus = descriptor.ManagedEntry.Id == 0 ? FileSystemEntryIndexStatus.New : FileSystemEntryIndexStatus.Modified;
                     }
 
                     // Every entry that was not healed loses its ParentId here, even one whose
@@ -624,10 +624,10 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                 // Blind save writes every existing record back regardless of status. Otherwise
                 // only records marked Updating are written.
                 modifiedEntries = blindSaveDiscoveryResults ? entryDescriptorsWithManagedEntry.Select(descriptor => descriptor.ManagedEntry!).Except(newEntries!).ToArray() :
-                          entryDescriptorsWithManagedEntry.Where(descriptor => descriptor.IndexStatus == FileSystemEntryIndexStatus.Updating).Select(descriptor => descriptor.ManagedEntry!).ToArray();
+                          entryDescriptorsWithManagedEntry.Where(descriptor => descriptor.IndexStatus == FileSystemEntryIndexStatus.Modified).Select(descriptor => descriptor.ManagedEntry!).ToArray();
 
                 // Computed after the quota step, so quota downgrades are already reflected.
-                anySyncStatusChangeDetected = entryDescriptorsWithManagedEntry.Any(descriptor => descriptor.SynchStatus != FileSystemEntryDiscoveryStatus.Unmodified);
+                anySyncStatusChangeDetected = entryDescriptorsWithManagedEntry.Any(descriptor => descriptor.SynchStatus != FileSystemEntryDiscoveryStatus.Existing);
             },
             options => options.ActivityName = $"Preparing entries to process.");
             //  Cancel operation if requested
@@ -640,15 +640,15 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                 {
                     // Excluded records are always Ignore. Any change still pending shows Waiting,
                     // and unchanged records map by their monitoring status.
-                    descriptor.ManagedEntry!.SynchStatusInstant = descriptor.ManagedEntry.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.Excluded ? FilesystemEntryInstantSyncStatus.Ignore :
-                                                                 descriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Unmodified ? descriptor.ManagedEntry.MonitoringStatus switch
+                    descriptor.ManagedEntry!.SynchStatusInstant = descriptor.ManagedEntry.ManagedType == ManagedFileSystemEntryModel.ManagedFileSystemEntryType.Ignored ? FilesystemEntryInstantSyncStatus.Ignored :
+                                                                 descriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Existing ? descriptor.ManagedEntry.MonitoringStatus switch
                     {
-                        ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.Monitored => FilesystemEntryInstantSyncStatus.Ok,
-                        ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.Unmonitored => FilesystemEntryInstantSyncStatus.Unmonitored,
-                        ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.Restricted => FilesystemEntryInstantSyncStatus.Ignore,
-                        ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.Prohibited => FilesystemEntryInstantSyncStatus.Ignore,
-                        _ => FilesystemEntryInstantSyncStatus.None,
-                    } : FilesystemEntryInstantSyncStatus.Waiting;
+                        ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.Monitored => FilesystemEntryInstantSyncStatus.Synched,
+                        ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.NotMonitored => FilesystemEntryInstantSyncStatus.NotMonitored,
+                        ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded => FilesystemEntryInstantSyncStatus.Ignored,
+                        ManagedFileSystemEntryModel.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration => FilesystemEntryInstantSyncStatus.Ignored,
+                        _ => FilesystemEntryInstantSyncStatus.Unknown,
+                    } : FilesystemEntryInstantSyncStatus.SynchPending;
                 }
             },
             options => options.ActivityName = $"Determining shell marks.");

@@ -82,7 +82,7 @@ public class DefaultFileSystemSearchProvider : ComponentBase<IFileSystemContext>
         Logger.LogDebug("Starting {searchTitle}", searchTitle);
 
         var extensionFilter = Context.ObjectFactory.CreateExtensionFilter("Search by extension filter",
-            Interoperability.Base.Filter.FilterMode.OrCombined, extensions);
+            Interoperability.Base.Filter.FilterMode.WhiteList, extensions);
 
         var foundFiles = new List<FileSystemInfo>();
 
@@ -98,11 +98,10 @@ public class DefaultFileSystemSearchProvider : ComponentBase<IFileSystemContext>
             var discoveryRequest = Context.MessageFactory.CreateDiscoveryRequestData(
                 Context.ObjectFactory.CreateFileSystemEntryReference(driveInfo.RootDirectory.FullName,
                     Context.Runtime.CurrentPlatform),
-                targetEntryTypeFilter: FileSystemEntryType.File,
-                extensionFilter: extensionFilter,
-                excludeHiddenFileSystemEntry: true,
-                discoverySourceFilter: FileSystemEntryDiscoverySource.Indexer,
-                includeChildEntries: false,
+                entryType: FileSystemEntryType.File,
+                fileExtensionFilter: extensionFilter,
+                discoverySource: FileSystemEntryDiscoverySource.Index,
+                includeSubEntries: false,
                 cancellationToken: cancellationToken);
 
             var discoverResponse = await GetPhysicalFileSystemDiscoverer()

@@ -7,7 +7,6 @@ using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Storage;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;

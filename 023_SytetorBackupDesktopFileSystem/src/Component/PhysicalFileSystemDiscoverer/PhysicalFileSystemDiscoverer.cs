@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using File = System.IO.File;
 
 namespace Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscoverer;
 public class PhysicalFileSystemDiscoverer
@@ -60,13 +61,15 @@ public class PhysicalFileSystemDiscoverer
             :
             IterateOverEntriesRecursivelyUsingStack(
             recursivePath.FullName,
-            (fileSystemDiscoveryRequestData.EntryType & EntryType.File) != default,
-            (fileSystemDiscoveryRequestData.EntryType & EntryType.Folder) != default,
+            (fileSystemDiscoveryRequestData.EntryType & FileSystemEntryType.File) != default,
+            (fileSystemDiscoveryRequestData.EntryType & FileSystemEntryType.Folder) != default,
             fileSystemDiscoveryRequestData.IncludeSubEntries,
             (path, fileSystemInfo, exception) =>
             {
                 if (fileSystemInfo is DirectoryInfo)
                 {
+                    (fileSystemDiscoveryRequestData as IFileSystemDiscoveryRequestData)?.InaccessibleDirectories.Add(path);
+
                     if (exception is UnauthorizedAccessException)
                     {
                         Logger.LogError($"Unable to discover inaccessible directory: '{path}'");
@@ -84,7 +87,7 @@ public class PhysicalFileSystemDiscoverer
 
         using var physicalFileSystemEntityEnumerator = physicalFileSystemEntities.GetEnumerator();
 
-        if ((fileSystemDiscoveryRequestData.EntryType & EntryType.Folder) == EntryType.Folder)
+        if ((fileSystemDiscoveryRequestData.EntryType & FileSystemEntryType.Folder) == FileSystemEntryType.Folder)
         {
             yield return recursivePath;
         }
@@ -135,15 +138,15 @@ public class PhysicalFileSystemDiscoverer
                     fileInfo = new FileInfo(fileEnumerator.Current);
 
                     isIncluded =
-                        !(isNameFilteringRequested && !fileSystemDiscoveryRequestData.NameFilter.Value.Any(nameFilterValue => string.Equals(nameFilterValue, fileInfo.Name, StringComparison.InvariantCultureIgnoreCase) == (fileSystemDiscoveryRequestData.NameFilter.Mode == FilterMode.Include)))
+                        !(isNameFilteringRequested && !fileSystemDiscoveryRequestData.NameFilter.Value.Any(nameFilterValue => string.Equals(nameFilterValue, fileInfo.Name, StringComparison.InvariantCultureIgnoreCase) == (fileSystemDiscoveryRequestData.NameFilter.Mode == FilterMode.WhiteList)))
                         &&
-                        !(isExtensionFilteringRequested && !fileSystemDiscoveryRequestData.ExtensionFilter.Value.Any(extensionFilterValue => string.Equals(extensionFilterValue, fileInfo.Extension, StringComparison.InvariantCultureIgnoreCase) == (fileSystemDiscoveryRequestData.ExtensionFilter.Mode == FilterMode.Include)))
+                        !(isExtensionFilteringRequested && !fileSystemDiscoveryRequestData.ExtensionFilter.Value.Any(extensionFilterValue => string.Equals(extensionFilterValue, fileInfo.Extension, StringComparison.InvariantCultureIgnoreCase) == (fileSystemDiscoveryRequestData.ExtensionFilter.Mode == FilterMode.WhiteList)))
                         &&
                         !(isSizeFilteringRequested &&
                             !(
                                 fileSystemDiscoveryRequestData.SizeFilter.BoundaryType switch
                                 {
-                                    FilterNumericBoundaryType.Minimum => fileInfo.Length >= fileSystemDiscoveryRequestData.SizeFilter.Value,
+                                    FilterNumericBoundaryType.LowerBoundary => fileInfo.Length >= fileSystemDiscoveryRequestData.SizeFilter.Value,
 
                                     _ => fileInfo.Length <= fileSystemDiscoveryRequestData.SizeFilter.Value
                                 }

@@ -65,6 +65,12 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model
         public bool Restored { get; set; }
 
         /// <summary>
+        /// The shell mark of the entry, worked out by the last indexing pass.
+        /// </summary>
+        [NotMapped]
+        public FolderBackup.Model.FilesystemEntryInstantSyncStatus SynchStatusInstant { get; set; }
+
+        /// <summary>
         /// Keeps EnsuresPerformed, unlike MarkAsNotEnsured, so re-ensures still count toward the
         /// total.
         /// </summary>

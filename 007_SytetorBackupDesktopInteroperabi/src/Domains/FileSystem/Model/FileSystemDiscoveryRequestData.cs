@@ -101,5 +101,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model
 			get;
 			set;
 		}
+
+		public System.Collections.Concurrent.ConcurrentBag<string> InaccessibleDirectories { get; } = new();
 	}
 }

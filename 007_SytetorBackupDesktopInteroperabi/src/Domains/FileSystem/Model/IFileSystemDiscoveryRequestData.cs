@@ -28,4 +28,8 @@ public interface IFileSystemDiscoveryRequestData:IFileSystemEntryFilterOptions
     bool ExcludeNonChangedEntriesFromDiscoveryResult { get; }
     IndexAccessType RetrieveDiscoveryResultsAs { get; }
     CancellationToken CancellationToken { get; }
+    /// <summary>
+    /// Folders that could not be listed during the physical discovery.
+    /// </summary>
+    System.Collections.Concurrent.ConcurrentBag<string> InaccessibleDirectories { get; }
 }
