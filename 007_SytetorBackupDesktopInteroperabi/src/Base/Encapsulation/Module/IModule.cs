@@ -10,7 +10,9 @@ public enum ModuleType
 {
     Core,
     System,
-    Business
+    Business,
+    Mediator,
+    Platform,
 }
 
 /// <summary>
@@ -28,6 +30,7 @@ public enum ModuleStatus
     Disabled,
     DisabledByRuntime,
     Busy,
+    Loaded = Idle,
 }
 
 /// <summary>
