@@ -74,6 +74,8 @@ internal static class AgentContainer
         builder.RegisterBuildCallback(scope =>
         {
             StaticContext.AutofacServiceProvider = scope;
+            // The application manager's start sets the central logger.
+            IRuntimeInfo.SetCentralLoggerS(NullLogger.Instance);
             createTopics(scope.Resolve<IEventBus>());
         });
         return builder.Build();
