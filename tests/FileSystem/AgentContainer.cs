@@ -35,7 +35,7 @@ internal static class AgentContainer
         var settings = Path.Join(AppContext.BaseDirectory, "appsettings.json");
         if (!System.IO.File.Exists(settings))
             System.IO.File.WriteAllText(settings, $$"""
-                { "AppConfiguration": { "OrganizationName": "Sytetor", "ProductName": "Sytetor Backup", "ProductNameNormalized": "SytetorBackup",
+                { "AppConfiguration": { "OrganizationName": "Sytetor", "ProductName": "Sytetor Backup", "ProductNameNormalized": "SytetorBackupTests",
                   "PreferredFileSystemSearchProvider": "Default", "TempDirectoryPath": "{{Path.Join(Path.GetTempPath(), "sytetor-tests").Replace("\\", "/")}}" } }
                 """);
     }

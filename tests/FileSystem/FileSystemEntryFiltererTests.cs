@@ -1,0 +1,110 @@
+using Autofac;
+using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
+using Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer;
+using Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager;
+using Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscoverer;
+using Sytetor.Backup.Desktop.FileSystem.Context;
+using Sytetor.Backup.Desktop.FileSystem.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Base.Filter;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Filter;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using Xunit;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+
+namespace Sytetor.Backup.Desktop.Tests.FileSystem;
+
+/// <summary>
+/// The discovery index (the agent's SQLite database) read through the entry manager, which
+/// narrows it with the filterer.
+/// </summary>
+[Collection("agent database")]
+public class FileSystemEntryFiltererTests : IDisposable
+{
+    private readonly IContainer _container;
+    private readonly IFileSystemContext _context;
+
+    public FileSystemEntryFiltererTests()
+    {
+        _container = AgentContainer.Build(builder =>
+        {
+            builder.RegisterType<FileSystemContext>().As<IFileSystemContext>().SingleInstance();
+            builder.RegisterType<FileSystemObjectFactory>().As<IFileSystemObjectFactory>().SingleInstance();
+            builder.RegisterType<FileSystemMessageFactory>().As<IFileSystemMessageFactory>().SingleInstance();
+            builder.RegisterType<FileSystemEventFactory>().As<IFileSystemEventFactory>().SingleInstance();
+            builder.RegisterType<FileSystemEntryFilterer>().As<IFileSystemEntryFilterer>().SingleInstance();
+            builder.RegisterType<FileSystemEntryManager>().As<IFileSystemEntryManager>().InstancePerDependency();
+            builder.RegisterType<PhysicalFileSystemDiscoverer>().As<IPhysicalFileSystemDiscoverer>().SingleInstance();
+        }, _ => { });
+        _context = _container.Resolve<IFileSystemContext>();
+
+        using var database = _container.Resolve<DefaultDbContext>();
+        Directory.CreateDirectory(Path.GetDirectoryName(database.PhysicalDatabaseFilePath)!);
+        database.Database.EnsureDeleted();
+        database.Database.EnsureCreated();
+        database.AddRange(Entry("/backup/a.txt", 5), Entry("/backup/sub/b.DAT", 10), Entry("/backup/sub/deeper/c.txt", 20),
+            Entry("/backup/excluded/d.txt", 30), Entry("/other/e.txt", 40));
+        database.SaveChanges();
+    }
+
+    public void Dispose() => _container.Dispose();
+
+    private static File Entry(string path, long length) => new()
+    {
+        Path = path, Name = Path.GetFileName(path), Extension = Path.GetExtension(path), Length = length, CreatedAt = DateTime.Now,
+        Type = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.File,
+        ManagedType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild,
+        MonitoringStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored,
+        PersistencyStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryPersistencyStatus.LocalOnly,
+        SynchronizationStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntrySynchronizationStatus.UnSynched,
+        Hash = "", SignatureId = "", SignatureHash = "", LastBaseSignatureHash = "", CurrentHash = ""
+    };
+
+    private async Task<string[]> IndexedAsync(string location, IPathFilter? pathFilter = null, IExtensionFilter? extensionFilter = null,
+        ISizeFilter? sizeFilter = null, INameFilter? nameFilter = null, bool includeSubEntries = true)
+    {
+        var request = _context.MessageFactory.CreateDiscoveryRequestData(_context.ObjectFactory.CreateFileSystemEntryReference(location, _context.Runtime.CurrentPlatform),
+            FileSystemEntryType.File, nameFilter: nameFilter, fileExtensionFilter: extensionFilter, sizeFilter: sizeFilter, pathFilter: pathFilter,
+            includeSubEntries: includeSubEntries);
+        await using var entryManager = _container.Resolve<IFileSystemEntryManager>();
+        return (await entryManager.GetFileSystemEntriesAsync(request)).Select(entry => entry.Path).Order().ToArray();
+    }
+
+    [Fact]
+    public async Task TheIndexOfAFolder_HoldsItsFilesInEverySubFolder_AndExcludedPathsAreSkipped()
+    {
+        Assert.Equal(new[] { "/backup/a.txt", "/backup/excluded/d.txt", "/backup/sub/b.DAT", "/backup/sub/deeper/c.txt" }, await IndexedAsync("/backup"));
+
+        Assert.Equal(new[] { "/backup/a.txt", "/backup/sub/b.DAT", "/backup/sub/deeper/c.txt" },
+            await IndexedAsync("/backup", pathFilter: _context.ObjectFactory.CreatePathFilter("excluded", FilterMode.BlackList, "/backup/excluded/d.txt")));
+    }
+
+    [Fact]
+    public async Task WithoutSubEntries_OnlyTheLocationItselfMatches()
+    {
+        Assert.Equal(new[] { "/backup/a.txt" }, await IndexedAsync("/backup/a.txt", includeSubEntries: false));
+        Assert.Empty(await IndexedAsync("/backup", includeSubEntries: false));
+    }
+
+    [Fact]
+    public async Task ExtensionsMatchWithoutCaseOrLeadingSeparators_AndSizeIsALowerOrUpperBound()
+    {
+        Assert.Equal(new[] { "/backup/sub/b.DAT" }, await IndexedAsync("/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("dat", FilterMode.WhiteList, " .dat")));
+        Assert.Equal(new[] { "/backup/sub/b.DAT" }, await IndexedAsync("/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("no txt", FilterMode.BlackList, ";TXT")));
+
+        Assert.Equal(new[] { "/backup/excluded/d.txt", "/backup/sub/deeper/c.txt" },
+            await IndexedAsync("/backup", sizeFilter: _context.ObjectFactory.CreateSizeFilter("big", FilterMode.WhiteList, 20, FilterNumericBoundaryType.LowerBoundary)));
+        Assert.Equal(new[] { "/backup/a.txt", "/backup/sub/b.DAT" },
+            await IndexedAsync("/backup", sizeFilter: _context.ObjectFactory.CreateSizeFilter("small", FilterMode.WhiteList, 10, FilterNumericBoundaryType.UpperBoundary)));
+    }
+
+    [Fact]
+    public async Task IncludedPaths_SelectListedFilesAndEverythingUnderListedFolders()
+    {
+        // A path that ends with a separator names a folder.
+        var included = _context.ObjectFactory.CreatePathFilter("included", FilterMode.WhiteList, "/backup/a.txt", "/backup/sub/", "/other/");
+
+        Assert.Equal(new[] { "/backup/a.txt", "/backup/sub/b.DAT", "/backup/sub/deeper/c.txt" }, await IndexedAsync("/backup", pathFilter: included));
+    }
+}
