@@ -42,8 +42,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup
         {
             Id = Guid.Parse("{0F5D647E-277E-4C2B-931C-09E92677D4C2}");
             Name = "Database Backup Module";
-            RequiredLicense = LicenseType.Premium;
-            Status = ModuleStatus.NotActive;
+            RequiredLicense = LicenseType.Professional;
+            Status = ModuleStatus.Idle;
 
             _applicationStatusChangeConsumer = applicationStatusChangeConsumer;
             _authenticationStatusChangeConsumer = authenticationStatusChangeConsumer;
@@ -65,7 +65,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup
                 // Same gate as StartInternalAsync, applied on every application status change that
                 // maps to no action. It is skipped while the service is already starting, so a
                 // start in progress is not started twice.
-                if (Context.Runtime.Application.ApplicationStatusActions[@event.NewValue] == ApplicationAction.None && Context.Runtime.ActiveInstallation != null && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated && Context.Runtime.HasEncryptionKey && _databaseBackupService.Status != ComponentStatus.Starting)
+                if (Context.Runtime.Application.ApplicationStatusActions[@event.NewValue] == ApplicationAction.Run && Context.Runtime.ActiveInstallation != null && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated && Context.Runtime.HasEncryptionKey && _databaseBackupService.Status != ComponentStatus.Running)
                 {
                     try
                     {
@@ -95,7 +95,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup
 
         protected override async Task<bool> StartInternalAsync(object requester)
         {
-            if (Context.Runtime.ActiveInstallation != null && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated && Context.Runtime.HasEncryptionKey && _databaseBackupService.Status != ComponentStatus.Starting)
+            if (Context.Runtime.ActiveInstallation != null && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated && Context.Runtime.HasEncryptionKey && _databaseBackupService.Status != ComponentStatus.Running)
             {
                 try
                 {

@@ -7,7 +7,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Services;
-using Sytetor.Backup.Desktop.Interoperability.Enumeration;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Microsoft.Extensions.Logging;
 using System;

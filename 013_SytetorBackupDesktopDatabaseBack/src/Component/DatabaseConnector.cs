@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.DatabaseBackup.Component.Encapsulation.Implementation.Facade.DatabaseBackup;
 using Sytetor.Backup.Desktop.DatabaseBackup.Component.Encapsulation.Interface.Facade.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
@@ -58,10 +57,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             DbManagerBase dbManagerBase;
             switch (connectionInfo.ServerType)
             {
-                case DatabaseServerType.MsSql:
+                case DatabaseServerType.MsSqlServer:
                     dbManagerBase = _msSqlManager;
                     break;
-                case DatabaseServerType.MySql:
+                case DatabaseServerType.MySqlServer:
                     dbManagerBase = _mysqlManager;
                     break;
                 case DatabaseServerType.Firebird:
@@ -70,13 +69,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 case DatabaseServerType.Oracle:
                     dbManagerBase = _oracleManager;
                     break;
-                case DatabaseServerType.Postgres:
+                case DatabaseServerType.Postgre:
                     dbManagerBase = _postgresManager;
                     break;
-                case DatabaseServerType.MsSqlUSN:
+                case DatabaseServerType.MsSqlServerUSN:
                     dbManagerBase = _msSqlUSNManager;
                     break;
-                case DatabaseServerType.MongoDB:
+                case DatabaseServerType.Mongo:
                     dbManagerBase = _mongoManager;
                     break;
                 default:
@@ -92,10 +91,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             DbManagerBase dbManagerBase;
             switch (connectionInfo.ServerType)
             {
-                case DatabaseServerType.MsSql:
+                case DatabaseServerType.MsSqlServer:
                     dbManagerBase = _msSqlManager;
                     break;
-                case DatabaseServerType.MySql:
+                case DatabaseServerType.MySqlServer:
                     dbManagerBase = _mysqlManager;
                     break;
                 case DatabaseServerType.Firebird:
@@ -104,13 +103,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 case DatabaseServerType.Oracle:
                     dbManagerBase = _oracleManager;
                     break;
-                case DatabaseServerType.Postgres:
+                case DatabaseServerType.Postgre:
                     dbManagerBase = _postgresManager;
                     break;
-                case DatabaseServerType.MsSqlUSN:
+                case DatabaseServerType.MsSqlServerUSN:
                     dbManagerBase = _msSqlUSNManager;
                     break;
-                case DatabaseServerType.MongoDB:
+                case DatabaseServerType.Mongo:
                     dbManagerBase = _mongoManager;
                     break;
                 default:
@@ -167,10 +166,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             DbManagerBase databaseManagerBase;
             switch (serverType)
             {
-                case DatabaseServerType.MsSql:
+                case DatabaseServerType.MsSqlServer:
                     databaseManagerBase = _msSqlManager;
                     break;
-                case DatabaseServerType.MySql:
+                case DatabaseServerType.MySqlServer:
                     databaseManagerBase = _mysqlManager;
                     break;
                 case DatabaseServerType.Firebird:
@@ -179,13 +178,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 case DatabaseServerType.Oracle:
                     databaseManagerBase = _oracleManager;
                     break;
-                case DatabaseServerType.Postgres:
+                case DatabaseServerType.Postgre:
                     databaseManagerBase = _postgresManager;
                     break;
-                case DatabaseServerType.MsSqlUSN:
+                case DatabaseServerType.MsSqlServerUSN:
                     databaseManagerBase = _msSqlUSNManager;
                     break;
-                case DatabaseServerType.MongoDB:
+                case DatabaseServerType.Mongo:
                     databaseManagerBase = _mongoManager;
                     break;
                 default:
@@ -222,10 +221,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             DbManagerBase databaseManagerBase;
             switch (serverType)
             {
-                case DatabaseServerType.MsSql:
+                case DatabaseServerType.MsSqlServer:
                     databaseManagerBase = _msSqlManager;
                     break;
-                case DatabaseServerType.MySql:
+                case DatabaseServerType.MySqlServer:
                     databaseManagerBase = _mysqlManager;
                     break;
                 case DatabaseServerType.Firebird:
@@ -234,13 +233,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 case DatabaseServerType.Oracle:
                     databaseManagerBase = _oracleManager;
                     break;
-                case DatabaseServerType.Postgres:
+                case DatabaseServerType.Postgre:
                     databaseManagerBase = _postgresManager;
                     break;
-                case DatabaseServerType.MsSqlUSN:
+                case DatabaseServerType.MsSqlServerUSN:
                     databaseManagerBase = _msSqlUSNManager;
                     break;
-                case DatabaseServerType.MongoDB:
+                case DatabaseServerType.Mongo:
                     databaseManagerBase = _mongoManager;
                     break;
                 default:

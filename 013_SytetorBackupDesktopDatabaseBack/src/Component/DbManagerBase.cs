@@ -5,9 +5,9 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Components;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Exceptions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
@@ -92,14 +92,14 @@ public abstract class DbManagerBase : ComponentBase<IDatabaseBackupContext>, IDb
         var fileInfo = new FileInfo(db.BackupFile.Path);
         // A null task compares unequal to SqlServer, so the length is read from disk then too. For
         // SqlServer the stored length is left untouched.
-        if (db.DatabaseBackupTask?.ServerType.AsEnumeration<DatabaseServerType>() != DatabaseServerType.SqlServer)
+        if (db.DatabaseBackupTask?.ServerType.AsEnumeration<DatabaseServerType>() != DatabaseServerType.MsSqlServer)
             db.BackupFile.Length = fileInfo.Length;
         db.BackupFile.ModifiedAt = fileInfo.LastWriteTime;
         // The record is reset as a live database file with no parent or monitored folder.
         db.BackupFile.DeletedAt = default;
         db.BackupFile.ParentId = default;
         db.BackupFile.MonitoredFolderId = default;
-        db.BackupFile.ManagedType = ManagedFileSystemEntryType.Database;
+        db.BackupFile.ManagedType = ManagedFileSystemEntryType.DatabaseBackup;
         // The id is copied before the navigation is cleared so the link survives. If the
         // navigation is already null, the stored id is kept.
         db.DatabaseBackupTaskId = db.DatabaseBackupTask?.Id ?? db.DatabaseBackupTaskId;
@@ -125,10 +125,10 @@ public abstract class DbManagerBase : ComponentBase<IDatabaseBackupContext>, IDb
             // records.
             db.BackupFile = await _fileRepository.FirstOrDefaultAsync(item => item.Path == filePath) ??
                             Context.ObjectFactory.CreateBackupFileAsync(filePath);
-            db.BackupFile.ManagedType = ManagedFileSystemEntryType.Database;
+            db.BackupFile.ManagedType = ManagedFileSystemEntryType.DatabaseBackup;
             db.BackupFile.FileVersioningType = this is MsSqlUSNManager
                 ? FileVersioningType.Usn
-                : FileVersioningType.VersionChain;
+                : FileVersioningType.Normal;
             db = await _taskDbRepo.UpdateAsync(db);
             if (this is not MsSqlUSNManager)
                 await using (var stream = System.IO.File.Create(filePath))

@@ -1,11 +1,11 @@
 using Autofac;
 using FirebirdSql.Data.FirebirdClient;
 using FirebirdSql.Data.Services;
+using FirebirdCore = FirebirdSql;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.DatabaseBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;

@@ -14,7 +14,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component;
 /// </summary>
 public interface IDatabaseConnector
 {
-    Task<bool> TestDatabaseConnectionAsync(DatabaseConnectionInfo connectionInfo);
+    Task<ConnectionTestResult> TestDatabaseConnectionAsync(DatabaseConnectionInfo connectionInfo);
     Task<IEnumerable<string>> GetDatabaseListAsync(DatabaseConnectionInfo connectionInfo);
     /// <summary>
     /// Lists databases using the connection details of an existing task rather than raw connection

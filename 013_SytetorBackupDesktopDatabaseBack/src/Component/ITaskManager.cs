@@ -3,19 +3,14 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
-using AuditDataAccessService = Sytetor.Backup.Desktop.DatabaseBackup.Report.AuditDataAccessService;
 using DatabaseBackupItem =
     Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DatabaseBackupItem;
-using DatabaseBackupItemCloud =
-    Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DatabaseBackupItemCloud;
 using DatabaseBackupTask =
     Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DatabaseBackupTask;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using DbBackupHistory =
     Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DbBackupHistory;
-using LogType = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.LogType;
 using TaskBase = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskBase;
-using TaskType = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.TaskType;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component;
 

@@ -1,6 +1,5 @@
 using FirebirdSql.Data.FirebirdClient;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN;
 using MongoDB.Driver;
 using System.IO.Compression;

@@ -1,6 +1,5 @@
 using Autofac;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.DatabaseBackup.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Context;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
@@ -11,6 +10,8 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
@@ -285,7 +286,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 List<IGrouping<long?, File>> duplicateCloudIdGroups =
                     (await _fileRepositoryFactory
                         .ScopeAsync(async (repository) => (await repository
-                                .QueryLazyAsync(file => file.ManagedType == ManagedFileType.Database &&
+                                .QueryLazyAsync(file => file.ManagedType == ManagedFileSystemEntryType.DatabaseBackup &&
                                                         file.CloudId != null)).ToList()
                         ))
                     .GroupBy(file => file.CloudId)
@@ -328,7 +329,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 // Make sure all duplicate entries were fixed
                 var fixedCloudIds = await _fileRepositoryFactory
                     .ScopeAsync(async (repository) => (await repository
-                            .QueryLazyAsync(file => file.ManagedType == ManagedFileType.Database &&
+                            .QueryLazyAsync(file => file.ManagedType == ManagedFileSystemEntryType.DatabaseBackup &&
                                                     file.CloudId != null)).ToList()
                     );
 
@@ -339,9 +340,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 {
                     throw Context.MessageFactory.CreateActivityException(
                         this,
-                        ActivityOrigin.Internal,
-                        ActivityDomain.Database,
-                        ActivityCharacteristics.Internal | ActivityCharacteristics.Invalid,
+                        ActivityOrigin.LocalService,
+                        ActivityDomain.DatabaseBackup,
+                        ActivityCharacteristics.Update,
                         ActivityExceptionType.Error,
                         0L,
                         nameof(FixFilesWithDuplicateCloudIdAsync),

@@ -12,6 +12,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 
 #nullable enable
@@ -55,7 +56,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             var server = new Server(connection);
 
             Logger.LogDebug("Native SQL backup starting.. Db: {DbName}", db.DbName);
-            await _synchronizationHelper.CloudActivityExecutor.TryActivityAsync<bool>((CancellationToken token) =>
+            (await _synchronizationHelper.CloudActivityExecutor.TryActivityAsync<bool>((CancellationToken token) =>
             {
                 try
                 {
@@ -79,7 +80,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     return Task.FromResult(new ActivityDirective()
                     {
                         Comments = ",",
-                        SuggestedFlow = ActivityFlow.Stop
+                        SuggestedFlow = ActivityFlow.Abort
                     });
                 },
                 null,
@@ -90,7 +91,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 null,
                 Microsoft.Extensions.Logging.LogLevel.Trace,
                 true,
-                ct).ThrowIfNot(true, "Native SQL backup failed!");
+                ct)).ThrowIfNot(true, "Native SQL backup failed!");
             db = await UpdateBackupFileAsync(db);
             return db;
         }

@@ -5,7 +5,6 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Components;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Exceptions;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component;
@@ -43,7 +42,7 @@ public class MsSqlUSNManager(ILifetimeScope lifetimeScope, IDataEntityRepository
         // keep a single record.
         db.BackupFile = await _fileRepository.FirstOrDefaultAsync(item => item.Path == filePath) ??
                         Context.ObjectFactory.CreateBackupFileAsync(filePath);
-        db.BackupFile.FileVersioningType = FileVersioningType.InUpdate;
+        db.BackupFile.FileVersioningType = FileVersioningType.Usn;
         db = await _taskDbRepo.UpdateAsync(db);
         return db;
     }

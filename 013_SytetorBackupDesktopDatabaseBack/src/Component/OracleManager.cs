@@ -5,7 +5,6 @@ using Autofac;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Exceptions;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component;
 

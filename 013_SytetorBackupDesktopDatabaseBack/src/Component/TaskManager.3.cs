@@ -9,20 +9,11 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Component;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.FileSystemData.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.FileSystemService;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.WindowsNative.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Services;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Provider.DelegateProvider.FunctionProvider;
-using Sytetor.Backup.Desktop.Interoperability.ServiceProvider;
-using Sytetor.Lib.Windows;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Concurrent;
@@ -43,7 +34,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
         /// validation, the running-state check, a save, or the server sync fails, and throws when
         /// the task is missing, already being changed, or cannot be rescheduled.
         /// </summary>
-        public virtual async Task<Domains.DataAccess.Model.TaskBase> UpdateTaskAsync(DatabaseBackupTaskUpdateRequestData taskData)
+        public virtual async Task<Interoperability.Domains.DataAccess.Model.TaskBase> UpdateTaskAsync(DatabaseBackupTaskUpdateRequestData taskData)
         {
             if (await IsPathMonitoredAsync(taskData.BackupTempDirectory))
             {

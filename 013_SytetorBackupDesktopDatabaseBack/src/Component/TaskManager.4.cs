@@ -1,13 +1,10 @@
 using System.Linq.Expressions;
-using Sytetor.Backup.Desktop.DatabaseBackup.Interaction.Task;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Constants;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Repository.Base;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Microsoft.Extensions.Logging;
 

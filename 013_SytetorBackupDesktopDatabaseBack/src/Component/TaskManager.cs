@@ -1,29 +1,14 @@
 using Autofac;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Converter;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Services;
-using Sytetor.Backup.Desktop.Interoperability.Dto.Domains.Interface;
-using Sytetor.Backup.Desktop.Interoperability.Exceptions;
-using Sytetor.Backup.Desktop.Interoperability.Generic.Arguments;
-using Sytetor.Backup.Desktop.Interoperability.Generic.Collections;
-using Sytetor.Backup.Desktop.Interoperability.Generic.Extensions.Cryptography;
-using Sytetor.Backup.Desktop.Interoperability.Generic.Extensions.Data;
-using Sytetor.Backup.Desktop.Interoperability.Generic.Extensions.DatabaseBackup;
-using Sytetor.Backup.Desktop.Interoperability.Generic.Extensions.Diagnostic;
-using Sytetor.Backup.Desktop.Interoperability.Generic.Extensions.FolderBackup;
-using Sytetor.Backup.Desktop.Interoperability.Generic.Json;
-using Sytetor.Backup.Desktop.Interoperability.Generic.Threading;
-using Sytetor.Backup.Desktop.Interoperability.Logging;
-using Sytetor.Backup.Desktop.Interoperability.Providers.File;
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using WindowsAPI.USN.Service;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 {

@@ -2,10 +2,6 @@ using Autofac;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Linq.Expressions;
-using Sytetor.Backup.Desktop.USNBackup;
-using Sytetor.Backup.Desktop.USNBackup.Event;
-using Sytetor.Backup.Desktop.USNBackup.Arg;
-using USN.Win32.USN;
 using AutoMapper;
 using Microsoft.SqlServer.Management.Smo;
 using Microsoft.Data.SqlClient;
@@ -15,46 +11,33 @@ using FirebirdSql.Data.FirebirdClient;
 using MongoDB.Driver;
 using System.Data.Common;
 using System.Data.OracleClient;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Process.Service;
 using Sytetor.Backup.Desktop.DatabaseBackup.Factory;
-using Sytetor.Backup.Desktop.DatabaseBackup.Model;
 using SharpCompress.Common;
 using SharpCompress.Writers;
 using SharpCompress.Writers.Tar;
 using SharpCompress.Compressors;
 using System.ComponentModel;
-using USN.Win32.NTFS;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Component;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Local;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Process.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Model.Event;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Interaction.Arg;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Collection;
-using Sytetor.Backup.Desktop.Interoperability.Base.ServiceInteraction;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 {
     public abstract partial class TaskManagerBase : EntityComponentBase<IDatabaseBackupContext>
     {
-        private readonly ILifetimeScope _lifetimeScope;
-        private IFolderBackupService? _folderBackupService;
 
         public virtual async Task<DatabaseBackupTask> GetDatabaseBackupTaskAsync(long id)
         {

@@ -15,7 +15,6 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component;
 
 public abstract partial class TaskManagerBase : EntityComponentBase<IDatabaseBackupContext>
 {
-    private readonly ILifetimeScope _lifetimeScope;
 
     public virtual async Task<PaginationResponse<DatabaseBackupItemInfo>> GetDatabaseBackupItemsFromCloudAsync(
         DatabaseBackupItemRequest databaseBackupItemRequest)

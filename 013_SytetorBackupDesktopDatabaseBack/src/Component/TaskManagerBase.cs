@@ -1,5 +1,4 @@
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Component;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Extension;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Autofac;

@@ -6,12 +6,9 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiCon
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Component;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Component.DBTaskManager;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Component;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Utilities;
 using Autofac;
 using AutoMapper;
 using Microsoft.Extensions.Logging;

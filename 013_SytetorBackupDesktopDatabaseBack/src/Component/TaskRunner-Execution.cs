@@ -1,10 +1,8 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.Interoperability.Base.Error.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.TaskManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;

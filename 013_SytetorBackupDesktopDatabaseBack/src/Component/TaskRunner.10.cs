@@ -1,14 +1,11 @@
 using System.Collections.Concurrent;
 using Autofac;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.DatabaseBackup.Abstract;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Process.Async;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Packages;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
@@ -239,5 +236,12 @@ public partial class TaskRunner
         }
 
         return Context.MessageFactory.CreateActivityOutput(this, databaseBackupFile);
+    }
+
+    public async Task<IActivityOutput<VersionInfo>> VersionDatabaseBackupAsync(DatabaseBackupItem databaseBackupItem, CancellationToken ct = default)
+    {
+        // The version of the backup file is made by the version management service; its response
+        // is the activity output.
+        return await _versionManagementService.CreateVersionAsync(Context.MessageFactory.CreateServiceRequest(this, databaseBackupItem.BackupFile), ct);
     }
 }

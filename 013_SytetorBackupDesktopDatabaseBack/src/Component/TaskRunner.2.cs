@@ -1,15 +1,12 @@
 using System.Collections.Concurrent;
 using Autofac;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.DatabaseBackup.Configuration.Engine;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
-using Sytetor.Backup.Desktop.Interoperability.Base.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;

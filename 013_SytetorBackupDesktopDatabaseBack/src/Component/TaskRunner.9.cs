@@ -3,22 +3,13 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using AutoMapper;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.Database;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Runnable;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
-using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Publisher;
-using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity.Agent;
-using Sytetor.Backup.Desktop.Interoperability.Configuration;
-using Sytetor.Backup.Desktop.Interoperability.Database.FileSystem;
-using Sytetor.Backup.Desktop.Interoperability.Database.FileSystem.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Design.Fluent;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.DataImport;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 
 
@@ -27,8 +18,6 @@ using DatabaseBackupTask = Sytetor.Backup.Desktop.Interoperability.Domains.DataA
 
 
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Operator;
-using Sytetor.Backup.Desktop.Interoperability.Utility.Wrapper;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 {

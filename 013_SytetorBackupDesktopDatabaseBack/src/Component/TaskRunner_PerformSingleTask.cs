@@ -1,20 +1,10 @@
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
-using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Data.ResponseData;
-using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Event;
-using Sytetor.Backup.Desktop.Interoperability.Communication.Interaction;
-using Sytetor.Backup.Desktop.Interoperability.Communication.RemoteService.DataContracts.Response;
-using Sytetor.Backup.Desktop.Interoperability.Constants;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Manager;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Interoperability;
-using Sytetor.Backup.Desktop.Interoperability.Communication.RemoteService.DataContracts.Request;
-using Sytetor.Backup.Desktop.USNBackup;
-using Sytetor.Backup.Desktop.USNBackup.Model;
 using ExecutionContext = Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models.ExecutionContext;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component;

@@ -1,28 +1,20 @@
 using Newtonsoft.Json.Linq;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.DatabaseBackup.Component.Common.Handler;
-using Sytetor.Backup.Desktop.DatabaseBackup.Component.Enum;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Exceptions;
-using Sytetor.Backup.Desktop.Interoperability.Base.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Notification;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.USNBackup;
 using static Sytetor.Backup.Desktop.DatabaseBackup.Component.Common.HistoryLogExtensions;
 using CloudTask = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.ClientTaskManagement.TaskInfo;
 using static Sytetor.Backup.Desktop.DatabaseBackup.Component.Common.CoreHandler;
 using Autofac;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Extensions;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 {

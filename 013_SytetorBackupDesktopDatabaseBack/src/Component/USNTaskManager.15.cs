@@ -1,15 +1,7 @@
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
-using Sytetor.Backup.Desktop.Backup;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Backup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Backup.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Backup.Models.DatabaseBackup;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Backup.Models.USNBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.ScheduledTask;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DAL;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DAL.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using MongoDB.Driver;
@@ -17,14 +9,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection.Metadata;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileManagement.Context;
 using Newtonsoft.Json;
-using Sytetor.Backup.Desktop.Interoperability.Base.Interface.FileRelated;
-using USN_Win32;
 using System.Threading;
 using System.Data;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DAL.Repository.Base;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileManagement.Component;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 {

@@ -1,4 +1,3 @@
-using Sytetor.Backup.Desktop.DatabaseBackup.Models.USN;
 using Sytetor.Backup.Desktop.Interoperability;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Components;

@@ -1,15 +1,11 @@
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.JsonSerializable;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.ScheduledTask;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Monitoring.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.USNTaskManager.Model;
 
 using System;
 using System.Collections.Generic;

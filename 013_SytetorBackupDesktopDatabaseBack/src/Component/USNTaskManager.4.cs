@@ -1,15 +1,12 @@
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.DatabaseBackup.Factory;
-using Sytetor.Backup.Desktop.DatabaseBackup.TaskUserInterface.MainTask;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Utility.Extension;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Services;
-using Sytetor.Backup.Desktop.USNBackup;
 using DatabaseBackupTask = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.DatabaseBackupTask;
 using AutoMapper;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;

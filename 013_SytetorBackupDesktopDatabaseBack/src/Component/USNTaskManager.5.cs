@@ -6,13 +6,11 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Syntax;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Notification;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using USNBackup;
-using USNBackup.DataObject;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 {

@@ -1,21 +1,14 @@
 using Autofac.Features.OwnedInstances;
-using Sytetor.Backup.Desktop.Interoperability.Acronyms;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Context;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Process;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Task;
-using Sytetor.Backup.Desktop.Interoperability.Constants;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Tasking.Acronyms;
-using Sytetor.Backup.Desktop.Interoperability.Tasking.Schedule;
-using Sytetor.Backup.Desktop.USNBackup;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -28,9 +21,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Contexts;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Factories;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Strategy;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Manager;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 {

@@ -4,17 +4,12 @@ using System.IO;
 using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Constants;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Model;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using System.Threading.Channels;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Services;
-using Sytetor.Backup.Desktop.Interoperability.Base.Mail;
-using Sytetor.Backup.Desktop.USNBackup;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 {
@@ -23,7 +18,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
     /// used when handling scheduled database backup jobs. The constructor only stores its
     /// dependencies and does no work.
     /// </summary>
-    public class USNTaskManager : TaskManagerBase, ITaskManager,IComponent<IDatabaseBackupContext>
+    public partial class USNTaskManager : TaskManagerBase, ITaskManager,IComponent<IDatabaseBackupContext>
     {
         /// <summary>
         /// Each store below is kept both as a factory and as an instance. Calling the factory

@@ -168,9 +168,9 @@ public class DatabaseBackupObjectFactory : ObjectFactory, IDatabaseBackupObjectF
     /// </summary>
     public File? CreateBackupFileAsync(string path)
     {
-        // The entry is first created as a Link, and the cast gives null if the factory returns
+        // The entry is created as a Backup entry, and the cast gives null if the factory returns
         // something other than File.
-        var file = CreateManagedFileSystemEntry(0, Path.GetFileName(path), Path.GetExtension(path), path, 0, FileSystemModel.FileSystemEntry.FileSystemEntryType.File, FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Link, DateTime.Now, DateTime.Now) as File;
+        var file = CreateManagedFileSystemEntry(0, Path.GetFileName(path), Path.GetExtension(path), path, 0, FileSystemModel.FileSystemEntry.FileSystemEntryType.File, FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup, DateTime.Now, DateTime.Now) as File;
 
         if (file != null)
         {

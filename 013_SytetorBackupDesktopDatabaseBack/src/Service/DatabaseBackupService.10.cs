@@ -3,34 +3,21 @@ using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using MongoDB.Driver;
 using MySql.Data.MySqlClient;
-using MySqlBackup;
-using Sytetor.Backup.Desktop.DatabaseBackup.Client;
-using Sytetor.Backup.Desktop.DatabaseBackup.Helper;
 using Sytetor.Backup.Desktop.Interoperability.Base.Context;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Enumeations;
-using Sytetor.Backup.Desktop.Interoperability.Base.Helper;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Enumeration;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Events;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Factory;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Manager;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Messaging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Helper;
-using Sytetor.Backup.Desktop.USNBackup.Model;
 using Npgsql;
-using USN.Win32.Shell;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
 {

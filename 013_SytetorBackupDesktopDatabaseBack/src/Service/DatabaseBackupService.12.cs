@@ -1,19 +1,11 @@
 using Autofac;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.DatabaseBackup.Extension;
-using Sytetor.Backup.Desktop.DatabaseBackup.MongoDB;
-using Sytetor.Backup.Desktop.DatabaseBackup.MVVM.Command;
-using Sytetor.Backup.Desktop.DatabaseBackup.Util;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Consumer;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Storage.MVVM.Payload.Data;
-using Sytetor.Backup.Desktop.Interoperability.Util;
 using Newtonsoft.Json;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Service

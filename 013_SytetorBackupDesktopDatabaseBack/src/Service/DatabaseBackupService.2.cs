@@ -2,7 +2,6 @@ using AutoMapper;
 using Sytetor.Backup.Desktop.DatabaseBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;

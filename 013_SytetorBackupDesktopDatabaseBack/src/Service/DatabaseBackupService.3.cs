@@ -3,8 +3,6 @@ using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
-using Sytetor.Backup.Desktop.Interoperability.Constant;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum.Extension;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Factory;
@@ -13,7 +11,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Services;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.USNBackup.Constant;
 using System.Collections.Concurrent;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Service

@@ -12,7 +12,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Identity.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;

@@ -1,22 +1,13 @@
 using Autofac;
 using AutoMapper;
 using AutoMapper.QueryableExtensions;
-using Sytetor.Backup.Desktop.Interoperability.Base.Common;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Reflection;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
-using Sytetor.Backup.Desktop.Interoperability.Configuration;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Naming;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.TalvoVelup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Messages.Responses;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.TalvoVelup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Messages.Requests;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Service;

@@ -6,8 +6,6 @@ using System.Threading.Tasks;
 using Autofac.Features.Indexed;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.DatabaseBackup.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Job;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Job.Request;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
@@ -15,8 +13,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Invocation;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Company.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
@@ -210,7 +206,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
         {
             return await TryServiceResponseAsync(async () =>
             {
-                return await _databaseConnector.TestDatabaseConnectionAsync(request.Data);
+                return (await _databaseConnector.TestDatabaseConnectionAsync(request.Data)).Success;
             });
         }
 

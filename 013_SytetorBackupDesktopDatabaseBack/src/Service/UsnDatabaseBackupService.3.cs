@@ -2,17 +2,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service;
 
 using System.Linq.Expressions;
 using System.Security.Principal;
-using Base.Encapsulation.Component.Utility;
-using Base.Encapsulation.Service;
-using Base.Extensions;
-using Base.Interaction.Message;
-using Base.Repository;
-using Communication.Model.ApiContract.File;
-using Common.Pagination;
 using Component;
 using Context;
-using DataAccess.Model;
-using Domains.Communication.ApiClients;
 using Interoperability.Base.Encapsulation.Service;
 using Interoperability.Domains.Communication.Model.ApiContract.File;
 using Interoperability.Domains.Communication.Model.ApiContract.UsnFile;

@@ -6,8 +6,6 @@ using Autofac;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Sytetor.Backup.Desktop.DatabaseBackup;
-using Sytetor.Backup.Desktop.DatabaseBackup.DAL;
-using Sytetor.Backup.Desktop.DatabaseBackup.Service.SQLPayload;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
@@ -17,7 +15,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Domains.USN;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Newtonsoft.Json;
 

@@ -1,5 +1,4 @@
 using AutoMapper;
-using Sytetor.Backup.Desktop.DatabaseBackup.Component.TaskManagment;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;

@@ -10,7 +10,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
-using Sytetor.Backup.Desktop.USNBackup;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,6 +1,7 @@
 using Sytetor.Backup.Desktop.DatabaseBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using System.Diagnostics.CodeAnalysis;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Temp

@@ -14,7 +14,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Compone
         /// <summary>
         /// The file path is optional, so server-based connections can omit it.
         /// </summary>
-        Task<bool> CheckConnectionAsync(string serverAddress, string userName, string password, string? dbPath = null);
+        Task<ConnectionTestResult> CheckConnectionAsync(DatabaseConnectionInfo info);
 
         Task<IEnumerable<string>> GetDbListAsync(DatabaseConnectionInfo info);
 
