@@ -1,7 +1,8 @@
 // Stand-in for MySqlBackup.NET (not served by the package registry): the members the database
-// backup's MySQL manager calls. ExportToFile writes a full SQL dump of the command's connection
-// database by running the mysqldump client with that connection's server, port and credentials.
-using System.Diagnostics;
+// backup's MySQL manager calls. ExportToFile writes an SQL dump of the command's connection
+// database through that open connection: each table's CREATE statement and its rows as INSERTs.
+using System.Globalization;
+using System.Text;
 
 namespace MySql.Data.MySqlClient;
 
@@ -16,28 +17,50 @@ public class MySqlBackup : IDisposable
 
     public void ExportToFile(string filePath)
     {
-        var connection = new MySqlConnectionStringBuilder(_command.Connection.ConnectionString);
-        var startInfo = new ProcessStartInfo("mysqldump")
-        {
-            RedirectStandardError = true,
-            UseShellExecute = false
-        };
-        startInfo.ArgumentList.Add($"--host={connection.Server}");
-        startInfo.ArgumentList.Add($"--port={connection.Port}");
-        startInfo.ArgumentList.Add($"--user={connection.UserID}");
-        startInfo.ArgumentList.Add("--single-transaction");
-        startInfo.ArgumentList.Add("--routines");
-        startInfo.ArgumentList.Add($"--result-file={filePath}");
-        startInfo.ArgumentList.Add(connection.Database);
-        // The password goes through the environment, not the command line.
-        startInfo.Environment["MYSQL_PWD"] = connection.Password;
+        using var writer = new StreamWriter(filePath, false, new UTF8Encoding(false));
+        writer.WriteLine($"-- Dump of database {Quote(_command.Connection.Database)}");
+        writer.WriteLine("SET FOREIGN_KEY_CHECKS=0;");
 
-        using var process = Process.Start(startInfo)!;
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        if (process.ExitCode != 0)
-            throw new InvalidOperationException($"mysqldump failed ({process.ExitCode}): {error.Trim()}");
+        var tables = new List<string>();
+        _command.CommandText = "SHOW FULL TABLES WHERE Table_type = 'BASE TABLE'";
+        using (var reader = _command.ExecuteReader())
+            while (reader.Read())
+                tables.Add(reader.GetString(0));
+
+        foreach (var table in tables)
+        {
+            _command.CommandText = $"SHOW CREATE TABLE {Quote(table)}";
+            using (var reader = _command.ExecuteReader())
+            {
+                reader.Read();
+                writer.WriteLine($"DROP TABLE IF EXISTS {Quote(table)};");
+                writer.WriteLine(reader.GetString(1) + ";");
+            }
+
+            _command.CommandText = $"SELECT * FROM {Quote(table)}";
+            using (var reader = _command.ExecuteReader())
+                while (reader.Read())
+                {
+                    var values = Enumerable.Range(0, reader.FieldCount).Select(i => Literal(reader.GetValue(i)));
+                    writer.WriteLine($"INSERT INTO {Quote(table)} VALUES ({string.Join(", ", values)});");
+                }
+        }
+
+        writer.WriteLine("SET FOREIGN_KEY_CHECKS=1;");
     }
+
+    private static string Quote(string identifier) => "`" + identifier.Replace("`", "``") + "`";
+
+    private static string Literal(object value) => value switch
+    {
+        DBNull => "NULL",
+        bool flag => flag ? "1" : "0",
+        byte[] bytes => bytes.Length == 0 ? "''" : "0x" + Convert.ToHexString(bytes),
+        DateTime date => $"'{date:yyyy-MM-dd HH:mm:ss.ffffff}'",
+        string text => "'" + MySqlHelper.EscapeString(text) + "'",
+        IFormattable number => number.ToString(null, CultureInfo.InvariantCulture),
+        _ => "'" + MySqlHelper.EscapeString(value.ToString()) + "'"
+    };
 
     public void Dispose()
     {

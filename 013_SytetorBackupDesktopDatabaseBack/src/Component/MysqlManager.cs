@@ -58,11 +58,12 @@ public class MysqlManager(ILifetimeScope lifetimeScope, IDataEntityRepository<Da
 
     private static ConnectionErrorCategory ClassifyMySqlException(Exception exception)
     {
-        // The first MySqlException in the inner-exception chain decides the category. An unlisted
-        // number gives Unknown without looking further down the chain.
+        // The first MySqlException with a server error number in the inner-exception chain decides
+        // the category (a failed sign-in arrives as number 0 wrapping the server's 1045). An
+        // unlisted number gives Unknown without looking further down the chain.
         for (var current = exception; current != null; current = current.InnerException)
         {
-            if (current is MySqlException mySqlException)
+            if (current is MySqlException { Number: not 0 } mySqlException)
             {
                 return mySqlException.Number switch
                 {

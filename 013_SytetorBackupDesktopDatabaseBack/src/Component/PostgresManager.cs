@@ -175,7 +175,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             // "-F c" writes the custom archive format, "-b" includes large objects, and the output
             // path is quoted so spaces in it survive.
             string options = string.IsNullOrWhiteSpace(port) ? $"--dbname=postgresql://{escapedUser}:{escapedPassword}@{server}/{escapedDatabase} -F c -b -f \"{backupFilePath}\"" : $"--dbname=postgresql://{escapedUser}:{escapedPassword}@{server}:{port}/{escapedDatabase} -F c -b -f \"{backupFilePath}\"";
-            Context.Runtime.ExecuteProcess(Path.Join(backupCommandDir, "pg_dump.exe"), options, true, true);
+            // The Windows build ships pg_dump.exe beside the agent; elsewhere the client tools are on the path.
+            var pgDump = Context.Runtime.CurrentPlatform == Interoperability.Domains.Common.Platform.Windows ? Path.Join(backupCommandDir, "pg_dump.exe") : "pg_dump";
+            Context.Runtime.ExecuteProcess(pgDump, options, true, true);
             return backupFilePath;
         }
     }
