@@ -66,7 +66,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             List<UsnPartDownloader> partDownloaders = new List<UsnPartDownloader>();
             for (int i = 0; i < tasks; i++)
-                partDownloaders.Add(new UsnPartDownloader(parts: taskedParts[i], _usnStreamApiClient, _operationId: operationId));
+                partDownloaders.Add(new UsnPartDownloader(partIdsRelatedToThisDownloader: taskedParts[i], _usnStreamApiClient, _operationId: operationId));
 
             // Taking part i from worker i % tasks rebuilds the sequence 0, 1, 2 and so on,
             // provided each downloader hands back its parts in its list order.

@@ -143,13 +143,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         this.RestoreDatabase(restore.MdfPath, restore.GetLdfPath(), dbName, connectionString, restore.Overwrite);
 
                         //SetOrder
-                        this.InProgressRestoreOrderItem.Status = RestoreOrderStatus.Success;
+                        this.InProgressRestoreOrderItem.Status = RestoreOrderStatus.Done;
                         this.InProgressRestoreOrderItem.EndDate = DateTime.Now;
                         this.InProgressRestoreOrderItem.Description = "Ok.";
                         await UpdateRestoreOrderItem();
                         Logger.LogDebug("Browse Restore is Done.");
 
-                        this.InProgressRestoreOrder.Status = RestoreOrderStatus.Success;
+                        this.InProgressRestoreOrder.Status = RestoreOrderStatus.Done;
                         this.InProgressRestoreOrder.EndDate = DateTime.Now;
                         this.InProgressRestoreOrder.Description = "Ok.";
                         await UpdateRestoreOrder();
@@ -265,7 +265,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
                         this.InProgressRestoreOrderItem.LdfPath = ldfPath;
                         this.InProgressRestoreOrderItem.MdfPath = mdfPath;
-                        this.InProgressRestoreOrderItem.Status = RestoreOrderStatus.Success;
+                        this.InProgressRestoreOrderItem.Status = RestoreOrderStatus.Done;
                         this.InProgressRestoreOrderItem.EndDate = DateTime.Now;
                         this.InProgressRestoreOrderItem.Description = "Ok.";
                         await UpdateRestoreOrderItem();
@@ -283,7 +283,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     }
                 }
 
-                this.InProgressRestoreOrder.Status = RestoreOrderStatus.Success;
+                this.InProgressRestoreOrder.Status = RestoreOrderStatus.Done;
                 this.InProgressRestoreOrder.Description = "Ok.";
                 this.InProgressRestoreOrder.EndDate = DateTime.Now;
                 await UpdateRestoreOrder();
@@ -333,7 +333,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 this.InProgressRestoreOrder = restoreOrder;
                 this.InProgressRestoreOrderId = restoreOrder.Id;
 
-                if (restoreManager.ErrorEnum == NAR_VSS_SQL_RESTORE_ERROR.NAR_VSS_SQL_RESTORE_ERROR_NoError)
+                if (restoreManager.ErrorEnum == ALNEMEX_VSS_SQL_RESTORE_ERROR.NONE)
                 {
                     foreach (var restore in usnRestoreOrder.Items)
                     {
@@ -425,7 +425,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                             downloadResult.TryGetValue("ldf", out string ldfPath);
                             this.InProgressRestoreOrderItem.LdfPath = ldfPath;
                             this.InProgressRestoreOrderItem.MdfPath = mdfPath;
-                            this.InProgressRestoreOrderItem.Status = RestoreOrderStatus.Success;
+                            this.InProgressRestoreOrderItem.Status = RestoreOrderStatus.Done;
                             this.InProgressRestoreOrderItem.EndDate = DateTime.Now;
                             this.InProgressRestoreOrderItem.Description = "Ok.";
                             await UpdateRestoreOrderItem();
@@ -445,7 +445,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         // frees the manager.
                         throw new Exception($"SubmitRestore failed! Enum {restoreManager.ErrorEnum}, description {restoreManager.ErrorDescription}");
                     }
-                    this.InProgressRestoreOrder.Status = RestoreOrderStatus.Success;
+                    this.InProgressRestoreOrder.Status = RestoreOrderStatus.Done;
                     this.InProgressRestoreOrder.Description = "Ok.";
                     this.InProgressRestoreOrder.EndDate = DateTime.Now;
                     await UpdateRestoreOrder();
@@ -549,7 +549,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 }
 
                 //SetOrder
-                this.InProgressRestoreOrder.Status = RestoreOrderStatus.Success;
+                this.InProgressRestoreOrder.Status = RestoreOrderStatus.Done;
                 this.InProgressRestoreOrder.EndDate = DateTime.Now;
                 this.InProgressRestoreOrder.Description = "Ok.";
                 await UpdateRestoreOrder();
@@ -946,7 +946,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 restoreOrder.TotalDbCount = restoreOrder.RestoreOrderItems.Count;
                 restoreOrder.WaitingDbCount = restoreOrder.RestoreOrderItems.Count(op => op.Status == RestoreOrderStatus.Waiting);
                 restoreOrder.InProgressDbCount = restoreOrder.RestoreOrderItems.Count(op => op.Status == RestoreOrderStatus.InProgress);
-                restoreOrder.SuccessDbCount = restoreOrder.RestoreOrderItems.Count(op => op.Status == RestoreOrderStatus.Success);
+                restoreOrder.SuccessDbCount = restoreOrder.RestoreOrderItems.Count(op => op.Status == RestoreOrderStatus.Done);
                 restoreOrder.FailDbCount = restoreOrder.RestoreOrderItems.Count(op => op.Status == RestoreOrderStatus.Fail);
 
                 foreach (var item in restoreOrder.RestoreOrderItems)
