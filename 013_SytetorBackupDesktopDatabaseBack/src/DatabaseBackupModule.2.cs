@@ -10,6 +10,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKe
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
+using Sytetor.Backup.Desktop.Interoperability.Encapsulation.Message;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;

@@ -4,6 +4,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.Extension;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;

@@ -3,6 +3,7 @@ using Microsoft.Extensions.Logging;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MongoDB.Driver.Core.Clusters;
+using Sytetor.Backup.Desktop.Interoperability.Base.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;

@@ -3,6 +3,7 @@ using Autofac;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using MySql.Data.MySqlClient;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.DataAccess.Repository.Backup;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;

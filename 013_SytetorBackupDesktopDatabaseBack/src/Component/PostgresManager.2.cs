@@ -2,6 +2,7 @@ using Autofac;
 using Microsoft.Data.SqlClient;
 using Microsoft.Extensions.Logging;
 using Npgsql;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.DataAccess.Repository.Backup;
 using Process = System.Diagnostics.Process;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using Sytetor.Backup.Desktop.DatabaseBackup.Base;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;

@@ -8,7 +8,9 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Repositories;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Sytetor.Backup.Desktop.Interoperability.Helper;
 
 using System;
 using System.Collections.Concurrent;

@@ -11,8 +11,12 @@ using System;
 using System.Collections.Generic;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Event;
+using Sytetor.Backup.Desktop.Interoperability.Helper;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.Data;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
@@ -21,7 +25,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
     /// Base for database backup task managers: decides task state transitions, builds and
     /// reconciles the task's database items, and records status changes and history.
     /// </summary>
-    public abstract partial class TaskManagerBase : EntityComponentBase<IDatabaseBackupContext>
+    public abstract class TaskManagerBase : EntityComponentBase<IDatabaseBackupContext>
     {
         #region Task Operations
         /// <summary>

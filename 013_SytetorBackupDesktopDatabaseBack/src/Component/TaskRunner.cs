@@ -16,6 +16,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;

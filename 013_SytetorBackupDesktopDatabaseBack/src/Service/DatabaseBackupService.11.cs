@@ -12,12 +12,28 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Validator;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Validator;
 using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.DatabaseBackup.Enums;
+using Sytetor.Backup.Desktop.DatabaseBackup.Singleton;
+using Sytetor.Backup.Desktop.Interoperability.Base.Common.Time;
+using Sytetor.Backup.Desktop.Interoperability.Constants;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Constants;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.Information;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Validator.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.USNBackup.Model;
+using Sytetor.Backup.Desktop.Interoperability.USNBackup.Map;
+using Sytetor.Backup.Desktop.Interoperability.Exceptions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Data;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Path;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Model;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
 {

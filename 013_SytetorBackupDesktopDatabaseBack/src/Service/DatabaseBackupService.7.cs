@@ -1,12 +1,14 @@
 using AutoMapper;
 using Sytetor.Backup.Desktop.Interoperability.Base.Context;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Base.FileSystem;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.TaskManager;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
