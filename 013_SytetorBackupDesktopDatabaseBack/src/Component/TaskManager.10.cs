@@ -1,11 +1,16 @@
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Constants;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Constants;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 

@@ -1,10 +1,15 @@
 using AutoMapper;
 using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.DatabaseBackup.Exception;
+using Sytetor.Backup.Desktop.Interoperability.Base.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.ScheduledTask;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Service.WebApi.Base;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Tools;
+using Sytetor.Backup.Desktop.Interoperability.Tools.Helper;
 using System;
 using System.Collections.Generic;
 using System.Linq;

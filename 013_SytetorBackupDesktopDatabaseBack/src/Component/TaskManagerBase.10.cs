@@ -3,6 +3,7 @@ using AutoMapper;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Task;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;

@@ -1,8 +1,10 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
+using Sytetor.Backup.Desktop.Interoperability.Base.Extension;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.System;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;

@@ -7,6 +7,7 @@ using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.ExecutionContext;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 
