@@ -23,8 +23,8 @@ namespace Sytetor.Backup.Desktop.InstallationManager
             Name = "Installation Module";
             // Only the free licence tier is needed, so this module is available to every licence
             // level.
-            RequiredLicense = LicenseType.FREE;
-            Status = ModuleStatus.FRESH;
+            RequiredLicense = LicenseType.None;
+            Status = ModuleStatus.Idle;
             _installationService = installationService;
         }
 
@@ -38,7 +38,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager
         {
             // Already running with the service initialized means there is nothing to do, so a
             // repeated initialize request never starts the installation service a second time.
-            if (Status == ModuleStatus.STARTED && _installationService.Status == ComponentStatus.INITIALIZED)
+            if (Status == ModuleStatus.Running && _installationService.Status == ComponentStatus.Running)
                 return true;
 
             // The start request carries the original requester. A start that fails, or returns
@@ -57,7 +57,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager
         {
             // A module that was never started (FRESH) or is already STOPPED has no running service
             // to stop, so this returns success without sending a stop request.
-            if (Status == ModuleStatus.STOPPED || Status == ModuleStatus.FRESH)
+            if (Status == ModuleStatus.Stopped || Status == ModuleStatus.Idle)
                 return true;
 
             // The stop request carries the original requester, so the installation service sees

@@ -1,7 +1,5 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
-using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Event;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;
 

@@ -1,9 +1,7 @@
-using Sytetor.Backup.Desktop.Interoperability.Base.ApplicationInfo;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Enum;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;

@@ -5,12 +5,12 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utili
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Behavior;
-using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Event;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Context;
@@ -32,14 +32,6 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
 {
     public partial class InstallationService : ServiceBase<IInstallationContext>, IInstallationService
     {
-        public async Task<IServiceResponse<IEnumerable<Installation>>> GetInstallationsAsync(IServiceRequest request)
-        {
-            // On failure the response falls back to an empty list instead of null.
-            return await TryServiceResponseAsync(async () =>
-                    await _installationRepository.GetAllAsync(), Enumerable.Empty<Installation>().ToList()
-                ) ;
-        }
-
         public async Task<IServiceResponse<Installation?>> GetActiveInstallationAsync(IServiceRequest request)
         {
             return await TryServiceResponseAsync(async () =>
@@ -131,14 +123,14 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 var stopApplicationResponse = await this.Context.Services.RuntimeService.StopApplicationAsync(
                     this.Context.MessageFactory.CreateServiceRequest(
                         this,
-                        new ApplicationStopRequest(ApplicationStatus.Yanked)
+                        new ApplicationStopRequest(ApplicationStatus.InstallationDeactivated)
                     )
                 );
                 stopApplicationResponse.ThrowIfFailed("Can not delete current installation!");
 
                 var rootFoldersRequest = this.Context.MessageFactory.CreateServiceRequest(
                     this,
-                    this.Context.Services.FolderBackupService.Context.MessageFactory.CreateRootFoldersQuery());
+                    this.Context.Services.FolderBackupService.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.Any));
                 var rootFolderResponse = await this.Context.Services.FolderBackupService.GetRootFoldersAsync(rootFoldersRequest);
 
                 // Root folders are removed one at a time, and the first failure stops the delete.
@@ -173,7 +165,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                     // The scheduler database is reset only if its file already exists; it is never
                     // created here.
                     var databaseBackupSchedulerDbPath = Path.Join(Context.Runtime.WorkspacePath, "Data", "quartz.db");
-                    var databaseBackupSchedulerDbPathExists = File.Exists(databaseBackupSchedulerDbPath);
+                    var databaseBackupSchedulerDbPathExists = System.IO.File.Exists(databaseBackupSchedulerDbPath);
                     if (databaseBackupSchedulerDbPathExists)
                     {
                         await using var connection = new SqliteConnection($"Data Source={databaseBackupSchedulerDbPath}");
@@ -223,7 +215,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 this.Context.Configuration.ClientPolicy.ActiveInstallationId = 0;
                 // Only this delete reason sets the flag; other reasons leave its current value as
                 // it is.
-                if (request.Data.DeleteReason == InstallationDeleteReason.AnotherInstallationWasDetected)
+                if (request.Data.DeleteReason == InstallationDeleteReason.AnotherInstallationDetected)
                 {
                     this.Context.Configuration.ClientPolicy.AnotherInstallationDetected = true;
                 }
@@ -238,7 +230,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 // The installation row is kept and marked Yanked instead of being deleted. The
                 // result of this update is not checked.
                 this.Context.Runtime.ActiveInstallation = null;
-                activeInstallation.InstallationStatus = InstallationStatus.Yanked;
+                activeInstallation.InstallationStatus = InstallationStatus.Deactivated;
                 await this._installationRepository.UpdateAsync(activeInstallation);
                 return true;
             });

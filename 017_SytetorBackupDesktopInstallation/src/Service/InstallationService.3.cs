@@ -28,10 +28,10 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
             return await TryServiceResponseAsync(async () =>
             {
                 // Both runtime statuses must be Ok before any repository or API call is made.
-                if (Context.Runtime.AuthenticationStatus != CloudServiceAuthenticationStatus.Ok)
+                if (Context.Runtime.AuthenticationStatus != CloudServiceAuthenticationStatus.Authenticated)
                     throw Context.MessageFactory.CreateComponentException(this, "Not authenticated!");
 
-                if (Context.Runtime.CloudServiceStatus != CloudServiceStatus.Ok)
+                if (Context.Runtime.CloudServiceStatus != CloudServiceStatus.Online)
                     throw Context.MessageFactory.CreateComponentException(this, "Cloud service is inaccessible!");
 
                 // Local active installation
@@ -52,7 +52,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                     throw Context.MessageFactory.CreateComponentException(this, "Current local and cloud installations mismatch!");
 
                 return true;
-            }, rethrow: false);
+            });
         }
 
         public Task<IServiceResponse<bool>> HasAutoInstallationDataAsync(IServiceRequest request)
@@ -60,14 +60,14 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
             {
                 // A missing, empty or whitespace-only token counts as no auto-installation data.
                 return !string.IsNullOrWhiteSpace(Context.Runtime.GetInitConfigEntryValue("AutoInstallationToken"));
-            }, rethrow: false);
+            });
 
         public Task<IServiceResponse<bool>> AuthenticateByAutoInstallationTokenAsync(IServiceRequest<AutoInstallationRequestData> request)
             => TryServiceResponseAsync(async () =>
             {
                 ValidateInstallationRequest(request);
 
-                await File.ReadAllLinesAsync(Path.Join(Context.Runtime.WorkspacePath, "Data\\External\\init.config"));
+                await System.IO.File.ReadAllLinesAsync(Path.Join(Context.Runtime.WorkspacePath, "Data\\External\\init.config"));
 
                 string? externalToken = Context.Runtime.GetInitConfigEntryValue("AutoInstallationToken");
 
@@ -75,7 +75,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                     throw new Exception("No auto installation token found!");
 
                 var login = _communicationService.Context.ObjectFactory
-                    .CreateLoginInfo(request.Data.DomainName, request.Data.UserName, externalToken);
+                    .CreateLoginInfo(request.Data.DomainName, request.Data.UserName, externalToken, (long?)null);
 
                 Logger.LogDebug("Initiating authentication by auto installation token..");
 
@@ -86,7 +86,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 // Success means the login result code equals 200, the HTTP OK value; any other
                 // code gives false.
                 return (int)loginResult.Data.ResultCode == 200;
-            }, rethrow: false);
+            });
 
         public async Task<IServiceResponse<bool>> HasActiveCloudInstallationAsync(IServiceRequest request)
         {
@@ -97,7 +97,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 var activeInstallation = await _installationApiClient.GetActiveInstallationAsync();
 
                 return activeInstallation is not null;
-            }, rethrow: false);
+            });
         }
 
         private void ValidateInstallationRequest(IServiceRequest request)

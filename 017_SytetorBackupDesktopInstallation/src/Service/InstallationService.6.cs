@@ -1,17 +1,12 @@
-using Sytetor.Backup.Desktop.Interoperability.Common.IoC;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Client;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Installation;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity.Message.Builder;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
-using Sytetor.Backup.Desktop.Interoperability.Common.Constants;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Constants;
 
 namespace Sytetor.Backup.Desktop.InstallationManager.Service;
 
@@ -19,7 +14,7 @@ public partial class InstallationService : ServiceBase<IInstallationContext>, II
 {
     public async Task<IServiceResponse<IEnumerable<Installation>>> GetInstallationsAsync(IServiceRequest request)
     {
-        return await ExecuteAsync(async () =>
+        return await TryServiceResponseAsync<IEnumerable<Installation>>(async () =>
         {
             // The request is validated first, then the sign-in state, then the cloud service
             // status, all before any API call. A failing check throws, and ExecuteAsync receives
@@ -33,7 +28,7 @@ public partial class InstallationService : ServiceBase<IInstallationContext>, II
             }
 
             //Cloud service is online
-            if (Context.Runtime.CloudServiceStatus != CloudServiceStatus.Accessible)
+            if (Context.Runtime.CloudServiceStatus != CloudServiceStatus.Online)
             {
                 throw Context.MessageFactory.CreateComponentException(this, "Cloud service is inaccessible!");
             }
@@ -57,11 +52,11 @@ public partial class InstallationService : ServiceBase<IInstallationContext>, II
                 {
                     return Context.ObjectFactory.CreateInstallation(
                         Context.Runtime.CurrentPlatform,
-                        InstallationType.Update,
+                        InstallationType.Reinstall,
                         oldInstallation.Id,
                         Context.Runtime.CurrentAccountUser,
                         0,
-                        InstallationStatus.Installed);
+                        InstallationStatus.Ok);
                 })
                 .ToList();
 
@@ -70,11 +65,11 @@ public partial class InstallationService : ServiceBase<IInstallationContext>, II
             // installations, only the fresh option is returned.
             latestInstallation.Add(Context.ObjectFactory.CreateInstallation(
                 Context.Runtime.CurrentPlatform,
-                InstallationType.FreshInstallation,
+                InstallationType.FromScratch,
                 0,
                 Context.Runtime.CurrentAccountUser,
                 0,
-                InstallationStatus.Idle));
+                InstallationStatus.NoInstallation));
 
             return latestInstallation;
         });

@@ -2,14 +2,12 @@ using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Exceptions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Constants;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;
@@ -22,19 +20,10 @@ using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
 using System.Threading;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model.Api;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Utility;
 using System.Runtime.InteropServices;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Constants;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Api;
-using Sytetor.Backup.Desktop.Interoperability.Base.Security;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Api;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Constants;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.PipeMessangers.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Adhocracy.Messages.Adhocracy;
 
 namespace Sytetor.Backup.Desktop.InstallationManager.Service
 {
@@ -88,7 +77,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
         {
             // A second start is refused only while the earlier polling task is still running; once
             // it has finished, a new start may create another one.
-            if (Status == ComponentStatus.Unavailable && _runtimeTask.Status == TaskStatus.Running)
+            if (Status == ComponentStatus.Running && _runtimeTask.Status == TaskStatus.Running)
             {
                 throw Context.MessageFactory.CreateComponentException(this, "Service is already running!", default);
             }
@@ -109,11 +98,11 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 {
                     // Attempts run only while hosted as a service. In any other host environment
                     // the loop checks again every second without attempting.
-                    if (Context.Runtime.HostEnvironment == HostEnvironment.Services)
+                    if (!Environment.UserInteractive)
                     {
                         // Every attempt uses OnlyAuthAndIfConfigured, so authentication and
                         // installation are tried, then the known folder profile is recorded.
-                        var result = await PerformFullAutomaticInstallationIfPossibleAsync(request.Reuse(new AutoInstallationRequestData { Type = FullInstallationExecutionType.OnlyAuthAndIfConfigured }, this));
+                        var result = await PerformFullAutomaticInstallationIfPossibleAsync(request.Reuse(new AutoInstallationRequestData { Type = FullInstallationExecutionType.Standart }, this));
                         // The loop ends only after an attempt returns true. A false result or a
                         // failed attempt leads to a retry.
                         if (result.Data)
@@ -121,7 +110,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                             // _reinstallService is assigned only inside the attempt, when there is
                             // no active installation. This call relies on an earlier attempt
                             // having resolved it.
-                            await _reinstallService.PerformReinstallationAsync(request);
+                            await _reinstallService.ReinstallAsync();
                             break;
                         }
                         // After an unsuccessful attempt, the next one waits thirty seconds.
@@ -136,7 +125,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
 
             // Unavailable is the state the start guard checks, together with the task status, to
             // detect a running loop.
-            Status = ComponentStatus.Unavailable;
+            Status = ComponentStatus.Running;
             // TaskStatus values up to and including RanToCompletion mean the task is still
             // pending, running or finished normally. False is returned only if the task is already
             // Canceled or Faulted.
@@ -193,9 +182,9 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
 
                     // Authentication and installation run only for this request type. The known
                     // folder profile step below runs for every type.
-                    if (request.Data.Type == FullInstallationExecutionType.OnlyAuthAndIfConfigured)
+                    if (request.Data.Type == FullInstallationExecutionType.Standart)
                     {
-                        if (Context.Runtime.Application.Status is ApplicationStatus.Configured)
+                        if (Context.Runtime.Application.Status is ApplicationStatus.RequiresAuthentication)
                         {
                             var authenticationResult = await AuthenticateByAutoInstallationTokenAsync(request.Reuse(new AutoInstallationRequestData { DomainName = username[..username.IndexOf("\\")], UserName = username[(username.IndexOf("\\") + 1)..] }, this));
                             // A failed authentication throws, so neither installation nor the
@@ -206,7 +195,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
 
                         // Installation is attempted only when no active installation exists, so a
                         // later attempt does not install twice.
-                        if (Context.Runtime.InstallationStatus is InstallationStatus.None)
+                        if (Context.Runtime.InstallationStatus is InstallationStatus.NoInstallation)
                         {
                             // Resolved lazily from the service scope on first need and kept for
                             // later attempts and for the start loop.
@@ -219,7 +208,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                             // If any folders exist, installation is left to the user interface.
                             if (foldersData?.Data?.Count() is not > 0)
                             {
-                                var installationResult = await SetActiveInstallationAsync(request.Reuse(new Installation { InstallationType = InstallationType.UserProfile }, this));
+                                var installationResult = await SetActiveInstallationAsync(request.Reuse(new Installation { InstallationType = InstallationType.FromScratch }, this));
                                 installationResult.ThrowIfFailedOrNot(true, "Installation part of full-auto-installation sequence was failed!");
                                 Logger.LogDebug("The {faiRequestTypeName} is completed for user: {UserName}", request.Data.TypeName, username);
                             }
