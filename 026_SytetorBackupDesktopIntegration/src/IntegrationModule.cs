@@ -15,9 +15,9 @@ public class IntegrationModule : ModuleBase<IIntegrationContext>, IIntegrationMo
         // must not be regenerated.
         Id = Guid.Parse("{1FBD59DD-C453-4BBB-9B05-B6BFFA9A4108}");
         Name = "Integration Module";
-        RequiredLicense = LicenseType.Free;
-        Status = ModuleStatus.Unloaded;
-        Type = ModuleType.Optional;
+        RequiredLicense = LicenseType.None;
+        Status = ModuleStatus.Idle;
+        Type = ModuleType.Business;
         LoadOrder = 0;
     }
 }

@@ -43,7 +43,7 @@ public class ExternalLicenseService : ServiceBase<IIntegrationContext>, IExterna
 
                 if (File.Exists(filePath))
                 {
-                    var licensingInfo = _commonContext.MessageFactory.CreateLicensingInfo(LicenseProvider.Logo, LicensingStatus.Unknown);
+                    var licensingInfo = _commonContext.MessageFactory.CreateLicensingInfo(LicenseProvider.Logo, LicensingStatus.NoLicense);
                     var licenseFileContentLines = await File.ReadAllLinesAsync(filePath);
                     // A key line is split on ':' and the part after the first colon is used. If
                     // the line is missing the value is null, and a line with no colon throws.
@@ -111,7 +111,7 @@ public class ExternalLicenseService : ServiceBase<IIntegrationContext>, IExterna
                 licensingInfo = updatedLicensingInfo;
             }
 
-            if (licensingInfo is null || licensingInfo.LicensingStatus != LicensingStatus.WaitingForActivation)
+            if (licensingInfo is null || licensingInfo.LicensingStatus != LicensingStatus.HasActivationRequiredLicense)
             {
                 throw new Exception($"No activation waiting {request.Data.LicenseProvider} license found!");
             }

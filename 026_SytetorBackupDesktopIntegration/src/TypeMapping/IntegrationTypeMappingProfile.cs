@@ -39,16 +39,16 @@ namespace Sytetor.Backup.Desktop.Integration.TypeMapping
                                                  .ForMember(destination => destination.LicensingStatus, options => options.MapFrom(
                                                                 (source, destination) =>
                                                                 {
-                                                                    // Only OK maps to Authorized; 103, 76 and 300 have
+                                                                    // Only OK maps to Ok; 103, 76 and 300 have
                                                                     // their own cases, and any other code, including
-                                                                    // 300, falls back to Unauthorized.
+                                                                    // 300, falls back to VerificationFailed.
                                                                     return source.StatusCode switch
                                                                     {
-                                                                        (int)HttpStatusCode.OK => LicensingStatus.Authorized,
-                                                                        103 => LicensingStatus.Deactivated,
-                                                                        76 => LicensingStatus.Deleted,
-                                                                        300 => LicensingStatus.Unauthorized,
-                                                                        _ => LicensingStatus.Unauthorized,
+                                                                        (int)HttpStatusCode.OK => LicensingStatus.Ok,
+                                                                        103 => LicensingStatus.HasActivationRequiredLicense,
+                                                                        76 => LicensingStatus.NoLicense,
+                                                                        300 => LicensingStatus.VerificationFailed,
+                                                                        _ => LicensingStatus.VerificationFailed,
                                                                     };
                                                                 }))
                                  .ForMember(destination => destination.Message, options => options.MapFrom(source => source.Message))
