@@ -3,36 +3,22 @@ using Microsoft.Extensions.Logging;
 
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
-using Sytetor.Backup.Desktop.Interoperability.Base.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Communication.Constant;
-using Sytetor.Backup.Desktop.Interoperability.Communication.Model.ApiContract.ServiceApi;
-using Sytetor.Backup.Desktop.Interoperability.Communication.Model.ApiContract.ServiceApi.System;
-using Sytetor.Backup.Desktop.Interoperability.Communication.Model.ApiContract.System;
-using Sytetor.Backup.Desktop.Interoperability.Constant;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Authentication.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Authentication.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Client.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Client.Service.WindowsService;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.RemoteManagement;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Security;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Services.External;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Tools.Output;
-using Sytetor.Backup.Desktop.Interoperability.Worker;
 using System;
 using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using EventDispatcher = Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
-using ILicenseService = Sytetor.Backup.Desktop.Interoperability.Domains.Services.External.ILicenseService;
 
 namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 {

@@ -9,7 +9,6 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
     using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 
-    using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Model;
     using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
     using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
 
@@ -22,7 +21,6 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
     using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 
     using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-    using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Extensions;
 
     using System.Linq;
 

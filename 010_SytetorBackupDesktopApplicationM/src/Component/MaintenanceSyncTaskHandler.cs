@@ -14,7 +14,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;

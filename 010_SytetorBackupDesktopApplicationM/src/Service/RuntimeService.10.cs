@@ -4,7 +4,6 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Utility.Cloud;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -13,7 +12,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.Commun
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.HeartBeat;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.RemoteManagement;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Communication;
 
 namespace Sytetor.Backup.Desktop.ApplicationManager.Service
 {

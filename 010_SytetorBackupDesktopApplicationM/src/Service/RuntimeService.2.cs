@@ -1,6 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.ApplicationManager.Diagnostics.ExceptionHandling;
-using Sytetor.Backup.Desktop.Interoperability.Base.Domain;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
@@ -9,7 +7,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Notification;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
-using Sytetor.Backup.Desktop.Interoperability.Enumerations.Common;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using System;
 using System.Linq;

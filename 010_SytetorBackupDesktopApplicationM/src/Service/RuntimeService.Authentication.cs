@@ -10,12 +10,10 @@ using Newtonsoft.Json;
 using AutoMapper;
 
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Utility.Attribute;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Exception;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 
 namespace Sytetor.Backup.Desktop.ApplicationManager.Service

@@ -25,7 +25,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.RWDetection.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Security;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Factories;
 
 namespace Sytetor.Backup.Desktop.ApplicationManager.Service
 {
