@@ -4,6 +4,7 @@ using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Factory;
@@ -50,9 +51,9 @@ public class ApplicationManagerModule :
         // The module Id is a fixed GUID. The remaining values are the module's metadata defaults.
         Id = Guid.Parse("{0580A8D9-3870-403D-A227-BBE133EC263F}");
         Name = "Application Manager Module";
-        RequiredLicense = LicenseType.Unknown;
-        Status = ModuleStatus.Uninitialized;
-        Type = ModuleType.Unknown;
+        RequiredLicense = LicenseType.None;
+        Status = ModuleStatus.Idle;
+        Type = ModuleType.Core;
         LoadOrder = 0;
 
         _initializationService = initializationService;
@@ -106,11 +107,11 @@ public class ApplicationManagerModule :
     {
         //We also check the status of the Runtime Service to avoid starting it when it's already running.
         //If it's not running (e.g. it is at unexpected status), we will start it.
-        if (Status == ModuleStatus.Initialized && _runtimeService.Status == ComponentStatus.Initialized)
+        if (Status == ModuleStatus.Initialized && _runtimeService.Status == ComponentStatus.Running)
             return true;
 
         //Create the request that we will be using for functional dependency services (Runtime, Management, and considering the future)
-        var request = Context.MessageFactory.CreateServiceRequest(requester, InitializationContext.System);
+        var request = Context.MessageFactory.CreateServiceRequest(requester, InitializationContext.Operation);
 
         // The status change message is built through the Runtime Service's context factory and
         // then mutated in place for each later status report.
@@ -119,8 +120,8 @@ public class ApplicationManagerModule :
             .CreateApplicationStatusChangeRequestMessage(
                 this,
                 ApplicationStatus.Running,
-                ApplicationStatusMode.Unexpected,
-                "App is getting up");
+                ApplicationStatusMode.Determined,
+                "App is getting up", true, false);
         await _statusManager.SetApplicationStatusAsync(changeRequest);
 
         // Logging starts before initialization, so failures during the retry loop can be logged.
@@ -133,8 +134,8 @@ public class ApplicationManagerModule :
         while (!initResult.IsSuccessful || !initResult.Data)
         {
             // Reusing the one message means each report only changes NewStatus. The mode stays
-            // Unexpected and the text stays "App is getting up".
-            changeRequest.NewStatus = ApplicationStatus.Error;
+            // Determined and the text stays "App is getting up".
+            changeRequest.NewStatus = ApplicationStatus.InitializationFailed;
             await _statusManager.SetApplicationStatusAsync(changeRequest);
             await Task.Delay(TimeSpan.FromMinutes(1));
 
@@ -164,7 +165,7 @@ public class ApplicationManagerModule :
     protected override async Task<bool> StopInternalAsync(object requester)
     {
         // Stop has nothing to do for a module that never initialized or is already stopped.
-        if (Status is ModuleStatus.Stopped or ModuleStatus.Uninitialized)
+        if (Status is ModuleStatus.Stopped or ModuleStatus.Idle)
             return true;
 
         //Create the request that we will be using for functional dependency services (Runtime, Management, and considering the future)
@@ -182,7 +183,7 @@ public class ApplicationManagerModule :
     protected override async Task<bool> PauseInternalAsync(object requester)
     {
         //If a module is stopped, paused or uninitialized, we don't need to do anything
-        if (Status is ModuleStatus.Paused or ModuleStatus.Stopped or ModuleStatus.Uninitialized)
+        if (Status is ModuleStatus.Paused or ModuleStatus.Stopped or ModuleStatus.Idle)
             return true;
 
         // Pausing stops both services outright, and Resume brings them back through the full start

@@ -208,6 +208,16 @@ public static class RepositoryExtensions
             if (repository is not null) await repository.DisposeAsync();
         }
     }
+
+    /// <summary>
+    /// As above, handing on the handler's result.
+    /// </summary>
+    public static async Task<TResult> ScopeAsync<TEntity, TEntityKey, TResult>(this Func<IDataEntityRepository<TEntity, TEntityKey>> repositoryFactory, Func<IDataEntityRepository<TEntity, TEntityKey>, Task<TResult>> handlerAsync)
+    {
+        var result = default(TResult);
+        await repositoryFactory.ScopeAsync(async repository => { result = await handlerAsync(repository); });
+        return result!;
+    }
     #endregion
 
     #region Shared by repository implementations

@@ -29,8 +29,8 @@ public class ApplicationManagementTaskHandler : ManagementTaskHandlerBase<IAppli
     public override bool CanHandle(ManagementTaskSubject managementTaskSubject, ManagementTaskAction managementTaskAction)
     {
         return managementTaskSubject ==
-               ManagementTaskSubject.ApplicationItself &&
-               managementTaskAction is ManagementTaskAction.Restart or ManagementTaskAction.ReserviceRestart;
+               ManagementTaskSubject.Application &&
+               managementTaskAction is ManagementTaskAction.Restart or ManagementTaskAction.ServiceRestart;
     }
 
     protected override async Task<bool> HandleInternalAsync(ManagementTaskRequest request, CancellationToken cancellationToken)
@@ -39,7 +39,7 @@ public class ApplicationManagementTaskHandler : ManagementTaskHandlerBase<IAppli
         {
             // The report is sent before exiting, because nothing can report once the process is
             // gone; if it fails, the app keeps running.
-            var reported = await _managementTaskApiClient.ReportRestartTaskHandlingAsync(request.RequestId);
+            var reported = await _managementTaskApiClient.ReportRestartTaskHandlingAsync(request.Id);
 
             if (reported)
             {
@@ -51,9 +51,9 @@ public class ApplicationManagementTaskHandler : ManagementTaskHandlerBase<IAppli
                 Environment.Exit(1);
             }
         }
-        else if (request.TaskAction == ManagementTaskAction.ReserviceRestart)
+        else if (request.TaskAction == ManagementTaskAction.ServiceRestart)
         {
-            var reported = await _managementTaskApiClient.ReportServiceRestartTaskHandlingAsync(request.RequestId);
+            var reported = await _managementTaskApiClient.ReportServiceRestartTaskHandlingAsync(request.Id);
 
             if (reported)
             {

@@ -36,8 +36,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         /// </summary>
         public IEnumerable<ApplicationStatus> ConfigurationUpdateApplicationStatus { get; } = new[]
         {
-            ApplicationStatus.ApplyingConfiguration,
-            ApplicationStatus.ApplyingCloudConfiguration
+            ApplicationStatus.StoppedDueConfigurationUpdate,
+            ApplicationStatus.PolicySynchronizationInProgress
         };
 
         /// <summary>
@@ -48,18 +48,18 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         private Dictionary<ConfigurationCategory, ApplicationStatus> ConfigurationUpdateToApplicationStatusMap { get; } =
             new Dictionary<ConfigurationCategory, ApplicationStatus>()
             {
-                {ConfigurationCategory.SystemSettings, ApplicationStatus.ApplyingConfiguration},
-                {ConfigurationCategory.AccountPolicy, ApplicationStatus.ApplyingCloudConfiguration},
-                {ConfigurationCategory.FeatureList, ApplicationStatus.ApplyingConfiguration},
-                {ConfigurationCategory.PolicyFolders, ApplicationStatus.ApplyingConfiguration},
-                {ConfigurationCategory.InitializationConfigurations, ApplicationStatus.ApplyingConfiguration},
-                {ConfigurationCategory.IdentityAndAccessManagement, ApplicationStatus.ApplyingConfiguration},
-                {ConfigurationCategory.Events, ApplicationStatus.ApplyingConfiguration},
-                {ConfigurationCategory.AntiVirus, ApplicationStatus.ApplyingConfiguration},
-                {ConfigurationCategory.Logs, ApplicationStatus.ApplyingConfiguration},
-                {ConfigurationCategory.Uploader, ApplicationStatus.ApplyingConfiguration},
-                {ConfigurationCategory.Reporting, ApplicationStatus.ApplyingConfiguration},
-                {ConfigurationCategory.License, ApplicationStatus.ApplyingConfiguration},
+                {ConfigurationCategory.SystemSettings, ApplicationStatus.StoppedDueConfigurationUpdate},
+                {ConfigurationCategory.AccountPolicy, ApplicationStatus.PolicySynchronizationInProgress},
+                {ConfigurationCategory.FeatureList, ApplicationStatus.StoppedDueConfigurationUpdate},
+                {ConfigurationCategory.PolicyFolders, ApplicationStatus.StoppedDueConfigurationUpdate},
+                {ConfigurationCategory.GlobalPolicy, ApplicationStatus.StoppedDueConfigurationUpdate},
+                {ConfigurationCategory.ClientPolicy, ApplicationStatus.StoppedDueConfigurationUpdate},
+                {ConfigurationCategory.Communication, ApplicationStatus.StoppedDueConfigurationUpdate},
+                {ConfigurationCategory.FileSystemMonitoring, ApplicationStatus.StoppedDueConfigurationUpdate},
+                {ConfigurationCategory.CloudToken, ApplicationStatus.StoppedDueConfigurationUpdate},
+                {ConfigurationCategory.TaskScheduling, ApplicationStatus.StoppedDueConfigurationUpdate},
+                {ConfigurationCategory.FullConfiguration, ApplicationStatus.StoppedDueConfigurationUpdate},
+                {ConfigurationCategory.ServiceLicense, ApplicationStatus.StoppedDueConfigurationUpdate},
             };
 
         public ConfigurationManager(ILifetimeScope lifetimeScope,
@@ -116,6 +116,41 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             return Task.FromResult(true);
         }
 
+        public Task<bool> StopAsync()
+        {
+            // Removes the subscriptions StartAsync added.
+            Context.Configuration.GlobalPolicy.OnChanged -= OnConfigurationChanged<GlobalPolicy,
+                Interoperability.Domains.Application.Model.Event.GlobalPolicyConfigurationChangedEvent>;
+
+            Context.Configuration.ServiceLicense.OnChanged -= OnConfigurationChanged<Interoperability.Domains.Configuration.Model.License,
+                Interoperability.Domains.Application.Model.Event.ServiceLicenseChangedEvent>;
+
+            Context.Configuration.SystemSettings.OnChanged -= OnConfigurationChanged<SystemSettings,
+                Interoperability.Domains.Application.Model.Event.SystemSettingsConfigurationChangedEvent>;
+
+            Context.Configuration.AccountPolicy.OnChanged -= OnConfigurationChanged<AccountPolicy,
+                Interoperability.Domains.Application.Model.Event.AccountPolicyConfigurationChangedEvent>;
+
+            Context.Configuration.PolicyFolders.OnChanged -= OnConfigurationChanged<PolicyFolders,
+                Interoperability.Domains.Application.Model.Event.PolicyFoldersConfigurationChangedEvent>;
+
+            Context.Configuration.FeatureList.OnChanged -= OnConfigurationChanged<FeatureList,
+                Interoperability.Domains.Application.Model.Event.FeatureListConfigurationChangedEvent>;
+
+            Context.Configuration.ClientPolicy.OnChanged -= OnConfigurationChanged<ClientPolicy,
+                Interoperability.Domains.Application.Model.Event.ClientPolicyConfigurationChangedEvent>;
+
+            Context.Configuration.Communication.OnChanged -= OnConfigurationChanged<
+                Interoperability.Domains.Configuration.Model.CommunicationModule.CommunicationServiceConfiguration,
+                Interoperability.Domains.Application.Model.Event.CommunicationServiceConfigurationChangedEvent>;
+
+            Context.Configuration.FileSystemMonitoring.OnChanged -= OnConfigurationChanged<
+                Interoperability.Domains.Configuration.Model.FileSystemModule.FileSystemMonitoringConfiguration,
+                Interoperability.Domains.Application.Model.Event.FileSystemMonitoringConfigurationChangedEvent>;
+
+            return Task.FromResult(true);
+        }
+
         /// <summary>
         /// Persists the whole configuration, refreshes runtime state and publishes a typed change
         /// event carrying the old value, the new value and the source component.
@@ -137,7 +172,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 Context.EventFactory.CreateChangeEvent<TConfiguration, TConfigurationUpdateEvent,
                     Interoperability.Domains.Common.Interaction.TopicKeyStore.ConfigurationTopic>(changeSource,
                     oldValue, newValue);
-            await Context.Publisher.PublishAsync(configurationChangeEvent);
+            await Context.Publisher.PublishAsync(configurationChangeEvent, configurationChangeEvent.Topic);
         }
 
         public async Task<bool> RefreshConfigurationAsync()
@@ -153,9 +188,9 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             // apply fails, nothing else is tried, false is returned and the applied configuration
             // stays as it is.
             if (!(success = await ApplyCloudConfigurationAsync() ||
-                            (Context.Configuration.Source < ConfigurationSource.CloudConfiguration &&
+                            (Context.Configuration.Source < ConfigurationSource.Cloud &&
                              await ApplyLocalConfigurationAsync()) ||
-                            Context.Configuration.Source < ConfigurationSource.LocalConfiguration &&
+                            Context.Configuration.Source < ConfigurationSource.Persisted &&
                             await ApplyDefaultConfigurationAsync()))
             {
                 return false;
@@ -193,7 +228,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 ConfigurationCategory.AccountPolicy => await _usersApiClient.GetMyPolicyAsync(),
                 ConfigurationCategory.FeatureList => await _installationApiClient.GetFeatureListAsync(),
                 ConfigurationCategory.PolicyFolders => await _policyApiClient.GetPolicyFoldersAsync((await _usersApiClient.GetMyPolicyAsync()).CloudId),
-                ConfigurationCategory.License => await _licenseApiClient.GetServiceLicenseAsync(),
+                ConfigurationCategory.ServiceLicense => await _licenseApiClient.GetServiceLicenseAsync(),
                 _ => throw new ArgumentOutOfRangeException()
             };
 
@@ -230,7 +265,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     configurationCategory, reportedConfigurationUpdateDate),
                 ConfigurationCategory.PolicyFolders => await ReadCloudConfigurationPartAsync<PolicyFolders>(
                     configurationCategory, reportedConfigurationUpdateDate),
-                ConfigurationCategory.License => await ReadCloudConfigurationPartAsync<Interoperability.Domains.Configuration.Model.License
+                ConfigurationCategory.ServiceLicense => await ReadCloudConfigurationPartAsync<Interoperability.Domains.Configuration.Model.License
                 >(
                     configurationCategory, reportedConfigurationUpdateDate),
                 _ => throw new ArgumentOutOfRangeException()
@@ -239,7 +274,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             //Apply the configuration
             return configuration != null && await ApplyConfigurationAsync(
                 Context.MessageFactory.CreateConfigurationUpdateRequestMessage(configuration,
-                    ConfigurationSource.CloudConfiguration, freezeApplication, updateGlobalConfigurationSource: false));
+                    ConfigurationSource.Cloud, freezeApplication, updateGlobalConfigurationSource: false));
         }
 
         public async Task<bool> ApplyCloudConfigurationAsync()
@@ -247,7 +282,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             try
             {
                 //0- Skip cloud configuration if cloud service connection is not available or the client is not authenticated
-                if (Context.Runtime.CloudServiceStatus != CloudServiceStatus.Approved)
+                if (Context.Runtime.CloudServiceStatus != CloudServiceStatus.Online)
                 {
                     Logger.LogDebug("The cloud configuration check is skipped. The cloud service is inaccessible!");
                     return false;
@@ -285,7 +320,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     heartBeatResponse.PolicyFolderUpdateDate);
                 var license =
                     await ReadCloudConfigurationPartAsync<Interoperability.Domains.Configuration.Model.License>(
-                        ConfigurationCategory.License,
+                        ConfigurationCategory.ServiceLicense,
                         heartBeatResponse.LicenseUpdateDate);
 
                 var request = Context.MessageFactory.CreateServiceRequest(this);
@@ -306,10 +341,10 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     policyFolders: policyFolders ?? getGlobalConfigurationResponse?.Data?.PolicyFolders,
                     featureList: featureList ?? getGlobalConfigurationResponse?.Data?.FeatureList,
                     systemSettings: systemSettings ?? getGlobalConfigurationResponse?.Data?.SystemSettings,
-                    serviceLicense: license ?? getGlobalConfigurationResponse?.Data?.ServiceLicense,
-                    communication: getGlobalConfigurationResponse?.Data?.Communication ?? getDefaultGlobalConfigurationResponse?.Data?.Communication,
-                    fileSystemMonitoring: getGlobalConfigurationResponse?.Data?.FileSystemMonitoring ?? getDefaultGlobalConfigurationResponse?.Data?.FileSystemMonitoring,
-                    ConfigurationSource.CloudConfiguration, 
+                    license: license ?? getGlobalConfigurationResponse?.Data?.ServiceLicense,
+                    communicationConfiguration: getGlobalConfigurationResponse?.Data?.Communication ?? getDefaultGlobalConfigurationResponse?.Data?.Communication,
+                    fileSystemMonitoringConfiguration: getGlobalConfigurationResponse?.Data?.FileSystemMonitoring ?? getDefaultGlobalConfigurationResponse?.Data?.FileSystemMonitoring,
+                    ConfigurationSource.Cloud, 
                     updateDate: Context.Configuration.UpdateDate == DateTime.MinValue
                         ? DateTime.Now
                         : Context.Configuration.UpdateDate,
@@ -319,7 +354,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 // cloud-sourced.
                 return await ApplyConfigurationAsync(Context.MessageFactory.CreateConfigurationUpdateRequestMessage(
                     globalConfiguration,
-                    ConfigurationSource.CloudConfiguration,
+                    ConfigurationSource.Cloud,
                     freezeApplicationDuringUpdate: true,
                     updateGlobalConfigurationSource: true));
             }
@@ -344,7 +379,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 var globalConfiguration = getGlobalConfigurationResponse.Data;
                 return await ApplyConfigurationAsync(Context.MessageFactory.CreateConfigurationUpdateRequestMessage(
                     globalConfiguration,
-                    ConfigurationSource.LocalConfiguration,
+                    ConfigurationSource.Persisted,
                     freezeApplicationDuringUpdate: true,
                     updateGlobalConfigurationSource: true
                         )); //Applied global configuration source
@@ -369,7 +404,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 var globalConfiguration = getDefaultGlobalConfigurationResponse.Data;
                 return await ApplyConfigurationAsync(Context.MessageFactory.CreateConfigurationUpdateRequestMessage(
                     globalConfiguration,
-                    ConfigurationSource.DefaultSettings,
+                    ConfigurationSource.Default,
                     freezeApplicationDuringUpdate: true,
                     updateGlobalConfigurationSource: true
                         )); //Applied global configuration source
@@ -419,14 +454,14 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             {
                 //#1 Stop application
                 if (request.FreezeApplicationDuringUpdate &&
-                    Context.Runtime.Application.StatusAction == ApplicationAction.Start)
+                    Context.Runtime.Application.StatusAction == ApplicationAction.Run)
                 {
                     var applicationStatusChangeRequest = Context.MessageFactory.CreateApplicationStatusChangeRequestMessage(
                         this,
                         ConfigurationUpdateToApplicationStatusMap[request.NewConfiguration.Category],
-                        requestedStatusMode: ApplicationStatusMode.NoResponse,
+                        ApplicationStatusMode.Determined,
                         "Requested configuration update required the application to be stopped during the update.",
-                        true, indicateUserApproval: true);
+                        true, false);
 
                     (await _statusManager.SetApplicationStatusAsync(applicationStatusChangeRequest)).ThrowIfNot(true,
                         "Unable to apply configuration. Couldn't stop application!");
@@ -438,8 +473,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     {
                         applicationStatusChangeRequest = Context.MessageFactory.CreateApplicationStatusChangeRequestMessage(this,
                             ApplicationStatus.Running,
-                            requestedStatusMode: ApplicationStatusMode.NoResponse,
-                            "Application is running after a successful configuration update.", true, indicateUserApproval: false);
+                            ApplicationStatusMode.Determined,
+                            "Application is running after a successful configuration update.", true, false);
 
                         await _statusManager.SetApplicationStatusAsync(applicationStatusChangeRequest);
                     };
@@ -466,7 +501,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 // This is recomputed from the global source on every successful apply, not from
                 // the request's source.
                 Context.Runtime.HasCloudConfiguration =
-                    Context.Configuration.Source == ConfigurationSource.CloudConfiguration;
+                    Context.Configuration.Source == ConfigurationSource.Cloud;
 
                 Logger.LogDebug(
                     "{ConfigurationSource} {NewConfigurationCategory} has been applied!", request.ConfigurationSource,
@@ -497,22 +532,19 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         {
             //Save current configuration
             var request = Context.MessageFactory.CreateServiceRequest(this, Context.Configuration);
-            (await _configurationService.CreateOrUpdateGlobalConfigurationAsync(request, false)).ThrowIfFailedOrNot(true,
+            (await _configurationService.CreateOrUpdateGlobalConfigurationAsync(request)).ThrowIfFailedOrNot(true,
                 "Couldn't save the updated configuration!");
 
             //Persist init config entries that are not available in the configuration system (per cloud config instruction)
             try
             {
                 // Persist app protection state
-                if (Context.Configuration.AccountPolicy.Source == ConfigurationSource.CloudConfiguration)
+                if (Context.Configuration.AccountPolicy.Source == ConfigurationSource.Cloud)
                 {
                     var iappValue =
                         Convert.ToBase64String(
                             System.Text.Encoding.UTF8.GetBytes(Context.Configuration.AccountPolicy.UninstallPassword));
-                    Context.Runtime.SetInitConfigEntryValue(
-                        key: "IAPP",
-                        value: iappValue,
-                        encrypted: !Context.Configuration.AccountPolicy.UninstallProtection);
+                    Context.Runtime.SetInitConfigEntryValue("IAPP", iappValue);
                 }
             }
             catch (Exception exception)

@@ -132,6 +132,17 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             return true;
         }
 
+        public async Task<bool> StopAsync()
+        {
+            await _applicationExceptionConsumer.StopAsync();
+            await _applicationStatusChangeConsumer.StopAsync();
+            await _authenticationStatusChangeConsumer.StopAsync();
+            await _cloudServiceStatusChangeConsumer.StopAsync();
+            await _licenseStatusChangeConsumer.StopAsync();
+            await _managementTaskResultConsumer.StopAsync();
+            return true;
+        }
+
         /// <summary>
         /// Only ActivityException instances are handled. Any other exception type on this topic is
         /// ignored without logging.
@@ -143,14 +154,14 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             {
                 // Error code 40340 from a remote client forces a status refresh. The true argument
                 // is passed on to the status manager unchanged.
-                if (activityException.Origin == ActivityOrigin.RemoteClient && activityException.ErrorCode == 40340)
+                if (activityException.Origin == ActivityOrigin.Cloud && activityException.ErrorCode == 40340)
                 {
                     await _statusManager.RefreshStatusAsync(true);
                 }
                 // Error code 40344 from a remote client is treated as another installation being
                 // reported. This branch is a separate if rather than an else, so each code is
                 // checked on its own.
-                if(activityException.Origin == ActivityOrigin.RemoteClient && activityException.ErrorCode == 40344)
+                if(activityException.Origin == ActivityOrigin.Cloud && activityException.ErrorCode == 40344)
                 {
                     // Deletion runs only while an installation is active. A repeated 40344 after
                     // the delete finds no active installation and does nothing.
@@ -163,7 +174,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                         Logger.LogWarning("Another installation detected. Deleting current installation..");
                         // The delete request goes out as a user request, and a failed result
                         // surfaces as an exception from this handler.
-                        var deleteRequest = _installationService.Context.MessageFactory.CreateServiceRequest<InstallationDeleteOptions>(this,new InstallationDeleteOptions { DeleteReason = InstallationDeleteReason.UserRequest });
+                        var deleteRequest = _installationService.Context.MessageFactory.CreateServiceRequest<InstallationDeleteOptions>(this,new InstallationDeleteOptions { DeleteReason = InstallationDeleteReason.RequestedByUser });
                         
                         (await _installationService.DeleteActiveInstallationAsync(deleteRequest)).ThrowIfFailedOrNot(true);
                     }
@@ -194,7 +205,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         /// </summary>
         private async Task HandleCloudServiceStatusChangeAsync(CloudServiceStatusChangedEvent @event)
         {
-            if (@event.NewValue == CloudServiceStatus.Available && !Context.Runtime.HasEncryptionKey && Context.Runtime.ActiveInstallation != null && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated)
+            if (@event.NewValue == CloudServiceStatus.Online && !Context.Runtime.HasEncryptionKey && Context.Runtime.ActiveInstallation != null && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated)
             {
                 // The flag takes the returned value, so a false result leaves it unset. The next
                 // Available event then attempts recovery again.
@@ -210,14 +221,14 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         /// </summary>
         private async Task HandleAuthenticationStatusChangeAsync(AuthenticationStatusChangedEvent @event)
         {
-            if (@event.NewValue == CloudServiceAuthenticationStatus.Unauthenticated)
+            if (@event.NewValue == CloudServiceAuthenticationStatus.NotAuthenticated)
             {
                 // The flag is cleared before logging, so anything reading it sees the disabled
                 // state as soon as sign-out is observed.
                 Context.Runtime.HasEncryptionKey = false;
                 Logger.LogWarning("Sensitive data encryption functionality is disabled as the agent is in unauthenticated status now.");
             }
-            else if (!Context.Runtime.HasEncryptionKey && Context.Runtime.CloudServiceStatus == CloudServiceStatus.Available && Context.Runtime.ActiveInstallation != null)
+            else if (!Context.Runtime.HasEncryptionKey && Context.Runtime.CloudServiceStatus == CloudServiceStatus.Online && Context.Runtime.ActiveInstallation != null)
             {
                 // The flag takes the returned value here as well. If that value is false, a later
                 // authentication or cloud event can try again.
@@ -236,7 +247,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         /// </summary>
         private async Task HandleServiceManagementTaskResultAsync(ManagementTaskResultEvent @event)
         {
-            if(@event.Data.TaskSubject == RemoteManagementSubject.Synchronization && @event.Data.TaskAction == ManagementTaskAction.SynchronizeDiagnostics)
+            if(@event.Data.TaskSubject == ManagementTaskSubject.FolderBackupRegularSynchronization && @event.Data.TaskAction == ManagementTaskAction.Diagnose)
             {
                 // A thrown exception counts as a failure even if IsSuccessful is true. A null
                 // IsSuccessful with no exception counts as success.
@@ -246,11 +257,11 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                    // category.
                    SynchronizationDiagnosticsFailBehavior behavior = Context.Runtime.Configuration.DiagnosticsFailBehavior[DiagnosticsCategory.Synchronization];
                     // The behavior name is shortened for the log. For example,
-                    // "RestartApplication" becomes "application".
+                    // "RestartService" becomes "service".
                     Logger.LogDebug("Restarting {SynchronizationDiagnosticsFailBehavior} due a diagnostics failure! Diagnostics Category: Synchronization, Diagnostics Handler: {Name}", behavior.ToString().Replace("Restart", "").ToLowerInvariant(), @event.Data.Handler.Name);
-                    // Only RestartApplication ends the process. Every other behavior value takes
+                    // Only RestartService ends the process. Every other behavior value takes
                     // the pause-and-start path.
-                    if (behavior == SynchronizationDiagnosticsFailBehavior.RestartApplication)
+                    if (behavior == SynchronizationDiagnosticsFailBehavior.RestartService)
                     {
                         // The process ends immediately with exit code 0, so nothing after this
                         // line runs. This class does not start the process again.
@@ -260,12 +271,12 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     {
                         // The request is enforced and carries this type's name as the reason. The
                         // same message object is reused for the start step below.
-                        var appRequest = Context.MessageFactory.CreateApplicationStatusChangeRequestMessage(this,ApplicationStatus.Pausing, ApplicationStatusMode.Enforced, "Enforced by " + GetType().Name, true, true);
+                        var appRequest = Context.MessageFactory.CreateApplicationStatusChangeRequestMessage(this,ApplicationStatus.Idle, ApplicationStatusMode.Enforced, "Enforced by " + GetType().Name, true, true);
                         (await _statusManager.SetApplicationStatusAsync(appRequest)).ThrowIfNot(true, "Couldn't stop application!");
                         // The start step is sent only after the pause succeeded, because a failed
                         // pause throws first. Changing NewStatus on the shared message keeps the
                         // mode, reason and flags the same for both calls.
-                        appRequest.NewStatus = ApplicationStatus.Starting;
+                        appRequest.NewStatus = ApplicationStatus.Initializing;
                         (await _statusManager.SetApplicationStatusAsync(appRequest)).ThrowIfNot(true, "Couldn't start application!");
                     }
                 }

@@ -8,6 +8,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
     using Autofac;
 
     using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
+    using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 
     using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
     using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
@@ -72,7 +73,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         /// </summary>
         public override bool CanHandle(ManagementTaskSubject managementTaskSubject, ManagementTaskAction managementTaskAction)
         {
-            return managementTaskSubject == ManagementTaskSubject.FullSyncReset && managementTaskAction == ManagementTaskAction.Initiate;
+            return managementTaskSubject == ManagementTaskSubject.Application && managementTaskAction == ManagementTaskAction.Reset;
         }
 
         protected override async Task<bool> HandleInternalAsync(ManagementTaskRequest request, CancellationToken cancellationToken)
@@ -81,7 +82,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
             async Task<bool> stopApp()
             {
-                var applicationStopRequest = _runtimeService.Context.MessageFactory.CreateServiceRequest(this, new ApplicationStopRequest(ApplicationStatus.ResetRequested));
+                var applicationStopRequest = _runtimeService.Context.MessageFactory.CreateServiceRequest(this, new ApplicationStopRequest(ApplicationStatus.StoppedDueServiceMaintenance));
 
                 var applicationStopResponse = await _runtimeService.StopApplicationAsync(applicationStopRequest);
 
@@ -162,7 +163,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 // The ResetCompleted status is passed into the start request, while the stop used
                 // ResetRequested, so the runtime service can tell a reset restart apart from an
                 // ordinary one.
-                var applicationStopRequest = _runtimeService.Context.MessageFactory.CreateServiceRequest(this, (ApplicationStatus?)ApplicationStatus.ResetCompleted);
+                var applicationStopRequest = _runtimeService.Context.MessageFactory.CreateServiceRequest(this, (ApplicationStatus?)ApplicationStatus.Initializing);
 
                 var applicationStartResponse = await _runtimeService.StartApplicationAsync(applicationStopRequest);
 

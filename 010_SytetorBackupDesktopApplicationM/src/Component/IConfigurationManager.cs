@@ -16,6 +16,8 @@ public interface IConfigurationManager : IComponent<IApplicationManagerContext>
 
     Task<bool> StartAsync();
 
+    Task<bool> StopAsync();
+
     Task<bool> RefreshConfigurationAsync();
 
     /// <summary>

@@ -10,4 +10,6 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component;
 public interface IEventOrchestrator : IComponent<IApplicationManagerContext>
 {
     Task<bool> StartAsync();
+
+    Task<bool> StopAsync();
 }

@@ -49,8 +49,8 @@ public class LocalWorkspacePullTaskHandler : ManagementTaskHandlerBase<IFolderBa
     public override bool CanHandle(ManagementTaskSubject managementTaskSubject,
         ManagementTaskAction managementTaskAction)
     {
-        return managementTaskSubject == ManagementTaskSubject.LocalWorkspace &&
-               managementTaskAction == ManagementTaskAction.Pull;
+        return managementTaskSubject == ManagementTaskSubject.Application &&
+               managementTaskAction == ManagementTaskAction.LocalWorkspacePull;
     }
 
     protected override async Task<bool> HandleInternalAsync(ManagementTaskRequest request,
@@ -71,7 +71,7 @@ public class LocalWorkspacePullTaskHandler : ManagementTaskHandlerBase<IFolderBa
             {
                 var applicationStopRequest =
                     _runtimeService.Context.MessageFactory.CreateServiceRequest(this, new ApplicationStopRequest(
-                        ApplicationStatus.MaintenanceModeRequested));
+                        ApplicationStatus.StoppedDueServiceMaintenance));
                 var applicationStopResponse = await _runtimeService.StopApplicationAsync(applicationStopRequest);
                 return applicationStopResponse.IsSuccessful && applicationStopResponse.Data;
             };
@@ -99,7 +99,7 @@ public class LocalWorkspacePullTaskHandler : ManagementTaskHandlerBase<IFolderBa
                 options.RetryInterval = TimeSpan.FromSeconds(5);
                 options.ExceptionHandler = (exception, tryNumber) =>
                     LogTaskActivity(exception, "Reporting the task start to the cloud failed!");
-            })).ThrowIfNot(true, "Unable to report the start of the maintenance task to the cloud!", null);
+            })).ThrowIfNot(true, "Unable to report the start of the maintenance task to the cloud!");
 
 
             // The database is locked and its journal committed before archiving, so the copied .db
@@ -115,7 +115,7 @@ public class LocalWorkspacePullTaskHandler : ManagementTaskHandlerBase<IFolderBa
                 options.RetryInterval = TimeSpan.FromSeconds(5);
                 options.ExceptionHandler = (exception, tryNumber) =>
                     LogTaskActivity(exception, "Local data archiving and upload failed!");
-            })).ThrowIfNot(true, "Unable to create or upload local data archive!", null);
+            })).ThrowIfNot(true, "Unable to create or upload local data archive!");
         }
         catch (Exception exception)
         {
@@ -214,9 +214,9 @@ public class LocalWorkspacePullTaskHandler : ManagementTaskHandlerBase<IFolderBa
         var currentUser = await _organizationApiClient.GetCurrentUserAsync();
         // The archive name joins the account user with "@" replaced by "-", the installation cloud
         // id, the first organization id or "UNKNOWN" when there is none, and an 8-character
-        // locally unique id taken from the current time at microsecond sensitivity.
+        // locally unique id taken from the current time at ten-microsecond sensitivity.
         var uniqueLogFileName =
-            $"{Context.Runtime.CurrentAccountUser.Replace("@", "-")}_{Context.Runtime.ActiveInstallation.CloudId}_{currentUser.Organizations.FirstOrDefault()?.Id.ToString() ?? "UNKNOWN"}_{StringExtensions.GenerateLocallyUniqueId(StringExtensions.LocallyUniqueIdGenerationEpoch, IdUniquenessSensitivity.Microsecond, DateTime.Now, 8)}.zip";
+            $"{Context.Runtime.CurrentAccountUser.Replace("@", "-")}_{Context.Runtime.ActiveInstallation.CloudId}_{currentUser.Organizations.FirstOrDefault()?.Id.ToString() ?? "UNKNOWN"}_{StringExtensions.GenerateLocallyUniqueId(StringExtensions.LocallyUniqueIdGenerationEpoch, IdUniquenessSensitivity.VeryHigh, DateTime.Now, 8)}.zip";
 
 
         LogTaskActivity(LogLevel.Debug, "Initiating local data upload. File name: {uniqueLogFileName}",

@@ -1,3 +1,5 @@
+using MonitoringStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus;
+using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -93,8 +95,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
         public override bool CanHandle(ManagementTaskSubject managementTaskSubject, ManagementTaskAction managementTaskAction)
         {
-            return managementTaskSubject == ManagementTaskSubject.Local &&
-                   managementTaskAction == ManagementTaskAction.MaintenanceSync;
+            return managementTaskSubject == ManagementTaskSubject.Application &&
+                   managementTaskAction == ManagementTaskAction.Maintenance;
         }
 
         protected override async Task<bool> HandleInternalAsync(ManagementTaskRequest request, CancellationToken cancellationToken)
@@ -113,8 +115,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 // The app is not stopped or restarted for them.
                 var currentTaskStatus = await GetTaskStatus();
 
-                if (currentTaskStatus == MaintenanceTaskStatus.Failed ||
-                    currentTaskStatus == MaintenanceTaskStatus.PermanentlyFailed)
+                if (currentTaskStatus == MaintenanceTaskStatus.AgentHandlingFailed ||
+                    currentTaskStatus == MaintenanceTaskStatus.CloudHandlingFailed)
                 {
                     Logger.LogDebug("Skipping execution of failed maintenance task: {ManagementTask}", ManagementTask.ToString());
 
@@ -154,7 +156,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
                 // Only a Scheduled task reports Running. The status is then read again because the
                 // later stages key off the cloud's answer, not the value reported here.
-                if (currentTaskStatus == MaintenanceTaskStatus.Scheduled)
+                if (currentTaskStatus == MaintenanceTaskStatus.Pending)
                 {
                     Logger.LogDebug("Reporting the task start to the cloud..");
 
@@ -175,9 +177,9 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
                 // Running, CreatingLocalDatabaseBackup and CloudProcessing all re-enter this
                 // stage. That is why the backup copy below is guarded by an existence check.
-                if (currentTaskStatus == MaintenanceTaskStatus.CreatingLocalDatabaseBackup ||
-                    currentTaskStatus == MaintenanceTaskStatus.Running || 
-                    currentTaskStatus == MaintenanceTaskStatus.CloudProcessing)
+                if (currentTaskStatus == MaintenanceTaskStatus.AgentUploadInprogress ||
+                    currentTaskStatus == MaintenanceTaskStatus.AgentHandlingInprogress || 
+                    currentTaskStatus == MaintenanceTaskStatus.CloudHandlingInprogress)
                 {
                     // Database files are locked before the copy so the index is not written to
                     // while it is being duplicated.
@@ -280,8 +282,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
                 // CreatingLocalDatabaseBackup is the status sent after a successful export, so
                 // reaching it means the CSVs and statistics are ready to archive.
-                if (currentTaskStatus == MaintenanceTaskStatus.CreatingLocalDatabaseBackup || 
-                    currentTaskStatus == MaintenanceTaskStatus.CloudProcessing)
+                if (currentTaskStatus == MaintenanceTaskStatus.AgentUploadInprogress || 
+                    currentTaskStatus == MaintenanceTaskStatus.CloudHandlingInprogress)
                 {
                     Logger.LogDebug("Performing archive and upload of the local data..");
 
@@ -300,8 +302,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     currentTaskStatus = await GetTaskStatus();
                 }
 
-                if (currentTaskStatus == MaintenanceTaskStatus.CloudProcessing || 
-                    currentTaskStatus == MaintenanceTaskStatus.RescheduleMaintenance)
+                if (currentTaskStatus == MaintenanceTaskStatus.CloudHandlingInprogress || 
+                    currentTaskStatus == MaintenanceTaskStatus.AgentHandlingSucceeded)
                 {
                     Logger.LogDebug("Waiting for cloud-side activities to be finished..");
 
@@ -317,7 +319,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     // If the 6 hours run out while the status is still CloudProcessing or
                     // RescheduleMaintenance, no branch below matches. The final else then throws,
                     // and that path skips the failure report.
-                    while (stopWatch.Elapsed < timeout && (currentTaskStatus == MaintenanceTaskStatus.CloudProcessing || currentTaskStatus == MaintenanceTaskStatus.RescheduleMaintenance))
+                    while (stopWatch.Elapsed < timeout && (currentTaskStatus == MaintenanceTaskStatus.CloudHandlingInprogress || currentTaskStatus == MaintenanceTaskStatus.AgentHandlingSucceeded))
                     {
                         await Task.Delay(60 * 1000, cancellationToken);
 
@@ -328,8 +330,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 }
 
                 // LocalIndexUpdated runs both resync passes, folders first and files second.
-                if (currentTaskStatus == MaintenanceTaskStatus.PendingResyncFoldersList ||
-                    currentTaskStatus == MaintenanceTaskStatus.LocalIndexUpdated)
+                if (currentTaskStatus == MaintenanceTaskStatus.CloudRequiresFoldersResync ||
+                    currentTaskStatus == MaintenanceTaskStatus.CloudRequiresFilesAndFoldersResync)
                 {
                     Logger.LogDebug("Cloud requires some folders to be re-synched..");
 
@@ -346,8 +348,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                         .ThrowIfNot(true, "Unable to process resync requested folders!");
                 }
 
-                if (currentTaskStatus == MaintenanceTaskStatus.PendingResyncFilesList || 
-                    currentTaskStatus == MaintenanceTaskStatus.LocalIndexUpdated)
+                if (currentTaskStatus == MaintenanceTaskStatus.CloudRequiresFilesResync || 
+                    currentTaskStatus == MaintenanceTaskStatus.CloudRequiresFilesAndFoldersResync)
                 {
                     Logger.LogDebug("Cloud requires some files to be re-synched..");
 
@@ -364,10 +366,10 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                         .ThrowIfNot(true, "Unable to process resync requested files!");
                 }
 
-                if (currentTaskStatus == MaintenanceTaskStatus.Rescheduled ||
-                    currentTaskStatus == MaintenanceTaskStatus.PendingResyncFilesList ||
-                    currentTaskStatus == MaintenanceTaskStatus.PendingResyncFoldersList ||
-                    currentTaskStatus == MaintenanceTaskStatus.LocalIndexUpdated)
+                if (currentTaskStatus == MaintenanceTaskStatus.CloudHandlingSucceeded ||
+                    currentTaskStatus == MaintenanceTaskStatus.CloudRequiresFilesResync ||
+                    currentTaskStatus == MaintenanceTaskStatus.CloudRequiresFoldersResync ||
+                    currentTaskStatus == MaintenanceTaskStatus.CloudRequiresFilesAndFoldersResync)
                 {
                     Logger.LogDebug("Reporting task completion..");
 
@@ -395,7 +397,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 {
                     // The catch block matches on the start of this message text. Changing the
                     // wording changes whether a failure is reported to the cloud.
-                    throw new Exception($"The task status is not of these: {MaintenanceTaskStatus.Rescheduled}, {MaintenanceTaskStatus.PendingResyncFilesList}, {MaintenanceTaskStatus.PendingResyncFoldersList}, {MaintenanceTaskStatus.LocalIndexUpdated}..");
+                    throw new Exception($"The task status is not of these: {MaintenanceTaskStatus.CloudHandlingSucceeded}, {MaintenanceTaskStatus.CloudRequiresFilesResync}, {MaintenanceTaskStatus.CloudRequiresFoldersResync}, {MaintenanceTaskStatus.CloudRequiresFilesAndFoldersResync}..");
                 }
             }
             catch (Exception exception)
@@ -486,7 +488,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             // Success requires both a successful response and a true payload.
             async Task<bool> RequestAppStopAsync()
             {
-                var request = _runtimeService.Context.MessageFactory.CreateServiceRequest(this, new ApplicationStopRequest(ApplicationStatus.Stopping));
+                var request = _runtimeService.Context.MessageFactory.CreateServiceRequest(this, new ApplicationStopRequest(ApplicationStatus.StoppedDueServiceMaintenance));
 
                 var appStopResponse = await _runtimeService.StopApplicationAsync(request);
 
@@ -504,7 +506,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
             async Task<bool> ReportTaskStartAsync()
             {
-                var maintenanceTaskReportResult = await _managementTaskApiClient.ReportMaintenanceTaskStatusAsync(ManagementTask.RequestId, MaintenanceTaskStatus.Running);
+                var maintenanceTaskReportResult = await _managementTaskApiClient.ReportMaintenanceTaskStatusAsync(ManagementTask.RequestId, MaintenanceTaskStatus.AgentHandlingInprogress);
 
                 return maintenanceTaskReportResult;
             }
@@ -513,7 +515,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             {
                 Logger.LogDebug("Reporting successful maintenance task execution..");
 
-                var maintenanceTaskReportResult = await _managementTaskApiClient.ReportMaintenanceTaskStatusAsync(ManagementTask.RequestId, MaintenanceTaskStatus.CreatingLocalDatabaseBackup);
+                var maintenanceTaskReportResult = await _managementTaskApiClient.ReportMaintenanceTaskStatusAsync(ManagementTask.RequestId, MaintenanceTaskStatus.AgentUploadInprogress);
 
                 return maintenanceTaskReportResult;
             }
@@ -529,7 +531,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             {
                 Logger.LogDebug("Reporting unsuccessful maintenance task execution..");
 
-                var maintenanceTaskReportResult = await _managementTaskApiClient.ReportMaintenanceTaskStatusAsync(ManagementTask.RequestId, MaintenanceTaskStatus.Failed);
+                var maintenanceTaskReportResult = await _managementTaskApiClient.ReportMaintenanceTaskStatusAsync(ManagementTask.RequestId, MaintenanceTaskStatus.AgentHandlingFailed);
 
                 return maintenanceTaskReportResult;
             }
@@ -716,8 +718,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 var monitoredRootFolders = (await _folderRepositoryFactory.ScopeAsync(async repository =>
 
                         (await repository.QueryLazyAsync(f =>
-                            f.MonitoringStatus == Folder.FileSystemEntryMonitoringStatus.Monitored &&
-                            f.ManagedType == Folder.ManagedFileSystemEntryType.Folder &&
+                            f.MonitoringStatus == MonitoringStatus.Monitored &&
+                            f.ManagedType == ManagedFileSystemEntryType.MonitoredRoot &&
                             f.ParentId == null && f.DeletedAt == null)).ToList()
                 ))
                 .ToList();
@@ -732,13 +734,13 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     // folder's relationship to it is one of the three listed kinds.
                     var isRelatedToWorkspace = !string.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath) && 
                         folder.Path.HasRelationTo(Context.Runtime.OrganizationWorkspacePath, out var relationship) && 
-                        (relationship is FileSystemEntry.FilesystemEntryRelationship.KnownAppParentFolder ||
-                         relationship is FileSystemEntry.FilesystemEntryRelationship.PreviousOrganizationFolder ||
-                         relationship is FileSystemEntry.FilesystemEntryRelationship.PolicyAppFolder);
+                        (relationship is FileSystemEntry.FilesystemEntryRelationship.Parent ||
+                         relationship is FileSystemEntry.FilesystemEntryRelationship.Sibling ||
+                         relationship is FileSystemEntry.FilesystemEntryRelationship.Child);
 
                     // Folders of local origin are always rediscovered, even when they are
                     // workspace related.
-                    if (monitoredFolder.Origin == AssetOrigin.Local || !isRelatedToWorkspace)
+                    if (monitoredFolder.Origin == AssetOrigin.LocalUser || !isRelatedToWorkspace)
                     {
                         var relatedFolderDiscoveryResult = await DiscoverFolderAsync(monitoredFolder);
 
@@ -758,39 +760,39 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 Logger.LogDebug("Generating monitoring statistics..");
 
                 var activeMonitoredFolders = await _folderRepository.CountAsync(f =>
-                    f.MonitoringStatus == Folder.FileSystemEntryMonitoringStatus.Monitored && 
+                    f.MonitoringStatus == MonitoringStatus.Monitored && 
                     f.DeletedAt == null);
 
                 var notMonitoredFolders = await _folderRepository.CountAsync(f =>
-                    f.MonitoringStatus != Folder.FileSystemEntryMonitoringStatus.Monitored && 
+                    f.MonitoringStatus != MonitoringStatus.Monitored && 
                     f.DeletedAt == null);
 
                 var deletedFolders = await _folderRepository.CountAsync(f => 
                     f.DeletedAt != null);
 
                 var activeMonitoredFiles = await _fileRepository.CountAsync(f =>
-                    f.ManagedType == File.ManagedFileSystemEntryType.File && 
-                    f.MonitoringStatus == File.FileSystemEntryMonitoringStatus.Monitored && 
+                    f.ManagedType == ManagedFileSystemEntryType.MonitoredChild && 
+                    f.MonitoringStatus == MonitoringStatus.Monitored && 
                     f.DeletedAt == null);
 
                 // Ignored files are counted among FileCarrier entries, while the other file counts
                 // use the File type.
                 var notMonitoredButTrackedFiles = await _fileRepository.CountAsync(f =>
-                    f.ManagedType == File.ManagedFileSystemEntryType.FileCarrier && 
-                    f.MonitoringStatus != File.FileSystemEntryMonitoringStatus.Monitored && 
+                    f.ManagedType == ManagedFileSystemEntryType.Ignored && 
+                    f.MonitoringStatus != MonitoringStatus.Monitored && 
                     f.DeletedAt == null);
 
                 var deletedFiles = await _fileRepository.CountAsync(f =>
-                    f.ManagedType == File.ManagedFileSystemEntryType.File && 
-                    f.MonitoringStatus == File.FileSystemEntryMonitoringStatus.Monitored && 
+                    f.ManagedType == ManagedFileSystemEntryType.MonitoredChild && 
+                    f.MonitoringStatus == MonitoringStatus.Monitored && 
                     f.DeletedAt != null);
 
                 // Files are compared against the runtime's MonitorableFileMaxSize limit. The
                 // comparison is strictly greater than, so a file exactly at the limit is not
                 // counted.
                 var monitoredOverLengthFiles = await _fileRepository.CountAsync(f =>
-                    f.ManagedType == File.ManagedFileSystemEntryType.File && 
-                    f.MonitoringStatus == File.FileSystemEntryMonitoringStatus.Monitored && 
+                    f.ManagedType == ManagedFileSystemEntryType.MonitoredChild && 
+                    f.MonitoringStatus == MonitoringStatus.Monitored && 
                     f.DeletedAt == null &&
                     f.Length > Context.Runtime.MonitorableFileMaxSize);
 
@@ -823,7 +825,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             // current Id and Path.
             var folder = await _folderRepository.GetAsync((long) monitoredFolder.Id);
 
-            var fileDiscoveryRequestData = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(folder, null, null, null, null, null, null, null, null, null, true, FileSystemEntryDiscoverySource.FileSystem, false, true, true, false, null, false, true, IndexAccessType.ReadOnly);
+            var fileDiscoveryRequestData = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(folder, null, null, null, null, null, null, null, null, null, true, FileSystemEntryDiscoverySource.Physical, false, true, true, false, null, false, true, IndexAccessType.ByReference);
 
             // Subdirectories other than the root, and File or FileCarrier files, are tied to this
             // root. Their ManagedType is normalised to File or SubFolder, so a FileCarrier becomes
@@ -832,16 +834,16 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             {
                 foreach (var entry in entries)
                 {
-                    if ((entry.Type is FileSystemEntry.FileSystemEntryType.Directory && 
+                    if ((entry.Type is FileSystemEntry.FileSystemEntryType.Folder && 
                          entry.Id != folder.Id) ||
                         (entry.Type is FileSystemEntry.FileSystemEntryType.File && 
-                         (entry.ManagedType is ManagedFileSystemEntry.ManagedFileSystemEntryType.File || 
-                          entry.ManagedType is ManagedFileSystemEntry.ManagedFileSystemEntryType.FileCarrier)))
+                         (entry.ManagedType is ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild || 
+                          entry.ManagedType is ManagedFileSystemEntry.ManagedFileSystemEntryType.Ignored)))
                     {
                         entry.MonitoredFolderId = folder.Id;
                         entry.ManagedType = entry.Type == FileSystemEntry.FileSystemEntryType.File
-                            ? ManagedFileSystemEntry.ManagedFileSystemEntryType.File
-                            : ManagedFileSystemEntry.ManagedFileSystemEntryType.SubFolder;
+                            ? ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild
+                            : ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild;
                     }
                 }
             };
@@ -963,11 +965,11 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 // does not report it again.
                 var currentTaskStatus = await GetTaskStatus();
 
-                if (currentTaskStatus != MaintenanceTaskStatus.CloudProcessing)
+                if (currentTaskStatus != MaintenanceTaskStatus.CloudHandlingInprogress)
                 {
-                    Logger.LogDebug("Setting the cloud-side maintenance task status to {MaintenanceTaskStatus}", MaintenanceTaskStatus.CloudProcessing);
+                    Logger.LogDebug("Setting the cloud-side maintenance task status to {MaintenanceTaskStatus}", MaintenanceTaskStatus.CloudHandlingInprogress);
 
-                    (await _managementTaskApiClient.ReportMaintenanceTaskStatusAsync(ManagementTask.RequestId, MaintenanceTaskStatus.CloudProcessing))
+                    (await _managementTaskApiClient.ReportMaintenanceTaskStatusAsync(ManagementTask.RequestId, MaintenanceTaskStatus.CloudHandlingInprogress))
                         .ThrowIfNot(true, "Cloud-side update of the maintenance task status failed!");
                 }
 

@@ -104,9 +104,9 @@ public class ModuleManager
         // uninitialized and are only logged.
         foreach (IModule module in _loadedModules.OrderBy((IModule module) => (int)module.Type).ThenBy((IModule module) => module.LoadOrder))
         {
-            if (module.Status < ModuleStatus.Initialized && !await module.InitializeAsync(this) && (module.Type == ModuleType.Core || module.Type == ModuleType.InputOutput || module is IDatabaseBackupModule))
+            if (module.Status < ModuleStatus.Initialized && !await module.InitializeAsync(this) && (module.Type == ModuleType.Core || module.Type == ModuleType.System || module is IDatabaseBackupModule))
             {
-                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.RuntimeEnvironment, ActivityDomain.Default, ActivityCharacteristics.Operational, ActivityExceptionType.InvalidOperation, 0L, "", $"Unable to initialize a {module.Type.ToString().ToLowerInvariant()} module: {module.Name}.");
+                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService, ActivityDomain.Core, ActivityCharacteristics.Execute, ActivityExceptionType.InvalidOperation, 0L, "", $"Unable to initialize a {module.Type.ToString().ToLowerInvariant()} module: {module.Name}.");
             }
 
             Logger.LogDebug("Module '{Name} /{ModuleTypeName}' is {Status}.", module.Name ?? module.GetType().Name, module.Type, module.Status);
@@ -122,19 +122,19 @@ public class ModuleManager
 
             // If a core or input/output module throws, only Data modules are stopped, with no
             // licence check. Core and input/output modules are left as they are.
-            return await SetModuleActivationStatusInternalAsync(applicationAction, reason, ignoreLicenseCheck, [ModuleType.Core, ModuleType.InputOutput, ModuleType.Data]);
+            return await SetModuleActivationStatusInternalAsync(applicationAction, reason, ignoreLicenseCheck, [ModuleType.Core, ModuleType.System, ModuleType.Business]);
         }
         catch (ActivityException ex)
         {
             // StartOrResumeAsync raises this exception with the failing module as its source, so
             // the message names that module.
-            await SetModuleActivationStatusInternalAsync(ApplicationAction.Stop, "A required module (" + ex.SourceComponent.Name + ") didn't start properly!", true, [ModuleType.Data]);
+            await SetModuleActivationStatusInternalAsync(ApplicationAction.Stop, "A required module (" + ex.SourceComponent.Name + ") didn't start properly!", true, [ModuleType.Business]);
 
             return false;
         }
         catch
         {
-            await SetModuleActivationStatusInternalAsync(ApplicationAction.Stop, "A required module didn't start properly!", true, [ModuleType.Data]);
+            await SetModuleActivationStatusInternalAsync(ApplicationAction.Stop, "A required module didn't start properly!", true, [ModuleType.Business]);
 
             return false;
         }
@@ -152,13 +152,13 @@ public class ModuleManager
     {
         if (moduleTypes == null)
         {
-            moduleTypes = [ModuleType.Core, ModuleType.InputOutput, ModuleType.Data];
+            moduleTypes = [ModuleType.Core, ModuleType.System, ModuleType.Business];
         }
 
-        // Licences count only while the bucket is active and unexpired. Invalid is always added,
-        // so a module requiring Invalid always passes. With no licence data, the list holds only
-        // Invalid.
-        List<LicenseType> activeLicenseTypes = (Context.Configuration.ServiceLicense?.Licenses ?? Array.Empty<LicenseItem>()).Where((LicenseItem license) => Context.Configuration.ServiceLicense.BucketStatus == BucketStatus.Active && Context.Configuration.ServiceLicense.BucketExpireDate > DateTime.Now && license.Status == LicenseStatus.Valid && license.ExpireDate > DateTime.Now).Select((LicenseItem license) => license.LicenseType).Union(new LicenseType[] { LicenseType.Invalid }).ToList();
+        // Licences count only while the bucket is active and unexpired. None is always added,
+        // so a module requiring None always passes. With no licence data, the list holds only
+        // None.
+        List<LicenseType> activeLicenseTypes = (Context.Configuration.ServiceLicense?.Licenses ?? Array.Empty<LicenseItem>()).Where((LicenseItem license) => Context.Configuration.ServiceLicense.BucketStatus == BucketStatus.Active && Context.Configuration.ServiceLicense.BucketExpireDate > DateTime.Now && license.Status == LicenseStatus.Active && license.ExpireDate > DateTime.Now).Select((LicenseItem license) => license.LicenseType).Union(new LicenseType[] { LicenseType.None }).ToList();
 
         if (applicationAction == ApplicationAction.Stop || applicationAction == ApplicationAction.Pause)
         {
@@ -178,8 +178,8 @@ public class ModuleManager
 
         foreach (var module in orderedLoadedModules)
         {
-            // Invalid is always in the active list, so this makes the licence test pass.
-            LicenseType requiredLicenseType = (ignoreLicenseCheck ? LicenseType.Invalid : module.RequiredLicense);
+            // None is always in the active list, so this makes the licence test pass.
+            LicenseType requiredLicenseType = (ignoreLicenseCheck ? LicenseType.None : module.RequiredLicense);
 
             (string statusDescription, string action, Func<object?, Task<bool>>? statusChanger, LogLevel logLevel) = (string.IsNullOrEmpty(reason) ? $"{applicationAction} requested by application" : reason, applicationAction.ToString(), null, LogLevel.Debug);
 
@@ -195,7 +195,7 @@ public class ModuleManager
                     action = "Disable";
                     logLevel = LogLevel.Warning;
                 }
-                else if (module.Type == ModuleType.Core || module.Type == ModuleType.InputOutput)
+                else if (module.Type == ModuleType.Core || module.Type == ModuleType.System)
                 {
                     statusDescription = $"{module.Type} modules should always be running";
                     statusChanger = ((module.Status != ModuleStatus.Running) ? new Func<object?, Task<bool>>(requester => StartOrResumeAsync(module, requester, true)) : null);
@@ -212,7 +212,7 @@ public class ModuleManager
                     statusChanger = module.DisableAsync;
                     logLevel = LogLevel.Warning;
                 }
-                else if (applicationAction == ApplicationAction.Resume || applicationAction == ApplicationAction.Start)
+                else if (applicationAction == ApplicationAction.Resume || applicationAction == ApplicationAction.Run)
                 {
                     // Start and Resume do the same thing: a paused module is resumed, any other is
                     // started.
@@ -238,7 +238,7 @@ public class ModuleManager
                 moduleStatusChangeResults.Add((module, item2: false, ex2));
                 // A failure in a core or input/output module ends the whole pass. Other failures
                 // are recorded and the loop goes on.
-                if (module.Type == ModuleType.Core || module.Type == ModuleType.InputOutput)
+                if (module.Type == ModuleType.Core || module.Type == ModuleType.System)
                 {
                     throw;
                 }
@@ -251,7 +251,7 @@ public class ModuleManager
 
     private async Task<bool> StartOrResumeAsync(IModule module, object? requester, bool throwOnFailure)
     {
-        (module.Status == ModuleStatus.Initializing && !await module.EnableAsync(this)).ThrowIf(true, "Unable to enable the module!");
+        (module.Status == ModuleStatus.DisabledByRuntime && !await module.EnableAsync(this)).ThrowIf(true, "Unable to enable the module!");
 
         (module.Status < ModuleStatus.Initialized && !await module.InitializeAsync(this)).ThrowIf(true, "Module initialization failed!");
 
@@ -272,7 +272,7 @@ public class ModuleManager
         // others, false is returned and recorded as a failure.
         if (!result && throwOnFailure)
         {
-            throw Context.MessageFactory.CreateActivityException(module, ActivityOrigin.RuntimeEnvironment, ActivityDomain.Default, ActivityCharacteristics.Operational, ActivityExceptionType.InvalidOperation, 0L, "", $"Unable to run/resume {module.Type.ToString().ToLowerInvariant()} module '{module.Name}'.");
+            throw Context.MessageFactory.CreateActivityException(module, ActivityOrigin.LocalService, ActivityDomain.Core, ActivityCharacteristics.Execute, ActivityExceptionType.InvalidOperation, 0L, "", $"Unable to run/resume {module.Type.ToString().ToLowerInvariant()} module '{module.Name}'.");
         }
 
         return result;

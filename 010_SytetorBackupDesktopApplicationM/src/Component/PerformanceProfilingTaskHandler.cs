@@ -63,8 +63,8 @@ public class PerformanceProfilingTaskHandler : ManagementTaskHandlerBase<IFolder
     /// </returns>
     public override bool CanHandle(ManagementTaskSubject managementTaskSubject, ManagementTaskAction managementTaskAction)
     {
-        // Only a Start action on the SelfPerformanceProfiler subject is accepted.
-        return managementTaskSubject is ManagementTaskSubject.SelfPerformanceProfiler && managementTaskAction is ManagementTaskAction.Start;
+        // Only a PerformanceProfiling action on the Application subject is accepted.
+        return managementTaskSubject is ManagementTaskSubject.Application && managementTaskAction is ManagementTaskAction.PerformanceProfiling;
     }
 
     /// <summary>

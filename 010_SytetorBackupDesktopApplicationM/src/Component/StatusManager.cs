@@ -1,3 +1,4 @@
+using Autofac;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
@@ -47,7 +48,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         private readonly IHeartBeatApiClient _heartBeatApiClient;
         private readonly IInstallationApiClient _installationApiClient;
         private readonly IOrganizationApiClient _organizationApiClient;
-        public IEnumerable<ApplicationStatus> ServiceMaintenanceApplicationStatus { get; } = new[] { ApplicationStatus.ServiceMaintenance };
+        public IEnumerable<ApplicationStatus> ServiceMaintenanceApplicationStatus { get; } = new[] { ApplicationStatus.StoppedDueServiceMaintenance };
 
         /// <summary>
         /// Allows one full status refresh at a time; RefreshStatusAsync takes it without waiting.
@@ -99,7 +100,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 // caller-requested deep refresh is older than the interval. Because that date
                 // changes only when deepRefresh is true, this retry repeats on every cycle until
                 // such a call happens.
-                if (Context.Runtime.Application.Status == ApplicationStatus.Ready &&
+                if (Context.Runtime.Application.Status == ApplicationStatus.Running &&
                     Context.Runtime.Application.StatusDeepRefreshDate < DateTime.Now - Context.Configuration.GlobalPolicy.ApplicationStatusDeepRefreshInterval)
                 {
                     if (_configurationManager != null || Context.Services.ServiceScope.TryResolve(out _configurationManager))
@@ -182,7 +183,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             await RefreshCloudServiceStatusAsync(false);
 
             var oldStatus = Context.Runtime.AuthenticationStatus;
-            var newStatus = !string.IsNullOrWhiteSpace(Context.Runtime.CloudServiceToken) && true ? CloudServiceAuthenticationStatus.Authenticated : CloudServiceAuthenticationStatus.Unauthenticated;
+            var newStatus = !string.IsNullOrWhiteSpace(Context.Runtime.CloudServiceToken) && true ? CloudServiceAuthenticationStatus.Authenticated : CloudServiceAuthenticationStatus.NotAuthenticated;
             Context.Runtime.AuthenticationStatus = newStatus;
 
             if (oldStatus != newStatus && ShouldPublishEvents())
@@ -198,8 +199,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         {
             // Returns false without touching the license while signed out or unreachable. In any
             // other non-Online state the cached license is re-evaluated without a fetch.
-            if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Unauthenticated ||
-                Context.Runtime.CloudServiceStatus == CloudServiceStatus.Unreachable)
+            if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.NotAuthenticated ||
+                Context.Runtime.CloudServiceStatus == CloudServiceStatus.Offline)
             {
                 return false;
             }
@@ -214,7 +215,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     {
                         // Passes the stored UpdateDate. A failed fetch is logged and the cached
                         // license is used instead.
-                        updatedLicense = await _configurationManager.ReadCloudConfigurationPartAsync<License>(ConfigurationCategory.License, Context.Configuration.ServiceLicense.UpdateDate);
+                        updatedLicense = await _configurationManager.ReadCloudConfigurationPartAsync<License>(ConfigurationCategory.ServiceLicense, Context.Configuration.ServiceLicense.UpdateDate);
                     }
                     catch (Exception ex)
                     {
@@ -240,7 +241,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 }
 
                 // Recomputed on every call, even when the license is unchanged.
-                Context.Runtime.HasValidLicense = newStatus.HasLicense && newStatus.BucketStatus == BucketStatus.Available;
+                Context.Runtime.HasValidLicense = newStatus.HasLicense && newStatus.BucketStatus == BucketStatus.Active;
                 // Replaced before publishing. The event carries the previous license object as its
                 // old value.
                 Context.Configuration.ServiceLicense = newStatus;
@@ -339,8 +340,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 }
 
                 // With no active installation, the status falls back to New.
-                newStatus = getActiveInstallationResponse.Data?.InstallationStatus ?? InstallationStatus.New;
-                if (newStatus == InstallationStatus.Active &&
+                newStatus = getActiveInstallationResponse.Data?.InstallationStatus ?? InstallationStatus.NoInstallation;
+                if (newStatus == InstallationStatus.Ok &&
                     Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated &&
                     Context.Runtime.CloudServiceStatus == CloudServiceStatus.Online)
                 {
@@ -354,7 +355,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                         // and only when the oldest recorded unauthorized call is more than four
                         // hours old. For example, a first 401 logged five hours ago qualifies; one
                         // logged three hours ago does not. Any other exception is swallowed.
-                        if (!string.IsNullOrWhiteSpace(Context.Runtime.CloudServiceToken) && ((e as Interoperability.Base.ExceptionHandling.ActivityException)?.Origin == Interoperability.Base.Audit.ActivityOrigin.BackEnd && (int)(e as Interoperability.Base.ExceptionHandling.ActivityException)?.Type == 401) && Context.Runtime.UnauthorizedBackendCalls.Any() && Context.Runtime.UnauthorizedBackendCalls.Keys.OrderBy(keySelector: key => key).FirstOrDefault() < DateTime.Now.AddHours(-4))
+                        if (!string.IsNullOrWhiteSpace(Context.Runtime.CloudServiceToken) && ((e as Interoperability.Base.ExceptionHandling.ActivityException)?.Origin == Interoperability.Base.Audit.ActivityOrigin.Cloud && (int)(e as Interoperability.Base.ExceptionHandling.ActivityException)?.Type == 401) && Context.Runtime.UnauthorizedBackendCalls.Any() && Context.Runtime.UnauthorizedBackendCalls.Keys.OrderBy(keySelector: key => key).FirstOrDefault() < DateTime.Now.AddHours(-4))
                         {
                             await _communicationService.ClearTokenAsync(Context.MessageFactory.CreateServiceRequest(this, "Installed version inquiry ended up an unauthorized access exception! Re-login suggested as the token needs to be refreshed!"));
                             Context.Runtime.UnauthorizedBackendCalls.Clear();
@@ -381,7 +382,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             {
                 Logger.LogDebug("Skipping the quota status check. The configuration data(this.Context.Configuration) is null.");
                 // With no configuration, quota is treated as Normal.
-                Context.Runtime.QuotaStatus = CloudServiceQuotaStatus.Normal;
+                Context.Runtime.QuotaStatus = CloudServiceQuotaStatus.Ok;
                 return true;
             }
 
@@ -400,9 +401,9 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             // uses a strict less-than: with a limit of 100, 40 remaining is Low and 100 remaining
             // is Normal.
             var newStatus =
-                Context?.Configuration?.ServiceLicense?.BackupsAllowed != true ? CloudServiceQuotaStatus.Exceeded :
-                remaining_quota_left < Context.Configuration.SystemSettings.remaining_quota_limit_for_notification ? CloudServiceQuotaStatus.Low :
-                CloudServiceQuotaStatus.Normal;
+                Context?.Configuration?.ServiceLicense?.BackupsAllowed != true ? CloudServiceQuotaStatus.NoQuota :
+                remaining_quota_left < Context.Configuration.SystemSettings.remaining_quota_limit_for_notification ? CloudServiceQuotaStatus.LowOnQuota :
+                CloudServiceQuotaStatus.Ok;
 
             Context.Runtime.QuotaStatus = newStatus;
 
@@ -428,7 +429,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
             if (_driveInfo.AvailableFreeSpace < Context.Configuration.SystemSettings.storage_exceed_limit)
             {
-                newStatus |= LocalResourcesStatus.DiskSpaceCritical;
+                newStatus |= LocalResourcesStatus.NoEnoughFreeSpaceOnDisk;
             }
 
             Context.Runtime.ResourcesStatus = newStatus;
@@ -447,8 +448,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             // replication-client installation always counts as syncing.
             Context.Runtime.HasActiveFileSynchronization =
                 _folderBackupService.HasOngoingSync ||
-                (Status == ComponentStatus.Ready && (await _fileUploadService.GetSynchronizationListAsync()).Data.Any(item => item.Progress < 1.0)) == true ||
-                Context.Runtime.ActiveInstallation is { InstallationStatus: InstallationStatus.Active, InstallationType: InstallationType.ReplicationClient };
+                (Status == ComponentStatus.Running && (await _fileUploadService.GetSynchronizationListAsync()).Data.Any(item => item.Progress < 1.0)) == true ||
+                Context.Runtime.ActiveInstallation is { InstallationStatus: InstallationStatus.Ok, InstallationType: InstallationType.Reinstall };
 
             return true;
         }
@@ -499,7 +500,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     // differs from the current one.
                     var success = Context.Runtime.Application.ApplicationStatusActions[currentStatus] == Context.Runtime.Application.ApplicationStatusActions[newStatus];
                     if (!success)
-                        success = await _moduleManager.SetModuleActivationStatusAsync(Context.Runtime.Application.ApplicationStatusActions[newStatus], $"App status changing to '{newStatus}'");
+                        success = await _moduleManager.SetModuleActivationStatusAsync(Context.Runtime.Application.ApplicationStatusActions[newStatus], $"App status changing to '{newStatus}'", request.ByPassLicenseCheck);
 
                     return success;
                 });
@@ -512,13 +513,13 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 {
                     // Upload recovery starts only when the status is past Identifying and the
                     // transition enters a Start-mapped status from a different action.
-                    if (Context.Runtime.Application.Status > ApplicationStatus.Identifying)
+                    if (Context.Runtime.Application.Status > ApplicationStatus.Initialized)
                     {
                         if (Context.Runtime.Application.ApplicationStatusActions[currentStatus] == Context.Runtime.Application.ApplicationStatusActions[newStatus])
                         {
                             Logger.LogDebug("[direct transition between behaviour-like statuses: {CurrentStatus} > {NewStatus}]", currentStatus, newStatus);
                         }
-                        else if (Context.Runtime.Application.ApplicationStatusActions[newStatus] == ApplicationAction.Start)
+                        else if (Context.Runtime.Application.ApplicationStatusActions[newStatus] == ApplicationAction.Run)
                         {
                             await _fileUploadService.StartUploadRecoveryAsync(Context.MessageFactory.CreateServiceRequest(this));
                         }
@@ -542,7 +543,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         public async Task<HeartBeatSendResponseInfo> SendHeartBeatAsync(bool ghostHeartbeat)
         {
             // No heartbeat is sent while signed out; the caller gets null.
-            if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Unauthenticated)
+            if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.NotAuthenticated)
             {
                 return null;
             }

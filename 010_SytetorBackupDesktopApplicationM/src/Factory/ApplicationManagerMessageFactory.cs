@@ -3,6 +3,7 @@ using Autofac.Core;
 using Autofac.Features.AttributeFilters;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
+using MonitoringStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
@@ -237,7 +238,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Factory
 
             // These totals come from all root folders regardless of origin, not just the active
             // monitored roots listed in MonitoredFolders.
-            foreach (var folder in (await _folderBackupService.GetRootFoldersAsync(CreateServiceRequest(this, _folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.All)))).Data)
+            foreach (var folder in (await _folderBackupService.GetRootFoldersAsync(CreateServiceRequest(this, _folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.Any)))).Data)
             {
                 fileCount += folder.MonitoredFileCount;
                 totalFileCount += folder.TotalFileCount;

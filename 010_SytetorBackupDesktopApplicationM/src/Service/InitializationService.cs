@@ -1,5 +1,6 @@
 using Autofac;
 using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
@@ -122,17 +123,17 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
         try
         {
             var configPath = Path.Join(IRuntimeInfo.WorkspacePathS, "appconfig.json");
-            if (!File.Exists(configPath))
+            if (!System.IO.File.Exists(configPath))
             {
                 var sourcePath = Path.Join(IRuntimeInfo.ExecutionPathS, "appconfig.json");
-                if (!File.Exists(sourcePath)) return false;
+                if (!System.IO.File.Exists(sourcePath)) return false;
                 // A workspace copy is created only when the workspace has none. An existing
                 // workspace file is never replaced by the one in the execution path.
-                File.Copy(sourcePath, configPath, overwrite: true);
+                System.IO.File.Copy(sourcePath, configPath, overwrite: true);
                 Logger.LogDebug("Automatization config copied from execution path to workspace: '{WorkspacePath}'", configPath);
             }
 
-            var json = await File.ReadAllTextAsync(configPath);
+            var json = await System.IO.File.ReadAllTextAsync(configPath);
             var config = JsonConvert.DeserializeObject<AutomatizationActivityConfig>(json);
             // A config that deserializes to null causes an exception here, which is caught below
             // and returns false.
@@ -155,7 +156,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
 
             // Sign-in runs only when the earlier authentication status is not Success, so an
             // existing session is reused.
-            if (Context.Runtime.AuthenticationStatus != CloudServiceAuthenticationStatus.Success && !await AuthenticateUserAsync(request))
+            if (Context.Runtime.AuthenticationStatus != CloudServiceAuthenticationStatus.Authenticated && !await AuthenticateUserAsync(request))
                 throw new Exception("Automatization activity user authentication failed!");
 
             // An installation is activated only when none is active yet.
@@ -181,7 +182,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
             // Every failure above, including a false from one of the helpers, becomes a component
             // exception. It escapes to InitializeAsync even though the core startup steps already
             // succeeded.
-            throw MessageFactory.CreateComponentException(this, $"StartActivityAutomatizationManagerAsync failed! ex : {ex.Message}");
+            throw Context.MessageFactory.CreateComponentException(this, $"StartActivityAutomatizationManagerAsync failed! ex : {ex.Message}");
         }
     }
 
@@ -230,7 +231,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
             {
                 Logger.LogWarning("No active installation found!");
             }
-            else if (Context.Runtime.CloudServiceStatus == CloudServiceStatus.Active && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Success)
+            else if (Context.Runtime.CloudServiceStatus == CloudServiceStatus.Online && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated)
             {
                 // A key is recovered or registered only with an active installation, an active
                 // cloud service and a successful sign-in.
@@ -245,7 +246,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
             // no encryption key is held. A missing installation or sign-in still lets startup
             // continue.
             return Context.Runtime.ActiveInstallation == null ||
-                   Context.Runtime.AuthenticationStatus != CloudServiceAuthenticationStatus.Success ||
+                   Context.Runtime.AuthenticationStatus != CloudServiceAuthenticationStatus.Authenticated ||
                    Context.Runtime.HasEncryptionKey;
         });
     }
@@ -253,7 +254,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
     private async Task OnKeyChanged()
     {
         // The cached key is dropped before any data is touched.
-        _encryptionManager.InvalidateKey();
+        _encryptionManager.Reset();
         using var repo = _databaseBackupTaskRepositoryFactory();
         // Every stored database backup task password is set to NULL, and the configuration is
         // saved only after that.
@@ -276,7 +277,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
             catch
             { }
 
-            if (Context.Runtime.CloudServiceStatus == CloudServiceStatus.Active)
+            if (Context.Runtime.CloudServiceStatus == CloudServiceStatus.Online)
             {
                 await _communicationService.StartAsync(Context.MessageFactory.CreateServiceRequest(this));
             }
@@ -296,7 +297,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
         {
             (await _statusManager.RefreshAuthenticationStatusAsync()).ThrowIf(false, "Couldn't get the installation status!");
 
-            if (Context.Runtime.AuthenticationStatus != CloudServiceAuthenticationStatus.Success)
+            if (Context.Runtime.AuthenticationStatus != CloudServiceAuthenticationStatus.Authenticated)
             {
                 Logger.LogWarning("No authentication data found!");
             }
@@ -346,7 +347,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
             // automatic installation is attempted when the "InstallerUser" init entry is present.
             if (Context.Runtime.ActiveInstallation == null)
             {
-                var licensingQuery = _commonContext.MessageFactory.CreateLicensingQuery();
+                var licensingQuery = _commonContext.MessageFactory.CreateLicensingQuery(null, null, null);
                 var licensingQueryRequest = _commonContext.MessageFactory.CreateServiceRequest(this, licensingQuery);
                 var availableLicensing = await _externalLicenseService.GetAvailableLicensingDataAsync(licensingQueryRequest);
                 availableLicensing.ThrowIfFailed("Invalid response!");
@@ -363,7 +364,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
             }
             else if (Context.Runtime.GetInitConfigEntryValue("InstallerUser") != null)
             {
-                await _installationService.PerformFullAutomaticInstallationIfPossibleAsync(request.Reuse(new AutoInstallationRequestData() { Type = FullInstallationExecutionType.FirstTime }));
+                await _installationService.PerformFullAutomaticInstallationIfPossibleAsync(request.Reuse(new AutoInstallationRequestData() { Type = FullInstallationExecutionType.Standart }));
             }
 
             (Context.Runtime?.Validate(out validationResult) ?? false).ThrowIf(false, validationResult);
@@ -378,14 +379,14 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
         {
             if (!_moduleManager.LoadModules())
             {
-                throw MessageFactory.CreateComponentException(this, "Module load failed!");
+                throw Context.MessageFactory.CreateComponentException(this, "Module load failed!");
             }
 
             // Modules must load before they are initialized. Either failure throws and fails the
             // whole startup.
             if (!await _moduleManager.InitializeModulesAsync())
             {
-                throw MessageFactory.CreateComponentException(this, "Module initialization failed!");
+                throw Context.MessageFactory.CreateComponentException(this, "Module initialization failed!");
             }
 
             return true;
@@ -397,18 +398,18 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
         try
         {
             var configPath = Path.Join(Interoperability.Domains.Common.IRuntimeInfo.WorkspacePathS, "appconfig.json");
-            if (!File.Exists(configPath))
+            if (!System.IO.File.Exists(configPath))
             {
                 var sourcePath = Path.Join(Interoperability.Domains.Common.IRuntimeInfo.ExecutionPathS, "appconfig.json");
-                if (File.Exists(sourcePath))
+                if (System.IO.File.Exists(sourcePath))
                 {
-                    File.Copy(sourcePath, configPath, overwrite: true);
+                    System.IO.File.Copy(sourcePath, configPath, overwrite: true);
                 }
             }
 
             // Unlike EnsureAutomatizationActivityExecution, a file missing from both places is not
             // checked for here. The read throws and this method returns false.
-            var text = File.ReadAllText(configPath);
+            var text = System.IO.File.ReadAllText(configPath);
             _appconfig = JsonConvert.DeserializeObject<AutomatizationActivityConfig>(text);
 
             return true;
@@ -425,7 +426,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
         {
             var path = Path.Join(Interoperability.Domains.Common.IRuntimeInfo.WorkspacePathS, "appconfig.json");
             var json = JsonConvert.SerializeObject(_appconfig, Formatting.Indented);
-            File.WriteAllText(path, json);
+            System.IO.File.WriteAllText(path, json);
             return true;
         }
         catch (Exception)
@@ -447,14 +448,14 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
         var result = await _runtimeService.AuthenticateAsync(serviceRequest);
         // Both the service call and its result code must succeed. A successful response carrying
         // any other code counts as a failure.
-        return result.IsSuccessful && result.Data.ResultCode == Interoperability.Domains.Common.Model.ResultCode.Ok;
+        return result.IsSuccessful && result.Data.ResultCode == AuthenticationResult.Success;
     }
 
     private async Task<bool> ActivateUserInstallationAsync()
     {
         var requestDto = new AutomazitationInstallationRequestDto()
         {
-            InstallationType = InstallationType.Automatic,
+            InstallationType = InstallationType.FromScratch,
             LocalUserName = "",
             Platform = Context.Runtime.CurrentPlatform,
             OverwriteExistingFiles = false,
@@ -469,6 +470,6 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
         (await _installationService.SetActiveInstallationAsync(request)).ThrowIfFailedOrNot(true, "Invalid response!");
 
         // Success is judged by the installation status after the call, not only by the response.
-        return Context.Runtime.InstallationStatus == InstallationStatus.Available;
+        return Context.Runtime.InstallationStatus == InstallationStatus.Ok;
     }
 }

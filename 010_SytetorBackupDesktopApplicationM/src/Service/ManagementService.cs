@@ -205,25 +205,27 @@ public class ManagementService : ServiceBase<IApplicationManagerContext>, IManag
             // A request whose Id matches an unfinished task of any handler is rejected.
             // "Unfinished" relies on every status before Finished ordering below it in
             // ManagementTaskStatus.
-            if (handlers.Any(handler => handler.Tasks.Any(task => task.RequestId == taskRequest.Id && task.Status < ManagementTaskStatus.Finished)))
+            if (handlers.Any(handler => handler.Tasks.Any(task => task.RequestId == taskRequest.Id && task.Status < TaskStatus.RanToCompletion)))
             {
                 throw Context.MessageFactory.CreateActivityException(this,
-                    origin: ActivityOrigin.Self,
-                    domain: ActivityDomain.UX,
+                    origin: ActivityOrigin.LocalService,
+                    domain: ActivityDomain.Core,
                     type: ActivityExceptionType.Handled,
-                    description: "Requested task is already being processed!");
+                    characteristics: ActivityCharacteristics.Execute, errorCode: 0, name: "",
+                    exceptionMessage: "Requested task is already being processed!");
             }
 
             // Only one unfinished task per subject and action pair may exist across all handlers,
             // even when the request Ids differ.
             if (handlers.Any(handler => handler.Tasks.Any(task => task.TaskSubject == taskRequest.TaskSubject &&
-            task.TaskAction == taskRequest.TaskAction && task.Status < ManagementTaskStatus.Finished)))
+            task.TaskAction == taskRequest.TaskAction && task.Status < TaskStatus.RanToCompletion)))
             {
                 throw Context.MessageFactory.CreateActivityException(this,
-                    origin: ActivityOrigin.Self,
-                    domain: ActivityDomain.UX,
+                    origin: ActivityOrigin.LocalService,
+                    domain: ActivityDomain.Core,
                     type: ActivityExceptionType.Handled,
-                    description: "There are other ongoing tasks that of the same type!");
+                    characteristics: ActivityCharacteristics.Execute, errorCode: 0, name: "",
+                    exceptionMessage: "There are other ongoing tasks that of the same type!");
             }
 
             // The first handler that accepts the request wins. Dictionary enumeration order is not
@@ -233,10 +235,11 @@ public class ManagementService : ServiceBase<IApplicationManagerContext>, IManag
             if (handler == null)
             {
                 throw Context.MessageFactory.CreateActivityException(this,
-                    origin: ActivityOrigin.Self,
-                    domain: ActivityDomain.UX,
+                    origin: ActivityOrigin.LocalService,
+                    domain: ActivityDomain.Core,
                     type: ActivityExceptionType.Handled,
-                    description: "No handler found for requested management task!");
+                    characteristics: ActivityCharacteristics.Execute, errorCode: 0, name: "",
+                    exceptionMessage: "No handler found for requested management task!");
             }
 
             Logger.LogDebug("Starting management task: {ManagementTaskRequest}", taskRequest.ToString());

@@ -74,7 +74,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
                         }
                         else
                         {
-                            previousApplicationStatus = this.Context.Configuration.ClientPolicy.AnotherInstallationDetected ? ApplicationStatus.AnotherInstallationDetected : ApplicationStatus.NotRegistered;
+                            previousApplicationStatus = this.Context.Configuration.ClientPolicy.AnotherInstallationDetected ? ApplicationStatus.InstallationDeactivated : ApplicationStatus.NotRegistered;
                         }
                     }
                     else if (!this.Context.Runtime.HasValidLicense)

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
@@ -52,7 +53,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
                     newConfiguration.MonitoredFilesBackupMode = request.Data.MonitoredFilesBackupMode;
                     // Real-time mode always stores a fixed period of five minutes and ignores the
                     // requested period; other modes keep the period sent by the caller.
-                    newConfiguration.MonitoredFilesBackupPeriod = newConfiguration.MonitoredFilesBackupMode is MonitoredFilesBackupMode.RealTime ? TimeSpan.FromMinutes(5) : request.Data.MonitoredFilesBackupPeriod;
+                    newConfiguration.MonitoredFilesBackupPeriod = newConfiguration.MonitoredFilesBackupMode is MonitoredFilesBackupMode.Default ? TimeSpan.FromMinutes(5) : request.Data.MonitoredFilesBackupPeriod;
                     newConfiguration.MonitoredFilesBackupSchedule = request.Data.MonitoredFilesBackupSchedule;
                     newConfiguration.MonitoredFilesBackupScheduleDays = request.Data.MonitoredFilesBackupScheduleDays;
                     newConfiguration.MonitoredFilesInstantBackupExtensionsFilter = request.Data.MonitoredFilesInstantBackupExtensionsFilter;
@@ -92,18 +93,18 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
         public Task<IServiceResponse<string>> GetAppUpdatePathAsync(IServiceRequest request)
             => TryServiceResponse(() =>
             {
-                if (Context.Runtime.OperatingSystem is OperatingSystemType.Windows)
+                if (Context.Runtime.CurrentPlatform is Platform.Windows)
                 {
                     // Only X86 gets the 32-bit path; every other architecture on Windows gets the
                     // x64 path.
-                    return Context.Runtime.OperatingSystemArchitecture is OperatingSystemArchitecture.X86 ? Context.Configuration.ServiceLicense.DownloadPath_x86 : Context.Configuration.ServiceLicense.DownloadPath_x64;
+                    return System.Runtime.InteropServices.RuntimeInformation.OSArchitecture is System.Runtime.InteropServices.Architecture.X86 ? Context.Configuration.ServiceLicense.DownloadPath_x86 : Context.Configuration.ServiceLicense.DownloadPath_x64;
                 }
                 else
                 {
                     // Any non-Windows system is rejected, even though the message names the
                     // architecture.
-                    throw new ComponentException(ErrorCode.CompatibilityError,
-                        $"Sytetor.Backup.Desktop is not supported on the operating system architecture. Architecture: {Context.Runtime.OperatingSystemArchitecture}");
+                    throw Context.MessageFactory.CreateComponentException(this,
+                        $"Sytetor.Backup.Desktop is not supported on the operating system architecture. Architecture: {System.Runtime.InteropServices.RuntimeInformation.OSArchitecture}");
                 }
             }).AsTaskResult();
     }

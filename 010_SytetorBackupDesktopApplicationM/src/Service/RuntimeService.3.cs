@@ -28,7 +28,7 @@ public partial class RuntimeService : Interoperability.Base.Encapsulation.Servic
         {
             // A pause only expires when permanent stop is not allowed and it has lasted longer
             // than pause_days since the last status change; otherwise Paused stays.
-            if (Context.Runtime.Application.Status == ApplicationStatus.Paused)
+            if (Context.Runtime.Application.Status == ApplicationStatus.StoppedDueUserRequest)
             {
                 if (!Context.Configuration.AccountPolicy.AllowPermanentStop &&
                     DateTime.Now - Context.Runtime.Application.StatusChangeDate >
@@ -37,47 +37,47 @@ public partial class RuntimeService : Interoperability.Base.Encapsulation.Servic
             }
             else
             {
-                // The schedule-applied status is taken before the status manager refresh, so
-                // DiagnosticMode from the schedule survives and skips every check below.
+                // The schedule-applied status is taken before the status manager refresh, so a
+                // work-schedule stop survives and skips every check below.
                 updatedStatus = Context.Runtime.GetWorkScheduleAppliedApplicationStatusAsync();
                 
                 // Refreshes cloud, authentication, licensing, quota and resource state that the
                 // checks below read; deepRefresh is passed through.
                 await _statusManager.RefreshStatusAsync(deepRefresh);
 
-                if (updatedStatus != ApplicationStatus.DiagnosticMode)
+                if (updatedStatus != ApplicationStatus.StoppedDueAccountPolicyWorkSchedule)
                 {
                     // Checks run in priority order and the first match wins: cloud availability,
                     // authentication, licence, installation, configuration, quota, resources, sync
                     // activity.
-                    if (Context.Runtime.CloudServiceStatus == CloudServiceStatus.Unavailable)
-                        updatedStatus = ApplicationStatus.CloudServiceUnavailable;
-                    else if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Fail ||
+                    if (Context.Runtime.CloudServiceStatus == CloudServiceStatus.Offline)
+                        updatedStatus = ApplicationStatus.RequiresCloudServiceConnection;
+                    else if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.NotAuthenticated ||
                              Context.Runtime.ActiveInstallation == null && !HasAuthenticationData())
                     {
                         // A licensing service outage takes precedence over reporting the user as
                         // not authenticated.
                         if (Context.Runtime.LicensingStatus.Any(licensingInfo =>
-                                licensingInfo.LicensingStatus == LicensingStatus.ServiceUnavailable))
-                            updatedStatus = ApplicationStatus.LicensingServiceUnavailable;
-                        else if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Fail ||
+                                licensingInfo.LicensingStatus == LicensingStatus.HasActivationRequiredLicense))
+                            updatedStatus = ApplicationStatus.RequiresAuthenticationWithHavingExternalLicense;
+                        else if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.NotAuthenticated ||
                                  Context.Runtime.ActiveInstallation == null && !HasAuthenticationData())
                             updatedStatus = Context.Configuration.ClientPolicy.AnotherInstallationDetected
-                                                ? ApplicationStatus.AnotherInstallationDetected
-                                                : ApplicationStatus.NotAuthenticated;
+                                                ? ApplicationStatus.InstallationDeactivated
+                                                : ApplicationStatus.RequiresAuthentication;
                     }
                     else if (!Context.Runtime.HasValidLicense)
-                        updatedStatus = ApplicationStatus.InvalidLicense;
+                        updatedStatus = ApplicationStatus.RequiresLicense;
                     else if (Context.Runtime.ActiveInstallation == null)
-                        updatedStatus = ApplicationStatus.InstallationRequired;
+                        updatedStatus = ApplicationStatus.RequiresInstallation;
                     else if (!Context.Runtime.HasCloudConfiguration)
-                        updatedStatus = ApplicationStatus.ConfigurationRequired;
-                    else if (Context.Runtime.QuotaStatus == CloudServiceQuotaStatus.Locked)
-                        updatedStatus = ApplicationStatus.CloudQuotaLocked;
-                    else if ((Context.Runtime.ResourcesStatus & CloudServiceResourceStatus.Stocked) != 0)
-                        updatedStatus = ApplicationStatus.ResourceStocked;
+                        updatedStatus = ApplicationStatus.RequiresCloudConfiguration;
+                    else if (Context.Runtime.QuotaStatus == CloudServiceQuotaStatus.NoQuota)
+                        updatedStatus = ApplicationStatus.RequiresAvailableQuota;
+                    else if ((Context.Runtime.ResourcesStatus & LocalResourcesStatus.NoEnoughFreeSpaceOnDisk) != 0)
+                        updatedStatus = ApplicationStatus.RequiresFreeDiskSpace;
                     else if (Context.Runtime.HasActiveFileSynchronization)
-                        updatedStatus = ApplicationStatus.BusySynchronization;
+                        updatedStatus = ApplicationStatus.FileSynchronizationInProgress;
                     else
                         updatedStatus = ApplicationStatus.Running;
                 }
@@ -87,7 +87,7 @@ public partial class RuntimeService : Interoperability.Base.Encapsulation.Servic
         // The shared request object is reused on every refresh, so its fields are overwritten here
         // each time.
         _applicationStatusChangeRequest.NewStatus = updatedStatus;
-        _applicationStatusChangeRequest.NewStatusMode = ApplicationStatusMode.Clean;
+        _applicationStatusChangeRequest.NewStatusMode = ApplicationStatusMode.Determined;
         
         // Publishing happens on every call, even when the status did not change.
         await _statusManager.SetApplicationStatusAsync(_applicationStatusChangeRequest);
@@ -97,7 +97,7 @@ public partial class RuntimeService : Interoperability.Base.Encapsulation.Servic
 
     private async Task<bool> SendHeartBeatAsync()
     {
-        return await TaskExtensions.TrueTask;
+        return await Task.FromResult(true);
     }
 
     /// <summary>
@@ -138,7 +138,7 @@ public partial class RuntimeService : Interoperability.Base.Encapsulation.Servic
             return Task.FromResult(TryServiceResponseAsync(delegate
                                            {
                                                return
- _knownUserProfileRepository.StoreDataEntityAsync(request.Data);
+ request.Data.Id == 0 ? _knownUserProfileRepository.CreateAsync(request.Data) : _knownUserProfileRepository.UpdateAsync(request.Data);
                                            }).ConfigureAwait(false).GetAwaiter().GetResult());
         }
     }
@@ -153,7 +153,7 @@ public partial class RuntimeService : Interoperability.Base.Encapsulation.Servic
         return await TryServiceResponseAsync(async delegate
                                              {
                                                  return
- (await _knownUserProfileRepository.GetDataEntitiesAsync()).ToList();
+ (await _knownUserProfileRepository.GetAllAsync()).ToList().AsEnumerable();
                                              });
     }
 

@@ -9,6 +9,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using AutoMapper;
 
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
@@ -77,7 +78,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
 
                 switch (response.Data.ResultCode)
                 {
-                    case HttpResultCode.OK:
+                    case AuthenticationResult.Success:
                         // For a token login the signed-in user name comes back in
                         // AuthenticationData. For other logins it is the stored email, so a
                         // code-only login reports the email kept from the earlier credential
@@ -126,7 +127,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
                         x.ThrowIfNot(true, "Couldn't save configuration!");
                         break;
 
-                    case HttpResultCode.UnsolvedOtpChallenge:
+                    case AuthenticationResult.OtpRequired:
                         // On this result AuthenticationData carries the challenge key, not a user,
                         // and it is kept for the follow-up code-only call.
                         this._authenticationData.OtpKey = response.Data.AuthenticationData;

@@ -87,8 +87,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
             // This status-change message, built once with JustStarted and Normal, is kept for the
             // status commits made by the runtime loop.
             _applicationStatusChangeRequest = Context.MessageFactory
-                .CreateApplicationStatusChangeRequestMessage(this, ApplicationStatus.JustStarted,
-                    ApplicationStatusMode.Normal, "Determination by runtime");
+                .CreateApplicationStatusChangeRequestMessage(this, ApplicationStatus.Idle,
+                    ApplicationStatusMode.Determined, "Determination by runtime", true, false);
             _knownUserProfileRepository = knownUserProfileRepository;
         }
 
@@ -145,10 +145,10 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
 
                         CommitApplicationStatus();
                         // A status refresh is forced when the last status is three minutes old or
-                        // older. For example, a LastStatusDate of 10:00:00 UTC triggers a refresh
+                        // older. For example, a StatusRefreshDate of 10:00:00 UTC triggers a refresh
                         // on the first pass at or after 10:03:00, then roughly every three minutes
                         // while the status date stays stale.
-                        if (DateTime.UtcNow.Subtract(Context.Runtime.Application.LastStatusDate) >=
+                        if (DateTime.UtcNow.Subtract(Context.Runtime.Application.StatusRefreshDate) >=
                             statusUpdateWaitThreshold)
                         {
                             await RefreshApplicationStatusInternalAsync(false);
@@ -168,13 +168,33 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
             return _runtimeTask.Status <= TaskStatus.RanToCompletion;
         }
 
+        /// <summary>
+        /// The runtime goes on until it is cancelled or the application is terminating.
+        /// </summary>
+        private bool TestRuntimeContinuation()
+        {
+            return !_cancellationTokenSource.IsCancellationRequested &&
+                   Context.Runtime.Application.Status != ApplicationStatus.Terminating;
+        }
+
+        /// <summary>
+        /// A change of the work schedule's verdict (stop or go) makes the next pass refresh the
+        /// status instead of waiting for the refresh interval.
+        /// </summary>
+        private void CommitApplicationStatus()
+        {
+            var scheduledStop = Context.Runtime.GetWorkScheduleAppliedApplicationStatusAsync() == ApplicationStatus.StoppedDueAccountPolicyWorkSchedule;
+            if (scheduledStop != (Context.Runtime.Application.Status == ApplicationStatus.StoppedDueAccountPolicyWorkSchedule))
+                Context.Runtime.Application.StatusRefreshDate = DateTime.MinValue;
+        }
+
         public async Task<IServiceResponse<bool>> StartApplicationAsync(IServiceRequest request)
         {
             return await TryServiceResponseAsync(async () =>
             {
                 var statusChangeRequest = Context.MessageFactory.CreateApplicationStatusChangeRequestMessage(this,
-                    ApplicationStatus.Starting, ApplicationStatusMode.Normal,
-                    $"Enforced by {request.Source}");
+                    ApplicationStatus.Initializing, ApplicationStatusMode.Determined,
+                    $"Enforced by {request.Source}", true, false);
 
                 (await _statusManager
                     .SetApplicationStatusAsync(statusChangeRequest))
@@ -208,7 +228,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
             return await TryServiceResponseAsync(async () =>
             {
                 var result =
-                    await _authenticationApiClient.AuthenticateAsync(request.Data);
+                    await LoginAsync(request);
                 return result;
             });
         }
@@ -225,66 +245,9 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
 
         public async Task<IServiceResponse<bool>> ActivateInstallationAsync(IServiceRequest<Installation> request)
         {
-            return await TryServiceResponseAsync(async () =>
-            {
-                // A known machine matches by InstallId only when the request carries a positive
-                // id, and by DeviceHash only when the request hash is not blank. With neither
-                // present nothing matches, and the call reports success without contacting the
-                // cloud.
-                var installation = Context.Runtime.KnownMachines.FirstOrDefault(
-                    _ =>
-                        (request.Data.InstallId.GetValueOrDefault() > 0 && _.InstallId == request.Data.InstallId)
-                        || (!string.IsNullOrWhiteSpace(request.Data.DeviceHash) &&
-                            _.DeviceHash == request.Data.DeviceHash));
-
-                if (installation == null) return true;
-
-                // A machine without a CloudId takes its Uid as the CloudId before the cloud is
-                // called, and the change is saved first.
-                if (string.IsNullOrWhiteSpace(installation.CloudId))
-                {
-                    if (!string.IsNullOrWhiteSpace(installation.Uid))
-                    {
-                        installation.CloudId = installation.Uid;
-                        await _installationRepository.UpdateAsync(installation);
-                    }
-                }
-
-                // The update call is tried first; a full activation is attempted only when the
-                // update does not return the status string "true", including a null response.
-                var syncInstallationResponse = await _dmsApiClient.UpdateMachineActivationAsync(installation);
-                if (syncInstallationResponse?.Data?.Status != "true")
-                {
-                    syncInstallationResponse = await _dmsApiClient.ActivateMachineAsync(installation);
-                }
-
-                if (syncInstallationResponse?.Data?.Status == "true")
-                {
-                    if (installation.IsRequested)
-                    {
-                        installation.IsRequested = false;
-                    }
-
-                    if (!installation.IsActive)
-                    {
-                        installation.IsActive = true;
-                    }
-
-                    // The cloud's MachineId overwrites the local CloudId, so the stored id always
-                    // follows the cloud after a successful activation.
-                    if (installation.CloudId != syncInstallationResponse.Data.MachineId)
-                    {
-                        installation.CloudId = syncInstallationResponse.Data.MachineId;
-                    }
-
-                    await _installationRepository.UpdateAsync(installation);
-                    return true;
-                }
-
-                // False means neither cloud call confirmed activation; nothing local is changed
-                // apart from the CloudId copied earlier.
-                return false;
-            });
+            // The installation service activates an installation (local record, cloud installation
+            // and active installation id).
+            return await Context.Services.InstallationService.SetActiveInstallationAsync(request);
         }
 
         public async Task<IServiceResponse<bool>> SynchronizeApplicationWithCloudAsync(IServiceRequest request)
@@ -302,7 +265,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
                     // succeeds and the application action is Continue; the status refresh below
                     // runs either way.
                     if (await _configurationManager.RefreshConfigurationAsync() &&
-                        Context.Runtime.Application.StatusAction == ApplicationAction.Continue)
+                        Context.Runtime.Application.StatusAction == ApplicationAction.Run)
                     {
                         (await _folderBackupService.ManualSynchronizeAsync()).ThrowIfFailed();
                         (await _rwDetectionService.UpdateNotificationsAsync(request)).ThrowIfFailed();
@@ -314,7 +277,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
 
                 return true;
             },
-            onException: (exception) => { _synchronizingWithCloud = false; });
+            onErrorAction: (exception) => { _synchronizingWithCloud = false; });
         }
 
         public Task<IServiceResponse<ApplicationStatus>> GetApplicationStatusAsync(IServiceRequest request)
@@ -331,13 +294,13 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
                 // Normal and always reports success.
                 if (!request.Data.HasValue)
                 {
-                    Context.Runtime.Application.StatusMode = ApplicationStatusMode.Normal;
+                    Context.Runtime.Application.StatusMode = ApplicationStatusMode.Determined;
                 }
                 else
                 {
                     var applicationStatusChange = this.Context.MessageFactory.CreateApplicationStatusChangeRequestMessage(
-                        this, request.Data.Value, ApplicationStatusMode.ActionEnforced,
-                        $"Enforced by {request.Source}");
+                        this, request.Data.Value, ApplicationStatusMode.Enforced,
+                        $"Enforced by {request.Source}", true, false);
                     await _statusManager.SetApplicationStatusAsync(applicationStatusChange);
                 }
 
@@ -349,23 +312,23 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
 
         public Task<IServiceResponse<IFeatureList>> GetAccountFeaturesAsync(IServiceRequest request)
         {
-            return TryServiceResponse(() => Context.Runtime.Configuration.FeatureList).AsTaskResult();
+            return TryServiceResponse(() => Context.Configuration.FeatureList).AsTaskResult();
         }
 
         public Task<IServiceResponse<IAccountPolicy>> GetAccountPolicyAsync(IServiceRequest request)
         {
-            return TryServiceResponse(() => Context.Runtime.Configuration.AccountPolicy).AsTaskResult();
+            return TryServiceResponse(() => Context.Configuration.AccountPolicy).AsTaskResult();
         }
 
         public Task<IServiceResponse<IClientPolicy>> GetClientPolicyAsync(IServiceRequest request)
         {
-            return TryServiceResponse(() => Context.Runtime.Configuration.ClientPolicy).AsTaskResult();
+            return TryServiceResponse(() => Context.Configuration.ClientPolicy).AsTaskResult();
         }
 
         public Task<IServiceResponse<System.Collections.Generic.IEnumerable<Interoperability.Domains.Common.Notification.Notification>>>
             GetApplicationNotificationsAsync(IServiceRequest request)
         {
-            return TryServiceResponse(() => Context.RuntimeNotificationAccessor.All).AsTaskResult();
+            return TryServiceResponse(() => Context.Runtime.Notifications.AsEnumerable()).AsTaskResult();
         }
     }
 }

@@ -42,7 +42,7 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
             // check if ShellExtensions are enabled in client policy
             if (!Context.Configuration.ClientPolicy.ShellExtensionsEnabled)
             {
-                return FilesystemEntryInstantSyncStatus.Ignore;
+                return FilesystemEntryInstantSyncStatus.Ignored;
             }
 
             string filesystemEntryPath = request.Data;
@@ -50,7 +50,7 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
             IServiceResponse<IEnumerable<MonitoredFolder>> foldersResponse = await _folderBackupService
                 .GetRootFoldersAsync(_folderBackupService.Context.MessageFactory
                     .CreateServiceRequest(this, _folderBackupService.Context.MessageFactory
-                        .CreateRootFoldersQuery(AssetOriginFilter.Local)));
+                        .CreateRootFoldersQuery(AssetOriginFilter.LocalUser)));
 
             // A failed lookup of the watched folders gives Unknown, so the icon does not wrongly
             // show Ignore.
@@ -61,7 +61,7 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
 
             if (foldersResponse.Data == null || !foldersResponse.Data.Any())
             {
-                return FilesystemEntryInstantSyncStatus.Ignore;
+                return FilesystemEntryInstantSyncStatus.Ignored;
             }
 
             // A path matches a watched folder only when it lies strictly under that folder's path
@@ -79,14 +79,14 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
 
             if (monitoredFolder == null)
             {
-                return FilesystemEntryInstantSyncStatus.Ignore;
+                return FilesystemEntryInstantSyncStatus.Ignored;
             }
 
             // While the watched folder is still being discovered, no stored state is reported for
             // anything inside it.
             if (monitoredFolder.Status?.SyncStatus == "Discovering")
             {
-                return FilesystemEntryInstantSyncStatus.RefreshRequested;
+                return FilesystemEntryInstantSyncStatus.Inspecting;
             }
 
             File? file = System.IO.File.Exists(filesystemEntryPath)
@@ -100,11 +100,11 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
             // The entry must have a record and a monitored-folder id. A folder whose state is Live
             // counts as monitored even without that id.
             if ((file == null && folder == null) || (file?.MonitoredFolderId ?? folder?.MonitoredFolderId ??
-                                                     (folder is { MonitoringStatus: FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Live }
+                                                     (folder is { MonitoringStatus: FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored }
                                                          ? 1
                                                          : null)) == null)
             {
-                return FilesystemEntryInstantSyncStatus.Ignore;
+                return FilesystemEntryInstantSyncStatus.Ignored;
             }
 
             if (monitoredFolder.Status == null)
@@ -119,15 +119,15 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
             FileSystemEntryDescriptor? fileSystemEntryDescriptor = file != null
                 ? monitoredFolder.GetEntries().FirstOrDefault(item =>
                     item.ManagedEntryId == file.Id &&
-                    item.ManagedEntryType == FileSystemEntry.FileSystemEntryType.File)
+                    item.ManagedEntryType == FileSystemModel.FileSystemEntry.FileSystemEntryType.File)
                 : monitoredFolder.GetEntries().FirstOrDefault(item =>
                     item.ManagedEntryId == folder.Id &&
-                    item.ManagedEntryType == FileSystemEntry.FileSystemEntryType.Folder);
+                    item.ManagedEntryType == FileSystemModel.FileSystemEntry.FileSystemEntryType.Folder);
 
             // If the live status has no descriptor for this entry, the result is Unknown rather
             // than Ignore.
             return fileSystemEntryDescriptor?.SynchStatusInstant ?? FilesystemEntryInstantSyncStatus.Unknown;
-        }, FilesystemEntryInstantSyncStatus.Ignore);
+        }, FilesystemEntryInstantSyncStatus.Ignored);
 
     /// <summary>
     /// Rules are checked in order and the first one that matches wins. With no record, or no
@@ -138,18 +138,18 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
     /// </summary>
     private FilesystemEntryInstantSyncStatus GetSyncStatusFromDatabaseAsync(ManagedFileSystemEntry? fileSystemEntry)
         => fileSystemEntry == null || (fileSystemEntry.MonitoredFolderId == null &&
-           fileSystemEntry.ManagedType != FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Reference)
-            ? FilesystemEntryInstantSyncStatus.Ignore
-            : fileSystemEntry.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Placeholder ||
+           fileSystemEntry.ManagedType != FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredRoot)
+            ? FilesystemEntryInstantSyncStatus.Ignored
+            : fileSystemEntry.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup ||
               fileSystemEntry.MonitoringStatus is
-                  FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.OutOfScope
-                  or FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Error
-                ? FilesystemEntryInstantSyncStatus.New
+                  FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.NotMonitored
+                  or FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
+                ? FilesystemEntryInstantSyncStatus.SynchPending
                 : fileSystemEntry is File && fileSystemEntry.ManagedType !=
-                  FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Snapshot
-                    ? FilesystemEntryInstantSyncStatus.Ignore
+                  FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild
+                    ? FilesystemEntryInstantSyncStatus.Ignored
                     : fileSystemEntry.SynchedAt.HasValue &&
-                      fileSystemEntry.GetPhysicalFileSystemEntry().LastWriteTime > fileSystemEntry.SynchedAt
-                        ? FilesystemEntryInstantSyncStatus.Dirty
+                      Directory.GetLastWriteTime(fileSystemEntry.Path) > fileSystemEntry.SynchedAt
+                        ? FilesystemEntryInstantSyncStatus.SynchPending
                         : FilesystemEntryInstantSyncStatus.Synched;
 }

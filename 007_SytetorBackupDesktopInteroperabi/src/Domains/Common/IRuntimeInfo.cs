@@ -39,6 +39,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
         CloudServiceQuotaStatus QuotaStatus { get; set; }
         LocalResourcesStatus ResourcesStatus { get; set; }
         string CloudServiceToken { get; set; }
+        string CloudServiceRefreshToken { get; set; }
+        UserInfo UserInfo { get; set; }
         DataAccess.Model.Installation ActiveInstallation { get; set; }
         IEnumerable<Folder> ReInstallFolders { get; set; }
         DateTime HeartBeatSendDate { get; set; }

@@ -88,6 +88,8 @@ public class RuntimeInfo : IRuntimeInfo
     public bool IsUserInterfaceLocked { get; set; }
 
     public string CloudServiceToken { get; set; }
+    public string CloudServiceRefreshToken { get; set; }
+    public UserInfo UserInfo { get; set; }
 
     /// <inheritdoc />
     public ILogger CentralLogger => IRuntimeInfo.CentralLoggerS;

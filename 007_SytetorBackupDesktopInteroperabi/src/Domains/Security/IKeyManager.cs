@@ -18,4 +18,5 @@ public interface IKeyManager
     Task<bool> RecoverOrRegisterKeyAsync(CancellationToken ct = default);
     Task<bool> HasKeyAsync(CancellationToken ct = default);
     void Reset();
+    void SetKeyChangedHandler(Func<Task> handler);
 }

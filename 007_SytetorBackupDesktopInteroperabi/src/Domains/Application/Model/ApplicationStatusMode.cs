@@ -6,5 +6,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 public enum ApplicationStatusMode
 {
   Determined,
-  Enforced
+  Enforced,
+  AdministratorDefined,
+  EnforcedByApplication
 }

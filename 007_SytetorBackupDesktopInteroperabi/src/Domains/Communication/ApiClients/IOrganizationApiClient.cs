@@ -17,6 +17,10 @@ public interface IOrganizationApiClient : IServiceClient, IComponent<ICommunicat
     /// </summary>
     /// <exception cref="Service.Util.Exception.BackupException">An Sytetor backup exception.</exception>
     Task<CurrentUserInfo> GetCurrentUserAsync();
+    /// <summary>
+    /// The signed-in user's organisations; a client that has no route for them throws.
+    /// </summary>
+    Task<IEnumerable<OrganizationInfo>> GetMyOrganizationsAsync() => throw new NotSupportedException("No route for the user's organisations.");
 
     /// <summary>
     /// Obtains all address books.

@@ -29,6 +29,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
 
         public int ToleranceRate { get; set; }
         public bool BackupsAllowed { get; set; }
+        public string DownloadPath_x86 { get; set; }
+        public string DownloadPath_x64 { get; set; }
 
         public override ConfigurationCategory Category
         {

@@ -7,4 +7,5 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.Ap
 public class CurrentUserInfo
 {
     public string Email { get; set; }
+    public IEnumerable<OrganizationInfo> Organizations { get; set; } = [];
 }
