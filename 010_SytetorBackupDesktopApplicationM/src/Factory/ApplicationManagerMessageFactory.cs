@@ -3,14 +3,11 @@ using Autofac.Core;
 using Autofac.Features.AttributeFilters;
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
+using MonitoringStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Lifecycle;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Test;
-using Sytetor.Backup.Desktop.Interoperability.Base.Upgrade;
-using Sytetor.Backup.Desktop.Interoperability.Base.Validation;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
@@ -18,23 +15,14 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Constant;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.Api;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.Api.Constant;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.ActionEvent;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Constant;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.EncapsulationOutput;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.HeartBeat;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.CustomerInteraction.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Factory;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Initializer;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Factory;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Migrator;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
@@ -250,7 +238,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Factory
 
             // These totals come from all root folders regardless of origin, not just the active
             // monitored roots listed in MonitoredFolders.
-            foreach (var folder in (await _folderBackupService.GetRootFoldersAsync(CreateServiceRequest(this, _folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.All)))).Data)
+            foreach (var folder in (await _folderBackupService.GetRootFoldersAsync(CreateServiceRequest(this, _folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.Any)))).Data)
             {
                 fileCount += folder.MonitoredFileCount;
                 totalFileCount += folder.TotalFileCount;

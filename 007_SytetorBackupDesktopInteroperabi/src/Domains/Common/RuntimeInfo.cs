@@ -89,6 +89,7 @@ public class RuntimeInfo : IRuntimeInfo
 
     public string CloudServiceToken { get; set; }
     public string CloudServiceRefreshToken { get; set; }
+    public UserInfo UserInfo { get; set; }
 
     /// <inheritdoc />
     public ILogger CentralLogger => IRuntimeInfo.CentralLoggerS;
