@@ -25,8 +25,8 @@ namespace Sytetor.Backup.Desktop.Synchronization
         {
             Id = Guid.Parse("{A9886008-E3C9-4FF0-B3CD-DCF31B6FE457}");
             Name = "Synchronization Module";
-            Type = ModuleType.ComponentModule;
-            RequiredLicense = LicenseType.NoLicenseRequired;
+            Type = ModuleType.Business;
+            RequiredLicense = LicenseType.None;
             LoadOrder = 0;
 
             _fileUploadService = fileUploadService;

@@ -27,7 +27,7 @@ public class SynchronizationObjectFactory : ObjectFactory, ISynchronizationObjec
             Destination = de.Destination,
             File = de.File,
             OperationId = de.OperationId,
-            Type = DownloadType.Restore,
+            Type = DownloadType.Version,
             NumberOfRetries = numberOfRetries
         };
     }
@@ -110,8 +110,8 @@ public class SynchronizationObjectFactory : ObjectFactory, ISynchronizationObjec
             FileId = task.FileId,
             FileName = task.File.Name,
             Path = task.File.Path,
-            IsSuccessful = task.Status == FileTransferStatus.Completed || task.Status == FileTransferStatus.Failed
-                                                                       || task.Status == FileTransferStatus.Pending,
+            IsSuccessful = task.Status == FileTransferStatus.Successful || task.Status == FileTransferStatus.Failed
+                                                                       || task.Status == FileTransferStatus.Waiting,
             Length = task.File.Length,
             Progress = task.Progress,
             SyncTime = DateTime.Now
@@ -131,14 +131,14 @@ public class SynchronizationObjectFactory : ObjectFactory, ISynchronizationObjec
     {
         // The recorded length is used only for real version content. Otherwise the length is read
         // from the file on disk, and a blank or missing path counts as 0 bytes.
-        long versionLength = uploadRequestEvent?.LocalVersionInfo?.ContentType == Interoperability.Domains.VersionManagement.Models.VersionContentType.Real
+        long versionLength = uploadRequestEvent?.LocalVersionInfo?.ContentType == Interoperability.Domains.VersionManagement.Models.VersionContentType.File
             ? uploadRequestEvent.LocalVersionInfo.VersionLength
             : string.IsNullOrWhiteSpace(versionPath) || !System.IO.File.Exists(versionPath) ? 0
             : new System.IO.FileInfo(versionPath).Length;
 
         // Only Version files use PartLength. Every other versioning type uses the larger
         // UsnPartLength.
-        var partLength = file.FileVersioningType == Interoperability.Domains.DatabaseBackup.Models.FileVersioningType.Version
+        var partLength = file.FileVersioningType == Interoperability.Domains.DatabaseBackup.Models.FileVersioningType.Normal
             ? _config.PartLength
             : _config.UsnPartLength;
 
@@ -160,7 +160,7 @@ public class SynchronizationObjectFactory : ObjectFactory, ISynchronizationObjec
             VersionPath = string.IsNullOrWhiteSpace(versionPath)
                 ? uploadRequestEvent?.LocalVersionInfo?.VersionPath
                 : versionPath,
-            Status = FileTransferStatus.Pending,
+            Status = FileTransferStatus.Waiting,
             UploadRequestEvent = uploadRequestEvent,
         };
         return task;
@@ -173,6 +173,11 @@ public class SynchronizationObjectFactory : ObjectFactory, ISynchronizationObjec
     {
         return CreateUploadTask(ve.File, ve.OperationId, ve.LocalVersionInfo.VersionPath,
             ve.LocalVersionInfo.VersionHash, ve.LocalVersionInfo.SignaturePath, ve);
+    }
+
+    public UploadTask CreateUploadTask(UploadRequest ve)
+    {
+        return CreateUploadTask(ve.File, ve.OperationId, ve.VersionPath, ve.Hash, ve.SignaturePath);
     }
 
     /// <summary>

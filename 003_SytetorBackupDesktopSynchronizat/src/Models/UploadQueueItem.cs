@@ -2,10 +2,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Base;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Types;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Models;

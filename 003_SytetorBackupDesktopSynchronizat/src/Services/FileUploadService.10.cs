@@ -1,3 +1,11 @@
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Microsoft.Extensions.Logging;
 namespace Sytetor.Backup.Desktop.Synchronization.Services
 {
     /// <summary>

@@ -1,15 +1,11 @@
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Authentication.Session;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Watching;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Components.Queue;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Components.Upload;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
@@ -31,7 +27,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
     /// <inheritdoc/>
     public async Task RecoverFilesNotCompletedSynchronizationAsync()
     {
-        var uploadTasks = (await _uploadTaskRepo.QueryAsync(task => task.Status != FileTransferStatus.Success && task.Status != FileTransferStatus.SynchronizationItemDeleted)).ToList();
+        var uploadTasks = (await _uploadTaskRepo.QueryAsync(task => task.Status != FileTransferStatus.Successful && task.Status != FileTransferStatus.Invalid)).ToList();
         Logger.LogDebug("{desc}", uploadTasks.Any() ? "Synchronization recovery started." : "No synchronization recovery needed.");
         List<Task> parallelUploads = new();
         foreach (var uploadTask in uploadTasks)
@@ -69,7 +65,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                 }
 
                 string? skipRootCause = null;
-                if (uploadTask.Status == FileTransferStatus.ReadyForCleaning)
+                if (uploadTask.Status == FileTransferStatus.TransferCompleted)
                 {
                     skipRootCause = $"the task has a status of {uploadTask.Status}, it exists probably due a post-upload cleanup failure";
                     await DeleteUploadTaskAsync(uploadTask, skipRootCause);
@@ -79,7 +75,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                     await FinalizeSynchronizationAsync(uploadTask, Task.FromException(new Exception(skipRootCause)));
                     continue;
                 }
-                if (uploadTask.Status is FileTransferStatus.Canceled or FileTransferStatus.Failed)
+                if (uploadTask.Status is FileTransferStatus.Cancelled or FileTransferStatus.Failed)
                 {
                     // Canceled and failed tasks take the extra true argument of
                     // DeleteUploadTaskAsync, which none of the other discard branches pass.
@@ -107,7 +103,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                 }
                 // Directories have no version hash, so this check and the next apply only to
                 // entries that are not directories.
-                if (uploadTask.File is not { ManagedType: ManagedFileSystemEntryType.Directory } && string.IsNullOrWhiteSpace(uploadTask.FileHash))
+                if (uploadTask.File is not { ManagedType: ManagedFileSystemEntryType.MonitoredChild } && string.IsNullOrWhiteSpace(uploadTask.FileHash))
                 {
                     await DeleteUploadTaskAsync(uploadTask, skipRootCause = "version hash info is absent");
                     await UpdateUploadTaskAsync(uploadTask);
@@ -116,7 +112,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                 // Uses the stored file hash when present and computes one only when it is null;
                 // any mismatch with the hash recorded on the task makes the saved version unusable
                 // for resuming.
-                if (uploadTask.File is not { ManagedType: ManagedFileSystemEntryType.Directory } && (uploadTask.File.Hash ?? uploadTask.File.CalculateHash()) != uploadTask.FileHash)
+                if (uploadTask.File is not { ManagedType: ManagedFileSystemEntryType.MonitoredChild } && (uploadTask.File.Hash ?? uploadTask.File.CalculateHash()) != uploadTask.FileHash)
                 {
                     await DeleteUploadTaskAsync(uploadTask, skipRootCause = ($"source file and version have different hashes, probably file has changed. " +
                         $"\n" +
@@ -155,7 +151,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                     await UpdateUploadTaskAsync(uploadTask);
                     continue;
                 }
-                uploadTask.Status = FileTransferStatus.Connecting;
+                uploadTask.Status = FileTransferStatus.InProgress;
                 uploadTask.UploadRequestEvent = syncItem.SyncSource;
 
                 Logger.LogInformation("Recovering upload operation. OperationId:{uploadTaskOperationId} FileName: {uploadTaskFileName}", uploadTask.OperationId, uploadTask.File?.Name);
@@ -163,7 +159,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                 var uploader = _uploaderFactory.CreateFileUploader(
                     uploadTask.VersionLength,
                     _synchronizationConfiguration.PartLength,
-                    FileVersioningType.FixedPartSize);
+                    FileVersioningType.Normal);
                 Exception? exception = null;
 
                 try

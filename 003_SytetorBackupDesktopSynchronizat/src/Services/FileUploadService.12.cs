@@ -2,13 +2,11 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Network;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
-using Sytetor.Backup.Desktop.Interoperability.Domains.System.Enums;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.Synchronization.Models;
 using System.Collections.Concurrent;
@@ -36,7 +34,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
         CancellationTokenSource.Token.Register(() => _scheduleInterruptionTokenSource?.Cancel());
 
         // Reanudar la cola de carga ante cambios de estado de la aplicación.
-        if (_applicationStatusChangeConsumer.Status != Interoperability.Base.Encapsulation.Component.ComponentStatus.Initializing)
+        if (_applicationStatusChangeConsumer.Status != Interoperability.Base.Encapsulation.Component.ComponentStatus.Idle)
             await _applicationStatusChangeConsumer.StartAsync(ApplicationStatusChangedEvent.TopicKey.ToString(),
                 maxDegreeOfParallelism: 1,
                 async (applicationStatusChangedEvent)

@@ -68,7 +68,7 @@ public partial class FileUploadService : Interoperability.Base.Encapsulation.Ser
                 // When the event carries no local version info, or it is not a cloud version, the
                 // file must still exist on disk.
                 if (versionReadyEvent?.LocalVersionInfo?.ContentType ==
-                    VersionContentType.Cloud) //If version content type is cloud the local file is not required
+                    VersionContentType.Stream) //If version content type is cloud the local file is not required
                 {
                 }
                 else //else it need to check if file is exist
@@ -78,9 +78,9 @@ public partial class FileUploadService : Interoperability.Base.Encapsulation.Ser
                         // The catch below looks for this exact message text to avoid marking the
                         // entry for re-ensure, so the two strings must stay identical.
                         throw Context.MessageFactory.CreateActivityException(this,
-                            ActivityOrigin.AsyncTask,
-                            ActivityDomain.FileSystem,
-                            ActivityCharacteristics.NotAnException,
+                            ActivityOrigin.LocalService,
+                            ActivityDomain.Filesystem,
+                            ActivityCharacteristics.Execute,
                             ActivityExceptionType.CustomException, 0, "",
                             "Not an exception indeed. File to be synced doesn't exist anymore!");
                     }
@@ -117,7 +117,7 @@ public partial class FileUploadService : Interoperability.Base.Encapsulation.Ser
 
                 //Creates upload task
                 uploadTask = Context.ObjectFactory.CreateUploadTask(versionReadyEvent);
-                if (versionReadyEvent.File.FileVersioningType == FileVersioningType.Databases)
+                if (versionReadyEvent.File.FileVersioningType == FileVersioningType.Normal)
                 {
                     var databaseBackupTaskItems = await _databaseBackupTaskItemRepository.QueryAsync(x =>
                         x.BackupFileId == versionReadyEvent.File.Id);
@@ -191,7 +191,7 @@ public partial class FileUploadService : Interoperability.Base.Encapsulation.Ser
                 // Activity exceptions are processed only for entries whose managed type is File;
                 // folders and other types go straight to finalization.
                 var activityException =
-                    getVersionReadyEvent.File is { ManagedType: ManagedFileSystemEntryType.File }
+                    getVersionReadyEvent.File is { ManagedType: ManagedFileSystemEntryType.Backup }
                         ? e as ActivityException
                         : null;
 
@@ -206,7 +206,7 @@ public partial class FileUploadService : Interoperability.Base.Encapsulation.Ser
                     var direct = await InspectActivityExceptionAsync(activityException);
 
                     //So retry is direct to this method
-                    if (direct is { SuggestedFlow: ActivityFlow.Direct })
+                    if (direct is { SuggestedFlow: ActivityFlow.Proceed })
                     {
                         // The counter is on the event and is incremented before the comparison, so
                         // a direct retry happens at most four times and the fifth failure

@@ -8,18 +8,13 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Components.Download;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Components.Upload;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Events;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
-using Sytetor.Backup.Desktop.Interoperability.Events;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Tools;
-using Sytetor.Backup.Desktop.Synchronization.Configuration;
 using Sytetor.Backup.Desktop.Synchronization.Models;
 using System;
 using System.Collections.Concurrent;
@@ -124,7 +119,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                 ActivityException activityEx = innerEx as ActivityException;
                 File afterErrorFile = null;
 
-                if (uploadQueueItem.VersionReadyEvent.File?.ManagedType == ManagedFileSystemEntryType.File && activityEx is not null)
+                if (uploadQueueItem.VersionReadyEvent.File?.ManagedType == ManagedFileSystemEntryType.Backup && activityEx is not null)
                 {
                     afterErrorFile = await exceptionProcessorService.ProcessActivityExceptionAsync(activityEx.AttachSubject<File>(uploadQueueItem.VersionReadyEvent.File));
                 }

@@ -19,8 +19,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Task;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Validation;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
@@ -104,9 +102,9 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                     // Code -40401 covers both a missing ParentId and an unloaded Parent; -40402
                     // means the parent exists but has no CloudId yet.
                     throw Context.MessageFactory.CreateActivityException(this,
-                        ActivityOrigin.Component,
-                        ActivityDomain.Platform,
-                        ActivityCharacteristics.RuleViolation,
+                        ActivityOrigin.LocalService,
+                        ActivityDomain.Core,
+                        ActivityCharacteristics.Execute,
                         ActivityExceptionType.InvalidInput,
                         !@event.File.ParentId.HasValue || @event.File.Parent == null ? -40401 : -40402,
                         string.Empty,

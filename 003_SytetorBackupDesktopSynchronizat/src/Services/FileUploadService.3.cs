@@ -2,34 +2,22 @@ using Autofac;
 using Autofac.Features.Indexed;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.Interoperability.Base.Configuration.Application.Settings;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Tools.IO;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Events.General.Application;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Events.General.Synchronization;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Storage.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Storage.Models.Notifications;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Storage.Models.Storage;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Execution;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.IOServices.Download.Contracts;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.IOServices.Upload.Contracts;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
 using Sytetor.Backup.Desktop.Synchronization.Models;
 using System.Collections.Concurrent;
 using System.Text.Json;
-using static Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.BackupFile;
-using static Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Services;
@@ -48,7 +36,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
         // would match a later rule.
         if (exception.GetBaseException() is OperationCanceledException)
         {
-            return new ActivityDirective { SuggestedFlow = ActivityFlow.Break, Comments = "The operation was canceled!" };
+            return new ActivityDirective { SuggestedFlow = ActivityFlow.Abort, Comments = "The operation was canceled!" };
         }
 
         // Matched on message text, so this rule stops working if the storage service rewords that
@@ -57,7 +45,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
         {
             return new ActivityDirective
             {
-                SuggestedFlow = ActivityFlow.Break,
+                SuggestedFlow = ActivityFlow.Abort,
                 Comments = "Cloud-side upload data is absent. The upload can't be completed!"
             };
         }
@@ -102,7 +90,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
         {
             return new ActivityDirective
             {
-                SuggestedFlow = ActivityFlow.Break,
+                SuggestedFlow = ActivityFlow.Abort,
                 Comments = "Local file doesn't exist. The upload can't be completed!"
             };
         }
@@ -124,7 +112,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
         {
             activityFlowDecision = new ActivityDirective
             {
-                SuggestedFlow = ActivityFlow.NewUpload,
+                SuggestedFlow = ActivityFlow.Restart,
                 Comments = $"The last successful part upload was more than 12 hours ago! {lastPartUploaded}"
             };
         }
@@ -180,44 +168,6 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
 
     #region FileUploadService
 
-    private async Task DeleteUploadTaskAsync(UploadTask uploadTask, bool deleteLocalTaskAnyway)
-    {
-        try
-        {
-            // Remote termination is skipped for whole-file versioning and when no operation id is
-            // stored, since then no multipart operation exists on the server.
-            if (!string.IsNullOrWhiteSpace(uploadTask.OperationId) && uploadTask.File.FileVersioningType != FileVersioningType.File)
-            {
-                await _streamApi.TerminateUploadAsync(uploadTask.OperationId, default);
-            }
-
-            // Id 0 means the task was never stored, so there is no row to delete.
-            if (uploadTask.Id != 0 && await _uploadTaskRepo.GetAsync(uploadTask.Id) is { } fileTransferTask)
-            {
-                await _uploadTaskRepo.ExecuteSqlCommandAsync($"delete from UploadTasks where Id = {uploadTask.Id}");
-            }
-        }
-        catch (Exception exception)
-        {
-            // With deleteLocalTaskAnyway, or when the server reports no access or not found, the
-            // local record is removed even though remote termination failed. Otherwise it is kept
-            // and reset to ReadyToStart.
-            if (deleteLocalTaskAnyway || exception is ActivityException { Type: ActivityExceptionType.NoAccess or ActivityExceptionType.NotFound })
-            {
-                if (uploadTask.Id != 0 && await _uploadTaskRepo.GetAsync(uploadTask.Id) is { } fileTransferTask)
-                {
-                    await _uploadTaskRepo.ExecuteSqlCommandAsync($"delete from UploadTasks where Id = {uploadTask.Id}");
-                }
-            }
-            else
-            {
-                uploadTask.Status = FileTransferStatus.ReadyToStart;
-                await _uploadTaskRepo.UpdateAsync(uploadTask, options => options.UpdateReferencedEntities = false);
-
-                Logger.LogError(exception, "Upload task delete failed! UploadTask Id: {Id}, File: {BackupFilePath}", uploadTask.Id, uploadTask.File.Path);
-            }
-        }
-    }
 
     /// <summary>
     /// Cancels all on going synchronization operations and returns if all pending operations were sucessfully cancelled.
@@ -289,7 +239,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
             // Only delta files, and manifest versions under the temp folder (case-insensitive
             // prefix match), are deleted. Other version paths may point at the user's own files.
             if (!string.IsNullOrWhiteSpace(uploadTask.VersionPath) && (uploadTask.VersionPath.EndsWith(".delta") ||
-                uploadTask.File?.ManagedType == ManagedFileSystemEntryType.ManifestFile && uploadTask.VersionPath.Trim().ToLowerInvariant().StartsWith(IRuntimeInfo.TempFolderPathS.ToLowerInvariant())))
+                uploadTask.File?.ManagedType == ManagedFileSystemEntryType.Backup && uploadTask.VersionPath.Trim().ToLowerInvariant().StartsWith(IRuntimeInfo.TempFolderPathS.ToLowerInvariant())))
             {
                 var versionFileAccessResult = await _synchronizationHelper.CheckFileAccessibilityAsync(uploadTask.VersionPath, "recover synchronization of monitored file", false);
 

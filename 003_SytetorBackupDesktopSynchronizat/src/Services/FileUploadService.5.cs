@@ -25,7 +25,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
         if (shouldStop)
         {
             var directive = await InspectActivityExceptionAsync(task.Exception!);
-            shouldStop = directive != null && directive.SuggestedFlow == ActivityFlow.Stop;
+            shouldStop = directive != null && directive.SuggestedFlow == ActivityFlow.Cancel;
         }
 
         // Only a stop-directed failure whose base exception carries error code 40400 cancels the
@@ -35,7 +35,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
         if (shouldStop
             && task.Exception!.GetBaseException() is ActivityException<UploadTask> activityException
             && activityException.ErrorCode == 40400L
-            && (uploadTask.File == null || uploadTask.File.ManagedType != ManagedFileSystemEntryType.SingleFile)
+            && (uploadTask.File == null || uploadTask.File.ManagedType != ManagedFileSystemEntryType.Backup)
             && !syncItem.Cancellation.IsCancellationRequested)
             syncItem.Cancellation.Cancel();
 
@@ -43,7 +43,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
         // status reflects a cancelled item.
         await FinalizeSynchronizationAsync(uploadTask, task, null);
 
-        if (uploadTask.Status == FileTransferStatus.Completed)
+        if (uploadTask.Status == FileTransferStatus.Successful)
             Logger.LogDebug("A previously failing synchronization has been completed successfully: {uploadTask}..", uploadTask);
         else
             Logger.LogDebug("Unable to recover from a {uploadTaskStatus} upload task.", uploadTask.Status);
@@ -130,9 +130,9 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
 
         // Only mailbox, database-backup and single-file entries have their version length
         // corrected. Every other type passes even when the lengths differ.
-        if (file.ManagedType != ManagedFileSystemEntryType.PstFile
+        if (file.ManagedType != ManagedFileSystemEntryType.EmailBackup
             && file.ManagedType != ManagedFileSystemEntryType.DatabaseBackup
-            && file.ManagedType != ManagedFileSystemEntryType.SingleFile)
+            && file.ManagedType != ManagedFileSystemEntryType.Backup)
             return true;
 
         Logger.LogDebug(
@@ -142,7 +142,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
         // Stays 0 if no branch matches, which would then only report success for a zero compressed
         // length.
         long updatedLength = 0L;
-        if (file.ManagedType == ManagedFileSystemEntryType.SingleFile)
+        if (file.ManagedType == ManagedFileSystemEntryType.Backup)
         {
             updatedLength = (await _versionApi.UpdateFileVersionAsync(file, new FileVersion
             {
@@ -162,11 +162,11 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
             };
             // Full-versioned database backups go through the SQL version endpoint, and all others
             // go through the USN version client.
-            updatedLength = file.FileVersioningType == FileVersioningType.Full
+            updatedLength = file.FileVersioningType == FileVersioningType.Normal
                 ? (await _databaseBackupApiClient.UpdateSqlFileVersionAsync(file, request)).Length
                 : (await _usnVersionApiClient.UpdateAsync(file, request)).Length;
         }
-        else if (file.ManagedType == ManagedFileSystemEntryType.PstFile)
+        else if (file.ManagedType == ManagedFileSystemEntryType.EmailBackup)
         {
             updatedLength = (await _emailBackupApiClient.UpdatePstFileVersionAsync(new FileVersion
             {

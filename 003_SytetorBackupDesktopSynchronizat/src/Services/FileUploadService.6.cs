@@ -2,6 +2,7 @@ using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using Sytetor.Backup.Desktop.Synchronization.Models;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Services;
 
@@ -19,14 +20,14 @@ public partial class FileUploadService
         // The counter is incremented only when a retry is advised, and only then is it compared,
         // so attempts stop once it reaches 5; the increment persists on the event even when the
         // limit is hit.
-        if (exceptionInspectionResult is { SuggestedFlow: ActivityFlow.RetryFlowIsAdvised } &&
+        if (exceptionInspectionResult is { SuggestedFlow: ActivityFlow.Retry } &&
             ++uploadQueueItem.VersionReadyEvent.NumberOfRetries < 5)
         {
             // Only folders are resent; any other retryable entry cancels the whole sync and is
             // finalized instead.
             if (uploadQueueItem.UploadTask.File is
                 {
-                    ManagedType: ManagedFileSystemEntry.ManagedFileSystemEntryType.Folder
+                    ManagedType: ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild
                 })
             {
                 Logger.LogDebug(
@@ -54,13 +55,6 @@ public partial class FileUploadService
         await this.FinalizeSynchronizationAsync(uploadQueueItem.UploadTask, t, uploadQueueItem.VersionReadyEvent);
     }
 
-    public async Task<IServiceResponse<bool>> CancelUploadAsync(IServiceRequest<long> request)
-    {
-        var currentServiceMessageFactory = Context.MessageFactory;
-
-        return currentServiceMessageFactory.CreateServiceResponse(this,
-            await CancelUploadInternal(request.Data, true), systemException: null, operationCode: null);
-    }
 
     public async Task<IServiceResponse<bool>> StopUploadsAsync()
     {

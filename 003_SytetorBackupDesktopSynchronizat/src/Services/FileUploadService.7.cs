@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.Communication.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
@@ -7,18 +6,13 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enumaration;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Events;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystemExplorer.Enumaration;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Services;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Shared.Responses;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Services
 {
@@ -29,7 +23,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
         /// exist in the cloud, starts the upload and returns the ready event. Returns null when
         /// cancelled before any version is created or when the file has vanished from disk.
         /// </summary>
-        private async Task<VersionReadyEvent?> PrepareFileUploadAsync(GetFileChangedEvent @event, CancellationToken ct)
+        private async Task<VersionReadyEvent?> PrepareFileUploadAsync(GetVersionReadyEvent @event, CancellationToken ct)
         {
             if (ct.IsCancellationRequested)
                 return null;
@@ -75,9 +69,9 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                     bool isParentFolderExists = @event.File.ParentId != null && parent is not null;
 
                     throw Context.MessageFactory.CreateActivityException(this,
-                        ActivityOrigin.Client,
+                        ActivityOrigin.LocalService,
                         ActivityDomain.Synchronization,
-                        characteristics: ActivityCharacteristics.SyncOperation,
+                        characteristics: ActivityCharacteristics.Execute,
                         exceptionType: ActivityExceptionType.DataRelated,
                         code: isParentFolderExists ? -40402 : -40401,
                         reason: string.Empty,

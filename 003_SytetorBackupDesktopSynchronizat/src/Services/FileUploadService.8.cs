@@ -8,6 +8,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Services
 {
@@ -48,7 +49,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                 // Delete compressed file version.
                 if (!string.IsNullOrWhiteSpace(uploadTask.VersionPath) &&
                     (uploadTask.VersionPath.EndsWith(".delta") ||
-                     uploadTask.File is { ManagedType: Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.Sql } &&
+                     uploadTask.File is { ManagedType: Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup } &&
                      uploadTask.VersionPath.Trim().ToLowerInvariant().StartsWith(IRuntimeInfo.TempFolderPathS.ToLowerInvariant())))
                 {
                     // Only ".delta" versions, or SQL entries held under the temp folder, are
@@ -101,7 +102,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
             {
                 // Incremental versions are not terminated on the server; other types with an
                 // OperationId are stopped before the local record is removed.
-                if (!string.IsNullOrWhiteSpace(uploadTask.OperationId) && uploadTask.File.FileVersioningType != FileVersioningType.Incremental)
+                if (!string.IsNullOrWhiteSpace(uploadTask.OperationId) && uploadTask.File.FileVersioningType != FileVersioningType.Usn)
                 {
                     await _streamApi.TerminateUploadAsync(uploadTask.OperationId);
                 }
@@ -136,7 +137,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                 {
                     // Only reached when deleteLocalTaskAnyway is false and the error is another
                     // kind; the record is kept and marked Error.
-                    uploadTask.Status = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations.FileTransferStatus.Error;
+                    uploadTask.Status = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations.FileTransferStatus.Failed;
                     
                     // Only the task row is updated; referenced entities such as File are left as
                     // they are.

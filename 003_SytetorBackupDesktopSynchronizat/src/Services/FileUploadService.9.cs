@@ -4,24 +4,17 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.SubProcessing;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.MessageProcessing;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Upload.Encapsulation;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
-using Sytetor.Backup.Desktop.Interoperability.EventDispatcher.Postgres;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Providers.OperationProvider;
-using Sytetor.Backup.Desktop.Interoperability.SpecialFolder;
-using Sytetor.Backup.Desktop.Synchronization.CentralInput;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -40,7 +33,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
         /// only when the try block completes; the finally block always runs the cleanup, publish
         /// and logging sequence, even after a false return.
         /// </summary>
-        public async Task<bool> FinalizeUploadAsync(Task<FtpOperationResult> uploadHandlingTask, SubProcessMessageContainer containerNode, UploadTask? uploadTask, GetVersionReadyEvent? syncReasonEvent)
+        public async Task<bool> FinalizeSynchronizationAsync(UploadTask? uploadTask, Task uploadHandlingTask, GetVersionReadyEvent? syncReasonEvent = null)
         {
             SynchronizationEvent? syncResultEvent = default;
 
@@ -112,10 +105,10 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                 // Status priority is cancellation, then NotPerformed when no version file was
                 // produced, then Sent or FailedDueToException. For example, a faulted task with an
                 // empty VersionPath is NotPerformed, not FailedDueToException.
-                uploadTask.Status = isFailedDueToCancellation ? FileTransferStatus.FailedDueToCancellation :
-                                                       string.IsNullOrWhiteSpace(uploadTask.VersionPath) ? FileTransferStatus.NotPerformed :
-                                                       uploadHandlingTask.IsCompletedSuccessfully ? FileTransferStatus.Sent :
-                                                       FileTransferStatus.FailedDueToException;
+                uploadTask.Status = isFailedDueToCancellation ? FileTransferStatus.Cancelled :
+                                                       string.IsNullOrWhiteSpace(uploadTask.VersionPath) ? FileTransferStatus.NotTransferring :
+                                                       uploadHandlingTask.IsCompletedSuccessfully ? FileTransferStatus.TransferCompleted :
+                                                       FileTransferStatus.Failed;
 
                 // Service-folder files are left out of the history, but the trim below still runs.
                 if (uploadTask.File?.Parent?.IsServiceFolder != true)
@@ -143,7 +136,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                     synchronizationWastesTreatmentBehaviour = await DeleteUploadTaskAsync(uploadTask, $"the upload finalized as {uploadTask.Status}");
                     synchronizationWastesCleanupDetails = ConstStringSyncWastesTreatmentBehaviourCleanupSuccessful;
                 }
-                else if (uploadTask.Status == FileTransferStatus.NotPerformed || uploadTask.Status == FileTransferStatus.FailedDueToCancellation)
+                else if (uploadTask.Status == FileTransferStatus.NotTransferring || uploadTask.Status == FileTransferStatus.Cancelled)
                 {
                     synchronizationWastesTreatmentBehaviour = await DeleteUploadTaskAsync(uploadTask, $"the upload finalized as {uploadTask.Status}");
                     synchronizationWastesCleanupDetails = ConstStringSyncWastesTreatmentBehaviourCleanupRecoveryNotPreferred;
@@ -160,8 +153,8 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                     synchronizationWastesTreatmentBehaviour = await DeleteUploadTaskAsync(uploadTask, "unrecoverable exception");
                     synchronizationWastesCleanupDetails = ConstStringSyncWastesTreatmentBehaviourCleanupRecoveryNotPreferred;
                 }
-                else if (uploadTask.UploadRequestEvent.LocalVersionInfo.ContentType == VersionContentType.DifferenceBetweenBaseAndCopy ||
-                        uploadTask.File.FileVersioningType == FileVersioningType.VersionIncremented)
+                else if (uploadTask.UploadRequestEvent.LocalVersionInfo.ContentType == VersionContentType.Stream ||
+                        uploadTask.File.FileVersioningType == FileVersioningType.Usn)
                 {
                     synchronizationWastesTreatmentBehaviour = await DeleteUploadTaskAsync(uploadTask, "non-continuable backup");
                     synchronizationWastesCleanupDetails = ConstStringSyncWastesTreatmentBehaviourCleanupNonContinuableBackup;
@@ -169,7 +162,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                 else if (uploadTask.Id != 0 && await _uploadTaskRepo.GetAsync(uploadTask.Id) is not null)
                 {
                     // Persisting FailedDueToException lets a later run find and resume this task.
-                    uploadTask.Status = FileTransferStatus.FailedDueToException;
+                    uploadTask.Status = FileTransferStatus.Failed;
                     await _uploadTaskRepo.UpdateAsync(uploadTask, options =>
                                                                             options.UpdateReferencedEntities = false);
                     synchronizationWastesCleanupDetails = ConstStringSyncWastesTreatmentBehaviourKeepRecoverable;
@@ -242,12 +235,12 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                     if (syncResultEvent.IsSucceded ||
                          isFailedDueToCancellation ||
                          uploadTask.TotalPart <= 1 ||
-                         uploadTask.File?.ManagedType != ManagedFileSystemEntryType.Folder)
+                         uploadTask.File?.ManagedType != ManagedFileSystemEntryType.MonitoredChild)
                     {
                         int retryCount;
 
                         if (syncResultEvent.IsSucceded &&
-                            uploadTask.File?.ManagedType is ManagedFileSystemEntryType.File or ManagedFileSystemEntryType.SymlinkFile)
+                            uploadTask.File?.ManagedType is ManagedFileSystemEntryType.Backup or ManagedFileSystemEntryType.Backup)
                         {
                             // Once the upload succeeds, the hash observed at upload time becomes
                             // the stored hash.
@@ -283,7 +276,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                         }
 
                         if (syncResultEvent.IsSucceded &&
-                            (uploadTask.File?.ManagedType is ManagedFileSystemEntryType.File or ManagedFileSystemEntryType.SymlinkFile ||
+                            (uploadTask.File?.ManagedType is ManagedFileSystemEntryType.Backup or ManagedFileSystemEntryType.Backup ||
                              !string.IsNullOrWhiteSpace(uploadTask.SignaturePath)))
                         {
                             await _fileRepo.UpdateAsync(syncResultEvent.File!);
@@ -338,7 +331,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                     {
                         Logger.LogInformation(logData);
                     }
-                    else if (!syncResultEventPublished && uploadTask.File.FileVersioningType == FileVersioningType.VersionIncremented)
+                    else if (!syncResultEventPublished && uploadTask.File.FileVersioningType == FileVersioningType.Usn)
                     {
                         await Context.Publisher.PublishAsync(syncResultEvent, syncResultEvent.Topic);
 
@@ -351,7 +344,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
 
                     // Journal changes are committed only for folders and files; symlinks are
                     // skipped.
-                    if (uploadTask?.File?.ManagedType is ManagedFileSystemEntryType.Folder or ManagedFileSystemEntryType.File)
+                    if (uploadTask?.File?.ManagedType is ManagedFileSystemEntryType.MonitoredChild or ManagedFileSystemEntryType.Backup)
                     {
                         await _fileRepo.CommitJournalChangesAsync();
                     }
@@ -382,7 +375,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                         Logger.LogWarning($"Sync result event published without fully performing the finalization sequence! File: {uploadTask?.File ?? syncReasonEvent?.File ?? syncResultEvent?.File}");
                     }
 
-                    if (uploadTask?.File?.ManagedType is ManagedFileSystemEntryType.Folder or ManagedFileSystemEntryType.File)
+                    if (uploadTask?.File?.ManagedType is ManagedFileSystemEntryType.MonitoredChild or ManagedFileSystemEntryType.Backup)
                     {
                         await _fileRepo.CommitJournalChangesAsync();
                     }

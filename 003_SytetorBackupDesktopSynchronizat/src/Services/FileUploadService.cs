@@ -10,11 +10,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using System.Collections.Generic;
-using Sytetor.Backup.Desktop.Interoperability.Base.Exceptions;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Synchronization.Model;
-using Sytetor.Backup.Desktop.Interoperability.Common.Constant;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
@@ -28,12 +25,9 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Notification.Event;
-using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.TransferItem;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Services
 {
@@ -100,7 +94,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
         private HashSet<string> _rwDetectedExtensions;
 
         private readonly string _syncResultTopic = Interoperability.Domains.Common.Interaction.TopicKeyStore
-            .SynchronizationTopic.SyncResult.ToString();
+            .SynchronizationTopic.SynchronizationResult.ToString();
         private readonly string _versionReadyTopic = SynchronizationTopic.VersionReady.ToString();
 
         private readonly System.Collections.Concurrent.ConcurrentDictionary<long, SynchronizationQueueItem>
@@ -205,9 +199,9 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                     {
                         // The recovery wait is interrupted only when the application leaves
                         // Updating for a status whose action is Exit.
-                        if (event_.OldValue == ApplicationStatus.Updating &&
+                        if (event_.OldValue == ApplicationStatus.StoppedDueServiceMaintenance &&
                             Context.Runtime.Application.ApplicationStatusActions[event_.NewValue] ==
-                            ApplicationAction.Exit)
+                            ApplicationAction.Stop)
                         {
                             scheduleInterruptionTokenSource?.Cancel();
                         }
@@ -302,7 +296,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
             await _synchronizationConsumer.StartAsync(_versionReadyTopic, 1, async getVersionReadyEvent =>
             {
                 // During a system shutdown, pending messages are dropped instead of queued.
-                if (Context.Runtime.Application.ApplicationActionOnProgress == ApplicationAction.SystemShutdown)
+                if (Context.Runtime.Application.ApplicationActionOnProgress == ApplicationAction.Stop)
                 {
                     _synchronizationConsumer.CancelPendingMessageProcessings();
                     return;
@@ -407,19 +401,17 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
         /// </summary>
         private SynchronizationStatus GetSynchronizationStatusFromUploadTask(UploadTask uploadTask) =>
             uploadTask == null
-                ? SynchronizationStatus.Unknown
+                ? SynchronizationStatus.NotInSynchronization
                 : uploadTask.Status switch
                 {
-                    FileTransferStatus.NotReadyForUpload => SynchronizationStatus.Unknown,
-                    FileTransferStatus.WaitingForVersioning => SynchronizationStatus.Syncing,
-                    FileTransferStatus.WorkingOnVersioning => SynchronizationStatus.Unknown,
-                    FileTransferStatus.WaitingForUpload => SynchronizationStatus.Syncing,
-                    FileTransferStatus.WorkingOnUpload => SynchronizationStatus.Up,
-                    FileTransferStatus.Undefined => SynchronizationStatus.Unknown,
-                    FileTransferStatus.InconsistentUploadData => SynchronizationStatus.Up,
-                    FileTransferStatus.RecoveryPostUploadCheckFailed => SynchronizationStatus.Stalled,
-                    FileTransferStatus.RecoveryPostUploadCheckTooManyAttempts => SynchronizationStatus.Failed,
-                    FileTransferStatus.Done => SynchronizationStatus.Unknown,
+                    FileTransferStatus.NotTransferring => SynchronizationStatus.NotInSynchronization,
+                    FileTransferStatus.Waiting => SynchronizationStatus.InProgress,
+                    FileTransferStatus.Valid => SynchronizationStatus.NotInSynchronization,
+                    FileTransferStatus.InProgress or FileTransferStatus.TransferCompleted or FileTransferStatus.Finalizing => SynchronizationStatus.InProgress,
+                    FileTransferStatus.Invalid => SynchronizationStatus.InProgress,
+                    FileTransferStatus.Failed => SynchronizationStatus.ToBeRecovered,
+                    FileTransferStatus.Cancelled => SynchronizationStatus.Failed,
+                    FileTransferStatus.Successful => SynchronizationStatus.NotInSynchronization,
                     _ => throw new ArgumentOutOfRangeException()
                 };
 
@@ -439,7 +431,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                                 uploadTask => uploadTask.FileId == request.Argument, null)).SingleOrDefault();
 
                     return GetSynchronizationStatusFromUploadTask(uploadTask);
-                }, Interoperability.Domains.Synchronization.Models.SynchronizationStatus.Syncing);
+                }, Interoperability.Domains.Synchronization.Models.SynchronizationStatus.InProgress);
 
     }
 }

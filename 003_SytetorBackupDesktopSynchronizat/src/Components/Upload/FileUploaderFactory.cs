@@ -22,9 +22,9 @@ public class FileUploaderFactory : IFileUploaderFactory
     /// multi-part. Every other versioning type always gets the Usn multi-part uploader, whatever
     /// its length.
     /// </summary>
-    public IFileUploader CreateFileUploader(long fileLength, long partSize,FileVersioningType versioningType = FileVersioningType.Version)
+    public IFileUploader CreateFileUploader(long fileLength, long partSize,FileVersioningType versioningType = FileVersioningType.Normal)
     {
-        if (versioningType == FileVersioningType.Version)
+        if (versioningType == FileVersioningType.Normal)
         {
             // The comparison is inclusive, so a file exactly one part long still goes single-part.
             if (fileLength <= partSize) return _singlePartSimpleCreator.Invoke();

@@ -7,9 +7,9 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
     {
         /// <summary>
         /// Picks an uploader from file length and part size; versioning type defaults to
-        /// ObjectContent when not given.
+        /// Normal when not given.
         /// </summary>
-        IFileUploader CreateFileUploader(long fileLength, long partSize, FileVersioningType versioningType=FileVersioningType.ObjectContent);
+        IFileUploader CreateFileUploader(long fileLength, long partSize, FileVersioningType versioningType=FileVersioningType.Normal);
         
     }
 }

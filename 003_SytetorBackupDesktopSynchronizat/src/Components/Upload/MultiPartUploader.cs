@@ -1,5 +1,15 @@
 using System.Runtime.ExceptionServices;
 using System.Threading.Tasks.Dataflow;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Stream;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Microsoft.Extensions.Logging;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload;
 
@@ -176,7 +186,7 @@ public class MultiPartUploader : SinglePartUploaderSimple
             try
             {
                 versionStream = await GetVersionStreamAsync(uploadDescriptor);
-                if (uploadDescriptor.UploadTask.File.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.CloudArchive)
+                if (uploadDescriptor.UploadTask.File.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Archive)
                 {
                     if (versionStream is IdentifiedStream identifiedStream)
                         Logger.LogDebug("Multipart upload for the file '{file}' is being performed using existing stream at path: {fileStreamPath}",uploadDescriptor.UploadTask.File,identifiedStream.Id);
@@ -269,7 +279,7 @@ public class MultiPartUploader : SinglePartUploaderSimple
                 
                 uploadDescriptor.IsUploadSuccessful = !uploadFailed;
                 
-                if (uploadDescriptor.UploadTask.File.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.CloudArchive)
+                if (uploadDescriptor.UploadTask.File.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Archive)
                 {
                     if (versionStream is IdentifiedStream identifiedStream)
                         Logger.LogDebug("Multipart upload for the file '{file}' is releasing existing stream at path: {fileStreamPath}",uploadDescriptor.UploadTask.File,identifiedStream.Id);

@@ -3,9 +3,7 @@ using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Cloud.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiService;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
@@ -13,8 +11,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Components
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Resources;
-using Sytetor.Backup.Desktop.Synchronization.Tools.Streams;
 using System;
 using System.IO;
 using System.Linq;
@@ -51,7 +47,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             SynchronizationDescriptor sync = new SynchronizationDescriptor(isFinalSynchronization: !string.IsNullOrWhiteSpace(uploadTask.UploadId))
             {
                 Name = "Single-part",
-                FileDescriptor = _synchronizationHelper.Context.ObjectFactory.CreateUploadDescriptor(UploadFileType.ActualFile, uploadTask, _streamApi, UploadTaskSaveHandler),
+                FileDescriptor = _synchronizationHelper.Context.ObjectFactory.CreateUploadDescriptor(UploadFileType.File, uploadTask, _streamApi, UploadTaskSaveHandler),
                 SignatureDescriptor = _synchronizationHelper.Context.ObjectFactory.CreateUploadDescriptor(UploadFileType.Signature, uploadTask, _streamApi)
             };
 
@@ -60,7 +56,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             if (ct.IsCancellationRequested || !IsRunning())
                 return;
 
-            uploadTask.Status = FileTransferStatus.Initiating;
+            uploadTask.Status = FileTransferStatus.InProgress;
             uploadTask = await UploadTaskSaveHandler(uploadTask);
 
             sync.FileDescriptor.IsUploadSuccessful = await _synchronizationHelper.CloudActivityExecutor.TryActivityAsync(async cancellationToken =>
@@ -173,7 +169,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                 CancellationTokenSource = new CancellationTokenSource();
             }
 
-            task.Status = FileTransferStatus.Initiating;
+            task.Status = FileTransferStatus.InProgress;
 
             await UploadTaskSaveHandler(task);
 
@@ -241,7 +237,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             // Exceptions that are not already activity exceptions are wrapped as client-side
             // transfer aborts so the handler always gets one type.
             ActivityException activityException = (exception as ActivityException) ?? _streamApi.Context.MessageFactory.CreateActivityException(this,
-                ActivityOrigin.Client, ActivityDomain.Transfer, ActivityCharacteristics.File,
+                ActivityOrigin.LocalService, ActivityDomain.Synchronization, ActivityCharacteristics.Create,
                 ActivityExceptionType.Abort, 0, "", "", exception);
 
             ActivityDirective activityDirective =

@@ -15,7 +15,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Components
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
-using Sytetor.Backup.Desktop.Synchronization.Tools.Streams;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
 {
@@ -73,7 +72,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             try
             {
                 // Mark the task as uploading
-                uploadTask.Status = FileTransferStatus.Uploading;
+                uploadTask.Status = FileTransferStatus.InProgress;
                 // The save handler may return a different instance, and the rest of the method
                 // works on the returned one.
                 uploadTask = await UploadTaskSaveHandler(uploadTask);
@@ -334,7 +333,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             // This provides automatic recovery from any cancellation state
             EnsureFreshCancellationTokenSource("Init", task);
             
-            task.Status = FileTransferStatus.Uploading;
+            task.Status = FileTransferStatus.InProgress;
             await UploadTaskSaveHandler(task);
 
             // An upload id on the saved task counts as a successful start.

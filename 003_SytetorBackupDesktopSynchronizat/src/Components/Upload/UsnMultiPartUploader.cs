@@ -45,7 +45,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
         {
             // Only the stream-data descriptor gets the save handler; other upload types receive
             // null.
-            return ((IComponent<ISynchronizationServiceContext>)SynchronizationHelper).Context.ObjectFactory.CreateUploadDescriptor(uploadFileType, uploadTask, _usnStreamApi, uploadFileType == UploadFileType.StreamData ? UploadTaskSaveHandler : null);
+            return ((IComponent<ISynchronizationServiceContext>)SynchronizationHelper).Context.ObjectFactory.CreateUploadDescriptor(uploadFileType, uploadTask, _usnStreamApi, uploadFileType == UploadFileType.File ? UploadTaskSaveHandler : null);
         }
 
         protected override Task<Stream?> GetVersionStreamAsync(IUploadDescriptor uploadDescriptor)

@@ -13,7 +13,6 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Synchronization.Tools.Streams;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
 {
@@ -61,7 +60,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             {
                 Name = "Usn Single-part",
                 FileDescriptor = _synchronizationHelper.Context
-                    .ObjectFactory.CreateUploadDescriptor(UploadFileType.Version, uploadTask, _streamApi, UploadTaskSaveHandler)
+                    .ObjectFactory.CreateUploadDescriptor(UploadFileType.File, uploadTask, _streamApi, UploadTaskSaveHandler)
             };
             string activityName = "Usn Single-part upload: " + ((FileSystemEntryReference)uploadTask.File)?.Path;
             // On cancellation or when the component is not running, this returns before any status
@@ -69,7 +68,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             if (ct.IsCancellationRequested || !IsRunning())
                 return;
            
-            uploadTask.Status = FileTransferStatus.TransferAuthorised;
+            uploadTask.Status = FileTransferStatus.InProgress;
             // The handler may return a different instance, so the returned task replaces the local
             // one for all later steps.
             uploadTask = await UploadTaskSaveHandler(uploadTask);
@@ -174,7 +173,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                 CancellationTokenSource?.Dispose();
                 CancellationTokenSource = new CancellationTokenSource();
             }
-            task.Status = FileTransferStatus.TransferAuthorised;
+            task.Status = FileTransferStatus.InProgress;
             await UploadTaskSaveHandler(task);
             await _streamApi.UploadPrepareAsync(task.OperationId, ct);
             return task.UploadId != null;
@@ -211,12 +210,12 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             // handler always receives one type.
             var activityException = exception as ActivityException ?? 
                 _streamApi.Context.
-                    MessageFactory.CreateActivityException(this, ActivityOrigin.Caller, ActivityDomain.SytetorCommunication,
-                            ActivityCharacteristics.Common, ActivityExceptionType.NetworkError, 0, "", "", exception);
+                    MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService, ActivityDomain.Core,
+                            ActivityCharacteristics.Execute, ActivityExceptionType.NetworkError, 0, "", "", exception);
             activityException.AttachSubject(uploadTask);
             var result= await UploadExceptionHandlerAsync(activityException);
             // A Halt suggestion cancels the shared source, which stops later work that checks it.
-            if (result.SuggestedFlow == ActivityFlow.Halt)
+            if (result.SuggestedFlow == ActivityFlow.Abort)
                 CancellationTokenSource.Cancel();
 
             return result;
