@@ -41,7 +41,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup
             // Property Initializations
             Id = Guid.Parse("{821D3CDE-3B13-4EE3-8BCC-AB4499CEE881}");
             Name = "Folder Backup Module";
-            RequiredLicense = LicenseType.Platinum;
+            RequiredLicense = LicenseType.Professional;
             Status = ModuleStatus.Stopped;
 
             _applicationStatusChangeConsumer = applicationStatusChangeConsumer;
@@ -89,12 +89,12 @@ namespace Sytetor.Backup.Desktop.FolderBackup
             // An Update that never reached Completed is reinstalled before anything starts,
             // honouring the installation's overwrite flag. A failed preparation throws out of the
             // start.
-            if (Context.Runtime.ActiveInstallation.InstallationType == InstallationType.Update && Context.Runtime.ActiveInstallation.InstallationStatus != InstallationStatus.Completed)
+            if (Context.Runtime.ActiveInstallation.InstallationType == InstallationType.Reinstall && Context.Runtime.ActiveInstallation.InstallationStatus != InstallationStatus.Ok)
                 (await _reinstallService.ReinstallAsync(Context.Runtime.ActiveInstallation.OverwriteExistingFiles)).ThrowIfFailedOrNot(true, "Reinstall preparation has failed!");
 
             // While a reinstall is still incomplete, start reports success without starting the
             // service. The OnCompletion callback starts it later.
-            if (_reinstallService.InstallStatus == ReinstallStatus.Incomplete)
+            if (_reinstallService.InstallStatus == ReinstallStatus.InProgress)
                 return true;
 
             var success = await StartAsync();
@@ -140,7 +140,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup
                         {
                             var skipSync = false;
                             if (Context.Runtime.Application.Status == ApplicationStatus.RequiresAvailableQuota &&
-                                Context.Runtime.CloudServiceStatus == CloudServiceStatus.Active)
+                                Context.Runtime.CloudServiceStatus == CloudServiceStatus.Online)
                             {
                                 // While quota is exhausted, a sync is triggered at most once per
                                 // max(3600 s, BackupPeriod). For example, a 10 min period still
@@ -164,7 +164,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup
                                 // other mode reaches the schedule check on each pass. With a 15
                                 // min period, the next trigger comes once 15 min have passed since
                                 // lastSyncDate.
-                                if (Context.Runtime.MonitoredFilesBackupSettings.BackupMode is not (MonitoredFilesBackupMode.Instant or MonitoredFilesBackupMode.Interval)
+                                if (Context.Runtime.MonitoredFilesBackupSettings.BackupMode is not (MonitoredFilesBackupMode.Default or MonitoredFilesBackupMode.Periodic)
                                     || lastSyncDate <= DateTime.Now - Context.Runtime.MonitoredFilesBackupSettings.BackupPeriod)
                                 {
                                     // Only Scheduled mode can be outside the schedule. That
@@ -192,7 +192,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup
                             // throws, and the catch below absorbs it.
                             await Task.Delay(Context.Runtime.MonitoredFilesBackupSettings.BackupMode switch
                                 {
-                                    MonitoredFilesBackupMode.Instant or MonitoredFilesBackupMode.Interval => TimeSpan.FromSeconds(1),
+                                    MonitoredFilesBackupMode.Default or MonitoredFilesBackupMode.Periodic => TimeSpan.FromSeconds(1),
                                     MonitoredFilesBackupMode.Scheduled => TimeSpan.FromSeconds(1),
                                     _ => throw new ArgumentOutOfRangeException()
                                 },

@@ -208,6 +208,23 @@ public static class RepositoryExtensions
             if (repository is not null) await repository.DisposeAsync();
         }
     }
+
+    /// <summary>
+    /// As above, handing back what the handler returns.
+    /// </summary>
+    public static async Task<TResult> ScopeAsync<TEntity, TEntityKey, TResult>(this Func<IDataEntityRepository<TEntity, TEntityKey>> repositoryFactory, Func<IDataEntityRepository<TEntity, TEntityKey>, Task<TResult>> handlerAsync)
+    {
+        var repository = repositoryFactory();
+
+        try
+        {
+            return await handlerAsync(repository);
+        }
+        finally
+        {
+            if (repository is not null) await repository.DisposeAsync();
+        }
+    }
     #endregion
 
     #region Shared by repository implementations

@@ -35,8 +35,8 @@ public class ActivityAutomatizationManager : ComponentBase<IFolderBackupContext>
         // These overwrite whatever the caller set, so every folder added through this path is
         // marked programmed and starts synchronizing automatically, even though the caller builds
         // the request with Base and Manual.
-        request.Origin = AssetOrigin.Programmed;
-        request.SynchronizationStartType = ActivityFireType.Automatic;
+        request.Origin = AssetOrigin.LocalService;
+        request.SynchronizationStartType = ActivityFireType.Standard;
         var apiRequest = _folderBackupService.Context.MessageFactory.CreateServiceRequest(this, request);
         var response = await _folderBackupService.AddAsync(apiRequest);
         response.ThrowIfFailed("Invalid response!");
@@ -60,7 +60,7 @@ public class ActivityAutomatizationManager : ComponentBase<IFolderBackupContext>
                     IsKnownFolder = false,
                     IsPolicyFolder = false,
                     KnownFolderName = "",
-                    Origin = AssetOrigin.Base,
+                    Origin = AssetOrigin.LocalService,
                     Path = folderPath,
                     SynchronizationStartType = ActivityFireType.Manual
                 };

@@ -1,8 +1,6 @@
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Com;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Repository.Specification;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
@@ -16,9 +14,7 @@ using System.Data;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Autofac;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Local.Pool;
 using System.Data.Common;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Local.Control;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 

@@ -51,7 +51,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
         {
             // Only folder entries sharing the given file's CloudId count as clashing copies.
             return (await repository.QueryLazyAsync(item => 
-                item.ManagedType == ManagedFileSystemEntryType.Folder &&
+                item.ManagedType == ManagedFileSystemEntryType.MonitoredChild &&
                 item.CloudId == file.CloudId)).ToArray();
         }
 
@@ -84,7 +84,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
                 fileInternal = await _fileRepository!.UpdateAsync(fileInternal);
             }
 
-            if (fileInternal.ManagedType is ManagedFileSystemEntryType.Folder)
+            if (fileInternal.ManagedType is ManagedFileSystemEntryType.MonitoredChild)
             {
                 // For folders the activity's subject is deleted, not fileInternal itself.
                 await DeleteAsync(exception.Subject, false, default);

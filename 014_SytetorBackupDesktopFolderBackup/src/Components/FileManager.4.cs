@@ -10,11 +10,11 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiCon
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.Metadata;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components
 {
@@ -44,7 +44,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             // Cancellation is checked again after the earlier checks. Only plain files and link
             // files go on.
             if (ct.IsCancellationRequested ||
-                (file.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.File &&
+                (file.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup &&
                  file.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.LinkFile)) return null;
 
             // Replaces file with the ensured instance. A null result means the file could not be

@@ -2,18 +2,11 @@ using AutoMapper;
 
 using Microsoft.Extensions.Logging;
 
-using Sytetor.Backup.Desktop.FolderBackup.Logging;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Facility;
-using Sytetor.Backup.Desktop.Interoperability.Constants;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Contract;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Contract;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Exception;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
-using Sytetor.Backup.Desktop.Interoperability.DynamicPluggedComponents;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 

@@ -3,35 +3,18 @@ using Microsoft.EntityFrameworkCore;
 using Sytetor.Backup.Desktop.FolderBackup.V2;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
-using Sytetor.Backup.Desktop.Interoperability.Base.Mingle;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Services;
-using Sytetor.Backup.Desktop.Interoperability.Configurations.Configuration.FolderBackup.Model;
-using Sytetor.Backup.Desktop.Interoperability.Communication.ApiContract.File;
-using Sytetor.Backup.Desktop.Interoperability.Communication.SignalR.HubParameter.File;
-using Sytetor.Backup.Desktop.Interoperability.Communication.SignalR.ServerToClient.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Utility;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Cryptography.NetCryptography.FileEncryption.Encryptors;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Cryptography.NetCryptography.FileEncryption.Streams;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum.File;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum.FileVersion;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum.Session;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Io;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.IO.Model.Path;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Logging;
-using Sytetor.Backup.Desktop.Interoperability.MessageContexts.Message;
-using Sytetor.Backup.Desktop.Interoperability.Repository.DataAccess.EFCore.Context;
 using System.Diagnostics;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components;
 
@@ -49,8 +32,8 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
     public async Task<File?> EnsureFileAsync(File? file)
     {
         // Return null if the instance is null
-        if (file is null || (file!.ManagedType != File.ManagedFileSystemEntryType.File
-                            && file!.ManagedType != File.ManagedFileSystemEntryType.CloudFile))
+        if (file is null || (file!.ManagedType != File.ManagedFileSystemEntryType.Backup
+                            && file!.ManagedType != File.ManagedFileSystemEntryType.Backup))
         {
             // Only File and CloudFile entries are handled here.
             return null;
@@ -106,26 +89,26 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
             // under a watched parent it becomes Ignored when its path matches the ignore rules.
             file!.MonitoringStatus = file.MonitoringStatus == File.ManagedFileSystemEntryMonitoringStatus.Restricted
                 ? File.ManagedFileSystemEntryMonitoringStatus.Restricted
-                : (file!.Parent?.MonitoringStatus ?? File.ManagedFileSystemEntryMonitoringStatus.Watched) switch
+                : (file!.Parent?.MonitoringStatus ?? File.ManagedFileSystemEntryMonitoringStatus.Monitored) switch
                 {
                     // Case of watched parent
-                    File.ManagedFileSystemEntryMonitoringStatus.Watched =>
+                    File.ManagedFileSystemEntryMonitoringStatus.Monitored =>
                         file!.Path.IsIgnoredFile(true, ignoredFile: true, ignoredFolder: true)
-                            ? File.ManagedFileSystemEntryMonitoringStatus.Ignored
-                            : File.ManagedFileSystemEntryMonitoringStatus.Watched,
+                            ? File.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
+                            : File.ManagedFileSystemEntryMonitoringStatus.Monitored,
 
                     // Default case
                     _ => file!.Parent?.MonitoringStatus ?? File.ManagedFileSystemEntryMonitoringStatus.Discovered
                 };
 
             // Re-Assign the managed type here
-            file!.ManagedType = file.MonitoringStatus != File.ManagedFileSystemEntryMonitoringStatus.Watched
-                ? File.ManagedFileSystemEntryType.CloudFile
-                : File.ManagedFileSystemEntryType.File;
+            file!.ManagedType = file.MonitoringStatus != File.ManagedFileSystemEntryMonitoringStatus.Monitored
+                ? File.ManagedFileSystemEntryType.Backup
+                : File.ManagedFileSystemEntryType.Backup;
 
             // Check if the file is watched, and has a cloud backup
             if (file.CloudId is not null &&
-                file.MonitoringStatus == File.ManagedFileSystemEntryMonitoringStatus.Watched)
+                file.MonitoringStatus == File.ManagedFileSystemEntryMonitoringStatus.Monitored)
             {
                 // Load the file's cloud information
                 await LoadCloudFileAsync(file);
@@ -140,9 +123,9 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
                     if (file.CloudLastVersion?.StatusId != file.CloudFile?.StatusId)
                     {
                         throw Context.MessageFactory.CreateActivityException(this,
-                            ActivityOrigin.Internal,
+                            ActivityOrigin.LocalService,
                             ActivityDomain.Cloud,
-                            ActivityCharacteristics.Recoverable,
+                            ActivityCharacteristics.Execute,
                             ActivityExceptionType.Critical,
                             -40900, "",
                             $"Cloud file and last version statuses don't match! File status: {file.CloudFile?.StatusId}, " +
@@ -176,9 +159,9 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
                     // A transmitting last version is tolerated only while this file is itself
                     // syncing; otherwise it is reported as awaiting signature.
                     throw Context.MessageFactory.CreateActivityException(this,
-                        ActivityOrigin.Internal,
-                        ActivityDomain.FileSystem,
-                        ActivityCharacteristics.Recoverable,
+                        ActivityOrigin.LocalService,
+                        ActivityDomain.Filesystem,
+                        ActivityCharacteristics.Execute,
                         ActivityExceptionType.Domain,
                         40346, "", "Last version is waiting for signature!",
                         null);
@@ -192,9 +175,9 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
                     // A file synced at least once and still live in the cloud must have a stored
                     // base version before it can be ensured.
                     throw Context.MessageFactory.CreateActivityException(this,
-                        ActivityOrigin.Internal,
-                        ActivityDomain.FileSystem,
-                        ActivityCharacteristics.Recoverable,
+                        ActivityOrigin.LocalService,
+                        ActivityDomain.Filesystem,
+                        ActivityCharacteristics.Execute,
                         ActivityExceptionType.Domain,
                         40356, "", "base is not created yet, install it first.",
                         null);

@@ -6,13 +6,10 @@ using AutoMapper;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.FolderBackup.Components.FileSystem;
 using Sytetor.Backup.Desktop.FolderBackup.Configurations;
-using Sytetor.Backup.Desktop.FolderBackup.Extensions;
 using Sytetor.Backup.Desktop.FolderBackup.V2;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Runtime.Stack;
-using Sytetor.Backup.Desktop.Interoperability.Base.Security;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
@@ -29,10 +26,11 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
+using TopicKeyStore = Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components;
 
-public class FileManager : ComponentBase<IFolderBackupContext>, IFileManager,
+public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileManager,
     IExceptionProcessor<File>
 {
     private readonly Func<IDataEntityRepository<File, long>> _fileRepositoryFactory;

@@ -17,6 +17,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using TopicKeyStore = Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components
 {
@@ -59,7 +60,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
 
         private readonly ConcurrentDictionary<long, RestoreData> _dataMap = new();
 
-        private readonly string _downloadTopic = TopicKeyStore.VersionManagementTopic.Downloaded.ToString();
+        private readonly string _downloadTopic = TopicKeyStore.VersionManagementTopic.DownloadResult.ToString();
 
         private bool _started;
         private bool _isInitialized;
@@ -355,8 +356,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
 
         private async Task RecoverTasks()
         {
-            var tasks = _restoreTaskRepositoryFactory
-                .Scope(async repository =>
+            var tasks = await _restoreTaskRepositoryFactory
+                .ScopeAsync(async repository =>
                     (await repository.QueryLazyAsync(x => !x.IsCompleted)).ToList());
             foreach (var restoreTask in tasks)
             {
@@ -389,7 +390,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
         private async Task RestoreFilesAsync(ReinstallTask task)
         {
             Logger.LogInformation("Restoring files of {taskFolderName}", task.Folder.Name);
-            if (task.Stage != ReinstallStage.RestoringFiles)
+            if (task.Stage != ReinstallStage.GetFiles)
             {
                 return;
             }
@@ -409,7 +410,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
         {
             var files = (await _fileRepositoryFactory.ScopeAsync(async repository =>
                 (await repository.QueryLazyAsync(f =>
-                    f.Type == Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.Placeholder
+                    f.Type == Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.Virtual
                     && f.MonitoredFolderId == task.Folder.Id))
                 .ToList()));
             foreach (var file in files)
@@ -550,13 +551,13 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                 file.Id = 0;
                 file.MonitoredFolderId = task.Folder.Id;
                 file.PersistencyStatus = Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry
-                    .ManagedFileSystemEntryPersistencyStatus.New;
+                    .ManagedFileSystemEntryPersistencyStatus.LocalOnly;
                 file.MonitoringStatus = Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry
-                    .ManagedFileSystemEntryMonitoringStatus.ReadOnly;
+                    .ManagedFileSystemEntryMonitoringStatus.NotMonitored;
                 file.ManagedType = Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry
-                    .ManagedFileSystemEntryType.File;
+                    .ManagedFileSystemEntryType.Backup;
                 file.Type = file.DeletedAt is null
-                    ? Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.Placeholder
+                    ? Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.Virtual
                     : Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.File;
             }
 
@@ -569,7 +570,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
         private async Task AssignFoldersParentAsync(ReinstallTask task)
         {
             Logger.LogDebug("Assigning parent folders for {taskFolderName}", task.Folder.Name);
-            if (task.Stage != ReinstallStage.AssigningFoldersParent)
+            if (task.Stage != ReinstallStage.AssignFoldersParents)
             {
                 return;
             }
@@ -588,7 +589,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
         private async Task RestoreSubFoldersAsync(ReinstallTask task)
         {
             Logger.LogInformation("Restoring subfolders of {taskFolderName}", task.Folder.Name);
-            if (task.Stage != ReinstallStage.RestoringSubFolders)
+            if (task.Stage != ReinstallStage.GetSubFolders)
             {
                 return;
             }
@@ -606,10 +607,10 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                     folder.Id = 0;
                     folder.Type = Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.Folder;
                     folder.ManagedType = Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry
-                        .ManagedFileSystemEntryType.Folder;
+                        .ManagedFileSystemEntryType.MonitoredChild;
                     folder.MonitoredFolderId = task.Folder.Id;
                     folder.MonitoringStatus = Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry
-                        .ManagedFileSystemEntryMonitoringStatus.ReadOnly;
+                        .ManagedFileSystemEntryMonitoringStatus.NotMonitored;
                     folder.ParentId = null;
                 }
 

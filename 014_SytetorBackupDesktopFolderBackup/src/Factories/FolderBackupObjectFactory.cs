@@ -17,6 +17,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Factories
 {
     using FileSystemEntry = Interoperability.Domains.FileSystem.Model.FileSystemEntry;
     using ManagedFileSystemEntry = Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+    using FileInfo = System.IO.FileInfo;
+    using FileVersion = Interoperability.Domains.FolderBackup.Model.FileVersion;
 
     public class FolderBackupObjectFactory
         : ObjectFactory,
@@ -73,9 +75,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Factories
                     Path = fileInfo.FullName,
                     Length = fileInfo.Length,
                     Type = FileSystemEntry.FileSystemEntryType.File,
-                    ManagedType = ManagedFileSystemEntry.ManagedFileSystemEntryType.ManagedFile,
-                    PersistencyStatus = ManagedFileSystemEntry.ManagedFileSystemEntryPersistencyStatus.Persisted,
-                    MonitoringStatus = isIgnoredFile ? ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Ignored : ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.OnlyMonitored
+                    ManagedType = ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup,
+                    PersistencyStatus = ManagedFileSystemEntry.ManagedFileSystemEntryPersistencyStatus.CloudBacked,
+                    MonitoringStatus = isIgnoredFile ? ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration : ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored
                 };
 
             return
@@ -122,7 +124,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Factories
                     Type = FileSystemEntry.FileSystemEntryType.Folder,
                     CreatedAt = dirInfo.GetCreationTime(),
                     ModifiedAt = dirInfo.GetLastWriteTime(),
-                    MonitoringStatus = ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.OnlyMonitored
+                    MonitoringStatus = ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored
                 };
 
             return
@@ -144,8 +146,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Factories
                     MonitoringStatus = (int)folder.MonitoringStatus,
                     Origin =
                         folder.IsServiceFolder || folder.Path.StartsWith(IRuntimeInfo.WorkspacePathS)
-                        ? AssetOrigin.CloudWorkspace
-                        : AssetOrigin.LocalUserMonitored
+                        ? AssetOrigin.Cloud
+                        : AssetOrigin.LocalUser
                 };
         }
 

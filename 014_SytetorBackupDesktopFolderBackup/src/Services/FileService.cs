@@ -5,9 +5,6 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.UnitOfWork;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Filter;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Filter.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
@@ -15,6 +12,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using System.Collections.Generic;
 using System.Linq.Expressions;
 using System.Threading.Tasks;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Services;
 

@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using System.Threading.Tasks.Dataflow;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Lifecycle;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
@@ -18,6 +17,10 @@ using Sytetor.Backup.Desktop.Interoperability.Extensions;
                 using Microsoft.Extensions.Logging;
 using Autofac;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
+using FileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Services;
 
@@ -91,7 +94,7 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
         if (savedTasks.Any())
         {
             var res = true;
-            InstallStatus = ReinstallStatus.Ongoing;
+            InstallStatus = ReinstallStatus.InProgress;
             // The block runs with default options, so tasks are restored one at a time in the
             // order they are posted.
             _reinstallBlock = new ActionBlock<ReinstallTask>(async (t) =>
@@ -122,12 +125,12 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
             // no saved tasks, the status is left unchanged.
             if (Context.Runtime.ReInstallFolders != null && Context.Runtime.ReInstallFolders.Count() == 0)
             {
-                Context.Runtime.ActiveInstallation.InstallationStatus = Interoperability.Domains.Application.Model.InstallationStatus.Running;
+                Context.Runtime.ActiveInstallation.InstallationStatus = Interoperability.Domains.Application.Model.InstallationStatus.InstallationInProgress;
                 InstallStatus = ReinstallStatus.Completed;
             }
         }
         // This always reports success. Restore failures show up only through OnCompletion.
-        return (MessageFactory.CreateServiceResponse(this, true));
+        return (Context.MessageFactory.CreateServiceResponse(this, true));
     }
 
 
@@ -152,16 +155,16 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
             result = false;
             Logger.LogError(ex, "Reinstall preparation has failed");
         }
-        return MessageFactory.CreateServiceResponse(this, result);
+        return Context.MessageFactory.CreateServiceResponse(this, result);
     }
 
     private async Task CreateTasksAsync(bool overwrite)
     {
         // Only root regular folders (no parent) get a task. This is every such folder in the
         // database, not just the ones inserted in this run.
-        var savedTasks = (await this._folderRepositoryFactory.ScopeAsync<Folder, long>(async repository =>
-                    (await repository.QueryLazyAsync(f => f.ParentId == null && f.ManagedType == ManagedFileSystemEntryType.RegularFolder)).ToList()))
-                .Select(f => new ReinstallTask() { Stage = ReinstallStage.WaitingModifications, Folder = f, Overwrite = overwrite });
+        var savedTasks = (await this._folderRepositoryFactory.ScopeAsync(async repository =>
+                    (await repository.QueryLazyAsync(f => f.ParentId == null && f.ManagedType == ManagedFileSystemEntryType.MonitoredChild)).ToList()))
+                .Select(f => new ReinstallTask() { Stage = ReinstallStage.Completed, Folder = f, Overwrite = overwrite });
 
         await this._taskRepo.CreateRangeAsync(savedTasks);
     }
@@ -183,7 +186,7 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
         if (localFoldersToBeRestored != null && localFoldersToBeRestored.Any())
         {
             Logger.LogDebug("Reinstall Folders Count : {Count}", localFoldersToBeRestored.Count());
-            InstallStatus = ReinstallStatus.Ongoing;
+            InstallStatus = ReinstallStatus.InProgress;
             int i = 1;
             foreach (var folderRequestedToBeRestored in localFoldersToBeRestored)
             {
@@ -210,8 +213,8 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
 
                 // Id is reset to 0 so the repository inserts a new row instead of updating one.
                 folderRequestedToBeRestored.Id = 0;
-                folderRequestedToBeRestored.MonitoringStatus = ManagedFileSystemEntryMonitoringStatus.WaitingApproval;
-                folderRequestedToBeRestored.ManagedType = ManagedFileSystemEntryType.RegularFolder;
+                folderRequestedToBeRestored.MonitoringStatus = ManagedFileSystemEntryMonitoringStatus.NotMonitored;
+                folderRequestedToBeRestored.ManagedType = ManagedFileSystemEntryType.MonitoredChild;
                 folderRequestedToBeRestored.Type = FileSystemEntryType.Folder;
                 folderRequestedToBeRestored.CreatedAt = DateTime.Now;
 
@@ -300,8 +303,8 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
             if (notAlreadyFallenInFolder)
             {
                 unprocessedCloudKnownFolder.Id = 0;
-                unprocessedCloudKnownFolder.MonitoringStatus = ManagedFileSystemEntryMonitoringStatus.WaitingApproval;
-                unprocessedCloudKnownFolder.ManagedType = ManagedFileSystemEntryType.RegularFolder;
+                unprocessedCloudKnownFolder.MonitoringStatus = ManagedFileSystemEntryMonitoringStatus.NotMonitored;
+                unprocessedCloudKnownFolder.ManagedType = ManagedFileSystemEntryType.MonitoredChild;
                 unprocessedCloudKnownFolder.Type = FileSystemEntryType.Folder;
                 unprocessedCloudKnownFolder.CreatedAt = DateTime.Now;
 
@@ -392,7 +395,7 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
             reinstallTask.TotalFileCount = cloudFolder.TotalFileCount;
         }
 
-        return (MessageFactory.CreateServiceResponse(this, reinstallTasksResponse));
+        return (Context.MessageFactory.CreateServiceResponse(this, reinstallTasksResponse));
 
     }
 
@@ -411,8 +414,8 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
                  // as new local rows.
                  remoteFolder.CloudId = remoteFolder.Id;
                  remoteFolder.Id = 0;
-                 remoteFolder.MonitoringStatus = ManagedFileSystemEntryMonitoringStatus.WaitingApproval;
-                 remoteFolder.ManagedType = ManagedFileSystemEntryType.RegularFolder;
+                 remoteFolder.MonitoringStatus = ManagedFileSystemEntryMonitoringStatus.NotMonitored;
+                 remoteFolder.ManagedType = ManagedFileSystemEntryType.MonitoredChild;
                  remoteFolder.Type = FileSystemEntryType.Folder;
                  // Known folders always count as existing, because their real location is resolved
                  // per machine rather than taken from Path.
@@ -433,8 +436,8 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
         // Flatten merges nested aggregate exceptions into one list. The value is null when the
         // block finished without faults.
         await OnCompletion(task.IsCompletedSuccessfully, task.Exception?.Flatten() ?? null);
-        Context.Runtime.ActiveInstallation.InstallationStatus = Interoperability.Domains.Application.Model.InstallationStatus.Running;
-        var request = MessageFactory.CreateServiceRequest(this, Context.Runtime.ActiveInstallation);
+        Context.Runtime.ActiveInstallation.InstallationStatus = Interoperability.Domains.Application.Model.InstallationStatus.InstallationInProgress;
+        var request = Context.MessageFactory.CreateServiceRequest(this, Context.Runtime.ActiveInstallation);
         // This call is not awaited, so InstallStatus becomes Completed before the installation
         // update finishes, and its failures are not seen here.
         _installationService.UpdateInstallationAsync(request);

@@ -58,7 +58,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 		// Policy-managed folders were synced above, so only user folders without a status are
 		// handled here.
 		foreach (var monitoredUserFolder in this._monitoredFolders.Where(f => 
-					f.Origin is not AssetOrigin.Policy 
+					f.Origin is not AssetOrigin.Cloud 
 					&& f.Status is null)) {
 			// Null when the folder is not an active monitored root; such a folder is never watched
 			// or queued.

@@ -1,10 +1,8 @@
 using System.Threading.Tasks.Dataflow;
 using Autofac;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.Interoperability.Attributes;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
@@ -128,7 +126,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                 // Service-origin folders go to their own preparation block; every other origin
                 // goes to the user block. SendAsync is not awaited, so "started" is logged when
                 // the folder is posted, not when it is accepted.
-                if (monitoredFolder.Origin != AssetOrigin.Service)
+                if (monitoredFolder.Origin != AssetOrigin.LocalService)
                 {
                     _userFolderSyncPreparationBlock
                         .SendAsync(monitoredFolder);

@@ -11,35 +11,15 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.FolderBackup.Components;
 using Sytetor.Backup.Desktop.FolderBackup.Components.FileSystem;
-using Sytetor.Backup.Desktop.FolderBackup.Components.Index;
-using Sytetor.Backup.Desktop.FolderBackup.Components.IO;
-using Sytetor.Backup.Desktop.FolderBackup.Utility.AppDataProvider;
-using Sytetor.Backup.Desktop.Interoperability.Audit.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
-using Sytetor.Backup.Desktop.Interoperability.Base.Configuration.Exceptions;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Provider;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Entity.Provider;
-using Sytetor.Backup.Desktop.Interoperability.Base.Extensions.Component.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Extensions.Provider;
-using Sytetor.Backup.Desktop.Interoperability.Base.Extensions.Provider.DataAccessProvider;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Components.Index.Builder;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Db.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Utility.AppData;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Utility.Notification;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Serialization;
-using Sytetor.Backup.Desktop.Interoperability.Serialization.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Utility.Identification;
-using Sytetor.Backup.Desktop.Interoperability.Utility.Notification;
-using Sytetor.Backup.Desktop.Interoperability.Utility.Notification.Base;
-using Sytetor.Backup.Desktop.Interoperation.Domains.FolderBackup.Shared;
 using AssetOrigin = Sytetor.Backup.Desktop.Interoperability.Base.Audit.AssetOrigin;
 using TargetNotificationSystem = Sytetor.Backup.Desktop.Interoperability.Base.Utility.Notification.TargetNotificationSystem;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
@@ -100,7 +80,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             // organisation workspace and have a watcher that starts. The workspace test runs
             // before StartMonitoringFolder, so no watcher is started for a workspace folder.
             if (Directory.Exists(folder.Path) &&
-                (monitoredFolder.Origin == AssetOrigin.Portable ||
+                (monitoredFolder.Origin == AssetOrigin.LocalUser ||
                  (!inPortableAreaOrWorkspace && _fsMonitor.StartMonitoringFolder(folder)
                  )))
             {

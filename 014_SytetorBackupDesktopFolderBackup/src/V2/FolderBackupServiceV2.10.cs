@@ -10,13 +10,8 @@ using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service.Utility;
-using Sytetor.Backup.Desktop.Interoperability.Base.Exception;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.DataAccess.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Authentication.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.CloudData.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Factory;
@@ -24,7 +19,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.UserProfile.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Comparers;
 using static Sytetor.Backup.Desktop.Interoperability.Extensions.ObjectExtensions;
@@ -137,7 +131,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                 // The reason is set before the folder is posted, so the preparation block sees it.
                 monitoredFolder.SyncReason = request.Data.Reason ?? throw new ArgumentOutOfRangeException();
 
-                if (monitoredFolder.Origin != AssetOrigin.CloudFileProvider)
+                if (monitoredFolder.Origin != AssetOrigin.Cloud)
                 {
                     // SendAsync is not awaited. Folders with any origin other than
                     // CloudFileProvider go to the user block, and the method moves on without
@@ -181,7 +175,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         }
 
         var cloudPolicyFolders = cloudPolicyFolderPaths
-            .Select(path => CloudPolicyDirectory.ParsePath(path, Context, AssetOrigin.FolderBackupExtension))
+            .Select(path => CloudPolicyDirectory.ParsePath(path, Context, AssetOrigin.LocalService))
             .ToList();
 
         var pathComparer = new FilesystemEntryPathComparer();
@@ -312,13 +306,13 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             monitoredFolder = request.Data.Folder;
 
             //add manual folders to the quota service to be checked later.
-            if (monitoredFolder.Origin == AssetOrigin.Manual)
+            if (monitoredFolder.Origin == AssetOrigin.LocalUser)
             {
                 // Manual folders are queued so the quota service checks them later.
                 Context.Runtime.QuotaService.CheckManualFolders.Add(monitoredFolder);
             }
 
-            if (monitoredFolder.Origin == AssetOrigin.CloudFileProvider)
+            if (monitoredFolder.Origin == AssetOrigin.Cloud)
             {
                 await _configurationRepository.UpdateAsync(Context.Config.RootModel.User);
 
@@ -383,7 +377,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         // IgnoreNonUserFolders keeps only manually added folders.
         var folders = _monitoredFolders
             .Where(f => !request.Data.IgnoreNonUserFolders ||
-                        f.Origin == AssetOrigin.Manual)
+                        f.Origin == AssetOrigin.LocalUser)
             .ToList();
 
         //find eligible folders
@@ -410,7 +404,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         // OriginFilter None selects all folders. Otherwise, any overlapping origin flag selects
         // the folder, so a filter of Manual and CloudFileProvider matches either one.
         var eligibleFolders = _monitoredFolders.Where(folder =>
-            request.Data.OriginFilter == AssetOriginFilter.None ||
+            request.Data.OriginFilter == AssetOriginFilter.Any ||
             (folder.Origin & request.Data.OriginFilter) != 0);
 
         return eligibleFolders.Select(folder =>

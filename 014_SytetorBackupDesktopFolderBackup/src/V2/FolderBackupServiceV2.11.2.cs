@@ -9,7 +9,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.NotificationCenter.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using System;
 using System.IO;

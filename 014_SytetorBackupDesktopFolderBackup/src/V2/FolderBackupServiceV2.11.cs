@@ -1,25 +1,16 @@
 using Autofac;
 using Autofac.Core;
-using Sytetor.Backup.Desktop.FolderBackup.Generic;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.ServiceConfig;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.FolderBackup.Manager;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.EventBus.Event;
 using Microsoft.EntityFrameworkCore;
-using Sytetor.Backup.Desktop.FolderBackup.Base.EventBus;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.EventBus.Queue;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.ServiceConfig;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Base.Paging;
-using Sytetor.Backup.Desktop.FolderBackup.Base.FileSystemMonitor;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using FilesystemEntryRelationship = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship;
@@ -59,7 +50,7 @@ public partial class FolderBackupServiceV2 :
                         || rel is not (FilesystemEntryRelationship.Match
                             or FilesystemEntryRelationship.Target 
                             or FilesystemEntryRelationship.Inner))
-                    || monitoredFolder.Origin == AssetOrigin.Managed;
+                    || monitoredFolder.Origin == AssetOrigin.LocalService;
 
                 // Soft-deleted files, those with DeletedAt set, are not counted; the second count
                 // also requires SynchedAt.
@@ -76,7 +67,7 @@ public partial class FolderBackupServiceV2 :
         }
 
         // Return the filtered result
-        return monitoredFolders.Where(folder => request.Data.OriginFilter == AssetOriginFilter.Unspecified
+        return monitoredFolders.Where(folder => request.Data.OriginFilter == AssetOriginFilter.Any
             || ((int)folder.Origin & (int)request.Data.OriginFilter) != 0).ToList();
     }
 }

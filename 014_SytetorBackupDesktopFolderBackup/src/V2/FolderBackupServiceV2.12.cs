@@ -4,7 +4,6 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
-using Sytetor.Backup.Desktop.FolderBackup.Encapsulation;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using System.Collections.Concurrent;
 using Microsoft.Extensions.Logging;

@@ -8,23 +8,19 @@ using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Microsoft.EntityFrameworkCore;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
-using Sytetor.Backup.Desktop.Interoperability.Base.Context.Options;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Notification;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Filter;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
-using Sytetor.Backup.Desktop.Interoperability.Base.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2
@@ -49,7 +45,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             // Matches the exact path and also finds soft-deleted rows, which are reused below so
             // their cloud ids are kept.
             var folder = await _folderRepo.FirstOrDefaultAsync(f => f.Path == request.Data.Path);
-            var folderDescription = request.Data.IsPolicyFolder ? "Policy folder" : request.Data.Origin == AssetOrigin.Service ? "Service folder" : "Folder";
+            var folderDescription = request.Data.IsPolicyFolder ? "Policy folder" : request.Data.Origin == AssetOrigin.LocalService ? "Service folder" : "Folder";
             if (folder != null && folder.DeletedAt == null)
             {
                 // A live folder with no monitoring parent is itself a monitored root.
@@ -98,7 +94,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             folder.MonitoringStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Active;
             folder.IsKnownFolder = request.Data.IsKnownFolder;
             folder.IsPolicyFolder = request.Data.IsPolicyFolder;
-            folder.IsServiceFolder = request.Data.Origin == AssetOrigin.Service;
+            folder.IsServiceFolder = request.Data.Origin == AssetOrigin.LocalService;
 
             // Only policy folders are created on disk. A missing ordinary folder is refused
             // without an exception in the response.
@@ -151,7 +147,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 var monitoredFolder = Context.ObjectFactory.CreateMonitoredFolder(folder);
 
                 // Service folders are tracked and synced but not watched for file system changes.
-                if (monitoredFolder.Origin != AssetOrigin.Service)
+                if (monitoredFolder.Origin != AssetOrigin.LocalService)
                 {
                     _fsMonitor.StartMonitoringFolder(folder);
                 }
@@ -187,7 +183,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                     // A first sync is queued only for manual start while the service is running.
                     // Otherwise the folder is only registered here.
                     monitoredFolder.SyncReason = SyncReason.NonSynchronized;
-                    if (monitoredFolder.Origin != AssetOrigin.Service)
+                    if (monitoredFolder.Origin != AssetOrigin.LocalService)
                     {
                         // The send is not awaited, and its result is ignored.
                         _ = _userFolderSyncPreparationBlock.SendAsync(monitoredFolder);

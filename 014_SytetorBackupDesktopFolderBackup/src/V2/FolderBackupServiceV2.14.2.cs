@@ -1,9 +1,6 @@
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Common.Processing;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Settings.Application;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Settings.Override;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using FileSystemModel = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
@@ -68,11 +65,11 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 // A folder counts as organisation-related when it is the workspace's parent, child
                 // or descendant. When no workspace path is configured, the comparison is skipped
                 // and the result is false.
-                bool isOrgAppRelated = !string.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath) && folder.Path.HasRelationTo(Context.Runtime.OrganizationWorkspacePath, ref relationship) && (FileSystemModel.FileSystemEntry.FilesystemEntryRelationship.Parent == relationship || FileSystemModel.FileSystemEntry.FilesystemEntryRelationship.Child == relationship || FileSystemModel.FileSystemEntry.FilesystemEntryRelationship.Descendant == relationship);
+                bool isOrgAppRelated = !string.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath) && folder.Path.HasRelationTo(Context.Runtime.OrganizationWorkspacePath, ref relationship) && (FileSystemModel.FileSystemEntry.FilesystemEntryRelationship.Parent == relationship || FileSystemModel.FileSystemEntry.FilesystemEntryRelationship.Child == relationship || FileSystemModel.FileSystemEntry.FilesystemEntryRelationship.Child == relationship);
                 // Core-origin folders skip StartMonitoringFolder and are kept whenever their
                 // directory exists. Because of short-circuiting, monitoring is started only for
                 // existing, non-Core, non-workspace folders.
-                if (Directory.Exists(folder.Path) && (mfse.Origin == AssetOrigin.Core || (!isOrgAppRelated && _fsMonitor.StartMonitoringFolder(folder))))
+                if (Directory.Exists(folder.Path) && (mfse.Origin == AssetOrigin.LocalService || (!isOrgAppRelated && _fsMonitor.StartMonitoringFolder(folder))))
                 {
                     await EvalFolder(mfse, ct);
                     _monitoredFolders.Add(mfse);

@@ -61,7 +61,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                     {
                         // Only plain folders are deleted outright; any other managed type stays
                         // and only loses the policy mark.
-                        if (removedPolicyFolder.ManagedType == ManagedFileSystemEntryType.Folder)
+                        if (removedPolicyFolder.ManagedType == ManagedFileSystemEntryType.MonitoredChild)
                         {
                             Logger.LogDebug("Auto-removing policy folder: {removedPolicyFolder}|IsKnownFolder:{removedPolicyFolderIsKnownFolder}", removedPolicyFolder, removedPolicyFolder.IsKnownFolder);
 
@@ -92,7 +92,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                         var request = this.Context.ObjectFactory.CreateAddFolderRequest(
                             folderPath: newPolicyFolder.Path,
                             folderName: newPolicyFolder.Name ?? String.Empty,
-                            assetOrigin: Sytetor.Backup.Desktop.Interoperability.Base.Audit.AssetOrigin.Server,
+                            assetOrigin: Sytetor.Backup.Desktop.Interoperability.Base.Audit.AssetOrigin.Cloud,
                             isKnownFolder: newPolicyFolder.IsKnownFolder,
                             knownFolderPath: newPolicyFolder.KnownFolderPath,
                             isPolicyFolder: true,

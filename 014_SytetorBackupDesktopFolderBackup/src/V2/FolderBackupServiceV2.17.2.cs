@@ -16,6 +16,8 @@ using ConcurrentDictionary = System.Collections.Concurrent.ConcurrentDictionary<
 using PostFolderResult = Sytetor.Backup.Desktop.Interoperability.Base.Communication.ApiClient.Model.PostFolderResult;
 using ApiClientErrorHandler = Sytetor.Backup.Desktop.Interoperability.Base.Communication.ApiClient.ApiClientErrorHandler;
 using EntityNotFoundException = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.EntityNotFoundException;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Base = Sytetor.Backup.Desktop.Interoperability.Base;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2
 {
@@ -32,12 +34,10 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
     using FilesBackup.Model;
     using IgnoredPaths.Schema;
     using Interoperability.Domains.Communication;
-    using Interoperability.Domains.Communication.System.IO.Contracts.FilesBackup.Model;
     using Interoperability.Domains.FileSystem.Model;
     using Interoperability.Domains.FolderBackup.Context;
     using Interoperability.Domains.FolderBackup.Model;
     using Interoperability.Domains.FolderBackup.Service;
-    using Interoperability.Domains.FolderBackup.Subject;
     using Microsoft.EntityFrameworkCore;
     using Microsoft.Extensions.Logging;
     using Model;

@@ -133,7 +133,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             if (arg.ChangeType == FileSystemChangeTypes.DroppedWatchedFolder)
             {
                 var folder = await _folderRepo.FirstOrDefaultAsync(f => f.Path == arg.Path);
-                if (folder?.ManagedType == ManagedFileSystemEntryType.Directory)
+                if (folder?.ManagedType == ManagedFileSystemEntryType.MonitoredChild)
                 {
                     var request = Context.ObjectFactory.CreateRemoveFolderRequest(folder.Id, true, true);
 

@@ -3,22 +3,16 @@ using System.Collections.Concurrent;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies;
-using Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies.Options;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Utils;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Event;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Exception;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Service;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
-using Sytetor.Backup.Desktop.Repository.Module.FolderBackup.Managers;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2;
 

@@ -1,18 +1,13 @@
 using Autofac;
 using AutoMapper;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.FolderBackup.Internals;
-using Sytetor.Backup.Desktop.FolderBackup.Internals.Cache;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Constants;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Exceptions;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Helpers;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
@@ -77,12 +72,12 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             // read after HasRelationTo returns true.
             bool isWorkspaceFolder = !string.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath)
                 && folder.Path.HasRelationTo(Context.Runtime.OrganizationWorkspacePath, ref relationship)
-                && (relationship == FilesystemEntryRelationship.Identical || relationship == FilesystemEntryRelationship.Child || relationship == FilesystemEntryRelationship.Descendant);
+                && (relationship == FilesystemEntryRelationship.Identical || relationship == FilesystemEntryRelationship.Child || relationship == FilesystemEntryRelationship.Child);
 
             // Remote-origin folders are kept without a local watcher. Workspace folders never
             // start a watcher. An existing folder whose watcher fails to start matches neither
             // branch below, so it stays stored but is not added to the set.
-            if (Directory.Exists(folder.Path) && (monitoredFolder.Origin == AssetOrigin.Remote || (!isWorkspaceFolder && _fsMonitor.StartMonitoringFolder(folder))))
+            if (Directory.Exists(folder.Path) && (monitoredFolder.Origin == AssetOrigin.Cloud || (!isWorkspaceFolder && _fsMonitor.StartMonitoringFolder(folder))))
             {
                 await EvalFolder(monitoredFolder, ct);
                 _monitoredFolders.Add(monitoredFolder);

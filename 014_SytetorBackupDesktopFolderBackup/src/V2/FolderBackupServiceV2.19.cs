@@ -52,7 +52,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             {
                 // Plain folders are removed outright, bypassing cloud protection. Other managed
                 // types only lose their policy flag.
-                if (removedPolicyFolder.ManagedType == ManagedFileSystemEntryType.Folder)
+                if (removedPolicyFolder.ManagedType == ManagedFileSystemEntryType.MonitoredChild)
                 {
                     Logger.LogDebug(
                         "Auto-removing policy folder: {removedPolicyFolder}|IsKnownFolder:{removedPolicyFolderIsKnownFolder}",
@@ -83,7 +83,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                     newPolicyFolder, newPolicyFolder.IsKnownFolder);
                 var addFolderRequest = Context.ObjectFactory.CreateAddFolderRequest(
                     newPolicyFolder.Path, newPolicyFolder.Name ?? string.Empty,
-                    AssetOrigin.MicrosoftDashCloud, newPolicyFolder.IsKnownFolder, newPolicyFolder.KnownFolderPath,
+                    AssetOrigin.Cloud, newPolicyFolder.IsKnownFolder, newPolicyFolder.KnownFolderPath,
                     isBackupEnabled: true);
                 var message = Context.MessageFactory.CreateServiceRequest(this, addFolderRequest);
                 var res = await AddAsync(message);

@@ -1,4 +1,8 @@
 using System.Collections.Concurrent;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2;
 

@@ -1,21 +1,17 @@
 using AutoMapper;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.FolderBackup.V1.Finalize;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
-using Sytetor.Backup.Desktop.Interoperability.Base.Net.Url;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Folder;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.LocalAgent;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Factory;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Message;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using System.Collections.Concurrent;
@@ -155,7 +151,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                     // Service-origin folders use their own preparation block. Every other origin
                     // goes to the user block.
-                    if (monitoredFolder.Origin != AssetOrigin.Service)
+                    if (monitoredFolder.Origin != AssetOrigin.LocalService)
                     {
                         // The send is not awaited, and its result is discarded, so a declined post
                         // goes unnoticed. Returning true means only that the folder was queued.

@@ -86,7 +86,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                             monitoredFolder.SyncReason = SyncReason.Other;
 
                             // Continue with normal sync preparation
-                            if (monitoredFolder.Origin != AssetOrigin.Service)
+                            if (monitoredFolder.Origin != AssetOrigin.LocalService)
                             {
                                 // The send is not awaited. Polling ends once the folder is
                                 // offered, and whether the block accepts it is not checked here.

@@ -3,44 +3,21 @@ using System.Threading;
 using System.Threading.Tasks.Dataflow;
 using Autofac;
 using AutoMapper.Execution;
-using Sytetor.Backup.Desktop.FolderBackup.Abstraction;
 using Sytetor.Backup.Desktop.FolderBackup.Components;
 using Sytetor.Backup.Desktop.FolderBackup.Configurations;
 using Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Configurations.Validation;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Authentication.Providers.ProtocolToken;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.ResponseMapping;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Serialization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Event.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Event;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Options;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.State;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Synchronization;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Validation;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackupSync.Exceptions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.UserFile.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.UserFile.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.UserFile.V2.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.UserFileVersion.Exceptions;
-using Sytetor.Backup.Desktop.Interoperability.Domains.UserFileVersion.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.UserFileVersion.Util;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
-using Sytetor.Backup.Desktop.Interoperability.Extensions.Common;
-using Sytetor.Backup.Desktop.Interoperability.Extensions.Data.Migration.Data.User;
-using Sytetor.Backup.Desktop.Interoperability.Extensions.Event;
-using Sytetor.Backup.Desktop.Interoperability.Extensions.FolderBackup.Options;
-using Sytetor.Backup.Desktop.Interoperability.Extensions.UserFileVersion.Util;
-using Sytetor.Backup.Desktop.Interoperability.Util;
 using AssetOrigin = Sytetor.Backup.Desktop.Interoperability.Base.Audit.AssetOrigin;
 using BaseResponse = Sytetor.Backup.Desktop.Interoperability.Base.Util.BaseResponse;
 using ComponentStatus = Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.ComponentStatus;
@@ -161,7 +138,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
     /// Reports an ongoing sync when any monitored folder not restored from backup has a non-null
     /// Status. StopInternalAsync nulls Status on every folder, so after stop this reads false.
     /// </summary>
-    public bool HasOngoingSync => _monitoredFolders.Any(f => f.Origin != AssetOrigin.Restore && f.Status != null);
+    public bool HasOngoingSync => _monitoredFolders.Any(f => f.Origin != AssetOrigin.Cloud && f.Status != null);
     
     
     protected override async Task<bool> StartInternalAsync(IServiceRequest request)

@@ -1,4 +1,8 @@
 using System.Threading.Tasks.Dataflow;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2;
 
@@ -32,7 +36,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             // folders on unreachable drives are skipped rather than failing the whole run.
             foreach (var monitoredUserFolder in _monitoredFolders
                          .Where(f => 
-                             f.Origin != AssetOrigin.PC && f.Status == null))
+                             f.Origin != AssetOrigin.LocalUser && f.Status == null))
             {
                 if (!IsDriveAccessible(monitoredUserFolder.Path, out _))
                 {

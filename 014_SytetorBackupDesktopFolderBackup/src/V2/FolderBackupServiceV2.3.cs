@@ -1,7 +1,5 @@
-using Sytetor.Backup.Desktop.Interoperability.Applications.Base.Engine;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service.MessageInterceptor;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
@@ -9,7 +7,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Identity;
 using Sytetor.Backup.Desktop.FolderBackup.Components.FileSystem;
 using System.Threading.Tasks.Dataflow;
 using Microsoft.Extensions.Logging;
@@ -63,7 +60,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 // StartMonitoringFolder, and the workspace check runs first, so a workspace folder
                 // never starts monitoring. An existing non-workspace folder whose monitoring fails
                 // matches none of the branches below and is neither kept nor removed.
-                if (Directory.Exists(folder.Path) && (monitoredFolder.Origin == AssetOrigin.SYSTEM || (!isOrgWorkspaceChecked && _fsMonitor.StartMonitoringFolder(folder))))
+                if (Directory.Exists(folder.Path) && (monitoredFolder.Origin == AssetOrigin.LocalService || (!isOrgWorkspaceChecked && _fsMonitor.StartMonitoringFolder(folder))))
                 {
                     await EvalFolder(monitoredFolder, ct);
                     _monitoredFolders.Add(monitoredFolder);

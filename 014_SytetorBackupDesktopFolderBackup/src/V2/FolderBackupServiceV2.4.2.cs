@@ -8,7 +8,6 @@ using Sytetor.Backup.Desktop.FolderBackup.Components;
 using Sytetor.Backup.Desktop.FolderBackup.Components.FileSystem;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service.RuntimeStore;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
@@ -19,7 +18,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 
 using System.Threading.Tasks.Dataflow;
@@ -147,7 +145,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         var monitoredFolders = new List<MonitoredFolder>();
 
         // Only folders of Local origin are returned.
-        foreach (var item in await _folderRepositoryFactory.ScopeAsync((re) => re.GetListByConditionAsync((s) => s.Origin == AssetOrigin.Local)))
+        foreach (var item in await _folderRepositoryFactory.ScopeAsync((re) => re.GetListByConditionAsync((s) => s.Origin == AssetOrigin.LocalUser)))
         {
             var monitoredUserFolder = Context.ObjectFactory.CreateMonitoredFolder(item);
             monitoredFolders.Add(monitoredUserFolder);
@@ -191,7 +189,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
     private async Task HandleSynchronizationStarted(SynchronizationEvent se)
     {
-        if (se.File.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.File)
+        if (se.File.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup)
         {
             var mf = _monitoredFolders.FirstOrDefault(f => f.Id == se.File.MonitoredFolderId);
 
@@ -245,10 +243,10 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
         await PolicyFolderSync(true);
 
-        var userFolders = await _folderRepositoryFactory.ScopeAsync((re) => re.GetListByConditionAsync((s) => s.Origin == AssetOrigin.Local));
+        var userFolders = await _folderRepositoryFactory.ScopeAsync((re) => re.GetListByConditionAsync((s) => s.Origin == AssetOrigin.LocalUser));
 
         // Only folders with a known origin and no Status set are queued for an initial scan.
-        foreach (var monitoredUserFolder in _monitoredFolders.Where(f => f.Origin != AssetOrigin.None && f.Status == null))
+        foreach (var monitoredUserFolder in _monitoredFolders.Where(f => f.Origin != AssetOrigin.LocalService && f.Status == null))
         {
             // Folders on unreachable drives are skipped without any change, so they are picked up
             // on a later run.

@@ -66,7 +66,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
             // Policy folders are left to PolicyFolderSync above; only user folders without a
             // Status are handled here.
-            foreach (var monitoredUserFolder in _monitoredFolders.Where(f => f.Origin is not AssetOrigin.Policy && f.Status is null))
+            foreach (var monitoredUserFolder in _monitoredFolders.Where(f => f.Origin is not AssetOrigin.Cloud && f.Status is null))
             {
                 // Null when the folder is not an active monitored root in the database; such a
                 // folder is only logged below.

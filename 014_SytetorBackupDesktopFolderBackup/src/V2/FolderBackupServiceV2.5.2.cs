@@ -1,11 +1,9 @@
 using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Encapsulation.Enumeration.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model.EventSourcing;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
@@ -13,15 +11,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
 using System.Threading.Tasks.Dataflow;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Storage.DataAccess.Unit;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.UnitOfWork;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Relationship.Service;
 using DbScopeExtensions = Sytetor.Backup.Desktop.Interoperability.Extensions.DbScopeExtensions;
 using System.IO;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
@@ -31,21 +25,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKe
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.CommandQuery.Handling.Response;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Event.Runtime;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service.EventSourcing;
-using Sytetor.Backup.Desktop.Interoperability.Base.Factory.FileSystem;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
-using Sytetor.Backup.Desktop.Interoperability.Base.Utility;
-using Sytetor.Backup.Desktop.Interoperability.Base.Utility.Versioning;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Encapsulation.Messaging;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Exception;
-using Sytetor.Backup.Desktop.Interoperability.Domains.CommonExtensions;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSynchronization.Messaging.Request;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSynchronization.Messaging.Response;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Messaging.Request;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Messaging.Response;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Utility;
 using Path = System.IO.Path;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2
@@ -87,7 +67,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
             // The array fixes the set of folders this pass works on. Policy-origin folders are
             // left out, as are folders with a Status already set.
-            MonitoredFolder[] pathsToMonitor = _monitoredFolders.Where(f => f.Origin != AssetOrigin.Policy && f.Status == null).ToArray();
+            MonitoredFolder[] pathsToMonitor = _monitoredFolders.Where(f => f.Origin != AssetOrigin.Cloud && f.Status == null).ToArray();
 
             foreach (MonitoredFolder monitoredUserFolder in pathsToMonitor)
             {

@@ -3,15 +3,12 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Exceptions;
-using Sytetor.Backup.Desktop.Interoperability.Base.Exceptions.FolderBackup;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Service;
 using System.IO;
 using System.Threading;
 using FileSystemModel = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
@@ -194,7 +191,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                     // managed type keep their values.
                     if ((entry.Type == FileSystemModel.FileSystemEntry.FileSystemEntryType.Folder && entry.Id != folder.Id) ||
                         (entry.Type == FileSystemModel.FileSystemEntry.FileSystemEntryType.File &&
-                         entry.ManagedType is FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.File or FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.IgnoredFile))
+                         entry.ManagedType is FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup or FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Ignored))
                     {
                         entry.MonitoredFolderId = folder.Id;
                         // Each matching file is reclassified on every sync, so a file whose path
@@ -202,13 +199,13 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                         // moves back to File.
                         entry.ManagedType = entry.Type == FileSystemModel.FileSystemEntry.FileSystemEntryType.File
                             ? entry.Path.IsIgnoredFile(false, true, false)
-                                ? FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.IgnoredFile
-                                : FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.File
-                            : FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Folder;
+                                ? FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Ignored
+                                : FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
+                            : FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild;
                         // Monitoring status follows the managed type: ignored files become Ignored
                         // and every other matched entry becomes Monitoring.
-                        entry.MonitoringStatus = entry.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.IgnoredFile
-                            ? FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Ignored
+                        entry.MonitoringStatus = entry.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Ignored
+                            ? FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
                             : FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitoring;
                     }
                 }

@@ -2,18 +2,13 @@ using Autofac;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.FolderBackup.Components;
-using Sytetor.Backup.Desktop.FolderBackup.Constants;
-using Sytetor.Backup.Desktop.FolderBackup.DelegateHandlers;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.EventHandler;
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Store;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Event.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
@@ -22,9 +17,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Logging;
-using Sytetor.Backup.Desktop.Interoperability.Enums;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Models;
 using System.Collections.Concurrent;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using System.Linq.Expressions;
@@ -181,7 +174,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                     Folder? folder = await _folderRepo.FirstOrDefaultAsync(f => f.Path == arg.Path);
 
                     if (folder != null
-                        && folder.ManagedType == ManagedFileSystemEntryType.Folder)
+                        && folder.ManagedType == ManagedFileSystemEntryType.MonitoredChild)
                     {
                         var removeFolderRequest = Context.ObjectFactory.CreateRemoveFolderRequest(folder.Id, true, true);
 

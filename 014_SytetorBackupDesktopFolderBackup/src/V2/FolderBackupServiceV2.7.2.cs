@@ -34,7 +34,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             if(!_isInitialized)
             {
                 IEnumerable<Folder> folders = await _folderRepositoryFactory.ScopeAsync((IRepository<Folder, long> repository) =>
-                    repository.Query((folder) => folder.Origin == AssetOrigin.LOCAL)
+                    repository.Query((folder) => folder.Origin == AssetOrigin.LocalUser)
                 );
 
                 foreach (Folder folder in folders)
@@ -52,7 +52,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                     // Temporary folders are kept even when they sit inside the organisation
                     // workspace.
-                    bool include = monitoredFolder.Origin == AssetOrigin.TEMPORARY || !isOrganizationFolder;
+                    bool include = monitoredFolder.Origin == AssetOrigin.LocalService || !isOrganizationFolder;
 
                     // Soft-deleted files (DeletedAt set) are left out of both counts.
                     monitoredFolder.TotalFileCount = await _fileRepo.CountAsync(f => f.MonitoredFolderId == folder.Id && f.DeletedAt == null);
@@ -72,7 +72,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
             // OriginFilter is treated as bit flags. A folder passes if its origin shares at least
             // one bit with the filter, or if the filter is ALL.
-            return result.Where((folder) => request.Data.OriginFilter == AssetOriginFilter.ALL || ((int)folder.Origin & (int)request.Data.OriginFilter) != 0).ToList();
+            return result.Where((folder) => request.Data.OriginFilter == AssetOriginFilter.Any || ((int)folder.Origin & (int)request.Data.OriginFilter) != 0).ToList();
         }
     }
 }

@@ -3,31 +3,19 @@ using System.Threading.Tasks.Dataflow;
 using AutoMapper;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.FolderBackup.Components;
-using Sytetor.Backup.Desktop.FolderBackup.Constants;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
-using Sytetor.Backup.Desktop.Interoperability.Base.Configuration.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Context;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Repository.Paging;
-using Sytetor.Backup.Desktop.Interoperability.Constants;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Core;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Notification;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Folder;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.DTOs;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Mapping.Common;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Mapping.File;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Mapping.Folder;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Requests;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 
@@ -268,7 +256,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                         monitoredFolder.SyncReason = SyncReason.None;
 
                         // Continue to sync process
-                        if (monitoredFolder.Origin != AssetOrigin.Service)
+                        if (monitoredFolder.Origin != AssetOrigin.LocalService)
                         {
                             // The send is not awaited and its result is dropped. Folders with any
                             // origin other than Service go to the user block.

@@ -79,7 +79,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 
                 // Service folders go to the service block and all other origins go to the user
                 // block.
-                if (monitoredFolder.Origin != AssetOrigin.Service)
+                if (monitoredFolder.Origin != AssetOrigin.LocalService)
                 {
                     // The result of SendAsync is discarded, so true means the folder was posted,
                     // not that the block accepted it or that the sync ran.
@@ -130,7 +130,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
         private async Task OnFileProcessed(SynchronizationEvent se)
         {
-            if (se.File.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.File)
+            if (se.File.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup)
             {
                 var mf = _monitoredFolders.FirstOrDefault(f => f.Id == se.File.MonitoredFolderId);
 
@@ -190,7 +190,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
             // Service folders and folders that already have a status are left out.
             foreach (var monitoredUserFolder in _monitoredFolders
-                         .Where(f => f.Origin != AssetOrigin.Service && f.Status == null))
+                         .Where(f => f.Origin != AssetOrigin.LocalService && f.Status == null))
             {
                 var monitoredFolder =
                     monitoredFolderList.FirstOrDefault(item => item.Id == monitoredUserFolder.Id);

@@ -50,7 +50,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             }
 
             Folder folder = await _folderRepo.FirstOrDefaultAsync(f => f.Path == request.Data.Path);
-            var folderDescription = request.Data.IsPolicyFolder ? "Policy folder" : request.Data.Origin == AssetOrigin.SyncService ? "Service folder" : "Folder";
+            var folderDescription = request.Data.IsPolicyFolder ? "Policy folder" : request.Data.Origin == AssetOrigin.LocalService ? "Service folder" : "Folder";
 
             // A stored row with no DeletedAt is already watched, directly or under a monitored
             // parent, so it is returned unchanged and nothing is re-registered.
@@ -96,11 +96,11 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             // known-folder path is cleared for other folders.
             folder.Name = request.Data.IsKnownFolder ? request.Data.KnownFolderName : folder.Name;
             folder.KnownFolderPath = request.Data.IsKnownFolder ? request.Data.KnownFolderPath : null;
-            folder.ManagedType = ManagedFileSystemEntryType.Folder;
+            folder.ManagedType = ManagedFileSystemEntryType.MonitoredChild;
             folder.MonitoringStatus = ManagedFileSystemEntryMonitoringStatus.Added;
             folder.IsKnownFolder = request.Data.IsKnownFolder;
             folder.IsPolicyFolder = request.Data.IsPolicyFolder;
-            folder.IsServiceFolder = request.Data.Origin == AssetOrigin.SyncService;
+            folder.IsServiceFolder = request.Data.Origin == AssetOrigin.LocalService;
 
             // Policy folders are created locally when missing. Any other missing folder is
             // rejected before any cloud call.
@@ -157,7 +157,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                 // Folders that come from the sync service get no file-system watcher, but they are
                 // still tracked in _monitoredFolders.
-                if (monitoredFolder.Origin != AssetOrigin.SyncService)
+                if (monitoredFolder.Origin != AssetOrigin.LocalService)
                 {
                     _fsMonitor.StartMonitoringFolder(folder);
                 }
@@ -169,7 +169,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 if (request.Data.SynchronizationStartType == ActivityFireType.OnAction && IsRunning())
                 {
                     monitoredFolder.SyncReason = SyncReason.AddBackupFolder;
-                    if (monitoredFolder.Origin != AssetOrigin.SyncService)
+                    if (monitoredFolder.Origin != AssetOrigin.LocalService)
                     {
                         // The SendAsync tasks are not awaited, so AddFolder returns without
                         // waiting for the dataflow blocks to accept the item.

@@ -118,18 +118,18 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                          (f.Type == FileSystemModel.FileSystemEntry.FileSystemEntryType.Folder &&
                           f.Id != folder.Id)
                          || (f.Type == FileSystemModel.FileSystemEntry.FileSystemEntryType.File
-                             && f.ManagedType is FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.File or FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.IgnoredFile)))
+                             && f.ManagedType is FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup or FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Ignored)))
             {
                 entry.MonitoredFolderId = folder.Id;
                 // The ignore rule is checked again on every call, so a file marked ignored earlier
                 // can be turned back into a monitored file.
                 entry.ManagedType = entry.Type == FileSystemModel.FileSystemEntry.FileSystemEntryType.File
                     ? FileSystemExtensions.IsIgnoredFile(entry.Path, false, true, false)
-                        ? FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.IgnoredFile
-                        : FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.File
-                    : FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Folder;
-                entry.MonitoringStatus = entry.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.IgnoredFile
-                    ? FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Ignored
+                        ? FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Ignored
+                        : FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
+                    : FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild;
+                entry.MonitoringStatus = entry.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Ignored
+                    ? FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
                     : FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Synchronized;
             }
         }

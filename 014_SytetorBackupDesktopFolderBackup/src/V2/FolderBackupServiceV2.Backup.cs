@@ -1,5 +1,3 @@
-using Sytetor.Backup.Desktop.Domains.FolderRestore.Messages.Messages;
-using Sytetor.Backup.Desktop.Interoperability.Base.Async.Thread;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;

@@ -1,9 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using Sytetor.Backup.Desktop.Interoperability.Base.Async.Thread;
-using Sytetor.Backup.Desktop.Interoperability.Base.Async.Thread.Queue;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Factories;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
@@ -11,7 +8,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Utility.Queueing;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2
 {

@@ -4,16 +4,13 @@ using Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
-using Sytetor.Backup.Desktop.Interoperability.Base.Fulfillment;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Text;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
@@ -29,7 +26,8 @@ using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using Sytetor.Backup.Desktop.FolderBackup.Configurations;
 using Sytetor.Backup.Desktop.FolderBackup.Components.FileSystem;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service.SpecificFileParser;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using TopicKeyStore = Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2
 {
@@ -151,7 +149,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
         /// True while any non-service folder has a non-null Status. StopInternalAsync clears every
         /// Status, so this reads false after a stop.
         /// </summary>
-        public bool HasOngoingSync => _monitoredFolders.Any(f => f.Origin != AssetOrigin.Service && f.Status != null);
+        public bool HasOngoingSync => _monitoredFolders.Any(f => f.Origin != AssetOrigin.LocalService && f.Status != null);
 
         protected override async Task<bool> StartInternalAsync(IServiceRequest request)
         {

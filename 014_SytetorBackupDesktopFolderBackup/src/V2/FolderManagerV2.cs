@@ -7,14 +7,11 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Repository.Query;
-using Sytetor.Backup.Desktop.Interoperability.Base.State;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Folder;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Status;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Constant;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
@@ -34,6 +31,7 @@ using System.Threading.Tasks.Dataflow;
 using Directory = System.IO.Directory;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 using Path = System.IO.Path;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2
 {
@@ -209,7 +207,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
             // Verification only applies to a folder whose stored record is soft-deleted and that
             // was not restored by the filesystem adapter. Only these callers take part in the
             // in-progress coordination below.
-            var folderVerificationNeeded = folder.ChangeDetectedBy != FilesystemChangeDetectionSource.FsItemRestoredByFilesystemAdapter &&
+            var folderVerificationNeeded = folder.ChangeDetectedBy != FilesystemChangeDetectionSource.FilesystemCreateEvent &&
                                            await _folderRepo.GetAsync(folder.Id) is { DeletedAt: not null };
 
             Folder parentFolderBeingProcessed;
@@ -317,7 +315,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                     // lower-cased with trailing PathSeparator characters trimmed.
                     if (
                         folder.CloudFolder == null ||
-                        folder.CloudFolder.Status.ToEnumeration<CloudStatus>() == CloudStatus.Deleted ||
+                        folder.CloudFolder.Status.ToEnumeration<CloudStatus>() == CloudStatus.deleted ||
                         folder.CloudFolder.Path.ToLowerInvariant().TrimEnd(Path.PathSeparator) !=
                         folder.Path.ToLowerInvariant().TrimEnd(Path.PathSeparator))
                     {
@@ -336,7 +334,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                         // A sub folder whose cloud folder has no parent, or a folder whose name
                         // differs from the cloud name, is pushed to the cloud with the local name.
                         // The name check is case-sensitive.
-                        if ((folder.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Sub && folder.CloudFolder.ParentId == null) ||
+                        if ((folder.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild && folder.CloudFolder.ParentId == null) ||
                             !folder.Name.Equals(folder.CloudFolder.Name))
                         {
                             var cloudFolderCurrentName = folder.CloudFolder.Name;
@@ -363,7 +361,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                         // null result throws.
                         if (folder!.Exists() &&
                             folder.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored &&
-                            folder.CloudFolder.Status.ToEnumeration<CloudStatus>() == CloudStatus.Deactivated)
+                            folder.CloudFolder.Status.ToEnumeration<CloudStatus>() == CloudStatus.disabled)
                         {
                             Logger.LogDebug("Reactivating {folderType} folder: '{folder}'",
                                 folderType.ToLowerInvariant(),
@@ -400,7 +398,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                     // is Root when there is no MonitoredFolderId and Sub otherwise.
                     folder!.DeletedAt = null;
                     folder!.MonitoringStatus = ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored;
-                    folder!.ManagedType = folder.MonitoredFolderId == null ? ManagedFileSystemEntry.ManagedFileSystemEntryType.Root : ManagedFileSystemEntry.ManagedFileSystemEntryType.Sub;
+                    folder!.ManagedType = folder.MonitoredFolderId == null ? ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredRoot : ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild;
                 }
 
                 Folder persistedFolder;
@@ -475,9 +473,8 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                 await _synchronizationHelper.CloudActivityExecutor.TryActivityAsync(
                     async cancellationToken => await ReactivateFolderAsyncInternal(folderToReactivate, cancellationToken),
                     $"Reactivate {(folderToReactivate == folder ? "" : "parent ")}folder: '{folderToReactivate}'",
-                    activityRetriedHandler: async exception => await ProcessReactivationFailureAsync(folderToReactivate, exception),
-                    activityFailedHandler: Task.FromResult,
-                    cancellationToken: ct);
+                    exceptionHandler: async exception => await ProcessReactivationFailureAsync(folderToReactivate, exception),
+                    ct: ct);
             }
 
             await _folderRepo.UpdateAsync(folder);
@@ -510,7 +507,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                 {
                     // A folder that was deleted in the cloud cannot be activated, so a new cloud
                     // folder is created and bound instead.
-                    case CloudStatus.Deleted:
+                    case CloudStatus.deleted:
                         {
                             var mFolder = await _folderApi.CreateFolderAsync(folderInternal);
                             BindFolderToNewCloudFolder(folderInternal, mFolder);
@@ -521,7 +518,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
 
                             break;
                         }
-                    case CloudStatus.Deactivated:
+                    case CloudStatus.disabled:
                         {
                             // The status is set locally to active with StatusId 2 after
                             // activation, so later status checks do not see it as still
@@ -556,7 +553,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
 
                 return folderInternal != null
                     ? new ActivityDirective { SuggestedFlow = ActivityFlow.Retry, Comments = "A solution is applied. Retry..." }
-                    : new ActivityDirective { SuggestedFlow = ActivityFlow.Break, Comments = "No solution is applied! No retry needed!" };
+                    : new ActivityDirective { SuggestedFlow = ActivityFlow.Abort, Comments = "No solution is applied! No retry needed!" };
             }
         }
 
@@ -691,7 +688,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                 // A missing destination parent is created from disk. HandleFolderCreateAsync can
                 // return null, and that surfaces below as an exception caught by the outer catch.
                 var newParent = await _folderRepo.FirstOrDefaultAsync(item => item.Path == Path.GetDirectoryName(folder.NewPath), "Parent") ??
-                                await HandleFolderCreateAsync(Path.GetDirectoryName(folder.NewPath), FilesystemChangeDetectionSource.FsItemMovedOrRenamedFromOutside);
+                                await HandleFolderCreateAsync(Path.GetDirectoryName(folder.NewPath), FilesystemChangeDetectionSource.FilesystemMoveEvent);
 
                 Logger.LogDebug("Folder move: {folderToMove} >>> {newPath}{newLine}Target: {targetFolder}{newLine}Old Parent: {oldParent}{newLine}New Parent: {newPArent}",
                     folder,
@@ -892,7 +889,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
             // service is available. Short-circuiting skips the API call otherwise.
             var deletionFromCloudSucceeded =
                     deleteFromCloud && folder.CloudId.HasValue
-                    && Context.Runtime.CloudServiceStatus == CloudServiceStatus.Available
+                    && Context.Runtime.CloudServiceStatus == CloudServiceStatus.Online
                     && await _folderApi.DeleteFolderAsync(folder, folder.CloudId.Value)
                 ;
 
@@ -904,7 +901,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                         ? "Delete not requested"
                         : !folder.CloudId.HasValue
                             ? "Doesn't have a CloudId"
-                            : Context.Runtime.CloudServiceStatus != CloudServiceStatus.Available
+                            : Context.Runtime.CloudServiceStatus != CloudServiceStatus.Online
                                 ? "Cloud service is unavailable"
                                 : "Delete request failed!",
                     folder.Id,
@@ -960,20 +957,20 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
 
             if (folderIds.Contains(folder.Id))
             {
-                return RelationResultType.Self;
+                return RelationResultType.SelfInScope;
             }
 
             if (await _folderRepo.CountAsync(item => folderIds.Contains(item.Id) && item.Path.StartsWith(folder.Path)) > 0)
             {
-                return RelationResultType.ParentToChild;
+                return RelationResultType.ChildInScope;
             }
 
             else if (await _folderRepo.CountAsync(item => folderIds.Contains(item.Id) && folder.Path.Contains(item.Path)) > 0)
             {
-                return RelationResultType.ChildToParent;
+                return RelationResultType.ParentInScope;
             }
 
-            return RelationResultType.Unrelated;
+            return RelationResultType.NotInScope;
         }
 
         public async Task<FolderInfo> GetCloudFolderAsync(Folder folder)
@@ -1020,9 +1017,9 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                     {
                         throw Context.MessageFactory.CreateActivityException(
                             this,
-                            ActivityOrigin.Application,
+                            ActivityOrigin.LocalService,
                             ActivityDomain.FolderBackup,
-                            ActivityCharacteristics.Recoverable,
+                            ActivityCharacteristics.Execute,
                             ActivityExceptionType.Error,
                             FolderParentCloudIdNotFoundErrorCode,
                             "",
@@ -1050,7 +1047,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
             folder.MonitoringStatus = folder.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored ?
                                                     parent?.MonitoringStatus ?? folder.MonitoringStatus :
                                                     folder.MonitoringStatus;
-            folder.ManagedType = folder.ParentId == null ? ManagedFileSystemEntry.ManagedFileSystemEntryType.Root : ManagedFileSystemEntry.ManagedFileSystemEntryType.Sub;
+            folder.ManagedType = folder.ParentId == null ? ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredRoot : ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild;
 
             if (folder.Id == 0)
             {
@@ -1148,13 +1145,13 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
 
             switch (request.Type)
             {
-                case FilterType.Available:
+                case FilterType.Synced:
                     files = files.Where(f => f.SynchedAt != null);
                     break;
-                case FilterType.Missing:
+                case FilterType.NotSynced:
                     files = files.Where(f => f.SynchedAt == null);
                     break;
-                case FilterType.Exceeding:
+                case FilterType.BigFiles:
                     // "Exceeding" means larger than 2 GiB (2147483648 bytes).
                     files = files.Where(f => f.Length > 2147483648L);
                     break;
@@ -1224,7 +1221,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
             // Under the older approach, known folders are resolved for the current OS user.
             // Folders that could not be resolved, whose path equals the Invalid marker, are
             // dropped.
-            return listClone.Where(f => f.Path != ManagedFileSystemEntry.KnownFolder.Invalid.ToString());
+            return listClone.Where(f => f.Path != ManagedFileSystemEntry.KnownFolder.Unknown.ToString());
         }
 
         public async Task HandleChangeAsync(FileSystemChangeEvent arg, CancellationToken ct = default)
@@ -1240,13 +1237,13 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
 
            // Renames and broken-folder events are processed even when cancelled or stopped, so
            // stored paths and cloud deletions do not fall behind the disk.
-           if (arg.ChangeType != FileSystemChangeTypes.Renamed && arg.ChangeType != FileSystemChangeTypes.IsBroken && ct.IsCancellationRequested)
+           if (arg.ChangeType != FileSystemChangeTypes.Renamed && arg.ChangeType != FileSystemChangeTypes.All && ct.IsCancellationRequested)
             {
                 Logger.LogWarning("Folder change ignored. Cancellation requested: {argPath} {argChangeType}", arg.Path, arg.ChangeType);
                 return;
             }
 
-            if (arg.ChangeType != FileSystemChangeTypes.Renamed && arg.ChangeType != FileSystemChangeTypes.IsBroken && !IsRunning())
+            if (arg.ChangeType != FileSystemChangeTypes.Renamed && arg.ChangeType != FileSystemChangeTypes.All && !IsRunning())
             {
                 Logger.LogWarning("Folder change ignored. Component is not running: {argPath} {argChangeType}", arg.Path, arg.ChangeType);
                 return;
@@ -1260,33 +1257,33 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                     if (folder != null)
                     {
                         await RenameAsync(folder, arg.Path, ct);
-                        folder.ChangeDetectedBy = FilesystemChangeDetectionSource.FsItemRenamedByUser;
+                        folder.ChangeDetectedBy = FilesystemChangeDetectionSource.FilesystemRenameEvent;
                     }
                     break;
                 }
                 case FileSystemChangeTypes.Created:
                 {
-                    await HandleFolderCreateAsync(arg.Path, FilesystemChangeDetectionSource.FsItemCreatedFromOutside, ct);
+                    await HandleFolderCreateAsync(arg.Path, FilesystemChangeDetectionSource.FilesystemCreateEvent, ct);
                     break;
                 }
-                case FileSystemChangeTypes.IsBroken:
+                case FileSystemChangeTypes.All:
                 {
                     await HandleChangeExceptionAsync(arg.Path, ct);
                     break;
                 }
-                case FileSystemChangeTypes.MovedIn:
+                case FileSystemChangeTypes.Moved:
                 {
                     // A moved-in folder with a record at its old path is queued as a move. With no
                     // such record it is treated as newly created.
                     var newFolder = await _folderRepo.FirstOrDefaultAsync(f => f.Path == arg.OldPath);
                     if (newFolder == null)
                     {
-                        await HandleFolderCreateAsync(arg.Path, FilesystemChangeDetectionSource.FsItemMovedOrRenamedFromOutside, ct);
+                        await HandleFolderCreateAsync(arg.Path, FilesystemChangeDetectionSource.FilesystemMoveEvent, ct);
                         break;
                     }
 
                     newFolder.NewPath = arg.Path;
-                    newFolder.ChangeDetectedBy = FilesystemChangeDetectionSource.FsItemMovedOrRenamedFromOutside;
+                    newFolder.ChangeDetectedBy = FilesystemChangeDetectionSource.FilesystemMoveEvent;
                     await _moveBlock.SendAsync(newFolder);
                     break;
                 }
@@ -1375,13 +1372,13 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
             // than created again.
             if (folder is { CloudId: not null, DeletedAt: not null })
             {
-                folder.ManagedType = ManagedFileSystemEntry.ManagedFileSystemEntryType.Sub;
+                folder.ManagedType = ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild;
                 folder.ChangeDetectedBy = moveDetectedBy;
                 return await AddAsync(folder, ct);
             }
 
             var createdFolder = folder ?? Context.ObjectFactory.CreateFolder(path);
-            createdFolder.ManagedType = ManagedFileSystemEntry.ManagedFileSystemEntryType.Sub;
+            createdFolder.ManagedType = ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild;
             createdFolder.MonitoringStatus = ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored;
             var parentPath = Path.GetDirectoryName(path);
             var parentFolder = await _folderRepo.FirstOrDefaultAsync(f => f.Path == parentPath);

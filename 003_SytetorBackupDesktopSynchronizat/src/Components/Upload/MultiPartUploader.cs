@@ -10,6 +10,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Microsoft.Extensions.Logging;
+using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload;
 

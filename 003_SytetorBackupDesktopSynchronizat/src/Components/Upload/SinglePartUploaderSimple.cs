@@ -15,6 +15,8 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Components
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
+using Domains = Sytetor.Backup.Desktop.Interoperability.Domains;
+using Base = Sytetor.Backup.Desktop.Interoperability.Base;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
 {
@@ -409,7 +411,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             // An ActivityException is passed on as it is; any other exception is wrapped first.
             var e = exception as ActivityException ??
                     _streamApi.Context.MessageFactory.CreateActivityException(this,
-                        Base.Audit.ActivityOrigin.Application,
+                        Base.Audit.ActivityOrigin.LocalService,
                         Base.Audit.ActivityDomain.Synchronization,
                         Base.Audit.ActivityCharacteristics.Unknown,
                         Base.ExceptionHandling.ActivityExceptionType.Application,

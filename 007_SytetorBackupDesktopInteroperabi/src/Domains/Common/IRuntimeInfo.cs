@@ -215,6 +215,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
             return builder0;
         }))();
 
+        static CoreApiConfiguration CoreApiS { get; } = new();
         static string UserProfilesDirectoryPathS { get; }
         static string OrganizationWorkspacePathS { get; }
         static string WorkspacePathS { get; }

@@ -150,13 +150,13 @@ public class FileSystemIndexFixer : ComponentBase<IFileSystemContext>, IFileSyst
                             // A Root survivor becomes the monitored folder itself. Otherwise
                             // children inherit the survivor's MonitoredFolderId, which may be
                             // null.
-                            ossb.MonitoredFolderId = favouredFolder.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Root ? favouredFolder.Id : favouredFolder.MonitoredFolderId;
+                            ossb.MonitoredFolderId = favouredFolder.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredRoot ? favouredFolder.Id : favouredFolder.MonitoredFolderId;
                         }
 
                         foreach (var ossb in othersSubFolders)
                         {
                             ossb.ParentId = favouredFolder.Id;
-                            ossb.MonitoredFolderId = favouredFolder.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Root ? favouredFolder.Id : favouredFolder.MonitoredFolderId;
+                            ossb.MonitoredFolderId = favouredFolder.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredRoot ? favouredFolder.Id : favouredFolder.MonitoredFolderId;
                         }
 
                         // Only subfolders are saved explicitly. The changed file entities are not

@@ -14,6 +14,8 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Domains = Sytetor.Backup.Desktop.Interoperability.Domains;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components.Diagnostics
 {
@@ -41,8 +43,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components.Diagnostics
 
         public override bool CanHandle(ManagementTaskSubject managementTaskSubject, ManagementTaskAction managementTaskAction)
         {
-            return managementTaskSubject == ManagementTaskSubject.DiagnosticsRegularSync &&
-                   managementTaskAction == ManagementTaskAction.SynchronizationTestSimulation;
+            return managementTaskSubject == ManagementTaskSubject.FolderBackupRegularSynchronization &&
+                   managementTaskAction == ManagementTaskAction.Diagnose;
         }
 
         protected override async Task<bool> HandleInternalAsync(ManagementTaskRequest request, CancellationToken cancellationToken)
@@ -55,7 +57,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components.Diagnostics
             var getRootFoldersRequest = _folderBackupService.Context.MessageFactory.CreateServiceRequest(
                 this, 
                 _folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(
-                    AssetOriginFilter.SelfLocalWithForeignDescendants
+                    AssetOriginFilter.LocalUser
                 )
             );
 
@@ -98,7 +100,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components.Diagnostics
                 {
                     var addFolderRequest = _folderBackupService.Context.ObjectFactory.CreateAddFolderRequest(
                         synchronizationDiagnosticsFolderPath, 
-                        assetOrigin: AssetOrigin.SelfLocal
+                        folderName: null, origin: AssetOrigin.LocalUser, isKnownFolder: false,
+                        knownFolderPath: null, isPolicyFolder: false, synchronizationStartType: ActivityFireType.Manual
                     );
 
                     var addFolderResponse = await _folderBackupService.AddAsync(
@@ -134,7 +137,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components.Diagnostics
                     {
                         MonitoredFolderId = synchronizationDiagnosticsFolder?.Id,
                         CancelCurrentSync = true,
-                        Reason = SyncReason.Tests
+                        Reason = SyncReason.ServiceDiagnostics
                     };
 
                 var synchronizationResponse = await _folderBackupService.StartCustomSynchronizationAsync(

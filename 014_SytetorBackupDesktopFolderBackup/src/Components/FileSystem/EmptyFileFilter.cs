@@ -10,6 +10,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 
 using MonitoringStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components.FileSystem {
     /// <summary>
@@ -35,13 +36,13 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components.FileSystem {
             // A file in any status other than these two keeps its status unchanged.
             if(!file.Path.IsIgnoredFile(true, true, true)) {
                 // A path that no longer matches the ignore rules returns to normal monitoring.
-                if (file.MonitoringStatus == MonitoringStatus.MarkedIgnored) {
-                    file.MonitoringStatus = MonitoringStatus.Initialized;
+                if (file.MonitoringStatus == MonitoringStatus.ExcludedByConfiguration) {
+                    file.MonitoringStatus = MonitoringStatus.Monitored;
                 }
             }
             else {
-                if (file.MonitoringStatus == MonitoringStatus.Initialized) {
-                    file.MonitoringStatus = MonitoringStatus.MarkedIgnored;
+                if (file.MonitoringStatus == MonitoringStatus.Monitored) {
+                    file.MonitoringStatus = MonitoringStatus.ExcludedByConfiguration;
                 }
             }
 

@@ -12,8 +12,10 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using static Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
-using static Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
+using TopicKeyStore = Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 
 // ReSharper disable PossibleLostFocus
 
@@ -449,14 +451,14 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components.FileSystem
 
                     if (stagedFileGroupChange != null)
                     {
-                        if (stagedFileGroupChange.DetectedChangeType == FileGroupChangeType.Unfinished)
+                        if (stagedFileGroupChange.DetectedChangeType == FileGroupChangeType.Temporary)
                         {
                             @event.Status = FileSystemChangeEventStatus.InferredAsTemporaryChange;
                             Logger.LogDebug("A temporary filesystem change in a staged file group has been ignored: {event}", @event);
                             return;
                         }
 
-                        if (stagedFileGroupChange.DetectedChangeType == FileGroupChangeType.Finalized)
+                        if (stagedFileGroupChange.DetectedChangeType == FileGroupChangeType.Persistent)
                         {
                             Logger.LogDebug(
                                 "Altering filesystem change due detected 'staged file swap' pattern: {event} >>> {NewChangeType}",
@@ -527,7 +529,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components.FileSystem
 
                 // With instant backup on, content changes are published only for extensions
                 // passing the filter. Renames, deletes and extensionless files always pass.
-                if (Context.Runtime.MonitoredFilesBackupSettings.BackupMode is not BackupMode.None &&
+                if (Context.Runtime.MonitoredFilesBackupSettings.BackupMode is MonitoredFilesBackupMode.Default &&
                     @event.ChangeType is not (FileSystemChangeTypes.Rename or FileSystemChangeTypes.Renamed or FileSystemChangeTypes.Deleted) &&
                     @event.IsFile &&
                     !string.IsNullOrWhiteSpace(@event.Extension) &&

@@ -22,6 +22,7 @@ using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using FileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using FileSystemMonitor = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies;
 
@@ -69,8 +70,8 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             });
 
         _getRootFoldersServiceRequest = Context.MessageFactory
-            .CreateServiceRequest(owner: this, subject: new RootFoldersQuery());
-        _synchronizationResultConsumer.StartAsync(SynchronizationTopic.Get.ToString(), 1,
+            .CreateServiceRequest(requester: this, requestData: new RootFoldersQuery());
+        _synchronizationResultConsumer.StartAsync(SynchronizationTopic.VersionReady.ToString(), 1,
             HandleSynchronizationResultAsync);
     }
 
@@ -81,9 +82,9 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
     public Task<bool> IsSynchronizationNeededAsync(FolderSyncInputV2 subject)
         => Task.FromResult(subject.Entries.Any(entry =>
             (entry.ManagedEntryType == FileSystemEntry.FileSystemEntryType.File &&
-             entry.SynchStatus != FileSystemEntryDiscoveryStatus.Default)
+             entry.SynchStatus != FileSystemEntryDiscoveryStatus.Existing)
             || (entry.ManagedEntryType == FileSystemEntry.FileSystemEntryType.Folder
-                && entry.SynchStatus is FileSystemEntryDiscoveryStatus.Created
+                && entry.SynchStatus is FileSystemEntryDiscoveryStatus.New
                     or FileSystemEntryDiscoveryStatus.Deleted)));
 
     /// <summary>
@@ -93,7 +94,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
     private bool ShouldStop(FolderSyncInputV2 subject)
         => subject.CancellationToken.IsCancellationRequested
            || (IsStopped() && !(Context.Runtime.Application.Status ==
-                                Interoperability.Domains.Application.Model.ApplicationStatus.UpdatePreparing));
+                                Interoperability.Domains.Application.Model.ApplicationStatus.StoppedDueServiceMaintenance));
 
     public async Task<bool> SynchronizeAsync(FolderSyncInputV2 subject)
     {
@@ -113,13 +114,13 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             if (folderDescriptor == null)
             {
                 throw Context.MessageFactory.CreateActivityException(this,
-                    ActivityOrigin.Internal,
+                    ActivityOrigin.LocalService,
                     ActivityDomain.Synchronization,
-                    ActivityCharacteristics.Unpredictable,
+                    ActivityCharacteristics.Execute,
                     ActivityExceptionType.Critical,
-                    subjectReferenceId: 0,
-                    className: "",
-                    customMessage: $"Root folder couldn't be found in discovery result!" +
+                    errorCode: 0,
+                    name: "",
+                    exceptionMessage: $"Root folder couldn't be found in discovery result!" +
                                    $"\n\tSubject.Folder: {subject.Folder?.Id}-{subject.Folder.Name}" +
                                    $"\n\tNumber of items in discovery result: {subject.Entries.Count()}"
                 );
@@ -129,7 +130,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             // This blocks the calling thread until every upload event added for this folder has
             // been answered, or until the run must stop; without it the method would return before
             // upload results were known.
-            syncGroup.SyncEvents.Watch(list => !list.Any() || ShouldStop(subject)).WaitFor(result: true);
+            syncGroup.SyncEvents.Watch(list => !list.Any() || ShouldStop(subject)).WaitFor(true);
 
             if (subject.CancellationToken.IsCancellationRequested)
             {
@@ -175,17 +176,17 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
         if (folderDescriptor.PhysicalEntry == null
             && folderDescriptor.ManagedEntry == null
             && folderDescriptor.ManagedEntryType is not FileSystemEntry.FileSystemEntryType.Folder
-            && folderDescriptor.ManagedEntryType is not FileSystemEntry.FileSystemEntryType.FolderIcon
+            && folderDescriptor.ManagedEntryType is not FileSystemEntry.FileSystemEntryType.Virtual
             && folderDescriptor.ManagedEntryId == 0)
         {
             Logger.LogWarning("Corrupted folder descriptor! Path: {entryPath}",
                 folderDescriptor.EntryPath ?? string.Empty);
-            folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.Error);
+            folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.SyncError);
             return;
         }
 
         if (ShouldStop(subject)) return;
-        folderDescriptor.SynchStatusInstant = FilesystemEntryInstantSyncStatus.Processing;
+        folderDescriptor.SynchStatusInstant = FilesystemEntryInstantSyncStatus.Synching;
 
         await using IDataEntityRepository<Folder, long>? folderRepository = _folderRepositoryFactory();
         await using IDataEntityRepository<File, long>? fileRepository = _fileRepositoryFactory();
@@ -210,15 +211,15 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                 var monitoredParent = parent;
                 // Externally monitored folders and folders already marked NotMonitored together
                 // with Rescued keep their status instead of inheriting it from the parent.
-                if (folder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExternallyMonitored
+                if (folder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored
                     && folder.MonitoringStatus != (ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.NotMonitored
-                                                   | ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Rescued)
+                                                   | ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored)
                     && monitoredParent != null) folder.MonitoringStatus = monitoredParent.MonitoringStatus;
 
                 folder.ManagedType = folder.MonitoringStatus
                     is ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored
-                    ? ManagedFileSystemEntry.ManagedFileSystemEntryType.Folder
-                    : ManagedFileSystemEntry.ManagedFileSystemEntryType.External;
+                    ? ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild
+                    : ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup;
                 folder.MonitoredFolderId = subject.Folder.Id;
                 folder.ParentId = monitoredParent?.Id;
                 folder.IsServiceFolder = monitoredParent?.IsServiceFolder ?? folder.IsServiceFolder;
@@ -227,23 +228,23 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             // A monitored folder that is soft-deleted in the store is treated as newly created and
             // is restored.
             if (folder.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored
-                && folder.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Folder
+                && folder.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild
                 && (folderDescriptor.PhysicalEntry != null
                     || Directory.Exists(folder.Path))
                 && folder.DeletedAt != null)
-                folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Created;
+                folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.New;
             else if (!string.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath)
                 && folder.Path.HasRelationTo(Context.Runtime.OrganizationWorkspacePath,
                     out var relation)
                 && relation is
                     FileSystemEntry.FilesystemEntryRelationship.Parent
                     or FileSystemEntry.FilesystemEntryRelationship.Child
-                    or FileSystemEntry.FilesystemEntryRelationship.Same)
+                    or FileSystemEntry.FilesystemEntryRelationship.Self)
             {
-                folder.ManagedType = ManagedFileSystemEntry.ManagedFileSystemEntryType.External;
+                folder.ManagedType = ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup;
                 folder.MonitoringStatus = ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus
                     .NotMonitored
-                    | ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Rescued;
+                    | ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored;
 
                 if (folder.DeletedAt == null
                     && folder.SynchedAt == null
@@ -251,7 +252,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                     Logger.LogDebug(
                         "Ignoring folder: '{folder}', {desc} {organizationName} apps!",
                         folder,
-                        relation is FileSystemEntry.FilesystemEntryRelationship.Same
+                        relation is FileSystemEntry.FilesystemEntryRelationship.Self
                             ? "Case: It is the root workspace directory of"
                             : "Case: Located in the root workspace directory of ",
                         Context.Runtime.Configuration.OrganizationName);
@@ -261,7 +262,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                     Logger.LogDebug(
                         "Delete suggested folder: '{folder}', {desc} {organizationName} apps!",
                         folder,
-                        relation is FileSystemEntry.FilesystemEntryRelationship.Same
+                        relation is FileSystemEntry.FilesystemEntryRelationship.Self
                             ? "Case: It is the root workspace directory of"
                             : "Case: Located in the root workspace directory of ",
                         Context.Runtime.Configuration.OrganizationName);
@@ -299,14 +300,14 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                                                              FileSystemEntryDiscoveryStatus.Deleted,
                         subject.CancellationToken);
                     folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Deleted;
-                    folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.Processed);
+                    folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.Synched);
                     return;
                 }
 
                 Logger.LogDebug(
                     "Altering sync status of re-checked folder: {folder}, Old status: {folderDescriptorSynchStatus}, New status: {fileSystemEntryDiscoveryStatus}",
-                    folder, folderDescriptor.SynchStatus, FileSystemEntryDiscoveryStatus.Updated);
-                folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Updated;
+                    folder, folderDescriptor.SynchStatus, FileSystemEntryDiscoveryStatus.Modified);
+                folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Modified;
             }
 
             var originalFolder = folder;
@@ -322,7 +323,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                                                          FileSystemEntryDiscoveryStatus.Deleted,
                     subject.CancellationToken);
                 folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Deleted;
-                folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.Processed);
+                folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.Synched);
                 return;
             }
 
@@ -332,13 +333,13 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             if (folder == null)
             {
                 Logger.LogDebug("Skipping ensure-failed folder: '{originalFolder}'.", originalFolder);
-                folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.Error);
+                folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.SyncError);
                 return;
             }
 
             // A created folder whose path matches a deleted top-level record is re-added and then
             // expanded; any other folder is added as a local change.
-            if (folderDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Created
+            if (folderDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.New
                 && await folderRepository.FirstOrDefaultAsync(item =>
                     item.Path == folder.Path
                     && item.DeletedAt != null
@@ -353,7 +354,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             }
             else
             {
-                folder.ChangeDetectedBy = FilesystemChangeDetectionSource.Local;
+                folder.ChangeDetectedBy = FilesystemChangeDetectionSource.Discovery;
                 folder = await _folderManager.AddAsync(folder, subject.CancellationToken);
             }
 
@@ -363,7 +364,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             {
                 var folderDiscoveryFiles = subject.Entries.Where(entry => entry.Parent == folderDescriptor
                                                                           && entry.ManagedEntryType == FileSystemEntry.FileSystemEntryType.File
-                                                                          && entry.SynchStatus != FileSystemEntryDiscoveryStatus.Default);
+                                                                          && entry.SynchStatus != FileSystemEntryDiscoveryStatus.Existing);
 
                 await WaitForProceedSignalAsync(
                     $"{subject.Folder.SyncReason} synchronization. Current folder: {folder}",
@@ -388,9 +389,9 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
 
                 var folderDiscoverySubfolders = subject.Entries
                     .Where(entry => entry.Parent == folderDescriptor
-                                    && entry.SynchStatus is not FileSystemEntryDiscoveryStatus.Default
+                                    && entry.SynchStatus is not FileSystemEntryDiscoveryStatus.Existing
                                     && (entry.ManagedEntryType == FileSystemEntry.FileSystemEntryType.Folder ||
-                                        entry.ManagedEntryType == FileSystemEntry.FileSystemEntryType.FolderIcon));
+                                        entry.ManagedEntryType == FileSystemEntry.FileSystemEntryType.Virtual));
                 // Subfolders are handled one at a time, depth first, after this folder's files
                 // have finished, so concurrency comes only from the file queue.
                 foreach (var entry in folderDiscoverySubfolders)
@@ -401,8 +402,8 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                 }
 
                 if (
-                    folderDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Created
-                    || folderDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Updated
+                    folderDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.New
+                    || folderDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Modified
                 )
                 {
                     folder.SynchedAt = DateTime.Now;
@@ -410,13 +411,13 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                 }
             }
 
-            folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.Processed);
+            folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.Synched);
         }
         catch (Exception exception)
         {
             Logger.LogError(exception, "Processing of folder completed with errors. Folder: '{BackupFolder}'",
                 folder);
-            folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.Error);
+            folderDescriptor.Trim(FilesystemEntryInstantSyncStatus.SyncError);
         }
     }
 
@@ -446,7 +447,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
         }
         // Wait until the folder is processed for versioning to avoid stealing file lock by fs monitor
         request.Watch(sample => sample.IsCompleted || request.Subject.CancellationToken.IsCancellationRequested)
-            .WaitFor(result: true);
+            .WaitFor(true);
     }
 
     private async Task ProcessFileAsync(FileProcessRequest request)
@@ -461,7 +462,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             {
                 Logger.LogWarning("Corrupted file descriptor! Path: '{entryPath}'",
                     request.FileDescriptor.EntryPath ?? string.Empty);
-                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Error);
+                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.SyncError);
                 return;
             }
 
@@ -469,23 +470,23 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
 
             if (file == null)
             {
-                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Error);
+                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.SyncError);
                 throw Context.MessageFactory.CreateActivityException(this,
-                    ActivityOrigin.Internal,
+                    ActivityOrigin.LocalService,
                     ActivityDomain.Synchronization,
-                    ActivityCharacteristics.Unpredictable,
+                    ActivityCharacteristics.Execute,
                     ActivityExceptionType.Critical,
-                    subjectReferenceId: 0,
-                    className: "",
-                    customMessage: "File info is absent!"
+                    errorCode: 0,
+                    name: "",
+                    exceptionMessage: "File info is absent!"
                 );
             }
 
             request.FileDescriptor.PhysicalEntry = new FileInfo(file.Path);
 
             if (file.ManagedType is not (
-                ManagedFileSystemEntry.ManagedFileSystemEntryType.File
-                or ManagedFileSystemEntry.ManagedFileSystemEntryType.External))
+                ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
+                or ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup))
             {
                 Logger.LogDebug("Skipping a non-monitored ({fileManagedType}) file: {file}", file.ManagedType, file);
                 return;
@@ -500,7 +501,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                            FileSystemMonitor.FileSystemChangeTypes.Renamed
                            | FileSystemMonitor.FileSystemChangeTypes.Deleted,
                            file.Extension)
-                       == FileGroupChangeType.DeletedFileTemporarily))
+                       == FileGroupChangeType.Temporary))
             {
                 Logger.LogDebug("Skipping a staged file group temporary file: {file}", file);
                 return;
@@ -515,7 +516,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             {
                 var detectedResult = !System.IO.File.Exists(file.Path)
                     ? FileSystemEntryDiscoveryStatus.Deleted
-                    : FileSystemEntryDiscoveryStatus.Updated;
+                    : FileSystemEntryDiscoveryStatus.Modified;
                 Logger.LogDebug(
                     "Altering sync status of re-checked file: {file}, Old status: {synchStatus}, New status: {newStatus}",
                     file, request.FileDescriptor.SynchStatus, detectedResult);
@@ -527,10 +528,10 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                          or FileSystemEntry.FilesystemEntryRelationship.Child))
             {
                 file.ManagedType = ManagedFileSystemEntry.ManagedFileSystemEntryType
-                    .External;
+                    .Ignored;
                 file.MonitoringStatus = ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus
                     .NotMonitored
-                    | ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Rescued;
+                    | ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored;
                 if (file.DeletedAt == null
                     && file.SynchedAt == null
                     && file.CloudId == null)
@@ -567,7 +568,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                 }
 
                 request.Parent.NumberOfDeletedFiles++;
-                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Processed);
+                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Synched);
                 return;
             }
 
@@ -580,12 +581,12 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             request.ParentFolder = await _folderManager.EnsureFolderAsync(request.ParentFolder);
 
             file.Parent = request.ParentFolder;
-            file.ChangeDetectedBy = FilesystemChangeDetectionSource.Local;
+            file.ChangeDetectedBy = FilesystemChangeDetectionSource.Discovery;
             file = await _fileManager.EnsureFileAsync(file);
 
             if (file == null)
             {
-                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Error);
+                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.SyncError);
                 return;
             }
 
@@ -632,19 +633,19 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                 this.Watch(strategy => strategy._numberOfCurrentUploads <
                                        strategy._synchronizationConfiguration.MaxParallelVersion +
                                        strategy._synchronizationConfiguration.MaxParallelUpload)
-                    .WaitFor(result: true);
+                    .WaitFor(true);
                 Logger.LogDebug("Empty slots available. The number of current uploads is {_numberOfCurrentUploads}", _numberOfCurrentUploads);
             }
 
             if (file.IsSyncing("Skipping file sync", nameof(ProcessFileAsync)))
             {
-                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Processing);
+                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Synching);
                 return;
             }
 
-            if (request.FileDescriptor.SynchStatus is FileSystemEntryDiscoveryStatus.Created
-                or FileSystemEntryDiscoveryStatus.Updated)
-                file.ChangeDetectedBy = FilesystemChangeDetectionSource.Local;
+            if (request.FileDescriptor.SynchStatus is FileSystemEntryDiscoveryStatus.New
+                or FileSystemEntryDiscoveryStatus.Modified)
+                file.ChangeDetectedBy = FilesystemChangeDetectionSource.Discovery;
 
             GetVersionReadyEvent? getVersionReadyEvent = await _fileManager
                 .CreateUploadVersionAsync(file, file.SynchedAt != null, false, request.Subject.CancellationToken);
@@ -662,10 +663,10 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             }
             else
             {
-                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Processing);
+                request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Synching);
                 await AddToSynchronizationPoolAsync(getVersionReadyEvent);
                 await Context.Publisher.PublishAsync(getVersionReadyEvent,
-                    key: getVersionReadyEvent.Topic);
+                    topicName: getVersionReadyEvent.Topic);
 
                 // New and modified counts depend on SynchedAt, so a file that was already
                 // synchronized counts as modified.
@@ -680,7 +681,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                 await _fileExceptionProcessor.ProcessActivityExceptionAsync(
                     activityException.AttachSubject(file));
 
-            request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Error);
+            request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.SyncError);
         }
         finally
         {
@@ -736,8 +737,8 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                     item.ManagedEntryId == synchronizationEvent.File.Id);
             if (folderDiscoveryFiles != null)
                 folderDiscoveryFiles.SynchStatusInstant = synchronizationEvent.IsSucceded
-                    ? FilesystemEntryInstantSyncStatus.Processed
-                    : FilesystemEntryInstantSyncStatus.Error;
+                    ? FilesystemEntryInstantSyncStatus.Synched
+                    : FilesystemEntryInstantSyncStatus.SyncError;
 
             try
             {

@@ -9,7 +9,6 @@ using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Exception;
 using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Folder;
@@ -53,8 +52,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
 
         public Task<bool> IsSynchronizationNeededAsync(FolderSyncInputV2 subject)
         {
-            return Task.FromResult(subject.Folder.SyncReason == SyncReason.LocalRepair ||
-                                   subject.Folder.SyncReason == SyncReason.CloudRepair);
+            return Task.FromResult(subject.Folder.SyncReason == SyncReason.RepairFolders ||
+                                   subject.Folder.SyncReason == SyncReason.RepairFoldersAndFiles);
         }
 
         public async Task<bool> SynchronizeAsync(FolderSyncInputV2 subject)
@@ -136,27 +135,27 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
                              await folderRepository.GetAsync(folderDescriptor.Parent?.ManagedEntryId ?? -1L);
 
                 if (folder.MonitoringStatus != ManagedFileSystemEntryMonitoringStatus.NotMonitored &&
-                    folder.MonitoringStatus != ManagedFileSystemEntryMonitoringStatus.Untracked &&
+                    folder.MonitoringStatus != ManagedFileSystemEntryMonitoringStatus.NotMonitored &&
                     parent != null)
                 {
                     folder.MonitoringStatus = parent.MonitoringStatus;
                 }
 
-                folder.ManagedType = folder.MonitoringStatus == ManagedFileSystemEntryMonitoringStatus.Tracked
-                    ? ManagedFileSystemEntryType.Folder
-                    : ManagedFileSystemEntryType.NotExistingFolder;
+                folder.ManagedType = folder.MonitoringStatus == ManagedFileSystemEntryMonitoringStatus.Monitored
+                    ? ManagedFileSystemEntryType.MonitoredChild
+                    : ManagedFileSystemEntryType.Ignored;
                 folder.MonitoredFolderId = subject.Folder.Id;
                 folder.ParentId = parent?.Id;
             }
 
             // A tracked folder that still exists on disk but carries a deletion stamp is treated
             // as new, so it is re-added or expanded instead of staying deleted.
-            if (folder.MonitoringStatus == ManagedFileSystemEntryMonitoringStatus.Tracked &&
-                folder.ManagedType == ManagedFileSystemEntryType.Folder &&
+            if (folder.MonitoringStatus == ManagedFileSystemEntryMonitoringStatus.Monitored &&
+                folder.ManagedType == ManagedFileSystemEntryType.MonitoredChild &&
                 (folderFileSystemEntry != null || Directory.Exists(folder.Path)) &&
                 folder.DeletedAt != null)
             {
-                folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.NewEntry;
+                folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.New;
             }
             else if (!string.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath) &&
                      folder.Path.HasRelationTo(Context.Runtime.OrganizationWorkspacePath,
@@ -165,18 +164,18 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
                 // The app's own workspace folder and anything under it is never backed up. Records
                 // never synced and lacking a CloudId are only ignored; records that have a cloud
                 // trace are marked for deletion before being skipped below.
-                if (folderRelationship == FilesystemEntryRelationship.Same ||
-                    folderRelationship == FilesystemEntryRelationship.Descendant ||
+                if (folderRelationship == FilesystemEntryRelationship.Self ||
+                    folderRelationship == FilesystemEntryRelationship.Child ||
                     folderRelationship == FilesystemEntryRelationship.Child)
                 {
-                    folder.ManagedType = ManagedFileSystemEntryType.NotExistingFolder;
+                    folder.ManagedType = ManagedFileSystemEntryType.Ignored;
                     folder.MonitoringStatus =
-                        ManagedFileSystemEntryMonitoringStatus.Untracked;
+                        ManagedFileSystemEntryMonitoringStatus.NotMonitored;
 
                     if (folder.DeletedAt != null || (folder.SynchedAt == null && folder.CloudId == null))
                     {
                         Logger.LogDebug(
-                            folderRelationship == FilesystemEntryRelationship.Same
+                            folderRelationship == FilesystemEntryRelationship.Self
                                 ? "Ignoring folder: '{folder}', Case: It is the root workspace directory of {organizationName} apps!"
                                 : "Ignoring folder: '{folder}', Case: Located in the root workspace directory of {organizationName} apps!",
                             folder,
@@ -184,9 +183,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
                     }
                     else
                     {
-                        folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.DeleteSuggested;
+                        folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Deleted;
                         Logger.LogDebug(
-                            folderRelationship == FilesystemEntryRelationship.Same
+                            folderRelationship == FilesystemEntryRelationship.Self
                                 ? "Delete suggested folder: '{folder}', Case: It is the root workspace directory of {organizationName} apps!"
                                 : "Delete suggested folder: '{folder}', Case: Located in the root workspace directory of {organizationName} apps!",
                             folder,
@@ -195,7 +194,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
                 }
             }
 
-            if (folder.MonitoringStatus != ManagedFileSystemEntryMonitoringStatus.Tracked)
+            if (folder.MonitoringStatus != ManagedFileSystemEntryMonitoringStatus.Monitored)
             {
                 Logger.LogDebug(
                     "Skipping not monitored folder: '{BackupFolder}'. Considered as: {folderDescriptorSynchStatus}",
@@ -203,16 +202,16 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
                 folderDescriptor.Trim();
                 return;
             }
-            else if (folderDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.DeleteSuggested)
+            else if (folderDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Deleted)
             {
                 Logger.LogDebug("Deleting folder: '{folder}'", folder);
                 // Passes true only when the parent is not itself being deleted, so a cascading
                 // delete from an ancestor is not reported again for each descendant.
                 await _folderManager.DeleteAsync(
                     folder,
-                    folderDescriptor.Parent is not { SynchStatus: FileSystemEntryDiscoveryStatus.DeleteSuggested },
+                    folderDescriptor.Parent is not { SynchStatus: FileSystemEntryDiscoveryStatus.Deleted },
                     subject.CancellationToken);
-                folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.DeleteSuggested;
+                folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Deleted;
                 folderDescriptor.Trim();
                 return;
             }
@@ -233,9 +232,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
                         await _folderManager.DeleteAsync(
                             folder,
                             folderDescriptor.Parent is not
-                                { SynchStatus: FileSystemEntryDiscoveryStatus.DeleteSuggested },
+                                { SynchStatus: FileSystemEntryDiscoveryStatus.Deleted },
                             subject.CancellationToken);
-                        folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.DeleteSuggested;
+                        folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Deleted;
                         folderDescriptor.Trim();
                         return;
                     }
@@ -252,7 +251,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
                 // Expand is chosen only for a new entry that has a deleted top-level record at the
                 // same path with no parent and no monitored root. Otherwise the folder is added
                 // with the repair source stamped.
-                if (folderDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.NewEntry && await folderRepository
+                if (folderDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.New && await folderRepository
                         .FirstOrDefaultAsync(
                             item => item.Path == folder.Path &&
                                     item.DeletedAt != null &&
@@ -264,7 +263,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
                 }
                 else
                 {
-                    folder.ChangeDetectedBy = FilesystemChangeDetectionSource.LocalAppRepairFolderSync;
+                    folder.ChangeDetectedBy = FilesystemChangeDetectionSource.Discovery;
                     folder = await _folderManager.AddAsync(folder, subject.CancellationToken);
                 }
             }
