@@ -237,63 +237,6 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             return true;
         }
 
-        public async Task<File?> EnsureFileAsync(File file)
-        {
-            try
-            {
-                // Collect Local File Info
-                await using (var localFileInfo = await GetFileInfoAsync(file, true))
-                {
-                    try
-                    {
-
-                        // If Cloud Id exists Update
-                        if (file.CloudId is { })
-                        {
-                            await _fileApi.UpdateFileAsync(file);
-                        }
-                        else
-                        {
-                            // Duplication Checker, if a file with the same unique path exists, backup the old file
-                            var existFile = await _fileRepository.QueryAsync(repository =>
-                                repository.FirstOrDefaultAsync(
-                                    new DefaultSpec<File>(item =>
-                                        item.FolderId == file.FolderId && item.Name == file.Name)));
-
-                            // A synced record with the same folder and name is checked and
-                            // re-ensured before the new file is added, so the older cloud copy is
-                            // kept rather than overwritten. Because the search is by folder and
-                            // name only, it can return this same record when it is already stored.
-                            if (existFile is { SynchedAt: { } })
-                            {
-                                await FileSynchronizationCheckAsync(existFile, CancellationToken.None);
-                                existFile.MarkAsNotEnsured();
-                                await EnsureFileAsync(existFile);
-                            }
-
-                            // Create a new file
-                            await _fileApi.AddFileAsync(file);
-
-                        }
-
-                        return file;
-                    }
-                    catch (Exception exception)
-                    {
-                        var newException = new ActivityException<File>(file, exception);
-
-                        // API and database failures are turned into a result here; the caller gets
-                        // the file, or null after a 404.
-                        return await ProcessActivityExceptionAsync(newException);
-                    }
-                }
-            }
-            finally
-            {
-                Logger.LogDebug("File ensured: '{file}'", file);
-            }
-        }
-
         private async Task LoadCloudFileAsync(File file)
         {
             if (file.CloudId is null)

@@ -11,6 +11,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components;
 

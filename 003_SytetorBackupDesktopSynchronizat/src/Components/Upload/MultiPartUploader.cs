@@ -11,6 +11,9 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Microsoft.Extensions.Logging;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using File = System.IO.File;
+using Sytetor.Backup.Desktop.Synchronization.Tools.Streams;
+using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload;
 
@@ -131,7 +134,7 @@ public class MultiPartUploader : SinglePartUploaderSimple
         // A multipart session is opened up front only for email backup or volume shadow files that
         // have no UploadId yet. The surrounding quotes in the returned id are trimmed.
         if (string.IsNullOrWhiteSpace(task.UploadId)
-            && (task.UploadRequestEvent?.LocalVersionInfo?.ContentType == VersionContentType.EmailBackupFile || task.File.FileVersioningType == FileVersioningType.VolumeShadow))
+            && (task.UploadRequestEvent?.LocalVersionInfo?.ContentType == VersionContentType.Stream || task.File.FileVersioningType == FileVersioningType.Usn))
         {
             var uploadId = await _streamApi.InitMultiPartUploadAsync(task.OperationId, ct);
             task.UploadId = uploadId.Trim('"');
@@ -359,16 +362,14 @@ public class MultiPartUploader : SinglePartUploaderSimple
                     uploadFailed = !await SynchronizationHelper.CloudActivityExecutor.TryActivityAsync(		
                         runUpload,		
                         partUploadName,		
-                        loggingExceptionHandler: async (exception) =>
+                        exceptionHandler: async (exception) =>
                         {
                             return await HandleUploadExceptionAsync(exception, uploadDescriptor.UploadTask);
                         },		
-                        resultHandler: CheckPartUploadResultAsync,		
-                        postActionHandler: runPost,		
-                        timeLimit: TimeSpan.FromMinutes(15),		
-                        additionalTimeLimit: _isSinglePart ? 2u : 12u,		
-                        additionalTimeChunkMillisecond: (uint)TimeSpan.FromMinutes(5).TotalMilliseconds,		
-                        cancellationToken: linkedToken);
+                        resultValidationHandler: CheckPartUploadResultAsync,		
+                        cleanupHandler: runPost,		
+                        executionTimeout: TimeSpan.FromMinutes(15) + (_isSinglePart ? 2 : 12) * TimeSpan.FromMinutes(5),		
+                        ct: linkedToken);
                         
                     
                     // An exception here faults the ActionBlock, so awaiting uploadQueue.Completion
@@ -395,7 +396,7 @@ public class MultiPartUploader : SinglePartUploaderSimple
                     
                     // After a failed email backup part, the part file stays on disk. In every
                     // other case it is deleted.
-                    if (!(uploadFailed && uploadDescriptor.UploadTask?.UploadRequestEvent?.LocalVersionInfo?.ContentType == VersionContentType.EmailBackupFile))
+                    if (!(uploadFailed && uploadDescriptor.UploadTask?.UploadRequestEvent?.LocalVersionInfo?.ContentType == VersionContentType.Stream))
                     {
                         if (File.Exists(uploadPart.PartPath))
                             File.Delete(uploadPart.PartPath);

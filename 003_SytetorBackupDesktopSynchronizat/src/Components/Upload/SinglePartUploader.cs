@@ -16,6 +16,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Sytetor.Backup.Desktop.Synchronization.Tools.Streams;
+using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
 {
@@ -44,11 +46,11 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
 
         public virtual async Task StartNewAsync(UploadTask uploadTask, CancellationToken ct = default)
         {
-            SynchronizationDescriptor sync = new SynchronizationDescriptor(isFinalSynchronization: !string.IsNullOrWhiteSpace(uploadTask.UploadId))
+            SynchronizationDescriptor sync = new SynchronizationDescriptor(isRecoveryUpload: !string.IsNullOrWhiteSpace(uploadTask.UploadId))
             {
                 Name = "Single-part",
                 FileDescriptor = _synchronizationHelper.Context.ObjectFactory.CreateUploadDescriptor(UploadFileType.File, uploadTask, _streamApi, UploadTaskSaveHandler),
-                SignatureDescriptor = _synchronizationHelper.Context.ObjectFactory.CreateUploadDescriptor(UploadFileType.Signature, uploadTask, _streamApi)
+                SignatureDescriptor = _synchronizationHelper.Context.ObjectFactory.CreateUploadDescriptor(UploadFileType.Signature, uploadTask, _streamApi, null)
             };
 
             string activityName = $"Single-part upload: {uploadTask.File?.Path}";
@@ -135,7 +137,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                         await compressedStream.DisposeAsync();
                 }
             }, activityName, null, null, exception => HandleUploadExceptionAsync(exception, uploadTask), Task.FromResult, null, default, 2,
-                (uint)TimeSpan.FromMinutes(5).TotalMilliseconds, cancellationToken: ct);
+                (uint)TimeSpan.FromMinutes(5).TotalMilliseconds, ct: ct);
 
             // The signature is uploaded only after the file itself succeeded.
             if (sync.FileDescriptor.IsUploadSuccessful == true)
@@ -227,7 +229,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                             ? true
                             : false;
                 }, activityName, null, null, exception => HandleUploadExceptionAsync(exception, task), Task.FromResult, null, default, 2,
-                (uint)TimeSpan.FromMinutes(5).TotalMilliseconds, cancellationToken: ct);
+                (uint)TimeSpan.FromMinutes(5).TotalMilliseconds, ct: ct);
 
             return uploadDescriptor.IsUploadSuccessful;
         }

@@ -17,6 +17,8 @@ using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
 using Domains = Sytetor.Backup.Desktop.Interoperability.Domains;
 using Base = Sytetor.Backup.Desktop.Interoperability.Base;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using Sytetor.Backup.Desktop.Synchronization.Tools.Streams;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
 {
@@ -97,7 +99,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                                 ManagedFileSystemEntryType.EmailBackup
                         }
                     && uploadTask.UploadRequestEvent.LocalVersionInfo.VersionType ==
-                    Domains.VersionManagement.Models.VersionType.Version && fileStream == null)
+                    Domains.VersionManagement.Models.VersionType.Self && fileStream == null)
                 {
                     // EmailBackup files cannot be recreated from archive - stream must exist
                     throw new
@@ -318,7 +320,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             // Delete the uploaded signature file
             if (uploadDescriptor.IsUploadSuccessful == true &&
                 uploadDescriptor.UploadTask?.UploadRequestEvent?.LocalVersionInfo.VersionType ==
-                Domains.VersionManagement.Models.VersionType.Version &&
+                Domains.VersionManagement.Models.VersionType.Self &&
                 uploadDescriptor.UploadFileType == UploadFileType.Signature)
             {
                 DeleteSignatureFile(uploadDescriptor.UploadTask);
@@ -413,9 +415,11 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                     _streamApi.Context.MessageFactory.CreateActivityException(this,
                         Base.Audit.ActivityOrigin.LocalService,
                         Base.Audit.ActivityDomain.Synchronization,
-                        Base.Audit.ActivityCharacteristics.Unknown,
-                        Base.ExceptionHandling.ActivityExceptionType.Application,
+                        Base.Audit.ActivityCharacteristics.Execute,
+                        Base.Audit.ActivityExceptionType.Application,
+                        errorCode: 0,
                         name: nameof(SinglePartUploader),
+                        exceptionMessage: exception.Message,
                         innerException: exception);
 
             var directive = await UploadExceptionHandlerAsync(e.AttachSubject(uploadTask));

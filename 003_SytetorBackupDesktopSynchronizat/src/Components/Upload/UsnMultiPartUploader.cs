@@ -135,7 +135,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                 }
 
                 // If every attempt returned false, this throws instead of returning false.
-                isOK.ThrowIf(false, $"{uploadDescriptor.UploadTask.File.Name} Throwed a error white finilaze", null);
+                isOK.ThrowIf(false, $"{uploadDescriptor.UploadTask.File.Name} Throwed a error white finilaze");
 
                 return isOK;
             }

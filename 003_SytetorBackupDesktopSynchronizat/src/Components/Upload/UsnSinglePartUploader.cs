@@ -13,6 +13,8 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Sytetor.Backup.Desktop.Synchronization.Tools.Streams;
+using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
 {
@@ -142,10 +144,10 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                        return isUploadSuccessful;
                    },
                     activityName,
-                    cancellationToken: ct,
-                    exceptionHandlingHandler: exception => HandleUploadExceptionAsync(exception, uploadTask),
-                    resultEvaluator: Task.FromResult,
-                    overallActivityTimeout: (uint)TimeSpan.FromMinutes(5).TotalMilliseconds, maxActivityRetryAttempts:2);
+                    ct: ct,
+                    exceptionHandler: exception => HandleUploadExceptionAsync(exception, uploadTask),
+                    resultValidationHandler: Task.FromResult,
+                    executionTimeout: TimeSpan.FromMinutes(5), retryCount: 2);
             fileDescriptor.IsUploadSuccessful = isSuccessful;
             Logger.LogDebug("Overall Usn single-part synchronization result: File: {fileId}-{filePath}, isUploadSuccessful: {isUploadSuccessful}",
                 uploadTask.File?.Id??uploadTask.FileId,
@@ -190,7 +192,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                         task.UploadRequestEvent.LocalVersionInfo.SignatureStream :
                         null;
                 return isSuccessful ?
-                    await _streamApi.UploadFinalizeAsSuccessfulAsync(task.OperationId, metaDataStream, ct: ct) :
+                    await _streamApi.UploadFinalizeAsSuccessfulAsync(task.OperationId, metaDataStream, false, ct: ct) :
                     await _streamApi.UploadFinalizeAsUnsuccessfulAsync(task.OperationId, ct);
             }
             finally
