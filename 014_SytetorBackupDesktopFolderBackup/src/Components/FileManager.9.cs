@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Runner;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
@@ -12,6 +11,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components;
 

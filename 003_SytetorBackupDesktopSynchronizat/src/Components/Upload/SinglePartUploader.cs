@@ -3,9 +3,7 @@ using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Cloud.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiService;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
@@ -13,13 +11,13 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Components
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Resources;
-using Sytetor.Backup.Desktop.Synchronization.Tools.Streams;
 using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Sytetor.Backup.Desktop.Synchronization.Tools.Streams;
+using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
 {
@@ -48,11 +46,11 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
 
         public virtual async Task StartNewAsync(UploadTask uploadTask, CancellationToken ct = default)
         {
-            SynchronizationDescriptor sync = new SynchronizationDescriptor(isFinalSynchronization: !string.IsNullOrWhiteSpace(uploadTask.UploadId))
+            SynchronizationDescriptor sync = new SynchronizationDescriptor(isRecoveryUpload: !string.IsNullOrWhiteSpace(uploadTask.UploadId))
             {
                 Name = "Single-part",
-                FileDescriptor = _synchronizationHelper.Context.ObjectFactory.CreateUploadDescriptor(UploadFileType.ActualFile, uploadTask, _streamApi, UploadTaskSaveHandler),
-                SignatureDescriptor = _synchronizationHelper.Context.ObjectFactory.CreateUploadDescriptor(UploadFileType.Signature, uploadTask, _streamApi)
+                FileDescriptor = _synchronizationHelper.Context.ObjectFactory.CreateUploadDescriptor(UploadFileType.File, uploadTask, _streamApi, UploadTaskSaveHandler),
+                SignatureDescriptor = _synchronizationHelper.Context.ObjectFactory.CreateUploadDescriptor(UploadFileType.Signature, uploadTask, _streamApi, null)
             };
 
             string activityName = $"Single-part upload: {uploadTask.File?.Path}";
@@ -60,7 +58,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             if (ct.IsCancellationRequested || !IsRunning())
                 return;
 
-            uploadTask.Status = FileTransferStatus.Initiating;
+            uploadTask.Status = FileTransferStatus.InProgress;
             uploadTask = await UploadTaskSaveHandler(uploadTask);
 
             sync.FileDescriptor.IsUploadSuccessful = await _synchronizationHelper.CloudActivityExecutor.TryActivityAsync(async cancellationToken =>
@@ -139,7 +137,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                         await compressedStream.DisposeAsync();
                 }
             }, activityName, null, null, exception => HandleUploadExceptionAsync(exception, uploadTask), Task.FromResult, null, default, 2,
-                (uint)TimeSpan.FromMinutes(5).TotalMilliseconds, cancellationToken: ct);
+                (uint)TimeSpan.FromMinutes(5).TotalMilliseconds, ct: ct);
 
             // The signature is uploaded only after the file itself succeeded.
             if (sync.FileDescriptor.IsUploadSuccessful == true)
@@ -173,7 +171,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                 CancellationTokenSource = new CancellationTokenSource();
             }
 
-            task.Status = FileTransferStatus.Initiating;
+            task.Status = FileTransferStatus.InProgress;
 
             await UploadTaskSaveHandler(task);
 
@@ -231,7 +229,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                             ? true
                             : false;
                 }, activityName, null, null, exception => HandleUploadExceptionAsync(exception, task), Task.FromResult, null, default, 2,
-                (uint)TimeSpan.FromMinutes(5).TotalMilliseconds, cancellationToken: ct);
+                (uint)TimeSpan.FromMinutes(5).TotalMilliseconds, ct: ct);
 
             return uploadDescriptor.IsUploadSuccessful;
         }
@@ -241,7 +239,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             // Exceptions that are not already activity exceptions are wrapped as client-side
             // transfer aborts so the handler always gets one type.
             ActivityException activityException = (exception as ActivityException) ?? _streamApi.Context.MessageFactory.CreateActivityException(this,
-                ActivityOrigin.Client, ActivityDomain.Transfer, ActivityCharacteristics.File,
+                ActivityOrigin.LocalService, ActivityDomain.Synchronization, ActivityCharacteristics.Create,
                 ActivityExceptionType.Abort, 0, "", "", exception);
 
             ActivityDirective activityDirective =
