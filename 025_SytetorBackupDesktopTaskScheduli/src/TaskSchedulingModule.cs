@@ -32,8 +32,8 @@ public class TaskSchedulingModule
         RequiredLicense = LicenseType.Standard;
         // The status starts as Uninitialized here; the base lifecycle methods, reached only after
         // a successful service call, handle later transitions.
-        Status = ModuleStatus.Uninitialized;
-        Type = ModuleType.Essential;
+        Status = ModuleStatus.Idle;
+        Type = ModuleType.Core;
         _taskSchedulingService = taskSchedulingService;
     }
 

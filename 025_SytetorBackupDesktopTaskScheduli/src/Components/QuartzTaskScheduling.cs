@@ -1,7 +1,7 @@
 using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Extensions;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Contexts;
@@ -116,7 +116,7 @@ namespace Sytetor.Backup.Desktop.TaskScheduling.Components
 
             // Event tasks have no scheduled job, so only the storage row is written; for them
             // NextExecutionTime is left as it was.
-            if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskScheduleType").Value != TaskScheduleType.Event.ToString())
+            if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskScheduleType").Value != TaskScheduleType.Manual.ToString())
             {
                 await DeleteJobAsync(taskBase.Id);
 
@@ -130,7 +130,7 @@ namespace Sytetor.Backup.Desktop.TaskScheduling.Components
         {
             Logger.LogDebug("DeleteSchedulerPhysciallyAsync called. Task Name: {taskBaseName}, Task Id: {taskBaseId}", taskBase.Name, taskBase.Id);
 
-            if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskScheduleType").Value != TaskScheduleType.Event.ToString())
+            if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskScheduleType").Value != TaskScheduleType.Manual.ToString())
             {
                 await DeleteJobAsync(taskBase.Id);
             }
@@ -146,7 +146,7 @@ namespace Sytetor.Backup.Desktop.TaskScheduling.Components
 
             var oldTrigger = await _scheduler.GetTrigger(new TriggerKey($"{schedulerName}_{taskBase.Id}", schedulerGroupName));
 
-            if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskScheduleType").Value != TaskScheduleType.Event.ToString())
+            if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskScheduleType").Value != TaskScheduleType.Manual.ToString())
             {
                 if(oldTrigger is null)
                 {
@@ -208,7 +208,7 @@ namespace Sytetor.Backup.Desktop.TaskScheduling.Components
         {
             Logger.LogDebug("ExecuteSchedulerNowAsync called. Task Name: {taskBaseName}, Task Id: {taskBaseId}", taskBase.Name, taskBase.Id);
 
-            if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskScheduleType").Value != TaskScheduleType.Event.ToString())
+            if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskScheduleType").Value != TaskScheduleType.Manual.ToString())
             {
                 await _scheduler.TriggerJob(new JobKey($"{schedulerName}_{taskBase.Id}", schedulerGroupName));
             }

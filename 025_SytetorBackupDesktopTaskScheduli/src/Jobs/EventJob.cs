@@ -33,7 +33,7 @@ public class EventJob : ComponentBase<ITaskSchedulingContext>, IJob
             return;
         }
 
-        string topic = TaskSchedulingTopic.Event.ToString();
+        string topic = TaskSchedulingTopic.TaskExecutionRequested.ToString();
         TaskSchedulingEvent sEvent = new()
         {
             Id = Guid.NewGuid(),
@@ -53,7 +53,7 @@ public class EventJob : ComponentBase<ITaskSchedulingContext>, IJob
 
         // Saved before publishing, so listeners that reload the task see the updated times.
         await _taskBaseRepository.UpdateAsync(taskBase);
-        await Context.Publisher.PublishAsync<TaskSchedulingEvent>(sEvent, TaskSchedulingTopic.Event.ToString());
+        await Context.Publisher.PublishAsync<TaskSchedulingEvent>(sEvent, TaskSchedulingTopic.TaskExecutionRequested.ToString());
 
         Logger.LogDebug("TaskSchedulingEvent published");
         Logger.LogInformation("{Name} job finished", taskBase.Name);

@@ -44,7 +44,7 @@ public class TaskSchedulingService : ServiceBase<ITaskSchedulingContext>, ITaskS
             // FirstOrDefault returns null when the parameter is absent, so reading .Value throws
             // and the create ends in the error response. The stored row stays in place.
             if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskScheduleType").Value !=
-                TaskScheduleType.EventBased.ToString())
+                TaskScheduleType.Manual.ToString())
                 taskBase = await _taskSchedulingManager.CreateJobAsync<EventJob>(taskBase);
 
             // Persists whatever the scheduling manager returned, or the unchanged task for
@@ -67,7 +67,7 @@ public class TaskSchedulingService : ServiceBase<ITaskSchedulingContext>, ITaskS
             ComponentExceptionBase componentException =
                 Context.MessageFactory.CreateComponentException(this, "Job not created.");
 
-            return Context.MessageFactory.CreateServiceResponse<TaskBase>(this, exception: componentException);
+            return Context.MessageFactory.CreateServiceResponse<TaskBase>(this, null, exception: componentException);
         }
     }
 
@@ -139,7 +139,7 @@ public class TaskSchedulingService : ServiceBase<ITaskSchedulingContext>, ITaskS
             ComponentExceptionBase componentException =
                 Context.MessageFactory.CreateComponentException(this, "Job not updated.");
 
-            return Context.MessageFactory.CreateServiceResponse<TaskBase>(this, exception: componentException);
+            return Context.MessageFactory.CreateServiceResponse<TaskBase>(this, null, exception: componentException);
         }
     }
 
