@@ -18,7 +18,7 @@ public class ShareModule : ModuleBase<IShareContext>, IShareModule
         // appear as a different module.
         Id = Guid.Parse("{BB85B877-35E9-49A1-AA0D-C3A0A00FCD01}");
         Name = "Share Module";
-        RequiredLicense = LicenseType.Free;
+        RequiredLicense = LicenseType.None;
         // Modules begin stopped; the constructor only sets identity and license tier.
         Status = ModuleStatus.Stopped;
 
