@@ -28,7 +28,7 @@ namespace Sytetor.Backup.Desktop.Archive
             Id = Guid.Parse("{9E6AFB45-0EFB-4A23-BA75-1D13C28FD556}");
             Name = "Archive Module";
 
-            RequiredLicense = Interoperability.Domains.Configuration.Model.LicenseType.Community;
+            RequiredLicense = Interoperability.Domains.Configuration.Model.LicenseType.None;
         }
 
         public override async Task<bool> StartAsync(object requester)
@@ -37,7 +37,7 @@ namespace Sytetor.Backup.Desktop.Archive
 
             // Status is set even when the service reports failure in Data; it stays unchanged only
             // if the awaited call throws.
-            Status = ModuleStatus.Active;
+            Status = ModuleStatus.Running;
 
             return serviceResponse.Data;
         }
@@ -68,7 +68,7 @@ namespace Sytetor.Backup.Desktop.Archive
             // works.
             var serviceResponse = await _archiveService.StartAsync();
 
-            Status = ModuleStatus.Active;
+            Status = ModuleStatus.Running;
 
             return serviceResponse.Data;
         }

@@ -21,6 +21,7 @@ using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Archive.Components
 {
@@ -145,7 +146,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
                     var ske = Context.ObjectFactory.CreateVersionReadyEvent(apiFileResponse.CloudId.ToString(), (File)ascFileSystemEntryList[i], ascFileSystemEntryList[i].Path, ((File)ascFileSystemEntryList[i]).Hash, ascFileSystemEntryList[i].Length);
                     // Each uploaded file raises a version-ready event. Its synchronization result
                     // later comes back through CheckArchiveAsync.
-                    await Context.Publisher.PublishAsync(ske, ArchiveTopic.ArchiveCompare.ToString(), null);
+                    await Context.Publisher.PublishAsync(ske, ArchiveTopic.ArchiveItemUpload.ToString(), null);
                 }
             }
             // Uuid and InstallationId are cleared on the object that is sent with the finish call.
@@ -325,7 +326,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
 
             var fileSystemEntryReference = _fileSystemDiscoveryService.Context.ObjectFactory.CreateFileSystemEntryReference(nativePath, Context.Runtime.CurrentPlatform);
 
-            var discoveryRequestData = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(fileSystemEntryReference, null, null, null, null, null, null, null, null, null, true, FileSystemEntryDiscoverySource.Local, false, true, true, false, null, false, false, default(IndexAccessType), default(CancellationToken));
+            var discoveryRequestData = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(fileSystemEntryReference, null, null, null, null, null, null, null, null, null, true, FileSystemEntryDiscoverySource.Physical, false, true, true, false, null, false, false, default(IndexAccessType), default(CancellationToken));
 
             var serviceRequest = Context.MessageFactory.CreateServiceRequest(this, discoveryRequestData);
 
