@@ -22,11 +22,11 @@ public class EmailBackupModule :ModuleBase<IEmailBackupContext>,IEmailBackupModu
     {
         Id = Guid.Parse("{08CC92BB-143A-4DA4-BD56-0C6612A2504F}");
         Name = "Email Backup Module";
-        RequiredLicense = LicenseType.Enterprise;
+        RequiredLicense = LicenseType.Professional;
         _emailBackupService = emailBackupService;
-        // On any non-desktop platform the module is marked as not requirable instead of idle.
-        if(Context.Runtime.CurrentPlatform != Platform.Desktop )
-            Status = ModuleStatus.NotRequirableProperties;
+        // On a platform that is none of the desktop systems the module is marked as not requirable instead of idle.
+        if(Context.Runtime.CurrentPlatform == Platform.Other )
+            Status = ModuleStatus.DisabledByRuntime;
         else
         {
             Status = ModuleStatus.Idle;

@@ -128,7 +128,7 @@ public static class FileSystemExtensions
     public static bool IsIgnoredFile(this FileSystemInfo fileSystemInfo, bool tempFile = true, bool ignoredFile = true, bool ignoredFolder = true)
         => fileSystemInfo.FullName.IsIgnoredFile(tempFile, ignoredFile, ignoredFolder);
 
-    public static bool Exists(DataAccessModel.ManagedFileSystemEntry entry)
+    public static bool Exists(this DataAccessModel.ManagedFileSystemEntry entry)
         => entry?.Path is { } path && (File.Exists(path) || Directory.Exists(path));
 
     public static bool DoesSupportLiveSync(string extension)

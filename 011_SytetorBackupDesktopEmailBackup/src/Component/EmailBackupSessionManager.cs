@@ -17,6 +17,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.EmailBackup.Component
 {
@@ -81,7 +82,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
                         // a new one is created.
                         var scheduleItem = CloudScheduleItems.FirstOrDefault(cloudScheduleItem => CloudEmailFiles.All(cloudEmailFile => cloudEmailFile.ScheduleItemId != cloudScheduleItem.Id)) ?? await _emailBackupApiClient.CreatePstScheduleItemAsync(new EmailBackupScheduleItemInfo
                         {
-                            IsBackupEnabled = file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Pst,
+                            IsBackupEnabled = file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup,
                             StatusId = EmailScheduleItemStatus.Manual,
                         });
 
@@ -117,7 +118,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
                     {
                         cloudFile.ScheduleItem = CloudScheduleItems.FirstOrDefault(cloudScheduleItem => CloudEmailFiles.All(cloudEmailFile => cloudEmailFile.ScheduleItemId != cloudScheduleItem.Id)) ?? await _emailBackupApiClient.CreatePstScheduleItemAsync(new EmailBackupScheduleItemInfo
                         {
-                            IsBackupEnabled = file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Pst,
+                            IsBackupEnabled = file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup,
                             StatusId = EmailScheduleItemStatus.Manual,
                         });
 
@@ -129,9 +130,9 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
 
                 // A schedule item is enabled exactly when the local file is managed as Pst.
                 // Enabling sets it to Manual and disabling sets it to Idle.
-                if (cloudFile?.ScheduleItem != null && cloudFile.ScheduleItem.IsBackupEnabled != (file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Pst))
+                if (cloudFile?.ScheduleItem != null && cloudFile.ScheduleItem.IsBackupEnabled != (file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup))
                 {
-                    cloudFile.ScheduleItem.IsBackupEnabled = file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Pst;
+                    cloudFile.ScheduleItem.IsBackupEnabled = file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup;
                     cloudFile.ScheduleItem.StatusId = cloudFile.ScheduleItem.IsBackupEnabled ? EmailScheduleItemStatus.Manual : EmailScheduleItemStatus.Idle;
                     cloudFile.ScheduleItem = await _emailBackupApiClient.UpdatePstScheduleItemAsync(cloudFile.ScheduleItem);
                 }
@@ -238,7 +239,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
                     // Only Pst-managed files are checked. With none, no query runs and the session
                     // ends.
                     var emailFileIds = LocalEmailFiles
-                        .Where(f => f.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Pst)
+                        .Where(f => f.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
                         .Select(f => f.Id)
                         .ToList();
 
@@ -246,7 +247,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
                     {
                         var tasks = await _lieLifetimeScope.Resolve<IDataEntityRepository<UploadTask, long>>()
                             .QueryAsync(
-                                task => emailFileIds.Contains(task.FileId) && task.Status == UploadTaskStatus.Deferred);
+                                task => emailFileIds.Contains(task.FileId) && task.Status == FileTransferStatus.Waiting);
 
                         hasRecoverableTasks = tasks.Any();
                     }

@@ -4,18 +4,12 @@ using Sytetor.Backup.Desktop.EmailBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Filter;
-using Sytetor.Backup.Desktop.Interoperability.Common.Processor.Continuation;
-using Sytetor.Backup.Desktop.Interoperability.Common.Scheduling.Model.Operation.Streaming;
-using Sytetor.Backup.Desktop.Interoperability.Common.Scheduling.Processor;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Cloud.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.EmailBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.EmailBackup.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.EmailBackup.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.EmailProvider.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
@@ -35,7 +29,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                 var userRoot = Context.Runtime.GetSystemRootReference();
                 var fileSystemMessageFactory = _fileSystemDiscoveryService.Context.MessageFactory;
                 // perform a quick discovery first, updating the existing files if necessary
-                var discoveryRequestData = fileSystemMessageFactory.CreateDiscoveryRequestData(userRoot, FileSystemEntryType.File, extensionFilter: Context.ObjectFactory.CreateExtensionFilter("", FilterMode.Include, Context.Configuration.GlobalPolicy.EmailFileExtensions), fileSystemEntryDiscoverySource: FileSystemEntryDiscoverySource.Discovery, cancellationToken: request.CancellationToken);
+                var discoveryRequestData = fileSystemMessageFactory.CreateDiscoveryRequestData(userRoot, FileSystemEntryType.File, fileExtensionFilter: Context.ObjectFactory.CreateExtensionFilter("", FilterMode.WhiteList, Context.Configuration.GlobalPolicy.EmailFileExtensions), discoverySource: FileSystemEntryDiscoverySource.Physical, cancellationToken: request.CancellationToken);
                 var discoveryResponse = await _fileSystemDiscoveryService.GetFileSystemEntriesAsync(request.Reuse(discoveryRequestData));
                 discoveryResponse.ThrowIfFailedOrNull("Unable to get email files!");
                 // Only File entries are kept. This is a List because duplicates are removed from
@@ -146,7 +140,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                         // case-insensitively, is reclassified as EmailCache.
                         if (!Context.Configuration.GlobalPolicy.EmailFileExtensions.Any(filterExtension => string.Equals(filterExtension, emailFile.Extension, StringComparison.OrdinalIgnoreCase)))
                         {
-                            emailFile.ManagedType = ManagedFileSystemEntryType.EmailCache;
+                            emailFile.ManagedType = ManagedFileSystemEntryType.Ignored;
                         }
                         // Only records not yet deleted are checked. Exclusion keywords match
                         // anywhere in the path, and the match is case-sensitive.

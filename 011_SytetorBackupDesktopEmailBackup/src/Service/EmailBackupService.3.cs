@@ -40,13 +40,13 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
                 // Only entries already marked PendingOnlineBackup are queried, so files never
                 // marked for backup get no transfer status here.
                 var emailFileIds = emailFilesResponse.Data.ToList()
-                    .Where(entry => entry.ManagedType == ManagedFileSystemEntryType.PendingOnlineBackup)
+                    .Where(entry => entry.ManagedType == ManagedFileSystemEntryType.EmailBackup)
                     .ToList();
 
                 var messageFactory = _fileSystemCloudService.Context.MessageFactory;
                 var fileQuery = messageFactory.CreateFileTransferStatusQuery(
                     _fileTransferIdForEmailBackups,
-                    ApplicationDomain.EmailBackupApplication,
+                    ApplicationDomain.EmailBackup,
                     null, // Any Transfer type.
                     emailFileIds.Select(file => file.Id).ToArray(),
                     request.Data);
@@ -74,7 +74,7 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
                 // domain.
                 var itemSetRequest = Context.MessageFactory.CreateServiceRequest(
                     this,
-                    _fileSystemCloudService.Context.ObjectFactory.CreateDomainItemSet(ApplicationDomain.EmailBackupApplication,
+                    _fileSystemCloudService.Context.ObjectFactory.CreateDomainItemSet(ApplicationDomain.EmailBackup,
                         new[] { request.Data }));
                 
                 var response = await _fileSystemCloudService.GetFileVersionsAsync(itemSetRequest);
@@ -91,21 +91,13 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
         return await TryServiceResponseAsync(
             async () =>
             {
-                // The upload is rooted at the EmailFiles special folder, so the ids in the request
-                // are sent relative to that folder's location.
-                var fileSystemResponse = await _fileSystemDiscoveryService.GetSpecialFolderLocationAsync(
-                    request.Reuse(SpecialFolderType.EmailFiles));
-
-                fileSystemResponse.ThrowIfFailed("Invalid response!");
-                
-                // Uploads run under the email backup transfer id with TrackOnlyBackup, which ties
+                // Uploads run under the email backup transfer id with TrackEach, which ties
                 // them to the statuses that GetMonitoredEmailFilesAsync reads back.
                 var fileTransferRequest = _fileSystemCloudService.
                     Context.MessageFactory.CreateFileUploadRequest(
                         _fileTransferIdForEmailBackups,
-                        ApplicationDomain.EmailBackupApplication,
-                        TrackingBehaviour.TrackOnlyBackup,
-                        fileSystemResponse.Data!.Location,
+                        ApplicationDomain.EmailBackup,
+                        TrackingBehaviour.TrackEach,
                         request.Data);
 
                 var response = await _fileSystemCloudService.StartFileTransferAsync(request.Reuse(fileTransferRequest));
@@ -141,7 +133,7 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
                     
                     // The entry is read fresh and written back whole, with only ManagedType
                     // changed.
-                    file.ManagedType = ManagedFileSystemEntryType.PendingOnlineBackup;
+                    file.ManagedType = ManagedFileSystemEntryType.EmailBackup;
 
                     var updateResponse = await _fileSystemDiscoveryService.UpdateLocalFileSystemEntryAsync(
                         request.Reuse(file));
@@ -176,7 +168,7 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
 
                     var file = fileResponse.Data!;
                     
-                    file.ManagedType = ManagedFileSystemEntryType.PendingOnlineBackup;
+                    file.ManagedType = ManagedFileSystemEntryType.EmailBackup;
 
                     var updateResponse = await _fileSystemDiscoveryService.UpdateLocalFileSystemEntryAsync(
                         request.Reuse(file));
@@ -195,12 +187,12 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
         return await TryServiceResponseAsync(
             async () =>
             {
-                // Downloads use their own transfer id and TrackingBehaviour.None, unlike the
-                // TrackOnlyBackup used for uploads.
+                // Downloads use their own transfer id and TrackingBehaviour.NoTracking, unlike the
+                // TrackEach used for uploads.
                 var fileDownloadRequest = _fileSystemCloudService.Context.MessageFactory.CreateFileDownloadRequest(
                     _fileTransferIdForEmailBackupDownloads,
-                    ApplicationDomain.EmailBackupApplication,
-                    TrackingBehaviour.None,
+                    ApplicationDomain.EmailBackup,
+                    TrackingBehaviour.NoTracking,
                     request.Data.Location,
                     request.Data.Items.ToArray());
 

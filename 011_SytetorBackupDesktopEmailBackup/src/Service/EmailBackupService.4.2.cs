@@ -1,5 +1,4 @@
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
@@ -12,6 +11,8 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using CloudVersion = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileVersionInfo;
 using LocalFile = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
+using ManagedFileSystemEntryMonitoringStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus;
 namespace Sytetor.Backup.Desktop.EmailBackup.Service
 {
     /// <summary>
@@ -24,14 +25,14 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
             // With rethrow set to false, failures are reported through the response rather than
             // thrown to the caller.
             return await TryServiceResponseAsync(
-                action: async () =>
+                handler: async () =>
                 {
                     // Create the appropriate cloud query
                     var query = _fileSystemCloudService.Context.MessageFactory!.CreateFileTransferStatusQuery(
-                            transferId: _fileTransferIdForEmailBackupDownloads,
-                            applicationDomain: ApplicationDomain.EmailBackup,
-                            transferType: FileTransferType.Download, versions: [],
-                            options: new FileTransferItemInformationOptions
+                            transferSourceId: _fileTransferIdForEmailBackupDownloads,
+                            transferDomain: ApplicationDomain.EmailBackup,
+                            transferType: FileTransferType.Download, fileIds: [],
+                            fileTransferItemInformationOptions: new FileTransferItemInformationOptions
                             {
                                 IncludeLocalFileInstance = true,
                                 IncludeCloudFileInstance = false,
@@ -43,36 +44,37 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                     var fileTransferItems = statusResponse.Data;
                     // Only unfinished downloads are returned; completed items are dropped. A null
                     // data set yields an empty sequence instead of null.
-                    return fileTransferItems?.Where(fileTransferItem => fileTransferItem.Status != FileTransferStatus.Completed && fileTransferItem.TransferType == FileTransferType.Download)
+                    return fileTransferItems?.Where(fileTransferItem => fileTransferItem.Status != FileTransferStatus.Successful && fileTransferItem.TransferType == FileTransferType.Download)
                     ?? Array.Empty<FileTransferItem>();
                 },
-                rethrow: false);
+                onErrorResult: default);
         }
 
         private async Task<IServiceResponse<bool>> SetMonitoredEmailFilesAsync(IServiceRequest<IEnumerable<LocalFile>>? request)
         {
             return await TryServiceResponseAsync(
-                    action: async () =>
+                    handler: async () =>
                     {
                         // Assumes both the request and its data are non-null; a null throws inside
                         // the wrapped action.
                         var monitoredEmailFiles = request!.Data!;
                         // Validate account access
-                        var accountAccessState = Context.GetAccountAccessState($"{nameof(SetMonitoredEmailFilesAsync)}");
-                        // Returns false without scanning when account access is denied. A null
-                        // access state throws.
-                        if (!accountAccessState!.Value)
+                        // Returns false without marking when the policy does not allow e-mail
+                        // backup.
+                        if (!ValidateEmailBackupStatus(out _))
                             return false;
-                        // Run some file scan
-                        var fileScanResult = await Context.FileSystemService!.InternalSearchInContextFoldersAsync<EmailFileScanResult>(monitoredEmailFiles, request.Reuse(Context.MonitoredParents), Context.Configuration.ClientPolicy.IncludeHiddenFiles);
-                        // A scan with no matched item list is treated as a failure, not as an
-                        // empty match.
-                        if (fileScanResult?.MatchedItems == null)
-                            throw new OperationFailedException();
+                        // Mark the found files as monitored e-mail files and store them
+                        foreach (var emailFile in monitoredEmailFiles)
+                        {
+                            emailFile.ManagedType |= ManagedFileSystemEntryType.EmailBackup;
+                            emailFile.MonitoringStatus = ManagedFileSystemEntryMonitoringStatus.Monitored;
+                        }
+                        (await _fileSystemDiscoveryService.UpdateLocalFileSystemEntriesAsync(request.Reuse<IEnumerable<ManagedFileSystemEntry>>(monitoredEmailFiles)))
+                            .ThrowIfFailedOrNull("Unable to mark the email files as monitored!");
                         // Setup flow response
                         return true;
                     },
-                rethrow: false);
+                onErrorResult: default);
         }
         private bool ValidateEmailBackupStatus(out string validationResultMessage)
         {
@@ -88,7 +90,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
         {
             if (!ValidateEmailBackupStatus(out var validationResult))
                 validationResultMessage = validationResult;
-            else if (Context.Runtime.Application.StatusAction != ApplicationAction.Ready)
+            else if (Context.Runtime.Application.StatusAction != ApplicationAction.Run)
                 validationResultMessage = $"Application has an inappropriate status: {Context.Runtime.Application.Status}!";
             else
                 validationResultMessage = "Ok.";
@@ -152,7 +154,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
             // backup is allowed, the method is not Automatic, and intervention is not allowed on
             // the client.
             return Context.ObjectFactory.CreateEmailBackupSettings(
-                !this.Context.Configuration.AccountPolicy.AllowEmailBackup || this.Context.Configuration.AccountPolicy.EmailBackupMethod == EmailBackupMethod.Automatic ? EmailBackupMode.Automatic : this.Context.Configuration.ClientPolicy.AllowEmailBackupIntervention ? EmailBackupMode.Intervention : EmailBackupMode.Disabled,
+                !this.Context.Configuration.AccountPolicy.AllowEmailBackup || this.Context.Configuration.AccountPolicy.EmailBackupMethod == EmailBackupMethod.Automatic ? EmailBackupMode.Auto : this.Context.Configuration.ClientPolicy.AllowEmailBackupIntervention ? EmailBackupMode.Manual : EmailBackupMode.Disabled,
                 this.Context.Configuration.AccountPolicy.EmailBackupFrequency);
         }
     }

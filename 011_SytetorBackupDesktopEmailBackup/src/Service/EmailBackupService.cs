@@ -7,11 +7,9 @@ using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.EmailBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Environment;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Discovery.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.EmailBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.EmailBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.EmailBackup.Service;
@@ -79,12 +77,12 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                     try
                     {
                         if (Context.Configuration.AccountPolicy.AllowEmailBackup == true && 
-                            Context.Runtime.Application.Status >= Interoperability.Domains.Application.Model.ApplicationStatus.Run &&
-                            Context.Runtime.Application.StatusAction == Interoperability.Domains.Application.Model.ApplicationAction.None)
+                            Context.Runtime.Application.Status >= Interoperability.Domains.Application.Model.ApplicationStatus.Running &&
+                            Context.Runtime.Application.StatusAction == Interoperability.Domains.Application.Model.ApplicationAction.Run)
                         {
                             // Scheduling runs for the Inherited method, or for any method when the
                             // client policy allows intervention.
-                            if (Context.Configuration.AccountPolicy.EmailBackupMethod == EmailBackupMethod.Inherited ||
+                            if (Context.Configuration.AccountPolicy.EmailBackupMethod == EmailBackupMethod.Automatic ||
                                 Context.Configuration.ClientPolicy.AllowEmailBackupIntervention == true)
                             {
                                 // Discovery reruns only when more than two hours have passed since
@@ -101,7 +99,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                                 // taken long. The MinValue start means the first eligible pass
                                 // backs up.
                                 if (requestInternal.CancellationToken.IsCancellationRequested == false &&
-                                    Context.Runtime.Application.StatusAction == Interoperability.Domains.Application.Model.ApplicationAction.None &&
+                                    Context.Runtime.Application.StatusAction == Interoperability.Domains.Application.Model.ApplicationAction.Run &&
                                     DateTime.Now - Context.Configuration.AccountPolicy.EmailBackupFrequency > _lastBackupDateTime)
                                 {
                                     await BackupEmailFilesAsync(requestInternal);
@@ -115,7 +113,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                         // Failed while the loop keeps running on later passes.
                         if (exp is not OperationCanceledException)
                         {
-                            Status = ComponentStatus.Failed;
+                            Status = ComponentStatus.Faulted;
                             Logger.LogError(exp, "Email Backup service failed!");
                         }
                     }
@@ -141,7 +139,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                     _synchronizationEventConsumer.Status != ComponentStatus.Running)
                 {
                     // The consumer is started only once and only while email backup is allowed.
-                    await _synchronizationEventConsumer.StartAsync(Interoperability.Domains.Common.Interaction.TopicKeyStore.SynchronizationTopic.EmailBackup.ToString(), 1, async synchronizationEvent =>
+                    await _synchronizationEventConsumer.StartAsync(Interoperability.Domains.Common.Interaction.TopicKeyStore.SynchronizationTopic.SynchronizationResult.ToString(), 1, async synchronizationEvent =>
                     {
                         try
                         {
@@ -154,7 +152,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                             }
 
                             // Only PST uploads affect email backup schedule items.
-                            if (synchronizationEvent.File.ManagedType != Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.PstFile)
+                            if (synchronizationEvent.File.ManagedType != Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
                             {
                                 return;
                             }
@@ -207,22 +205,20 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
 
         public Task<IServiceResponse<EmailBackupSettings>> GetEmailBackupSettingsAsync(IServiceRequest request)
         {
-            return TryServiceResponse(() => Convert((Context.Configuration.AccountPolicy, Context.Configuration.GlobalPolicy))).AsTaskResult();
+            return TryServiceResponse(() => GetEmailBackupSettings()).AsTaskResult();
         }
 
         public Task<IServiceResponse<bool>> UpdateEmailBackupSettingsAsync(IServiceRequest<EmailBackupSettings> request)
         {
             return TryServiceResponse(() =>
             {
-                request.Data.Convert(out (AccountPolicy emailBackupSettings, GlobalPolicy settings) data);
-                Context.Configuration.AccountPolicy = data.emailBackupSettings;
-                Context.Configuration.GlobalPolicy = data.settings;
-                ValkyrieConfigurationProvider.Instance.GetBranch(out IApplicationOrigin applicationEnvironment);
-                // The session is updated with the newly stored policies for the current user.
-                _emailBackupSessionManager.UpdateMailBackupSession(applicationEnvironment.UserGuid, data.settings, data.emailBackupSettings);
+                // The mode the client chooses is kept as the client policy's intervention
+                // permission (Manual allows intervention), which GetEmailBackupSettings reads back.
+                if (!Context.Configuration.ClientPolicy.Update(this, clientPolicy => clientPolicy.AllowEmailBackupIntervention = request.Data.EmailBackupMode == EmailBackupMode.Manual, out var exception))
+                    throw exception;
                 // Failures propagate to the caller instead of being wrapped in a failed response.
                 return true;
-            }, throwException: true).AsTaskResult();
+            }, onErrorAction: exception => System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(exception)).AsTaskResult();
         }
 
         public async Task<IServiceResponse<IEnumerable<File>>> FindEmailFilesAsync(IServiceRequest request)
@@ -247,7 +243,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
 
                     // Files are marked for monitoring only under the Inherited method, and a
                     // response other than true throws.
-                    if (Context.Configuration.AccountPolicy.EmailBackupMethod == EmailBackupMethod.Inherited)
+                    if (Context.Configuration.AccountPolicy.EmailBackupMethod == EmailBackupMethod.Automatic)
                     {
                         (await SetMonitoredEmailFilesAsync(request.Reuse(searchResponse.Data))).ThrowIfFailedOrNot(true, "Invalid response!");
                     }
@@ -267,7 +263,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                     // return empty.
                     _searchInProgress = false;
                 }
-            }, default, throwException: false);
+            }, default);
         }
     }
 }
