@@ -259,6 +259,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
                 .ForMember(destination => destination.ExpiredAt, options => options.MapFrom(source => source.ExpireDate))
                 .ReverseMap();
 
+            CreateMap<ShareRelationRequest, ShareRelationRequestInfo>();
+
             // SharedBy is the name of the first relation; FirstOrDefault on an empty list returns
             // null and reading Info then fails, so a share needs at least one relation. Path needs
             // Item and its FileInfo loaded.
