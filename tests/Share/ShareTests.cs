@@ -19,6 +19,7 @@ namespace Sytetor.Backup.Desktop.Tests.Share;
 /// Address books and shares through the share service, registered as the agent's
 /// Startup.RegisterShare registers it, against the cloud stand-in.
 /// </summary>
+[Collection(AgentHost.Collection)]
 public class ShareTests : IAsyncLifetime
 {
     private IContainer _container = null!;

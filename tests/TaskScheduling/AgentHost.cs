@@ -22,6 +22,12 @@ namespace Sytetor.Backup.Desktop.Tests.TaskScheduling;
 /// </summary>
 public static class AgentHost
 {
+    /// <summary>
+    /// The host's container is process-wide (StaticContext, the default Quartz scheduler), so the
+    /// tests that build one run one after another.
+    /// </summary>
+    public const string Collection = "Agent container";
+
     public static ContainerBuilder CreateBuilder(RecordingPublisher publisher)
     {
         // The runtime reads appsettings.json beside the program: names for its workspace and the

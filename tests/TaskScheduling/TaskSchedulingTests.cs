@@ -21,7 +21,7 @@ namespace Sytetor.Backup.Desktop.Tests.TaskScheduling;
 /// Quartz scheduling through the task scheduling module, registered as the agent's
 /// Startup.RegisterTaskScheduling registers it.
 /// </summary>
-[Collection("Quartz default scheduler")]
+[Collection(AgentHost.Collection)]
 public class TaskSchedulingTests : IAsyncLifetime
 {
     private readonly RecordingPublisher _publisher = new();
