@@ -101,4 +101,22 @@ public static class ManagedFileSystemEntryExtensions
             ? Environment.GetFolderPath(known)
             : folder.Path;
     }
+
+    /// <summary>
+    /// Sets the entry's path as the file system spells it, and returns the entry.
+    /// </summary>
+    public static TEntry Fix<TEntry>(this TEntry entry) where TEntry : DataAccessModel.ManagedFileSystemEntry
+    {
+        entry.Path = entry.Path.FixFilePathCasing();
+        return entry;
+    }
+
+    /// <summary>
+    /// True while the entry is being synchronised (InSynch); the status is handed out.
+    /// </summary>
+    public static bool IsSyncing(this DataAccessModel.ManagedFileSystemEntry entry, out SynchronizationStatus synchronizationStatus)
+    {
+        synchronizationStatus = entry.SynchronizationStatus;
+        return synchronizationStatus.HasFlag(SynchronizationStatus.InSynch);
+    }
 }
