@@ -32,8 +32,8 @@ namespace Sytetor.Backup.Desktop.VersionManager
         {
             this.Id = Guid.Parse("{0DBE2CCB-AF1A-41A1-9B22-BF8197DF6CC8}");
             this.Name = "Version Management Module";
-            this.RequiredLicense = LicenseType.Basic;
-            this.Status = ModuleStatus.Inactive;
+            this.RequiredLicense = LicenseType.Standard;
+            this.Status = ModuleStatus.Idle;
             this.LoadOrder = 1;
             _service = service;
         }
@@ -128,7 +128,7 @@ namespace Sytetor.Backup.Desktop.VersionManager
         /// <returns>True if resuming succeeded.</returns>
         public override Task<bool> ResumeAsync(object requester)
         {
-            this.Status = ModuleStatus.Active;
+            this.Status = ModuleStatus.Running;
             return Task.FromResult(true);
         }
 
@@ -141,7 +141,7 @@ namespace Sytetor.Backup.Desktop.VersionManager
         {
             // Status becomes Active before the service starts, and the service's result is
             // returned unchanged.
-            this.Status = ModuleStatus.Active;
+            this.Status = ModuleStatus.Running;
             return _service.StartAsync();
         }
 

@@ -6,6 +6,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.VersionManager.Factories;
 
@@ -35,7 +36,7 @@ public class VersionManagementEventFactory : EventFactory, IVersionManagementEve
                 SignaturePath = signaturePath,
                 RealLength = realLength
             },
-            Topic = SynchronizationTopic.Cloud.ToString(),
+            Topic = SynchronizationTopic.VersionReady.ToString(),
             CancellationToken = ct
         };
     }
@@ -71,7 +72,7 @@ public class VersionManagementEventFactory : EventFactory, IVersionManagementEve
                 Uuid = versionInfo.Uuid,
                 VersionNumber = versionInfo.VersionNumber
             };
-        response.Topic = SynchronizationTopic.Cloud.ToString();
+        response.Topic = SynchronizationTopic.VersionReady.ToString();
         response.CancellationToken = ct;
         return response;
     }
@@ -89,7 +90,7 @@ public class VersionManagementEventFactory : EventFactory, IVersionManagementEve
             Date = DateTime.Now,
             File = file,
             CreateNewCloudVersion = createNewLocalVersion,
-            Topic = SynchronizationTopic.Cloud.ToString(),
+            Topic = SynchronizationTopic.VersionReady.ToString(),
             CancellationToken = ct
         };
     }

@@ -9,6 +9,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.VersionManager.Factories;
 
@@ -33,7 +34,7 @@ public class VersionManagementObjectFactory : ObjectFactory, IVersionManagementO
             VersionHash = null,
             VersionType = versionType,
             SignaturePath = Path.Join(IRuntimeInfo.WorkspacePathS, "Signatures", $"{file.Id}.sig"),
-            VersionPath = versionType == VersionType.Snapshot ? (file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.OnlyStructure ||
+            VersionPath = versionType == VersionType.Base ? (file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup ||
                                        new FileInfo(file.Path).Length > MaxFileSizeForDirectVersioningL) ? file.Path :
                 Path.Join(IRuntimeInfo.TempFolderPathS, $"{file.Id}.copy") :
             Path.Join(IRuntimeInfo.TempFolderPathS, $"{file.Id}.delta")

@@ -2,7 +2,7 @@ using System;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using USNBackup;
-using USNBackup.NativePInvoke;
+using ExecutionContext = Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models.ExecutionContext;
 
 namespace Sytetor.Backup.Desktop.VersionManager.Model;
 

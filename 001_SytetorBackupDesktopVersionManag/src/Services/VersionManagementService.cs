@@ -16,6 +16,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiCon
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction;
+using TopicKeyStore = Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
@@ -25,7 +26,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
-using Sytetor.Backup.Desktop.Interoperability.EventDispatcher.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.VersionManager.Components.VersionManagement;
 using DeltaFile = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
@@ -54,7 +54,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
     /// </summary>
     private readonly ManualResetEventSlim _pauseEvent = new(false);
     private readonly ConcurrentDictionary<long, DownloadItem> _downloadBag = new();
-    private readonly string _downloadTopic = TopicKeyStore.VersionManagementTopic.ToString();
+    private readonly string _downloadTopic = TopicKeyStore.VersionManagementTopic.DownloadResult.ToString();
 
     #endregion
 
@@ -105,9 +105,9 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
         {
             // The consumer is started only once, and only when the account policy allows database
             // backup.
-            if (Context.Configuration.AccountPolicy.AllowDatabaseBackup && _synchronizationEventConsumer.Status != ComponentStatus.Started)
+            if (Context.Configuration.AccountPolicy.AllowDatabaseBackup && _synchronizationEventConsumer.Status != ComponentStatus.Running)
             {
-                await _synchronizationEventConsumer.StartAsync(TopicKeyStore.SynchronizationTopic.ToString(),
+                await _synchronizationEventConsumer.StartAsync(TopicKeyStore.SynchronizationTopic.SynchronizationResult.ToString(),
                     1, async (synchronizationEvent) =>
                     {
                         try
@@ -158,25 +158,10 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
                 case var _ when exception.ContainsMessage("Bulut dosyasına erişim engellendi"):
                     try
                     {
-                        // The cloud check comes first. A message matching none of the texts falls
-                        // back to AccessToFile.
-                        var fileExpcetionSubType =
-                            exception.ContainsMessage("Access to the cloud file is denied") ||
-                            exception.ContainsMessage("Bulut dosyasına erişim engellendi")
-                                ? FileExpcetionSubType.AccessToCloudFile
-                                : exception.ContainsMessage("Access to the path")
-                                    ? FileExpcetionSubType.AccessToPath
-                                    : FileExpcetionSubType.AccessToFile;
-
-                        var monitoredFolder =
-                            serviceRequest.Data.GetMonitoredFolder(nameof(CreateVersionAsync));
-
                         await _fileExceptionHistoryService.CreateAsync(
                                 Context.MessageFactory.CreateServiceRequest(this,
                                     new FileExceptionHistory(serviceRequest.Data.Id, serviceRequest.Data.Path,
-                                        exception.Message, FileExpcetionType.File, fileExpcetionSubType,
-                                        ActivityType.Backup,
-                                        monitoredFolder?.Id ?? 0, monitoredFolder?.SyncStartedAt ?? DateTime.MinValue)));
+                                        exception.Message, FileExpcetionType.UnableToRead)));
                     }
                     catch (Exception e)
                     {
@@ -202,7 +187,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
             return exception is ActivityException { ErrorCode: -40346 }
                 ? new ActivityDirective
                 {
-                    SuggestedFlow = ActivityFlow.Fix,
+                    SuggestedFlow = ActivityFlow.Abort,
                     Comments = "Invalid signature exceptions should be handled by applying an appropriate fix."
                 }
                 : new ActivityDirective
@@ -221,11 +206,11 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
                 return await GetVersionManager(serviceRequest.Data)
                     .CreateVersionAsync(serviceRequest.Data, cancellationToken);
             }, $"Create version > {serviceRequest.Data}",
-            onFailure: exception => DecideFlowFromException(exception),
-            evaluate: result => Task.FromResult(result != null),
-            retryTimeout: TimeSpan.FromDays(2),
+            exceptionHandler: exception => DecideFlowFromException(exception),
+            resultValidationHandler: result => Task.FromResult(result != null),
+            executionTimeout: TimeSpan.FromDays(2),
             retryCount: maxTryCount - 1,
-            cancellationToken: ct);
+            ct: ct);
         return Context.MessageFactory.CreateServiceResponse(this, await asyncOperation, finalException);
     }
 
@@ -246,7 +231,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
         _downloadBag.GetOrAdd(serviceRequest.Data.File.Id,
             _ =>
             {
-                return new DownloadItem { Cts = new CancellationTokenSource(), Status = DownloadStatus.Queued };
+                return new DownloadItem { Cts = new CancellationTokenSource(), Status = DownloadStatus.Pending };
             });
 
         // try queueing,
@@ -257,7 +242,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
 
     public Task<IServiceResponse<DownloadStatus>> QueryDownloadStatus(IServiceRequest<long> request)
     {
-        var status = DownloadStatus.None;
+        var status = DownloadStatus.NotInQueue;
         if (_downloadBag.TryGetValue(request.Data, out var downloadContext))
         {
             status = downloadContext.Cts.IsCancellationRequested
@@ -270,7 +255,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
 
     public Task<IServiceResponse<DownloadProgressInfo>> QueryDownloadProgress(IServiceRequest<long> request)
     {
-        var status = new DownloadProgressInfo { Status = DownloadStatus.None };
+        var status = new DownloadProgressInfo { Status = DownloadStatus.NotInQueue };
         if (_downloadBag.TryGetValue(request.Data, out var downloadContext))
         {
             status.Status = downloadContext.Cts.IsCancellationRequested
@@ -326,11 +311,11 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
                 req.VersionNumber <= 0
                     ? await _dbFileApiClient.DownloadSqlFileAsync(req.File.CloudId ?? -1)
                     : await _dbFileApiClient.DownloadSqlFileAsync(req.File.CloudId ?? -1, req.VersionNumber),
-            ManagedFileSystemEntryType.PST =>
+            ManagedFileSystemEntryType.EmailBackup =>
                 req.VersionNumber <= 0
                     ? await _pstFileApi.DownloadPstFileAsync(req.File.CloudId ?? -1)
                     : await _pstFileApi.DownloadPstFileAsync(req.File.CloudId ?? -1, req.VersionNumber),
-            ManagedFileSystemEntryType.File =>
+            ManagedFileSystemEntryType.MonitoredChild =>
                 req.VersionNumber <= 0
                     ? await _fileApiClient.DownloadFileAsync(req.File)
                     : await _fileApiClient.DownloadFileAsync(req.File, req.VersionNumber),
@@ -341,7 +326,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
     {
         // The event destination falls back to the file's own path.
         var de = Context.EventFactory.CreateDownloadEvent(_downloadTopic,
-            this, req.File, true, destination: req.Destination ?? req.File?.Path);
+            this, req.File, true, operationId: null, destination: req.Destination ?? req.File?.Path);
         try
         {
             // The indexer throws if CancelDownloadAsync removed the entry before this handler ran.
@@ -431,7 +416,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
                 {
                     if (Path.GetExtension(req.Destination)?.ToLowerInvariant() == ".revert")
                     {
-                        var info = new FileInfo(req.Destination);
+                        var info = new System.IO.FileInfo(req.Destination);
                         var fileRepository = _fileRepositoryFactory();
                         req.File.SynchedAt = DateTime.Now;
                         req.File.CalculateHash();
@@ -493,7 +478,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
     {
         return fileType switch
         {
-            ManagedFileSystemEntryType.PST or ManagedFileSystemEntryType.DatabaseBackup => Path.Join(Path.GetDirectoryName(destination), fileName),
+            ManagedFileSystemEntryType.EmailBackup or ManagedFileSystemEntryType.DatabaseBackup => Path.Join(Path.GetDirectoryName(destination), fileName),
             _ => Path.Join(IRuntimeInfo.TempFolderPathS, fileName),
         };
     }

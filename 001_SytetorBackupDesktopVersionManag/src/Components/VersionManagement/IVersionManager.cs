@@ -2,6 +2,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.VersionManager.Components.VersionManagement;
 

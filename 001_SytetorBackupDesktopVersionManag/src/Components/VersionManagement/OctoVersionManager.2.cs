@@ -3,10 +3,8 @@ using AutoMapper;
 using AutoMapper.Internal.Mappers;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Domains.BackupManagement.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.Response;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
@@ -18,7 +16,6 @@ using Sytetor.Backup.Desktop.Interoperability.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Comparers;
 using Sytetor.Backup.Desktop.Interoperability.Utility.ExtensionMethods;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
-using Sytetor.Backup.Desktop.Interoperability.Utility.Validation;
 using Sytetor.Backup.Desktop.VersionManager.Components.BinaryDiff;
 using Sytetor.Backup.Desktop.VersionManager.Factories;
 using Octodiff.Core;
@@ -98,7 +95,7 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
         var versionInfo = Context.ObjectFactory.CreateVersionObject(file, VersionType.Base);
         // SQL backup files are never copied here. Other files are copied only when the version
         // path differs from the source path.
-        if (file.ManagedType != Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.SQLBackupFile &&
+        if (file.ManagedType != Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup &&
             !_filesystemEntryPathComparer.Equals(file.Path, versionInfo.VersionPath))
         {
             await CopyFileAsync(file, versionInfo.VersionPath, ct);
@@ -190,9 +187,9 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
         {
             throw Context.MessageFactory.CreateActivityException(this,
                 default(Interoperability.Base.Audit.ActivityOrigin),
-                Interoperability.Base.Audit.ActivityDomain.Lifecycle,
-                Interoperability.Base.Audit.ActivityCharacteristics.Essential,
-                Interoperability.Base.ExceptionHandling.ActivityExceptionType.Owned,
+                Interoperability.Base.Audit.ActivityDomain.Core,
+                Interoperability.Base.Audit.ActivityCharacteristics.Execute,
+                Interoperability.Base.Audit.ActivityExceptionType.Owned,
                 -40346L, "", "Signature file validation failed! Compressed file format is corrupt: " + zstdException.Message, zstdException);
         }
 
@@ -236,9 +233,9 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
 
                 throw Context.MessageFactory.CreateActivityException(this,
                     default(Interoperability.Base.Audit.ActivityOrigin),
-                    Interoperability.Base.Audit.ActivityDomain.Lifecycle,
-                    Interoperability.Base.Audit.ActivityCharacteristics.Essential,
-                    Interoperability.Base.ExceptionHandling.ActivityExceptionType.Owned,
+                    Interoperability.Base.Audit.ActivityDomain.Core,
+                    Interoperability.Base.Audit.ActivityCharacteristics.Execute,
+                    Interoperability.Base.Audit.ActivityExceptionType.Owned,
                     -40346L, "", "Signature file is corrupt!", corruptSignatureException);
             }
 
@@ -317,9 +314,9 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
         {
             throw Context.MessageFactory.CreateActivityException(this,
                 default(Interoperability.Base.Audit.ActivityOrigin),
-                Interoperability.Base.Audit.ActivityDomain.Lifecycle,
-                Interoperability.Base.Audit.ActivityCharacteristics.Essential,
-                Interoperability.Base.ExceptionHandling.ActivityExceptionType.Owned,
+                Interoperability.Base.Audit.ActivityDomain.Core,
+                Interoperability.Base.Audit.ActivityCharacteristics.Execute,
+                Interoperability.Base.Audit.ActivityExceptionType.Owned,
                 -40346L, "", "Signature file validation failed! Compressed file format is corrupt: " + zstdException.Message, zstdException);
         }
 
@@ -362,9 +359,9 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
 
             throw Context.MessageFactory.CreateActivityException(this,
                 default(Interoperability.Base.Audit.ActivityOrigin),
-                Interoperability.Base.Audit.ActivityDomain.Lifecycle,
-                Interoperability.Base.Audit.ActivityCharacteristics.Essential,
-                Interoperability.Base.ExceptionHandling.ActivityExceptionType.Owned,
+                Interoperability.Base.Audit.ActivityDomain.Core,
+                Interoperability.Base.Audit.ActivityCharacteristics.Execute,
+                Interoperability.Base.Audit.ActivityExceptionType.Owned,
                 -40346L, "", "Downloaded signature file is corrupt!", corruptSignatureException);
         }
 
@@ -428,16 +425,16 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
             Logger.LogInformation("Reading cloud definitions due signature download for file: {file}", file);
             // A missing CloudId is sent as -1. Managed types other than the three listed throw
             // before any download starts.
-            var lastUploadedShiftOrBaseVersion = await (file.ManagedType switch
+            var lastUploadedShiftOrBaseVersion = file.ManagedType switch
             {
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.SQLBackupFile =>
-                    _dbFileApiClient.GetSqlFileAsync(file.CloudId ?? -1L),
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.PSTFile =>
-                    _pstFileApiClient.GetPstFileAsync(file.CloudId ?? -1L),
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.RegularFile =>
-                    _fileApiClient.GetFileAsync(file, file.CloudId ?? -1L),
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup =>
+                    await _dbFileApiClient.GetSqlFileAsync(file.CloudId ?? -1L),
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup =>
+                    await _pstFileApiClient.GetPstFileAsync(file.CloudId ?? -1L),
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild =>
+                    await _fileApiClient.GetFileAsync(file, file.CloudId ?? -1L),
                 _ => throw new NotImplementedException("Unexpected ManagedType")
-            });
+            };
 
             // When the server lists no bases or no shifts, the number falls back to -1, so
             // Math.Max still picks the other kind if it exists.
@@ -453,15 +450,15 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
             Logger.LogInformation("Creating download operation for signature download for file: {file}", file);
             Interoperability.Domains.Communication.Model.ApiContract.File.FileOperationInfo operation = file.ManagedType switch
             {
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.SQLBackupFile =>
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup =>
                     await _dbFileApiClient.DownloadFileSignatureAsync(
                         file.CloudId ?? -1L, 
                         lastSignatureVersionNumber),
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.PSTFile =>
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup =>
                     await _pstFileApiClient.DownloadPstFileSignatureAsync(
                         file.CloudId ?? -1L, 
                         lastSignatureVersionNumber),
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.RegularFile =>
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild =>
                     await _fileApiClient.DownloadFileSignatureAsync(
                         file.CloudId ?? -1L, 
                         lastUploadedBaseVersionNumber),
@@ -508,8 +505,8 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
             return CheckDeltaResult.Base;
         }
 
-        bool isBigFile = file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.SQLBackupFile ||
-            file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.PSTFile;
+        bool isBigFile = file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup ||
+            file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup;
 
         // switch to shift-version creation
         if (isBigFile && createdVersionType != VersionType.Shift)
@@ -540,7 +537,7 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
         if (_filesystemEntryPathComparer.Equals(file.Path, destination))
             return;
         // PST files are read through the VSS helper instead of being opened directly.
-        if (file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.PSTFile)
+        if (file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
         {
             var sourceVSS = _vSSHelper.OpenFile(file.Path);
             try

@@ -63,9 +63,9 @@ public class TalvoVelupVersionManager : ComponentBase<IVersionManagementContext>
         if (fullBackup)
         {
             Logger.LogDebug("{Path} is adding for Full backup", file.Path);
-            versionInfo = Context.ObjectFactory.CreateVersionObject(file, VersionType.Full, VersionContentType.Base);
+            versionInfo = Context.ObjectFactory.CreateVersionObject(file, VersionType.Base, VersionContentType.Content);
             // Full backups queue the file itself, while version backups queue the signature path.
-            manager.QueueFull(file.Path, NAR_COMPRESSION_TYPE.NAR_TYPE_ZSTD);
+            manager.QueueFull(file.Path, ALNEMEX_COMPRESSION_TYPE.Zstd);
         }
         else
         {
@@ -75,14 +75,14 @@ public class TalvoVelupVersionManager : ComponentBase<IVersionManagementContext>
             if (File.Exists(metaPath)) File.Delete(metaPath);
             await DownloadMetaDataAsync(file, ct);
             Logger.LogDebug("{Path} is adding for Version backup", file.Path);
-            versionInfo = Context.ObjectFactory.CreateVersionObject(file, VersionType.Differential, VersionContentType.Base);
-            manager.QueueVersion(metaPath,NAR_COMPRESSION_TYPE.NAR_TYPE_ZSTD);
+            versionInfo = Context.ObjectFactory.CreateVersionObject(file, VersionType.Delta, VersionContentType.Content);
+            manager.QueueVersion(metaPath,ALNEMEX_COMPRESSION_TYPE.Zstd);
         }
 
         var submit = manager.Submit();
         foreach (var stream in submit)
         {
-            if (stream.PrepareError != BACKUP_ERROR.SUCCESS)
+            if (stream.PrepareError != BACKUP_ERROR.NONE)
             {
                 Logger.LogDebug($"Error occured while preparing the backup! Enum {stream.PrepareError}, description {stream.ErrorDescription}");
                 stream.TerminateFailedBackup();
@@ -95,7 +95,7 @@ public class TalvoVelupVersionManager : ComponentBase<IVersionManagementContext>
             do buffer = new byte[16 * 1024 * 1024];
             while (stream.Read(buffer, 0, buffer.Length) != 0);
 
-            if (stream.StreamError != Stream_Error.NoError)
+            if (stream.StreamError != Stream_Error.Stream_Error_None)
             {
                 stream.TerminateFailedBackup();
                 continue;
@@ -118,7 +118,7 @@ public class TalvoVelupVersionManager : ComponentBase<IVersionManagementContext>
             versionInfo.RealLength = (long)stream.RealLength;
             versionInfo.VersionLength = stream.Length;
 
-            var versionStream = new StreamBase(stream, versionInfo: versionInfo);
+            var versionStream = new StreamBase(stream, mediationObject: versionInfo);
             versionInfo.VersionStream = versionStream;
         }
 
@@ -151,7 +151,7 @@ public class TalvoVelupVersionManager : ComponentBase<IVersionManagementContext>
           // A null CloudId is sent as -1.
           var fileInfo =  await _pstFileApiClient.GetPstFileAsync(file.CloudId.GetValueOrDefault(-1L));
           var req =  Context.MessageFactory.CreateServiceRequest(this, _downloadService.Context.ObjectFactory.CreateDownloadRequest(metaData, file,
-              DownloadType.Metadata, cancellationToken: cancellationToken));
+              DownloadType.Signature, ct: cancellationToken));
 
           // The target version is the highest VersionNumber across both Bases and Shifts, or -1
           // when both are empty; e.g. bases {1,3} and shifts {4,5} give 5.

@@ -18,12 +18,15 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
-using Sytetor.Backup.Desktop.USNBackup.SQL;
-using Sytetor.Backup.Desktop.VersionManager.Extensions;
 using Sytetor.Backup.Desktop.VersionManager.Model;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using USNBackup;
+using SQLBackupManager = USNBackup.SQLBackupManager;
+using SQLBackupStream = USNBackup.SQLBackupStream;
+using SQLInformation = USNBackup.SQLInformation;
+using SQLVersion = USNBackup.SQLVersion;
+using TerminateBackupResult = USNBackup.TerminateBackupResult;
 using BackupStream = Sytetor.Backup.Desktop.Interoperability.Utility.Streams.StreamBase;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using FileInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileInfo;
@@ -88,9 +91,9 @@ public class UsnSqlVersionManager :
             {
                 throw Context.MessageFactory.CreateActivityException(
                     this,
-                    ActivityOrigin.Internal,
-                    ActivityDomain.BackgroundService,
-                    ActivityCharacteristics.Functional,
+                    ActivityOrigin.LocalService,
+                    ActivityDomain.DatabaseBackup,
+                    ActivityCharacteristics.Execute,
                     ActivityExceptionType.EntryNotFound,
                     -100, "", $"No File Provided For Create USN Versions ");
             }
@@ -127,9 +130,9 @@ public class UsnSqlVersionManager :
                     sqlInformation.DatabaseName.Trim().Equals(databaseName, StringComparison.OrdinalIgnoreCase));
                     if (dbExists is null)
                     {
-                        throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
-                                ActivityDomain.BackgroundService,
-                                ActivityCharacteristics.Functional, ActivityExceptionType.DefaultActivityException,
+                        throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
+                                ActivityDomain.DatabaseBackup,
+                                ActivityCharacteristics.Execute, ActivityExceptionType.DefaultActivityException,
                                 -100, "",
                                 $"USN library is unable to access the database at the moment -UsnSqlVersionManager_CreateVersion. Database: {databaseBackupItem.DbName}, Server: {databaseBackupItem.DatabaseBackupTask?.ServerAddress}, Task: {databaseBackupItem.DatabaseBackupTask?.Task?.Name}");
                     }
@@ -143,7 +146,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
                     if (isFullBackup)
                     {
                         Logger.LogDebug("Instance Name : {InstanceName} , Database Name : {DatabaseName} added for FULL BACKUP", instanceName, databaseName);
-                        manager.QueueFullBackup(instanceName, databaseName, NAR_COMPRESSION_TYPE.NAR_COMPRESSION_TYPE_ZStandard1);
+                        manager.QueueFullBackup(instanceName, databaseName, ALNEMEX_COMPRESSION_TYPE.Zstd);
 
                     }
                     else
@@ -159,7 +162,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
 
                         }
                         Logger.LogDebug("Instance Name : {InstanceName} , Database Name : {DatabaseName} added for VERSION BACKUP", instanceName, databaseName);
-                        manager.QueueVersionBackup(metadataPath, NAR_COMPRESSION_TYPE.NAR_COMPRESSION_TYPE_ZStandard1);
+                        manager.QueueVersionBackup(metadataPath, ALNEMEX_COMPRESSION_TYPE.Zstd);
 
                     }
                 }
@@ -190,7 +193,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
                         Logger.LogError($"Could not create SQLBackupStream object! ");
                         continue;
                     }
-                    var dbName = $"{stream.InstanceName}{global::USNBackup.Utility.ServerDatabaseSeparator}{stream.DatabaseName}";
+                    var dbName = $"{stream.InstanceName}{USNBackup.Utility.ServerDatabaseSeparator}{stream.DatabaseName}";
 
                     var databaseBackupItem = (await _databaseBackupItemRepository
                         .QueryAsync(item => item.DbName == dbName && item.DatabaseBackupTaskId == databaseBackupTask.Id, nameof(DatabaseBackupItem.BackupFile))
@@ -274,9 +277,9 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
         bool IsFullBackup(DatabaseBackupItem databaseBackupItem, out string caseDescription)
         {
             var lastBackupFile = databaseBackupItem.BackupFile ?? _fileRepository.GetAsync(databaseBackupItem.BackupFileId ?? throw Context.MessageFactory.CreateActivityException(this,
-                ActivityOrigin.Internal,
-                ActivityDomain.BackupManagement,
-                ActivityCharacteristics.Functional,
+                ActivityOrigin.LocalService,
+                ActivityDomain.DatabaseBackup,
+                ActivityCharacteristics.Execute,
                 ActivityExceptionType.DefaultActivityException,
                 -100, "", $"USN library is unable to access the database at the moment -UsnSqlVersionManager_IsFullBackup. Database: {databaseBackupItem.DbName}, Server: {databaseBackupItem.DatabaseBackupTask?.ServerAddress}, Task: {databaseBackupItem.DatabaseBackupTask?.Task?.Name}")).GetAwaiter().GetResult();
 
@@ -312,9 +315,9 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
                 if (lastCloudVersion == null)
                 {
                     throw Context.MessageFactory.CreateActivityException(this,
-                        ActivityOrigin.Internal,
-                        ActivityDomain.BackupManagement,
-                        ActivityCharacteristics.Functional,
+                        ActivityOrigin.LocalService,
+                        ActivityDomain.DatabaseBackup,
+                        ActivityCharacteristics.Execute,
                         ActivityExceptionType.DefaultActivityException,
                         -100, "", $"Couldn't get cloud-side info of the database. Database: {databaseBackupItem.DbName}, Server: {databaseBackupItem.DatabaseBackupTask?.ServerAddress}, Task: {databaseBackupItem.DatabaseBackupTask?.Task?.Name}");
                 }
@@ -323,7 +326,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
 
                 //different logic if the last backup status is different than the latest backup status
                 var status = databaseBackupItem.StatusType.AsEnumeration<DatabaseBackupStatus>();
-                if ((status == DatabaseBackupStatus.BackupCompleted || status == DatabaseBackupStatus.FileRestoreCompleted) && (lastCloudVersion.StatusId != 2))
+                if ((status == DatabaseBackupStatus.Successful || status == DatabaseBackupStatus.LocalBackupCreated) && (lastCloudVersion.StatusId != 2))
                 {
                     if (lastCloudVersion.StatusId != 2)
                     {
@@ -349,9 +352,9 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
                             Logger.LogError(e, "Cannot continue backup without verifiying detected database backup last status missmatch resolution! Database: {dbName}, Server: {serverName}, Task: {taskName}",
                                 databaseBackupItem.DbName, databaseBackupItem.DatabaseBackupTask?.ServerAddress, databaseBackupItem.DatabaseBackupTask?.Task?.Name);
                             throw Context.MessageFactory.CreateActivityException(this,
-                                ActivityOrigin.Internal,
-                                ActivityDomain.BackupManagement,
-                                ActivityCharacteristics.Functional,
+                                ActivityOrigin.LocalService,
+                                ActivityDomain.DatabaseBackup,
+                                ActivityCharacteristics.Execute,
                                 ActivityExceptionType.DefaultActivityException,
                                 -100, "", $"Cannot continue backup without verifiying detected database backup last status missmatch resolution!",
                                 e);
@@ -361,7 +364,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
                 #endregion
 
                 #region Check Cloud Backup Last Version Missmatch
-                else if (status == DatabaseBackupStatus.BackupCompleted || status == DatabaseBackupStatus.FileRestoreCompleted ||
+                else if (status == DatabaseBackupStatus.Successful || status == DatabaseBackupStatus.LocalBackupCreated ||
                          lastCloudVersion.StatusId != 2)
                 {
                     // Check the last local version
@@ -508,9 +511,9 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
         {
             throw Context
                 .MessageFactory.CreateActivityException(this,
-                    ActivityOrigin.Internal,
-                    ActivityDomain.BackgroundService,
-                    ActivityCharacteristics.Functional,
+                    ActivityOrigin.LocalService,
+                    ActivityDomain.DatabaseBackup,
+                    ActivityCharacteristics.Execute,
                     ActivityExceptionType.EntryNotFound,
                     -100, "",
                     $"No corresponding database backup item found for specified file: {file}");
@@ -520,7 +523,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
 
         if (_taskExecutionData.Values.SelectMany(taskExecutionContext => taskExecutionContext.ItemExecutionData).Where(x => {
 
-            bool cond = x.Value.Status == ExecutionStatus.Celebrating || x.Value.Status == ExecutionStatus.FlexingBicep || x.Value.Status == ExecutionStatus.Working;
+            bool cond = x.Value.Status == ExecutionStatus.WaitingForUpload || x.Value.Status == ExecutionStatus.WaitingForRetry || x.Value.Status == ExecutionStatus.InProgress;
             return cond;
         }).Count() >= 4)
         {
@@ -532,7 +535,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
                     (subject) => {
                        return subject._taskExecutionData.Values.SelectMany(taskExecutionContext => taskExecutionContext.ItemExecutionData).Where(x => {
 
-                           bool cond = x.Value.Status == ExecutionStatus.Celebrating || x.Value.Status == ExecutionStatus.FlexingBicep || x.Value.Status == ExecutionStatus.Working;
+                           bool cond = x.Value.Status == ExecutionStatus.WaitingForUpload || x.Value.Status == ExecutionStatus.WaitingForRetry || x.Value.Status == ExecutionStatus.InProgress;
                            return cond;
                        }).Count() < 4
                        ;})
@@ -546,14 +549,14 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
             //Double check if slots are available.
             if (_taskExecutionData.Values.SelectMany(taskExecutionContext => taskExecutionContext.ItemExecutionData).Where(x =>    {
 
-                bool cond = x.Value.Status == ExecutionStatus.Celebrating || x.Value.Status == ExecutionStatus.FlexingBicep || x.Value.Status == ExecutionStatus.Working;
+                bool cond = x.Value.Status == ExecutionStatus.WaitingForUpload || x.Value.Status == ExecutionStatus.WaitingForRetry || x.Value.Status == ExecutionStatus.InProgress;
                 return cond;
             }).Count() >= 4)
             
             {
-                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
-                    ActivityDomain.BackgroundService,
-                    ActivityCharacteristics.Functional, ActivityExceptionType.DefaultActivityException,
+                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
+                    ActivityDomain.DatabaseBackup,
+                    ActivityCharacteristics.Execute, ActivityExceptionType.DefaultActivityException,
                     -100, "",
                     $"No available backup slots: {databaseBackupItem.DbName}, Server: {databaseBackupItem.DatabaseBackupTask?.ServerAddress}, Task: {databaseBackupItem.DatabaseBackupTask?.Task?.Name}");
             }
@@ -565,16 +568,16 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
 
         switch (executionContext.Status)
         {
-            case ExecutionStatus.Celebrating:
-            case ExecutionStatus.FlexingBicep:
-            case ExecutionStatus.Working:
-                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
-                    ActivityDomain.BackgroundService,
-                    ActivityCharacteristics.Functional, ActivityExceptionType.DefaultActivityException,
+            case ExecutionStatus.WaitingForUpload:
+            case ExecutionStatus.WaitingForRetry:
+            case ExecutionStatus.InProgress:
+                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
+                    ActivityDomain.DatabaseBackup,
+                    ActivityCharacteristics.Execute, ActivityExceptionType.DefaultActivityException,
                     -100, "",
                     $"The database is already being backed up: {databaseBackupItem.DbName}, Server: {databaseBackupItem.DatabaseBackupTask?.ServerAddress}, Task: {databaseBackupItem.DatabaseBackupTask?.Task?.Name}");
             case ExecutionStatus.Failed:
-            case ExecutionStatus.Succeeded:
+            case ExecutionStatus.Successful:
             default:
 
                 if (!executionContext.IsFullBackup && (file.Uuid == null || file.SynchedAt == null || file.CloudId == null))
@@ -584,7 +587,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
                     FinishVersionExecution(executionContext);
                 }
                 if (executionContext.Status == ExecutionStatus.Cancelled ||
-                    executionContext.Status == ExecutionStatus.Succeeded ||
+                    executionContext.Status == ExecutionStatus.Successful ||
                     executionContext.Status == ExecutionStatus.Failed)
                 {
                     Logger.LogError("Ending existing USN backup as it was already finished ({itemStatus}). Database: {DbName}, Task: {databaseTask}",
@@ -647,9 +650,9 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
             sqlInformation.DatabaseName.Trim().Equals(databaseName,StringComparison.OrdinalIgnoreCase));
             if (dbExists is null)
             {
-                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
-                        ActivityDomain.BackgroundService,
-                        ActivityCharacteristics.Functional, ActivityExceptionType.DefaultActivityException,
+                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
+                        ActivityDomain.DatabaseBackup,
+                        ActivityCharacteristics.Execute, ActivityExceptionType.DefaultActivityException,
                         -100, "",
                         $"USN library is unable to access the database at the moment -UsnSqlVersionManager_BeginNewBackup. Database: {databaseBackupItem.DbName}, Server: {databaseBackupItem.DatabaseBackupTask?.ServerAddress}, Task: {databaseBackupItem.DatabaseBackupTask?.Task?.Name}");
             }
@@ -706,7 +709,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
     private VersionInfo? CreateDeferredBackupReference(UsnItemExecutionContext executionContext)
     {
         var versionInfo = Context.ObjectFactory
-            .CreateVersionObject(executionContext.DatabaseBackupItem.BackupFile, executionContext.IsFullBackup ? VersionType.Full : VersionType.Incremental,
+            .CreateVersionObject(executionContext.DatabaseBackupItem.BackupFile, executionContext.IsFullBackup ? VersionType.Base : VersionType.Delta,
                 null,
                 null,
                     (long)executionContext.NativeBackupStream.RealLength,
@@ -744,9 +747,9 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
             throw Context.MessageFactory
                 .CreateActivityException(
                     this,
-                    ActivityOrigin.Internal,
-                    ActivityDomain.BackupManagement,
-                    ActivityCharacteristics.Status,
+                    ActivityOrigin.LocalService,
+                    ActivityDomain.DatabaseBackup,
+                    ActivityCharacteristics.Read,
                     ActivityExceptionType.EntryNotFound,
                     -100, "",
                     "The specified stream was not recognised as a part of a known ongoing backup!");
@@ -758,7 +761,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
 
         try
         {
-            executionContext.ChangeStatus(ExecutionStatus.Working);
+            executionContext.ChangeStatus(ExecutionStatus.InProgress);
             var bytesRead = await input.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
             while (!cancellationToken.IsCancellationRequested && bytesRead > 0 && backupStream.StreamError == 0)
             {
@@ -766,7 +769,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
                 bytesRead = await input.ReadAsync(buffer, 0, buffer.Length, cancellationToken);
 
             }
-            backupStream.StreamError.ThrowIfNot(0, $"Error occured while reading from the USN backup stream! Error enum is : {backupStream.StreamError}");
+            backupStream.StreamError.ThrowIfNot(Stream_Error.Stream_Error_None, $"Error occured while reading from the USN backup stream! Error enum is : {backupStream.StreamError}");
 
 
             await output.FlushAsync(cancellationToken);
@@ -846,38 +849,38 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
 
             if (backupStream.RetryablePrepareBackupError)
             {
-                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
-                    ActivityDomain.BackupManagement,
-                    ActivityCharacteristics.Status, ActivityExceptionType.DefaultActivityException,
+                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
+                    ActivityDomain.DatabaseBackup,
+                    ActivityCharacteristics.Read, ActivityExceptionType.DefaultActivityException,
                     -100, "",
                     "An error occured while preparing the backup but you can retry after some time (5min for ex), it might work. Details depend on the error type");
             }
 
             if (backupStream.UndefinedPrepareBackupError)
             {
-                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
-                    ActivityDomain.BackupManagement,
-                    ActivityCharacteristics.Status, ActivityExceptionType.DefaultActivityException,
+                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
+                    ActivityDomain.DatabaseBackup,
+                    ActivityCharacteristics.Read, ActivityExceptionType.DefaultActivityException,
                     -100, "",
                     "Backup preparation error type was undefined. We dont know how to handle it, its on you. You may retry or abandon the chain. Send logs to developer first, as always.");
             }
 
             if (backupStream.FatalPrepareBackupError)
             {
-                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
-                    ActivityDomain.BackupManagement,
-                    ActivityCharacteristics.Status, ActivityExceptionType.DefaultActivityException,
+                throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
+                    ActivityDomain.DatabaseBackup,
+                    ActivityCharacteristics.Read, ActivityExceptionType.DefaultActivityException,
                     -100, "",
                     "Backup preparation contains fatal error! This chain can not continue! Warn user and start a new chain");
             }
 
-            backupStream.PrepareError.ThrowIfNot(BACKUP_ERROR.BACKUP_ERROR_NONE,
+            backupStream.PrepareError.ThrowIfNot(BACKUP_ERROR.NONE,
                 $"USN backup preparation error: {backupStream.PrepareError}");
             #endregion
 
             #region Streaming Error
 
-            backupStream.StreamError.ThrowIfNot(Stream_Error.None, $"USN backup stream error: {backupStream.StreamError}");
+            backupStream.StreamError.ThrowIfNot(Stream_Error.Stream_Error_None, $"USN backup stream error: {backupStream.StreamError}");
 
             #endregion
 
@@ -902,12 +905,12 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
             {
                 var metadataPath = result.MetadataPath;
                 Logger.LogDebug("USN backup completed successfully. The binary file was not saved to disk, metadata file saved to " + metadataPath);
-                executionContext?.ChangeStatus(ExecutionStatus.Succeeded);
+                executionContext?.ChangeStatus(ExecutionStatus.Successful);
                 return metadataPath;
             }
-            throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
-                ActivityDomain.BackgroundService,
-                ActivityCharacteristics.Functional, ActivityExceptionType.DefaultActivityException,
+            throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
+                ActivityDomain.DatabaseBackup,
+                ActivityCharacteristics.Execute, ActivityExceptionType.DefaultActivityException,
                 -101, "",
                 "Fatal error! Couldn't terminate the backup!. Check bg_nar_log_file");
         }
@@ -934,7 +937,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
             if (executionContext != null)
             {
                 executionContext.NativeBackupStream = null;
-                if (executionContext.Status == ExecutionStatus.Working)
+                if (executionContext.Status == ExecutionStatus.InProgress)
                 {
                     executionContext.ChangeStatus(ExecutionStatus.Failed);
                 }
@@ -1103,9 +1106,9 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
             if (taskExecutionContext == null)
             {
                 throw Context.MessageFactory.CreateActivityException(this,
-                ActivityOrigin.Internal,
-                ActivityDomain.BackupManagement,
-                ActivityCharacteristics.Status,
+                ActivityOrigin.LocalService,
+                ActivityDomain.DatabaseBackup,
+                ActivityCharacteristics.Read,
                 ActivityExceptionType.EntryNotFound,
                 -100, "",
                 "No task execution context found for the specified database execution context!");
@@ -1291,9 +1294,9 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
             taskExecutionContext.Managers.TryGetValue(manager, out var contextsWorking) &&
             contextsWorking != null && contextsWorking.Count > 0)
         {
-            throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
-                ActivityDomain.BackgroundService,
-                ActivityCharacteristics.Functional, ActivityExceptionType.DefaultActivityException,
+            throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.LocalService,
+                ActivityDomain.DatabaseBackup,
+                ActivityCharacteristics.Execute, ActivityExceptionType.DefaultActivityException,
                 -100, "", $"The manager has unfinished backup items! Task: {taskExecutionContext?.DatabaseBackupTask.Id}-{taskExecutionContext?.DatabaseBackupTask.Task?.Name}");
 
         }

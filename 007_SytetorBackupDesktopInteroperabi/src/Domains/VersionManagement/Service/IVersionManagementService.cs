@@ -41,5 +41,9 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Serv
         /// </summary>
         Task<IServiceResponse<bool>> CancelDownloadAsync(IServiceRequest<long> request);
         Task<IServiceResponse<DownloadStatus>> QueryDownloadStatus(IServiceRequest<long> request);
+        /// <summary>
+        /// The status with the bytes written so far, by the same key as QueryDownloadStatus.
+        /// </summary>
+        Task<IServiceResponse<DownloadProgressInfo>> QueryDownloadProgress(IServiceRequest<long> request);
     }
 }
