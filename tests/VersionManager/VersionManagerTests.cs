@@ -5,21 +5,30 @@ using AutoMapper;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Octodiff.Core;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
+using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.VSS;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.VersionManager.Components.BinaryDiff;
 using Sytetor.Backup.Desktop.VersionManager.Components.VersionManagement;
 using Sytetor.Backup.Desktop.VersionManager.Contexts;
 using Sytetor.Backup.Desktop.VersionManager.Factories;
+using Sytetor.Backup.Desktop.VersionManager.Services;
 using Xunit;
+using File = System.IO.File;
 using FileEntry = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
 
@@ -78,19 +87,30 @@ public class VersionManagerTests : IDisposable
         RegisterNotReached<IPstFileApiClient>(builder);
         RegisterNotReached<IFileApiClient>(builder);
         RegisterNotReached<IFileDownloadService>(builder);
+        RegisterNotReached<IDataEntityRepository<FileEntry, long>>(builder);
+        RegisterNotReached<IDataEntityRepository<DatabaseBackupItem, long>>(builder);
+        RegisterNotReached<IUsnFileApiClient>(builder);
+        RegisterNotReached<IUsnStreamApiClient>(builder);
+        RegisterNotReached<IDatabaseBackupApiClient>(builder);
+        RegisterNotReached<IFileExceptionHistoryService>(builder);
+        RegisterNotReached<IConsumer<SynchronizationEvent>>(builder);
 
         // As the host's RegisterVersionManagement joins the version manager's parts.
         builder.RegisterType<OctoDiffWrapper>().As<IBinaryDiff>().SingleInstance();
         builder.RegisterType<OctoVersionManager>().As<IVersionManager>().SingleInstance();
+        builder.RegisterType<UsnSqlVersionManager>().AsSelf().As<IUsnSqlVersionManager>().SingleInstance();
         builder.RegisterType<TalvoVelupVersionManager>().AsSelf().As<ITalvoVelupVersionManager>().SingleInstance();
         builder.RegisterType<VersionManagementContext>().As<IVersionManagementContext>().SingleInstance();
         builder.RegisterType<StreamFactory>().As<IStreamFactory>().SingleInstance();
         builder.RegisterType<VersionManagementEventFactory>().As<IVersionManagementEventFactory>().SingleInstance();
         builder.RegisterType<VersionManagementMessageFactory>().As<IVersionManagementMessageFactory>().SingleInstance();
         builder.RegisterType<VersionManagementObjectFactory>().As<IVersionManagementObjectFactory>().SingleInstance();
+        builder.RegisterType<VersionManagementService>().As<IVersionManagementService>().SingleInstance();
         builder.RegisterInstance(config).SingleInstance();
         builder.RegisterType<DummyVssHelper>().As<IVSSHelper>().SingleInstance();
-        return builder.Build();
+        var container = builder.Build();
+        StaticContext.AutofacServiceProvider = container;
+        return container;
     }
 
     private static byte[] Content(int seed, int length)
@@ -155,6 +175,22 @@ public class VersionManagerTests : IDisposable
         var rebuilt = Path.Join(_dir, "rebuilt");
         await manager.CreateFileFromDeltaAsync(basePath, delta.VersionPath, rebuilt);
         Assert.Equal(changed, File.ReadAllBytes(rebuilt));
+    }
+
+    [Fact]
+    public async Task VersionService_MakesTheVersionOfANewFile()
+    {
+        using var container = BuildContainer(new OctoDiffConfig());
+        var service = container.Resolve<IVersionManagementService>();
+        var content = Content(13, 70_000);
+        var file = WriteFile(content);
+
+        var response = await service.CreateVersionAsync(service.Context.MessageFactory.CreateServiceRequest(this, file));
+
+        Assert.Null(response.Exception);
+        Assert.Equal(VersionType.Base, response.Data.VersionType);
+        Assert.Equal(content, File.ReadAllBytes(response.Data.VersionPath));
+        Assert.Equal(Sha256(content), file.CurrentHash);
     }
 
     [Fact]
