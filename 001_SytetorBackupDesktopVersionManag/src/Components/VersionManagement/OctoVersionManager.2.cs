@@ -192,6 +192,11 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
                 Interoperability.Base.Audit.ActivityExceptionType.Owned,
                 -40346L, "", "Signature file validation failed! Compressed file format is corrupt: " + zstdException.Message, zstdException);
         }
+        catch (Interoperability.Base.ExceptionHandling.ActivityException ex) when (ex.ErrorCode == 40348)
+        {
+            Logger.LogWarning(ex, "Signature for the delta version of '{file}' is not downloadable (40348 — last cloud version is stranded). Creating a fresh base version to supersede it.", file);
+            return await CreateBaseVersionAsync(file, ct);
+        }
 
         // A signature whose hash differs from the recorded one cannot produce a valid delta, so a
         // full base is made instead. Without a recorded hash, or without a computable hash, the
@@ -318,6 +323,11 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
                 Interoperability.Base.Audit.ActivityCharacteristics.Execute,
                 Interoperability.Base.Audit.ActivityExceptionType.Owned,
                 -40346L, "", "Signature file validation failed! Compressed file format is corrupt: " + zstdException.Message, zstdException);
+        }
+        catch (Interoperability.Base.ExceptionHandling.ActivityException ex) when (ex.ErrorCode == 40348)
+        {
+            Logger.LogWarning(ex, "Base signature for the shift version of '{file}' is not downloadable (40348 — last cloud version is stranded). Creating a fresh base version to supersede it.", file);
+            return await CreateBaseVersionAsync(file, ct);
         }
 
         Logger.LogInformation("Verifying the signature file hash before shift-version creation for the file: {file}", file);
@@ -464,6 +474,17 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
                         lastUploadedBaseVersionNumber),
                 _ => throw new NotImplementedException("Unexpected ManagedType")
             };
+            // A missing operation id raises 40348, which CreateShiftDeltaVersionAsync catches to
+            // fall back to a base version.
+            if (operation is null || string.IsNullOrWhiteSpace(operation.OperationId))
+            {
+                throw Context.MessageFactory.CreateActivityException(this,
+                    default(Interoperability.Base.Audit.ActivityOrigin),
+                    Interoperability.Base.Audit.ActivityDomain.Core,
+                    Interoperability.Base.Audit.ActivityCharacteristics.Execute,
+                    Interoperability.Base.Audit.ActivityExceptionType.Errorneous,
+                    40348L, "", $"Signature download could not be initiated for file: {file.Path} (last version is not downloadable).");
+            }
             req.Data.OperationId = operation.OperationId;
 
             Logger.LogInformation("Calling signature download for file: {file}", file);
