@@ -49,7 +49,20 @@ public class VersionManagerTests : IDisposable
 
     private readonly string _dir = Directory.CreateTempSubdirectory("versions-").FullName;
 
-    public void Dispose() => Directory.Delete(_dir, true);
+    private readonly List<long> _fileIds = new();
+
+    /// <summary>
+    /// Also removes the version copies, deltas and signatures the files' versions left in the
+    /// workspace.
+    /// </summary>
+    public void Dispose()
+    {
+        Directory.Delete(_dir, true);
+        foreach (var folder in new[] { IRuntimeInfo.TempFolderPathS, Path.Join(IRuntimeInfo.WorkspacePathS, "Signatures"), Path.Join(IRuntimeInfo.WorkspacePathS, "Metadata") })
+            foreach (var path in Directory.Exists(folder) ? Directory.GetFiles(folder) : [])
+                if (_fileIds.Any(id => Path.GetFileName(path).Contains(id.ToString())) || Path.GetFileName(path).StartsWith("report."))
+                    File.Delete(path);
+    }
 
     /// <summary>
     /// The workspace and temp folders come from the agent's appsettings.json beside the program;
@@ -124,9 +137,10 @@ public class VersionManagerTests : IDisposable
     {
         var path = Path.Join(_dir, "report.docx");
         File.WriteAllBytes(path, content);
+        _fileIds.Add(Random.Shared.NextInt64(1, long.MaxValue));
         return new FileEntry
         {
-            Id = Random.Shared.NextInt64(1, long.MaxValue),
+            Id = _fileIds[^1],
             Name = "report.docx",
             Path = path,
             Extension = ".docx",
