@@ -3,10 +3,8 @@ using AutoMapper;
 using AutoMapper.Internal.Mappers;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Domains.BackupManagement.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.Response;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
@@ -18,7 +16,6 @@ using Sytetor.Backup.Desktop.Interoperability.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Comparers;
 using Sytetor.Backup.Desktop.Interoperability.Utility.ExtensionMethods;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
-using Sytetor.Backup.Desktop.Interoperability.Utility.Validation;
 using Sytetor.Backup.Desktop.VersionManager.Components.BinaryDiff;
 using Sytetor.Backup.Desktop.VersionManager.Factories;
 using Octodiff.Core;
@@ -98,7 +95,7 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
         var versionInfo = Context.ObjectFactory.CreateVersionObject(file, VersionType.Base);
         // SQL backup files are never copied here. Other files are copied only when the version
         // path differs from the source path.
-        if (file.ManagedType != Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.SQLBackupFile &&
+        if (file.ManagedType != Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup &&
             !_filesystemEntryPathComparer.Equals(file.Path, versionInfo.VersionPath))
         {
             await CopyFileAsync(file, versionInfo.VersionPath, ct);
@@ -190,10 +187,15 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
         {
             throw Context.MessageFactory.CreateActivityException(this,
                 default(Interoperability.Base.Audit.ActivityOrigin),
-                Interoperability.Base.Audit.ActivityDomain.Lifecycle,
-                Interoperability.Base.Audit.ActivityCharacteristics.Essential,
-                Interoperability.Base.ExceptionHandling.ActivityExceptionType.Owned,
+                Interoperability.Base.Audit.ActivityDomain.Core,
+                Interoperability.Base.Audit.ActivityCharacteristics.Execute,
+                Interoperability.Base.Audit.ActivityExceptionType.Owned,
                 -40346L, "", "Signature file validation failed! Compressed file format is corrupt: " + zstdException.Message, zstdException);
+        }
+        catch (Interoperability.Base.ExceptionHandling.ActivityException ex) when (ex.ErrorCode == 40348)
+        {
+            Logger.LogWarning(ex, "Signature for the delta version of '{file}' is not downloadable (40348 — last cloud version is stranded). Creating a fresh base version to supersede it.", file);
+            return await CreateBaseVersionAsync(file, ct);
         }
 
         // A signature whose hash differs from the recorded one cannot produce a valid delta, so a
@@ -236,9 +238,9 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
 
                 throw Context.MessageFactory.CreateActivityException(this,
                     default(Interoperability.Base.Audit.ActivityOrigin),
-                    Interoperability.Base.Audit.ActivityDomain.Lifecycle,
-                    Interoperability.Base.Audit.ActivityCharacteristics.Essential,
-                    Interoperability.Base.ExceptionHandling.ActivityExceptionType.Owned,
+                    Interoperability.Base.Audit.ActivityDomain.Core,
+                    Interoperability.Base.Audit.ActivityCharacteristics.Execute,
+                    Interoperability.Base.Audit.ActivityExceptionType.Owned,
                     -40346L, "", "Signature file is corrupt!", corruptSignatureException);
             }
 
@@ -317,10 +319,15 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
         {
             throw Context.MessageFactory.CreateActivityException(this,
                 default(Interoperability.Base.Audit.ActivityOrigin),
-                Interoperability.Base.Audit.ActivityDomain.Lifecycle,
-                Interoperability.Base.Audit.ActivityCharacteristics.Essential,
-                Interoperability.Base.ExceptionHandling.ActivityExceptionType.Owned,
+                Interoperability.Base.Audit.ActivityDomain.Core,
+                Interoperability.Base.Audit.ActivityCharacteristics.Execute,
+                Interoperability.Base.Audit.ActivityExceptionType.Owned,
                 -40346L, "", "Signature file validation failed! Compressed file format is corrupt: " + zstdException.Message, zstdException);
+        }
+        catch (Interoperability.Base.ExceptionHandling.ActivityException ex) when (ex.ErrorCode == 40348)
+        {
+            Logger.LogWarning(ex, "Base signature for the shift version of '{file}' is not downloadable (40348 — last cloud version is stranded). Creating a fresh base version to supersede it.", file);
+            return await CreateBaseVersionAsync(file, ct);
         }
 
         Logger.LogInformation("Verifying the signature file hash before shift-version creation for the file: {file}", file);
@@ -362,9 +369,9 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
 
             throw Context.MessageFactory.CreateActivityException(this,
                 default(Interoperability.Base.Audit.ActivityOrigin),
-                Interoperability.Base.Audit.ActivityDomain.Lifecycle,
-                Interoperability.Base.Audit.ActivityCharacteristics.Essential,
-                Interoperability.Base.ExceptionHandling.ActivityExceptionType.Owned,
+                Interoperability.Base.Audit.ActivityDomain.Core,
+                Interoperability.Base.Audit.ActivityCharacteristics.Execute,
+                Interoperability.Base.Audit.ActivityExceptionType.Owned,
                 -40346L, "", "Downloaded signature file is corrupt!", corruptSignatureException);
         }
 
@@ -428,16 +435,16 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
             Logger.LogInformation("Reading cloud definitions due signature download for file: {file}", file);
             // A missing CloudId is sent as -1. Managed types other than the three listed throw
             // before any download starts.
-            var lastUploadedShiftOrBaseVersion = await (file.ManagedType switch
+            var lastUploadedShiftOrBaseVersion = file.ManagedType switch
             {
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.SQLBackupFile =>
-                    _dbFileApiClient.GetSqlFileAsync(file.CloudId ?? -1L),
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.PSTFile =>
-                    _pstFileApiClient.GetPstFileAsync(file.CloudId ?? -1L),
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.RegularFile =>
-                    _fileApiClient.GetFileAsync(file, file.CloudId ?? -1L),
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup =>
+                    await _dbFileApiClient.GetSqlFileAsync(file.CloudId ?? -1L),
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup =>
+                    await _pstFileApiClient.GetPstFileAsync(file.CloudId ?? -1L),
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild =>
+                    await _fileApiClient.GetFileAsync(file, file.CloudId ?? -1L),
                 _ => throw new NotImplementedException("Unexpected ManagedType")
-            });
+            };
 
             // When the server lists no bases or no shifts, the number falls back to -1, so
             // Math.Max still picks the other kind if it exists.
@@ -453,20 +460,31 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
             Logger.LogInformation("Creating download operation for signature download for file: {file}", file);
             Interoperability.Domains.Communication.Model.ApiContract.File.FileOperationInfo operation = file.ManagedType switch
             {
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.SQLBackupFile =>
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup =>
                     await _dbFileApiClient.DownloadFileSignatureAsync(
                         file.CloudId ?? -1L, 
                         lastSignatureVersionNumber),
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.PSTFile =>
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup =>
                     await _pstFileApiClient.DownloadPstFileSignatureAsync(
                         file.CloudId ?? -1L, 
                         lastSignatureVersionNumber),
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.RegularFile =>
+                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild =>
                     await _fileApiClient.DownloadFileSignatureAsync(
                         file.CloudId ?? -1L, 
                         lastUploadedBaseVersionNumber),
                 _ => throw new NotImplementedException("Unexpected ManagedType")
             };
+            // A missing operation id raises 40348, which CreateShiftDeltaVersionAsync catches to
+            // fall back to a base version.
+            if (operation is null || string.IsNullOrWhiteSpace(operation.OperationId))
+            {
+                throw Context.MessageFactory.CreateActivityException(this,
+                    default(Interoperability.Base.Audit.ActivityOrigin),
+                    Interoperability.Base.Audit.ActivityDomain.Core,
+                    Interoperability.Base.Audit.ActivityCharacteristics.Execute,
+                    Interoperability.Base.Audit.ActivityExceptionType.Errorneous,
+                    40348L, "", $"Signature download could not be initiated for file: {file.Path} (last version is not downloadable).");
+            }
             req.Data.OperationId = operation.OperationId;
 
             Logger.LogInformation("Calling signature download for file: {file}", file);
@@ -508,8 +526,8 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
             return CheckDeltaResult.Base;
         }
 
-        bool isBigFile = file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.SQLBackupFile ||
-            file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.PSTFile;
+        bool isBigFile = file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup ||
+            file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup;
 
         // switch to shift-version creation
         if (isBigFile && createdVersionType != VersionType.Shift)
@@ -540,7 +558,7 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
         if (_filesystemEntryPathComparer.Equals(file.Path, destination))
             return;
         // PST files are read through the VSS helper instead of being opened directly.
-        if (file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.PSTFile)
+        if (file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
         {
             var sourceVSS = _vSSHelper.OpenFile(file.Path);
             try
