@@ -49,8 +49,11 @@ public class CloudCollection : ICollectionFixture<CloudStandIn>;
 public class CloudStandIn : IDisposable
 {
     public const string User = "agent@example.local", Password = "s3cret";
-    public readonly int Port = FreePort();
-    private Process? _process;
+    // One stand-in for the whole test run, shared with the other parts' cloud tests: the base
+    // addresses are read once per process.
+    public static readonly int SharedPort = FreePort();
+    public readonly int Port = SharedPort;
+    private static Process? _process;
     private readonly string _settings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
     private string? _wroteSettings;
 
@@ -63,7 +66,7 @@ public class CloudStandIn : IDisposable
                  "SupportedApplicationProtocolsOrdered": ["Default"], "SupportedSslProtocolsOrdered": ["None"],
                  "CipherSuitesConfiguration": {"TLS_AES_256_GCM_SHA384": true}}}
                 """);
-        Start();
+        if (_process is not { HasExited: false }) Start();
     }
 
     /// <summary>Starts the stand-in (stopping a running one), with the token lifetime given in seconds.</summary>
@@ -78,6 +81,8 @@ public class CloudStandIn : IDisposable
         _process = Process.Start(new ProcessStartInfo("dotnet",
             $"\"{dll}\" --user {User} --password {Password} --port {Port} --token-ttl {tokenTtl}") { RedirectStandardOutput = true })!;
         _process.BeginOutputReadLine(); // its log is not needed; reading it keeps the pipe from filling
+        var started = _process;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => { if (!started.HasExited) started.Kill(); };
         for (var waited = 0; waited < 200; waited++, Thread.Sleep(50))
             try { using var client = new TcpClient("127.0.0.1", Port); return; }
             catch (SocketException) { }
@@ -93,7 +98,6 @@ public class CloudStandIn : IDisposable
 
     public void Dispose()
     {
-        Stop();
         if (_wroteSettings != null) File.Delete(_wroteSettings);
     }
 

@@ -35,29 +35,12 @@ public static class CloudStandIn
 
     public static string BaseUrl => BaseUrlValue.Value;
 
+    private static readonly List<Communication.CloudStandIn> Running = new();
+
     private static string Start()
     {
-        var root = AppContext.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(root, "stubs", "CloudService"))) root = Path.GetDirectoryName(root)!;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-
-        var process = Process.Start(new ProcessStartInfo("dotnet",
-            [Path.Combine(root, "stubs/CloudService/bin/Debug/net10.0/CloudService.dll"), "--user", User, "--password", Password, "--port", port.ToString()])
-        { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => process.Kill();
-
-        for (var attempt = 0; ; attempt++)
-        {
-            try { using var client = new TcpClient("127.0.0.1", port); break; }
-            catch (SocketException) when (attempt < 100) { Thread.Sleep(100); }
-        }
-
-        var url = $"http://127.0.0.1:{port}/";
-        Environment.SetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL", url);
-        return url;
+        Running.Add(new Communication.CloudStandIn());
+        return Environment.GetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL")!;
     }
 }
 

@@ -14,7 +14,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.VSS;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Comparers;
-using Sytetor.Backup.Desktop.Interoperability.Utility.ExtensionMethods;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
 using Sytetor.Backup.Desktop.VersionManager.Components.BinaryDiff;
 using Sytetor.Backup.Desktop.VersionManager.Factories;
