@@ -31,7 +31,11 @@ public class ConfigurationServiceTests
     [Fact]
     public async Task DefaultsOfTheFirstStart_ArePersisted_AndSecretsComeBackDecrypted()
     {
-        Environment.SetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL", "http://127.0.0.1:6800/");
+        // The cloud address the run is given, else the stand-in's default port, for this test only.
+        var configuredCloud = Environment.GetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL");
+        var cloud = string.IsNullOrEmpty(configuredCloud) ? "http://127.0.0.1:6800/" : configuredCloud;
+        Environment.SetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL", cloud);
+        var productAddress = cloud.TrimEnd('/') + "/product/v1/";
         var keyServer = new KeyServer();
         await using (var container = await StartAsync(keyServer: keyServer))
         {
@@ -40,7 +44,8 @@ public class ConfigurationServiceTests
             Assert.Null(await GetGlobalAsync(service));
 
             var defaults = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).ThrowIfFailed().Data;
-            Assert.Equal("http://127.0.0.1:6800/product/v1/", defaults.Communication.BaseAddress);
+            Environment.SetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL", configuredCloud);
+            Assert.Equal(productAddress, defaults.Communication.BaseAddress);
             ((AccountPolicy)defaults.AccountPolicy).UserInterfacePassword = "lock me";
             await SaveAsync(service, defaults);
 
@@ -55,7 +60,7 @@ public class ConfigurationServiceTests
             Assert.True(container.Resolve<IRuntimeInfo>().HasEncryptionKey = await container.Resolve<IKeyManager>().RecoverKeyAsync());
             var global = await GetGlobalAsync(container.Resolve<IConfigurationService>());
             Assert.Equal("lock me", global!.AccountPolicy.UserInterfacePassword);
-            Assert.Equal("http://127.0.0.1:6800/product/v1/", global.Communication.BaseAddress);
+            Assert.Equal(productAddress, global.Communication.BaseAddress);
         }
     }
 
