@@ -67,7 +67,7 @@ public class ConfigurationServiceTests
     [Fact]
     public async Task StoredActiveInstallation_IsKeptUnlessAResetIsAllowed()
     {
-        await using var container = await StartAsync(newDatabase: false);
+        await using var container = await StartAsync();
         await WithKeyAsync(container);
         var service = container.Resolve<IConfigurationService>();
         var configuration = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).Data;
@@ -86,7 +86,7 @@ public class ConfigurationServiceTests
     [Fact]
     public async Task WithoutEncryptionKey_ASecretIsNotStored()
     {
-        await using var container = await StartAsync(newDatabase: false);
+        await using var container = await StartAsync();
         var service = container.Resolve<IConfigurationService>();
         var configuration = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).Data;
         ((AccountPolicy)configuration.AccountPolicy).UserInterfacePassword = "lock me";

@@ -49,9 +49,10 @@ using Xunit;
 namespace Sytetor.Backup.Desktop.Tests;
 
 /// <summary>
-/// Tests of the core parts share the process-wide StaticContext and workspace, so they run one at a time.
+/// Tests of the core parts set the process-wide StaticContext and share the workspace, so they run one at a
+/// time and apart from the tests of other collections.
 /// </summary>
-[CollectionDefinition(Name)]
+[CollectionDefinition(Name, DisableParallelization = true)]
 public class CoreCollection
 {
     public const string Name = "Core parts";
@@ -66,14 +67,18 @@ internal static class CoreContainer
 {
     static CoreContainer()
     {
-        // The runtime reads the workspace's organization and product names from appsettings.json
-        // beside the program; the test run gets its own workspace when none is there.
+        // The runtime reads the agent's settings once, from appsettings.json beside the program; where
+        // none is there, the run gets a workspace of its own, and the file is removed once read.
         var settingsPath = Path.Join(AppContext.BaseDirectory, "appsettings.json");
-        if (!System.IO.File.Exists(settingsPath))
-        {
-            System.IO.File.WriteAllText(settingsPath,
-                """{ "AppConfiguration": { "OrganizationName": "SytetorTests", "ProductName": "Sytetor Backup Tests", "ProductNameNormalized": "SytetorBackupTests" } }""");
-        }
+        if (System.IO.File.Exists(settingsPath)) return;
+        System.IO.File.WriteAllText(settingsPath, """
+            { "AppConfiguration": { "OrganizationName": "SytetorTests", "ProductName": "Sytetor Backup Tests",
+              "ProductNameNormalized": "SytetorBackupTests", "ProductVersion": "1.0.0", "HttpConnectionProvider": "Default",
+              "SupportedApplicationProtocolsOrdered": ["Default"], "SupportedSslProtocolsOrdered": ["None"],
+              "CipherSuitesConfiguration": { "TLS_AES_256_GCM_SHA384": true }, "PreferredFileSystemSearchProvider": "Default" } }
+            """);
+        try { _ = IRuntimeInfo.WorkspacePathS; }
+        finally { System.IO.File.Delete(settingsPath); }
     }
 
     public static ContainerBuilder Create(ILoggerFactory? loggerFactory = null)

@@ -60,7 +60,7 @@ public class DataAccessServiceTests
     {
         int lookupCount;
         var key = $"[KEPT {Guid.NewGuid()}]";
-        await using (var container = await StartAsync(newDatabase: false))
+        await using (var container = await StartAsync())
         {
             lookupCount = (await container.Resolve<IDataEntityRepository<Lookup, long>>().GetAllAsync()).Count();
             await container.Resolve<IDataEntityRepository<DataConfiguration, long>>().CreateAsync(new DataConfiguration { Key = key, Value = "v" });
@@ -76,7 +76,7 @@ public class DataAccessServiceTests
     [Fact]
     public async Task SuspendedRepositories_DeclineReadsAndWrites()
     {
-        await using var container = await StartAsync(newDatabase: false);
+        await using var container = await StartAsync();
         var configurations = container.Resolve<IDataEntityRepository<DataConfiguration, long>>();
         await configurations.CreateAsync(new DataConfiguration { Key = "[HELD]", Value = "v" });
 
