@@ -124,14 +124,37 @@ public class CloudStandIn : IDisposable
         builder.RegisterType<CommunicationService>().As<ICommunicationService>().SingleInstance();
         builder.RegisterType<Desktop.Communication.Component.TokenManager.TokenManager>()
             .As<Desktop.Communication.Component.TokenManager.ITokenManager>().SingleInstance();
+        builder.RegisterType<ArchiveApiClient>().As<IArchiveApiClient>().SingleInstance();
         builder.RegisterType<AuthenticationApiClient>().As<IAuthenticationApiClient>().SingleInstance();
         builder.RegisterType<FileApiClient>().As<IFileApiClient>().SingleInstance();
         builder.RegisterType<FolderApiClient>().As<IFolderApiClient>().SingleInstance();
-        builder.RegisterType<FileVersionApiClient>().As<IFileVersionApiClient>().SingleInstance();
-        builder.RegisterType<StreamApiClient>().As<IStreamApiClient>().SingleInstance();
-        builder.RegisterType<LicenseApiClient>().As<ILicenseApiClient>().SingleInstance();
+        builder.RegisterType<HeartBeatApiClient>().As<IHeartBeatApiClient>().SingleInstance();
+        builder.RegisterType<InstallationApiClient>().As<IInstallationApiClient>().SingleInstance();
+        builder.RegisterType<PolicyApiClient>().As<IPolicyApiClient>().SingleInstance();
+        builder.RegisterType<PstFileApiClient>().As<IPstFileApiClient>().SingleInstance();
+        builder.RegisterType<RansomWareApiClient>().As<IRansomWareApiClient>().SingleInstance();
+        builder.RegisterType<ShareApiClient>().As<IShareApiClient>().SingleInstance();
         builder.RegisterType<OrganizationApiClient>().As<IOrganizationApiClient>().SingleInstance();
+        builder.RegisterType<DatabaseBackupFileApiClient>().As<IDatabaseBackupFileApiClient>().SingleInstance();
+        builder.RegisterType<SystemSettingsApiClient>().As<ISystemSettingsApiClient>().SingleInstance();
+        builder.RegisterType<FileVersionApiClient>().As<IFileVersionApiClient>().SingleInstance();
+        builder.RegisterType<UsersApiClient>().As<IUsersApiClient>().SingleInstance();
+        builder.RegisterType<StreamApiClient>().As<IStreamApiClient>().SingleInstance();
+        builder.RegisterType<DatabaseBackupApiClient>().As<IDatabaseBackupApiClient>().SingleInstance();
+        builder.RegisterType<LicenseApiClient>().As<ILicenseApiClient>().SingleInstance();
+        builder.RegisterType<LogApiClient>().As<ILogApiClient>().SingleInstance();
+        builder.RegisterType<DMSApiClient>().As<IDMSApiClient>().SingleInstance();
+        builder.RegisterType<LogoLicenseApiClient>().As<ILogoLicenseApiClient>().SingleInstance();
         builder.RegisterType<GenericApiClient>().As<IGenericApiClient>().SingleInstance();
+        builder.RegisterType<TaskBaseApiClient>().As<ITaskBaseApiClient>().SingleInstance();
+        builder.RegisterType<ManagementTaskApiClient>().As<IManagementTaskApiClient>().SingleInstance();
+        builder.RegisterType<HelpApiClient>().As<IHelpApiClient>().SingleInstance();
+        builder.RegisterType<UsnStreamApiClient>().As<IUsnStreamApiClient>().SingleInstance();
+        builder.RegisterType<UsnFileApiClient>().As<IUsnFileApiClient>().SingleInstance();
+        builder.RegisterType<UsnVersionApiClient>().As<IUsnVersionApiClient>().SingleInstance();
+        builder.RegisterType<FileExceptionLogApiClient>().As<IFileExceptionLogApiClient>().SingleInstance();
+        builder.RegisterType<FileExceptionLogApiClientV2>().As<IFileExceptionLogApiClientV2>().SingleInstance();
+        builder.RegisterType<UnfollowFolderApiClient>().As<IUnfollowFolderApiClient>().SingleInstance();
         builder.RegisterType<ApiClient>().As<IApiClient>().InstancePerDependency();
         builder.RegisterInstance(new ApiRequestOptions
         {
