@@ -81,6 +81,19 @@ internal static class AgentContainer
         return builder.Build();
     }
 
+    /// <summary>
+    /// Creates the agent's database anew, holding only the given rows.
+    /// </summary>
+    public static void ResetDatabase(IContainer container, params object[] rows)
+    {
+        using var database = container.Resolve<DefaultDbContext>();
+        Directory.CreateDirectory(Path.GetDirectoryName(database.PhysicalDatabaseFilePath)!);
+        database.Database.EnsureDeleted();
+        database.Database.EnsureCreated();
+        database.AddRange(rows);
+        database.SaveChanges();
+    }
+
     public static async Task<bool> WaitUntilAsync(Func<bool> condition, int timeoutMilliseconds = 5000)
     {
         for (var i = 0; i < timeoutMilliseconds / 50 && !condition(); i++)

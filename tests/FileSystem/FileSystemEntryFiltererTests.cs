@@ -1,5 +1,4 @@
 using Autofac;
-using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
 using Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer;
 using Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager;
 using Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscoverer;
@@ -39,18 +38,13 @@ public class FileSystemEntryFiltererTests : IDisposable
         }, _ => { });
         _context = _container.Resolve<IFileSystemContext>();
 
-        using var database = _container.Resolve<DefaultDbContext>();
-        Directory.CreateDirectory(Path.GetDirectoryName(database.PhysicalDatabaseFilePath)!);
-        database.Database.EnsureDeleted();
-        database.Database.EnsureCreated();
-        database.AddRange(Entry("/backup/a.txt", 5), Entry("/backup/sub/b.DAT", 10), Entry("/backup/sub/deeper/c.txt", 20),
+        AgentContainer.ResetDatabase(_container, Entry("/backup/a.txt", 5), Entry("/backup/sub/b.DAT", 10), Entry("/backup/sub/deeper/c.txt", 20),
             Entry("/backup/excluded/d.txt", 30), Entry("/other/e.txt", 40));
-        database.SaveChanges();
     }
 
     public void Dispose() => _container.Dispose();
 
-    private static File Entry(string path, long length) => new()
+    internal static File Entry(string path, long length) => new()
     {
         Path = path, Name = Path.GetFileName(path), Extension = Path.GetExtension(path), Length = length, CreatedAt = DateTime.Now,
         Type = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.File,
