@@ -15,9 +15,20 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
+using Xunit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
 
 namespace Sytetor.Backup.Desktop.Tests.FileSystem;
+
+/// <summary>
+/// The tests that build the agent's container share its process-wide service provider and its
+/// workspace database, so they run one at a time with the other core parts' tests.
+/// </summary>
+[CollectionDefinition(Name)]
+public class AgentCollection
+{
+    public const string Name = "Core parts";
+}
 
 /// <summary>
 /// The agent's common registrations (015 Startup.RegisterInteroperabilityModule: configuration,
@@ -82,14 +93,13 @@ internal static class AgentContainer
     }
 
     /// <summary>
-    /// Creates the agent's database anew, holding only the given rows.
+    /// Brings the agent's database up to date as the agent does (its migrations) and adds the rows.
     /// </summary>
-    public static void ResetDatabase(IContainer container, params object[] rows)
+    public static void SeedDatabase(IContainer container, params object[] rows)
     {
         using var database = container.Resolve<DefaultDbContext>();
         Directory.CreateDirectory(Path.GetDirectoryName(database.PhysicalDatabaseFilePath)!);
-        database.Database.EnsureDeleted();
-        database.Database.EnsureCreated();
+        database.Database.Migrate();
         database.AddRange(rows);
         database.SaveChanges();
     }

@@ -20,7 +20,7 @@ namespace Sytetor.Backup.Desktop.Tests.FileSystem;
 /// The file-system module's daily pass: the file errors of the last two days are reported to the
 /// cloud by the files' cloud ids, and the local history is cleared.
 /// </summary>
-[Collection("agent database")]
+[Collection(AgentCollection.Name)]
 public class FileExceptionSyncTests : IDisposable, IFileExceptionLogApiClientV2
 {
     private readonly List<FileExceptionApiContractV2> _sent = new();
@@ -48,15 +48,28 @@ public class FileExceptionSyncTests : IDisposable, IFileExceptionLogApiClientV2
         return Task.CompletedTask;
     }
 
+    /// <summary>
+    /// The history is emptied through the service first: the report covers every stored error.
+    /// </summary>
+    private async Task SeedAsync(params object[] rows)
+    {
+        AgentContainer.SeedDatabase(_container);
+        var context = _container.Resolve<IFileSystemContext>();
+        await _container.Resolve<IFileExceptionHistoryService>().ClearAsync(context.MessageFactory.CreateServiceRequest(this));
+        AgentContainer.SeedDatabase(_container, rows);
+    }
+
+    private static File Entry(string name) => FileSystemEntryFiltererTests.Entry($"/errors-{Guid.NewGuid():N}/{name}", 1);
+
     private static FileExceptionHistory Error(File file, DateTime date) => new(0, file.Path, "locked", FileExpcetionType.UnableToRead) { File = file, CreatedDate = date };
 
     [Fact]
     public async Task FileErrorsOfTheLastTwoDays_AreReportedByCloudId()
     {
-        var locked = FileSystemEntryFiltererTests.Entry("/backup/locked.pst", 1);
+        var locked = Entry("locked.pst");
         locked.CloudId = 77;
-        var old = FileSystemEntryFiltererTests.Entry("/backup/old.txt", 1);
-        AgentContainer.ResetDatabase(_container, locked, old,
+        var old = Entry("old.txt");
+        await SeedAsync(locked, old,
             Error(locked, DateTime.Now), Error(locked, DateTime.Now.AddDays(-1)), Error(old, DateTime.Now.AddDays(-3)));
 
         var module = (FileSystemModule)_container.Resolve<IFileSystemModule>();
@@ -66,14 +79,14 @@ public class FileExceptionSyncTests : IDisposable, IFileExceptionLogApiClientV2
         Assert.Equal(2, report.TotalRetriedCount);
         Assert.Equal(1, report.TotalFileCount);
         var entry = Assert.Single(report.Exceptions);
-        Assert.Equal((77L, 2, "/backup/locked.pst"), (entry.FileExceptionId, entry.Count, entry.Path));
+        Assert.Equal((77L, 2, locked.Path), (entry.FileExceptionId, entry.Count, entry.Path));
     }
 
     [Fact]
     public async Task WithNoRecentErrors_NothingIsSent_AndClearEmptiesTheHistory()
     {
-        var old = FileSystemEntryFiltererTests.Entry("/backup/old.txt", 1);
-        AgentContainer.ResetDatabase(_container, old, Error(old, DateTime.Now.AddDays(-5)));
+        var old = Entry("old.txt");
+        await SeedAsync(old, Error(old, DateTime.Now.AddDays(-5)));
         var service = _container.Resolve<IFileExceptionHistoryService>();
         var context = _container.Resolve<IFileSystemContext>();
 

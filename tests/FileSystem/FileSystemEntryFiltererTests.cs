@@ -18,11 +18,12 @@ namespace Sytetor.Backup.Desktop.Tests.FileSystem;
 /// The discovery index (the agent's SQLite database) read through the entry manager, which
 /// narrows it with the filterer.
 /// </summary>
-[Collection("agent database")]
+[Collection(AgentCollection.Name)]
 public class FileSystemEntryFiltererTests : IDisposable
 {
     private readonly IContainer _container;
     private readonly IFileSystemContext _context;
+    private readonly string _index = $"/index-{Guid.NewGuid():N}";
 
     public FileSystemEntryFiltererTests()
     {
@@ -38,8 +39,8 @@ public class FileSystemEntryFiltererTests : IDisposable
         }, _ => { });
         _context = _container.Resolve<IFileSystemContext>();
 
-        AgentContainer.ResetDatabase(_container, Entry("/backup/a.txt", 5), Entry("/backup/sub/b.DAT", 10), Entry("/backup/sub/deeper/c.txt", 20),
-            Entry("/backup/excluded/d.txt", 30), Entry("/other/e.txt", 40));
+        AgentContainer.SeedDatabase(_container, Entry($"{_index}/backup/a.txt", 5), Entry($"{_index}/backup/sub/b.DAT", 10), Entry($"{_index}/backup/sub/deeper/c.txt", 20),
+            Entry($"{_index}/backup/excluded/d.txt", 30), Entry($"{_index}/other/e.txt", 40));
     }
 
     public void Dispose() => _container.Dispose();
@@ -68,37 +69,37 @@ public class FileSystemEntryFiltererTests : IDisposable
     [Fact]
     public async Task TheIndexOfAFolder_HoldsItsFilesInEverySubFolder_AndExcludedPathsAreSkipped()
     {
-        Assert.Equal(new[] { "/backup/a.txt", "/backup/excluded/d.txt", "/backup/sub/b.DAT", "/backup/sub/deeper/c.txt" }, await IndexedAsync("/backup"));
+        Assert.Equal(new[] { $"{_index}/backup/a.txt", $"{_index}/backup/excluded/d.txt", $"{_index}/backup/sub/b.DAT", $"{_index}/backup/sub/deeper/c.txt" }, await IndexedAsync($"{_index}/backup"));
 
-        Assert.Equal(new[] { "/backup/a.txt", "/backup/sub/b.DAT", "/backup/sub/deeper/c.txt" },
-            await IndexedAsync("/backup", pathFilter: _context.ObjectFactory.CreatePathFilter("excluded", FilterMode.BlackList, "/backup/excluded/d.txt")));
+        Assert.Equal(new[] { $"{_index}/backup/a.txt", $"{_index}/backup/sub/b.DAT", $"{_index}/backup/sub/deeper/c.txt" },
+            await IndexedAsync($"{_index}/backup", pathFilter: _context.ObjectFactory.CreatePathFilter("excluded", FilterMode.BlackList, $"{_index}/backup/excluded/d.txt")));
     }
 
     [Fact]
     public async Task WithoutSubEntries_OnlyTheLocationItselfMatches()
     {
-        Assert.Equal(new[] { "/backup/a.txt" }, await IndexedAsync("/backup/a.txt", includeSubEntries: false));
-        Assert.Empty(await IndexedAsync("/backup", includeSubEntries: false));
+        Assert.Equal(new[] { $"{_index}/backup/a.txt" }, await IndexedAsync($"{_index}/backup/a.txt", includeSubEntries: false));
+        Assert.Empty(await IndexedAsync($"{_index}/backup", includeSubEntries: false));
     }
 
     [Fact]
     public async Task ExtensionsMatchWithoutCaseOrLeadingSeparators_AndSizeIsALowerOrUpperBound()
     {
-        Assert.Equal(new[] { "/backup/sub/b.DAT" }, await IndexedAsync("/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("dat", FilterMode.WhiteList, " .dat")));
-        Assert.Equal(new[] { "/backup/sub/b.DAT" }, await IndexedAsync("/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("no txt", FilterMode.BlackList, ";TXT")));
+        Assert.Equal(new[] { $"{_index}/backup/sub/b.DAT" }, await IndexedAsync($"{_index}/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("dat", FilterMode.WhiteList, " .dat")));
+        Assert.Equal(new[] { $"{_index}/backup/sub/b.DAT" }, await IndexedAsync($"{_index}/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("no txt", FilterMode.BlackList, ";TXT")));
 
-        Assert.Equal(new[] { "/backup/excluded/d.txt", "/backup/sub/deeper/c.txt" },
-            await IndexedAsync("/backup", sizeFilter: _context.ObjectFactory.CreateSizeFilter("big", FilterMode.WhiteList, 20, FilterNumericBoundaryType.LowerBoundary)));
-        Assert.Equal(new[] { "/backup/a.txt", "/backup/sub/b.DAT" },
-            await IndexedAsync("/backup", sizeFilter: _context.ObjectFactory.CreateSizeFilter("small", FilterMode.WhiteList, 10, FilterNumericBoundaryType.UpperBoundary)));
+        Assert.Equal(new[] { $"{_index}/backup/excluded/d.txt", $"{_index}/backup/sub/deeper/c.txt" },
+            await IndexedAsync($"{_index}/backup", sizeFilter: _context.ObjectFactory.CreateSizeFilter("big", FilterMode.WhiteList, 20, FilterNumericBoundaryType.LowerBoundary)));
+        Assert.Equal(new[] { $"{_index}/backup/a.txt", $"{_index}/backup/sub/b.DAT" },
+            await IndexedAsync($"{_index}/backup", sizeFilter: _context.ObjectFactory.CreateSizeFilter("small", FilterMode.WhiteList, 10, FilterNumericBoundaryType.UpperBoundary)));
     }
 
     [Fact]
     public async Task IncludedPaths_SelectListedFilesAndEverythingUnderListedFolders()
     {
         // A path that ends with a separator names a folder.
-        var included = _context.ObjectFactory.CreatePathFilter("included", FilterMode.WhiteList, "/backup/a.txt", "/backup/sub/", "/other/");
+        var included = _context.ObjectFactory.CreatePathFilter("included", FilterMode.WhiteList, $"{_index}/backup/a.txt", $"{_index}/backup/sub/", $"{_index}/other/");
 
-        Assert.Equal(new[] { "/backup/a.txt", "/backup/sub/b.DAT", "/backup/sub/deeper/c.txt" }, await IndexedAsync("/backup", pathFilter: included));
+        Assert.Equal(new[] { $"{_index}/backup/a.txt", $"{_index}/backup/sub/b.DAT", $"{_index}/backup/sub/deeper/c.txt" }, await IndexedAsync($"{_index}/backup", pathFilter: included));
     }
 }

@@ -21,6 +21,7 @@ using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.RWDetection;
 
+[Collection(AgentCollection.Name)]
 public class RWDetectionTests : IAsyncLifetime
 {
     private readonly CloudExtensions _cloud = new();
