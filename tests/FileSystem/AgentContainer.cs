@@ -15,17 +15,15 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
-using Xunit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
 
 namespace Sytetor.Backup.Desktop.Tests.FileSystem;
 
 /// <summary>
 /// The tests that build the agent's container share its process-wide service provider and its
-/// workspace database, so they run one at a time with the other core parts' tests.
+/// workspace database, so they run one at a time in the core parts' test collection.
 /// </summary>
-[CollectionDefinition(Name)]
-public class AgentCollection
+internal static class AgentCollection
 {
     public const string Name = "Core parts";
 }
