@@ -20,6 +20,15 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools
 namespace Sytetor.Backup.Desktop.Tests.FileSystem;
 
 /// <summary>
+/// The tests that build the agent's container share its process-wide service provider and its
+/// workspace database, so they run one at a time in the core parts' test collection.
+/// </summary>
+internal static class AgentCollection
+{
+    public const string Name = "Core parts";
+}
+
+/// <summary>
 /// The agent's common registrations (015 Startup.RegisterInteroperabilityModule: configuration,
 /// runtime, factories, stores, TPL event bus), with silent loggers and no type mappings; each test
 /// adds its part's registrations as Startup does and creates the topics it uses.
@@ -79,6 +88,18 @@ internal static class AgentContainer
             createTopics(scope.Resolve<IEventBus>());
         });
         return builder.Build();
+    }
+
+    /// <summary>
+    /// Brings the agent's database up to date as the agent does (its migrations) and adds the rows.
+    /// </summary>
+    public static void SeedDatabase(IContainer container, params object[] rows)
+    {
+        using var database = container.Resolve<DefaultDbContext>();
+        Directory.CreateDirectory(Path.GetDirectoryName(database.PhysicalDatabaseFilePath)!);
+        database.Database.Migrate();
+        database.AddRange(rows);
+        database.SaveChanges();
     }
 
     public static async Task<bool> WaitUntilAsync(Func<bool> condition, int timeoutMilliseconds = 5000)

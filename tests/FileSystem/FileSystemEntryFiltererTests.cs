@@ -1,5 +1,4 @@
 using Autofac;
-using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
 using Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer;
 using Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager;
 using Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscoverer;
@@ -19,11 +18,12 @@ namespace Sytetor.Backup.Desktop.Tests.FileSystem;
 /// The discovery index (the agent's SQLite database) read through the entry manager, which
 /// narrows it with the filterer.
 /// </summary>
-[Collection("agent database")]
+[Collection(AgentCollection.Name)]
 public class FileSystemEntryFiltererTests : IDisposable
 {
     private readonly IContainer _container;
     private readonly IFileSystemContext _context;
+    private readonly string _index = $"/index-{Guid.NewGuid():N}";
 
     public FileSystemEntryFiltererTests()
     {
@@ -39,18 +39,13 @@ public class FileSystemEntryFiltererTests : IDisposable
         }, _ => { });
         _context = _container.Resolve<IFileSystemContext>();
 
-        using var database = _container.Resolve<DefaultDbContext>();
-        Directory.CreateDirectory(Path.GetDirectoryName(database.PhysicalDatabaseFilePath)!);
-        database.Database.EnsureDeleted();
-        database.Database.EnsureCreated();
-        database.AddRange(Entry("/backup/a.txt", 5), Entry("/backup/sub/b.DAT", 10), Entry("/backup/sub/deeper/c.txt", 20),
-            Entry("/backup/excluded/d.txt", 30), Entry("/other/e.txt", 40));
-        database.SaveChanges();
+        AgentContainer.SeedDatabase(_container, Entry($"{_index}/backup/a.txt", 5), Entry($"{_index}/backup/sub/b.DAT", 10), Entry($"{_index}/backup/sub/deeper/c.txt", 20),
+            Entry($"{_index}/backup/excluded/d.txt", 30), Entry($"{_index}/other/e.txt", 40));
     }
 
     public void Dispose() => _container.Dispose();
 
-    private static File Entry(string path, long length) => new()
+    internal static File Entry(string path, long length) => new()
     {
         Path = path, Name = Path.GetFileName(path), Extension = Path.GetExtension(path), Length = length, CreatedAt = DateTime.Now,
         Type = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.File,
@@ -74,37 +69,37 @@ public class FileSystemEntryFiltererTests : IDisposable
     [Fact]
     public async Task TheIndexOfAFolder_HoldsItsFilesInEverySubFolder_AndExcludedPathsAreSkipped()
     {
-        Assert.Equal(new[] { "/backup/a.txt", "/backup/excluded/d.txt", "/backup/sub/b.DAT", "/backup/sub/deeper/c.txt" }, await IndexedAsync("/backup"));
+        Assert.Equal(new[] { $"{_index}/backup/a.txt", $"{_index}/backup/excluded/d.txt", $"{_index}/backup/sub/b.DAT", $"{_index}/backup/sub/deeper/c.txt" }, await IndexedAsync($"{_index}/backup"));
 
-        Assert.Equal(new[] { "/backup/a.txt", "/backup/sub/b.DAT", "/backup/sub/deeper/c.txt" },
-            await IndexedAsync("/backup", pathFilter: _context.ObjectFactory.CreatePathFilter("excluded", FilterMode.BlackList, "/backup/excluded/d.txt")));
+        Assert.Equal(new[] { $"{_index}/backup/a.txt", $"{_index}/backup/sub/b.DAT", $"{_index}/backup/sub/deeper/c.txt" },
+            await IndexedAsync($"{_index}/backup", pathFilter: _context.ObjectFactory.CreatePathFilter("excluded", FilterMode.BlackList, $"{_index}/backup/excluded/d.txt")));
     }
 
     [Fact]
     public async Task WithoutSubEntries_OnlyTheLocationItselfMatches()
     {
-        Assert.Equal(new[] { "/backup/a.txt" }, await IndexedAsync("/backup/a.txt", includeSubEntries: false));
-        Assert.Empty(await IndexedAsync("/backup", includeSubEntries: false));
+        Assert.Equal(new[] { $"{_index}/backup/a.txt" }, await IndexedAsync($"{_index}/backup/a.txt", includeSubEntries: false));
+        Assert.Empty(await IndexedAsync($"{_index}/backup", includeSubEntries: false));
     }
 
     [Fact]
     public async Task ExtensionsMatchWithoutCaseOrLeadingSeparators_AndSizeIsALowerOrUpperBound()
     {
-        Assert.Equal(new[] { "/backup/sub/b.DAT" }, await IndexedAsync("/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("dat", FilterMode.WhiteList, " .dat")));
-        Assert.Equal(new[] { "/backup/sub/b.DAT" }, await IndexedAsync("/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("no txt", FilterMode.BlackList, ";TXT")));
+        Assert.Equal(new[] { $"{_index}/backup/sub/b.DAT" }, await IndexedAsync($"{_index}/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("dat", FilterMode.WhiteList, " .dat")));
+        Assert.Equal(new[] { $"{_index}/backup/sub/b.DAT" }, await IndexedAsync($"{_index}/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("no txt", FilterMode.BlackList, ";TXT")));
 
-        Assert.Equal(new[] { "/backup/excluded/d.txt", "/backup/sub/deeper/c.txt" },
-            await IndexedAsync("/backup", sizeFilter: _context.ObjectFactory.CreateSizeFilter("big", FilterMode.WhiteList, 20, FilterNumericBoundaryType.LowerBoundary)));
-        Assert.Equal(new[] { "/backup/a.txt", "/backup/sub/b.DAT" },
-            await IndexedAsync("/backup", sizeFilter: _context.ObjectFactory.CreateSizeFilter("small", FilterMode.WhiteList, 10, FilterNumericBoundaryType.UpperBoundary)));
+        Assert.Equal(new[] { $"{_index}/backup/excluded/d.txt", $"{_index}/backup/sub/deeper/c.txt" },
+            await IndexedAsync($"{_index}/backup", sizeFilter: _context.ObjectFactory.CreateSizeFilter("big", FilterMode.WhiteList, 20, FilterNumericBoundaryType.LowerBoundary)));
+        Assert.Equal(new[] { $"{_index}/backup/a.txt", $"{_index}/backup/sub/b.DAT" },
+            await IndexedAsync($"{_index}/backup", sizeFilter: _context.ObjectFactory.CreateSizeFilter("small", FilterMode.WhiteList, 10, FilterNumericBoundaryType.UpperBoundary)));
     }
 
     [Fact]
     public async Task IncludedPaths_SelectListedFilesAndEverythingUnderListedFolders()
     {
         // A path that ends with a separator names a folder.
-        var included = _context.ObjectFactory.CreatePathFilter("included", FilterMode.WhiteList, "/backup/a.txt", "/backup/sub/", "/other/");
+        var included = _context.ObjectFactory.CreatePathFilter("included", FilterMode.WhiteList, $"{_index}/backup/a.txt", $"{_index}/backup/sub/", $"{_index}/other/");
 
-        Assert.Equal(new[] { "/backup/a.txt", "/backup/sub/b.DAT", "/backup/sub/deeper/c.txt" }, await IndexedAsync("/backup", pathFilter: included));
+        Assert.Equal(new[] { $"{_index}/backup/a.txt", $"{_index}/backup/sub/b.DAT", $"{_index}/backup/sub/deeper/c.txt" }, await IndexedAsync($"{_index}/backup", pathFilter: included));
     }
 }

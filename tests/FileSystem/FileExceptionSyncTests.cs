@@ -1,0 +1,100 @@
+using Autofac;
+using Sytetor.Backup.Desktop.FileSystem;
+using Sytetor.Backup.Desktop.FileSystem.Context;
+using Sytetor.Backup.Desktop.FileSystem.Factory;
+using Sytetor.Backup.Desktop.FileSystem.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
+using Xunit;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+
+namespace Sytetor.Backup.Desktop.Tests.FileSystem;
+
+/// <summary>
+/// The file-system module's daily pass: the file errors of the last two days are reported to the
+/// cloud by the files' cloud ids, and the local history is cleared.
+/// </summary>
+[Collection(AgentCollection.Name)]
+public class FileExceptionSyncTests : IDisposable, IFileExceptionLogApiClientV2
+{
+    private readonly List<FileExceptionApiContractV2> _sent = new();
+    private readonly IContainer _container;
+
+    public FileExceptionSyncTests()
+    {
+        _container = AgentContainer.Build(builder =>
+        {
+            builder.RegisterType<FileSystemModule>().As<IFileSystemModule>().SingleInstance();
+            builder.RegisterType<FileSystemContext>().As<IFileSystemContext>().SingleInstance();
+            builder.RegisterType<FileSystemObjectFactory>().As<IFileSystemObjectFactory>().SingleInstance();
+            builder.RegisterType<FileSystemMessageFactory>().As<IFileSystemMessageFactory>().SingleInstance();
+            builder.RegisterType<FileSystemEventFactory>().As<IFileSystemEventFactory>().SingleInstance();
+            builder.RegisterType<FileExceptionHistoryService>().As<IFileExceptionHistoryService>().SingleInstance();
+            builder.RegisterInstance(this).As<IFileExceptionLogApiClientV2>();
+        }, _ => { });
+    }
+
+    public void Dispose() => _container.Dispose();
+
+    public Task CreateAsync(FileExceptionApiContractV2 apiContract)
+    {
+        _sent.Add(apiContract);
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// The history is emptied through the service first: the report covers every stored error.
+    /// </summary>
+    private async Task SeedAsync(params object[] rows)
+    {
+        AgentContainer.SeedDatabase(_container);
+        var context = _container.Resolve<IFileSystemContext>();
+        await _container.Resolve<IFileExceptionHistoryService>().ClearAsync(context.MessageFactory.CreateServiceRequest(this));
+        AgentContainer.SeedDatabase(_container, rows);
+    }
+
+    private static File Entry(string name) => FileSystemEntryFiltererTests.Entry($"/errors-{Guid.NewGuid():N}/{name}", 1);
+
+    private static FileExceptionHistory Error(File file, DateTime date) => new(0, file.Path, "locked", FileExpcetionType.UnableToRead) { File = file, CreatedDate = date };
+
+    [Fact]
+    public async Task FileErrorsOfTheLastTwoDays_AreReportedByCloudId()
+    {
+        var locked = Entry("locked.pst");
+        locked.CloudId = 77;
+        var old = Entry("old.txt");
+        await SeedAsync(locked, old,
+            Error(locked, DateTime.Now), Error(locked, DateTime.Now.AddDays(-1)), Error(old, DateTime.Now.AddDays(-3)));
+
+        var module = (FileSystemModule)_container.Resolve<IFileSystemModule>();
+        Assert.True(await module.SynchFileExceptionsAsync());
+
+        var report = Assert.Single(_sent);
+        Assert.Equal(2, report.TotalRetriedCount);
+        Assert.Equal(1, report.TotalFileCount);
+        var entry = Assert.Single(report.Exceptions);
+        Assert.Equal((77L, 2, locked.Path), (entry.FileExceptionId, entry.Count, entry.Path));
+    }
+
+    [Fact]
+    public async Task WithNoRecentErrors_NothingIsSent_AndClearEmptiesTheHistory()
+    {
+        var old = Entry("old.txt");
+        await SeedAsync(old, Error(old, DateTime.Now.AddDays(-5)));
+        var service = _container.Resolve<IFileExceptionHistoryService>();
+        var context = _container.Resolve<IFileSystemContext>();
+
+        Assert.True(await ((FileSystemModule)_container.Resolve<IFileSystemModule>()).SynchFileExceptionsAsync());
+        Assert.Empty(_sent);
+
+        Assert.True((await service.ClearAsync(context.MessageFactory.CreateServiceRequest(this))).IsSuccessful);
+        var report = await service.GetExceptionReportAsync(context.MessageFactory.CreateServiceRequest(this, DateTime.Now.AddDays(-5)));
+        Assert.Equal(0, report.Data.TotalRetriedCount);
+    }
+}
