@@ -113,7 +113,7 @@ internal sealed class AgentContainer : IDisposable
         public bool IsEnabled(LogLevel logLevel) => true;
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
         {
-            lock (log) log.Add(formatter(state, exception));
+            lock (log) log.Add(formatter(state, exception) + (exception is null ? "" : " " + exception.Message));
         }
     }
 }
