@@ -1,5 +1,6 @@
 using System.Text;
 
+using Sytetor.Backup.Desktop.ApplicationManager.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Event;
@@ -10,6 +11,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKe
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.HeartBeat;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.AppProtectionModule;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.CommunicationModule;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.FileSystemModule;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Service;

@@ -196,7 +196,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             var activeLicenseTypes = (Context.Configuration.ServiceLicense?.Licenses ?? Array.Empty<LicenseItem>())
                 .Where(license => Context.Configuration.ServiceLicense.BucketStatus == BucketStatus.Active
                                   && Context.Configuration.ServiceLicense.BucketExpireDate > DateTime.Now
-                                  && license.Status == LicenseStatus.Active
+                                  && license.Status == LicenseStatus.Valid
                                   && license.ExpireDate > DateTime.Now)
                 .Select(license => license.LicenseType)
                 .Union(new LicenseType[] { LicenseType.Free })

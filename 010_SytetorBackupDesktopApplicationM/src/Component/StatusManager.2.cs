@@ -149,7 +149,7 @@ public class StatusManager : ComponentBase<IApplicationManagerContext>, IStatusM
         // against the backend. A whitespace-only token counts as unauthenticated.
         var newValue = !string.IsNullOrWhiteSpace(Context.Runtime.CloudServiceToken)
             ? CloudServiceAuthenticationStatus.Authenticated
-            : CloudServiceAuthenticationStatus.NotAuthenticated;
+            : CloudServiceAuthenticationStatus.Unauthenticated;
 
         Context.Runtime.AuthenticationStatus = newValue;
 
@@ -166,7 +166,7 @@ public class StatusManager : ComponentBase<IApplicationManagerContext>, IStatusM
     {
         // Without authentication or any reachable service, the cached license is left untouched
         // and false is returned. Callers can use that to tell a skipped check apart.
-        if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.NotAuthenticated ||
+        if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Unauthenticated ||
             Context.Runtime.CloudServiceStatus == CloudServiceStatus.NotResolvedNotReachableNotAvailable)
         {
             return false;
@@ -183,7 +183,7 @@ public class StatusManager : ComponentBase<IApplicationManagerContext>, IStatusM
 
         License updatedLicense = null;
 
-        if (deepRefresh && Context.Runtime.CloudServiceStatus == CloudServiceStatus.Online)
+        if (deepRefresh && Context.Runtime.CloudServiceStatus == CloudServiceStatus.Available)
         {
             try
             {
@@ -191,7 +191,7 @@ public class StatusManager : ComponentBase<IApplicationManagerContext>, IStatusM
                 // license already held. Any failure is only logged, and the cached license is
                 // kept.
                 updatedLicense = await _configurationManager.ReadCloudConfigurationPartAsync<License>(
-                    ConfigurationCategory.ServiceLicense,
+                    ConfigurationCategory.License,
                     Context.Configuration.ServiceLicense.UpdateDate
                 );
             }
@@ -304,9 +304,9 @@ public class StatusManager : ComponentBase<IApplicationManagerContext>, IStatusM
             // A missing active installation is treated as Deleted.
             newStatus = getActiveInstallationResponse.Data?.InstallationStatus ?? InstallationStatus.Deleted;
 
-            if (newStatus == InstallationStatus.Ok
+            if (newStatus == InstallationStatus.Active
                 && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated
-                && Context.Runtime.CloudServiceStatus == CloudServiceStatus.Online)
+                && Context.Runtime.CloudServiceStatus == CloudServiceStatus.Available)
             {
                 try
                 {
@@ -460,7 +460,7 @@ public class StatusManager : ComponentBase<IApplicationManagerContext>, IStatusM
 
             // A Normal-mode request cannot override an Enforced status. Only another enforced
             // request can move the application out of it.
-            if (request.NewStatusMode == ApplicationStatusMode.Determined &&
+            if (request.NewStatusMode == ApplicationStatusMode.Normal &&
                 Context.Runtime.Application.StatusMode == ApplicationStatusMode.Enforced)
             {
                 Logger.LogWarning(
@@ -587,7 +587,7 @@ public class StatusManager : ComponentBase<IApplicationManagerContext>, IStatusM
     public async Task<HeartBeatSendResponseInfo> SendHeartBeatAsync(bool ghostHeartbeat)
     {
         // Without a token no heartbeat is sent, and null is returned instead of a response.
-        if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.NotAuthenticated)
+        if (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Unauthenticated)
         {
             return null;
         }

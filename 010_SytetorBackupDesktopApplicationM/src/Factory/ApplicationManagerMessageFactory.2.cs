@@ -143,7 +143,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Factory
             long scannedFileCount = 0;
 
             IServiceRequest<RootFoldersQuery> request = this.CreateServiceRequest(this,
-                this._folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.LocalUser));
+                this._folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.Local));
 
             // These totals come from the folder service's local root folders, not from the
             // per-folder counts computed above.

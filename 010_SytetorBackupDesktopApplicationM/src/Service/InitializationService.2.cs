@@ -251,7 +251,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
                 Logger.LogWarning($"No active installation found!");
 
             // Ensure cloud service and authentication functionality is accessible
-            else if (Context.Runtime.CloudServiceStatus == CloudServiceStatus.Online && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Available)
+            else if (Context.Runtime.CloudServiceStatus == CloudServiceStatus.Available && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Available)
 
                 // Recover local encryption key if necessary
                 Context.Runtime.HasEncryptionKey = await _keyManager.RecoverKeyAsync();
@@ -276,7 +276,7 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
             catch { }
 
             // Check the call result
-            if (Context.Runtime.CloudServiceStatus == CloudServiceStatus.Online)
+            if (Context.Runtime.CloudServiceStatus == CloudServiceStatus.Available)
 
                 // Initiate the communication service socket connection
                 await _communicationService.StartAsync(Context.MessageFactory.CreateServiceRequest(this));

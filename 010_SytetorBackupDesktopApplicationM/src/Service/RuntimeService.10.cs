@@ -4,6 +4,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Utility.Cloud;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -12,6 +13,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.Commun
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.HeartBeat;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.RemoteManagement;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Communication;
 
 namespace Sytetor.Backup.Desktop.ApplicationManager.Service
 {
@@ -74,7 +76,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
                         }
                         else
                         {
-                            previousApplicationStatus = this.Context.Configuration.ClientPolicy.AnotherInstallationDetected ? ApplicationStatus.InstallationDeactivated : ApplicationStatus.NotRegistered;
+                            previousApplicationStatus = this.Context.Configuration.ClientPolicy.AnotherInstallationDetected ? ApplicationStatus.AnotherInstallationDetected : ApplicationStatus.NotRegistered;
                         }
                     }
                     else if (!this.Context.Runtime.HasValidLicense)

@@ -34,7 +34,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
             return await TryServiceResponseAsync(async () =>
             {
                 //?.Stop App.Service
-                (await TryStopApplicationAsync(request.Reuse(new ApplicationStopRequest(ApplicationStatus.Idle)))).Ensure();
+                (await TryStopApplicationAsync(request.Reuse(new ApplicationStopRequest(ApplicationStatus.Pausing)))).Ensure();
 
                 //?.Save
                 (await ClientPolicyManager.SaveAsync()).Ensure();

@@ -2,12 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.Interoperability.Base.Command;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Request;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Request;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 
 namespace Sytetor.Backup.Desktop.ApplicationManager.Service

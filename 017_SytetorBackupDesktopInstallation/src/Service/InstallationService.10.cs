@@ -7,6 +7,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Logging.Options;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Logging.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using System.IO;

@@ -1,14 +1,19 @@
 using Autofac.Core;
+using Sytetor.Backup.Desktop.ApiClient.InstallationApiClient;
 using Sytetor.Backup.Desktop.InstallationManager.Context;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.ServiceConnection;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.BackupInterpreter.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Migration;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Sytetor.Backup.Desktop.Interoperability.Base.CustomException;
 
 namespace Sytetor.Backup.Desktop.InstallationManager.Service;
 
