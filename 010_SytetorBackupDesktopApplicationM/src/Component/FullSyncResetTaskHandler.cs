@@ -69,7 +69,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         }
 
         /// <summary>
-        /// This handler only accepts the Initiate action for the FullSyncReset subject.
+        /// This handler only accepts the Reset action for the Application subject.
         /// </summary>
         public override bool CanHandle(ManagementTaskSubject managementTaskSubject, ManagementTaskAction managementTaskAction)
         {
@@ -160,8 +160,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
             (await new Func<Task<bool>>(async () =>
             {
-                // The ResetCompleted status is passed into the start request, while the stop used
-                // ResetRequested, so the runtime service can tell a reset restart apart from an
+                // The Initializing status is passed into the start request, while the stop used
+                // StoppedDueServiceMaintenance, so the runtime service can tell a reset restart apart from an
                 // ordinary one.
                 var applicationStopRequest = _runtimeService.Context.MessageFactory.CreateServiceRequest(this, (ApplicationStatus?)ApplicationStatus.Initializing);
 

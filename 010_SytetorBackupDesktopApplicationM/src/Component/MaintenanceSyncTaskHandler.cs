@@ -111,7 +111,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
             try
             {
-                // Failed, PermanentlyFailed and Completed tasks are only removed from persistence.
+                // AgentHandlingFailed, CloudHandlingFailed and Completed tasks are only removed from persistence.
                 // The app is not stopped or restarted for them.
                 var currentTaskStatus = await GetTaskStatus();
 
@@ -154,7 +154,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                         }))
                     .ThrowIfNot(true, "Unable to stop application!");
 
-                // Only a Scheduled task reports Running. The status is then read again because the
+                // Only a Pending task reports AgentHandlingInprogress. The status is then read again because the
                 // later stages key off the cloud's answer, not the value reported here.
                 if (currentTaskStatus == MaintenanceTaskStatus.Pending)
                 {
@@ -175,7 +175,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     currentTaskStatus = await GetTaskStatus();
                 }
 
-                // Running, CreatingLocalDatabaseBackup and CloudProcessing all re-enter this
+                // AgentHandlingInprogress, AgentUploadInprogress and CloudHandlingInprogress all re-enter this
                 // stage. That is why the backup copy below is guarded by an existence check.
                 if (currentTaskStatus == MaintenanceTaskStatus.AgentUploadInprogress ||
                     currentTaskStatus == MaintenanceTaskStatus.AgentHandlingInprogress || 
@@ -280,7 +280,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     currentTaskStatus = await GetTaskStatus();
                 }
 
-                // CreatingLocalDatabaseBackup is the status sent after a successful export, so
+                // AgentUploadInprogress is the status sent after a successful export, so
                 // reaching it means the CSVs and statistics are ready to archive.
                 if (currentTaskStatus == MaintenanceTaskStatus.AgentUploadInprogress || 
                     currentTaskStatus == MaintenanceTaskStatus.CloudHandlingInprogress)
@@ -316,7 +316,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
                     var timeout = TimeSpan.FromHours(6);
 
-                    // If the 6 hours run out while the status is still CloudProcessing or
+                    // If the 6 hours run out while the status is still CloudHandlingInprogress or
                     // RescheduleMaintenance, no branch below matches. The final else then throws,
                     // and that path skips the failure report.
                     while (stopWatch.Elapsed < timeout && (currentTaskStatus == MaintenanceTaskStatus.CloudHandlingInprogress || currentTaskStatus == MaintenanceTaskStatus.AgentHandlingSucceeded))
@@ -329,7 +329,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     stopWatch.Stop();
                 }
 
-                // LocalIndexUpdated runs both resync passes, folders first and files second.
+                // CloudRequiresFilesAndFoldersResync runs both resync passes, folders first and files second.
                 if (currentTaskStatus == MaintenanceTaskStatus.CloudRequiresFoldersResync ||
                     currentTaskStatus == MaintenanceTaskStatus.CloudRequiresFilesAndFoldersResync)
                 {
@@ -775,7 +775,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     f.MonitoringStatus == MonitoringStatus.Monitored && 
                     f.DeletedAt == null);
 
-                // Ignored files are counted among FileCarrier entries, while the other file counts
+                // Ignored files are counted among Ignored entries, while the other file counts
                 // use the File type.
                 var notMonitoredButTrackedFiles = await _fileRepository.CountAsync(f =>
                     f.ManagedType == ManagedFileSystemEntryType.Ignored && 
@@ -827,8 +827,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
             var fileDiscoveryRequestData = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(folder, null, null, null, null, null, null, null, null, null, true, FileSystemEntryDiscoverySource.Physical, false, true, true, false, null, false, true, IndexAccessType.ByReference);
 
-            // Subdirectories other than the root, and File or FileCarrier files, are tied to this
-            // root. Their ManagedType is normalised to File or SubFolder, so a FileCarrier becomes
+            // Subdirectories other than the root, and MonitoredChild or Ignored files, are tied to this
+            // root. Their ManagedType is normalised to MonitoredChild, so an Ignored one becomes
             // File.
             fileDiscoveryRequestData.DiscoveryResultProcessor = entries =>
             {
@@ -961,7 +961,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                     }
                 }
 
-                // CloudProcessing is reported only when it is not already the status, so a retry
+                // CloudHandlingInprogress is reported only when it is not already the status, so a retry
                 // does not report it again.
                 var currentTaskStatus = await GetTaskStatus();
 

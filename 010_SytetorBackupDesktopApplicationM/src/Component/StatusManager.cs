@@ -96,7 +96,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
             try
             {
-                // Retries the cloud configuration only in Ready and only when the last
+                // Retries the cloud configuration only in Running and only when the last
                 // caller-requested deep refresh is older than the interval. Because that date
                 // changes only when deepRefresh is true, this retry repeats on every cycle until
                 // such a call happens.
@@ -424,7 +424,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
             var oldStatus = Context.Runtime.ResourcesStatus;
             // Starts with no flags set, so a status that drops back above the limit clears
-            // DiskSpaceCritical. The comparison is strict.
+            // NoEnoughFreeSpaceOnDisk. The comparison is strict.
             var newStatus = default(LocalResourcesStatus);
 
             if (_driveInfo.AvailableFreeSpace < Context.Configuration.SystemSettings.storage_exceed_limit)
@@ -444,8 +444,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
         public async Task<bool> RefreshSynchronizationStatusAsync()
         {
-            // The upload list is queried only while this component is Ready. An active
-            // replication-client installation always counts as syncing.
+            // The upload list is queried only while this component is Running. An active
+            // reinstall installation always counts as syncing.
             Context.Runtime.HasActiveFileSynchronization =
                 _folderBackupService.HasOngoingSync ||
                 (Status == ComponentStatus.Running && (await _fileUploadService.GetSynchronizationListAsync()).Data.Any(item => item.Progress < 1.0)) == true ||
@@ -511,7 +511,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                 }
                 else
                 {
-                    // Upload recovery starts only when the status is past Identifying and the
+                    // Upload recovery starts only when the status is past Initialized and the
                     // transition enters a Start-mapped status from a different action.
                     if (Context.Runtime.Application.Status > ApplicationStatus.Initialized)
                     {

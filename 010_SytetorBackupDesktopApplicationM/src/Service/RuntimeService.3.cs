@@ -27,7 +27,7 @@ public partial class RuntimeService : Interoperability.Base.Encapsulation.Servic
             !_configurationManager.ConfigurationUpdateApplicationStatus.Contains(Context.Runtime.Application.Status))
         {
             // A pause only expires when permanent stop is not allowed and it has lasted longer
-            // than pause_days since the last status change; otherwise Paused stays.
+            // than pause_days since the last status change; otherwise StoppedDueUserRequest stays.
             if (Context.Runtime.Application.Status == ApplicationStatus.StoppedDueUserRequest)
             {
                 if (!Context.Configuration.AccountPolicy.AllowPermanentStop &&

@@ -84,7 +84,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
             _knownFolderActivityLock = new object();
             _genericServiceRequest = Context.MessageFactory.CreateServiceRequest(this);
 
-            // This status-change message, built once with JustStarted and Normal, is kept for the
+            // This status-change message, built once with Idle and Determined, is kept for the
             // status commits made by the runtime loop.
             _applicationStatusChangeRequest = Context.MessageFactory
                 .CreateApplicationStatusChangeRequestMessage(this, ApplicationStatus.Idle,

@@ -97,7 +97,7 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
                 ? await _folderRepository.FirstOrDefaultAsync(item => string.Equals(item.Path, filesystemEntryPath))
                 : null;
 
-            // The entry must have a record and a monitored-folder id. A folder whose state is Live
+            // The entry must have a record and a monitored-folder id. A folder whose state is Monitored
             // counts as monitored even without that id.
             if ((file == null && folder == null) || (file?.MonitoredFolderId ?? folder?.MonitoredFolderId ??
                                                      (folder is { MonitoringStatus: FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored }
@@ -131,9 +131,9 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
 
     /// <summary>
     /// Rules are checked in order and the first one that matches wins. With no record, or no
-    /// monitored folder on an entry that is not a Reference, the result is Ignore. A Placeholder,
-    /// or an entry that is OutOfScope or in Error, is New. A File that is not a Snapshot is Ignore.
-    /// Anything else is Dirty when it was written on disk after its last sync, and Synched
+    /// monitored folder on an entry that is not a MonitoredRoot, the result is Ignored. A Backup entry,
+    /// or an entry that is NotMonitored or ExcludedByConfiguration, is SynchPending. A File that is not a MonitoredChild is Ignored.
+    /// Anything else is SynchPending when it was written on disk after its last sync, and Synched
     /// otherwise, including when it has never been synced.
     /// </summary>
     private FilesystemEntryInstantSyncStatus GetSyncStatusFromDatabaseAsync(ManagedFileSystemEntry? fileSystemEntry)
