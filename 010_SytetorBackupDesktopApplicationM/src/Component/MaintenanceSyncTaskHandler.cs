@@ -829,7 +829,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
             // Subdirectories other than the root, and MonitoredChild or Ignored files, are tied to this
             // root. Their ManagedType is normalised to MonitoredChild, so an Ignored one becomes
-            // File.
+            // MonitoredChild.
             fileDiscoveryRequestData.DiscoveryResultProcessor = entries =>
             {
                 foreach (var entry in entries)
