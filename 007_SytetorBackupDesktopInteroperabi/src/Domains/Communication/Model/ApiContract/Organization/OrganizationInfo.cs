@@ -1,25 +1,14 @@
 namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Organization;
 
 /// <summary>
-/// An organisation of the signed-in user: its name, its type (such as "client" or "enduser") and
-/// its profile.
+/// Organization as sent by the service. Parent nests a full OrganizationInfo, so a chain of
+/// ancestors deserializes recursively and ends where Parent is null.
 /// </summary>
 public class OrganizationInfo
 {
     public long Id { get; set; }
     public string Name { get; set; }
+    public OrganizationInfo Parent { get; set; }
     public OrganizationTypeInfo Type { get; set; }
     public OrganizationProfileInfo Profile { get; set; }
-}
-
-public class OrganizationTypeInfo
-{
-    public string Name { get; set; }
-}
-
-public class OrganizationProfileInfo
-{
-    public string Email { get; set; }
-    public string Staff { get; set; }
-    public string TaxNo { get; set; }
 }
