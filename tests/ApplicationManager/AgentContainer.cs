@@ -8,6 +8,10 @@ using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.ApplicationManager.Context;
 using Sytetor.Backup.Desktop.ApplicationManager.Factory;
 using Sytetor.Backup.Desktop.ApplicationManager.Service;
+using Sytetor.Backup.Desktop.InstallationManager;
+using Sytetor.Backup.Desktop.InstallationManager.Context;
+using Sytetor.Backup.Desktop.InstallationManager.Factory;
+using Sytetor.Backup.Desktop.InstallationManager.Service;
 using Sytetor.Backup.Desktop.Integration;
 using Sytetor.Backup.Desktop.Integration.Context;
 using Sytetor.Backup.Desktop.Integration.Factory;
@@ -22,6 +26,10 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Installation;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Context;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Integration;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Integration.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Integration.Factory;
@@ -30,9 +38,9 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Integration.Service;
 namespace Sytetor.Backup.Desktop.Tests.ApplicationManager;
 
 /// <summary>
-/// The agent's container for the application manager and integration parts, registered as 015's
+/// The agent's container for the application manager, installation and integration parts, registered as 015's
 /// Startup registers them (RegisterInteroperabilityModule, RegisterApplicationManagerModule,
-/// RegisterIntegrationModule). Services of parts that are not in this build yet are answered by
+/// RegisterInstallationModule, RegisterIntegrationModule). Services of parts that are not in this build yet are answered by
 /// <see cref="AbsentPart"/>; every log line is kept in <see cref="Log"/>.
 /// </summary>
 internal sealed class AgentContainer : IDisposable
@@ -83,6 +91,14 @@ internal sealed class AgentContainer : IDisposable
         // ApplicationManagerModule also takes these two; Startup does not register them yet.
         builder.RegisterType<FullSyncResetTaskHandler>().AsSelf().SingleInstance();
         builder.RegisterType<MaintenanceSyncTaskHandler>().AsSelf().SingleInstance();
+
+        // RegisterInstallationModule
+        builder.RegisterType<InstallationModule>().As<IInstallationModule>().SingleInstance();
+        builder.RegisterType<InstallationContext>().As<IInstallationContext>().SingleInstance();
+        builder.RegisterType<InstallationObjectFactory>().As<IInstallationObjectFactory>().SingleInstance();
+        builder.RegisterType<InstallationMessageFactory>().As<IInstallationMessageFactory>().SingleInstance();
+        builder.RegisterType<InstallationEventFactory>().As<IInstallationEventFactory>().SingleInstance();
+        builder.RegisterType<InstallationService>().As<IInstallationService>().SingleInstance();
 
         // RegisterIntegrationModule
         builder.RegisterType<IntegrationModule>().As<IIntegrationModule>().SingleInstance();
