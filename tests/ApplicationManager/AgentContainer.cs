@@ -88,7 +88,7 @@ internal sealed class AgentContainer : IDisposable
         builder.RegisterType<ApplicationManagementTaskHandler>().AsSelf().SingleInstance();
         builder.RegisterType<LocalWorkspacePullTaskHandler>().AsSelf().SingleInstance();
         builder.RegisterType<PerformanceProfilingTaskHandler>().AsSelf().SingleInstance();
-        // ApplicationManagerModule also takes these two; Startup does not register them yet.
+        // ApplicationManagerModule also takes these two, which Startup registers in RegisterFolderBackup.
         builder.RegisterType<FullSyncResetTaskHandler>().AsSelf().SingleInstance();
         builder.RegisterType<MaintenanceSyncTaskHandler>().AsSelf().SingleInstance();
 
