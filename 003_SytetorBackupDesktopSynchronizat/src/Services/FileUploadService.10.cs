@@ -6,6 +6,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
 namespace Sytetor.Backup.Desktop.Synchronization.Services
 {
     /// <summary>
@@ -15,7 +16,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
     {
         #region Methods
 
-        private async Task RefreshRansomwareExtensionsAsync()
+        private async Task LoadRansomWareExtensionDefinitionsAsync()
         {
             // Cleared before the fetch, so a failed refresh leaves an empty set rather than the
             // previous extensions.
@@ -23,7 +24,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
 
             try
             {
-                IServiceResponse<IEnumerable<string>> response = await _rwDefinitionParserService.GetDefinitionsSitelistAwait();
+                IServiceResponse<IEnumerable<string>> response = await _rwDetectionService.GetDetectedExtensionsAsync(Context.MessageFactory.CreateServiceRequest(this));
                 // A failed or null response throws here and is handled by the catch below.
                 response.ThrowIfFailedOrNull("Invalid response!");
 
@@ -45,7 +46,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
             List<UploadTask> currentlyUploading = (await _uploadTaskRepositoryFactory.ScopeAsync(async repository =>
             {
                 // A progress below 1 counts as unfinished, and cancelled tasks are excluded.
-                return (await repository.QueryLazyAsync(x => x.Progress < 1 && x.Status != TaskStatus.Cancelled)).ToList();
+                return (await repository.QueryLazyAsync(x => x.Progress < 1 && x.Status != FileTransferStatus.Cancelled)).ToList();
             })).ToList();
 
             HashSet<long> currentlyUploadingFileIds = currentlyUploading.Select(currentUpload => currentUpload.FileId).ToHashSet();
@@ -54,9 +55,9 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
             // entries whose TaskId matches a FileId of an active upload are skipped, and Union
             // also drops repeated entries.
             IEnumerable<SynchronizationInfo> combined = currentlyUploading
-                .Select(Mapper)
+                .Select(Context.ObjectFactory.CreateSynchronizationInfo)
                 .OrderBy(x => x.Progress)
-                .Union(_syncHistory.AsEnumerable().Reverse().Where(x => !currentlyUploadingFileIds.Contains((long)x.TaskId)));
+                .Union(_syncHistory.AsEnumerable().Reverse().Where(x => !currentlyUploadingFileIds.Contains(x.FileId)));
 
             return Context.MessageFactory.CreateServiceResponse<IEnumerable<SynchronizationInfo>>(
                 this,

@@ -112,7 +112,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                 // Uses the stored file hash when present and computes one only when it is null;
                 // any mismatch with the hash recorded on the task makes the saved version unusable
                 // for resuming.
-                if (uploadTask.File is not { ManagedType: ManagedFileSystemEntryType.MonitoredChild } && (uploadTask.File.Hash ?? uploadTask.File.CalculateHash()) != uploadTask.FileHash)
+                if (uploadTask.File is not { ManagedType: ManagedFileSystemEntryType.MonitoredChild } && (uploadTask.File.Hash ?? uploadTask.File.Path.CalculateFileHash()) != uploadTask.FileHash)
                 {
                     await DeleteUploadTaskAsync(uploadTask, skipRootCause = ($"source file and version have different hashes, probably file has changed. " +
                         $"\n" +

@@ -32,7 +32,7 @@ public partial class FileUploadService : Interoperability.Base.Encapsulation.Ser
     ///     Handles get version event.
     /// </summary>
     /// <param name="getVersionReadyEvent"></param>
-    public async Task<UploadQueueItem> GetVersionHandlerAsync(GetVersionReadyEvent getVersionReadyEvent)
+    public async Task<UploadQueueItem> VersionCreateHandlerAsync(GetVersionReadyEvent getVersionReadyEvent)
     {
         UploadTask uploadTask = null;
         VersionReadyEvent versionReadyEvent = null;

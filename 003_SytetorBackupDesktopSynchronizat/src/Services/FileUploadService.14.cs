@@ -23,6 +23,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Services;
 
@@ -32,7 +33,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
     /// Called whenever a file version upload is required.
     /// </summary>
     /// <param name="uploadQueueItem">The upload task and the version ready event of the file whose content to upload to the cloud.</param>
-    public async Task FileVersionUploadEventHandler(UploadQueueItem uploadQueueItem)
+    public async Task VersionUploadHandlerAsync(UploadQueueItem uploadQueueItem)
     {
         // Both the upload task and the version ready event are dereferenced below, so an item
         // missing either is dropped without logging or finalizing the sync.
@@ -45,7 +46,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
         {
             // Keyed by file id, so every upload of the same file shares one queue item and its
             // cancellation source.
-            SynchronizationQueueItem syncItem = _synchronizationQueue.GetOrAdd(uploadQueueItem.VersionReadyEvent.File.Id, fileId => new SynchronizationQueueItem(fileId));
+            SynchronizationQueueItem syncItem = _synchronizationQueue.GetOrAdd(uploadQueueItem.VersionReadyEvent.File.Id, fileId => Context.ObjectFactory.CreateSynchronizationQueueItem(uploadQueueItem.UploadTask, uploadQueueItem.VersionReadyEvent));
             // Cancelling either the file's queue item or the event cancels this upload; the linked
             // source is disposed in the outer finally.
             CancellationTokenSource fileLinkedCts = CancellationTokenSource.CreateLinkedTokenSource(syncItem.Cancellation.Token, uploadQueueItem.VersionReadyEvent.CancellationToken);
@@ -63,29 +64,21 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                     // Upload errors are routed through the same inspection that decides retries in
                     // the catch block below.
                     fileUploader.UploadExceptionHandlerAsync = InspectActivityExceptionAsync;
-                    fileUploader.UploadTaskSaveHandler = async (uploadTask) => { return await UploadTaskSaveHandlerAsync(uploadTask); };
-                    fileUploader.CloudFileSaveHandler = async (cloudFileId) => { return await CloudFileSaveHandler(cloudFileId); };
+                    fileUploader.UploadTaskSaveHandler = async (uploadTask) => { return await UpdateUploadTaskAsync(uploadTask); };
+                    fileUploader.CloudFileSaveHandler = async (compressedLength) => { return await VerifyCloudVersionLengthAsync(uploadQueueItem, compressedLength); };
 
                     // ContinueWith runs whether the upload succeeded, failed or was cancelled, and
                     // its result is an inner task that the await does not wait on. Exceptions from
                     // that inner task therefore never reach the catch block below.
                     await fileUploader.StartNewAsync(uploadQueueItem.UploadTask, fileLinkedCts.Token).ContinueWith(async (task) =>
                     {
-                        CloudBackedFileSystemEntry file = (uploadQueueItem.VersionReadyEvent.File as CloudBackedFileSystemEntry);
-                        file.SetCloudVersionProperties(fileUploader.NewCloudVersion);
-                        // When the upload produced no new cloud version, the existing cloud
-                        // version of the file is used instead.
-                        CloudBackedFileSystemEntry cloudVersion = fileUploader.NewCloudVersion ?? file.FileVersionInfo.CloudVersion;
-                        IEnumerable<CloudVersionPartInfo> cloudVersionParts = fileUploader.NewCloudVersionParts == null ? await file.FileVersionInfo.CloudVersion.GetVersionParts() : fileUploader.NewCloudVersionParts;
-                        cloudVersion?.SetVersionComponents(cloudVersionParts);
-
-                        await FinalizeSynchronizationAsync(uploadQueueItem.UploadTask, null, uploadQueueItem.VersionReadyEvent ?? uploadQueueItem.VersionReadyEvent);
+                        await HandleUploadTaskCompletionAsync(task, uploadQueueItem, syncItem.Cancellation);
                     });
                 }
                 finally
                 {
                     // Disposal happens after the outer await returns, which can be before the
-                    // continuation has finished reading NewCloudVersion and NewCloudVersionParts.
+                    // continuation has finished.
                     if (fileUploader is not null)
                     {
                         await fileUploader.DisposeAsync();

@@ -23,6 +23,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using FileVersionInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileVersionInfo;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Services
 {
@@ -35,7 +36,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
             var currentUploadTasks = (await _uploadTaskRepositoryFactory.ScopeAsync(
                 async (IRepository<UploadTask, long> repository) =>
                     (await repository.QueryLazyAsync(x =>
-                        x.Progress < 1.0 && x.Status != SynchronizationTaskStatus.Cancelled)).ToList())).ToList();
+                        x.Progress < 1.0 && x.Status != FileTransferStatus.Cancelled)).ToList())).ToList();
 
             var currentlyUploadingFileIds = currentUploadTasks.Select(currentUpload => currentUpload.FileId).ToHashSet();
 

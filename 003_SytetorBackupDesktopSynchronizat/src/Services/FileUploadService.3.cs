@@ -154,7 +154,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
             {
                 lock (StateLock)
                 {
-                    _uploadRecoveryTask = RecoverUploadTasksAsync();
+                    _uploadRecoveryTask = RecoverFilesNotCompletedSynchronizationAsync();
                 }
             }
 
@@ -223,13 +223,13 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                     var partFilePath = $"{uploadTask.VersionPath}.part{partIndex}";
                     var versionFileAccessResult = await _synchronizationHelper.CheckFileAccessibilityAsync(partFilePath, "recover synchronization of monitored file part", false);
 
-                    if (versionFileAccessResult.IsAccessible)
+                    if (versionFileAccessResult.checkIsOk)
                     {
                         System.IO.File.Delete(partFilePath);
                     }
-                    else if(!versionFileAccessResult.ErrorReason.StartsWith("File doesn't exist at specified path:"))
+                    else if(!versionFileAccessResult.resultMessage.StartsWith("File doesn't exist at specified path:"))
                     {
-                        throw new Exception($"{versionFileAccessResult.ErrorReason} for part {partIndex}");
+                        throw new Exception($"{versionFileAccessResult.resultMessage} for part {partIndex}");
                     }
                 }
 
@@ -243,13 +243,13 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
             {
                 var versionFileAccessResult = await _synchronizationHelper.CheckFileAccessibilityAsync(uploadTask.VersionPath, "recover synchronization of monitored file", false);
 
-                if (versionFileAccessResult.IsAccessible)
+                if (versionFileAccessResult.checkIsOk)
                 {
                     System.IO.File.Delete(uploadTask.VersionPath);
                 }
-                else if (!versionFileAccessResult.ErrorReason.StartsWith("File doesn't exist at specified path:"))
+                else if (!versionFileAccessResult.resultMessage.StartsWith("File doesn't exist at specified path:"))
                 {
-                    throw new Exception(versionFileAccessResult.ErrorReason);
+                    throw new Exception(versionFileAccessResult.resultMessage);
                 }
 
                 cleanupDetails += ConstStringCleanupDetailsVersionDeleted;

@@ -67,7 +67,6 @@ public partial class FileUploadService
             await DeleteUploadTaskAsync(uploadTask, true);
         }
 
-        return Context.MessageFactory.CreateServiceResponse(this, true,
-            systemException: null, operationCode: null);
+        return Context.MessageFactory.CreateServiceResponse(this, true);
     }
 }

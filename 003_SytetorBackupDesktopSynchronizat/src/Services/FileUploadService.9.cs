@@ -23,6 +23,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Tasks;
 using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Services
 {
@@ -59,7 +60,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                     // A plain GetVersionReadyEvent yields a task built from its file only; a
                     // VersionReadyEvent carries version data for the richer overload.
                     uploadTask = (syncReasonEvent as VersionReadyEvent) is null
-                        ? Context.ObjectFactory.CreateUploadTask(syncReasonEvent?.File)
+                        ? Context.ObjectFactory.CreateUploadTask(syncReasonEvent?.File, null, null, null)
                         : Context.ObjectFactory.CreateUploadTask((VersionReadyEvent)syncReasonEvent);
                 }
 
@@ -204,7 +205,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
 
                     // An HTTP 409 Conflict from the activity layer means the server already has
                     // this content; the queue entry is left untouched.
-                    if (syncResultEvent?.Exception is Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling.ActivityException ex && ex.Type == System.Net.HttpStatusCode.Conflict)
+                    if (syncResultEvent?.Exception is Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling.ActivityException ex && ex.Type == ActivityExceptionType.Conflict)
                     {
                         synchronizationCancellationCleanupDetails = ConstStringCancellationDataKeptAsFileIsAlreadyInSync;
                     }

@@ -296,101 +296,14 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
             await _synchronizationConsumer.StartAsync(_versionReadyTopic, 1, async getVersionReadyEvent =>
             {
                 // During a system shutdown, pending messages are dropped instead of queued.
-                if (Context.Runtime.Application.ApplicationActionOnProgress == ApplicationAction.Stop)
+                if (Context.Runtime.Application.StatusAction == ApplicationAction.Stop)
                 {
-                    _synchronizationConsumer.CancelPendingMessageProcessings();
                     return;
                 }
 
-                // A missing event, value or service message is logged and skipped. Nothing is
-                // thrown back to the consumer.
-                if (getVersionReadyEvent?.Value?.ServiceMessage == null)
-                {
-                    Context.Consciousness.TryLog(when: LogLevel.Critical, is_: Context.Diagnostics.FileUploadServiceLogs.SyncQueueItemNull,"");
-                    return;
-                }
-
-                GetVersionReadyEvent eventInput;
-                
-                try
-                {
-                    // The payload arrives as JSON text inside the service message and is
-                    // deserialized again here. On a parse failure the whole event is logged and
-                    // skipped.
-                    eventInput = Newtonsoft.Json.JsonConvert
-                        .DeserializeObject<GetVersionReadyEvent>(
-                            getVersionReadyEvent.Value.ServiceMessage.Message);
-                }
-                catch (Exception e)
-                {
-                    Context.Consciousness.TryLog(when: LogLevel.Critical,
-                        is_: Context.Diagnostics.FileUploadServiceLogs.SyncQueueItemReadFailed,
-                        with: new { e });
-                    return;
-                }
-
-                if (eventInput?.SyncQueueItems is null)
-                {
-                    Context.Consciousness.TryLog(when: LogLevel.Critical,
-                        is_: Context.Diagnostics.FileUploadServiceLogs.SyncQueueItemNull,
-                        with: new
-                        {
-                            getVersionReadyEvent.Value.ServiceMessage.Message,
-                            getVersionReadyEvent.Value.ServiceMessage.MessageId,
-                            getVersionReadyEvent.Value.ServiceMessage.Status,
-                            getVersionReadyEvent.Value.ServiceMessage.ErrorMessage
-                        });
-                    return;
-                }
-                // Each item is handled on its own. An exception is logged and the loop moves on to
-                // the next item.
-                foreach (var syncQueueItem in eventInput.SyncQueueItems)
-                {
-                    try
-                    {
-                        // The loop repeats for as long as InsertSynchronizationQueueAsync returns
-                        // true, with a 500 ms pause between passes. Each pass sends the whole
-                        // eventInput, not just this item.
-                        while (await InsertSynchronizationQueueAsync(syncQueueItem,
-                                   CancellationTokenSource.Token))
-                        {
-                            var preVersioningResult = await _versioningQueue.SendAsync(eventInput,
-                                CancellationTokenSource.Token);
-                          
-                            // SendAsync returns false when the versioning block declines the
-                            // event. The file is then looked up by Uuid and given a treatment with
-                            // no cancellation time, so no cancellation is applied.
-                            if(preVersioningResult == false)
-                            {
-                                await Context.LifetimeScope.Resolve<Func<IDataEntityRepository<File, long>>>()()
-                                    .AcquireAsync(file => file.Uuid == syncQueueItem.FileUuid,
-                                        null, x => x.Id,CancellationTokenSource.Token)
-                                    .ThenIfAsync(files => files.FirstOrDefault(), file => new SynchronizationTreatmentInfo
-                                {
-                                    FileId = file.Id,
-                                    SyncWorkEndTime = null,
-                                    // prevent cancellation
-                                    CancellationTime = null,
-                                    SyncResult = SynchronizationCompleteCause.NotSudden,
-                                    TreatmentBehaviour = ConstStringSyncWastesTreatmentBehaviourCleanupRecoveryNotPreferred
-                                });
-                            }
-                           
-                            await Task.Delay(TimeSpan.FromMilliseconds(500),
-                                CancellationTokenSource.Token);
-                        }
-                    }
-                    catch (Exception e)
-                    {
-                        Context.Consciousness.TryLog(when:LogLevel.Error,
-                            is_: Context.Diagnostics.FileUploadServiceLogs.VersionReadyHandlingFailed,
-                            with: new
-                            {
-                                e,
-                                @event = getVersionReadyEvent, SyncQueueItem = syncQueueItem
-                            });
-                    }
-                }
+                // Each event is scheduled: it waits for a running recovery, is refused when the
+                // file is already queued, and otherwise goes on to versioning and upload.
+                await ScheduleFileUploadAsync(getVersionReadyEvent);
             });
             return await base.ResumeInternalAsync(request);
         }
@@ -426,9 +339,8 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                 => await TryServiceResponseAsync(async () =>
                 {
                     var uploadTask =
-                        (await Context.LifetimeScope
-                            .Resolve<Func<IDataEntityRepository<UploadTask, long>>>()().AcquireAsync(
-                                uploadTask => uploadTask.FileId == request.Argument, null)).SingleOrDefault();
+                        (await _uploadTaskRepositoryFactory().QueryAsync(
+                                uploadTask => uploadTask.FileId == request.Data)).SingleOrDefault();
 
                     return GetSynchronizationStatusFromUploadTask(uploadTask);
                 }, Interoperability.Domains.Synchronization.Models.SynchronizationStatus.InProgress);

@@ -43,8 +43,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                 // Files that are not monitored keep the rename in the local database only and
                 // never contact the cloud.
                 if (file.ManagedType
-                    is not (ManagedFileSystemEntry.ManagedFileSystemEntryType.FileMonitored
-                    or ManagedFileSystemEntry.ManagedFileSystemEntryType.NonEnsuredFileMonitored))
+                    is not (ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
+                    or ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup))
                 {
                     Logger.LogDebug("Non-monitored ({fileManagedType}) file rename applied to local database only. File: '{file}'",
                         file.ManagedType, file);
@@ -259,8 +259,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             file.CloudId = null;
             file.SynchedAt = null;
             file.ModifiedAt = null;
-            file.PersistencyStatus = ManagedFileSystemEntry.ManagedFileSystemEntryPersistencyStatus.PersistenceLost;
-            file.SynchronizationStatus = ManagedFileSystemEntry.ManagedFileSystemEntrySynchronizationStatus.Untracked;
+            file.PersistencyStatus = ManagedFileSystemEntry.ManagedFileSystemEntryPersistencyStatus.Deleted;
+            file.SynchronizationStatus = ManagedFileSystemEntry.ManagedFileSystemEntrySynchronizationStatus.UnSynched;
 
             // Delete Signature File
             var existingSignaturePath = Path.Join(IRuntimeInfo.WorkspacePathS, "Signatures",

@@ -15,6 +15,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components
 {
@@ -28,7 +29,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             // Discovery always passes this filter. Other change sources need Full backup mode or
             // an extension accepted by the instant-backup filter.
             if (file.ChangeDetectedBy != FilesystemChangeDetectionSource.Discovery &&
-                Context.Runtime.MonitoredFilesBackupSettings.BackupMode != MonitoredFilesBackupMode.Full &&
+                Context.Runtime.MonitoredFilesBackupSettings.BackupMode != MonitoredFilesBackupMode.Default &&
                 !Context.Runtime.MonitoredFilesBackupSettings.InstantBackupExtensionsFilter.IsValid(file.Extension))
             {
                 Logger.LogDebug("Skipping file with extension for which instant backup is not supported: {file}. Backup mode: {backupMode}", file, Context.Runtime.MonitoredFilesBackupSettings.BackupMode);
@@ -110,10 +111,10 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             // Discovery. This lets the frequency check and the extension filter apply to it on
             // later passes.
             if (!(file.ChangeDetectedBy is FilesystemChangeDetectionSource.Discovery
-                  or FilesystemChangeDetectionSource.InMemory_Created_FromSyncingChange
-                  or FilesystemChangeDetectionSource.InMemory_Moved_FromSyncingChange
-                  or FilesystemChangeDetectionSource.InMemory_Deleted_FromSyncingChange
-                  or FilesystemChangeDetectionSource.Persisted_Edited))
+                  or FilesystemChangeDetectionSource.FilesystemCreateEvent
+                  or FilesystemChangeDetectionSource.FilesystemMoveEvent
+                  or FilesystemChangeDetectionSource.FilesystemDeleteEvent
+                  or FilesystemChangeDetectionSource.FilesystemModifyEvent))
             {
                 Logger.LogDebug(
                     "Fixing file anomaly.. ChangeDetectedBy property with unexpected value ({status}) is set to 'Discovery'. File: {file}",
@@ -125,9 +126,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             // Persisted_Edited is not counted, and neither are paths with no version limit or
             // files already marked TooMany.
             if ((file.ChangeDetectedBy is FilesystemChangeDetectionSource.Discovery
-                 or FilesystemChangeDetectionSource.InMemory_Created_FromSyncingChange
-                 or FilesystemChangeDetectionSource.InMemory_Moved_FromSyncingChange
-                 or FilesystemChangeDetectionSource.InMemory_Deleted_FromSyncingChange) &&
+                 or FilesystemChangeDetectionSource.FilesystemCreateEvent
+                 or FilesystemChangeDetectionSource.FilesystemMoveEvent
+                 or FilesystemChangeDetectionSource.FilesystemDeleteEvent) &&
                 file.Path.GetVersionLimitingType() != FileVersionLimitingType.NoLimit &&
                 file.VersionLimitingLevel != VersionLimitingLevel.TooMany)
             {
@@ -139,7 +140,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                     {
                         FileId = file.Id,
                         ChangeDate = DateTime.Now,
-                        ChangeType = FileSystemChangeTypes.Updated
+                        ChangeType = FileSystemChangeTypes.Changed
                     });
 
                     // Prunes history rows older than GenericMonitoringPeriod for every file, not

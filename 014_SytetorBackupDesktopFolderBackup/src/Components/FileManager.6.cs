@@ -15,6 +15,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using System.Diagnostics;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components;
 
@@ -32,8 +33,8 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
     public async Task<File?> EnsureFileAsync(File? file)
     {
         // Return null if the instance is null
-        if (file is null || (file!.ManagedType != File.ManagedFileSystemEntryType.Backup
-                            && file!.ManagedType != File.ManagedFileSystemEntryType.Backup))
+        if (file is null || (file!.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
+                            && file!.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup))
         {
             // Only File and CloudFile entries are handled here.
             return null;
@@ -73,7 +74,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
         {
             // Re-add the parent folder if it was deleted while the file still exists
             if (file.Exists() && file!.Parent?.DeletedAt is not null &&
-                file.ChangeDetectedBy != FilesystemChangeDetectionSource.Watcher)
+                file.ChangeDetectedBy != FilesystemChangeDetectionSource.FilesystemModifyEvent)
             {
                 // Resolved lazily from the service scope on first use and cached in the field.
                 _folderManager ??= Context.Services.ServiceScope.Resolve<IFolderManagerV2>();
@@ -87,28 +88,28 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
             // Restricted is sticky and never overridden by the parent. Otherwise the file inherits
             // the parent's status; with no parent it is treated as under a watched parent, and
             // under a watched parent it becomes Ignored when its path matches the ignore rules.
-            file!.MonitoringStatus = file.MonitoringStatus == File.ManagedFileSystemEntryMonitoringStatus.Restricted
-                ? File.ManagedFileSystemEntryMonitoringStatus.Restricted
-                : (file!.Parent?.MonitoringStatus ?? File.ManagedFileSystemEntryMonitoringStatus.Monitored) switch
+            file!.MonitoringStatus = file.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Restricted
+                ? ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Restricted
+                : (file!.Parent?.MonitoringStatus ?? ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored) switch
                 {
                     // Case of watched parent
-                    File.ManagedFileSystemEntryMonitoringStatus.Monitored =>
+                    ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored =>
                         file!.Path.IsIgnoredFile(true, ignoredFile: true, ignoredFolder: true)
-                            ? File.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
-                            : File.ManagedFileSystemEntryMonitoringStatus.Monitored,
+                            ? ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
+                            : ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored,
 
                     // Default case
-                    _ => file!.Parent?.MonitoringStatus ?? File.ManagedFileSystemEntryMonitoringStatus.Discovered
+                    _ => file!.Parent?.MonitoringStatus ?? ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Discovered
                 };
 
             // Re-Assign the managed type here
-            file!.ManagedType = file.MonitoringStatus != File.ManagedFileSystemEntryMonitoringStatus.Monitored
-                ? File.ManagedFileSystemEntryType.Backup
-                : File.ManagedFileSystemEntryType.Backup;
+            file!.ManagedType = file.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored
+                ? ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
+                : ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup;
 
             // Check if the file is watched, and has a cloud backup
             if (file.CloudId is not null &&
-                file.MonitoringStatus == File.ManagedFileSystemEntryMonitoringStatus.Monitored)
+                file.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored)
             {
                 // Load the file's cloud information
                 await LoadCloudFileAsync(file);
@@ -124,7 +125,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
                     {
                         throw Context.MessageFactory.CreateActivityException(this,
                             ActivityOrigin.LocalService,
-                            ActivityDomain.Cloud,
+                            ActivityDomain.Synchronization,
                             ActivityCharacteristics.Execute,
                             ActivityExceptionType.Critical,
                             -40900, "",

@@ -19,6 +19,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSyste
 using System.Threading.Tasks.Dataflow;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
+using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components
 {
@@ -71,7 +72,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                 Logger.LogDebug("File change ignored. Considered as a temporary change: {argPath} {argChangeType}", arg.Path, arg.ChangeType);
                 return;
             }
-            else if ((arg.ChangeType == FileSystemChangeTypes.Renamed || arg.ChangeType == FileSystemChangeTypes.Deleted || arg.ChangeType == FileSystemChangeTypes.RenameOld) && !System.IO.File.Exists(arg.Path))
+            else if ((arg.ChangeType == FileSystemChangeTypes.Renamed || arg.ChangeType == FileSystemChangeTypes.Deleted || arg.ChangeType == FileSystemChangeTypes.Rename) && !System.IO.File.Exists(arg.Path))
             {
                 Logger.LogDebug("File change ignored. File doesn't exist anymore: {argPath} {argChangeType}", arg.Path, arg.ChangeType);
                 return;
@@ -96,7 +97,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                 switch (arg.ChangeType)
                 {
                     case FileSystemChangeTypes.Deleted:
-                    case FileSystemChangeTypes.RenameOld:
+                    case FileSystemChangeTypes.Rename:
                         if (parentFolder == null)
                         {
                             Logger.LogWarning("File change ignored. Considered as an orphan file: {argPath} {argChangeType}", arg.Path, arg.ChangeType);
@@ -135,8 +136,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                             {
                                 file.DeletedAt = null;
                                 file.ChangeDetectedBy = arg.ChangeType == FileSystemChangeTypes.Deleted
-                                    ? FilesystemChangeDetectionSource.DeletedAndCreated
-                                    : FilesystemChangeDetectionSource.DeletedAndRenamed;
+                                    ? FilesystemChangeDetectionSource.FilesystemCreateEvent
+                                    : FilesystemChangeDetectionSource.FilesystemRenameEvent;
                                 await UpdateAsync(file, ct);
                                 break;
                             }
@@ -150,7 +151,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                             // parent itself when the parent is the root, so the lookups below
                             // compare against the same root id.
                             file.MonitoredFolderId = parentFolder.MonitoredFolderId ?? parentFolder.Id;
-                            if (file.MonitoringStatus == ManagedFileSystemEntryMonitoringStatus.Undefined)
+                            if (file.MonitoringStatus == ManagedFileSystemEntryMonitoringStatus.NotMonitored)
                                 file.MonitoringStatus = parentFolder.MonitoringStatus;
 
                             // Don't treat a file as new creation if there is an old instance of it.
@@ -192,12 +193,12 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                         // A new record and a deleted, unsynced existing record both end here and
                         // are queued for backup through the add path.
                         file.ChangeDetectedBy = arg.ChangeType == FileSystemChangeTypes.Deleted
-                            ? FilesystemChangeDetectionSource.DeletedAndCreated
-                            : FilesystemChangeDetectionSource.DeletedAndRenamed;
+                            ? FilesystemChangeDetectionSource.FilesystemCreateEvent
+                            : FilesystemChangeDetectionSource.FilesystemRenameEvent;
                         await AddAsync(file, ct);
                         break;
                     case FileSystemChangeTypes.Renamed:
-                    case FileSystemChangeTypes.RenameNew:
+                    case FileSystemChangeTypes.Renamed:
                         // Both the old and the new path are loaded, because the record may still
                         // carry either one depending on what was processed first.
                         string[] pathsOfConcern = new[] { arg.OldPath, arg.Path };
@@ -232,7 +233,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                         // The chosen record becomes the live one for the new path, whatever state
                         // it had before.
                         file.DeletedAt = null;
-                        file.ChangeDetectedBy = arg.ChangeType == FileSystemChangeTypes.Renamed ? FilesystemChangeDetectionSource.NewlyCreated : FilesystemChangeDetectionSource.CloudRevertOrNoCloudChange;
+                        file.ChangeDetectedBy = arg.ChangeType == FileSystemChangeTypes.Renamed ? FilesystemChangeDetectionSource.FilesystemCreateEvent : FilesystemChangeDetectionSource.Discovery;
                         // Only hash-monitored files are attached to the new parent folder; others
                         // keep their current placement.
                         if (file.ManagedType is ManagedFileSystemEntryType.HashAndSize or ManagedFileSystemEntryType.HashOnly)
@@ -240,7 +241,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                             file.Parent = parentFolder;
                             // With no recorded parent folder, the monitored root becomes null.
                             file.MonitoredFolderId = parentFolder?.MonitoredFolderId ?? parentFolder?.Id;
-                            if (file.MonitoringStatus == ManagedFileSystemEntryMonitoringStatus.Undefined)
+                            if (file.MonitoringStatus == ManagedFileSystemEntryMonitoringStatus.NotMonitored)
                                 file.MonitoringStatus = parentFolder?.MonitoringStatus ?? file.MonitoringStatus;
                         }
 
@@ -262,7 +263,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                         // synced is added, and one synced before is updated.
                         if (file.ManagedType is ManagedFileSystemEntryType.HashAndSize or ManagedFileSystemEntryType.HashOnly)
                         {
-                            file.ChangeDetectedBy = FilesystemChangeDetectionSource.NewlyCreated;
+                            file.ChangeDetectedBy = FilesystemChangeDetectionSource.FilesystemCreateEvent;
 
                             if (!file.SynchedAt.HasValue)
                                 await AddAsync(file, ct);
