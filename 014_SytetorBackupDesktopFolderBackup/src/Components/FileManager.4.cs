@@ -46,7 +46,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             // files go on.
             if (ct.IsCancellationRequested ||
                 (file.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup &&
-                 file.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.LinkFile)) return null;
+                 file.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup)) return null;
 
             // Replaces file with the ensured instance. A null result means the file could not be
             // ensured and is skipped.
@@ -129,8 +129,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                  or FilesystemChangeDetectionSource.FilesystemCreateEvent
                  or FilesystemChangeDetectionSource.FilesystemMoveEvent
                  or FilesystemChangeDetectionSource.FilesystemDeleteEvent) &&
-                file.Path.GetVersionLimitingType() != FileVersionLimitingType.NoLimit &&
-                file.VersionLimitingLevel != VersionLimitingLevel.TooMany)
+                file.Path.GetVersionLimitingType() != FileVersionLimitingType.Unlimited &&
+                file.VersionLimitingLevel != VersionLimitingLevel.Generic)
             {
                 // Failures while recording change statistics are logged and swallowed, so they
                 // never stop the version event from being created.
@@ -156,7 +156,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                     // eleventh recorded change in the window.
                     if (numberOfChanges > _fileEventBlockingConfiguration.GenericVersionLimit)
                     {
-                        file.VersionLimitingLevel = VersionLimitingLevel.TooMany;
+                        file.VersionLimitingLevel = VersionLimitingLevel.Generic;
                         await _fileRepository.UpdateAsync(file);
                         Logger.LogDebug(
                             "Frequently changing file is detected and marked: {file}. Changes in last 24 hour: {numberOfChanges}",
@@ -172,7 +172,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             // A file marked TooMany is held back only while its last sync is newer than
             // GenericVersioningPeriod. A null SynchedAt becomes DateTime.MinValue, so a file that
             // never synced is not held back.
-            if (file.VersionLimitingLevel == VersionLimitingLevel.TooMany &&
+            if (file.VersionLimitingLevel == VersionLimitingLevel.Generic &&
                 (file.SynchedAt ?? default) > (DateTime.Now - _fileEventBlockingConfiguration.GenericVersioningPeriod))
             {
                 Logger.LogDebug("Skipping file that is marked as changing too frequently: {file}", file);

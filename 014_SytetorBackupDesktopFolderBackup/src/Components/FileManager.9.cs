@@ -88,7 +88,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>,
             {
                 // Clearing SynchedAt marks the file as never synced, so the next pass uploads it
                 // again against a missing cloud base.
-                effectiveFile.CurrentRecoveryMode = FileRecoveryMode.CloudBaseNotFound;
+                effectiveFile.CurrentRecoveryMode = FileRecoveryMode.Rebase;
                 effectiveFile.SynchedAt = null;
                 Logger.LogDebug(
                     $"Resetting SynchedAt info of file: '{{file}}'. Case: Cloud-side base not found or not uploaded!",

@@ -102,18 +102,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
             Versioned = false
         };
 #endif
-        return await Task.Run(async () =>
-        {
-            var versionResult = await _vmService.CreateVersionAsync(file, createVersion, ct);
-            if (publishEvent)
-                await Context.Publisher.PublishAsync(versionResult);
-            await _fileUploadService.UploadFileAsync(Context.MessageFactory.CreateServiceRequest(this, new UploadFileRequest
-            {
-                CloudId = file.CloudId.Value,
-                FileId = file.Id
-            }), ct);
-            return versionResult;
-        });
+        return await CreateGetVersionReadyEventAsync(file, createVersion, ct, publishEvent);
     }
     
 
