@@ -27,6 +27,7 @@ using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
 using TopicKeyStore = Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
+using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components;
 
@@ -101,18 +102,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
             Versioned = false
         };
 #endif
-        return await Task.Run(async () =>
-        {
-            var versionResult = await _vmService.CreateVersionAsync(file, createVersion, ct);
-            if (publishEvent)
-                await Context.Publisher.PublishAsync(versionResult);
-            await _fileUploadService.UploadFileAsync(Context.MessageFactory.CreateServiceRequest(this, new UploadFileRequest
-            {
-                CloudId = file.CloudId.Value,
-                FileId = file.Id
-            }), ct);
-            return versionResult;
-        });
+        return await CreateGetVersionReadyEventAsync(file, createVersion, ct, publishEvent);
     }
     
 
