@@ -130,6 +130,11 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
                     fileResponse.ThrowIfFailedOrNull("Unable to find specified file!");
 
                     var file = fileResponse.Data!;
+
+                    // The extension must equal one of the policy's e-mail extensions, ignoring
+                    // case, so "PST" matches "pst".
+                    if (!Context.Configuration.GlobalPolicy.EmailFileExtensions.Any(extension => string.Equals(extension, file.Extension, StringComparison.OrdinalIgnoreCase)))
+                        throw Context.MessageFactory.CreateComponentException(this, "Specified file is not type of Email files!");
                     
                     // The entry is read fresh and written back whole, with only ManagedType
                     // changed.
@@ -168,7 +173,7 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
 
                     var file = fileResponse.Data!;
                     
-                    file.ManagedType = ManagedFileSystemEntryType.EmailBackup;
+                    file.ManagedType &= ~ManagedFileSystemEntryType.EmailBackup;
 
                     var updateResponse = await _fileSystemDiscoveryService.UpdateLocalFileSystemEntryAsync(
                         request.Reuse(file));
