@@ -43,6 +43,9 @@ public class TaskSchedulingTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // The agent makes its databases ready (quartz.db, and quartz.config naming it) before the
+        // scheduler starts; each test starts from new ones, as the job store keeps its jobs.
+        await (await DataAccess.DataAccessServiceTests.StartAsync()).DisposeAsync();
         var builder = AgentHost.CreateBuilder(_publisher);
         RegisterTaskScheduling(builder);
         _container = builder.Build();
