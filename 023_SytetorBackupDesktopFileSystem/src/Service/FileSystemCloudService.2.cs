@@ -29,7 +29,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         Action<FileTransferItemInformationOptions>? configurator = null)
     {
         var actualDownloadFileTransferItem = await GetActualDownloadFileTransferItem(fileId, sourcePath);
-        var actualUploadFileTransferItem = await GetActualUploadFileTransferItem(fileId, sourcePath);
+        var actualUploadFileTransferItem = await GetVoidFileTransferItem(fileId, sourcePath);
         List<FileTransferItem> foundFileTransferItems;
 
         lock (this._transferLock)
@@ -51,7 +51,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
 
         // A current item with Void status means the service reports nothing for this file, so it
         // is not added. Items already in the list are not added twice.
-        if (actualUploadFileTransferItem.Status != FileTransferStatus.Void && !foundFileTransferItems.Contains(actualUploadFileTransferItem))
+        if (actualUploadFileTransferItem.Status != FileTransferStatus.NotTransferring && !foundFileTransferItems.Contains(actualUploadFileTransferItem))
         {
             // A current item that is no longer alive is reported with TransferType None, so it
             // does not read as an upload in progress.
@@ -63,7 +63,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             foundFileTransferItems.Add(actualUploadFileTransferItem);
         }
 
-        if (actualDownloadFileTransferItem.Status != FileTransferStatus.Void && !foundFileTransferItems.Contains(actualDownloadFileTransferItem))
+        if (actualDownloadFileTransferItem.Status != FileTransferStatus.NotTransferring && !foundFileTransferItems.Contains(actualDownloadFileTransferItem))
         {
             if (!_aliveFileTransferStatuses.Contains(actualDownloadFileTransferItem.Status))
             {
@@ -96,11 +96,11 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         // Any download status not listed maps to Void, which leaves the held item unchanged below.
         FileTransferStatus calculatedDownloadStatus = request.Status switch
         {
-            DownloadStatus.Completed => FileTransferStatus.Downloaded,
-            DownloadStatus.Downloading => FileTransferStatus.Downloading,
-            DownloadStatus.Failure => FileTransferStatus.DownloadFailed,
-            DownloadStatus.Void => FileTransferStatus.Void,
-            _ => FileTransferStatus.Void
+            DownloadStatus.Pending => FileTransferStatus.Waiting,
+            DownloadStatus.Downloading => FileTransferStatus.InProgress,
+            DownloadStatus.Cancelled => FileTransferStatus.Cancelled,
+            DownloadStatus.NotInQueue => FileTransferStatus.NotTransferring,
+            _ => FileTransferStatus.NotTransferring
         };
 
         FileTransferItem actualDownloadFileTransferItem;
@@ -129,12 +129,12 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             };
         }
 
-        if (calculatedDownloadStatus != FileTransferStatus.Void)
+        if (calculatedDownloadStatus != FileTransferStatus.NotTransferring)
         {
             actualDownloadFileTransferItem.Status = calculatedDownloadStatus;
             actualDownloadFileTransferItem.CompletedLength = request.CompletedLength;
             
-            if (calculatedDownloadStatus == FileTransferStatus.Downloading)
+            if (calculatedDownloadStatus == FileTransferStatus.InProgress)
             {
                 // ??= keeps the first start time when progress is polled repeatedly.
                 actualDownloadFileTransferItem.StartedAt ??= DateTime.Now;
@@ -151,7 +151,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             Description = "None",
             FileId = fileId,
             Location = filePath,
-            Status = FileTransferStatus.Void
+            Status = FileTransferStatus.NotTransferring
         };
 
         return Task.FromResult(fileTransferItem);
@@ -163,12 +163,12 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         // twice.
         if (_downloadEventConsumer.Status != ComponentStatus.Running)
         {
-            await _downloadEventConsumer.StartAsync(VersionManagementTopic.DownloadCompleted.ToString(), 1, OnDownloadCompleted);
+            await _downloadEventConsumer.StartAsync(VersionManagementTopic.DownloadResult.ToString(), 1, OnDownloadCompleted);
         }
 
         if (_synchronizationEventConsumer.Status != ComponentStatus.Running)
         {
-            await _synchronizationEventConsumer.StartAsync(SynchronizationTopic.SynchronizationCompleted.ToString(), 1, OnSynchronizationCompleted);
+            await _synchronizationEventConsumer.StartAsync(SynchronizationTopic.SynchronizationResult.ToString(), 1, OnSynchronizationCompleted);
         }
     }
     
@@ -178,10 +178,10 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         {
             // The match is on file id alone, so alive items of every transfer type are closed.
             // ToList takes a copy before the statuses change.
-            foreach (var completedDownloadingTransferItem in _fileTransferItems.Where(item => item.FileId == downloadEvent.FileId && _aliveFileTransferStatuses.Contains(item.Status))
+            foreach (var completedDownloadingTransferItem in _fileTransferItems.Where(item => item.FileId == downloadEvent.File.Id && _aliveFileTransferStatuses.Contains(item.Status))
                          .ToList())
             {
-                completedDownloadingTransferItem.Status = downloadEvent.IsSucceded ? FileTransferStatus.Completed : FileTransferStatus.Failed;
+                completedDownloadingTransferItem.Status = downloadEvent.IsSucceded ? FileTransferStatus.Successful : FileTransferStatus.Failed;
                 completedDownloadingTransferItem.FinishedAt = DateTime.Now;
 
                 if (downloadEvent.IsSucceded)
@@ -201,10 +201,10 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         {
             // Synchronization events carry a version number rather than a file id, so items are
             // matched through ApproxVersionId.
-            foreach (var completedSynchronizingTransferItem in _fileTransferItems.Where(item => item.ApproxVersionId == synchronizationEvent.VersionNumber && _aliveFileTransferStatuses.Contains(item.Status))
+            foreach (var completedSynchronizingTransferItem in _fileTransferItems.Where(item => item.VersionNumber == synchronizationEvent.File?.VersionNumber && _aliveFileTransferStatuses.Contains(item.Status))
                          .ToList())
             {
-                completedSynchronizingTransferItem.Status = synchronizationEvent.IsSucceded ? FileTransferStatus.Completed : FileTransferStatus.Failed;
+                completedSynchronizingTransferItem.Status = synchronizationEvent.IsSucceded ? FileTransferStatus.Successful : FileTransferStatus.Failed;
                 completedSynchronizingTransferItem.FinishedAt = DateTime.Now;
 
                 if (synchronizationEvent.IsSucceded)

@@ -1,3 +1,4 @@
+using Autofac;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
@@ -16,6 +17,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using FileInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileInfo;
 
@@ -37,16 +39,36 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     private readonly IConsumer<SynchronizationEvent> _synchronizationEventConsumer;
     private readonly IConsumer<DownloadEvent> _downloadEventConsumer;
     private readonly IExceptionProcessor<File> _fileExceptionProcessor;
+    private readonly IPublisher _publisher;
     /// <summary>
     /// Shared in-memory transfer queue, and insertions and removals are made under _transferLock.
     /// </summary>
     private readonly List<FileTransferItem> _fileTransferItems;
     private readonly object _transferLock;
 
+    public FileSystemCloudService(ILifetimeScope lifetimeScope, IDataEntityRepository<File, long> fileRepository,
+        Func<IDataEntityRepository<File, long>> fileRepositoryFactory, IFileApiClient fileApiClient,
+        IFileVersionApiClient fileVersionApiClient, IVersionManagementService versionManagementService,
+        IConsumer<SynchronizationEvent> synchronizationEventConsumer, IConsumer<DownloadEvent> downloadEventConsumer,
+        IExceptionProcessor<File> fileExceptionProcessor, IPublisher publisher) : base(lifetimeScope)
+    {
+        _fileRepository = fileRepository;
+        _fileRepositoryFactory = fileRepositoryFactory;
+        _fileApiClient = fileApiClient;
+        _fileVersionApiClient = fileVersionApiClient;
+        _versionManagementService = versionManagementService;
+        _synchronizationEventConsumer = synchronizationEventConsumer;
+        _downloadEventConsumer = downloadEventConsumer;
+        _fileExceptionProcessor = fileExceptionProcessor;
+        _publisher = publisher;
+        _fileTransferItems = new List<FileTransferItem>();
+        _transferLock = new object();
+    }
+
     private readonly FileTransferStatus[] _finishedFileTransferStatuses =
     {
-        FileTransferStatus.Waiting, FileTransferStatus.InProgress, FileTransferStatus.Ready,
-        FileTransferStatus.Paused, FileTransferStatus.Canceled, FileTransferStatus.Failed,
+        FileTransferStatus.Waiting, FileTransferStatus.InProgress, FileTransferStatus.Valid,
+        FileTransferStatus.Cancelled, FileTransferStatus.Failed,
     };
 
     /// <summary>
@@ -55,22 +77,21 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     /// </summary>
     private readonly FileTransferStatus[] _aliveFileTransferStatuses =
     {
-        FileTransferStatus.Waiting, FileTransferStatus.InProgress, FileTransferStatus.Paused,
+        FileTransferStatus.Waiting, FileTransferStatus.InProgress,
     };
 
     private readonly CloudStatus[] _activeFileStatuses =
     {
-        CloudStatus.Active, CloudStatus.DeletionScheduled, CloudStatus.DeletionPending,
+        CloudStatus.active, CloudStatus.waiting_upload, CloudStatus.in_progress,
     };
 
     public async Task<IServiceResponse<FileInfo>> GetCloudFileAsync(IServiceRequest<File> request)
     {
         return await TryServiceResponseAsync(async () =>
         {
-            var (file, _) = request.DestructureData();
+            var file = request.Data;
 
-            var cloudResponse = await _fileApiClient.GetAsync(file.CloudId);
-            var fileInfo = cloudResponse.Data.ThrowOnApiError(cloudResponse);
+            var fileInfo = await _fileApiClient.GetFileAsync(file, file.CloudId ?? -1);
 
             return fileInfo;
         });
@@ -85,7 +106,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         {
             var file = await _fileRepository.GetAsync(request.Data);
 
-            return await GetCloudFileAsync(request.Reuse(file));
+            return (await GetCloudFileAsync(request.Reuse(file))).Data;
         });
     }
 
@@ -98,12 +119,11 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     {
         return await TryServiceResponseAsync(async () =>
         {
-            var (data, _) = request.DestructureData();
-            var (sourceId, _) = data;
+            var data = request.Data;
+            var sourceId = data.Items.First();
 
-            var file = await _fileRepository.GetAsync(sourceId, File.RelationFileVersions);
-            var cloudResponse = await _fileVersionApiClient.GetFileVersionsAsync(file.CloudId);
-            var versionInfos = cloudResponse.Data.ThrowOnApiError(cloudResponse);
+            var file = await _fileRepository.GetAsync(sourceId);
+            var versionInfos = await _fileApiClient.GetFileVersionsAsync(file, file.CloudId ?? -1);
 
             return versionInfos;
         });
@@ -130,35 +150,14 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     {
         return await TryServiceResponseAsync(async () =>
         {
-            var (file, _) = request.DestructureData();
+            var file = request.Data;
 
-            if (file.Type == FileType.DatabaseBackupFile)
+            if (file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup)
             {
-                // The timestamp is taken before any cloud call, so it marks when preparation
-                // began.
-                var timestamp = DateTime.Now;
-                var (fileInfo, latestVersion) = await EnsureDatabaseBackupFileAtCloud(file);
-                var databaseDetails = file.DatabaseBackup;
-                var databaseBackupInfo = new DatabaseBackupRequest
-                {
-                    TimeStamp = timestamp,
-                    FileId = fileInfo.Id,
-                    VersionNumber = latestVersion.VersionId,
-                    Content = new DatabaseBackupContent
-                    {
-                        DatabaseFile = file.ExternalRelatedFile,
-                        DatabaseLog = null,
-                        ServerInfo = file.Server.Info
-                    },
-                    BackupConfig = databaseDetails.BackupConfig,
-                    SelectedDataDomains = databaseDetails.DataDomains.Select(dataDomain =>
-                        dataDomain.Name).ToList()
-                };
-
-                await _databaseBackupApiClient.CreateDatabaseBackupAsync(databaseBackupInfo);
+                var (_, latestVersion) = await EnsureDatabaseBackupFileAtCloud(file);
                 return latestVersion;
             }
-            else if (file.Type == FileType.EmailBackupFile)
+            else if (file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
             {
                 var (_, latestVersion) = await EnsureEmailBackupFileAtCloud(file);
                 return latestVersion;
@@ -182,138 +181,79 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         {
             var fileTransferRequest = new FileTransferRequest<FileIdVersionPair>
             {
-                Data = new(),
-                Message = "TransferRequest",
-                Name = "TransferRequest",
-                Path = "FileSystemCloudService TransferRequest",
+                Items = new List<FileIdVersionPair> { new() },
+                Location = "FileSystemCloudService TransferRequest",
             };
             var file = request.Data;
+            var synchronizationTopic = SynchronizationTopic.SynchronizationResult.ToString();
 
-            if (file.Synchronized)
+            if (file.SynchronizationStatus == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntrySynchronizationStatus.CloudSynched)
             {
-                _synchronizationEventConsumer.Post(new()
+                await _publisher.PublishAsync(new SynchronizationEvent
                 {
-                    Body = new()
-                    {
-                        ClientId = file.ClientId,
-                        CloudId = file.CloudId,
-                        IsOkay = true
-                    },
-                    Message = "Check",
-                    Path = DispatchEventPaths.SynchronizationEventChecked,
-                    Source = this
-                });
+                    File = file,
+                    IsSucceded = true,
+                    OperationId = "Check",
+                }, synchronizationTopic);
 
                 return false;
             }
             
-            var cloudIoResponse = await _fileApiClient.GetAsync(file.CloudId);
-            var fileInfo = cloudIoResponse.Data.ThrowOnApiError(cloudIoResponse);
+            var fileInfo = await _fileApiClient.GetFileAsync(file, file.CloudId ?? -1);
             // A positive cloud id means the cloud holds this file, and any other id sends the file
             // to the path search.
-            var isSynchronized = fileInfo.Id > 0;
+            var isSynchronized = fileInfo?.Id > 0;
             
             if (isSynchronized)
             {
-                fileTransferRequest.Data.FileId = fileInfo.Id;
-                fileTransferRequest.Data.VersionId = fileInfo.LatestVersionNumber;
+                fileTransferRequest.Items[0].FileId = file.Id;
+                fileTransferRequest.Items[0].VersionNumber = fileInfo.LastVersion?.VersionNumber;
                 var fileTransferItems = (await ProcessFileTransferRequestAsync(fileTransferRequest)).ToArray();
                 // The empty placeholder avoids a null item when no transfer items are returned,
                 // and isFileTransferAvailable then keeps containsFileTransferItem false.
                 var fileTransferItem = fileTransferItems.FirstOrDefault() ?? new FileTransferItem();
                 var isFileTransferAvailable = fileTransferItems.Length != 0;
-                var containsFileTransferItem = isFileTransferAvailable && fileTransferItem.FileId == file.ClientId;
+                var containsFileTransferItem = isFileTransferAvailable && fileTransferItem.FileId == file.Id;
 
                 // A matching item that is not complete announces the file as transferred. A
                 // matching complete item posts no event.
                 if (containsFileTransferItem && IsNotCompleteFileTransferItem(fileTransferItem))
                 {
-                    _downloadEventConsumer.Post(new()
+                    await _publisher.PublishAsync(new DownloadEvent
                     {
-                        Body = new()
-                        {
-                            File = file,
-                            IsNewFile = true
-                        },
-                        Message = "Transferred",
-                        Path = DispatchEventPaths.SynchronizationEventFileTransferred,
-                        Source = this
-                    });
+                        File = file,
+                        IsSucceded = true,
+                        OperationId = "Transferred",
+                    }, VersionManagementTopic.DownloadResult.ToString());
                 }
                 else if (containsFileTransferItem is false)
                 {
-                    _synchronizationEventConsumer.Post(new()
+                    await _publisher.PublishAsync(new SynchronizationEvent
                     {
-                        Body = new()
-                        {
-                            ClientId = file.ClientId,
-                            CloudId = file.CloudId,
-                            IsOkay = true
-                        },
-                        Message = "Checked",
-                        Path = DispatchEventPaths.SynchronizationEventChecked,
-                        Source = this
-                    });
+                        File = file,
+                        IsSucceded = true,
+                        OperationId = "Checked",
+                    }, synchronizationTopic);
                 }
             }
             else
             {
-                // The message stays empty when no cloud file is found. The finally block posts the
-                // event in every case, so if the fallback search throws too, the event goes out
-                // with an empty path before the exception propagates.
-                var (message, path) = (string.Empty, string.Empty);
-                var version = file.GetLatestFileVersion();
-
-                try
+                // The cloud holds no file under this id: the outcome is posted with an empty
+                // message.
+                await _publisher.PublishAsync(new SynchronizationEvent
                 {
-                    // The version-specific search is tried first, and any exception from it falls
-                    // back to a search by file name alone.
-                    var cloudFile = await _fileUploadService.FindCloudFileByPathAsync(versionTraceable: true,
-                        FileVersionPattern.RegexFunc(file.Physicalpath, file.Fileextension, version.VersionId));
-
-                    if (cloudFile != null)
-                    {
-                        version.CloudLink = cloudFile.SelfLink;
-                        message = "Version";
-                    }
-
-                    path = DispatchEventPaths.SynchronizationEventVersioned;
-                }
-                catch (Exception)
-                {
-                    var cloudFile = await _fileUploadService.FindCloudFileByPathAsync(versionTraceable: false,
-                        FileNamePattern.RegexFunc(file.Physicalpath));
-
-                    if (cloudFile != null)
-                    {
-                        version.CloudLink = cloudFile.SelfLink;
-                        message = "Checkout";
-                    }
-
-                    path = DispatchEventPaths.SynchronizationEventCheckedOut;
-                }
-                finally
-                {
-                    _synchronizationEventConsumer.Post(new()
-                    {
-                        Body = new()
-                        {
-                            ClientId = file.ClientId,
-                            CloudId = file.CloudId,
-                            VersionId = version.VersionId,
-                            VersionLink = version.CloudLink,
-                            IsOkay = true
-                        },
-                        Message = message,
-                        Path = path,
-                        Source = this
-                    });
-                }
+                    File = file,
+                    IsSucceded = true,
+                    OperationId = string.Empty,
+                }, synchronizationTopic);
             }
             
             return false;
         });
     }
+
+    private bool IsNotCompleteFileTransferItem(FileTransferItem fileTransferItem) =>
+        fileTransferItem.Status is not (FileTransferStatus.Successful or FileTransferStatus.TransferCompleted);
 
     /// <summary>
     /// Throws ArgumentException when the file has no database backup or no backup files. Exactly
@@ -322,37 +262,8 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     /// </summary>
     private async Task<(FileInfo FileInfo, FileVersion LatestVersion)> EnsureDatabaseBackupFileAtCloud(File file)
     {
-        var databaseBackupFiles = file.DatabaseBackup?.BackupFiles ?? throw new ArgumentException("File");
-        var cloudFormatFiles = databaseBackupFiles.Where(f => f.FileFormatId == 3).ToList();
-        FileVersion latestVersion;
-        FileInfo fileInfo;
-
-        if (cloudFormatFiles.Count == 1)
-        {
-            var (info, version) = await EnsureBackupFileAtCloud(cloudFormatFiles.First());
-            latestVersion = version;
-            fileInfo = info;
-        }
-        else
-        {
-            var databaseFile = await _fileUploadService.GetFileByIdAsync(file.DatabaseBackup.DatabaseFileid)
-                            ?? throw new ArgumentException("File");
-            var (info, version) = await EnsureBackupFileAtCloud(databaseFile);
-            latestVersion = version;
-            fileInfo = info;
-
-            // All() is true on an empty child list, so the extra database backup file record is
-            // created only when some child has a non-positive cloud id.
-            if (file.Childs.All(x => x.CloudId > 0) == false)
-            {
-                var databaseFileRequest = new CreateDatabaseBackupFileRequest
-                {
-                    BackupPath = (await CreateLocalFileVersion(databaseFile)).Path,
-                    DatabaseId = fileInfo.Id
-                };
-                await _databaseBackupFileApiClient.CreateAsync(databaseFileRequest);
-            }
-        }
+        var databaseFile = file ?? throw new ArgumentException("File");
+        var (fileInfo, latestVersion) = await EnsureBackupFileAtCloud(databaseFile);
 
         return (fileInfo, latestVersion);
     }
@@ -362,7 +273,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     /// </summary>
     private async Task<(FileInfo FileInfo, FileVersion LatestVersion)> EnsureEmailBackupFileAtCloud(File file)
     {
-        var emailBackupFile = file.EmailBackup?.EmailBackupFile ?? throw new ArgumentException("File");
+        var emailBackupFile = file ?? throw new ArgumentException("File");
         var emailCloudFormatFiles = new List<File>() { emailBackupFile };
         FileVersion latestVersion;
         FileInfo fileInfo;
@@ -388,79 +299,60 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     private async Task<(FileInfo FileInfo, FileVersion LatestVersion)> EnsureBackupFileAtCloud(File file)
     {
         FileVersion version;
-        var createFileResponse = await _fileApiClient.CreateAsync(file);
-        var fileInfo = createFileResponse.Data.ThrowOnApiError(createFileResponse);
+        var fileInfo = await _fileApiClient.CreateFileAsync(file);
 
-        // When creation yields the InvalidResponse value, the cloud entry is described from the
-        // local record, and no cloud version is created.
-        if (fileInfo == ApiClientResponseExtensions.InvalidResponse)
+        // When creation yields no cloud file, the cloud entry is described from the local record,
+        // and no cloud version is created.
+        if (fileInfo is null)
         {
-            fileInfo.Id = file.CloudId;
-            fileInfo.Name = file.SystemName;
-            fileInfo.Description = file.Description;
-            fileInfo.DateCreated = file.CreatedDate;
-            fileInfo.DateUpdated = file.ModifiedDate;
-            var newFileVersion = await CreateLocalFileVersion(file);
-            // Version id, status, link and path come from the latest local version. Date, size,
-            // hash, deletion flag and Id come from the newly prepared version.
-            version = new FileVersion
+            fileInfo = new FileInfo
             {
-                VersionId = file.GetLatestFileVersion().VersionId,
-                StatusId = file.GetLatestFileVersion().StatusId,
-                CloudLink = file.GetLatestFileVersion().CloudLink,
-                Path = file.GetLatestFileVersion().Path,
-                Fileid = file.ClientId,
-                Createdate = newFileVersion.Createdate,
-                Size = newFileVersion.Size,
-                Versionhash = newFileVersion.Versionhash,
-                IsDeleted = newFileVersion.IsDeleted,
-                Id = newFileVersion.Id,
+                Id = file.CloudId ?? -1,
+                Name = file.Name,
+                Path = file.Path,
+                Length = file.Length,
             };
+            version = await CreateLocalFileVersion(file);
         }
         else
         {
-            var createVersionResponse = await _fileVersionApiClient.CreateNewFileVersionAsync(new()
-            {
-                Status = file.GetLatestFileVersion().StatusId == FileVersion.StatusAvailable
-                    ? FileVersionUploadStatus.Active
-                    : FileVersionUploadStatus.NoUpload,
-                LocalPath = file.GetLatestFileVersion().Path,
-                ParentId = file.CloudId
-            });
-            var versionInfo = createVersionResponse.Data.ThrowOnApiError(createVersionResponse);
+            file.CloudId = fileInfo.Id;
+            version = await CreateLocalFileVersion(file);
+            var versionInfo = await _fileVersionApiClient.CreateFileVersionAsync(file, version);
 
-            version = new FileVersion
-            {
-                VersionId = versionInfo.Id,
-                StatusId = versionInfo.StatusId,
-                CloudLink = versionInfo.Uri,
-                Fileid = file.ClientId,
-                Path = file.GetLatestFileVersion().Path,
-                Createdate = versionInfo.DateCreation,
-                Size = versionInfo.Size,
-                Versionhash = versionInfo.Hash
-            };
+            version.Id = versionInfo.Id;
+            version.FileCloudId = versionInfo.FileId;
+            version.VersionNumber = versionInfo.VersionNumber;
+            version.VersionDate = versionInfo.VersionDate;
+            version.Hash = versionInfo.Hash ?? version.Hash;
         }
 
         return (fileInfo, version);
     }
 
     /// <summary>
-    /// Inserts a new version when version management allows one, and otherwise updates the existing
-    /// one. A new version is marked StatusUnavailable and an existing one StatusAvailable.
+    /// Creates the file's next local version through version management.
     /// </summary>
     private async Task<FileVersion> CreateLocalFileVersion(File file)
     {
-        const int newStatus = FileVersion.StatusUnavailable;
-        const int existingStatus = FileVersion.StatusAvailable;
-        var operationOnFile = await _versionManagementService.CanCreateNewVersionAsync(file.Synchronized)
-            ? new DomainOperation<File> { Data = file, Type = DomainOperationType.Insert }
-            : new DomainOperation<File> { Data = file, Type = DomainOperationType.Update };
-        var operationResult = await _versionManagementService.PrepareVersionAsync(operationOnFile);
-        var (version, isNewVersion) = operationResult.Data;
-        version.StatusId = isNewVersion ? newStatus : existingStatus;
+        var versionResponse = await _versionManagementService.CreateVersionAsync(
+            _versionManagementService.Context.MessageFactory.CreateServiceRequest(this, file));
+        var versionInfo = versionResponse.Data ?? throw versionResponse.Exception ?? new ArgumentException("File");
 
-        return version;
+        return new FileVersion
+        {
+            FileId = file.Id,
+            FileCloudId = file.CloudId,
+            Name = file.Name,
+            VersionPath = versionInfo.VersionPath,
+            SignaturePath = versionInfo.SignaturePath,
+            Length = versionInfo.VersionLength,
+            RealLength = versionInfo.RealLength,
+            Hash = versionInfo.VersionHash,
+            VersionNumber = versionInfo.VersionNumber,
+            VersionType = versionInfo.VersionType.ToString().ToLowerInvariant(),
+            VersionDate = DateTime.Now,
+        };
     }
 
     /// <summary>
@@ -472,30 +364,65 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     {
         return await TryServiceResponseAsync(async () =>
         {
-            var fileIdVersionPairs = new[] { request.Data.Data };
-            var fileVersionTapers = new List<(File File, FileVersion FileVersion)>();
+            var fileIdVersionPairs = request.Data.Items;
+            var fileTransferItems = new List<FileTransferItem>();
 
-            foreach (var (fileId, versionId) in fileIdVersionPairs)
+            foreach (var pair in fileIdVersionPairs)
             {
-                var file = await _fileRepository.GetAsync(fileId, File.RelationFileVersions);
-                var fileVersion = file.FileVersions.FirstOrDefault(version => version.VersionId.Equals(versionId));
+                var file = await _fileRepository.GetAsync(pair.FileId);
+                var fileVersions = await _fileApiClient.GetFileVersionsAsync(file, file.CloudId ?? -1);
+                var fileVersion = fileVersions?.FirstOrDefault(version => version.VersionNumber.Equals(pair.VersionNumber));
 
                 if (fileVersion is not null)
                 {
-                    fileVersionTapers.Add((file, fileVersion));
+                    fileTransferItems.Add(new FileTransferItem
+                    {
+                        Id = Guid.NewGuid(),
+                        FileId = pair.FileId,
+                        VersionNumber = pair.VersionNumber,
+                        File = file,
+                        CloudFileId = file.CloudId,
+                        Location = request.Data.Location,
+                        TotalLength = fileVersion.Length,
+                        TransferType = FileTransferType.Download,
+                        Status = FileTransferStatus.Waiting,
+                        Request = request.Data,
+                    });
                 }
             }
 
-            var results = request.Data.Configurator is null
-                ? await Task.WhenAll(fileVersionTapers.Select(async taper =>
-                    await _fileUploadService.StartFileDownloadAsync(taper.File, taper.FileVersion)))
-                : await Task.WhenAll(fileVersionTapers.Select(async taper =>
-                    await _fileUploadService.StartFileDownloadAsync(taper.File, taper.FileVersion,
-                        request.Data.Configurator)));
-            var items = results.Select(response => response.Data);
+            await InitializeFileTransferItemsAsync(fileTransferItems);
 
-            return items.ToList();
+            return fileTransferItems.AsEnumerable();
         }, null, null, true);
+    }
+
+    /// <summary>
+    /// Downloads each item's version to its location through version management, one after the
+    /// other, and records the outcome on the item.
+    /// </summary>
+    private async Task<IEnumerable<FileTransferItem>> StartFileDownloadAsync(IEnumerable<FileTransferItem> fileTransferItems)
+    {
+        await EnsureMonitoringStartedAsync();
+
+        // A void item stands for "nothing reported" and has no version to download.
+        foreach (var fileTransferItem in fileTransferItems.Where(item => item.Status != FileTransferStatus.NotTransferring))
+        {
+            fileTransferItem.Status = FileTransferStatus.InProgress;
+            fileTransferItem.StartedAt = DateTime.Now;
+            var downloadResponse = await _versionManagementService.DownloadVersionAsync(
+                Context.MessageFactory.CreateServiceRequest(this, new DownloadVersionRequest
+                {
+                    File = fileTransferItem.File,
+                    VersionNumber = (int)(fileTransferItem.VersionNumber ?? 0),
+                    Destination = fileTransferItem.Location,
+                }));
+            // A queued download stays in progress until its download event arrives.
+            fileTransferItem.Status = downloadResponse.Data ? FileTransferStatus.InProgress : FileTransferStatus.Failed;
+            fileTransferItem.Message = downloadResponse.Exception?.Message;
+        }
+
+        return fileTransferItems;
     }
 
     /// <summary>
@@ -507,25 +434,32 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     {
         return await TryServiceResponseAsync(async () =>
         {
-            var fileIds = new[] { request.Data.Data };
+            var fileIds = request.Data.Items;
             var fileTransferStatuses = new[]
             {
-                FileTransferStatus.Waiting, FileTransferStatus.InProgress, FileTransferStatus.Paused,
-                FileTransferStatus.Failed, FileTransferStatus.Ready,
+                FileTransferStatus.Waiting, FileTransferStatus.InProgress,
+                FileTransferStatus.Failed, FileTransferStatus.Valid,
             };
-            var items = (from fileId in fileIds
-                from item in GetExistingFileTransferItems(fileId, request.Data.Source)
-                where fileTransferStatuses.Contains(item.Status)
-                select item).Distinct().ToList();
+            var items = new List<FileTransferItem>();
+
+            foreach (var fileId in fileIds)
+            {
+                items.AddRange((await GetExistingFileTransferItems(fileId, request.Data.Location))
+                    .Where(item => fileTransferStatuses.Contains(item.Status)));
+            }
+
+            items = items.Distinct().ToList();
             var taskOperations = from item in items
-                let taskOperation = _fileUploadService.CancelFileDownloadAsync(item)
+                let taskOperation = _versionManagementService.CancelDownloadAsync(
+                    Context.MessageFactory.CreateServiceRequest(this, item.FileId))
                 select taskOperation;
             // ToList starts every cancellation before the await, so they run concurrently.
             var tasks = taskOperations.ToList();
 
             await Task.WhenAll(tasks);
+            items.ForEach(item => item.Status = FileTransferStatus.Cancelled);
 
-            return items;
+            return items.AsEnumerable();
         });
     }
 
@@ -538,16 +472,27 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     {
         return await TryServiceResponseAsync(async () =>
         {
-            var (data, _) = request;
-            long[]? fileIds = data.Data;
+            var data = request.Data;
+            var fileIds = data.FileIds;
             var items = new List<FileTransferItem>();
 
-            items.AddRange(fileIds is null
-                ? FindExistingFileTransferItems(source: data.Source, destination: data.Destination) ??
-                  Enumerable.Empty<FileTransferItem>()
-                : GetExistingFileTransferItems(fileIds, source: data.Source, destination: data.Destination));
+            if (fileIds is null)
+            {
+                lock (_transferLock)
+                {
+                    items.AddRange(_fileTransferItems.Where(item =>
+                        data.TransferType is null || item.TransferType == data.TransferType));
+                }
+            }
+            else
+            {
+                foreach (var fileId in fileIds)
+                {
+                    items.AddRange(await GetExistingFileTransferItems(fileId, null));
+                }
+            }
 
-            return items;
+            return items.AsEnumerable();
         });
     }
 
@@ -559,26 +504,10 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     {
         return await TryServiceResponseAsync(async () =>
         {
-            var (deleteRequestData, _) = request.DestructureData();
+            var deleteRequestData = request.Data;
+            var file = deleteRequestData.Item;
 
-            if (deleteRequestData.HasRequesterClientId && deleteRequestData.Data.FileCouldBeLocked)
-            {
-                const int threshold = 2;
-                const string query = "fileid = ? and clientid <> ?";
-                var otherLocks = await _fileUploadService.GetFileLocksAsync(
-                    query, deleteRequestData.Data.CloudId, deleteRequestData.ClientId);
-
-                // Two or more locks held by other clients refuse the deletion and return false. A
-                // single foreign lock does not block it, so one lock deletes and two locks refuse.
-                if (otherLocks.Count >= threshold)
-                {
-                    return false;
-                }
-            }
-
-            var fileResponse = await _fileApiClient.DeleteAsync(deleteRequestData.Data.CloudId);
-
-            return fileResponse.Data.ThrowOnApiError(fileResponse);
+            return await _fileApiClient.DeleteFileAsync(file, file.CloudId ?? -1);
         });
     }
 
@@ -591,73 +520,53 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         FileTransferRequest<FileIdVersionPair> fileTransferRequest,
         Action<FileTransferItemInformationOptions>? configurator = null)
     {
-        var (fileId, versionId) = fileTransferRequest.Data;
-        var (originPath, destinationPath, path, message, name) = fileTransferRequest;
-        var systemPath = System.IO.Path.Combine(RuntimeDevice.DataDrive.Root,
-            ApplicationDirectoryInformation.BaseApplicationDataFileSystemDirectoryName);
-        var allVersions = await _fileApiClient.GetVersionsAsync(fileId);
-        var availableVersions = allVersions.Data.ThrowOnApiError(allVersions)!;
-        // The latest version is the one with the highest VersionId among versions with
-        // StatusAvailable, for example 7 out of available versions 3, 5 and 7.
+        var fileId = fileTransferRequest.Items[0].FileId;
+        var versionId = fileTransferRequest.Items[0].VersionNumber;
+        var originPath = fileTransferRequest.Location;
+        var file = await _fileRepository.GetAsync(fileId);
+        var availableVersions = (await _fileApiClient.GetFileVersionsAsync(file, file.CloudId ?? -1)).ToList();
+        // The latest version is the one with the highest version number among active versions,
+        // for example 7 out of active versions 3, 5 and 7.
         var latestVersion = availableVersions
-            .Where(version => version.StatusId == FileVersion.StatusAvailable).MaxBy(version => version.VersionId)!;
-        var fileTransferItems = (await GetNotAliveFileTransferItems(fileId, originPath, destinationPath, configurator))
-            .Where(transferItem => transferItem.DownloadUri is not null)
-            .Where(transferItem => transferItem.FileVersionId.Equals(latestVersion.Id))
+            .Where(version => version.StatusId == 2).MaxBy(version => version.VersionNumber)!;
+        var fileTransferItems = (await GetNotAliveFileTransferItems(fileId, originPath, null, configurator))
+            .Where(transferItem => transferItem.TransferType == FileTransferType.Download)
+            .Where(transferItem => transferItem.VersionNumber.Equals(latestVersion.VersionNumber))
             .ToList();
-        // The new item is queued at a one-based position after the current queue, so with three
-        // items queued it gets position 4. Its local source is named after the file id under the
-        // data drive's application directory. The requested versionId must be among the returned
-        // versions, because FileSize is read from that match.
+        // The requested version must be among the returned versions, because its length is read
+        // from that match.
         var fileTransferItem = new FileTransferItem
         {
+            Id = Guid.NewGuid(),
             FileId = fileId,
-            QueuePosition = _fileTransferItems.Count + 1,
             Status = FileTransferStatus.Waiting,
-            FileVersionId = versionId,
-            FileVersionState = FileVersion.StatusAvailable,
-            FileName = fileId.ToString(),
-            FileLocalSource = System.IO.Path.Combine(systemPath, fileId.ToString()),
-            FileExtension = ".bin",
-            FileSize = availableVersions.FirstOrDefault(available => available.Id.Equals(versionId))!.Size,
-            DownloadUri = new(latestVersion.Uri),
-            ResumeUri = null,
-            RemainingTime = null,
-            IsSelected = false,
+            VersionNumber = versionId,
+            File = file,
+            CloudFileId = file.CloudId,
+            Location = originPath,
+            TotalLength = availableVersions.FirstOrDefault(available => available.VersionNumber.Equals(versionId))!.Length,
+            TransferType = FileTransferType.Download,
+            Request = fileTransferRequest,
         };
-        
-        var hasCancelingFileTransferItems = fileTransferItems.Any(transferItem =>
-            transferItem.Status is FileTransferStatus.Cancel or FileTransferStatus.Canceling);
-        // If any candidate is being canceled, the new item is stopped and returned alone, and it
-        // is never added to the queue.
-        if (hasCancelingFileTransferItems)
-        {
-            await _fileUploadService.StopFileDownloadAsync(fileTransferItem);
-            return new FileTransferItem[] { fileTransferItem };
-        }
         
         var handledTransferItems = new List<FileTransferItem>();
         if (fileTransferItems.Any())
         {
-            // If any candidate has already completed, every candidate is finished up. Otherwise
-            // every candidate is restarted, and the new item is discarded in both cases.
-            if (fileTransferItems.Any(HasCompletedFileTransferItem))
+            // If any candidate has already completed, the candidates are returned as they are.
+            // Otherwise every candidate is restarted, and the new item is discarded in both cases.
+            if (fileTransferItems.Any(transferItem => transferItem.Status == FileTransferStatus.Successful))
             {
                 handledTransferItems.AddRange(fileTransferItems);
-                await _fileUploadService.FinishUpFileDownloadsAsync(handledTransferItems);
             }
             else
             {
-                handledTransferItems.AddRange(await _fileUploadService.StartFileDownloadAsync(fileTransferItems));
+                handledTransferItems.AddRange(await StartFileDownloadAsync(fileTransferItems));
             }
             
             return handledTransferItems;
         }
         
-        // Only a positive requested version id can fail this check, since the state and download
-        // URI are set just above.
-        if (fileTransferItem.FileVersionId > 0 && fileTransferItem.FileVersionState ==
-            FileVersion.StatusAvailable && fileTransferItem.DownloadUri is not null)
+        if (fileTransferItem.VersionNumber > 0)
         {
             await InitializeFileTransferItemAsync(fileTransferItem, configurator);
             // InitializeFileTransferItemAsync appends the item at the end of the queue, so Last()
@@ -666,33 +575,12 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         }
         else
         {
-            var message1 = $"{nameof(FileTransferItem.FileVersionId)} or " +
-                           $"{nameof(FileTransferItem.DownloadUri)} or " +
-                           $"{nameof(FileTransferItem.FileVersionState)} produced an invalid value.";
-            var innerException = new FileTransferItemException(fileTransferItem, message1);
-            var message2 = $"Processing FileTransferRequest failed : {innerException.Message}";
+            var message = $"Processing FileTransferRequest failed : {nameof(FileTransferItem.VersionNumber)} produced an invalid value.";
 
-            throw new FileTransferItemException(fileTransferItem, message2, innerException);
+            throw new InvalidOperationException(message);
         }
 
         return handledTransferItems;
-
-        // An item counts as completed only when its local source exists and is empty, and a marker
-        // named after the file id exists under originPath. For file id 42 the marker is
-        // "42_done.bin".
-        bool HasCompletedFileTransferItem(FileTransferItem fileTransferItem)
-        {
-            if (System.IO.File.Exists(fileTransferItem.FileLocalSource) is false)
-            {
-                return false;
-            }
-
-            var systemFile = new System.IO.FileInfo(fileTransferItem.FileLocalSource);
-            var physicalFileName = $"{fileTransferItem.FileId}_done.bin";
-            var physicalPath = System.IO.Path.Combine(originPath, physicalFileName);
-
-            return systemFile.Length <= 0 && System.IO.File.Exists(physicalPath);
-        }
     }
 
     private async Task InitializeFileTransferItemAsync(FileTransferItem fileTransferItem,
@@ -712,34 +600,26 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         lock (_transferLock)
         {
             // Inserting at Count appends the items in their given order.
-            _fileTransferItems.InsertAt(_fileTransferItems.Count, fileTransferItems.ToArray());
+            _fileTransferItems.InsertRange(_fileTransferItems.Count, fileTransferItems.ToArray());
         }
 
         try
         {
-            if (configurator is null)
-            {
-                await _fileUploadService.StartFileDownloadAsync(fileTransferItems);
-            }
-            else
-            {
-                await _fileUploadService.StartFileDownloadAsync(fileTransferItems, configurator);
-            }
+            await StartFileDownloadAsync(fileTransferItems);
         }
         catch (Exception exception)
         {
             lock (_transferLock)
             {
                 _fileTransferItems.RemoveAll(item => fileTransferItems.Contains(item));
-                fileTransferItems.SetRange(item => item.SetValues(fileTransferItem =>
+                foreach (var fileTransferItem in fileTransferItems)
                 {
                     fileTransferItem.Status = FileTransferStatus.Failed;
-                    return fileTransferItem;
-                }));
+                }
             }
 
             var message = $"There was an error while process the transfer item to the download process : {exception.Message}";
-            throw new FileTransferItemException(fileTransferItems, message, exception);
+            throw new InvalidOperationException(message, exception);
         }
     }
 
