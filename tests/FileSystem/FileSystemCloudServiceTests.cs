@@ -150,11 +150,14 @@ public class FileSystemCloudServiceTests(CloudStandIn cloud)
 
         var destination = Path.Join(Directory.CreateTempSubdirectory("download-").FullName, file.Name);
         var transfer = await service.StartFileTransferAsync(service.Context.MessageFactory.CreateServiceRequest(this,
-            new FileTransferRequest<FileIdVersionPair> { Items = [new FileIdVersionPair { FileId = file.Id, VersionNumber = version.VersionNumber }], Location = destination }));
+            new FileTransferRequest<FileIdVersionPair> { Items = [new FileIdVersionPair { FileId = file.Id, VersionNumber = version.VersionNumber }], Location = destination, TransferType = FileTransferType.Download }));
 
         var item = Assert.Single(transfer.Data);
         Assert.True(await AgentContainer.WaitUntilAsync(() => item.Status == FileTransferStatus.Successful), item.Status + " " + item.Message);
         Assert.Equal(content, await System.IO.File.ReadAllBytesAsync(destination));
+        var status = await service.GetFileTransferStatusAsync(service.Context.MessageFactory.CreateServiceRequest(this,
+            new FileTransferQuery { FileIds = [file.Id] }));
+        Assert.Contains(item, status.Data);
         Directory.Delete(Path.GetDirectoryName(destination)!, true);
     }
 }

@@ -356,8 +356,8 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     }
 
     /// <summary>
-    /// Handles a single file id and version pair. A pair whose version is not found locally is
-    /// skipped, so the result can be empty. Downloads start concurrently.
+    /// Handles each file id and version pair. A pair whose version is not found in the cloud is
+    /// skipped, so the result can be empty. Downloads are queued at version management.
     /// </summary>
     public async Task<IServiceResponse<IEnumerable<FileTransferItem>>> StartFileTransferAsync(
         IServiceRequest<FileTransferRequest<FileIdVersionPair>> request)
@@ -384,7 +384,9 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
                         CloudFileId = file.CloudId,
                         Location = request.Data.Location,
                         TotalLength = fileVersion.Length,
-                        TransferType = FileTransferType.Download,
+                        TransferType = request.Data.TransferType == FileTransferType.Upload
+                            ? FileTransferType.Upload
+                            : FileTransferType.Download,
                         Status = FileTransferStatus.Waiting,
                         Request = request.Data,
                     });
@@ -405,8 +407,10 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     {
         await EnsureMonitoringStartedAsync();
 
-        // A void item stands for "nothing reported" and has no version to download.
-        foreach (var fileTransferItem in fileTransferItems.Where(item => item.Status != FileTransferStatus.NotTransferring))
+        // A void item stands for "nothing reported" and has no version to download; upload items
+        // are left to the upload side.
+        foreach (var fileTransferItem in fileTransferItems.Where(item =>
+                     item.Status != FileTransferStatus.NotTransferring && item.TransferType == FileTransferType.Download))
         {
             fileTransferItem.Status = FileTransferStatus.InProgress;
             fileTransferItem.StartedAt = DateTime.Now;
