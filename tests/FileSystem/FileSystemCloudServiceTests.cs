@@ -10,6 +10,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Context;
@@ -116,16 +117,18 @@ public class FileSystemCloudServiceTests(CloudStandIn cloud)
         builder.RegisterType<FileDownloadService>().As<IFileDownloadService>().SingleInstance();
     });
 
-    [Fact]
-    public async Task FileVersions_AreListedFromTheCloud_AndAVersionIsDownloadedAsTheSameBytes()
+    /// <summary>
+    /// Signs in, puts a file with one version into the cloud as the upload side would, and joins
+    /// the parts with version management started in a running application.
+    /// </summary>
+    private async Task<(ILifetimeScope Agent, IFileSystemCloudService Service, File File, byte[] Content)> CloudFileAsync(long id)
     {
         var communication = CloudStandIn.BuildContainer();
         var communicationContext = communication.Resolve<ICommunicationContext>();
         Assert.True((await communication.Resolve<ICommunicationService>().LoginToCloudServiceAsync(communicationContext.MessageFactory
             .CreateServiceRequest(this, communicationContext.ObjectFactory.CreateLoginInfo(CloudStandIn.User, CloudStandIn.Password)))).IsSuccessful);
-        // a file whose one version the upload side has put in the cloud
         var content = Enumerable.Range(0, 50_000).Select(i => (byte)(i * 11 % 241)).ToArray();
-        var file = new File { Id = 9101, Name = "budget.xlsx", Length = content.Length, ManagedType = ManagedFileSystemEntryType.MonitoredChild };
+        var file = new File { Id = id, Name = $"budget-{id}.xlsx", Length = content.Length, ManagedType = ManagedFileSystemEntryType.MonitoredChild };
         file.CloudId = (await communication.Resolve<IFileApiClient>().CreateFileAsync(file)).Id;
         await communication.Resolve<IFileVersionApiClient>().CreateFileVersionAsync(file,
             new FileVersion { FileId = file.CloudId.Value, Name = file.Name, Length = content.Length, VersionType = "base" });
@@ -133,14 +136,21 @@ public class FileSystemCloudServiceTests(CloudStandIn cloud)
         await communication.Resolve<IStreamApiClient>().UploadFileAsync(operation, new MemoryStream(content), true);
         FileRecords.Files[file.Id] = file;
 
-        await using var agent = JoinParts(communication);
+        var agent = JoinParts(communication);
         StaticContext.AutofacServiceProvider = agent;
         var bus = agent.Resolve<IEventBus>();
         await bus.CreateTopicAsync<DownloadEvent>(VersionManagementTopic.DownloadResult.ToString());
         await bus.CreateTopicAsync<SynchronizationEvent>(SynchronizationTopic.SynchronizationResult.ToString());
         agent.Resolve<IVersionManagementContext>().Runtime.Application.Status = ApplicationStatus.Running;
         await agent.Resolve<IVersionManagementService>().StartAsync();
-        var service = agent.Resolve<IFileSystemCloudService>();
+        return (agent, agent.Resolve<IFileSystemCloudService>(), file, content);
+    }
+
+    [Fact]
+    public async Task FileVersions_AreListedFromTheCloud_AndAVersionIsDownloadedAsTheSameBytes()
+    {
+        var (agent, service, file, content) = await CloudFileAsync(9101);
+        await using var _ = agent;
 
         var versions = await service.GetFileVersionsAsync(service.Context.MessageFactory.CreateServiceRequest(this,
             new DomainItemSet<long> { Items = [file.Id] }));
@@ -159,5 +169,34 @@ public class FileSystemCloudServiceTests(CloudStandIn cloud)
             new FileTransferQuery { FileIds = [file.Id] }));
         Assert.Contains(item, status.Data);
         Directory.Delete(Path.GetDirectoryName(destination)!, true);
+    }
+
+    [Fact]
+    public async Task UploadTransfer_IsLeftToTheUploadSide_AndDownloadsNothing()
+    {
+        var (agent, service, file, _) = await CloudFileAsync(9102);
+        await using var __ = agent;
+        file.Path = Path.Join(Path.GetTempPath(), "not-written-" + file.Name);
+
+        var transfer = await service.StartFileTransferAsync(service.Context.MessageFactory.CreateServiceRequest(this,
+            new FileTransferRequest<FileIdVersionPair> { Items = [new FileIdVersionPair { FileId = file.Id, VersionNumber = 1 }], TransferType = FileTransferType.Upload }));
+
+        var item = Assert.Single(transfer.Data);
+        Assert.Equal((FileTransferType.Upload, FileTransferStatus.Waiting), (item.TransferType, item.Status));
+        await Task.Delay(300);
+        Assert.False(System.IO.File.Exists(file.Path));
+    }
+
+    [Fact]
+    public async Task DeleteFile_MarksTheCloudFileDeleted()
+    {
+        var (agent, service, file, _) = await CloudFileAsync(9103);
+        await using var _ = agent;
+
+        var deleted = await service.DeleteFileAsync(service.Context.MessageFactory.CreateServiceRequest(this,
+            new DeleteRequestData<File> { Item = file }));
+
+        Assert.True(deleted.Data, deleted.Exception?.ToString());
+        Assert.NotNull((await service.GetCloudFileAsync(service.Context.MessageFactory.CreateServiceRequest(this, file))).Data.DeletedAt);
     }
 }
