@@ -29,6 +29,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         Action<FileTransferItemInformationOptions>? configurator = null)
     {
         var actualDownloadFileTransferItem = await GetActualDownloadFileTransferItem(fileId, sourcePath);
+        // Uploads are tracked by the upload service, not here: nothing is reported for them.
         var actualUploadFileTransferItem = await GetVoidFileTransferItem(fileId, sourcePath);
         List<FileTransferItem> foundFileTransferItems;
 
@@ -178,7 +179,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         {
             // The match is on file id alone, so alive items of every transfer type are closed.
             // ToList takes a copy before the statuses change.
-            foreach (var completedDownloadingTransferItem in _fileTransferItems.Where(item => item.FileId == downloadEvent.File.Id && _aliveFileTransferStatuses.Contains(item.Status))
+            foreach (var completedDownloadingTransferItem in _fileTransferItems.Where(item => item.FileId == downloadEvent.File?.Id && _aliveFileTransferStatuses.Contains(item.Status))
                          .ToList())
             {
                 completedDownloadingTransferItem.Status = downloadEvent.IsSucceded ? FileTransferStatus.Successful : FileTransferStatus.Failed;
@@ -199,8 +200,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     {
         lock (_transferLock)
         {
-            // Synchronization events carry a version number rather than a file id, so items are
-            // matched through ApproxVersionId.
+            // Items are matched through the version number of the synchronized file.
             foreach (var completedSynchronizingTransferItem in _fileTransferItems.Where(item => item.VersionNumber == synchronizationEvent.File?.VersionNumber && _aliveFileTransferStatuses.Contains(item.Status))
                          .ToList())
             {

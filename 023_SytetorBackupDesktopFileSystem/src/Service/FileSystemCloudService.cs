@@ -106,7 +106,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         {
             var file = await _fileRepository.GetAsync(request.Data);
 
-            return (await GetCloudFileAsync(request.Reuse(file))).Data;
+            return await GetCloudFileAsync(request.Reuse(file));
         });
     }
 
