@@ -209,7 +209,7 @@ using Sytetor.Backup.Desktop.VersionManager.Contexts;
 using Sytetor.Backup.Desktop.VersionManager.Factories;
 using Sytetor.Backup.Desktop.VersionManager.Services;
 using Sytetor.Backup.Desktop.VersionManager.VSS;
-using static Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using ConfigurationManager = Sytetor.Backup.Desktop.ApplicationManager.Component.ConfigurationManager;
 using ConfigurationProvider = Sytetor.Backup.Desktop.Configuration.Component.ConfigurationProvider.ConfigurationProvider;
 using IConfigurationProvider = Sytetor.Backup.Desktop.Configuration.Component.ConfigurationProvider.IConfigurationProvider;

@@ -13,7 +13,6 @@ using Sytetor.Backup.Desktop.APIService.Models.Integration;
 using Sytetor.Backup.Desktop.DatabaseBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.ComponentApi;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;

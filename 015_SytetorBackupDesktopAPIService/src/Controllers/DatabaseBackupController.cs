@@ -9,7 +9,6 @@ using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.Request;
 using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.Response;
 using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.TwoWay;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
-using Sytetor.Backup.Desktop.Interoperability.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
@@ -420,7 +419,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
         [ProducesResponseType(StatusCodes.Status200OK)]
         [ProducesResponseType(StatusCodes.Status404NotFound)]
         [ProducesResponseType(StatusCodes.Status500InternalServerError)]
-        public async Task<ActionResult<DbBackupItemPageInfo>> GetDatabaseBackupItemListFromCloudAsync(int page = 1, int perPage = 50, string search = "", BackupStatusType backupStatusType = BackupStatusType.Full, LastBackupStatusType lastBackupStatusType = LastBackupStatusType.All)
+        public async Task<ActionResult<DbBackupItemPageInfo>> GetDatabaseBackupItemListFromCloudAsync(int page = 1, int perPage = 50, string search = "", BackupStatusType backupStatusType = BackupStatusType.All, LastBackupStatusType lastBackupStatusType = LastBackupStatusType.All)
         {
             var response = await TryApiResponseCustomAsync(async () =>
             {
@@ -491,7 +490,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
         [ProducesResponseType(StatusCodes.Status200OK)]
         [ProducesResponseType(StatusCodes.Status404NotFound)]
         [ProducesResponseType(StatusCodes.Status500InternalServerError)]
-        public async Task<ActionResult<DbBackupItemPageInfo>> GetDatabaseBackupItemListAsync(int page = 1, int perPage = 50, string search = "", BackupStatusType backupStatusType = BackupStatusType.Full, LastBackupStatusType lastBackupStatusType = LastBackupStatusType.All)
+        public async Task<ActionResult<DbBackupItemPageInfo>> GetDatabaseBackupItemListAsync(int page = 1, int perPage = 50, string search = "", BackupStatusType backupStatusType = BackupStatusType.All, LastBackupStatusType lastBackupStatusType = LastBackupStatusType.All)
         {
             var response = await TryApiResponseCustomAsync(async () =>
             {

@@ -17,6 +17,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.APIService.Controllers
 {

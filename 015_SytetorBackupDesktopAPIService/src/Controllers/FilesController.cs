@@ -15,12 +15,10 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.EventData;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
-using Sytetor.Backup.Desktop.Interoperability.Enumerators;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.zTest;
 using Newtonsoft.Json;
@@ -79,7 +77,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
     }
 
     [HttpPost("{id}/download")]
-    public async Task<IActionResult> PostDownloadAsync(long id, [FromBody] DownloadRequest request)
+    public async Task<IActionResult> PostDownloadAsync(long id, [FromBody] Models.Files.DownloadRequest request)
     {
       IServiceResponse<bool> result = await _fileService.DownloadVersionAsync(_fileService.Context.MessageFactory.CreateServiceRequest(this,
         new DownloadVersionRequest

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Mvc;
-using Sytetor.Backup.Desktop.APIService.Converters;
 using Sytetor.Backup.Desktop.APIService.Models;
 using Sytetor.Backup.Desktop.APIService.Models.Common;
 using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.Response;
@@ -11,8 +10,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
-using Sytetor.Backup.Desktop.Misc.Helpers;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.DownloadedDatabase;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.UsnFile;
 
 namespace Sytetor.Backup.Desktop.APIService.Controllers
@@ -210,8 +207,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             int page = 1,
             int perPage = 50,
             string search = "",
-            BackupStatusType backupStatusType = BackupStatusType.Any,
-            LastBackupStatusType lastBackupStatusType = LastBackupStatusType.Any)
+            BackupStatusType backupStatusType = BackupStatusType.All,
+            LastBackupStatusType lastBackupStatusType = LastBackupStatusType.All)
         {
             return await TryApiResponseCustomAsync(async () =>
             {

@@ -4,7 +4,6 @@ using System.Linq;
 using AutoMapper;
 using Sytetor.Backup.Desktop.APIService.Models.Common;
 using Sytetor.Backup.Desktop.Interoperability;
-using Sytetor.Backup.Desktop.Interoperability.Enums;
 using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.Response;
 using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.TwoWay;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;

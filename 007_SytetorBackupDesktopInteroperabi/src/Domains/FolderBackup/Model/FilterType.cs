@@ -8,7 +8,10 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model
         Synced,      
         NotSynced,      
         BigFiles,
-        None
-
+        None,
+        // The names the files route uses: All is no filter; a folder-name search looks through sub-folders.
+        All = None,
+        FolderName,
+        FolderAndFileName
     }
 }
