@@ -8,7 +8,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Generic;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
 using Sytetor.Backup.Desktop.Communication.Component.TokenManager;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Factory;
@@ -26,7 +25,7 @@ namespace Sytetor.Backup.Desktop.Communication.Service;
 /// Handles cloud sign-in, token storage, reachability checks and process-wide HTTP connection
 /// settings. It also watches application exceptions for persistent unauthorized backend calls.
 /// </summary>
-public class CommunicationService : ServiceBase<ICommunicationContext>, ICommunicationService
+public partial class CommunicationService : ServiceBase<ICommunicationContext>, ICommunicationService
 {
     // Module Dependencies
     private readonly IAuthenticationApiClient _authenticationApiClient;
@@ -58,7 +57,7 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
     {
         // A repeated start returns early. The ServicePointManager settings below are process-wide
         // statics and affect every connection in the process.
-        if (Status == ComponentStatus.Started)
+        if (Status == ComponentStatus.Running)
         {
             return true;
         }
@@ -109,8 +108,8 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
         // Extracting UnauthorizeBackendCalls
         if (!string.IsNullOrWhiteSpace(Context.Runtime.CloudServiceToken) &&
             activityException is not null &&
-            activityException.Origin == ActivityOrigin.Backend &&
-            activityException.Type == ActivityException.ActivityExceptionType.Unauthorized)
+            activityException.Origin == ActivityOrigin.Cloud &&
+            activityException.Type == ActivityExceptionType.Unauthorized)
         {
             if (activityException is not null)
             {
@@ -192,7 +191,7 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
 
                     // Registering token
                     var token = Context.ObjectFactory.CreateToken(
-                        TokenType.Authentication,
+                        TokenType.Bearer,
                         autoAuthenticateResult.Token,
                         DateTime.Now,
                         // Very long period to never follow-up refresh token
@@ -212,7 +211,7 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
                     // The third slot holds the user's email here, while the password path puts the
                     // server Guid there. The auth type and error are empty.
                     return Context.ObjectFactory.CreateLoginResult(
-                        AuthenticationResult.OK,
+                        AuthenticationResult.Success,
                         string.Empty,
                         autoAuthenticateResult.User.Email,
                         string.Empty
@@ -243,7 +242,7 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
 
                 // A token is stored only on an OK code. Other codes still return the auth type,
                 // Guid and error, so the caller can act on them.
-                if (authenticationResult.Data.Code == AuthenticationResult.OK)
+                if (authenticationResult.Data.Code == AuthenticationResult.Success)
                 {
                     // An OK answer without an access token is treated as a failure rather than
                     // storing an empty token.
@@ -256,7 +255,7 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
                     }
 
                     var token = Context.ObjectFactory.CreateToken(
-                        TokenType.Authentication,
+                        TokenType.Bearer,
                         authenticationResult.Data.AccessToken,
                         DateTime.Now,
                         authenticationResult.Data.ExpiresIn,
@@ -298,7 +297,7 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
                 );
 
                 // Checking result
-                if (authenticationResult.Data.Code == AuthenticationResult.OK)
+                if (authenticationResult.Data.Code == AuthenticationResult.Success)
                 {
                     if (string.IsNullOrWhiteSpace(authenticationResult.Data.AccessToken))
                     {
@@ -309,7 +308,7 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
                     }
 
                     var token = Context.ObjectFactory.CreateToken(
-                        TokenType.Authentication,
+                        TokenType.Bearer,
                         authenticationResult.Data.AccessToken,
                         DateTime.Now,
                         authenticationResult.Data.ExpiresIn,
@@ -340,8 +339,8 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
                 // A token is ensured before probing access. A false answer maps to Disconnected.
                 await _tokenManager.EnsureTokenAsync();
                 return (await _genericApiClient.HasSytetorCloudServiceAccessAsync())
-                    ? CloudServiceStatus.Connected
-                    : CloudServiceStatus.Disconnected;
+                    ? CloudServiceStatus.Online
+                    : CloudServiceStatus.Offline;
             }
         );
 
@@ -352,7 +351,7 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
     {
         // The refresh token defaults to empty when the caller supplies none.
         var token = Context.ObjectFactory.CreateToken(
-            TokenType.Authentication,
+            TokenType.Bearer,
             request.Data,
             DateTime.Now.AddDays(300),
             300,
@@ -371,6 +370,6 @@ public class CommunicationService : ServiceBase<ICommunicationContext>, ICommuni
     /// </summary>
     public async Task<IServiceResponse<bool>> ClearTokenAsync(IServiceRequest<string> request) =>
         await TryServiceResponseAsync(
-            async () => await _tokenManager.SetTokenAsync(null, data: request.Data)
+            async () => await _tokenManager.SetTokenAsync(null, deleteReason: request.Data)
         );
 }

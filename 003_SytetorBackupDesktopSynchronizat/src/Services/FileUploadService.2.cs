@@ -19,12 +19,11 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Task;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Validation;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using FileVersionInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileVersionInfo;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Services
 {
@@ -37,7 +36,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
             var currentUploadTasks = (await _uploadTaskRepositoryFactory.ScopeAsync(
                 async (IRepository<UploadTask, long> repository) =>
                     (await repository.QueryLazyAsync(x =>
-                        x.Progress < 1.0 && x.Status != SynchronizationTaskStatus.Cancelled)).ToList())).ToList();
+                        x.Progress < 1.0 && x.Status != FileTransferStatus.Cancelled)).ToList())).ToList();
 
             var currentlyUploadingFileIds = currentUploadTasks.Select(currentUpload => currentUpload.FileId).ToHashSet();
 
@@ -104,9 +103,9 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
                     // Code -40401 covers both a missing ParentId and an unloaded Parent; -40402
                     // means the parent exists but has no CloudId yet.
                     throw Context.MessageFactory.CreateActivityException(this,
-                        ActivityOrigin.Component,
-                        ActivityDomain.Platform,
-                        ActivityCharacteristics.RuleViolation,
+                        ActivityOrigin.LocalService,
+                        ActivityDomain.Core,
+                        ActivityCharacteristics.Execute,
                         ActivityExceptionType.InvalidInput,
                         !@event.File.ParentId.HasValue || @event.File.Parent == null ? -40401 : -40402,
                         string.Empty,

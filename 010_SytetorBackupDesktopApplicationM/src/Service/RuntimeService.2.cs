@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
-using Sytetor.Backup.Desktop.ApplicationManager.Diagnostics.ExceptionHandling;
-using Sytetor.Backup.Desktop.Interoperability.Base.Domain;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
@@ -9,7 +8,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Notification;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
-using Sytetor.Backup.Desktop.Interoperability.Enumerations.Common;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using System;
 using System.Linq;
@@ -55,7 +53,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
                     newConfiguration.MonitoredFilesBackupMode = request.Data.MonitoredFilesBackupMode;
                     // Real-time mode always stores a fixed period of five minutes and ignores the
                     // requested period; other modes keep the period sent by the caller.
-                    newConfiguration.MonitoredFilesBackupPeriod = newConfiguration.MonitoredFilesBackupMode is MonitoredFilesBackupMode.RealTime ? TimeSpan.FromMinutes(5) : request.Data.MonitoredFilesBackupPeriod;
+                    newConfiguration.MonitoredFilesBackupPeriod = newConfiguration.MonitoredFilesBackupMode is MonitoredFilesBackupMode.Default ? TimeSpan.FromMinutes(5) : request.Data.MonitoredFilesBackupPeriod;
                     newConfiguration.MonitoredFilesBackupSchedule = request.Data.MonitoredFilesBackupSchedule;
                     newConfiguration.MonitoredFilesBackupScheduleDays = request.Data.MonitoredFilesBackupScheduleDays;
                     newConfiguration.MonitoredFilesInstantBackupExtensionsFilter = request.Data.MonitoredFilesInstantBackupExtensionsFilter;
@@ -95,18 +93,18 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
         public Task<IServiceResponse<string>> GetAppUpdatePathAsync(IServiceRequest request)
             => TryServiceResponse(() =>
             {
-                if (Context.Runtime.OperatingSystem is OperatingSystemType.Windows)
+                if (Context.Runtime.CurrentPlatform is Platform.Windows)
                 {
                     // Only X86 gets the 32-bit path; every other architecture on Windows gets the
                     // x64 path.
-                    return Context.Runtime.OperatingSystemArchitecture is OperatingSystemArchitecture.X86 ? Context.Configuration.ServiceLicense.DownloadPath_x86 : Context.Configuration.ServiceLicense.DownloadPath_x64;
+                    return System.Runtime.InteropServices.RuntimeInformation.OSArchitecture is System.Runtime.InteropServices.Architecture.X86 ? Context.Configuration.ServiceLicense.DownloadPath_x86 : Context.Configuration.ServiceLicense.DownloadPath_x64;
                 }
                 else
                 {
                     // Any non-Windows system is rejected, even though the message names the
                     // architecture.
-                    throw new ComponentException(ErrorCode.CompatibilityError,
-                        $"Sytetor.Backup.Desktop is not supported on the operating system architecture. Architecture: {Context.Runtime.OperatingSystemArchitecture}");
+                    throw Context.MessageFactory.CreateComponentException(this,
+                        $"Sytetor.Backup.Desktop is not supported on the operating system architecture. Architecture: {System.Runtime.InteropServices.RuntimeInformation.OSArchitecture}");
                 }
             }).AsTaskResult();
     }

@@ -42,7 +42,7 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
             // check if ShellExtensions are enabled in client policy
             if (!Context.Configuration.ClientPolicy.ShellExtensionsEnabled)
             {
-                return FilesystemEntryInstantSyncStatus.Ignore;
+                return FilesystemEntryInstantSyncStatus.Ignored;
             }
 
             string filesystemEntryPath = request.Data;
@@ -50,7 +50,7 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
             IServiceResponse<IEnumerable<MonitoredFolder>> foldersResponse = await _folderBackupService
                 .GetRootFoldersAsync(_folderBackupService.Context.MessageFactory
                     .CreateServiceRequest(this, _folderBackupService.Context.MessageFactory
-                        .CreateRootFoldersQuery(AssetOriginFilter.Local)));
+                        .CreateRootFoldersQuery(AssetOriginFilter.LocalUser)));
 
             // A failed lookup of the watched folders gives Unknown, so the icon does not wrongly
             // show Ignore.
@@ -61,7 +61,7 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
 
             if (foldersResponse.Data == null || !foldersResponse.Data.Any())
             {
-                return FilesystemEntryInstantSyncStatus.Ignore;
+                return FilesystemEntryInstantSyncStatus.Ignored;
             }
 
             // A path matches a watched folder only when it lies strictly under that folder's path
@@ -79,14 +79,14 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
 
             if (monitoredFolder == null)
             {
-                return FilesystemEntryInstantSyncStatus.Ignore;
+                return FilesystemEntryInstantSyncStatus.Ignored;
             }
 
             // While the watched folder is still being discovered, no stored state is reported for
             // anything inside it.
             if (monitoredFolder.Status?.SyncStatus == "Discovering")
             {
-                return FilesystemEntryInstantSyncStatus.RefreshRequested;
+                return FilesystemEntryInstantSyncStatus.Inspecting;
             }
 
             File? file = System.IO.File.Exists(filesystemEntryPath)
@@ -97,14 +97,14 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
                 ? await _folderRepository.FirstOrDefaultAsync(item => string.Equals(item.Path, filesystemEntryPath))
                 : null;
 
-            // The entry must have a record and a monitored-folder id. A folder whose state is Live
+            // The entry must have a record and a monitored-folder id. A folder whose state is Monitored
             // counts as monitored even without that id.
             if ((file == null && folder == null) || (file?.MonitoredFolderId ?? folder?.MonitoredFolderId ??
-                                                     (folder is { MonitoringStatus: FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Live }
+                                                     (folder is { MonitoringStatus: FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored }
                                                          ? 1
                                                          : null)) == null)
             {
-                return FilesystemEntryInstantSyncStatus.Ignore;
+                return FilesystemEntryInstantSyncStatus.Ignored;
             }
 
             if (monitoredFolder.Status == null)
@@ -119,37 +119,37 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
             FileSystemEntryDescriptor? fileSystemEntryDescriptor = file != null
                 ? monitoredFolder.GetEntries().FirstOrDefault(item =>
                     item.ManagedEntryId == file.Id &&
-                    item.ManagedEntryType == FileSystemEntry.FileSystemEntryType.File)
+                    item.ManagedEntryType == FileSystemModel.FileSystemEntry.FileSystemEntryType.File)
                 : monitoredFolder.GetEntries().FirstOrDefault(item =>
                     item.ManagedEntryId == folder.Id &&
-                    item.ManagedEntryType == FileSystemEntry.FileSystemEntryType.Folder);
+                    item.ManagedEntryType == FileSystemModel.FileSystemEntry.FileSystemEntryType.Folder);
 
             // If the live status has no descriptor for this entry, the result is Unknown rather
             // than Ignore.
             return fileSystemEntryDescriptor?.SynchStatusInstant ?? FilesystemEntryInstantSyncStatus.Unknown;
-        }, FilesystemEntryInstantSyncStatus.Ignore);
+        }, FilesystemEntryInstantSyncStatus.Ignored);
 
     /// <summary>
     /// Rules are checked in order and the first one that matches wins. With no record, or no
-    /// monitored folder on an entry that is not a Reference, the result is Ignore. A Placeholder,
-    /// or an entry that is OutOfScope or in Error, is New. A File that is not a Snapshot is Ignore.
-    /// Anything else is Dirty when it was written on disk after its last sync, and Synched
+    /// monitored folder on an entry that is not a MonitoredRoot, the result is Ignored. A Backup entry,
+    /// or an entry that is NotMonitored or ExcludedByConfiguration, is SynchPending. A File that is not a MonitoredChild is Ignored.
+    /// Anything else is SynchPending when it was written on disk after its last sync, and Synched
     /// otherwise, including when it has never been synced.
     /// </summary>
     private FilesystemEntryInstantSyncStatus GetSyncStatusFromDatabaseAsync(ManagedFileSystemEntry? fileSystemEntry)
         => fileSystemEntry == null || (fileSystemEntry.MonitoredFolderId == null &&
-           fileSystemEntry.ManagedType != FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Reference)
-            ? FilesystemEntryInstantSyncStatus.Ignore
-            : fileSystemEntry.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Placeholder ||
+           fileSystemEntry.ManagedType != FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredRoot)
+            ? FilesystemEntryInstantSyncStatus.Ignored
+            : fileSystemEntry.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup ||
               fileSystemEntry.MonitoringStatus is
-                  FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.OutOfScope
-                  or FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Error
-                ? FilesystemEntryInstantSyncStatus.New
+                  FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.NotMonitored
+                  or FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
+                ? FilesystemEntryInstantSyncStatus.SynchPending
                 : fileSystemEntry is File && fileSystemEntry.ManagedType !=
-                  FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.Snapshot
-                    ? FilesystemEntryInstantSyncStatus.Ignore
+                  FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild
+                    ? FilesystemEntryInstantSyncStatus.Ignored
                     : fileSystemEntry.SynchedAt.HasValue &&
-                      fileSystemEntry.GetPhysicalFileSystemEntry().LastWriteTime > fileSystemEntry.SynchedAt
-                        ? FilesystemEntryInstantSyncStatus.Dirty
+                      Directory.GetLastWriteTime(fileSystemEntry.Path) > fileSystemEntry.SynchedAt
+                        ? FilesystemEntryInstantSyncStatus.SynchPending
                         : FilesystemEntryInstantSyncStatus.Synched;
 }

@@ -1,8 +1,6 @@
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Com;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Repository.Specification;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
@@ -16,9 +14,7 @@ using System.Data;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Autofac;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Local.Pool;
 using System.Data.Common;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Local.Control;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 
@@ -47,8 +43,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                 // Files that are not monitored keep the rename in the local database only and
                 // never contact the cloud.
                 if (file.ManagedType
-                    is not (ManagedFileSystemEntry.ManagedFileSystemEntryType.FileMonitored
-                    or ManagedFileSystemEntry.ManagedFileSystemEntryType.NonEnsuredFileMonitored))
+                    is not (ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
+                    or ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup))
                 {
                     Logger.LogDebug("Non-monitored ({fileManagedType}) file rename applied to local database only. File: '{file}'",
                         file.ManagedType, file);
@@ -241,63 +237,6 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             return true;
         }
 
-        public async Task<File?> EnsureFileAsync(File file)
-        {
-            try
-            {
-                // Collect Local File Info
-                await using (var localFileInfo = await GetFileInfoAsync(file, true))
-                {
-                    try
-                    {
-
-                        // If Cloud Id exists Update
-                        if (file.CloudId is { })
-                        {
-                            await _fileApi.UpdateFileAsync(file);
-                        }
-                        else
-                        {
-                            // Duplication Checker, if a file with the same unique path exists, backup the old file
-                            var existFile = await _fileRepository.QueryAsync(repository =>
-                                repository.FirstOrDefaultAsync(
-                                    new DefaultSpec<File>(item =>
-                                        item.FolderId == file.FolderId && item.Name == file.Name)));
-
-                            // A synced record with the same folder and name is checked and
-                            // re-ensured before the new file is added, so the older cloud copy is
-                            // kept rather than overwritten. Because the search is by folder and
-                            // name only, it can return this same record when it is already stored.
-                            if (existFile is { SynchedAt: { } })
-                            {
-                                await FileSynchronizationCheckAsync(existFile, CancellationToken.None);
-                                existFile.MarkAsNotEnsured();
-                                await EnsureFileAsync(existFile);
-                            }
-
-                            // Create a new file
-                            await _fileApi.AddFileAsync(file);
-
-                        }
-
-                        return file;
-                    }
-                    catch (Exception exception)
-                    {
-                        var newException = new ActivityException<File>(file, exception);
-
-                        // API and database failures are turned into a result here; the caller gets
-                        // the file, or null after a 404.
-                        return await ProcessActivityExceptionAsync(newException);
-                    }
-                }
-            }
-            finally
-            {
-                Logger.LogDebug("File ensured: '{file}'", file);
-            }
-        }
-
         private async Task LoadCloudFileAsync(File file)
         {
             if (file.CloudId is null)
@@ -320,8 +259,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             file.CloudId = null;
             file.SynchedAt = null;
             file.ModifiedAt = null;
-            file.PersistencyStatus = ManagedFileSystemEntry.ManagedFileSystemEntryPersistencyStatus.PersistenceLost;
-            file.SynchronizationStatus = ManagedFileSystemEntry.ManagedFileSystemEntrySynchronizationStatus.Untracked;
+            file.PersistencyStatus = ManagedFileSystemEntry.ManagedFileSystemEntryPersistencyStatus.Deleted;
+            file.SynchronizationStatus = ManagedFileSystemEntry.ManagedFileSystemEntrySynchronizationStatus.UnSynched;
 
             // Delete Signature File
             var existingSignaturePath = Path.Join(IRuntimeInfo.WorkspacePathS, "Signatures",

@@ -7,6 +7,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
+using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components;
 
@@ -51,7 +52,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
         {
             // Only folder entries sharing the given file's CloudId count as clashing copies.
             return (await repository.QueryLazyAsync(item => 
-                item.ManagedType == ManagedFileSystemEntryType.Folder &&
+                item.ManagedType == ManagedFileSystemEntryType.MonitoredChild &&
                 item.CloudId == file.CloudId)).ToArray();
         }
 
@@ -84,7 +85,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
                 fileInternal = await _fileRepository!.UpdateAsync(fileInternal);
             }
 
-            if (fileInternal.ManagedType is ManagedFileSystemEntryType.Folder)
+            if (fileInternal.ManagedType is ManagedFileSystemEntryType.MonitoredChild)
             {
                 // For folders the activity's subject is deleted, not fileInternal itself.
                 await DeleteAsync(exception.Subject, false, default);

@@ -3,35 +3,19 @@ using Microsoft.EntityFrameworkCore;
 using Sytetor.Backup.Desktop.FolderBackup.V2;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
-using Sytetor.Backup.Desktop.Interoperability.Base.Mingle;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Base.Services;
-using Sytetor.Backup.Desktop.Interoperability.Configurations.Configuration.FolderBackup.Model;
-using Sytetor.Backup.Desktop.Interoperability.Communication.ApiContract.File;
-using Sytetor.Backup.Desktop.Interoperability.Communication.SignalR.HubParameter.File;
-using Sytetor.Backup.Desktop.Interoperability.Communication.SignalR.ServerToClient.File;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Utility;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Cryptography.NetCryptography.FileEncryption.Encryptors;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Cryptography.NetCryptography.FileEncryption.Streams;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum.File;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum.FileVersion;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Enum.Session;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Io;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.IO.Model.Path;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Logging;
-using Sytetor.Backup.Desktop.Interoperability.MessageContexts.Message;
-using Sytetor.Backup.Desktop.Interoperability.Repository.DataAccess.EFCore.Context;
 using System.Diagnostics;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components;
 
@@ -49,8 +33,8 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
     public async Task<File?> EnsureFileAsync(File? file)
     {
         // Return null if the instance is null
-        if (file is null || (file!.ManagedType != File.ManagedFileSystemEntryType.File
-                            && file!.ManagedType != File.ManagedFileSystemEntryType.CloudFile))
+        if (file is null || (file!.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
+                            && file!.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup))
         {
             // Only File and CloudFile entries are handled here.
             return null;
@@ -90,7 +74,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
         {
             // Re-add the parent folder if it was deleted while the file still exists
             if (file.Exists() && file!.Parent?.DeletedAt is not null &&
-                file.ChangeDetectedBy != FilesystemChangeDetectionSource.Watcher)
+                file.ChangeDetectedBy != FilesystemChangeDetectionSource.FilesystemModifyEvent)
             {
                 // Resolved lazily from the service scope on first use and cached in the field.
                 _folderManager ??= Context.Services.ServiceScope.Resolve<IFolderManagerV2>();
@@ -104,28 +88,28 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
             // Restricted is sticky and never overridden by the parent. Otherwise the file inherits
             // the parent's status; with no parent it is treated as under a watched parent, and
             // under a watched parent it becomes Ignored when its path matches the ignore rules.
-            file!.MonitoringStatus = file.MonitoringStatus == File.ManagedFileSystemEntryMonitoringStatus.Restricted
-                ? File.ManagedFileSystemEntryMonitoringStatus.Restricted
-                : (file!.Parent?.MonitoringStatus ?? File.ManagedFileSystemEntryMonitoringStatus.Watched) switch
+            file!.MonitoringStatus = file.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Restricted
+                ? ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Restricted
+                : (file!.Parent?.MonitoringStatus ?? ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored) switch
                 {
                     // Case of watched parent
-                    File.ManagedFileSystemEntryMonitoringStatus.Watched =>
+                    ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored =>
                         file!.Path.IsIgnoredFile(true, ignoredFile: true, ignoredFolder: true)
-                            ? File.ManagedFileSystemEntryMonitoringStatus.Ignored
-                            : File.ManagedFileSystemEntryMonitoringStatus.Watched,
+                            ? ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
+                            : ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored,
 
                     // Default case
-                    _ => file!.Parent?.MonitoringStatus ?? File.ManagedFileSystemEntryMonitoringStatus.Discovered
+                    _ => file!.Parent?.MonitoringStatus ?? ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Discovered
                 };
 
             // Re-Assign the managed type here
-            file!.ManagedType = file.MonitoringStatus != File.ManagedFileSystemEntryMonitoringStatus.Watched
-                ? File.ManagedFileSystemEntryType.CloudFile
-                : File.ManagedFileSystemEntryType.File;
+            file!.ManagedType = file.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored
+                ? ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
+                : ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup;
 
             // Check if the file is watched, and has a cloud backup
             if (file.CloudId is not null &&
-                file.MonitoringStatus == File.ManagedFileSystemEntryMonitoringStatus.Watched)
+                file.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored)
             {
                 // Load the file's cloud information
                 await LoadCloudFileAsync(file);
@@ -140,9 +124,9 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
                     if (file.CloudLastVersion?.StatusId != file.CloudFile?.StatusId)
                     {
                         throw Context.MessageFactory.CreateActivityException(this,
-                            ActivityOrigin.Internal,
-                            ActivityDomain.Cloud,
-                            ActivityCharacteristics.Recoverable,
+                            ActivityOrigin.LocalService,
+                            ActivityDomain.Synchronization,
+                            ActivityCharacteristics.Execute,
                             ActivityExceptionType.Critical,
                             -40900, "",
                             $"Cloud file and last version statuses don't match! File status: {file.CloudFile?.StatusId}, " +
@@ -176,9 +160,9 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
                     // A transmitting last version is tolerated only while this file is itself
                     // syncing; otherwise it is reported as awaiting signature.
                     throw Context.MessageFactory.CreateActivityException(this,
-                        ActivityOrigin.Internal,
-                        ActivityDomain.FileSystem,
-                        ActivityCharacteristics.Recoverable,
+                        ActivityOrigin.LocalService,
+                        ActivityDomain.Filesystem,
+                        ActivityCharacteristics.Execute,
                         ActivityExceptionType.Domain,
                         40346, "", "Last version is waiting for signature!",
                         null);
@@ -192,9 +176,9 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
                     // A file synced at least once and still live in the cloud must have a stored
                     // base version before it can be ensured.
                     throw Context.MessageFactory.CreateActivityException(this,
-                        ActivityOrigin.Internal,
-                        ActivityDomain.FileSystem,
-                        ActivityCharacteristics.Recoverable,
+                        ActivityOrigin.LocalService,
+                        ActivityDomain.Filesystem,
+                        ActivityCharacteristics.Execute,
                         ActivityExceptionType.Domain,
                         40356, "", "base is not created yet, install it first.",
                         null);

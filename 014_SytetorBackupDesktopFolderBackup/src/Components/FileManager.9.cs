@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
-using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Runner;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
@@ -12,6 +11,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components;
 
@@ -88,7 +88,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>,
             {
                 // Clearing SynchedAt marks the file as never synced, so the next pass uploads it
                 // again against a missing cloud base.
-                effectiveFile.CurrentRecoveryMode = FileRecoveryMode.CloudBaseNotFound;
+                effectiveFile.CurrentRecoveryMode = FileRecoveryMode.Rebase;
                 effectiveFile.SynchedAt = null;
                 Logger.LogDebug(
                     $"Resetting SynchedAt info of file: '{{file}}'. Case: Cloud-side base not found or not uploaded!",

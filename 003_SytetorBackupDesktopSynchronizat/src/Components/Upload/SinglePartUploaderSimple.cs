@@ -15,6 +15,9 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Components
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
+using Domains = Sytetor.Backup.Desktop.Interoperability.Domains;
+using Base = Sytetor.Backup.Desktop.Interoperability.Base;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using Sytetor.Backup.Desktop.Synchronization.Tools.Streams;
 
 namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
@@ -73,7 +76,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             try
             {
                 // Mark the task as uploading
-                uploadTask.Status = FileTransferStatus.Uploading;
+                uploadTask.Status = FileTransferStatus.InProgress;
                 // The save handler may return a different instance, and the rest of the method
                 // works on the returned one.
                 uploadTask = await UploadTaskSaveHandler(uploadTask);
@@ -96,7 +99,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                                 ManagedFileSystemEntryType.EmailBackup
                         }
                     && uploadTask.UploadRequestEvent.LocalVersionInfo.VersionType ==
-                    Domains.VersionManagement.Models.VersionType.Version && fileStream == null)
+                    Domains.VersionManagement.Models.VersionType.Self && fileStream == null)
                 {
                     // EmailBackup files cannot be recreated from archive - stream must exist
                     throw new
@@ -317,7 +320,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             // Delete the uploaded signature file
             if (uploadDescriptor.IsUploadSuccessful == true &&
                 uploadDescriptor.UploadTask?.UploadRequestEvent?.LocalVersionInfo.VersionType ==
-                Domains.VersionManagement.Models.VersionType.Version &&
+                Domains.VersionManagement.Models.VersionType.Self &&
                 uploadDescriptor.UploadFileType == UploadFileType.Signature)
             {
                 DeleteSignatureFile(uploadDescriptor.UploadTask);
@@ -334,7 +337,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             // This provides automatic recovery from any cancellation state
             EnsureFreshCancellationTokenSource("Init", task);
             
-            task.Status = FileTransferStatus.Uploading;
+            task.Status = FileTransferStatus.InProgress;
             await UploadTaskSaveHandler(task);
 
             // An upload id on the saved task counts as a successful start.
@@ -410,11 +413,13 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             // An ActivityException is passed on as it is; any other exception is wrapped first.
             var e = exception as ActivityException ??
                     _streamApi.Context.MessageFactory.CreateActivityException(this,
-                        Base.Audit.ActivityOrigin.Application,
+                        Base.Audit.ActivityOrigin.LocalService,
                         Base.Audit.ActivityDomain.Synchronization,
-                        Base.Audit.ActivityCharacteristics.Unknown,
-                        Base.ExceptionHandling.ActivityExceptionType.Application,
+                        Base.Audit.ActivityCharacteristics.Execute,
+                        Base.Audit.ActivityExceptionType.Application,
+                        errorCode: 0,
                         name: nameof(SinglePartUploader),
+                        exceptionMessage: exception.Message,
                         innerException: exception);
 
             var directive = await UploadExceptionHandlerAsync(e.AttachSubject(uploadTask));

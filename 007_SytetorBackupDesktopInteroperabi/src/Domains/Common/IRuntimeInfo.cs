@@ -39,6 +39,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
         CloudServiceQuotaStatus QuotaStatus { get; set; }
         LocalResourcesStatus ResourcesStatus { get; set; }
         string CloudServiceToken { get; set; }
+        string CloudServiceRefreshToken { get; set; }
+        UserInfo UserInfo { get; set; }
         DataAccess.Model.Installation ActiveInstallation { get; set; }
         IEnumerable<Folder> ReInstallFolders { get; set; }
         DateTime HeartBeatSendDate { get; set; }
@@ -215,6 +217,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
             return builder0;
         }))();
 
+        static CoreApiConfiguration CoreApiS { get; } = new();
         static string UserProfilesDirectoryPathS { get; }
         static string OrganizationWorkspacePathS { get; }
         static string WorkspacePathS { get; }
@@ -229,7 +232,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
 
         public static ILogger CentralLoggerS { get; protected set; }
 
-        public static DataRepositoryWorkMode DataRepositoriesWorkModeS { get; set; }
+        public static DataRepositoryWorkMode DataRepositoriesWorkModeS { get; set; } = DataRepositoryWorkMode.Full;
 
         DataRepositoryWorkMode DataRepositoriesWorkMode {
             get => DataRepositoriesWorkModeS;

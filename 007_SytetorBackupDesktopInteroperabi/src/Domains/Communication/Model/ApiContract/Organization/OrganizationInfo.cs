@@ -9,4 +9,6 @@ public class OrganizationInfo
     public long Id { get; set; }
     public string Name { get; set; }
     public OrganizationInfo Parent { get; set; }
+    public OrganizationTypeInfo Type { get; set; }
+    public OrganizationProfileInfo Profile { get; set; }
 }
