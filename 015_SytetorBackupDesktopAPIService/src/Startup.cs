@@ -82,6 +82,7 @@ using Sytetor.Backup.Desktop.Integration.Factory;
 using Sytetor.Backup.Desktop.Integration.Service;
 using Sytetor.Backup.Desktop.Integration.TypeMapping;
 using Sytetor.Backup.Desktop.Interoperability.Base.Context;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
@@ -162,6 +163,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Utilities;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Contexts;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Factories;
@@ -208,7 +210,6 @@ using Sytetor.Backup.Desktop.VersionManager.Components.VersionManagement;
 using Sytetor.Backup.Desktop.VersionManager.Contexts;
 using Sytetor.Backup.Desktop.VersionManager.Factories;
 using Sytetor.Backup.Desktop.VersionManager.Services;
-using Sytetor.Backup.Desktop.VersionManager.VSS;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using ConfigurationManager = Sytetor.Backup.Desktop.ApplicationManager.Component.ConfigurationManager;
 using ConfigurationProvider = Sytetor.Backup.Desktop.Configuration.Component.ConfigurationProvider.ConfigurationProvider;
@@ -293,10 +294,9 @@ namespace Sytetor.Backup.Desktop.APIService
                 var eventBus = scope.Resolve<IEventBus>();
 
                 eventBus.CreateTopicAsync<VersionReadyEvent>(SynchronizationTopic.VersionReady.ToString());
-                eventBus.CreateTopicAsync<SynchronizationEvent>(SynchronizationTopic.Basic.ToString());
-                eventBus.CreateTopicAsync<FileSystemChangeEvent>(FileSystemTopic.Changed.ToString());
-                eventBus.CreateTopicAsync<FileSystemChangeEvent>(CommunicationTopic.CommunicationServiceChanged.ToString());
-                eventBus.CreateTopicAsync<DownloadEvent>(VersionManagementTopic.Download.ToString());
+                eventBus.CreateTopicAsync<SynchronizationEvent>(SynchronizationTopic.SynchronizationResult.ToString());
+                eventBus.CreateTopicAsync<FileSystemChangeEvent>(FileSystemTopic.FileSystemChange.ToString());
+                eventBus.CreateTopicAsync<DownloadEvent>(VersionManagementTopic.DownloadResult.ToString());
                 eventBus.CreateTopicAsync<ApplicationStatusChangedEvent>(ApplicationStatusChangedEvent.TopicKey.ToString());
                 eventBus.CreateTopicAsync<AuthenticationStatusChangedEvent>(AuthenticationStatusChangedEvent.TopicKey.ToString());
                 eventBus.CreateTopicAsync<LicenseStatusChangedEvent>(LicenseStatusChangedEvent.TopicKey.ToString());
@@ -332,13 +332,13 @@ namespace Sytetor.Backup.Desktop.APIService
                     ServiceLicenseChangedEvent.TopicKey.ToString());
                 eventBus.CreateTopicAsync<TokenConfigurationChangedEvent>(
                     TokenConfigurationChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<RWFeedEvent>(RWDetectionTopic.FileForAnalysis.ToString());
-                eventBus.CreateTopicAsync<RWDetectedEvent>(RWDetectionTopic.ContainsRansomware.ToString());
-                eventBus.CreateTopicAsync<ApplicationExceptionEvent>(ApplicationTopic.ApplicationException.ToString());
-                eventBus.CreateTopicAsync<TaskSchedulingEvent>(TaskSchedulingTopic.Basic.ToString());
-                eventBus.CreateTopicAsync<VersionReadyEvent>(ArchiveTopic.VersionReady.ToString());
-                eventBus.CreateTopicAsync<ManagementTaskRequestEvent>(ApplicationTopic.ManagementTaskRequest.ToString());
-                eventBus.CreateTopicAsync<ManagementTaskResultEvent>(ApplicationTopic.ManagementTaskResult.ToString());
+                eventBus.CreateTopicAsync<RWFeedEvent>(RWDetectionTopic.RWFeed.ToString());
+                eventBus.CreateTopicAsync<RWDetectedEvent>(RWDetectionTopic.RWDetected.ToString());
+                eventBus.CreateTopicAsync<ApplicationExceptionEvent>(ApplicationTopic.ExceptionOccurred.ToString());
+                eventBus.CreateTopicAsync<TaskSchedulingEvent>(TaskSchedulingTopic.TaskExecutionRequested.ToString());
+                eventBus.CreateTopicAsync<VersionReadyEvent>(ArchiveTopic.ArchiveItemUpload.ToString());
+                eventBus.CreateTopicAsync<ManagementTaskRequestEvent>(ApplicationTopic.ManagementTaskRequested.ToString());
+                eventBus.CreateTopicAsync<ManagementTaskResultEvent>(ApplicationTopic.ManagementTaskCompleted.ToString());
                 eventBus.CreateTopicAsync<SynchronizationRequestedEvent>(FolderBackupTopic.SynchronizationRequested.ToString());
 
 
@@ -557,7 +557,7 @@ namespace Sytetor.Backup.Desktop.APIService
                 .As<IFileUploaderFactory>()
                 .SingleInstance();
 
-            builder.RegisterType<SynchronizationContext>()
+            builder.RegisterType<Synchronization.Contexts.SynchronizationContext>()
                 .As<ISynchronizationContext>()
                 .SingleInstance();
 
@@ -743,7 +743,7 @@ namespace Sytetor.Backup.Desktop.APIService
                 .SingleInstance();
 
             builder.RegisterType<ConfigurationManager>()
-                .As<IConfigurationManager>()
+                .As<ApplicationManager.Component.IConfigurationManager>()
                 .SingleInstance();
 
             builder.RegisterType<EventOrchestrator>()
@@ -1197,6 +1197,10 @@ namespace Sytetor.Backup.Desktop.APIService
             builder.RegisterType<EmailBackupEventFactory>()
                 .As<IEmailBackupEventFactory>()
                 .SingleInstance();
+
+            builder.RegisterType<EmailBackup.Component.EmailBackupSessionManager>()
+                .As<EmailBackup.Component.IEmailBackupSessionManager>()
+                .SingleInstance();
         }
 
         public static void RegisterFileSystemModule(ContainerBuilder builder)
@@ -1256,6 +1260,14 @@ namespace Sytetor.Backup.Desktop.APIService
 
             builder.RegisterType<PhysicalFileSystemDiscoverer>()
                 .As<IPhysicalFileSystemDiscoverer>()
+                .SingleInstance();
+
+            builder.RegisterType<MftFileSystemDiscoverer>()
+                .AsSelf()
+                .SingleInstance();
+
+            builder.RegisterType<MftBasedSearchProvider>()
+                .AsSelf()
                 .SingleInstance();
 
             builder.RegisterType<FileSystemIndexFixer>()

@@ -47,7 +47,7 @@ public abstract class ApiControllerBase : ControllerBase
             // The cleanup runs before logging and outside any try, so if it throws, that exception
             // escapes, the original is not logged and no failure response is built.
             onErrorAction?.Invoke();
-            Logger.LogComponentError(ex, message: "Unknown exception!");
+            Logger.LogComponentError(ex, null, "Unknown exception!");
             // Only an HttpRequestException that carries a StatusCode passes it through (a remote
             // 404 becomes 404); every other exception, or one without a code, becomes 500.
             return StatusCode(
@@ -70,7 +70,7 @@ public abstract class ApiControllerBase : ControllerBase
         catch (Exception ex)
         {
             onErrorAction?.Invoke();
-            Logger.LogComponentError(ex, message: "Unknown exception!");
+            Logger.LogComponentError(ex, null, "Unknown exception!");
             return StatusCode(
                 (int)((ex as HttpRequestException)?.StatusCode).GetValueOrDefault(HttpStatusCode.InternalServerError),
                 new ApiResponse() { Message = ex?.Message ?? "Failed!", IsSuccessful = false });
@@ -91,7 +91,7 @@ public abstract class ApiControllerBase : ControllerBase
         catch (Exception ex)
         {
             onErrorAction?.Invoke();
-            Logger.LogComponentError(ex, message: "Unknown exception!");
+            Logger.LogComponentError(ex, null, "Unknown exception!");
             return StatusCode(
                 (int)((ex as HttpRequestException)?.StatusCode).GetValueOrDefault(HttpStatusCode.InternalServerError),
                 new ApiResponse<TResult>() { Data = onErrorResult, Message = ex?.Message ?? "Failed!", IsSuccessful = false });
@@ -112,7 +112,7 @@ public abstract class ApiControllerBase : ControllerBase
         catch (Exception ex)
         {
             onErrorAction?.Invoke();
-            Logger.LogComponentError(ex, message: "Unknown exception!");
+            Logger.LogComponentError(ex, null, "Unknown exception!");
             return StatusCode(
                 (int)((ex as HttpRequestException)?.StatusCode).GetValueOrDefault(HttpStatusCode.InternalServerError),
                 new ApiResponse() { Message = ex?.Message ?? "Failed!", IsSuccessful = onErrorResult });
@@ -131,7 +131,7 @@ public abstract class ApiControllerBase : ControllerBase
         catch (Exception ex)
         {
             onErrorAction?.Invoke();
-            Logger.LogComponentError(ex, message: "Unknown exception!");
+            Logger.LogComponentError(ex, null, "Unknown exception!");
             return StatusCode(
                 (int)((ex as HttpRequestException)?.StatusCode).GetValueOrDefault(HttpStatusCode.InternalServerError),
                 new ApiResponse<TServiceResponse>() { Data = onErrorResult, Message = ex?.Message ?? "Failed!", IsSuccessful = false });
@@ -150,7 +150,7 @@ public abstract class ApiControllerBase : ControllerBase
         catch (Exception ex)
         {
             onErrorAction?.Invoke();
-            Logger.LogComponentError(ex, message: "Unknown exception!");
+            Logger.LogComponentError(ex, null, "Unknown exception!");
             return StatusCode(
                 (int)((ex as HttpRequestException)?.StatusCode).GetValueOrDefault(HttpStatusCode.InternalServerError),
                 new ApiResponse<TApiResponse>() { Data = onErrorResult, Message = ex?.Message ?? "Failed!", IsSuccessful = false });
@@ -168,7 +168,7 @@ public abstract class ApiControllerBase : ControllerBase
         catch (Exception ex)
         {
             onErrorAction?.Invoke();
-            Logger.LogComponentError(ex, message: "Unknown exception!");
+            Logger.LogComponentError(ex, null, "Unknown exception!");
             return (TApiResponse)(object)StatusCode(
                 (int)((ex as HttpRequestException)?.StatusCode).GetValueOrDefault(HttpStatusCode.InternalServerError),
                 new ApiResponse<TApiResponse>() { Data = onErrorResult, Message = ex?.Message ?? "Failed!", IsSuccessful = false });
@@ -189,7 +189,7 @@ public abstract class ApiControllerBase : ControllerBase
         catch (Exception ex)
         {
             onErrorAction?.Invoke();
-            Logger.LogComponentError(ex, message: "Unknown exception!");
+            Logger.LogComponentError(ex, null, "Unknown exception!");
             return StatusCode(
                 (int)((ex as HttpRequestException)?.StatusCode).GetValueOrDefault(HttpStatusCode.InternalServerError),
                 new ApiResponse<TApiResponse>() { Data = onErrorResult, Message = ex?.Message ?? "Failed!", IsSuccessful = false });

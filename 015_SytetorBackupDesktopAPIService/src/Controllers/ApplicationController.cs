@@ -50,7 +50,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
         private readonly ApplicationStatusDto _applicationStatusDto = new ApplicationStatusDto();
 
         private readonly Dictionary<Interoperability.Domains.Application.Model.ApplicationStatus, string> _appStatusToNameDictionary = EnumerationExtensions
-            .GetAll<Interoperability.Domains.Application.Model.ApplicationStatus>()
+            .GetAll<Interoperability.Domains.Application.Model.ApplicationStatus>(default)
             .ToDictionary(item => item, item => item.ToString());
 
         private readonly OkObjectResult _appStatusOkValue = new OkObjectResult(default);
@@ -92,7 +92,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
         {
             return await TryApiResponseAsync(async () =>
             {
-                var licensingQuery = _commonContext.MessageFactory.CreateLicensingQuery();
+                var licensingQuery = _commonContext.MessageFactory.CreateLicensingQuery(null, null, null);
                 var getAvailableLicensingDataRequest = _commonContext.MessageFactory.CreateServiceRequest(this, licensingQuery);
 
                 var getAvailableLicensingDataResponse = await _externalLicenseService.GetAvailableLicensingDataAsync(getAvailableLicensingDataRequest);
@@ -153,10 +153,10 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
 
                 switch (authResult.Data.ResultCode)
                 {
-                    case Interoperability.Domains.Communication.Model.ApiContract.Authentication.AuthenticationResult.InvalidCredentials:
+                    case Interoperability.Domains.Communication.Model.ApiContract.Authentication.AuthenticationResult.EmailOrPasswordIsInCorrect:
                         return StatusCode(403, authResult.Exception?.Message ?? "Eposta adresi veya sifre yanlis!");
 
-                    case Interoperability.Domains.Communication.Model.ApiContract.Authentication.AuthenticationResult.NeedExternalAuthentication:
+                    case Interoperability.Domains.Communication.Model.ApiContract.Authentication.AuthenticationResult.OtpRequired:
                         return StatusCode(401, "OTP Required: " + authResult.Data.AuthType);
 
                     case Interoperability.Domains.Communication.Model.ApiContract.Authentication.AuthenticationResult.Success:
@@ -200,7 +200,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             _applicationStatusDto.CurrentUsername = _runtimeService.Context.Runtime.CurrentAccountUser;
             _applicationStatusDto.IsRestoreInProgress = _usnRestoreManager.IsRestoreInProgress();
 
-            _applicationStatusDto.HasAutoInstallationToken = _runtimeService.Context.Runtime.AuthenticationStatus != Interoperability.Domains.Application.Model.CloudServiceAuthenticationStatus.FullAuthentication
+            _applicationStatusDto.HasAutoInstallationToken = _runtimeService.Context.Runtime.AuthenticationStatus != Interoperability.Domains.Application.Model.CloudServiceAuthenticationStatus.Authenticated
                 && (await _installationService.HasAutoInstallationDataAsync(null)).Data;
 
             _appStatusOkValue.Value = _applicationStatusDto;
@@ -351,7 +351,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
         [ProducesResponseType(500)]
         public async Task<ActionResult<ApiResponse>> StopApplicationAsync()
         {
-            var startRequest = _runtimeService.Context.MessageFactory.CreateServiceRequest(this, new ApplicationStopRequest(Interoperability.Domains.Application.Model.ApplicationStatus.Shutdown));
+            var startRequest = _runtimeService.Context.MessageFactory.CreateServiceRequest(this, new ApplicationStopRequest(Interoperability.Domains.Application.Model.ApplicationStatus.StoppedDueUserRequest));
 
             var response = await _runtimeService.StopApplicationAsync(startRequest);
             if (!response.IsSuccessful)
@@ -501,17 +501,17 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
 
                 var dashboardData = new DashboardData
                 {
-                    NumberOfFilesExcludedBySystem = await _fileRepository.CountAsync(file => file.MonitoringStatus == Interoperability.Domains.Application.Model.FileMonitoringStatus.Excluded
+                    NumberOfFilesExcludedBySystem = await _fileRepository.CountAsync(file => file.MonitoringStatus == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
                     && (file.Name.StartsWith("~$")
                     || file.Name.ToLower() == "thumbs.db"
                     || systemRestrictedExtensions.Contains(file.Extension.ToLower()))),
 
                     NumberOfFilesExcludedByPolicy = _runtimeService.Context.Configuration.AccountPolicy.ExtensionFilter.Mode == Interoperability.Base.Filter.FilterMode.WhiteList
                     ? await _fileRepository.CountAsync(file =>
-                        file.MonitoringStatus == Interoperability.Domains.Application.Model.FileMonitoringStatus.Excluded
+                        file.MonitoringStatus == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
                         && policyRestrictedExtensions.Contains(file.Extension.ToLower()))
                     : await _fileRepository.CountAsync(file =>
-                        file.MonitoringStatus == Interoperability.Domains.Application.Model.FileMonitoringStatus.Excluded
+                        file.MonitoringStatus == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ExcludedByConfiguration
                         && !policyRestrictedExtensions.Contains(file.Extension.ToLower())),
 
                     NumberOfDatabasesBeingBackedUp = await _databaseBackupItemRepository.CountAsync(dbbi => dbbi.IsBackupEnabled

@@ -24,6 +24,10 @@ using Sytetor.Backup.Desktop.Interoperability.zTest;
 using Newtonsoft.Json;
 using static Sytetor.Backup.Desktop.Interoperability.Domains.Common.IRuntimeInfo;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using FileVersion = Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model.FileVersion;
+using DownloadVersionRequest = Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model.DownloadVersionRequest;
+using FileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType;
+using FileSystemMonitor = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
 
 namespace Sytetor.Backup.Desktop.APIService.Controllers
 {

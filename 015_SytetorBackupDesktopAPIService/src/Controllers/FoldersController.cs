@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Sytetor.Backup.Desktop.APIService.Models;
 using Sytetor.Backup.Desktop.APIService.Models.Files;
 using Sytetor.Backup.Desktop.APIService.Models.Folders;
+using Sytetor.Backup.Desktop.APIService.Models.Common;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
@@ -42,7 +43,7 @@ public class FoldersController : ControllerBase
         IServiceRequest<RootFoldersQuery> request =
             _folderBackupService.Context.MessageFactory
                 .CreateServiceRequest(this, _folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(
-                    getAll ? AssetOriginFilter.Undefined : AssetOriginFilter.ManuallyAdded));
+                    getAll ? AssetOriginFilter.Any : AssetOriginFilter.LocalUser));
         
         var response = await _folderBackupService.GetRootFoldersAsync(request);
 
@@ -63,8 +64,8 @@ public class FoldersController : ControllerBase
     [HttpPost]
     public async Task<Folder> PostAsync(AddFolderRequest request)
     {
-        request.Origin = AssetOrigin.ManuallyAdded;
-        request.SynchronizationStartType = ActivityFireType.StartNow;
+        request.Origin = AssetOrigin.LocalUser;
+        request.SynchronizationStartType = ActivityFireType.Manual;
 
         IServiceRequest<AddFolderRequest> serviceRequest =
             _folderBackupService.Context.MessageFactory.CreateServiceRequest(this, request);
@@ -86,7 +87,7 @@ public class FoldersController : ControllerBase
         var result = await _folderBackupService.RemoveAsync(request);
 
         return !result.Data
-            ? Unauthorized(new Response<string>("Policy folder cannot be removed!"))
+            ? Unauthorized(new ApiResponse<string> { Data = "Policy folder cannot be removed!" })
             : Ok();
     }
 
@@ -187,7 +188,7 @@ public class FoldersController : ControllerBase
         
         var result = await _folderBackupService.AddFolderToExclusion(request);
 
-        return Ok(new Response<bool>(result.Data));
+        return Ok(new ApiResponse<bool> { Data = result.Data });
     }
 
     [HttpPost("{id}/include")]
@@ -197,7 +198,7 @@ public class FoldersController : ControllerBase
         
         var result = await _folderBackupService.RemoveFolderFromExclusion(request);
 
-        return Ok(new Response<bool>(result.Data));
+        return Ok(new ApiResponse<bool> { Data = result.Data });
     }
 
     [HttpPost("{id}/revert")]
@@ -239,7 +240,7 @@ public class FoldersController : ControllerBase
             };
         }
 
-        synchronizationRequest.Reason = synchronizationRequest.Reason ?? SyncReason.Manual;
+        synchronizationRequest.Reason = synchronizationRequest.Reason ?? SyncReason.Regular;
 
 
         IServiceRequest<SynchronizationRequest> request =

@@ -93,7 +93,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
         [ProducesResponseType(StatusCodes.Status500InternalServerError)]
         public async Task<ActionResult<ApiResponse<InstallationResponseDto>>> SetActiveInstallationAsync([FromBody] InstallationRequestDto installationRequest)
         {
-            return await TryApiResponseAsync(async () =>
+            return await TryApiResponseAsync<InstallationResponseDto>(async () =>
             {
                 // The request DTO is mapped to the domain Installation before it is wrapped,
                 // because the service request carries the domain model rather than the DTO.
@@ -147,7 +147,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 // delete from other delete reasons.
                 var deleteOptions = new InstallationDeleteOptions
                 {
-                    DeleteReason = InstallationDeleteReason.NormalDelete,
+                    DeleteReason = InstallationDeleteReason.RequestedByUser,
                 };
 
                 var serviceRequest = _installationService.Context.MessageFactory.CreateServiceRequest(this, deleteOptions);
@@ -182,7 +182,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
         [HttpPost("autoInstall")]
         public async Task<ActionResult<ApiResponse<bool>>> PerformAutoInstallationAsync([FromBody] AutoInstallationRequestDto autoInstallationRequest)
         {
-            return await TryApiResponseAsync(async () =>
+            return await TryApiResponseAsync<bool>(async () =>
             {
                 // The DTO is converted with MapTo before it is wrapped into the service request.
                 var serviceRequest = _installationService.Context.MessageFactory.CreateServiceRequest(this, autoInstallationRequest.MapTo<AutoInstallationRequestData>());
@@ -201,7 +201,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
         [ProducesResponseType(StatusCodes.Status500InternalServerError)]
         public async Task<ActionResult<ApiResponse<bool>>> GetAnyActiveInstallation()
         {
-            return await TryApiResponseAsync(async () =>
+            return await TryApiResponseAsync<bool>(async () =>
             {
                 var serviceRequest = _installationService.Context.MessageFactory.CreateServiceRequest(this);
                 // The service's result is returned directly as the boolean payload.

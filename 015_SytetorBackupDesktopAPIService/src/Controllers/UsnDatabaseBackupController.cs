@@ -44,7 +44,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             return await TryApiResponseCustomAsync(async () =>
             {
                 var serviceRequest = this._usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
+                    requester: this,
                     cancellationToken: default
                 );
 
@@ -68,8 +68,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 // The flag is sent as the request parameter, so one action serves both the active
                 // list and the deleted list.
                 var isDeletedRequest = _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: isDeleted,
+                    requester: this,
+                    requestData: isDeleted,
                     cancellationToken: default
                 );
 
@@ -89,8 +89,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             return await TryApiResponseCustomAsync(async () =>
             {
                 var usnDbBackupTaskIdRequest = _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: usnDbBackupTaskId,
+                    requester: this,
+                    requestData: usnDbBackupTaskId,
                     cancellationToken: default
                 );
 
@@ -114,8 +114,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 var databasebackuptask = _mapper.Map<DatabaseBackupTaskCreateRequestData>(usnDbBackupTaskDto);
 
                 var taskCreateRequest = _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: databasebackuptask,
+                    requester: this,
+                    requestData: databasebackuptask,
                     cancellationToken: default);
 
                 var usnDatabasebackupTask = await this._usnDatabaseBackupService.CreateUsnDbBackupTaskAsync(request: taskCreateRequest);
@@ -138,8 +138,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 var databasebackuptask = _mapper.Map<DatabaseBackupTaskUpdateRequestData>(usnDbBackupTaskDto);
 
                 var taskUpdateRequest = _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: databasebackuptask,
+                    requester: this,
+                    requestData: databasebackuptask,
                     cancellationToken: default);
 
                 var usnDatabasebackupTask = await this._usnDatabaseBackupService.UpdateUsnDbBackupTaskAsync(request: taskUpdateRequest);
@@ -160,8 +160,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             return await TryApiResponseAsync(async () =>
             {
                 var usnDbBackupTaskIdRequest = _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: usnDbBackupTaskId,
+                    requester: this,
+                    requestData: usnDbBackupTaskId,
                     cancellationToken: default
                 );
 
@@ -189,8 +189,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 // controller. The service response is not checked, so a failed bulk delete still
                 // returns through the wrapper as success unless it throws.
                 var taskIdList = _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                   sender: this,
-                   parameter: request.IdList);
+                   requester: this,
+                   requestData: request.IdList);
 
                 await this._usnDatabaseBackupService.DeleteUsnDbBackupTasksAsync(request: taskIdList);
 
@@ -222,8 +222,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 };
 
                 var serviceRequest = this._usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: backupItemRequestModel,
+                    requester: this,
+                    requestData: backupItemRequestModel,
                     cancellationToken: default
                 );
 
@@ -256,8 +256,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             return await TryApiResponseCustomAsync(async () =>
             {
                 var backupItemIdRequestModel = this._usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: databaseBackupItemCloudId,
+                    requester: this,
+                    requestData: databaseBackupItemCloudId,
                     cancellationToken: default
                 );
 
@@ -288,8 +288,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             return await TryApiResponseAsync(async () =>
             {
                 var usnDbBackupTaskIdRequest = this._usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: usnDbBackupTaskId,
+                    requester: this,
+                    requestData: usnDbBackupTaskId,
                     cancellationToken: default
                 );
 
@@ -312,8 +312,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             return await TryApiResponseAsync(async () =>
             {
                 var usnDbBackupTaskIdRequest = _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: usnDbBackupTaskId,
+                    requester: this,
+                    requestData: usnDbBackupTaskId,
                     cancellationToken: default
                 );
 
@@ -347,8 +347,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 };
 
                 var serviceRequest = this._usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: databaseBackupTaskHistoryRequest,
+                    requester: this,
+                    requestData: databaseBackupTaskHistoryRequest,
                     cancellationToken: default
                 );
 
@@ -375,8 +375,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 // The route id is not forwarded: the service always gets a null id, so both routes
                 // return the status of every item, whatever task id is given.
                 var idRequest = _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: default(long?),
+                    requester: this,
+                    requestData: default(long?),
                     cancellationToken: default
                 );
 
@@ -397,8 +397,8 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             return await this.TryApiResponseAsync(async () =>
             {
                 var request = this._usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
-                    parameter: requestData,
+                    requester: this,
+                    requestData: requestData,
                     cancellationToken: default);
 
                 // The download is started but not awaited, so the request returns as soon as the
@@ -416,7 +416,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             return this.TryApiResponse(() =>
             {
                 var serviceRequest = this._usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                    sender: this,
+                    requester: this,
                     cancellationToken: default);
                 // The response is not checked for failure; Data is returned as it is, and may be
                 // null.
@@ -434,7 +434,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             // This action is not wrapped in the common response helper, so a failed service call
             // is not checked and an exception propagates to the framework. If Data is null, the
             // property reads below throw.
-            var getItemsResponse = await _usnDatabaseBackupService.GetSqlFileItemsAsync(_usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(sender: this, parameter: filter, cancellationToken: default));
+            var getItemsResponse = await _usnDatabaseBackupService.GetSqlFileItemsAsync(_usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(requester: this, requestData: filter, cancellationToken: default));
 
             // The success flag and message are set here by hand, because this endpoint builds its
             // own envelope instead of using the base class wrapper.
@@ -458,7 +458,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             {
                 var getRestoreOrderResponse = await _usnDatabaseBackupService.GetRestoresAsync(
                     request: _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
-                        sender: this,
+                        requester: this,
                         cancellationToken: default));
 
                 // MapTo is used here instead of the injected mapper, and the response is not

@@ -26,7 +26,7 @@ public partial class ApiServiceTypeMappingProfile : Profile
         {
             // The sync time is shown only for files managed by synchronization; other managed
             // types get null even if SynchedAt is set.
-            options.MapFrom(source => source.ManagedType == ManagedType.Synchronization ? source.SynchedAt : null);
+            options.MapFrom(source => source.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild ? source.SynchedAt : null);
         }
 
         internal void MapFileExists(IMemberConfigurationExpression<File, FileWithTransferStatusDto, bool> options)

@@ -39,7 +39,7 @@ public class RestoreOrderDto
         {
             var filePaths = this.RestoreOrderItems;
 
-            return filePaths?.Count(op => op.Status == RestoreOrderStatus.Success) ?? 0;
+            return filePaths?.Count(op => op.Status == RestoreOrderStatus.Done) ?? 0;
         }
     }
 

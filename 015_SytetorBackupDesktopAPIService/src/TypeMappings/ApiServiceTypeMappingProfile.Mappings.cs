@@ -1,0 +1,145 @@
+using System.Linq;
+using AutoMapper;
+using Sytetor.Backup.Desktop.APIService.Models;
+using Sytetor.Backup.Desktop.APIService.Models.Application;
+using Sytetor.Backup.Desktop.APIService.Models.Archive;
+using Sytetor.Backup.Desktop.APIService.Models.Common;
+using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.Request;
+using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.Response;
+using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.TwoWay;
+using Sytetor.Backup.Desktop.APIService.Models.Folders;
+using Sytetor.Backup.Desktop.APIService.Models.Installation;
+using Sytetor.Backup.Desktop.APIService.Models.Share;
+using Sytetor.Backup.Desktop.APIService.Models.USNDatabaseBackup;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Notification;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Organization;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Share.Models;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+using FileVersion = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileVersion;
+using UsnDbBackupTaskDto = Sytetor.Backup.Desktop.APIService.Models.USNDatabaseBackup.UsnDbBackupTaskDto;
+using UsnDbBackupItemDto = Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN.UsnDbBackupItemDto;
+
+namespace Sytetor.Backup.Desktop.APIService.TypeMappings;
+
+public partial class ApiServiceTypeMappingProfile
+{
+    /// <summary>
+    /// One map for each pair the controllers translate. The member rules of the other versions
+    /// (ClientPolicy bandwidths, address book types, the helpers in MemberMappings) are joined
+    /// here; every other member maps by name.
+    /// </summary>
+    private void ConfigureMappings()
+    {
+        var memberMappings = new MemberMappings();
+
+        #region Application
+
+        CreateMap<LicensingInfo, LicenseProviderDto>();
+        CreateMap<LicensingInfo, LicensingInfoDto>();
+        CreateMap<IFeatureList, FeatureListDto>();
+        CreateMap<IAccountPolicy, AccountPolicyDto>();
+        CreateMap<Notification, ApplicationNotificationDto>();
+        CreateMap<IClientPolicy, ClientPolicyDto>();
+        CreateMap<License, LicenseInformationDto>();
+        CreateMap<LicenseItem, DetailedLicenseInformationDto>();
+        CreateMap<DashboardData, DashboardDataDto>();
+
+        // A limit of zero or less gives an inactive bandwidth; the context is taken from the
+        // factory when the first policy is mapped.
+        CreateMap<ClientPolicyDto, ClientPolicy>()
+            .ForMember(dest => dest.DownloadBandwidth, options => options.MapFrom(src => CreateBandwidth(src.DownloadSpeedLimit, src.DownloadSpeedLimitUnit)))
+            .ForMember(dest => dest.UploadBandwidth, options => options.MapFrom(src => CreateBandwidth(src.UploadSpeedLimit, src.UploadSpeedLimitUnit)));
+
+        #endregion
+
+        #region Installation, folders, files
+
+        CreateMap<Installation, InstallationResponseDto>();
+        CreateMap<InstallationRequestDto, Installation>();
+        CreateMap<Folder, InstallationFolderDto>();
+        CreateMap<PaginationInformation, PaginationInfo>();
+        CreateMap<ReinstallTaskResponse, ReinstallTaskDto>();
+        CreateMap<RestoreTask, RestoreTaskDTO>();
+
+        CreateMap<File, FileWithTransferStatusDto>()
+            .ForMember(dest => dest.SynchedAt, memberMappings.MapSynchedAt)
+            .ForMember(dest => dest.ExistsLocally, memberMappings.MapFileExists)
+            .ForMember(dest => dest.ExistsInCloud, memberMappings.MapIsSynched);
+        CreateMap<FileTransferItem, FileWithTransferStatusDto>()
+            .ForMember(dest => dest.ExistsLocally, memberMappings.MapTransferItemExists);
+        CreateMap<FileTransferItem, FileTransferItemDto>();
+        CreateMap<FileVersionInfo, FileVersionDto>();
+
+        #endregion
+
+        #region Archive, share
+
+        CreateMap<ArchiveInfo, ArchiveFolderListResponse>();
+        CreateMap<ArchiveInfo, ArchiveStatusResponse>();
+
+        CreateMap<AddressBookInfo, AddressBookInfoDto>();
+        CreateMap<AddressBookCreateRequestInfoDto, AddressBookCreateRequestInfo>()
+            .ForMember(x => x.BookType, opt => opt.MapFrom(src => src.BookType.Equals(nameof(BookType.Public), StringComparison.InvariantCultureIgnoreCase) ? BookType.Public : BookType.Personal));
+        CreateMap<AddressBookSearchRequestInfoDto, AddressBookSearchRequestInfo>();
+        CreateMap<Sharing, SharingDto>();
+        CreateMap<SharingRequestDto, SharingRequest>();
+        CreateMap<ShareRelationRequestDto, ShareRelationRequest>();
+
+        #endregion
+
+        #region DatabaseBackup
+
+        CreateMap<DatabaseConnectionInfoDto, DatabaseConnectionInfo>();
+        CreateMap<DatabaseBackupItemInfo, DatabaseBackupItemSummaryDto>();
+        CreateMap<DatabaseBackupItemInfo, DatabaseBackupItemDto>();
+        CreateMap<DatabaseBackupTaskSummaryInfo, DatabaseBackupTaskSummaryInfoDto>();
+        CreateMap<DatabaseBackupItemStatusInfo, DatabaseBackupItemStatusDto>();
+        CreateMap<DatabaseBackupItemStatusInfo, DatabaseBackupItemHistoryDto>();
+        CreateMap<FileVersion, DatabaseVersionDto>();
+        CreateMap<DatabaseBackupDownloadRequestDto, DatabaseBackupDownloadRequestData>();
+        CreateMap<DatabaseVersionDto, DatabaseBackupDownloadItemInfo>();
+        CreateMap<DataTransferStatus<DatabaseBackupItemInfo>, DatabaseBackupDownloadStatusDto>();
+
+        CreateMap<DatabaseBackupTaskInfo, DatabaseBackupTaskDto>()
+            .ForMember(dest => dest.DatabaseConnectionInfo, memberMappings.MapConnectionInfo)
+            .ForMember(dest => dest.ScheduleInfo, options => options.MapFrom(memberMappings.CreateScheduleInfo));
+        CreateMap<DatabaseBackupTaskDto, DatabaseBackupTaskCreateRequestData>()
+            .ForMember(dest => dest.DatabaseList, memberMappings.MapDatabaseNamesForCreate)
+            .ForMember(dest => dest.Days, memberMappings.MapDaysForCreate)
+            .ForMember(dest => dest.Months, memberMappings.MapMonthsForCreate);
+        CreateMap<DatabaseBackupTaskDto, DatabaseBackupTaskUpdateRequestData>()
+            .ForMember(dest => dest.DatabaseList, memberMappings.MapDatabaseNamesForUpdate)
+            .ForMember(dest => dest.Days, memberMappings.MapDaysForUpdate)
+            .ForMember(dest => dest.Months, memberMappings.MapMonthsForUpdate);
+
+        #endregion
+
+        #region USN database backup
+
+        CreateMap<UsnDatabaseData, USNDatabaseDataDto>();
+        CreateMap<UsnDbBackupTaskSummary, USNDbBackupTaskSummaryDto>();
+        CreateMap<DatabaseBackupTaskInfo, UsnDbBackupTaskDto>();
+        CreateMap<UsnDbBackupTaskDto, DatabaseBackupTaskCreateRequestData>();
+        CreateMap<UsnDbBackupTaskDto, DatabaseBackupTaskUpdateRequestData>();
+        CreateMap<DatabaseBackupItemInfo, UsnDbBackupItemDto>();
+        CreateMap<DatabaseBackupItemStatusInfo, UsnDatabaseBackupItemHistoryDto>();
+
+        #endregion
+    }
+
+    private Bandwidth CreateBandwidth(ulong limit, BandwidthUnit unit)
+    {
+        Initialize();
+        return _commonContext.ObjectFactory.CreateBandwidth(limit > 0, limit, unit);
+    }
+}
