@@ -440,10 +440,6 @@ namespace Sytetor.Backup.Desktop.APIService
             builder.RegisterType<FileManager>()
                 .As<IExceptionProcessor<File>>()
                 .SingleInstance();
-
-            builder.RegisterType<FolderManagerV2>()
-                .As<IExceptionProcessor<Folder>>()
-                .SingleInstance();
         }
 
         public static void RegisterSecurityModule(ContainerBuilder builder)

@@ -194,6 +194,12 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
             WorkspacePathS = Path.Join(OrganizationWorkspacePathS, ConfigurationS?.ProductNameNormalized);
             TempFolderPathS = ConfigurationS?.TempDirectoryPath ?? Path.Join(WorkspacePathS, "Temp");
             DirectoryExclusionKeywordsS = new List<string>();
+            // Without a policy: no bandwidth limit, and one all-day online work and bandwidth schedule.
+            DefaultDownloadBandwidth = new Bandwidth { Enabled = false };
+            DefaultUploadBandwidth = new Bandwidth { Enabled = false };
+            DefaultBandwidthScheduleItem = new BandwidthScheduleItem { From = TimeSpan.Zero, To = TimeSpan.FromDays(1), DownloadBandwidth = DefaultDownloadBandwidth, UploadBandwidth = DefaultUploadBandwidth };
+            DefaultWorkScheduleItem = new WorkScheduleItem { From = TimeSpan.Zero, To = TimeSpan.FromDays(1), Mode = RunningMode.Online };
+            DefaultMonitoredFilesBackupSettings = new MonitoredFilesBackupSettings();
         }
 
         /// <summary>
