@@ -259,6 +259,8 @@ namespace Sytetor.Backup.Desktop.APIService
             services.AddControllers(options =>
             {
                 options.AllowEmptyInputInBodyModelBinding = true;
+                // The models' strings are optional as the code was written; nullable annotations would require each.
+                options.SuppressImplicitRequiredAttributeForNonNullableReferenceTypes = true;
             }).AddJsonOptions(options =>
             {
             });

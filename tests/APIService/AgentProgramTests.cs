@@ -1,0 +1,131 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using Xunit;
+
+namespace Sytetor.Backup.Desktop.Tests.APIService;
+
+/// <summary>
+/// The agent as a user starts it: the built program (015's output) in its own process, with
+/// SYTETOR_CLOUD_BASE_URL pointing at the shared cloud stand-in. It listens on localhost:6799.
+/// </summary>
+public sealed class AgentProcess : IDisposable
+{
+    public static readonly string ProgramFolder = FindProgramFolder();
+    public readonly HttpClient Http = new() { BaseAddress = new Uri("http://localhost:6799/api/"), Timeout = TimeSpan.FromSeconds(120) };
+    private readonly Process _process;
+
+    public AgentProcess()
+    {
+        _process = Start();
+        _process.BeginErrorReadLine();
+        for (var waited = 0; waited < 1200; waited++, Thread.Sleep(100))
+        {
+            if (_process.HasExited) throw new InvalidOperationException("The agent exited with code " + _process.ExitCode);
+            try { using var client = new TcpClient("localhost", 6799); return; }
+            catch (SocketException) { }
+        }
+        throw new InvalidOperationException("The agent did not listen on localhost:6799.");
+    }
+
+    public static Process Start()
+    {
+        var process = Process.Start(new ProcessStartInfo("dotnet", "Sytetor.Backup.Desktop.APIService.dll")
+        {
+            WorkingDirectory = ProgramFolder,
+            Environment = { ["SYTETOR_CLOUD_BASE_URL"] = Share.CloudStandIn.BaseUrl },
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        })!;
+        // Its log is not needed; reading it keeps the pipes from filling.
+        process.BeginOutputReadLine();
+        return process;
+    }
+
+    public async Task<(HttpStatusCode Status, string Body)> SendAsync(HttpMethod method, string route, string? json = null)
+    {
+        using var request = new HttpRequestMessage(method, route);
+        if (json != null) request.Content = new StringContent(json, Encoding.UTF8, "application/json");
+        using var response = await Http.SendAsync(request);
+        return (response.StatusCode, await response.Content.ReadAsStringAsync());
+    }
+
+    public void Dispose()
+    {
+        Http.Dispose();
+        if (!_process.HasExited) _process.Kill(true);
+        _process.WaitForExit();
+    }
+
+    private static string FindProgramFolder()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Sytetor.Backup.Desktop.sln"))) root = Path.GetDirectoryName(root)!;
+        return Path.Combine(root, "015_SytetorBackupDesktopAPIService", "bin", "Debug", "net10.0");
+    }
+}
+
+public class AgentProgramTests : IClassFixture<AgentProcess>
+{
+    private readonly AgentProcess _agent;
+
+    public AgentProgramTests(AgentProcess agent) => _agent = agent;
+
+    [Fact]
+    public async Task StartedAgentAnswersItsStateAndHoldsItsWorkspaceDatabase()
+    {
+        var (status, body) = await _agent.SendAsync(HttpMethod.Get, "application/state");
+
+        Assert.Equal(HttpStatusCode.OK, status);
+        Assert.False(string.IsNullOrEmpty(JsonDocument.Parse(body).RootElement.GetProperty("status").GetString()));
+        // The workspace is ProgramData/OrganizationName/ProductNameNormalized of the program's appsettings.json.
+        var workspace = Path.Join(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Sytetor", "SytetorBackup");
+        Assert.True(File.Exists(Path.Combine(workspace, "Data", "CloudBackup.App.db")));
+    }
+
+    [Fact]
+    public async Task AuthenticateSignsInTheStandInUserAndRefusesAWrongPassword()
+    {
+        var wrong = await _agent.SendAsync(HttpMethod.Post, "application/authenticate",
+            JsonSerializer.Serialize(new { email = Share.CloudStandIn.User, password = "wrong" }));
+        var right = await _agent.SendAsync(HttpMethod.Post, "application/authenticate",
+            JsonSerializer.Serialize(new { email = Share.CloudStandIn.User, password = Share.CloudStandIn.Password }));
+
+        Assert.Equal(HttpStatusCode.Forbidden, wrong.Status);
+        Assert.Equal(HttpStatusCode.OK, right.Status);
+    }
+
+    [Fact]
+    public async Task LicenceRoutesAnswerThatThereIsNoLicence()
+    {
+        var licences = await _agent.SendAsync(HttpMethod.Get, "application/license");
+        var ownerDetails = await _agent.SendAsync(HttpMethod.Post, "application/licenseOwnerDetails",
+            JsonSerializer.Serialize(new { licenseProvider = 0, masterKey = "key", secondaryKey = "key" }));
+
+        Assert.Equal(HttpStatusCode.OK, licences.Status);
+        Assert.Empty(JsonDocument.Parse(licences.Body).RootElement.GetProperty("data").EnumerateArray());
+        Assert.Equal(HttpStatusCode.InternalServerError, ownerDetails.Status);
+        Assert.False(JsonDocument.Parse(ownerDetails.Body).RootElement.GetProperty("isSuccessful").GetBoolean());
+    }
+
+    [Fact]
+    public async Task EmptyBodyGetsTheControllersFailureAnswer()
+    {
+        var (status, body) = await _agent.SendAsync(HttpMethod.Post, "application/licenseOwnerDetails", "");
+
+        Assert.Equal(HttpStatusCode.InternalServerError, status);
+        Assert.False(JsonDocument.Parse(body).RootElement.GetProperty("isSuccessful").GetBoolean());
+    }
+
+    [Fact]
+    public void SecondInstanceIsRefusedWhileTheAgentRuns()
+    {
+        using var second = AgentProcess.Start();
+        var error = second.StandardError.ReadToEnd();
+
+        Assert.True(second.WaitForExit(60_000));
+        Assert.Contains("is already running", error);
+    }
+}
