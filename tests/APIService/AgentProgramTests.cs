@@ -120,6 +120,22 @@ public class AgentProgramTests : IClassFixture<AgentProcess>
     }
 
     [Fact]
+    public async Task AddressBookCreatedThroughTheAgentIsFoundByItsType()
+    {
+        await _agent.SendAsync(HttpMethod.Post, "application/authenticate",
+            JsonSerializer.Serialize(new { email = Share.CloudStandIn.User, password = Share.CloudStandIn.Password }));
+        var created = await _agent.SendAsync(HttpMethod.Post, "share/addressbooks",
+            JsonSerializer.Serialize(new { bookType = "public", name = "Ann", email = "ann@example.local", phone = "1" }));
+        var found = await _agent.SendAsync(HttpMethod.Post, "share/addressbooks/search",
+            JsonSerializer.Serialize(new { type = new[] { "Public" }, search = "Ann" }));
+
+        Assert.Equal(HttpStatusCode.OK, created.Status);
+        Assert.Equal("Public", JsonDocument.Parse(created.Body).RootElement.GetProperty("bookType").GetString());
+        Assert.Contains(JsonDocument.Parse(found.Body).RootElement.EnumerateArray(),
+            book => book.GetProperty("email").GetString() == "ann@example.local");
+    }
+
+    [Fact]
     public void SecondInstanceIsRefusedWhileTheAgentRuns()
     {
         using var second = AgentProcess.Start();
