@@ -109,7 +109,7 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
 
         // Setting schedule type NoSchedule if scheduling not active.
         taskData.ScheduleType = !taskData.TaskSchedulingEnabled ? 
-            TaskScheduleType.NoSchedule : taskData.ScheduleType;
+            TaskScheduleType.Manual : taskData.ScheduleType;
 
 
         // Mapping schedule options to TaskParameter.
@@ -121,19 +121,19 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
 
 
         // Creating TaskSchedule
-        TaskSchedule taskSchedule = Context.ObjectFactory.CreateTaskSchedule(cronString: taskData.CronString);
+        TaskSchedule taskSchedule = Context.ObjectFactory.CreateTaskSchedule(0, 0, null, null, cronString: taskData.CronString);
 
 
         // Creating TaskBase
-        TaskBase taskBase = Context.ObjectFactory.CreateTask(name: taskData.TaskName,
-                                                             description: taskData.TaskDescription,
+        TaskBase taskBase = Context.ObjectFactory.CreateTask(0, taskName: taskData.TaskName,
+                                                             taskDescription: taskData.TaskDescription,
                                                              taskTypeId: Context.Data.Lookup.TaskTypeDatabaseBackupTask.Id, 
-                                                             taskTypeLookup: Context.Data.Lookup.TaskTypeDatabaseBackupTask,
+                                                             taskType: Context.Data.Lookup.TaskTypeDatabaseBackupTask,
                                                              taskScheduleId: taskSchedule.Id,
                                                              taskSchedule: taskSchedule,
-                                                             scheduleTask: true,
-                                                             taskParameterList: taskParameterList,
-                                                             statusType: Context.Data.Lookup.DatabaseBackupStatusCreated);
+                                                             isEnabled: true,
+                                                             taskParameters: taskParameterList,
+                                                             taskBaseStatusType: Context.Data.Lookup.DatabaseBackupStatusCreated);
 
 
         // Each supported server type maps to its lookup row. Any other value throws here, before
@@ -142,22 +142,22 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
 
         switch (taskData.ServerType)
         {
-            case DatabaseServerType.SqlServer:
+            case DatabaseServerType.MsSqlServer:
                 databaseServerTypeLookup = Context.Data.Lookup.DatabaseServerTypeMsSql;
                 break;
-            case DatabaseServerType.MySql:
+            case DatabaseServerType.MySqlServer:
                 databaseServerTypeLookup = Context.Data.Lookup.DatabaseServerTypeMySql;
                 break;
-            case DatabaseServerType.FireBird:
+            case DatabaseServerType.Firebird:
                 databaseServerTypeLookup = Context.Data.Lookup.DatabaseServerTypeFirebird;
                 break;
             case DatabaseServerType.Oracle:
                 databaseServerTypeLookup = Context.Data.Lookup.DatabaseServerTypeOracle;
                 break;
-            case DatabaseServerType.PostgreSql:
+            case DatabaseServerType.Postgre:
                 databaseServerTypeLookup = Context.Data.Lookup.DatabaseServerTypePostgre;
                 break;
-            case DatabaseServerType.MongoDb:
+            case DatabaseServerType.Mongo:
                 databaseServerTypeLookup = Context.Data.Lookup.DatabaseServerTypeMongo;
                 break;
             default:
@@ -168,17 +168,17 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
 
 
         // Creating DatabaseBackupTask
-        DatabaseBackupTask databaseBackupTask = Context.ObjectFactory.CreateDatabaseBackupTask(task: taskBase,
-                                                                                               databaseTypeId: databaseServerTypeLookup.Id,
-                                                                                               databaseType: databaseServerTypeLookup,
+        DatabaseBackupTask databaseBackupTask = Context.ObjectFactory.CreateDatabaseBackupTask(0, task: taskBase,
+                                                                                               serverTypeId: databaseServerTypeLookup.Id,
+                                                                                               serverType: databaseServerTypeLookup,
                                                                                                serverAddress: taskData.ServerAddress,
                                                                                                userName: taskData.UserName,
                                                                                                password: taskData.Password,
                                                                                                databaseFilePath: taskData.DatabaseFilePath,
-                                                                                               backupNewDbs: taskData.BackupNewDatabases,
+                                                                                               backupNewDatabases: taskData.BackupNewDatabases,
                                                                                                backupTempDirectory: taskData.BackupTempDirectory,
-                                                                                               taskExecutionStatusId: Context.Data.Lookup.DatabaseBackupStatusCreated.Id,
-                                                                                               taskExecutionStatus: Context.Data.Lookup.DatabaseBackupStatusCreated,
+                                                                                               databaseBackupStatusTypeId: Context.Data.Lookup.DatabaseBackupStatusCreated.Id,
+                                                                                               databaseBackupStatusType: Context.Data.Lookup.DatabaseBackupStatusCreated,
                                                                                                completedAndTotal: $"0/{taskData.DatabaseList.Count}");
 
         // Everything from local scheduling onward sits inside the try, so a failure at any later
@@ -191,8 +191,8 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
             // Saves and schedules the task locally. The returned Data replaces the local instance
             // so that later steps use the stored id.
             IServiceResponse<TaskBase> taskSchedulingServiceResponse =
-                await _taskSchedulingService.CreateScheduledTaskAsync(_taskSchedulingService.Context.MessageFactory.CreateServiceRequest(parent: this,
-                                                                                                                                           data: taskBase));
+                await _taskSchedulingService.CreateScheduledTaskAsync(_taskSchedulingService.Context.MessageFactory.CreateServiceRequest(requester: this,
+                                                                                                                                           requestData: taskBase));
 
 
 
@@ -230,7 +230,7 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
             databaseBackupTask.Task = taskBase;
 
             // The cloud id returned for the backup task is stored on it by the update below.
-            DatabaseBackupTaskInfo createdDatabaseBackupTask = await _databaseBackupApiClient.CreateDatabaseBackupTaskAsync(databaseBackupTask);
+            Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup.DatabaseBackupTaskInfo createdDatabaseBackupTask = await _databaseBackupApiClient.CreateDatabaseBackupTaskAsync(databaseBackupTask);
 
             databaseBackupTask.CloudId = createdDatabaseBackupTask.Id;
             taskBase.StatusType = null;
@@ -243,7 +243,7 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
             // rollback runs.
             if (!await UpdateDatabaseBackupItemListAsync(databaseBackupTask.Id, 
                                                          taskData.DatabaseList, 
-                                                         ActivityCharacteristics.Creation))
+                                                         ActivityCharacteristics.Create))
             {
                 throw Context.MessageFactory.CreateComponentException(this, "Database backup creation failed!");
             }

@@ -23,6 +23,7 @@ using System.Linq;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Threading.Tasks;
+using Domains = Sytetor.Backup.Desktop.Interoperability.Domains;
 using ENDatabaseServerType = Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.DatabaseServerType;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
@@ -60,7 +61,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             // An Empty server type with no temp directory falls back to the workspace VirtualFiles
             // folder. This must happen before the path comparison below, or the default would
             // count as a directory change.
-            if (databaseBackupTask.ServerType.AsEnumeration<ENDatabaseServerType>() == ENDatabaseServerType.Empty && string.IsNullOrWhiteSpace(taskData.BackupTempDirectory))
+            if (databaseBackupTask.ServerType.AsEnumeration<ENDatabaseServerType>() == ENDatabaseServerType.Unknown && string.IsNullOrWhiteSpace(taskData.BackupTempDirectory))
             {
                 taskData.BackupTempDirectory = Path.Join(Context.Runtime.WorkspacePath, "VirtualFiles");
             }
@@ -154,12 +155,12 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 databaseBackupTask.ServerAddress = taskData.ServerAddress;
                 databaseBackupTask.UserName = taskData.UserName;
                 databaseBackupTask.Password = taskData.Password;
-                if (!await UpdateDatabaseBackupTaskAsync(databaseBackupTask, false))
+                if (!await UpdateDatabaseBackupTaskAsync(databaseBackupTask, false, false))
                 {
                     return null;
                 }
 
-                if (!await UpdateDatabaseBackupItemListAsync(databaseBackupTask.Id, taskData.DatabaseList))
+                if (!await UpdateDatabaseBackupItemListAsync(databaseBackupTask.Id, taskData.DatabaseList, ActivityCharacteristics.Update))
                 {
                     Logger.LogError("Database backup item list not updated!");
                     return null;
@@ -177,7 +178,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 // "3/5". The value must already contain a '/'.
                 databaseBackupTask.CompletedAndTotal = $"{databaseBackupTask.CompletedAndTotal.Substring(0, databaseBackupTask.CompletedAndTotal.IndexOf('/'))}/{databasesToBackup.Count}";
 
-                if (!await UpdateDatabaseBackupTaskAsync(databaseBackupTask, false))
+                if (!await UpdateDatabaseBackupTaskAsync(databaseBackupTask, false, false))
                 {
                     return null;
                 }

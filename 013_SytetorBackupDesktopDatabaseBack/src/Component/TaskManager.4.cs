@@ -39,7 +39,7 @@ public partial class TaskManager : TaskManagerBase
                 // A new item starts enabled if the user selected it, or, during initialization
                 // with BackupNewDbs set, whenever it is new to the task; otherwise it is stored
                 // disabled.
-                var status = selectedDatabaseNames.Contains(databaseName) || updateSource == ActivityCharacteristics.Initialization && databaseBackupTask.BackupNewDbs && !existingDatabaseNames.Contains(databaseName) ?
+                var status = selectedDatabaseNames.Contains(databaseName) || updateSource == ActivityCharacteristics.Execute && databaseBackupTask.BackupNewDbs && !existingDatabaseNames.Contains(databaseName) ?
                     Context.Data.Lookup.DatabaseBackupStatusCreated : Context.Data.Lookup.DatabaseBackupStatusDisabled;
                 return Context.ObjectFactory.CreateDatabaseBackupItem(0L, databaseBackupTask.Id, databaseBackupTask, null, databaseName, null,
                     status == Context.Data.Lookup.DatabaseBackupStatusCreated, null, status.Id, status, DateTime.Now, "");
@@ -136,8 +136,8 @@ public partial class TaskManager : TaskManagerBase
         {
             Context.Runtime.Notifications.Add(Context.ObjectFactory.CreateNotification(this,
                 Interoperability.Domains.Common.Notification.NotificationType.Information,
-                Interoperability.Domains.Common.Notification.NotificationTarget.Local,
-                Interoperability.Domains.Common.Notification.NotificationPriority.Normal,
+                Interoperability.Domains.Common.Notification.NotificationTarget.AgentGui,
+                Interoperability.Domains.Common.Notification.NotificationPriority.Medium,
                 "Database List Changed",
                 "Added Databases: " + string.Join(",", newDatabaseBackupItems.Select(db => db.DbName))));
         }
@@ -146,8 +146,8 @@ public partial class TaskManager : TaskManagerBase
         {
             Context.Runtime.Notifications.Add(Context.ObjectFactory.CreateNotification(this,
                 Interoperability.Domains.Common.Notification.NotificationType.Information, 
-                Interoperability.Domains.Common.Notification.NotificationTarget.Local, 
-                Interoperability.Domains.Common.Notification.NotificationPriority.Normal, 
+                Interoperability.Domains.Common.Notification.NotificationTarget.AgentGui, 
+                Interoperability.Domains.Common.Notification.NotificationPriority.Medium, 
                 "Database List Changed", 
                 "Removed Databases: " + string.Join(",", removedDatabaseBackupItems.Select(db => db.DbName))));
         }

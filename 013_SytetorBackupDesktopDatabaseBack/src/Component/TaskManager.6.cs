@@ -20,74 +20,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component;
 
 public partial class TaskManager : TaskManagerBase, ITaskManager
 {
-    #region DataOperations
-
-    public async Task<PaginationResponse<DbBackupHistory>> GetDatabaseBackupItemsHistoryAsync(
-        long? databaseBackupTaskId,
-        PaginationRequest paginationRequest)
-    {
-        return await _dbBackupHistoryRepositoryFactory.ScopeAsync(async repository =>
-        {
-            // Item count at database
-            var totalDatabaseBackupItemHistoryCountAtDB = await repository.CountAsync(
-                dbbih =>
-                    dbbih.DatabaseBackupTaskId == databaseBackupTaskId
-            );
-            // The query is filtered to the task and loads each history's item together with that
-            // item's task and status type. It is then paged according to paginationRequest.
-            var selectedDatabaseBackupItems = await repository.QueryLazyContinuationAsync(
-                query => query
-                    .If(
-                        paginationRequest.LastFetchedItemIndex > 0,
-                        query => query.Where(dbbih => dbbih.Id == paginationRequest.LastFetchedItemIndex))
-                    .Where(dbbih => dbbih.DatabaseBackupTaskId == databaseBackupTaskId)
-                    .Include(
-                        x => x.DatabaseBackupItem,
-                        includes: new IncludePath[]
-                        {
-                            new IncludePath
-                            {
-                                Path = new Expression<Func<DbBackupHistory, object?>>[]
-                                {
-                                    dbbih => dbbih.DatabaseBackupItem.DatabaseBackupTask,
-                                    dbbih => dbbih.DatabaseBackupItem.StatusType
-                                }
-                            }
-                        }),
-                paginationRequest);
-
-            return new PaginationResponse<DbBackupHistory>
-            {
-                DataCollection = selectedDatabaseBackupItems,
-                TotalItemCount = totalDatabaseBackupItemHistoryCountAtDB
-            };
-        });
-    }
-    #endregion
-
-    public async Task<IEnumerable<DbBackupHistory>> GetDatabaseBackupItemHistoryAsync(
-        long? databaseBackupItemId)
-        => await _dbBackupHistoryRepositoryFactory.ScopeAsync(async repository => (await repository.QueryLazyAsync(
-            expression: dbbi => (
-                    databaseBackupItemId == null || dbbi.DatabaseBackupItemId == databaseBackupItemId
-                ),
-            includes: new IncludePath[]
-            {
-                new IncludePath
-                {
-                    Path = new Expression<Func<DbBackupHistory, object?>> [] {
-                        dbbi => dbbi.DatabaseBackupItem.DatabaseBackupTask
-                    }
-                }
-            })).ToList());
-
     #region DatabaseBackupItem
-
-    public async Task<IEnumerable<DatabaseBackupItem>> GetDatabaseBackupItemsByCloudFileId(
-        long cloudFileId)
-        => await _databaseBackupItemRepositoryFactory.ScopeAsync(async repository =>
-            (await repository.QueryLazyAsync(
-                expression: dbbi => dbbi.BackupFile.CloudId == cloudFileId)).ToList());
 
     public async Task<bool> UpdateDatabaseBackupItemAsync(
         DatabaseBackupItem databaseBackupItem)
@@ -203,15 +136,8 @@ where Id in ({idsC})";
 
         // History rows are marked first, then the items themselves. Both use the deleted status
         // Id, and no row is removed.
-        await _databaseBackupItemRepository.ExecuteSqlCommandAsync(query: qUpdateDbBackupHistory);
-        await _databaseBackupItemRepository.ExecuteSqlCommandAsync(query: qUpdateDbBackupItem);
-    }
-
-    private async Task DeleteDatabaseBackupItemAsync(
-        DatabaseBackupItem databaseBackupItem)
-    {
-        await _databaseBackupItemRepository.DeleteAsync(databaseBackupItem);
-        await _databaseBackupApiClient.DeleteDatabaseBackupItemAsync(databaseBackupItem.CloudId);
+        await _databaseBackupItemRepository.ExecuteSqlCommandAsync(commandText: qUpdateDbBackupHistory);
+        await _databaseBackupItemRepository.ExecuteSqlCommandAsync(commandText: qUpdateDbBackupItem);
     }
 
     private async Task RollBackDb(long taskId)
@@ -254,8 +180,8 @@ where Id in ({idsC})";
                 .MessageFactory
                 .CreateComponentException(
                 this,
-                contentOrMessageFormat: "ScheduledTask not deleted.",
-                exception: response.Result.Exception);
+                exceptionMessage: "ScheduledTask not deleted.",
+                innerException: response.Result.Exception);
         }
 
         // The cloud copy of the task base is deleted last, only after the schedule deletion

@@ -52,9 +52,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             // id matches items without a task.
             return await _lifetimeScope.Resolve<Func<IDataEntityRepository<DatabaseBackupItem, long>>>().ScopeAsync(async (repository) =>
                  await repository.QueryLazyAsync(x => x.DatabaseBackupTaskId == databaseBackupTaskId &&
-                    (x.StatusTypeId == Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Status.Passive
-                        || x.StatusTypeId == Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Status.Waiting
-                        || x.StatusTypeId == Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Status.WaitingPreparation))
+                    (x.StatusTypeId == Context.Data.Lookup.DatabaseBackupStatusPassive.Id
+                        || x.StatusTypeId == Context.Data.Lookup.DatabaseBackupStatusCreated.Id
+                        || x.StatusTypeId == Context.Data.Lookup.DatabaseBackupStatusFirstMissionExpected.Id))
             );
         }
 
@@ -144,7 +144,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             if (_folderBackupService == null)
                 _folderBackupService = this.Context.Services.ServiceScope.Resolve<IFolderBackupService>();
 
-            var rootFoldersDataReq = _folderBackupService.Context.MessageFactory.CreateServiceRequest(this, _folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.LocalRoot));
+            var rootFoldersDataReq = _folderBackupService.Context.MessageFactory.CreateServiceRequest(this, _folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.LocalUser));
 
             // Matching is a plain substring test: a path counts as monitored when any local root
             // folder path appears anywhere inside it, so "C:\Data" also matches "C:\Data2\x".
@@ -157,7 +157,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             var databaseBackupItemRepository = _lifetimeScope.Resolve<IDataEntityRepository<DatabaseBackupItem, long>>();
 
-            var databaseBackupItemAtCloud = (DatabaseBackupItemInfo)null;
+            var databaseBackupItemAtCloud = (Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup.DatabaseBackupItemInfo)null;
 
             try
             {
@@ -186,7 +186,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             var databaseBackupItemRepository = _lifetimeScope.Resolve<IDataEntityRepository<DatabaseBackupItem, long>>();
 
-            IEnumerable<DatabaseBackupItemInfo> result = null;
+            IEnumerable<Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup.DatabaseBackupItemInfo> result = null;
 
             // The input is copied once so the cloud call and the local loop see the same items;
             // null becomes an empty array.
@@ -223,7 +223,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             var databaseBackupTaskRepository = _lifetimeScope.Resolve<IDataEntityRepository<DatabaseBackupTask, long>>();
 
-            var databaseBackupTaskAtCloud = (DatabaseBackupTaskInfo)null;
+            var databaseBackupTaskAtCloud = (Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup.DatabaseBackupTaskInfo)null;
 
             try
             {
@@ -231,21 +231,17 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 // deactivates it; for other updates, CloudId zero means create and anything else
                 // means update.
                 databaseBackupTaskAtCloud = isStatusUpdate ?
-                 databaseBackupTask.StatusTypeId == Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Status.Running ?
-                 await databaseBackupApiClient.ActivateDatabaseBackupTaskAsync(databaseBackupTask)
-                 : await databaseBackupApiClient.DeactivateDatabaseBackupTaskAsync(databaseBackupTask)
+                 databaseBackupTask.StatusTypeId == Context.Data.Lookup.DatabaseBackupStatusRunning.Id ?
+                 await databaseBackupApiClient.UpdateDatabaseBackupTaskAsync(databaseBackupTask)
+                 : await databaseBackupApiClient.UpdateDatabaseBackupTaskAsync(databaseBackupTask)
                  : databaseBackupTask.CloudId == 0 ?
                  await databaseBackupApiClient.CreateDatabaseBackupTaskAsync(databaseBackupTask)
-                 : await databaseBackupApiClient.UpdateDatabaseBackupTaskAsync(this.Context.Mapper.Map<DatabaseBackupTaskUpdateReqInfo>(databaseBackupTask));
+                 : await databaseBackupApiClient.UpdateDatabaseBackupTaskAsync(databaseBackupTask);
             }
             catch (Exception ex)
             {
                 this.Logger.LogError(ex, "Cloud side update of database backup task failed!");
 
-                // If the cloud call fails while the task is Running, the sub-process is told to
-                // exit.
-                if(databaseBackupTask.StatusTypeId == Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Status.Running)
-                    await SignalExitToSubProcessFromMain(databaseBackupTask);
             }
 
             databaseBackupTask.CloudId = databaseBackupTaskAtCloud?.Id ?? databaseBackupTask.CloudId;
@@ -263,8 +259,6 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 if (taskBase != null)
                 {
                     taskBase.StatusType = databaseBackupTask.StatusType;
-
-                    taskBase.StatusDate = databaseBackupTask.StatusDate;
 
                     result2 = await taskBaseRepository.UpdateAsync(taskBase) != null;
                 }
@@ -312,6 +306,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             return true;
         }
 
+        protected async Task DeleteDatabaseBackupItemAsync(
+            DatabaseBackupItem databaseBackupItem)
+        {
+            await _lifetimeScope.Resolve<IDataEntityRepository<DatabaseBackupItem, long>>().DeleteAsync(databaseBackupItem);
+            await _lifetimeScope.Resolve<IDatabaseBackupApiClient>().DeleteDatabaseBackupItemAsync(databaseBackupItem.CloudId);
+        }
+
         public virtual async Task<DatabaseBackupTask> GetDatabaseBackupTaskByTaskBaseIdAsync(long taskBaseId)
         {
             var databaseBackupTaskRepository = _lifetimeScope.Resolve<IDataEntityRepository<DatabaseBackupTask, long>>();
@@ -333,10 +334,17 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
         public virtual async Task<PaginationResponse<DbBackupHistory>> GetDatabaseBackupItemsHistoryAsync(long? databaseBackupTaskId, PaginationRequest paginationRequest)
         {
             return await _lifetimeScope.Resolve<Func<IDataEntityRepository<DbBackupHistory, long>>>().ScopeAsync(async (repository) =>
-                await repository.QueryPaginatedAsync(paginationRequest, x =>
-                x.DatabaseBackupItem.DatabaseBackupTaskId == databaseBackupTaskId,
-                null,
-                x => x.DatabaseBackupItem.Id, x => x.DatabaseBackupItem.StatusTypeId));
+            {
+                var query = (await repository.QueryLazyAsync(x =>
+                x.DatabaseBackupItem.DatabaseBackupTaskId == databaseBackupTaskId))
+                .OrderBy(x => x.DatabaseBackupItem.Id).ThenBy(x => x.DatabaseBackupItem.StatusTypeId);
+                var total = query.Count();
+                return new PaginationResponse<DbBackupHistory>
+                {
+                    Objects = query.Skip((paginationRequest.Page - 1) * paginationRequest.PerPage).Take(paginationRequest.PerPage).ToList(),
+                    PaginationInfo = new PaginationInformation { Page = paginationRequest.Page, PerPage = paginationRequest.PerPage, TotalRecords = total, LastPage = (int)Math.Ceiling(total / (double)paginationRequest.PerPage) }
+                };
+            });
         }
     }
 }

@@ -16,6 +16,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component;
 public abstract partial class TaskManagerBase : EntityComponentBase<IDatabaseBackupContext>
 {
 
+    public virtual Task<PaginationResponse<DatabaseBackupItemInfo>> GetDatabaseBackupItemsAsync(DatabaseBackupItemRequest request) =>
+        GetDatabaseBackupItemsFromCloudAsync(request);
+
     public virtual async Task<PaginationResponse<DatabaseBackupItemInfo>> GetDatabaseBackupItemsFromCloudAsync(
         DatabaseBackupItemRequest databaseBackupItemRequest)
     {
@@ -33,8 +36,8 @@ public abstract partial class TaskManagerBase : EntityComponentBase<IDatabaseBac
     public virtual async Task<IEnumerable<DbBackupHistory>> GetDatabaseBackupItemHistoryAsync(
         long? databaseBackupItemId) =>
         await _lifetimeScope.Resolve<Func<IDataEntityRepository<DbBackupHistory, long>>>()
-            .ScopeAsync(async repository => await repository.GetListLazyAsync(dbbi =>
-                (databaseBackupItemId == null || dbbi.DatabaseBackupItemId == databaseBackupItemId)).ToListAsync());
+            .ScopeAsync(async repository => (await repository.QueryLazyAsync(dbbi =>
+                (databaseBackupItemId == null || dbbi.DatabaseBackupItemId == databaseBackupItemId))).ToList());
 
     public virtual async Task<IEnumerable<DatabaseBackupItem>> GetDatabaseBackupItemsByCloudFileId(long cloudFileId)
     {

@@ -67,7 +67,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     // when the change is local and the task backs up new databases. The existence
                     // check always holds here because Except already removed existing names.
                     var ct = selectedDatabaseNames.Contains(databaseName) ||
-                        updateSource == Interoperability.Base.Audit.ActivityCharacteristics.OnDatabaseBackupTaskChangedLocally &&
+                        updateSource == Interoperability.Base.Audit.ActivityCharacteristics.Update &&
                         databaseBackupTask.BackupNewDbs && !existingDatabaseNames.Contains(databaseName)
                         ? Context.Data.Lookup.DatabaseBackupStatusCreated
                         : Context.Data.Lookup.DatabaseBackupStatusDisabled;
@@ -181,7 +181,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     .Notifications
                     .Add(Context
                         .ObjectFactory
-                        .CreateNotification(this, NotificationType.Informative, NotificationTarget.All, NotificationPriority.High, "Database List Changed", $"Added Databases: {string.Join(",", newDatabaseBackupItems.Select(db => db.DbName))}")
+                        .CreateNotification(this, NotificationType.Information, NotificationTarget.Both, NotificationPriority.High, "Database List Changed", $"Added Databases: {string.Join(",", newDatabaseBackupItems.Select(db => db.DbName))}")
                     );
             }
 
@@ -192,7 +192,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     .Notifications
                     .Add(Context
                         .ObjectFactory
-                        .CreateNotification(this, NotificationType.Informative, NotificationTarget.All, NotificationPriority.High, "Database List Changed", $"Removed Databases: {string.Join(",", removedDatabaseBackupItems.Select(db => db.DbName))}")
+                        .CreateNotification(this, NotificationType.Information, NotificationTarget.Both, NotificationPriority.High, "Database List Changed", $"Removed Databases: {string.Join(",", removedDatabaseBackupItems.Select(db => db.DbName))}")
                     );
             }
 

@@ -26,7 +26,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 throw Context.MessageFactory.CreateComponentException(this, $"The monitored directory cannot be selected as the temp directory. Path: {taskData.BackupTempDirectory}");
             }
 
-            if(taskData.ServerType == DatabaseServerType.MsSqlUSN && string.IsNullOrWhiteSpace(taskData.BackupTempDirectory)) 
+            if(taskData.ServerType == DatabaseServerType.MsSqlServerUSN && string.IsNullOrWhiteSpace(taskData.BackupTempDirectory)) 
             {
                 // A change-tracked task with no temp folder gets a VirtualFiles folder inside the
                 // workspace.
@@ -69,7 +69,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             // Advanced and task-scheduler schedules are built from the cron string, so without one
             // no task can be made. These checks return null instead of throwing, like the catch
             // block does, so callers must treat null as failure.
-            if ((taskData.ScheduleType == TaskScheduleType.Advanced || taskData.ScheduleType == TaskScheduleType.AsTaskScheduler) && string.IsNullOrEmpty(taskData.CronString))
+            if ((taskData.ScheduleType == TaskScheduleType.Cron || taskData.ScheduleType == TaskScheduleType.Calendar) && string.IsNullOrEmpty(taskData.CronString))
             {
                 Logger.LogError("Cron string cannot be null!");
                 return null;
@@ -83,7 +83,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             // With scheduling turned off, the task falls back to a one-time run whatever type was
             // requested. This happens after the checks above, so a disabled task still needs a
             // valid cron string or period.
-            taskData.ScheduleType = taskData.TaskSchedulingEnabled ? taskData.ScheduleType : TaskScheduleType.Once;
+            taskData.ScheduleType = taskData.TaskSchedulingEnabled ? taskData.ScheduleType : TaskScheduleType.Manual;
 
             List<TaskParameter> taskParameters = new();
 
@@ -106,7 +106,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             Lookup databaseServerType;
 
-            if(taskData.ServerType == DatabaseServerType.MsSqlUSN)
+            if(taskData.ServerType == DatabaseServerType.MsSqlServerUSN)
             {
                 databaseServerType = Context.Data.Lookup.DatabaseServerTypeMsSqlUSN;
             }
@@ -160,7 +160,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 // record is created from it.
                 databaseBackupTask = await _databaseBackupTaskRepository.CreateAsync(databaseBackupTask);
 
-                DatabaseBackupTaskInfo createdDatabaesBackupTask = await _databaseBackupApiClient.CreateDatabaseBackupTaskAsync(databaseBackupTask);
+                Interoperability.Domains.Communication.Model.ApiContract.DatabaseBackup.DatabaseBackupTaskInfo createdDatabaesBackupTask = await _databaseBackupApiClient.CreateDatabaseBackupTaskAsync(databaseBackupTask);
 
                 databaseBackupTask.CloudId = createdDatabaesBackupTask.Id;
                 taskBase.StatusType = null;

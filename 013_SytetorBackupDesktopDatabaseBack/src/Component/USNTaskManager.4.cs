@@ -12,6 +12,7 @@ using AutoMapper;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using USNBackup;
 
 namespace Sytetor.Backup.Desktop.DatabaseBackup.Component;
 

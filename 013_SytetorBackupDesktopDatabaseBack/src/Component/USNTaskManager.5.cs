@@ -51,7 +51,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 .Except(existingDatabaseNames)
                 .Select(databaseName =>
                 {
-                    var initialStatus = selectedDatabaseNames.Contains(databaseName) || (updateSource == ActivityCharacteristics.UserInitiated && databaseBackupTask.BackupNewDbs && !existingDatabaseNames.Contains(databaseName)) ? Context.Data.Lookup.DatabaseBackupStatusCreated : Context.Data.Lookup.DatabaseBackupStatusDisabled;
+                    var initialStatus = selectedDatabaseNames.Contains(databaseName) || (updateSource == ActivityCharacteristics.Execute && databaseBackupTask.BackupNewDbs && !existingDatabaseNames.Contains(databaseName)) ? Context.Data.Lookup.DatabaseBackupStatusCreated : Context.Data.Lookup.DatabaseBackupStatusDisabled;
                     return Context.ObjectFactory.CreateDatabaseBackupItem(
                         0,
                         databaseBackupTask.Id,
@@ -141,8 +141,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             if (newDatabaseBackupItems.Any())
             {
                 var notification = Context.ObjectFactory.CreateNotification(this,
-                    NotificationType.ClientAlert,
-                    NotificationTarget.Global,
+                    NotificationType.Information,
+                    NotificationTarget.Both,
                     NotificationPriority.Low,
                     "Database List Changed",
                     $"Added Databases: {string.Join(",", newDatabaseBackupItems.Select(db => db.DbName))}");
@@ -153,8 +153,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             if (removedDatabaseBackupItems.Any())
             {
                 var notification = Context.ObjectFactory.CreateNotification(this,
-                    NotificationType.ClientAlert,
-                    NotificationTarget.Global,
+                    NotificationType.Information,
+                    NotificationTarget.Both,
                     NotificationPriority.Low,
                     "Database List Changed",
                     $"Removed Databases: {string.Join(",", removedDatabaseBackupItems.Select(db => db.DbName))}");

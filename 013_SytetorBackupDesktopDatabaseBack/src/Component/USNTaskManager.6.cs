@@ -59,7 +59,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             // For NoSqlite tasks with no temp directory, the workspace "VirtualFiles" folder is
             // used, so the directory-change check below compares against this path rather than an
             // empty one.
-            if (databaseBackupTask.ServerType.AsEnumeration<DatabaseServerType>() == DatabaseServerType.NoSqlite && string.IsNullOrWhiteSpace(taskData.BackupTempDirectory)) {
+            if (databaseBackupTask.ServerType.AsEnumeration<DatabaseServerType>() == DatabaseServerType.Unknown && string.IsNullOrWhiteSpace(taskData.BackupTempDirectory)) {
                 taskData.BackupTempDirectory = System.IO.Path.Join(Context.Runtime.WorkspacePath, "VirtualFiles");
             }
 
@@ -98,7 +98,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             bool isDatabaseFilePathChange = !lastBackupFileNameRegex.Equals(taskData.BackupTempDirectory);
             // At and Every schedules need a cron string; this check runs before the task is marked
             // as changing, so returning null leaves nothing to undo.
-            if ((taskData.ScheduleType == Interoperability.Domains.TaskScheduling.Models.TaskScheduleType.At || taskData.ScheduleType == Interoperability.Domains.TaskScheduling.Models.TaskScheduleType.Every) && string.IsNullOrEmpty(taskData.CronString)) {
+            if ((taskData.ScheduleType == Interoperability.Domains.TaskScheduling.Models.TaskScheduleType.Cron || taskData.ScheduleType == Interoperability.Domains.TaskScheduling.Models.TaskScheduleType.Calendar) && string.IsNullOrEmpty(taskData.CronString)) {
                 Logger.LogError($"Cron string cannot be null!");
                 return null;
             }
@@ -131,7 +131,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 databaseBackupTask.ServerAddress = taskData.ServerAddress;
                 databaseBackupTask.UserName = taskData.UserName;
                 databaseBackupTask.Password = taskData.Password;
-                Task<bool> updateDatabaseBackupTaskStep = UpdateDatabaseBackupTaskAsync(databaseBackupTask);
+                Task<bool> updateDatabaseBackupTaskStep = UpdateDatabaseBackupTaskAsync(databaseBackupTask, false, false);
                 if (!await updateDatabaseBackupTaskStep) {
                     return null;
                 }
@@ -172,7 +172,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 // count, for example "3/5" with 4 enabled items becomes "3/4". A value without '/'
                 // makes IndexOf return -1 and Substring throw.
                 databaseBackupTask.CompletedAndTotal = $"{databaseBackupTask.CompletedAndTotal.Substring(0, databaseBackupTask.CompletedAndTotal.IndexOf('/'))}/{databasesToBackup.Count}";
-                updateDatabaseBackupTaskStep = UpdateDatabaseBackupTaskAsync(databaseBackupTask);
+                updateDatabaseBackupTaskStep = UpdateDatabaseBackupTaskAsync(databaseBackupTask, false, false);
 
                 #endregion
 
@@ -194,7 +194,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
                 // When scheduling is disabled, the type is forced to Never before mapping, so the
                 // parameters built below describe an unscheduled task.
-                taskData.ScheduleType = taskData.TaskSchedulingEnabled ? taskData.ScheduleType : Interoperability.Domains.TaskScheduling.Models.TaskScheduleType.Never;
+                taskData.ScheduleType = taskData.TaskSchedulingEnabled ? taskData.ScheduleType : Interoperability.Domains.TaskScheduling.Models.TaskScheduleType.Manual;
 
                 taskBase.TaskParameters = new List<TaskParameter>();
                 AddTaskParameters(Context.Mapper.Map<ScheduleData>(taskData), taskBase.TaskParameters as List<TaskParameter>);
@@ -234,7 +234,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 if (isDatabaseFilePathChange) {
                     foreach (DatabaseBackupItem dbbi in databasesToBackup) {
                         if (dbbi.BackupFileId != null) {
-                            File file = await _fileRepo.GetAsync((long)dbbi.BackupFileId);
+                            Interoperability.Domains.DataAccess.Model.File file = await _fileRepo.GetAsync((long)dbbi.BackupFileId);
                             if (file != null) {
                                 string newFilePath = System.IO.Path.Combine(databaseBackupTask.BackupTempDirectory, System.IO.Path.GetFileName(file.Path));
                                 file.Path = newFilePath;

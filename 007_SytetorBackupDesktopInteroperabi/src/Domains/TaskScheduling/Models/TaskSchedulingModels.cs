@@ -13,7 +13,10 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models
         Daily,
         Weekly,
         Periodic,
-        Manual
+        Manual,
+        Cron,
+        Calendar,
+        OneTime
     }
 
     public enum TaskDailyTimeType
