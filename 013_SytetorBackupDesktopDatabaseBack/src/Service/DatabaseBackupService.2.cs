@@ -71,7 +71,7 @@ public partial class DatabaseBackupService : ServiceBase<IDatabaseBackupContext>
     {
         return await TryServiceResponseAsync(async () =>
         {
-            return await _taskManager.GetDatabaseBackupTaskListAsync(trackChanges: false);
+            return await _taskManager.GetDatabaseBackupTaskListAsync(isDeleted: false);
         });
     }
 
@@ -79,7 +79,7 @@ public partial class DatabaseBackupService : ServiceBase<IDatabaseBackupContext>
     {
         return await TryServiceResponseAsync(async () =>
         {
-            var databaseBackupItems = (await _taskManager.GetDatabaseBackupItemsStatusAsync(request.Data)).ToList();
+            var databaseBackupItems = (await _taskManager.GetDatabaseBackupItemsAsync(request.Data)).ToList();
 
             return Context.Mapper.Map<List<DatabaseBackupItemStatusInfo>>(databaseBackupItems);
         });
@@ -100,7 +100,7 @@ public partial class DatabaseBackupService : ServiceBase<IDatabaseBackupContext>
         return await TryServiceResponseAsync(async () =>
         {
             // The manager already returns the paged DTO, so no mapping is applied here.
-            return await _taskManager.GetDatabaseBackupItemsAsync(databaseBackupItemRequest: request.Data);
+            return await _taskManager.GetDatabaseBackupItemsAsync(request: request.Data);
         });
     }
 
@@ -116,7 +116,7 @@ public partial class DatabaseBackupService : ServiceBase<IDatabaseBackupContext>
     {
         return await TryServiceResponseAsync(async () =>
         {
-            var databaseBackupItem = await _taskManager.GetDatabaseBackupItemFromCloudAsync(databaseBackupItemId: request.Data);
+            var databaseBackupItem = await _taskManager.GetDatabaseBackupItemFromCloudAsync(databaseBackupItemCloudId: request.Data);
 
             // A task item with no cloud file asks for versions of id -1, which lets the empty-list
             // check below report it as not yet backed up.
@@ -142,9 +142,9 @@ public partial class DatabaseBackupService : ServiceBase<IDatabaseBackupContext>
         {
             // The request carries the database backup task id, while deletion goes by the general
             // task id stored on it, so the task is loaded first to translate one into the other.
-            var databaseBackupTask = await _taskManager.GetDatabaseBackupTaskAsync(databaseBackupTaskId: request.Data);
+            var databaseBackupTask = await _taskManager.GetDatabaseBackupTaskAsync(id: request.Data);
 
-            return await _taskManager.DeleteTaskAsync(taskId: databaseBackupTask.TaskId);
+            return await _taskManager.DeleteTaskAsync(databaseBackupTask.TaskId);
         });
     }
 

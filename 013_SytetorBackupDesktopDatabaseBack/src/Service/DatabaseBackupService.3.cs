@@ -30,7 +30,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
         public async Task<IServiceResponse<bool>> RunDatabaseBackupTaskAsync(IServiceRequest<long> request)
         {
             // Encapsulation
-            return await TryServiceResponseAsync(action: async () =>
+            return await TryServiceResponseAsync(handler: async () =>
             {
                 // ================================================
                 // Get database backup task.
@@ -44,8 +44,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                     // The request data is the database backup task id; an unknown id stops before
                     // any validation or scheduling work.
                     throw Context.MessageFactory.CreateComponentException(
-                        component: this,
-                        message: $"Database backup task not found!! Id: {request.Data}");
+                        this,
+                        exceptionMessage: $"Database backup task not found!! Id: {request.Data}");
                 }
 
                 // Task activity validation.
@@ -54,8 +54,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                     // The task is loaded first so its name and cloud id can appear in the
                     // validation failure message.
                     throw Context.MessageFactory.CreateComponentException(
-                        component: this,
-                        message: $"{validationResult} Cannot start database backup task. Task Name: {databaseBackupTask.Task?.Name} Task Cloud Id: {databaseBackupTask.Task?.CloudId}");
+                        this,
+                        exceptionMessage: $"{validationResult} Cannot start database backup task. Task Name: {databaseBackupTask.Task?.Name} Task Cloud Id: {databaseBackupTask.Task?.CloudId}");
                 }
 
                 // ================================================
@@ -66,7 +66,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 // Verify installation.
                 (await _installationService
                     .VerifyCurrentInstallationAsync(
-                        Context.MessageFactory.CreateServiceRequest(caller: this)))
+                        Context.MessageFactory.CreateServiceRequest(requester: this)))
                         .ThrowIfFailedOrNot(expected: true, message: "Invalid response!");
 
 
@@ -79,20 +79,20 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 // through the scheduling event handler, which adds an activity output to the bag
                 // that is watched below.
                 var response = await _taskSchedulingService.ExecuteScheduledTaskNowAsync(
-                    request.Reuse(data: databaseBackupTask.Task));
+                    request.Reuse(requestData: databaseBackupTask.Task));
 
                 // Both the service call and its boolean data must succeed; a successful response
                 // carrying false is treated as a failed start.
                 if (!response.IsSuccessful || !response.Data)
                 {
                     throw Context.MessageFactory.CreateComponentException(
-                        component: this,
-                        message: $"Database backup task execution failed! Id: {databaseBackupTask.Id}",
-                        exception: response.Exception);
+                        this,
+                        exceptionMessage: $"Database backup task execution failed! Id: {databaseBackupTask.Id}",
+                        innerException: response.Exception);
                 }
 
                 // Monitoring database operation activity result.
-                var activityOutput = _databaseBackupTaskRunBag.Watch(subject: subject =>
+                var activityOutput = _databaseBackupTaskRunBag.Watch(func: subject =>
                 {
                     // The bag holds outputs from every run, so match on both the task id and a
                     // timestamp no earlier than the trigger time; this skips stale outputs left by
@@ -119,8 +119,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                     // The exception recorded by the event handler is rethrown when present, so the
                     // caller sees the original failure rather than a generic message.
                     throw activityOutput?.Exception ?? Context.MessageFactory.CreateComponentException(
-                        component: this,
-                        message: $"Database backup task execution failed! Id: {databaseBackupTask.Id}");
+                        this,
+                        exceptionMessage: $"Database backup task execution failed! Id: {databaseBackupTask.Id}");
                 }
 
                 // TryTake on a ConcurrentBag removes an arbitrary item, not necessarily the output
@@ -130,7 +130,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 // Get response value.
                 return response.Data;
 
-            }, cloneData: false);
+            });
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
             // The scheduler event carries only the base task, so the database backup task is
             // looked up by its base task id.
             var databaseBackupTask = await
-                _taskManager.GetDatabaseBackupTaskByTaskBaseIdAsync(id: taskSchedulingEvent.TaskBase.Id);
+                _taskManager.GetDatabaseBackupTaskByTaskBaseIdAsync(taskBaseId: taskSchedulingEvent.TaskBase.Id);
 
 
             // Check if database task is null.
@@ -172,14 +172,14 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
             {
                 // Get database backup task by task base id.
                 databaseBackupTask = await
-                    _taskManager.GetDatabaseBackupTaskByTaskBaseIdAsync(id: taskSchedulingEvent.TaskBase.Id);
+                    _taskManager.GetDatabaseBackupTaskByTaskBaseIdAsync(taskBaseId: taskSchedulingEvent.TaskBase.Id);
 
                 // Run task.
                 bool result = await _taskRunner.RunDatabaseBackupTaskAsync(task: databaseBackupTask);
 
                 // Add result to bag.
                 _databaseBackupTaskRunBag.Add(Context.MessageFactory.CreateActivityOutput(
-                    activator: _taskRunner, result: databaseBackupTask));
+                    source: _taskRunner, outputData: databaseBackupTask));
 
                 // Logging.
                 Logger.LogDebug(message: "Database backup task '{Name}' start result: {Result}",
@@ -192,7 +192,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
 
                 // Add result to bag.
                 _databaseBackupTaskRunBag.Add(Context.MessageFactory.CreateActivityOutput(
-                    activator: _taskRunner, result: databaseBackupTask, exception: ex));
+                    source: _taskRunner, outputData: databaseBackupTask, exception: ex));
             }
         }
         /// <summary>
@@ -203,7 +203,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
         public async Task<IServiceResponse<bool>> CancelDatabaseBackupTaskAsync(IServiceRequest<long> request)
         {
             // Encapsulation
-            return await TryServiceResponseAsync(action: async () =>
+            return await TryServiceResponseAsync(handler: async () =>
             {
                 // Get database backup task.
                 var databaseBackupTask = await
@@ -212,7 +212,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 // Run cancel request.
                 return await _taskRunner.CancelDatabaseBackupTaskAsync(databaseBackupTask);
 
-            }, cloneData: false);
+            });
         }
         #endregion
     }

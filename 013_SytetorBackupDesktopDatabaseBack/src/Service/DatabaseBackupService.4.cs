@@ -68,14 +68,14 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                         // A queued item whose local status is not yet final but whose version
                         // download reports Finished is moved back to InProgress, so the duplicate
                         // check below treats it as still active.
-                        if (!_finishedDownloadStatuses.Contains(downloadInfoItem.Item2.Status) && downloadStatus == DownloadStatus.Finished)
+                        if (!_finishedDownloadStatuses.Contains(downloadInfoItem.Item2.Status) && downloadStatus == DownloadStatus.NotInQueue)
                         {
                             downloadInfoItem.Item2.Status = FileTransferStatus.InProgress;
                         }
 
                         // Only items still in progress or waiting block a new request; finished,
                         // failed or cancelled entries may be queued again for the same file.
-                        if (downloadInfoItem.Item2.Status == FileTransferStatus.InProgress || downloadInfoItem.Item2.Status == FileTransferStatus.WaitingForDownload)
+                        if (downloadInfoItem.Item2.Status == FileTransferStatus.InProgress || downloadInfoItem.Item2.Status == FileTransferStatus.Waiting)
                         {
                             databaseToDownload.FileId = databaseBackupItem.BackupFile.Id;
                             databaseToDownload.Status = FileTransferStatus.Failed;
@@ -99,7 +99,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                     // The item is WaitingForDownload only when the call succeeded and returned
                     // true; any other outcome is marked Cancelled and carries the exception
                     // message, which may be null.
-                    databaseToDownload.Status = (downloadServiceResponse.IsSuccessful && downloadServiceResponse.Data) ? FileTransferStatus.WaitingForDownload : FileTransferStatus.Cancelled;
+                    databaseToDownload.Status = (downloadServiceResponse.IsSuccessful && downloadServiceResponse.Data) ? FileTransferStatus.Waiting : FileTransferStatus.Cancelled;
                     databaseToDownload.Message = (downloadServiceResponse.IsSuccessful && downloadServiceResponse.Data) ? "Ok." : downloadServiceResponse.Exception?.Message;
                 }
 
@@ -138,7 +138,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
 
                         // Status is changed on the queued item itself, so the change persists for
                         // later queueing and listing calls.
-                        if (!_finishedDownloadStatuses.Contains(downloadItem.Status) && downloadStatus == DownloadStatus.Finished)
+                        if (!_finishedDownloadStatuses.Contains(downloadItem.Status) && downloadStatus == DownloadStatus.NotInQueue)
                         {
                             downloadItem.Status = FileTransferStatus.InProgress;
                         }
@@ -148,13 +148,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                         downloadItem.Message ??= downloadItem.Status switch
                         {
                             FileTransferStatus.Failed => "Invalid download request!",
-                            FileTransferStatus.WaitingForDownload => "Waiting for download to be started!",
+                            FileTransferStatus.Waiting => "Waiting for download to be started!",
                             FileTransferStatus.InProgress => "Downloading.",
-                            FileTransferStatus.Downloaded => "Download finished! Preparing for finalization.",
-                            FileTransferStatus.HandleTransferredFile => "Finalizing.",
+                            FileTransferStatus.TransferCompleted => "Download finished! Preparing for finalization.",
+                            FileTransferStatus.Finalizing => "Finalizing.",
                             FileTransferStatus.Successful => "Download completed.",
-                            FileTransferStatus.Cancelled => "Download failed!",
-                            FileTransferStatus.AbortTransfer => "Download cancelled!",
+                            FileTransferStatus.Invalid => "Download failed!",
+                            FileTransferStatus.Cancelled => "Download cancelled!",
                             _ => "Unknown!"
                         };
 
@@ -185,14 +185,14 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
         /// </summary>
         private Task<bool> CanPerformTaskActivityAsync(out string validationResult, bool checkAppRunningStatus = true, bool checkServiceRunningStatus = true, bool checkCloudServiceAccessibility = true)
         {
-            if (Context.Configuration.ServiceLicense.GetActiveLicenseByLicenseType(LicenseType.Subscribed) == null)
+            if (Context.Configuration.ServiceLicense.GetActiveLicenseByLicenseType(LicenseType.Professional) == null)
             {
                 validationResult = "Inappropriate license type.";
 
                 return Task.FromResult(false);
             }
 
-            if (checkAppRunningStatus && Context.Runtime.Application.StatusAction != ApplicationAction.Start)
+            if (checkAppRunningStatus && Context.Runtime.Application.StatusAction != ApplicationAction.Run)
             {
                 validationResult = "The app is not running.";
 
@@ -208,14 +208,14 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
 
             // This check is also controlled by checkServiceRunningStatus, so turning that flag off
             // skips both the service and task scheduling checks.
-            if (checkServiceRunningStatus && _taskSchedulingService.Status != Interoperability.Base.Encapsulation.Component.ComponentStatus.Available)
+            if (checkServiceRunningStatus && _taskSchedulingService.Status != Interoperability.Base.Encapsulation.Component.ComponentStatus.Running)
             {
                 validationResult = "The task scheduling service is not running.";
 
                 return Task.FromResult(false);
             }
 
-            if (checkCloudServiceAccessibility && Context.Runtime.CloudServiceStatus != CloudServiceStatus.Accessible)
+            if (checkCloudServiceAccessibility && Context.Runtime.CloudServiceStatus != CloudServiceStatus.Online)
             {
                 validationResult = "The cloud service is not accessible.";
 
@@ -237,7 +237,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
         {
             ApplicationAction actionOnApp = Context.Runtime.Application.StatusAction;
 
-            if ((actionOnApp == ApplicationAction.Shutdown || actionOnApp == ApplicationAction.Terminate) && @event.NewValue != ApplicationStatus.TerminateActivities)
+            if ((actionOnApp == ApplicationAction.Stop) && @event.NewValue != ApplicationStatus.Terminating)
             {
                 await _taskRunner.StopAsync();
             }

@@ -59,11 +59,41 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
         private readonly FileTransferStatus[] _finishedDownloadStatuses = new FileTransferStatus[]
         {
             FileTransferStatus.Cancelled,
-            FileTransferStatus.Succeeded,
+            FileTransferStatus.Successful,
             FileTransferStatus.Failed
         };
 
         private readonly IList<DatabaseBackupDownloadRequestData> _downloadQueue;
+
+        public DatabaseBackupService(Autofac.ILifetimeScope lifetimeScope,
+            IDatabaseConnector databaseConnector,
+            ITaskManager taskManager,
+            ITaskRunner taskRunner,
+            ITaskSchedulingService taskSchedulingService,
+            IVersionManagementService versionManagementService,
+            IConsumer<TaskSchedulingEvent> taskSchedulingConsumer,
+            IConsumer<SynchronizationEvent> synchronizationEventConsumer,
+            IConsumer<DownloadEvent> downloadEventConsumer,
+            IDataEntityRepository<UploadTask, long> uploadTaskRepository,
+            Func<IDataEntityRepository<DbBackupHistory, long>> dbBackupHistoryRepositoryFactory,
+            IDatabaseBackupFileApiClient databaseBackupFileApiClient,
+            IConsumer<ApplicationStatusChangedEvent> applicationStatusChangeConsumer) : base(lifetimeScope)
+        {
+            _databaseConnector = databaseConnector;
+            _taskManager = taskManager;
+            _taskRunner = taskRunner;
+            _taskSchedulingService = taskSchedulingService;
+            _versionManagementService = versionManagementService;
+            _taskSchedulingConsumer = taskSchedulingConsumer;
+            _synchronizationEventConsumer = synchronizationEventConsumer;
+            _downloadEventConsumer = downloadEventConsumer;
+            _uploadTaskRepository = uploadTaskRepository;
+            _dbBackupHistoryRepositoryFactory = dbBackupHistoryRepositoryFactory;
+            _databaseBackupFileApiClient = databaseBackupFileApiClient;
+            _applicationStatusChangeConsumer = applicationStatusChangeConsumer;
+            _databaseBackupTaskRunBag = new ConcurrentBag<IActivityOutput<DatabaseBackupTask>>();
+            _downloadQueue = new List<DatabaseBackupDownloadRequestData>();
+        }
 
         #region Service Implementation
 
@@ -75,14 +105,14 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
             // the service does not add a second handler.
             if (_applicationStatusChangeConsumer.Status != Interoperability.Base.Encapsulation.Component.ComponentStatus.Running)
             {
-                await _applicationStatusChangeConsumer.StartAsync(ApplicationStatusChangedEvent.TopicKey.ToString(), maxDegreeOfParallelism: 1, action: async (@event) =>
+                await _applicationStatusChangeConsumer.StartAsync(ApplicationStatusChangedEvent.TopicKey.ToString(), numOfParallel: 1, operation: async (@event) =>
                 {
                     // Running tasks are stopped only while the application is starting or
                     // stopping, and only when the event's new status is not Stopped; an event that
                     // reports Stopped leaves the runner as it is.
-                    if (Context.Runtime.Application.StatusAction is ApplicationAction.Starting or ApplicationAction.Stopping)
+                    if (Context.Runtime.Application.StatusAction is ApplicationAction.Run or ApplicationAction.Stop)
                     {
-                        if (@event.NewValue != ApplicationStatus.Stopped)
+                        if (@event.NewValue != ApplicationStatus.StoppedDueUserRequest)
                         {
                             await _taskRunner.StopAsync();
                         }
@@ -104,8 +134,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                     // Each consumer runs with a parallelism of one, so events on a topic are
                     // handled one at a time and the download queue is never updated by two of
                     // these handlers at once.
-                    await _taskSchedulingConsumer.StartAsync(TaskSchedulingTopic.DatabaseBackupTaskSchedulingRequests.ToString(), maxDegreeOfParallelism: 1, DatabaseBackupSchedulingEventHandler);
-                    await _downloadEventConsumer.StartAsync(VersionManagementTopic.DatabaseBackupFileDownloadSession.ToString(), maxDegreeOfParallelism: 1,
+                    await _taskSchedulingConsumer.StartAsync(TaskSchedulingTopic.TaskExecutionRequested.ToString(), numOfParallel: 1, DatabaseBackupSchedulingEventHandler);
+                    await _downloadEventConsumer.StartAsync(VersionManagementTopic.DownloadResult.ToString(), numOfParallel: 1,
                         (downloadEvent) =>
                         {
                             // Flattens every queued download group into single items paired with
@@ -115,7 +145,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                             var downloadItem = _downloadQueue
                             .SelectMany(downloadGroup => downloadGroup.Databases.Select(downloadItem => new { DownloadFolder = downloadGroup.DownloadFolder, DownloadItem = downloadItem }))
                             .OrderByDescending(downloadInfo => downloadInfo.DownloadItem.DownloadRequestDate)
-                            .FirstOrDefault(downloadInfo => downloadInfo.DownloadItem.FileId == downloadEvent.File.Id && (downloadInfo.DownloadItem.Status == FileTransferStatus.Downloading || downloadInfo.DownloadItem.Status == FileTransferStatus.Queued))?.DownloadItem;
+                            .FirstOrDefault(downloadInfo => downloadInfo.DownloadItem.FileId == downloadEvent.File.Id && (downloadInfo.DownloadItem.Status == FileTransferStatus.InProgress || downloadInfo.DownloadItem.Status == FileTransferStatus.Waiting))?.DownloadItem;
 
                             // An event for a file with no pending item in the queue is ignored
                             // rather than treated as an error.
@@ -123,58 +153,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                             {
                                 // Only Succeeded or Failed is set here; Cancelled, the third
                                 // finished status, never comes from a download event.
-                                downloadItem.Status = downloadEvent.IsSucceded ? FileTransferStatus.Succeeded : FileTransferStatus.Failed;
+                                downloadItem.Status = downloadEvent.IsSucceded ? FileTransferStatus.Successful : FileTransferStatus.Failed;
                             }
                             return Task.CompletedTask;
                         });
 
-                    // SYNCHRONIZATION //
-                    if (_synchronizationEventConsumer.Status != Interoperability.Base.Encapsulation.Component.ComponentStatus.Running)
-                    {
-                        await _synchronizationEventConsumer.StartAsync(SynchronizationTopic.DatabaseBackup.ToString(), maxDegreeOfParallelism: 1, action: async (synchronizationEvent) =>
-                        {
-                            foreach (var unsynchronizedItem in synchronizationEvent.UnsynchronizedItems)
-                            {
-                                var unsynchronizedDatabaseBackupTask = unsynchronizedItem as DatabaseBackupTaskInfo;
-
-                                // Unsynchronized items of other kinds can arrive on this topic and
-                                // are skipped.
-                                if (unsynchronizedDatabaseBackupTask == null) continue;
-
-                                // Each task gets its own request keyed by its cloud id, with a
-                                // correlation id that marks the work as coming from
-                                // synchronization.
-                                var request = contextService.Reuse(unsynchronizedItem.CloudId, correlationId: CreateDefaultCorelationId(methodKey: "DatabaseBackupSynchronization"));
-
-                                var requestData = new DatabaseBackupTaskDownloadRequestData()
-                                {
-                                    DownloadFolder = unsynchronizedDatabaseBackupTask.AccountBackupFolder,
-                                    Databases = new List<DatabaseBackupDownloadItemInfo>()
-                                };
-
-                                // Every file of the cloud task becomes one download item, carrying
-                                // the network checksum as the source hash for the local copy.
-                                foreach (var unsynchronizedFile in unsynchronizedDatabaseBackupTask.Files)
-                                {
-                                    requestData.Databases.Add(new DatabaseBackupDownloadItemInfo
-                                    {
-                                        FileId = unsynchronizedFile.CloudId,
-                                        DatabaseInfo = new DatabaseInfo
-                                        {
-                                            Name = unsynchronizedFile.BackupSourceIdentifier,
-                                            FileSize = unsynchronizedFile.FileSize,
-                                            SourceHashCode = unsynchronizedFile.NetworkChecksum
-                                        }
-                                    });
-                                }
-
-                                // Downloads are awaited one task at a time, so a long
-                                // synchronization holds this consumer until all tasks have been
-                                // requested.
-                                await request.InvokeAsync(x => DownloadDatabaseBackupAsync(x, requestData));
-                            }
-                        });
-                    }
                 }
 
                 return true;
@@ -221,7 +204,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 // an empty list.
                 return (await _databaseConnector.GetDatabaseListAsync(request.Data)).Select((dbName) => new DatabaseBackupItemInfo() { DatabaseName = dbName });
 
-            }, result: null);
+            }, onErrorResult: null);
         }
 
         public async Task<IServiceResponse<DatabaseBackupTaskInfo>> CreateDatabaseBackupTaskAsync(IServiceRequest<DatabaseBackupTaskCreateRequestData> request)
@@ -231,9 +214,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 // Cloud backup is validated, while class permission and task sequence limit checks
                 // are skipped; a failed check throws with the validation message so the task is
                 // never created.
-                if (await CanPerformTaskActivityAsync(out string validationResult, validateClassActivityPermission: false, validateTaskSequenceLimit: false, validateCloudBackup: true) == false)
+                if (await CanPerformTaskActivityAsync(out string validationResult, checkCloudServiceAccessibility: true) == false)
                 {
-                    throw Context.MessageFactory.CreateComponentException(this, $"{validationResult} Cannot create database backup task.", exception: null);
+                    throw Context.MessageFactory.CreateComponentException(this, $"{validationResult} Cannot create database backup task.", innerException: null);
                 }
 
                 // The created base task is looked up again as a database backup task so the caller
@@ -244,7 +227,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 // Yields null if the read returns no response, and the whole call returns null on
                 // failure.
                 return (await GetDatabaseBackupTaskAsync(request.Reuse(task.Id)))?.Data;
-            }, result: null);
+            }, onErrorResult: null);
         }
 
         public async Task<IServiceResponse<DatabaseBackupTaskInfo>> UpdateDatabaseBackupTaskAsync(IServiceRequest<DatabaseBackupTaskUpdateRequestData> request)
@@ -253,9 +236,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
             {
                 // Uses the same checks as creation, so updating is blocked whenever creating would
                 // be.
-                if (await CanPerformTaskActivityAsync(out string validationResult, validateClassActivityPermission: false, validateTaskSequenceLimit: false, validateCloudBackup: true) == false)
+                if (await CanPerformTaskActivityAsync(out string validationResult, checkCloudServiceAccessibility: true) == false)
                 {
-                    throw Context.MessageFactory.CreateComponentException(this, $"{validationResult} Cannot update database backup task.", exception: null);
+                    throw Context.MessageFactory.CreateComponentException(this, $"{validationResult} Cannot update database backup task.", innerException: null);
                 }
 
                 // The updated base task is read back as a database backup task, so the returned
@@ -264,7 +247,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 var task = await _taskManager.GetDatabaseBackupTaskByTaskBaseIdAsync(taskBase.Id);
 
                 return (await GetDatabaseBackupTaskAsync(request.Reuse(task.Id)))?.Data;
-            }, result: null);
+            }, onErrorResult: null);
         }
 
         #endregion
