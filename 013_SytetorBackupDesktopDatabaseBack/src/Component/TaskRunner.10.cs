@@ -108,7 +108,7 @@ public partial class TaskRunner
         if (freeSpace < minFreeSpace)
         {
             validationResult =
-                $"No enough free space available: Expected: '{minFreeSpace.ToBytesString()}', Available: '{freeSpace.ToBytesString()}'";
+                $"No enough free space available: Expected: '{minFreeSpace:N0} bytes', Available: '{freeSpace:N0} bytes'";
             return false;
         }
 
@@ -196,9 +196,9 @@ public partial class TaskRunner
 
             // An upload counts as unfinished while its Progress is below 1. When the item has no
             // backup file, the predicate never matches, so no upload can block validation.
-            if (_uploadTaskRepositoryFactory.Scope(async repository => (await repository.QueryLazyAsync(uploadTask =>
+            if (_uploadTaskRepositoryFactory.ScopeAsync(async repository => (await repository.QueryLazyAsync(uploadTask =>
                     databaseBackupItem.BackupFile != null && uploadTask.FileId == databaseBackupItem.BackupFile.Id &&
-                    uploadTask.Progress < 1)).ToList()).Any())
+                    uploadTask.Progress < 1)).ToList()).Result.Any())
             {
                 validationResult = "An upload task is in progress for database backup file!";
                 return false;
@@ -230,7 +230,7 @@ public partial class TaskRunner
 
         // Backups of the internal database are not logged at debug level. A task or ServerType
         // that is null compares as not internal, so it is logged.
-        if (databaseBackupItem.DatabaseBackupTask?.ServerType.AsEnumeration<DatabaseServerType>() != DatabaseServerType.InternalDatabase)
+        if (databaseBackupItem.DatabaseBackupTask?.ServerType.AsEnumeration<DatabaseServerType>() != DatabaseServerType.Unknown)
         {
             Logger.LogDebug("Database backup created: {DbName}", databaseBackupItem.DbName);
         }

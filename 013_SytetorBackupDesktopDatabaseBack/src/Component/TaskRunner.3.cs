@@ -165,7 +165,7 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
         // The file argument only selects the API. The payload sent is
         // databaseBackupItem.BackupFile. Classic uses the classic client, and every other
         // versioning type uses the USN client.
-        return file.FileVersioningType == FileVersioningType.Classic
+        return file.FileVersioningType == FileVersioningType.Normal
                     ? await _databaseBackupFileApiClient.CreateSqlFileAsync(databaseBackupItem.BackupFile, databaseBackupItem)
                     : await _usnFileApiClient.CreateAsync(databaseBackupItem.BackupFile, databaseBackupItem);
     }
@@ -174,28 +174,28 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
     {
         // CloudFileId must be set. The ! only silences the nullability warning, and .Value throws
         // InvalidOperationException when it is null.
-        return file.FileVersioningType == FileVersioningType.Classic
+        return file.FileVersioningType == FileVersioningType.Normal
                    ? await _databaseBackupFileApiClient.GetSqlFileAsync(cloudDatabaseBackupItem.CloudFileId!.Value)
                    : await _usnFileApiClient.GetAsync(cloudDatabaseBackupItem.CloudFileId!.Value);
     }
 
     private async Task<FileVersionInfo> CreateSqlFileVersionAsync(File file, DatabaseBackupFileVersionCreateRequest databaseBackupFileVersionCreateRequest)
     {
-        return file.FileVersioningType == FileVersioningType.Classic
+        return file.FileVersioningType == FileVersioningType.Normal
                    ? await _databaseBackupApiClient.CreateSqlFileVersionAsync(file, databaseBackupFileVersionCreateRequest)
                    : await _usnVersionApiClient.CreateAsync(file, databaseBackupFileVersionCreateRequest);
     }
 
     private async Task<FileVersionInfo> UpdateSqlFileVersionAsync(File file, DatabaseBackupFileVersionCreateRequest databaseBackupFileVersionCreateRequest)
     {
-        return file.FileVersioningType == FileVersioningType.Classic
+        return file.FileVersioningType == FileVersioningType.Normal
                    ? await _databaseBackupApiClient.UpdateSqlFileVersionAsync(file, databaseBackupFileVersionCreateRequest)
                    : await _usnVersionApiClient.UpdateAsync(file, databaseBackupFileVersionCreateRequest);
     }
 
     private async Task<FileOperationInfo> UploadFileAsync(File file)
     {
-        return file.FileVersioningType == FileVersioningType.Classic
+        return file.FileVersioningType == FileVersioningType.Normal
                    ? await _databaseBackupFileApiClient.UploadFileAsync(file)
                    : await _usnFileApiClient.UploadFileAsync(file);
     }

@@ -30,7 +30,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             // A file that is still syncing returns the item unchanged, with no cloud delete and no
             // local save.
-            if (backupFile.IsSyncing("Skipping reset flow for database backup file with missing cloud-side signature"))
+            if (backupFile.IsSyncing("Skipping reset flow for database backup file with missing cloud-side signature", nameof(ProcessActivityExceptionAsync)))
                 return databaseBackupItem;
 
             if (exception.ErrorCode == 40306)
