@@ -95,10 +95,10 @@ public partial class UsnDatabaseBackupService : ServiceBase<IDatabaseBackupConte
 
                 // The overall status check is turned off here and run once, on its own, on the
                 // next line after the failed status has been saved.
-                await _taskManager.UpdateDatabaseBackupTaskAsync(databaseBackupTask, checkInstances: true, callCheckingTaskStatusMethod: false);
+                await _taskManager.UpdateDatabaseBackupTaskAsync(databaseBackupTask, true, true);
                 // CancellationToken.None lets the status check finish even though the run is
                 // already failing.
-                await _taskManager.CheckOverallTaskStatusAsync(databaseBackupTask.Id, CancellationToken.None);
+                await _taskManager.CheckOverallTaskStatusAsync(databaseBackupTask.Id);
 
                 throw;
             }
@@ -136,7 +136,7 @@ public partial class UsnDatabaseBackupService : ServiceBase<IDatabaseBackupConte
         return await TryServiceResponseAsync(async () =>
         {
 
-            var databaseBackupItems = new List<DatabaseBackupItemInfo>();
+            var databaseBackupItems = new List<DatabaseBackupItem>();
 
             // A value of zero or below, or no value, means every enabled item. A positive id means
             // that single item and throws if it is not found.
@@ -153,16 +153,16 @@ public partial class UsnDatabaseBackupService : ServiceBase<IDatabaseBackupConte
             }
             else
             {
-                var databaseBackupItemsResponse = await _taskManager.GetDatabaseBackupItemsAsync(enabledItemsOnly: true);
-                databaseBackupItems = databaseBackupItemsResponse.ToList();
+                var databaseBackupItemsResponse = await _taskManager.GetDatabaseBackupItemsAsync((long?)null);
+                databaseBackupItems = databaseBackupItemsResponse.Where(item => item.IsBackupEnabled).ToList();
             }
 
             // Items that return a null status are dropped, so the result can hold fewer entries
             // than there are items.
-            var response = (await databaseBackupItems.ForEachAsync(async databaseBackupItem =>
+            var response = databaseBackupItems.Select(databaseBackupItem =>
             {
-                return await _taskManager.GetDatabaseBackupItemStatusAsync(databaseBackupItem);
-            }))
+                return Context.Mapper.Map<DatabaseBackupItemStatusInfo>(databaseBackupItem);
+            })
             .Where(statusInfo => statusInfo != null)
             .ToList();
 

@@ -7,7 +7,7 @@ using Context;
 using Interoperability.Base.Encapsulation.Service;
 using Interoperability.Domains.Communication.Model.ApiContract.File;
 using Interoperability.Domains.Communication.Model.ApiContract.UsnFile;
-using Interoperability.Domains.Communication.Model.ApiRequest;
+using Interoperability.Domains.Common.Pagination;
 using Interoperability.Domains.DatabaseBackup.Context;
 using Interoperability.Domains.DatabaseBackup.Factory;
 using Interoperability.Domains.DatabaseBackup.Models;
