@@ -55,7 +55,7 @@ public sealed class DatabaseBackupTestHost : IDisposable
 {
     public IContainer Container { get; }
 
-    public DatabaseBackupTestHost()
+    public DatabaseBackupTestHost(Action<ContainerBuilder>? register = null)
     {
         // The runtime reads the agent's appsettings.json beside the binaries, which the agent (015)
         // does not ship yet.
@@ -92,6 +92,7 @@ public sealed class DatabaseBackupTestHost : IDisposable
         builder.RegisterType<DatabaseBackupMessageFactory>().As<IDatabaseBackupMessageFactory>().SingleInstance();
         builder.RegisterType<DatabaseBackupContext>().As<IDatabaseBackupContext>().SingleInstance();
 
+        register?.Invoke(builder);
         Container = builder.Build();
         StaticContext.AutofacServiceProvider = Container;
     }

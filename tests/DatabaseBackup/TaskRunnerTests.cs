@@ -1,0 +1,123 @@
+using System.Collections.Concurrent;
+using System.Reflection;
+using Autofac;
+using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.DatabaseBackup.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
+using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Lookup;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Services;
+using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
+using Sytetor.Backup.Desktop.Tests.Communication;
+using Xunit;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+
+namespace Sytetor.Backup.Desktop.Tests.DatabaseBackup;
+
+/// <summary>
+/// The task runner and task manager as RegisterDatabaseBackupModule registers them, over the
+/// test host; the services of other modules answer with defaults, and the cloud client records
+/// what it is asked.
+/// </summary>
+public class TaskRunnerTests : IDisposable
+{
+    private readonly DatabaseBackupTestHost _host = new(builder =>
+    {
+        builder.RegisterInstance<ILoggerFactory>(new LoggerFactory([new ErrorRecorder()]));
+        builder.RegisterType<TaskManager>().As<ITaskManager>().SingleInstance();
+        builder.RegisterType<USNTaskManager>().SingleInstance();
+        builder.RegisterType<TaskRunner>().As<ITaskRunner>().SingleInstance();
+        builder.RegisterInstance(DispatchProxy.Create<IDatabaseBackupApiClient, RecordingAnswers>()).As<IDatabaseBackupApiClient>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<ITaskSchedulingService, CloudStandIn.Answers>()).As<ITaskSchedulingService>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IFileService, CloudStandIn.Answers>()).As<IFileService>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IVersionManagementService, CloudStandIn.Answers>()).As<IVersionManagementService>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IFileUploadService, CloudStandIn.Answers>()).As<IFileUploadService>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IExceptionProcessor<File>, CloudStandIn.Answers>()).As<IExceptionProcessor<File>>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IDatabaseBackupFileApiClient, CloudStandIn.Answers>()).As<IDatabaseBackupFileApiClient>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IUsnFileApiClient, CloudStandIn.Answers>()).As<IUsnFileApiClient>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IUsnVersionApiClient, CloudStandIn.Answers>()).As<IUsnVersionApiClient>().ExternallyOwned();
+    });
+
+    public TaskRunnerTests()
+    {
+        Sytetor.Backup.Desktop.Interoperability.Domains.Common.IRuntimeInfo.SetCentralLoggerS(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+        var lookups = _host.Container.Resolve<IDataEntityRepository<Lookup, long>>();
+        foreach (var status in Enum.GetValues<DatabaseBackupStatus>())
+            lookups.CreateAsync(new Lookup { Name = status.ToString(), EnumerationKey = status.ToString(), Value = ((int)status).ToString(), GroupId = (int)LookupGroup.TaskStatus }).Wait();
+        foreach (var serverType in Enum.GetValues<DatabaseServerType>())
+            lookups.CreateAsync(new Lookup { Name = serverType.ToString(), EnumerationKey = serverType.ToString(), Value = ((int)serverType).ToString(), GroupId = (int)LookupGroup.DatabaseServerType }).Wait();
+        ((ClientPolicy)_host.Container.Resolve<IGlobalConfiguration>().ClientPolicy).SqlBackupDirectoryPath = Path.Join(Path.GetTempPath(), "sytetor-sql-backups");
+    }
+
+    private async Task<DatabaseBackupTask> AddMariaDbTaskAsync(params string[] databaseNames)
+    {
+        var lookup = _host.Container.Resolve<Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility.ILookupCollection>();
+        var taskBase = await _host.Container.Resolve<IDataEntityRepository<TaskBase, long>>().CreateAsync(new TaskBase { Name = "nightly", IsEnabled = true, StatusType = lookup.DatabaseBackupStatusCreated });
+        var task = await _host.Container.Resolve<IDataEntityRepository<DatabaseBackupTask, long>>().CreateAsync(new DatabaseBackupTask
+        {
+            Task = taskBase, TaskId = taskBase.Id, ServerType = lookup.DatabaseServerTypeMySql, ServerTypeId = lookup.DatabaseServerTypeMySql.Id,
+            ServerAddress = TestDatabases.MariaDbAddress, UserName = TestDatabases.User, Password = TestDatabases.Password,
+            StatusType = lookup.DatabaseBackupStatusCreated, StatusTypeId = lookup.DatabaseBackupStatusCreated.Id, CompletedAndTotal = "0/0"
+        });
+        foreach (var name in databaseNames)
+            await _host.Container.Resolve<IDataEntityRepository<DatabaseBackupItem, long>>().CreateAsync(new DatabaseBackupItem
+            {
+                DatabaseBackupTask = task, DatabaseBackupTaskId = task.Id, DbName = name, IsBackupEnabled = true,
+                StatusType = lookup.DatabaseBackupStatusCreated, StatusTypeId = lookup.DatabaseBackupStatusCreated.Id
+            });
+        return task;
+    }
+
+    [Fact]
+    public async Task Run_TaskWithNoDatabasesIsRefusedBeforeTheCloudIsAsked()
+    {
+        var runner = _host.Container.Resolve<ITaskRunner>();
+
+        Assert.False(await runner.RunDatabaseBackupTaskAsync(await AddMariaDbTaskAsync()));
+        Assert.Equal("No database to backup!", Assert.Single(ErrorRecorder.Errors).Message);
+        Assert.DoesNotContain(nameof(IDatabaseBackupApiClient.PrepareDatabaseBackupItemsAsync), RecordingAnswers.Calls);
+
+        // The same task with a database goes on to prepare its items in the cloud (which, answering
+        // with defaults here, refuses).
+        Assert.False(await runner.RunDatabaseBackupTaskAsync(await AddMariaDbTaskAsync(TestDatabases.Name)));
+        Assert.Contains(nameof(IDatabaseBackupApiClient.PrepareDatabaseBackupItemsAsync), RecordingAnswers.Calls);
+    }
+
+    public void Dispose()
+    {
+        RecordingAnswers.Calls.Clear();
+        ErrorRecorder.Errors.Clear();
+        _host.Dispose();
+    }
+
+    /// <summary>Keeps the exceptions the components log.</summary>
+    public sealed class ErrorRecorder : ILoggerProvider, ILogger
+    {
+        public static readonly ConcurrentQueue<Exception> Errors = new();
+        public ILogger CreateLogger(string categoryName) => this;
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        {
+            if (exception is not null) Errors.Enqueue(exception);
+        }
+        public void Dispose() { }
+    }
+
+    public class RecordingAnswers : CloudStandIn.Answers
+    {
+        public static readonly ConcurrentBag<string> Calls = [];
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            Calls.Add(method!.Name);
+            return base.Invoke(method, args);
+        }
+    }
+}
