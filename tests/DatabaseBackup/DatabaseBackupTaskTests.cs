@@ -3,6 +3,12 @@ using System.Reflection;
 using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.DatabaseBackup.Component;
+using Sytetor.Backup.Desktop.DatabaseBackup.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
+using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Lookup;
@@ -21,11 +27,11 @@ using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Fi
 namespace Sytetor.Backup.Desktop.Tests.DatabaseBackup;
 
 /// <summary>
-/// The task runner and task manager as RegisterDatabaseBackupModule registers them, over the
+/// The service, task runner and task manager as RegisterDatabaseBackupModule registers them, over the
 /// test host; the services of other modules answer with defaults, and the cloud client records
 /// what it is asked.
 /// </summary>
-public class TaskRunnerTests : IDisposable
+public class DatabaseBackupTaskTests : IDisposable
 {
     private readonly DatabaseBackupTestHost _host = new(builder =>
     {
@@ -33,6 +39,11 @@ public class TaskRunnerTests : IDisposable
         builder.RegisterType<TaskManager>().As<ITaskManager>().SingleInstance();
         builder.RegisterType<USNTaskManager>().SingleInstance();
         builder.RegisterType<TaskRunner>().As<ITaskRunner>().SingleInstance();
+        builder.RegisterType<DatabaseBackupService>().As<IDatabaseBackupService>().SingleInstance();
+        builder.RegisterInstance(DispatchProxy.Create<IConsumer<TaskSchedulingEvent>, CloudStandIn.Answers>()).As<IConsumer<TaskSchedulingEvent>>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IConsumer<SynchronizationEvent>, CloudStandIn.Answers>()).As<IConsumer<SynchronizationEvent>>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IConsumer<DownloadEvent>, CloudStandIn.Answers>()).As<IConsumer<DownloadEvent>>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IConsumer<ApplicationStatusChangedEvent>, CloudStandIn.Answers>()).As<IConsumer<ApplicationStatusChangedEvent>>().ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<IDatabaseBackupApiClient, RecordingAnswers>()).As<IDatabaseBackupApiClient>().ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<ITaskSchedulingService, CloudStandIn.Answers>()).As<ITaskSchedulingService>().ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<IFileService, CloudStandIn.Answers>()).As<IFileService>().ExternallyOwned();
@@ -44,7 +55,7 @@ public class TaskRunnerTests : IDisposable
         builder.RegisterInstance(DispatchProxy.Create<IUsnVersionApiClient, CloudStandIn.Answers>()).As<IUsnVersionApiClient>().ExternallyOwned();
     });
 
-    public TaskRunnerTests()
+    public DatabaseBackupTaskTests()
     {
         Sytetor.Backup.Desktop.Interoperability.Domains.Common.IRuntimeInfo.SetCentralLoggerS(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
         var lookups = _host.Container.Resolve<IDataEntityRepository<Lookup, long>>();
@@ -87,6 +98,22 @@ public class TaskRunnerTests : IDisposable
         // with defaults here, refuses).
         Assert.False(await runner.RunDatabaseBackupTaskAsync(await AddMariaDbTaskAsync(TestDatabases.Name)));
         Assert.Contains(nameof(IDatabaseBackupApiClient.PrepareDatabaseBackupItemsAsync), RecordingAnswers.Calls);
+    }
+
+    [Fact]
+    public async Task CreateTask_IsRefusedWithoutAProfessionalLicence()
+    {
+        var service = _host.Container.Resolve<IDatabaseBackupService>();
+
+        var response = await service.CreateDatabaseBackupTaskAsync(service.Context.MessageFactory.CreateServiceRequest(this, new DatabaseBackupTaskCreateRequestData
+        {
+            TaskName = "nightly", ServerType = DatabaseServerType.MySqlServer, ServerAddress = TestDatabases.MariaDbAddress,
+            UserName = TestDatabases.User, Password = TestDatabases.Password, DatabaseList = [TestDatabases.Name], ScheduleType = TaskScheduleType.Manual
+        }));
+
+        Assert.False(response.IsSuccessful);
+        Assert.Contains("Inappropriate license type.", response.Exception.Message);
+        Assert.Empty(await _host.Container.Resolve<IDataEntityRepository<DatabaseBackupTask, long>>().GetAllAsync());
     }
 
     public void Dispose()
