@@ -31,6 +31,7 @@ namespace Sytetor.Backup.Desktop.Tests.DatabaseBackup;
 /// test host; the services of other modules answer with defaults, and the cloud client records
 /// what it is asked.
 /// </summary>
+[Collection(CoreCollection.Name)]
 public class DatabaseBackupTaskTests : IDisposable
 {
     private readonly DatabaseBackupTestHost _host = new(builder =>
