@@ -102,6 +102,18 @@ public class DatabaseBackupTaskTests : IDisposable
     }
 
     [Fact]
+    public async Task History_OfSevenDaysOrMoreIsCleared_NewerHistoryStays()
+    {
+        var histories = _host.Container.Resolve<IDataEntityRepository<DbBackupHistory, long>>();
+        await histories.CreateAsync(new DbBackupHistory { StartTime = DateTime.Now.AddDays(-8), Description = "old" });
+        await histories.CreateAsync(new DbBackupHistory { StartTime = DateTime.Now.AddDays(-1), Description = "recent" });
+
+        await _host.Container.Resolve<ITaskManager>().ClearOutdatedHistory();
+
+        Assert.Equal("recent", Assert.Single(await histories.GetAllAsync()).Description);
+    }
+
+    [Fact]
     public async Task CreateTask_IsRefusedWithoutAProfessionalLicence()
     {
         var service = _host.Container.Resolve<IDatabaseBackupService>();

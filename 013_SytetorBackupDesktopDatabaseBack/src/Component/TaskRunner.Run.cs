@@ -66,6 +66,7 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
             databaseBackupTask.StatusTypeId = databaseBackupTask.StatusType.Id;
             databaseBackupTask.CompletedAndTotal = $"0/{databasesToBackup.Count}";
             await manager.UpdateDatabaseBackupTaskAsync(databaseBackupTask, false, true);
+            await manager.ClearOutdatedHistory();
         }
         catch (Exception ex)
         {
