@@ -102,6 +102,24 @@ public class DatabaseBackupTaskTests : IDisposable
     }
 
     [Fact]
+    public async Task OverallStatus_IsSuccessfulWhenEveryDatabaseSucceeded_FailedWhenOneFailed()
+    {
+        var lookup = _host.Container.Resolve<Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility.ILookupCollection>();
+        var manager = _host.Container.Resolve<ITaskManager>();
+        var task = await AddMariaDbTaskAsync("sales", "stock");
+        task.Task.TaskSchedule = new TaskSchedule();
+        var items = (await manager.GetDatabaseBackupItemsAsync(task.Id)).ToList();
+        items.ForEach(item => item.StatusTypeId = lookup.DatabaseBackupStatusSuccessful.Id);
+
+        await manager.CheckOverallTaskStatusAsync(task.Id);
+        Assert.Equal(lookup.DatabaseBackupStatusSuccessful.Id, task.StatusTypeId);
+
+        items[1].StatusTypeId = lookup.DatabaseBackupStatusFailed.Id;
+        await manager.CheckOverallTaskStatusAsync(task.Id);
+        Assert.Equal(lookup.DatabaseBackupStatusFailed.Id, task.StatusTypeId);
+    }
+
+    [Fact]
     public async Task History_OfSevenDaysOrMoreIsCleared_NewerHistoryStays()
     {
         var histories = _host.Container.Resolve<IDataEntityRepository<DbBackupHistory, long>>();

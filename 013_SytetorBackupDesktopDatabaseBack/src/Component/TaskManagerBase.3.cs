@@ -48,13 +48,12 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
         public virtual async Task<IEnumerable<DatabaseBackupItem>> GetDatabaseBackupItemsAsync(long? databaseBackupTaskId)
         {
-            // Only items that are Passive, Waiting or WaitingPreparation are returned; a null task
-            // id matches items without a task.
+            // Only items that are not deleted or trashed are returned; a null task id matches items
+            // without a task.
             return await _lifetimeScope.Resolve<Func<IDataEntityRepository<DatabaseBackupItem, long>>>().ScopeAsync(async (repository) =>
-                 await repository.QueryLazyAsync(x => x.DatabaseBackupTaskId == databaseBackupTaskId &&
-                    (x.StatusTypeId == Context.Data.Lookup.DatabaseBackupStatusPassive.Id
-                        || x.StatusTypeId == Context.Data.Lookup.DatabaseBackupStatusCreated.Id
-                        || x.StatusTypeId == Context.Data.Lookup.DatabaseBackupStatusFirstMissionExpected.Id))
+                 (await repository.QueryLazyAsync(x => x.DatabaseBackupTaskId == databaseBackupTaskId &&
+                    x.StatusTypeId != Context.Data.Lookup.DatabaseBackupStatusDeleted.Id
+                        && x.StatusTypeId != Context.Data.Lookup.DatabaseBackupStatusTrashed.Id)).ToList().AsEnumerable()
             );
         }
 
