@@ -9,6 +9,8 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
+using Sytetor.Backup.Desktop.Interoperability.TypeMappings;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Lookup;
@@ -37,6 +39,7 @@ public class DatabaseBackupTaskTests : IDisposable
     private readonly DatabaseBackupTestHost _host = new(builder =>
     {
         builder.RegisterInstance<ILoggerFactory>(new LoggerFactory([new ErrorRecorder()]));
+        builder.Register(_ => new AutoMapper.MapperConfiguration(config => config.AddProfile<InteroperabilityTypeMappingProfile>()).CreateMapper()).As<AutoMapper.IMapper>().SingleInstance();
         builder.RegisterType<TaskManager>().As<ITaskManager>().SingleInstance();
         builder.RegisterType<USNTaskManager>().SingleInstance();
         builder.RegisterType<TaskRunner>().As<ITaskRunner>().SingleInstance();
@@ -129,6 +132,25 @@ public class DatabaseBackupTaskTests : IDisposable
         await _host.Container.Resolve<ITaskManager>().ClearOutdatedHistory();
 
         Assert.Equal("recent", Assert.Single(await histories.GetAllAsync()).Description);
+    }
+
+    [Fact]
+    public async Task TasksAndTheirHistory_AreListedThroughTheService()
+    {
+        var service = _host.Container.Resolve<IDatabaseBackupService>();
+        var task = await AddMariaDbTaskAsync(TestDatabases.Name);
+        var item = Assert.Single(await _host.Container.Resolve<ITaskManager>().GetDatabaseBackupItemsAsync(task.Id));
+        await _host.Container.Resolve<IDataEntityRepository<DbBackupHistory, long>>().CreateAsync(new DbBackupHistory
+        {
+            DatabaseBackupItem = item, DatabaseBackupItemId = item.Id, StartTime = DateTime.Now, Length = 2048, StatusType = item.StatusType
+        });
+
+        var tasks = await service.GetDatabaseBackupTasksAsync(service.Context.MessageFactory.CreateServiceRequest(this, false));
+        Assert.Equal("nightly", Assert.Single(tasks.Data).TaskName);
+
+        var history = await service.GetDatabaseBackupTaskHistoryAsync(service.Context.MessageFactory.CreateServiceRequest(this,
+            new DatabaseBackupTaskHistoryRequest { DatabaseBackupTaskId = task.Id, PaginationRequest = new PaginationRequest() }));
+        Assert.Equal(TestDatabases.Name, Assert.Single(history.Data.Objects).DatabaseName);
     }
 
     [Fact]
