@@ -51,7 +51,7 @@ public class DatabaseBackupTaskTests : IDisposable
         builder.RegisterInstance(DispatchProxy.Create<IDatabaseBackupApiClient, RecordingAnswers>()).As<IDatabaseBackupApiClient>().ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<ITaskSchedulingService, CloudStandIn.Answers>()).As<ITaskSchedulingService>().ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<IFileService, CloudStandIn.Answers>()).As<IFileService>().ExternallyOwned();
-        builder.RegisterInstance(DispatchProxy.Create<IVersionManagementService, CloudStandIn.Answers>()).As<IVersionManagementService>().ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IVersionManagementService, RecordingAnswers>()).As<IVersionManagementService>().ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<IFileUploadService, CloudStandIn.Answers>()).As<IFileUploadService>().ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<IExceptionProcessor<File>, CloudStandIn.Answers>()).As<IExceptionProcessor<File>>().ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<IDatabaseBackupFileApiClient, CloudStandIn.Answers>()).As<IDatabaseBackupFileApiClient>().ExternallyOwned();
@@ -68,6 +68,26 @@ public class DatabaseBackupTaskTests : IDisposable
         foreach (var serverType in Enum.GetValues<DatabaseServerType>())
             lookups.CreateAsync(new Lookup { Name = serverType.ToString(), EnumerationKey = serverType.ToString(), Value = ((int)serverType).ToString(), GroupId = (int)LookupGroup.DatabaseServerType }).Wait();
         ((ClientPolicy)_host.Container.Resolve<IGlobalConfiguration>().ClientPolicy).SqlBackupDirectoryPath = Path.Join(Path.GetTempPath(), "sytetor-sql-backups");
+    }
+
+    [Fact]
+    public async Task Run_DumpsTheDatabaseAndHandsTheFileToVersioning_ThenRecordsHistory()
+    {
+        var task = await AddMariaDbTaskAsync(TestDatabases.Name);
+        task.BackupTempDirectory = Directory.CreateTempSubdirectory("sytetor-run-").FullName;
+        task.Task.TaskSchedule = new TaskSchedule();
+        // The cloud accepts the items for this run.
+        RecordingAnswers.Replies[nameof(IDatabaseBackupApiClient.PrepareDatabaseBackupItemsAsync)] = Task.FromResult(true);
+
+        Assert.True(await _host.Container.Resolve<ITaskRunner>().RunDatabaseBackupTaskAsync(task));
+
+        var histories = _host.Container.Resolve<IDataEntityRepository<DbBackupHistory, long>>();
+        for (var wait = 0; wait < 300 && !(await histories.GetAllAsync()).Any(); wait++) await Task.Delay(100);
+        Assert.Single(await histories.GetAllAsync());
+
+        var versionedFile = (File)((dynamic)RecordingAnswers.LastArguments[nameof(IVersionManagementService.CreateVersionAsync)]![0]!).Data;
+        Assert.StartsWith(task.BackupTempDirectory, versionedFile.Path);
+        Assert.Contains("Grace Hopper", await System.IO.File.ReadAllTextAsync(versionedFile.Path));
     }
 
     private async Task<DatabaseBackupTask> AddMariaDbTaskAsync(params string[] databaseNames)
@@ -172,6 +192,8 @@ public class DatabaseBackupTaskTests : IDisposable
     public void Dispose()
     {
         RecordingAnswers.Calls.Clear();
+        RecordingAnswers.LastArguments.Clear();
+        RecordingAnswers.Replies.Clear();
         ErrorRecorder.Errors.Clear();
         _host.Dispose();
     }
@@ -193,11 +215,14 @@ public class DatabaseBackupTaskTests : IDisposable
     public class RecordingAnswers : CloudStandIn.Answers
     {
         public static readonly ConcurrentBag<string> Calls = [];
+        public static readonly ConcurrentDictionary<string, object?[]?> LastArguments = new();
+        public static readonly ConcurrentDictionary<string, object> Replies = new();
 
         protected override object? Invoke(MethodInfo? method, object?[]? args)
         {
             Calls.Add(method!.Name);
-            return base.Invoke(method, args);
+            LastArguments[method.Name] = args;
+            return Replies.TryGetValue(method.Name, out var reply) ? reply : base.Invoke(method, args);
         }
     }
 }
