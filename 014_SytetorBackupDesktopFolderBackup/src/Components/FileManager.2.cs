@@ -206,8 +206,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
              *
             */
 
-            if (Runtime.CompareAndChange(ref Variables.IsRecoveryModeActive, ActivityState.SystemInitiatedRecovery, ActivityState.Active,
-                out _) && Runtime.WorkspaceScopeFileNames.Contains(Path.GetFileName(file.Path).ToLowerInvariant()))
+            if (file.CurrentRecoveryMode is not null && file.Path.IsIgnoredFile())
             {
                 return true;
             }
@@ -216,7 +215,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
 
             if (activateFile)
             {
-                file.Ignored = false;
+                file.ManagedType = ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup;
                 file.Restored = true;
             }
 
@@ -225,7 +224,6 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             // The file is marked not ensured before the move, so a later pass checks it against
             // the cloud again.
             file.MarkAsNotEnsured();
-            file.SystemEntryReference = true;
             
             if(!await MoveFileAsync(file, destinationFolder))
             {
@@ -308,7 +306,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
 
         public async Task<File?> ProcessActivityExceptionAsync(ActivityException<File> exception)
         {
-            var file = exception.Target;
+            var file = exception.Subject;
 
             Logger.LogError(exception.InnerException, "An exception occurred in activity process;\nDetails:\n{exceptionDetail}", exception);
 
@@ -321,13 +319,13 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             }
             // Only API errors reach the status switch; any other exception is logged and returns
             // the file as it was.
-            if (exception.InnerException is not ApiException {StatusCode: var statusCode})
+            if (exception.InnerException is not HttpRequestException {StatusCode: { } httpStatusCode})
             {
                 Logger.LogError(exception.InnerException, "File processing failed. File: '{file}'", file);
                 return file;
             }
 
-            switch (statusCode)
+            switch ((int)httpStatusCode)
             {
                 // 404 Cloud file not exists
                 case 404:
@@ -338,16 +336,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                      *
                      */
 
-                    // Clear file pool record given that file is deleted
-                    if (Runtime.WorkspacePoolItems.Remove(file.Path, out _))
-                    {
-                        Logger.LogDebug("File pool record evicted: '{path}'", file.Path);
-                    }
-
                     // Reset File
                     await ResetFileLocallyAsync(file, true);
-                    // Invalidate Cache
-                    Runtime.PoolItems.Remove(file.Path, out _);
                     
 
                     Logger.LogDebug("File not found on the cloud. Local entry invalidated. File: '{file}'", file);

@@ -196,5 +196,14 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
 
             return getVersionReadyEvent;
         }
+
+        /// <summary>
+        /// Takes a changed file into the index: it waits for its next synchronization.
+        /// </summary>
+        private static File ApplyUpdate(File file)
+        {
+            file.SynchronizationStatus = ManagedFileSystemEntry.ManagedFileSystemEntrySynchronizationStatus.UnSynched;
+            return file;
+        }
     }
 }

@@ -28,6 +28,7 @@ using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Fi
 using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
 using TopicKeyStore = Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using DownloadVersionRequest = Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models.DownloadVersionRequest;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.Components;
 
@@ -121,8 +122,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
         try
         {
             if (file.CloudId.HasValue && !file.DeletedAt.HasValue &&
-                (file.ManagedType == ManagedFileSystemEntryType.Added ||
-                 file.ManagedType == ManagedFileSystemEntryType.Updated) &&
+                file.ManagedType == ManagedFileSystemEntryType.Backup &&
                 !file.Path.IsIgnoredFile())
             {
                 var deleted = await _fileApi.DeleteFileAsync(file, file.CloudId.Value);
@@ -207,7 +207,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
 
     public async Task<PaginationResponse<File>> GetFiles(PaginationRequest paginationRequest, bool isDeleted = false)
     {
-        return default;
+        return await GetPageAsync(paginationRequest, isDeleted);
     }
 
     public async Task<IEnumerable<FileVersion>> GetVersionsAsync(File file, CancellationToken ct = default)

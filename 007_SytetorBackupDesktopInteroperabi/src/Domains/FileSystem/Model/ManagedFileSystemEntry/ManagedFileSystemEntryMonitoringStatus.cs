@@ -9,6 +9,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.Manag
         Monitored = 0x01,
         NotMonitored = 0x02,
         ManuallyExcluded = 0x04,
-        ExcludedByConfiguration = 0x08
+        ExcludedByConfiguration = 0x08,
+        Restricted = 0x10,
+        Discovered = 0x20
     }
 }
