@@ -57,7 +57,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
     public async Task<IServiceResponse<IEnumerable<MonitoredFolder>>> GetRootFoldersAsync(
         IServiceRequest<RootFoldersQuery> request)
     {
-        var result = await TryServiceResponseAsync(() => _folderManager.GetRootFoldersAsync(request.Data, default));
+        var result = await TryServiceResponseAsync(() => GetRootFoldersAsync((Interoperability.Base.Interaction.Message.IMessage<RootFoldersQuery>)request));
         return result;
     }
 
@@ -92,7 +92,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         }
 
         // Root folder change
-        if (arg.ChangeType is FileSystemChangeTypes.Deleted or FileSystemChangeTypes.DeletedSelf or FileSystemChangeTypes.ParentMoved)
+        if (arg.ChangeType is FileSystemChangeTypes.Deleted or FileSystemChangeTypes.Moved)
         {
             // Deletion or parent moves touch the root folder itself, so its last-modified time is
             // stamped with the event date before any filtering, even for events that are later
@@ -126,8 +126,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         switch (arg.ChangeType)
         {
             case FileSystemChangeTypes.Renamed:
-            case FileSystemChangeTypes.DeletedSelf:
-            case FileSystemChangeTypes.ParentMoved:
+            case FileSystemChangeTypes.Moved:
                 // Check if file or folder exists
                 if (!System.IO.File.Exists(arg.Path) && !Directory.Exists(arg.Path))
                 {
@@ -187,7 +186,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                             // This blocks until the cancelled discovery clears the status, so the
                             // renamed folder is not handled while that discovery is still winding
                             // down.
-                            rootFolder.Watch(subject => subject.Status is null).WaitFor();
+                            rootFolder.Watch(subject => subject.Status is null).WaitFor(true);
                         }
 
                         // The discovery token has just been disposed, so only the service-wide
@@ -238,7 +237,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         {
             // Root folders, which have no parent, cannot be excluded, and a folder that is already
             // excluded is left alone, so the method returns false for both.
-            if (folder.ParentId is not null && folder.MonitoringStatus is ManagedFileSystemEntryMonitoringStatus.Monitoring)
+            if (folder.ParentId is not null && folder.MonitoringStatus is ManagedFileSystemEntryMonitoringStatus.Monitored)
             {
                 // The trailing separator limits the prefix to descendants, so a sibling like
                 // "Docs2" is not matched when "Docs" is excluded.
@@ -246,11 +245,11 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
                 // Only entries still marked Monitoring are changed; entries with any other status
                 // keep it.
-                await ChangeFoldersStatus(relativePath, ManagedFileSystemEntryMonitoringStatus.Monitoring, ManagedFileSystemEntryMonitoringStatus.Excluded);
+                await ChangeFoldersStatus(relativePath, ManagedFileSystemEntryMonitoringStatus.Monitored, ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded);
 
-                await ChangeFilesStatus(relativePath, ManagedFileSystemEntryMonitoringStatus.Monitoring, ManagedFileSystemEntryMonitoringStatus.Excluded);
+                await ChangeFilesStatus(relativePath, ManagedFileSystemEntryMonitoringStatus.Monitored, ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded);
 
-                folder.MonitoringStatus = ManagedFileSystemEntryMonitoringStatus.Excluded;
+                folder.MonitoringStatus = ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded;
 
                 await _folderRepo.UpdateAsync(folder);
                     

@@ -21,7 +21,6 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using AssetOrigin = Sytetor.Backup.Desktop.Interoperability.Base.Audit.AssetOrigin;
-using TargetNotificationSystem = Sytetor.Backup.Desktop.Interoperability.Base.Utility.Notification.TargetNotificationSystem;
 using ManagedFileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 using FileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry;
 
@@ -37,15 +36,15 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             return;
         }
 
-        var monitoredFolders = await _folderRepositoryFactory.ScopeAsync(async r => await r.GetQueryable().ToListAsync());
+        var monitoredFolders = await _folderRepositoryFactory.ScopeAsync(async r => await r.QueryAsync(f => f.ParentId == null && f.DeletedAt == null));
         foreach (var folder in monitoredFolders)
         {
             // Folders that are not deleted but are not actively monitored Primary entries get a
             // warning. Every other folder is logged at debug level. This loop only logs and
             // changes nothing.
             if (folder.DeletedAt is null &&
-                (folder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.AtivelyMonitored ||
-                 folder.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Primary))
+                (folder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored ||
+                 folder.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredRoot))
             {
                 Logger.LogWarning("Potential root folder: {folder}, MonitoringStatus: {folderMonitoringStatus}, ManagedType: {folderManagedType}, DeletedAt: {folderDeletedAt}",
                                   folder, folder.MonitoringStatus, folder.ManagedType, folder.DeletedAt);
@@ -59,11 +58,11 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         // The folders are queried again, separately from the logging pass. Clearing the in-memory
         // set afterwards means repeated calls rebuild it from storage rather than adding
         // duplicates.
-        var entries = await _folderRepositoryFactory.ScopeAsync(async r => await r.GetQueryable().ToListAsync());
+        var entries = await _folderRepositoryFactory.ScopeAsync(async r => await r.QueryAsync(f => f.ParentId == null && f.DeletedAt == null));
         _monitoredFolders.Clear();
 
-        // This is shared across iterations and is passed by ref. HasRelationTo is called, and so
-        // sets it, before each folder's relationship is read.
+        // This is shared across iterations. HasRelationTo is called, and so sets it, before each
+        // folder's relationship is read.
         FileSystemEntry.FilesystemEntryRelationship relationship = default;
         foreach (var folder in entries)
         {
@@ -72,8 +71,8 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             // of it, matches it, or is a Subroot relative to it. Any other relationship, or an
             // empty workspace path, leaves the folder eligible for watching.
             var inPortableAreaOrWorkspace = !String.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath) &&
-                                            folder.Path.HasRelationTo(Context.Runtime.OrganizationWorkspacePath, ref relationship) &&
-                                            relationship is FileSystemEntry.FilesystemEntryRelationship.Ancestor or FileSystemEntry.FilesystemEntryRelationship.Match or FileSystemEntry.FilesystemEntryRelationship.Subroot;
+                                            folder.Path.HasRelationTo(Context.Runtime.OrganizationWorkspacePath, out relationship) &&
+                                            relationship is FileSystemEntry.FilesystemEntryRelationship.GrandParent or FileSystemEntry.FilesystemEntryRelationship.Self or FileSystemEntry.FilesystemEntryRelationship.Parent;
 
             // A folder is kept only if its path exists and it can be watched. Portable-origin
             // folders are kept without starting a watcher. Any other folder must lie outside the
@@ -84,7 +83,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                  (!inPortableAreaOrWorkspace && _fsMonitor.StartMonitoringFolder(folder)
                  )))
             {
-                await EvalFolder(monitoredFolder, ct);
+                await CalculateMonitoredFolderPropertiesAsync(monitoredFolder, ct);
                 _monitoredFolders.Add(monitoredFolder);
             }
             else
@@ -110,7 +109,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                     else
                     {
                         Logger.LogDebug("Skipping removal of non-existent monitored folder: {folderPath}, Case: The folder path points to an non-present drive..", folder.Path);
-                        await EvalFolder(monitoredFolder, ct);
+                        await CalculateMonitoredFolderPropertiesAsync(monitoredFolder, ct);
                         _monitoredFolders.Add(monitoredFolder);
                     }
                 }
@@ -163,9 +162,9 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             return Task.FromResult(response);
         }
 
-        // The reason is set before the folder is posted, so the preparation block sees FolderEval
+        // The reason is set before the folder is posted, so the preparation block sees Archive
         // for this run.
-        folder.SyncReason = SyncReason.FolderEval;
+        folder.SyncReason = SyncReason.Archive;
         // SendAsync is not awaited. The method returns before the block accepts the folder.
         _userFolderSyncPreparationBlock.SendAsync(folder);
         return Task.FromResult(response);

@@ -27,13 +27,13 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         if (new Uri(folderPath).IsUnc || new DriveInfo(Path.GetPathRoot(folderPath)).DriveType != DriveType.Fixed)
             throw Context.MessageFactory.CreateComponentException(this, $"Only local paths are allowed! Rejected path: {folderPath}");
 
-        if (_folderConfiguration.BlockedDirectories.FirstOrDefault(p => p.EqualsToPath(folderPath)) is not null)
+        if (_folderConfiguration.BlockedDirectories.FirstOrDefault(p => p.Equals(folderPath)) is not null)
             throw Context.MessageFactory.CreateComponentException(this, $"The blocked directory cannot be monitored! Path: {folderPath}");
         // User's profile directory
         if (!string.IsNullOrWhiteSpace(Context.Runtime.UserProfilesDirectoryPath) && folderPath.HasRelationTo(Context.Runtime.UserProfilesDirectoryPath, out var fsOwnerRelationship) && fsOwnerRelationship is Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship.Self or Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship.Child)
             throw Context.MessageFactory.CreateComponentException(this, $"Monitoring of a user's profile root folder is disallowed! Path: {folderPath}");
         // Organization workspace directory
-        if (!string.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath) && folderPath.HasRelationTo(Context.Runtime.OrganizationWorkspacePath, out var fsWorkspaceRelationship) && fsWorkspaceRelationship is Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship.Self or Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship.Ancestor or Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship.Parent)
+        if (!string.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath) && folderPath.HasRelationTo(Context.Runtime.OrganizationWorkspacePath, out var fsWorkspaceRelationship) && fsWorkspaceRelationship is Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship.Self or Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship.GrandParent or Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship.Parent)
             throw Context.MessageFactory.CreateComponentException(this, $"Monitoring of the workspace directories of {Context.Runtime.Configuration!.OrganizationName} apps is disallowed! Path: {folderPath}");
 
         // This runs after the cheap local checks, so the service is called only for a path that
@@ -49,7 +49,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
         // The match is on the exact path string, so a subfolder of a temp directory is not
         // rejected here.
-        if (dbBackupTaskListResponse.Data.FirstOrDefault(p => p.TempDirectory.Equals(folderPath, dbTempDirectoryComparison)) is not null)
+        if (dbBackupTaskListResponse.Data.FirstOrDefault(p => p.BackupTempDirectory.Equals(folderPath, dbTempDirectoryComparison)) is not null)
             throw Context.MessageFactory.CreateComponentException(this, $"The directory used as the temp directory in the database backup task cannot be monitored! Path: {folderPath}");
         // Every rejection throws instead of returning false, so callers only ever see true.
         return true;

@@ -34,7 +34,7 @@ public partial class FolderBackupServiceV2 :
         if (!_isInitialized)
         {
             var initial = await _folderRepositoryFactory.ScopeAsync(async repository =>
-                await repository.GetLazyRootFoldersAsync());
+                await repository.QueryLazyAsync(FolderPredicates.IsActiveMonitoredRoot));
 
             foreach (var folder in initial)
             {
@@ -47,9 +47,9 @@ public partial class FolderBackupServiceV2 :
                 var include = (string.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath) 
                     || !((FileSystemEntryReference)folder).Path
                         .HasRelationTo(Context.Runtime.OrganizationWorkspacePath, out var rel)
-                        || rel is not (FilesystemEntryRelationship.Match
-                            or FilesystemEntryRelationship.Target 
-                            or FilesystemEntryRelationship.Inner))
+                        || rel is not (FilesystemEntryRelationship.Self
+                            or FilesystemEntryRelationship.Parent or FilesystemEntryRelationship.GrandParent
+                            or FilesystemEntryRelationship.Child or FilesystemEntryRelationship.GrandChild))
                     || monitoredFolder.Origin == AssetOrigin.LocalService;
 
                 // Soft-deleted files, those with DeletedAt set, are not counted; the second count

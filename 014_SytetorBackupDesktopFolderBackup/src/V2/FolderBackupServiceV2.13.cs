@@ -27,19 +27,19 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 {
     public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, IFolderBackupService
     {
-        public async Task<IServiceResponse<Folder>> AddFolderAsync(IMessage<AddFolderRequest> request)
+        public async Task<IServiceResponse<Folder>> AddAsync(IServiceRequest<AddFolderRequest> request)
         {
             try
             {
                 // A false check returns an empty response. An exception from the check also raises
                 // a user toast.
                 if (!await DirectoryCheck(request.Data.Path))
-                    return Context.MessageFactory.CreateServiceResponse<Folder>(this);
+                    return Context.MessageFactory.CreateServiceResponse<Folder>(this, null);
             }
             catch (Exception exc)
             {
                 Logger.LogError(exc.Message);
-                Context.Runtime.Notifications.Add(Context.ObjectFactory.CreateNotification(this, NotificationType.Toast, NotificationTarget.User, NotificationPriority.High, $"Unable to monitor folder!", exc.Message));
+                Context.Runtime.Notifications.Add(Context.ObjectFactory.CreateNotification(this, NotificationType.Error, NotificationTarget.AgentGui, NotificationPriority.High, $"Unable to monitor folder!", exc.Message));
                 return Context.MessageFactory.CreateServiceResponse<Folder>(this, null, exc);
             }
             // Matches the exact path and also finds soft-deleted rows, which are reused below so
@@ -91,7 +91,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             folder.Name = request.Data.IsKnownFolder ? request.Data.KnownFolderName : folder.Name;
             folder.KnownFolderPath = request.Data.IsKnownFolder ? request.Data.KnownFolderPath : null;
             folder.ManagedType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup;
-            folder.MonitoringStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Active;
+            folder.MonitoringStatus = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored;
             folder.IsKnownFolder = request.Data.IsKnownFolder;
             folder.IsPolicyFolder = request.Data.IsPolicyFolder;
             folder.IsServiceFolder = request.Data.Origin == AssetOrigin.LocalService;
@@ -127,7 +127,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 // child and is detached, then trimmed so it stands as a top-level folder.
                 if (folder.CloudId == null || folder.MonitoredFolderId == null && folder.ParentId == null)
                 {
-                    folder.ChangeDetectedBy = FilesystemChangeDetectionSource.User;
+                    folder.ChangeDetectedBy = FilesystemChangeDetectionSource.Discovery;
                     folder = await _folderManager.AddAsync(folder, CancellationTokenSource.Token);
                 }
 
@@ -154,35 +154,24 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 _monitoredFolders.Add(monitoredFolder);
 
                 // Any StatusId other than 2 means the cloud is not ready. No sync is queued, and
-                // the user is notified in the background without waiting.
+                // the user is notified.
                 if (folder.CloudFolder != null && folder.CloudFolder.StatusId != 2)
                 {
                     monitoredFolder.Status = new FolderSynchronizationStatusInfo { SyncStatus = "Cloud Processing" };
                     Logger.LogInformation("Folder requires cloud-side processing before sync. FolderId: {FolderId}, Path: {FolderPath}, StatusId: {StatusId}, Status: {Status}", folder.Id, folder.Path, folder.CloudFolder.StatusId, folder.CloudFolder.Status);
-                    _ = Task.Run(async () =>
-                    {
-                        var cs = Context.ObjectFactory.CreateConnectionState(this, ConnectionObject.Hive, ConnectionType.Undefined, ConnectionStatus.NotConnected);
-
-                        await Context.ObjectFactory.CreateNotification(
+                    Context.Runtime.Notifications.Add(Context.ObjectFactory.CreateNotification(
                                 this,
-                                NotificationType.Toast,
-                                NotificationTarget.User,
+                                NotificationType.Warning,
+                                NotificationTarget.AgentGui,
                                 NotificationPriority.High,
                                 "Unable to sync folder at the moment!",
-                                Context.ObjectFactory.CreateConnectionResult(
-                                    this,
-                                    ConnectionObject.Hive,
-                                    ConnectionType.FolderStatus,
-                                    ConnectionStatus.NotFound)
-                                    )
-                                    .AsTask();
-                    });
+                                $"The cloud is processing the folder: {folder.Path}"));
                 }
                 else if (request.Data.SynchronizationStartType == ActivityFireType.Manual && IsRunning())
                 {
                     // A first sync is queued only for manual start while the service is running.
                     // Otherwise the folder is only registered here.
-                    monitoredFolder.SyncReason = SyncReason.NonSynchronized;
+                    monitoredFolder.SyncReason = SyncReason.Add;
                     if (monitoredFolder.Origin != AssetOrigin.LocalService)
                     {
                         // The send is not awaited, and its result is ignored.

@@ -33,10 +33,9 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                 .ToList()
             )).ToList();
 
-            // Folders still flagged cloud-protected are kept even when the policy no longer lists
-            // their path. Paths are matched with the path comparer.
+            // Paths are matched with the path comparer.
             var policyFoldersToRemove = existingPolicyFolders
-                .Where(folder => folder.IsCloudProtected == false && cloudPolicyFolderPaths.Contains(folder.Path) == false)
+                .Where(folder => cloudPolicyFolderPaths.Contains(folder.Path) == false)
                 .ToList();
 
             // New folders are those whose Id matches no local policy folder, while removal above
@@ -58,8 +57,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                         "Auto-removing policy folder: {removedPolicyFolder}|IsKnownFolder:{removedPolicyFolderIsKnownFolder}",
                         removedPolicyFolder, removedPolicyFolder.IsKnownFolder);
                     var removeFolderRequest =
-                        Context.ObjectFactory.CreateRemoveFolderRequest(removedPolicyFolder.Id,
-                            isAddedDuringSync: true, bypassCloudProtection: true);
+                        Context.ObjectFactory.CreateRemoveFolderRequest(removedPolicyFolder.Id);
                     await RemoveAsync(
                         Context.MessageFactory.CreateServiceRequest(this, removeFolderRequest)
                     );
@@ -84,17 +82,12 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                 var addFolderRequest = Context.ObjectFactory.CreateAddFolderRequest(
                     newPolicyFolder.Path, newPolicyFolder.Name ?? string.Empty,
                     AssetOrigin.Cloud, newPolicyFolder.IsKnownFolder, newPolicyFolder.KnownFolderPath,
-                    isBackupEnabled: true);
+                    true, ActivityFireType.Standard);
                 var message = Context.MessageFactory.CreateServiceRequest(this, addFolderRequest);
                 var res = await AddAsync(message);
 
                 if (res.IsSuccessful && newPolicyFolder.IsKnownFolder)
                 {
-                    // Every non-deleted profile is counted up once per known folder that was
-                    // added. For example, two known folders and three profiles raise each
-                    // profile's total by 2, with two saves.
-                    knownUserProfiles.ForEach(knownUserProfile => { knownUserProfile.FoldersTotal++; });
-
                     await _knownUserProfileRepository.UpdateRangeAsync(knownUserProfiles);
                 }
             }

@@ -3,6 +3,11 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
+using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using FileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2;
 
@@ -84,42 +89,28 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 				SyncStatus = "Discovering"
 			};
 
-			input.Folder.SyncStartedAt = DateTime.Now;
-
 			Logger.LogDebug("Preparing folder for synchronization: {folderPath}", input.Folder.Path);
 
             var folder = await _folderRepo.GetAsync(input.Folder.Id);
 
             var requestDataForScan = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(
-                reference: folder,
-                discoverySource: FileSystemEntryDiscoverySource.LocalDiskDefault,
-                discoveredEntryType: null,
+                location: folder,
+                entryType: null,
                 managedEntryType: null,
                 nameFilter: null,
-                extensionFilter: null,
+                fileExtensionFilter: null,
                 sizeFilter: null,
                 pathFilter: null,
                 monitoringStatus: null,
                 synchronizationStatus: null,
                 persistencyStatus: null,
-                evaluateAll: true,
-                initiateFolderScanOnDiscovery: true,
-                negateFilters: false,
-                indexedFolderAccessType: IndexAccessType.Always);
+                includeSubEntries: true,
+                discoverySource: FileSystemEntryDiscoverySource.Physical,
+                retrieveDiscoveryResultsAs: IndexAccessType.ByInstance);
 
             requestDataForScan.DiscoveryResultProcessor = (items) =>
 			{
             };
-
-            // A null result from the repository becomes an empty list, so discovery always gets a
-            // sequence.
-            requestDataForScan.IndexInquiryHandler = (Func<Task<IEnumerable<ManagedFileSystemEntry>?>>)(async () =>
-            {
-                var path = folder.Path;
-                var managedFileSystemEntries = await Context.Runtime.PredictionRepository.GetByPathAsync(path);
-
-                return managedFileSystemEntries?.ToList() ?? new List<ManagedFileSystemEntry>();
-            });
 
 			var request = Context.MessageFactory.CreateServiceRequest(this, requestDataForScan, linkedCancellationToken.Token);
 
@@ -134,22 +125,22 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
 			Logger.LogDebug("Discovery of folder '{folderPath}' took {timeSpan} ", folder.Path, newDiscoveryEndDate - newDiscoveryStartDate);
 
-			if(!HandleExitSignal(out var errorMessage, true))
+			if (CancellationTokenSource.IsCancellationRequested)
 				return null;
 
-			// The folder count covers only Discovered files, while the status count also adds
-			// Indexed files. For example, 5 Discovered and 3 Indexed files give 5 and 8.
-			input.Folder.TotalFileCount = input.Entries.Count(entry => entry.ManagedEntryType == FileSystemEntryType.File && entry.SynchStatus == FileSystemEntryDiscoveryStatus.Discovered);
-			input.Folder.Status.TotalFileCount = input.Folder.TotalFileCount + input.Entries.Count(entry => entry.ManagedEntryType == FileSystemEntryType.File && entry.SynchStatus == FileSystemEntryDiscoveryStatus.Indexed);
+			// The folder count covers only existing files, while the status count also adds
+			// new files. For example, 5 existing and 3 new files give 5 and 8.
+			input.Folder.TotalFileCount = input.Entries.Count(entry => entry.ManagedEntryType == FileSystemEntryType.File && entry.SynchStatus == FileSystemEntryDiscoveryStatus.Existing);
+			input.Folder.Status.TotalFileCount = input.Folder.TotalFileCount + input.Entries.Count(entry => entry.ManagedEntryType == FileSystemEntryType.File && entry.SynchStatus == FileSystemEntryDiscoveryStatus.New);
 
-			if(!HandleExitSignal(out errorMessage, true))
+			if (CancellationTokenSource.IsCancellationRequested)
 				return null;
 
 			input.Folder.Status.SyncStatus = "Waiting For Sync";
 
-			await EvalFolder(input.Folder, input.CancellationToken);
+			await CalculateMonitoredFolderPropertiesAsync(input.Folder, input.CancellationToken);
 
-			if (!HandleExitSignal(out errorMessage, true))
+			if (CancellationTokenSource.IsCancellationRequested)
 				return null;
 
 			Context.Runtime.CollectGarbage(input.Entries.Count() > -1, true);
@@ -158,14 +149,12 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         }
 		catch (Exception e)
 		{
-			if (input.Folder.SyncReason == SyncReason.Repair)
+			if (input.Folder.SyncReason is SyncReason.RepairFolders or SyncReason.RepairFoldersAndFiles)
 				_folderRepairHistory.TryRemove(input.Folder.Id, out _);
 
 			// Every field set during preparation is cleared, so a failed attempt does not leave
 			// the folder looking in progress.
 			input.Folder.Status = null;
-
-            input.Folder.SyncStartedAt = null;
 
             input.Folder.SyncReason = null;
 

@@ -3,6 +3,14 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
+using Autofac;
+using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using FileSystemEntry = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2;
 
@@ -28,7 +36,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             
             // Policy folders are synced first, before the watched-folder list is read and
             // iterated.
-            await PolicyFolderSync(true);
+            await HandlePolicyFolders();
 
             var allFolders = await _folderRepositoryFactory.ScopeAsync(async (repo) => await repo.GetAllAsync());
 
@@ -52,7 +60,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                     _fsMonitor.StartMonitoringFolder(folder);
                 }
 
-                monitoredUserFolder.SyncReason = SyncReason.ManualSynchronization;
+                monitoredUserFolder.SyncReason = SyncReason.Regular;
                 // The send is not awaited, so the loop queues every folder without waiting for the
                 // preparation block to accept each one.
                 _userFolderSyncPreparationBlock.SendAsync(monitoredUserFolder);
@@ -148,8 +156,8 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             var result1 = folderPath.HasRelationTo(Context.Runtime.UserProfilesDirectoryPath,
                 out FileSystemEntry.FilesystemEntryRelationship relationship1);
             
-            if (result1 && (relationship1 == FileSystemEntry.FilesystemEntryRelationship.Contained 
-                || relationship1 == FileSystemEntry.FilesystemEntryRelationship.ParentOf))
+            if (result1 && (relationship1 is FileSystemEntry.FilesystemEntryRelationship.Child or FileSystemEntry.FilesystemEntryRelationship.GrandChild
+                || relationship1 is FileSystemEntry.FilesystemEntryRelationship.Parent or FileSystemEntry.FilesystemEntryRelationship.GrandParent))
                 throw Context.MessageFactory.CreateComponentException(this,
                     $"Monitoring of a user's profile root folder is disallowed! Path: {folderPath}");
         }
@@ -161,9 +169,9 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
             // Workspace paths are rejected when equal to, inside, or containing the workspace
             // directory.
-            if (result2 && (relationship2 == FileSystemEntry.FilesystemEntryRelationship.Contained
-                || relationship2 == FileSystemEntry.FilesystemEntryRelationship.EqualTo
-                || relationship2 == FileSystemEntry.FilesystemEntryRelationship.Contains))
+            if (result2 && (relationship2 is FileSystemEntry.FilesystemEntryRelationship.Child or FileSystemEntry.FilesystemEntryRelationship.GrandChild
+                || relationship2 == FileSystemEntry.FilesystemEntryRelationship.Self
+                || relationship2 is FileSystemEntry.FilesystemEntryRelationship.Parent or FileSystemEntry.FilesystemEntryRelationship.GrandParent))
                 throw Context.MessageFactory.CreateComponentException(this,
                     $"Monitoring of the workspace directories of {Context.Runtime.Configuration.OrganizationName} apps is disallowed! Path: {folderPath}");
         }

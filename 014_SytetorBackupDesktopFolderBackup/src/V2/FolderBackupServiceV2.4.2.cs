@@ -40,14 +40,14 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         var res = false;
         var folder = await _folderRepo.GetAsync(id);
 
-        if (folder != null && folder.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.MonitoredExcludedChecked)
+        if (folder != null && folder.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded)
         {
             // A null ParentId is looked up as -1.
             var parentFolder = await _folderRepo.GetAsync(folder.ParentId ?? -1);
 
             // A child can only be re-included while its parent is not excluded itself; otherwise
             // the method returns false and nothing changes.
-            if (parentFolder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.MonitoredExcludedChecked)
+            if (parentFolder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded)
             {
                 // The trailing separator keeps the prefix match to this folder's descendants;
                 // without it a sibling such as "Docs2" would also match "Docs".
@@ -55,12 +55,12 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
                 // Only descendants still marked MonitoredExcludedChecked are moved to
                 // MonitoredIncluded; entries in any other status keep it.
-                await ChangeFoldersStatus(path, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.MonitoredExcludedChecked, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.MonitoredIncluded);
-                await ChangeFilesStatus(path, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.MonitoredExcludedChecked, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.MonitoredIncluded);
+                await ChangeFoldersStatus(path, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored);
+                await ChangeFilesStatus(path, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored);
 
                 // The folder itself is updated after its descendants, so it only becomes
                 // MonitoredIncluded once its subtree has been switched.
-                folder.MonitoringStatus = ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.MonitoredIncluded;
+                folder.MonitoringStatus = ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored;
                 await _folderRepo.UpdateAsync(folder);
 
                 res = true;
@@ -81,13 +81,13 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             }
         }
 
-        return MessageFactory.CreateServiceResponse(this, res);
+        return Context.MessageFactory.CreateServiceResponse(this, res);
     }
 
     private async Task ChangeFoldersStatus(string prefix, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus current, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus next)
     {
         var res =
-            await _folderRepositoryFactory.ScopeAsync((re) => re.GetListByConditionAsync((s) => s.Path.StartsWith(prefix) && s.MonitoringStatus == current));
+            await _folderRepositoryFactory.ScopeAsync((re) => re.QueryAsync((s) => s.Path.StartsWith(prefix) && s.MonitoringStatus == current));
 
         foreach (var r in res)
         {
@@ -99,7 +99,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
     private async Task ChangeFilesStatus(string prefix, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus current, ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus next)
     {
-        var res = await _fileRepositoryFactory.ScopeAsync((rf) => rf.GetListByConditionAsync((s) => s.Path.StartsWith(prefix) && s.MonitoringStatus == current));
+        var res = await _fileRepositoryFactory.ScopeAsync((rf) => rf.QueryAsync((s) => s.Path.StartsWith(prefix) && s.MonitoringStatus == current));
 
         foreach (var r in res)
         {
@@ -145,13 +145,13 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         var monitoredFolders = new List<MonitoredFolder>();
 
         // Only folders of Local origin are returned.
-        foreach (var item in await _folderRepositoryFactory.ScopeAsync((re) => re.GetListByConditionAsync((s) => s.Origin == AssetOrigin.LocalUser)))
+        foreach (var item in await _folderRepositoryFactory.ScopeAsync((re) => re.QueryAsync((s) => !s.IsServiceFolder)))
         {
             var monitoredUserFolder = Context.ObjectFactory.CreateMonitoredFolder(item);
             monitoredFolders.Add(monitoredUserFolder);
         }
 
-        return MessageFactory.CreateServiceResponse(this, (IEnumerable<MonitoredFolder>)monitoredFolders);
+        return Context.MessageFactory.CreateServiceResponse(this, (IEnumerable<MonitoredFolder>)monitoredFolders);
     }
 
     public async Task<IServiceResponse<bool>> SyncMonitoredFolderLastModifyDates(IServiceRequest request)
@@ -219,7 +219,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
     private async Task OnSynchronizationRequested(SynchronizationRequestedEvent @event)
     {
         await StartCustomSynchronizationAsync(
-            MessageFactory
+            Context.MessageFactory
             .CreateServiceRequest(this, @event.Data));
     }
     #endregion
@@ -229,7 +229,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
     private async Task<bool> StartUserFoldersSynchronizationAsync()
     {
         _installationService ??= Context.Services.ServiceScope.Resolve<IInstallationService>();
-        var installationStateResponse = await _installationService.VerifyCurrentInstallationAsync(MessageFactory.CreateServiceRequest(this));
+        var installationStateResponse = await _installationService.VerifyCurrentInstallationAsync(Context.MessageFactory.CreateServiceRequest(this));
         // A failed check and a check reporting no active installation are both treated as "not
         // installed"; nothing is scanned.
         if (!installationStateResponse.IsSuccessful || !installationStateResponse.Data)
@@ -241,9 +241,9 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         // At this point the response is successful and true, so this call only guards that state.
         installationStateResponse.ThrowIfFailedOrNot(true, "Invalid response!");
 
-        await PolicyFolderSync(true);
+        await HandlePolicyFolders();
 
-        var userFolders = await _folderRepositoryFactory.ScopeAsync((re) => re.GetListByConditionAsync((s) => s.Origin == AssetOrigin.LocalUser));
+        var userFolders = await _folderRepositoryFactory.ScopeAsync((re) => re.QueryAsync((s) => !s.IsServiceFolder));
 
         // Only folders with a known origin and no Status set are queued for an initial scan.
         foreach (var monitoredUserFolder in _monitoredFolders.Where(f => f.Origin != AssetOrigin.LocalService && f.Status == null))
@@ -263,7 +263,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                 _fsMonitor.StartMonitoringFolder(userFolder);
             }
 
-            monitoredUserFolder.SyncReason = SyncReason.InitialScan;
+            monitoredUserFolder.SyncReason = SyncReason.Add;
 
             // The returned task is not awaited, so this loop only queues the folder and does not
             // wait for the block to take it.

@@ -44,25 +44,24 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 // returns the entry count.
                 switch (input.Folder.SyncReason ?? throw new NullReferenceException("The sync reason is unknown! Unable to determine the synchronization strategy to be used!"))
                 {
-                    case SyncReason.Launch:
+                    case SyncReason.Add:
                         synchronizationStrategy = _differentialSynchronizationStrategy;
                         break;
-                    case SyncReason.FileChange:
+                    case SyncReason.ServiceDiagnostics:
                         synchronizationStrategy = _differentialSynchronizationStrategy;
                         break;
-                    case SyncReason.SyncIntervalPassed:
+                    case SyncReason.Regular:
                         synchronizationStrategy = _differentialSynchronizationStrategy;
                         break;
-                    case SyncReason.FolderRepair:
+                    case SyncReason.RepairFolders:
+                    case SyncReason.RepairFoldersAndFiles:
                         synchronizationStrategy = _folderRepairSynchronizationStrategy;
                         break;
-                    case SyncReason.PeriodicFolderRepair:
-                        // The two unsupported reasons throw, so the error is logged and no
-                        // strategy is run.
+                    case SyncReason.RepairFiles:
+                        // The unsupported reason throws, so the error is logged and no strategy is
+                        // run.
                         throw new NotSupportedException("File Repair process is not supported yet!");
-                    case SyncReason.RemainingCleanup:
-                        throw new NotSupportedException("File Repair process is not supported yet!");
-                    case SyncReason.Manual:
+                    case SyncReason.Archive:
                         synchronizationStrategy = _differentialSynchronizationStrategy;
                         break;
 
@@ -84,7 +83,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                     // The folder is evaluated after every sync attempt, successful or not, before
                     // cancellation is checked.
-                    await EvalFolder(input.Folder, input.CancellationToken);
+                    await CalculateMonitoredFolderPropertiesAsync(input.Folder, input.CancellationToken);
 
                     if (input.CancellationToken.IsCancellationRequested)
                         this.Logger.LogDebug("Synchronization cancelled. Folder: '{inputFolderPath}'", input.Folder.Path);
@@ -103,7 +102,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                 }
 
-                if (input?.Folder?.SyncReason == SyncReason.FolderRepair)
+                if (input?.Folder?.SyncReason is SyncReason.RepairFolders or SyncReason.RepairFoldersAndFiles)
                 {
                     // The entry is only updated when one already exists for this folder id. A
                     // missing entry is not added here.
@@ -117,7 +116,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             {
                 // A failed repair drops the folder's repair history entry, so the next repair is
                 // not measured from a run that failed.
-                if (input?.Folder?.SyncReason == SyncReason.FolderRepair)
+                if (input?.Folder?.SyncReason is SyncReason.RepairFolders or SyncReason.RepairFoldersAndFiles)
                 {
                     _folderRepairHistory.TryRemove(input.Folder.Id, out _);
                 }

@@ -89,7 +89,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
         private readonly List<MonitoredFolder> _monitoredFolders = new List<MonitoredFolder>();
 
-        private readonly string _rwFeed = TopicKeyStore.RWDetectionTopic.File.ToString();
+        private readonly string _rwFeed = TopicKeyStore.RWDetectionTopic.RWFeed.ToString();
         private readonly ConcurrentDictionary<long, CancellationTokenSource> _cancellationData = new ConcurrentDictionary<long, CancellationTokenSource>();
         private readonly ConcurrentDictionary<long, DateTime?> _folderRepairHistory = new ConcurrentDictionary<long, DateTime?>();
         private readonly IUnfollowFolderApiClient _unfollowFolderApiClient;
@@ -161,7 +161,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             _userFolderSyncPreparationBlock = new TransformBlock<MonitoredFolder, FolderSyncInputV2>(PrepareForSynchronizationAsync,
                     new ExecutionDataflowBlockOptions { MaxDegreeOfParallelism = 5, CancellationToken = CancellationTokenSource.Token });
 
-            _userFolderSyncExecutionBlock = new TransformBlock<FolderSyncInputV2, int>(SynchronizeFolderAsync,
+            _userFolderSyncExecutionBlock = new TransformBlock<FolderSyncInputV2, int>(StartFolderSyncAsync,
                 new ExecutionDataflowBlockOptions { MaxDegreeOfParallelism = 5, CancellationToken = CancellationTokenSource.Token });
 
             // A forced collection runs only when the incoming count passes the threshold and the
@@ -191,7 +191,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             _serviceFolderSyncPreparationBlock = new TransformBlock<MonitoredFolder, FolderSyncInputV2>(PrepareForSynchronizationAsync,
                     new ExecutionDataflowBlockOptions { MaxDegreeOfParallelism = 5, CancellationToken = CancellationTokenSource.Token });
 
-            _serviceFolderSyncExecutionBlock = new TransformBlock<FolderSyncInputV2, int>(SynchronizeFolderAsync,
+            _serviceFolderSyncExecutionBlock = new TransformBlock<FolderSyncInputV2, int>(StartFolderSyncAsync,
                 new ExecutionDataflowBlockOptions { MaxDegreeOfParallelism = 5, CancellationToken = CancellationTokenSource.Token });
 
             _serviceFolderSyncGarbageCollectionBlock = new ActionBlock<int>((ic) =>
@@ -221,16 +221,16 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
             await _restoreManager.StarAsync();
 
-            var fileSystemTopic = TopicKeyStore.FileSystemTopic.AceFileChange.ToString();
+            var fileSystemTopic = TopicKeyStore.FileSystemTopic.FileSystemChange.ToString();
 
-            // When the file system consumer reports Starting, this start call is skipped.
-            if (_fileSystemConsumer.Status != Interoperability.Base.Encapsulation.Component.ComponentStatus.Starting)
+            // When the file system consumer is already running, this start call is skipped.
+            if (_fileSystemConsumer.Status != Interoperability.Base.Encapsulation.Component.ComponentStatus.Running)
             {
                 await _fileSystemConsumer.StartAsync(fileSystemTopic, 1, HandleChangeAsync);
             }
-            var syncTopic = TopicKeyStore.SynchronizationTopic.Sync.ToString();
-            await _syncEventConsumer.StartAsync(syncTopic, 1, HandleSyncEventAsync);
-            await _syncRequestEventConsumer.StartAsync(Interoperability.Domains.FolderBackup.Event.SynchronizationRequestedEvent.TopicKey.ToString(), 1, HandleSyncRequestedEventAsync);
+            var syncTopic = TopicKeyStore.SynchronizationTopic.SynchronizationResult.ToString();
+            await _syncEventConsumer.StartAsync(syncTopic, 1, HandleSynchronizationStarted);
+            await _syncRequestEventConsumer.StartAsync(Interoperability.Domains.FolderBackup.Event.SynchronizationRequestedEvent.TopicKey.ToString(), 1, OnSynchronizationRequested);
             // The base start runs last, after the pipelines and event consumers are already up.
             return await base.StartInternalAsync(request);
         }

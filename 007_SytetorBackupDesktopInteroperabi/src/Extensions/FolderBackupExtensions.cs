@@ -4,7 +4,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 
 namespace Sytetor.Backup.Desktop.Interoperability.Extensions;
 
-public static class FolderBackupQueryExtensions
+public static class FolderBackupExtensions
 {
     /// <summary>
     /// One page (numbered from 1) of the entities that match, in the order given.
@@ -17,4 +17,16 @@ public static class FolderBackupQueryExtensions
     /// No setting names paths exempt from version limiting, so every path is limited.
     /// </summary>
     public static FileVersionLimitingType GetVersionLimitingType(this string path) => FileVersionLimitingType.OnePerDay;
+
+    /// <summary>
+    /// Takes the file's length from the disk and returns by how much it changed.
+    /// </summary>
+    public static long UpdateLength(this Domains.DataAccess.Model.File file)
+    {
+        var previousLength = file.Length;
+        var info = new FileInfo(file.Path);
+        if (info.Exists)
+            file.Length = info.Length;
+        return file.Length - previousLength;
+    }
 }
