@@ -40,7 +40,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
     /// serialized through two dataflow blocks: local subtree deletes (up to 10 at once) and moves
     /// (one at a time).
     /// </summary>
-    public class FolderManagerV2 : ComponentBase<IFolderBackupContext>, IFolderManagerV2
+    public class FolderManagerV2 : ComponentBase<IFolderBackupContext>, IFolderManagerV2, IExceptionProcessor<Folder>
     {
         /// <summary>
         /// Cloud error code for reactivating a folder too soon after it was deleted.
