@@ -442,6 +442,10 @@ namespace Sytetor.Backup.Desktop.APIService
             builder.RegisterType<FileManager>()
                 .As<IExceptionProcessor<File>>()
                 .SingleInstance();
+
+            builder.RegisterType<FolderManagerV2>()
+                .As<IExceptionProcessor<Folder>>()
+                .SingleInstance();
         }
 
         public static void RegisterSecurityModule(ContainerBuilder builder)
