@@ -90,6 +90,21 @@ public class DatabaseBackupTaskTests : IDisposable
         Assert.Contains("Grace Hopper", await System.IO.File.ReadAllTextAsync(versionedFile.Path));
     }
 
+    [Fact]
+    public async Task Cancel_FailsAStuckTask_AndRefusesATaskThatIsNotRunning()
+    {
+        var lookup = _host.Container.Resolve<Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility.ILookupCollection>();
+        var runner = _host.Container.Resolve<ITaskRunner>();
+        var task = await AddMariaDbTaskAsync(TestDatabases.Name);
+
+        await Assert.ThrowsAnyAsync<Exception>(() => runner.CancelDatabaseBackupTaskAsync(task));
+
+        // Marked in progress with no run behind it.
+        task.StatusTypeId = lookup.DatabaseBackupStatusInProgress.Id;
+        Assert.True(await runner.CancelDatabaseBackupTaskAsync(task));
+        Assert.Equal(lookup.DatabaseBackupStatusFailed.Id, task.StatusTypeId);
+    }
+
     private async Task<DatabaseBackupTask> AddMariaDbTaskAsync(params string[] databaseNames)
     {
         var lookup = _host.Container.Resolve<Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility.ILookupCollection>();
