@@ -7,6 +7,7 @@ using Sytetor.Backup.Desktop.Communication.TypeMapping;
 using Sytetor.Backup.Desktop.DataAccess.TypeMapping;
 using Sytetor.Backup.Desktop.Interoperability.TypeMappings;
 using Sytetor.Backup.Desktop.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Utilities;
@@ -38,6 +39,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Installation;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Xunit;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 using DataConfiguration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
@@ -69,8 +71,11 @@ public class FolderBackupServiceTests : IAsyncLifetime
         }
     }
 
-    /// <summary>The download service, which no file holds yet; these jobs do not download.</summary>
-    public class NoDownloads : DispatchProxy
+    /// <summary>
+    /// Services these jobs do not call: the download service, which no file holds yet, and the
+    /// application manager's runtime and communication services, which the installation service takes.
+    /// </summary>
+    public class NotUsed : DispatchProxy
     {
         protected override object Invoke(MethodInfo targetMethod, object[] args) => throw new NotSupportedException(targetMethod.Name);
     }
@@ -134,7 +139,9 @@ public class FolderBackupServiceTests : IAsyncLifetime
             builder.RegisterType<LicenseApiClient>().As<ILicenseApiClient>().SingleInstance();
             builder.RegisterType<LogoLicenseApiClient>().As<ILogoLicenseApiClient>().SingleInstance();
             builder.RegisterInstance(DispatchProxy.Create<IDatabaseBackupService, NoDatabaseBackupTasks>()).ExternallyOwned();
-            builder.RegisterInstance(DispatchProxy.Create<IFileDownloadService, NoDownloads>()).ExternallyOwned();
+            builder.RegisterInstance(DispatchProxy.Create<IFileDownloadService, NotUsed>()).ExternallyOwned();
+            builder.RegisterInstance(DispatchProxy.Create<IRuntimeService, NotUsed>()).ExternallyOwned();
+            builder.RegisterInstance(DispatchProxy.Create<ICommunicationService, NotUsed>()).ExternallyOwned();
             // The agent's one mapper holds every part's profiles.
             builder.Register(_ => new MapperConfiguration(config =>
             {
