@@ -40,6 +40,13 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemMonitor;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Event;
+using Sytetor.Backup.Desktop.Interoperability.Domains.RWDetection.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
+using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Xunit;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 using DataConfiguration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
@@ -86,6 +93,7 @@ public class FolderBackupServiceTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        CoreContainer.DeleteDatabases();
         var builder = CoreContainer.Create();
         {
             CloudHost.RegisterCommunication(builder);
@@ -151,6 +159,18 @@ public class FolderBackupServiceTests : IAsyncLifetime
                 config.AddProfile<CommunicationTypeMappingProfile>();
             }).CreateMapper()).As<IMapper>().SingleInstance();
         }
+        // The host creates the event topics the parts publish on when the container is built.
+        builder.RegisterBuildCallback(scope =>
+        {
+            // The application manager's start sets the central logger.
+            IRuntimeInfo.SetCentralLoggerS(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+            var eventBus = scope.Resolve<IEventBus>();
+            eventBus.CreateTopicAsync<FileSystemChangeEvent>(Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore.FileSystemTopic.FileSystemChange.ToString()).Wait();
+            eventBus.CreateTopicAsync<GetVersionReadyEvent>(Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore.SynchronizationTopic.VersionReady.ToString()).Wait();
+            eventBus.CreateTopicAsync<SynchronizationEvent>(Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore.SynchronizationTopic.SynchronizationResult.ToString()).Wait();
+            eventBus.CreateTopicAsync<RWFeedEvent>(Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore.RWDetectionTopic.RWFeed.ToString()).Wait();
+            eventBus.CreateTopicAsync<SynchronizationRequestedEvent>(SynchronizationRequestedEvent.TopicKey.ToString()).Wait();
+        });
         _container = CoreContainer.Build(builder);
         // The agent's database, brought up to date by its migrations.
         await using (var database = _container.Resolve<DefaultDbContext>())
@@ -166,8 +186,11 @@ public class FolderBackupServiceTests : IAsyncLifetime
             await database.SaveChangesAsync();
         }
         await CloudHost.SignInAsync(_container);
-        // Signed in, the application manager reports the cloud online.
-        _container.Resolve<IRuntimeInfo>().CloudServiceStatus = Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.CloudServiceStatus.Online;
+        // Signed in, the application manager reports the cloud online with quota, and the application running.
+        var runtime = _container.Resolve<IRuntimeInfo>();
+        runtime.CloudServiceStatus = CloudServiceStatus.Online;
+        runtime.QuotaStatus = CloudServiceQuotaStatus.Ok;
+        await runtime.Application.ChangeStatusAsync(new ApplicationStatusChangeRequest { NewStatus = ApplicationStatus.Running }, () => Task.FromResult(true));
         _service = _container.Resolve<IFolderBackupService>();
         await _service.StartAsync(_service.Context.MessageFactory.CreateServiceRequest(this));
     }
