@@ -234,6 +234,18 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
             CreateMap<ArchiveItemInfo, Domains.DataAccess.Model.FileSystemEntry>()
                 .ReverseMap();
 
+            // The archive client's requests: the entry's CloudId holds its archive, ParentId its cloud folder.
+            CreateMap<Domains.DataAccess.Model.Folder, ArchiveFolderRequestInfo>()
+                .ForMember(destination => destination.ArchiveId, options => options.MapFrom(source => source.CloudId ?? 0));
+
+            CreateMap<Domains.DataAccess.Model.File, ArchiveFileRequestInfo>()
+                .ForMember(destination => destination.ArchiveId, options => options.MapFrom(source => source.CloudId ?? 0))
+                .ForMember(destination => destination.FolderId, options => options.MapFrom(source => source.ParentId ?? 0))
+                .ForMember(destination => destination.RealLength, options => options.MapFrom(source => source.Length));
+
+            CreateMap<ArchiveItemInfo, Domains.DataAccess.Model.File>()
+                .ForMember(destination => destination.CloudId, options => options.MapFrom(source => source.Id));
+
             CreateMap<Domains.FileSystem.Model.FileVersionRequest, Domains.FileSystem.Model.FileVersion>()
                 .ForMember(destination => destination.VersionPath, options => options.MapFrom(source => source.Path))
                 .ReverseMap();
