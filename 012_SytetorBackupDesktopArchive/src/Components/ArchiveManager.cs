@@ -434,8 +434,8 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             {
                 var fse = ascFileSystemEntryList.FirstOrDefault(fs => fs.Path == childArchiveItem.NativePath);
                 // Links each new row to the row of its parent path, using the dictionary built
-                // above. If the parent path is not in the dictionary, Parent is left null.
-                childArchiveItem.Parent = allArchiveItems.TryGetValue(fse?.Parent?.Path, out var outValue) ? outValue : null;
+                // above. If the entry has no parent or its path is not in the dictionary, Parent is left null.
+                childArchiveItem.Parent = allArchiveItems.TryGetValue(fse?.Parent?.Path ?? string.Empty, out var outValue) ? outValue : null;
             }
             await _repo.CreateRangeAsync(newArchiveItems);
 
