@@ -9,6 +9,7 @@ using Sytetor.Backup.Desktop.FileSystem.Context;
 using Sytetor.Backup.Desktop.FileSystem.Factory;
 using Sytetor.Backup.Desktop.FileSystem.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Archive.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
@@ -71,8 +72,13 @@ public class ArchiveFolderTests : IDisposable
         {
             bus.CreateTopicAsync<SynchronizationEvent>(SynchronizationTopic.SynchronizationResult.ToString()).Wait();
             bus.CreateTopicAsync<VersionReadyEvent>(ArchiveTopic.ArchiveItemUpload.ToString()).Wait();
+            // The API clients publish the cloud's errors here.
+            bus.CreateTopicAsync<ApplicationExceptionEvent>(ApplicationTopic.ExceptionOccurred.ToString()).Wait();
         });
         AgentContainer.SeedDatabase(_container);
+        // An archive left unfinished in the agent's database by an earlier run is not this test's.
+        var progress = _container.Resolve<IDataEntityRepository<TempArchive, long>>();
+        progress.DeleteRangeAsync(progress.GetAllAsync().Result).Wait();
         CloudHost.SignInAsync(_container).Wait();
     }
 
