@@ -246,6 +246,13 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
             CreateMap<ArchiveItemInfo, Domains.DataAccess.Model.File>()
                 .ForMember(destination => destination.CloudId, options => options.MapFrom(source => source.Id));
 
+            // The e-mail backup client's requests for a PST file and its versions.
+            CreateMap<Domains.DataAccess.Model.File, Domains.Communication.Model.ApiContract.EmailBackup.EmailBackupFileRequestInfo>()
+                .ForMember(destination => destination.RealLength, options => options.MapFrom(source => source.Length));
+
+            CreateMap<Domains.FileSystem.Model.FileVersion, Domains.Communication.Model.ApiContract.EmailBackup.EmailBackupFileVersionInfo>()
+                .ForMember(destination => destination.Path, options => options.MapFrom(source => source.VersionPath));
+
             CreateMap<Domains.FileSystem.Model.FileVersionRequest, Domains.FileSystem.Model.FileVersion>()
                 .ForMember(destination => destination.VersionPath, options => options.MapFrom(source => source.Path))
                 .ReverseMap();
