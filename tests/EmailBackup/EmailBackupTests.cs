@@ -34,29 +34,6 @@ namespace Sytetor.Backup.Desktop.Tests.EmailBackup;
 [Collection(AgentHost.Collection)]
 public class EmailBackupTests : IAsyncLifetime
 {
-    /// <summary>
-    /// Stands in for the file-system part's discovery service (not in this build): an entry is read
-    /// from the file on disk and a written entry is kept, so a test can see what the service stored.
-    /// </summary>
-    public class DiscoveryOnDisk : DispatchProxy
-    {
-        public static readonly List<ManagedFileSystemEntry> Written = [];
-
-        protected override object Invoke(MethodInfo targetMethod, object[] args)
-        {
-            var request = (IServiceRequest)args[0];
-            ManagedFileSystemEntry entry = targetMethod.Name switch
-            {
-                nameof(IFileSystemDiscoveryService.GetFileSystemEntryAsync) when request is IServiceRequest<FileSystemEntryReference> reference =>
-                    new File { Path = reference.Data.Path, Name = Path.GetFileName(reference.Data.Path), Extension = Path.GetExtension(reference.Data.Path) },
-                nameof(IFileSystemDiscoveryService.UpdateLocalFileSystemEntryAsync) => ((IServiceRequest<ManagedFileSystemEntry>)request).Data,
-                _ => throw new NotSupportedException(targetMethod.Name)
-            };
-            if (targetMethod.Name == nameof(IFileSystemDiscoveryService.UpdateLocalFileSystemEntryAsync)) Written.Add(entry);
-            return Task.FromResult(new ServiceMessageFactory().CreateServiceResponse(this, entry));
-        }
-    }
-
     private IContainer _container = null!;
     private IEmailBackupService _service = null!;
 
@@ -77,7 +54,7 @@ public class EmailBackupTests : IAsyncLifetime
         CloudHost.RegisterCommunication(builder);
         RegisterEmailBackupModule(builder);
         // The file system, installation, event and shadow-copy services are other parts'; these jobs do not call them.
-        builder.RegisterInstance(DispatchProxy.Create<IFileSystemDiscoveryService, DiscoveryOnDisk>()).ExternallyOwned();
+        builder.RegisterInstance(DispatchProxy.Create<IFileSystemDiscoveryService, ArchiveTests.NotUsed>()).ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<IFileSystemSearchService, ArchiveTests.NotUsed>()).ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<IFileSystemCloudService, ArchiveTests.NotUsed>()).ExternallyOwned();
         builder.RegisterInstance(DispatchProxy.Create<IInstallationService, ArchiveTests.NotUsed>()).ExternallyOwned();
@@ -125,32 +102,5 @@ public class EmailBackupTests : IAsyncLifetime
         SetAccountPolicy(allowEmailBackup, method);
 
         Assert.Equal(EmailBackupMode.Auto, await WriteAndReadModeAsync(EmailBackupMode.Manual));
-    }
-
-    [Fact]
-    public async Task EmailFileIsAddedToAndRemovedFromMonitoring_AndAFileOfAnotherTypeIsRefused()
-    {
-        SetAccountPolicy(allowEmailBackup: true, EmailBackupMethod.Manual);
-        var configuration = (GlobalConfiguration)_container.Resolve<IGlobalConfiguration>();
-        configuration.ClientPolicy = new ClientPolicy { AllowEmailBackupIntervention = true };
-        configuration.GlobalPolicy = new GlobalPolicy { EmailFileExtensions = [".pst", ".ost"] };
-        var folder = Directory.CreateTempSubdirectory("mail").FullName;
-        var mailbox = Path.Combine(folder, "Outlook.PST");
-        var notes = Path.Combine(folder, "notes.txt");
-        System.IO.File.WriteAllText(mailbox, "mailbox");
-        System.IO.File.WriteAllText(notes, "notes");
-        IServiceRequest<IEnumerable<FileSystemEntryReference>> Request(string path) =>
-            _service.Context.MessageFactory.CreateServiceRequest<IEnumerable<FileSystemEntryReference>>(this, [new FileSystemEntryReference { Path = path }]);
-        DiscoveryOnDisk.Written.Clear();
-
-        Assert.True((await _service.AddMonitoredEmailFilesAsync(Request(mailbox))).Data);
-        Assert.True(DiscoveryOnDisk.Written.Single().ManagedType.HasFlag(ManagedFileSystemEntryType.EmailBackup));
-
-        Assert.False((await _service.AddMonitoredEmailFilesAsync(Request(notes))).IsSuccessful);
-        Assert.Single(DiscoveryOnDisk.Written);
-
-        Assert.True((await _service.RemoveMonitoredEmailFilesAsync(Request(mailbox))).Data);
-        Assert.False(DiscoveryOnDisk.Written.Last().ManagedType.HasFlag(ManagedFileSystemEntryType.EmailBackup));
-        Directory.Delete(folder, true);
     }
 }

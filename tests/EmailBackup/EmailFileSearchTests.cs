@@ -23,7 +23,14 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.VSS;
 using Sytetor.Backup.Desktop.Tests.Archive;
 using Sytetor.Backup.Desktop.Tests.FileSystem;
 using Sytetor.Backup.Desktop.Tests.Share;
+using Sytetor.Backup.Desktop.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
 using Xunit;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using ManagedFileSystemEntryType = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType;
 
 namespace Sytetor.Backup.Desktop.Tests.EmailBackup;
@@ -58,12 +65,17 @@ public class EmailFileSearchTests : IDisposable
             builder.RegisterType<FileSystemEntryManager>().As<IFileSystemEntryManager>().InstancePerDependency();
             builder.RegisterType<PhysicalFileSystemDiscoverer>().As<IPhysicalFileSystemDiscoverer>().SingleInstance();
             EmailBackupTests.RegisterEmailBackupModule(builder);
-            // Searching and listing call neither the cloud transfers nor the installation service.
-            builder.RegisterInstance(DispatchProxy.Create<IFileSystemCloudService, ArchiveTests.NotUsed>()).ExternallyOwned();
+            // The file system's cloud service deletes the cloud records of e-mail files gone from the disk.
+            builder.RegisterType<FileSystemCloudService>().As<IFileSystemCloudService>().SingleInstance();
+            builder.RegisterType<FileApiClient>().As<IFileApiClient>().SingleInstance();
+            builder.RegisterType<FileVersionApiClient>().As<IFileVersionApiClient>().SingleInstance();
+            builder.RegisterInstance(DispatchProxy.Create<IVersionManagementService, ArchiveTests.NotUsed>()).ExternallyOwned();
+            builder.RegisterInstance(DispatchProxy.Create<IExceptionProcessor<File>, ArchiveTests.NotUsed>()).ExternallyOwned();
             builder.RegisterInstance(DispatchProxy.Create<IInstallationService, ArchiveTests.NotUsed>()).ExternallyOwned();
             builder.RegisterInstance(DispatchProxy.Create<IVSSHelper, ArchiveTests.NotUsed>()).ExternallyOwned();
-        }, _ => { });
+        }, bus => bus.CreateTopicAsync<ApplicationExceptionEvent>(ApplicationTopic.ExceptionOccurred.ToString()).Wait());
         AgentContainer.SeedDatabase(_container);
+        CloudHost.SignInAsync(_container).Wait();
     }
 
     public void Dispose()
@@ -74,7 +86,7 @@ public class EmailFileSearchTests : IDisposable
     }
 
     [Fact]
-    public async Task EmailFilesAddedInBulk_AreListedAsMonitored_UntilRemovedInBulk()
+    public async Task EmailFilesAddedInBulk_AreListedAsMonitored_UntilRemovedInBulk_AndAnotherTypeIsRefused()
     {
         var configuration = (GlobalConfiguration)_container.Resolve<IGlobalConfiguration>();
         configuration.AccountPolicy = new AccountPolicy { AllowEmailBackup = true, EmailBackupMethod = EmailBackupMethod.Manual, EmailBackupFrequency = TimeSpan.FromHours(24) };
@@ -91,6 +103,12 @@ public class EmailFileSearchTests : IDisposable
             .Where(file => file.Path.StartsWith(folder) && file.ManagedType.HasFlag(ManagedFileSystemEntryType.EmailBackup)).Select(file => file.Path).Order().ToArray();
 
         Assert.True((await service.AddMonitoredEmailFilesAsync(Request(mailboxes))).Data);
+        Assert.Equal(mailboxes.Order(), await MonitoredAsync());
+
+        // A file outside the policy's e-mail extensions is refused.
+        var notes = Path.Join(folder, "notes.txt");
+        System.IO.File.WriteAllText(notes, "notes");
+        Assert.False((await service.AddMonitoredEmailFilesAsync(Request(notes))).IsSuccessful);
         Assert.Equal(mailboxes.Order(), await MonitoredAsync());
 
         Assert.True((await service.RemoveMonitoredEmailFilesAsync(Request(mailboxes))).Data);
