@@ -3,7 +3,26 @@ using Autofac;
 using Autofac.Builder;
 using Autofac.Core;
 using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
 using Sytetor.Backup.Desktop.ApplicationManager;
+using Sytetor.Backup.Desktop.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Communication.Component.TokenManager;
+using Sytetor.Backup.Desktop.Communication.Service;
+using Sytetor.Backup.Desktop.Communication.TypeMapping;
+using Sytetor.Backup.Desktop.DataAccess.TypeMapping;
+using Sytetor.Backup.Desktop.Integration.TypeMapping;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
+using Sytetor.Backup.Desktop.Interoperability.TypeMappings;
+using Sytetor.Backup.Desktop.Synchronization.Configurations;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.ApplicationManager.Context;
 using Sytetor.Backup.Desktop.ApplicationManager.Factory;
@@ -114,6 +133,63 @@ internal sealed class AgentContainer : IDisposable
     }
 
     public T Resolve<T>() where T : notnull => Container.Resolve<T>();
+
+    /// <summary>
+    /// The container with the parts the services reach the workspace and the cloud through, as Startup registers
+    /// them: data access over a new workspace database, security, configuration, and communication pointed at the
+    /// cloud stand-in (one per test run).
+    /// </summary>
+    public static async Task<AgentContainer> WithCloudAsync(Action<ContainerBuilder>? extra = null)
+    {
+        var agent = new AgentContainer(builder =>
+        {
+            CoreContainer.RegisterDataAccessModule(builder);
+            CoreContainer.RegisterSecurityModule(builder);
+            CoreContainer.RegisterConfigurationModule(builder);
+            builder.RegisterType<EventFactory>().As<IEventFactory>().SingleInstance();
+            builder.RegisterType<ServiceMessageFactory>().As<IServiceMessageFactory>().SingleInstance();
+            builder.RegisterType<LookupCollection>().As<ILookupCollection>().SingleInstance();
+            builder.RegisterInstance(SerializationExtensions.JsonSerializerSettings).As<JsonSerializerSettings>().SingleInstance();
+            CloudHost.RegisterCommunication(builder);
+            builder.RegisterType<CommunicationService>().As<ICommunicationService>().SingleInstance();
+            builder.RegisterType<TokenManager>().As<ITokenManager>().InstancePerDependency();
+            builder.RegisterType<GenericApiClient>().As<IGenericApiClient>().SingleInstance();
+            builder.RegisterType<DMSApiClient>().As<IDMSApiClient>().SingleInstance();
+            builder.RegisterType<HeartBeatApiClient>().As<IHeartBeatApiClient>().SingleInstance();
+            builder.RegisterType<InstallationApiClient>().As<IInstallationApiClient>().SingleInstance();
+            builder.RegisterType<LicenseApiClient>().As<ILicenseApiClient>().SingleInstance();
+            builder.RegisterType<LogoLicenseApiClient>().As<ILogoLicenseApiClient>().SingleInstance();
+            builder.RegisterType<ManagementTaskApiClient>().As<IManagementTaskApiClient>().SingleInstance();
+            builder.RegisterType<PolicyApiClient>().As<IPolicyApiClient>().SingleInstance();
+            builder.RegisterType<SystemSettingsApiClient>().As<ISystemSettingsApiClient>().SingleInstance();
+            builder.RegisterType<UsersApiClient>().As<IUsersApiClient>().SingleInstance();
+            builder.RegisterInstance(new SynchronizationConfiguration()).As<ISynchronizationConfiguration>();
+            // RegisterInteroperabilityModule's mapper
+            builder.Register(context => new AutoMapper.MapperConfiguration(config =>
+            {
+                var commonContextFactory = context.Resolve<Func<ICommonContext>>();
+                config.AddProfile<InteroperabilityTypeMappingProfile>();
+                config.AddProfile(new CloudApiTypeMappingProfile(commonContextFactory));
+                config.AddProfile<CloneableTypeMappingProfile>();
+                config.AddProfile<DataAccessTypeMappingProfile>();
+                config.AddProfile<CommunicationTypeMappingProfile>();
+                config.AddProfile<IntegrationTypeMappingProfile>();
+            }).CreateMapper()).As<AutoMapper.IMapper>().SingleInstance();
+            extra?.Invoke(builder);
+        });
+        CoreContainer.DeleteDatabases();
+        var dataAccessService = agent.Resolve<IDataAccessService>();
+        (await dataAccessService.EnsureDatabaseAsync(dataAccessService.Context.MessageFactory.CreateServiceRequest(dataAccessService)))
+            .ThrowIfFailedOrNot(true, "database not ready");
+        return agent;
+    }
+
+    /// <summary>Signs in to the cloud stand-in through the runtime service, as the agent's sign-in screen does.</summary>
+    public async Task<IServiceResponse<LoginResult>> SignInAsync(string password = CloudStandIn.Password)
+    {
+        var runtimeService = Resolve<IRuntimeService>();
+        return await runtimeService.AuthenticateAsync(runtimeService.Context.MessageFactory.CreateServiceRequest(this, new LoginInfo { Email = CloudStandIn.User, Password = password }));
+    }
 
     public void Dispose() => Container.Dispose();
 

@@ -75,6 +75,12 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
                 _emptyQueryParametersCollection,
                 _cancellationTokenSource.Token);
         }
+
+        /// <summary>The signed-in user's organisations, as the current user record lists them.</summary>
+        public async Task<IEnumerable<OrganizationInfo>> GetMyOrganizationsAsync()
+        {
+            return (await GetCurrentUserAsync())?.Organizations;
+        }
         /// <summary>
         /// Retries are forbidden for the token sign-in, so a failed attempt is never sent a second
         /// time. The response is read without the data wrapper.

@@ -18,9 +18,9 @@ public interface IOrganizationApiClient : IServiceClient, IComponent<ICommunicat
     /// <exception cref="Service.Util.Exception.BackupException">An Sytetor backup exception.</exception>
     Task<CurrentUserInfo> GetCurrentUserAsync();
     /// <summary>
-    /// The signed-in user's organisations; a client that has no route for them throws.
+    /// The signed-in user's organisations.
     /// </summary>
-    Task<IEnumerable<OrganizationInfo>> GetMyOrganizationsAsync() => throw new NotSupportedException("No route for the user's organisations.");
+    Task<IEnumerable<OrganizationInfo>> GetMyOrganizationsAsync();
 
     /// <summary>
     /// Obtains all address books.
