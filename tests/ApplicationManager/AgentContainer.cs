@@ -146,6 +146,7 @@ internal sealed class AgentContainer : IDisposable
             CoreContainer.RegisterDataAccessModule(builder);
             CoreContainer.RegisterSecurityModule(builder);
             CoreContainer.RegisterConfigurationModule(builder);
+            CoreContainer.RegisterLoggingModule(builder);
             builder.RegisterType<EventFactory>().As<IEventFactory>().SingleInstance();
             builder.RegisterType<ServiceMessageFactory>().As<IServiceMessageFactory>().SingleInstance();
             builder.RegisterType<LookupCollection>().As<ILookupCollection>().SingleInstance();

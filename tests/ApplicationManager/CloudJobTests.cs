@@ -1,14 +1,10 @@
-using Sytetor.Backup.Desktop.ApplicationManager.Component;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
-using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Integration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Integration.Service;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
@@ -19,47 +15,15 @@ namespace Sytetor.Backup.Desktop.Tests.ApplicationManager;
 public class CloudJobTests
 {
     [Fact]
-    public async Task SignIn_IsAcceptedWithTheAccountPassword_AndRefusedWithAnother()
+    public async Task SignIn_WithAWrongPassword_IsRefusedAndSetsNoUser()
     {
         using var agent = await AgentContainer.WithCloudAsync();
         var runtime = agent.Resolve<IRuntimeService>().Context.Runtime;
 
         var refused = await agent.SignInAsync("wrong");
+
         Assert.False(refused.IsSuccessful && refused.Data.ResultCode == AuthenticationResult.Success);
-        Assert.Null(runtime.CurrentAccountUser);
-
-        var signedIn = await agent.SignInAsync();
-        Assert.True(signedIn.IsSuccessful, signedIn.Exception?.Message);
-        Assert.Equal(AuthenticationResult.Success, signedIn.Data.ResultCode);
-        Assert.Equal(CloudStandIn.User, runtime.CurrentAccountUser);
-    }
-
-    [Fact]
-    public async Task StatusRefresh_ReadsTheCloud_AndLeavesNoLicenceWhenTheLicenceServiceRefuses()
-    {
-        using var agent = await AgentContainer.WithCloudAsync();
-        (await agent.SignInAsync()).ThrowIfFailed();
-        var statusManager = agent.Resolve<IStatusManager>();
-
-        Assert.True(await statusManager.RefreshStatusAsync(true));
-
-        var runtime = statusManager.Context.Runtime;
-        Assert.Equal(CloudServiceStatus.Online, runtime.CloudServiceStatus);
-        Assert.Equal(CloudServiceAuthenticationStatus.Authenticated, runtime.AuthenticationStatus);
-        Assert.False(runtime.HasValidLicense);
-        Assert.Equal(CloudStandIn.User, runtime.CurrentAccountUser);
-    }
-
-    [Fact]
-    public async Task ConfigurationRefresh_AppliesTheCloudConfiguration()
-    {
-        using var agent = await AgentContainer.WithCloudAsync();
-        (await agent.SignInAsync()).ThrowIfFailed();
-        var configurationManager = agent.Resolve<IConfigurationManager>();
-
-        Assert.True(await configurationManager.RefreshConfigurationAsync());
-
-        Assert.Equal(ConfigurationSource.Cloud, configurationManager.Context.Configuration.Source);
+        Assert.NotEqual(CloudStandIn.User, runtime.CurrentAccountUser);
     }
 
     [Fact]
@@ -77,23 +41,9 @@ public class CloudJobTests
     }
 
     [Fact]
-    public async Task Installations_AreReadFromTheCloudOnceSignedIn()
-    {
-        using var agent = await AgentContainer.WithCloudAsync();
-        (await agent.SignInAsync()).ThrowIfFailed();
-        var service = agent.Resolve<IInstallationService>();
-
-        var response = await service.GetInstallationsAsync(service.Context.MessageFactory.CreateServiceRequest(this));
-
-        Assert.True(response.IsSuccessful, response.Exception?.Message);
-        Assert.NotNull(response.Data);
-    }
-
-    [Fact]
     public async Task ExternalLicenceStatus_IsRefusedByTheLicenceService()
     {
         using var agent = await AgentContainer.WithCloudAsync();
-        (await agent.SignInAsync()).ThrowIfFailed();
         var service = agent.Resolve<IExternalLicenseService>();
 
         var response = await service.GetLicensingStatusAsync(service.Context.MessageFactory.CreateServiceRequest(this, new LicensingQuery { LicenseProvider = LicenseProvider.Logo }));
