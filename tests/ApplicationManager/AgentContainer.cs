@@ -23,6 +23,7 @@ using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.TypeMappings;
 using Sytetor.Backup.Desktop.Synchronization.Configurations;
 using Sytetor.Backup.Desktop.Tests.Share;
+using Xunit;
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.ApplicationManager.Context;
 using Sytetor.Backup.Desktop.ApplicationManager.Factory;
@@ -136,8 +137,8 @@ internal sealed class AgentContainer : IDisposable
 
     /// <summary>
     /// The container with the parts the services reach the workspace and the cloud through, as Startup registers
-    /// them: data access over a new workspace database, security, configuration, and communication pointed at the
-    /// cloud stand-in (one per test run).
+    /// them: data access over a new workspace database, security, configuration, logging, and communication pointed
+    /// at the cloud stand-in (one per test run); the module is initialised and its start's initialisation run.
     /// </summary>
     public static async Task<AgentContainer> WithCloudAsync(Action<ContainerBuilder>? extra = null)
     {
@@ -179,9 +180,10 @@ internal sealed class AgentContainer : IDisposable
             extra?.Invoke(builder);
         });
         CoreContainer.DeleteDatabases();
-        var dataAccessService = agent.Resolve<IDataAccessService>();
-        (await dataAccessService.EnsureDatabaseAsync(dataAccessService.Context.MessageFactory.CreateServiceRequest(dataAccessService)))
-            .ThrowIfFailedOrNot(true, "database not ready");
+        Assert.True(await agent.Resolve<IApplicationManagerModule>().InitializeAsync(agent));
+        var initializationService = agent.Resolve<IInitializationService>();
+        (await initializationService.InitializeAsync(initializationService.Context.MessageFactory.CreateServiceRequest(agent, global::Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.InitializationContext.Operation)))
+            .ThrowIfFailedOrNot(true, "initialization failed");
         return agent;
     }
 

@@ -194,6 +194,11 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
             WorkspacePathS = Path.Join(OrganizationWorkspacePathS, ConfigurationS?.ProductNameNormalized);
             TempFolderPathS = ConfigurationS?.TempDirectoryPath ?? Path.Join(WorkspacePathS, "Temp");
             DirectoryExclusionKeywordsS = new List<string>();
+            // No bandwidth limit and online all day until a policy or schedule says otherwise.
+            DefaultDownloadBandwidth = new Bandwidth();
+            DefaultUploadBandwidth = new Bandwidth();
+            DefaultBandwidthScheduleItem = new BandwidthScheduleItem { To = TimeSpan.FromDays(1), DownloadBandwidth = DefaultDownloadBandwidth, UploadBandwidth = DefaultUploadBandwidth };
+            DefaultWorkScheduleItem = new WorkScheduleItem { To = TimeSpan.FromDays(1), Mode = RunningMode.Online };
         }
 
         /// <summary>
