@@ -1,3 +1,4 @@
+using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
@@ -15,15 +16,35 @@ namespace Sytetor.Backup.Desktop.Tests.ApplicationManager;
 public class CloudJobTests
 {
     [Fact]
-    public async Task SignIn_WithAWrongPassword_IsRefusedAndSetsNoUser()
+    public async Task SignIn_IsAcceptedWithTheAccountPassword_AndRefusedWithAnother()
     {
         using var agent = await AgentContainer.WithCloudAsync();
         var runtime = agent.Resolve<IRuntimeService>().Context.Runtime;
 
         var refused = await agent.SignInAsync("wrong");
-
         Assert.False(refused.IsSuccessful && refused.Data.ResultCode == AuthenticationResult.Success);
         Assert.NotEqual(CloudStandIn.User, runtime.CurrentAccountUser);
+
+        var signedIn = await agent.SignInAsync();
+        Assert.True(signedIn.IsSuccessful, signedIn.Exception?.ToString());
+        Assert.Equal(AuthenticationResult.Success, signedIn.Data.ResultCode);
+        Assert.Equal(CloudStandIn.User, runtime.CurrentAccountUser);
+    }
+
+    [Fact]
+    public async Task StatusRefresh_ReadsTheCloud_AndFindsNoLicenceWhileTheLicenceServiceRefuses()
+    {
+        using var agent = await AgentContainer.WithCloudAsync();
+        (await agent.SignInAsync()).ThrowIfFailed();
+        var statusManager = agent.Resolve<IStatusManager>();
+
+        Assert.True(await statusManager.RefreshStatusAsync(true));
+
+        var runtime = statusManager.Context.Runtime;
+        Assert.Equal(CloudServiceStatus.Online, runtime.CloudServiceStatus);
+        Assert.Equal(CloudServiceAuthenticationStatus.Authenticated, runtime.AuthenticationStatus);
+        Assert.False(runtime.HasValidLicense);
+        Assert.Equal(CloudStandIn.User, runtime.CurrentAccountUser);
     }
 
     [Fact]
