@@ -1,3 +1,5 @@
+using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using DataInstallation = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
@@ -34,5 +36,25 @@ public class InstallationServiceTests
 
         Assert.Equal(ModuleStatus.Initialized, module.Status);
         Assert.Equal(ComponentStatus.Running, agent.Resolve<IInstallationService>().Status);
+    }
+}
+
+[Collection("Agent container")]
+public class ActiveInstallationTests
+{
+    [Fact]
+    public async Task LocalUserName_IsSavedOnTheActiveInstallation_AndBecomesTheRuntimeUser()
+    {
+        using var agent = await AgentContainer.WithCloudAsync();
+        var service = agent.Resolve<IInstallationService>();
+        var installations = agent.Resolve<IDataEntityRepository<DataInstallation, long>>();
+        var installation = await installations.CreateAsync(new DataInstallation { CloudId = 7, User = "agent@example.local", SaveAsFolder = "", LocalUserName = "" });
+        service.Context.Configuration.ClientPolicy.ActiveInstallationId = installation.Id;
+
+        var response = await service.SetLocalUserNameForActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this, "alice"));
+
+        Assert.True(response.IsSuccessful, response.Exception?.ToString());
+        Assert.Equal("alice", service.Context.Runtime.CurrentOsUser);
+        Assert.Equal("alice", (await installations.FirstOrDefaultAsync(stored => stored.Id == installation.Id)).LocalUserName);
     }
 }
