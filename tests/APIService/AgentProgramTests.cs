@@ -19,6 +19,9 @@ public sealed class AgentProcess : IDisposable
 
     public AgentProcess()
     {
+        // A first start, as a new user has it: the other parts' tests leave their data in the
+        // shared workspace database.
+        CoreContainer.DeleteDatabases();
         _process = Start();
         _process.BeginErrorReadLine();
         for (var waited = 0; waited < 1200; waited++, Thread.Sleep(100))
