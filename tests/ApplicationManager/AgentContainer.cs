@@ -70,11 +70,6 @@ internal sealed class AgentContainer : IDisposable
 
     public AgentContainer(Action<ContainerBuilder>? extra = null)
     {
-        // RuntimeInfo reads the agent's appsettings.json from the program folder.
-        var settings = Path.Join(AppContext.BaseDirectory, "appsettings.json");
-        if (!File.Exists(settings))
-            File.WriteAllText(settings, """{ "AppConfiguration": { "OrganizationName": "Sytetor", "ProductNameNormalized": "BackupTests", "ProductVersion": "1.0.0" } }""");
-
         var builder = new ContainerBuilder();
         builder.RegisterInstance(LoggerFactory.Create(logging => logging.AddProvider(new ListLoggerProvider(Log)).SetMinimumLevel(LogLevel.Trace))).As<ILoggerFactory>();
         builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();

@@ -54,18 +54,10 @@ public class CloudStandIn : IDisposable
     public static readonly int SharedPort = FreePort();
     public readonly int Port = SharedPort;
     private static Process? _process;
-    private readonly string _settings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
-    private string? _wroteSettings;
 
     public CloudStandIn()
     {
         Environment.SetEnvironmentVariable("SYTETOR_CLOUD_BASE_URL", $"http://127.0.0.1:{Port}/");
-        if (!File.Exists(_settings)) // the agent's settings file, when the build has not placed it next to the tests
-            File.WriteAllText(_wroteSettings = _settings, """
-                {"AppConfiguration": {"ProductVersion": "1.0.0", "HttpConnectionProvider": "Default",
-                 "SupportedApplicationProtocolsOrdered": ["Default"], "SupportedSslProtocolsOrdered": ["None"],
-                 "CipherSuitesConfiguration": {"TLS_AES_256_GCM_SHA384": true}}}
-                """);
         if (_process is not { HasExited: false }) Start();
     }
 
@@ -96,10 +88,8 @@ public class CloudStandIn : IDisposable
         _process.WaitForExit();
     }
 
-    public void Dispose()
-    {
-        if (_wroteSettings != null) File.Delete(_wroteSettings);
-    }
+    // The stand-in is shared by the whole run and stopped when the test host exits.
+    public void Dispose() { }
 
     private static int FreePort()
     {

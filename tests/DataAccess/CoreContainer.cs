@@ -65,22 +65,6 @@ public class CoreCollection
 /// </summary>
 internal static class CoreContainer
 {
-    static CoreContainer()
-    {
-        // The runtime reads the agent's settings once, from appsettings.json beside the program; where
-        // none is there, the run gets a workspace of its own, and the file is removed once read.
-        var settingsPath = Path.Join(AppContext.BaseDirectory, "appsettings.json");
-        if (System.IO.File.Exists(settingsPath)) return;
-        System.IO.File.WriteAllText(settingsPath, """
-            { "AppConfiguration": { "OrganizationName": "SytetorTests", "ProductName": "Sytetor Backup Tests",
-              "ProductNameNormalized": "SytetorBackupTests", "ProductVersion": "1.0.0", "HttpConnectionProvider": "Default",
-              "SupportedApplicationProtocolsOrdered": ["Default"], "SupportedSslProtocolsOrdered": ["None"],
-              "CipherSuitesConfiguration": { "TLS_AES_256_GCM_SHA384": true }, "PreferredFileSystemSearchProvider": "Default" } }
-            """);
-        try { _ = IRuntimeInfo.WorkspacePathS; }
-        finally { System.IO.File.Delete(settingsPath); }
-    }
-
     public static ContainerBuilder Create(ILoggerFactory? loggerFactory = null)
     {
         var builder = new ContainerBuilder();

@@ -57,12 +57,6 @@ public sealed class DatabaseBackupTestHost : IDisposable
 
     public DatabaseBackupTestHost(Action<ContainerBuilder>? register = null)
     {
-        // The runtime reads the agent's appsettings.json beside the binaries, which the agent (015)
-        // does not ship yet.
-        var settings = Path.Join(AppContext.BaseDirectory, "appsettings.json");
-        if (!System.IO.File.Exists(settings))
-            System.IO.File.WriteAllText(settings, """{ "AppConfiguration": { "OrganizationName": "Sytetor", "ProductNameNormalized": "SytetorBackupTests" } }""");
-
         var builder = new ContainerBuilder();
         builder.RegisterInstance<ILoggerFactory>(NullLoggerFactory.Instance);
         builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();

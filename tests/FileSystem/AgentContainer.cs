@@ -35,20 +35,6 @@ internal static class AgentCollection
 /// </summary>
 internal static class AgentContainer
 {
-    /// <summary>
-    /// The runtime reads the agent's settings from appsettings.json beside the program; where the
-    /// agent ships none there, the test writes the few settings these parts read.
-    /// </summary>
-    static AgentContainer()
-    {
-        var settings = Path.Join(AppContext.BaseDirectory, "appsettings.json");
-        if (!System.IO.File.Exists(settings))
-            System.IO.File.WriteAllText(settings, $$"""
-                { "AppConfiguration": { "OrganizationName": "Sytetor", "ProductName": "Sytetor Backup", "ProductNameNormalized": "SytetorBackupTests",
-                  "PreferredFileSystemSearchProvider": "Default", "TempDirectoryPath": "{{Path.Join(Path.GetTempPath(), "sytetor-tests").Replace("\\", "/")}}" } }
-                """);
-    }
-
     public static IContainer Build(Action<ContainerBuilder> registerPart, Action<IEventBus> createTopics)
     {
         var builder = new ContainerBuilder();

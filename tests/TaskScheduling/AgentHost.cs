@@ -30,16 +30,6 @@ public static class AgentHost
 
     public static ContainerBuilder CreateBuilder(RecordingPublisher publisher)
     {
-        // The runtime reads appsettings.json beside the program: names for its workspace and the
-        // TLS choices the API client reads.
-        var settings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
-        if (!File.Exists(settings))
-            File.WriteAllText(settings, """
-                {"AppConfiguration": {"OrganizationName": "Sytetor", "ProductName": "Sytetor Backup", "ProductNameNormalized": "SytetorBackupTests",
-                  "SupportedApplicationProtocolsOrdered": ["Default"], "SupportedSslProtocolsOrdered": ["None"],
-                  "CipherSuitesConfiguration": {"TLS_AES_128_GCM_SHA256": true}}}
-                """);
-
         var builder = new ContainerBuilder();
         builder.RegisterType<GlobalConfiguration>().As<IGlobalConfiguration>().SingleInstance();
         builder.RegisterType<RuntimeInfo>().As<IRuntimeInfo>().SingleInstance();

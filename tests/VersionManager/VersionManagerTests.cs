@@ -65,18 +65,11 @@ public class VersionManagerTests : IDisposable
     }
 
     /// <summary>
-    /// The workspace and temp folders come from the agent's appsettings.json beside the program;
-    /// one is written when the test output has none. The signature and temp folders are created as
-    /// the version management module does at start.
+    /// The workspace and temp folders come from the agent's appsettings.json beside the program.
+    /// The signature and temp folders are created as the version management module does at start.
     /// </summary>
     private static void EnsureWorkspace()
     {
-        var settings = Path.Join(AppContext.BaseDirectory, "appsettings.json");
-        if (!File.Exists(settings))
-        {
-            var temp = Path.Join(Path.GetTempPath(), "sytetor-backup-tests", "Temp").Replace("\\", "/");
-            File.WriteAllText(settings, $$"""{ "AppConfiguration": { "OrganizationName": "Sytetor", "ProductNameNormalized": "BackupDesktopTests", "TempDirectoryPath": "{{temp}}" } }""");
-        }
         Directory.CreateDirectory(Path.Join(IRuntimeInfo.WorkspacePathS, "Signatures"));
         Directory.CreateDirectory(IRuntimeInfo.TempFolderPathS);
     }
