@@ -268,6 +268,25 @@ namespace Sytetor.Backup.Desktop.APIService
 
         public static void ConfigureContainer(ContainerBuilder builder)
         {
+            RegisterModules(builder);
+
+            builder.RegisterBuildCallback(scope =>
+            {
+                StaticContext.AutofacServiceProvider = scope;
+
+                CreateTopics(scope.Resolve<IEventBus>());
+
+                scope.Resolve<ILoggingModule>().StartAsync("App Startup").Wait();
+                
+                // Basic bootstrapping
+                var appManager = scope.Resolve<IApplicationManagerModule>();
+                appManager.InitializeAsync("App Startup").Wait();
+                appManager.StartAsync("App Startup").Wait();
+            });
+        }
+
+        public static void RegisterModules(ContainerBuilder builder)
+        {
             RegisterLoggingModule(builder);
             RegisterArchive(builder);
             RegisterTaskScheduling(builder);
@@ -288,69 +307,57 @@ namespace Sytetor.Backup.Desktop.APIService
             RegisterVersionManagement(builder);
             RegisterIntegrationModule(builder);
             RegisterAutomazitationActivityComponents(builder);
+        }
 
-            builder.RegisterBuildCallback(scope =>
-            {
-                StaticContext.AutofacServiceProvider = scope;
-
-                var eventBus = scope.Resolve<IEventBus>();
-
-                eventBus.CreateTopicAsync<VersionReadyEvent>(SynchronizationTopic.VersionReady.ToString());
-                eventBus.CreateTopicAsync<SynchronizationEvent>(SynchronizationTopic.SynchronizationResult.ToString());
-                eventBus.CreateTopicAsync<FileSystemChangeEvent>(FileSystemTopic.FileSystemChange.ToString());
-                eventBus.CreateTopicAsync<DownloadEvent>(VersionManagementTopic.DownloadResult.ToString());
-                eventBus.CreateTopicAsync<ApplicationStatusChangedEvent>(ApplicationStatusChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<AuthenticationStatusChangedEvent>(AuthenticationStatusChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<LicenseStatusChangedEvent>(LicenseStatusChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<InstallationStatusChangedEvent>(InstallationStatusChangedEvent.TopicKey
-                    .ToString());
-                eventBus.CreateTopicAsync<CloudServiceStatusChangedEvent>(CloudServiceStatusChangedEvent.TopicKey
-                    .ToString());
-                eventBus.CreateTopicAsync<CloudServiceQuotaStatusChangedEvent>(CloudServiceQuotaStatusChangedEvent
-                    .TopicKey.ToString());
-                eventBus.CreateTopicAsync<LocalResourcesStatusChangedEvent>(LocalResourcesStatusChangedEvent.TopicKey
-                    .ToString());
-                eventBus.CreateTopicAsync<GlobalConfigurationChangedEvent>(GlobalConfigurationChangedEvent.TopicKey
-                    .ToString());
-                eventBus.CreateTopicAsync<GlobalPolicyConfigurationChangedEvent>(
-                    GlobalPolicyConfigurationChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<SystemSettingsConfigurationChangedEvent>(
-                    SystemSettingsConfigurationChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<AccountPolicyConfigurationChangedEvent>(
-                    AccountPolicyConfigurationChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<FeatureListConfigurationChangedEvent>(FeatureListConfigurationChangedEvent
-                    .TopicKey.ToString());
-                eventBus.CreateTopicAsync<PolicyFoldersConfigurationChangedEvent>(
-                    PolicyFoldersConfigurationChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<ClientPolicyConfigurationChangedEvent>(
-                    ClientPolicyConfigurationChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<CommunicationServiceConfigurationChangedEvent>(
-                    CommunicationServiceConfigurationChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<FileSystemMonitoringConfigurationChangedEvent>(
-                    FileSystemMonitoringConfigurationChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<TaskSchedulingConfigurationChangedEvent>(
-                    TaskSchedulingConfigurationChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<ServiceLicenseChangedEvent>(
-                    ServiceLicenseChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<TokenConfigurationChangedEvent>(
-                    TokenConfigurationChangedEvent.TopicKey.ToString());
-                eventBus.CreateTopicAsync<RWFeedEvent>(RWDetectionTopic.RWFeed.ToString());
-                eventBus.CreateTopicAsync<RWDetectedEvent>(RWDetectionTopic.RWDetected.ToString());
-                eventBus.CreateTopicAsync<ApplicationExceptionEvent>(ApplicationTopic.ExceptionOccurred.ToString());
-                eventBus.CreateTopicAsync<TaskSchedulingEvent>(TaskSchedulingTopic.TaskExecutionRequested.ToString());
-                eventBus.CreateTopicAsync<VersionReadyEvent>(ArchiveTopic.ArchiveItemUpload.ToString());
-                eventBus.CreateTopicAsync<ManagementTaskRequestEvent>(ApplicationTopic.ManagementTaskRequested.ToString());
-                eventBus.CreateTopicAsync<ManagementTaskResultEvent>(ApplicationTopic.ManagementTaskCompleted.ToString());
-                eventBus.CreateTopicAsync<SynchronizationRequestedEvent>(FolderBackupTopic.SynchronizationRequested.ToString());
-
-
-                scope.Resolve<ILoggingModule>().StartAsync("App Startup").Wait();
-                
-                // Basic bootstrapping
-                var appManager = scope.Resolve<IApplicationManagerModule>();
-                appManager.InitializeAsync("App Startup").Wait();
-                appManager.StartAsync("App Startup").Wait();
-            });
+        public static void CreateTopics(IEventBus eventBus)
+        {
+            eventBus.CreateTopicAsync<VersionReadyEvent>(SynchronizationTopic.VersionReady.ToString());
+            eventBus.CreateTopicAsync<SynchronizationEvent>(SynchronizationTopic.SynchronizationResult.ToString());
+            eventBus.CreateTopicAsync<FileSystemChangeEvent>(FileSystemTopic.FileSystemChange.ToString());
+            eventBus.CreateTopicAsync<DownloadEvent>(VersionManagementTopic.DownloadResult.ToString());
+            eventBus.CreateTopicAsync<ApplicationStatusChangedEvent>(ApplicationStatusChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<AuthenticationStatusChangedEvent>(AuthenticationStatusChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<LicenseStatusChangedEvent>(LicenseStatusChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<InstallationStatusChangedEvent>(InstallationStatusChangedEvent.TopicKey
+                .ToString());
+            eventBus.CreateTopicAsync<CloudServiceStatusChangedEvent>(CloudServiceStatusChangedEvent.TopicKey
+                .ToString());
+            eventBus.CreateTopicAsync<CloudServiceQuotaStatusChangedEvent>(CloudServiceQuotaStatusChangedEvent
+                .TopicKey.ToString());
+            eventBus.CreateTopicAsync<LocalResourcesStatusChangedEvent>(LocalResourcesStatusChangedEvent.TopicKey
+                .ToString());
+            eventBus.CreateTopicAsync<GlobalConfigurationChangedEvent>(GlobalConfigurationChangedEvent.TopicKey
+                .ToString());
+            eventBus.CreateTopicAsync<GlobalPolicyConfigurationChangedEvent>(
+                GlobalPolicyConfigurationChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<SystemSettingsConfigurationChangedEvent>(
+                SystemSettingsConfigurationChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<AccountPolicyConfigurationChangedEvent>(
+                AccountPolicyConfigurationChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<FeatureListConfigurationChangedEvent>(FeatureListConfigurationChangedEvent
+                .TopicKey.ToString());
+            eventBus.CreateTopicAsync<PolicyFoldersConfigurationChangedEvent>(
+                PolicyFoldersConfigurationChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<ClientPolicyConfigurationChangedEvent>(
+                ClientPolicyConfigurationChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<CommunicationServiceConfigurationChangedEvent>(
+                CommunicationServiceConfigurationChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<FileSystemMonitoringConfigurationChangedEvent>(
+                FileSystemMonitoringConfigurationChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<TaskSchedulingConfigurationChangedEvent>(
+                TaskSchedulingConfigurationChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<ServiceLicenseChangedEvent>(
+                ServiceLicenseChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<TokenConfigurationChangedEvent>(
+                TokenConfigurationChangedEvent.TopicKey.ToString());
+            eventBus.CreateTopicAsync<RWFeedEvent>(RWDetectionTopic.RWFeed.ToString());
+            eventBus.CreateTopicAsync<RWDetectedEvent>(RWDetectionTopic.RWDetected.ToString());
+            eventBus.CreateTopicAsync<ApplicationExceptionEvent>(ApplicationTopic.ExceptionOccurred.ToString());
+            eventBus.CreateTopicAsync<TaskSchedulingEvent>(TaskSchedulingTopic.TaskExecutionRequested.ToString());
+            eventBus.CreateTopicAsync<VersionReadyEvent>(ArchiveTopic.ArchiveItemUpload.ToString());
+            eventBus.CreateTopicAsync<ManagementTaskRequestEvent>(ApplicationTopic.ManagementTaskRequested.ToString());
+            eventBus.CreateTopicAsync<ManagementTaskResultEvent>(ApplicationTopic.ManagementTaskCompleted.ToString());
+            eventBus.CreateTopicAsync<SynchronizationRequestedEvent>(FolderBackupTopic.SynchronizationRequested.ToString());
         }
 
         public static void RegisterFolderBackup(ContainerBuilder builder)

@@ -1,0 +1,52 @@
+using Autofac;
+using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.APIService;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
+using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
+
+namespace Sytetor.Backup.Desktop.Tests.Share;
+
+/// <summary>
+/// The agent's container as 015's Startup builds it (<see cref="Startup.RegisterModules"/>, the topics of
+/// <see cref="Startup.CreateTopics"/>), with the cloud stand-in of the test run behind every base address.
+/// The application manager is not started; a test starts what it needs as Startup's build callback does.
+/// Every log line is kept in <see cref="Log"/>; <paramref name="extra"/> may replace a registration.
+/// </summary>
+public sealed class StartupContainer : IDisposable
+{
+    public List<string> Log { get; } = new();
+    public IContainer Container { get; }
+
+    public StartupContainer(Action<ContainerBuilder>? extra = null)
+    {
+        _ = CloudStandIn.BaseUrl;
+        var builder = new ContainerBuilder();
+        builder.RegisterInstance(LoggerFactory.Create(logging => logging.AddProvider(new ListLoggerProvider(Log)).SetMinimumLevel(LogLevel.Trace))).As<ILoggerFactory>();
+        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
+        Startup.RegisterModules(builder);
+        extra?.Invoke(builder);
+        Container = builder.Build();
+        StaticContext.AutofacServiceProvider = Container;
+        Startup.CreateTopics(Container.Resolve<IEventBus>());
+    }
+
+    public T Resolve<T>() where T : notnull => Container.Resolve<T>();
+
+    public void Dispose() => Container.Dispose();
+
+    private sealed class ListLoggerProvider(List<string> log) : ILoggerProvider
+    {
+        public ILogger CreateLogger(string categoryName) => new ListLogger(log, categoryName);
+        public void Dispose() { }
+    }
+
+    private sealed class ListLogger(List<string> log, string category) : ILogger
+    {
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        {
+            lock (log) log.Add($"{logLevel} {category}: {formatter(state, exception)}{(exception == null ? "" : " " + exception)}");
+        }
+    }
+}
