@@ -53,6 +53,7 @@ public partial class ApiServiceTypeMappingProfile
         CreateMap<License, LicenseInformationDto>();
         CreateMap<LicenseItem, DetailedLicenseInformationDto>();
         CreateMap<DashboardData, DashboardDataDto>();
+        CreateMap<KnownUserProfile, KnownUserProfileDto>();
 
         // A limit of zero or less gives an inactive bandwidth; the context is taken from the
         // factory when the first policy is mapped.
@@ -99,7 +100,10 @@ public partial class ApiServiceTypeMappingProfile
 
         #region DatabaseBackup
 
-        CreateMap<DatabaseConnectionInfoDto, DatabaseConnectionInfo>();
+        // The DTO names the server type and file path as the task DTO does (MapConnectionInfo).
+        CreateMap<DatabaseConnectionInfoDto, DatabaseConnectionInfo>()
+            .ForMember(dest => dest.ServerType, options => options.MapFrom(src => (DatabaseServerType)src.DatabaseType))
+            .ForMember(dest => dest.DbPath, options => options.MapFrom(src => src.DatabaseFilePath));
         CreateMap<DatabaseBackupItemInfo, DatabaseBackupItemSummaryDto>();
         CreateMap<DatabaseBackupItemInfo, DatabaseBackupItemDto>();
         CreateMap<DatabaseBackupTaskSummaryInfo, DatabaseBackupTaskSummaryInfoDto>();
