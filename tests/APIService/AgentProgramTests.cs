@@ -55,6 +55,17 @@ public sealed class AgentProcess : IDisposable
         return (response.StatusCode, await response.Content.ReadAsStringAsync());
     }
 
+    /// <summary>Sends a request and parses the JSON body (null when the body is empty or plain text).</summary>
+    public async Task<(HttpStatusCode Status, JsonElement? Json, string Body)> JsonAsync(HttpMethod method, string route, string? json = null)
+    {
+        var (status, body) = await SendAsync(method, route, json);
+        try { return (status, JsonDocument.Parse(body).RootElement, body); }
+        catch (JsonException) { return (status, null, body); }
+    }
+
+    public Task SignInAsync() => SendAsync(HttpMethod.Post, "application/authenticate",
+        JsonSerializer.Serialize(new { email = Share.CloudStandIn.User, password = Share.CloudStandIn.Password }));
+
     public void Dispose()
     {
         Http.Dispose();
@@ -70,7 +81,12 @@ public sealed class AgentProcess : IDisposable
     }
 }
 
-public class AgentProgramTests : IClassFixture<AgentProcess>
+/// <summary>One started agent for every test class that talks to it: they share its port.</summary>
+[CollectionDefinition("agent")]
+public class AgentCollection : ICollectionFixture<AgentProcess>;
+
+[Collection("agent")]
+public class AgentProgramTests
 {
     private readonly AgentProcess _agent;
 
@@ -104,11 +120,14 @@ public class AgentProgramTests : IClassFixture<AgentProcess>
     public async Task LicenceRoutesAnswerThatThereIsNoLicence()
     {
         var licences = await _agent.SendAsync(HttpMethod.Get, "application/license");
+        var providers = await _agent.JsonAsync(HttpMethod.Get, "application/licenseProviders");
         var ownerDetails = await _agent.SendAsync(HttpMethod.Post, "application/licenseOwnerDetails",
             JsonSerializer.Serialize(new { licenseProvider = 0, masterKey = "key", secondaryKey = "key" }));
 
         Assert.Equal(HttpStatusCode.OK, licences.Status);
         Assert.Empty(JsonDocument.Parse(licences.Body).RootElement.GetProperty("data").EnumerateArray());
+        Assert.Equal(HttpStatusCode.OK, providers.Status);
+        Assert.Empty(providers.Json!.Value.GetProperty("data").EnumerateArray());
         Assert.Equal(HttpStatusCode.InternalServerError, ownerDetails.Status);
         Assert.False(JsonDocument.Parse(ownerDetails.Body).RootElement.GetProperty("isSuccessful").GetBoolean());
     }
