@@ -63,8 +63,11 @@ public sealed class AgentProcess : IDisposable
         catch (JsonException) { return (status, null, body); }
     }
 
-    public Task SignInAsync() => SendAsync(HttpMethod.Post, "application/authenticate",
+    /// <summary>Signs in the stand-in's user once; the agent keeps the sign-in for the later tests.</summary>
+    public Task SignInAsync() => _signIn ??= SendAsync(HttpMethod.Post, "application/authenticate",
         JsonSerializer.Serialize(new { email = Share.CloudStandIn.User, password = Share.CloudStandIn.Password }));
+
+    private Task? _signIn;
 
     public void Dispose()
     {
@@ -144,8 +147,7 @@ public class AgentProgramTests
     [Fact]
     public async Task AddressBookCreatedThroughTheAgentIsFoundByItsType()
     {
-        await _agent.SendAsync(HttpMethod.Post, "application/authenticate",
-            JsonSerializer.Serialize(new { email = Share.CloudStandIn.User, password = Share.CloudStandIn.Password }));
+        await _agent.SignInAsync();
         var created = await _agent.SendAsync(HttpMethod.Post, "share/addressbooks",
             JsonSerializer.Serialize(new { bookType = "public", name = "Ann", email = "ann@example.local", phone = "1" }));
         var found = await _agent.SendAsync(HttpMethod.Post, "share/addressbooks/search",

@@ -127,7 +127,7 @@ public class ApplicationRoutesTests(AgentProcess agent)
 public class InstallationsRoutesTests(AgentProcess agent)
 {
     [Fact]
-    public async Task WithoutAnInstallationTheRoutesAnswerNoneAndRefuseTheLocalUserName()
+    public async Task WithoutAnInstallationTheRoutesAnswerNoneAndRefuseTheLocalUserNameAndDeletion()
     {
         await agent.SignInAsync();
 
@@ -135,12 +135,15 @@ public class InstallationsRoutesTests(AgentProcess agent)
         var current = await agent.JsonAsync(HttpMethod.Get, "installations/current");
         var folders = await agent.JsonAsync(HttpMethod.Get, "installations/folders");
         var userName = await agent.JsonAsync(HttpMethod.Put, "installations/localUsername", "\"root\"");
+        var delete = await agent.JsonAsync(HttpMethod.Delete, "installations");
 
         Assert.False(active.Json!.Value.GetProperty("data").GetBoolean());
         Assert.Equal(JsonValueKind.Null, current.Json!.Value.GetProperty("data").ValueKind);
         Assert.Empty(folders.Json!.Value.GetProperty("data").EnumerateArray());
         Assert.Equal(HttpStatusCode.InternalServerError, userName.Status);
         Assert.Equal("No active installation found!", userName.Json!.Value.GetProperty("message").GetString());
+        Assert.Equal(HttpStatusCode.InternalServerError, delete.Status);
+        Assert.Equal("There is already no active installation!", delete.Json!.Value.GetProperty("message").GetString());
     }
 }
 
@@ -236,7 +239,7 @@ public class ModuleRoutesTests(AgentProcess agent)
     }
 
     [Fact]
-    public async Task ShareCreatedThroughTheAgentIsListedAsMineAndAWrongListTypeIsRefused()
+    public async Task ShareCreatedThroughTheAgentIsListedAsMineUntilCancelledAndAWrongListTypeIsRefused()
     {
         await agent.SignInAsync();
 
@@ -245,9 +248,13 @@ public class ModuleRoutesTests(AgentProcess agent)
         var toMe = await agent.JsonAsync(HttpMethod.Get, "share/files?type=toMe");
         var relation = await agent.JsonAsync(HttpMethod.Post, "share/relation", "{}");
         var wrong = await agent.JsonAsync(HttpMethod.Get, "share/files?type=other");
-
         var id = created.Json!.Value.GetProperty("id").GetInt64();
+        var cancelled = await agent.JsonAsync(HttpMethod.Delete, $"share/files/{id}");
+        var mineAfter = await agent.JsonAsync(HttpMethod.Get, "share/files?type=byMe");
+
         Assert.Contains(mine.Json!.Value.EnumerateArray(), share => share.GetProperty("id").GetInt64() == id);
+        Assert.True(cancelled.Json!.Value.GetProperty("isSuccessful").GetBoolean());
+        Assert.DoesNotContain(mineAfter.Json!.Value.EnumerateArray(), share => share.GetProperty("id").GetInt64() == id);
         Assert.DoesNotContain(toMe.Json!.Value.EnumerateArray(), share => share.GetProperty("id").GetInt64() == id);
         Assert.True(relation.Json!.Value.GetProperty("isSuccessful").GetBoolean());
         Assert.Equal(HttpStatusCode.InternalServerError, wrong.Status);
@@ -264,6 +271,7 @@ public class ModuleRoutesTests(AgentProcess agent)
         var remove = await agent.JsonAsync(HttpMethod.Delete, "emailbackup/999999");
         var run = await agent.JsonAsync(HttpMethod.Post, "emailbackup/runbackup");
         var downloads = await agent.JsonAsync(HttpMethod.Get, "emailbackup/download");
+        var monitored = await agent.JsonAsync(HttpMethod.Get, "emailbackup/getmonitoredfiles");
 
         Assert.Equal("Auto", settings.Json!.Value.GetProperty("data").GetProperty("emailBackupModeName").GetString());
         Assert.Equal(HttpStatusCode.InternalServerError, add.Status);
@@ -271,6 +279,7 @@ public class ModuleRoutesTests(AgentProcess agent)
         Assert.Equal("File not found!", remove.Json!.Value.GetProperty("message").GetString());
         Assert.True(run.Json!.Value.GetProperty("isSuccessful").GetBoolean());
         Assert.Empty(downloads.Json!.Value.GetProperty("data").EnumerateArray());
+        Assert.True(monitored.Json!.Value.GetProperty("isSuccessful").GetBoolean());
     }
 }
 
@@ -300,6 +309,8 @@ public class DatabaseBackupRoutesTests(AgentProcess agent)
         var unknown = await agent.JsonAsync(HttpMethod.Get, "databasebackup/task/999999");
         var run = await agent.JsonAsync(HttpMethod.Post, "databasebackup/task/999999/run");
         var history = await agent.JsonAsync(HttpMethod.Get, "databasebackup/task/history?page=1&perPage=10");
+        var status = await agent.JsonAsync(HttpMethod.Get, "databasebackup/task/status");
+        var downloads = await agent.JsonAsync(HttpMethod.Get, "databasebackup/database/download/");
         var created = await agent.JsonAsync(HttpMethod.Post, "databasebackup/task",
             $"{{\"taskName\":\"nightly\",\"databaseConnectionInfo\":{ClosedServer},\"databasesToBackup\":[],\"scheduleInfo\":{{}}}}");
 
@@ -307,6 +318,8 @@ public class DatabaseBackupRoutesTests(AgentProcess agent)
         Assert.Equal("Database backup task not found!", unknown.Json!.Value.GetProperty("message").GetString());
         Assert.Equal(HttpStatusCode.InternalServerError, run.Status);
         Assert.Equal(10, history.Json!.Value.GetProperty("paginationInfo").GetProperty("perPage").GetInt32());
+        Assert.Empty(status.Json!.Value.EnumerateArray());
+        Assert.Empty(downloads.Json!.Value.GetProperty("data").EnumerateArray());
         Assert.Equal(HttpStatusCode.InternalServerError, created.Status);
         Assert.Contains("Inappropriate license type", created.Json!.Value.GetProperty("message").GetString());
     }
