@@ -325,20 +325,38 @@ public class DatabaseBackupRoutesTests(AgentProcess agent)
     }
 
     [Fact]
-    public async Task UsnTaskAndRestoreRoutesListNoneAndRefuseUnknownTasks()
+    public async Task UsnTaskRoutesRefuseUnknownTasks()
     {
         var tasks = await agent.JsonAsync(HttpMethod.Get, "usndatabasebackup/task");
         var unknown = await agent.JsonAsync(HttpMethod.Get, "usndatabasebackup/task/999999");
         var deleted = await agent.JsonAsync(HttpMethod.Delete, "usndatabasebackup/task/999999");
         var history = await agent.JsonAsync(HttpMethod.Get, "usndatabasebackup/task/999999/history");
-        var restores = await agent.JsonAsync(HttpMethod.Get, "usndatabasebackup/restores");
-        var inProgress = await agent.JsonAsync(HttpMethod.Get, "usndatabasebackup/inprogressRestore");
 
         Assert.Empty(tasks.Json!.Value.EnumerateArray());
         Assert.Equal("Database backup task not found!", unknown.Json!.Value.GetProperty("message").GetString());
         Assert.Equal(HttpStatusCode.InternalServerError, deleted.Status);
         Assert.Empty(history.Json!.Value.GetProperty("usnDatabaseBackupItemHistoryDto").EnumerateArray());
-        Assert.Empty(restores.Json!.Value.GetProperty("data").EnumerateArray());
-        Assert.Equal(JsonValueKind.Null, inProgress.Json!.Value.GetProperty("data").ValueKind);
+    }
+
+    [Fact]
+    public async Task UsnRestoreOrderIsRecordedAndListedWithItsItem()
+    {
+        // A browse restore attaches database files already on the server: both must exist.
+        var mdf = Path.Combine(Path.GetTempPath(), $"agent-restore-{Guid.NewGuid():N}.mdf");
+        File.WriteAllText(mdf, "");
+        File.WriteAllText(mdf.Replace(".mdf", "_log.ldf"), "");
+        var order = JsonSerializer.Serialize(new { type = 1, serverAddress = "127.0.0.1,1", userName = "sa", password = "p", items = new[] { new { fileId = 1, mdfPath = mdf } } });
+
+        var started = await agent.JsonAsync(HttpMethod.Post, "usndatabasebackup/restore", order);
+        JsonElement restores = default;
+        for (var waited = 0; waited < 50; waited++, await Task.Delay(100))
+            if ((restores = (await agent.JsonAsync(HttpMethod.Get, "usndatabasebackup/restores")).Json!.Value.GetProperty("data")).GetArrayLength() > 0) break;
+
+        Assert.True(started.Json!.Value.GetProperty("isSuccessful").GetBoolean());
+        var listed = Assert.Single(restores.EnumerateArray(), restore => restore.GetProperty("restoreOrderItems")[0].GetProperty("mdfPath").GetString() == mdf);
+        Assert.Equal("Browse", listed.GetProperty("typeText").GetString());
+        Assert.Equal(1, listed.GetProperty("totalDbCount").GetInt32());
+        File.Delete(mdf);
+        File.Delete(mdf.Replace(".mdf", "_log.ldf"));
     }
 }

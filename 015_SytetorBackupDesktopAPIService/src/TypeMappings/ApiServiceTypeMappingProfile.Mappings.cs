@@ -137,6 +137,8 @@ public partial class ApiServiceTypeMappingProfile
         CreateMap<UsnDbBackupTaskDto, DatabaseBackupTaskUpdateRequestData>();
         CreateMap<DatabaseBackupItemInfo, UsnDbBackupItemDto>();
         CreateMap<DatabaseBackupItemStatusInfo, UsnDatabaseBackupItemHistoryDto>();
+        CreateMap<RestoreOrder, RestoreOrderDto>();
+        CreateMap<RestoreOrderItem, RestoreOrderItemDto>();
 
         #endregion
     }
