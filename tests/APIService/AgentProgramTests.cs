@@ -84,8 +84,11 @@ public sealed class AgentProcess : IDisposable
     }
 }
 
-/// <summary>One started agent for every test class that talks to it: they share its port.</summary>
-[CollectionDefinition("agent")]
+/// <summary>
+/// One started agent for every test class that talks to it: they share its port. It runs apart from
+/// the other parts' tests, as it starts from a new workspace database that they use too.
+/// </summary>
+[CollectionDefinition("agent", DisableParallelization = true)]
 public class AgentCollection : ICollectionFixture<AgentProcess>;
 
 [Collection("agent")]

@@ -117,11 +117,26 @@ public partial class ApiServiceTypeMappingProfile
         CreateMap<DatabaseBackupTaskInfo, DatabaseBackupTaskDto>()
             .ForMember(dest => dest.DatabaseConnectionInfo, memberMappings.MapConnectionInfo)
             .ForMember(dest => dest.ScheduleInfo, options => options.MapFrom(memberMappings.CreateScheduleInfo));
+        // The connection and the schedule stand nested in the DTOs and flat in the requests.
+        CreateMap<DatabaseConnectionInfoDto, DatabaseBackupTaskCreateRequestData>(MemberList.None)
+            .ForMember(dest => dest.ServerType, options => options.MapFrom(src => (DatabaseServerType)src.DatabaseType));
+        CreateMap<DatabaseConnectionInfoDto, DatabaseBackupTaskUpdateRequestData>(MemberList.None);
+        CreateMap<TaskScheduleInfoDto, DatabaseBackupTaskCreateRequestData>(MemberList.None)
+            .ForMember(dest => dest.CronString, options => options.MapFrom(src => src.ScheduleCronString))
+            .ForMember(dest => dest.Days, options => options.Ignore())
+            .ForMember(dest => dest.Months, options => options.Ignore());
+        CreateMap<TaskScheduleInfoDto, DatabaseBackupTaskUpdateRequestData>(MemberList.None)
+            .ForMember(dest => dest.CronString, options => options.MapFrom(src => src.ScheduleCronString))
+            .ForMember(dest => dest.Days, options => options.Ignore())
+            .ForMember(dest => dest.Months, options => options.Ignore());
+
         CreateMap<DatabaseBackupTaskDto, DatabaseBackupTaskCreateRequestData>()
+            .IncludeMembers(src => src.DatabaseConnectionInfo, src => src.ScheduleInfo)
             .ForMember(dest => dest.DatabaseList, memberMappings.MapDatabaseNamesForCreate)
             .ForMember(dest => dest.Days, memberMappings.MapDaysForCreate)
             .ForMember(dest => dest.Months, memberMappings.MapMonthsForCreate);
         CreateMap<DatabaseBackupTaskDto, DatabaseBackupTaskUpdateRequestData>()
+            .IncludeMembers(src => src.DatabaseConnectionInfo, src => src.ScheduleInfo)
             .ForMember(dest => dest.DatabaseList, memberMappings.MapDatabaseNamesForUpdate)
             .ForMember(dest => dest.Days, memberMappings.MapDaysForUpdate)
             .ForMember(dest => dest.Months, memberMappings.MapMonthsForUpdate);
@@ -133,8 +148,21 @@ public partial class ApiServiceTypeMappingProfile
         CreateMap<UsnDatabaseData, USNDatabaseDataDto>();
         CreateMap<UsnDbBackupTaskSummary, USNDbBackupTaskSummaryDto>();
         CreateMap<DatabaseBackupTaskInfo, UsnDbBackupTaskDto>();
-        CreateMap<UsnDbBackupTaskDto, DatabaseBackupTaskCreateRequestData>();
-        CreateMap<UsnDbBackupTaskDto, DatabaseBackupTaskUpdateRequestData>();
+        // The requests hold one server: the first of the DTO's server list.
+        CreateMap<UsnDbBackupTaskDto, DatabaseBackupTaskCreateRequestData>()
+            .IncludeMembers(src => src.ScheduleInfo)
+            .ForMember(dest => dest.ServerAddress, options => options.MapFrom(src => src.USNDbBackupServerList.FirstOrDefault().ServerAddress))
+            .ForMember(dest => dest.DatabaseList, options => options.MapFrom(src => src.USNDbBackupServerList.FirstOrDefault().DatabaseNameList))
+            .ForMember(dest => dest.BackupNewDatabases, options => options.MapFrom(src => src.USNDbBackupServerList.FirstOrDefault().BackupNewDbs))
+            .ForMember(dest => dest.Days, options => options.MapFrom(src => string.Join(',', src.ScheduleInfo.Days)))
+            .ForMember(dest => dest.Months, options => options.MapFrom(src => string.Join(',', src.ScheduleInfo.Months)));
+        CreateMap<UsnDbBackupTaskDto, DatabaseBackupTaskUpdateRequestData>()
+            .IncludeMembers(src => src.ScheduleInfo)
+            .ForMember(dest => dest.ServerAddress, options => options.MapFrom(src => src.USNDbBackupServerList.FirstOrDefault().ServerAddress))
+            .ForMember(dest => dest.DatabaseList, options => options.MapFrom(src => src.USNDbBackupServerList.FirstOrDefault().DatabaseNameList))
+            .ForMember(dest => dest.BackupNewDatabases, options => options.MapFrom(src => src.USNDbBackupServerList.FirstOrDefault().BackupNewDbs))
+            .ForMember(dest => dest.Days, options => options.MapFrom(src => string.Join(',', src.ScheduleInfo.Days)))
+            .ForMember(dest => dest.Months, options => options.MapFrom(src => string.Join(',', src.ScheduleInfo.Months)));
         CreateMap<DatabaseBackupItemInfo, UsnDbBackupItemDto>();
         CreateMap<DatabaseBackupItemStatusInfo, UsnDatabaseBackupItemHistoryDto>();
         CreateMap<RestoreOrder, RestoreOrderDto>();

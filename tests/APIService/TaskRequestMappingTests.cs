@@ -1,0 +1,48 @@
+using AutoMapper;
+using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.Response;
+using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.TwoWay;
+using Sytetor.Backup.Desktop.APIService.Models.USNDatabaseBackup;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
+using Sytetor.Backup.Desktop.Tests.Share;
+using Xunit;
+
+namespace Sytetor.Backup.Desktop.Tests.APIService;
+
+/// <summary>
+/// The database backup controllers hand the services the task DTOs through the agent's mapper.
+/// Without a licence the service refuses a new task, so the translation is checked on the mapper
+/// the agent's container holds.
+/// </summary>
+public class TaskRequestMappingTests
+{
+    [Fact]
+    public void TaskDtosCarryTheirServerConnectionAndScheduleIntoTheServiceRequests()
+    {
+        using var container = new StartupContainer();
+        var mapper = container.Resolve<IMapper>();
+        var schedule = new TaskScheduleInfoDto { ScheduleType = (int)TaskScheduleType.Cron, ScheduleCronString = "0 0 2 * * ?", Days = [1, 3], Months = [2], Period = 4 };
+
+        var created = mapper.Map<DatabaseBackupTaskCreateRequestData>(new DatabaseBackupTaskDto
+        {
+            TaskName = "nightly",
+            DatabaseConnectionInfo = new DatabaseConnectionInfoDto { DatabaseType = (int)DatabaseServerType.MySqlServer, ServerAddress = "127.0.0.1:3306", UserName = "u", Password = "p" },
+            DatabasesToBackup = [new DatabaseBackupItemSummaryDto { DatabaseName = "sales" }],
+            ScheduleInfo = schedule,
+        });
+        var usn = mapper.Map<DatabaseBackupTaskCreateRequestData>(new UsnDbBackupTaskDto
+        {
+            TaskName = "usn",
+            ServerType = (int)DatabaseServerType.MsSqlServerUSN,
+            USNDbBackupServerList = [new USNDbBackupServerDto { ServerAddress = "sql01", DatabaseNameList = ["hr"], BackupNewDbs = true }],
+            ScheduleInfo = schedule,
+        });
+
+        Assert.Equal((DatabaseServerType.MySqlServer, "127.0.0.1:3306", "u", "p"), (created.ServerType, created.ServerAddress, created.UserName, created.Password));
+        Assert.Equal(["sales"], created.DatabaseList);
+        Assert.Equal((TaskScheduleType.Cron, "0 0 2 * * ?", "1,3", "2", 4), (created.ScheduleType, created.CronString, created.Days, created.Months, created.Period));
+        Assert.Equal((DatabaseServerType.MsSqlServerUSN, "sql01", true), (usn.ServerType, usn.ServerAddress, usn.BackupNewDatabases));
+        Assert.Equal(["hr"], usn.DatabaseList);
+        Assert.Equal((TaskScheduleType.Cron, "0 0 2 * * ?", "1,3"), (usn.ScheduleType, usn.CronString, usn.Days));
+    }
+}
