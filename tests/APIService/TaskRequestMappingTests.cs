@@ -45,4 +45,25 @@ public class TaskRequestMappingTests
         Assert.Equal(["hr"], usn.DatabaseList);
         Assert.Equal((TaskScheduleType.Cron, "0 0 2 * * ?", "1,3"), (usn.ScheduleType, usn.CronString, usn.Days));
     }
+
+    [Fact]
+    public void TaskInfoAnswersWithItsDatabasesAndServerList()
+    {
+        using var container = new StartupContainer();
+        var mapper = container.Resolve<IMapper>();
+        var info = new DatabaseBackupTaskInfo
+        {
+            TaskName = "nightly", ServerType = DatabaseServerType.MsSqlServerUSN, ServerAddress = "sql01", BackupNewDatabases = true,
+            DatabaseList = [new DatabaseBackupItemInfo { DatabaseName = "hr" }], Days = "1,3",
+        };
+
+        var task = mapper.Map<DatabaseBackupTaskDto>(info);
+        var usn = mapper.Map<UsnDbBackupTaskDto>(info);
+
+        Assert.Equal(["hr"], task.DatabasesToBackup.Select(database => database.DatabaseName));
+        var server = Assert.Single(usn.USNDbBackupServerList);
+        Assert.Equal(("sql01", true), (server.ServerAddress, server.BackupNewDbs));
+        Assert.Equal(["hr"], server.DatabaseNameList);
+        Assert.Equal([1, 3], usn.ScheduleInfo.Days);
+    }
 }

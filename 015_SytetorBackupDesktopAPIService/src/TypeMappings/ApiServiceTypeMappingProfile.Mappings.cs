@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using AutoMapper;
 using Sytetor.Backup.Desktop.APIService.Models;
@@ -116,6 +117,7 @@ public partial class ApiServiceTypeMappingProfile
 
         CreateMap<DatabaseBackupTaskInfo, DatabaseBackupTaskDto>()
             .ForMember(dest => dest.DatabaseConnectionInfo, memberMappings.MapConnectionInfo)
+            .ForMember(dest => dest.DatabasesToBackup, options => options.MapFrom(src => src.DatabaseList))
             .ForMember(dest => dest.ScheduleInfo, options => options.MapFrom(memberMappings.CreateScheduleInfo));
         // The connection and the schedule stand nested in the DTOs and flat in the requests.
         CreateMap<DatabaseConnectionInfoDto, DatabaseBackupTaskCreateRequestData>(MemberList.None)
@@ -147,7 +149,12 @@ public partial class ApiServiceTypeMappingProfile
 
         CreateMap<UsnDatabaseData, USNDatabaseDataDto>();
         CreateMap<UsnDbBackupTaskSummary, USNDbBackupTaskSummaryDto>();
-        CreateMap<DatabaseBackupTaskInfo, UsnDbBackupTaskDto>();
+        CreateMap<DatabaseBackupTaskInfo, UsnDbBackupTaskDto>()
+            .ForMember(dest => dest.USNDbBackupServerList, options => options.MapFrom(src => new List<USNDbBackupServerDto>
+            {
+                new() { ServerAddress = src.ServerAddress, DatabaseNameList = src.DatabaseList.Select(database => database.DatabaseName).ToList(), BackupNewDbs = src.BackupNewDatabases }
+            }))
+            .ForMember(dest => dest.ScheduleInfo, options => options.MapFrom(src => memberMappings.CreateScheduleInfo(src, null)));
         // The requests hold one server: the first of the DTO's server list.
         CreateMap<UsnDbBackupTaskDto, DatabaseBackupTaskCreateRequestData>()
             .IncludeMembers(src => src.ScheduleInfo)
