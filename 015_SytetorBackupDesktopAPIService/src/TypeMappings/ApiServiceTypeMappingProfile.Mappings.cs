@@ -50,7 +50,15 @@ public partial class ApiServiceTypeMappingProfile
         CreateMap<IFeatureList, FeatureListDto>();
         CreateMap<IAccountPolicy, AccountPolicyDto>();
         CreateMap<Notification, ApplicationNotificationDto>();
-        CreateMap<IClientPolicy, ClientPolicyDto>();
+        // The DTO names the bandwidths by their limit and unit, and the user's backup settings as
+        // the monitored-files settings are named on the policy's interface.
+        CreateMap<IClientPolicy, ClientPolicyDto>()
+            .ForMember(dest => dest.UploadSpeedLimit, options => options.MapFrom(src => src.UploadBandwidth.Value))
+            .ForMember(dest => dest.UploadSpeedLimitUnit, options => options.MapFrom(src => src.UploadBandwidth.Unit))
+            .ForMember(dest => dest.DownloadSpeedLimit, options => options.MapFrom(src => src.DownloadBandwidth.Value))
+            .ForMember(dest => dest.DownloadSpeedLimitUnit, options => options.MapFrom(src => src.DownloadBandwidth.Unit))
+            .ForMember(dest => dest.BackupInstantExtensions, options => options.MapFrom(src => src.InstantBackupExtensionsFilter.Value))
+            .ForMember(dest => dest.OverrideOrganizationSettings, options => options.MapFrom(src => src.OverrideOrganizationalBackupModeSettings));
         CreateMap<License, LicenseInformationDto>();
         CreateMap<LicenseItem, DetailedLicenseInformationDto>();
         CreateMap<DashboardData, DashboardDataDto>();
@@ -60,7 +68,12 @@ public partial class ApiServiceTypeMappingProfile
         // factory when the first policy is mapped.
         CreateMap<ClientPolicyDto, ClientPolicy>()
             .ForMember(dest => dest.DownloadBandwidth, options => options.MapFrom(src => CreateBandwidth(src.DownloadSpeedLimit, src.DownloadSpeedLimitUnit)))
-            .ForMember(dest => dest.UploadBandwidth, options => options.MapFrom(src => CreateBandwidth(src.UploadSpeedLimit, src.UploadSpeedLimitUnit)));
+            .ForMember(dest => dest.UploadBandwidth, options => options.MapFrom(src => CreateBandwidth(src.UploadSpeedLimit, src.UploadSpeedLimitUnit)))
+            .ForMember(dest => dest.MonitoredFilesBackupMode, options => options.MapFrom(src => src.BackupMode))
+            .ForMember(dest => dest.MonitoredFilesBackupPeriod, options => options.MapFrom(src => src.BackupPeriod))
+            .ForMember(dest => dest.MonitoredFilesBackupSchedule, options => options.MapFrom(src => src.BackupSchedule))
+            .ForMember(dest => dest.MonitoredFilesBackupScheduleDays, options => options.MapFrom(src => src.BackupScheduleDays))
+            .ForMember(dest => dest.OverrideOrganizationalBackupModeSettings, options => options.MapFrom(src => src.OverrideOrganizationSettings));
 
         #endregion
 

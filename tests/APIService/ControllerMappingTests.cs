@@ -1,8 +1,12 @@
 using AutoMapper;
+using Sytetor.Backup.Desktop.APIService.Models.Application;
 using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.Response;
 using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.TwoWay;
 using Sytetor.Backup.Desktop.APIService.Models.USNDatabaseBackup;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
@@ -10,11 +14,12 @@ using Xunit;
 namespace Sytetor.Backup.Desktop.Tests.APIService;
 
 /// <summary>
-/// The database backup controllers hand the services the task DTOs through the agent's mapper.
-/// Without a licence the service refuses a new task, so the translation is checked on the mapper
-/// the agent's container holds.
+/// The controllers translate their DTOs through the agent's mapper. Where the route can't carry
+/// them here (a new database backup task is refused without a licence; saving the settings
+/// registers the Windows shell extension first), the translation is checked on the mapper the
+/// agent's container holds.
 /// </summary>
-public class TaskRequestMappingTests
+public class ControllerMappingTests
 {
     [Fact]
     public void TaskDtosCarryTheirServerConnectionAndScheduleIntoTheServiceRequests()
@@ -65,5 +70,27 @@ public class TaskRequestMappingTests
         Assert.Equal(("sql01", true), (server.ServerAddress, server.BackupNewDbs));
         Assert.Equal(["hr"], server.DatabaseNameList);
         Assert.Equal([1, 3], usn.ScheduleInfo.Days);
+    }
+
+    [Fact]
+    public void SettingsCarryTheirBandwidthsAndBackupModeBothWays()
+    {
+        using var container = new StartupContainer();
+        var mapper = container.Resolve<IMapper>();
+        var sent = new ClientPolicyDto
+        {
+            UploadSpeedLimit = 5, UploadSpeedLimitUnit = BandwidthUnit.Mbps, BackupMode = MonitoredFilesBackupMode.Periodic,
+            BackupPeriod = TimeSpan.FromHours(2), BackupScheduleDays = [DayOfWeek.Monday], OverrideOrganizationSettings = true,
+        };
+
+        var policy = mapper.Map<ClientPolicy>(sent);
+        var answered = mapper.Map<ClientPolicyDto>((IClientPolicy)policy);
+
+        Assert.Equal((true, 5UL, BandwidthUnit.Mbps), (policy.UploadBandwidth.Enabled, policy.UploadBandwidth.Value, policy.UploadBandwidth.Unit));
+        Assert.False(policy.DownloadBandwidth.Enabled);
+        Assert.Equal((MonitoredFilesBackupMode.Periodic, TimeSpan.FromHours(2), true), (policy.MonitoredFilesBackupMode, policy.MonitoredFilesBackupPeriod, policy.OverrideOrganizationalBackupModeSettings));
+        Assert.Equal((5UL, BandwidthUnit.Mbps, MonitoredFilesBackupMode.Periodic), (answered.UploadSpeedLimit, answered.UploadSpeedLimitUnit, answered.BackupMode));
+        Assert.Equal([DayOfWeek.Monday], answered.BackupScheduleDays);
+        Assert.True(answered.OverrideOrganizationSettings);
     }
 }
