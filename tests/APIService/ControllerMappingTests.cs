@@ -1,11 +1,15 @@
 using AutoMapper;
 using Sytetor.Backup.Desktop.APIService.Models.Application;
+using Sytetor.Backup.Desktop.APIService.Models.Common;
 using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.Response;
 using Sytetor.Backup.Desktop.APIService.Models.DatabaseBackup.TwoWay;
 using Sytetor.Backup.Desktop.APIService.Models.USNDatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Status;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
 using Sytetor.Backup.Desktop.Tests.Share;
@@ -92,5 +96,26 @@ public class ControllerMappingTests
         Assert.Equal((5UL, BandwidthUnit.Mbps, MonitoredFilesBackupMode.Periodic), (answered.UploadSpeedLimit, answered.UploadSpeedLimitUnit, answered.BackupMode));
         Assert.Equal([DayOfWeek.Monday], answered.BackupScheduleDays);
         Assert.True(answered.OverrideOrganizationSettings);
+    }
+
+    [Fact]
+    public void FileVersionsAndMonitoredTransferItemsAnswerWithTheirFileFields()
+    {
+        using var container = new StartupContainer();
+        var mapper = container.Resolve<IMapper>();
+        var item = new FileTransferItem
+        {
+            File = new Desktop.Interoperability.Domains.DataAccess.Model.File { Id = 7, Name = "mail.pst", Path = "/mail/mail.pst", Length = 42 },
+            CloudFile = new Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileInfo { Versions = [new FileVersionInfo { Id = 3, VersionNumber = 2, StatusId = (long)CloudStatus.active }] },
+            Status = FileTransferStatus.TransferCompleted,
+        };
+
+        var monitored = mapper.Map<FileWithTransferStatusDto>(item);
+        var version = mapper.Map<FileVersionDto>(new Desktop.Interoperability.Domains.FileSystem.Model.FileVersion { Id = 5, Name = "a.txt", VersionNumber = 3, Length = 9 });
+
+        Assert.Equal((7L, "mail.pst", "/mail/mail.pst", 42L, true), (monitored.Id, monitored.Name, monitored.Path, monitored.Length, monitored.ExistsInCloud));
+        Assert.Equal(CloudStatus.active, Assert.Single(monitored.ActiveCloudVersions).Status);
+        Assert.Equal(FileTransferStatus.TransferCompleted, monitored.TransferStatus.Status);
+        Assert.Equal((5L, "a.txt", 3L, 9L), (version.Id, version.Name, version.VersionNumber, version.Length));
     }
 }

@@ -90,10 +90,22 @@ public partial class ApiServiceTypeMappingProfile
             .ForMember(dest => dest.SynchedAt, memberMappings.MapSynchedAt)
             .ForMember(dest => dest.ExistsLocally, memberMappings.MapFileExists)
             .ForMember(dest => dest.ExistsInCloud, memberMappings.MapIsSynched);
+        // A transfer item answers with its local file's fields, its cloud file's versions and itself
+        // as the transfer status.
         CreateMap<FileTransferItem, FileWithTransferStatusDto>()
+            .ForMember(dest => dest.Id, options => options.MapFrom(src => src.File.Id))
+            .ForMember(dest => dest.Name, options => options.MapFrom(src => src.File.Name))
+            .ForMember(dest => dest.Length, options => options.MapFrom(src => src.File.Length))
+            .ForMember(dest => dest.Path, options => options.MapFrom(src => src.File.Path))
+            .ForMember(dest => dest.SynchedAt, options => options.MapFrom(src => src.File.SynchedAt))
+            .ForMember(dest => dest.ExistsInCloud, options => options.MapFrom(src => src.CloudFile != null))
+            .ForMember(dest => dest.ActiveCloudVersions, options => options.MapFrom(src => src.CloudFile.Versions))
+            .ForMember(dest => dest.TransferStatus, options => options.MapFrom(src => src))
             .ForMember(dest => dest.ExistsLocally, memberMappings.MapTransferItemExists);
         CreateMap<FileTransferItem, FileTransferItemDto>();
-        CreateMap<FileVersionInfo, FileVersionDto>();
+        CreateMap<FileVersionInfo, FileVersionDto>()
+            .ForMember(dest => dest.Status, options => options.MapFrom(src => (Interoperability.Domains.Communication.Model.ApiContract.Status.CloudStatus)src.StatusId));
+        CreateMap<FileVersion, FileVersionDto>();
 
         #endregion
 
