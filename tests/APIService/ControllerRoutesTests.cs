@@ -301,7 +301,7 @@ public class DatabaseBackupRoutesTests(AgentProcess agent)
     }
 
     [Fact]
-    public async Task TaskRoutesListNoneRefuseUnknownTasksAndCreationWithoutLicence()
+    public async Task TaskRoutesListNoneRefuseUnknownTasksAndCreationWithoutLicenceAndTakeADownloadRequest()
     {
         await agent.SignInAsync();
 
@@ -313,6 +313,9 @@ public class DatabaseBackupRoutesTests(AgentProcess agent)
         var downloads = await agent.JsonAsync(HttpMethod.Get, "databasebackup/database/download/");
         var created = await agent.JsonAsync(HttpMethod.Post, "databasebackup/task",
             $"{{\"taskName\":\"nightly\",\"databaseConnectionInfo\":{ClosedServer},\"databasesToBackup\":[],\"scheduleInfo\":{{}}}}");
+        // A version of a database with no local record is answered per item, not as a failure.
+        var download = await agent.JsonAsync(HttpMethod.Post, "databasebackup/database/download",
+            JsonSerializer.Serialize(new { downloadFolder = Path.GetTempPath(), databasesToDownload = new[] { new { databaseId = 999999, versionNumber = 1 } } }));
 
         Assert.Empty(tasks.Json!.Value.EnumerateArray());
         Assert.Equal("Database backup task not found!", unknown.Json!.Value.GetProperty("message").GetString());
@@ -322,6 +325,7 @@ public class DatabaseBackupRoutesTests(AgentProcess agent)
         Assert.Empty(downloads.Json!.Value.GetProperty("data").EnumerateArray());
         Assert.Equal(HttpStatusCode.InternalServerError, created.Status);
         Assert.Contains("Inappropriate license type", created.Json!.Value.GetProperty("message").GetString());
+        Assert.True(download.Json!.Value.GetProperty("isSuccessful").GetBoolean());
     }
 
     [Fact]

@@ -136,8 +136,12 @@ public partial class ApiServiceTypeMappingProfile
         CreateMap<DatabaseBackupItemStatusInfo, DatabaseBackupItemStatusDto>();
         CreateMap<DatabaseBackupItemStatusInfo, DatabaseBackupItemHistoryDto>();
         CreateMap<FileVersion, DatabaseVersionDto>();
-        CreateMap<DatabaseBackupDownloadRequestDto, DatabaseBackupDownloadRequestData>();
-        CreateMap<DatabaseVersionDto, DatabaseBackupDownloadItemInfo>();
+        // The database service reads the versions as Databases, the USN service as DatabasesToDownload;
+        // a version's database is the backup item's cloud id of the versions route.
+        CreateMap<DatabaseBackupDownloadRequestDto, DatabaseBackupDownloadRequestData>()
+            .ForMember(dest => dest.Databases, options => options.MapFrom(src => src.DatabasesToDownload));
+        CreateMap<DatabaseVersionDto, DatabaseBackupDownloadItemInfo>()
+            .ForMember(dest => dest.DatabaseBackupItemCloudId, options => options.MapFrom(src => src.DatabaseId));
         CreateMap<DataTransferStatus<DatabaseBackupItemInfo>, DatabaseBackupDownloadStatusDto>();
 
         CreateMap<DatabaseBackupTaskInfo, DatabaseBackupTaskDto>()
