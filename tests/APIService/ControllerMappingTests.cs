@@ -63,7 +63,7 @@ public class ControllerMappingTests
         var info = new DatabaseBackupTaskInfo
         {
             TaskName = "nightly", ServerType = DatabaseServerType.MsSqlServerUSN, ServerAddress = "sql01", BackupNewDatabases = true,
-            DatabaseList = [new DatabaseBackupItemInfo { DatabaseName = "hr" }], Days = "1,3",
+            DatabaseList = [new DatabaseBackupItemInfo { DatabaseName = "hr" }], Days = "1,3", ScheduleType = TaskScheduleType.Cron,
         };
 
         var task = mapper.Map<DatabaseBackupTaskDto>(info);
@@ -74,6 +74,8 @@ public class ControllerMappingTests
         Assert.Equal(("sql01", true), (server.ServerAddress, server.BackupNewDbs));
         Assert.Equal(["hr"], server.DatabaseNameList);
         Assert.Equal([1, 3], usn.ScheduleInfo.Days);
+        Assert.True(task.TaskSchedulingEnabled);
+        Assert.True(usn.TaskSchedulingEnabled);
     }
 
     [Fact]

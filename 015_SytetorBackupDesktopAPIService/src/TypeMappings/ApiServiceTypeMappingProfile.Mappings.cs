@@ -25,6 +25,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Share.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using FileVersion = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileVersion;
 using UsnDbBackupTaskDto = Sytetor.Backup.Desktop.APIService.Models.USNDatabaseBackup.UsnDbBackupTaskDto;
@@ -48,7 +49,9 @@ public partial class ApiServiceTypeMappingProfile
         CreateMap<LicensingInfo, LicenseProviderDto>();
         CreateMap<LicensingInfo, LicensingInfoDto>();
         CreateMap<IFeatureList, FeatureListDto>();
-        CreateMap<IAccountPolicy, AccountPolicyDto>();
+        CreateMap<IAccountPolicy, AccountPolicyDto>()
+            .ForMember(dest => dest.EnablePasswordProtection, options => options.MapFrom(src => src.UserInterfaceProtection))
+            .ForMember(dest => dest.ProtectionPassword, options => options.MapFrom(src => src.UserInterfacePassword));
         CreateMap<Notification, ApplicationNotificationDto>();
         // The DTO names the bandwidths by their limit and unit, and the user's backup settings as
         // the monitored-files settings are named on the policy's interface.
@@ -119,7 +122,9 @@ public partial class ApiServiceTypeMappingProfile
             .ForMember(x => x.BookType, opt => opt.MapFrom(src => src.BookType.Equals(nameof(BookType.Public), StringComparison.InvariantCultureIgnoreCase) ? BookType.Public : BookType.Personal));
         CreateMap<AddressBookSearchRequestInfoDto, AddressBookSearchRequestInfo>();
         CreateMap<Sharing, SharingDto>();
-        CreateMap<SharingRequestDto, SharingRequest>();
+        CreateMap<SharingRequestDto, SharingRequest>()
+            .ForMember(dest => dest.Type, options => options.MapFrom(src => src.ShareType))
+            .ForMember(dest => dest.ExpireDate, options => options.MapFrom(src => src.ExpireTime));
         CreateMap<ShareRelationRequestDto, ShareRelationRequest>();
 
         #endregion
@@ -130,8 +135,13 @@ public partial class ApiServiceTypeMappingProfile
         CreateMap<DatabaseConnectionInfoDto, DatabaseConnectionInfo>()
             .ForMember(dest => dest.ServerType, options => options.MapFrom(src => (DatabaseServerType)src.DatabaseType))
             .ForMember(dest => dest.DbPath, options => options.MapFrom(src => src.DatabaseFilePath));
+        // An item's database is its id; its task, server and last status date stand under other names.
         CreateMap<DatabaseBackupItemInfo, DatabaseBackupItemSummaryDto>();
-        CreateMap<DatabaseBackupItemInfo, DatabaseBackupItemDto>();
+        CreateMap<DatabaseBackupItemInfo, DatabaseBackupItemDto>()
+            .ForMember(dest => dest.DatabaseId, options => options.MapFrom(src => src.Id))
+            .ForMember(dest => dest.TaskName, options => options.MapFrom(src => src.DatabaseBackupTask.TaskName))
+            .ForMember(dest => dest.LastUpdate, options => options.MapFrom(src => src.StatusDate))
+            .ForMember(dest => dest.ServerName, options => options.MapFrom(src => src.ServerAddress));
         CreateMap<DatabaseBackupTaskSummaryInfo, DatabaseBackupTaskSummaryInfoDto>();
         CreateMap<DatabaseBackupItemStatusInfo, DatabaseBackupItemStatusDto>();
         CreateMap<DatabaseBackupItemStatusInfo, DatabaseBackupItemHistoryDto>();
@@ -144,7 +154,9 @@ public partial class ApiServiceTypeMappingProfile
             .ForMember(dest => dest.DatabaseBackupItemCloudId, options => options.MapFrom(src => src.DatabaseId));
         CreateMap<DataTransferStatus<DatabaseBackupItemInfo>, DatabaseBackupDownloadStatusDto>();
 
+        // The task managers store a task without scheduling as a manual one.
         CreateMap<DatabaseBackupTaskInfo, DatabaseBackupTaskDto>()
+            .ForMember(dest => dest.TaskSchedulingEnabled, options => options.MapFrom(src => src.ScheduleType != TaskScheduleType.Manual))
             .ForMember(dest => dest.DatabaseConnectionInfo, memberMappings.MapConnectionInfo)
             .ForMember(dest => dest.DatabasesToBackup, options => options.MapFrom(src => src.DatabaseList))
             .ForMember(dest => dest.ScheduleInfo, options => options.MapFrom(memberMappings.CreateScheduleInfo));
@@ -179,6 +191,7 @@ public partial class ApiServiceTypeMappingProfile
         CreateMap<UsnDatabaseData, USNDatabaseDataDto>();
         CreateMap<UsnDbBackupTaskSummary, USNDbBackupTaskSummaryDto>();
         CreateMap<DatabaseBackupTaskInfo, UsnDbBackupTaskDto>()
+            .ForMember(dest => dest.TaskSchedulingEnabled, options => options.MapFrom(src => src.ScheduleType != TaskScheduleType.Manual))
             .ForMember(dest => dest.USNDbBackupServerList, options => options.MapFrom(src => new List<USNDbBackupServerDto>
             {
                 new() { ServerAddress = src.ServerAddress, DatabaseNameList = src.DatabaseList.Select(database => database.DatabaseName).ToList(), BackupNewDbs = src.BackupNewDatabases }
@@ -199,7 +212,10 @@ public partial class ApiServiceTypeMappingProfile
             .ForMember(dest => dest.BackupNewDatabases, options => options.MapFrom(src => src.USNDbBackupServerList.FirstOrDefault().BackupNewDbs))
             .ForMember(dest => dest.Days, options => options.MapFrom(src => string.Join(',', src.ScheduleInfo.Days)))
             .ForMember(dest => dest.Months, options => options.MapFrom(src => string.Join(',', src.ScheduleInfo.Months)));
-        CreateMap<DatabaseBackupItemInfo, UsnDbBackupItemDto>();
+        CreateMap<DatabaseBackupItemInfo, UsnDbBackupItemDto>()
+            .ForMember(dest => dest.TaskName, options => options.MapFrom(src => src.DatabaseBackupTask.TaskName))
+            .ForMember(dest => dest.LastUpdate, options => options.MapFrom(src => src.StatusDate))
+            .ForMember(dest => dest.ServerName, options => options.MapFrom(src => src.ServerAddress));
         CreateMap<DatabaseBackupItemStatusInfo, UsnDatabaseBackupItemHistoryDto>();
         CreateMap<RestoreOrder, RestoreOrderDto>();
         CreateMap<RestoreOrderItem, RestoreOrderItemDto>();
