@@ -21,8 +21,10 @@ namespace Sytetor.Backup.Desktop.Tests.APIService;
 /// The controllers translate their DTOs through the agent's mapper. Where the route can't carry
 /// them here (a new database backup task is refused without a licence; saving the settings
 /// registers the Windows shell extension first), the translation is checked on the mapper the
-/// agent's container holds.
+/// agent's container holds. The container becomes the program's static one while it lives, so
+/// these run apart from the parallel tests too.
 /// </summary>
+[Collection("agent")]
 public class ControllerMappingTests
 {
     [Fact]
