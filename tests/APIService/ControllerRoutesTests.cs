@@ -36,18 +36,23 @@ public class ApplicationRoutesTests(AgentProcess agent)
     }
 
     [Fact]
-    public async Task LockedUserInterfaceStaysLockedAfterAWrongPassword()
+    public async Task LockedUserInterfaceStaysLockedAfterAWrongPasswordAndOpensWithThePolicysPassword()
     {
         var locked = await agent.JsonAsync(HttpMethod.Post, "application/lock");
         var stateLocked = await agent.JsonAsync(HttpMethod.Get, "application/state");
         var wrong = await agent.JsonAsync(HttpMethod.Post, "application/unlock", "\"wrong\"");
         var stateAfter = await agent.JsonAsync(HttpMethod.Get, "application/state");
+        // The account policy sets no interface password: the empty one opens it.
+        var right = await agent.JsonAsync(HttpMethod.Post, "application/unlock", "\"\"");
+        var stateOpen = await agent.JsonAsync(HttpMethod.Get, "application/state");
 
         Assert.Equal(HttpStatusCode.OK, locked.Status);
         Assert.True(stateLocked.Json!.Value.GetProperty("isUserInterfaceLocked").GetBoolean());
         Assert.Equal(HttpStatusCode.InternalServerError, wrong.Status);
         Assert.Contains("Wrong password", wrong.Json!.Value.GetProperty("message").GetString());
         Assert.True(stateAfter.Json!.Value.GetProperty("isUserInterfaceLocked").GetBoolean());
+        Assert.True(right.Json!.Value.GetProperty("isSuccessful").GetBoolean());
+        Assert.False(stateOpen.Json!.Value.GetProperty("isUserInterfaceLocked").GetBoolean());
     }
 
     [Fact]
