@@ -126,6 +126,9 @@ IResult Handle(HttpContext c, string method, string p, byte[] body, bool octet, 
         objectKeys[q["objectId"].ToString()] = key;
         return Text($"\"{baseUrl}/public-stream/v1/objects/{q["objectId"]}?key={key}\"");
     }
+    if (p == "organization/v1/address_books" && method == "POST" && string.IsNullOrWhiteSpace(Str(json?["name"])))
+        return Json(422, new JsonObject { ["message"] = "The name field is required." });
+    if (method == "POST" && Under(p, "product/v1/shares") is ([] or ["relations", _]) and var shareRoute) return Share(shareRoute, json);
     var route = documents.Concat(collections).Where(r => Under(p, r) != null).MaxBy(r => r.Length);
     if (route == null) return Json(404, new JsonObject { ["message"] = $"No route {method} /{p}" });
     var rem = Under(p, route)!;
@@ -202,6 +205,22 @@ IResult Records(HttpContext c, string method, string coll, string[] rem, byte[] 
         result["fileStatusUpdated"] = true; result["success"] = true;
     }
     return Reply(json, result);
+}
+
+// A share holds its item and its relations (whom it is shared with); a relation request adds to them.
+IResult Share(string[] rem, JsonNode? json)
+{
+    var share = rem is ["relations", var id] ? Get("product/v1/shares", id) : Create("product/v1/shares", null, json);
+    if (share == null) return Json(404, new JsonObject { ["message"] = "Not found." });
+    if (rem is [])
+    {
+        share["uuid"] = Guid.NewGuid().ToString();
+        share["item"] = new JsonObject { ["shareId"] = share["id"]!.DeepClone(), ["itemId"] = json?["itemId"]?.DeepClone(), ["itemType"] = json?["itemType"]?.DeepClone() };
+        share["relations"] = new JsonArray();
+    }
+    foreach (var relationId in json?["relationId"] as JsonArray ?? [])
+        share["relations"]!.AsArray().Add(new JsonObject { ["shareId"] = share["id"]!.DeepClone(), ["relationId"] = relationId?.DeepClone(), ["relationType"] = json?["relationType"]?.DeepClone() });
+    return Data(share);
 }
 
 IResult Download(string coll, string fileId, string? versionNumber, bool signature)

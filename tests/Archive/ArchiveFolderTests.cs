@@ -1,36 +1,24 @@
 using System.Reflection;
 using Autofac;
-using Sytetor.Backup.Desktop.FileSystem;
-using Sytetor.Backup.Desktop.FileSystem.Component.DiskManager;
-using Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer;
-using Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager;
-using Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscoverer;
-using Sytetor.Backup.Desktop.FileSystem.Context;
-using Sytetor.Backup.Desktop.FileSystem.Factory;
-using Sytetor.Backup.Desktop.FileSystem.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Archive.Services;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
-using Sytetor.Backup.Desktop.Tests.FileSystem;
 using Sytetor.Backup.Desktop.Tests.Share;
+using Sytetor.Backup.Desktop.Tests.TaskScheduling;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.Archive;
 
 /// <summary>
-/// A folder archived through the archive service, joined as the agent's Startup joins it with the
-/// file-system part's discovery (023), the agent's database and event bus, against the cloud stand-in.
+/// A folder archived through the archive service of the agent's container, with the file-system part's
+/// discovery (023), the agent's database and event bus, against the cloud stand-in.
 /// </summary>
-[Collection(AgentCollection.Name)]
-public class ArchiveFolderTests : IDisposable
+[Collection(AgentHost.Collection)]
+public class ArchiveFolderTests : IAsyncLifetime
 {
     /// <summary>
     /// 023's HasMonitoredFileSystemEntriesAsync answers true for every folder on disk (its discovery
@@ -48,44 +36,26 @@ public class ArchiveFolderTests : IDisposable
     }
 
     private readonly string _root = Directory.CreateTempSubdirectory("archive-").FullName;
-    private readonly IContainer _container;
+    private StartupContainer _agent = null!;
 
-    public ArchiveFolderTests()
+    public async Task InitializeAsync()
     {
-        _container = AgentContainer.Build(builder =>
+        _agent = await DataAccess.DataAccessServiceTests.StartAsync(builder => builder.RegisterDecorator<IFileSystemDiscoveryService>((_, _, inner) =>
         {
-            CloudHost.RegisterCommunication(builder);
-            // 015 Startup.RegisterFileSystemModule, the parts that discovery uses.
-            builder.RegisterType<FileSystemModule>().As<IFileSystemModule>().SingleInstance();
-            builder.RegisterType<FileSystemContext>().As<IFileSystemContext>().SingleInstance();
-            builder.RegisterType<FileSystemObjectFactory>().As<IFileSystemObjectFactory>().SingleInstance();
-            builder.RegisterType<FileSystemMessageFactory>().As<IFileSystemMessageFactory>().SingleInstance();
-            builder.RegisterType<FileSystemEventFactory>().As<IFileSystemEventFactory>().SingleInstance();
-            builder.RegisterType<FileSystemDiscoveryService>().As<IFileSystemDiscoveryService>().SingleInstance();
-            builder.RegisterType<WindowsDiskManager>().As<IDiskManager>().SingleInstance();
-            builder.RegisterType<FileSystemEntryFilterer>().As<IFileSystemEntryFilterer>().SingleInstance();
-            builder.RegisterType<FileSystemEntryManager>().As<IFileSystemEntryManager>().InstancePerDependency();
-            builder.RegisterType<PhysicalFileSystemDiscoverer>().As<IPhysicalFileSystemDiscoverer>().SingleInstance();
-            ArchiveTests.RegisterArchive(builder);
-            builder.RegisterDecorator<IFileSystemDiscoveryService>((_, _, inner) => { var proxy = DispatchProxy.Create<IFileSystemDiscoveryService, NothingMonitored>(); ((NothingMonitored)(object)proxy).Inner = inner; return proxy; });
-        }, bus =>
-        {
-            bus.CreateTopicAsync<SynchronizationEvent>(SynchronizationTopic.SynchronizationResult.ToString()).Wait();
-            bus.CreateTopicAsync<VersionReadyEvent>(ArchiveTopic.ArchiveItemUpload.ToString()).Wait();
-            // The API clients publish the cloud's errors here.
-            bus.CreateTopicAsync<ApplicationExceptionEvent>(ApplicationTopic.ExceptionOccurred.ToString()).Wait();
-        });
-        AgentContainer.SeedDatabase(_container);
-        // An archive left unfinished in the agent's database by an earlier run is not this test's.
-        var progress = _container.Resolve<IDataEntityRepository<TempArchive, long>>();
-        progress.DeleteRangeAsync(progress.GetAllAsync().Result).Wait();
-        CloudHost.SignInAsync(_container).Wait();
+            var proxy = DispatchProxy.Create<IFileSystemDiscoveryService, NothingMonitored>();
+            ((NothingMonitored)(object)proxy).Inner = inner;
+            return proxy;
+        }));
+        // As the host's start does first: the application manager's initialisation (the central logger).
+        Assert.True(await _agent.Resolve<IApplicationManagerModule>().InitializeAsync("test"));
+        await CloudHost.SignInAsync(_agent.Container);
     }
 
-    public void Dispose()
+    public Task DisposeAsync()
     {
-        _container.Dispose();
+        _agent.Dispose();
         Directory.Delete(_root, true);
+        return Task.CompletedTask;
     }
 
     [Fact]
@@ -94,21 +64,24 @@ public class ArchiveFolderTests : IDisposable
         Directory.CreateDirectory(Path.Join(_root, "letters"));
         System.IO.File.WriteAllText(Path.Join(_root, "report.txt"), "report");
         System.IO.File.WriteAllText(Path.Join(_root, "letters", "march.txt"), "march");
-        var service = _container.Resolve<IArchiveService>();
+        var service = _agent.Resolve<IArchiveService>();
         // The archive lists the folder with the Physical source, which 023 reads from the index
         // alone, so the folder is indexed first.
-        var discovery = _container.Resolve<IFileSystemDiscoveryService>();
+        var discovery = _agent.Resolve<IFileSystemDiscoveryService>();
         var indexed = await discovery.GetFileSystemEntriesAsync(discovery.Context.MessageFactory.CreateServiceRequest(this,
             discovery.Context.MessageFactory.CreateDiscoveryRequestData(discovery.Context.ObjectFactory.CreateFileSystemEntryReference(_root, discovery.Context.Runtime.CurrentPlatform))));
         Assert.True(indexed.IsSuccessful, indexed.Exception?.ToString());
-        var cloud = _container.Resolve<IArchiveApiClient>();
+        var cloud = _agent.Resolve<IArchiveApiClient>();
 
         var response = await service.ArchiveAsync(service.Context.MessageFactory.CreateServiceRequest(this, _root));
 
-        Assert.True(response.Data);
+        Assert.True(response.Data, string.Join("\n", _agent.Log.Where(line => line.StartsWith("Error"))));
         Assert.Contains(await cloud.GetArchiveFoldersAsync(), folder => folder.Path == _root);
-        var files = (await cloud.GetArchiveFilesAsync()).Where(file => file.Path.StartsWith(_root)).ToList();
-        Assert.Equal(new[] { Path.Join(_root, "letters", "march.txt"), Path.Join(_root, "report.txt") }, files.Select(file => file.Path).Order());
-        Assert.Empty(await _container.Resolve<IDataEntityRepository<TempArchive, long>>().GetAllAsync());
+        var files = (await cloud.GetArchiveFilesAsync()).Where(file => file.Path.StartsWith(_root)).OrderBy(file => file.Path).ToList();
+        Assert.Equal(new[] { Path.Join(_root, "letters", "march.txt"), Path.Join(_root, "report.txt") }, files.Select(file => file.Path));
+        var stored = Path.Join(_root, "stored");
+        Assert.True(await cloud.DownloadArchiveFileAsync(new ArchiveItemInfo { CloudId = files[1].Id }, stored));
+        Assert.Equal("report", System.IO.File.ReadAllText(stored));
+        Assert.Empty(await _agent.Resolve<IDataEntityRepository<TempArchive, long>>().GetAllAsync());
     }
 }

@@ -7,6 +7,8 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Security;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Tests.DataAccess;
 using Sytetor.Backup.Desktop.Tests.Encryption;
+using Sytetor.Backup.Desktop.Tests.Share;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Xunit;
 using DataConfiguration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
 
@@ -15,10 +17,10 @@ namespace Sytetor.Backup.Desktop.Tests.Configuration;
 [Collection(CoreCollection.Name)]
 public class ConfigurationServiceTests
 {
-    private static Task<IContainer> StartAsync(bool newDatabase = true, KeyServer? keyServer = null)
-        => DataAccessServiceTests.StartAsync(CoreContainer.RegisterConfigurationModule, newDatabase, keyServer);
+    private static Task<StartupContainer> StartAsync(bool newDatabase = true, KeyServer? keyServer = null)
+        => DataAccessServiceTests.StartAsync(builder => builder.RegisterInstance(keyServer ?? new KeyServer()).As<IAuthenticationApiClient>(), newDatabase);
 
-    private static async Task<bool> WithKeyAsync(IContainer container)
+    private static async Task<bool> WithKeyAsync(StartupContainer container)
         => container.Resolve<IRuntimeInfo>().HasEncryptionKey = await container.Resolve<IKeyManager>().RecoverOrRegisterKeyAsync();
 
     private static async Task<IGlobalConfiguration?> GetGlobalAsync(IConfigurationService service)
@@ -31,9 +33,9 @@ public class ConfigurationServiceTests
     [Fact]
     public async Task DefaultsOfTheFirstStart_ArePersisted_AndSecretsComeBackDecrypted()
     {
-        var cloud = Share.CloudStandIn.BaseUrl;
+        var cloud = CloudStandIn.BaseUrl;
         var keyServer = new KeyServer();
-        await using (var container = await StartAsync(keyServer: keyServer))
+        using (var container = await StartAsync(keyServer: keyServer))
         {
             Assert.True(await WithKeyAsync(container));
             var service = container.Resolve<IConfigurationService>();
@@ -49,7 +51,7 @@ public class ConfigurationServiceTests
             Assert.NotEqual("lock me", stored.Value);
         }
 
-        await using (var container = await StartAsync(newDatabase: false, keyServer: keyServer))
+        using (var container = await StartAsync(newDatabase: false, keyServer: keyServer))
         {
             // The next start recovers the key the cloud keeps.
             Assert.True(container.Resolve<IRuntimeInfo>().HasEncryptionKey = await container.Resolve<IKeyManager>().RecoverKeyAsync());
@@ -62,7 +64,7 @@ public class ConfigurationServiceTests
     [Fact]
     public async Task StoredActiveInstallation_IsKeptUnlessAResetIsAllowed()
     {
-        await using var container = await StartAsync(newDatabase: false);
+        using var container = await StartAsync(newDatabase: false);
         await WithKeyAsync(container);
         var service = container.Resolve<IConfigurationService>();
         var configuration = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).Data;
@@ -81,7 +83,7 @@ public class ConfigurationServiceTests
     [Fact]
     public async Task WithoutEncryptionKey_ASecretIsNotStored()
     {
-        await using var container = await StartAsync(newDatabase: false);
+        using var container = await StartAsync(newDatabase: false);
         var service = container.Resolve<IConfigurationService>();
         var configuration = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).Data;
         ((AccountPolicy)configuration.AccountPolicy).UserInterfacePassword = "lock me";

@@ -6,7 +6,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Service;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
-using Sytetor.Backup.Desktop.Tests.Encryption;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 using DataConfiguration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
 
@@ -15,26 +15,22 @@ namespace Sytetor.Backup.Desktop.Tests.DataAccess;
 [Collection(CoreCollection.Name)]
 public class DataAccessServiceTests
 {
-    /// <summary>The agent's data access module over a new workspace database, made ready as at start.</summary>
-    internal static async Task<IContainer> StartAsync(Action<ContainerBuilder>? register = null, bool newDatabase = true, KeyServer? keyServer = null)
+    /// <summary>The agent's container over a new workspace database, made ready as at start.</summary>
+    internal static async Task<StartupContainer> StartAsync(Action<ContainerBuilder>? extra = null, bool newDatabase = true)
     {
-        var builder = CoreContainer.Create();
-        CoreContainer.RegisterSecurityModule(builder);
-        builder.RegisterInstance(keyServer ?? new KeyServer()).As<Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients.IAuthenticationApiClient>();
-        register?.Invoke(builder);
-        var container = CoreContainer.Build(builder);
+        var agent = new StartupContainer(extra);
         if (newDatabase) CoreContainer.DeleteDatabases();
 
-        var dataAccessService = container.Resolve<IDataAccessService>();
+        var dataAccessService = agent.Resolve<IDataAccessService>();
         (await dataAccessService.EnsureDatabaseAsync(dataAccessService.Context.MessageFactory.CreateServiceRequest(dataAccessService)))
             .ThrowIfFailedOrNot(true, "database not ready");
-        return container;
+        return agent;
     }
 
     [Fact]
     public async Task NewDatabase_IsMigratedAndSeeded_AndRepositoriesReadAndWrite()
     {
-        await using var container = await StartAsync();
+        using var container = await StartAsync();
 
         await using (var context = new DefaultDbContext())
         {
@@ -60,13 +56,13 @@ public class DataAccessServiceTests
     {
         int lookupCount;
         var key = $"[KEPT {Guid.NewGuid()}]";
-        await using (var container = await StartAsync())
+        using (var container = await StartAsync())
         {
             lookupCount = (await container.Resolve<IDataEntityRepository<Lookup, long>>().GetAllAsync()).Count();
             await container.Resolve<IDataEntityRepository<DataConfiguration, long>>().CreateAsync(new DataConfiguration { Key = key, Value = "v" });
         }
 
-        await using (var container = await StartAsync(newDatabase: false))
+        using (var container = await StartAsync(newDatabase: false))
         {
             Assert.Equal(lookupCount, (await container.Resolve<IDataEntityRepository<Lookup, long>>().GetAllAsync()).Count());
             Assert.NotNull(await container.Resolve<IDataEntityRepository<DataConfiguration, long>>().FirstOrDefaultAsync(c => c.Key == key));
@@ -76,7 +72,7 @@ public class DataAccessServiceTests
     [Fact]
     public async Task SuspendedRepositories_DeclineReadsAndWrites()
     {
-        await using var container = await StartAsync();
+        using var container = await StartAsync();
         var configurations = container.Resolve<IDataEntityRepository<DataConfiguration, long>>();
         await configurations.CreateAsync(new DataConfiguration { Key = "[HELD]", Value = "v" });
 

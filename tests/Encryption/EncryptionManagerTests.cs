@@ -6,6 +6,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Activity;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Security;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.Encryption;
@@ -47,13 +48,8 @@ internal sealed class KeyServer : IAuthenticationApiClient
 public class EncryptionManagerTests
 {
     /// <summary>One start of the agent's security module, talking to the given key server.</summary>
-    internal static IContainer Start(KeyServer keyServer)
-    {
-        var builder = CoreContainer.Create();
-        CoreContainer.RegisterSecurityModule(builder);
-        builder.RegisterInstance(keyServer).As<IAuthenticationApiClient>();
-        return CoreContainer.Build(builder);
-    }
+    private static StartupContainer Start(KeyServer keyServer)
+        => new(builder => builder.RegisterInstance(keyServer).As<IAuthenticationApiClient>());
 
     [Fact]
     public async Task RegisteredKey_EncryptsAndDecryptsBack_AndTheNextStartRecoversIt()

@@ -3,6 +3,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.EventDispatcher;
@@ -10,7 +11,7 @@ namespace Sytetor.Backup.Desktop.Tests.EventDispatcher;
 [Collection(CoreCollection.Name)]
 public class TPLEventBusTests : IDisposable
 {
-    private readonly IContainer _container = CoreContainer.Build(CoreContainer.Create());
+    private readonly StartupContainer _container = new();
     private readonly IEventBus _eventBus;
 
     public TPLEventBusTests() => _eventBus = _container.Resolve<IEventBus>();

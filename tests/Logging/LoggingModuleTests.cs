@@ -1,40 +1,26 @@
 using Autofac;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Serilog;
 using Serilog.Events;
 using Serilog.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Logging.Service;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.Logging;
 
-/// <summary>
-/// The cloud log store's client; the HTTP sink only sends while the cloud's basic services can be used.
-/// </summary>
-internal sealed class UnusedLogApiClient : ILogApiClient
-{
-    public void Configure(IConfiguration configuration) { }
-    public Task<HttpResponseMessage> PostAsync(string requestUri, Stream contentStream, CancellationToken cancellationToken) => throw new NotSupportedException();
-    public void Dispose() { }
-}
-
 [Collection(CoreCollection.Name)]
 public class LoggingModuleTests
 {
-    private static async Task<IContainer> StartAsync()
+    /// <summary>The agent's container with the host's logger factory, Serilog's (Program's UseSerilog).</summary>
+    private static async Task<StartupContainer> StartAsync()
     {
-        var builder = CoreContainer.Create(new SerilogLoggerFactory());
-        CoreContainer.RegisterLoggingModule(builder);
-        builder.RegisterType<UnusedLogApiClient>().As<ILogApiClient>();
-        var container = CoreContainer.Build(builder);
-        await container.Resolve<IEventBus>().CreateTopicAsync<SystemSettingsConfigurationChangedEvent>(SystemSettingsConfigurationChangedEvent.TopicKey.ToString());
+        var container = new StartupContainer(builder => builder.RegisterInstance(new SerilogLoggerFactory()).As<ILoggerFactory>());
         Assert.True(await container.Resolve<ILoggingModule>().StartAsync("test"));
         return container;
     }
@@ -48,7 +34,7 @@ public class LoggingModuleTests
     [Fact]
     public async Task StartedModule_WritesThroughSerilogToTheWorkspaceLog()
     {
-        await using var container = await StartAsync();
+        using var container = await StartAsync();
         var marker = Guid.NewGuid().ToString();
 
         // Components resolved after the module started log through the agent's logger factory.
@@ -60,7 +46,7 @@ public class LoggingModuleTests
     [Fact]
     public async Task SystemSettingsChange_SetsTheMinimumLevel()
     {
-        await using var container = await StartAsync();
+        using var container = await StartAsync();
         container.Resolve<IGlobalConfiguration>().SystemSettings.log_level = LogLevel.Error;
         var marker = Guid.NewGuid().ToString();
 

@@ -1,57 +1,41 @@
 using Autofac;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Organization;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Share;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Share.Contexts;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Share.Factories;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Share.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Share.Services;
-using Sytetor.Backup.Desktop.Share;
-using Sytetor.Backup.Desktop.Share.Components;
-using Sytetor.Backup.Desktop.Share.Contexts;
-using Sytetor.Backup.Desktop.Share.Factories;
-using Sytetor.Backup.Desktop.Share.Services;
 using Sytetor.Backup.Desktop.Tests.TaskScheduling;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.Share;
 
 /// <summary>
-/// Address books and shares through the share service, registered as the agent's
-/// Startup.RegisterShare registers it, against the cloud stand-in.
+/// Address books and shares through the share service of the agent's container, against the cloud stand-in.
 /// </summary>
 [Collection(AgentHost.Collection)]
 public class ShareTests : IAsyncLifetime
 {
-    private IContainer _container = null!;
+    private readonly StartupContainer _agent = new();
     private IShareService _service = null!;
-
-    public static void RegisterShare(ContainerBuilder builder)
-    {
-        builder.RegisterType<ShareModule>().As<IShareModule>().SingleInstance();
-        builder.RegisterType<ShareContext>().As<IShareContext>().SingleInstance();
-        builder.RegisterType<ShareEventFactory>().As<IShareEventFactory>().SingleInstance();
-        builder.RegisterType<ShareObjectFactory>().As<IShareObjectFactory>().SingleInstance();
-        builder.RegisterType<ShareMessageFactory>().As<IShareMessageFactory>().SingleInstance();
-        builder.RegisterType<ShareService>().As<IShareService>().SingleInstance();
-        builder.RegisterType<AddressBookManager>().As<IAddressBookManager>().SingleInstance();
-        builder.RegisterType<ShareManager>().As<IShareManager>().SingleInstance();
-    }
 
     public async Task InitializeAsync()
     {
-        var builder = AgentHost.CreateBuilder(new RecordingPublisher());
-        CloudHost.RegisterCommunication(builder);
-        RegisterShare(builder);
-        _container = builder.Build();
-        await CloudHost.SignInAsync(_container);
-        _service = _container.Resolve<IShareService>();
+        // A refused call is retried as the agent does, only sooner.
+        _agent.Resolve<ApiRequestOptions>().RetryDelay = TimeSpan.FromMilliseconds(100);
+        await CloudHost.SignInAsync(_agent.Container);
+        _service = _agent.Resolve<IShareService>();
     }
 
     public Task DisposeAsync()
     {
-        _container.Dispose();
+        _agent.Dispose();
         return Task.CompletedTask;
     }
+
+    private Task<IServiceResponse<Sharing>> ShareAsync(long itemId, long relationId) =>
+        _service.CreateShareAsync(_service.Context.MessageFactory.CreateServiceRequest(this,
+            new SharingRequest { Name = "report.pdf", Type = "private", ItemId = itemId, ItemType = "file", RelationType = "user", RelationId = [relationId] }));
 
     [Fact]
     public async Task AddressBookIsCreated_ListedAndFound()
@@ -69,10 +53,22 @@ public class ShareTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AddressBookWithAnEmptyName_IsNotCreated()
+    {
+        var email = $"{Guid.NewGuid():N}@example.local";
+
+        var created = await _service.CreateAddressBookAsync(_service.Context.MessageFactory.CreateServiceRequest(this,
+            new AddressBookCreateRequestInfo { Name = "", Email = email }));
+
+        // The cloud refuses it; the service answers no address book, which the agent's API refuses.
+        Assert.Null(created.Data);
+        Assert.DoesNotContain((await _service.GetAdressBooksAsync()).Data, book => book.Email == email);
+    }
+
+    [Fact]
     public async Task FileIsShared_RelationAdded_ListedAndCancelled()
     {
-        var created = await _service.CreateShareAsync(_service.Context.MessageFactory.CreateServiceRequest(this,
-            new SharingRequest { Name = "report.pdf", Type = "private", ItemId = 42, ItemType = "file", RelationType = "user", RelationId = [7] }));
+        var created = await ShareAsync(Random.Shared.NextInt64(1, long.MaxValue), 7);
 
         Assert.True(created.IsSuccessful);
         Assert.NotEqual(0, created.Data.Id);
@@ -81,9 +77,23 @@ public class ShareTests : IAsyncLifetime
         var related = await _service.CreateShareRelationAsync(_service.Context.MessageFactory.CreateServiceRequest(this,
             new ShareRelationRequest { ShareId = created.Data.Id, RelationType = "user", RelationId = [8] }));
         Assert.True(related.Data);
+        Assert.Equal(new long[] { 7, 8 }, (await _agent.Resolve<IShareApiClient>().GetShareAsync(created.Data.Id)).Relations.Select(relation => relation.RelationId));
 
         var cancelled = await _service.CancelShareAsync(_service.Context.MessageFactory.CreateServiceRequest(this, created.Data.Id));
         Assert.True(cancelled.Data);
         Assert.DoesNotContain((await _service.GetMySharesAsync()).Data, share => share.Id == created.Data.Id);
+    }
+
+    [Fact]
+    public async Task SharingAnItemAgainWithTheSameRelation_IsRefused()
+    {
+        var itemId = Random.Shared.NextInt64(1, long.MaxValue);
+        await ShareAsync(itemId, 7);
+
+        var again = await ShareAsync(itemId, 7);
+
+        Assert.Null(again.Data);
+        Assert.Equal("This item has been shared with this relation before in this type!", again.Exception.Message);
+        Assert.True((await ShareAsync(itemId, 9)).IsSuccessful);
     }
 }

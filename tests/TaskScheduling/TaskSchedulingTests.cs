@@ -1,89 +1,75 @@
-using Autofac;
-using Quartz.Spi;
+using System.Collections.Concurrent;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling;
-using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Contexts;
-using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Factories;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Services;
-using Sytetor.Backup.Desktop.TaskScheduling;
+using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.TaskScheduling.Components;
-using Sytetor.Backup.Desktop.TaskScheduling.Contexts;
-using Sytetor.Backup.Desktop.TaskScheduling.Factories;
-using Sytetor.Backup.Desktop.TaskScheduling.Jobs;
-using Sytetor.Backup.Desktop.TaskScheduling.Services;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.TaskScheduling;
 
 /// <summary>
-/// Quartz scheduling through the task scheduling module, registered as the agent's
-/// Startup.RegisterTaskScheduling registers it.
+/// Quartz scheduling through the task scheduling module of the agent's container; a fired task's event is
+/// taken from its topic as its consumer (the database backup service) takes it.
 /// </summary>
 [Collection(AgentHost.Collection)]
 public class TaskSchedulingTests : IAsyncLifetime
 {
-    private readonly RecordingPublisher _publisher = new();
-    private IContainer _container = null!;
+    private readonly ConcurrentQueue<TaskSchedulingEvent> _published = new();
+    private StartupContainer _agent = null!;
     private ITaskSchedulingService _service = null!;
-
-    public static void RegisterTaskScheduling(ContainerBuilder builder)
-    {
-        builder.RegisterType<TaskSchedulingModule>().As<ITaskSchedulingModule>().SingleInstance();
-        builder.RegisterType<TaskSchedulingContext>().As<ITaskSchedulingContext>().SingleInstance();
-        builder.RegisterType<TaskSchedulingEventFactory>().As<ITaskSchedulingEventFactory>().SingleInstance();
-        builder.RegisterType<TaskSchedulingObjectFactory>().As<ITaskSchedulingObjectFactory>().SingleInstance();
-        builder.RegisterType<TaskSchedulingMessageFactory>().As<ITaskSchedulingMessageFactory>().SingleInstance();
-        builder.RegisterType<TaskSchedulingService>().As<ITaskSchedulingService>().SingleInstance();
-        builder.RegisterType<QuartzTaskScheduling>().As<ITaskScheduling>().SingleInstance();
-        builder.RegisterType<TaskSchedulingJobFactory>().As<IJobFactory>().SingleInstance();
-        builder.RegisterType<EventJob>().AsSelf().SingleInstance();
-    }
 
     public async Task InitializeAsync()
     {
         // The agent makes its databases ready (quartz.db, and quartz.config naming it) before the
         // scheduler starts; each test starts from new ones, as the job store keeps its jobs.
-        await (await DataAccess.DataAccessServiceTests.StartAsync()).DisposeAsync();
-        var builder = AgentHost.CreateBuilder(_publisher);
-        RegisterTaskScheduling(builder);
-        _container = builder.Build();
-        _service = _container.Resolve<ITaskSchedulingService>();
-        Assert.True(await _container.Resolve<ITaskSchedulingModule>().StartAsync("test"));
+        _agent = await DataAccess.DataAccessServiceTests.StartAsync();
+        await _agent.Resolve<IConsumer<TaskSchedulingEvent>>().StartAsync(TaskSchedulingTopic.TaskExecutionRequested.ToString(), 1, e =>
+        {
+            _published.Enqueue(e);
+            return System.Threading.Tasks.Task.CompletedTask;
+        });
+        _service = _agent.Resolve<ITaskSchedulingService>();
+        Assert.True(await _agent.Resolve<ITaskSchedulingModule>().StartAsync("test"));
     }
 
     public async Task DisposeAsync()
     {
         // The scheduler is the process-wide default one: shut it down so the next test gets a new one.
-        var scheduler = ((QuartzTaskScheduling)_container.Resolve<ITaskScheduling>())._scheduler;
+        var scheduler = ((QuartzTaskScheduling)_agent.Resolve<ITaskScheduling>())._scheduler;
         if (scheduler != null) await scheduler.Shutdown();
-        _container.Dispose();
+        _agent.Dispose();
     }
 
-    private static TaskBase Task(string scheduleType, TaskSchedule schedule, params (string Name, string Value)[] parameters)
+    private TaskBase Task(string scheduleType, TaskSchedule schedule, params (string Name, string Value)[] parameters)
     {
-        var task = new TaskBase { Name = "nightly copy", IsEnabled = true, TaskSchedule = schedule };
+        // A task is of a type and in a state of the agent's lookups, as the database backup's tasks are.
+        var lookups = _agent.Resolve<ILookupCollection>();
+        var task = new TaskBase { Name = "nightly copy", IsEnabled = true, TaskSchedule = schedule, TaskTypeId = lookups.TaskTypeDatabaseBackupTask.Id, StatusTypeId = lookups.DatabaseBackupStatusCreated.Id };
         task.TaskParameters.Add(new TaskParameter { Name = "TaskScheduleType", Value = scheduleType });
         foreach (var (name, value) in parameters) task.TaskParameters.Add(new TaskParameter { Name = name, Value = value });
         return task;
     }
 
-    private static TaskBase DailyTaskAt(DateTime at) =>
+    private TaskBase DailyTaskAt(DateTime at) =>
         Task(TaskScheduleType.Daily.ToString(), new TaskSchedule { CronString = $"{at.Second} {at.Minute} {at.Hour} * * ?" });
 
     private async Task<TaskBase> CreateAsync(TaskBase task)
     {
         var response = await _service.CreateScheduledTaskAsync(_service.Context.MessageFactory.CreateServiceRequest(this, task));
-        Assert.True(response.IsSuccessful);
+        Assert.True(response.IsSuccessful, string.Join("\n", _agent.Log.Where(line => !line.StartsWith("Debug") && !line.StartsWith("Trace"))));
         return response.Data;
     }
 
     private async Task<bool> PublishedWithinAsync(TimeSpan timeout)
     {
         var until = DateTime.Now + timeout;
-        while (DateTime.Now < until && _publisher.Published.IsEmpty) await System.Threading.Tasks.Task.Delay(100);
-        return !_publisher.Published.IsEmpty;
+        while (DateTime.Now < until && _published.IsEmpty) await System.Threading.Tasks.Task.Delay(100);
+        return !_published.IsEmpty;
     }
 
     [Fact]
@@ -95,9 +81,7 @@ public class TaskSchedulingTests : IAsyncLifetime
         Assert.Equal(at.ToString("HH:mm:ss"), task.TaskSchedule.NextExecutionTime!.Value.ToString("HH:mm:ss"));
         Assert.True(await PublishedWithinAsync(TimeSpan.FromSeconds(8)));
 
-        var (published, topic) = Assert.Single(_publisher.Published);
-        Assert.Equal(TaskSchedulingTopic.TaskExecutionRequested.ToString(), topic);
-        var schedulingEvent = Assert.IsType<TaskSchedulingEvent>(published);
+        var schedulingEvent = Assert.Single(_published);
         Assert.Equal(task.Id, schedulingEvent.TaskBase.Id);
         Assert.Equal(at.ToString("HH:mm:ss"), schedulingEvent.TaskBase.TaskSchedule.LastExecutionTime!.Value.ToString("HH:mm:ss"));
     }
@@ -137,6 +121,6 @@ public class TaskSchedulingTests : IAsyncLifetime
 
         Assert.True(executed.Data);
         Assert.True(await PublishedWithinAsync(TimeSpan.FromSeconds(5)));
-        Assert.Equal(task.Id, Assert.IsType<TaskSchedulingEvent>(Assert.Single(_publisher.Published).Event).TaskBase.Id);
+        Assert.Equal(task.Id, Assert.Single(_published).TaskBase.Id);
     }
 }
