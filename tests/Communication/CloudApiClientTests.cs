@@ -11,15 +11,31 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Stream;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Tests.Communication;
 
+/// <summary>The API clients of the agent's container (a new workspace database) against the cloud stand-in.</summary>
 [Collection("cloud")]
-public class CloudApiClientTests(CloudStandIn cloud)
+public class CloudApiClientTests(CloudStandIn cloud) : IAsyncLifetime
 {
-    private readonly IContainer _container = CloudStandIn.BuildContainer();
+    private StartupContainer _container = null!;
+
+    public async Task InitializeAsync()
+    {
+        _container = await DataAccess.DataAccessServiceTests.StartAsync(newDatabase: false);
+        // A failed call is retried as the agent does, only sooner.
+        _container.Resolve<ApiRequestOptions>().RetryDelay = TimeSpan.FromMilliseconds(100);
+    }
+
+    public Task DisposeAsync()
+    {
+        _container.Dispose();
+        return Task.CompletedTask;
+    }
 
     private async Task<LoginResult> SignInAsync(string password)
     {
