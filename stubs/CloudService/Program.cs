@@ -9,6 +9,8 @@
 //    leaves the lists, GET by id shows deletedAt, DELETE .../restore brings it back);
 //  - uploaded streams (single part, multi part, signatures, USN parts and metadata) are kept
 //    as bytes and the downloads return the same bytes; file versions are listed per file;
+//  - a share keeps its item and its relations (a relation request adds to them); an address
+//    book without a name is refused;
 //  - sign-in accepts only the user and password it was started with; others are refused;
 //  - licence reads and licence validation always refuse: no valid licence is ever returned.
 // All base addresses point at this one host, so each service keeps its own path prefix.
