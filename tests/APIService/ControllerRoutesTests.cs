@@ -248,12 +248,12 @@ public class ModuleRoutesTests(AgentProcess agent)
     {
         await agent.SignInAsync();
 
-        var created = await agent.JsonAsync(HttpMethod.Post, "share", JsonSerializer.Serialize(new { fileId = 1 }));
+        var created = await agent.JsonAsync(HttpMethod.Post, "share", JsonSerializer.Serialize(new { itemId = 1, itemType = "file", shareType = "link" }));
         var mine = await agent.JsonAsync(HttpMethod.Get, "share/files?type=byMe");
         var toMe = await agent.JsonAsync(HttpMethod.Get, "share/files?type=toMe");
-        var relation = await agent.JsonAsync(HttpMethod.Post, "share/relation", "{}");
         var wrong = await agent.JsonAsync(HttpMethod.Get, "share/files?type=other");
         var id = created.Json!.Value.GetProperty("id").GetInt64();
+        var relation = await agent.JsonAsync(HttpMethod.Post, "share/relation", JsonSerializer.Serialize(new { shareId = id, relationType = "user", relationId = new[] { 2L } }));
         var cancelled = await agent.JsonAsync(HttpMethod.Delete, $"share/files/{id}");
         var mineAfter = await agent.JsonAsync(HttpMethod.Get, "share/files?type=byMe");
 
