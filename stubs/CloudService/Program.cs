@@ -342,6 +342,7 @@ JsonObject Create(string coll, string? id, JsonNode? body)
     o["createdAt"] = Now();
     o["updatedAt"] = Now();
     o["createdBy"] = 1;
+    if (coll == "product/v1/folders" && o["statusId"] == null) { o["statusId"] = 2; o["status"] = "active"; } // a new folder is active at once
     if (coll.EndsWith("/versions") && FkField(o, "file") is { } fk) // versions are numbered per file
         o["versionNumber"] = Live(coll).Where(v => Str(v[fk]) == Str(o[fk])).Select(v => Num(v["versionNumber"])).DefaultIfEmpty(0).Max() + 1;
     if (!data.TryGetValue(coll, out var d)) data[coll] = d = new();

@@ -128,7 +128,8 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
 
                 @event.File.CloudVersions ??= new List<FileVersionInfo>();
 
-                @event.File.CloudVersions?.Add(cloudFile.LastVersion);
+                // A new cloud file has no version yet; the one to upload is created below.
+                if (cloudFile.LastVersion != null) @event.File.CloudVersions?.Add(cloudFile.LastVersion);
                 // LastActiveVersion is added as well only when it differs from LastVersion, so the
                 // same version number is never listed twice.
                 if (cloudFile.LastActiveVersion != null && cloudFile.LastActiveVersion.VersionNumber != cloudFile.LastVersion.VersionNumber)

@@ -44,7 +44,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                 // never contact the cloud.
                 if (file.ManagedType
                     is not (ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
-                    or ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup))
+                    or ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild))
                 {
                     Logger.LogDebug("Non-monitored ({fileManagedType}) file rename applied to local database only. File: '{file}'",
                         file.ManagedType, file);

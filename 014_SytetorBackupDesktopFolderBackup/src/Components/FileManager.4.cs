@@ -46,7 +46,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             // files go on.
             if (ct.IsCancellationRequested ||
                 (file.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup &&
-                 file.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup)) return null;
+                 file.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild)) return null;
 
             // Replaces file with the ensured instance. A null result means the file could not be
             // ensured and is skipped.

@@ -34,7 +34,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
     {
         // Return null if the instance is null
         if (file is null || (file!.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
-                            && file!.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup))
+                            && file!.ManagedType != ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild))
         {
             // Only File and CloudFile entries are handled here.
             return null;
@@ -85,6 +85,8 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
 
             // Fix taken here
             file = file!.Fix();
+            // Never synchronised, or written since the synchronised content was read.
+            file.HasPhysicalChanges = file.SynchedAt == null || file.ModifiedAt != System.IO.File.GetLastWriteTime(file.Path);
             // Restricted is sticky and never overridden by the parent. Otherwise the file inherits
             // the parent's status; with no parent it is treated as under a watched parent, and
             // under a watched parent it becomes Ignored when its path matches the ignore rules.

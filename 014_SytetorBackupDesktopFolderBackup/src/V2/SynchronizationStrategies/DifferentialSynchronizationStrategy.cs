@@ -486,7 +486,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
 
             if (file.ManagedType is not (
                 ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
-                or ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup))
+                or ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild))
             {
                 Logger.LogDebug("Skipping a non-monitored ({fileManagedType}) file: {file}", file.ManagedType, file);
                 return;

@@ -694,6 +694,10 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
             //  Cancel operation if requested
             if (cancellationToken.IsCancellationRequested) return Cancel();
 
+            // Id, type and path are kept in step with the saved index records.
+            foreach (var descriptor in entryDescriptorsWithManagedEntry)
+                (descriptor.ManagedEntryId, descriptor.ManagedEntryType, descriptor.EntryPath) = (descriptor.ManagedEntry!.Id, descriptor.ManagedEntry.Type, descriptor.ManagedEntry.Path);
+
             return entryDescriptorsWithManagedEntry;
         }
 

@@ -27,6 +27,7 @@ public class DefaultStreamCompressor : ComponentBase<ICommonContext>, IStreamCom
         compressionOptions.CloseOutputStream = false;
         // Propagate copies these options onto the fresh options object the inner overload creates.
         await CompressAsync(inputStream, internalTargetStream, compressionOptions.Propagate);
+        internalTargetStream.Seek(0, SeekOrigin.Begin); // handed back to be read from its start
         return internalTargetStream;
     }
 

@@ -1,0 +1,126 @@
+using Autofac;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
+using Sytetor.Backup.Desktop.DataAccess.Migrations;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
+using Sytetor.Backup.Desktop.Synchronization.Configurations;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using Sytetor.Backup.Desktop.Tests.DataAccess;
+using Sytetor.Backup.Desktop.Tests.Share;
+using Xunit;
+using DataConfiguration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
+
+namespace Sytetor.Backup.Desktop.Tests.FolderBackup;
+
+/// <summary>
+/// Folder backup as the agent joins it (StartupContainer): the agent's database brought up to date,
+/// an active installation, signed in to the cloud stand-in, the application running, and the upload
+/// and folder backup services started as the application manager starts them.
+/// </summary>
+[Collection(CoreCollection.Name)]
+public class FolderBackupJobTests : IAsyncLifetime
+{
+    protected readonly string Root = Directory.CreateTempSubdirectory("folder-backup-").FullName;
+    protected StartupContainer Agent = null!;
+    protected IFolderBackupService Service = null!;
+
+    public async Task InitializeAsync()
+    {
+        CoreContainer.DeleteDatabases();
+        // Parts of 1 MB, so a file of a few MB is sent in several parts.
+        Agent = new StartupContainer(builder => builder.RegisterInstance(new SynchronizationConfiguration { PartLength = 1 << 20 }).As<ISynchronizationConfiguration>());
+        await using (var database = Agent.Resolve<DefaultDbContext>())
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(database.PhysicalDatabaseFilePath)!);
+            await database.Database.MigrateAsync();
+            await InitialDataSeeder.SeedLookup(database);
+            var installation = new Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation { CloudId = 7, User = CloudStandIn.User, LocalUserName = Environment.UserName };
+            database.Add(installation);
+            await database.SaveChangesAsync();
+            database.RemoveRange(database.Set<DataConfiguration>().Where(c => c.Key == "Global:ClientPolicy:ActiveInstallationId"));
+            database.Add(new DataConfiguration { Key = "Global:ClientPolicy:ActiveInstallationId", Value = installation.Id.ToString(), DataType = "Int64" });
+            await database.SaveChangesAsync();
+        }
+        IRuntimeInfo.SetCentralLoggerS(Agent.Resolve<ILoggerFactory>().CreateLogger("Central"));
+        await CloudHost.SignInAsync(Agent.Container);
+        var runtime = Agent.Resolve<IRuntimeInfo>();
+        runtime.CloudServiceStatus = CloudServiceStatus.Online;
+        runtime.QuotaStatus = CloudServiceQuotaStatus.Ok;
+        ((RuntimeInfo)runtime).MonitorableFileMaxSize = 1L << 30; // as the refresh of the account policy leaves it
+        await runtime.Application.ChangeStatusAsync(new ApplicationStatusChangeRequest { NewStatus = ApplicationStatus.Running }, () => Task.FromResult(true));
+        await Agent.Resolve<IVersionManagementModule>().InitializeAsync(this);
+        var uploads = Agent.Resolve<IFileUploadService>();
+        await uploads.StartAsync(uploads.Context.MessageFactory.CreateServiceRequest(this));
+        await uploads.ResumeAsync(uploads.Context.MessageFactory.CreateServiceRequest(this));
+        Service = Agent.Resolve<IFolderBackupService>();
+        await Service.StartAsync(Service.Context.MessageFactory.CreateServiceRequest(this));
+    }
+
+    public async Task DisposeAsync()
+    {
+        System.IO.File.WriteAllLines("/tmp/folder-test.log", Agent.Log.ToArray()); // DEBUG
+        await Service.StopAsync(Service.Context.MessageFactory.CreateServiceRequest(this));
+        Agent.Dispose();
+        Directory.Delete(Root, true);
+    }
+
+    protected void Write(string relativePath, int length, int seed = 0)
+    {
+        var path = Path.Join(Root, relativePath);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var bytes = new byte[length];
+        new Random(seed).NextBytes(bytes);
+        System.IO.File.WriteAllBytes(path, bytes);
+    }
+
+    protected IServiceRequest<T> Request<T>(T data) => Service.Context.MessageFactory.CreateServiceRequest(this, data);
+
+    protected async Task<IServiceResponse<Folder>> AddAsync(string path)
+        => await Service.AddAsync(Request(Service.Context.ObjectFactory.CreateAddFolderRequest(path, Path.GetFileName(path), AssetOrigin.LocalUser, false, null!, false, ActivityFireType.Manual)));
+
+    /// <summary>
+    /// The files the cloud stand-in holds with uploaded content (path: length and number of versions),
+    /// waiting until <paramref name="done"/> holds or 30 s pass.
+    /// </summary>
+    protected async Task<Dictionary<string, (long Length, int Versions)>> CloudFilesAsync(Func<Dictionary<string, (long Length, int Versions)>, bool> done)
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken);
+        var files = new Dictionary<string, (long, int)>();
+        for (var i = 0; i < 150 && !done(files); i++)
+        {
+            await Task.Delay(200);
+            var list = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{CloudStandIn.BaseUrl}/product/v1/files"))!["data"]!.AsArray();
+            files = list.Where(f => f!["lastActiveVersion"] != null).ToDictionary(f => (string)f!["path"]!,
+                f => ((long)f!["length"]!, f["versions"]!.AsArray().Count(v => (int?)v!["statusId"] == 1)));
+        }
+        return files;
+    }
+
+    [Fact]
+    public async Task AddedFolder_ItsNestedFilesAreUploadedAndListedWithTheirSizes()
+    {
+        Write("a.txt", 5);
+        Write("sub/b.dat", 10);
+        Write("sub/deeper/c.txt", 3 * 1024 * 1024 + 7); // past the single-part limit: sent in parts
+
+        var added = await AddAsync(Root);
+
+        Assert.True(added.IsSuccessful, added.Exception?.ToString());
+        var cloud = await CloudFilesAsync(f => f.Count == 3);
+        Assert.Equal(new Dictionary<string, (long, int)> { [Path.Join(Root, "a.txt")] = (5, 1), [Path.Join(Root, "sub/b.dat")] = (10, 1), [Path.Join(Root, "sub/deeper/c.txt")] = (3 * 1024 * 1024 + 7, 1) }, cloud);
+    }
+}
