@@ -53,13 +53,19 @@ public class FolderBackupJobTests : IAsyncLifetime
             database.RemoveRange(database.Set<DataConfiguration>().Where(c => c.Key == "Global:ClientPolicy:ActiveInstallationId"));
             database.Add(new DataConfiguration { Key = "Global:ClientPolicy:ActiveInstallationId", Value = installation.Id.ToString(), DataType = "Int64" });
             await database.SaveChangesAsync();
+            ((RuntimeInfo)Agent.Resolve<IRuntimeInfo>()).ActiveInstallation = installation;
         }
         IRuntimeInfo.SetCentralLoggerS(Agent.Resolve<ILoggerFactory>().CreateLogger("Central"));
         await CloudHost.SignInAsync(Agent.Container);
         var runtime = Agent.Resolve<IRuntimeInfo>();
         runtime.CloudServiceStatus = CloudServiceStatus.Online;
         runtime.QuotaStatus = CloudServiceQuotaStatus.Ok;
-        ((RuntimeInfo)runtime).MonitorableFileMaxSize = 1L << 30; // as the refresh of the account policy leaves it
+        // The state the application manager leaves for a signed-in, licensed installation with its
+        // cloud configuration (the licence check itself stays in force; the test begins behind it).
+        var state = (RuntimeInfo)runtime;
+        state.AuthenticationStatus = CloudServiceAuthenticationStatus.Authenticated;
+        state.HasCloudConfiguration = state.HasValidLicense = true;
+        state.MonitorableFileMaxSize = 1L << 30;
         await runtime.Application.ChangeStatusAsync(new ApplicationStatusChangeRequest { NewStatus = ApplicationStatus.Running }, () => Task.FromResult(true));
         await Agent.Resolve<IVersionManagementModule>().InitializeAsync(this);
         var uploads = Agent.Resolve<IFileUploadService>();
@@ -71,7 +77,6 @@ public class FolderBackupJobTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        System.IO.File.WriteAllLines("/tmp/folder-test.log", Agent.Log.ToArray()); // DEBUG
         await Service.StopAsync(Service.Context.MessageFactory.CreateServiceRequest(this));
         Agent.Dispose();
         Directory.Delete(Root, true);

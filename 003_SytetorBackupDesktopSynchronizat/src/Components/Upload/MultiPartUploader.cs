@@ -131,10 +131,11 @@ public class MultiPartUploader : SinglePartUploaderSimple
 
     protected override async Task<bool> InitUploadAsync(UploadTask task, CancellationToken ct = default)
     {
-        // A multipart session is opened up front only for email backup or volume shadow files that
-        // have no UploadId yet. The surrounding quotes in the returned id are trimmed.
+        // A multipart session is opened up front for version files at a path (as the older copy in
+        // MultiPartUploader.2.cs has it), email backup or volume shadow files that have no UploadId
+        // yet. The surrounding quotes in the returned id are trimmed.
         if (string.IsNullOrWhiteSpace(task.UploadId)
-            && (task.UploadRequestEvent?.LocalVersionInfo?.ContentType == VersionContentType.Stream || task.File.FileVersioningType == FileVersioningType.Usn))
+            && (task.UploadRequestEvent?.LocalVersionInfo?.ContentType is VersionContentType.Stream or VersionContentType.Path || task.File.FileVersioningType == FileVersioningType.Usn))
         {
             var uploadId = await _streamApi.InitMultiPartUploadAsync(task.OperationId, ct);
             task.UploadId = uploadId.Trim('"');
