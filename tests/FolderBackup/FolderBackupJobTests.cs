@@ -98,22 +98,25 @@ public class FolderBackupJobTests : IAsyncLifetime
 
     /// <summary>
     /// The files the cloud stand-in holds with uploaded content (path: length and number of versions),
-    /// waiting until <paramref name="done"/> holds or 30 s pass.
+    /// waiting until <paramref name="done"/> holds and the folders' synchronisation has ended, or 30 s pass.
     /// </summary>
     protected async Task<Dictionary<string, (long Length, int Versions)>> CloudFilesAsync(Func<Dictionary<string, (long Length, int Versions)>, bool> done)
     {
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken);
         var files = new Dictionary<string, (long, int)>();
-        for (var i = 0; i < 150 && !done(files); i++)
+        for (var i = 0; i < 150 && !(done(files) && (await RootFoldersAsync()).All(folder => folder.Status == null)); i++)
         {
             await Task.Delay(200);
             var list = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{CloudStandIn.BaseUrl}/product/v1/files"))!["data"]!.AsArray();
-            files = list.Where(f => f!["lastActiveVersion"] != null).ToDictionary(f => (string)f!["path"]!,
+            files = list.Where(f => f!["lastActiveVersion"] != null && ((string)f["path"]!).StartsWith(Root + "/")).ToDictionary(f => (string)f!["path"]!,
                 f => ((long)f!["length"]!, f["versions"]!.AsArray().Count(v => (int?)v!["statusId"] == 1)));
         }
         return files;
     }
+
+    protected async Task<IEnumerable<MonitoredFolder>> RootFoldersAsync()
+        => (await Service.GetRootFoldersAsync(Request(Service.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.Any)))).Data;
 
     [Fact]
     public async Task AddedFolder_ItsNestedFilesAreUploadedAndListedWithTheirSizes()
@@ -127,5 +130,55 @@ public class FolderBackupJobTests : IAsyncLifetime
         Assert.True(added.IsSuccessful, added.Exception?.ToString());
         var cloud = await CloudFilesAsync(f => f.Count == 3);
         Assert.Equal(new Dictionary<string, (long, int)> { [Path.Join(Root, "a.txt")] = (5, 1), [Path.Join(Root, "sub/b.dat")] = (10, 1), [Path.Join(Root, "sub/deeper/c.txt")] = (3 * 1024 * 1024 + 7, 1) }, cloud);
+    }
+
+    [Fact]
+    public async Task ChangedFile_IsUploadedAsANewVersion()
+    {
+        Write("a.txt", 5);
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+
+        Write("a.txt", 8, seed: 1);
+        System.IO.File.SetLastWriteTime(Path.Join(Root, "a.txt"), DateTime.Now.AddMinutes(1));
+
+        var cloud = await CloudFilesAsync(f => f.GetValueOrDefault(Path.Join(Root, "a.txt")).Versions == 2);
+        Assert.Equal(2, cloud[Path.Join(Root, "a.txt")].Versions);
+    }
+
+    [Fact]
+    public async Task ExcludedSubFolder_ItsChangedFilesAreNotUploaded()
+    {
+        Write("keep/a.txt", 5);
+        Write("skip/b.txt", 10);
+        var added = await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 2);
+        var skip = await Agent.Resolve<IDataEntityRepository<Folder, long>>().FirstOrDefaultAsync(f => f.Path == Path.Join(Root, "skip"));
+
+        var excluded = await Service.AddFolderToExclusion(Request(skip!.Id));
+        Write("skip/b.txt", 11, seed: 1);
+        Write("keep/a.txt", 6, seed: 1);
+
+        Assert.True(excluded.Data);
+        Assert.False((await Service.AddFolderToExclusion(Request(added.Data.Id))).Data); // a monitored root is not excluded
+        var cloud = await CloudFilesAsync(f => f.GetValueOrDefault(Path.Join(Root, "keep/a.txt")).Versions == 2);
+        Assert.Equal(2, cloud[Path.Join(Root, "keep/a.txt")].Versions);
+        Assert.Equal(1, cloud[Path.Join(Root, "skip/b.txt")].Versions);
+        Assert.Contains((await Service.GetExcludedFoldersAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data, folder => folder.Path == skip.Path);
+    }
+
+    [Fact]
+    public async Task Synchronization_StartStatusAndHistory_ReportTheUploads()
+    {
+        var uploads = Agent.Resolve<IFileUploadService>();
+        Write("a.txt", 5);
+
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+
+        Assert.True((await uploads.StartAsync(uploads.Context.MessageFactory.CreateServiceRequest(this))).Data);
+        Assert.Equal("Running", uploads.Status.ToString());
+        var history = (await uploads.GetSynchronizationListAsync()).Data.ToList();
+        Assert.Contains(history, item => item.Path == Path.Join(Root, "a.txt") && item.IsSuccessful);
     }
 }

@@ -239,6 +239,15 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
 
     public async Task HandleChangeAsync(FileSystemChangeEvent arg, CancellationToken ct = default)
     {
+        // A known file that changed is versioned again; what is gone goes to the delete queue.
+        if (arg.ChangeType is not FileSystemChangeTypes.Deleted && System.IO.File.Exists(arg.Path) &&
+            await _fileRepository.FirstOrDefaultAsync(f => f.Path == arg.Path && f.DeletedAt == null) is { } file)
+        {
+            file.ChangeDetectedBy = FilesystemChangeDetectionSource.FilesystemModifyEvent;
+            await CreateUploadVersionAsync(file, file.SynchedAt != null, true, ct);
+            return;
+        }
+
         await _deleteQueue.SendAsync(new RWFeedEvent
         {
             Path = arg.Path

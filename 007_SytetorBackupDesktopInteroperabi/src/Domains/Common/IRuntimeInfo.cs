@@ -199,7 +199,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
             DefaultUploadBandwidth = new Bandwidth { Enabled = false };
             DefaultBandwidthScheduleItem = new BandwidthScheduleItem { From = TimeSpan.Zero, To = TimeSpan.FromDays(1), DownloadBandwidth = DefaultDownloadBandwidth, UploadBandwidth = DefaultUploadBandwidth };
             DefaultWorkScheduleItem = new WorkScheduleItem { From = TimeSpan.Zero, To = TimeSpan.FromDays(1), Mode = RunningMode.Online };
-            DefaultMonitoredFilesBackupSettings = new MonitoredFilesBackupSettings();
+            // Without a policy every extension is backed up on change.
+            DefaultMonitoredFilesBackupSettings = new MonitoredFilesBackupSettings { InstantBackupExtensionsFilter = new Filter.ExtensionFilter { Mode = Base.Filter.FilterMode.BlackList, Value = [] } };
         }
 
         /// <summary>

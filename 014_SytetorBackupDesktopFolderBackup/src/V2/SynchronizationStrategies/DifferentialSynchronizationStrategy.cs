@@ -71,7 +71,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
 
         _getRootFoldersServiceRequest = Context.MessageFactory
             .CreateServiceRequest(requester: this, requestData: new RootFoldersQuery());
-        _synchronizationResultConsumer.StartAsync(SynchronizationTopic.VersionReady.ToString(), 1,
+        _synchronizationResultConsumer.StartAsync(SynchronizationTopic.SynchronizationResult.ToString(), 1,
             HandleSynchronizationResultAsync);
     }
 
