@@ -181,4 +181,29 @@ public class FolderBackupJobTests : IAsyncLifetime
         var history = (await uploads.GetSynchronizationListAsync()).Data.ToList();
         Assert.Contains(history, item => item.Path == Path.Join(Root, "a.txt") && item.IsSuccessful);
     }
+
+    [Fact]
+    public async Task DeletedFolder_IsGoneLocallyAndInTheCloud()
+    {
+        var added = await AddAsync(Root);
+
+        var removed = await Service.RemoveAsync(Request(Service.Context.ObjectFactory.CreateRemoveFolderRequest(added.Data.Id, false, true)));
+
+        Assert.True(removed.Data);
+        Assert.DoesNotContain(await RootFoldersAsync(), folder => folder.Id == added.Data.Id);
+        Assert.NotNull((await Agent.Resolve<IDataEntityRepository<Folder, long>>().GetAsync(added.Data.Id)).DeletedAt);
+        Assert.NotNull((await Agent.Resolve<IFolderApiClient>().GetCloudFolderAsync(added.Data, added.Data.CloudId!.Value)).DeletedAt);
+    }
+
+    [Fact]
+    public async Task EmptyFolderName_AndMissingPath_AreRefused()
+    {
+        var empty = await AddAsync(string.Empty);
+        var missing = await AddAsync(Path.Join(Root, "missing"));
+
+        Assert.False(empty.IsSuccessful);
+        Assert.Equal(0, missing.Data.Id);
+        Assert.Null(missing.Data.CloudId);
+        Assert.DoesNotContain(await RootFoldersAsync(), folder => folder.Path == Path.Join(Root, "missing"));
+    }
 }
