@@ -17,6 +17,7 @@ using Sytetor.Backup.Desktop.RWDetection.Context;
 using Sytetor.Backup.Desktop.RWDetection.Factories;
 using Sytetor.Backup.Desktop.RWDetection.Services;
 using Sytetor.Backup.Desktop.Tests.FileSystem;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.RWDetection;
@@ -25,6 +26,7 @@ namespace Sytetor.Backup.Desktop.Tests.RWDetection;
 public class RWDetectionTests : IAsyncLifetime
 {
     private readonly CloudExtensions _cloud = new();
+    private StartupContainer _agent = null!;
     private IContainer _container = null!;
     private IPublisher _publisher = null!;
     private IRWDetectionService _service = null!;
@@ -34,23 +36,9 @@ public class RWDetectionTests : IAsyncLifetime
         _cloud.Safe.Add(".docx");
         _cloud.Detected.Add(".wncry");
 
-        // The registrations of 015 Startup.RegisterRWDetectionModule; the cloud's extension lists
-        // come from the test's ransomware client.
-        _container = AgentContainer.Build(builder =>
-        {
-            builder.RegisterType<RWDetectionEventFactory>().As<IRWDetectionEventFactory>().SingleInstance();
-            builder.RegisterType<RWDetectionMessageFactrory>().As<IRWDetectionMessageFactory>().SingleInstance();
-            builder.RegisterType<RWDetectionObjectFactory>().As<IRWDetectionObjectFactory>().SingleInstance();
-            builder.RegisterType<RWDetectionService>().As<IRWDetectionService>().SingleInstance();
-            builder.RegisterType<RWDetectionModule>().As<IRWDetectionModule>().SingleInstance();
-            builder.RegisterType<RWDetector>().As<IRWDetector>().SingleInstance();
-            builder.RegisterType<RWDetectionServiceContext>().As<IRWDetectionServiceContext>().SingleInstance();
-            builder.RegisterInstance(_cloud).As<IRansomWareApiClient>();
-        }, bus =>
-        {
-            bus.CreateTopicAsync<RWFeedEvent>(RWDetectionTopic.RWFeed.ToString());
-            bus.CreateTopicAsync<RWDetectedEvent>(RWDetectionTopic.RWDetected.ToString());
-        });
+        // The agent's container; the cloud's extension lists come from the test's ransomware client.
+        _agent = new StartupContainer(builder => builder.RegisterInstance(_cloud).As<IRansomWareApiClient>());
+        _container = _agent.Container;
 
         _publisher = _container.Resolve<IPublisher>();
         _service = _container.Resolve<IRWDetectionService>();
@@ -59,7 +47,7 @@ public class RWDetectionTests : IAsyncLifetime
 
     public Task DisposeAsync()
     {
-        _container.Dispose();
+        _agent.Dispose();
         return Task.CompletedTask;
     }
 
