@@ -107,7 +107,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
             // Re-Assign the managed type here
             file!.ManagedType = file.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored
                 ? ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup
-                : ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup;
+                : ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild;
 
             // Check if the file is watched, and has a cloud backup
             if (file.CloudId is not null &&

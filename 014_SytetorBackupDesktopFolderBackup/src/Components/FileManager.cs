@@ -122,7 +122,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
         try
         {
             if (file.CloudId.HasValue && !file.DeletedAt.HasValue &&
-                file.ManagedType == ManagedFileSystemEntryType.Backup &&
+                file.ManagedType is ManagedFileSystemEntryType.Backup or ManagedFileSystemEntryType.MonitoredChild &&
                 !file.Path.IsIgnoredFile())
             {
                 var deleted = await _fileApi.DeleteFileAsync(file, file.CloudId.Value);

@@ -189,7 +189,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
     private async Task HandleSynchronizationStarted(SynchronizationEvent se)
     {
-        if (se.File.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup)
+        if (se.File.ManagedType is ManagedFileSystemEntry.ManagedFileSystemEntryType.Backup or ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild)
         {
             var mf = _monitoredFolders.FirstOrDefault(f => f.Id == se.File.MonitoredFolderId);
 
