@@ -67,7 +67,12 @@ public class FolderBackupJobTests : IAsyncLifetime
         state.HasCloudConfiguration = state.HasValidLicense = true;
         state.MonitorableFileMaxSize = 1L << 30;
         await runtime.Application.ChangeStatusAsync(new ApplicationStatusChangeRequest { NewStatus = ApplicationStatus.Running }, () => Task.FromResult(true));
-        await Agent.Resolve<IVersionManagementModule>().InitializeAsync(this);
+        var versions = Agent.Resolve<IVersionManagementModule>();
+        await versions.InitializeAsync(this);
+        await versions.StartAsync(this);
+        var downloads = Agent.Resolve<IFileDownloadService>();
+        await downloads.StartAsync(downloads.Context.MessageFactory.CreateServiceRequest(this));
+        await downloads.ResumeAsync(downloads.Context.MessageFactory.CreateServiceRequest(this));
         var uploads = Agent.Resolve<IFileUploadService>();
         await uploads.StartAsync(uploads.Context.MessageFactory.CreateServiceRequest(this));
         await uploads.ResumeAsync(uploads.Context.MessageFactory.CreateServiceRequest(this));
@@ -205,5 +210,23 @@ public class FolderBackupJobTests : IAsyncLifetime
         Assert.Equal(0, missing.Data.Id);
         Assert.Null(missing.Data.CloudId);
         Assert.DoesNotContain(await RootFoldersAsync(), folder => folder.Path == Path.Join(Root, "missing"));
+    }
+
+    [Fact]
+    public async Task RestoredFolder_ItsFilesComeBackFromTheCloud()
+    {
+        Write("sub/a.txt", 5);
+        var added = await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+        var destination = Directory.CreateTempSubdirectory("folder-restore-").FullName;
+
+        var restored = await Service.InitRestoreAsync(Request(new RestoreFolderRequest { FolderId = added.Data.Id, Destination = destination, RestoreDate = DateTime.Now.AddMinutes(1), Overwrite = true }));
+
+        Assert.True(restored.Data);
+        var copy = Path.Join(destination, Path.GetFileName(Root), "sub/a.txt");
+        for (var i = 0; i < 100 && !System.IO.File.Exists(copy); i++) await Task.Delay(200);
+        Assert.Equal(await System.IO.File.ReadAllBytesAsync(Path.Join(Root, "sub/a.txt")), await System.IO.File.ReadAllBytesAsync(copy));
+        Assert.Contains((await Service.GetRestoreTasksAsync()).Data, task => task.Destination == destination);
+        Directory.Delete(destination, true);
     }
 }
