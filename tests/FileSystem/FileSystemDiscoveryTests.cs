@@ -17,6 +17,8 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
+using Sytetor.Backup.Desktop.Tests.Share;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.FileSystem;
@@ -25,6 +27,7 @@ namespace Sytetor.Backup.Desktop.Tests.FileSystem;
 public class FileSystemDiscoveryTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("fs-discovery-").FullName;
+    private readonly StartupContainer _agent;
     private readonly IContainer _container;
     private readonly IFileSystemContext _context;
 
@@ -35,29 +38,17 @@ public class FileSystemDiscoveryTests : IDisposable
         Write("sub/deeper/c.txt", 20);
         Write("excluded/d.txt", 30);
 
-        // The registrations of 015 Startup.RegisterFileSystemModule that 023 holds.
-        _container = AgentContainer.Build(builder =>
-        {
-            builder.RegisterType<FileSystemModule>().As<IFileSystemModule>().SingleInstance();
-            builder.RegisterType<FileSystemContext>().As<IFileSystemContext>().SingleInstance();
-            builder.RegisterType<FileSystemObjectFactory>().As<IFileSystemObjectFactory>().SingleInstance();
-            builder.RegisterType<FileSystemMessageFactory>().As<IFileSystemMessageFactory>().SingleInstance();
-            builder.RegisterType<FileSystemEventFactory>().As<IFileSystemEventFactory>().SingleInstance();
-            builder.RegisterType<FileSystemDiscoveryService>().As<IFileSystemDiscoveryService>().SingleInstance();
-            builder.RegisterType<FileSystemSearchService>().As<IFileSystemSearchService>().SingleInstance();
-            builder.RegisterType<FileExceptionHistoryService>().As<IFileExceptionHistoryService>().SingleInstance();
-            builder.RegisterType<DefaultFileSystemSearchProvider>().As<IFileSystemSearchProvider>().AsSelf().SingleInstance();
-            builder.RegisterType<WindowsDiskManager>().As<IDiskManager>().SingleInstance();
-            builder.RegisterType<FileSystemEntryFilterer>().As<IFileSystemEntryFilterer>().SingleInstance();
-            builder.RegisterType<FileSystemEntryManager>().As<IFileSystemEntryManager>().InstancePerDependency();
-            builder.RegisterType<PhysicalFileSystemDiscoverer>().As<IPhysicalFileSystemDiscoverer>().SingleInstance();
-        }, _ => { });
+        // The agent's container, as 015's Startup builds it.
+        _agent = new StartupContainer();
+        _container = _agent.Container;
+        // The application manager's start sets the central logger.
+        IRuntimeInfo.SetCentralLoggerS(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
         _context = _container.Resolve<IFileSystemContext>();
     }
 
     public void Dispose()
     {
-        _container.Dispose();
+        _agent.Dispose();
         Directory.Delete(_root, true);
     }
 
