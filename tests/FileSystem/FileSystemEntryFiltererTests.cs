@@ -9,6 +9,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Filter;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
@@ -21,29 +22,23 @@ namespace Sytetor.Backup.Desktop.Tests.FileSystem;
 [Collection(AgentCollection.Name)]
 public class FileSystemEntryFiltererTests : IDisposable
 {
+    private readonly StartupContainer _agent;
     private readonly IContainer _container;
     private readonly IFileSystemContext _context;
     private readonly string _index = $"/index-{Guid.NewGuid():N}";
 
     public FileSystemEntryFiltererTests()
     {
-        _container = AgentContainer.Build(builder =>
-        {
-            builder.RegisterType<FileSystemContext>().As<IFileSystemContext>().SingleInstance();
-            builder.RegisterType<FileSystemObjectFactory>().As<IFileSystemObjectFactory>().SingleInstance();
-            builder.RegisterType<FileSystemMessageFactory>().As<IFileSystemMessageFactory>().SingleInstance();
-            builder.RegisterType<FileSystemEventFactory>().As<IFileSystemEventFactory>().SingleInstance();
-            builder.RegisterType<FileSystemEntryFilterer>().As<IFileSystemEntryFilterer>().SingleInstance();
-            builder.RegisterType<FileSystemEntryManager>().As<IFileSystemEntryManager>().InstancePerDependency();
-            builder.RegisterType<PhysicalFileSystemDiscoverer>().As<IPhysicalFileSystemDiscoverer>().SingleInstance();
-        }, _ => { });
+        // The agent's container, as 015's Startup builds it.
+        _agent = new StartupContainer();
+        _container = _agent.Container;
         _context = _container.Resolve<IFileSystemContext>();
 
         AgentContainer.SeedDatabase(_container, Entry($"{_index}/backup/a.txt", 5), Entry($"{_index}/backup/sub/b.DAT", 10), Entry($"{_index}/backup/sub/deeper/c.txt", 20),
             Entry($"{_index}/backup/excluded/d.txt", 30), Entry($"{_index}/other/e.txt", 40));
     }
 
-    public void Dispose() => _container.Dispose();
+    public void Dispose() => _agent.Dispose();
 
     internal static File Entry(string path, long length) => new()
     {
