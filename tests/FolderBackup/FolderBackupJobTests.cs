@@ -114,7 +114,7 @@ public class FolderBackupJobTests : IAsyncLifetime
         {
             await Task.Delay(200);
             var list = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{CloudStandIn.BaseUrl}/product/v1/files"))!["data"]!.AsArray();
-            files = list.Where(f => f!["lastActiveVersion"] != null && ((string)f["path"]!).StartsWith(Root + "/")).ToDictionary(f => (string)f!["path"]!,
+            files = list.Where(f => f!["lastActiveVersion"] != null && f["path"]?.ToString().StartsWith(Root + "/") == true).ToDictionary(f => (string)f!["path"]!,
                 f => ((long)f!["length"]!, f["versions"]!.AsArray().Count(v => (int?)v!["statusId"] == 1)));
         }
         return files;
