@@ -131,6 +131,7 @@ IResult Handle(HttpContext c, string method, string p, byte[] body, bool octet, 
     var rem = Under(p, route)!;
     if (documents.Contains(route))
     {
+        if (method == "GET" && route == "product/v1/installations/feature_list" && !docs.ContainsKey(route)) return Data(FeatureList());
         if (method == "GET") return docs.TryGetValue(route, out var d) ? Data(d) : Json(404, new JsonObject { ["message"] = "Not set." });
         if (method == "DELETE") { docs.Remove(route); return Data(true); }
         docs[route] = json; return Data(json);
@@ -365,6 +366,22 @@ void Merge(JsonObject o, JsonNode? body)
 }
 
 JsonObject? Get(string coll, string id) => data.TryGetValue(coll, out var d) ? d.GetValueOrDefault(id) : null;
+
+// The account's feature list: no agent feature is enabled (there is no licence); each operating system
+// allows one installation and lists the installations reported for it.
+JsonObject FeatureList()
+{
+    var agent = new JsonObject();
+    foreach (var name in new[] { "file", "pst", "sql", "archive" }) agent[name] = new JsonObject { ["enabled"] = false, ["quota"] = 0, ["used"] = 0 };
+    var installations = new JsonObject();
+    foreach (var os in new[] { "windows", "linux", "macOs" })
+        installations[os] = new JsonObject
+        {
+            ["max"] = 1,
+            ["installations"] = new JsonArray(Live("product/v1/installations").Where(o => Str(o["operatingSystem"]).Equals(os, StringComparison.OrdinalIgnoreCase)).Select(o => o.DeepClone()).ToArray()),
+        };
+    return new JsonObject { ["agentFeatures"] = agent, ["installationFeatures"] = installations };
+}
 
 IEnumerable<JsonObject> Live(string coll) =>
     data.TryGetValue(coll, out var d) ? d.Values.Where(o => o["deletedAt"] == null) : [];

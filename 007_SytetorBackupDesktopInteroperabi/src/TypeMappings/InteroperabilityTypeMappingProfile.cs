@@ -274,6 +274,22 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
             CreateMap<Domains.Configuration.Model.IFeatureList, Domains.Communication.Model.ApiContract.Installation.FeatureList>()
                 .ReverseMap();
 
+            // The cloud's feature list as the configuration keeps it: one feature per agent feature and one
+            // installation feature per operating system.
+            CreateMap<Domains.Communication.Model.ApiContract.Installation.FeatureList, Domains.Configuration.Model.FeatureList>()
+                .ForMember(destination => destination.AgentFeatures, options => options.MapFrom((source, destination) =>
+                    new[] { ("Folder", source.AgentFeatures?.Folder), ("Email", source.AgentFeatures?.Email), ("Sql", source.AgentFeatures?.Sql), ("Archive", source.AgentFeatures?.Archive) }
+                        .Where(feature => feature.Item2 != null)
+                        .Select(feature => new ServiceFeature { Name = feature.Item1, Enabled = feature.Item2!.Enabled, Quota = feature.Item2.Quota, Used = feature.Item2.Used }).ToList()))
+                .ForMember(destination => destination.InstallationFeatures, options => options.MapFrom((source, destination) =>
+                    new[] { (Common.Platform.Windows, source.InstallationFeatures?.Windows), (Common.Platform.Linux, source.InstallationFeatures?.Linux), (Common.Platform.MacOs, source.InstallationFeatures?.MacOs) }
+                        .Where(feature => feature.Item2 != null)
+                        .Select(feature => new Domains.Installation.Model.InstallationFeature
+                        {
+                            Platform = feature.Item1, NumberOfAllowedInstallations = feature.Item2!.Max,
+                            Installations = feature.Item2.Installations?.Select(installation => new DomainEntity.Installation { CloudId = installation.Id, Platform = feature.Item1 }).ToList() ?? [],
+                        }).ToList()));
+
             CreateMap<SharingRequest, ShareRequestInfo>()
                 .ForMember(destination => destination.ExpiredAt, options => options.MapFrom(source => source.ExpireDate))
                 .ReverseMap();
