@@ -1,7 +1,11 @@
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Integration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Integration.Service;
@@ -11,14 +15,28 @@ using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.ApplicationManager;
 
-/// <summary>The application manager's jobs that go through the cloud stand-in and the workspace database.</summary>
+/// <summary>The application manager's jobs, with the agent started as Startup starts it against the cloud stand-in.</summary>
 [Collection("Agent container")]
 public class CloudJobTests
 {
     [Fact]
+    public async Task Start_CreatesTheWorkspaceDatabase_AndRunsTheServices_BeforeAnySignIn()
+    {
+        using var agent = await AgentStart.StartAsync();
+        var runtime = agent.Resolve<IRuntimeService>().Context.Runtime;
+
+        Assert.True(System.IO.File.Exists(Path.Join(runtime.WorkspacePath, "Data", "CloudBackup.App.db")));
+        Assert.Equal(ModuleStatus.Running, agent.Resolve<IApplicationManagerModule>().Status);
+        Assert.Equal(ComponentStatus.Running, agent.Resolve<IRuntimeService>().Status);
+        Assert.Equal(ComponentStatus.Running, agent.Resolve<IManagementService>().Status);
+        Assert.Equal(CloudServiceStatus.Online, runtime.CloudServiceStatus);
+        Assert.Equal(CloudServiceAuthenticationStatus.NotAuthenticated, runtime.AuthenticationStatus);
+    }
+
+    [Fact]
     public async Task SignIn_IsAcceptedWithTheAccountPassword_AndRefusedWithAnother()
     {
-        using var agent = await AgentContainer.WithCloudAsync();
+        using var agent = await AgentStart.InitializeAsync();
         var runtime = agent.Resolve<IRuntimeService>().Context.Runtime;
 
         var refused = await agent.SignInAsync("wrong");
@@ -32,9 +50,9 @@ public class CloudJobTests
     }
 
     [Fact]
-    public async Task StatusRefresh_ReadsTheCloud_AndFindsNoLicenceWhileTheLicenceServiceRefuses()
+    public async Task StatusRefresh_ReadsTheCloud_AndRequiresALicenceWhileTheLicenceServiceRefuses()
     {
-        using var agent = await AgentContainer.WithCloudAsync();
+        using var agent = await AgentStart.InitializeAsync();
         (await agent.SignInAsync()).ThrowIfFailed();
         var statusManager = agent.Resolve<IStatusManager>();
 
@@ -44,13 +62,26 @@ public class CloudJobTests
         Assert.Equal(CloudServiceStatus.Online, runtime.CloudServiceStatus);
         Assert.Equal(CloudServiceAuthenticationStatus.Authenticated, runtime.AuthenticationStatus);
         Assert.False(runtime.HasValidLicense);
-        Assert.Equal(CloudStandIn.User, runtime.CurrentAccountUser);
+        Assert.Equal(ApplicationStatus.RequiresLicense, runtime.Application.Status);
+    }
+
+    [Fact(Skip = "014 FolderBackupServiceV2.GetRootFoldersAsync reads its lazy query after the repository is disposed, so the heartbeat finds no folders")]
+    public async Task ConfigurationRefresh_AppliesTheCloudConfiguration_AfterSignIn()
+    {
+        using var agent = await AgentStart.InitializeAsync();
+        (await agent.SignInAsync()).ThrowIfFailed();
+        var configurationManager = agent.Resolve<IConfigurationManager>();
+
+        Assert.True(await configurationManager.RefreshConfigurationAsync());
+
+        Assert.Equal(ConfigurationSource.Cloud, configurationManager.Context.Configuration.Source);
+        Assert.True(configurationManager.Context.Runtime.HasCloudConfiguration);
     }
 
     [Fact]
     public async Task KnownUserProfiles_AreStoredReadAndDeleted()
     {
-        using var agent = await AgentContainer.WithCloudAsync();
+        using var agent = await AgentStart.InitializeAsync();
         var runtimeService = agent.Resolve<IRuntimeService>();
         var messages = runtimeService.Context.MessageFactory;
 
@@ -64,7 +95,8 @@ public class CloudJobTests
     [Fact]
     public async Task ExternalLicenceStatus_IsRefusedByTheLicenceService()
     {
-        using var agent = await AgentContainer.WithCloudAsync();
+        using var agent = await AgentStart.InitializeAsync();
+        (await agent.SignInAsync()).ThrowIfFailed();
         var service = agent.Resolve<IExternalLicenseService>();
 
         var response = await service.GetLicensingStatusAsync(service.Context.MessageFactory.CreateServiceRequest(this, new LicensingQuery { LicenseProvider = LicenseProvider.Logo }));

@@ -1,12 +1,9 @@
-using Autofac;
-using Microsoft.EntityFrameworkCore;
-using System.Reflection;
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.RemoteManagement;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Logging;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.ApplicationManager;
@@ -14,34 +11,25 @@ namespace Sytetor.Backup.Desktop.Tests.ApplicationManager;
 [Collection("Agent container")]
 public class ManagementTaskTests
 {
-    // The logging module and the agent's database context come from other parts; the application
-    // manager module and the maintenance handler only take them in.
-    private static AgentContainer CreateAgent() =>
-        new(builder =>
-        {
-            builder.Register(_ => DispatchProxy.Create<ILoggingModule, AbsentPart>()).As<ILoggingModule>();
-            builder.Register(_ => new DbContext(new DbContextOptionsBuilder().Options)).As<DbContext>();
-        });
-
     [Fact]
     public async Task InitializedModule_DispatchesATaskToTheHandlerThatTakesItsSubjectAndAction()
     {
-        using var agent = CreateAgent();
+        using var agent = new StartupContainer();
         Assert.True(await agent.Resolve<IApplicationManagerModule>().InitializeAsync(this));
         var managementService = agent.Resolve<IManagementService>();
-        var restart = new ManagementTaskRequest { Id = Guid.NewGuid(), TaskSubject = ManagementTaskSubject.Application, TaskAction = ManagementTaskAction.Restart };
+        var profiling = new ManagementTaskRequest { Id = Guid.NewGuid(), TaskSubject = ManagementTaskSubject.Application, TaskAction = ManagementTaskAction.PerformanceProfiling };
 
-        var response = await managementService.RunManagementTaskAsync(managementService.Context.MessageFactory.CreateServiceRequest(this, restart));
+        var response = await managementService.RunManagementTaskAsync(managementService.Context.MessageFactory.CreateServiceRequest(this, profiling));
 
         Assert.True(response.Data);
-        Assert.Contains(agent.Resolve<ApplicationManagementTaskHandler>().Tasks, task => task.RequestId == restart.Id);
-        Assert.DoesNotContain(agent.Resolve<MaintenanceSyncTaskHandler>().Tasks, task => task.RequestId == restart.Id);
+        Assert.Contains(agent.Resolve<PerformanceProfilingTaskHandler>().Tasks, task => task.RequestId == profiling.Id);
+        Assert.DoesNotContain(agent.Resolve<ApplicationManagementTaskHandler>().Tasks, task => task.RequestId == profiling.Id);
     }
 
     [Fact]
     public async Task TaskThatNoHandlerTakes_IsRefused()
     {
-        using var agent = CreateAgent();
+        using var agent = new StartupContainer();
         await agent.Resolve<IApplicationManagerModule>().InitializeAsync(this);
         var managementService = agent.Resolve<IManagementService>();
         var verify = new ManagementTaskRequest { Id = Guid.NewGuid(), TaskSubject = ManagementTaskSubject.ShareModule, TaskAction = ManagementTaskAction.Verify };

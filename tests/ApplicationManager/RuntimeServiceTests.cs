@@ -1,5 +1,6 @@
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.ApplicationManager;
@@ -10,7 +11,7 @@ public class RuntimeServiceTests
     [Fact]
     public async Task LockedUserInterface_OpensOnlyWithTheAccountPolicyPassword()
     {
-        using var agent = new AgentContainer();
+        using var agent = new StartupContainer();
         var runtimeService = agent.Resolve<IRuntimeService>();
         ((AccountPolicy)runtimeService.Context.Configuration.AccountPolicy).UserInterfacePassword = "open sesame";
         var messages = runtimeService.Context.MessageFactory;

@@ -1,33 +1,17 @@
-using Autofac;
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Integration;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.ApplicationManager;
 
-/// <summary>A business module that needs a Standard licence.</summary>
-public interface ILicensedTestModule : IModule { }
-
-public class LicensedTestModule : ModuleBase<IApplicationManagerContext>, ILicensedTestModule
-{
-    public LicensedTestModule(ILifetimeScope lifetimeScope) : base(lifetimeScope)
-    {
-        Name = "Licensed Test Module";
-        RequiredLicense = LicenseType.Standard;
-    }
-}
-
+/// <summary>The status transitions of the initialised agent (no runtime loop: the status changes are the test's own).</summary>
 [Collection("Agent container")]
 public class StatusManagerTests
 {
-    private static AgentContainer CreateAgent() =>
-        new(builder => builder.RegisterType<LicensedTestModule>().As<ILicensedTestModule>().SingleInstance());
-
-    private static async Task<bool> ChangeStatusAsync(AgentContainer agent, ApplicationStatus status, ApplicationStatusMode mode = ApplicationStatusMode.Determined, object? requester = null)
+    private static async Task<bool> ChangeStatusAsync(StartupContainer agent, ApplicationStatus status, ApplicationStatusMode mode = ApplicationStatusMode.Determined, object? requester = null)
     {
         var statusManager = agent.Resolve<IStatusManager>();
         var request = statusManager.Context.MessageFactory.CreateApplicationStatusChangeRequestMessage(requester ?? statusManager, status, mode, "test", false, false);
@@ -35,28 +19,20 @@ public class StatusManagerTests
     }
 
     [Fact]
-    public async Task Running_StartsModulesWithoutLicence_AndKeepsLicensedModulesInactive()
+    public async Task Start_KeepsTheModulesThatNeedALicenceInactive_AndReadiesTheOthers()
     {
-        using var agent = CreateAgent();
-        var moduleManager = agent.Resolve<IModuleManager>();
-        moduleManager.LoadModules();
-        await moduleManager.InitializeModulesAsync();
+        using var agent = await AgentStart.StartAsync();
 
-        Assert.True(await ChangeStatusAsync(agent, ApplicationStatus.Running));
-
-        Assert.Equal(ApplicationStatus.Running, agent.Resolve<IStatusManager>().Context.Runtime.Application.Status);
-        Assert.Equal(ModuleStatus.Running, agent.Resolve<IIntegrationModule>().Status);
-        Assert.Equal(ModuleStatus.DisabledByRuntime, agent.Resolve<ILicensedTestModule>().Status);
-        Assert.Contains(agent.Log, line => line.Contains("Licensed Test Module") && line.Contains("Required license not found!"));
+        Assert.Contains(agent.Log, line => line.Contains("'Folder Backup Module /Business' is DisabledByRuntime : Required license not found!"));
+        Assert.Contains(agent.Log, line => line.Contains("'Integration Module /Business' is Initialized : App status changing to 'Initialized'"));
+        Assert.DoesNotContain(agent.Log, line => line.Contains("'Integration Module /Business' is DisabledByRuntime"));
     }
 
     [Fact]
-    public async Task StopStatus_StopsRunningModules()
+    public async Task StopStatus_StopsTheBusinessModules()
     {
-        using var agent = CreateAgent();
-        var moduleManager = agent.Resolve<IModuleManager>();
-        moduleManager.LoadModules();
-        await ChangeStatusAsync(agent, ApplicationStatus.Running);
+        using var agent = await AgentStart.InitializeAsync();
+        Assert.Equal(ModuleStatus.Initialized, agent.Resolve<IIntegrationModule>().Status);
 
         Assert.True(await ChangeStatusAsync(agent, ApplicationStatus.RequiresLicense));
 
@@ -67,8 +43,7 @@ public class StatusManagerTests
     [Fact]
     public async Task StatusChange_IsDeclinedDuringAConfigurationUpdate_UnlessTheConfigurationManagerAsks()
     {
-        using var agent = CreateAgent();
-        agent.Resolve<IModuleManager>().LoadModules();
+        using var agent = await AgentStart.InitializeAsync();
         var runtime = agent.Resolve<IStatusManager>().Context.Runtime;
         await ChangeStatusAsync(agent, ApplicationStatus.StoppedDueConfigurationUpdate, requester: agent.Resolve<IConfigurationManager>());
 
@@ -82,8 +57,7 @@ public class StatusManagerTests
     [Fact]
     public async Task AdministratorRequest_IsDeclinedWhileTheApplicationEnforcesItsMode()
     {
-        using var agent = CreateAgent();
-        agent.Resolve<IModuleManager>().LoadModules();
+        using var agent = await AgentStart.InitializeAsync();
         var runtime = agent.Resolve<IStatusManager>().Context.Runtime;
         await ChangeStatusAsync(agent, ApplicationStatus.StoppedDueUserRequest, ApplicationStatusMode.EnforcedByApplication);
 

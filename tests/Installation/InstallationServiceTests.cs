@@ -3,9 +3,14 @@ using DataInstallation = Sytetor.Backup.Desktop.Interoperability.Domains.DataAcc
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Tests.ApplicationManager;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.Installation;
@@ -16,7 +21,7 @@ public class InstallationServiceTests
     [Fact]
     public async Task InstallationOptions_AreRefusedWhileSignedOut()
     {
-        using var agent = new AgentContainer();
+        using var agent = new StartupContainer();
         var service = agent.Resolve<IInstallationService>();
         service.Context.Runtime.AuthenticationStatus = CloudServiceAuthenticationStatus.NotAuthenticated;
 
@@ -27,9 +32,25 @@ public class InstallationServiceTests
     }
 
     [Fact]
+    public async Task InstallationOptions_OfferANewInstallationForThisPlatform_WhenTheAccountHasNone()
+    {
+        using var agent = await AgentStart.InitializeAsync();
+        (await agent.SignInAsync()).ThrowIfFailed();
+        var service = agent.Resolve<IInstallationService>();
+
+        var response = await service.GetInstallationsAsync(service.Context.MessageFactory.CreateServiceRequest(this));
+
+        Assert.True(response.IsSuccessful, response.Exception?.ToString());
+        var option = Assert.Single(response.Data);
+        Assert.Equal(InstallationType.FromScratch, option.InstallationType);
+        Assert.Equal(service.Context.Runtime.CurrentPlatform, option.Platform);
+        Assert.Equal(CloudStandIn.User, option.User);
+    }
+
+    [Fact]
     public async Task InstallationModule_StartsItsServiceWhenInitialized()
     {
-        using var agent = new AgentContainer();
+        using var agent = new StartupContainer();
         var module = agent.Resolve<IInstallationModule>();
 
         Assert.True(await module.InitializeAsync(this));
@@ -42,19 +63,68 @@ public class InstallationServiceTests
 [Collection("Agent container")]
 public class ActiveInstallationTests
 {
+    private static async Task<(IInstallationService Service, IDataEntityRepository<DataInstallation, long> Installations, DataInstallation Active)> ActivateStoredInstallationAsync(StartupContainer agent)
+    {
+        var service = agent.Resolve<IInstallationService>();
+        var installations = agent.Resolve<IDataEntityRepository<DataInstallation, long>>();
+        var installation = await installations.CreateAsync(new DataInstallation { CloudId = 7, User = CloudStandIn.User, SaveAsFolder = "", LocalUserName = "" });
+        service.Context.Configuration.ClientPolicy.ActiveInstallationId = installation.Id;
+        return (service, installations, installation);
+    }
+
+    [Fact]
+    public async Task SettingAnotherInstallationActive_SavesItsIdAndMakesItTheRuntimesInstallation()
+    {
+        using var agent = await AgentStart.InitializeAsync();
+        var (service, installations, _) = await ActivateStoredInstallationAsync(agent);
+        var other = await installations.CreateAsync(new DataInstallation { CloudId = 8, User = CloudStandIn.User, SaveAsFolder = "", LocalUserName = "bob" });
+
+        var response = await service.SetActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this, other));
+
+        Assert.True(response.IsSuccessful, response.Exception?.ToString());
+        Assert.Equal(other.Id, service.Context.Configuration.ClientPolicy.ActiveInstallationId);
+        Assert.Equal(8, service.Context.Runtime.ActiveInstallation.CloudId);
+        Assert.Equal("bob", service.Context.Runtime.CurrentOsUser);
+    }
+
     [Fact]
     public async Task LocalUserName_IsSavedOnTheActiveInstallation_AndBecomesTheRuntimeUser()
     {
-        using var agent = await AgentContainer.WithCloudAsync();
-        var service = agent.Resolve<IInstallationService>();
-        var installations = agent.Resolve<IDataEntityRepository<DataInstallation, long>>();
-        var installation = await installations.CreateAsync(new DataInstallation { CloudId = 7, User = "agent@example.local", SaveAsFolder = "", LocalUserName = "" });
-        service.Context.Configuration.ClientPolicy.ActiveInstallationId = installation.Id;
+        using var agent = await AgentStart.InitializeAsync();
+        var (service, installations, installation) = await ActivateStoredInstallationAsync(agent);
 
         var response = await service.SetLocalUserNameForActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this, "alice"));
 
         Assert.True(response.IsSuccessful, response.Exception?.ToString());
         Assert.Equal("alice", service.Context.Runtime.CurrentOsUser);
         Assert.Equal("alice", (await installations.FirstOrDefaultAsync(stored => stored.Id == installation.Id)).LocalUserName);
+    }
+
+    [Fact(Skip = "014 FolderBackupServiceV2.GetRootFoldersAsync reads its lazy query after the repository is disposed, so the delete finds no root folders")]
+    public async Task DeletingTheActiveInstallation_DeactivatesIt_AndClearsTheActiveId()
+    {
+        using var agent = await AgentStart.InitializeAsync();
+        var (service, installations, installation) = await ActivateStoredInstallationAsync(agent);
+
+        var response = await service.DeleteActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this, new InstallationDeleteOptions()));
+
+        Assert.True(response.IsSuccessful, response.Exception?.ToString());
+        Assert.Equal(0, service.Context.Configuration.ClientPolicy.ActiveInstallationId);
+        Assert.Null(service.Context.Runtime.ActiveInstallation);
+        Assert.Equal(InstallationStatus.Deactivated, (await installations.FirstOrDefaultAsync(stored => stored.Id == installation.Id)).InstallationStatus);
+    }
+
+    [Fact]
+    public async Task AutomaticInstallationCheck_CreatesTheKnownProfileOfTheSignedInOsUser()
+    {
+        using var agent = await AgentStart.InitializeAsync();
+        var service = agent.Resolve<IInstallationService>();
+
+        var response = await service.PerformFullAutomaticInstallationIfPossibleAsync(service.Context.MessageFactory.CreateServiceRequest(this, new AutoInstallationRequestData { Type = FullInstallationExecutionType.VerificationOnly }));
+
+        Assert.True(response.Data, response.Exception?.ToString());
+        var runtimeService = agent.Resolve<IRuntimeService>();
+        var profile = Assert.Single((await runtimeService.GetKnownUserProfilesAsync(runtimeService.Context.MessageFactory.CreateServiceRequest(this))).Data);
+        Assert.Equal(Environment.UserName, profile.UserName);
     }
 }

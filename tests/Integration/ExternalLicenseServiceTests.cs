@@ -1,7 +1,7 @@
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Integration.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Integration.Model;
-using Sytetor.Backup.Desktop.Tests.ApplicationManager;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.Integration;
@@ -12,7 +12,7 @@ public class ExternalLicenseServiceTests
     [Fact]
     public async Task WithoutALicenceFile_NoExternalLicenceIsFound()
     {
-        using var agent = new AgentContainer();
+        using var agent = new StartupContainer();
         var service = agent.Resolve<IExternalLicenseService>();
 
         var response = await service.GetAvailableLicensingDataAsync(service.Context.MessageFactory.CreateServiceRequest(this, new LicensingQuery()));
@@ -24,7 +24,7 @@ public class ExternalLicenseServiceTests
     [Fact]
     public async Task OwnerDetails_AreRefusedWhenNoLicenceWaitsForActivation()
     {
-        using var agent = new AgentContainer();
+        using var agent = new StartupContainer();
         var service = agent.Resolve<IExternalLicenseService>();
 
         var response = await service.SetLicenseOwnerDetailsAsync(service.Context.MessageFactory.CreateServiceRequest(this, new LicensingQuery { LicenseProvider = LicenseProvider.Logo }));
