@@ -10,7 +10,8 @@
 //  - uploaded streams (single part, multi part, signatures, USN parts and metadata) are kept
 //    as bytes and the downloads return the same bytes; file versions are listed per file;
 //  - sign-in accepts only the user and password it was started with; others are refused;
-//  - licence reads and licence validation always refuse: no valid licence is ever returned.
+//  - licence reads and licence validation always refuse: no valid licence is ever returned;
+//  - the organization starts with no settings of its own and one default policy, the signed-in user's.
 // All base addresses point at this one host, so each service keeps its own path prefix.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -86,6 +87,16 @@ var tokens = new Dictionary<string, DateTime>();                                
 var refreshTokens = new HashSet<string>();
 long lastId = 0, lastOp = 0;
 docs["organization/v1/me"] = new JsonObject { ["id"] = 1, ["email"] = user, ["name"] = user, ["uuid"] = Guid.NewGuid().ToString() };
+// The organization starts with no settings of its own and with one default policy, which its users get.
+docs["product/v1/organization-settings/my-setting"] = new JsonObject();
+// Its features are the ones the agent reads from a policy: e-mail backup every 24 hours, database backup
+// allowed, no daemon mode, no work schedule.
+Create("product/v1/policies", null, new JsonObject
+{
+    ["name"] = "Default", ["isDefault"] = true, ["status"] = "active",
+    ["features"] = new JsonArray(new[] { ("outlook_backup_period", "24"), ("can_user_set_sql", "1"), ("agent_daemon_mode", "0"), ("scheduled_agent_runner", "[]") }
+        .Select(f => (JsonNode)new JsonObject { ["key"] = f.Item1, ["value"] = f.Item2 }).ToArray()),
+});
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.WebHost.UseUrls(baseUrl);
@@ -132,6 +143,7 @@ IResult Handle(HttpContext c, string method, string p, byte[] body, bool octet, 
     if (documents.Contains(route))
     {
         if (method == "GET" && route == "product/v1/installations/feature_list" && !docs.ContainsKey(route)) return Data(FeatureList());
+        if (method == "GET" && route == "product/v1/users/me/policy" && !docs.ContainsKey(route)) return Data(Live("product/v1/policies").FirstOrDefault(o => Str(o["isDefault"]) == "1"));
         if (method == "GET") return docs.TryGetValue(route, out var d) ? Data(d) : Json(404, new JsonObject { ["message"] = "Not set." });
         if (method == "DELETE") { docs.Remove(route); return Data(true); }
         docs[route] = json; return Data(json);

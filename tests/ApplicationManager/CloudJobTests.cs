@@ -66,7 +66,7 @@ public class CloudJobTests
     }
 
     [Fact(Skip = "014 FolderBackupServiceV2.GetRootFoldersAsync reads its lazy query after the repository is disposed, so the heartbeat finds no folders")]
-    public async Task ConfigurationRefresh_AppliesTheCloudConfiguration_AfterSignIn()
+    public async Task ConfigurationRefresh_ReadsTheCloudConfiguration_AndKeepsThePersistedOneWhileTheLicenceIsRefused()
     {
         using var agent = await AgentStart.InitializeAsync();
         (await agent.SignInAsync()).ThrowIfFailed();
@@ -74,8 +74,9 @@ public class CloudJobTests
 
         Assert.True(await configurationManager.RefreshConfigurationAsync());
 
-        Assert.Equal(ConfigurationSource.Cloud, configurationManager.Context.Configuration.Source);
-        Assert.True(configurationManager.Context.Runtime.HasCloudConfiguration);
+        // The licence is the last part read: the heartbeat, settings, policy, features and policy folders came before it.
+        Assert.Contains(agent.Log, line => line.Contains("Unable to apply cloud configuration!") && line.Contains("Unable to read cloud data: ServiceLicense"));
+        Assert.Equal(ConfigurationSource.Persisted, configurationManager.Context.Configuration.Source);
     }
 
     [Fact]
