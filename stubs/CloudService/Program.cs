@@ -12,7 +12,8 @@
 //  - a share keeps its item and its relations (a relation request adds to them); an address
 //    book without a name is refused;
 //  - sign-in accepts only the user and password it was started with; others are refused;
-//  - licence reads and licence validation always refuse: no valid licence is ever returned.
+//  - licence reads and licence validation always refuse: no valid licence is ever returned;
+//  - the organization starts with no settings of its own and one default policy, the signed-in user's.
 // All base addresses point at this one host, so each service keeps its own path prefix.
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -88,6 +89,16 @@ var tokens = new Dictionary<string, DateTime>();                                
 var refreshTokens = new HashSet<string>();
 long lastId = 0, lastOp = 0;
 docs["organization/v1/me"] = new JsonObject { ["id"] = 1, ["email"] = user, ["name"] = user, ["uuid"] = Guid.NewGuid().ToString() };
+// The organization starts with no settings of its own and with one default policy, which its users get.
+docs["product/v1/organization-settings/my-setting"] = new JsonObject();
+// Its features are the ones the agent reads from a policy: e-mail backup every 24 hours, database backup
+// allowed, no daemon mode, no work schedule.
+Create("product/v1/policies", null, new JsonObject
+{
+    ["name"] = "Default", ["isDefault"] = true, ["status"] = "active",
+    ["features"] = new JsonArray(new[] { ("outlook_backup_period", "24"), ("can_user_set_sql", "1"), ("agent_daemon_mode", "0"), ("scheduled_agent_runner", "[]") }
+        .Select(f => (JsonNode)new JsonObject { ["key"] = f.Item1, ["value"] = f.Item2 }).ToArray()),
+});
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.WebHost.UseUrls(baseUrl);
@@ -136,6 +147,8 @@ IResult Handle(HttpContext c, string method, string p, byte[] body, bool octet, 
     var rem = Under(p, route)!;
     if (documents.Contains(route))
     {
+        if (method == "GET" && route == "product/v1/installations/feature_list" && !docs.ContainsKey(route)) return Data(FeatureList());
+        if (method == "GET" && route == "product/v1/users/me/policy" && !docs.ContainsKey(route)) return Data(Live("product/v1/policies").FirstOrDefault(o => Str(o["isDefault"]) == "1"));
         if (method == "GET") return docs.TryGetValue(route, out var d) ? Data(d) : Json(404, new JsonObject { ["message"] = "Not set." });
         if (method == "DELETE") { docs.Remove(route); return Data(true); }
         docs[route] = json; return Data(json);
@@ -387,6 +400,22 @@ void Merge(JsonObject o, JsonNode? body)
 }
 
 JsonObject? Get(string coll, string id) => data.TryGetValue(coll, out var d) ? d.GetValueOrDefault(id) : null;
+
+// The account's feature list: no agent feature is enabled (there is no licence); each operating system
+// allows one installation and lists the installations reported for it.
+JsonObject FeatureList()
+{
+    var agent = new JsonObject();
+    foreach (var name in new[] { "file", "pst", "sql", "archive" }) agent[name] = new JsonObject { ["enabled"] = false, ["quota"] = 0, ["used"] = 0 };
+    var installations = new JsonObject();
+    foreach (var os in new[] { "windows", "linux", "macOs" })
+        installations[os] = new JsonObject
+        {
+            ["max"] = 1,
+            ["installations"] = new JsonArray(Live("product/v1/installations").Where(o => Str(o["operatingSystem"]).Equals(os, StringComparison.OrdinalIgnoreCase)).Select(o => o.DeepClone()).ToArray()),
+        };
+    return new JsonObject { ["agentFeatures"] = agent, ["installationFeatures"] = installations };
+}
 
 IEnumerable<JsonObject> Live(string coll) =>
     data.TryGetValue(coll, out var d) ? d.Values.Where(o => o["deletedAt"] == null) : [];
