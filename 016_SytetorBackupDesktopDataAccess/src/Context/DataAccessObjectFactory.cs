@@ -10,9 +10,14 @@ namespace Sytetor.Backup.Desktop.DataAccess.Context;
 public class DataAccessObjectFactory : ObjectFactory, IDataAccessObjectFactory
 {
     /// <summary>
-    /// The tables of Quartz's ADO.NET job store on SQLite (quartz.db), as quartz.config names it.
+    /// The tables of Quartz's ADO.NET job store on SQLite (quartz.db), as quartz.config names it; run on an
+    /// existing file (an installation's reset) it drops the old tables first.
     /// </summary>
     public string QuartzDatabaseCreateScript => """
+        DROP TABLE IF EXISTS QRTZ_FIRED_TRIGGERS; DROP TABLE IF EXISTS QRTZ_PAUSED_TRIGGER_GRPS;
+        DROP TABLE IF EXISTS QRTZ_SCHEDULER_STATE; DROP TABLE IF EXISTS QRTZ_LOCKS; DROP TABLE IF EXISTS QRTZ_SIMPLE_TRIGGERS;
+        DROP TABLE IF EXISTS QRTZ_SIMPROP_TRIGGERS; DROP TABLE IF EXISTS QRTZ_CRON_TRIGGERS; DROP TABLE IF EXISTS QRTZ_BLOB_TRIGGERS;
+        DROP TABLE IF EXISTS QRTZ_TRIGGERS; DROP TABLE IF EXISTS QRTZ_JOB_DETAILS; DROP TABLE IF EXISTS QRTZ_CALENDARS;
         CREATE TABLE QRTZ_JOB_DETAILS (
             SCHED_NAME NVARCHAR(120) NOT NULL,
             JOB_NAME NVARCHAR(150) NOT NULL,
