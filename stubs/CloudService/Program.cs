@@ -135,6 +135,8 @@ IResult Handle(HttpContext c, string method, string p, byte[] body, bool octet, 
         if (method == "DELETE") { docs.Remove(route); return Data(true); }
         docs[route] = json; return Data(json);
     }
+    // The database backup service takes snake_case request fields and answers in camelCase.
+    if (route.StartsWith("product/v1/sql/")) json = SnakeToCamel(json);
     return Records(c, method, route, rem, body, octet, json);
 }
 
@@ -346,6 +348,8 @@ JsonObject Create(string coll, string? id, JsonNode? body)
         o["versionNumber"] = Live(coll).Where(v => Str(v[fk]) == Str(o[fk])).Select(v => Num(v["versionNumber"])).DefaultIfEmpty(0).Max() + 1;
     if (!data.TryGetValue(coll, out var d)) data[coll] = d = new();
     d[id] = o;
+    // A database backup file belongs to its backup item: the item names it as its file.
+    if (coll == "product/v1/sql/files" && Get("product/v1/sql/db-backup/items", Str(o["backupItemId"])) is { } backupItem) backupItem["fileId"] = o["id"]!.DeepClone();
     return o;
 }
 
@@ -398,6 +402,7 @@ IEnumerable<JsonObject> Descendants(string coll, string id)
 JsonNode Enrich(string coll, JsonObject item)
 {
     var o = (JsonObject)item.DeepClone();
+    if (coll == "product/v1/sql/db-backup/items" && Get("product/v1/sql/files", Str(item["fileId"])) is { } itemFile) o["file"] = Enrich("product/v1/sql/files", itemFile);
     if (coll.EndsWith("/files") && Child(coll, "versions") is { } vc)
     {
         var vs = Children(vc, coll, Str(item["id"])).OrderBy(v => Num(v["versionNumber"])).ToList();
@@ -480,6 +485,12 @@ static string Now() => DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss");
 static string Norm(string s) => s.Replace("_", "").Replace("-", "").Replace("[]", "").ToLowerInvariant();
 static string Str(JsonNode? n) => n is JsonValue v ? (v.TryGetValue(out bool b) ? (b ? "1" : "0") : v.ToString()) : n?.ToJsonString() ?? "";
 static long Num(JsonNode? n) => long.TryParse(Str(n), out var l) ? l : 0;
+static JsonNode? SnakeToCamel(JsonNode? n) => n switch
+{
+    JsonObject o => new JsonObject(o.Select(kv => KeyValuePair.Create(string.Concat(kv.Key.Split('_').Select((w, i) => i == 0 || w.Length == 0 ? w : char.ToUpperInvariant(w[0]) + w[1..])), SnakeToCamel(kv.Value)))),
+    JsonArray a => new JsonArray(a.Select(SnakeToCamel).ToArray()),
+    _ => n?.DeepClone(),
+};
 static JsonNode? Camel(JsonNode? n) => n switch
 {
     JsonObject o => new JsonObject(o.Select(kv => KeyValuePair.Create(kv.Key.Length > 0 ? char.ToLowerInvariant(kv.Key[0]) + kv.Key[1..] : kv.Key, Camel(kv.Value)))),

@@ -39,9 +39,14 @@ public partial class CloudApiTypeMappingProfile : Profile
         // True only when IsPostDetectionEncryptionPush holds, IsEncrypted is true and WasEncrypted
         // is not true. It is null when IsEncrypted is null or that check fails.
         CreateMap<DataAccessModel.DatabaseBackupItem, HostModel.DatabaseBackup.DatabaseBackupItemRequestInfo>()
+            .ForMember(destination => destination.Id, options => options.MapFrom(source => source.CloudId))
+            .ForMember(destination => destination.DatabaseBackupTaskId, options => options.MapFrom(source => source.DatabaseBackupTask == null ? (long?)null : source.DatabaseBackupTask.CloudId))
+            .ForMember(destination => destination.DatabaseName, options => options.MapFrom(source => source.DbName))
             .ForMember(destination => destination.IsPostDetectionEncryption, options => options.MapFrom(source => IsPostDetectionEncryptionPush(source) && source.IsEncrypted != null ? (bool?)(source.IsEncrypted == true && (source.WasEncrypted == null || source.WasEncrypted == false)) : null));
         
         CreateMap<DataAccessModel.DatabaseBackupItem, HostModel.DatabaseBackup.DatabaseBackupItemUpdateReqInfo>()
+            .ForMember(destination => destination.Id, options => options.MapFrom(source => source.CloudId))
+            .ForMember(destination => destination.DatabaseName, options => options.MapFrom(source => source.DbName))
             .ForMember(destination => destination.IsPostDetectionEncryption, options => options.MapFrom(source => IsPostDetectionEncryptionPush(source) && source.IsEncrypted != null ? (bool?)(source.IsEncrypted == true && (source.WasEncrypted == null || source.WasEncrypted == false)) : null));
         
         // The service numbers days 1 to 7 with 7 for Sunday, so only 7 is remapped; 1 to 6 cast
@@ -65,6 +70,20 @@ public partial class CloudApiTypeMappingProfile : Profile
         // to avoid throwing on Local times.
         CreateMap<DataAccessModel.DbBackupHistory, HostModel.DatabaseBackup.DatabaseBackupItemHistoryRequestInfo>()
             .ForMember(destination => destination.StartTime, options => options.MapFrom(source => new DateTimeOffset(source.StartTime.ToUniversalTime(), TimeSpan.Zero)));
+
+        // The task records the database backup client sends: the cloud's ids are the local records' CloudIds.
+        CreateMap<DataAccessModel.TaskBase, HostModel.ScheduledTask.TaskBaseRequestInfo>(MemberList.None)
+            .ForMember(destination => destination.Id, options => options.MapFrom(source => source.CloudId))
+            .ForMember(destination => destination.Schedule, options => options.MapFrom(source => source.TaskSchedule));
+        CreateMap<DataAccessModel.TaskSchedule, HostModel.ScheduledTask.TaskScheduleInfo>(MemberList.None)
+            .ForMember(destination => destination.Id, options => options.MapFrom(source => source.CloudId));
+        CreateMap<DataAccessModel.TaskParameter, HostModel.ScheduledTask.TaskParameterInfo>(MemberList.None);
+        CreateMap<DataAccessModel.DatabaseBackupTask, HostModel.DatabaseBackup.DatabaseBackupTaskRequestInfo>(MemberList.None)
+            .ForMember(destination => destination.Id, options => options.MapFrom(source => source.CloudId))
+            .ForMember(destination => destination.TaskBaseId, options => options.MapFrom(source => source.Task == null ? (long?)null : source.Task.CloudId))
+            .ForMember(destination => destination.StatusId, options => options.MapFrom(source => source.StatusTypeId));
+        CreateMap<DataAccessModel.File, Domains.DatabaseBackup.Models.DatabaseBackupFileCreateRequestInfo>(MemberList.None);
+        CreateMap<Domains.DatabaseBackup.Models.DatabaseBackupFileVersionCreateRequest, HostModel.DatabaseBackup.DatabaseBackupFileVersionCreateRequestInfo>(MemberList.None);
 
         // Each setting is read from the item with its key, and the members carry the key names. A
         // missing key makes FirstOrDefault return null, so reading Value throws rather than leaving

@@ -105,6 +105,18 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
 
                     var version = (await VersionDatabaseBackupAsync(databaseBackupItem, ct)).ThrowIfFailedOrNull();
 
+                    // The cloud keeps the dump as the item's SQL file with a version per run; the upload goes to that version.
+                    if (backupFile.CloudId == null)
+                    {
+                        backupFile.CloudId = (await CreateSqlFileAsync(backupFile, databaseBackupItem)).Id;
+                        await _fileRepository.UpdateAsync(backupFile);
+                    }
+                    await CreateSqlFileVersionAsync(backupFile, new DatabaseBackupFileVersionCreateRequest
+                    {
+                        FileId = backupFile.CloudId, Name = backupFile.Name, Path = backupFile.Path,
+                        Length = version.VersionLength, RealLength = version.RealLength, VersionType = version.VersionType.ToString()
+                    });
+
                     (await SynchronizeDatabaseBackupAsync(backupFile, version, ct)).ThrowIfFailedOrNull();
 
                     databaseBackupItem.StatusType = Context.Data.Lookup.DatabaseBackupStatusSuccessful;

@@ -1,0 +1,192 @@
+using System.Diagnostics;
+using Sytetor.Backup.Desktop.DatabaseBackup.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
+using Xunit;
+
+namespace Sytetor.Backup.Desktop.Tests.DatabaseBackup;
+
+/// <summary>
+/// Database backup through DatabaseBackupService and the task manager and runner it hands on to, in the agent's
+/// container, against the MariaDB and PostgreSQL test servers and the cloud stand-in.
+/// </summary>
+[Collection(CoreCollection.Name)]
+public class DatabaseBackupServiceTests : IAsyncLifetime
+{
+    private DatabaseBackupAgent _agent = null!;
+    private IDatabaseBackupService Service => _agent.Resolve<IDatabaseBackupService>();
+    private ILookupCollection Lookup => _agent.Resolve<ILookupCollection>();
+    private IServiceRequest<T> Request<T>(T data) => Service.Context.MessageFactory.CreateServiceRequest(this, data);
+
+    public async Task InitializeAsync() => _agent = await DatabaseBackupAgent.StartAsync();
+
+    public async Task DisposeAsync() => await _agent.DisposeAsync();
+
+    [Fact]
+    public async Task TestConnection_AcceptsTheTestUserAndRefusesAWrongPasswordOrAnUnknownServerType()
+    {
+        foreach (var serverType in new[] { DatabaseServerType.MySqlServer, DatabaseServerType.Postgre })
+        {
+            Assert.True((await Service.TestDatabaseConnectionAsync(Request(TestDatabases.Connection(serverType)))).Data);
+            Assert.False((await Service.TestDatabaseConnectionAsync(Request(TestDatabases.Connection(serverType, "wrong")))).Data);
+        }
+        Assert.False((await Service.TestDatabaseConnectionAsync(Request(TestDatabases.Connection(DatabaseServerType.Unknown)))).IsSuccessful);
+    }
+
+    [Fact]
+    public async Task DatabaseList_NamesTheTestDatabaseAndLeavesOutMariaDbSystemSchemas()
+    {
+        var mariaDb = (await Service.ReadDatabaseListAsync(Request(TestDatabases.Connection(DatabaseServerType.MySqlServer)))).Data.Select(item => item.DatabaseName).ToList();
+        Assert.Contains(TestDatabases.Name, mariaDb);
+        Assert.DoesNotContain("mysql", mariaDb);
+        Assert.DoesNotContain("information_schema", mariaDb);
+
+        var postgres = (await Service.ReadDatabaseListAsync(Request(TestDatabases.Connection(DatabaseServerType.Postgre)))).Data;
+        Assert.Contains(TestDatabases.Name, postgres.Select(item => item.DatabaseName));
+    }
+
+    [Fact]
+    public async Task CreateUpdateAndRun_AreRefusedWithoutAProfessionalLicence()
+    {
+        var connection = TestDatabases.Connection(DatabaseServerType.MySqlServer);
+        var created = await Service.CreateDatabaseBackupTaskAsync(Request(new DatabaseBackupTaskCreateRequestData
+        {
+            TaskName = "refused", ServerType = DatabaseServerType.MySqlServer, ServerAddress = connection.ServerAddress,
+            UserName = connection.UserName, Password = connection.Password, DatabaseList = [TestDatabases.Name], ScheduleType = TaskScheduleType.Manual
+        }));
+        Assert.False(created.IsSuccessful);
+        Assert.Contains("Inappropriate license type.", created.Exception.Message);
+        Assert.Empty((await Service.GetDatabaseBackupTasksAsync(Request(false))).Data);
+
+        var task = await _agent.CreateTaskAsync(DatabaseServerType.MySqlServer, TestDatabases.Name);
+        var updated = await Service.UpdateDatabaseBackupTaskAsync(Request(new DatabaseBackupTaskUpdateRequestData { Id = task.Id, TaskName = "renamed" }));
+        Assert.Contains("Inappropriate license type.", updated.Exception.Message);
+        var run = await Service.RunDatabaseBackupTaskAsync(Request(task.Id));
+        Assert.Contains("Inappropriate license type.", run.Exception.Message);
+    }
+
+    [Fact]
+    public async Task Task_IsCreatedInTheCloudReadUpdatedAndDeleted()
+    {
+        var task = await _agent.CreateTaskAsync(DatabaseServerType.MySqlServer, TestDatabases.Name);
+        var cloudTask = await _agent.Resolve<IDatabaseBackupApiClient>().GetDatabaseBackupTaskAsync(task.CloudId);
+        Assert.Equal(task.Task.CloudId, cloudTask.TaskBaseCloudId);
+
+        var read = (await Service.GetDatabaseBackupTaskAsync(Request(task.Id))).Data;
+        Assert.Equal("nightly MySqlServer", read.TaskName);
+        Assert.Equal(TestDatabases.Name, Assert.Single(read.DatabaseList).DatabaseName);
+
+        var connection = TestDatabases.Connection(DatabaseServerType.MySqlServer);
+        await _agent.Resolve<ITaskManager>().UpdateTaskAsync(new DatabaseBackupTaskUpdateRequestData
+        {
+            Id = task.Id, TaskName = "weekly", ServerAddress = connection.ServerAddress, UserName = connection.UserName,
+            Password = connection.Password, DatabaseList = [TestDatabases.Name], ScheduleType = TaskScheduleType.Manual,
+            StartTime = DateTime.Now, BackupTempDirectory = _agent.TempDirectory
+        });
+        Assert.Equal("weekly", Assert.Single((await Service.GetDatabaseBackupTasksAsync(Request(false))).Data).TaskName);
+
+        Assert.True((await Service.DeleteDatabaseBackupTaskAsync(Request(task.Id))).Data);
+        Assert.Empty((await Service.GetDatabaseBackupTasksAsync(Request(false))).Data);
+    }
+
+    [Theory]
+    [InlineData(DatabaseServerType.MySqlServer)]
+    [InlineData(DatabaseServerType.Postgre)]
+    public async Task Run_DumpsVersionsAndUploadsTheDatabase_HistoryShowsIt(DatabaseServerType serverType)
+    {
+        var task = await _agent.CreateTaskAsync(serverType, TestDatabases.Name);
+
+        Assert.True(await _agent.RunAsync(task));
+
+        var history = (await Service.GetDatabaseBackupTaskHistoryAsync(Request(new DatabaseBackupTaskHistoryRequest
+        {
+            DatabaseBackupTaskId = task.Id, PaginationRequest = new PaginationRequest()
+        }))).Data;
+        var backup = Assert.Single(history.Objects);
+        Assert.Equal(TestDatabases.Name, backup.DatabaseName);
+        var item = Assert.Single(await _agent.Resolve<ITaskManager>().GetDatabaseBackupItemsAsync(task.Id));
+        Assert.Equal(Lookup.DatabaseBackupStatusSuccessful.Id, item.StatusTypeId);
+        Assert.Contains("Grace Hopper", await ReadDumpAsync(item.BackupFile.Path));
+    }
+
+    [Fact]
+    public async Task Cancel_StopsARunningTask_AndRefusesATaskThatIsNotRunning()
+    {
+        var task = await _agent.CreateTaskAsync(DatabaseServerType.MySqlServer, TestDatabases.Name);
+        Assert.False((await Service.CancelDatabaseBackupTaskAsync(Request(task.Id))).IsSuccessful);
+
+        Assert.True(await _agent.Resolve<ITaskRunner>().RunDatabaseBackupTaskAsync(task));
+        Assert.True((await Service.CancelDatabaseBackupTaskAsync(Request(task.Id))).Data);
+
+        Assert.Empty(_agent.Resolve<ITaskRunner>().GetRunningDatabaseBackupTasks());
+        var taskBase = await _agent.Resolve<IDataEntityRepository<TaskBase, long>>().GetAsync(task.TaskId);
+        Assert.Equal(Lookup.DatabaseBackupStatusCancelled.Id, taskBase.StatusTypeId);
+    }
+
+    [Fact]
+    public async Task Run_TaskWithNoDatabaseToBackUpIsRefused()
+    {
+        var manager = _agent.Resolve<ITaskManager>();
+        var task = await _agent.CreateTaskAsync(DatabaseServerType.MySqlServer, TestDatabases.Name);
+        var item = Assert.Single(await manager.GetDatabaseBackupItemsAsync(task.Id));
+        item.IsBackupEnabled = false;
+        await manager.UpdateDatabaseBackupItemAsync(item);
+
+        Assert.False(await _agent.RunAsync(task));
+        Assert.Contains(_agent.Agent.Log, line => line.Contains("No database to backup!"));
+    }
+
+    [Fact]
+    public async Task OverallStatus_IsSuccessfulWhenEveryDatabaseSucceeded_FailedWhenOneFailed()
+    {
+        var manager = _agent.Resolve<ITaskManager>();
+        var task = await _agent.CreateTaskAsync(DatabaseServerType.MySqlServer, TestDatabases.Name, "sales");
+        var items = (await manager.GetDatabaseBackupItemsAsync(task.Id)).ToList();
+        foreach (var item in items)
+        {
+            item.StatusTypeId = Lookup.DatabaseBackupStatusSuccessful.Id;
+            item.StatusType = Lookup.DatabaseBackupStatusSuccessful;
+            await manager.UpdateDatabaseBackupItemAsync(item);
+        }
+
+        await manager.CheckOverallTaskStatusAsync(task.Id);
+        Assert.Equal(Lookup.DatabaseBackupStatusSuccessful.Id, (await manager.GetDatabaseBackupTaskAsync(task.Id)).StatusTypeId);
+
+        items[1].StatusTypeId = Lookup.DatabaseBackupStatusFailed.Id;
+        items[1].StatusType = Lookup.DatabaseBackupStatusFailed;
+        await manager.UpdateDatabaseBackupItemAsync(items[1]);
+        await manager.CheckOverallTaskStatusAsync(task.Id);
+        Assert.Equal(Lookup.DatabaseBackupStatusFailed.Id, (await manager.GetDatabaseBackupTaskAsync(task.Id)).StatusTypeId);
+    }
+
+    [Fact]
+    public async Task History_OfSevenDaysOrMoreIsCleared_NewerHistoryStays()
+    {
+        var task = await _agent.CreateTaskAsync(DatabaseServerType.MySqlServer, TestDatabases.Name);
+        var item = Assert.Single(await _agent.Resolve<ITaskManager>().GetDatabaseBackupItemsAsync(task.Id));
+        var histories = _agent.Resolve<IDataEntityRepository<DbBackupHistory, long>>();
+        await histories.CreateAsync(new DbBackupHistory { DatabaseBackupItemId = item.Id, RowStatusTypeId = item.StatusTypeId, StartTime = DateTime.Now.AddDays(-8), Description = "old" });
+        await histories.CreateAsync(new DbBackupHistory { DatabaseBackupItemId = item.Id, RowStatusTypeId = item.StatusTypeId, StartTime = DateTime.Now.AddDays(-1), Description = "recent" });
+
+        await _agent.Resolve<ITaskManager>().ClearOutdatedHistory();
+
+        Assert.Equal("recent", Assert.Single(await histories.GetAllAsync()).Description);
+    }
+
+    /// <summary>The dump as SQL text: MariaDB's is SQL; pg_restore turns PostgreSQL's custom archive back into SQL.</summary>
+    private static async Task<string> ReadDumpAsync(string path)
+    {
+        if (!path.EndsWith(".pgsql")) return await System.IO.File.ReadAllTextAsync(path);
+        var restore = Process.Start(new ProcessStartInfo("pg_restore", ["-f", "-", path]) { RedirectStandardOutput = true })!;
+        var sql = await restore.StandardOutput.ReadToEndAsync();
+        await restore.WaitForExitAsync();
+        return sql;
+    }
+}
