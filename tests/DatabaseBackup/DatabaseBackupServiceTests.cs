@@ -111,7 +111,8 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
         }))).Data;
         var backup = Assert.Single(history.Objects);
         Assert.Equal(TestDatabases.Name, backup.DatabaseName);
-        var item = Assert.Single(await _agent.Resolve<ITaskManager>().GetDatabaseBackupItemsAsync(task.Id));
+        // The server's other databases are listed with the task, not backed up.
+        var item = Assert.Single(await _agent.Resolve<ITaskManager>().GetDatabaseBackupItemsAsync(task.Id), item => item.IsBackupEnabled);
         Assert.Equal(Lookup.DatabaseBackupStatusSuccessful.Id, item.StatusTypeId);
         Assert.Contains("Grace Hopper", await ReadDumpAsync(item.BackupFile.Path));
     }
@@ -123,7 +124,8 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
         Assert.False((await Service.CancelDatabaseBackupTaskAsync(Request(task.Id))).IsSuccessful);
 
         Assert.True(await _agent.Resolve<ITaskRunner>().RunDatabaseBackupTaskAsync(task));
-        Assert.True((await Service.CancelDatabaseBackupTaskAsync(Request(task.Id))).Data);
+        var cancelled = await Service.CancelDatabaseBackupTaskAsync(Request(task.Id));
+        Assert.True(cancelled.Data, cancelled.Exception?.ToString());
 
         Assert.Empty(_agent.Resolve<ITaskRunner>().GetRunningDatabaseBackupTasks());
         var taskBase = await _agent.Resolve<IDataEntityRepository<TaskBase, long>>().GetAsync(task.TaskId);
@@ -147,23 +149,22 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
     public async Task OverallStatus_IsSuccessfulWhenEveryDatabaseSucceeded_FailedWhenOneFailed()
     {
         var manager = _agent.Resolve<ITaskManager>();
-        var task = await _agent.CreateTaskAsync(DatabaseServerType.MySqlServer, TestDatabases.Name, "sales");
+        var task = await _agent.CreateTaskAsync(DatabaseServerType.Postgre, TestDatabases.Name, "postgres");
         var items = (await manager.GetDatabaseBackupItemsAsync(task.Id)).ToList();
-        foreach (var item in items)
+        async Task SetStatusAsync(DatabaseBackupItem item, Lookup status)
         {
-            item.StatusTypeId = Lookup.DatabaseBackupStatusSuccessful.Id;
-            item.StatusType = Lookup.DatabaseBackupStatusSuccessful;
+            item.StatusType = status;
+            item.StatusTypeId = status.Id;
             await manager.UpdateDatabaseBackupItemAsync(item);
         }
+        foreach (var item in items) await SetStatusAsync(item, Lookup.DatabaseBackupStatusSuccessful);
 
         await manager.CheckOverallTaskStatusAsync(task.Id);
-        Assert.Equal(Lookup.DatabaseBackupStatusSuccessful.Id, (await manager.GetDatabaseBackupTaskAsync(task.Id)).StatusTypeId);
+        Assert.Equal(Lookup.DatabaseBackupStatusSuccessful.Id, (await manager.GetDatabaseBackupTaskAsync(task.Id)).StatusType.Id);
 
-        items[1].StatusTypeId = Lookup.DatabaseBackupStatusFailed.Id;
-        items[1].StatusType = Lookup.DatabaseBackupStatusFailed;
-        await manager.UpdateDatabaseBackupItemAsync(items[1]);
+        await SetStatusAsync(items[1], Lookup.DatabaseBackupStatusFailed);
         await manager.CheckOverallTaskStatusAsync(task.Id);
-        Assert.Equal(Lookup.DatabaseBackupStatusFailed.Id, (await manager.GetDatabaseBackupTaskAsync(task.Id)).StatusTypeId);
+        Assert.Equal(Lookup.DatabaseBackupStatusFailed.Id, (await manager.GetDatabaseBackupTaskAsync(task.Id)).StatusType.Id);
     }
 
     [Fact]

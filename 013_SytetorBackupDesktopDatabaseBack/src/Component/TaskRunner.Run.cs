@@ -153,8 +153,15 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
             }
 
             await manager.CheckOverallTaskStatusAsync(databaseBackupTask.Id);
-            await FinishDatabaseBackupTaskExecutionAsync(await manager.GetDatabaseBackupTaskAsync(databaseBackupTask.Id) ?? databaseBackupTask);
         }, ct);
+
+        // The execution is finished once its task has ended (finishing waits for that task); a cancelled one is
+        // finished by the cancel.
+        _ = taskExecutionContext.RuntimeTask.ContinueWith(async _ =>
+        {
+            if (!ct.IsCancellationRequested)
+                await FinishDatabaseBackupTaskExecutionAsync(await manager.GetDatabaseBackupTaskAsync(databaseBackupTask.Id) ?? databaseBackupTask);
+        });
 
         return true;
     }
