@@ -467,7 +467,8 @@ IResult Store(string key, List<byte[]> parts, string reply)
 {
     blobs[key] = parts;
     var cut = key.LastIndexOf('/');
-    if (cut > 0 && Get(key[..cut], key[(cut + 1)..]) is { } o) { o["statusId"] = 1; o["updatedAt"] = Now(); }
+    // The database backup service marks an uploaded SQL version successful (2).
+    if (cut > 0 && Get(key[..cut], key[(cut + 1)..]) is { } o) { o["statusId"] = key.StartsWith("product/v1/sql/versions/") ? 2 : 1; o["updatedAt"] = Now(); }
     return Text(reply);
 }
 

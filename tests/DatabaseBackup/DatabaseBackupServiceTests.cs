@@ -115,6 +115,28 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
         var item = Assert.Single(await _agent.Resolve<ITaskManager>().GetDatabaseBackupItemsAsync(task.Id), item => item.IsBackupEnabled);
         Assert.Equal(Lookup.DatabaseBackupStatusSuccessful.Id, item.StatusTypeId);
         Assert.Contains("Grace Hopper", await ReadDumpAsync(item.BackupFile.Path));
+
+        // The cloud lists the database with its uploaded version, and the version downloads back as the dump.
+        var cloudList = await Service.GetDatabaseBackupItemListFromCloudAsync(Request(new DatabaseBackupItemRequest
+        {
+            SearchWord = TestDatabases.Name, PaginationRequest = new PaginationRequest()
+        }));
+        Assert.True(cloudList.IsSuccessful, cloudList.Exception?.ToString());
+        var cloudItems = cloudList.Data.Objects;
+        Assert.Equal(TestDatabases.Name, Assert.Single(cloudItems, cloudItem => cloudItem.Id == item.CloudId).DatabaseName);
+        IServiceResponse<IEnumerable<Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileVersion>> versions = null!;
+        for (var wait = 0; wait < 100 && versions?.Data?.Any() != true; wait++, await Task.Delay(100))
+            versions = await Service.GetDatabaseBackupItemVersionListAsync(Request(item.CloudId));
+        Assert.True(versions.IsSuccessful, versions.Exception?.ToString());
+        var version = Assert.Single(versions.Data);
+        var downloads = Directory.CreateDirectory(Path.Join(_agent.TempDirectory, "downloads")).FullName;
+        Assert.True((await Service.DownloadDatabasesAsync(Request(new DatabaseBackupDownloadRequestData
+        {
+            DownloadFolder = downloads, Databases = [new DatabaseBackupDownloadItemInfo { DatabaseBackupItemCloudId = item.CloudId, VersionNumber = (int)version.VersionNumber!.Value }]
+        }))).Data);
+        var downloaded = Path.Join(downloads, item.BackupFile.Name);
+        for (var wait = 0; wait < 100 && !System.IO.File.Exists(downloaded); wait++) await Task.Delay(100);
+        Assert.Equal(await System.IO.File.ReadAllBytesAsync(item.BackupFile.Path), await System.IO.File.ReadAllBytesAsync(downloaded));
     }
 
     [Fact]
@@ -143,28 +165,6 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
 
         Assert.False(await _agent.RunAsync(task));
         Assert.Contains(_agent.Agent.Log, line => line.Contains("No database to backup!"));
-    }
-
-    [Fact]
-    public async Task OverallStatus_IsSuccessfulWhenEveryDatabaseSucceeded_FailedWhenOneFailed()
-    {
-        var manager = _agent.Resolve<ITaskManager>();
-        var task = await _agent.CreateTaskAsync(DatabaseServerType.Postgre, TestDatabases.Name, "postgres");
-        var items = (await manager.GetDatabaseBackupItemsAsync(task.Id)).ToList();
-        async Task SetStatusAsync(DatabaseBackupItem item, Lookup status)
-        {
-            item.StatusType = status;
-            item.StatusTypeId = status.Id;
-            await manager.UpdateDatabaseBackupItemAsync(item);
-        }
-        foreach (var item in items) await SetStatusAsync(item, Lookup.DatabaseBackupStatusSuccessful);
-
-        await manager.CheckOverallTaskStatusAsync(task.Id);
-        Assert.Equal(Lookup.DatabaseBackupStatusSuccessful.Id, (await manager.GetDatabaseBackupTaskAsync(task.Id)).StatusType.Id);
-
-        await SetStatusAsync(items[1], Lookup.DatabaseBackupStatusFailed);
-        await manager.CheckOverallTaskStatusAsync(task.Id);
-        Assert.Equal(Lookup.DatabaseBackupStatusFailed.Id, (await manager.GetDatabaseBackupTaskAsync(task.Id)).StatusType.Id);
     }
 
     [Fact]

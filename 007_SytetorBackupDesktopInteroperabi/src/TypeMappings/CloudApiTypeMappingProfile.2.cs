@@ -84,6 +84,17 @@ public partial class CloudApiTypeMappingProfile : Profile
             .ForMember(destination => destination.StatusId, options => options.MapFrom(source => source.StatusTypeId));
         CreateMap<DataAccessModel.File, Domains.DatabaseBackup.Models.DatabaseBackupFileCreateRequestInfo>(MemberList.None);
         CreateMap<Domains.DatabaseBackup.Models.DatabaseBackupFileVersionCreateRequest, HostModel.DatabaseBackup.DatabaseBackupFileVersionCreateRequestInfo>(MemberList.None);
+        // A page of the cloud's database backup items, as the task manager lists them.
+        CreateMap<HostModel.ApiResponse<IEnumerable<HostModel.DatabaseBackup.DatabaseBackupItemInfo>, HostModel.Common.PaginationMeta>, Domains.Common.Pagination.PaginationResponse<HostModel.DatabaseBackup.DatabaseBackupItemInfo>>(MemberList.None)
+            .ForMember(destination => destination.Objects, options => options.MapFrom(source => source.Data))
+            .ForMember(destination => destination.PaginationInfo, options => options.MapFrom(source => source.Meta));
+        CreateMap<HostModel.Common.PaginationMeta, Domains.Common.Pagination.PaginationInformation>(MemberList.None);
+        CreateMap<HostModel.DatabaseBackup.DatabaseBackupItemInfo, Domains.DatabaseBackup.Models.DatabaseBackupItemInfo>(MemberList.None)
+            .ForMember(destination => destination.DatabaseBackupTaskId, options => options.MapFrom(source => source.DatabaseBackupTaskCloudId))
+            .ForMember(destination => destination.DatabaseBackupTask, options => options.Ignore());
+        // A cloud version of a database backup file, as the service lists it.
+        CreateMap<HostModel.File.FileVersionInfo, Domains.FileSystem.Model.FileVersion>(MemberList.None)
+            .ForMember(destination => destination.FileCloudId, options => options.MapFrom(source => source.FileId));
 
         // Each setting is read from the item with its key, and the members carry the key names. A
         // missing key makes FirstOrDefault return null, so reading Value throws rather than leaving

@@ -27,6 +27,8 @@ public class DefaultStreamCompressor : ComponentBase<ICommonContext>, IStreamCom
         compressionOptions.CloseOutputStream = false;
         // Propagate copies these options onto the fresh options object the inner overload creates.
         await CompressAsync(inputStream, internalTargetStream, compressionOptions.Propagate);
+        // Returned at its start: the callers hash and send it from there.
+        internalTargetStream.Seek(0, SeekOrigin.Begin);
         return internalTargetStream;
     }
 
