@@ -45,56 +45,6 @@ public static class TestDatabases
 }
 
 /// <summary>
-/// The container the agent's Startup builds for the database backup part
-/// (RegisterDatabaseBackupModule, with the interoperability registrations it rests on). Data
-/// access (016) and the event bus (027) are not built yet, so an in-memory repository and a
-/// publisher that drops events take their place; the MS SQL manager gets no synchronization helper
-/// (no part builds its context yet) and the Firebird manager no file search service (023 not built yet).
-/// </summary>
-public sealed class DatabaseBackupTestHost : IDisposable
-{
-    public IContainer Container { get; }
-
-    public DatabaseBackupTestHost(Action<ContainerBuilder>? register = null)
-    {
-        var builder = new ContainerBuilder();
-        builder.RegisterInstance<ILoggerFactory>(NullLoggerFactory.Instance);
-        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
-
-        builder.RegisterType<GlobalConfiguration>().As<IGlobalConfiguration>().SingleInstance();
-        builder.RegisterType<RuntimeInfo>().As<IRuntimeInfo>().SingleInstance();
-        builder.RegisterType<ServiceStore>().As<IServiceStore>().SingleInstance();
-        builder.RegisterType<DataCollection>().As<IDataCollection>().SingleInstance();
-        builder.RegisterType<LookupCollection>().As<ILookupCollection>().SingleInstance();
-        builder.Register(_ => new MapperConfiguration(_ => { }).CreateMapper()).As<IMapper>().SingleInstance();
-        builder.RegisterGeneric(typeof(InMemoryRepository<,>)).As(typeof(IDataEntityRepository<,>)).SingleInstance();
-        builder.RegisterType<DroppingPublisher>().As<IPublisher>().SingleInstance();
-
-        builder.RegisterType<DatabaseConnector>().As<IDatabaseConnector>().SingleInstance();
-        builder.RegisterType<MsSqlManager>().As<MsSqlManager>().SingleInstance()
-            .WithParameter(TypedParameter.From<ISynchronizationHelper>(null!));
-        builder.RegisterType<MysqlManager>().As<MysqlManager>().SingleInstance();
-        builder.RegisterType<FirebirdManagerExtended>().As<FirebirdManager>().SingleInstance()
-            .WithParameter(TypedParameter.From<IFileSystemSearchService>(null!));
-        builder.RegisterType<PostgresManager>().As<PostgresManager>().SingleInstance();
-        builder.RegisterType<OracleManager>().As<OracleManager>().SingleInstance();
-        builder.RegisterType<MongoManager>().As<MongoManager>().SingleInstance();
-        builder.RegisterType<MsSqlUSNManager>().As<MsSqlUSNManager>().As<IMsSqlUsnManager>().SingleInstance();
-        builder.RegisterType<DatabaseBackupEventFactory>().As<IDatabaseBackupEventFactory>().SingleInstance();
-        builder.RegisterType<DatabaseBackupObjectFactory>().As<IDatabaseBackupObjectFactory>().SingleInstance()
-            .WithParameter("fileSystemObjectFactory", null!);
-        builder.RegisterType<DatabaseBackupMessageFactory>().As<IDatabaseBackupMessageFactory>().SingleInstance();
-        builder.RegisterType<DatabaseBackupContext>().As<IDatabaseBackupContext>().SingleInstance();
-
-        register?.Invoke(builder);
-        Container = builder.Build();
-        StaticContext.AutofacServiceProvider = Container;
-    }
-
-    public void Dispose() => Container.Dispose();
-}
-
-/// <summary>
 /// Keeps entities in memory by their Id (a new entity gets the next id).
 /// </summary>
 public class InMemoryRepository<TEntity, TKey> : IDataEntityRepository<TEntity, TKey> where TEntity : class
@@ -144,9 +94,4 @@ public class InMemoryRepository<TEntity, TKey> : IDataEntityRepository<TEntity, 
     public Task<bool> CommitJournalChangesAsync(DbContext databaseContext = default!) => Task.FromResult(true);
     public void Dispose() { }
     public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-}
-
-public class DroppingPublisher : IPublisher
-{
-    public Task PublishAsync<TEvent>(TEvent @event, string topicName, Action<Exception>? onError = null) where TEvent : IEvent => Task.CompletedTask;
 }
