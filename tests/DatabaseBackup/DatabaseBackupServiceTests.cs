@@ -168,6 +168,23 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Schedule_OfACronTaskGivesItsNextRunTime()
+    {
+        var connection = TestDatabases.Connection(DatabaseServerType.MySqlServer);
+        await _agent.Resolve<ITaskManager>().CreateTaskAsync(new DatabaseBackupTaskCreateRequestData
+        {
+            TaskName = "at three", ServerType = DatabaseServerType.MySqlServer, ServerAddress = connection.ServerAddress,
+            UserName = connection.UserName, Password = connection.Password, DatabaseList = [TestDatabases.Name],
+            TaskSchedulingEnabled = true, ScheduleType = TaskScheduleType.Cron, CronString = "0 0 3 * * ?", StartTime = DateTime.Now,
+            BackupTempDirectory = _agent.TempDirectory
+        });
+
+        var nextThree = DateTime.Today.AddHours(3);
+        if (nextThree <= DateTime.Now) nextThree = nextThree.AddDays(1);
+        Assert.Equal(nextThree, Assert.Single((await Service.GetDatabaseBackupTasksAsync(Request(false))).Data).NextExecutionTime);
+    }
+
+    [Fact]
     public async Task History_OfSevenDaysOrMoreIsCleared_NewerHistoryStays()
     {
         var task = await _agent.CreateTaskAsync(DatabaseServerType.MySqlServer, TestDatabases.Name);
