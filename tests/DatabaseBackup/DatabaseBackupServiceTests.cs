@@ -185,6 +185,25 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task UsnTask_IsCreatedReadAndDeletedThroughTheUsnService()
+    {
+        var usn = _agent.Resolve<IUsnDatabaseBackupService>();
+        var created = await usn.CreateUsnDbBackupTaskAsync(Request(new DatabaseBackupTaskCreateRequestData
+        {
+            TaskName = "usn", ServerType = DatabaseServerType.MsSqlServerUSN, ServerAddress = "localhost", DatabaseList = ["sales"],
+            ScheduleType = TaskScheduleType.Manual, StartTime = DateTime.Now, BackupTempDirectory = _agent.TempDirectory
+        }));
+        Assert.True(created.IsSuccessful, created.Exception?.ToString());
+
+        var read = (await usn.GetUsnDbBackupTaskAsync(Request(created.Data.Id))).Data;
+        Assert.Equal("usn", read.TaskName);
+        Assert.Single((await usn.GetUsnDbBackupTaskListAsync(Request(false))).Data);
+
+        Assert.True((await usn.DeleteUsnDbBackupTaskAsync(Request(created.Data.Id))).Data);
+        Assert.Empty((await usn.GetUsnDbBackupTaskListAsync(Request(false))).Data);
+    }
+
+    [Fact]
     public async Task History_OfSevenDaysOrMoreIsCleared_NewerHistoryStays()
     {
         var task = await _agent.CreateTaskAsync(DatabaseServerType.MySqlServer, TestDatabases.Name);
