@@ -114,7 +114,6 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
         // The server's other databases are listed with the task, not backed up.
         var item = Assert.Single(await _agent.Resolve<ITaskManager>().GetDatabaseBackupItemsAsync(task.Id), item => item.IsBackupEnabled);
         Assert.Equal(Lookup.DatabaseBackupStatusSuccessful.Id, item.StatusTypeId);
-        Assert.Contains("Grace Hopper", await ReadDumpAsync(item.BackupFile.Path));
 
         // The cloud lists the database with its uploaded version, and the version downloads back as the dump.
         var cloudList = await Service.GetDatabaseBackupItemListFromCloudAsync(Request(new DatabaseBackupItemRequest
@@ -129,6 +128,7 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
             versions = await Service.GetDatabaseBackupItemVersionListAsync(Request(item.CloudId));
         Assert.True(versions.IsSuccessful, versions.Exception?.ToString());
         var version = Assert.Single(versions.Data);
+        Assert.Contains("Grace Hopper", await ReadDumpAsync(item.BackupFile.Path));
         var downloads = Directory.CreateDirectory(Path.Join(_agent.TempDirectory, "downloads")).FullName;
         Assert.True((await Service.DownloadDatabasesAsync(Request(new DatabaseBackupDownloadRequestData
         {
@@ -136,7 +136,7 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
         }))).Data);
         var downloaded = Path.Join(downloads, item.BackupFile.Name);
         for (var wait = 0; wait < 100 && !System.IO.File.Exists(downloaded); wait++) await Task.Delay(100);
-        Assert.Equal(await System.IO.File.ReadAllBytesAsync(item.BackupFile.Path), await System.IO.File.ReadAllBytesAsync(downloaded));
+        Assert.Equal(await ReadWhenReleasedAsync(item.BackupFile.Path), await ReadWhenReleasedAsync(downloaded));
     }
 
     [Fact]
@@ -185,7 +185,7 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task UsnTask_IsCreatedReadAndDeletedThroughTheUsnService()
+    public async Task UsnTask_IsCreatedReadRunThroughTheNativeEngineAndDeleted()
     {
         var usn = _agent.Resolve<IUsnDatabaseBackupService>();
         var created = await usn.CreateUsnDbBackupTaskAsync(Request(new DatabaseBackupTaskCreateRequestData
@@ -198,6 +198,11 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
         var read = (await usn.GetUsnDbBackupTaskAsync(Request(created.Data.Id))).Data;
         Assert.Equal("usn", read.TaskName);
         Assert.Single((await usn.GetUsnDbBackupTaskListAsync(Request(false))).Data);
+
+        // The run asks the native engine for the machine's SQL Server instances: its stand-in has none, so the run is refused.
+        var task = await _agent.Resolve<USNTaskManager>().GetDatabaseBackupTaskAsync(created.Data.Id);
+        Assert.False(await _agent.RunAsync(task));
+        Assert.Contains(_agent.Agent.Log, line => line.Contains("No local SQL Server instances were discovered"));
 
         Assert.True((await usn.DeleteUsnDbBackupTaskAsync(Request(created.Data.Id))).Data);
         Assert.Empty((await usn.GetUsnDbBackupTaskListAsync(Request(false))).Data);
@@ -217,10 +222,18 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
         Assert.Equal("recent", Assert.Single(await histories.GetAllAsync()).Description);
     }
 
+    /// <summary>The file's bytes once the agent's uploader or downloader has let go of it.</summary>
+    private static async Task<byte[]> ReadWhenReleasedAsync(string path)
+    {
+        for (var wait = 0; ; wait++, await Task.Delay(100))
+            try { return await System.IO.File.ReadAllBytesAsync(path); }
+            catch (IOException) when (wait < 100) { }
+    }
+
     /// <summary>The dump as SQL text: MariaDB's is SQL; pg_restore turns PostgreSQL's custom archive back into SQL.</summary>
     private static async Task<string> ReadDumpAsync(string path)
     {
-        if (!path.EndsWith(".pgsql")) return await System.IO.File.ReadAllTextAsync(path);
+        if (!path.EndsWith(".pgsql")) return System.Text.Encoding.UTF8.GetString(await ReadWhenReleasedAsync(path));
         var restore = Process.Start(new ProcessStartInfo("pg_restore", ["-f", "-", path]) { RedirectStandardOutput = true })!;
         var sql = await restore.StandardOutput.ReadToEndAsync();
         await restore.WaitForExitAsync();
