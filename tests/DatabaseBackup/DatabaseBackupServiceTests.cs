@@ -114,6 +114,8 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
         // The server's other databases are listed with the task, not backed up.
         var item = Assert.Single(await _agent.Resolve<ITaskManager>().GetDatabaseBackupItemsAsync(task.Id), item => item.IsBackupEnabled);
         Assert.Equal(Lookup.DatabaseBackupStatusSuccessful.Id, item.StatusTypeId);
+        var status = (await Service.GetDatabaseBackupItemsStatusAsync(Request<long?>(task.Id))).Data;
+        Assert.Equal(DatabaseBackupStatus.Successful, Assert.Single(status, itemStatus => itemStatus.DatabaseName == TestDatabases.Name).Status);
 
         // The cloud lists the database with its uploaded version, and the version downloads back as the dump.
         var cloudList = await Service.GetDatabaseBackupItemListFromCloudAsync(Request(new DatabaseBackupItemRequest
