@@ -246,11 +246,12 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
             CreateMap<ArchiveItemInfo, Domains.DataAccess.Model.File>()
                 .ForMember(destination => destination.CloudId, options => options.MapFrom(source => source.Id));
 
-            // The e-mail backup client's requests for a PST file and its versions.
+            // The e-mail backup client's requests for a PST file and its versions (a version names its file's cloud id).
             CreateMap<Domains.DataAccess.Model.File, Domains.Communication.Model.ApiContract.EmailBackup.EmailBackupFileRequestInfo>()
                 .ForMember(destination => destination.RealLength, options => options.MapFrom(source => source.Length));
 
             CreateMap<Domains.FileSystem.Model.FileVersion, Domains.Communication.Model.ApiContract.EmailBackup.EmailBackupFileVersionInfo>()
+                .ForMember(destination => destination.FileId, options => options.MapFrom(source => source.FileCloudId ?? source.FileId))
                 .ForMember(destination => destination.Path, options => options.MapFrom(source => source.VersionPath));
 
             CreateMap<Domains.FileSystem.Model.FileVersionRequest, Domains.FileSystem.Model.FileVersion>()

@@ -91,6 +91,15 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
         return await TryServiceResponseAsync(
             async () =>
             {
+                // The backup session (the cloud's PST files and schedule items) covers every
+                // monitored e-mail file; an empty id list backs up all of them, otherwise the
+                // requested ones among them.
+                var monitoredEmailFiles = (await GetMonitoredEmailFilesAsync(request.Reuse(new FileTransferItemInformationOptions { IncludeLocalFileInstance = true })))
+                    .ThrowIfFailed("Invalid response!").Data.ToList();
+                await _emailBackupSessionManager.StartSessionAsync(monitoredEmailFiles);
+                var fileIds = monitoredEmailFiles.Select(item => item.FileId).Distinct()
+                    .Where(fileId => request.Data.Length == 0 || request.Data.Contains(fileId)).ToArray();
+
                 // Uploads run under the email backup transfer id with TrackEach, which ties
                 // them to the statuses that GetMonitoredEmailFilesAsync reads back.
                 var fileTransferRequest = _fileSystemCloudService.
@@ -98,7 +107,7 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
                         _fileTransferIdForEmailBackups,
                         ApplicationDomain.EmailBackup,
                         TrackingBehaviour.TrackEach,
-                        request.Data);
+                        fileIds);
 
                 var response = await _fileSystemCloudService.StartFileTransferAsync(request.Reuse(fileTransferRequest));
 

@@ -1,11 +1,8 @@
 using System.Linq.Expressions;
-using Sytetor.Backup.Desktop.FileSystem.Data.Exception;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Interaction.Message;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File;
 using FileInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileInfo;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.EmailBackup.Model;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
@@ -17,7 +14,6 @@ using Interoperability.Domains.FileSystem.Service;
 using Interoperability.Base.Encapsulation.Component;
 using Interoperability.Domains.FileSystem.Context;
 using Interoperability.Domains.FileSystem.Model.CloudOperations;
-using Extensions;
 using Interoperability.Extensions;
 
 public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, IFileSystemCloudService,
@@ -95,7 +91,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             {
                 var serviceRequest =
                     Context.MessageFactory.CreateServiceRequest(this,
-                        Context.ObjectFactory.CreateDomainItemSet(ApplicationDomain.Local,
+                        Context.ObjectFactory.CreateDomainItemSet(ApplicationDomain.Unknown,
                             fileTransferItem.File.Id));
 
                 // Created when absent so the versions have somewhere to go even if no cloud

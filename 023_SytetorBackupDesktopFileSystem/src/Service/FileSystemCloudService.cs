@@ -14,6 +14,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Models;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
@@ -50,8 +51,9 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         Func<IDataEntityRepository<File, long>> fileRepositoryFactory, IFileApiClient fileApiClient,
         IFileVersionApiClient fileVersionApiClient, IVersionManagementService versionManagementService,
         IConsumer<SynchronizationEvent> synchronizationEventConsumer, IConsumer<DownloadEvent> downloadEventConsumer,
-        IExceptionProcessor<File> fileExceptionProcessor, IPublisher publisher) : base(lifetimeScope)
+        IExceptionProcessor<File> fileExceptionProcessor, IPublisher publisher, IPstFileApiClient emailBackupApiClient) : base(lifetimeScope)
     {
+        _emailBackupApiClient = emailBackupApiClient;
         _fileRepository = fileRepository;
         _fileRepositoryFactory = fileRepositoryFactory;
         _fileApiClient = fileApiClient;
@@ -91,7 +93,9 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         {
             var file = request.Data;
 
-            var fileInfo = await _fileApiClient.GetFileAsync(file, file.CloudId ?? -1);
+            var fileInfo = IsEmailBackupFile(file)
+                ? await _emailBackupApiClient.GetPstFileAsync(file.CloudId ?? -1)
+                : await _fileApiClient.GetFileAsync(file, file.CloudId ?? -1);
 
             return fileInfo;
         });
@@ -123,7 +127,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             var sourceId = data.Items.First();
 
             var file = await _fileRepository.GetAsync(sourceId);
-            var versionInfos = await _fileApiClient.GetFileVersionsAsync(file, file.CloudId ?? -1);
+            var versionInfos = await GetCloudFileVersionsAsync(file);
 
             return versionInfos;
         });
@@ -269,7 +273,9 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     }
 
     /// <summary>
-    /// Throws ArgumentException when the file has no email backup or no email backup file.
+    /// Throws ArgumentException when the file has no email backup or no email backup file. The
+    /// e-mail file's cloud file, made with its schedule item when the backup session starts, and its
+    /// versions are under the PST API.
     /// </summary>
     private async Task<(FileInfo FileInfo, FileVersion LatestVersion)> EnsureEmailBackupFileAtCloud(File file)
     {
@@ -280,9 +286,13 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
 
         if (emailCloudFormatFiles.Count == 1)
         {
-            var (info, version) = await EnsureBackupFileAtCloud(emailCloudFormatFiles.First());
-            latestVersion = version;
-            fileInfo = info;
+            fileInfo = await _emailBackupApiClient.GetPstFileAsync(emailBackupFile.CloudId ?? -1);
+            latestVersion = await CreateLocalFileVersion(emailBackupFile);
+            var versionInfo = await _emailBackupApiClient.CreatePstFileVersionAsync(latestVersion);
+
+            latestVersion.Id = versionInfo.Id;
+            latestVersion.VersionNumber = versionInfo.VersionNumber;
+            latestVersion.VersionDate = versionInfo.VersionDate;
         }
         else
         {
@@ -370,7 +380,13 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             foreach (var pair in fileIdVersionPairs)
             {
                 var file = await _fileRepository.GetAsync(pair.FileId);
-                var fileVersions = await _fileApiClient.GetFileVersionsAsync(file, file.CloudId ?? -1);
+                if (request.Data.TransferType == FileTransferType.Upload && IsEmailBackupFile(file))
+                {
+                    fileTransferItems.Add(await StartEmailFileUploadAsync(file, request.Data));
+                    continue;
+                }
+
+                var fileVersions = await GetCloudFileVersionsAsync(file);
                 var fileVersion = fileVersions?.FirstOrDefault(version => version.VersionNumber.Equals(pair.VersionNumber));
 
                 if (fileVersion is not null)
@@ -398,6 +414,47 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             return fileTransferItems.AsEnumerable();
         }, null, null, true);
     }
+
+    /// <summary>
+    /// An e-mail file's upload: its new version is made and registered under the PST API, the
+    /// upload operation is opened there, and the version is handed to the upload service on the
+    /// version-ready topic, which uploads it and reports the result on the synchronization topic.
+    /// </summary>
+    private async Task<FileTransferItem> StartEmailFileUploadAsync(File file, FileTransferRequest<FileIdVersionPair> request)
+    {
+        var version = (await PrepareFileForSynchronizationAsync(Context.MessageFactory.CreateServiceRequest(this, file)))
+            .ThrowIfFailedOrNull("Invalid response!");
+        var operation = await _emailBackupApiClient.UploadPstFileAsync(file.CloudId ?? -1);
+        var versionReadyEvent = _versionManagementService.Context.EventFactory.CreateVersionReadyEvent(operation.OperationId, file,
+            Enum.Parse<VersionType>(version.VersionType, true), version.VersionPath, version.Hash, version.Length,
+            version.RealLength, version.SignaturePath);
+        await _publisher.PublishAsync(versionReadyEvent, versionReadyEvent.Topic);
+
+        return new FileTransferItem
+        {
+            Id = Guid.NewGuid(),
+            FileId = file.Id,
+            VersionNumber = version.VersionNumber,
+            File = file,
+            CloudFileId = file.CloudId,
+            Location = file.Path,
+            TotalLength = version.Length,
+            TransferType = FileTransferType.Upload,
+            Status = FileTransferStatus.InProgress,
+            StartedAt = DateTime.Now,
+            Request = request,
+        };
+    }
+
+    private static bool IsEmailBackupFile(File file) =>
+        file.ManagedType.HasFlag(Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup);
+
+    /// <summary>
+    /// An e-mail file's versions are under the PST API, any other file's under the files API.
+    /// </summary>
+    private async Task<IEnumerable<FileVersionInfo>> GetCloudFileVersionsAsync(File file) => IsEmailBackupFile(file)
+        ? await _emailBackupApiClient.GetPstFileVersionsAsync(file.CloudId ?? -1)
+        : await _fileApiClient.GetFileVersionsAsync(file, file.CloudId ?? -1);
 
     /// <summary>
     /// Downloads each item's version to its location through version management, one after the
@@ -479,6 +536,12 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             var data = request.Data;
             var fileIds = data.FileIds;
             var items = new List<FileTransferItem>();
+            Action<FileTransferItemInformationOptions> configurator = options =>
+            {
+                options.IncludeLocalFileInstance = data.TransferItemInformationOptions.IncludeLocalFileInstance;
+                options.IncludeCloudFileInstance = data.TransferItemInformationOptions.IncludeCloudFileInstance;
+                options.IncludeCloudFileVersions = data.TransferItemInformationOptions.IncludeCloudFileVersions;
+            };
 
             if (fileIds is null)
             {
@@ -492,7 +555,12 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             {
                 foreach (var fileId in fileIds)
                 {
-                    items.AddRange(await GetExistingFileTransferItems(fileId, null));
+                    // Each item carries what the query asks for: its local file, cloud file, versions.
+                    foreach (var item in await GetExistingFileTransferItems(fileId, null))
+                    {
+                        await LoadFileTransferItemInformation(configurator, [item]);
+                        items.Add(item);
+                    }
                 }
             }
 
@@ -511,7 +579,9 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             var deleteRequestData = request.Data;
             var file = deleteRequestData.Item;
 
-            return await _fileApiClient.DeleteFileAsync(file, file.CloudId ?? -1);
+            return IsEmailBackupFile(file)
+                ? await _emailBackupApiClient.DeletePstFileAsync(file.CloudId ?? -1)
+                : await _fileApiClient.DeleteFileAsync(file, file.CloudId ?? -1);
         });
     }
 
@@ -528,7 +598,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         var versionId = fileTransferRequest.Items[0].VersionNumber;
         var originPath = fileTransferRequest.Location;
         var file = await _fileRepository.GetAsync(fileId);
-        var availableVersions = (await _fileApiClient.GetFileVersionsAsync(file, file.CloudId ?? -1)).ToList();
+        var availableVersions = (await GetCloudFileVersionsAsync(file)).ToList();
         // The latest version is the one with the highest version number among active versions,
         // for example 7 out of active versions 3, 5 and 7.
         var latestVersion = availableVersions
