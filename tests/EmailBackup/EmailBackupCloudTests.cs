@@ -1,4 +1,5 @@
 using Autofac;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
@@ -36,20 +37,93 @@ public class EmailBackupCloudTests : IAsyncLifetime
     private async Task<int> CloudVersionCountAsync(File file) =>
         file.CloudId == null ? 0 : (await _mail.Agent.Resolve<IPstFileApiClient>().GetPstFileVersionsAsync(file.CloudId.Value)).Count(version => version.StatusId == 1);
 
+    private async Task<IServiceResponse<IEnumerable<FileTransferItem>>> BackupAsync(params long[] fileIds)
+    {
+        var backup = await _mail.Service.BackupEmailFilesAsync(_mail.Service.Context.MessageFactory.CreateServiceRequest(this, fileIds));
+        Assert.True(backup.IsSuccessful, backup.Exception?.ToString());
+        return backup;
+    }
+
+    private async Task<bool> UploadedAsync(string path, int versions) =>
+        await AgentContainer.WaitUntilAsync(() => CloudVersionCountAsync(FileAsync(path).Result).Result == versions, 20_000);
+
     [Fact]
-    public async Task RunBackupFor_UploadsTheMonitoredFile_AndANewVersionAfterItChanged()
+    public async Task RunBackupFor_UploadsTheRequestedFile_AndANewVersionAfterItChanged()
     {
         var path = _mail.Write("Outlook.pst", Content(30_000, 7));
         var other = _mail.Write("Archive.pst", Content(10_000, 3));
-        var added = await _mail.Service.AddMonitoredEmailFilesAsync(_mail.Request(path, other));
-        Assert.True(added.Data, added.Exception?.Message + string.Join("\n", _mail.Agent.Log.Where(l => !l.StartsWith("Trace") && !l.StartsWith("Debug"))));
+        Assert.True((await _mail.Service.AddMonitoredEmailFilesAsync(_mail.Request(path, other))).Data);
         var file = await FileAsync(path);
+
+        await BackupAsync(file.Id);
+        Assert.True(await UploadedAsync(path, 1));
+        _mail.Write("Outlook.pst", Content(30_000, 11));
+        await BackupAsync(file.Id);
+
+        Assert.True(await UploadedAsync(path, 2), string.Join("\n", _mail.Agent.Log.Where(l => !l.StartsWith("Trace"))));
+        Assert.Equal(0, await CloudVersionCountAsync(await FileAsync(other)));
+    }
+
+    [Fact]
+    public async Task RunBackup_UploadsEveryMonitoredFile()
+    {
+        string[] paths = [_mail.Write("Outlook.pst", Content(5_000, 7)), _mail.Write("Offline.ost", Content(6_000, 5))];
+        Assert.True((await _mail.Service.AddMonitoredEmailFilesAsync(_mail.Request(paths))).Data);
+
+        await BackupAsync();
+
+        foreach (var path in paths)
+            Assert.True(await UploadedAsync(path, 1), path);
+    }
+
+    [Fact]
+    public async Task BackedUpVersions_AreListed_AndEachIsDownloadedAsItsBytes()
+    {
+        byte[] first = Content(40_000, 7), second = Content(40_000, 13);
+        var path = _mail.Write("Outlook.pst", first);
+        Assert.True((await _mail.Service.AddMonitoredEmailFilesAsync(_mail.Request(path))).Data);
+        var file = await FileAsync(path);
+        await BackupAsync(file.Id);
+        Assert.True(await UploadedAsync(path, 1));
+        _mail.Write("Outlook.pst", second);
+        await BackupAsync(file.Id);
+        Assert.True(await UploadedAsync(path, 2));
         var service = _mail.Service;
 
-        var backup = await service.BackupEmailFilesAsync(service.Context.MessageFactory.CreateServiceRequest(this, new[] { file.Id }));
+        var versions = (await service.GetMonitoredEmailFileVersionsAsync(service.Context.MessageFactory.CreateServiceRequest(this, file.Id))).Data
+            .OrderBy(version => version.VersionNumber).ToList();
 
-        Assert.True(backup.IsSuccessful, backup.Exception?.ToString());
-        Assert.True(await AgentContainer.WaitUntilAsync(() => CloudVersionCountAsync(FileAsync(path).Result).Result == 1, 20_000), string.Join("\n", _mail.Agent.Log.Where(l => l.StartsWith("Error") || l.StartsWith("Warn"))));
-        Assert.Equal(0, await CloudVersionCountAsync(await FileAsync(other)));
+        Assert.Equal(2, versions.Count);
+        foreach (var (version, content) in versions.Zip([first, second]))
+        {
+            var destination = Path.Join(Directory.CreateTempSubdirectory("mail-download-").FullName, file.Name);
+            var download = await service.DownloadEmailFilesAsync(service.Context.MessageFactory.CreateServiceRequest(this,
+                new LocatedDomainItemSet<FileIdVersionPair> { Location = destination, Items = [new FileIdVersionPair { FileId = file.Id, VersionNumber = version.VersionNumber }] }));
+            var item = Assert.Single(download.Data);
+            Assert.True(await AgentContainer.WaitUntilAsync(() => item.Status == FileTransferStatus.Successful), item.Status + " " + item.Message);
+            Assert.Equal(content, await System.IO.File.ReadAllBytesAsync(destination));
+            Directory.Delete(Path.GetDirectoryName(destination)!, true);
+        }
+    }
+
+    [Fact]
+    public async Task MonitoredFiles_AreListedWithTheirCloudFileAndVersions_OrLocalOnly()
+    {
+        var path = _mail.Write("Outlook.pst", Content(5_000, 7));
+        Assert.True((await _mail.Service.AddMonitoredEmailFilesAsync(_mail.Request(path))).Data);
+        var file = await FileAsync(path);
+        await BackupAsync(file.Id);
+        Assert.True(await UploadedAsync(path, 1));
+        async Task<FileTransferItem> ListedAsync(bool cloud) => Assert.Single((await _mail.Service.GetMonitoredEmailFilesAsync(_mail.Service.Context.MessageFactory.CreateServiceRequest(this,
+            new FileTransferItemInformationOptions { IncludeLocalFileInstance = true, IncludeCloudFileInstance = cloud, IncludeCloudFileVersions = cloud }))).Data, item => item.FileId == file.Id);
+
+        var localOnly = await ListedAsync(cloud: false);
+        var withCloud = await ListedAsync(cloud: true);
+
+        Assert.Equal(path, localOnly.File.Path);
+        Assert.Null(localOnly.CloudFile);
+        Assert.Equal(path, withCloud.File.Path);
+        Assert.Equal((await FileAsync(path)).CloudId, withCloud.CloudFile.Id);
+        Assert.Single(withCloud.CloudFile.Versions);
     }
 }
