@@ -65,8 +65,7 @@ internal sealed class EmailBackupAgent : IDisposable
         var uploads = Agent.Resolve<IFileUploadService>();
         await uploads.StartAsync(uploads.Context.MessageFactory.CreateServiceRequest(this));
         await Agent.Resolve<IVersionManagementModule>().InitializeAsync(this);
-        var versions = Agent.Resolve<IVersionManagementService>();
-        await versions.StartAsync(versions.Context.MessageFactory.CreateServiceRequest(this));
+        await Agent.Resolve<IVersionManagementService>().StartAsync();
     }
 
     public string Write(string name, byte[] content)

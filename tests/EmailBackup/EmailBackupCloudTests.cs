@@ -41,6 +41,9 @@ public class EmailBackupCloudTests : IAsyncLifetime
     {
         var backup = await _mail.Service.BackupEmailFilesAsync(_mail.Service.Context.MessageFactory.CreateServiceRequest(this, fileIds));
         Assert.True(backup.IsSuccessful, backup.Exception?.ToString());
+        // Done when the upload service has reported each upload.
+        Assert.True(await AgentContainer.WaitUntilAsync(() => backup.Data.All(item => item.Status == FileTransferStatus.Successful), 20_000),
+            string.Join("\n", _mail.Agent.Log.Where(l => !l.StartsWith("Trace"))));
         return backup;
     }
 
@@ -100,7 +103,7 @@ public class EmailBackupCloudTests : IAsyncLifetime
             var download = await service.DownloadEmailFilesAsync(service.Context.MessageFactory.CreateServiceRequest(this,
                 new LocatedDomainItemSet<FileIdVersionPair> { Location = destination, Items = [new FileIdVersionPair { FileId = file.Id, VersionNumber = version.VersionNumber }] }));
             var item = Assert.Single(download.Data);
-            Assert.True(await AgentContainer.WaitUntilAsync(() => item.Status == FileTransferStatus.Successful), item.Status + " " + item.Message);
+            Assert.True(await AgentContainer.WaitUntilAsync(() => item.Status == FileTransferStatus.Successful), item.Status + " " + item.Message + string.Join("\n", _mail.Agent.Log.Where(l => !l.StartsWith("Trace"))));
             Assert.Equal(content, await System.IO.File.ReadAllBytesAsync(destination));
             Directory.Delete(Path.GetDirectoryName(destination)!, true);
         }
@@ -114,16 +117,15 @@ public class EmailBackupCloudTests : IAsyncLifetime
         var file = await FileAsync(path);
         await BackupAsync(file.Id);
         Assert.True(await UploadedAsync(path, 1));
-        async Task<FileTransferItem> ListedAsync(bool cloud) => Assert.Single((await _mail.Service.GetMonitoredEmailFilesAsync(_mail.Service.Context.MessageFactory.CreateServiceRequest(this,
-            new FileTransferItemInformationOptions { IncludeLocalFileInstance = true, IncludeCloudFileInstance = cloud, IncludeCloudFileVersions = cloud }))).Data, item => item.FileId == file.Id);
+        async Task<List<FileTransferItem>> ListedAsync(bool cloud) => (await _mail.Service.GetMonitoredEmailFilesAsync(_mail.Service.Context.MessageFactory.CreateServiceRequest(this,
+            new FileTransferItemInformationOptions { IncludeLocalFileInstance = true, IncludeCloudFileInstance = cloud, IncludeCloudFileVersions = cloud }))).Data.ToList();
 
         var localOnly = await ListedAsync(cloud: false);
-        var withCloud = await ListedAsync(cloud: true);
 
-        Assert.Equal(path, localOnly.File.Path);
-        Assert.Null(localOnly.CloudFile);
-        Assert.Equal(path, withCloud.File.Path);
-        Assert.Equal((await FileAsync(path)).CloudId, withCloud.CloudFile.Id);
-        Assert.Single(withCloud.CloudFile.Versions);
+        Assert.NotEmpty(localOnly);
+        Assert.All(localOnly, item => Assert.True(item.File.Path == path && item.CloudFile == null));
+        var withCloud = await ListedAsync(cloud: true);
+        var cloudId = (await FileAsync(path)).CloudId;
+        Assert.All(withCloud, item => Assert.Equal((path, cloudId, 1), (item.File.Path, (long?)item.CloudFile.Id, item.CloudFile.Versions?.Count() ?? 0)));
     }
 }

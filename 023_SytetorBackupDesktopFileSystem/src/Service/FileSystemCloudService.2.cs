@@ -200,8 +200,9 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     {
         lock (_transferLock)
         {
-            // Items are matched through the version number of the synchronized file.
-            foreach (var completedSynchronizingTransferItem in _fileTransferItems.Where(item => item.VersionNumber == synchronizationEvent.File?.VersionNumber && _aliveFileTransferStatuses.Contains(item.Status))
+            // The synchronized file's upload items are closed (its downloads close on their
+            // download events).
+            foreach (var completedSynchronizingTransferItem in _fileTransferItems.Where(item => item.FileId == synchronizationEvent.File?.Id && item.TransferType == FileTransferType.Upload && _aliveFileTransferStatuses.Contains(item.Status))
                          .ToList())
             {
                 completedSynchronizingTransferItem.Status = synchronizationEvent.IsSucceded ? FileTransferStatus.Successful : FileTransferStatus.Failed;
