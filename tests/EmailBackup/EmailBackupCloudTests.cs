@@ -47,8 +47,7 @@ public class EmailBackupCloudTests : IAsyncLifetime
         return backup;
     }
 
-    private async Task<bool> UploadedAsync(string path, int versions) =>
-        await AgentContainer.WaitUntilAsync(() => CloudVersionCountAsync(FileAsync(path).Result).Result == versions, 20_000);
+    private async Task<int> CloudVersionCountAsync(string path) => await CloudVersionCountAsync(await FileAsync(path));
 
     [Fact]
     public async Task RunBackupFor_UploadsTheRequestedFile_AndANewVersionAfterItChanged()
@@ -59,12 +58,14 @@ public class EmailBackupCloudTests : IAsyncLifetime
         var file = await FileAsync(path);
 
         await BackupAsync(file.Id);
-        Assert.True(await UploadedAsync(path, 1));
+        Assert.Equal(1, await CloudVersionCountAsync(path));
         _mail.Write("Outlook.pst", Content(30_000, 11));
         await BackupAsync(file.Id);
 
-        Assert.True(await UploadedAsync(path, 2), string.Join("\n", _mail.Agent.Log.Where(l => !l.StartsWith("Trace"))));
-        Assert.Equal(0, await CloudVersionCountAsync(await FileAsync(other)));
+        Assert.Equal(2, await CloudVersionCountAsync(path));
+        Assert.Equal(0, await CloudVersionCountAsync(other));
+        // The backup session gave the file its cloud schedule item.
+        Assert.NotNull((await _mail.Agent.Resolve<IPstFileApiClient>().GetPstFileAsync((await FileAsync(path)).CloudId!.Value)).ScheduleItemId);
     }
 
     [Fact]
@@ -76,7 +77,7 @@ public class EmailBackupCloudTests : IAsyncLifetime
         await BackupAsync();
 
         foreach (var path in paths)
-            Assert.True(await UploadedAsync(path, 1), path);
+            Assert.Equal(1, await CloudVersionCountAsync(path));
     }
 
     [Fact]
@@ -87,10 +88,9 @@ public class EmailBackupCloudTests : IAsyncLifetime
         Assert.True((await _mail.Service.AddMonitoredEmailFilesAsync(_mail.Request(path))).Data);
         var file = await FileAsync(path);
         await BackupAsync(file.Id);
-        Assert.True(await UploadedAsync(path, 1));
+        Assert.Equal(1, await CloudVersionCountAsync(path));
         _mail.Write("Outlook.pst", second);
         await BackupAsync(file.Id);
-        Assert.True(await UploadedAsync(path, 2));
         var service = _mail.Service;
 
         var versions = (await service.GetMonitoredEmailFileVersionsAsync(service.Context.MessageFactory.CreateServiceRequest(this, file.Id))).Data
@@ -103,7 +103,7 @@ public class EmailBackupCloudTests : IAsyncLifetime
             var download = await service.DownloadEmailFilesAsync(service.Context.MessageFactory.CreateServiceRequest(this,
                 new LocatedDomainItemSet<FileIdVersionPair> { Location = destination, Items = [new FileIdVersionPair { FileId = file.Id, VersionNumber = version.VersionNumber }] }));
             var item = Assert.Single(download.Data);
-            Assert.True(await AgentContainer.WaitUntilAsync(() => item.Status == FileTransferStatus.Successful), item.Status + " " + item.Message + string.Join("\n", _mail.Agent.Log.Where(l => !l.StartsWith("Trace"))));
+            Assert.True(await AgentContainer.WaitUntilAsync(() => item.Status == FileTransferStatus.Successful), item.Status + " " + item.Message);
             Assert.Equal(content, await System.IO.File.ReadAllBytesAsync(destination));
             Directory.Delete(Path.GetDirectoryName(destination)!, true);
         }
@@ -116,7 +116,7 @@ public class EmailBackupCloudTests : IAsyncLifetime
         Assert.True((await _mail.Service.AddMonitoredEmailFilesAsync(_mail.Request(path))).Data);
         var file = await FileAsync(path);
         await BackupAsync(file.Id);
-        Assert.True(await UploadedAsync(path, 1));
+        Assert.Equal(1, await CloudVersionCountAsync(path));
         async Task<List<FileTransferItem>> ListedAsync(bool cloud) => (await _mail.Service.GetMonitoredEmailFilesAsync(_mail.Service.Context.MessageFactory.CreateServiceRequest(this,
             new FileTransferItemInformationOptions { IncludeLocalFileInstance = true, IncludeCloudFileInstance = cloud, IncludeCloudFileVersions = cloud }))).Data.ToList();
 
