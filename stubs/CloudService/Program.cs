@@ -129,6 +129,8 @@ IResult Handle(HttpContext c, string method, string p, byte[] body, bool octet, 
     var route = documents.Concat(collections).Where(r => Under(p, r) != null).MaxBy(r => r.Length);
     if (route == null) return Json(404, new JsonObject { ["message"] = $"No route {method} /{p}" });
     var rem = Under(p, route)!;
+    if (route == "product/v1/pst/schedule/complete" && method == "PUT") // the e-mail backup run's end is kept; the client reads its Success flag
+        return Data(docs[route] = new JsonObject { ["Success"] = true, ["completedAt"] = Now() });
     if (documents.Contains(route))
     {
         if (method == "GET") return docs.TryGetValue(route, out var d) ? Data(d) : Json(404, new JsonObject { ["message"] = "Not set." });

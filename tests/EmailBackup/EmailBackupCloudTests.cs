@@ -1,7 +1,9 @@
 using Autofac;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.EmailBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.EmailBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
 using Sytetor.Backup.Desktop.Tests.FileSystem;
 using Xunit;
@@ -49,6 +51,10 @@ public class EmailBackupCloudTests : IAsyncLifetime
 
     private async Task<int> CloudVersionCountAsync(string path) => await CloudVersionCountAsync(await FileAsync(path));
 
+    // The service's start hands each upload's result to the backup session.
+    private async Task StartSessionResultsAsync() =>
+        await ((EmailBackupService)_mail.Service).StartEventAsync(_mail.Service.Context.MessageFactory.CreateServiceRequest(this));
+
     [Fact]
     public async Task RunBackupFor_UploadsTheRequestedFile_AndANewVersionAfterItChanged()
     {
@@ -56,6 +62,7 @@ public class EmailBackupCloudTests : IAsyncLifetime
         var other = _mail.Write("Archive.pst", Content(10_000, 3));
         Assert.True((await _mail.Service.AddMonitoredEmailFilesAsync(_mail.Request(path, other))).Data);
         var file = await FileAsync(path);
+        await StartSessionResultsAsync();
 
         await BackupAsync(file.Id);
         Assert.Equal(1, await CloudVersionCountAsync(path));
@@ -64,8 +71,10 @@ public class EmailBackupCloudTests : IAsyncLifetime
 
         Assert.Equal(2, await CloudVersionCountAsync(path));
         Assert.Equal(0, await CloudVersionCountAsync(other));
-        // The backup session gave the file its cloud schedule item.
-        Assert.NotNull((await _mail.Agent.Resolve<IPstFileApiClient>().GetPstFileAsync((await FileAsync(path)).CloudId!.Value)).ScheduleItemId);
+        // The backup session gave the file its cloud schedule item, completed by the upload's result.
+        var pst = _mail.Agent.Resolve<IPstFileApiClient>();
+        var scheduleItemId = (await pst.GetPstFileAsync((await FileAsync(path)).CloudId!.Value)).ScheduleItemId!.Value;
+        Assert.True(await AgentContainer.WaitUntilAsync(() => pst.GetPstScheduleItemAsync(scheduleItemId).Result.StatusId == EmailScheduleItemStatus.Completed));
     }
 
     [Fact]
@@ -73,11 +82,14 @@ public class EmailBackupCloudTests : IAsyncLifetime
     {
         string[] paths = [_mail.Write("Outlook.pst", Content(5_000, 7)), _mail.Write("Offline.ost", Content(6_000, 5))];
         Assert.True((await _mail.Service.AddMonitoredEmailFilesAsync(_mail.Request(paths))).Data);
+        await StartSessionResultsAsync();
 
         await BackupAsync();
 
         foreach (var path in paths)
             Assert.Equal(1, await CloudVersionCountAsync(path));
+        // With every file's schedule item completed, the session ends by completing the schedule.
+        Assert.False(await AgentContainer.WaitUntilAsync(() => _mail.Agent.Log.Any(line => line.StartsWith("Error")), 1000), string.Join("\n", _mail.Agent.Log));
     }
 
     [Fact]
