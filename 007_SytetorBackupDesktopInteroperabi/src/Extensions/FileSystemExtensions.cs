@@ -150,14 +150,11 @@ public static class FileSystemExtensions
     }
 
     /// <summary>
-    /// Lower-case hex MD5 of the whole stream, read from its start, as the storage reports it in
-    /// an ETag; the stream is left at its end.
+    /// Lower-case hex MD5 of the stream from its position to its end, as the storage reports it
+    /// in an ETag; the stream is left at its end.
     /// </summary>
     public static string CalculateFileHashWithMd5Algorithm(this Stream stream)
-    {
-        stream.Seek(0, SeekOrigin.Begin);
-        return Convert.ToHexStringLower(MD5.HashData(stream));
-    }
+        => Convert.ToHexStringLower(MD5.HashData(stream));
 
     /// <summary>
     /// Lower-case hex MD5 of the next length bytes of the stream.
