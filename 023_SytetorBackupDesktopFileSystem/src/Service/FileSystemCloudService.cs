@@ -536,11 +536,11 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             var data = request.Data;
             var fileIds = data.FileIds;
             var items = new List<FileTransferItem>();
-            Action<FileTransferItemInformationOptions> configurator = options =>
+            Action<FileTransferItemInformationOptions>? configurator = data.TransferItemInformationOptions is not { } wanted ? null : options =>
             {
-                options.IncludeLocalFileInstance = data.TransferItemInformationOptions.IncludeLocalFileInstance;
-                options.IncludeCloudFileInstance = data.TransferItemInformationOptions.IncludeCloudFileInstance;
-                options.IncludeCloudFileVersions = data.TransferItemInformationOptions.IncludeCloudFileVersions;
+                options.IncludeLocalFileInstance = wanted.IncludeLocalFileInstance;
+                options.IncludeCloudFileInstance = wanted.IncludeCloudFileInstance;
+                options.IncludeCloudFileVersions = wanted.IncludeCloudFileVersions;
             };
 
             if (fileIds is null)
@@ -558,7 +558,8 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
                     // Each item carries what the query asks for: its local file, cloud file, versions.
                     foreach (var item in await GetExistingFileTransferItems(fileId, null))
                     {
-                        await LoadFileTransferItemInformation(configurator, [item]);
+                        if (configurator is not null)
+                            await LoadFileTransferItemInformation(configurator, [item]);
                         items.Add(item);
                     }
                 }
