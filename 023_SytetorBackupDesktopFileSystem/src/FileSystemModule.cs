@@ -83,6 +83,13 @@ namespace Sytetor.Backup.Desktop.FileSystem
             return true;
         }
 
+        // Ends the file-exception loop that StartAsync runs: its token is the one the comments above say a cancellation comes through.
+        public override async Task<bool> StopAsync(object requester)
+        {
+            _cts?.Cancel();
+            return await base.StopAsync(requester);
+        }
+
         /// <summary>
         /// Returns true even when the report has no data or holds no exceptions; a failing service
         /// call throws to the caller instead.

@@ -166,9 +166,12 @@ internal static class CoreContainer
     public static void DeleteDatabases()
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        // With the write-ahead log and its shared-memory file: a new database beside an old -shm that an open
+        // connection still maps would be truncated under that connection.
         foreach (var name in new[] { "CloudBackup.App.db", "quartz.db" })
+        foreach (var suffix in new[] { "", "-wal", "-shm" })
         {
-            var path = Path.Join(IRuntimeInfo.WorkspacePathS, "Data", name);
+            var path = Path.Join(IRuntimeInfo.WorkspacePathS, "Data", name + suffix);
             if (System.IO.File.Exists(path)) System.IO.File.Delete(path);
         }
     }

@@ -1,6 +1,7 @@
 using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.APIService;
+using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Tools;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 
@@ -32,7 +33,13 @@ public sealed class StartupContainer : IDisposable
 
     public T Resolve<T>() where T : notnull => Container.Resolve<T>();
 
-    public void Dispose() => Container.Dispose();
+    // Stops the modules a test loaded, so that their loops do not reach the next test's workspace database.
+    public void Dispose()
+    {
+        foreach (var module in Resolve<IModuleManager>().LoadedModules.ToList())
+            module.StopAsync(this).Wait(TimeSpan.FromSeconds(10));
+        Container.Dispose();
+    }
 
     private sealed class ListLoggerProvider(List<string> log) : ILoggerProvider
     {
