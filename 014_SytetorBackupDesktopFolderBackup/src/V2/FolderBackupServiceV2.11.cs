@@ -34,7 +34,7 @@ public partial class FolderBackupServiceV2 :
         if (!_isInitialized)
         {
             var initial = await _folderRepositoryFactory.ScopeAsync(async repository =>
-                await repository.QueryLazyAsync(FolderPredicates.IsActiveMonitoredRoot));
+                (await repository.QueryLazyAsync(FolderPredicates.IsActiveMonitoredRoot)).ToList());
 
             foreach (var folder in initial)
             {

@@ -31,7 +31,7 @@ public abstract class ServiceBase<TContext> : ComponentBase<TContext>, IService<
     /// <summary>
     ///     Cancellation token source for service lifetime management
     /// </summary>
-    protected CancellationTokenSource? CancellationTokenSource { get; set; }
+    protected CancellationTokenSource? CancellationTokenSource { get; set; } = new();
 
     /// <summary>
     ///     Start the service
