@@ -71,7 +71,7 @@ var views = new Dictionary<string, Func<JsonObject, bool>>(StringComparer.Ordina
 // What an action word does to a record (PUT/POST/DELETE {collection}/{id}/{word}).
 var verbs = new Dictionary<string, Action<JsonObject>>(StringComparer.OrdinalIgnoreCase)
 {
-    ["activate"] = o => { o["statusId"] = 1; o.Remove("deletedAt"); },
+    ["activate"] = o => { o["statusId"] = 2; o.Remove("deletedAt"); },
     ["restore"] = o => o.Remove("deletedAt"),
     ["archive"] = o => o["archivedAt"] = Now(),
     ["bulk"] = o => o["deletedAt"] = Now(),
@@ -201,8 +201,8 @@ IResult Records(HttpContext c, string method, string coll, string[] rem, byte[] 
     var result = (JsonObject)Enrich(coll, item);
     if (rem[1].Equals("activate", StringComparison.OrdinalIgnoreCase) && Child(coll, "versions") is { } vc)
     {
-        var waiting = Children(vc, coll, itemId).Where(v => Str(v["statusId"]) != "1").ToList();
-        waiting.ForEach(v => v["statusId"] = 1);
+        var waiting = Children(vc, coll, itemId).Where(v => Str(v["statusId"]) != "2").ToList();
+        waiting.ForEach(v => v["statusId"] = 2);
         result["activatedVersions"] = waiting.Count; result["totalWaitingVersions"] = waiting.Count;
         result["fileStatusUpdated"] = true; result["success"] = true;
     }
@@ -425,7 +425,7 @@ JsonNode Enrich(string coll, JsonObject item)
         var vs = Children(vc, coll, Str(item["id"])).OrderBy(v => Num(v["versionNumber"])).ToList();
         o["versions"] = new JsonArray(vs.Select(v => v.DeepClone()).ToArray());
         o["lastVersion"] = vs.LastOrDefault()?.DeepClone();
-        o["lastActiveVersion"] = vs.LastOrDefault(v => Str(v["statusId"]) == "1")?.DeepClone();
+        o["lastActiveVersion"] = vs.LastOrDefault(v => Str(v["statusId"]) == "2")?.DeepClone();
     }
     return o;
 }
@@ -475,16 +475,16 @@ string? VersionKey(string coll, string fileId, string? versionNumber, bool lates
     var vs = Children(vc, coll, fileId).OrderBy(v => Num(v["versionNumber"])).ToList();
     var v = versionNumber is { Length: > 0 } && Num(JsonValue.Create(versionNumber)) > 0
         ? vs.FirstOrDefault(x => Str(x["versionNumber"]) == versionNumber)
-        : (latest ? null : vs.LastOrDefault(x => Str(x["statusId"]) == "1")) ?? vs.LastOrDefault();
+        : (latest ? null : vs.LastOrDefault(x => Str(x["statusId"]) == "2")) ?? vs.LastOrDefault();
     return v == null ? null : $"{vc}/{Str(v["id"])}";
 }
 
-// Keeps uploaded bytes; a record whose content arrived becomes active (statusId 1).
+// Keeps uploaded bytes; a record whose content arrived becomes active (statusId 2, the client's CloudStatus.active).
 IResult Store(string key, List<byte[]> parts, string reply)
 {
     blobs[key] = parts;
     var cut = key.LastIndexOf('/');
-    if (cut > 0 && Get(key[..cut], key[(cut + 1)..]) is { } o) { o["statusId"] = 1; o["updatedAt"] = Now(); }
+    if (cut > 0 && Get(key[..cut], key[(cut + 1)..]) is { } o) { o["statusId"] = 2; o["updatedAt"] = Now(); }
     return Text(reply);
 }
 

@@ -115,7 +115,7 @@ public class FolderBackupJobTests : IAsyncLifetime
             await Task.Delay(200);
             var list = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{CloudStandIn.BaseUrl}/product/v1/files"))!["data"]!.AsArray();
             files = list.Where(f => f!["lastActiveVersion"] != null && f["path"]?.ToString().StartsWith(Root + "/") == true).ToDictionary(f => (string)f!["path"]!,
-                f => ((long)f!["length"]!, f["versions"]!.AsArray().Count(v => (int?)v!["statusId"] == 1)));
+                f => ((long)f!["length"]!, f["versions"]!.AsArray().Count(v => (int?)v!["statusId"] == 2)));
         }
         return files;
     }
@@ -185,6 +185,20 @@ public class FolderBackupJobTests : IAsyncLifetime
         Assert.Equal("Running", uploads.Status.ToString());
         var history = (await uploads.GetSynchronizationListAsync()).Data.ToList();
         Assert.Contains(history, item => item.Path == Path.Join(Root, "a.txt") && item.IsSuccessful);
+    }
+
+    [Fact]
+    public async Task UploadedFile_ItsStoredVersionIsListed_AsUploadVerificationReadsIt()
+    {
+        Write("a.txt", 5);
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+        var file = await Agent.Resolve<IDataEntityRepository<File, long>>().FirstOrDefaultAsync(f => f.Path == Path.Join(Root, "a.txt"));
+        var files = Agent.Resolve<IFileService>();
+
+        var versions = (await files.GetVersionsAsync(files.Context.MessageFactory.CreateServiceRequest(this, file!.Id))).Data;
+
+        Assert.Equal(1, Assert.Single(versions).VersionNumber);
     }
 
     [Fact]
