@@ -88,6 +88,11 @@ var tokens = new Dictionary<string, DateTime>();                                
 var refreshTokens = new HashSet<string>();
 long lastId = 0, lastOp = 0;
 docs["organization/v1/me"] = new JsonObject { ["id"] = 1, ["email"] = user, ["name"] = user, ["uuid"] = Guid.NewGuid().ToString() };
+// The user's policy (product/v1/policies/1; its folders are the policies/folders records naming it):
+// the features the agent reads from it, each off, e-mail backed up daily, no work schedule.
+docs["product/v1/users/me/policy"] = new JsonObject { ["id"] = 1, ["name"] = "Default", ["isDefault"] = true, ["status"] = "active",
+    ["features"] = new JsonArray(new[] { ("outlook_backup_period", "24"), ("can_user_set_sql", "0"), ("agent_daemon_mode", "0"), ("scheduled_agent_runner", "[]") }
+        .Select(f => (JsonNode)new JsonObject { ["key"] = f.Item1, ["value"] = f.Item2 }).ToArray()) };
 
 var builder = WebApplication.CreateSlimBuilder();
 builder.WebHost.UseUrls(baseUrl);

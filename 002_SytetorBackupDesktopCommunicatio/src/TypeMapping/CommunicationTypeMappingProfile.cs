@@ -1,6 +1,9 @@
 using AutoMapper;
 using Sytetor.Backup.Desktop.Communication.Component.ApiClient;
 using System.Net.Http;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Policy;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
+using Folder = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Folder;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 using FileInfo = Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.File.FileInfo;
 
@@ -37,6 +40,17 @@ namespace Sytetor.Backup.Desktop.Communication.TypeMapping
                 .ReverseMap()
                 .ForMember(file => file.Id, options => options.Ignore())
                 .ForMember(file => file.CloudId, options => options.MapFrom(info => info.Id));
+
+            // A policy's folder list (PolicyApiClient.GetPolicyFoldersAsync) is the policy folders
+            // configuration: each entry a policy folder at its path, a known folder with its path.
+            CreateMap<PolicyFolderInfo, Folder>(MemberList.None)
+                .ForMember(folder => folder.Id, options => options.Ignore())
+                .ForMember(folder => folder.IsPolicyFolder, options => options.MapFrom(info => true))
+                .ForMember(folder => folder.IsKnownFolder, options => options.MapFrom(info => info.KnownFolder != null))
+                .ForMember(folder => folder.KnownFolderPath, options => options.MapFrom(info => info.KnownFolder == null ? null : info.KnownFolder.Path))
+                .ForMember(folder => folder.Name, options => options.MapFrom(info => info.KnownFolder == null ? null : info.KnownFolder.Name));
+            CreateMap<List<PolicyFolderInfo>, PolicyFolders>(MemberList.None)
+                .ForMember(policyFolders => policyFolders.List, options => options.MapFrom(infos => infos));
         }
     }
 }

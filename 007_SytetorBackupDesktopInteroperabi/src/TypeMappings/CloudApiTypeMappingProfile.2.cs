@@ -19,6 +19,7 @@ public partial class CloudApiTypeMappingProfile : Profile
         // Each feature key must be present, or First throws. Keys match case-insensitively. Flags
         // are true for any value but "0", and a period of "24" gives one day.
         CreateMap<PolicyInfo, AccountPolicy>()
+            .ForMember(destination => destination.CloudId, options => options.MapFrom(source => source.Id))
             .ForMember(destination => destination.EmailBackupFrequency, options => options.MapFrom(source => TimeSpan.FromHours(int.Parse(source.Features.First(feature => feature.Key.ToLowerInvariant() == "outlook_backup_period").Value))))
             .ForMember(destination => destination.AllowDatabaseBackup, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "can_user_set_sql").Value != "0"))
             .ForMember(destination => destination.AgentDaemonMode, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "agent_daemon_mode").Value != "0"))

@@ -554,8 +554,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                     .ManagedFileSystemEntryPersistencyStatus.LocalOnly;
                 file.MonitoringStatus = Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry
                     .ManagedFileSystemEntryMonitoringStatus.NotMonitored;
+                // A file of a monitored folder, as the download reads it.
                 file.ManagedType = Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry
-                    .ManagedFileSystemEntryType.Backup;
+                    .ManagedFileSystemEntryType.MonitoredChild;
                 file.Type = file.DeletedAt is null
                     ? Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.Virtual
                     : Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.File;

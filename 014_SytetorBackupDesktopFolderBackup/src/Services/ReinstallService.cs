@@ -161,10 +161,11 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
     private async Task CreateTasksAsync(bool overwrite)
     {
         // Only root regular folders (no parent) get a task. This is every such folder in the
-        // database, not just the ones inserted in this run.
+        // database, not just the ones inserted in this run. A task starts at the restore's first
+        // stage, sub-folders.
         var savedTasks = (await this._folderRepositoryFactory.ScopeAsync(async repository =>
                     (await repository.QueryLazyAsync(f => f.ParentId == null && f.ManagedType == ManagedFileSystemEntryType.MonitoredChild)).ToList()))
-                .Select(f => new ReinstallTask() { Stage = ReinstallStage.Completed, Folder = f, Overwrite = overwrite });
+                .Select(f => new ReinstallTask() { Stage = ReinstallStage.GetSubFolders, Folder = f, Overwrite = overwrite });
 
         await this._taskRepo.CreateRangeAsync(savedTasks);
     }
