@@ -17,6 +17,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
 using Sytetor.Backup.Desktop.Synchronization.Configurations;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
 using Sytetor.Backup.Desktop.Tests.DataAccess;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
@@ -218,6 +219,23 @@ public class FolderBackupJobTests : IAsyncLifetime
         Assert.True(result.Data);
         for (var i = 0; i < 100 && !System.IO.File.Exists(file); i++) await Task.Delay(200);
         Assert.Equal(bytes, await System.IO.File.ReadAllBytesAsync(file));
+    }
+
+    [Fact]
+    public async Task MonitoredEntries_AreFoundUnderAnAddedFolderOnly()
+    {
+        Write("a.txt", 5);
+        var other = Directory.CreateTempSubdirectory("folder-unwatched-").FullName;
+        System.IO.File.WriteAllText(Path.Join(other, "b.txt"), "b");
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+        var discovery = Agent.Resolve<IFileSystemDiscoveryService>();
+        async Task<bool> MonitoredAsync(string path) => (await discovery.HasMonitoredFileSystemEntriesAsync(discovery.Context.MessageFactory.CreateServiceRequest(this,
+            discovery.Context.ObjectFactory.CreateFileSystemEntryReference(path, discovery.Context.Runtime.CurrentPlatform)))).Data;
+
+        Assert.True(await MonitoredAsync(Root));
+        Assert.False(await MonitoredAsync(other));
+        Directory.Delete(other, true);
     }
 
     [Fact]

@@ -66,8 +66,10 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
         {
             return await TryServiceResponseAsync<bool>(async () =>
             {
+                // The index alone is asked (GetFileSystemEntriesAsync scans the disk only for the
+                // Index source): a scan would index and answer with every entry on disk.
                 var filterRequest = Context.MessageFactory.CreateDiscoveryRequestData(request.Data, entryType: FileSystemEntryType.Folder | FileSystemEntryType.File,
-                    monitoringStatus: FileSystemEntryMonitoringStatus.Monitored);
+                    monitoringStatus: FileSystemEntryMonitoringStatus.Monitored, discoverySource: FileSystemEntryDiscoverySource.Physical);
 
                 var filterQuery = Context.MessageFactory.CreateServiceRequest(this, filterRequest);
                 var filterResult = await GetFileSystemEntriesAsync(filterQuery);

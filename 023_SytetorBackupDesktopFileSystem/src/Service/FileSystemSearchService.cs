@@ -99,9 +99,8 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
             );
             // A response with null data is treated as an empty list, so the result is never null.
             var managedDiscoveredFiles = (discoveryServiceResponse.Data ?? Array.Empty<Interoperability.Domains.DataAccess.Model.ManagedFileSystemEntry>()).ToList();
-            // Cast is lazy and converts each element only when the result is enumerated, after
-            // this method has already returned.
-            var resultFiles = managedDiscoveredFiles.Cast<Interoperability.Domains.DataAccess.Model.File>();
+            // Only the files are returned; a folder among the found locations is left out.
+            var resultFiles = managedDiscoveredFiles.OfType<Interoperability.Domains.DataAccess.Model.File>();
             
             // Since search services simply searches all files in the desired locations, this method only returns MANAGED files.
             // Therefore, all files that are physically existent but not managed cannot be seen here!

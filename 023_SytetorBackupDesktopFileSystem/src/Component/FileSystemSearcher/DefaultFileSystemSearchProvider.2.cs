@@ -101,7 +101,7 @@ public class DefaultFileSystemSearchProvider : ComponentBase<IFileSystemContext>
                 entryType: FileSystemEntryType.File,
                 fileExtensionFilter: extensionFilter,
                 discoverySource: FileSystemEntryDiscoverySource.Index,
-                includeSubEntries: false,
+                includeSubEntries: true,
                 cancellationToken: cancellationToken);
 
             var discoverResponse = await GetPhysicalFileSystemDiscoverer()
