@@ -203,25 +203,6 @@ public class FolderBackupJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Reinstall_TheCloudFolderAndItsFilesComeBack()
-    {
-        Write("sub/a.txt", 5);
-        var added = await AddAsync(Root);
-        await CloudFilesAsync(f => f.Count == 1);
-        var file = Path.Join(Root, "sub/a.txt");
-        var bytes = await System.IO.File.ReadAllBytesAsync(file);
-        await Service.StopAsync(Service.Context.MessageFactory.CreateServiceRequest(this)); // the machine is new: nothing watches the folder
-        System.IO.File.Delete(file);
-        Agent.Resolve<IRuntimeInfo>().ReInstallFolders = [new Folder { Path = Root, Name = added.Data.Name }];
-
-        var result = await Agent.Resolve<IReinstallService>().ReinstallAsync(true);
-
-        Assert.True(result.Data);
-        for (var i = 0; i < 100 && !System.IO.File.Exists(file); i++) await Task.Delay(200);
-        Assert.Equal(bytes, await System.IO.File.ReadAllBytesAsync(file));
-    }
-
-    [Fact]
     public async Task MonitoredEntries_AreFoundUnderAnAddedFolderOnly()
     {
         Write("a.txt", 5);

@@ -191,14 +191,14 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
             int i = 1;
             foreach (var folderRequestedToBeRestored in localFoldersToBeRestored)
             {
-                // A folder matches by exact Path and Name, or by known folder path ignoring case.
-                // The first match in cloud order wins.
+                // A folder matches by exact Path and Name, or, for a cloud known folder, by known
+                // folder path ignoring case. The first match in cloud order wins.
                 var matchedFromRemoteFolders = remoteFolders.FirstOrDefault(f=>
                     (
                         f.Path == folderRequestedToBeRestored.Path &&
                         f.Name == folderRequestedToBeRestored.Name
                     ) || (
-                        string.Equals(f.KnownFolderPath, folderRequestedToBeRestored.KnownFolderPath,
+                        f.IsKnownFolder && string.Equals(f.KnownFolderPath, folderRequestedToBeRestored.KnownFolderPath,
                             StringComparison.OrdinalIgnoreCase)
                     ));
                 if (matchedFromRemoteFolders != null)
