@@ -17,6 +17,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
 using Sytetor.Backup.Desktop.Synchronization.Configurations;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
 using Sytetor.Backup.Desktop.Tests.DataAccess;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
@@ -115,7 +116,7 @@ public class FolderBackupJobTests : IAsyncLifetime
             await Task.Delay(200);
             var list = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{CloudStandIn.BaseUrl}/product/v1/files"))!["data"]!.AsArray();
             files = list.Where(f => f!["lastActiveVersion"] != null && f["path"]?.ToString().StartsWith(Root + "/") == true).ToDictionary(f => (string)f!["path"]!,
-                f => ((long)f!["length"]!, f["versions"]!.AsArray().Count(v => (int?)v!["statusId"] == 1)));
+                f => ((long)f!["length"]!, f["versions"]!.AsArray().Count(v => (int?)v!["statusId"] == 2)));
         }
         return files;
     }
@@ -185,6 +186,37 @@ public class FolderBackupJobTests : IAsyncLifetime
         Assert.Equal("Running", uploads.Status.ToString());
         var history = (await uploads.GetSynchronizationListAsync()).Data.ToList();
         Assert.Contains(history, item => item.Path == Path.Join(Root, "a.txt") && item.IsSuccessful);
+    }
+
+    [Fact]
+    public async Task UploadedFile_ItsStoredVersionIsListed_AsUploadVerificationReadsIt()
+    {
+        Write("a.txt", 5);
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+        var file = await Agent.Resolve<IDataEntityRepository<File, long>>().FirstOrDefaultAsync(f => f.Path == Path.Join(Root, "a.txt"));
+        var files = Agent.Resolve<IFileService>();
+
+        var versions = (await files.GetVersionsAsync(files.Context.MessageFactory.CreateServiceRequest(this, file!.Id))).Data;
+
+        Assert.Equal(1, Assert.Single(versions).VersionNumber);
+    }
+
+    [Fact]
+    public async Task MonitoredEntries_AreFoundUnderAnAddedFolderOnly()
+    {
+        Write("a.txt", 5);
+        var other = Directory.CreateTempSubdirectory("folder-unwatched-").FullName;
+        System.IO.File.WriteAllText(Path.Join(other, "b.txt"), "b");
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+        var discovery = Agent.Resolve<IFileSystemDiscoveryService>();
+        async Task<bool> MonitoredAsync(string path) => (await discovery.HasMonitoredFileSystemEntriesAsync(discovery.Context.MessageFactory.CreateServiceRequest(this,
+            discovery.Context.ObjectFactory.CreateFileSystemEntryReference(path, discovery.Context.Runtime.CurrentPlatform)))).Data;
+
+        Assert.True(await MonitoredAsync(Root));
+        Assert.False(await MonitoredAsync(other));
+        Directory.Delete(other, true);
     }
 
     [Fact]
