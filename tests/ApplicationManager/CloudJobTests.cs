@@ -65,7 +65,7 @@ public class CloudJobTests
         Assert.Equal(ApplicationStatus.RequiresLicense, runtime.Application.Status);
     }
 
-    [Fact(Skip = "014 FolderBackupServiceV2.GetRootFoldersAsync reads its lazy query after the repository is disposed, so the heartbeat finds no folders")]
+    [Fact]
     public async Task ConfigurationRefresh_ReadsTheCloudConfiguration_AndKeepsThePersistedOneWhileTheLicenceIsRefused()
     {
         using var agent = await AgentStart.InitializeAsync();

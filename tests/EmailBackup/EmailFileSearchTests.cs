@@ -53,7 +53,7 @@ public class EmailFileSearchTests : IAsyncLifetime
 
     // 023's FileSystemSearchService.SearchAsync casts every entry that the discovery by path list
     // returns to File, and that discovery (Folder | File) returns each drive's root folder first.
-    [Fact(Skip = "023 FileSystemSearchService.SearchAsync: InvalidCastException on the drive's root folder")]
+    [Fact]
     public async Task EmailFilesOnTheDisks_AreFoundMarkedMonitoredAndListed()
     {
         ((GlobalConfiguration)_mail.Agent.Resolve<IGlobalConfiguration>()).AccountPolicy =

@@ -100,7 +100,7 @@ public class ActiveInstallationTests
         Assert.Equal("alice", (await installations.FirstOrDefaultAsync(stored => stored.Id == installation.Id)).LocalUserName);
     }
 
-    [Fact(Skip = "014 FolderBackupServiceV2.GetRootFoldersAsync reads its lazy query after the repository is disposed")]
+    [Fact]
     public async Task DeletingTheActiveInstallation_DeactivatesIt_AndClearsTheActiveId()
     {
         using var agent = await AgentStart.InitializeAsync();
