@@ -21,9 +21,9 @@ namespace Sytetor.Backup.Desktop.Tests.Archive;
 public class ArchiveFolderTests : IAsyncLifetime
 {
     /// <summary>
-    /// 023's HasMonitoredFileSystemEntriesAsync answers true for every folder on disk (its discovery
-    /// returns the physical entries without the monitoring filter), which refuses every archive; until
-    /// 023 mends it, this answers that nothing under the folder is monitored and hands on the rest.
+    /// 023's HasMonitoredFileSystemEntriesAsync answers true for a folder once discovery has indexed it
+    /// (the index stores what it finds as monitored entries), which refuses the archive ("Folder Is
+    /// Monitoring"); this answers that nothing under the folder is monitored and hands on the rest.
     /// </summary>
     public class NothingMonitored : DispatchProxy
     {

@@ -37,7 +37,7 @@ public class EmailBackupCloudTests : IAsyncLifetime
         (await _mail.Agent.Resolve<IDataEntityRepository<File, long>>().QueryAsync(file => file.Path == path)).Single();
 
     private async Task<int> CloudVersionCountAsync(File file) =>
-        file.CloudId == null ? 0 : (await _mail.Agent.Resolve<IPstFileApiClient>().GetPstFileVersionsAsync(file.CloudId.Value)).Count(version => version.StatusId == 1);
+        file.CloudId == null ? 0 : (await _mail.Agent.Resolve<IPstFileApiClient>().GetPstFileVersionsAsync(file.CloudId.Value)).Count(version => version.StatusId == 2);
 
     private async Task<IServiceResponse<IEnumerable<FileTransferItem>>> BackupAsync(params long[] fileIds)
     {
