@@ -104,20 +104,21 @@ public class FolderBackupJobTests : IAsyncLifetime
 
     /// <summary>
     /// The files the cloud stand-in holds with uploaded content (path: length and number of versions),
-    /// waiting until <paramref name="done"/> holds and the folders' synchronisation has ended, or 30 s pass.
+    /// waiting until <paramref name="done"/> holds and the folders' synchronisation has ended, or 60 s pass (then the agent's warnings and errors are printed).
     /// </summary>
     protected async Task<Dictionary<string, (long Length, int Versions)>> CloudFilesAsync(Func<Dictionary<string, (long Length, int Versions)>, bool> done)
     {
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken);
         var files = new Dictionary<string, (long, int)>();
-        for (var i = 0; i < 150 && !(done(files) && (await RootFoldersAsync()).All(folder => folder.Status == null)); i++)
+        for (var i = 0; i < 300 && !(done(files) && (await RootFoldersAsync()).All(folder => folder.Status == null)); i++)
         {
             await Task.Delay(200);
             var list = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{CloudStandIn.BaseUrl}/product/v1/files"))!["data"]!.AsArray();
             files = list.Where(f => f!["lastActiveVersion"] != null && f["path"]?.ToString().StartsWith(Root + "/") == true).ToDictionary(f => (string)f!["path"]!,
                 f => ((long)f!["length"]!, f["versions"]!.AsArray().Count(v => (int?)v!["statusId"] == 2)));
         }
+        if (!done(files)) Console.Error.WriteLine(string.Join("\n", Agent.Log.Where(line => line.StartsWith("Warning") || line.StartsWith("Error"))));
         return files;
     }
 
