@@ -59,70 +59,11 @@ public class CoreCollection
 }
 
 /// <summary>
-/// The agent's container for the core parts, registered as 015's Startup registers them
-/// (RegisterInteroperabilityModule and RegisterDataAccessModule, then RegisterLoggingModule, RegisterSecurityModule,
-/// RegisterConfigurationModule); the host's logging is a plain logger factory.
+/// The data access registrations of 015's Startup.RegisterDataAccessModule that the file-system tests' container
+/// uses, and the removal of the workspace's databases.
 /// </summary>
 internal static class CoreContainer
 {
-    public static ContainerBuilder Create(ILoggerFactory? loggerFactory = null)
-    {
-        var builder = new ContainerBuilder();
-        builder.RegisterInstance(loggerFactory ?? LoggerFactory.Create(_ => { })).As<ILoggerFactory>();
-        builder.RegisterGeneric(typeof(Logger<>)).As(typeof(ILogger<>)).SingleInstance();
-
-        builder.RegisterType<GlobalConfiguration>().As<IGlobalConfiguration>().SingleInstance();
-        builder.RegisterType<RuntimeInfo>().As<IRuntimeInfo>().SingleInstance();
-        builder.RegisterType<EventFactory>().As<IEventFactory>().SingleInstance();
-        builder.RegisterType<ServiceMessageFactory>().As<IServiceMessageFactory>().SingleInstance();
-        builder.RegisterType<CommonContext>().As<ICommonContext>().SingleInstance();
-        builder.RegisterType<CommonObjectFactory>().As<ICommonObjectFactory>().SingleInstance();
-        builder.RegisterType<CommonEventFactory>().As<ICommonEventFactory>().SingleInstance();
-        builder.RegisterType<CommonMessageFactory>().As<ICommonMessageFactory>().SingleInstance();
-        builder.RegisterType<ServiceStore>().As<IServiceStore>().SingleInstance();
-        builder.RegisterType<DataCollection>().As<IDataCollection>().SingleInstance();
-        builder.RegisterType<LookupCollection>().As<ILookupCollection>().SingleInstance();
-        builder.Register(_ => new MapperConfiguration(config =>
-        {
-            config.AddProfile<InteroperabilityTypeMappingProfile>();
-            config.AddProfile<CloneableTypeMappingProfile>();
-            config.AddProfile<DataAccessTypeMappingProfile>();
-        })).AsSelf().SingleInstance();
-        builder.Register(context => context.Resolve<MapperConfiguration>().CreateMapper()).As<IMapper>().SingleInstance();
-        builder.RegisterInstance(SerializationExtensions.JsonSerializerSettings).As<JsonSerializerSettings>().SingleInstance();
-        builder.RegisterGeneric(typeof(TPLConsumer<>)).As(typeof(IConsumer<>)).InstancePerDependency();
-        builder.RegisterType<TPLEventBus>().As<IEventBus>().As<IPublisher>().SingleInstance();
-        // The common context's lookups are read through the data access repositories.
-        RegisterDataAccessModule(builder);
-        return builder;
-    }
-
-    public static void RegisterLoggingModule(ContainerBuilder builder)
-    {
-        builder.RegisterType<LoggingModule>().As<ILoggingModule>().SingleInstance();
-        builder.RegisterType<LoggingService>().As<ILoggingService>().SingleInstance();
-    }
-
-    public static void RegisterSecurityModule(ContainerBuilder builder)
-    {
-        builder.RegisterType<AesManaged>().As<Aes>().SingleInstance();
-        builder.RegisterType<KeyManager>().As<IKeyManager>().SingleInstance();
-        builder.RegisterType<Aes256Encryption>().As<IEncryptionAlgorithm>().SingleInstance();
-        builder.RegisterType<EncryptionManager>().As<IEncryptionManager>().SingleInstance();
-    }
-
-    public static void RegisterConfigurationModule(ContainerBuilder builder)
-    {
-        builder.RegisterType<ConfigurationModule>().As<IConfigurationModule>().SingleInstance();
-        builder.RegisterType<ConfigurationContext>().As<IConfigurationContext>().SingleInstance();
-        builder.RegisterType<ConfigurationObjectFactory>().As<IConfigurationObjectFactory>().SingleInstance();
-        builder.RegisterType<ConfigurationMessageFactory>().As<IConfigurationMessageFactory>().SingleInstance();
-        builder.RegisterType<ConfigurationEventFactory>().As<IConfigurationEventFactory>().SingleInstance();
-        builder.RegisterType<ConfigurationService>().As<IConfigurationService>().SingleInstance();
-        builder.RegisterType<ConfigurationProvider>().As<Sytetor.Backup.Desktop.Configuration.Component.ConfigurationProvider.IConfigurationProvider>().SingleInstance();
-        builder.RegisterType<DatabaseBackedConfigurationSource>().As<IDatabaseBackedConfigurationSource>().SingleInstance();
-    }
-
     public static void RegisterDataAccessModule(ContainerBuilder builder)
     {
         builder.RegisterType<DataAccessModule>().As<IDataAccessModule>().SingleInstance();
@@ -148,16 +89,6 @@ internal static class CoreContainer
             .WithParameter("defaultDataManipulationOptions", dataManipulationOptions).InstancePerDependency();
         builder.RegisterType<DefaultDbContext>().AsSelf().As<Microsoft.EntityFrameworkCore.DbContext>().InstancePerDependency();
         builder.RegisterType<QuartzDbContext>().AsSelf().InstancePerDependency();
-    }
-
-    /// <summary>
-    /// Builds the container and, as the host's build callback does, hands it to StaticContext.
-    /// </summary>
-    public static IContainer Build(ContainerBuilder builder)
-    {
-        var container = builder.Build();
-        StaticContext.AutofacServiceProvider = container;
-        return container;
     }
 
     /// <summary>

@@ -45,42 +45,10 @@ public static class CloudStandIn
 }
 
 /// <summary>
-/// The communication registrations of the agent's Startup.RegisterCommunicationModule that the
-/// API clients under test need, and a sign-in to the stand-in that leaves the token in the runtime.
+/// A sign-in to the stand-in that leaves the token in the runtime.
 /// </summary>
 public static class CloudHost
 {
-    public static void RegisterCommunication(ContainerBuilder builder)
-    {
-        _ = CloudStandIn.BaseUrl;
-        builder.RegisterType<CommunicationContext>().As<ICommunicationContext>().SingleInstance();
-        builder.RegisterType<CommunicationObjectFactory>().As<ICommunicationObjectFactory>().SingleInstance();
-        builder.RegisterType<CommunicationMessageFactory>().As<ICommunicationMessageFactory>().SingleInstance();
-        builder.RegisterType<CommunicationEventFactory>().As<ICommunicationEventFactory>().SingleInstance();
-        builder.RegisterType<AuthenticationApiClient>().As<IAuthenticationApiClient>().SingleInstance();
-        builder.RegisterType<OrganizationApiClient>().As<IOrganizationApiClient>().SingleInstance();
-        builder.RegisterType<ShareApiClient>().As<IShareApiClient>().SingleInstance();
-        builder.RegisterType<ArchiveApiClient>().As<IArchiveApiClient>().SingleInstance();
-        builder.RegisterType<PstFileApiClient>().As<IPstFileApiClient>().SingleInstance();
-        builder.RegisterType<ApiClient>().As<IApiClient>().InstancePerDependency();
-        builder.RegisterInstance(new ApiRequestOptions
-        {
-            SendContentChunked = false, UseDataWrapper = true, AllowDataFromFailedResponses = false,
-            ExceptionsHandledExternally = false, HasSecurityCriticalContent = false, NumberOfRetries = 2,
-            RetryDelay = TimeSpan.FromSeconds(3), PublishExceptions = true, RequestTimeout = TimeSpan.FromSeconds(90),
-        }).SingleInstance().AsSelf();
-        builder.RegisterType<CommonContext>().As<ICommonContext>().SingleInstance();
-        builder.RegisterType<CommonObjectFactory>().As<ICommonObjectFactory>().SingleInstance();
-        builder.RegisterType<CommonEventFactory>().As<ICommonEventFactory>().SingleInstance();
-        builder.RegisterType<CommonMessageFactory>().As<ICommonMessageFactory>().SingleInstance();
-        builder.RegisterType<DefaultStreamCompressor>().As<IStreamCompressor>().SingleInstance();
-        builder.Register(_ => new MapperConfiguration(config =>
-        {
-            config.AddProfile<InteroperabilityTypeMappingProfile>();
-            config.AddProfile<CommunicationTypeMappingProfile>();
-        }).CreateMapper()).As<IMapper>().SingleInstance();
-    }
-
     public static async Task SignInAsync(IContainer container)
     {
         var login = await container.Resolve<IAuthenticationApiClient>().LoginAsync(new LoginInfo { Email = CloudStandIn.User, Password = CloudStandIn.Password });

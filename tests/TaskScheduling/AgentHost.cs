@@ -16,9 +16,7 @@ using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 namespace Sytetor.Backup.Desktop.Tests.TaskScheduling;
 
 /// <summary>
-/// The shared registrations the agent's Startup makes for every module (configuration, runtime,
-/// service store, data collection, mapper, logging), with two test doubles: an in-memory
-/// repository in place of the SQLite one and a publisher that records what is published.
+/// The collection of the tests that build the agent's container.
 /// </summary>
 public static class AgentHost
 {
@@ -27,33 +25,4 @@ public static class AgentHost
     /// tests that build one run one after another.
     /// </summary>
     public const string Collection = "Agent container";
-
-    public static ContainerBuilder CreateBuilder(RecordingPublisher publisher)
-    {
-        var builder = new ContainerBuilder();
-        builder.RegisterType<GlobalConfiguration>().As<IGlobalConfiguration>().SingleInstance();
-        builder.RegisterType<RuntimeInfo>().As<IRuntimeInfo>().SingleInstance();
-        builder.RegisterType<ServiceStore>().As<IServiceStore>().SingleInstance();
-        builder.RegisterType<DataCollection>().As<IDataCollection>().SingleInstance();
-        builder.RegisterType<LookupCollection>().As<ILookupCollection>().SingleInstance();
-        builder.RegisterInstance(new MapperConfiguration(_ => { }).CreateMapper()).As<IMapper>();
-        builder.RegisterInstance(NullLoggerFactory.Instance).As<ILoggerFactory>();
-        builder.RegisterGeneric(typeof(NullLogger<>)).As(typeof(ILogger<>)).SingleInstance();
-        builder.RegisterGeneric(typeof(DatabaseBackup.InMemoryRepository<,>)).As(typeof(IDataEntityRepository<,>)).As(typeof(IRepository<,>)).SingleInstance();
-        builder.RegisterInstance(publisher).As<IPublisher>();
-        builder.RegisterBuildCallback(scope => StaticContext.AutofacServiceProvider = scope);
-        return builder;
-    }
 }
-
-public class RecordingPublisher : IPublisher
-{
-    public ConcurrentQueue<(object Event, string Topic)> Published { get; } = new();
-
-    public Task PublishAsync<TEvent>(TEvent @event, string topicName, Action<Exception>? onError = null) where TEvent : IEvent
-    {
-        Published.Enqueue((@event, topicName));
-        return Task.CompletedTask;
-    }
-}
-
