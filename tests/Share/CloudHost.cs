@@ -28,8 +28,7 @@ namespace Sytetor.Backup.Desktop.Tests.Share;
 /// </summary>
 public static class CloudStandIn
 {
-    public const string User = "agent@example.local";
-    public const string Password = "s3cret";
+    public const string User = Communication.CloudStandIn.User, Password = Communication.CloudStandIn.Password;
 
     private static readonly Lazy<string> BaseUrlValue = new(Start);
 
