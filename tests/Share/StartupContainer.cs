@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.APIService;
@@ -15,7 +16,8 @@ namespace Sytetor.Backup.Desktop.Tests.Share;
 /// </summary>
 public sealed class StartupContainer : IDisposable
 {
-    public List<string> Log { get; } = new();
+    // Read by the tests while the agent's threads still write to it.
+    public ConcurrentQueue<string> Log { get; } = new();
     public IContainer Container { get; }
 
     public StartupContainer(Action<ContainerBuilder>? extra = null)
@@ -41,19 +43,19 @@ public sealed class StartupContainer : IDisposable
         Container.Dispose();
     }
 
-    private sealed class ListLoggerProvider(List<string> log) : ILoggerProvider
+    private sealed class ListLoggerProvider(ConcurrentQueue<string> log) : ILoggerProvider
     {
         public ILogger CreateLogger(string categoryName) => new ListLogger(log, categoryName);
         public void Dispose() { }
     }
 
-    private sealed class ListLogger(List<string> log, string category) : ILogger
+    private sealed class ListLogger(ConcurrentQueue<string> log, string category) : ILogger
     {
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
         public bool IsEnabled(LogLevel logLevel) => true;
         public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
         {
-            lock (log) log.Add($"{logLevel} {category}: {formatter(state, exception)}{(exception == null ? "" : " " + exception)}");
+            log.Enqueue($"{logLevel} {category}: {formatter(state, exception)}{(exception == null ? "" : " " + exception)}");
         }
     }
 }
