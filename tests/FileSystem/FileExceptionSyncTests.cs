@@ -1,16 +1,13 @@
 using Autofac;
 using Sytetor.Backup.Desktop.FileSystem;
-using Sytetor.Backup.Desktop.FileSystem.Context;
-using Sytetor.Backup.Desktop.FileSystem.Factory;
-using Sytetor.Backup.Desktop.FileSystem.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Context;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Factory;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
+using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
@@ -20,27 +17,21 @@ namespace Sytetor.Backup.Desktop.Tests.FileSystem;
 /// The file-system module's daily pass: the file errors of the last two days are reported to the
 /// cloud by the files' cloud ids, and the local history is cleared.
 /// </summary>
-[Collection(AgentCollection.Name)]
+[Collection(CoreCollection.Name)]
 public class FileExceptionSyncTests : IDisposable, IFileExceptionLogApiClientV2
 {
     private readonly List<FileExceptionApiContractV2> _sent = new();
+    private readonly StartupContainer _agent;
     private readonly IContainer _container;
 
     public FileExceptionSyncTests()
     {
-        _container = AgentContainer.Build(builder =>
-        {
-            builder.RegisterType<FileSystemModule>().As<IFileSystemModule>().SingleInstance();
-            builder.RegisterType<FileSystemContext>().As<IFileSystemContext>().SingleInstance();
-            builder.RegisterType<FileSystemObjectFactory>().As<IFileSystemObjectFactory>().SingleInstance();
-            builder.RegisterType<FileSystemMessageFactory>().As<IFileSystemMessageFactory>().SingleInstance();
-            builder.RegisterType<FileSystemEventFactory>().As<IFileSystemEventFactory>().SingleInstance();
-            builder.RegisterType<FileExceptionHistoryService>().As<IFileExceptionHistoryService>().SingleInstance();
-            builder.RegisterInstance(this).As<IFileExceptionLogApiClientV2>();
-        }, _ => { });
+        // The agent's container; the cloud's file-error log is the test's.
+        _agent = new StartupContainer(builder => builder.RegisterInstance(this).As<IFileExceptionLogApiClientV2>().ExternallyOwned());
+        _container = _agent.Container;
     }
 
-    public void Dispose() => _container.Dispose();
+    public void Dispose() => _agent.Dispose();
 
     public Task CreateAsync(FileExceptionApiContractV2 apiContract)
     {

@@ -23,7 +23,7 @@ using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.FileSystem;
 
-[Collection(AgentCollection.Name)]
+[Collection(CoreCollection.Name)]
 public class FileSystemDiscoveryTests : IDisposable
 {
     private readonly string _root = Directory.CreateTempSubdirectory("fs-discovery-").FullName;

@@ -19,7 +19,7 @@ namespace Sytetor.Backup.Desktop.Tests.FileSystem;
 /// The discovery index (the agent's SQLite database) read through the entry manager, which
 /// narrows it with the filterer.
 /// </summary>
-[Collection(AgentCollection.Name)]
+[Collection(CoreCollection.Name)]
 public class FileSystemEntryFiltererTests : IDisposable
 {
     private readonly StartupContainer _agent;

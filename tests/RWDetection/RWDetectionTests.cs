@@ -22,7 +22,7 @@ using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.RWDetection;
 
-[Collection(AgentCollection.Name)]
+[Collection(CoreCollection.Name)]
 public class RWDetectionTests : IAsyncLifetime
 {
     private readonly CloudExtensions _cloud = new();
