@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.Communication;
@@ -65,15 +64,5 @@ public class CloudStandIn : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
         return port;
-    }
-
-    /// <summary>Answers every call with a finished task or the default value.</summary>
-    public class Answers : DispatchProxy
-    {
-        protected override object? Invoke(MethodInfo? method, object?[]? args) =>
-            method!.ReturnType == typeof(Task) ? Task.CompletedTask
-            : method.ReturnType.IsGenericType && method.ReturnType.GetGenericTypeDefinition() == typeof(Task<>)
-                ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(method.ReturnType.GetGenericArguments()[0]).Invoke(null, [null])
-                : method.ReturnType.IsValueType ? Activator.CreateInstance(method.ReturnType) : null;
     }
 }
