@@ -262,4 +262,28 @@ public class FolderBackupJobTests : IAsyncLifetime
         Assert.Contains((await Service.GetRestoreTasksAsync()).Data, task => task.Destination == destination);
         Directory.Delete(destination, true);
     }
+
+    [Fact]
+    public async Task Reinstall_OnANewInstallation_TheCloudFolderAndItsFilesComeBack()
+    {
+        Write("sub/a.txt", 5);
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+        var file = Path.Join(Root, "sub/a.txt");
+        var bytes = await System.IO.File.ReadAllBytesAsync(file);
+        // The agent installed anew: its database empty, the folder's content gone from the disk.
+        await Service.StopAsync(Service.Context.MessageFactory.CreateServiceRequest(this));
+        Agent.Dispose();
+        Directory.Delete(Path.Join(Root, "sub"), true);
+        await InitializeAsync();
+        var reinstall = Agent.Resolve<IReinstallService>();
+        var inCloud = (await reinstall.GetFoldersExistInTheCloudAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data;
+        Agent.Resolve<IRuntimeInfo>().ReInstallFolders = [inCloud.Single(folder => folder.Path == Root)]; // the folders the user picks as the installation is made
+
+        var result = await reinstall.ReinstallAsync(true);
+
+        Assert.True(result.Data);
+        for (var i = 0; i < 100 && !System.IO.File.Exists(file); i++) await Task.Delay(200);
+        Assert.Equal(bytes, await System.IO.File.ReadAllBytesAsync(file));
+    }
 }

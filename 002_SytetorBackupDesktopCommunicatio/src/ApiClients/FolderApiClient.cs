@@ -152,6 +152,8 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
         return await this.ExecuteCloudActivityAsync(folder, CloudActivityMonitoredFolder.Create, async ct =>
         {
             var folderDataTransferModel = this._mapper.Map<FolderInfo>(folder);
+            // The parent is sent by its cloud id, as UpdateFolderAsync sends it.
+            folderDataTransferModel.ParentId = folder.Parent?.CloudId;
         
             var dataTransferModelFolder = await this.ApiClient.PostAsync<FolderInfo>("", this._emptyQueryParametersCollection, folderDataTransferModel, ct: this._cancellationTokenSource.Token);
 
