@@ -456,6 +456,8 @@ JsonNode Enrich(string coll, JsonObject item)
 {
     var o = (JsonObject)item.DeepClone();
     if (coll == "product/v1/sql/db-backup/items" && Get("product/v1/sql/files", Str(item["fileId"])) is { } itemFile) o["file"] = Enrich("product/v1/sql/files", itemFile);
+    // A folder is returned with the number of files in it and in its sub-folders.
+    if (coll == "product/v1/folders") o["totalFileCount"] = Descendants(coll, Str(item["id"])).Prepend(item).Sum(f => Children("product/v1/files", coll, Str(f["id"])).Count());
     if (coll.EndsWith("/files") && Child(coll, "versions") is { } vc)
     {
         var vs = Children(vc, coll, Str(item["id"])).OrderBy(v => Num(v["versionNumber"])).ToList();

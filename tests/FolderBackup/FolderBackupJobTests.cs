@@ -285,5 +285,8 @@ public class FolderBackupJobTests : IAsyncLifetime
         Assert.True(result.Data);
         for (var i = 0; i < 100 && !System.IO.File.Exists(file); i++) await Task.Delay(200);
         Assert.Equal(bytes, await System.IO.File.ReadAllBytesAsync(file));
+        ReinstallTaskResponse task = null!;
+        for (var i = 0; i < 50 && task?.DownloadedFileCount != 1; i++, await Task.Delay(200)) task = Assert.Single((await reinstall.GetReinstallTasksAsync()).Data);
+        Assert.Equal((Root, 1L, 1L), (task.Folder.Path, task.DownloadedFileCount, task.TotalFileCount));
     }
 }
