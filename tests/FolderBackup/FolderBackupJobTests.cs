@@ -18,6 +18,9 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Services;
 using Sytetor.Backup.Desktop.Synchronization.Configurations;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Tests.DataAccess;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
@@ -278,7 +281,13 @@ public class FolderBackupJobTests : IAsyncLifetime
         await InitializeAsync();
         var reinstall = Agent.Resolve<IReinstallService>();
         var inCloud = (await reinstall.GetFoldersExistInTheCloudAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data;
-        Agent.Resolve<IRuntimeInfo>().ReInstallFolders = [inCloud.Single(folder => folder.Path == Root)]; // the folders the user picks as the installation is made
+        var installations = Agent.Resolve<IInstallationService>();
+        var active = Agent.Resolve<IRuntimeInfo>().ActiveInstallation;
+        installations.Context.Configuration.ClientPolicy.ActiveInstallationId = active.Id; // as the configuration loads it at start
+        (await installations.SetActiveInstallationAsync(Request(new Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation
+        {
+            Id = active.Id, CloudId = active.CloudId, User = active.User, InstallationType = InstallationType.Reinstall, Folders = [inCloud.Single(folder => folder.Path == Root)]
+        }))).ThrowIfFailedOrNot(true, "not set"); // the folders the user picks as the installation is made
 
         var result = await reinstall.ReinstallAsync(true);
 

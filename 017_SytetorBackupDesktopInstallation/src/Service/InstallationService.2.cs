@@ -72,6 +72,11 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 var saveResult = await this._configurationService.CreateOrUpdateGlobalConfigurationAsync(saveRequest);
                 saveResult.ThrowIfFailedOrNot(true, "Couldn't save configuration!");
                 this.Context.Runtime.ActiveInstallation = request.Data;
+                // The folders picked for a reinstall are the ones the reinstall service restores.
+                if (request.Data.InstallationType == InstallationType.Reinstall)
+                {
+                    this.Context.Runtime.ReInstallFolders = request.Data.Folders;
+                }
                 // A blank or whitespace local user name falls back to the user name of the
                 // process.
                 this.Context.Runtime.CurrentOsUser = string.IsNullOrWhiteSpace(request.Data.LocalUserName)
