@@ -154,6 +154,36 @@ public class FolderBackupJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task FileCreatedInAWatchedFolder_IsUploadedAndListed()
+    {
+        Write("a.txt", 5);
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+
+        Write("b.txt", 9);
+
+        var cloud = await CloudFilesAsync(f => f.ContainsKey(Path.Join(Root, "b.txt")));
+        Assert.Equal((9, 1), cloud[Path.Join(Root, "b.txt")]);
+    }
+
+    [Fact]
+    public async Task ChangedFile_ItsNewLengthIsStoredAndListed()
+    {
+        Write("a.txt", 5);
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+
+        Write("a.txt", 8, seed: 1);
+        System.IO.File.SetLastWriteTime(Path.Join(Root, "a.txt"), DateTime.Now.AddMinutes(1));
+
+        await CloudFilesAsync(f => f.GetValueOrDefault(Path.Join(Root, "a.txt")).Versions == 2);
+        var files = Agent.Resolve<IDataEntityRepository<File, long>>();
+        async Task<long?> StoredLengthAsync() => (await files.FirstOrDefaultAsync(f => f.Path == Path.Join(Root, "a.txt")))?.Length;
+        for (var i = 0; i < 50 && await StoredLengthAsync() != 8; i++) await Task.Delay(200); // stored once the upload's result is handled
+        Assert.Equal(8, await StoredLengthAsync());
+    }
+
+    [Fact]
     public async Task ExcludedSubFolder_ItsChangedFilesAreNotUploaded()
     {
         Write("keep/a.txt", 5);

@@ -248,6 +248,19 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
             return;
         }
 
+        // A file created under a known folder is taken into the index and backed up.
+        var parentPath = Path.GetDirectoryName(arg.Path);
+        if (arg.ChangeType is FileSystemChangeTypes.Created && System.IO.File.Exists(arg.Path) &&
+            await _folderRepository.FirstOrDefaultAsync(f => f.Path == parentPath && f.DeletedAt == null) is { } parent)
+        {
+            var created = Context.ObjectFactory.CreateFile(arg.Path);
+            created.ParentId = parent.Id;
+            created.MonitoredFolderId = parent.MonitoredFolderId ?? parent.Id;
+            created.ChangeDetectedBy = FilesystemChangeDetectionSource.FilesystemCreateEvent;
+            await AddAsync(created, ct);
+            return;
+        }
+
         await _deleteQueue.SendAsync(new RWFeedEvent
         {
             Path = arg.Path

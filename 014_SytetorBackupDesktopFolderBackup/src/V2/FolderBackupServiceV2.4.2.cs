@@ -209,6 +209,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                 else
                 {
                     var reportedBytes = se.File.UpdateLength();
+                    await _fileRepositoryFactory.ScopeAsync(repository => repository.UpdateAsync(se.File, options => options.UpdateReferencedEntities = false));
                     mf.MonitoredLength += reportedBytes;
                     mf.TotalLength += reportedBytes;
                 }
