@@ -257,6 +257,7 @@ public class FolderBackupJobTests : IAsyncLifetime
     public async Task DeletedFolder_IsGoneLocallyAndInTheCloud()
     {
         var added = await AddAsync(Root);
+        await CloudFilesAsync(_ => true); // its first synchronisation has ended
 
         var removed = await Service.RemoveAsync(Request(Service.Context.ObjectFactory.CreateRemoveFolderRequest(added.Data.Id, false, true)));
 
@@ -290,8 +291,10 @@ public class FolderBackupJobTests : IAsyncLifetime
 
         Assert.True(restored.Data);
         var copy = Path.Join(destination, Path.GetFileName(Root), "sub/a.txt");
-        for (var i = 0; i < 100 && !System.IO.File.Exists(copy); i++) await Task.Delay(200);
-        Assert.Equal(await System.IO.File.ReadAllBytesAsync(Path.Join(Root, "sub/a.txt")), await System.IO.File.ReadAllBytesAsync(copy));
+        var bytes = await System.IO.File.ReadAllBytesAsync(Path.Join(Root, "sub/a.txt"));
+        // The download writes into the file itself, so it is read until its content is whole.
+        for (var i = 0; i < 100 && !(System.IO.File.Exists(copy) && System.IO.File.ReadAllBytes(copy).SequenceEqual(bytes)); i++) await Task.Delay(200);
+        Assert.Equal(bytes, await System.IO.File.ReadAllBytesAsync(copy));
         Assert.Contains((await Service.GetRestoreTasksAsync()).Data, task => task.Destination == destination);
         Directory.Delete(destination, true);
     }
@@ -322,7 +325,7 @@ public class FolderBackupJobTests : IAsyncLifetime
         var result = await reinstall.ReinstallAsync(true);
 
         Assert.True(result.Data);
-        for (var i = 0; i < 100 && !System.IO.File.Exists(file); i++) await Task.Delay(200);
+        for (var i = 0; i < 100 && !(System.IO.File.Exists(file) && System.IO.File.ReadAllBytes(file).SequenceEqual(bytes)); i++) await Task.Delay(200);
         Assert.Equal(bytes, await System.IO.File.ReadAllBytesAsync(file));
         ReinstallTaskResponse task = null!;
         for (var i = 0; i < 50 && task?.DownloadedFileCount != 1; i++, await Task.Delay(200)) task = Assert.Single((await reinstall.GetReinstallTasksAsync()).Data);
