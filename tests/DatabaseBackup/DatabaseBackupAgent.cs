@@ -41,7 +41,9 @@ public sealed class DatabaseBackupAgent : IAsyncDisposable
         CoreContainer.DeleteDatabases();
         var agent = host.Agent = new StartupContainer();
         var dataAccess = agent.Resolve<IDataAccessService>();
-        (await dataAccess.EnsureDatabaseAsync(dataAccess.Context.MessageFactory.CreateServiceRequest(host))).ThrowIfFailedOrNot(true);
+        var ensured = await dataAccess.EnsureDatabaseAsync(dataAccess.Context.MessageFactory.CreateServiceRequest(host));
+        if (!ensured.IsSuccessful) Console.Error.WriteLine(string.Join("\n", agent.Log.Where(line => line.StartsWith("Warning") || line.StartsWith("Error"))));
+        ensured.ThrowIfFailedOrNot(true);
         await agent.Resolve<IApplicationManagerModule>().InitializeAsync(host);
 
         // The active installation, as installing the agent leaves it.
@@ -99,6 +101,9 @@ public sealed class DatabaseBackupAgent : IAsyncDisposable
     {
         var folders = Resolve<IFolderBackupService>();
         await folders.StopAsync(folders.Context.MessageFactory.CreateServiceRequest(this));
+        // The modules started above are stopped too, so none of their work reaches the next agent's database.
+        foreach (IModule module in new IModule[] { Resolve<ITaskSchedulingModule>(), Resolve<ISynchronizationModule>(), Resolve<IVersionManagementModule>() })
+            await module.StopAsync(this);
         Agent.Dispose();
         Directory.Delete(TempDirectory, true);
     }

@@ -81,6 +81,9 @@ internal sealed class EmailBackupAgent : IDisposable
 
     public void Dispose()
     {
+        // Stopped, so none of its work reaches the next agent's database.
+        var uploads = Agent.Resolve<IFileUploadService>();
+        uploads.StopAsync(uploads.Context.MessageFactory.CreateServiceRequest(this)).Wait();
         Agent.Dispose();
         Directory.Delete(Folder, true);
     }

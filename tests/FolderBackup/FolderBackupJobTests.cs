@@ -86,9 +86,19 @@ public class FolderBackupJobTests : IAsyncLifetime
 
     public async Task DisposeAsync()
     {
-        await Service.StopAsync(Service.Context.MessageFactory.CreateServiceRequest(this));
-        Agent.Dispose();
+        await StopAgentAsync();
         Directory.Delete(Root, true);
+    }
+
+    /// <summary>Stops the services the test started, so none of their work reaches the next agent's database.</summary>
+    private async Task StopAgentAsync()
+    {
+        await Service.StopAsync(Service.Context.MessageFactory.CreateServiceRequest(this));
+        var uploads = Agent.Resolve<IFileUploadService>();
+        await uploads.StopAsync(uploads.Context.MessageFactory.CreateServiceRequest(this));
+        var downloads = Agent.Resolve<IFileDownloadService>();
+        await downloads.StopAsync(downloads.Context.MessageFactory.CreateServiceRequest(this));
+        Agent.Dispose();
     }
 
     protected void Write(string relativePath, int length, int seed = 0)
@@ -167,6 +177,21 @@ public class FolderBackupJobTests : IAsyncLifetime
 
         var cloud = await CloudFilesAsync(f => f.ContainsKey(Path.Join(Root, "b.txt")));
         Assert.Equal((9, 1), cloud[Path.Join(Root, "b.txt")]);
+    }
+
+    [Fact]
+    public async Task FolderCreatedInAWatchedFolder_BelongsToItsMonitoredRoot()
+    {
+        var added = await AddAsync(Root);
+        await CloudFilesAsync(_ => true);
+
+        Directory.CreateDirectory(Path.Join(Root, "new"));
+
+        var folders = Agent.Resolve<IDataEntityRepository<Folder, long>>();
+        Folder? created = null;
+        for (var i = 0; i < 50 && created == null; i++, await Task.Delay(200)) created = await folders.FirstOrDefaultAsync(f => f.Path == Path.Join(Root, "new"));
+        Assert.Equal((added.Data.Id, ManagedFileSystemEntryType.MonitoredChild), (created!.MonitoredFolderId, created.ManagedType));
+        Assert.DoesNotContain(await RootFoldersAsync(), folder => folder.Path == created.Path);
     }
 
     [Fact]
@@ -308,8 +333,7 @@ public class FolderBackupJobTests : IAsyncLifetime
         var file = Path.Join(Root, "sub/a.txt");
         var bytes = await System.IO.File.ReadAllBytesAsync(file);
         // The agent installed anew: its database empty, the folder's content gone from the disk.
-        await Service.StopAsync(Service.Context.MessageFactory.CreateServiceRequest(this));
-        Agent.Dispose();
+        await StopAgentAsync();
         Directory.Delete(Path.Join(Root, "sub"), true);
         await InitializeAsync();
         var reinstall = Agent.Resolve<IReinstallService>();

@@ -1389,9 +1389,9 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
             }
 
             createdFolder.ParentId = parentFolder.Id;
-            // The new folder belongs to the parent's monitored root. For a direct child of a root,
-            // this value is the root's own MonitoredFolderId.
-            createdFolder.MonitoredFolderId = parentFolder.MonitoredFolderId;
+            // The new folder belongs to the parent's monitored root; a direct child of a root belongs
+            // to the root itself.
+            createdFolder.MonitoredFolderId = parentFolder.MonitoredFolderId ?? parentFolder.Id;
             createdFolder.Parent = await _folderRepo.GetAsync(createdFolder.ParentId.Value);
 
             createdFolder.ChangeDetectedBy = moveDetectedBy;
