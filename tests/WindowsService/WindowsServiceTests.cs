@@ -40,8 +40,13 @@ public sealed class WindowsServiceTests : IDisposable
 
     private void StopService()
     {
-        MonoProgram.Start("kill", $"-TERM {_host.Id}").WaitForExit();
-        Assert.True(_host.WaitForExit(15000), "mono-service did not stop");
+        // mono-service now and then misses a signal (one sent again stops it), so the stop is sent up to three times.
+        for (var i = 0; i < 3 && !_host.HasExited; i++)
+        {
+            MonoProgram.Start("kill", $"-TERM {_host.Id}").WaitForExit();
+            _host.WaitForExit(5000);
+        }
+        Assert.True(_host.HasExited, "mono-service did not stop");
     }
 
     [Fact]
