@@ -275,11 +275,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.TypeMappings
             CreateMap<Domains.Configuration.Model.IFeatureList, Domains.Communication.Model.ApiContract.Installation.FeatureList>()
                 .ReverseMap();
 
-            // The policy's folders as the configuration keeps them, each a policy folder at its path.
-            CreateMap<IEnumerable<Domains.Communication.Model.ApiContract.Policy.PolicyFolderInfo>, PolicyFolders>()
-                .ForMember(destination => destination.List, options => options.MapFrom((source, destination) =>
-                    source.Select(folder => new DomainEntity.Folder { Path = folder.Path, Name = System.IO.Path.GetFileName(folder.Path), IsPolicyFolder = true, IsKnownFolder = folder.KnownFolder != null }).ToList()));
-
             // The cloud's feature list as the configuration keeps it: one feature per agent feature and one
             // installation feature per operating system.
             CreateMap<Domains.Communication.Model.ApiContract.Installation.FeatureList, Domains.Configuration.Model.FeatureList>()
