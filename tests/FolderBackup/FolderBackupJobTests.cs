@@ -153,7 +153,7 @@ public class FolderBackupJobTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task ChangedFile_IsUploadedAsANewVersion()
+    public async Task ChangedFile_IsUploadedAsANewVersion_AndItsNewLengthIsStored()
     {
         Write("a.txt", 5);
         await AddAsync(Root);
@@ -164,6 +164,10 @@ public class FolderBackupJobTests : IAsyncLifetime
 
         var cloud = await CloudFilesAsync(f => f.GetValueOrDefault(Path.Join(Root, "a.txt")).Versions == 2);
         Assert.Equal(2, cloud[Path.Join(Root, "a.txt")].Versions);
+        var files = Agent.Resolve<IDataEntityRepository<File, long>>();
+        async Task<long?> StoredLengthAsync() => (await files.FirstOrDefaultAsync(f => f.Path == Path.Join(Root, "a.txt")))?.Length;
+        for (var i = 0; i < 50 && await StoredLengthAsync() != 8; i++) await Task.Delay(200); // stored once the upload's result is handled
+        Assert.Equal(8, await StoredLengthAsync());
     }
 
     [Fact]
@@ -192,23 +196,6 @@ public class FolderBackupJobTests : IAsyncLifetime
         for (var i = 0; i < 50 && created == null; i++, await Task.Delay(200)) created = await folders.FirstOrDefaultAsync(f => f.Path == Path.Join(Root, "new"));
         Assert.Equal((added.Data.Id, ManagedFileSystemEntryType.MonitoredChild), (created!.MonitoredFolderId, created.ManagedType));
         Assert.DoesNotContain(await RootFoldersAsync(), folder => folder.Path == created.Path);
-    }
-
-    [Fact]
-    public async Task ChangedFile_ItsNewLengthIsStoredAndListed()
-    {
-        Write("a.txt", 5);
-        await AddAsync(Root);
-        await CloudFilesAsync(f => f.Count == 1);
-
-        Write("a.txt", 8, seed: 1);
-        System.IO.File.SetLastWriteTime(Path.Join(Root, "a.txt"), DateTime.Now.AddMinutes(1));
-
-        await CloudFilesAsync(f => f.GetValueOrDefault(Path.Join(Root, "a.txt")).Versions == 2);
-        var files = Agent.Resolve<IDataEntityRepository<File, long>>();
-        async Task<long?> StoredLengthAsync() => (await files.FirstOrDefaultAsync(f => f.Path == Path.Join(Root, "a.txt")))?.Length;
-        for (var i = 0; i < 50 && await StoredLengthAsync() != 8; i++) await Task.Delay(200); // stored once the upload's result is handled
-        Assert.Equal(8, await StoredLengthAsync());
     }
 
     [Fact]
