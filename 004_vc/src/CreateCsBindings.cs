@@ -58,25 +58,6 @@ public enum ALNEMEX_BACKUP_IMAGE_CONVERTER_TYPE : int {
     VMDK = 2,
 }
 
-public enum ALNEMEX_COMPRESSION_TYPE : ushort {
-    none = 0,
-    lz4 = 1,
-    zstd = 2,
-    INVALID = 3,
-}
-
-/// <summary>
-/// BLAKE3 is zero, so a default or zeroed field means BLAKE3, not NONE.
-/// </summary>
-public enum ALNEMEX_HASH_TYPE : ushort {
-    BLAKE3 = 0,
-    MEOW = 1,
-    XXH128 = 2,
-    XXH64 = 3,
-    XXH32 = 4,
-    NONE = 5,
-}
-
 /// <summary>
 /// Values are passed through as zstd levels: negatives are faster, lighter modes and higher
 /// positives compress harder. DONT_COMPRESS (-1) sits between them numerically, so never compare

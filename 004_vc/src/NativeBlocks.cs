@@ -14,14 +14,6 @@ internal struct NativeBlock35
 	private long _data;
 }
 
-[StructLayout(LayoutKind.Sequential, Size = 36)]
-[NativeCppClass]
-[UnsafeValueType]
-internal struct NativeBlock36
-{
-	private long _data;
-}
-
 [StructLayout(LayoutKind.Sequential, Size = 37)]
 [NativeCppClass]
 [UnsafeValueType]
@@ -78,14 +70,6 @@ internal struct NativeBlock45
 	private long _data;
 }
 
-[StructLayout(LayoutKind.Sequential, Size = 47)]
-[NativeCppClass]
-[UnsafeValueType]
-internal struct NativeBlock47
-{
-	private long _data;
-}
-
 /// <summary>
 /// Size, not the int field, sets the footprint of 20 bytes.
 /// </summary>
@@ -113,13 +97,6 @@ internal struct NativeBlock20B
 [StructLayout(LayoutKind.Sequential, Size = 28)]
 [NativeCppClass]
 internal struct NativeBlock28B
-{
-	private int _data;
-}
-
-[StructLayout(LayoutKind.Sequential, Size = 12)]
-[NativeCppClass]
-internal struct NativeBlock12
 {
 	private int _data;
 }
@@ -302,13 +279,6 @@ internal struct Async_IO_Handle
 [StructLayout(LayoutKind.Sequential, Size = 8)]
 [NativeCppClass]
 internal struct BG_Allocation_Header
-{
-	private long _data;
-}
-
-[StructLayout(LayoutKind.Sequential, Size = 64)]
-[NativeCppClass]
-internal struct BG_Arena
 {
 	private long _data;
 }

@@ -16,10 +16,6 @@ internal partial class Module1
 
 	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern int alnemex_library_check_leaks();
-
-	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
-	[SuppressUnmanagedCodeSecurity]
 	internal static extern void push_leak_context();
 
 	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
@@ -81,10 +77,6 @@ internal partial class Module1
 
 	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal unsafe static extern void free_backup_metadata(Backup_Metadata* p0);
-
-	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
-	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern Backup_Manager* init_backup_manager();
 
 	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
@@ -125,11 +117,6 @@ internal partial class Module1
 	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void stream_disable_real_file_hash(Backup_Stream* p0);
-
-	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
-	[SuppressUnmanagedCodeSecurity]
-	[return: MarshalAs(UnmanagedType.U1)]
-	internal unsafe static extern bool terminate_backup_success(Backup_Stream* p0, sbyte* p1);
 
 	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
@@ -233,6 +220,93 @@ internal partial class Module1
 	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal unsafe static extern void release_vss_context(Alnemex_VSS_SQL_Restore_Ctx* p0);
+
+	// The engine's own file, arena, string and array routines and the native side of the C++/CLI
+	// module's start-up that 004_vc/src/Module1.cs names; they were linked into the original module
+	// with the engine. Nothing built calls them, and the engine's stand-in does not export them.
+	internal static bool xj, xl, xo, xr, ph;
+	internal static int xm;
+	internal static ulong zm;
+	internal unsafe static delegate*<void>* zl, zp;
+	internal static uint __scrt_native_dllmain_reason;
+	internal static __scrt_native_startup_state __scrt_current_native_startup_state;
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal unsafe static extern ulong utf8nlen(sbyte* p0, ulong p1);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal unsafe static extern void ada(NativeBlock24L* p0, ulong p1, int p2, sbyte* p3);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal unsafe static extern IO_Result write__file(File* p0, void* p1, ulong p2, long p3, Async_IO_Handle* p4);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal unsafe static extern IO_Result read__file(File* p0, void* p1, ulong p2, long p3, Async_IO_Handle* p4);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal unsafe static extern File open_file__raw(sbyte* p0, File_Open_Flags p1, File_Access_Flags p2, File_Share_Flags p3, File_Extra_Flags p4);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal unsafe static extern File open_file__raw(char* p0, File_Open_Flags p1, File_Access_Flags p2, File_Share_Flags p3, File_Extra_Flags p4);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static extern bool delete_file(sbyte* p0);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal unsafe static extern bool dump_file(sbyte* p0, void* p1, ulong p2);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal unsafe static extern BG_Arena* bg_arena_init_sized(ulong p0, ulong p1);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal unsafe static extern void __ehvec_dtor(void* p0, ulong p1, ulong p2, delegate*<void*, void> p3);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static extern bool afc();
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	[return: MarshalAs(UnmanagedType.U1)]
+	internal static extern bool afd();
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal static extern void afg();
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal unsafe static extern void afu(LanguageSupport* p0);
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal static extern void afx();
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal static extern void _app_exit_callback();
+
+	[DllImport(EngineLibrary, CallingConvention = CallingConvention.Cdecl)]
+	internal static extern void _exit_callback();
+
+	/// <summary>
+	/// Keeps value under ManagedValueHandle, which GetStoredValue reads as a GC handle.
+	/// </summary>
+	internal unsafe static void agj(object value)
+	{
+		ManagedValueHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+	}
+
+	internal unsafe static object agk()
+	{
+		return ManagedValueHandle == null ? null : GCHandle.FromIntPtr(new IntPtr(ManagedValueHandle)).Target;
+	}
+
+	internal unsafe static void agl()
+	{
+		if (ManagedValueHandle != null)
+		{
+			GCHandle.FromIntPtr(new IntPtr(ManagedValueHandle)).Free();
+			ManagedValueHandle = null;
+		}
+	}
 
 	/// <summary>
 	/// Copies the string and its terminator into a UTF-16 buffer that holds at least its length

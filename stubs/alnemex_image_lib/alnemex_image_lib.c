@@ -8,9 +8,10 @@
  *    the original bytes, checked against the hash kept in the metadata;
  *  - hashes are XXH3-128 / XXH64 / XXH32 from libxxhash; BLAKE3 and MEOW, not served here,
  *    are hashed with XXH3-128 as well;
- *  - there is no SQL Server and no VSS writer here: SQL backups and VSS restores are refused.
- * The leading fields of each handle are read by the managed side (see 024_BraleLix/src/Views.cs);
- * keep the two in step.
+ *  - there is no SQL Server and no VSS writer here: SQL backups and VSS restores are refused;
+ *  - the extension search of the imaging side walks the folder given with the file API.
+ * The leading fields of each handle are read by the managed side (see 024_BraleLix/src/Views.cs
+ * and NativeTypes.cs beside this file); keep them in step.
  */
 #include <dirent.h>
 #include <stdarg.h>
@@ -19,6 +20,7 @@
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <strings.h>
 #include <sys/stat.h>
 #include <time.h>
 #include <lz4.h>
@@ -65,6 +67,9 @@ EXPORT void init_alnemex_usn_library(const char *path)
     log_path = dup_str(path);
     log_line("alnemex_image_lib stand-in initialised");
 }
+
+/* The imaging side's initialiser: the same log. */
+EXPORT void init_alnemex_image_libray(const char *path) { init_alnemex_usn_library(path); }
 
 EXPORT int alnemex_library_check_leaks(void) { return (int)live_objects; }
 EXPORT void push_leak_context(void) {}
@@ -413,22 +418,24 @@ EXPORT Backup_Stream_Advance_Result read_backup_stream(Backup_Stream *s, void *b
     return r;
 }
 
-/* Writes the metadata of a stream read to its end; false (with error_description) otherwise. */
-EXPORT bool terminate_backup_success(Backup_Stream *s, const char *metadata_path)
+typedef struct { bool success; } Terminate_Backup_Result;
+
+/* Writes the metadata of a stream read to its end; no success (with error_description) otherwise. */
+EXPORT Terminate_Backup_Result terminate_backup_success(Backup_Stream *s, const char *metadata_path)
 {
     if (s->prepare_error || s->stream_error || !s->ended || s->pending_pos != s->pending_len || s->terminated) {
         set_error(&s->error_description, "stream of %s was not read to its end", s->file_name);
-        return false;
+        return (Terminate_Backup_Result){false};
     }
     FILE *f = fopen(metadata_path, "w");
-    if (!f) { set_error(&s->error_description, "couldn't write metadata %s", metadata_path); return false; }
+    if (!f) { set_error(&s->error_description, "couldn't write metadata %s", metadata_path); return (Terminate_Backup_Result){false}; }
     fprintf(f, META_MAGIC "\nchain_guid=%s\nversion=%d\nfile_path=%s\nfile_size=%llu\ncompression=%u\nhash_type=%d\nhash=%s\njournal_id=0\nbegin_usn=0\nend_usn=0\n",
             s->guid, s->version, s->file_name, (unsigned long long)s->real_length, s->compression,
             s->final_hash ? HASH_XXH128 : HASH_NONE, s->final_hash ? s->final_hash : "");
     bool ok = fclose(f) == 0;
     s->terminated = true;
     if (s->file) { fclose(s->file); s->file = NULL; }
-    return ok;
+    return (Terminate_Backup_Result){ok};
 }
 
 EXPORT void terminate_backup_fail(Backup_Stream *s)
@@ -683,4 +690,104 @@ EXPORT void release_vss_context(Alnemex_VSS_SQL_Restore_Ctx *c)
     free(c->error_description);
     free(c);
     live_objects--;
+}
+
+/* ---- extension search (the imaging side): a walk of the folder given, or of the volume's root,
+ * which is / here (one volume, the file system the agent runs on) ---- */
+
+typedef struct { char **data; uint64_t count; uint64_t capacity; } String_Array;
+
+/* Win32 SYSTEMTIME */
+typedef struct { uint16_t year, month, day_of_week, day, hour, minute, second, millisecond; } Date;
+
+typedef struct {
+    char *name;
+    uint64_t size;
+    uint64_t non_recursive_child_count;
+    bool is_directory, is_compressed, is_hidden, is_encrypted;
+    Date creation_date, modification_date;
+} FS_Extension_Search_File;
+
+typedef struct {
+    FS_Extension_Search_File *files;
+    uint64_t count;
+    bool error;
+    char *error_description;
+} FS_Extension_Search_Result;
+
+static Date local_date(time_t t)
+{
+    struct tm tm;
+    localtime_r(&t, &tm);
+    return (Date){tm.tm_year + 1900, tm.tm_mon + 1, tm.tm_wday, tm.tm_mday, tm.tm_hour, tm.tm_min, tm.tm_sec, 0};
+}
+
+/* Listed extensions are matched without their leading dot and case; an empty list takes all. */
+static bool extension_listed(const char *name, String_Array extensions)
+{
+    if (extensions.count == 0) return true;
+    const char *dot = strrchr(name, '.');
+    for (uint64_t i = 0; dot && i < extensions.count; i++) {
+        const char *e = extensions.data[i];
+        if (!strcasecmp(dot + 1, e[0] == '.' ? e + 1 : e)) return true;
+    }
+    return false;
+}
+
+static uint64_t count_entries(const char *dir)
+{
+    uint64_t n = 0;
+    DIR *d = opendir(dir);
+    if (!d) return 0;
+    for (struct dirent *e; (e = readdir(d));) n += strcmp(e->d_name, ".") && strcmp(e->d_name, "..");
+    closedir(d);
+    return n;
+}
+
+static void search_directory(FS_Extension_Search_Result *r, uint64_t *cap, DIR *d, const char *dir,
+                             String_Array extensions, bool include_directories)
+{
+    for (struct dirent *e; (e = readdir(d));) {
+        if (!strcmp(e->d_name, ".") || !strcmp(e->d_name, "..")) continue;
+        char path[4096];
+        snprintf(path, sizeof path, "%s%s%s", dir, dir[strlen(dir) - 1] == '/' ? "" : "/", e->d_name);
+        struct stat st;
+        if (lstat(path, &st) != 0) continue;
+        bool is_dir = S_ISDIR(st.st_mode);
+        if (is_dir ? include_directories : extension_listed(e->d_name, extensions)) {
+            if (r->count == *cap) r->files = realloc(r->files, (*cap = *cap ? *cap * 2 : 64) * sizeof *r->files);
+            r->files[r->count++] = (FS_Extension_Search_File){
+                .name = strdup(path), .size = is_dir ? 0 : (uint64_t)st.st_size,
+                .non_recursive_child_count = is_dir ? count_entries(path) : 0,
+                .is_directory = is_dir, .is_hidden = e->d_name[0] == '.',
+                .creation_date = local_date(st.st_ctime), .modification_date = local_date(st.st_mtime)};
+        }
+        DIR *sub = is_dir ? opendir(path) : NULL;
+        if (sub) { search_directory(r, cap, sub, path, extensions, include_directories); closedir(sub); }
+    }
+}
+
+EXPORT FS_Extension_Search_Result search_extension(char volume, String_Array extensions, const char *path,
+                                                   bool include_directories)
+{
+    FS_Extension_Search_Result r = {0};
+    uint64_t cap = 0;
+    const char *root = path ? path : "/";
+    DIR *d = opendir(root);
+    if (!d) {
+        r.error = true;
+        set_error(&r.error_description, "couldn't open %s for the extension search", root);
+        return r;
+    }
+    search_directory(&r, &cap, d, root, extensions, include_directories);
+    closedir(d);
+    return r;
+}
+
+EXPORT void free_extension_search_result(FS_Extension_Search_Result *r)
+{
+    for (uint64_t i = 0; i < r->count; i++) free(r->files[i].name);
+    free(r->files);
+    free(r->error_description);
+    *r = (FS_Extension_Search_Result){0};
 }

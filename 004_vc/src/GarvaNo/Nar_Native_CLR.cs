@@ -240,7 +240,7 @@ namespace GarvaNo
         /// Raw pointer to a native restore source; only usable inside an unsafe context, and its
         /// lifetime is not tracked by the garbage collector.
         /// </summary>
-        public unsafe Nar_Win32_Local_Restore_Source* source;
+        public unsafe Alnemex_Win32_Local_Restore_Source* source;
         public string error_description;
         public RESTORE_ERROR error_enum;
         /// <summary>
@@ -276,7 +276,7 @@ namespace GarvaNo
         /// Raw pointer to a native storage cleaner; it must stay valid while progress fields are
         /// read, since the collector does not own it.
         /// </summary>
-        public unsafe Nar_Storage_Cleaner* cleaner;
+        public unsafe Alnemex_Storage_Cleaner* cleaner;
         public UInt64 total_number_of_bytes_to_zero;
         /// <summary>
         /// Progress is zeroed_so_far over total_number_of_bytes_to_zero, for example 512 of 2048 is

@@ -67,7 +67,7 @@ namespace BraleLix
 			bool success;
 			fixed (byte* path = Module1.ToNative(metadata_path))
 			{
-				success = Module1.terminate_backup_success(stream, (sbyte*)path);
+				success = Module1.terminate_backup_success(stream, (sbyte*)path).success;
 			}
 			UpdateFields();
 			return new TerminateBackupResult { success = success, metadata_path = metadata_path };

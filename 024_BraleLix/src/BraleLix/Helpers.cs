@@ -28,7 +28,7 @@ namespace BraleLix
 		{
 			AlnemexHasher hasher = new AlnemexHasher(ALNEMEX_HASH_TYPE.MEOW);
 			byte[] buffer = new byte[1 << 20];
-			using (FileStream file = File.OpenRead(path))
+			using (FileStream file = System.IO.File.OpenRead(path))
 			{
 				int read;
 				while ((read = file.Read(buffer, 0, buffer.Length)) > 0)
