@@ -187,12 +187,12 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task UsnTask_IsCreatedReadRunThroughTheNativeEngineAndDeleted()
+    public async Task UsnTask_IsCreatedReadRunThroughTheNativeEngineAndDeleted_StatusListsItsItems_DeletedListedOnlyWhenAsked()
     {
         var usn = _agent.Resolve<IUsnDatabaseBackupService>();
         var created = await usn.CreateUsnDbBackupTaskAsync(Request(new DatabaseBackupTaskCreateRequestData
         {
-            TaskName = "usn", ServerType = DatabaseServerType.MsSqlServerUSN, ServerAddress = "localhost", DatabaseList = ["sales"],
+            TaskName = "usn", ServerType = DatabaseServerType.MsSqlServerUSN, ServerAddress = "localhost", DatabaseList = ["sales", "stock"],
             ScheduleType = TaskScheduleType.Manual, StartTime = DateTime.Now, BackupTempDirectory = _agent.TempDirectory
         }));
         Assert.True(created.IsSuccessful, created.Exception?.ToString());
@@ -200,6 +200,8 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
         var read = (await usn.GetUsnDbBackupTaskAsync(Request(created.Data.Id))).Data;
         Assert.Equal("usn", read.TaskName);
         Assert.Single((await usn.GetUsnDbBackupTaskListAsync(Request(false))).Data);
+        var status = (await usn.GetUsnDatabaseBackupItemsStatusAsync(Request<long?>(created.Data.Id))).Data;
+        Assert.Equal(["sales", "stock"], status.Select(item => item.DatabaseName).Order());
 
         // The run asks the native engine for the machine's SQL Server instances: its stand-in has none, so the run is refused.
         var task = await _agent.Resolve<USNTaskManager>().GetDatabaseBackupTaskAsync(created.Data.Id);
@@ -208,6 +210,7 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
 
         Assert.True((await usn.DeleteUsnDbBackupTaskAsync(Request(created.Data.Id))).Data);
         Assert.Empty((await usn.GetUsnDbBackupTaskListAsync(Request(false))).Data);
+        Assert.Equal("usn", Assert.Single((await usn.GetUsnDbBackupTaskListAsync(Request(true))).Data).TaskName);
     }
 
     [Fact]

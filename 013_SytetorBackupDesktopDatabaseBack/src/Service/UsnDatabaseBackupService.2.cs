@@ -138,23 +138,15 @@ public partial class UsnDatabaseBackupService : ServiceBase<IDatabaseBackupConte
 
             var databaseBackupItems = new List<DatabaseBackupItem>();
 
-            // A value of zero or below, or no value, means every enabled item. A positive id means
-            // that single item and throws if it is not found.
-            if (request.Data.HasValue && request.Data > 0)
-            {
-                var databaseBackupItem = await _taskManager.GetDatabaseBackupItemAsync(request.Data.Value);
+            // A positive id names a task: the enabled items of that task. A value of zero or below,
+            // or no value, means every enabled item of every task.
+            var databaseBackupTaskIds = request.Data > 0
+                ? [request.Data]
+                : (await _taskManager.GetDatabaseBackupTasksAsync()).Select(task => (long?)task.Id).ToList();
 
-                if (databaseBackupItem == null)
-                {
-                    throw Context.MessageFactory.CreateComponentException(this, "Invalid request. Database backup item not found! Id: " + request.Data);
-                }
-
-                databaseBackupItems.Add(databaseBackupItem);
-            }
-            else
+            foreach (var databaseBackupTaskId in databaseBackupTaskIds)
             {
-                var databaseBackupItemsResponse = await _taskManager.GetDatabaseBackupItemsAsync((long?)null);
-                databaseBackupItems = databaseBackupItemsResponse.Where(item => item.IsBackupEnabled).ToList();
+                databaseBackupItems.AddRange((await _taskManager.GetDatabaseBackupItemsAsync(databaseBackupTaskId)).Where(item => item.IsBackupEnabled));
             }
 
             // Items that return a null status are dropped, so the result can hold fewer entries

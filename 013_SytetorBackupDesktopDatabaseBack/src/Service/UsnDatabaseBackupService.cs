@@ -153,7 +153,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
         public async Task<IServiceResponse<IEnumerable<UsnDbBackupTaskSummary>>> GetUsnDbBackupTaskListAsync(IServiceRequest<bool> request)
         {
             return await TryServiceResponseAsync(async () =>
-                (await this._taskManager.GetDatabaseBackupTasksAsync())
+                (await this._taskManager.GetDatabaseBackupTasksAsync(request.Data))
                     .Select(backupTask => this.Context.Mapper.Map<UsnDbBackupTaskSummary>(backupTask))
                     .ToList()
                     .AsEnumerable());

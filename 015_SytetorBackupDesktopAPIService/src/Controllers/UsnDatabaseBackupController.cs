@@ -372,11 +372,10 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
         {
             return await this.TryApiResponseCustomAsync(async () =>
             {
-                // The route id is not forwarded: the service always gets a null id, so both routes
-                // return the status of every item, whatever task id is given.
+                // Without an id in the route, the service returns the status of every task's items.
                 var idRequest = _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
                     requester: this,
-                    requestData: default(long?),
+                    requestData: usnDbBackupTaskId,
                     cancellationToken: default
                 );
 
