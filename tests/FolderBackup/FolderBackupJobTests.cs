@@ -7,6 +7,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
@@ -232,6 +233,22 @@ public class FolderBackupJobTests : IAsyncLifetime
         Assert.Equal("Running", uploads.Status.ToString());
         var history = (await uploads.GetSynchronizationListAsync()).Data.ToList();
         Assert.Contains(history, item => item.Path == Path.Join(Root, "a.txt") && item.IsSuccessful);
+    }
+
+    [Fact]
+    public async Task InstantStatus_OfASyncedFileIsSynched_OfAPathOutsideEveryWatchedFolderNotMonitored()
+    {
+        Write("a.txt", 5);
+        var shell = Agent.Resolve<IShellService>();
+        shell.Context.Configuration.ClientPolicy.ShellExtensionsEnabled = true;
+        async Task<FilesystemEntryInstantSyncStatus> StatusAsync(string path) => (await shell.GetInstantSyncStatusAsync(shell.Context.MessageFactory.CreateServiceRequest(this, path))).Data;
+        Assert.Equal(FilesystemEntryInstantSyncStatus.NotMonitored, await StatusAsync(Path.Join(Root, "a.txt"))); // no folder is watched yet
+
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+
+        Assert.Equal(FilesystemEntryInstantSyncStatus.Synched, await StatusAsync(Path.Join(Root, "a.txt")));
+        Assert.Equal(FilesystemEntryInstantSyncStatus.NotMonitored, await StatusAsync(Path.GetTempPath()));
     }
 
     [Fact]

@@ -61,7 +61,7 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
 
             if (foldersResponse.Data == null || !foldersResponse.Data.Any())
             {
-                return FilesystemEntryInstantSyncStatus.Ignored;
+                return FilesystemEntryInstantSyncStatus.NotMonitored;
             }
 
             // A path matches a watched folder only when it lies strictly under that folder's path
@@ -79,7 +79,7 @@ public class ShellService : ServiceBase<IApplicationManagerContext>, Interoperab
 
             if (monitoredFolder == null)
             {
-                return FilesystemEntryInstantSyncStatus.Ignored;
+                return FilesystemEntryInstantSyncStatus.NotMonitored;
             }
 
             // While the watched folder is still being discovered, no stored state is reported for
