@@ -8,7 +8,7 @@
 //    what was stored, PUT replaces the fields it carries, DELETE marks a record deleted (it
 //    leaves the lists, GET by id shows deletedAt, DELETE .../restore brings it back);
 //  - uploaded streams (single part, multi part, signatures, USN parts and metadata) are kept
-//    as bytes and the downloads return the same bytes; file versions are listed per file;
+//    as bytes and the downloads return the same bytes; file versions are dated and listed per file;
 //  - a share keeps its item and its relations (a relation request adds to them); an address
 //    book without a name is refused;
 //  - sign-in accepts only the user and password it was started with; others are refused;
@@ -381,6 +381,7 @@ JsonObject Create(string coll, string? id, JsonNode? body)
     o["updatedAt"] = Now();
     o["createdBy"] = 1;
     if (coll == "product/v1/folders" && o["statusId"] == null) { o["statusId"] = 2; o["status"] = "active"; } // a new folder is active at once
+    if (coll.EndsWith("/versions")) o["versionDate"] = Now(); // a version is dated when it is made; a restore to a date picks by it
     if (coll.EndsWith("/versions") && FkField(o, "file") is { } fk) // versions are numbered per file
         o["versionNumber"] = Live(coll).Where(v => Str(v[fk]) == Str(o[fk])).Select(v => Num(v["versionNumber"])).DefaultIfEmpty(0).Max() + 1;
     if (!data.TryGetValue(coll, out var d)) data[coll] = d = new();

@@ -312,6 +312,29 @@ public class FolderBackupJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task RestoredFolder_ToADateBetweenTwoVersions_GetsTheFirstVersionBack()
+    {
+        Write("a.txt", 5);
+        var added = await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+        var first = await System.IO.File.ReadAllBytesAsync(Path.Join(Root, "a.txt"));
+        var between = DateTime.UtcNow; // the cloud dates its versions in UTC, to the second
+        await Task.Delay(1100);
+        Write("a.txt", 8, seed: 1);
+        System.IO.File.SetLastWriteTime(Path.Join(Root, "a.txt"), DateTime.Now.AddMinutes(1));
+        await CloudFilesAsync(f => f.GetValueOrDefault(Path.Join(Root, "a.txt")).Versions == 2);
+        var destination = Directory.CreateTempSubdirectory("folder-restore-").FullName;
+
+        var restored = await Service.InitRestoreAsync(Request(new RestoreFolderRequest { FolderId = added.Data.Id, Destination = destination, RestoreDate = between, Overwrite = true, IgnoreNewFiles = true }));
+
+        Assert.True(restored.Data);
+        var copy = Path.Join(destination, Path.GetFileName(Root), "a.txt");
+        for (var i = 0; i < 100 && !(System.IO.File.Exists(copy) && System.IO.File.ReadAllBytes(copy).SequenceEqual(first)); i++) await Task.Delay(200);
+        Assert.Equal(first, await System.IO.File.ReadAllBytesAsync(copy));
+        Directory.Delete(destination, true);
+    }
+
+    [Fact]
     public async Task Reinstall_OnANewInstallation_TheCloudFolderAndItsFilesComeBack()
     {
         Write("sub/a.txt", 5);
