@@ -9,8 +9,10 @@
 //    leaves the lists, GET by id shows deletedAt, DELETE .../restore brings it back);
 //  - uploaded streams (single part, multi part, signatures, USN parts and metadata) are kept
 //    as bytes and the downloads return the same bytes; file versions are dated and listed per file;
-//  - a share keeps its item and its relations (a relation request adds to them); an address
-//    book without a name is refused;
+//  - a share keeps its item with the item's details and its relations (a relation request adds
+//    to them), each naming the signed-in user who made it; its link is its own link route, which
+//    answers the share; an address book without a name is refused;
+//  - an archive keeps the first folder stored for it, the folder it was made for;
 //  - sign-in accepts only the user and password it was started with; others are refused;
 //  - licence reads and licence validation always refuse: no valid licence is ever returned;
 //  - the organization starts with no settings of its own and one default policy, the signed-in user's.
@@ -46,7 +48,7 @@ string[] collections =
     "product/v1/sql/db-backup/tasks", "product/v1/sql/db-backup/items", "product/v1/sql/histories",
     "product/v1/schedules/tasks", "product/v1/usn/sql/files", "product/v1/usn/sql/versions",
     "product/v1/usn/sql/files/items", "product/v1/pst/files", "product/v1/pst/versions",
-    "product/v1/pst/schedule-items", "product/v1/shares", "product/v1/shares/relations", "product/v1/shares/link",
+    "product/v1/pst/schedule-items", "product/v1/shares", "product/v1/shares/relations",
     "product/v1/ransomwareExtensions", "product/v1/ransomwareExtensions/ransomwareDetected",
     "product/v1/ransomwareExtensions/ransomwareRemoved", "product/v1/file_extensions",
     "product/v1/logs/bulkStore", "product/v1/file-exception-logs", "product/v1/resets",
@@ -88,6 +90,7 @@ var objectKeys = new Dictionary<string, string>();                              
 var tokens = new Dictionary<string, DateTime>();                                     // access token -> expiry
 var refreshTokens = new HashSet<string>();
 long lastId = 0, lastOp = 0;
+const string Uploaded = "{\"data\":\"uploaded\"}"; // the API's uploads answer in its wrapper; the stream service's answer bare
 docs["organization/v1/me"] = new JsonObject { ["id"] = 1, ["email"] = user, ["name"] = user, ["uuid"] = Guid.NewGuid().ToString() };
 // The organization starts with no settings of its own and with one default policy, which its users get.
 docs["product/v1/organization-settings/my-setting"] = new JsonObject();
@@ -142,6 +145,8 @@ IResult Handle(HttpContext c, string method, string p, byte[] body, bool octet, 
     if (p == "organization/v1/address_books" && method == "POST" && string.IsNullOrWhiteSpace(Str(json?["name"])))
         return Json(422, new JsonObject { ["message"] = "The name field is required." });
     if (method == "POST" && Under(p, "product/v1/shares") is ([] or ["relations", _]) and var shareRoute) return Share(shareRoute, json);
+    if (Under(p, "product/v1/shares") is ["link", var linkUuid]) // a share's link leads to the share
+        return Live("product/v1/shares").FirstOrDefault(o => Str(o["uuid"]) == linkUuid) is { } linked ? Data(linked) : Json(404, new JsonObject { ["message"] = "No share with that link." });
     var route = documents.Concat(collections).Where(r => Under(p, r) != null).MaxBy(r => r.Length);
     if (route == null) return Json(404, new JsonObject { ["message"] = $"No route {method} /{p}" });
     var rem = Under(p, route)!;
@@ -176,7 +181,7 @@ IResult Records(HttpContext c, string method, string coll, string[] rem, byte[] 
                 return Data(true);
         }
     if (rem is [var view] && method == "GET" && views.TryGetValue(view, out var filter)) return List(coll, Live(coll).Where(filter), q);
-    if (rem is ["upload", var fid] && octet) return Get(coll, fid) != null ? Store(coll + "/" + fid, [body], "\"uploaded\"") : Json(404, new JsonObject { ["message"] = "Not found." });
+    if (rem is ["upload", var fid] && octet) return Get(coll, fid) != null ? Store(coll + "/" + fid, [body], Uploaded) : Json(404, new JsonObject { ["message"] = "Not found." });
     if (rem is ["upload", var fileId]) return VersionKey(coll, fileId, null, latest: true) is { } vk ? Data(Operation(vk, "upload")) : Json(404, new JsonObject { ["message"] = "The file has no version to upload." });
     if (rem is ["download", "metadata", var mf, ..])
         return VersionKey(coll, mf, rem.Length > 3 ? rem[3] : null) is { } mk && blobs.ContainsKey(mk + "/metadata")
@@ -189,13 +194,13 @@ IResult Records(HttpContext c, string method, string coll, string[] rem, byte[] 
         {
             case "GET": return item != null ? Data(Enrich(coll, item)) : Json(404, new JsonObject { ["message"] = "Not found." });
             case "DELETE": if (item == null) return Json(404, new JsonObject { ["message"] = "Not found." }); item["deletedAt"] = Now(); return Data(true);
-            case "PUT" or "POST" when octet: return Store(coll + "/" + itemId, [body], "\"uploaded\"");
+            case "PUT" or "POST" when octet: return Store(coll + "/" + itemId, [body], Uploaded);
             case "PUT" when item != null: return Data(Update(coll, itemId, json));
             default: return Reply(json, Create(coll, itemId, json)); // POST or PUT to a new id stores it there
         }
     if (rem[1] == "download" && method == "GET")
         return blobs.TryGetValue(string.Join('/', rem.Where(r => r != "download").Prepend(coll)), out var bl) ? Bytes(bl) : Json(404, new JsonObject { ["message"] = "Nothing uploaded." });
-    if (rem[1] == "upload" && octet) return Store(string.Join('/', rem.Where(r => r != "upload").Prepend(coll)), [body], "\"uploaded\"");
+    if (rem[1] == "upload" && octet) return Store(string.Join('/', rem.Where(r => r != "upload").Prepend(coll)), [body], Uploaded);
     var child = Child(coll, rem[1]);
     if (method == "GET")
         return rem[1..] switch
@@ -234,11 +239,16 @@ IResult Share(string[] rem, JsonNode? json)
     if (rem is [])
     {
         share["uuid"] = Guid.NewGuid().ToString();
-        share["item"] = new JsonObject { ["shareId"] = share["id"]!.DeepClone(), ["itemId"] = json?["itemId"]?.DeepClone(), ["itemType"] = json?["itemType"]?.DeepClone() };
+        share["link"] = $"{baseUrl}/product/v1/shares/link/{share["uuid"]}";
+        share["item"] = new JsonObject
+        {
+            ["shareId"] = share["id"]!.DeepClone(), ["itemId"] = json?["itemId"]?.DeepClone(), ["itemType"] = json?["itemType"]?.DeepClone(),
+            ["item"] = Get($"product/v1/{Str(json?["itemType"])}s", Str(json?["itemId"]))?.DeepClone(), // the shared file's (or folder's) record
+        };
         share["relations"] = new JsonArray();
     }
     foreach (var relationId in json?["relationId"] as JsonArray ?? [])
-        share["relations"]!.AsArray().Add(new JsonObject { ["shareId"] = share["id"]!.DeepClone(), ["relationId"] = relationId?.DeepClone(), ["relationType"] = json?["relationType"]?.DeepClone() });
+        share["relations"]!.AsArray().Add(new JsonObject { ["shareId"] = share["id"]!.DeepClone(), ["relationId"] = relationId?.DeepClone(), ["relationType"] = json?["relationType"]?.DeepClone(), ["info"] = docs["organization/v1/me"]!.DeepClone() });
     return Data(share);
 }
 
@@ -388,6 +398,8 @@ JsonObject Create(string coll, string? id, JsonNode? body)
     d[id] = o;
     // A database backup file belongs to its backup item: the item names it as its file.
     if (coll == "product/v1/sql/files" && Get("product/v1/sql/db-backup/items", Str(o["backupItemId"])) is { } backupItem) backupItem["fileId"] = o["id"]!.DeepClone();
+    // An archive keeps the folder it was made for: the first folder stored for it.
+    if (coll == "product/v1/archives/folders" && Get("product/v1/archives", Str(o["archiveId"])) is { } archive) archive["folder"] ??= o.DeepClone();
     return o;
 }
 

@@ -7,6 +7,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Share.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Share.Services;
 using Sytetor.Backup.Desktop.Tests.TaskScheduling;
 using Xunit;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Tests.Share;
 
@@ -68,11 +69,13 @@ public class ShareTests : IAsyncLifetime
     [Fact]
     public async Task FileIsShared_RelationAdded_ListedAndCancelled()
     {
-        var created = await ShareAsync(Random.Shared.NextInt64(1, long.MaxValue), 7);
+        var file = new File { Name = "report.pdf", Path = $"/data/{Guid.NewGuid():N}/report.pdf" };
+        var created = await ShareAsync((await _agent.Resolve<IFileApiClient>().CreateFileAsync(file)).Id, 7);
 
         Assert.True(created.IsSuccessful);
         Assert.NotEqual(0, created.Data.Id);
-        Assert.Contains((await _service.GetMySharesAsync()).Data, share => share.Id == created.Data.Id);
+        // Listed with the link the user sends and the shared file's path.
+        Assert.Contains((await _service.GetMySharesAsync()).Data, share => share.Id == created.Data.Id && share.Link != "" && share.Path == file.Path);
 
         var related = await _service.CreateShareRelationAsync(_service.Context.MessageFactory.CreateServiceRequest(this,
             new ShareRelationRequest { ShareId = created.Data.Id, RelationType = "user", RelationId = [8] }));
