@@ -1,12 +1,9 @@
-using System.Reflection;
-using Autofac;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Archive.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
-using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Service;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Sytetor.Backup.Desktop.Tests.TaskScheduling;
 using Xunit;
@@ -20,32 +17,12 @@ namespace Sytetor.Backup.Desktop.Tests.Archive;
 [Collection(AgentHost.Collection)]
 public class ArchiveFolderTests : IAsyncLifetime
 {
-    /// <summary>
-    /// 023's HasMonitoredFileSystemEntriesAsync answers true for a folder once discovery has indexed it
-    /// (the index stores what it finds as monitored entries), which refuses the archive ("Folder Is
-    /// Monitoring"); this answers that nothing under the folder is monitored and hands on the rest.
-    /// </summary>
-    public class NothingMonitored : DispatchProxy
-    {
-        public IFileSystemDiscoveryService Inner = null!;
-
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-            targetMethod!.Name == nameof(IFileSystemDiscoveryService.HasMonitoredFileSystemEntriesAsync)
-                ? Task.FromResult(Inner.Context.MessageFactory.CreateServiceResponse(this, false))
-                : targetMethod.Invoke(Inner, args);
-    }
-
-    private readonly string _root = Directory.CreateTempSubdirectory("archive-").FullName;
+    private readonly string _root = Directory.CreateTempSubdirectory("invoices-").FullName;
     private StartupContainer _agent = null!;
 
     public async Task InitializeAsync()
     {
-        _agent = await DataAccess.DataAccessServiceTests.StartAsync(builder => builder.RegisterDecorator<IFileSystemDiscoveryService>((_, _, inner) =>
-        {
-            var proxy = DispatchProxy.Create<IFileSystemDiscoveryService, NothingMonitored>();
-            ((NothingMonitored)(object)proxy).Inner = inner;
-            return proxy;
-        }));
+        _agent = await DataAccess.DataAccessServiceTests.StartAsync();
         // As the host's start does first: the application manager's initialisation (the central logger).
         Assert.True(await _agent.Resolve<IApplicationManagerModule>().InitializeAsync("test"));
         await CloudHost.SignInAsync(_agent.Container);
@@ -59,29 +36,35 @@ public class ArchiveFolderTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task AFolderIsArchived_ItsFilesReachTheCloudAndNoProgressIsLeft()
+    public async Task AFolderNotBackedUpIsArchived_TheCloudKeepsItsTreeAndBytes()
     {
-        Directory.CreateDirectory(Path.Join(_root, "letters"));
-        System.IO.File.WriteAllText(Path.Join(_root, "report.txt"), "report");
-        System.IO.File.WriteAllText(Path.Join(_root, "letters", "march.txt"), "march");
+        Directory.CreateDirectory(Path.Join(_root, "2025", "q4"));
+        var contents = new Dictionary<string, string>
+        {
+            [Path.Join(_root, "summary.txt")] = "summary", [Path.Join(_root, "2025", "inv-001.pdf")] = "first",
+            [Path.Join(_root, "2025", "q4", "inv-003.pdf")] = "third", [Path.Join(_root, "2025", "q4", "inv-004.pdf")] = "fourth",
+        };
+        foreach (var (path, text) in contents) System.IO.File.WriteAllText(path, text);
         var service = _agent.Resolve<IArchiveService>();
-        // The archive lists the folder with the Physical source, which 023 reads from the index
-        // alone, so the folder is indexed first.
-        var discovery = _agent.Resolve<IFileSystemDiscoveryService>();
-        var indexed = await discovery.GetFileSystemEntriesAsync(discovery.Context.MessageFactory.CreateServiceRequest(this,
-            discovery.Context.MessageFactory.CreateDiscoveryRequestData(discovery.Context.ObjectFactory.CreateFileSystemEntryReference(_root, discovery.Context.Runtime.CurrentPlatform))));
-        Assert.True(indexed.IsSuccessful, indexed.Exception?.ToString());
         var cloud = _agent.Resolve<IArchiveApiClient>();
 
         var response = await service.ArchiveAsync(service.Context.MessageFactory.CreateServiceRequest(this, _root));
 
         Assert.True(response.Data, string.Join("\n", _agent.Log.Where(line => line.StartsWith("Error"))));
-        Assert.Contains(await cloud.GetArchiveFoldersAsync(), folder => folder.Path == _root);
-        var files = (await cloud.GetArchiveFilesAsync()).Where(file => file.Path.StartsWith(_root)).OrderBy(file => file.Path).ToList();
-        Assert.Equal(new[] { Path.Join(_root, "letters", "march.txt"), Path.Join(_root, "report.txt") }, files.Select(file => file.Path));
-        var stored = Path.Join(_root, "stored");
-        Assert.True(await cloud.DownloadArchiveFileAsync(new ArchiveItemInfo { CloudId = files[1].Id }, stored));
-        Assert.Equal("report", System.IO.File.ReadAllText(stored));
+        // Each cloud folder holds the same folders and files as its folder on the disk.
+        var folders = (await cloud.GetArchiveFoldersAsync()).Where(folder => folder.Path.StartsWith(_root)).ToList();
+        Assert.Equal(new[] { _root, Path.Join(_root, "2025"), Path.Join(_root, "2025", "q4") }, folders.Select(folder => folder.Path).Order());
+        foreach (var folder in folders)
+            Assert.Equal(Directory.GetFileSystemEntries(folder.Path).Order(), (await cloud.GetArchiveItemsAsync(folder.Id)).Select(item => item.Path).Order());
+        var stored = Path.GetTempFileName();
+        foreach (var file in (await cloud.GetArchiveFilesAsync()).Where(file => file.Path.StartsWith(_root)))
+        {
+            Assert.True(await cloud.DownloadArchiveFileAsync(new ArchiveItemInfo { CloudId = file.Id }, stored));
+            Assert.Equal(contents[file.Path], System.IO.File.ReadAllText(stored));
+            contents.Remove(file.Path);
+        }
+        System.IO.File.Delete(stored);
+        Assert.Empty(contents);
         Assert.Empty(await _agent.Resolve<IDataEntityRepository<TempArchive, long>>().GetAllAsync());
     }
 }

@@ -93,13 +93,14 @@ namespace Sytetor.Backup.Desktop.Archive.Components
 
             // Entries and TempArchive rows are paired by index, so both lists must hold the same
             // entries in the same order. Folders are sent in a first pass so that their cloud ids
-            // exist before any file refers to them.
+            // exist before any file refers to them; the listing puts each folder before its
+            // sub-folders, so a folder goes under the cloud folder of its parent path.
             for (int i = 0; i < tempArchives.Count; i++)
             {
                 if (ascFileSystemEntryList[i].Type == Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.Folder && !tempArchives[i].IsUploaded)
                 {
                     ascFileSystemEntryList[i].CloudId = archive.Id;
-                    ascFileSystemEntryList[i].ParentId = tempArchives[i].CloudParentId;
+                    ascFileSystemEntryList[i].ParentId = archiveFolderDictionary.TryGetValue(Path.GetDirectoryName(ascFileSystemEntryList[i].Path) ?? string.Empty, out var parentCloudId) ? parentCloudId : tempArchives[i].CloudParentId;
 
                     var apiFileResponse = await _archiveApiClient.ArchiveFolderAsync((Folder)ascFileSystemEntryList[i]);
 
@@ -114,11 +115,11 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             }
 
             // A row whose parent folder was uploaded in this run takes that folder's new cloud id;
-            // every other row keeps its stored CloudParentId. A row with no Parent is looked up
-            // under the empty string.
+            // every other row keeps its stored CloudParentId. The parent folder is looked up by the
+            // parent path of the row's own path (the rows' Parent is not loaded here).
             for (int i = 0; i < tempArchives.Count; i++)
             {
-                tempArchives[i].CloudParentId = archiveFolderDictionary.TryGetValue(tempArchives[i].Parent?.NativePath ?? string.Empty, out var outId) ? outId : tempArchives[i].CloudParentId;
+                tempArchives[i].CloudParentId = archiveFolderDictionary.TryGetValue(Path.GetDirectoryName(tempArchives[i].NativePath) ?? string.Empty, out var outId) ? outId : tempArchives[i].CloudParentId;
             }
 
             await _repo.UpdateRangeAsync(tempArchives);
@@ -157,13 +158,11 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             await _archiveApiClient.FinishArchiveProcessAsync(archive);
 
             // Once the archive is finished, every progress row is removed, so there is nothing
-            // left to continue or cancel.
+            // left to continue or cancel. They go in one deletion, which removes a row of a file
+            // before the row of its folder that it refers to.
             var tempArchiveList = (await _repo.GetAllAsync()).ToList();
 
-            foreach (var item in tempArchiveList)
-            {
-                await _repo.DeleteAsync(item);
-            }
+            await _repo.DeleteRangeAsync(tempArchiveList);
 
             await _consumer.StopAsync();
             _isConsumerStarting = false;
@@ -315,7 +314,8 @@ namespace Sytetor.Backup.Desktop.Archive.Components
 
 
         /// <summary>
-        /// Lists the whole tree under nativePath from the local source. Sorting by ParentId puts
+        /// Lists the whole tree under nativePath from the disk (the discovery indexes what it
+        /// finds, so a folder that is not backed up is listed too). Sorting by ParentId puts
         /// the root first, which the index pairing and the root handling rely on. OrderBy is
         /// stable, so entries with equal ParentId keep the order the discovery service returned
         /// them in.
@@ -326,7 +326,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
 
             var fileSystemEntryReference = _fileSystemDiscoveryService.Context.ObjectFactory.CreateFileSystemEntryReference(nativePath, Context.Runtime.CurrentPlatform);
 
-            var discoveryRequestData = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(fileSystemEntryReference, null, null, null, null, null, null, null, null, null, true, FileSystemEntryDiscoverySource.Physical, false, true, true, false, null, false, false, default(IndexAccessType), default(CancellationToken));
+            var discoveryRequestData = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(fileSystemEntryReference, null, null, null, null, null, null, null, null, null, true, FileSystemEntryDiscoverySource.Physical, false, true, true, true, null, false, false, default(IndexAccessType), default(CancellationToken));
 
             var serviceRequest = Context.MessageFactory.CreateServiceRequest(this, discoveryRequestData);
 
@@ -371,6 +371,8 @@ namespace Sytetor.Backup.Desktop.Archive.Components
                 {
                     archive = await _archiveApiClient.CreateArchiveAsync();
                     rootFolder.CloudId = archive?.Id;
+                    // The root goes at the top of the archive: its local parent id is no cloud folder.
+                    rootFolder.ParentId = null;
 
                     var rootArchiveItemResponse = await _archiveApiClient.ArchiveFolderAsync(rootFolder);
                     rootArchiveItem = rootArchiveItemResponse;
