@@ -1,4 +1,6 @@
 using System.Reflection;
+using AutoMapper;
+using Sytetor.Backup.Desktop.APIService.Models.Archive;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Archive.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
@@ -52,7 +54,8 @@ public class ArchiveTests : IAsyncLifetime
 
         Assert.Contains(all.Data, listed => listed.Id == archive.Id);
         Assert.Equal(archive.Id, status.Data.Id);
-        Assert.Equal(2, status.Data.TotalFile);
-        Assert.Equal(1, status.Data.CurrentFile);
+        // As the status route answers it.
+        var answer = _agent.Resolve<IMapper>().Map<ArchiveStatusResponse>(status.Data);
+        Assert.Equal((2, 1), (answer.Folder.TotalFile, answer.Folder.CurrentFile));
     }
 }

@@ -115,7 +115,11 @@ public partial class ApiServiceTypeMappingProfile
         #region Archive, share
 
         CreateMap<ArchiveInfo, ArchiveFolderListResponse>();
-        CreateMap<ArchiveInfo, ArchiveStatusResponse>();
+        // The status carries the archive's folder with the progress the archive service counted.
+        CreateMap<ArchiveInfo, ArchiveStatusResponse>()
+            .ForMember(dest => dest.Folder, options => options.MapFrom(src => src));
+        CreateMap<ArchiveInfo, Models.Archive.FolderDto>()
+            .ForMember(dest => dest.Path, options => options.MapFrom(src => src.Folder.Path));
 
         CreateMap<AddressBookInfo, AddressBookInfoDto>();
         CreateMap<AddressBookCreateRequestInfoDto, AddressBookCreateRequestInfo>()
