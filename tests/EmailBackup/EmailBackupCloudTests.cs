@@ -4,6 +4,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.EmailBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.EmailBackup;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.CloudOperations;
 using Sytetor.Backup.Desktop.Tests.FileSystem;
 using Xunit;
@@ -90,6 +91,35 @@ public class EmailBackupCloudTests : IAsyncLifetime
             Assert.Equal(1, await CloudVersionCountAsync(path));
         // With every file's schedule item completed, the session ends by completing the schedule.
         Assert.False(await AgentContainer.WaitUntilAsync(() => _mail.Agent.Log.Any(line => line.StartsWith("Error")), 1000), string.Join("\n", _mail.Agent.Log));
+    }
+
+    [Fact]
+    public async Task UnderTheAutomaticMethod_FoundEmailFiles_AreMonitoredAndBackedUp()
+    {
+        ((GlobalConfiguration)_mail.Agent.Resolve<IGlobalConfiguration>()).AccountPolicy =
+            new AccountPolicy { AllowEmailBackup = true, EmailBackupMethod = EmailBackupMethod.Automatic, EmailBackupFrequency = TimeSpan.FromHours(24) };
+        // The search looks at the top of every mounted drive; /dev/shm is one that a test may write to.
+        var prefix = $"/dev/shm/mail-{Guid.NewGuid():N}-";
+        string[] paths = [prefix + "Mailbox 2026.pst", prefix + "Old Archive.PST"];
+        System.IO.File.WriteAllBytes(paths[0], Content(30_000, 7));
+        System.IO.File.WriteAllBytes(paths[1], Content(4_500, 3));
+        try
+        {
+            Assert.True((await _mail.Service.FindEmailFilesAsync(_mail.Service.Context.MessageFactory.CreateServiceRequest(this))).IsSuccessful);
+            var monitored = (await _mail.Service.GetMonitoredEmailFilesAsync(_mail.Service.Context.MessageFactory.CreateServiceRequest(this,
+                new FileTransferItemInformationOptions { IncludeLocalFileInstance = true }))).Data.Select(item => item.File.Path);
+            Assert.Equal(paths.Order(), monitored.Where(path => path.StartsWith(prefix)).Order());
+
+            await BackupAsync((await FileAsync(paths[0])).Id, (await FileAsync(paths[1])).Id);
+
+            foreach (var path in paths)
+                Assert.Equal(1, await CloudVersionCountAsync(path));
+        }
+        finally
+        {
+            foreach (var path in paths)
+                System.IO.File.Delete(path);
+        }
     }
 
     [Fact]

@@ -311,7 +311,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
                 req.VersionNumber <= 0
                     ? await _dbFileApiClient.DownloadSqlFileAsync(req.File.CloudId ?? -1)
                     : await _dbFileApiClient.DownloadSqlFileAsync(req.File.CloudId ?? -1, req.VersionNumber),
-            ManagedFileSystemEntryType.EmailBackup =>
+            _ when req.File.ManagedType.HasFlag(ManagedFileSystemEntryType.EmailBackup) =>
                 req.VersionNumber <= 0
                     ? await _pstFileApi.DownloadPstFileAsync(req.File.CloudId ?? -1)
                     : await _pstFileApi.DownloadPstFileAsync(req.File.CloudId ?? -1, req.VersionNumber),
@@ -478,7 +478,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
     {
         return fileType switch
         {
-            ManagedFileSystemEntryType.EmailBackup or ManagedFileSystemEntryType.DatabaseBackup => Path.Join(Path.GetDirectoryName(destination), fileName),
+            _ when fileType.HasFlag(ManagedFileSystemEntryType.EmailBackup) || fileType == ManagedFileSystemEntryType.DatabaseBackup => Path.Join(Path.GetDirectoryName(destination), fileName),
             _ => Path.Join(IRuntimeInfo.TempFolderPathS, fileName),
         };
     }

@@ -130,7 +130,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
 
         // Only mailbox, database-backup and single-file entries have their version length
         // corrected. Every other type passes even when the lengths differ.
-        if (file.ManagedType != ManagedFileSystemEntryType.EmailBackup
+        if (!file.ManagedType.HasFlag(ManagedFileSystemEntryType.EmailBackup)
             && file.ManagedType != ManagedFileSystemEntryType.DatabaseBackup
             && file.ManagedType != ManagedFileSystemEntryType.Backup)
             return true;
@@ -166,7 +166,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                 ? (await _databaseBackupApiClient.UpdateSqlFileVersionAsync(file, request)).Length
                 : (await _usnVersionApiClient.UpdateAsync(file, request)).Length;
         }
-        else if (file.ManagedType == ManagedFileSystemEntryType.EmailBackup)
+        else if (file.ManagedType.HasFlag(ManagedFileSystemEntryType.EmailBackup))
         {
             updatedLength = (await _emailBackupApiClient.UpdatePstFileVersionAsync(new FileVersion
             {

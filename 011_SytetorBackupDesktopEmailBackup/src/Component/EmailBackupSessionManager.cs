@@ -82,7 +82,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
                         // a new one is created.
                         var scheduleItem = CloudScheduleItems.FirstOrDefault(cloudScheduleItem => CloudEmailFiles.All(cloudEmailFile => cloudEmailFile.ScheduleItemId != cloudScheduleItem.Id)) ?? await _emailBackupApiClient.CreatePstScheduleItemAsync(new EmailBackupScheduleItemInfo
                         {
-                            IsBackupEnabled = file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup,
+                            IsBackupEnabled = file.ManagedType.HasFlag(ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup),
                             StatusId = EmailScheduleItemStatus.Manual,
                         });
 
@@ -118,7 +118,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
                     {
                         cloudFile.ScheduleItem = CloudScheduleItems.FirstOrDefault(cloudScheduleItem => CloudEmailFiles.All(cloudEmailFile => cloudEmailFile.ScheduleItemId != cloudScheduleItem.Id)) ?? await _emailBackupApiClient.CreatePstScheduleItemAsync(new EmailBackupScheduleItemInfo
                         {
-                            IsBackupEnabled = file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup,
+                            IsBackupEnabled = file.ManagedType.HasFlag(ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup),
                             StatusId = EmailScheduleItemStatus.Manual,
                         });
 
@@ -130,9 +130,9 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
 
                 // A schedule item is enabled exactly when the local file is managed as Pst.
                 // Enabling sets it to Manual and disabling sets it to Idle.
-                if (cloudFile?.ScheduleItem != null && cloudFile.ScheduleItem.IsBackupEnabled != (file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup))
+                if (cloudFile?.ScheduleItem != null && cloudFile.ScheduleItem.IsBackupEnabled != (file.ManagedType.HasFlag(ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)))
                 {
-                    cloudFile.ScheduleItem.IsBackupEnabled = file.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup;
+                    cloudFile.ScheduleItem.IsBackupEnabled = file.ManagedType.HasFlag(ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup);
                     cloudFile.ScheduleItem.StatusId = cloudFile.ScheduleItem.IsBackupEnabled ? EmailScheduleItemStatus.Manual : EmailScheduleItemStatus.Idle;
                     cloudFile.ScheduleItem = await _emailBackupApiClient.UpdatePstScheduleItemAsync(cloudFile.ScheduleItem);
                 }
@@ -239,7 +239,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
                     // Only Pst-managed files are checked. With none, no query runs and the session
                     // ends.
                     var emailFileIds = LocalEmailFiles
-                        .Where(f => f.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
+                        .Where(f => f.ManagedType.HasFlag(ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup))
                         .Select(f => f.Id)
                         .ToList();
 

@@ -40,7 +40,7 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
                 // Only entries already marked PendingOnlineBackup are queried, so files never
                 // marked for backup get no transfer status here.
                 var emailFileIds = emailFilesResponse.Data.ToList()
-                    .Where(entry => entry.ManagedType == ManagedFileSystemEntryType.EmailBackup)
+                    .Where(entry => entry.ManagedType.HasFlag(ManagedFileSystemEntryType.EmailBackup))
                     .ToList();
 
                 var messageFactory = _fileSystemCloudService.Context.MessageFactory;

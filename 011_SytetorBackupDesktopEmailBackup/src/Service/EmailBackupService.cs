@@ -152,7 +152,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                             }
 
                             // Only PST uploads affect email backup schedule items.
-                            if (synchronizationEvent.File.ManagedType != Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
+                            if (!synchronizationEvent.File.ManagedType.HasFlag(Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup))
                             {
                                 return;
                             }

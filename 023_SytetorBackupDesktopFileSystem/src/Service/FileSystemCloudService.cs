@@ -161,7 +161,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
                 var (_, latestVersion) = await EnsureDatabaseBackupFileAtCloud(file);
                 return latestVersion;
             }
-            else if (file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
+            else if (file.ManagedType.HasFlag(Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup))
             {
                 var (_, latestVersion) = await EnsureEmailBackupFileAtCloud(file);
                 return latestVersion;

@@ -438,7 +438,7 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
             {
                 Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup =>
                     await _dbFileApiClient.GetSqlFileAsync(file.CloudId ?? -1L),
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup =>
+                _ when file.ManagedType.HasFlag(Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup) =>
                     await _pstFileApiClient.GetPstFileAsync(file.CloudId ?? -1L),
                 Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.MonitoredChild =>
                     await _fileApiClient.GetFileAsync(file, file.CloudId ?? -1L),
@@ -463,7 +463,7 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
                     await _dbFileApiClient.DownloadFileSignatureAsync(
                         file.CloudId ?? -1L, 
                         lastSignatureVersionNumber),
-                Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup =>
+                _ when file.ManagedType.HasFlag(Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup) =>
                     await _pstFileApiClient.DownloadPstFileSignatureAsync(
                         file.CloudId ?? -1L, 
                         lastSignatureVersionNumber),
@@ -526,7 +526,7 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
         }
 
         bool isBigFile = file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.DatabaseBackup ||
-            file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup;
+            file.ManagedType.HasFlag(Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup);
 
         // switch to shift-version creation
         if (isBigFile && createdVersionType != VersionType.Shift)
@@ -557,7 +557,7 @@ public class OctoVersionManager : ComponentBase<IVersionManagementContext>, IVer
         if (_filesystemEntryPathComparer.Equals(file.Path, destination))
             return;
         // PST files are read through the VSS helper instead of being opened directly.
-        if (file.ManagedType == Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
+        if (file.ManagedType.HasFlag(Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup))
         {
             var sourceVSS = _vSSHelper.OpenFile(file.Path);
             try

@@ -576,7 +576,7 @@ public class MultiPartUploader : SinglePartUploaderSimple
 
         // An email backup cannot be reopened from its path once its stream is gone, so the version
         // must be recreated.
-        if (uploadDescriptor.UploadTask?.File?.ManagedType == ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
+        if (uploadDescriptor.UploadTask?.File?.ManagedType.HasFlag(ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup) == true)
         {
             throw new InvalidOperationException(
                 $"Cannot open EmailBackup file '{uploadDescriptor.VersionPath}' directly. " +

@@ -93,11 +93,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
 
                 // An EmailBackup version can only be sent from its existing stream, so a missing
                 // stream ends this attempt here.
-                if (file is
-                        {
-                            ManagedType: Domains.FileSystem.Model.ManagedFileSystemEntry.
-                                ManagedFileSystemEntryType.EmailBackup
-                        }
+                if (file != null && file.ManagedType.HasFlag(Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
                     && uploadTask.UploadRequestEvent.LocalVersionInfo.VersionType ==
                     Domains.VersionManagement.Models.VersionType.Self && fileStream == null)
                 {
@@ -206,8 +202,8 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                 if (descriptor.SignatureDescriptor.IsUploadSuccessful == false)
                     throw new Exception("Single-part signature upload failed!");
 
-                if (file.ManagedType ==
-                    Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup)
+                if (file.ManagedType.HasFlag(
+                    Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup))
                 {
                     Logger.LogDebug(
                         "Singlepart upload for the file '{file}' is releasing the stream at path: {fileStreamPath}",
