@@ -35,7 +35,7 @@ namespace Sytetor.Backup.Desktop.Tests.FolderBackup;
 /// and folder backup services started as the application manager starts them.
 /// </summary>
 [Collection(CoreCollection.Name)]
-public class FolderBackupJobTests : IAsyncLifetime
+public abstract class FolderBackupAgent : IAsyncLifetime
 {
     protected readonly string Root = Directory.CreateTempSubdirectory("folder-backup-").FullName;
     protected StartupContainer Agent = null!;
@@ -91,7 +91,7 @@ public class FolderBackupJobTests : IAsyncLifetime
     }
 
     /// <summary>Stops the services the test started, so none of their work reaches the next agent's database.</summary>
-    private async Task StopAgentAsync()
+    protected async Task StopAgentAsync()
     {
         await Service.StopAsync(Service.Context.MessageFactory.CreateServiceRequest(this));
         var uploads = Agent.Resolve<IFileUploadService>();
@@ -137,7 +137,11 @@ public class FolderBackupJobTests : IAsyncLifetime
 
     protected async Task<IEnumerable<MonitoredFolder>> RootFoldersAsync()
         => (await Service.GetRootFoldersAsync(Request(Service.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.Any)))).Data;
+}
 
+[Collection(CoreCollection.Name)]
+public class FolderBackupJobTests : FolderBackupAgent
+{
     [Fact]
     public async Task AddedFolder_ItsNestedFilesAreUploadedAndListedWithTheirSizes()
     {

@@ -239,6 +239,12 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
 
     public async Task HandleChangeAsync(FileSystemChangeEvent arg, CancellationToken ct = default)
     {
+        // Ransomware detection hears of a file created or renamed into the folder as a creation,
+        // and of a deleted one (through the delete queue) as a deletion.
+        var rwEvent = new RWFeedEvent { IsDeleted = arg.ChangeType is FileSystemChangeTypes.Deleted, Path = arg.Path };
+        if (arg.ChangeType is FileSystemChangeTypes.Created or FileSystemChangeTypes.Renamed && System.IO.File.Exists(arg.Path))
+            await Context.Publisher.PublishAsync(rwEvent, _rwFeed);
+
         // A known file that changed is versioned again; what is gone goes to the delete queue.
         if (arg.ChangeType is not FileSystemChangeTypes.Deleted && System.IO.File.Exists(arg.Path) &&
             await _fileRepository.FirstOrDefaultAsync(f => f.Path == arg.Path && f.DeletedAt == null) is { } file)
@@ -261,10 +267,7 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
             return;
         }
 
-        await _deleteQueue.SendAsync(new RWFeedEvent
-        {
-            Path = arg.Path
-        }, ct);
+        await _deleteQueue.SendAsync(rwEvent, ct);
     }
 
     private async Task HandleDeleteAsync(RWFeedEvent rwFeedEvent)
