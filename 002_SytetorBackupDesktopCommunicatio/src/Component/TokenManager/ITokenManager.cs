@@ -5,7 +5,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
 namespace Sytetor.Backup.Desktop.Communication.Component.TokenManager;
 /// <summary>
 /// Keeps the access token current. EnsureTokenAsync refreshes an invalid token and then stores the
-/// result through SetTokenAsync, so a true result means both the refresh and the persist succeeded.
+/// result through SetTokenAsync; a failed renewal keeps the current token.
 /// SetTokenAsync returns false for a null token. The default deleteReason text covers that null
 /// case.
 /// </summary>

@@ -62,7 +62,10 @@ public class TokenManager: ComponentBase<ICommunicationContext>, ITokenManager
         if (_token?.ExpireDate <= DateTime.Now.AddDays(10))
         {
             Logger.LogWarning("Token expire date ({ExpireDate}) is approaching. Renewing the token...",  _token?.ExpireDate);
-            return await RefreshTokenAsync();
+            // A renewal that the cloud refuses or doesn't answer keeps the current token, so the
+            // start goes on; the unauthorized-call handler drops a token the cloud keeps refusing.
+            try { return await RefreshTokenAsync(); }
+            catch (Exception ex) { Logger.LogWarning(ex, "Token renewal failed! The current token is kept."); }
         }
         return await SetTokenAsync(_token, false);
     }
