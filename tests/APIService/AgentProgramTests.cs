@@ -17,11 +17,14 @@ public sealed class AgentProcess : IDisposable
     public readonly HttpClient Http = new() { BaseAddress = new Uri("http://localhost:6799/api/"), Timeout = TimeSpan.FromSeconds(120) };
     private readonly Process _process;
 
-    public AgentProcess()
+    public AgentProcess() : this(true) { }
+
+    /// <summary>Starts the agent; on the workspace as it stands when newWorkspace is false.</summary>
+    internal AgentProcess(bool newWorkspace)
     {
         // A first start, as a new user has it: the other parts' tests leave their data in the
         // shared workspace database.
-        CoreContainer.DeleteDatabases();
+        if (newWorkspace) CoreContainer.DeleteDatabases();
         _process = Start();
         _process.BeginErrorReadLine();
         for (var waited = 0; waited < 1200; waited++, Thread.Sleep(100))
@@ -30,6 +33,7 @@ public sealed class AgentProcess : IDisposable
             try { using var client = new TcpClient("localhost", 6799); return; }
             catch (SocketException) { }
         }
+        _process.Kill(true);
         throw new InvalidOperationException("The agent did not listen on localhost:6799.");
     }
 
@@ -170,5 +174,54 @@ public class AgentProgramTests
 
         Assert.True(second.WaitForExit(60_000));
         Assert.Contains("is already running", error);
+    }
+}
+
+/// <summary>
+/// The agent on a workspace whose stored sign-in the cloud refuses. It starts apart from the shared agent
+/// (one agent at a time holds the port) and restarts the cloud stand-in, which then knows no token.
+/// </summary>
+[CollectionDefinition("agent with a refused sign-in", DisableParallelization = true)]
+public class RefusedSignInCollection;
+
+[Collection("agent with a refused sign-in")]
+public class AgentRefusedSignInTests
+{
+    [Fact]
+    public async Task AgentWhoseStoredTokenTheCloudRefusesStartsAnswersItsStateAndSignsInAgain()
+    {
+        var signIn = JsonSerializer.Serialize(new { email = Share.CloudStandIn.User, password = Share.CloudStandIn.Password });
+        var cloud = new Communication.CloudStandIn();
+        using (var first = new AgentProcess())
+        {
+            Assert.Equal(HttpStatusCode.OK, (await first.SendAsync(HttpMethod.Post, "application/authenticate", signIn)).Status);
+            // A token that expires within ten days is renewed by a status refresh that checks the cloud
+            // (every third one), and the renewed token is stored.
+            for (var refreshes = 0; !HasStoredToken(); refreshes++)
+            {
+                Assert.True(refreshes < 6, "The agent stored no token.");
+                await first.SendAsync(HttpMethod.Post, "application/refresh");
+            }
+        }
+        cloud.Start();
+
+        using var agent = new AgentProcess(newWorkspace: false);
+        var state = await agent.JsonAsync(HttpMethod.Get, "application/state");
+        var again = await agent.SendAsync(HttpMethod.Post, "application/authenticate", signIn);
+        var signedIn = await agent.JsonAsync(HttpMethod.Get, "application/state");
+
+        Assert.Equal(HttpStatusCode.OK, state.Status);
+        Assert.False(string.IsNullOrEmpty(state.Json!.Value.GetProperty("status").GetString()));
+        Assert.Equal(HttpStatusCode.OK, again.Status);
+        Assert.Equal(Share.CloudStandIn.User, signedIn.Json!.Value.GetProperty("currentUsername").GetString());
+    }
+
+    private static bool HasStoredToken()
+    {
+        using var connection = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Path.Join(Desktop.Interoperability.Domains.Common.IRuntimeInfo.WorkspacePathS, "Data", "CloudBackup.App.db"));
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT COUNT(*) FROM Configuration WHERE Key LIKE '%TOKENCONFIGURATION%'";
+        return (long)command.ExecuteScalar()! > 0;
     }
 }
