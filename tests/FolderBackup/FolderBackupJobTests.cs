@@ -220,6 +220,19 @@ public class FolderBackupJobTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task FolderHoldingAFileOfAnExcludedExtension_ItsOtherFilesAndSubFoldersAreUploaded()
+    {
+        Write("report.md", 21);
+        Write("scratch.tmp", 4); // in the default policy's extension filter
+        Write("photos/cat.dat", 70_000);
+
+        await AddAsync(Root);
+
+        var cloud = await CloudFilesAsync(f => f.Count == 2);
+        Assert.Equal(new Dictionary<string, (long, int)> { [Path.Join(Root, "report.md")] = (21, 1), [Path.Join(Root, "photos/cat.dat")] = (70_000, 1) }, cloud);
+    }
+
+    [Fact]
     public async Task Synchronization_StartStatusAndHistory_ReportTheUploads()
     {
         var uploads = Agent.Resolve<IFileUploadService>();

@@ -30,13 +30,18 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Configurations
         public IDataEntityRepository<File, long> FileRepository { get; set; }
 
         /// <summary>
-        /// The three counters start at zero and are filled in while the batch is processed.
+        /// The counters start at zero and are filled in while the batch is processed.
         /// </summary>
         public int NumberOfNewFiles { get; set; }
 
         public int NumberOfModifiedFiles { get; set; }
 
         public int NumberOfDeletedFiles { get; set; }
+
+        /// <summary>
+        /// Every file handled so far, whatever became of it.
+        /// </summary>
+        public int NumberOfProcessedFiles { get; set; }
 
         public bool IsCompleted { get; set; }
 

@@ -686,14 +686,12 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
         finally
         {
             request.FileDescriptor.Trim();
-            // A folder counts as complete once new, modified and deleted files together reach the
-            // number of file descriptors; files that are skipped, ignored, fail or return early
-            // increment none of these counters, so a folder containing any of them never reaches
-            // completion this way and its wait ends only on cancellation.
-            request.Parent.IsCompleted = request.Parent.FileDescriptors.Count() <= 
-                request.Parent.NumberOfNewFiles 
-                + request.Parent.NumberOfModifiedFiles
-                + request.Parent.NumberOfDeletedFiles;
+            // A folder counts as complete once every one of its file descriptors has been
+            // processed, whatever became of each (new, modified, deleted, skipped, ignored or
+            // failed); the lock keeps parallel files from losing a count or resetting the flag.
+            lock (request.Parent)
+                if (++request.Parent.NumberOfProcessedFiles >= request.Parent.FileDescriptors.Count())
+                    request.Parent.IsCompleted = true;
         }
     }
 
