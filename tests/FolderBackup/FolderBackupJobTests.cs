@@ -1,3 +1,4 @@
+using System.Net.Http.Json;
 using Autofac;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -290,6 +291,32 @@ public class FolderBackupJobTests : IAsyncLifetime
         Assert.DoesNotContain(await RootFoldersAsync(), folder => folder.Id == added.Data.Id);
         Assert.NotNull((await Agent.Resolve<IDataEntityRepository<Folder, long>>().GetAsync(added.Data.Id)).DeletedAt);
         Assert.NotNull((await Agent.Resolve<IFolderApiClient>().GetCloudFolderAsync(added.Data, added.Data.CloudId!.Value)).DeletedAt);
+    }
+
+    [Fact]
+    public async Task Repair_UploadsAFileThatNoChangeEventSaw_AndAnUnknownFolderIsRefused()
+    {
+        // The agent's installation is the cloud's active one, as the repair's installation check asks.
+        Agent.Resolve<IInstallationService>().Context.Configuration.ClientPolicy.ActiveInstallationId = Agent.Resolve<IRuntimeInfo>().ActiveInstallation.Id; // as the configuration loads it at start
+        using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken) } };
+        (await http.PutAsJsonAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/7", new { status = new { name = "active" } })).EnsureSuccessStatusCode();
+        Write("a.txt", 5);
+        var added = await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+        await Service.StopAsync(Service.Context.MessageFactory.CreateServiceRequest(this));
+        Write("b.txt", 9);
+        for (var i = 0; i < 50 && !Agent.Log.Any(line => line.Contains("change ignored") && line.Contains("b.txt")); i++) await Task.Delay(200); // the stopped service drops its change event
+        await Service.StartAsync(Service.Context.MessageFactory.CreateServiceRequest(this));
+
+        // Regular is what the repair route asks for when the request names no type.
+        var repaired = await Service.StartCustomSynchronizationAsync(Request(new SynchronizationRequest { MonitoredFolderId = added.Data.Id, Reason = SyncReason.Regular }));
+        var unknown = await Service.StartCustomSynchronizationAsync(Request(new SynchronizationRequest { MonitoredFolderId = added.Data.Id + 1000, Reason = SyncReason.RepairFolders }));
+
+        Assert.True(repaired.Data, repaired.Exception?.ToString());
+        var cloud = await CloudFilesAsync(f => f.ContainsKey(Path.Join(Root, "b.txt")));
+        Assert.Equal((9, 1), cloud[Path.Join(Root, "b.txt")]);
+        Assert.False(unknown.IsSuccessful);
+        Assert.Contains("No monitored folder(s) found!", unknown.Exception?.Message);
     }
 
     [Fact]

@@ -73,10 +73,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
     public async Task<IServiceResponse<bool>> StartCustomSynchronizationAsync(
         IServiceRequest<SynchronizationRequest> request)
     {
-        return await TryServiceResponseAsync(async () =>
-        {
-            return true;
-        });
+        return await TryServiceResponseAsync(async () => await ExecuteCustomSynchronizationAsync(request));
     }
 
     private bool IsDriveAccessible(string folderPath, out bool isNetworkDrive)
