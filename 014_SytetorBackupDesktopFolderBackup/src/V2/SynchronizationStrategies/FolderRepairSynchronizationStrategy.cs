@@ -274,7 +274,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
             if (cancellationToken.IsCancellationRequested || IsStopped()) return;
 
             // Children are only walked once the folder has a cloud id, since they are attached
-            // beneath it. Entries that are neither file nor folder are skipped.
+            // beneath it. Only sub-folders are walked: a file's id names no folder row, so a file
+            // looked up as a folder stopped the repair.
             if (folder?.CloudId != null)
             {
                 await WaitForProceedSignalAsync(
@@ -284,8 +285,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
                 if (cancellationToken.IsCancellationRequested || IsStopped()) return;
 
                 var children = subject.Entries.Where(e => e.Parent == folderDescriptor &&
-                                                          (e.ManagedEntryType == FileSystemEntryType.File ||
-                                                           e.ManagedEntryType == FileSystemEntryType.Folder));
+                                                          e.ManagedEntryType == FileSystemEntryType.Folder);
 
                 foreach (var child in children)
                 {
