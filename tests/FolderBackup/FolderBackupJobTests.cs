@@ -332,6 +332,7 @@ public class FolderBackupJobTests : FolderBackupAgent
         // Regular is what the repair route asks for when the request names no type.
         var repaired = await Service.StartCustomSynchronizationAsync(Request(new SynchronizationRequest { MonitoredFolderId = added.Data.Id, Reason = SyncReason.Regular }));
         var unknown = await Service.StartCustomSynchronizationAsync(Request(new SynchronizationRequest { MonitoredFolderId = added.Data.Id + 1000, Reason = SyncReason.RepairFolders }));
+        (await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/7")).EnsureSuccessStatusCode(); // the shared stand-in's account keeps no installation for later tests
 
         Assert.True(repaired.Data, repaired.Exception?.ToString());
         var cloud = await CloudFilesAsync(f => f.ContainsKey(Path.Join(Root, "b.txt")));
