@@ -318,9 +318,11 @@ public class FolderBackupJobTests : FolderBackupAgent
     public async Task Repair_UploadsAFileThatNoChangeEventSaw_AndAnUnknownFolderIsRefused()
     {
         // The agent's installation is the cloud's active one, as the repair's installation check asks.
-        Agent.Resolve<IInstallationService>().Context.Configuration.ClientPolicy.ActiveInstallationId = Agent.Resolve<IRuntimeInfo>().ActiveInstallation.Id; // as the configuration loads it at start
-        using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken) } };
-        (await http.PutAsJsonAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/7", new { status = new { name = "active" } })).EnsureSuccessStatusCode();
+        var runtime = Agent.Resolve<IRuntimeInfo>();
+        Agent.Resolve<IInstallationService>().Context.Configuration.ClientPolicy.ActiveInstallationId = runtime.ActiveInstallation.Id; // as the configuration loads it at start
+        using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", runtime.CloudServiceToken) } };
+        var cloudInstallation = $"{CloudStandIn.BaseUrl}/product/v1/installations/{runtime.ActiveInstallation.CloudId}";
+        (await http.PutAsJsonAsync(cloudInstallation, new { status = new { name = "active" } })).EnsureSuccessStatusCode();
         Write("a.txt", 5);
         var added = await AddAsync(Root);
         await CloudFilesAsync(f => f.Count == 1);
@@ -332,7 +334,7 @@ public class FolderBackupJobTests : FolderBackupAgent
         // Regular is what the repair route asks for when the request names no type.
         var repaired = await Service.StartCustomSynchronizationAsync(Request(new SynchronizationRequest { MonitoredFolderId = added.Data.Id, Reason = SyncReason.Regular }));
         var unknown = await Service.StartCustomSynchronizationAsync(Request(new SynchronizationRequest { MonitoredFolderId = added.Data.Id + 1000, Reason = SyncReason.RepairFolders }));
-        (await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/7")).EnsureSuccessStatusCode(); // the shared stand-in's account keeps no installation for later tests
+        (await http.DeleteAsync(cloudInstallation)).EnsureSuccessStatusCode(); // the shared stand-in's account keeps no installation for later tests
 
         Assert.True(repaired.Data, repaired.Exception?.ToString());
         var cloud = await CloudFilesAsync(f => f.ContainsKey(Path.Join(Root, "b.txt")));
