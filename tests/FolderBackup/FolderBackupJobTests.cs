@@ -222,7 +222,7 @@ public class FolderBackupJobTests : FolderBackupAgent
         var cloud = await CloudFilesAsync(f => f.GetValueOrDefault(Path.Join(Root, "keep/a.txt")).Versions == 2);
         Assert.Equal(2, cloud[Path.Join(Root, "keep/a.txt")].Versions);
         Assert.Equal(1, cloud[Path.Join(Root, "skip/b.txt")].Versions);
-        Assert.Contains((await Service.GetExcludedFoldersAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data, folder => folder.Path == skip.Path);
+        Assert.Equal([skip.Path], (await Service.GetExcludedFoldersAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data.Select(folder => folder.Path)); // not the root nor keep
     }
 
     [Fact]

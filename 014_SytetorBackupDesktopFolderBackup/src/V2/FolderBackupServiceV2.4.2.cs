@@ -144,8 +144,14 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
     {
         var monitoredFolders = new List<MonitoredFolder>();
 
-        // Only folders of Local origin are returned.
-        foreach (var item in await _folderRepositoryFactory.ScopeAsync((re) => re.QueryAsync((s) => !s.IsServiceFolder)))
+        // Only excluded roots and excluded folders whose parent is a monitored folder are listed.
+        // Excluded folders nested under an excluded folder are left out, since reincluding
+        // requires the parent first.
+        var foldersExcluded = await _folderRepositoryFactory.ScopeAsync(
+            rs => rs.QueryAsync(
+                m => m.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded &&
+                     (m.ParentId == null || _monitoredFolders.Select(x => x.Id).Contains(m.ParentId ?? -1))));
+        foreach (var item in foldersExcluded)
         {
             var monitoredUserFolder = Context.ObjectFactory.CreateMonitoredFolder(item);
             monitoredFolders.Add(monitoredUserFolder);
