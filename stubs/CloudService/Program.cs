@@ -394,6 +394,11 @@ JsonObject Create(string coll, string? id, JsonNode? body)
     if (coll.EndsWith("/versions")) o["versionDate"] = Now(); // a version is dated when it is made; a restore to a date picks by it
     if (coll.EndsWith("/versions") && FkField(o, "file") is { } fk) // versions are numbered per file
         o["versionNumber"] = Live(coll).Where(v => Str(v[fk]) == Str(o[fk])).Select(v => Num(v["versionNumber"])).DefaultIfEmpty(0).Max() + 1;
+    if (coll == "product/v1/installations") // a reported installation is the account's active one; one an operating system stays active
+    {
+        foreach (var other in Live(coll).Where(i => Str(i["operatingSystem"]) == Str(o["operatingSystem"]))) other["status"] = new JsonObject { ["id"] = 2, ["name"] = "inactive" };
+        o["status"] = new JsonObject { ["id"] = 1, ["name"] = "active" };
+    }
     if (!data.TryGetValue(coll, out var d)) data[coll] = d = new();
     d[id] = o;
     // A database backup file belongs to its backup item: the item names it as its file.
@@ -491,7 +496,7 @@ IResult List(string coll, IEnumerable<JsonObject> items, IQueryCollection q)
         var field = list.SelectMany(o => o.Select(kv => kv.Key)).FirstOrDefault(f => Norm(f) == key || Norm(f) + "s" == key);
         if (field == null) continue; // a filter on a field these records don't have is ignored
         var wanted = v.ToString().Split(',');
-        list = list.Where(o => wanted.Contains(Str(o[field]))).ToList();
+        list = list.Where(o => wanted.Contains(Str(o[field] is JsonObject status ? status["id"] : o[field]))).ToList(); // a status is filtered by its id
     }
     if (q["search"].ToString() is { Length: > 0 } s)
         list = list.Where(o => o.Any(kv => kv.Value is JsonValue jv && jv.ToString().Contains(s, StringComparison.OrdinalIgnoreCase))).ToList();

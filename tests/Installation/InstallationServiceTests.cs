@@ -5,6 +5,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
@@ -73,18 +74,23 @@ public class ActiveInstallationTests
     }
 
     [Fact]
-    public async Task SettingAnotherInstallationActive_SavesItsIdAndMakesItTheRuntimesInstallation()
+    public async Task TheNewInstallationOption_IsReportedStoredAndVerifiedAsTheActiveInstallation()
     {
         using var agent = await AgentStart.InitializeAsync();
-        var (service, installations, _) = await ActivateStoredInstallationAsync(agent);
-        var other = await installations.CreateAsync(new DataInstallation { CloudId = 8, User = CloudStandIn.User, SaveAsFolder = "", LocalUserName = "bob" });
+        (await agent.SignInAsync()).ThrowIfFailed();
+        var service = agent.Resolve<IInstallationService>();
+        var options = await service.GetInstallationsAsync(service.Context.MessageFactory.CreateServiceRequest(this));
 
-        var response = await service.SetActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this, other));
+        var response = await service.SetActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this, options.Data.Single(option => option.InstallationType == InstallationType.FromScratch)));
+        var active = await service.GetActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this));
+        var verified = await service.VerifyCurrentInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this));
+        var cloudActive = await agent.Resolve<IInstallationApiClient>().GetActiveInstallationAsync();
+        using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", service.Context.Runtime.CloudServiceToken) } };
+        (await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/{cloudActive?.Id}")).EnsureSuccessStatusCode(); // the shared stand-in's account keeps no installation for later tests
 
-        Assert.True(response.IsSuccessful, response.Exception?.ToString());
-        Assert.Equal(other.Id, service.Context.Configuration.ClientPolicy.ActiveInstallationId);
-        Assert.Equal(8, service.Context.Runtime.ActiveInstallation.CloudId);
-        Assert.Equal("bob", service.Context.Runtime.CurrentOsUser);
+        Assert.True(response.Data, response.Exception?.ToString());
+        Assert.Equal(cloudActive.Id, active.Data.CloudId);
+        Assert.True(verified.Data, verified.Exception?.ToString());
     }
 
     [Fact]

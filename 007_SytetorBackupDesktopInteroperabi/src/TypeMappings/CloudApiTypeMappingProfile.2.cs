@@ -25,6 +25,10 @@ public partial class CloudApiTypeMappingProfile : Profile
             .ForMember(destination => destination.AgentDaemonMode, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "agent_daemon_mode").Value != "0"))
             .ForMember(destination => destination.WorkSchedule, options => options.MapFrom(source => source.Features.First(feature => feature.Key.ToLowerInvariant() == "scheduled_agent_runner").Value.JsonDeserialize<WorkScheduleItemInfo[]>()));
         
+        // An installation is reported with its type and its platform as the operating system.
+        CreateMap<DataAccessModel.Installation, HostModel.Installation.InstallationReport>()
+            .ForMember(destination => destination.OperatingSystem, options => options.MapFrom(source => source.Platform.ToString()));
+
         // The "known_folder" key matches case-sensitively. With no such meta, KnownFolderPath is null.
         CreateMap<HostModel.Folder.FolderInfo, DataAccessModel.Folder>()
             .ForMember(destination => destination.IsKnownFolder, memberOptions => memberOptions.MapFrom(source => source.Metas != null && source.Metas.Count > 0 && source.Metas.Any(op => op.Key == "known_folder")))

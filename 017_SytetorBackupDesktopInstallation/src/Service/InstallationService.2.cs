@@ -57,17 +57,23 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
             {
                 ValidateInstallationRequest(request);
 
-                var activeInstallation = await _installationRepository.FirstOrDefaultAsync(installation =>
-                    installation.Id == this.Context.Configuration.ClientPolicy.ActiveInstallationId);
+                // The installation is reported to the cloud service; the id it answers becomes the
+                // installation's cloud id.
+                var installationInfo = await _installationApiClient.ReportInstallationAsync(request.Data);
+                installationInfo.ThrowIfNull("Couldn't get installation id from cloud service!");
+                request.Data.CloudId = installationInfo.Id;
 
-                // Setting a new active installation requires that one is already active. The check
-                // uses the id held in the in-memory configuration, not the stored property read by
-                // GetActiveInstallationAsync.
-                activeInstallation.ThrowIfNull("Active installation not found!");
+                // The local row with that cloud id is updated; with none, the request's installation
+                // becomes the row, created when its Id is zero.
+                var installation = await _installationRepository.FirstOrDefaultAsync(item => item.CloudId == request.Data.CloudId) ?? request.Data;
+                installation.User ??= Context.Runtime.CurrentAccountUser;
+                installation = installation.Id == 0
+                    ? await _installationRepository.CreateAsync(installation)
+                    : await _installationRepository.UpdateAsync(installation);
 
                 // The in-memory configuration is changed before it is saved. If the save fails,
                 // this value stays changed while the runtime state below is left untouched.
-                this.Context.Configuration.ClientPolicy.ActiveInstallationId = request.Data.Id;
+                this.Context.Configuration.ClientPolicy.ActiveInstallationId = installation.Id;
                 var saveRequest = request.Reuse(this.Context.Configuration);
                 var saveResult = await this._configurationService.CreateOrUpdateGlobalConfigurationAsync(saveRequest);
                 saveResult.ThrowIfFailedOrNot(true, "Couldn't save configuration!");
