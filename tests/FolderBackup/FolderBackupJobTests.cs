@@ -1,4 +1,3 @@
-using System.Net.Http.Json;
 using Autofac;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -26,7 +25,6 @@ using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Tests.DataAccess;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
-using DataConfiguration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Tests.FolderBackup;
@@ -53,17 +51,14 @@ public abstract class FolderBackupAgent : IAsyncLifetime
             Directory.CreateDirectory(Path.GetDirectoryName(database.PhysicalDatabaseFilePath)!);
             await database.Database.MigrateAsync();
             await InitialDataSeeder.SeedLookup(database);
-            var installation = new Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation { CloudId = 7, User = CloudStandIn.User, LocalUserName = Environment.UserName };
-            database.Add(installation);
-            await database.SaveChangesAsync();
-            database.RemoveRange(database.Set<DataConfiguration>().Where(c => c.Key == "Global:ClientPolicy:ActiveInstallationId"));
-            database.Add(new DataConfiguration { Key = "Global:ClientPolicy:ActiveInstallationId", Value = installation.Id.ToString(), DataType = "Int64" });
-            await database.SaveChangesAsync();
-            ((RuntimeInfo)Agent.Resolve<IRuntimeInfo>()).ActiveInstallation = installation;
         }
         IRuntimeInfo.SetCentralLoggerS(Agent.Resolve<ILoggerFactory>().CreateLogger("Central"));
         await CloudHost.SignInAsync(Agent.Container);
         var runtime = Agent.Resolve<IRuntimeInfo>();
+        // The installation is made as the installation route makes it: reported to the cloud, stored and active.
+        var installations = Agent.Resolve<IInstallationService>();
+        (await installations.SetActiveInstallationAsync(installations.Context.MessageFactory.CreateServiceRequest(this, new Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation { User = CloudStandIn.User, LocalUserName = Environment.UserName, Platform = runtime.CurrentPlatform })))
+            .ThrowIfFailedOrNot(true, "no installation");
         runtime.CloudServiceStatus = CloudServiceStatus.Online;
         runtime.QuotaStatus = CloudServiceQuotaStatus.Ok;
         // The state the application manager leaves for a signed-in, licensed installation with its
@@ -100,6 +95,10 @@ public abstract class FolderBackupAgent : IAsyncLifetime
         await uploads.StopAsync(uploads.Context.MessageFactory.CreateServiceRequest(this));
         var downloads = Agent.Resolve<IFileDownloadService>();
         await downloads.StopAsync(downloads.Context.MessageFactory.CreateServiceRequest(this));
+        // The shared stand-in's account keeps no installation for later tests.
+        using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken) } };
+        foreach (var installation in await Agent.Resolve<IInstallationApiClient>().GetMyInstallationsAsync())
+            (await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/{installation.Id}")).EnsureSuccessStatusCode();
         Agent.Dispose();
     }
 
@@ -317,12 +316,6 @@ public class FolderBackupJobTests : FolderBackupAgent
     [Fact]
     public async Task Repair_UploadsAFileThatNoChangeEventSaw_AndAnUnknownFolderIsRefused()
     {
-        // The agent's installation is the cloud's active one, as the repair's installation check asks.
-        var runtime = Agent.Resolve<IRuntimeInfo>();
-        Agent.Resolve<IInstallationService>().Context.Configuration.ClientPolicy.ActiveInstallationId = runtime.ActiveInstallation.Id; // as the configuration loads it at start
-        using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", runtime.CloudServiceToken) } };
-        var cloudInstallation = $"{CloudStandIn.BaseUrl}/product/v1/installations/{runtime.ActiveInstallation.CloudId}";
-        (await http.PutAsJsonAsync(cloudInstallation, new { status = new { name = "active" } })).EnsureSuccessStatusCode();
         Write("a.txt", 5);
         var added = await AddAsync(Root);
         await CloudFilesAsync(f => f.Count == 1);
@@ -334,7 +327,6 @@ public class FolderBackupJobTests : FolderBackupAgent
         // Regular is what the repair route asks for when the request names no type.
         var repaired = await Service.StartCustomSynchronizationAsync(Request(new SynchronizationRequest { MonitoredFolderId = added.Data.Id, Reason = SyncReason.Regular }));
         var unknown = await Service.StartCustomSynchronizationAsync(Request(new SynchronizationRequest { MonitoredFolderId = added.Data.Id + 1000, Reason = SyncReason.RepairFolders }));
-        (await http.DeleteAsync(cloudInstallation)).EnsureSuccessStatusCode(); // the shared stand-in's account keeps no installation for later tests
 
         Assert.True(repaired.Data, repaired.Exception?.ToString());
         var cloud = await CloudFilesAsync(f => f.ContainsKey(Path.Join(Root, "b.txt")));
@@ -414,7 +406,6 @@ public class FolderBackupJobTests : FolderBackupAgent
         var inCloud = (await reinstall.GetFoldersExistInTheCloudAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data;
         var installations = Agent.Resolve<IInstallationService>();
         var active = Agent.Resolve<IRuntimeInfo>().ActiveInstallation;
-        installations.Context.Configuration.ClientPolicy.ActiveInstallationId = active.Id; // as the configuration loads it at start
         (await installations.SetActiveInstallationAsync(Request(new Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation
         {
             Id = active.Id, CloudId = active.CloudId, User = active.User, InstallationType = InstallationType.Reinstall, Folders = [inCloud.Single(folder => folder.Path == Root)]
