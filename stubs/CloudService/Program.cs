@@ -12,7 +12,8 @@
 //  - a share keeps its item with the item's details and its relations (a relation request adds
 //    to them), each naming the signed-in user who made it; its link is its own link route, which
 //    answers the share; an address book without a name is refused;
-//  - an archive keeps the first folder stored for it, the folder it was made for;
+//  - an archive keeps the first folder stored for it, the folder it was made for, and each of its
+//    folders is listed with its archive;
 //  - sign-in accepts only the user and password it was started with; others are refused;
 //  - licence reads and licence validation always refuse: no valid licence is ever returned;
 //  - the organization starts with no settings of its own and one default policy, the signed-in user's.
@@ -469,6 +470,8 @@ JsonNode Enrich(string coll, JsonObject item)
 {
     var o = (JsonObject)item.DeepClone();
     if (coll == "product/v1/sql/db-backup/items" && Get("product/v1/sql/files", Str(item["fileId"])) is { } itemFile) o["file"] = Enrich("product/v1/sql/files", itemFile);
+    // An archive folder is returned with its archive, which the agent reuses when it archives the same folder again.
+    if (coll == "product/v1/archives/folders") o["archive"] = Get("product/v1/archives", Str(item["archiveId"]))?.DeepClone();
     // A folder is returned with the number of files in it and in its sub-folders.
     if (coll == "product/v1/folders") o["totalFileCount"] = Descendants(coll, Str(item["id"])).Prepend(item).Sum(f => Children("product/v1/files", coll, Str(f["id"])).Count());
     if (coll.EndsWith("/files") && Child(coll, "versions") is { } vc)

@@ -66,5 +66,18 @@ public class ArchiveFolderTests : IAsyncLifetime
         System.IO.File.Delete(stored);
         Assert.Empty(contents);
         Assert.Empty(await _agent.Resolve<IDataEntityRepository<TempArchive, long>>().GetAllAsync());
+
+        // Archived again after a file is added: the folder's archive is reused and the new file goes under it.
+        var added = Path.Join(_root, "2025", "inv-005.pdf");
+        System.IO.File.WriteAllText(added, "fifth");
+        var archiveId = folders.Single(folder => folder.Path == _root).Archive.Id;
+
+        response = await service.ArchiveAsync(service.Context.MessageFactory.CreateServiceRequest(this, _root));
+
+        Assert.True(response.Data, string.Join("\n", _agent.Log.Where(line => line.StartsWith("Error"))));
+        var items = new List<string>();
+        foreach (var folder in (await cloud.GetArchiveFoldersAsync()).Where(folder => folder.Path == Path.Join(_root, "2025") && folder.Archive.Id == archiveId))
+            items.AddRange((await cloud.GetArchiveItemsAsync(folder.Id)).Select(item => item.Path));
+        Assert.Contains(added, items);
     }
 }

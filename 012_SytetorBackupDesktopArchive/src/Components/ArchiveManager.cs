@@ -79,7 +79,10 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             }
             var ascFileSystemEntryList = await GetFilesAndFolderAsync(nativePath);
             var archive = await CreateArchiveAsync(ascFileSystemEntryList);
-            var tempArchives = (await _repo.GetAllAsync()).ToList();
+            // The rows are taken in the listing's order: the database stores a row after the row of
+            // its parent folder, which on a repeated run is not always the listing's order.
+            var listingOrder = ascFileSystemEntryList.Select((entry, index) => (entry.Path, index)).ToDictionary(pair => pair.Path, pair => pair.index);
+            var tempArchives = (await _repo.GetAllAsync()).OrderBy(row => listingOrder.GetValueOrDefault(row.NativePath, -1)).ToList();
             if (!_isConsumerStarting)
             {
                 Logger.LogDebug("Consumer is started");
@@ -327,6 +330,10 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             var fileSystemEntryReference = _fileSystemDiscoveryService.Context.ObjectFactory.CreateFileSystemEntryReference(nativePath, Context.Runtime.CurrentPlatform);
 
             var discoveryRequestData = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(fileSystemEntryReference, null, null, null, null, null, null, null, null, null, true, FileSystemEntryDiscoverySource.Physical, false, true, true, true, null, false, false, default(IndexAccessType), default(CancellationToken));
+
+            // What the listing indexes for the first time is not monitored: archiving a folder doesn't back it up,
+            // so the folder can be archived again.
+            discoveryRequestData.DiscoveryResultProcessor = entries => { foreach (var entry in entries) entry.MonitoringStatus = Interoperability.Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.NotMonitored; };
 
             var serviceRequest = Context.MessageFactory.CreateServiceRequest(this, discoveryRequestData);
 
