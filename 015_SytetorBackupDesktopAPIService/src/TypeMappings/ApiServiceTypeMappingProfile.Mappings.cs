@@ -13,6 +13,7 @@ using Sytetor.Backup.Desktop.APIService.Models.Installation;
 using Sytetor.Backup.Desktop.APIService.Models.Share;
 using Sytetor.Backup.Desktop.APIService.Models.USNDatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Automatization;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Notification;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
@@ -84,6 +85,7 @@ public partial class ApiServiceTypeMappingProfile
 
         CreateMap<Installation, InstallationResponseDto>();
         CreateMap<InstallationRequestDto, Installation>();
+        CreateMap<AutomazitationInstallationRequestDto, Installation>();
         CreateMap<Folder, InstallationFolderDto>();
         CreateMap<PaginationInformation, PaginationInfo>();
         CreateMap<ReinstallTaskResponse, ReinstallTaskDto>();
@@ -187,6 +189,52 @@ public partial class ApiServiceTypeMappingProfile
             .ForMember(dest => dest.DatabaseList, memberMappings.MapDatabaseNamesForUpdate)
             .ForMember(dest => dest.Days, memberMappings.MapDaysForUpdate)
             .ForMember(dest => dest.Months, memberMappings.MapMonthsForUpdate);
+
+        #endregion
+
+        #region Automatization
+
+        // The database tasks of appconfig.json: the connection and the schedule stand nested in the
+        // DTO and flat in the requests, as for DatabaseBackupTaskDto above.
+        CreateMap<AutomatizationDatabaseConnectionInfoDto, DatabaseConnectionInfo>()
+            .ForMember(dest => dest.ServerType, options => options.MapFrom(src => (DatabaseServerType)src.DatabaseType))
+            .ForMember(dest => dest.DbPath, options => options.MapFrom(src => src.DatabaseFilePath));
+        CreateMap<DatabaseBackupItemInfo, AutomatizationDatabaseBackupItemSummaryDto>()
+            .ForMember(dest => dest.DatabaseId, options => options.MapFrom(src => src.Id));
+        CreateMap<DatabaseBackupTaskInfo, AutomatizationDatabaseBackupTaskDto>()
+            .ForMember(dest => dest.TaskSchedulingEnabled, options => options.MapFrom(src => src.ScheduleType != TaskScheduleType.Manual))
+            .ForMember(dest => dest.DatabasesToBackup, options => options.MapFrom(src => src.DatabaseList))
+            .ForMember(dest => dest.DatabaseConnectionInfo, options => options.MapFrom(
+                src => new AutomatizationDatabaseConnectionInfoDto()
+                {
+                    DatabaseType = (int)src.ServerType,
+                    ServerAddress = src.ServerAddress,
+                    UserName = src.UserName,
+                    Password = src.Password,
+                    DatabaseFilePath = src.DatabaseFilePath
+                }));
+        CreateMap<AutomatizationDatabaseConnectionInfoDto, DatabaseBackupTaskCreateRequestData>(MemberList.None)
+            .ForMember(dest => dest.ServerType, options => options.MapFrom(src => (DatabaseServerType)src.DatabaseType));
+        CreateMap<AutomatizationDatabaseConnectionInfoDto, DatabaseBackupTaskUpdateRequestData>(MemberList.None);
+        CreateMap<AutomatizationTaskScheduleInfoDto, DatabaseBackupTaskCreateRequestData>(MemberList.None)
+            .ForMember(dest => dest.CronString, options => options.MapFrom(src => src.ScheduleCronString))
+            .ForMember(dest => dest.Days, options => options.Ignore())
+            .ForMember(dest => dest.Months, options => options.Ignore());
+        CreateMap<AutomatizationTaskScheduleInfoDto, DatabaseBackupTaskUpdateRequestData>(MemberList.None)
+            .ForMember(dest => dest.CronString, options => options.MapFrom(src => src.ScheduleCronString))
+            .ForMember(dest => dest.Days, options => options.Ignore())
+            .ForMember(dest => dest.Months, options => options.Ignore());
+        // Only the names of the selected databases are sent in the requests.
+        CreateMap<AutomatizationDatabaseBackupTaskDto, DatabaseBackupTaskCreateRequestData>()
+            .IncludeMembers(src => src.DatabaseConnectionInfo, src => src.ScheduleInfo)
+            .ForMember(x => x.DatabaseList, opt => opt.MapFrom(source => source.DatabasesToBackup.Select(database => database.DatabaseName)))
+            .ForMember(x => x.Days, opt => opt.MapFrom(src => string.Join(',', src.ScheduleInfo.Days)))
+            .ForMember(x => x.Months, opt => opt.MapFrom(src => string.Join(',', src.ScheduleInfo.Months)));
+        CreateMap<AutomatizationDatabaseBackupTaskDto, DatabaseBackupTaskUpdateRequestData>()
+            .IncludeMembers(src => src.DatabaseConnectionInfo, src => src.ScheduleInfo)
+            .ForMember(x => x.DatabaseList, opt => opt.MapFrom(source => source.DatabasesToBackup.Select(database => database.DatabaseName)))
+            .ForMember(x => x.Days, opt => opt.MapFrom(source => string.Join(',', source.ScheduleInfo.Days)))
+            .ForMember(x => x.Months, opt => opt.MapFrom(source => string.Join(',', source.ScheduleInfo.Months)));
 
         #endregion
 
