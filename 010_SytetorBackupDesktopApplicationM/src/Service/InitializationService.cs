@@ -469,7 +469,9 @@ public class InitializationService : ServiceBase<IApplicationManagerContext>, II
         var request = _installationService.Context.MessageFactory.CreateServiceRequest(this, installationData, cancellationToken: default);
         (await _installationService.SetActiveInstallationAsync(request)).ThrowIfFailedOrNot(true, "Invalid response!");
 
-        // Success is judged by the installation status after the call, not only by the response.
+        // Success is judged by the installation status after the call, not only by the response:
+        // it is refreshed from the installation now active.
+        await _statusManager.RefreshInstallationStatusAsync();
         return Context.Runtime.InstallationStatus == InstallationStatus.Ok;
     }
 }
