@@ -157,6 +157,8 @@ IResult Handle(HttpContext c, string method, string p, byte[] body, bool octet, 
     {
         if (method == "GET" && route == "product/v1/installations/feature_list" && !docs.ContainsKey(route)) return Data(FeatureList());
         if (method == "GET" && route == "product/v1/users/me/policy" && !docs.ContainsKey(route)) return Data(Live("product/v1/policies").FirstOrDefault(o => Str(o["isDefault"]) == "1"));
+        // No key registered yet: the answer has no secret field, which the client reads as no key.
+        if (method == "GET" && route == "security/v1/agent/secret" && !docs.ContainsKey(route)) return Data(new JsonObject());
         if (method == "GET") return docs.TryGetValue(route, out var d) ? Data(d) : Json(404, new JsonObject { ["message"] = "Not set." });
         if (method == "DELETE") { docs.Remove(route); return Data(true); }
         docs[route] = json; return Data(json);

@@ -86,11 +86,17 @@ public class ActiveInstallationTests
         var verified = await service.VerifyCurrentInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this));
         var cloudActive = await agent.Resolve<IInstallationApiClient>().GetActiveInstallationAsync();
         using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", service.Context.Runtime.CloudServiceToken) } };
+        // The next start's installation step, on a cloud that holds no encryption key yet, registers one.
+        await http.DeleteAsync($"{CloudStandIn.BaseUrl}/security/v1/agent/secret");
+        var initialization = agent.Resolve<IInitializationService>();
+        var nextStart = await initialization.EnsureInstallationAsync(initialization.Context.MessageFactory.CreateServiceRequest(this));
+        await http.DeleteAsync($"{CloudStandIn.BaseUrl}/security/v1/agent/secret");
         (await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/{cloudActive?.Id}")).EnsureSuccessStatusCode(); // the shared stand-in's account keeps no installation for later tests
 
         Assert.True(response.Data, response.Exception?.ToString());
         Assert.Equal(cloudActive.Id, active.Data.CloudId);
         Assert.True(verified.Data, verified.Exception?.ToString());
+        Assert.True(nextStart.Data, nextStart.Exception?.ToString());
     }
 
     [Fact]
