@@ -58,8 +58,7 @@ public class AutomatizationTests
             // Later tests' starts find no appconfig.json, and the shared cloud stand-in neither the folder nor the installation.
             System.IO.File.Delete(configPath);
             await agent.Resolve<FolderAutomatization>().CkeckMonitoredFoldersAsync([]);
-            using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", runtime.CloudServiceToken) } };
-            if (runtime.ActiveInstallation != null) await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/{runtime.ActiveInstallation.CloudId}");
+            await CloudHost.DeleteInstallationsAsync(agent.Container);
             Directory.Delete(folder, true);
         }
     }

@@ -95,10 +95,7 @@ public abstract class FolderBackupAgent : IAsyncLifetime
         await uploads.StopAsync(uploads.Context.MessageFactory.CreateServiceRequest(this));
         var downloads = Agent.Resolve<IFileDownloadService>();
         await downloads.StopAsync(downloads.Context.MessageFactory.CreateServiceRequest(this));
-        // The shared stand-in's account keeps no installation for later tests.
-        using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken) } };
-        foreach (var installation in await Agent.Resolve<IInstallationApiClient>().GetMyInstallationsAsync())
-            (await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/{installation.Id}")).EnsureSuccessStatusCode();
+        await CloudHost.DeleteInstallationsAsync(Agent.Container);
         Agent.Dispose();
     }
 

@@ -91,7 +91,7 @@ public class ActiveInstallationTests
         var initialization = agent.Resolve<IInitializationService>();
         var nextStart = await initialization.EnsureInstallationAsync(initialization.Context.MessageFactory.CreateServiceRequest(this));
         await http.DeleteAsync($"{CloudStandIn.BaseUrl}/security/v1/agent/secret");
-        (await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/{cloudActive?.Id}")).EnsureSuccessStatusCode(); // the shared stand-in's account keeps no installation for later tests
+        await CloudHost.DeleteInstallationsAsync(agent.Container);
 
         Assert.True(response.Data, response.Exception?.ToString());
         Assert.Equal(cloudActive.Id, active.Data.CloudId);

@@ -53,4 +53,12 @@ public static class CloudHost
         var login = await container.Resolve<IAuthenticationApiClient>().LoginAsync(new LoginInfo { Email = CloudStandIn.User, Password = CloudStandIn.Password });
         container.Resolve<IRuntimeInfo>().CloudServiceToken = login.Data.AccessToken;
     }
+
+    /// <summary>Removes the signed-in account's installations, so the shared stand-in's account has none for later tests.</summary>
+    public static async Task DeleteInstallationsAsync(IContainer container)
+    {
+        using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", container.Resolve<IRuntimeInfo>().CloudServiceToken) } };
+        foreach (var installation in await container.Resolve<IInstallationApiClient>().GetMyInstallationsAsync())
+            (await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/{installation.Id}")).EnsureSuccessStatusCode();
+    }
 }
