@@ -28,20 +28,20 @@ internal static class AgentStart
     /// <summary>
     /// The start's initialisation alone (workspace, database, cloud access, sign-in state, installation,
     /// configuration, runtime, modules), without the runtime loop that the start then runs, so that a
-    /// test's status changes are its own.
+    /// test's status changes are its own. A restart keeps the workspace database of the agent before it.
     /// </summary>
-    public static async Task<StartupContainer> InitializeAsync()
+    public static async Task<StartupContainer> InitializeAsync(bool restart = false)
     {
-        var agent = await CreateAsync();
+        var agent = await CreateAsync(restart);
         var initializationService = agent.Resolve<IInitializationService>();
         (await initializationService.InitializeAsync(initializationService.Context.MessageFactory.CreateServiceRequest(agent, InitializationContext.Operation)))
             .ThrowIfFailedOrNot(true, "initialization failed");
         return agent;
     }
 
-    private static async Task<StartupContainer> CreateAsync()
+    private static async Task<StartupContainer> CreateAsync(bool restart = false)
     {
-        CoreContainer.DeleteDatabases();
+        if (!restart) CoreContainer.DeleteDatabases();
         var agent = new StartupContainer();
         await agent.Resolve<ILoggingModule>().StartAsync("App Startup");
         Assert.True(await agent.Resolve<IApplicationManagerModule>().InitializeAsync("App Startup"));

@@ -5,7 +5,10 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.Authentication;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
@@ -73,15 +76,20 @@ public class ActiveInstallationTests
         return (service, installations, installation);
     }
 
-    [Fact]
-    public async Task TheNewInstallationOption_IsReportedStoredAndVerifiedAsTheActiveInstallation()
+    private static async Task<(IInstallationService Service, IServiceResponse<bool> Response)> InstallFromScratchAsync(StartupContainer agent)
     {
-        using var agent = await AgentStart.InitializeAsync();
         (await agent.SignInAsync()).ThrowIfFailed();
         var service = agent.Resolve<IInstallationService>();
-        var options = await service.GetInstallationsAsync(service.Context.MessageFactory.CreateServiceRequest(this));
+        var options = await service.GetInstallationsAsync(service.Context.MessageFactory.CreateServiceRequest(agent));
+        return (service, await service.SetActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(agent, options.Data.Single(option => option.InstallationType == InstallationType.FromScratch))));
+    }
 
-        var response = await service.SetActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this, options.Data.Single(option => option.InstallationType == InstallationType.FromScratch)));
+    [Fact]
+    public async Task TheNewInstallationOption_IsReportedStoredAndVerifiedAsTheActiveInstallation_WithAKeyThatLetsTheNextStartSignIn()
+    {
+        var agent = await AgentStart.InitializeAsync();
+        var (service, response) = await InstallFromScratchAsync(agent);
+        var hasKey = service.Context.Runtime.HasEncryptionKey;
         var active = await service.GetActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this));
         var verified = await service.VerifyCurrentInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this));
         var cloudActive = await agent.Resolve<IInstallationApiClient>().GetActiveInstallationAsync();
@@ -90,10 +98,19 @@ public class ActiveInstallationTests
         await http.DeleteAsync($"{CloudStandIn.BaseUrl}/security/v1/agent/secret");
         var initialization = agent.Resolve<IInitializationService>();
         var nextStart = await initialization.EnsureInstallationAsync(initialization.Context.MessageFactory.CreateServiceRequest(this));
-        await http.DeleteAsync($"{CloudStandIn.BaseUrl}/security/v1/agent/secret");
-        await CloudHost.DeleteInstallationsAsync(agent.Container);
+        // A restart on the same workspace holds no token; the sign-in recovers the installation's key.
+        agent.Dispose();
+        IServiceResponse<LoginResult> signIn;
+        using (agent = await AgentStart.InitializeAsync(restart: true))
+        {
+            signIn = await agent.SignInAsync();
+            await http.DeleteAsync($"{CloudStandIn.BaseUrl}/security/v1/agent/secret");
+            await CloudHost.DeleteInstallationsAsync(agent.Container);
+        }
 
         Assert.True(response.Data, response.Exception?.ToString());
+        Assert.True(hasKey);
+        Assert.Equal(AuthenticationResult.Success, signIn.Data?.ResultCode);
         Assert.Equal(cloudActive.Id, active.Data.CloudId);
         Assert.True(verified.Data, verified.Exception?.ToString());
         Assert.True(nextStart.Data, nextStart.Exception?.ToString());
@@ -113,17 +130,28 @@ public class ActiveInstallationTests
     }
 
     [Fact]
-    public async Task DeletingTheActiveInstallation_DeactivatesIt_AndClearsTheActiveId()
+    public async Task DeletingTheActiveInstallation_DeactivatesIt_AndLeavesNoneActive()
     {
         using var agent = await AgentStart.InitializeAsync();
-        var (service, installations, installation) = await ActivateStoredInstallationAsync(agent);
+        var (service, installed) = await InstallFromScratchAsync(agent);
+        installed.ThrowIfFailedOrNot(true, "installation failed");
+        var installation = (await service.GetActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this))).Data;
 
         var response = await service.DeleteActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this, new InstallationDeleteOptions()));
+        var active = await service.GetActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this));
+        var again = await service.DeleteActiveInstallationAsync(service.Context.MessageFactory.CreateServiceRequest(this, new InstallationDeleteOptions()));
+        var stored = await agent.Resolve<IDataEntityRepository<DataInstallation, long>>().FirstOrDefaultAsync(item => item.Id == installation.Id);
+        // The delete drops the cloud token; the clean-up signs in again.
+        await CloudHost.SignInAsync(agent.Container);
+        using (var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", service.Context.Runtime.CloudServiceToken) } })
+            await http.DeleteAsync($"{CloudStandIn.BaseUrl}/security/v1/agent/secret");
+        await CloudHost.DeleteInstallationsAsync(agent.Container);
 
         Assert.True(response.IsSuccessful, response.Exception?.ToString());
-        Assert.Equal(0, service.Context.Configuration.ClientPolicy.ActiveInstallationId);
+        Assert.Null(active.Data);
+        Assert.Equal("There is already no active installation!", again.Exception?.Message);
         Assert.Null(service.Context.Runtime.ActiveInstallation);
-        Assert.Equal(InstallationStatus.Deactivated, (await installations.FirstOrDefaultAsync(stored => stored.Id == installation.Id)).InstallationStatus);
+        Assert.Equal(InstallationStatus.Deactivated, stored.InstallationStatus);
     }
 
     [Fact]

@@ -78,6 +78,8 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 var saveResult = await this._configurationService.CreateOrUpdateGlobalConfigurationAsync(saveRequest);
                 saveResult.ThrowIfFailedOrNot(true, "Couldn't save configuration!");
                 this.Context.Runtime.ActiveInstallation = request.Data;
+                // The installation's encryption key is recovered or registered, as at start.
+                this.Context.Runtime.HasEncryptionKey = await _keyManager.RecoverOrRegisterKeyAsync();
                 // The folders picked for a reinstall are the ones the reinstall service restores.
                 if (request.Data.InstallationType == InstallationType.Reinstall)
                 {
@@ -232,7 +234,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 }
 
                 var saveRequest = request.Reuse(this.Context.Configuration);
-                var saveResult = await this._configurationService.CreateOrUpdateGlobalConfigurationAsync(saveRequest);
+                var saveResult = await this._configurationService.CreateOrUpdateGlobalConfigurationAsync(saveRequest, allowActiveInstallationReset: true);
                 // The encryption manager is reset before the save result is checked, so it is
                 // reset even when saving fails.
                 this._encryptionManager.Reset();

@@ -40,6 +40,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
         readonly IConfigurationService _configurationService;
         readonly IDatabaseBackupService _databaseBackupService;
         readonly IOrganizationApiClient _organizationApiClient;
+        readonly IKeyManager _keyManager;
         IReinstallService _reinstallService;
 
         bool _isInstallationInProgress = false;
@@ -59,7 +60,8 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
             ICommunicationService communicationService,
             IConfigurationService configurationService,
             IDatabaseBackupService databaseBackupService,
-            IOrganizationApiClient organizationApiClient) : base(lieLifetimeScope)
+            IOrganizationApiClient organizationApiClient,
+            IKeyManager keyManager) : base(lieLifetimeScope)
         {
             _installationRepository = installationRepository;
             _configurationRepository = configurationRepository;
@@ -72,6 +74,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
             _configurationService = configurationService;
             _databaseBackupService = databaseBackupService;
             _organizationApiClient = organizationApiClient;
+            _keyManager = keyManager;
         }
         protected override async Task<bool> StartInternalAsync(IServiceRequest request)
         {
