@@ -104,7 +104,6 @@ public class ActiveInstallationTests
         using (agent = await AgentStart.InitializeAsync(restart: true))
         {
             signIn = await agent.SignInAsync();
-            await http.DeleteAsync($"{CloudStandIn.BaseUrl}/security/v1/agent/secret");
             await CloudHost.DeleteInstallationsAsync(agent.Container);
         }
 
@@ -143,8 +142,6 @@ public class ActiveInstallationTests
         var stored = await agent.Resolve<IDataEntityRepository<DataInstallation, long>>().FirstOrDefaultAsync(item => item.Id == installation.Id);
         // The delete drops the cloud token; the clean-up signs in again.
         await CloudHost.SignInAsync(agent.Container);
-        using (var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", service.Context.Runtime.CloudServiceToken) } })
-            await http.DeleteAsync($"{CloudStandIn.BaseUrl}/security/v1/agent/secret");
         await CloudHost.DeleteInstallationsAsync(agent.Container);
 
         Assert.True(response.IsSuccessful, response.Exception?.ToString());

@@ -54,10 +54,11 @@ public static class CloudHost
         container.Resolve<IRuntimeInfo>().CloudServiceToken = login.Data.AccessToken;
     }
 
-    /// <summary>Removes the signed-in account's installations, so the shared stand-in's account has none for later tests.</summary>
+    /// <summary>Removes the signed-in account's installations and the agent key they registered, so the shared stand-in's account has none for later tests.</summary>
     public static async Task DeleteInstallationsAsync(IContainer container)
     {
         using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", container.Resolve<IRuntimeInfo>().CloudServiceToken) } };
+        await http.DeleteAsync($"{CloudStandIn.BaseUrl}/security/v1/agent/secret");
         foreach (var installation in await container.Resolve<IInstallationApiClient>().GetMyInstallationsAsync())
             (await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/installations/{installation.Id}")).EnsureSuccessStatusCode();
     }
