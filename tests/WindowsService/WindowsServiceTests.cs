@@ -36,6 +36,8 @@ public sealed class WindowsServiceTests : IDisposable
 
         _host = MonoProgram.Start("mono-service", $"--no-daemon -l:{_dir}/service.lock -d:{_dir} Sytetor.Backup.Desktop.WindowsService.exe", _dir);
         MonoProgram.WaitUntil(() => LogText.Contains("Starting to watch the service process"), "the service to start its worker");
+        // mono-service catches SIGTERM (bit 0x4000 of SigCgt) only after OnStart returns; a stop sent before that ends it without OnStop.
+        MonoProgram.WaitUntil(() => (Convert.ToUInt64(File.ReadLines($"/proc/{_host.Id}/status").First(line => line.StartsWith("SigCgt:"))[7..].Trim(), 16) & 0x4000) != 0, "mono-service to catch SIGTERM");
     }
 
     private void StopService()
