@@ -1,4 +1,5 @@
 using Autofac;
+using Sytetor.Backup.Desktop.APIService.Models.Installation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
@@ -402,11 +403,11 @@ public class FolderBackupJobTests : FolderBackupAgent
         var reinstall = Agent.Resolve<IReinstallService>();
         var inCloud = (await reinstall.GetFoldersExistInTheCloudAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data;
         var installations = Agent.Resolve<IInstallationService>();
-        var active = Agent.Resolve<IRuntimeInfo>().ActiveInstallation;
-        (await installations.SetActiveInstallationAsync(Request(new Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation
-        {
-            Id = active.Id, CloudId = active.CloudId, User = active.User, InstallationType = InstallationType.Reinstall, Folders = [inCloud.Single(folder => folder.Path == Root)]
-        }))).ThrowIfFailedOrNot(true, "not set"); // the folders the user picks as the installation is made
+        // The folder the user picks from GET installations/folders, sent back with the reinstall option as POST installations maps it.
+        var mapper = installations.Context.Mapper;
+        var picked = new InstallationRequestDto { InstallationType = InstallationType.Reinstall, Folders = mapper.Map<IEnumerable<InstallationFolderDto>>(inCloud.Where(folder => folder.Path == Root)) };
+        (await installations.SetActiveInstallationAsync(Request(mapper.Map<Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation>(picked))))
+            .ThrowIfFailedOrNot(true, "not set");
 
         var result = await reinstall.ReinstallAsync(true);
 

@@ -86,7 +86,7 @@ public partial class ApiServiceTypeMappingProfile
         CreateMap<Installation, InstallationResponseDto>();
         CreateMap<InstallationRequestDto, Installation>();
         CreateMap<AutomazitationInstallationRequestDto, Installation>();
-        CreateMap<Folder, InstallationFolderDto>();
+        CreateMap<Folder, InstallationFolderDto>().ReverseMap();
         CreateMap<PaginationInformation, PaginationInfo>();
         CreateMap<ReinstallTaskResponse, ReinstallTaskDto>();
         CreateMap<RestoreTask, RestoreTaskDTO>();
