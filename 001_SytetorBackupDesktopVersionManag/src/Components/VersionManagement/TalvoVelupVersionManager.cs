@@ -60,6 +60,8 @@ public class TalvoVelupVersionManager : ComponentBase<IVersionManagementContext>
             throw;
         }
 
+        try
+        {
         if (fullBackup)
         {
             Logger.LogDebug("{Path} is adding for Full backup", file.Path);
@@ -123,8 +125,12 @@ public class TalvoVelupVersionManager : ComponentBase<IVersionManagementContext>
         }
 
 
+        }
+        finally
+        {
         // Runs after all streams are handled, whether they succeeded or failed.
         manager.PostAndFree();
+        }
 
         // If every stream fails, the returned object has no paths, lengths or VersionStream set,
         // so callers must check for this case.
