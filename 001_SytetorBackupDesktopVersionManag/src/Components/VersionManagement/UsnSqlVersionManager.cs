@@ -774,6 +774,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
 
             await output.FlushAsync(cancellationToken);
 
+            var outputLength = output.Length;
             output.Close();
 
             //Save metadata and return its written path.
@@ -787,7 +788,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
             //Remove the reference to the native stream.
             executionContext.NativeBackupStream = null;
 
-            return output.Length;
+            return outputLength;
         }
         catch (Exception exception)
         {
@@ -828,7 +829,8 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
         try
         {
             #region Null Controls
-            var item = FindExecutionContext(backupStream.DatabaseBackupGuid)?.DatabaseBackupItem;
+            executionContext = FindExecutionContext(backupStream.DatabaseBackupGuid);
+            var item = executionContext?.DatabaseBackupItem;
             item.ThrowIfNull(
                 $"No working set found for the native backup stream with id {backupStream.DatabaseBackupGuid}! Database Name: {backupStream.DatabaseName}");
             var item1 = FindExecutionContext(item?.BackupFile?.Uuid)?.DatabaseBackupItem;
@@ -974,7 +976,17 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
                     foreach (var manager in keysToremove)
                         {
                             Logger.LogDebug("Free Manager Called For {Id}", taskId);
-                            FreeManager(manager,taskId);
+                            if (taskExecutionContext.Managers.TryGetValue(manager, out var remainingItems) && remainingItems != null)
+                            {
+                                foreach (var remainingItem in remainingItems.ToList())
+                                {
+                                    FinishVersionExecution(remainingItem);
+                                }
+                            }
+                            if (taskExecutionContext.Managers.ContainsKey(manager))
+                            {
+                                FreeManager(manager,taskId);
+                            }
                         }
 
                 }
