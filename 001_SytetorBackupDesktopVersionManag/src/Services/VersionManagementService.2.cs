@@ -212,13 +212,19 @@ public class VersionManagementService : Interoperability.Base.Encapsulation.Serv
                 exception: Context.MessageFactory.CreateComponentException(this, $"Download request refused. App is {Context.Runtime.Application.Status}"));
         }
 
-        // GetOrAdd keeps an existing entry, so queuing the same file id again reuses its token
-        // source and status instead of replacing them.
-        _downloadBag.GetOrAdd(serviceRequest.Data.File.Id, _ => new()
+        // TryAdd refuses a second request for a file id that is already queued, so two handlers
+        // never share one token source and the same temp files.
+        if (!_downloadBag.TryAdd(serviceRequest.Data.File.Id, new()
         {
             Cts = new CancellationTokenSource(),
             Status = DownloadStatus.Queued
-        });
+        }))
+        {
+            return Context.MessageFactory.CreateServiceResponse(
+                sender: this,
+                data: false,
+                exception: Context.MessageFactory.CreateComponentException(this, $"Download request refused. File {serviceRequest.Data.File.Id} is already queued."));
+        }
 
         // Up to ten queued downloads run at once, as set on the action block.
         await _downloadQueue.SendAsync(serviceRequest.Data);
@@ -301,7 +307,7 @@ public class VersionManagementService : Interoperability.Base.Encapsulation.Serv
             // straight to the destination (or the file's own path when no destination is given);
             // otherwise the base goes to a temporary "{Id}.base" path that the deltas are applied
             // to.
-            var basePath = string.IsNullOrEmpty(ver.DeltaOperation) && string.IsNullOrEmpty(ver.ShiftOperation) ? (string.IsNullOrEmpty(req.Destination) ? req.File.Path : req.Destination) : CreateTempFilePath(req.File.ManagedType, $"{req.File.Id}.base", req.Destination);
+            var basePath = string.IsNullOrEmpty(ver.DeltaOperation) && string.IsNullOrEmpty(ver.ShiftOperation) ? (string.IsNullOrEmpty(req.Destination) ? req.File.Path : req.Destination) : CreateTempFilePath(req.File.ManagedType, $"{req.File.Id}.base", string.IsNullOrEmpty(req.Destination) ? req.File.Path : req.Destination);
 
             // Ensures the target folder exists before the base download writes into it.
             Directory.CreateDirectory(Path.GetDirectoryName(basePath));
@@ -364,7 +370,7 @@ public class VersionManagementService : Interoperability.Base.Encapsulation.Serv
 
             // Removes the "{Id}.base", "{Id}.base.tmp" and "{Id}.delta" leftovers, including those
             // from an early return or an exception.
-            CleanUp(req.File, req.Destination);
+            CleanUp(req.File, string.IsNullOrEmpty(req.Destination) ? req.File.Path : req.Destination);
 
             if (de.IsSucceded)
             {
@@ -376,27 +382,35 @@ public class VersionManagementService : Interoperability.Base.Encapsulation.Serv
                     // original file and the stored record is refreshed from it.
                     if (Path.GetExtension(req.Destination)?.ToLowerInvariant() == ".revert")
                     {
-                        var fi = new FileInfo(req.Destination);
-                        var fileRepo = _fileRepositoryFactory();
-                        req.File.SynchedAt = DateTime.Now;
-                        req.File.CalculateHash();
-                        req.File.ModifiedAt = fi.LastWriteTime;
-                        req.File.Length = fi.Length;
+                        try
+                        {
+                            var fi = new FileInfo(req.Destination);
+                            var fileRepo = _fileRepositoryFactory();
+                            req.File.SynchedAt = DateTime.Now;
+                            req.File.CalculateHash();
+                            req.File.ModifiedAt = fi.LastWriteTime;
+                            req.File.Length = fi.Length;
 
-                        // Every ".revert" occurrence in the path is stripped, not only the
-                        // extension.
-                        var originalPath = req.Destination.Replace(".revert", "");
+                            // Every ".revert" occurrence in the path is stripped, not only the
+                            // extension.
+                            var originalPath = req.Destination.Replace(".revert", "");
 
-                        // File.Move does not overwrite by default, so an existing original must be
-                        // deleted first.
-                        if (File.Exists(originalPath))
-                            File.Delete(originalPath);
+                            // File.Move does not overwrite by default, so an existing original must be
+                            // deleted first.
+                            if (File.Exists(originalPath))
+                                File.Delete(originalPath);
 
-                        File.Move(req.Destination, originalPath);
+                            File.Move(req.Destination, originalPath);
 
-                        req.File = await fileRepo.UpdateAsync(req.File);
+                            req.File = await fileRepo.UpdateAsync(req.File);
 
-                        Logger.LogInformation("File reverted: " + req.File.Name);
+                            Logger.LogInformation("File reverted: " + req.File.Name);
+                        }
+                        catch (Exception ex)
+                        {
+                            de.IsSucceded = false;
+                            Logger.LogError(ex, "File revert failed. File Name: {BackupFileName}", req.File?.Name);
+                        }
                     }
                 }
             }
