@@ -226,13 +226,15 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
                     $"Download request refused. App is {Context.Runtime.Application.Status}"));
         }
 
-        // A repeated request for the same file id reuses the existing entry and its token source,
-        // but is still queued again.
-        _downloadBag.GetOrAdd(serviceRequest.Data.File.Id,
-            _ =>
-            {
-                return new DownloadItem { Cts = new CancellationTokenSource(), Status = DownloadStatus.Pending };
-            });
+        // A repeated request for a file id that is already queued is refused, so two handlers
+        // never share one token source and the same temp files.
+        if (!_downloadBag.TryAdd(serviceRequest.Data.File.Id,
+                new DownloadItem { Cts = new CancellationTokenSource(), Status = DownloadStatus.Pending }))
+        {
+            return Context.MessageFactory.CreateServiceResponse(this, false,
+                Context.MessageFactory.CreateComponentException(this,
+                    $"Download request refused. File {serviceRequest.Data.File.Id} is already queued."));
+        }
 
         // try queueing,
         await _downloadQueue.SendAsync(serviceRequest.Data);
@@ -343,7 +345,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
             // path. Otherwise it goes to a "{Id}.base" temp file that the patches are applied to.
             string basePath = string.IsNullOrEmpty(ver.DeltaOperation) && string.IsNullOrEmpty(ver.ShiftOperation)
                 ? string.IsNullOrEmpty(req.Destination) ? req.File.Path : req.Destination
-                : CreateTempFilePath(req.File.ManagedType, $"{req.File.Id}.base", req.Destination);
+                : CreateTempFilePath(req.File.ManagedType, $"{req.File.Id}.base", string.IsNullOrEmpty(req.Destination) ? req.File.Path : req.Destination);
 
             Directory.CreateDirectory(Path.GetDirectoryName(basePath));
 
@@ -405,7 +407,7 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
             }
 
             // This runs on success and failure alike, before the revert swap below.
-            CleanUp(req.File, req.Destination);
+            CleanUp(req.File, string.IsNullOrEmpty(req.Destination) ? req.File.Path : req.Destination);
 
             if (de.IsSucceded)
             {
@@ -416,29 +418,37 @@ public class VersionManagementService : ServiceBase<IVersionManagementContext>, 
                 {
                     if (Path.GetExtension(req.Destination)?.ToLowerInvariant() == ".revert")
                     {
-                        var info = new System.IO.FileInfo(req.Destination);
-                        var fileRepository = _fileRepositoryFactory();
-                        req.File.SynchedAt = DateTime.Now;
-                        req.File.CalculateHash();
-                        req.File.ModifiedAt = info.LastWriteTime;
-                        req.File.Length = info.Length;
-                        // File.Move without overwrite throws when the target exists, so the
-                        // current file is deleted first and the ".revert" download then takes its
-                        // place.
-                        var dest = req.Destination.Replace(".revert", "");
-                        if (System.IO.File.Exists(dest))
+                        try
                         {
-                            System.IO.File.Delete(dest);
+                            var info = new System.IO.FileInfo(req.Destination);
+                            var fileRepository = _fileRepositoryFactory();
+                            req.File.SynchedAt = DateTime.Now;
+                            req.File.CalculateHash();
+                            req.File.ModifiedAt = info.LastWriteTime;
+                            req.File.Length = info.Length;
+                            // File.Move without overwrite throws when the target exists, so the
+                            // current file is deleted first and the ".revert" download then takes its
+                            // place.
+                            var dest = req.Destination.Replace(".revert", "");
+                            if (System.IO.File.Exists(dest))
+                            {
+                                System.IO.File.Delete(dest);
+                            }
+
+                            System.IO.File.Move(req.Destination,
+                                dest);
+
+                            // The record is updated only after the file has been swapped in.
+                            req.File =
+                                await fileRepository.UpdateAsync(req.File);
+
+                            Logger.LogInformation($"File reverted: {req.File.Name}");
                         }
-
-                        System.IO.File.Move(req.Destination,
-                            dest);
-
-                        // The record is updated only after the file has been swapped in.
-                        req.File =
-                            await fileRepository.UpdateAsync(req.File);
-
-                        Logger.LogInformation($"File reverted: {req.File.Name}");
+                        catch (Exception exceptionOnRevert)
+                        {
+                            de.IsSucceded = false;
+                            Logger.LogError(exceptionOnRevert, "File revert failed! File Name: {BackupFileName}", req.File?.Name);
+                        }
                     }
                 }
             }
