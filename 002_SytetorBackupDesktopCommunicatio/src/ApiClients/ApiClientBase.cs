@@ -93,15 +93,15 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
             if (cancellationToken.IsCancellationRequested)
                 return default;
 
+            var newActivity = new TExecutionContext()
+            {
+                Subject = subject,
+                Activity = activity,
+                StartedAt = DateTime.Now,
+                Cancellation = new CancellationTokenSource()
+            };
             try
             {
-                var newActivity = new TExecutionContext()
-                {
-                    Subject = subject,
-                    Activity = activity,
-                    StartedAt = DateTime.Now,
-                    Cancellation = new CancellationTokenSource()
-                };
                 SyncContext.AddOrUpdate(subject.Id, newActivity, (id, current) => newActivity);
                 // The handler sees cancellation from either a replacing call or the caller. The
                 // linked source is never disposed.
@@ -109,14 +109,14 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
             }
             finally
             {
-                // Removes whatever entry is there, which may be a newer call's entry, and disposes
-                // its source while that call may still use it.
-                if (SyncContext.TryRemove(subject.Id, out var activityToRemove))
-                    activityToRemove.Cancellation?.Dispose();
-                else if (SyncContext.TryGetValue(subject.Id, out var activityNotRemoved))
+                // Removes only this call's own entry, leaving a newer call's entry in place, and
+                // disposes this call's own source.
+                if (SyncContext.TryRemove(new KeyValuePair<long, TExecutionContext>(subject.Id, newActivity)))
+                    newActivity.Cancellation?.Dispose();
+                else
                 {
-                    activityNotRemoved.EndedAt = DateTime.Now;
-                    activityNotRemoved.Cancellation?.Dispose();
+                    newActivity.EndedAt = DateTime.Now;
+                    newActivity.Cancellation?.Dispose();
                 }
             }
         }
