@@ -43,15 +43,15 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
             AddressBookSearchRequestInfo addressBookSearchRequest)
         {
             // Builds the query by hand, for example types A and B with search x give
-            // "type[]=A&type[]=B&search=x". Values are not URL-encoded, and a null Type throws.
+            // "type[]=A&type[]=B&search=x". Values are URL-encoded, and a null Type throws.
             string typeParam = string.Empty;
             
             foreach (string type in addressBookSearchRequest.Type)
             {
-                typeParam += $"type[]={type}&";
+                typeParam += $"type[]={Uri.EscapeDataString(type ?? string.Empty)}&";
             }
 
-            typeParam += $"search={addressBookSearchRequest.Search}";
+            typeParam += $"search={Uri.EscapeDataString(addressBookSearchRequest.Search ?? string.Empty)}";
 
             return await ApiClient.GetAsync<IEnumerable<AddressBookInfo>>(
                 $"address_books/quick?{typeParam}",
