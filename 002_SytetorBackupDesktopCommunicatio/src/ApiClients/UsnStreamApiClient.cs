@@ -162,7 +162,7 @@ public class UsnStreamApiClient : ApiClientBase, IUsnStreamApiClient
 
     /// <summary>
     /// When downloadStream is null, a file is created at downloadPath and owned here. Success is
-    /// judged only by whether that file exists afterwards. With a caller-supplied stream, the
+    /// judged by whether every part was copied and that file exists afterwards. With a caller-supplied stream, the
     /// method returns true only if a file already sits at downloadPath.
     /// </summary>
     public async Task<bool> DownloadAsync(string operationId, Stream? downloadStream, string downloadPath, CancellationToken ct = default)
@@ -206,6 +206,7 @@ public class UsnStreamApiClient : ApiClientBase, IUsnStreamApiClient
             catch (Exception e)
             {
                 Logger.LogError(e, "USN File download failed!");
+                return false;
             }
             finally
             {
