@@ -375,6 +375,9 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
 
         var httpResponse = await SendHttpMessageAsync(apiClientRequest, HttpCompletionOption.ResponseHeadersRead, async httpResponseMessage =>
         {
+            if (!httpResponseMessage.IsSuccessStatusCode)
+                return;
+
             await using var contentStream = await httpResponseMessage.Content.ReadAsStreamAsync(ct);
 
             if (apiClientRequest.UseCompression)
@@ -390,7 +393,8 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
 
         // The file bytes were already written to the target stream by the callback. The content is
         // replaced with a JSON true so the bool response Data reads as true.
-        httpResponse.Content = JsonContent.Create(true);
+        if (httpResponse is {IsSuccessStatusCode: true})
+            httpResponse.Content = JsonContent.Create(true);
 
         return httpResponse.ToApiClientResponse<bool>(apiClientRequest);
     }
@@ -583,7 +587,7 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
                             // Because && binds tighter than ||, the "data" object is unwrapped
                             // when the wrapper is enabled and present, or when "data" is the only
                             // key.
-                            if (response.ApiRequestMessage.Preferences.UseDataWrapper && exceptionContent.Any(item => item.Key == "data") || exceptionContent.All(item => item.Key == "data"))
+                            if (response.ApiRequestMessage.Preferences.UseDataWrapper && exceptionContent.Any(item => item.Key == "data") || exceptionContent.Any() && exceptionContent.All(item => item.Key == "data"))
                             {
                                 exception = ((dynamic)exception).data;
                                 exceptionContent = exception as ICollection<KeyValuePair<string, object>> ?? Array.Empty<KeyValuePair<string, object>>();
