@@ -465,6 +465,10 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
             await apiClientRequest.RequestBody.FlushAsync(ct);
         }, ct);
 
+        if (httpResponse == null)
+            return Extensions.ToApiClientResponse<bool>(default, HttpStatusCode.ExpectationFailed, apiClientRequest,
+                "No response!", "No response!", null);
+
         // The body has already been copied into the target stream. Replacing the content with JSON
         // true makes the converted ApiClientResponse<bool> carry Data true.
         httpResponse.Content = JsonContent.Create(true);
@@ -546,9 +550,10 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
         // The token is read from runtime state on every request, so a renewed token applies to the
         // next call.
         requestOptions.AccessToken = Context.Runtime.CloudServiceToken;
-        // ??= fills bandwidth only when it is unset and keeps any value already present.
-        requestOptions.DownloadBandwidth ??= Context.Runtime.DownloadBandwidth;
-        requestOptions.UploadBandwidth ??= Context.Runtime.UploadBandwidth;
+        // Bandwidth is read from runtime state on every request, so a changed limit applies to the
+        // next call.
+        requestOptions.DownloadBandwidth = Context.Runtime.DownloadBandwidth;
+        requestOptions.UploadBandwidth = Context.Runtime.UploadBandwidth;
         // The configurator runs last, so it can override the token and bandwidth set above.
         configurator?.Invoke(requestOptions);
 
@@ -670,7 +675,7 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
                     // Unpack request auto data wrapper
                     if (response.ApiRequestMessage.Preferences.UseDataWrapper &&
                         errorSet.Any(item => item.Key == "data") ||
-                        errorSet.All(item => item.Key == "data"))
+                        errorSet.Count > 0 && errorSet.All(item => item.Key == "data"))
                     {
                         errorObject = errorObject.data;
                         errorSet = errorObject as ICollection<KeyValuePair<string, object?>> ??
@@ -974,7 +979,7 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
             var response = await client.SendAsync(apiClientRequest, httpCompletionOption, linkedCts.Token);
 
             // Fire the immediate response callback now, while headers are in hand.
-            if (onResponseAvailable != null)
+            if (onResponseAvailable != null && response.IsSuccessStatusCode)
                 await onResponseAvailable(response);
 
             return response;
@@ -1087,7 +1092,7 @@ public class ApiClient : ComponentBase<ICommunicationContext>, IApiClient
                 response = await client.SendAsync(request, httpCompletionOption, linkedCts.Token);
 
                 // Give the caller a chance to consume the response while headers are in hand.
-                if (onResponseAvailable != null)
+                if (onResponseAvailable != null && response.IsSuccessStatusCode)
                     await onResponseAvailable(response);
             }
 
