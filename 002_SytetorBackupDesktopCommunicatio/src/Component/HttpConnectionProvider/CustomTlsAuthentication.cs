@@ -80,6 +80,10 @@ internal class CustomTlsAuthentication : TlsAuthentication
 
             if (!chain.Build(leafCertificate))
                 throw new TlsFatalAlert(AlertDescription.bad_certificate, "Certificate chain validation failed");
+
+            // Verify the certificate was issued for the expected host name
+            if (!string.IsNullOrEmpty(_expectedHostname) && !leafCertificate.MatchesHostname(_expectedHostname))
+                throw new TlsFatalAlert(AlertDescription.bad_certificate, "Certificate does not match the expected host name");
         }
         catch (TlsFatalAlert)
         {
