@@ -76,6 +76,8 @@ internal class CustomTlsClient : DefaultTlsClient
                         "No configured cipher suites available (filtered for security)");
                     return Array.Empty<int>();
                 }
+
+                return secureCipherSuites;
             }
         }
         catch (Exception ex)
@@ -96,6 +98,13 @@ internal class CustomTlsClient : DefaultTlsClient
     }
 
     public override TlsAuthentication GetAuthentication() => _authentication;
+
+    protected override IList<ServerName> GetSniServerNames()
+    {
+        if (_uri.HostNameType != UriHostNameType.Dns)
+            return base.GetSniServerNames();
+        return new List<ServerName> { new ServerName(NameType.host_name, System.Text.Encoding.ASCII.GetBytes(_uri.IdnHost)) };
+    }
 
     public override int[] GetCipherSuites() => CipherSuites;
 
