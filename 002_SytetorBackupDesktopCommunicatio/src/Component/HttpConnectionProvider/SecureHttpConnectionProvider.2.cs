@@ -48,7 +48,9 @@ public class SecureHttpConnectionProvider : NativeHttpConnectionProvider
     public override Stream Connect([System.Diagnostics.CodeAnalysis.NotNull] Uri uri, TimeSpan timeout, bool readThrottled, bool writeThrottled)
     {
         // Check if we can reuse existing connection
-        if (CanReuseConnection())
+        if (CanReuseConnection()
+            && string.Equals(_lastConnectedHost, uri.Host, StringComparison.OrdinalIgnoreCase)
+            && _lastConnectedPort == ((uri.Port == 0 || uri.Port == 80) ? 443 : uri.Port))
         {
             // A reused connection keeps the timeouts and buffer sizes it was opened with; the
             // arguments of this call are not applied to it.
@@ -226,6 +228,13 @@ public class SecureHttpConnectionProvider : NativeHttpConnectionProvider
                 return false;
             }
             
+            // A readable socket with no pending bytes means the peer has closed the connection
+            if (_tcpClient.Client != null && _tcpClient.Client.Poll(0, SelectMode.SelectRead) && _tcpClient.Client.Available == 0)
+            {
+                IRuntimeInfo.CentralLoggerS?.LogDebug("TCP connection closed by peer, creating new connection");
+                return false;
+            }
+            
             return true;
         }
         catch (Exception ex)
@@ -332,6 +341,15 @@ internal  class CustomTlsClient : DefaultTlsClient
         // Certificate validation is always enabled for connections made through this client.
         var validateCertificates = true;
         _authentication = new CustomTlsAuthentication(uri.Host, validateCertificates);
+    }
+    
+    protected override IList<ServerName> GetSniServerNames()
+    {
+        if (_uri.HostNameType != UriHostNameType.Dns)
+        {
+            return base.GetSniServerNames();
+        }
+        return new List<ServerName> { new ServerName(NameType.host_name, System.Text.Encoding.ASCII.GetBytes(_uri.IdnHost)) };
     }
     
     /// <summary>
