@@ -45,7 +45,8 @@ public class TokenManager: ComponentBase<ICommunicationContext>, ITokenManager
         if (_token?.RefreshTokenExpireDate.GetValueOrDefault(DateTime.MinValue) != DateTime.MinValue && _token?.RefreshTokenExpireDate <= DateTime.Now.AddDays(10))
         {
             Logger.LogWarning("Refresh token expire date ({RefreshTokenExpireDate}) has passed. Refreshing the refresh token...", _token?.RefreshTokenExpireDate);
-            await RefreshRefresTokenAsync(_token?.RefreshToken!);
+            try { await RefreshRefresTokenAsync(_token?.RefreshToken!); }
+            catch (Exception ex) { Logger.LogWarning(ex, "Refresh token renewal failed! The current refresh token is kept."); }
         }
 
         if (_token?.ExpireDate <= DateTime.Now)
@@ -116,11 +117,11 @@ public class TokenManager: ComponentBase<ICommunicationContext>, ITokenManager
                     ConfigurationSource.Cloud,
                     DateTime.Now,
                     DateTime.Now,
-                    refreshTokenString ?? token.RefreshToken,
+                    !string.IsNullOrEmpty(token.RefreshToken) ? token.RefreshToken : refreshTokenString,
                     token.RefreshTokenTtl == 0 ? refreshTokenTtl ?? 0 : token.RefreshTokenTtl,
                     (refreshTokenExpireDate ?? DateTime.MinValue) == DateTime.MinValue
                         ? token.RefreshTokenExpireDate?.AddMinutes((double)token.RefreshTokenTtl) ?? DateTime.MinValue
-                        : DateTime.MinValue
+                        : refreshTokenExpireDate.Value
                 )
                 : null);
         
@@ -177,6 +178,8 @@ public class TokenManager: ComponentBase<ICommunicationContext>, ITokenManager
     private async Task<bool> RefreshRefresTokenAsync(string token)
     {
         IActivityOutput<LoginResultInfo> refreshTokenResult = await _authenticationApiClient.RefreshRefreshTokenAsync(token);
+        refreshTokenResult.ThrowIfFailedOrNull("Unable to renew refresh token!");
+        refreshTokenResult.Data?.Error.ThrowIfNotNull("Unable to renew refresh token!");
         Context.Runtime.CloudServiceRefreshToken = refreshTokenResult.Data.RefreshToken;
         _token.RefreshToken = refreshTokenResult.Data.RefreshToken;
         _token.RefreshTokenTtl = refreshTokenResult.Data.RefreshTokenTtl;
