@@ -94,10 +94,9 @@ public class MultiPartUploader : SinglePartUploaderSimple
                 // so after this reset the signature is never treated as single-part.
                 _isSinglePart = false;
 
-                // A null upload result means nothing was uploaded, either because init failed or
-                // because every part was already recorded on resume. Coalescing to true lets a
-                // resumed task go on to the signature.
-                sync.IsFileUploadSuccessful ??= true;
+                // A null upload result means nothing was uploaded, because init failed or the run
+                // was cancelled. It is recorded as a failure so the signature is not uploaded.
+                sync.IsFileUploadSuccessful ??= false;
                 // Finalization is skipped (null) for single-part files and failed uploads.
                 // Treating that as success lets the signature step depend only on the upload
                 // result and the cancellation result.
@@ -190,10 +189,10 @@ public class MultiPartUploader : SinglePartUploaderSimple
             if (ct.IsCancellationRequested || IsStopped()) throw new OperationCanceledException();
 
             // Resume case: if every part of the file is already recorded, there is nothing to
-            // upload. Returning null means "skipped" rather than failed.
+            // upload. Returning true lets the recorded parts go on to finalization.
             if (uploadDescriptor.UploadFileType == UploadFileType.File &&
                 uploadDescriptor.UploadTask.PartInfos?.Count == uploadDescriptor.UploadTask.TotalPart)
-                return null;
+                return true;
 
             cts = CancellationTokenSource.CreateLinkedTokenSource(ct, CancellationTokenSource.Token);
             var linkedToken = cts.Token;
