@@ -66,6 +66,7 @@ public class MultiPartUploader : SinglePartUploaderSimple
             var runSignFinalize = async (CancellationToken phaseCt) => await FinalizeUpload(sync.SignatureDescriptor, phaseCt);
             var runSignCancel = async (CancellationToken phaseCt) => await sync.SignatureDescriptor.CancelMultipartUploadAsync(sync.SignatureDescriptor.OperationId, sync.SignatureDescriptor.UploadId, phaseCt);
 
+            _isSinglePart = false;
             sync.IsFileUploadSuccessful = sync.IsInitializationSuccessful == true && !ct.IsCancellationRequested ? await RunPhaseAsync("FileUpload", uploadTask, ct, runFile) : null;
             sync.IsFileSinglePart = _isSinglePart;
             if (sync.IsFileSinglePart)
@@ -79,11 +80,13 @@ public class MultiPartUploader : SinglePartUploaderSimple
             // phase.
             _isSinglePart = false;
             
-            // A skipped phase (null) counts as successful from here on. A task whose parts were
-            // all recorded earlier therefore skips upload and finalization and still goes on to
-            // the signature.
-            sync.IsFileUploadSuccessful ??= true;
-            sync.IsFileFinalizationSuccessful ??= true;
+            // After a successful initialization, a skipped phase (null) counts as successful from
+            // here on.
+            if (sync.IsInitializationSuccessful == true)
+            {
+                sync.IsFileUploadSuccessful ??= true;
+                sync.IsFileFinalizationSuccessful ??= true;
+            }
 
             sync.IsSignatureUploadSuccessful = sync.IsFileUploadSuccessful == true && (sync.IsFileFinalizationSuccessful == true || sync.IsFileMultipartCancellationSuccessful == true) && !ct.IsCancellationRequested ? await RunPhaseAsync("SignatureUpload", uploadTask, ct, runSignature) : null;
             sync.IsSignatureSinglePart = _isSinglePart;
@@ -160,10 +163,10 @@ public class MultiPartUploader : SinglePartUploaderSimple
         if (ct.IsCancellationRequested || IsStopped())
             throw new OperationCanceledException();
         
-        // On a resume where every part is already recorded there is nothing to send. Null is
-        // returned and StartNewAsync treats it as a skipped phase. A null PartInfos never matches.
+        // On a resume where every part is already recorded there is nothing to send. True is
+        // returned so the recorded parts go on to finalization. A null PartInfos never matches.
         if (uploadDescriptor.UploadFileType == UploadFileType.File && uploadDescriptor.UploadTask.PartInfos?.Count == uploadDescriptor.UploadTask.TotalPart)
-            return default;
+            return true;
 
         // Create a linked cancellation token for this phase so every child operation
         // (including uploads) can be canceled without poisoning the outer caller token.
@@ -314,7 +317,13 @@ public class MultiPartUploader : SinglePartUploaderSimple
                 Logger.LogInformation(e, "Cancelling upload token after {fileType} upload exception. File: {file}",uploadDescriptor.UploadFileType,uploadDescriptor.UploadTask?.File);
                 CancellationTokenSource?.Cancel();
 
-                await uploadQueue.Completion;
+                try
+                {
+                    await uploadQueue.Completion;
+                }
+                catch
+                {
+                }
                 
                 uploadDescriptor.UploadTask?.UploadRequestEvent?.LocalVersionInfo?.VersionStream?.Dispose();
                 uploadDescriptor.UploadTask?.UploadRequestEvent?.LocalVersionInfo?.SignatureStream?.Dispose();
