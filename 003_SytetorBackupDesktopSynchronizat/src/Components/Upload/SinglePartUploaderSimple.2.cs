@@ -216,6 +216,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
         protected virtual Task<bool> EndUploadAsync(UploadTask task, CancellationToken ct = default)
         {
             CancellationTokenSource?.Dispose();
+            CancellationTokenSource = new();
             return Task.FromResult(true);
         }
 
