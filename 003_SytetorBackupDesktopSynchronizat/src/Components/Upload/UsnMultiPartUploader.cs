@@ -144,6 +144,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                 // Runs whether finalizing succeeded or threw, so the source is always disposed
                 // after this point.
                 CancellationTokenSource?.Dispose();
+                uploadDescriptor.UploadTask.UploadRequestEvent.LocalVersionInfo.SignatureStream?.Dispose();
             }
         }
 
@@ -158,14 +159,23 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                 Stream? metaDataStream = uploadDescriptor.IsUploadSuccessful.GetValueOrDefault(false) ? uploadDescriptor.UploadTask.UploadRequestEvent.LocalVersionInfo.SignatureStream : null;
                 try
                 {
+                    // The API client disposes the stream it sends, so each attempt sends a copy and
+                    // the signature stream stays readable for a retry.
+                    Stream? metaDataCopy = null;
+                    if (metaDataStream != null)
+                    {
+                        if (metaDataStream.CanSeek) metaDataStream.Seek(0, SeekOrigin.Begin);
+                        metaDataCopy = new MemoryStream();
+                        await metaDataStream.CopyToAsync(metaDataCopy, ct);
+                    }
                     result = uploadDescriptor.IsUploadSuccessful.GetValueOrDefault(false)
-                        ? await _usnStreamApi.UploadMultipartFinalizeAsSuccessfulAsync(uploadDescriptor.OperationId, metaDataStream, false, ct)
+                        ? await _usnStreamApi.UploadMultipartFinalizeAsSuccessfulAsync(uploadDescriptor.OperationId, metaDataCopy, false, ct)
                         : await _usnStreamApi.UploadMultipartFinalizeAsUnsuccessfulAsync(uploadDescriptor.OperationId, ct);
                 }
                 finally
                 {
-                    // Disposes the signature stream even when the API call throws.
-                    if (metaDataStream != null) await metaDataStream.DisposeAsync();
+                    // Disposes the signature stream once finalizing succeeds; otherwise it is kept for a retry.
+                    if (metaDataStream != null && result) await metaDataStream.DisposeAsync();
                 }
             }
             catch (Exception exc)
