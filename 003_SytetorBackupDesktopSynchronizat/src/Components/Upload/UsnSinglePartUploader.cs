@@ -136,8 +136,9 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                        else
                        {
                            // Only a matching checksum reports the stored length; the returned Task
-                           // is not awaited.
-                           CloudFileSaveHandler?.Invoke(streamLength);
+                           // is awaited so a failed save is observed.
+                           if (CloudFileSaveHandler != null)
+                               await CloudFileSaveHandler(streamLength);
                            isUploadSuccessful = true;
                        }
 
@@ -197,8 +198,10 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
             }
             finally
             {
-                // This disposes the source on every path, even when finalize throws.
+                // This disposes the source on every path, even when finalize throws, and replaces it
+                // so a later upload on this instance can still be halted.
                 CancellationTokenSource?.Dispose();
+                CancellationTokenSource = new CancellationTokenSource();
             }
         }
 
