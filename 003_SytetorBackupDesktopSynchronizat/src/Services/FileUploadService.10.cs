@@ -18,9 +18,9 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
 
         private async Task LoadRansomWareExtensionDefinitionsAsync()
         {
-            // Cleared before the fetch, so a failed refresh leaves an empty set rather than the
-            // previous extensions.
-            _rwDetectedExtensions = new HashSet<string>();
+            // Initialised only when unset, so a failed refresh keeps the previous extensions.
+            if (_rwDetectedExtensions == null)
+                _rwDetectedExtensions = new HashSet<string>();
 
             try
             {
@@ -32,7 +32,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Services
             }
             catch (Exception ex)
             {
-                // The failure is logged but not rethrown, so callers carry on with the empty set.
+                // The failure is logged but not rethrown, so callers carry on with the current set.
                 Logger.LogError(ex, "Unable to refresh Ransomware Extensions Definitions!");
             }
         }
