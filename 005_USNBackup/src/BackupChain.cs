@@ -21,7 +21,7 @@ namespace USNBackup
                 Backups.Add(new BackupFile(innerFile));
             }
             ChainGuid = new string(clrChain.guid);
-            Directory = new string(this.Directory);
+            Directory = new string(clrChain.directory);
         }
     }
 }
