@@ -583,8 +583,8 @@ namespace USNBackup
             var database_name = Guid.NewGuid().ToString().Replace("-", "_");
             var instance_name = sqls_in_system[0].InstanceName;
             var scenario = new SQLScenarioManager();
-            // Arguments here are database then instance, the reverse of the call below.
-            scenario.AddDatabase(Guid.NewGuid().ToString().Replace("-", "_"), sqls_in_system[0].InstanceName);
+            // Arguments here are instance then database, the same order as the call below.
+            scenario.AddDatabase(sqls_in_system[0].InstanceName, Guid.NewGuid().ToString().Replace("-", "_"));
             scenario.AddDatabase(instance_name, database_name);
             var nothing = SQLScenario.nothing;
 
