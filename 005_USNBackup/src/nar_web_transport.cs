@@ -310,7 +310,7 @@ namespace USNBackup
         }
 
         /// <summary>
-        /// Each call fetches one whole part into buffer starting at index 0; offset is not applied.
+        /// Each call fetches one whole part into buffer starting at offset, writing at most count bytes.
         /// The caller's count must be at least the part size, or the rest of the part is dropped
         /// when the response closes.
         /// </summary>
@@ -341,7 +341,7 @@ namespace USNBackup
             var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             var s = httpResponse.GetResponseStream();
 
-            Span<byte> bb = new Span<byte>(buffer);
+            Span<byte> bb = new Span<byte>(buffer, offset, count);
 
             // now we can compute total part count values correctly.
             string total_part_count = httpResponse.Headers["total_part_count"];
