@@ -37,9 +37,8 @@ namespace USNBackup
             }
 
             ChainGuid = new string(clrChain.guid);
-            // Builds from this object's own Directory property, which is still null at this point,
-            // not from the native chain.
-            Directory = new string(Directory);
+            // Builds from the native chain's directory.
+            Directory = new string(clrChain.directory);
         }
     }
 }
