@@ -107,7 +107,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit
         /// Anchors the window at the newest non-empty sample instead of now; with none, a month-old
         /// anchor normally leaves only the zero-length marker, giving zero.
         /// </summary>
-        public long InstantBytesReadByLastHistoryItem => GetAverage(GetLastStatisticsByDurationModel2(ReadStatistics, TimeSpan.FromSeconds(1), ReadStatistics.Where(stat => stat.BytesTransferred > 0).ToList().Count > 0 ? ReadStatistics.Where(stat => stat.BytesTransferred > 0).ToList().Max(stat => stat.StatisticsDate) : DateTime.Now.AddMonths(-1)));
+        public long InstantBytesReadByLastHistoryItem => GetAverage(GetLastStatisticsByDurationModel2(ReadStatistics, TimeSpan.FromSeconds(1), EnsureStatisticsSet(ReadStatistics).Where(stat => stat.BytesTransferred > 0).ToList() is var nonEmptyReads && nonEmptyReads.Count > 0 ? nonEmptyReads.Max(stat => stat.StatisticsDate) : DateTime.Now.AddMonths(-1)));
 
         public long InstantBytesReadModel0 => GetAverage(GetLastStatisticsByDuration(ReadStatistics, TimeSpan.FromSeconds(1), DateTime.Now));
 
@@ -116,7 +116,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit
         /// durations.
         /// </summary>
         public long InstantBytesWritten => GetAveragePrecise(GetLastStatisticsByDurationModel2(WriteStatistics, TimeSpan.FromSeconds(2), DateTime.Now));
-        public long InstantBytesWrittenByLastHistoryItem => GetAveragePrecise(GetLastStatisticsByDurationModel2(WriteStatistics, TimeSpan.FromSeconds(2), WriteStatistics.Where(stat => stat.BytesTransferred > 0).ToList().Count > 0 ? WriteStatistics.Where(stat => stat.BytesTransferred > 0).ToList().Max(stat => stat.StatisticsDate) : DateTime.Now.AddMonths(-1)));
+        public long InstantBytesWrittenByLastHistoryItem => GetAveragePrecise(GetLastStatisticsByDurationModel2(WriteStatistics, TimeSpan.FromSeconds(2), EnsureStatisticsSet(WriteStatistics).Where(stat => stat.BytesTransferred > 0).ToList() is var nonEmptyWrites && nonEmptyWrites.Count > 0 ? nonEmptyWrites.Max(stat => stat.StatisticsDate) : DateTime.Now.AddMonths(-1)));
 
         public long InstantBytesWrittenModel0 => GetAveragePrecise(GetLastStatisticsByDuration(WriteStatistics, TimeSpan.FromSeconds(2), DateTime.Now));
         public long InstantBytesWrittenModel0ByLastWriteTime => GetAverage(GetLastStatisticsByDurationModel2(WriteStatistics, TimeSpan.FromSeconds(2), LastWriteDateTime ?? DateTime.Now));
@@ -126,10 +126,10 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit
 
         /// <summary>
         /// Whole-session rate from first to last activity, e.g. 10,000,000 bytes over 5 s gives
-        /// 2,000,000 B/s; equal first and last times divide by zero ticks and throw.
+        /// 2,000,000 B/s; equal first and last times give zero.
         /// </summary>
-        public long AverageBytesReadPerceptional => FirstReadDateTime != null ? TotalBytesRead * TimeSpan.TicksPerSecond / ((LastReadDateTime ?? DateTime.Now) - FirstReadDateTime.Value).Ticks : 0;
-        public long AverageBytesWrittenPerceptional => FirstWriteDateTime != null ? TotalBytesWritten * TimeSpan.TicksPerSecond / ((LastWriteDateTime ?? DateTime.Now) - FirstWriteDateTime.Value).Ticks : 0;
+        public long AverageBytesReadPerceptional => FirstReadDateTime != null && ((LastReadDateTime ?? DateTime.Now) - FirstReadDateTime.Value).Ticks is var readTicks && readTicks != 0 ? TotalBytesRead * TimeSpan.TicksPerSecond / readTicks : 0;
+        public long AverageBytesWrittenPerceptional => FirstWriteDateTime != null && ((LastWriteDateTime ?? DateTime.Now) - FirstWriteDateTime.Value).Ticks is var writeTicks && writeTicks != 0 ? TotalBytesWritten * TimeSpan.TicksPerSecond / writeTicks : 0;
 
         /// <summary>
         /// Returns samples covering exactly the window back from referenceDate, newest first, with
