@@ -58,8 +58,8 @@ public abstract class ConfigurationObject<TConfigurationModel> :
 
     /// <summary>
     /// Edits a clone, so a failed validation leaves this instance untouched. Only the parameterless
-    /// Validate runs here, not the overload taking the global configuration. fireChangeEvent is not
-    /// passed on, so Apply always raises the event on success.
+    /// Validate runs here, not the overload taking the global configuration. fireChangeEvent is
+    /// passed on to Apply.
     /// </summary>
     public virtual bool Update(IComponent changeSource, Action<TConfigurationModel> action,
         out ComponentExceptionBase exception, bool fireChangeEvent = true)
@@ -75,7 +75,7 @@ public abstract class ConfigurationObject<TConfigurationModel> :
         }
 
         // Apply's own exception is reported only when Apply returns false; success yields null.
-        exception = Apply(changeSource, newValue, out var outerException) == false ? outerException : null;
+        exception = Apply(changeSource, newValue, out var outerException, fireChangeEvent) == false ? outerException : null;
 
         return exception == null;
     }
@@ -91,12 +91,12 @@ public abstract class ConfigurationObject<TConfigurationModel> :
             exception = new ComponentExceptionBase(changeSource, "The specified configuration has null value!");
         else if (Equals(newConfiguration))
             exception = null;
-        else if (ApplyInternal(newConfiguration, out var resultMessage))
+        else if (ApplyInternal(newConfiguration, out var resultMessage, out var oldValue, fireChangeEvent))
         {
-            // The old value passed is this instance, already mutated by ApplyInternal, so handlers
-            // see both arguments after the new fields are applied.
+            // The old value passed is a copy taken before ApplyInternal ran, so handlers see the
+            // previous fields.
             if (fireChangeEvent)
-                OnChange(this as TConfigurationModel, newConfiguration, changeSource);
+                OnChange(oldValue, newConfiguration, changeSource);
 
             exception = null;
         }
@@ -122,6 +122,13 @@ public abstract class ConfigurationObject<TConfigurationModel> :
         resultMessage = "OK";
 
         return true;
+    }
+
+    private bool ApplyInternal(TConfigurationModel newConfiguration, out string resultMessage,
+        out TConfigurationModel oldValue, bool keepOldValue)
+    {
+        oldValue = keepOldValue ? Clone() : null;
+        return ApplyInternal(newConfiguration, out resultMessage);
     }
 
     protected virtual TConfigurationModel Clone()
