@@ -7,16 +7,17 @@ public class StateWatcher<T> : StateWatcher
     private readonly Func<T> _subject;
     private readonly Func<Task<T>>? _subjectAsync;
     /// <summary>
-    /// Keyed by DateTime.Now, so two reads in the same clock tick collide and Add throws.
+    /// Keyed by DateTime.Now, so of two reads in the same clock tick only the later is kept.
     /// </summary>
     private readonly Dictionary<DateTime, T> _stateHistory = new();
     private Task? _watchTask;
     private TimeSpan _checkFrequency = TimeSpan.FromSeconds(10);
     private TimeSpan _timeout = TimeSpan.FromDays(3);
     private CancellationToken _cancellationToken;
+    private CancellationToken _externalToken;
     private DateTime _expireDateTime = DateTime.MaxValue;
     private DateTime _startTime = DateTime.MinValue;
-    private readonly CancellationTokenSource _internalTokenSource = new();
+    private CancellationTokenSource _internalTokenSource = new();
     private CancellationTokenSource? _linkedTokenSource;
 
     public StateWatcher(Func<T> subject)
@@ -57,8 +58,9 @@ public class StateWatcher<T> : StateWatcher
     public void ReadCurrentValue()
     {
         // An async subject is waited on synchronously, which blocks the calling thread.
-        _stateHistory.Add(DateTime.Now,
-            _subjectAsync != null ? _subjectAsync().ConfigureAwait(false).GetAwaiter().GetResult() : _subject());
+        var value = _subjectAsync != null ? _subjectAsync().ConfigureAwait(false).GetAwaiter().GetResult() : _subject();
+        lock (_stateHistory)
+            _stateHistory[DateTime.Now] = value;
     }
 
     public StateWatcher<T> Start(CancellationToken ct = default)
@@ -67,6 +69,9 @@ public class StateWatcher<T> : StateWatcher
         // so a second Start does nothing.
         if (_watchTask?.Status <= TaskStatus.WaitingForChildrenToComplete)
             return this;
+        _externalToken = ct;
+        if (_internalTokenSource.IsCancellationRequested)
+            _internalTokenSource = new CancellationTokenSource();
         if (!ct.Equals(default) && !ct.Equals(_cancellationToken))
         {
             _linkedTokenSource?.Dispose();
@@ -74,7 +79,7 @@ public class StateWatcher<T> : StateWatcher
             _linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(_internalTokenSource.Token, ct);
             _cancellationToken = _linkedTokenSource.Token;
         }
-        else if (ct.Equals(_cancellationToken))
+        else if (!ct.Equals(default) && ct.Equals(_cancellationToken))
         {
             _cancellationToken = ct;
         }
@@ -102,32 +107,38 @@ public class StateWatcher<T> : StateWatcher
     public void Stop()
     {
         _internalTokenSource.Cancel();
-        _watchTask?.Dispose();
+        if (_watchTask?.IsCompleted == true)
+            _watchTask.Dispose();
     }
 
     public void Restart(CancellationToken ct = default)
     {
         Stop();
-        _stateHistory.Clear();
-        // Without a new token, the old one is reused; after Stop the internal source stays
-        // cancelled, so the restarted loop ends at once.
-        Start(ct.Equals(default) ? _cancellationToken : ct);
+        try { if (_watchTask?.IsCompleted == false) _watchTask.Wait(); } catch (AggregateException) { }
+        lock (_stateHistory)
+            _stateHistory.Clear();
+        // Without a new token, the caller's last token is reused, linked to a fresh internal
+        // source.
+        Start(ct.Equals(default) ? _externalToken : ct);
     }
 
     public T? DifferenceInLast(TimeSpan timePeriod, Func<T, T, T> differenceCalculator, bool refreshNow = true)
     {
         if (refreshNow)
             ReadCurrentValue();
-        // The newest record is taken by timestamp order, because Dictionary order is not
-        // guaranteed.
-        var currentRecord =
-            _stateHistory.OrderBy(value => value.Key).LastOrDefault().Value;
-        var previousRecord =
-            _stateHistory.Where(value => value.Key <= (DateTime.Now - timePeriod))
-                .OrderBy(value => value.Key).LastOrDefault().Value
-            ??
-            _stateHistory.OrderBy(value => value.Key).FirstOrDefault().Value;
-        return differenceCalculator(currentRecord, previousRecord);
+        lock (_stateHistory)
+        {
+            // The newest record is taken by timestamp order, because Dictionary order is not
+            // guaranteed.
+            var currentRecord =
+                _stateHistory.OrderBy(value => value.Key).LastOrDefault().Value;
+            var previousRecord =
+                _stateHistory.Where(value => value.Key <= (DateTime.Now - timePeriod))
+                    .OrderBy(value => value.Key).LastOrDefault().Value
+                ??
+                _stateHistory.OrderBy(value => value.Key).FirstOrDefault().Value;
+            return differenceCalculator(currentRecord, previousRecord);
+        }
     }
 
     /// <summary>
@@ -163,9 +174,9 @@ public class StateWatcher<T> : StateWatcher
             options.CheckInterval = _checkFrequency;
             options.Timeout = _timeout;
         };
-        // Always uses the synchronous subject, which is null for a watcher built from an async
-        // delegate.
-        return _subject.WaitForNotNullValue(waitConfigurator);
+        // An async subject is waited on synchronously, which blocks the calling thread.
+        Func<T> subject = _subject ?? (() => _subjectAsync!().ConfigureAwait(false).GetAwaiter().GetResult());
+        return subject.WaitForNotNullValue(waitConfigurator);
     }
 
     /// <summary>
