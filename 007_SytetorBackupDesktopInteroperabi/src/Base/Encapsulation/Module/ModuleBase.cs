@@ -99,6 +99,9 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module
 
         public virtual async Task<bool> PauseAsync(object requester)
         {
+            if (Status != ModuleStatus.Running)
+                return true;
+
             var changeStatusResult = await TryChangeStatusAsync(ModuleStatus.Paused, async () =>
             {
                 if (Status == ModuleStatus.Paused)
@@ -135,6 +138,11 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module
 
         public virtual async Task<bool> DisableAsync(object requester)
         {
+            // A running or paused module is stopped first, outside the disable transition, so a
+            // module's own StopAsync runs too.
+            if ((Status == ModuleStatus.Running || Status == ModuleStatus.Paused) && !await StopAsync(requester))
+                return false;
+
             // Runtime disabling is distinct from Disabled: it can be left again only towards the
             // default status value.
             var result = await TryChangeStatusAsync(ModuleStatus.DisabledByRuntime, async () =>
@@ -150,11 +158,14 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module
 
         public virtual async Task<bool> EnableAsync(object requester)
         {
-            // Enabling targets Idle, and only a module that is Disabled runs the enable handler;
-            // every other state is treated as already enabled.
+            // Enabling targets Idle, and only a disabled module runs the enable handler;
+            // every other state is treated as already enabled and keeps its status.
+            if (Status != ModuleStatus.Disabled && Status != ModuleStatus.DisabledByRuntime)
+                return true;
+
             var result = await TryChangeStatusAsync(ModuleStatus.Idle, async () =>
             {
-                if (Status != ModuleStatus.Disabled)
+                if (Status != ModuleStatus.Disabled && Status != ModuleStatus.DisabledByRuntime)
                     return true;
 
                 return await EnableInternalAsync(requester);
@@ -194,7 +205,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module
             // keep going.
             if (Status == ModuleStatus.Running || Status == ModuleStatus.Paused)
             {
-                return await StopAsync(requester);
+                return await StopInternalAsync(requester);
             }
 
             return true;
