@@ -87,11 +87,12 @@ public class ComponentExceptionBase : Exception
         // Assembly names are lowercased above, so this prefix check does not depend on case.
         var subset = frames?.Where(frame => frame.Assembly.StartsWith("sytetor")).ToList();
         var externalSubset = subset?.Where(frame => !frame.Assembly.Contains("interoperability")).ToList();
-        // If no frame belongs to a matching assembly, methodFrame is null and the next line throws
-        // inside the constructor.
+        // If no frame belongs to a matching assembly, methodFrame is null and SourceMethodName
+        // stays unset.
         var methodFrame = subset.FirstOrDefault();
 
-        SourceMethodName = methodFrame.Method.FullName + "." + methodFrame.Name;
+        if (methodFrame != null)
+            SourceMethodName = methodFrame.Method.FullName + "." + methodFrame.Name;
 
         return string.Join(Environment.NewLine,
             frames.Where(item => item.Frame.GetFileLineNumber() > 0).Select(item =>
