@@ -77,7 +77,7 @@ public class ActivityMessageFactory : MessageFactory, IActivityMessageFactory
     }
 
     /// <summary>
-    /// The characteristics argument is ignored; outputs are always stamped Information.
+    /// The caller's characteristics are copied onto the output message.
     /// IsSuccessful is true only when exception is null.
     /// </summary>
     public IActivityOutput CreateActivityOutput(
@@ -94,14 +94,14 @@ public class ActivityMessageFactory : MessageFactory, IActivityMessageFactory
             CancellationToken = CancellationToken.None,
             Source = source,
             Topic = topic,
-            Characteristics = BehavioralCharacteristics.Information,
+            Characteristics = characteristics,
             Exception = exception,
             IsSuccessful = exception == null
         };
     }
     
     /// <summary>
-    /// As with the untyped output, characteristics is ignored and success means no exception.
+    /// As with the untyped output, characteristics are copied and success means no exception.
     /// </summary>
     public IActivityOutput<TOutputData> CreateActivityOutput<TOutputData>(
         object source,
@@ -118,7 +118,7 @@ public class ActivityMessageFactory : MessageFactory, IActivityMessageFactory
             CancellationToken = CancellationToken.None,
             Source = source,
             Topic = topic,
-            Characteristics = BehavioralCharacteristics.Information,
+            Characteristics = characteristics,
             Data = outputData,
             Exception = exception,
             IsSuccessful = exception == null
