@@ -17,6 +17,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.Component.Manag
 		/// Holds only one continuation; a later ContinueWith call replaces the earlier one.
 		/// </summary>
 		private Action<ManagementTask> _continuationAction;
+		private readonly object _continuationLock = new object();
+		private bool _finished;
 		/// <summary>
 		/// Left out of JSON, like Handler, Exception and Result, so only the request fields, dates
 		/// and status are serialized.
@@ -42,12 +44,19 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.Component.Manag
 		[JsonIgnore] public object Result { get; set; }
 
 		/// <summary>
-		/// Set this before calling RunInternal; it is invoked once, after the finish date and
-		/// outcome are recorded. It returns this so it can be chained.
+		/// It is invoked once, after the finish date and outcome are recorded; if set after that,
+		/// it runs at once on the calling thread. It returns this so it can be chained.
 		/// </summary>
 		public ManagementTask ContinueWith(Action<ManagementTask> continuationAction)
 		{
-			_continuationAction = continuationAction;
+			bool runNow;
+			lock (_continuationLock)
+			{
+				_continuationAction = continuationAction;
+				runNow = _finished;
+			}
+			if (runNow)
+				continuationAction?.Invoke(this);
 			return this;
 		}
 
@@ -133,7 +142,13 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.Component.Manag
 			IsSuccessful = Status == TaskStatus.RanToCompletion;
 			// Runs after IsSuccessful is set. An exception thrown here is not caught and reaches
 			// the caller, or the pool task in RunAsync.
-			_continuationAction?.Invoke(this);
+			Action<ManagementTask> continuation;
+			lock (_continuationLock)
+			{
+				_finished = true;
+				continuation = _continuationAction;
+			}
+			continuation?.Invoke(this);
 
 			return this;
 		}
