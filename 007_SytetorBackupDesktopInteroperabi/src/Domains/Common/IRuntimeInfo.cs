@@ -321,10 +321,12 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
             }
 
             process.Start();
+            var outputTask = process.StandardOutput.ReadToEndAsync();
+            var errorTask = process.StandardError.ReadToEndAsync();
             process.WaitForExit();
             Task.Delay(outputReadDelay).ConfigureAwait(false).GetAwaiter().GetResult();
-            var output = process.StandardOutput.ReadToEnd();
-            var error = process.StandardError.ReadToEnd();
+            var output = outputTask.GetAwaiter().GetResult();
+            var error = errorTask.GetAwaiter().GetResult();
 
             if (loggingEnabled && !string.IsNullOrWhiteSpace(output)) {
                 CentralLoggerS?.LogDebug("Output: {output}", output);
