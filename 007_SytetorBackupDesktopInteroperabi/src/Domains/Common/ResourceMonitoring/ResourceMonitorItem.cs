@@ -45,11 +45,12 @@ public class ResourceMonitorItem
     public static ResourceMonitorItem ReadCurrent(bool readDetails = false)
     {
         // A counter's first NextValue returns 0, so the first sample after startup reads as zero.
+        var cpuSelf = CpuCounterSelf.NextValue();
         var resourceMonitorItem = new ResourceMonitorItem()
         {
-            CpuPercentSelf = Math.Min(CpuCounterSelf.NextValue(), 100),
-            CpuPercentSelf2 = Math.Min(CpuCounterSelf.NextValue() / Environment.ProcessorCount, 100),
-            CpuPercentTotal = Math.Min(CpuCounterTotal.NextValue() * Environment.ProcessorCount, 100),
+            CpuPercentSelf = Math.Min(cpuSelf, 100),
+            CpuPercentSelf2 = Math.Min(cpuSelf / Environment.ProcessorCount, 100),
+            CpuPercentTotal = Math.Min(CpuCounterTotal.NextValue(), 100),
             CpuPercentTotal2 = Math.Min(CpuCounterTotal2.NextValue(), 100),
             Date = DateTime.Now,
         };
