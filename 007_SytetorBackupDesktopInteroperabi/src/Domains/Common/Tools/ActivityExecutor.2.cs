@@ -333,7 +333,7 @@ public class ActivityExecutor
                                                                               : secondaryExecutionConditionCheckResult;
                                                                       };
         // This combined handler follows the same order and precedence as the condition check. It
-        // is not passed into the execution call below.
+        // is checked once the start condition allows the activity to run.
         Func<Task<ActivityDirective>> preActivityExecutionHealthCheckCombinedHandler = healthCheckHandler == null ?
                                                                                        HealthCheckHandler :
                                                                                        async () => {
@@ -459,6 +459,10 @@ public class ActivityExecutor
                              logLevel,
                              $"'{activityName}' is succeeded.");
         else {
+            execResult.Directive ??= new ActivityDirective {
+                                                               SuggestedFlow = ActivityFlow.Abort,
+                                                               Comments      = "Activity failed without a directive.",
+                                                           };
             // retryNumber only exceeds retryCount when the loop stopped because the limit was used
             // up. In that case the last Retry suggestion is replaced with Abort. A Retry that
             // stopped for cancellation keeps its own directive.
@@ -599,6 +603,19 @@ public class ActivityExecutor
                                                                                    return (default!, false, default,
                                                                                               executionConditionCheckResult);
 
+                                                                               var healthCheckResult = await healthCheckHandler();
+                                                                               while (linkedCancellationToken.IsCancellationRequested == false &&
+                                                                                      (healthCheckResult.SuggestedFlow == ActivityFlow.Delay ||
+                                                                                       healthCheckResult.SuggestedFlow == ActivityFlow.Retry)) {
+                                                                                   await Task.Delay(healthCheckInterval,
+                                                                                                    linkedCancellationToken);
+                                                                                   healthCheckResult = await healthCheckHandler();
+                                                                               }
+
+                                                                               if (healthCheckResult.SuggestedFlow != ActivityFlow.Proceed)
+                                                                                   return (default!, false, default,
+                                                                                              healthCheckResult);
+
                                                                                LogActivityEvent(logger,
                                                                                                 LogLevel.Information,
                                                                                                 logLevel,
@@ -607,6 +624,13 @@ public class ActivityExecutor
                                                                                    var activityResult =
                                                                                        await
                                                                                            activityHandler(linkedCancellationToken);
+
+                                                                                   if (await resultValidationHandler(activityResult) == false)
+                                                                                       return (default!, false, default,
+                                                                                                  new ActivityDirective {
+                                                                                                      SuggestedFlow = ActivityFlow.Abort,
+                                                                                                      Comments      = "Activity result is not valid.",
+                                                                                                  });
 
                                                                                    return (activityResult, true,
                                                                                               default,
@@ -677,12 +701,12 @@ public class ActivityExecutor
 
             // Cleanup
             try {
-                // Only OperationCanceledException is swallowed. Any other fault from either task
-                // leaves this method after the finally block has run cleanup.
+                // Faults from either task are already reflected in the result above, so they are
+                // swallowed here and the finally block runs cleanup.
                 await Task.WhenAll(activityTask,
                                    timeoutTask);
             }
-            catch (OperationCanceledException ex) {
+            catch (Exception ex) {
                 // ignored ...
             }
             finally {
