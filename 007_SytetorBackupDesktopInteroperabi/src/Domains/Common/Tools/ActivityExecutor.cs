@@ -199,6 +199,8 @@ public class ActivityExecutor : ComponentBase
                 $"'{activityName}' is succeeded.");
         else
         {
+            activityExecutionResult.Item4 ??= new ActivityDirective { SuggestedFlow = ActivityFlow.Abort, Comments = "Activity failed with an unhandled exception." };
+
             // retryNumber exceeds retryCount only when the loop stopped because retries ran out.
             // Example: with retryCount 2, the third failure makes retryNumber 3, so the result is
             // reported as Abort.
@@ -319,6 +321,21 @@ public class ActivityExecutor : ComponentBase
                         return (primaryActivityResult, false, (Exception)null, executionConditionCheckResult);
                     }
 
+                    var healthCheckResult = await healthCheckHandler();
+                    while (!linkedCancellationToken.IsCancellationRequested &&
+                           (healthCheckResult.SuggestedFlow == ActivityFlow.Delay ||
+                            healthCheckResult.SuggestedFlow == ActivityFlow.Retry))
+                    {
+                        await Task.Delay(healthCheckInterval, linkedCancellationToken);
+
+                        healthCheckResult = await healthCheckHandler();
+                    }
+
+                    if (healthCheckResult.SuggestedFlow != ActivityFlow.Proceed)
+                    {
+                        return (default(TResult), false, (Exception)null, healthCheckResult);
+                    }
+
                     LogActivityEvent(
                         logger,
                         LogLevel.Information,
@@ -328,6 +345,12 @@ public class ActivityExecutor : ComponentBase
                     try
                     {
                         var primaryActivityResult = await activityHandler(linkedCancellationToken);
+
+                        if (!await resultValidationHandler(primaryActivityResult))
+                        {
+                            return (default(TResult), false, (Exception)null,
+                                new ActivityDirective { SuggestedFlow = ActivityFlow.Abort, Comments = "Activity result is not valid." });
+                        }
 
                         return (primaryActivityResult, true, (Exception)null,
                             DefaultSuccessfulActivityResultDirective);
@@ -390,11 +413,11 @@ public class ActivityExecutor : ComponentBase
                 {
                     try
                     {
-                        // A cancelled loser is expected here. Any other exception leaves this
-                        // attempt after cleanup has run.
-                        await Task.WhenAll(activityTask, executionTimeoutTask);
+                        // A cancelled loser is expected here; a faulted winner is already the Abort
+                        // result above, so its exception is not thrown again.
+                        await Task.WhenAll(activityTask.IsCompleted ? activityTask : Task.CompletedTask, executionTimeoutTask);
                     }
-                    catch (OperationCanceledException)
+                    catch (Exception)
                     {
                     }
                 }
@@ -442,7 +465,7 @@ public class ActivityExecutor : ComponentBase
             }
             finally
             {
-                activityTask?.Dispose();
+                if (activityTask?.IsCompleted == true) activityTask.Dispose();
                 executionTimeoutTask?.Dispose();
             }
         }
