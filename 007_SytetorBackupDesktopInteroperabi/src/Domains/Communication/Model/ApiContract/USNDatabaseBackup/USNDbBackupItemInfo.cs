@@ -17,6 +17,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.Ap
         /// Without an attribute this binds by property name. The name starts lowercase, unlike its
         /// siblings.
         /// </summary>
+        [JsonProperty(NullValueHandling = NullValueHandling.Ignore)]
         public DateTime lastExecutionTime { get; set; }
         public bool IsBackupEnabled { get; set; }
         public string LastErrorMessage { get; set; }
