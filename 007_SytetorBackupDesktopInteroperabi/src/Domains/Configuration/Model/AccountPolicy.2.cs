@@ -115,8 +115,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
             AgentDaemonMode = newConfiguration.AgentDaemonMode;
             // Unlike the other collections, the work schedule is copied into a new array, so later
             // edits to the update's array do not reach this policy. A null WorkSchedule in the
-            // update throws here, before any base apply runs.
-            WorkSchedule = newConfiguration.WorkSchedule.ToArray();
+            // update is applied as null.
+            WorkSchedule = newConfiguration.WorkSchedule?.ToArray();
             OrganizationalSettingsId = newConfiguration.OrganizationalSettingsId;
             // The nested settings object is shared by reference with the update, so later changes
             // to it on either side are seen by both.
