@@ -117,8 +117,9 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
             DownloadBandwidth = newConfiguration.DownloadBandwidth;
             UploadBandwidth = newConfiguration.UploadBandwidth;
             AllowEmailBackupIntervention = newConfiguration.AllowEmailBackupIntervention;
-            // MinFreeSpaceForDatabaseBackup is not copied by this method, so an update leaves the
-            // current value in place.
+            // MinFreeSpaceForDatabaseBackup is copied by this method, so an update replaces the
+            // current value.
+            MinFreeSpaceForDatabaseBackup = newConfiguration.MinFreeSpaceForDatabaseBackup;
             SqlBackupDirectoryPath = newConfiguration.SqlBackupDirectoryPath;
             ActiveInstallationId = newConfiguration.ActiveInstallationId;
             UsernameChangeDate = newConfiguration.UsernameChangeDate;
