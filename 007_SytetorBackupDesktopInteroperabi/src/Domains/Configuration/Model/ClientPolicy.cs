@@ -112,6 +112,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
             // the id stays 42; an incoming 7 replaces it.
             this.ActiveInstallationId = newConfiguration.ActiveInstallationId == 0 ? this.ActiveInstallationId : newConfiguration.ActiveInstallationId;
 
+            this.MinFreeSpaceForDatabaseBackup = newConfiguration.MinFreeSpaceForDatabaseBackup;
+
             this.UsernameChangeDate = newConfiguration.UsernameChangeDate;
 
             this.ShellExtensionsEnabled = newConfiguration.ShellExtensionsEnabled;
