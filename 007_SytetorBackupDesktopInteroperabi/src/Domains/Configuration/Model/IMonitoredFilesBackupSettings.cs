@@ -91,7 +91,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
                 MonitoredFilesBackupMode.Default or MonitoredFilesBackupMode.Periodic =>
                     $"\n{BackupMode} with {BackupPeriod} periods",
                 MonitoredFilesBackupMode.Scheduled =>
-                    $"\n{BackupMode} at times {string.Join(", ", BackupSchedule.Select(item => item.ToString()))} on days {string.Join(", ", BackupScheduleDays.Select(item => item.ToString()))} of timezone UTC{(BackupScheduleTimezone == 0 ? "" : (BackupScheduleTimezone > 0 ? "+" : "") + BackupScheduleTimezone)}",
+                    $"\n{BackupMode} at times {string.Join(", ", BackupSchedule.Select(item => item.ToString()))} on days {string.Join(", ", (BackupScheduleDays ?? Array.Empty<DayOfWeek>()).Select(item => item.ToString()))} of timezone UTC{(BackupScheduleTimezone == 0 ? "" : (BackupScheduleTimezone > 0 ? "+" : "") + BackupScheduleTimezone)}",
                 _ => throw new ArgumentOutOfRangeException()
             };
 
@@ -101,7 +101,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
                 MonitoredFilesBackupMode.Scheduled or MonitoredFilesBackupMode
                     .Periodic =>
                     "\nInstant backup extensions: " + string.Join(", ",
-                        InstantBackupExtensionsFilter.Value.Select(item => item.ToString())),
+                        InstantBackupExtensionsFilter?.Value?.Select(item => item.ToString()) ?? Enumerable.Empty<string>()),
                 _ => throw new ArgumentOutOfRangeException()
             };
 
