@@ -112,22 +112,22 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model
             var main = $"\nConfiguration source: {Source}" +
                        $"\nId: {Id}";
             // Mode values outside the three handled here throw. A Scheduled mode with a null
-            // schedule or null days also throws while the string is built.
+            // schedule also throws while the string is built; null days show no days.
             var mode = BackupMode switch
             {
                 MonitoredFilesBackupMode.RealTime or MonitoredFilesBackupMode.Periodic => $"\n{BackupMode} with {BackupPeriod} periods",
                 MonitoredFilesBackupMode.Scheduled => $"\n{BackupMode} at times {string.Join(", ", BackupSchedule.Select(item => item.ToString()))}" +
-                                                      $" on days {string.Join(", ", BackupScheduleDays.Select(item => item.ToString()))}" +
+                                                      $" on days {string.Join(", ", (BackupScheduleDays ?? Array.Empty<DayOfWeek>()).Select(item => item.ToString()))}" +
                                                       $" of timezone UTC{(BackupScheduleTimezone == 0 ? "" : (BackupScheduleTimezone > 0 ? "+" : "") + BackupScheduleTimezone)}",
                 _ => throw new ArgumentOutOfRangeException()
             };
-            // Extensions are shown only for Periodic and Scheduled modes. A null filter throws
-            // here.
+            // Extensions are shown only for Periodic and Scheduled modes. A null filter shows no
+            // extensions.
             var instant = BackupMode switch
             {
                 MonitoredFilesBackupMode.RealTime => "",
                 MonitoredFilesBackupMode.Periodic or MonitoredFilesBackupMode.Scheduled => "\nInstant backup extensions: " + string.Join(", ",
-                    InstantBackupExtensionsFilter.Value.Select(item => item.ToString())),
+                    InstantBackupExtensionsFilter?.Value?.Select(item => item.ToString()) ?? Enumerable.Empty<string>()),
                 _ => throw new ArgumentOutOfRangeException()
             };
             return main + mode + instant;
