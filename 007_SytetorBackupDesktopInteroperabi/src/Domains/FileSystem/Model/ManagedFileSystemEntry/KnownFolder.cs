@@ -11,7 +11,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.Manag
         Pictures = 39,
         Videos = 14,
         Music = 13,
-        Unknown
+        Unknown = 40
 
     }
 }
