@@ -33,7 +33,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Mode
         /// <summary>
         /// The current status of the task. Recommended thread safety sync object: '<see cref="StatusHistory"/>'.
         /// </summary>
-        public virtual ExecutionStatus Status => StatusHistory.MaxBy(item => item.Key).Value;
+        public virtual ExecutionStatus Status => StatusHistory.Last().Value;
 
         /// <summary>
         /// The time stamp of the current status of this context.
@@ -74,8 +74,6 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Mode
             // consecutive entries.
             if (Status == status) return;
 
-            // Entries with equal DateTime.Now values make MaxBy return the first of them, not the
-            // most recent addition.
             StatusHistory.Add(new(DateTime.Now, status));
             Microsoft.Extensions.Logging.LoggerExtensions.LogDebug(Sytetor.Backup.Desktop.Interoperability.Domains.Common.IRuntimeInfo.CentralLoggerS, "Execution status changed: {this}", new object[1]
             {
