@@ -105,9 +105,8 @@ public class JsonStringDateTimeConverter : JsonConverter<DateTime>
 
     public override void Write(Utf8JsonWriter writer, DateTime value, JsonSerializerOptions options)
     {
-        // The trailing Z is written literally without converting to UTC, so a local time is
-        // labelled as UTC.
-        writer.WriteStringValue(value.ToString("yyyy-MM-dd HH:mm:ssZ"));
+        // The value is converted to UTC before the trailing Z is written literally.
+        writer.WriteStringValue(value.ToUniversalTime().ToString("yyyy-MM-dd HH:mm:ssZ"));
     }
 }
 #pragma warning restore CS8769
