@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Text.Json;
@@ -138,22 +139,22 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
             }
             else if (reader.TokenType == JsonTokenType.String)
             {
-                // Parsing uses the current culture, unlike the invariant-culture JSON settings, so
-                // "1,5" may read differently per machine.
+                // Parsing uses the invariant culture, matching the JSON settings, so "1.5" reads
+                // the same on every machine.
                 var valueString = reader.GetString();
                 resultValue = Type.GetTypeCode(numberTypeToConvert) switch
                 {
-                    TypeCode.Byte => byte.TryParse(valueString, out var valueByte) ? valueByte : (byte)0x00,
-                    TypeCode.SByte => sbyte.TryParse(valueString, out var valueSByte) ? valueSByte : (sbyte)0x00,
-                    TypeCode.UInt16 => ushort.TryParse(valueString, out var valueUInt16) ? valueUInt16 : (ushort)0x00,
-                    TypeCode.UInt32 => (uint)(uint.TryParse(valueString, out var valueUInt32) ? valueUInt32 : 0x00),
-                    TypeCode.UInt64 => (ulong)(ulong.TryParse(valueString, out var valueUInt64) ? (long)valueUInt64 : 0x00),
-                    TypeCode.Int16 => short.TryParse(valueString, out var valueInt16) ? valueInt16 : (short)0x00,
-                    TypeCode.Int32 => int.TryParse(valueString, out var valueInt32) ? valueInt32 : 0x00,
-                    TypeCode.Int64 => long.TryParse(valueString, out var valueInt64) ? valueInt64 : 0x00,
-                    TypeCode.Decimal => decimal.TryParse(valueString, out var valueDecimal) ? valueDecimal : decimal.Zero,
-                    TypeCode.Double => double.TryParse(valueString, out var valueDouble) ? valueDouble : 0.0,
-                    TypeCode.Single => float.TryParse(valueString, out var valueSingle) ? valueSingle : 0,
+                    TypeCode.Byte => byte.TryParse(valueString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var valueByte) ? valueByte : (byte)0x00,
+                    TypeCode.SByte => sbyte.TryParse(valueString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var valueSByte) ? valueSByte : (sbyte)0x00,
+                    TypeCode.UInt16 => ushort.TryParse(valueString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var valueUInt16) ? valueUInt16 : (ushort)0x00,
+                    TypeCode.UInt32 => (uint)(uint.TryParse(valueString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var valueUInt32) ? valueUInt32 : 0x00),
+                    TypeCode.UInt64 => (ulong)(ulong.TryParse(valueString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var valueUInt64) ? (long)valueUInt64 : 0x00),
+                    TypeCode.Int16 => short.TryParse(valueString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var valueInt16) ? valueInt16 : (short)0x00,
+                    TypeCode.Int32 => int.TryParse(valueString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var valueInt32) ? valueInt32 : 0x00,
+                    TypeCode.Int64 => long.TryParse(valueString, NumberStyles.Integer, CultureInfo.InvariantCulture, out var valueInt64) ? valueInt64 : 0x00,
+                    TypeCode.Decimal => decimal.TryParse(valueString, NumberStyles.Number, CultureInfo.InvariantCulture, out var valueDecimal) ? valueDecimal : decimal.Zero,
+                    TypeCode.Double => double.TryParse(valueString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var valueDouble) ? valueDouble : 0.0,
+                    TypeCode.Single => float.TryParse(valueString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var valueSingle) ? valueSingle : 0,
 
                     _ => null
                 };
@@ -340,7 +341,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
                 if (innerSource == null || (serializationDepth > 0 && currentLevel > serializationDepth))
                     return;
 
-                // Indexed properties would throw in GetValue, because no index is passed.
+                // Indexed properties are skipped, because GetValue is called without an index.
                 var propertyInfo = innerSource.GetType().GetProperties(
                     BindingFlags.Instance | BindingFlags.Static
                     | BindingFlags.Public | BindingFlags.FlattenHierarchy);
@@ -348,6 +349,9 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
                 // serialize property values
                 foreach (var property in propertyInfo)
                 {
+                    if (property.GetIndexParameters().Length > 0)
+                        continue;
+
                     // generate key
                     var key = $"{keyPrefix}:{property.Name}";
                     // Null properties are stored as an empty string, not left out, so the key
@@ -384,7 +388,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
                         }
 
                         // IsPrimitive, String || Enum
-                        if (value.GetType().IsPrimitive || value is string || value is DateTime || value is TimeSpan || value is Enum)
+                        if (value.GetType().IsPrimitive || value is string || value is DateTime || value is TimeSpan || value is Enum || value is decimal || value is Guid)
                         {
                             // ToString uses the current culture, so DateTime and floating-point
                             // output depends on the machine.
