@@ -459,8 +459,9 @@ public static class SerializationExtensions
             {
                 var mapKey = keyPrefix + ":" + pi.Name;
                 var data = string.Empty;
-                // Every public property needs a public getter and no index parameters; otherwise
-                // this line throws. Static getters are invoked without an instance.
+                // Indexers are skipped. Every other public property needs a public getter;
+                // otherwise this line throws. Static getters are invoked without an instance.
+                if (pi.GetIndexParameters().Length > 0) continue;
                 object? value = pi.GetValue(pi.GetGetMethod()!.IsStatic ? null : innerSource, null);
 
                 var serializationInstructionsAttribute = pi.GetCustomAttribute<SerializationInstructionsAttribute>();
@@ -483,6 +484,9 @@ public static class SerializationExtensions
                          || (value is string)
                          || (value is DateTime)
                          || (value is TimeSpan)
+                         || (value is decimal)
+                         || (value is Guid)
+                         || (value is DateTimeOffset)
                          || value is Enum)
                 {
                     // Uses the current culture, so doubles and DateTimes vary by machine locale.
