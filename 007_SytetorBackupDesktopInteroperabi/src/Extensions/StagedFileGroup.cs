@@ -55,7 +55,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
             //**
             bool exists;
             if (FileAssociationType == FileGroupAssociationType.FileName)
-                exists = FileExtensions.Count(extension => IOFile.Exists(filePath.Replace(fileExtension, extension.Key))) > 1;
+                exists = FileExtensions.Count(extension => IOFile.Exists(filePath.Replace(fileExtension, extension.Key))) == FileExtensions.Count;
             else
                 exists = true;
 
