@@ -129,11 +129,9 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
             {
                 try
                 {
-                    // This blocks on the task synchronously inside the async method, so each check
-                    // holds a thread until func's task completes.
+                    // Each check awaits func's task without holding the calling thread.
                     var configuredTaskAwaitable = func.Invoke().ConfigureAwait(false);
-                    var taskAwaiter = configuredTaskAwaitable.GetAwaiter();
-                    return taskAwaiter.GetResult();
+                    return await configuredTaskAwaitable;
                 }
                 catch
                 {
@@ -227,11 +225,31 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
         /// <summary>
         /// Repeatedly calls a function until finishes without exception
         /// </summary>
-        public static Task<TResult> TryAsync<TInput, TResult>(this Func<TInput, Task<TResult>> func, TInput input, Action<TryOptions> configurator)
+        public static async Task<TResult> TryAsync<TInput, TResult>(this Func<TInput, Task<TResult>> func, TInput input, Action<TryOptions> configurator)
         {
-            // Runs synchronously on the calling thread. The returned task has already completed,
-            // and it carries default when every attempt failed.
-            var results = Task.FromResult(Try((TInput v) => func.Invoke(v).ConfigureAwait(false).GetAwaiter().GetResult(), input, configurator));
+            // Awaits each attempt and retry delay. The returned task carries default when every
+            // attempt failed.
+            var options = new TryOptions();
+            configurator?.Invoke(options);
+
+            TResult results = default;
+            bool success = default;
+
+            for (int i = -1; !options.CancellationToken.IsCancellationRequested && !success && ++i <= options.RetryCount;)
+            {
+                if (i > 0) await Task.Delay(options.RetryInterval);
+
+                try
+                {
+                    results = await func.Invoke(input);
+                    success = true;
+                }
+                catch (Exception ex)
+                {
+                    options.ExceptionHandler?.Invoke(ex, i);
+                }
+            }
+
             return results;
         }
 
@@ -240,10 +258,9 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
         /// </summary>
         public static Task<TResult> TryAsync<TResult>(this Func<Task<TResult>> func, Action<TryOptions> configurator)
         {
-            // Blocks on each attempt. Any exception reaches the ExceptionHandler, not the returned
-            // task.
-            var results = Task.FromResult(Try<TResult>(() => func().ConfigureAwait(false).GetAwaiter().GetResult(), configurator));
-            return results;
+            // Awaits each attempt through the overload above. Any exception reaches the
+            // ExceptionHandler, not the returned task.
+            return TryAsync<object, TResult>(_ => func(), null, configurator);
         }
     }
 }
