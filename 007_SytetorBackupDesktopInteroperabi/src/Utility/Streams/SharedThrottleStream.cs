@@ -44,7 +44,7 @@ public class SharedThrottleStream : Stream
         AddParticipant(this);
 
         // Each instance runs its own refill loop; it stops only when the token is cancelled or
-        // _isClosed is set, and Close does not set _isClosed.
+        // _isClosed is set, and Close sets _isClosed.
         _autoSetTask = Task.Run(async () =>
         {
             while (!_cancellationTokenSource.Token.IsCancellationRequested && !_isClosed)
@@ -120,6 +120,11 @@ public class SharedThrottleStream : Stream
     {
         RemoveParticipant(this);
         _innerStream?.Close();
+        if (!_isClosed)
+        {
+            _isClosed = true;
+            base.Close();
+        }
     }
 
     /// <summary>
