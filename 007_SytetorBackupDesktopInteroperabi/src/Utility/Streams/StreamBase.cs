@@ -64,7 +64,14 @@ public class StreamBase : Stream
                     < DateTime.Now - statistics.MonitoringStrategy.MaxInactivityDuration)) return;
                 if (statistics.LastWriteDateTime.HasValue && !(statistics.LastWriteDateTime
                     < DateTime.Now - statistics.MonitoringStrategy.MaxInactivityDuration)) return;
-                _cancellation.Cancel(true);
+                try
+                {
+                    _cancellation?.Cancel(true);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // The source was replaced by a concurrent read or write.
+                }
                 StopWatch();
             }, Statistics, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
             StartWatch();
@@ -295,7 +302,7 @@ public class StreamBase : Stream
     public async Task CloseAsync(bool isSuccessful)
     {
         // Flushes before the inner stream is closed, so buffered data still reaches it.
-        await FlushAsync(_cancellation?.Token ?? CancellationToken.None);
+        await FlushAsync(_cancellationToken);
         InnerStream?.Close();
         try
         {
@@ -315,6 +322,10 @@ public class StreamBase : Stream
 
     protected override void Dispose(bool disposing)
     {
+        // A stream disposed without being closed reports Success through Close; IsDisposed is set
+        // only afterwards so that status is not dropped.
+        if (!IsClosed)
+            Close();
         ProceedSignal.Dispose();
         InnerStream?.Dispose();
         StopWatch();
@@ -323,10 +334,6 @@ public class StreamBase : Stream
         _internalCancellation = null;
         _cancellation?.Dispose();
         _cancellation = null;
-        // A stream disposed without being closed reports Success through Close; IsDisposed is set
-        // only afterwards so that status is not dropped.
-        if (!IsClosed)
-            Close();
         base.Dispose(disposing);
         IsDisposed = true; 
         GC.SuppressFinalize(this);
