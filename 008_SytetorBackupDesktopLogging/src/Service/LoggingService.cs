@@ -147,8 +147,6 @@ public class LoggingService : ServiceBase<ICommonContext>, ILoggingService
                 Context.Runtime.LogSinks |= LogSinks.File;
             if (request.Data.LogToHttp)
                 Context.Runtime.LogSinks |= LogSinks.Http;
-
-            request.Data.LogToConsole.ThrowIf(true, "LogToConsole is true...");
             
             // Test entries are written only after the sink flags are set, so they reach the newly
             // selected targets.
