@@ -112,6 +112,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
             Logger.LogDebug("Reporting Full Sync Reset start to the cloud. Request Id: {RequestId}", (request as ManagementTask)?.RequestId);
 
+            try
+            {
             (await new Func<Task<bool>>(startRemoteManagementTask).TryAsync(_ =>
             {
                 // The start report is retried up to 1000 times, 5 seconds apart, which is roughly
@@ -153,6 +155,9 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             Logger.LogDebug("Updating local file and folder index completed. Number of updated items: {UpdatedItemsCount}", updatedItemsCount);
 
             #endregion Reset
+            }
+            finally
+            {
 
             #region Start App
 
@@ -175,6 +180,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             })).ThrowIfNot(true, "Unable to start application!");
 
             #endregion Start App
+            }
 
             #region Stop Remote Management Task
 
