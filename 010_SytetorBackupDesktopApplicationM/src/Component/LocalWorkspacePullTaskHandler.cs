@@ -61,6 +61,7 @@ public class LocalWorkspacePullTaskHandler : ManagementTaskHandlerBase<IFolderBa
         // The physical file path is read through dynamic, so a context type without that property
         // fails only at run time, before the try block and before the application is stopped.
         var databasePath = (string)((dynamic)_defaultDbContext).PhysicalDatabaseFilePath.ToString();
+        var handled = true;
         
         try
         {
@@ -120,6 +121,7 @@ public class LocalWorkspacePullTaskHandler : ManagementTaskHandlerBase<IFolderBa
         catch (Exception exception)
         {
             LogTaskActivity(exception, $"Maintenance task execution failed!");
+            handled = false;
         }
         finally
         {
@@ -148,7 +150,7 @@ public class LocalWorkspacePullTaskHandler : ManagementTaskHandlerBase<IFolderBa
 
         LogTaskActivity(LogLevel.Debug, $"Completed");
 
-        return true;
+        return handled;
     }
 
     private async Task<bool> UploadResultsAsync()
