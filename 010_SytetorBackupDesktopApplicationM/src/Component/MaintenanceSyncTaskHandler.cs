@@ -1061,7 +1061,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             {
                 while (await resyncRequestedListReader.ReadLineAsync() is { } line)
                 {
-                    var parts = line.Split(',');
+                    var parts = line.Split(',', 2);
 
                     // Folder list lines are "id,path". The "id" header row is skipped, and lines
                     // without a comma are ignored.
