@@ -172,10 +172,10 @@ public class PerformanceProfilingTaskHandler : ManagementTaskHandlerBase<IFolder
             var entry = archive.GetEntry(e.FullName)!;
             var destinationFilePath = Path.Join(Path.GetDirectoryName(_primaryProfilerToolPath), e.FullName);
 
-            // An entry whose name ends in the platform directory separator is created as a
-            // directory only. Every other entry gets its parent directory created first, then its
-            // file extracted.
-            if (entry.FullName.EndsWith(Path.DirectorySeparatorChar))
+            // An entry whose name ends in a forward slash or the platform directory separator is
+            // created as a directory only. Every other entry gets its parent directory created
+            // first, then its file extracted.
+            if (entry.FullName.EndsWith('/') || entry.FullName.EndsWith(Path.DirectorySeparatorChar))
             {
                 Directory.CreateDirectory(destinationFilePath);
             }
