@@ -501,7 +501,10 @@ public class StatusManager : ComponentBase<IApplicationManagerContext>, IStatusM
             var currentStatus = Context.Runtime.Application.Status;
             var newStatus = request.NewStatus;
             StatusUpdateInProgress = true;
-            var appStatusChangeResult = await Context.Runtime.Application.ChangeStatusAsync(
+            bool appStatusChangeResult;
+            try
+            {
+            appStatusChangeResult = await Context.Runtime.Application.ChangeStatusAsync(
                 request,
                 async () =>
                 {
@@ -528,6 +531,12 @@ public class StatusManager : ComponentBase<IApplicationManagerContext>, IStatusM
                     return appStatusResult;
                 }
             );
+            }
+            catch
+            {
+                StatusUpdateInProgress = false;
+                throw;
+            }
 
             if (!appStatusChangeResult)
             {
@@ -577,8 +586,8 @@ public class StatusManager : ComponentBase<IApplicationManagerContext>, IStatusM
         }
 
 
-        // The flag is always released here. It also runs on the early decline paths, but it is not
-        // reached if an exception escapes ChangeStatusAsync.
+        // The flag is always released here. It also runs on the early decline paths. If an exception
+        // escapes ChangeStatusAsync, the flag is released before it propagates.
         StatusUpdateInProgress = false;
 
         return true;
