@@ -493,6 +493,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
 
                 StatusUpdateInProgress = true;
 
+                try
+                {
                 var appStatusChangeResult = await Context.Runtime.Application.ChangeStatusAsync(request, async () =>
                 {
                     Logger.LogDebug((int)newStatus <= 3 ? "{NewStatus}" : "============================== App is in status transition. Target status: {NewStatus} ==============================", newStatus);
@@ -532,6 +534,11 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
                         var applicationStatusChangedEvent = Context.EventFactory.CreateChangeEvent<ApplicationStatus, ApplicationStatusChangedEvent, ApplicationTopic>(this, currentStatus, newStatus);
                         await Context.Publisher.PublishAsync(applicationStatusChangedEvent, applicationStatusChangedEvent.Topic);
                     }
+                }
+                }
+                finally
+                {
+                    StatusUpdateInProgress = false;
                 }
             }
 
