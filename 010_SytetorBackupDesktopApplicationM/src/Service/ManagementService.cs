@@ -57,11 +57,6 @@ public class ManagementService : ServiceBase<IApplicationManagerContext>, IManag
             {
                 await RunManagementTaskInternalAsync(managementTaskRequestEvent.Data);
             });
-        await _managementTaskRequestConsumer.StartAsync(ManagementTaskResultEvent.TopicKey.ToString(), 1,
-            async (ManagementTaskRequestEvent managementTaskRequestEvent) =>
-            {
-                await RunManagementTaskInternalAsync(managementTaskRequestEvent.Data);
-            });
         return await base.StartInternalAsync(request);
     }
 
