@@ -189,10 +189,12 @@ public partial class RuntimeService : ServiceBase<IApplicationManagerContext>, I
                         .InjectExistingTasksAsync(Context.MessageFactory.CreateServiceRequest(this, response.ManagementTasks)))
                     .Data;
             // Every pending task is turned into an event, but after ordering by TaskAction only
-            // the first is published, so one heartbeat dispatches at most one task. An
-            // unrecognised TaskType throws here and aborts the whole check, after configuration
-            // updates above have already been applied.
-            ManagementTaskRequestEvent taskEvent = response.ManagementTasks.Select(task =>
+            // the first is published, so one heartbeat dispatches at most one task. Tasks with an
+            // unrecognised TaskType are skipped.
+            ManagementTaskRequestEvent taskEvent = response.ManagementTasks
+                .Where(task => new[] { "reset", "maintenance", "restart", "service_restart", "log_pull", "profile_log" }
+                    .Contains(task.TaskType.Trim().ToLowerInvariant()))
+                .Select(task =>
             {
                 var taskEvent = Context.EventFactory.CreateStatefulEvent<ManagementTaskRequest,
                     ManagementTaskRequestEvent, ApplicationTopic>(this, new ManagementTaskRequest
