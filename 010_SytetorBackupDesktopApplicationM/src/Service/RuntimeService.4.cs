@@ -158,7 +158,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
                 {
                     options.Timeout = statusUpdateWaitThreshold;
                 });
-            });
+            }).Unwrap();
         }
 
         /// <summary>
