@@ -24,6 +24,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -53,7 +54,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
                     // recovering "Success" with its public key shows the reply came from the
                     // holder of the server certificate. Any other text, or a reply that fails to
                     // decode, yields false or a failed service response.
-                    var responseDecrypted = this._context.ServerCertificate.GetRSAPublicKey().Decrypt(Convert.FromBase64String(response.Data), RSAEncryptionPadding.Pkcs1);
+                    var responseDecrypted = RecoverWithPublicKey(this._context.ServerCertificate.GetRSAPublicKey(), Convert.FromBase64String(response.Data));
                     return Encoding.UTF8.GetString(responseDecrypted) == "Success";
                 }
                 else
@@ -63,6 +64,30 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
 
 
             }, false);
+        }
+
+        private static byte[] RecoverWithPublicKey(RSA rsa, byte[] data)
+        {
+            var parameters = rsa.ExportParameters(false);
+            var modulus = new BigInteger(parameters.Modulus, isUnsigned: true, isBigEndian: true);
+            var exponent = new BigInteger(parameters.Exponent, isUnsigned: true, isBigEndian: true);
+            var value = new BigInteger(data, isUnsigned: true, isBigEndian: true);
+            if (value >= modulus)
+            {
+                throw new CryptographicException();
+            }
+            // The leading zero byte of the PKCS#1 block is dropped by the conversion.
+            var block = BigInteger.ModPow(value, exponent, modulus).ToByteArray(isUnsigned: true, isBigEndian: true);
+            if (block.Length != parameters.Modulus.Length - 1 || (block[0] != 1 && block[0] != 2))
+            {
+                throw new CryptographicException();
+            }
+            var separator = Array.IndexOf(block, (byte)0, 1);
+            if (separator < 9)
+            {
+                throw new CryptographicException();
+            }
+            return block.AsSpan(separator + 1).ToArray();
         }
 
         public async Task<IServiceResponse<bool>> PingOpenApiAsync()
