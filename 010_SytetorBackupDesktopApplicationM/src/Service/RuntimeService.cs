@@ -47,6 +47,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
         private readonly IDataEntityRepository<Installation, long> _installationRepository;
         private readonly IDataEntityRepository<KnownUserProfile, long> _knownUserProfileRepository;
         private Task _runtimeTask;
+        private int _runtimeLoopCount;
         private bool _synchronizingWithCloud;
         private readonly object _knownFolderActivityLock;
         private readonly IServiceRequest _genericServiceRequest;
@@ -111,6 +112,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
             await _configurationManager.StartAsync();
 
             var statusUpdateWaitThreshold = TimeSpan.FromMinutes(3);
+            var runtimeLoop = Interlocked.Increment(ref _runtimeLoopCount);
             // The loop is the only place that stops the event and configuration components once
             // TestRuntimeContinuation reports false; after it returns, nothing restarts them until
             // StartInternalAsync runs again.
@@ -139,8 +141,10 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
                         if (Status != ComponentStatus.Running)
                         {
                             // The loop restarts the service whenever it continues but the status
-                            // is no longer Running.
+                            // is no longer Running, and hands over to the loop that start began.
                             await StartAsync(request);
+                            if (runtimeLoop != Volatile.Read(ref _runtimeLoopCount))
+                                return;
                         }
 
                         CommitApplicationStatus();
