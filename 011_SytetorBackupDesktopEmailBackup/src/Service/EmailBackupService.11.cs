@@ -100,18 +100,23 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                                                                       .ThrowIfFailedOrNull()
                                                                       .Data;
 
-            (from file in request.Data
+            foreach (var emailFile in from file in request.Data
              where file.IsIncluded(files.Select(e => e.Reference))
              let emailFile = files.First(f => ReferenceEquals(f.Reference, file.Reference))
-             select file).ForEach(emailFile =>
+             select file)
              {
                  if (Context.Configuration.GlobalPolicy.EmailFileExtensions
                      .Contains(emailFile.Extension))
                  {
                      emailFile.ManagedType = ManagedFileSystemEntryType.BackupSpecified;
+
+                     (await _fileSystemDiscoveryService.UpdateLocalFileSystemEntryAsync(request.Reuse(emailFile)))
+                                                         .ThrowIfFailedOrNull("Unable to mark the specified file as to be backed-up!");
+
+                     onFilePredicate?.Invoke(emailFile);
                  }
 
-             });
+             }
 
             return true;
         }
