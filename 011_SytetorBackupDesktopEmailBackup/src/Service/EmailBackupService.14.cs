@@ -251,12 +251,11 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                 foreach (var extension in settings.OSTFileSettings.ExtensionList.ToList())
                 {
                     //Search for duplicates and remove them from the extension list...
-                    if (emailFileConfiguration.OSTFileSettings.ExtensionList.Any(x => x.Equals(extension, StringComparison.OrdinalIgnoreCase)))
+                    if (settings.OSTFileSettings.ExtensionList.Count(x => x.Equals(extension, StringComparison.OrdinalIgnoreCase)) > 1)
                     {
-                        // Submitted extensions that match an already configured one, ignoring
+                        // Submitted extensions that repeat within the submitted list, ignoring
                         // case, are dropped before the submitted list replaces the configured one.
-                        // For example, submitting [".ost", ".abc"] when [".OST"] is configured
-                        // leaves [".abc"].
+                        // For example, submitting [".ost", ".OST", ".abc"] leaves [".OST", ".abc"].
                         settings.OSTFileSettings.ExtensionList.Remove(extension);
                     }
                 }
@@ -268,7 +267,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                 foreach (var extension in settings.PSTFileSettings.ExtensionList.ToList())
                 {
                     //Search for duplicates and remove them from the extension list...
-                    if (emailFileConfiguration.PSTFileSettings.ExtensionList.Any(x => x.Equals(extension, StringComparison.OrdinalIgnoreCase)))
+                    if (settings.PSTFileSettings.ExtensionList.Count(x => x.Equals(extension, StringComparison.OrdinalIgnoreCase)) > 1)
                     {
                         settings.PSTFileSettings.ExtensionList.Remove(extension);
                     }
@@ -281,7 +280,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                 foreach (var extension in settings.MailboxSettings.ExtensionList.ToList())
                 {
                     //Search for duplicates and remove them from the extension list...
-                    if (emailFileConfiguration.MailboxSettings.ExtensionList.Any(x => x.Equals(extension, StringComparison.OrdinalIgnoreCase)))
+                    if (settings.MailboxSettings.ExtensionList.Count(x => x.Equals(extension, StringComparison.OrdinalIgnoreCase)) > 1)
                     {
                         settings.MailboxSettings.ExtensionList.Remove(extension);
                     }
@@ -294,7 +293,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                 _installationService.SetConfigurationAsync(new Interoperability.Domains.Installation.Model.InstallationModificationRequestData()
                 {
                     ConfigurationObject = emailFileConfiguration
-                }.Reuse(request.SenderReference)).GetAwaiter().GetResult();
+                }.Reuse(request.SenderReference)).GetAwaiter().GetResult().ThrowIfFailed("Unable to update the email backup settings!");
 
                 //Return result...
                 return true;
