@@ -247,7 +247,7 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
 
                     await _fileSystemCloudService.DeleteFileAsync(deleteEmailFileFileRequest);
                 }
-                else if (emailFile.DeletedAt is not null && emailFile.Exists())
+                else if (emailFile.DeletedAt is not null && emailFile.Exists() && !Context.Runtime.DirectoryExclusionKeywords.Any(emailFile.IsInKeyword))
                 {
                     emailFile.DeletedAt = null;
                 }
