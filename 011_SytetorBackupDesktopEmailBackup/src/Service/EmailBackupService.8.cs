@@ -17,7 +17,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
         public async ValueTask<IEnumerable<File>> GetEmailFilesAsync(IServiceRequest request)
 		{
 			var rootReference = Context.Runtime.GetSystemRootReference();
-			var fileDiscoveryRequest = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(rootReference, FileSystemEntryType.File, extensionFilter: Context.ObjectFactory.CreateExtensionFilter(string.Empty, FilterMode.Exclude, Context.Configuration.GlobalPolicy.EmailFileExtensions), discoverySource: FileSystemEntryDiscoverySource.Cache, cancellationToken: request.CancellationToken);
+			var fileDiscoveryRequest = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(rootReference, FileSystemEntryType.File, extensionFilter: Context.ObjectFactory.CreateExtensionFilter(string.Empty, FilterMode.Include, Context.Configuration.GlobalPolicy.EmailFileExtensions), discoverySource: FileSystemEntryDiscoverySource.Cache, cancellationToken: request.CancellationToken);
 			var emailFilesResponse = await _fileSystemDiscoveryService.GetFileSystemEntriesAsync(request.Reuse(fileDiscoveryRequest));
 			emailFilesResponse.ThrowIfFailedOrNull("Unable to get email files!");
 			var emailFiles = emailFilesResponse.Data.Where(entry => entry is File).Cast<File>().ToList();
@@ -105,7 +105,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
 							emailFile.Exists() ? $"The file is in an excluded directory: {Context.Runtime.DirectoryExclusionKeywords.FirstOrDefault(keyword => emailFile.Path.Contains(keyword, StringComparison.InvariantCultureIgnoreCase))}" : "The file doesn't exists physically anymore");
 						await _fileSystemCloudService.DeleteFileAsync(deleteRequest);
 					}
-					else if (emailFile.DeletedAt is not null && emailFile.Exists())
+					else if (emailFile.DeletedAt is not null && emailFile.Exists() && !Context.Runtime.DirectoryExclusionKeywords.Any(keyword => emailFile.Path.Contains(keyword, StringComparison.InvariantCultureIgnoreCase)))
 					{
 						emailFile.DeletedAt = null;
 					}
