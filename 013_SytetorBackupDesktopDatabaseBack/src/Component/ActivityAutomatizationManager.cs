@@ -30,6 +30,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 		private readonly ITaskSchedulingService _taskSchedulingService;
 		private readonly IMapper _mapper;
 		private List<DatabaseBackupItemInfo> _databaseList = new List<DatabaseBackupItemInfo>();
+		private AutomatizationDatabaseConnectionInfoDto _databaseListConnection;
 		public ActivityAutomatizationManager(ILifetimeScope lifetimeScope,
 			IDatabaseBackupService databaseBackupService,
 			ILogger<ActivityAutomatizationManager> logger,
@@ -277,11 +278,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
 		public async Task<List<DatabaseBackupItemInfo>> GetDatabaseList(AutomatizationDatabaseConnectionInfoDto databaseConnectionInfo)
 		{
-			// The database list is cached per instance on first call, so every later call returns
-			// the list of the first connection read, whatever connection is passed; an empty
-			// result is refetched each time.
-			if (!_databaseList.Any())
+			// The database list is cached for the last connection object read, so a call with a
+			// different connection reads the list again; an empty result is refetched each time.
+			if (!_databaseList.Any() || !ReferenceEquals(_databaseListConnection, databaseConnectionInfo))
 			{
+				_databaseListConnection = databaseConnectionInfo;
 				var connectionInfo = _mapper.Map<DatabaseConnectionInfo>(databaseConnectionInfo);
 				var request = _databaseBackupService.Context.MessageFactory.CreateServiceRequest(this, connectionInfo);
 				var response = await _databaseBackupService.ReadDatabaseListAsync(request);
