@@ -94,7 +94,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception ex) when (!(ex is OperationCanceledException && ct.IsCancellationRequested))
             {
                 Logger.LogError(ex, "Firebird backup failed! Db: {DatabaseBackupItemName}", db.DbName);
 
