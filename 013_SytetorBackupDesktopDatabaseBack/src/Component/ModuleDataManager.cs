@@ -393,7 +393,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         (taskBase.IsEnabled && taskBase.StatusType != Context.Data.Lookup.DatabaseBackupStatusInProgress) &&
                         ((taskBase.TaskParameters.FirstOrDefault(parameter => parameter.Name == "TaskScheduleType"))
                             ?.Value.ToEnumeration<Interoperability.Domains.TaskScheduling.Models.TaskScheduleType>() !=
-                            Interoperability.Domains.TaskScheduling.Models.TaskScheduleType.Manual && taskBase.TaskSchedule.NextExecutionTime < DateTime.Now))
+                            Interoperability.Domains.TaskScheduling.Models.TaskScheduleType.Manual && taskBase.TaskSchedule?.NextExecutionTime < DateTime.Now))
                     .ToDictionary(taskBase => taskBase, taskBase => new bool?());
 
                 // Only the count is logged here. The details of each task are logged as it is
