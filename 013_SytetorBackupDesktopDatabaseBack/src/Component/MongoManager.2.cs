@@ -36,9 +36,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             if (!string.IsNullOrEmpty(userName) && !IsAnonymous(userName, password))
             {
 
-                // The user name and password are inserted unescaped, so characters such as '@',
-                // ':' or '/' in them change how the URI is parsed.
-                return $"mongodb://{userName}:{password}@{serverAddress}";
+                // The user name and password are escaped, so characters such as '@', ':' or '/'
+                // in them cannot change how the URI is parsed.
+                return $"mongodb://{Uri.EscapeDataString(userName)}:{Uri.EscapeDataString(password ?? string.Empty)}@{serverAddress}";
             }
 
             return $"mongodb://" + serverAddress;
@@ -47,12 +47,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
         private string GetConnectionString(string server, string port, string userName, string password)
         {
+            var host = string.IsNullOrEmpty(port) ? server : $"{server}:{port}";
             if (!string.IsNullOrEmpty(userName) && !IsAnonymous(userName, password))
             {
-                return $"mongodb://{userName}:{password}@{server}:{port}";
+                return $"mongodb://{Uri.EscapeDataString(userName)}:{Uri.EscapeDataString(password ?? string.Empty)}@{host}";
             }
 
-            return $"mongodb://" + server + ":" + port;
+            return $"mongodb://" + host;
         }
 
         private bool IsAnonymous(string userName, string password)
@@ -68,16 +69,25 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             // Splits on the first ':' only for host and port; a missing port is passed as an empty
             // string.
             var parsed =  info.ServerAddress.Split(':');
-            BackupDatabase(parsed[0], parsed.Length > 1 ? parsed[1] : string.Empty, info.UserName, info.Password, db.DbName, db.DatabaseBackupTask.BackupTempDirectory, Path.Join(AppDomain.CurrentDomain.BaseDirectory, "ExternalLibraries"), db.Id);
+            var archivePath = BackupDatabase(parsed[0], parsed.Length > 1 ? parsed[1] : string.Empty, info.UserName, info.Password, db.DbName, db.DatabaseBackupTask.BackupTempDirectory, Path.Join(AppDomain.CurrentDomain.BaseDirectory, "ExternalLibraries"), db.Id);
+            if (string.IsNullOrEmpty(archivePath))
+                throw new InvalidOperationException($"mongodump produced no backup for database {db.DbName}.");
             return await UpdateBackupFileAsync(db);
         }
 
-        public override Task<bool> CheckConnectionAsync(string serverAddress, string userName, string password, string dbPath = null)
+        public override async Task<bool> CheckConnectionAsync(string serverAddress, string userName, string password, string dbPath = null)
         {
             var mongo = new MongoClient(GetConnectionString(serverAddress, userName, password));
-            // A freshly created client has usually not reached the server yet, so Disconnected is
-            // also accepted; this returns true without proving the server is reachable.
-            return Task.FromResult(mongo.Cluster.Description.State == ClusterState.Connected || mongo.Cluster.Description.State == ClusterState.Disconnected);
+            // A ping command proves the server is reachable and the credentials are accepted.
+            try
+            {
+                await mongo.GetDatabase("admin").RunCommandAsync<BsonDocument>(new BsonDocument("ping", 1));
+                return mongo.Cluster.Description.State == ClusterState.Connected || mongo.Cluster.Description.State == ClusterState.Disconnected;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         public override async Task<IEnumerable<string>> GetDbListAsync(DatabaseConnectionInfo info)
@@ -122,10 +132,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
            
           
                 // Both pipes are read to the end before WaitForExit so a full output buffer cannot
-                // block the child. The two reads run one after the other, so a child that fills
-                // the stderr pipe first can still stall.
+                // block the child. Stderr is read concurrently with stdout.
+                var errorTask = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorTask.Result;
 
                 process.WaitForExit();
 
