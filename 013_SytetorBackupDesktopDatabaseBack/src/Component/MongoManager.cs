@@ -32,11 +32,12 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
         }
         private string GetConnectionString(string server, string port, string userName, string password)
         {
+            var address = string.IsNullOrEmpty(port) ? server : $"{server}:{port}";
             if (!string.IsNullOrEmpty(userName) && !IsAnonymous(userName, password))
             {
-                return $"mongodb://{Uri.EscapeDataString(userName)}:{Uri.EscapeDataString(password)}@{server}:{port}";
+                return $"mongodb://{Uri.EscapeDataString(userName)}:{Uri.EscapeDataString(password)}@{address}";
             }
-            return "mongodb://" + server + ":" + port;
+            return "mongodb://" + address;
         }
         private bool IsAnonymous(string userName, string password)
         {
@@ -54,8 +55,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             // "db.local:27017" splits into host "db.local" and port "27017". Without a colon the
             // port is passed as an empty string.
             var serverAddressInfo = info.ServerAddress.Split(':');
-            BackupDatabase(serverAddressInfo[0], serverAddressInfo.Length > 1 ? serverAddressInfo[1] : string.Empty, info.UserName, info.Password,
+            var archivePath = BackupDatabase(serverAddressInfo[0], serverAddressInfo.Length > 1 ? serverAddressInfo[1] : string.Empty, info.UserName, info.Password,
                 db.DbName, db.DatabaseBackupTask.BackupTempDirectory, Path.Join(AppDomain.CurrentDomain.BaseDirectory, "ExternalLibraries"), db.Id);
+            if (string.IsNullOrEmpty(archivePath))
+                throw new InvalidOperationException($"mongodump produced no backup for database {db.DbName}.");
             return await UpdateBackupFileAsync(db);
 
         }
@@ -70,13 +73,12 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 var connectionString = GetConnectionString(info.ServerAddress, info.UserName, info.Password);
                 var client = new MongoClient(connectionString);
                 var cluster = client.Cluster;
+                client.GetDatabase("admin").RunCommand<BsonDocument>(new BsonDocument("ping", 1));
                 var state = cluster.Description.State;
 
-                // The driver connects lazily, so a freshly built client may still report
-                // Disconnected; both this and Connected count as success, and any other state is
-                // reported as unreachable.
-                if (state == MongoDB.Driver.Core.Clusters.ClusterState.Connected ||
-                    state == MongoDB.Driver.Core.Clusters.ClusterState.Disconnected)
+                // The driver connects lazily, so a ping is sent first to reach the server; only
+                // Connected counts as success, and any other state is reported as unreachable.
+                if (state == MongoDB.Driver.Core.Clusters.ClusterState.Connected)
                 {
                     return Task.FromResult(ConnectionTestResult.Ok());
                 }
@@ -155,8 +157,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             {
                 // Both streams are read to the end before WaitForExit, because waiting first could
                 // block while the child waits on a full redirected pipe.
+                var errorTask = process.StandardError.ReadToEndAsync();
                 var output = process.StandardOutput.ReadToEnd();
-                var error = process.StandardError.ReadToEnd();
+                var error = errorTask.GetAwaiter().GetResult();
                 process.WaitForExit();
 
                 Logger.LogDebug("Mongo Output: {Output}", output);
