@@ -55,10 +55,15 @@ public class OracleManager : DbManagerBase
                 sw.WriteLine(rmanCommands);
             }
 
+            var errorTask = process.StandardError.ReadToEndAsync();
             var output = process.StandardOutput.ReadToEnd();
-            var error = process.StandardError.ReadToEnd();
+            var error = errorTask.Result;
             process.WaitForExit();
             Logger.LogDebug("RMAN Output: {Output}", output);
+            if (process.ExitCode != 0)
+            {
+                throw new InvalidOperationException($"RMAN exited with code {process.ExitCode}: {error}");
+            }
             if (!string.IsNullOrEmpty(error))
             {
                 Logger.LogDebug("RMAN Error: {Error}", error);
@@ -105,7 +110,7 @@ public class OracleManager : DbManagerBase
             try
             {
                 await connection.OpenAsync();
-                using (OracleCommand command = new OracleCommand("SELECT username FROM dba_users WHERE account_status = 'OPEN' ORDER BY username", connection))
+                using (OracleCommand command = new OracleCommand("SELECT tablespace_name FROM dba_tablespaces ORDER BY tablespace_name", connection))
                 {
                     using (OracleDataReader reader = command.ExecuteReader())
                     {
