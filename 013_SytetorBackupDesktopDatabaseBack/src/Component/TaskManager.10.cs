@@ -123,8 +123,8 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
 		// Page is zero-based, so Page 2 with Size 20 skips 40 items and takes the next 20.
 		IEnumerable<DatabaseBackupItem> items = databaseBackupItems.Skip(request.Page * request.Size).Take(request.Size);
 
-		// This count uses only the task id, not the destination or status filters.
-		int totalCount = await _databaseBackupItemRepositoryFactory.ScopeAsync(x => x.CountAsync(x => x.TaskId == request.TaskId));
+		// This count covers the task id together with the destination and status filters.
+		int totalCount = databaseBackupItems.Count;
 
 		List<DatabaseBackupItemInfo> databaseBackupItemInfos = new();
 
