@@ -225,11 +225,10 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
             ) && (string.IsNullOrWhiteSpace(request.SearchWord) || dbbi.DbName.Contains(request.SearchWord))
         );
 
-        // The pre-decrement turns the one-based Page into a zero-based page index and also changes
-        // the caller's request object; Page 3 with PerPage 20 skips 40 rows, and Page 1 or below
-        // skips none or a negative number.
+        // Page is one-based and the caller's request object is not changed; Page 3 with PerPage 20
+        // skips 40 rows, and Page 1 or below skips none or a negative number.
         var list = databaseBackupItems.OrderBy(dbbi => dbbi.DatabaseBackupTaskId).ThenBy(dbbi => dbbi.Id)
-                .Skip((--request.PaginationRequest.Page) * request.PaginationRequest.PerPage)
+                .Skip((request.PaginationRequest.Page - 1) * request.PaginationRequest.PerPage)
                 .Take(request.PaginationRequest.PerPage)
                 .ToList();
         
