@@ -111,11 +111,12 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
             // no open pooled connections while the shell works on the database.
             Database.ClearAllConnectionPools();
             var environmentName = ShellCommandHelper.GetEnvironmentName();
-            // The task name is inserted between quotes as given; a name containing a quote changes
-            // how the command is split. The task data itself goes to the shell separately, not
+            // The task name is inserted between quotes with backslashes and quotes escaped, so it
+            // stays a single argument. The task data itself goes to the shell separately, not
             // inside this string.
+            var escapedTaskName = taskData.TaskName?.Replace("\\", "\\\\").Replace("\"", "\\\"");
             var command =
-                $"task-add -name \"{taskData.TaskName}\" -input=base64 -database=edb -source-path=\"{environmentName}\"";
+                $"task-add -name \"{escapedTaskName}\" -input=base64 -database=edb -source-path=\"{environmentName}\"";
             var response = await shell.Execute(command, taskData, "-database=edb");
             if (response is { Success: true })
             {
