@@ -81,7 +81,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             // It calls service to check out the folder.
 
             bool isWatched = (await _folderBackupService.GetRootFoldersAsync(
-                folderServiceRequest)).Data.Any(folder => folderPath.Equals(folder.FolderPath, StringComparison.Ordinal));
+                folderServiceRequest)).Data.Any(folder => folderPath != null && folderPath.Equals(folder.FolderPath, StringComparison.Ordinal));
 
             // It sends the result of operation.
             return isWatched;
