@@ -144,10 +144,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 foreach (var databaseBackupItem in databaseBackupItems)
                 {
 
-                    // Links are matched by name containment, so a link whose name contains this
-                    // item's name is taken, and the first match wins when several do. No match
+                    // A link whose name equals this item's name is preferred; otherwise a link whose
+                    // name contains it is taken, and the first match wins when several do. No match
                     // leaves response null and the next line throws.
-                    var response = presignedResponse.Data!.Databases!.Where(item => item.Name.Contains(databaseBackupItem.Name)).FirstOrDefault();
+                    var response = presignedResponse.Data!.Databases!.FirstOrDefault(item => string.Equals(item.Name, databaseBackupItem.Name))
+                        ?? presignedResponse.Data!.Databases!.Where(item => item.Name.Contains(databaseBackupItem.Name)).FirstOrDefault();
 
 
                     await TelemetryApiHelper.UploadToPresignedUrlAsync(presignedUrl: response!.PresignedUrl, localFilePath: databaseBackupItem.DatabaseTemporaryFilePath);
