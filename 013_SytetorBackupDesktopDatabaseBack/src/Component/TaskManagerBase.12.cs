@@ -47,7 +47,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             // disabled are never treated as existing. Their names can therefore come up again as
             // new candidates.
             var existingDatabaseItems = (await databaseBackupItemRepositoryFactory.ScopeAsync(async databaseBackupItemRepository =>
-                await databaseBackupItemRepository.FindAsync(databaseBackupItem => databaseBackupItem.Disabled.Id == default))).ToList();
+                await databaseBackupItemRepository.FindAsync(databaseBackupItem => databaseBackupItem.Disabled.Id == default
+                    && databaseBackupItem.DatabaseBackupTask.Id == databaseBackupTaskId))).ToList();
             
             Logger.LogDebug(
                 "Updating database list. Task: {Id}-{Name}, Server: {ServerAddress}, Number of existing databases: {Count}",
