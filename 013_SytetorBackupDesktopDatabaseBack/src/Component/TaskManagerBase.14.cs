@@ -135,11 +135,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     $"\r\n        Local task base update: {taskBaseUpdated}");
 
                 short dbRetryNumber = 0;
-                // Up to three extra local saves, 15 seconds apart, while the stored status differs
-                // from the requested one. Because ++dbRetryNumber runs only after the status check
-                // fails, a first read that already matches costs no retry; at most 45 seconds of
-                // waiting are added.
-                while (retrievedDatabaseBackupTask?.StatusTypeId != requestedStatus.Id && ++dbRetryNumber <= 3)
+                // Up to three extra local saves, 15 seconds apart, while the cloud accepted the task
+                // and the stored status differs from the requested one. Because ++dbRetryNumber runs
+                // only after the status check fails, a first read that already matches costs no
+                // retry; at most 45 seconds of waiting are added.
+                while (dbTaskInfo != null && retrievedDatabaseBackupTask?.StatusTypeId != requestedStatus.Id && ++dbRetryNumber <= 3)
                 {
                     Logger.LogDebug("Retrying database task save in 15 seconds.. {RetryNumber}/3", dbRetryNumber);
                     await Task.Delay(TimeSpan.FromSeconds(15));
@@ -149,17 +149,17 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     retrievedDatabaseBackupTask = await repository.GetAsync(databaseBackupTask.Id);
                 }
 
-                // Thrown before the cloud check, so when both stores failed the local error is the
-                // one reported. A null save result fails here even if the re-read status matches.
-                if (updatedDatabaseBackupTask == null || retrievedDatabaseBackupTask?.StatusTypeId != databaseBackupTask.StatusTypeId)
-                    throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
-                        ActivityDomain.Internal, ActivityCharacteristics.AutoAddsResult,
-                        ActivityExceptionType.Error, message: "Database backup task local update failed!");
-
                 if (dbTaskInfo == null)
                     throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
                         ActivityDomain.Internal, ActivityCharacteristics.AutoAddsResult,
                         ActivityExceptionType.Error, message: "Database backup task cloud update failed!");
+
+                // Checked after the cloud, because a refused cloud update leaves the local row
+                // unsaved. A null save result fails here even if the re-read status matches.
+                if (updatedDatabaseBackupTask == null || retrievedDatabaseBackupTask?.StatusTypeId != databaseBackupTask.StatusTypeId)
+                    throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
+                        ActivityDomain.Internal, ActivityCharacteristics.AutoAddsResult,
+                        ActivityExceptionType.Error, message: "Database backup task local update failed!");
 
                 if (taskBaseUpdated == false)
                     throw Context.MessageFactory.CreateActivityException(this, ActivityOrigin.Internal,
