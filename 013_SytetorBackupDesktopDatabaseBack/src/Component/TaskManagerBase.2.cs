@@ -89,7 +89,8 @@ public abstract partial class TaskManagerBase : EntityComponentBase<IDatabaseBac
                 {
                     var databaseBackupHistory = await repository.QueryLazyAsync(history =>
                         history.DatabaseBackupItem.DatabaseBackupTask.Id == databaseBackupTask.Id &&
-                        history.StartTime >= (databaseBackupTask.Task.TaskSchedule.LastExecutionTime));
+                        (databaseBackupTask.Task.TaskSchedule.LastExecutionTime == null ||
+                         history.StartTime >= databaseBackupTask.Task.TaskSchedule.LastExecutionTime));
 
                     // This takes the history row with the earliest end time (start plus duration),
                     // yet the row's StartTime is what gets used.
