@@ -126,10 +126,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             if (latestDbbHistory?.DbBackupType.ParentDbBackupType?.Id == Context.Data.Lookup.DBBackupTypeIncremental.Id)
                 dbbTypeToBeChecked = latestDbbHistory.DbBackupType.ParentDbBackupType;
 
-            // ForceFullBackup is a day count added to the current UTC time, e.g. 7 gives a limit
-            // seven days from now.
-            var dateLimit = DateTime.UtcNow.AddDays(dbbTypeToBeChecked.ForceFullBackup);
-            var dbbHistoriesWithinForceFullBackupPeriod = await BackupRepositoryFactory.Instance.DbBackupHistoryRepository.QueryLazyAsync(dbBH => dbBH.StartTime <= dateLimit);
+            // ForceFullBackup is a day count subtracted from the current UTC time, e.g. 7 gives a
+            // limit seven days ago.
+            var dateLimit = DateTime.UtcNow.AddDays(-dbbTypeToBeChecked.ForceFullBackup);
+            var dbbHistoriesWithinForceFullBackupPeriod = await BackupRepositoryFactory.Instance.DbBackupHistoryRepository.QueryLazyAsync(dbBH => dbBH.DatabaseBackupItem.DatabaseBackupTask.Id == databaseBackupTaskId && dbBH.StartTime <= dateLimit);
 
             return dbbHistoriesWithinForceFullBackupPeriod.ToList().Count > 0;
         }
@@ -213,7 +213,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             return selectedDatabaseNames.Select(databaseName =>
             {
-                var status = selectedDatabaseNames.Contains(databaseName) || (updateSource == ActivityCharacteristics.ConfigurationChangedWithSave && databaseBackupTask.BackupNewDbs && !existingDatabaseNames.Contains(databaseName))
+                var status = (callerSelectedDatabaseNames?.Contains(databaseName) ?? false) || existingDatabaseNames.Contains(databaseName) || (updateSource == ActivityCharacteristics.ConfigurationChangedWithSave && databaseBackupTask.BackupNewDbs && !existingDatabaseNames.Contains(databaseName))
                     ? Context.Data.Lookup.DatabaseBackupStatusCreated : Context.Data.Lookup.DatabaseBackupStatusDisabled;
                 // An item's backup is enabled exactly when its status is Created. Its timestamp
                 // uses local time.
@@ -400,7 +400,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                             databaseBackupTask.StatusType = (await BackupRepositoryFactory.Instance.DatabaseBackupTaskRepository.QueryLazyAsync(dbbt => dbbt.Id == databaseBackupTask.Id, nameof(DatabaseBackupTask.StatusType))).FirstOrDefault().StatusType;
 
                         if (Context.Data.Lookup.InProgressTaskStatusLookups.Any(lookup => lookup.Id == databaseBackupTask.StatusTypeId)
-                            && Context.Data.Lookup.InProgressTaskStatusLookups.Any(lookup => lookup.Id == databaseBackupTask.StatusTypeId) == false)
+                            && await AreAllDatabasesInSameStatus(await GetDatabaseBackupItemList(databaseBackupTask.Id)) == false)
                             await UpdateAllDatabaseStatus(databaseBackupTask.Id, Context.Data.Lookup.InProgressTaskStatusLookups.FirstOrDefault(lookup => lookup.Id == databaseBackupTask.StatusTypeId));
                         else if (await AreNextTaskActionsEnabled(databaseBackupTask.Id))
                             await MoveToTaskNextStatus(databaseBackupTask);
@@ -439,7 +439,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                             databaseBackupTask.StatusType = (await BackupRepositoryFactory.Instance.DatabaseBackupTaskRepository.QueryLazyAsync(dbbt => dbbt.Id == databaseBackupTask.Id, nameof(DatabaseBackupTask.StatusType))).FirstOrDefault().StatusType;
 
                         if (Context.Data.Lookup.InProgressTaskStatusLookups.Any(lookup => lookup.Id == databaseBackupTask.StatusTypeId)
-                            && Context.Data.Lookup.InProgressTaskStatusLookups.Any(lookup => lookup.Id == databaseBackupTask.StatusTypeId) == false)
+                            && await AreAllDatabasesInSameStatus(await GetDatabaseBackupItemList(databaseBackupTask.Id)) == false)
                             await UpdateAllDatabaseStatus(databaseBackupTask.Id, Context.Data.Lookup.InProgressTaskStatusLookups.FirstOrDefault(lookup => lookup.Id == databaseBackupTask.StatusTypeId));
                         else if (await AreNextTaskActionsEnabled(databaseBackupTask.Id))
                             await MoveToTaskNextStatus(databaseBackupTask);
