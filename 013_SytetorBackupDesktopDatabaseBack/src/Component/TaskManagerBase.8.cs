@@ -46,7 +46,7 @@ public abstract partial class TaskManagerBase : EntityComponentBase<IDatabaseBac
                     x.DatabaseBackupItem = null;
                 }
 
-                repository.DeleteRangeAsync(histories);
+                await repository.DeleteRangeAsync(histories);
             }
             catch (Exception ex)
             {
@@ -76,7 +76,7 @@ public abstract partial class TaskManagerBase : EntityComponentBase<IDatabaseBac
                 Context.Data.Lookup.RowStatusTypeActive
             );
 
-            databaseApiClient.CreateDatabaseBackupItemHistoryAsync(databaseBackupItemHistoryData);
+            await databaseApiClient.CreateDatabaseBackupItemHistoryAsync(databaseBackupItemHistoryData);
 
             // CloudId is reset to zero before the local save, so the stored row carries no cloud
             // identifier.
