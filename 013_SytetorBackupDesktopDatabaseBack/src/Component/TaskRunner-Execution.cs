@@ -131,15 +131,22 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 // starts after a 30-second pause.
                 while (_taskExecutionContext.DatabaseBackupItemsToRetry.Count > 0 && !_taskExecutionContext.UltimateCancellationToken.IsCancellationRequested && ++retryNumber <= 3)
                 {
-                    // A cancellation during this pause throws out of RunTask. The status change
-                    // and the journal commit below are then not reached.
-                    await Task.Delay(TimeSpan.FromSeconds(30), _taskExecutionContext.UltimateCancellationToken);
+                    // A cancellation during this pause ends the retry rounds. The status change
+                    // and the journal commit below are still reached.
+                    try
+                    {
+                        await Task.Delay(TimeSpan.FromSeconds(30), _taskExecutionContext.UltimateCancellationToken);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
 
                     // Each round builds a new deferred version over the items still failing. The
                     // callback removes an item from the retry list.
                     workVersion = await CreateDeferredParallelTask(_taskExecutionContext.DatabaseBackupItemsToRetry, item => _taskExecutionContext.DatabaseBackupItemsToRetry.Remove(item));
 
-                    foreach (var item in _taskExecutionContext.DatabaseBackupItemsToRetry)
+                    foreach (var item in _taskExecutionContext.DatabaseBackupItemsToRetry.ToList())
                     {
                         var isSuccessful = false;
 
@@ -180,7 +187,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             {
                 // For other servers, each failed item gets up to three attempts in turn. There is
                 // a 30-second pause after a failed attempt, but not after the third.
-                foreach (var item in _taskExecutionContext.DatabaseBackupItemsToRetry)
+                foreach (var item in _taskExecutionContext.DatabaseBackupItemsToRetry.ToList())
                 {
                     var retryNumber = 0;
                     var isSuccessful = false;
@@ -202,7 +209,15 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         catch (Exception)
                         {
                             if (retryNumber < 3)
-                                await Task.Delay(TimeSpan.FromSeconds(30), _taskExecutionContext.UltimateCancellationToken);
+                            {
+                                try
+                                {
+                                    await Task.Delay(TimeSpan.FromSeconds(30), _taskExecutionContext.UltimateCancellationToken);
+                                }
+                                catch (OperationCanceledException)
+                                {
+                                }
+                            }
                         }
 
                         if (_taskExecutionContext.UltimateCancellationToken.IsCancellationRequested)
