@@ -228,11 +228,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     )
                 );
 
-                // Items whose status is Succeeded go into the retry set. They are then removed
+                // Items whose status is Failed go into the retry set. They are then removed
                 // from DatabaseBackupItems, so each item sits in only one of the two collections.
                 taskExecutionContext.DatabaseBackupItemsToRetry.AddRange(
                     executionStatusAll.
-                        Where(kvp => kvp.Value.Value == ExecutionStatus.Succeeded).
+                        Where(kvp => kvp.Value.Value == ExecutionStatus.Failed).
                         Select(kvp => kvp.Key)
                 );
 
