@@ -169,14 +169,21 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
                     // The wait comes before each round, including the first, and uses the same
                     // token as the cancellation checks.
-                    await Task.Delay(TimeSpan.FromSeconds(30), taskExecutionContext.UltimateCancellationToken);
+                    try
+                    {
+                        await Task.Delay(TimeSpan.FromSeconds(30), taskExecutionContext.UltimateCancellationToken);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
 
                     // The callback here removes an item from DatabaseBackupItemsToRetry, so any
                     // item CreateNewVersionAsync invokes it for is dropped from the retry list
                     // before this pass runs.
                     deferredTask = await CreateNewVersionAsync(taskExecutionContext.DatabaseBackupItemsToRetry, item => taskExecutionContext.DatabaseBackupItemsToRetry.Remove(item));
 
-                    foreach (var databaseBackupItem in taskExecutionContext.DatabaseBackupItemsToRetry)
+                    foreach (var databaseBackupItem in taskExecutionContext.DatabaseBackupItemsToRetry.ToList())
                     {
                         bool backupSuccessful = false;
 
@@ -222,7 +229,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             }
             else
             {
-                foreach (var databaseBackupItem in taskExecutionContext.DatabaseBackupItemsToRetry)
+                foreach (var databaseBackupItem in taskExecutionContext.DatabaseBackupItemsToRetry.ToList())
                 {
                     int numberOfRetry = 0;
                     bool backupCompletedSuccessfully = false;
@@ -255,7 +262,15 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         // The wait happens only after a failed attempt that still has attempts
                         // left, so a third failure is not followed by a 30 second delay.
                         if (doWait == true && numberOfRetry < 3)
-                            await Task.Delay(TimeSpan.FromSeconds(30), taskExecutionContext.UltimateCancellationToken);
+                        {
+                            try
+                            {
+                                await Task.Delay(TimeSpan.FromSeconds(30), taskExecutionContext.UltimateCancellationToken);
+                            }
+                            catch (OperationCanceledException)
+                            {
+                            }
+                        }
 
                         if (taskExecutionContext.UltimateCancellationToken.IsCancellationRequested)
                             break;
