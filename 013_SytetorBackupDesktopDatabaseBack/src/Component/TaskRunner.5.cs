@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
@@ -17,10 +18,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
         public async void HandleException(Exception exception, string executionStep)
         {
             Logger.LogError(exception, "{executionStep} failed!", executionStep);
+            var failedItems = new List<DatabaseBackupItem>();
+            try
+            {
             var items = (await manager.GetDatabaseBackupItemsAsync(databaseBackupTask.Id)).ToList();
 
             // Only enabled items are marked as failed
-            var failedItems = items.Where(dbbi => dbbi.IsBackupEnabled).ToList();
+            failedItems = items.Where(dbbi => dbbi.IsBackupEnabled).ToList();
             // With no enabled items the item update is skipped, but the task is still marked
             // failed below.
             if (failedItems.Any())
@@ -47,6 +51,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 {
                     Logger.LogDebug("Updated DatabaseBackupItems... Item count: {Count}", failedItems.Count);
                 }
+            }
+            }
+            catch (Exception itemsEx)
+            {
+                Logger.LogError(itemsEx, "Database backup task items update failed!");
             }
 
 
