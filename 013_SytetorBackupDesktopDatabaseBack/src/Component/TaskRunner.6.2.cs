@@ -218,6 +218,7 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
             // After a success the item leaves the retry list, so a later pass does not run it
             // again.
             taskExecutionContext.DatabaseBackupItemsToRetry.Remove(databaseBackupItem);
+            return;
         }
         catch (Exception exception)
         {
@@ -256,7 +257,7 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
                 (long)((DateTime.Now - historyRequestData.StartTime).TotalSeconds);
         }
 
-        // This runs after the try finishes or after the catch, but not after an early return on
+        // This runs only after the catch, not after a successful run or an early return on
         // cancellation. A failure while writing the row is only logged, so it never leaves this
         // method.
         try
