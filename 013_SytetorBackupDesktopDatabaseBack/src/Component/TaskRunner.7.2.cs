@@ -21,51 +21,61 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
     public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRunner, IExceptionProcessor<Interoperability.Domains.DataAccess.Model.DatabaseBackupItem>
     {
         /// <summary>
-        /// Runs as async void, so callers cannot await it; any exception thrown before the try
-        /// block below escapes unobserved. Only the final save is guarded.
+        /// Runs as async void, so callers cannot await it; any exception thrown outside the try
+        /// blocks below escapes unobserved. Only the item updates and the final save are guarded.
         /// </summary>
         private async void OnInitializationFailed(Exception exception, string executionStep)
         {
             Logger.LogError(exception, "{executionStep} failed!", executionStep);
 
-            // Only items with backup turned on are marked failed. Disabled items keep their
-            // current status and are left out of the task count.
-            var databaseBackupItems = (await manager.GetDatabaseBackupItemsAsync(databaseBackupTask.Id))
-                .Where(dbbi => dbbi.IsBackupEnabled)
-                .ToList();
+            var enabledItemCount = 0;
 
-            if (databaseBackupItems.Any())
+            try
             {
-                Logger.LogDebug("Updating DatabaseBackupItems... Item count: {Count}", databaseBackupItems.Count);
+                // Only items with backup turned on are marked failed. Disabled items keep their
+                // current status and are left out of the task count.
+                var databaseBackupItems = (await manager.GetDatabaseBackupItemsAsync(databaseBackupTask.Id))
+                    .Where(dbbi => dbbi.IsBackupEnabled)
+                    .ToList();
+                enabledItemCount = databaseBackupItems.Count;
 
-                foreach (var databaseBackupItem in databaseBackupItems)
+                if (databaseBackupItems.Any())
                 {
-                    // Both the id and the navigation are set, so the two stay in step for
-                    // whichever one the update reads.
-                    databaseBackupItem.StatusTypeId = Context.Data.Lookup.DatabaseBackupStatusFailed.Id;
-                    databaseBackupItem.StatusType = Context.Data.Lookup.DatabaseBackupStatusFailed;
-                    databaseBackupItem.StatusDate = DateTime.Now;
+                    Logger.LogDebug("Updating DatabaseBackupItems... Item count: {Count}", databaseBackupItems.Count);
 
-                    // An earlier, more specific error is kept; the initialization message only
-                    // fills an empty or whitespace slot.
-                    if (string.IsNullOrWhiteSpace(databaseBackupItem.LastErrorMessage))
+                    foreach (var databaseBackupItem in databaseBackupItems)
                     {
-                        databaseBackupItem.LastErrorMessage = $"Database backup task initialization failed: {exception.Message}";
+                        // Both the id and the navigation are set, so the two stay in step for
+                        // whichever one the update reads.
+                        databaseBackupItem.StatusTypeId = Context.Data.Lookup.DatabaseBackupStatusFailed.Id;
+                        databaseBackupItem.StatusType = Context.Data.Lookup.DatabaseBackupStatusFailed;
+                        databaseBackupItem.StatusDate = DateTime.Now;
+
+                        // An earlier, more specific error is kept; the initialization message only
+                        // fills an empty or whitespace slot.
+                        if (string.IsNullOrWhiteSpace(databaseBackupItem.LastErrorMessage))
+                        {
+                            databaseBackupItem.LastErrorMessage = $"Database backup task initialization failed: {exception.Message}";
+                        }
+                    }
+
+                    // A false result is logged but does not stop the task from being marked failed
+                    // below.
+                    var updated = await manager.UpdateDatabaseBackupItemsAsync(databaseBackupItems);
+
+                    if (!updated)
+                    {
+                        Logger.LogError("Database backup task items update failed!");
+                    }
+                    else
+                    {
+                        Logger.LogDebug("Updated DatabaseBackupItems... Item count: {Count}", databaseBackupItems.Count);
                     }
                 }
-
-                // A false result is logged but does not stop the task from being marked failed
-                // below.
-                var updated = await manager.UpdateDatabaseBackupItemsAsync(databaseBackupItems);
-
-                if (!updated)
-                {
-                    Logger.LogError("Database backup task items update failed!");
-                }
-                else
-                {
-                    Logger.LogDebug("Updated DatabaseBackupItems... Item count: {Count}", databaseBackupItems.Count);
-                }
+            }
+            catch (Exception ex)
+            {
+                Logger.LogError(ex, "Database backup task items update failed!");
             }
 
             ((Interoperability.Domains.VersionManagement.Models.ExecutionContext)taskExecutionContext).ChangeStatus(ExecutionStatus.Detained);
@@ -77,7 +87,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             databaseBackupTask.Task.StatusTypeId = databaseBackupTask.Task.StatusType.Id;
             // No item completed. With three enabled items this gives "0/3"; with none it gives
             // "0/0".
-            databaseBackupTask.CompletedAndTotal = $"0/{databaseBackupItems.Count}";
+            databaseBackupTask.CompletedAndTotal = $"0/{enabledItemCount}";
 
             try
             {
