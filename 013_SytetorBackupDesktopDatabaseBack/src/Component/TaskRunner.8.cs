@@ -177,7 +177,7 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
         // an initialization error, even if it was already reported in the loop above.
         foreach (var databaseBackupItem in databasesToBackup.ToList())
             if (versionInfos.All(op =>
-                    !string.Equals(op.VersionPath, databaseBackupItem.BackupFile.Path)))
+                    !string.Equals(op.VersionPath, databaseBackupItem.BackupFile?.Path)))
                 initializationErrorAction(databaseBackupItem);
 
         return deferredVersionTask;
