@@ -77,7 +77,7 @@ public partial class USNTaskManager : TaskManagerBase
                 _taskChangeList.Add(taskBase.Id);
 
                 var databaseBackupItems = await _databaseBackupItemRepositoryFactory.
-                 ScopeAsync(repository => Task.FromResult<IEnumerable<DatabaseBackupItem>>(repository.DatabaseBackupItems.Where(x => x.DatabaseBackupTask.TaskId == databaseBackupTaskId)));
+                 ScopeAsync(repository => Task.FromResult<IEnumerable<DatabaseBackupItem>>(repository.DatabaseBackupItems.Where(x => x.DatabaseBackupTask.TaskId == databaseBackupTaskId).ToList()));
 
                 // Items are deleted before the task is marked deleted, so a failure here leaves
                 // the task in its old status.
