@@ -73,10 +73,11 @@ public partial class USNTaskManager : TaskManagerBase, ITaskManager
                 }
 
                 // The callback fires only if at least one removed database was found in the cloud,
-                // and it is passed the remaining names.
+                // and it is passed the collected removed names.
                 if (deleteData.Databases.Any())
                 {
-                    DataChangeCallback.OnDatabaseBackupItemListDeleted(updatedTask.Id, dbBackupItems);
+                    DataChangeCallback.OnDatabaseBackupItemListDeleted(updatedTask.Id,
+                        deleteData.Databases.Select(d => d.DatabaseName).ToList());
                 }
             }
         }
