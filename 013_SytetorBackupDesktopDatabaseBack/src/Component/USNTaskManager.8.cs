@@ -145,12 +145,12 @@ public partial class USNTaskManager : TaskManagerBase
             var maxLastRunDateDatabaseBackupTask =
                 backupItems.MaxBy(x => x.TaskBase.LastRunDate);
 
-            // The async lambda makes ForEach start each activation without awaiting it, so the
-            // method can go on and return before the activations finish.
-            databaseBackupTaskBaseList.ForEach(
-                async t => {
+            // Each activation is awaited in turn, so the method goes on only after the
+            // activations finish.
+            foreach (var t in databaseBackupTaskBaseList)
+            {
                     await TaskBaseService.ActivateTaskAsync(t.Id);
-                });
+            }
 
             // The item lists are compared as serialized JSON text, so the same items in another
             // order or formatting count as different and the requested task is activated.
