@@ -143,8 +143,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
                 // The task is replaced by the response data before IsSuccessful is checked. The
                 // catch and finally blocks then read task.Id, so they use whatever the scheduling
-                // service returned.
-                task = createScheduledTaskResponse.Data;
+                // service returned, or the original task when it returned no data.
+                task = createScheduledTaskResponse.Data ?? task;
 
                 // The task id stays in _taskChangeList for the whole create sequence. The finally
                 // block always removes it, whether the sequence succeeds or fails.
