@@ -68,6 +68,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             for (int i = 0; i < tasks; i++)
                 partDownloaders.Add(new UsnPartDownloader(partIdsRelatedToThisDownloader: taskedParts[i], _usnStreamApiClient, _operationId: operationId));
 
+            bool partFailed = false;
+
             // Taking part i from worker i % tasks rebuilds the sequence 0, 1, 2 and so on,
             // provided each downloader hands back its parts in its list order.
             for (int i = 0; i < TotalPartCount; i++)
@@ -84,6 +86,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 {
                     // A failed part is logged and skipped, and the loop goes on to the next part.
                     Logger.LogDebug(ex.ToString());
+                    partFailed = true;
                 }
             }
 
@@ -99,7 +102,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             EndMonitor(operationId);
 
-            return File.Exists(downloadPath);
+            return !partFailed && File.Exists(downloadPath);
         }
 
         #region Monitors
