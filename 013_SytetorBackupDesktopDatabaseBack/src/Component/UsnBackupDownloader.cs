@@ -157,6 +157,12 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
                     return true;
                 }
+                catch (Exception ex) when (DownloadMonitors.TryGetValue(operationId, out var activeMonitor) &&
+                                           (activeMonitor.Status == UsnDownloadStatus.Pending || activeMonitor.Status == UsnDownloadStatus.InProgress))
+                {
+                    EndMonitor(operationId, UsnDownloadStatus.Error, ex.Message);
+                    throw;
+                }
                 finally
                 {
                     // The source is removed before it is disposed, so later CancelDownload calls
