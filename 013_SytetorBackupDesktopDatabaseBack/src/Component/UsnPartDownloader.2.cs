@@ -13,6 +13,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
         AutoResetEvent download_signal = new AutoResetEvent(false);
         AutoResetEvent wake_signal = new AutoResetEvent(false);
         volatile bool TerminateFlag = false;
+        volatile bool DownloadFailed = false;
 
         public byte[] data;
         string operationId;
@@ -47,9 +48,18 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
                 var task = this.usnStreamApiClient.DownloadPartAsync(this.operationId, part);
 
-                // Blocks this dedicated thread until the part arrives. A failed download throws
-                // here and ends the worker, and ConsumeData then waits with no signal to end it.
-                task.Wait();
+                // Blocks this dedicated thread until the part arrives. A failed download ends the
+                // worker and wakes ConsumeData, which then throws for this and every later part.
+                try
+                {
+                    task.Wait();
+                }
+                catch (AggregateException)
+                {
+                    this.DownloadFailed = true;
+                    this.download_signal.Set();
+                    return;
+                }
 
                 this.data = task.Result;
 
@@ -63,7 +73,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
         /// </summary>
         public byte[] ConsumeData()
         {
-            this.download_signal.WaitOne();
+            if (!this.DownloadFailed)
+                this.download_signal.WaitOne();
+
+            if (this.DownloadFailed)
+                throw new InvalidOperationException("Part download failed!");
 
             var copyOfData = new byte[this.data.Length];
             this.data.CopyTo(copyOfData, 0);
