@@ -125,15 +125,6 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         InProgressRestoreOrderItem.Description = "Ok.";
                         await UpdateRestoreOrderItem();
                         Logger.LogDebug($"Browse Restore is Done.");
-
-                        // The order is marked successful and Reset after each item, not once at
-                        // the end.
-                        InProgressRestoreOrder.Status = Domains.DatabaseBackup.Models.RestoreOrderStatus.Success;
-                        InProgressRestoreOrder.EndDate = DateTime.Now;
-                        InProgressRestoreOrder.Description = "Ok.";
-                        await UpdateRestoreOrder();
-
-                        Reset();
                     }
                     catch (Exception ex)
                     {
@@ -143,6 +134,14 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         await UpdateRestoreOrderItem();
                     }
                 }
+
+                // The order is marked successful and Reset once, after all items.
+                InProgressRestoreOrder.Status = Domains.DatabaseBackup.Models.RestoreOrderStatus.Success;
+                InProgressRestoreOrder.EndDate = DateTime.Now;
+                InProgressRestoreOrder.Description = "Ok.";
+                await UpdateRestoreOrder();
+
+                Reset();
             }
             catch (Exception ex)
             {
@@ -316,6 +315,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                             // The download operations are kept on the request item for the later
                             // download pass.
                             restore.Operation = operationResult;
+                            restore.MetaPath = metaDataPath;
 
                             Logger.LogDebug("Queue is created for {VersionName}. Result is :{Result}", versionName, result);
                         }
@@ -371,11 +371,15 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                             await UpdateRestoreOrderItem();                            
                         }
 
-                        // The manager is freed here only when PostOperation returns true; on any
-                        // exception it is freed in the catch.
+                        // The manager is freed here only when PostOperation returns true; a false
+                        // result throws, and on any exception it is freed in the catch.
                         if (manager.PostOperation())
                         {
                             manager.FreeObject();
+                        }
+                        else
+                        {
+                            throw new Exception($"PostOperation failed! Enum {manager.ErrorEnum}, description {manager.ErrorDescription}");
                         }
                     }
                     else
@@ -433,7 +437,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     Logger.LogDebug($"Restore started for MDF Path : MetaData: {{MetaPath}}", restore.MetaPath);
                     try
                     {
-                        InProgressRestoreOrderItem = restoreOrder.RestoreOrderItems.FirstOrDefault(op => op.MetaPath == restore.MdfPath);
+                        InProgressRestoreOrderItem = restoreOrder.RestoreOrderItems.FirstOrDefault(op => op.MetaPath == restore.MetaPath);
                         InProgressRestoreOrderItem.Status = Domains.DatabaseBackup.Models.RestoreOrderStatus.InProgress;
                         await UpdateRestoreOrderItem();
 
@@ -451,20 +455,31 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     }
                 }
 
-                // A false result from SubmitRestore is not treated as an error here, and the order
-                // is still marked successful.
+                // A false result from SubmitRestore frees the manager and fails the order.
                 if (manager.SubmitRestore())
                 {
                     foreach (var restore in usnRestoreOrder.Items)
                     {
                         var sqlVersion = Utility.GetSQLVersion(restore.MetaPath);
                         manager.ReportAsSucceeded(sqlVersion.InstanceName, sqlVersion.DatabaseName);
-
-                        if (manager.PostOperation())
-                        {
-                            manager.FreeObject();
-                        }
                     }
+
+                    if (manager.PostOperation())
+                    {
+                        manager.FreeObject();
+                    }
+                    else
+                    {
+                        var error = $"PostOperation failed! Enum {manager.ErrorEnum}, description {manager.ErrorDescription}";
+                        manager.FreeObject();
+                        throw new Exception(error);
+                    }
+                }
+                else
+                {
+                    var error = $"SubmitRestore failed! Enum {manager.ErrorEnum}, description {manager.ErrorDescription}";
+                    manager.FreeObject();
+                    throw new Exception(error);
                 }
               
 
@@ -659,7 +674,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             // The default target is the folder holding the first file of the local instance's
             // master database, found by matching the server address against known aliases.
-            var originalPath = Path.GetDirectoryName(GetOriginalPath(InProgressRestoreOrder.ServerAddress));
+            var originalPath = string.IsNullOrEmpty(InProgressRestoreOrder.ServerAddress) ? null : Path.GetDirectoryName(GetOriginalPath(InProgressRestoreOrder.ServerAddress));
 
             var actualPath = await GetActualPath(fileId);
 
@@ -691,18 +706,18 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
                 string extension = "";
 
-                // The key is picked by a substring test on the whole destination path, so a folder
-                // name containing "mdf" or "ldf" also affects it. Two files mapping to the same
-                // key, or to the empty key, make Add throw ArgumentException.
-                if (destination.ToLower().Contains("mdf"))
+                // The key is picked by the extension of the destination file name. Files that map
+                // to the same key, such as secondary data files, keep the last one.
+                var fileExtension = Path.GetExtension(destination).ToLowerInvariant();
+                if (fileExtension == ".mdf")
                 {
                     extension = "mdf";
-                } else if(destination.ToLower().Contains("ldf"))
+                } else if(fileExtension == ".ldf")
                 {
                     extension = "ldf";
                 }
 
-                downloadResult.Add(extension, destination);
+                downloadResult[extension] = destination;
 
                 Logger.LogDebug($"Download is done. Destination is : {{Destination}}", destination);
             }
@@ -757,6 +772,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             foreach (var usnItem in usnRestoreOrder.Items)
             {
                 var restoreItemResult = await CreateRestoreOrderItem(restoreOrder.Id, usnItem.FileId, usnItem.FolderPath, usnItem.MdfPath, usnItem.GetLdfPath());
+                restoreItemResult.MetaPath = usnItem.MetaPath;
                 restoreOrder.RestoreOrderItems.Add(restoreItemResult);
             }
             return restoreOrder;
@@ -925,10 +941,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             }
             else
             {
-                // Trailing separators, including ':' and ';', are removed and exactly one
-                // directory separator is added back, e.g. "D:\Data\\" becomes "D:\Data\".
-                var path = backupDatabaseItem.OriginalPath.Trim().TrimEnd(Path.VolumeSeparatorChar,
-                                          Path.PathSeparator,
+                // Trailing separators, including ';' but not the drive's ':', are removed and
+                // exactly one directory separator is added back, e.g. "D:\Data\\" becomes "D:\Data\".
+                var path = backupDatabaseItem.OriginalPath.Trim().TrimEnd(Path.PathSeparator,
                                           Path.DirectorySeparatorChar,
                                           Path.AltDirectorySeparatorChar);
                 return $"{path}{Path.DirectorySeparatorChar}";
