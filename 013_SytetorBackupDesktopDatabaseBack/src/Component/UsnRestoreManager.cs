@@ -370,6 +370,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                             var renameMap = operationResult.Select(op => new USNBackup.SQLRestoreNameMap(op.FileName, path)).ToList();
                             var queueResult = restoreManager.QueueWithRename(versionMetaFilePath, renameMap);
                             restore.Operation = operationResult;
+                            restore.MetaPath = versionMetaFilePath;
                             Logger.LogDebug("Queue is created for {VersionName}. Result is :{Result}", versionName, queueResult);
 
                         }
@@ -405,9 +406,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                             //DOWNLOAD
                             Logger.LogDebug("Restore files is downloading...");
                             var downloadResult = await DownloadAsync(restore.FileId, restore.Version, restore.FolderPath, restore.UseOriginalPath, restore.UseActualPath);
-                            // Instance and database names for reporting are read from
-                            // restore.MetaPath, not from the metadata file downloaded in the first
-                            // phase.
+                            // Instance and database names for reporting are read from the metadata
+                            // file downloaded in the first phase, whose path is in restore.MetaPath.
                             var version = Utility.GetSQLVersion(restore.MetaPath);
 
                             if (!downloadResult.Any())
@@ -437,6 +437,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                             // The manager is freed here only when PostOperation returns true. The
                             // catch also frees it on every failure path.
                             restoreManager.FreeObject();
+                        }
+                        else
+                        {
+                            throw new Exception($"PostOperation failed! Enum {restoreManager.ErrorEnum}, description {restoreManager.ErrorDescription}");
                         }
                     }
                     else
@@ -477,7 +481,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
         /// <summary>
         /// Queues metadata files that are already on disk, with no download, then submits and
-        /// reports each item's database as succeeded.
+        /// reports the database of each queued item as succeeded.
         /// </summary>
         private async Task<bool> VssBrowseRestore(UsnRestoreOrder usnRestoreOrder)
         {
@@ -505,13 +509,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
                     try
                     {
-                        // Items are matched by MdfPath, which Validate does not require for
-                        // VssBrowse. Items that share an MdfPath, including null, resolve to the
-                        // same order item.
-                        this.InProgressRestoreOrderItem = restoreOrder.RestoreOrderItems.FirstOrDefault(op => op.MdfPath == restore.MdfPath);
+                        // Items are matched by MetaPath, which Validate requires for VssBrowse.
+                        this.InProgressRestoreOrderItem = restoreOrder.RestoreOrderItems.FirstOrDefault(op => op.MetaPath == restore.MetaPath);
                         if (this.InProgressRestoreOrderItem == null)
                         {
-                            Logger.LogError("RestoreOrderItem not found for MdfPath: {MdfPath}", restore.MdfPath);
+                            Logger.LogError("RestoreOrderItem not found for MetaPath: {MetaPath}", restore.MetaPath);
                             continue;
                         }
 
@@ -538,14 +540,32 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 {
                     foreach (var restore in usnRestoreOrder.Items)
                     {
+                        this.InProgressRestoreOrderItem = restoreOrder.RestoreOrderItems.FirstOrDefault(op => op.MetaPath == restore.MetaPath);
+                        // Items that were not queued are not reported.
+                        if (this.InProgressRestoreOrderItem == null || this.InProgressRestoreOrderItem.Status == RestoreOrderStatus.Fail)
+                        {
+                            continue;
+                        }
                         // The names come from each item's own metadata file.
                         var version = Utility.GetSQLVersion(restore.MetaPath);
                         restoreManager.ReportAsSucceeded(version.InstanceName, version.DatabaseName);
-                        if (restoreManager.PostOperation())
-                        {
-                            restoreManager.FreeObject();
-                        }
+                        this.InProgressRestoreOrderItem.Status = RestoreOrderStatus.Done;
+                        this.InProgressRestoreOrderItem.EndDate = DateTime.Now;
+                        this.InProgressRestoreOrderItem.Description = "Ok.";
+                        await UpdateRestoreOrderItem();
                     }
+                    if (restoreManager.PostOperation())
+                    {
+                        restoreManager.FreeObject();
+                    }
+                    else
+                    {
+                        throw new Exception($"PostOperation failed! Enum {restoreManager.ErrorEnum}, description {restoreManager.ErrorDescription}");
+                    }
+                }
+                else
+                {
+                    throw new Exception($"SubmitRestore failed! Enum {restoreManager.ErrorEnum}, description {restoreManager.ErrorDescription}");
                 }
 
                 //SetOrder
@@ -575,6 +595,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 }
 
                 Reset();
+                restoreManager.FreeObject();
                 throw Context.MessageFactory.CreateComponentException(this, ex.Message);
             }
 
@@ -779,9 +800,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 return returnValue;
             }
 
-            // This reads InProgressRestoreOrder, so the caller must set it first. GetOriginalPath
-            // also calls StartsWith on ServerAddress, so the address must not be null.
-            string originalPath = Path.GetDirectoryName(GetOriginalPath(InProgressRestoreOrder.ServerAddress));
+            // This reads InProgressRestoreOrder, so the caller must set it first. Without a server
+            // address there is no original path.
+            string originalPath = string.IsNullOrEmpty(InProgressRestoreOrder.ServerAddress) ? null : Path.GetDirectoryName(GetOriginalPath(InProgressRestoreOrder.ServerAddress));
             string actualPath = await GetActualPath(fileId);
             // Path priority is the actual path, then the original path, then folderPath. A blank
             // folderPath falls back to the original path, and an empty result falls back to
@@ -810,19 +831,18 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 await this.Context.Services.ServiceScope.Resolve<IUsnBackupDownloader>().DownloadAsync(operation.Uuid, operation.TotalPartCount, destination, operation.BytesToWriteOnDisk, operation.FileName);
 
                 string resultKey = "";
-                // Files are classified by a substring of the whole lowercased destination path,
-                // and mdf is tested first, so a path containing both strings is keyed as mdf.
-                if (destination.ToLower().Contains("mdf"))
+                // Files are classified by the extension of the destination file name.
+                string extension = Path.GetExtension(destination).ToLowerInvariant();
+                if (extension == ".mdf")
                 {
                     resultKey = "mdf";
                 }
-                else if (destination.ToLower().Contains("ldf"))
+                else if (extension == ".ldf")
                 {
                     resultKey = "ldf";
                 }
-                // Dictionary.Add throws when two files map to the same key, which ends the
-                // download with an exception.
-                returnValue.Add(resultKey, destination);
+                // Files that map to the same key, such as secondary data files, keep the last one.
+                returnValue[resultKey] = destination;
                 Logger.LogDebug("Download is done. Destination is : {Destination}", destination);
             }
 
@@ -1065,7 +1085,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             if (item == null || !Directory.Exists(item.OriginalPath))
                 return null;
 
-            return item.OriginalPath.Trim().TrimEnd(Path.VolumeSeparatorChar, Path.PathSeparator, Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return item.OriginalPath.Trim().TrimEnd(Path.PathSeparator, Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
         }
 
         public bool IsRestoreInProgress()
