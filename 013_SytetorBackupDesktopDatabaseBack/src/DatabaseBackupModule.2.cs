@@ -168,10 +168,20 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup
         }
 
         /// <summary>
-        /// Resume is a full start, reusing the single-loop guard in StartInternalAsync.
+        /// Resume restarts the backup service stopped by pause, then reuses the single-loop guard in StartInternalAsync.
         /// </summary>
         protected override async Task<bool> ResumeInternalAsync(object requester)
         {
+            if (Context.Runtime.ActiveInstallation != null &&
+                Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated &&
+                Context.Runtime.HasEncryptionKey == true &&
+                _databaseBackupService.Status != ComponentStatus.Faulted)
+            {
+                var request = Context.MessageFactory.CreateServiceRequest(requester);
+                var response = await _databaseBackupService.StartAsync(request);
+                response.ThrowIfFailedOrNot(true, "Invalid response!");
+            }
+
             return await StartInternalAsync(requester);
         }
     }
