@@ -109,6 +109,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
             foreach (DatabaseBackupDownloadItemInfo downloadItem in (request as IMessage<IEnumerable<DatabaseBackupDownloadItemInfo>>).Data)
             {
                 DatabaseBackupItem? databaseBackupItem = await _taskManager.GetDatabaseBackupItemByCloudIdAsync(downloadItem.DatabaseBackupItemCloudId);
+                if (databaseBackupItem == null)
+                {
+                    continue;
+                }
                 DownloadStatus downloadStatus = (await _versionManagementService
                     .QueryDownloadStatus(request.Reuse(databaseBackupItem.BackupFile.Id))).Data;
                 bool cancelFailed = false;
