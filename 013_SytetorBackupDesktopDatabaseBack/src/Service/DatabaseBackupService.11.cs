@@ -145,11 +145,54 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                         Paths = new HashSet<string>(request.Data.DatabaseConnectionInfo.Databases)
                     };
 
+                    HashSet<string> pathPool = new HashSet<string>();
+                    List<DatabaseBackupTaskItem> taskItems = new();
+
+                    foreach (var path in backupPathCollection.Paths)
+                    {
+                        var (absolutePath, resultAdd) = pathPool.TryAdd(databaseBackupTask.Task.Path, path, backupPathCollection.Format);
+                        if (resultAdd is { Data: false })
+                        {
+                            var error = $"An error occurred while adding task with path '{databaseBackupTask.Task.Path}' and path '{backupPathCollection.Format}'.";
+                            throw new Exception($"{error}. {resultAdd.Message}");
+                        }
+
+                        TaskBackupPathType pathType = default;
+
+                        if (File.Exists(absolutePath))
+                        {
+                            pathType = TaskBackupPathType.File;
+                        }
+                        else if (Directory.Exists(absolutePath))
+                        {
+                            pathType = TaskBackupPathType.Directory;
+                        }
+                        else
+                        {
+                            continue;
+                        }
+
+                        DatabaseBackupTaskItem databaseBackupTaskItem = new()
+                        {
+                            Task = databaseBackupTask.Task,
+                            Path = path,
+                            PathType = pathType,
+                            OwnerUserId = request.OwnerUserId,
+                            TaskElement = databaseBackupTask
+                        };
+
+                        var response = await _taskManager.SaveDatabaseBackupTaskItemAsync(databaseBackupTaskItem);
+                        if (response.ResponseType != EmResponse.Success)
+                            throw new TaskDomainException(TaskDomainFailCode.CreateBackupTaskItemFailed, $"Failed to save database backup task item '{databaseBackupTaskItem.Path}'.");
+
+                        taskItems.Add(databaseBackupTaskItem);
+                    }
+
                     Response transactionCommitResponse = await transactionProvider.CommitAsync();
                     if (transactionCommitResponse.ResponseType != EmResponse.Success)
                         throw new TaskDomainException(TaskDomainFailCode.UpdateDatabaseBackupTaskFailed, $"Failed to update database backup task '{databaseBackupTask.Task.Name}'. {transactionCommitResponse.Message}");
 
-                    return new DatabaseBackupTaskInfo(databaseBackupTask, databaseBackupTaskItems, new HashSet<string>(backupPathCollection.Paths));
+                    return new DatabaseBackupTaskInfo(databaseBackupTask, taskItems, new HashSet<string>(backupPathCollection.Paths));
                 }
             });
         }
