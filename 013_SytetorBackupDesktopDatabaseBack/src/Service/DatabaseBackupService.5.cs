@@ -82,6 +82,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
 
                         var databaseBackupTask = await Context.DataAccess.FindAsync<DatabaseBackupTask>(synchronizationEvent.Model.TaskId);
 
+                        if (databaseBackupTask == null)
+                        {
+                            return;
+                        }
+
                         // Any status other than Started or Abort, including unknown ones, is
                         // logged as a finish.
                         var eventPeriod = synchronizationEvent.Model.EventStatus switch
