@@ -97,19 +97,27 @@ public partial class DatabaseBackupService : ServiceBase<IDatabaseBackupContext>
         {
             var databaseBackupItemStatusInfoList = Context.Mapper
                 .Map<IEnumerable<DatabaseBackupItemStatusInfo>>(
-                    await _dbBackupItemRepository.QueryLazyAsync(backupItem => backupItem.Id == request.Data))
+                    await _dbBackupItemRepository.QueryLazyAsync(backupItem => backupItem.DatabaseBackupTaskId == request.Data))
                 .ToList();
 
             foreach (var databaseBackupItemStatusInfo in databaseBackupItemStatusInfoList)
             {
-                var firstExecutionRecord = (await _dbBackupHistoryRepositoryFactory.ScopeAsync(async repository =>
-                    await repository.QueryLazyAsync(history =>
+                var firstExecutionRecord = (await _dbBackupHistoryRepositoryFactory.ScopeAsync(async repository => new[]
+                {
+                    (await repository.QueryLazyAsync(history =>
                         history.DatabaseBackupTaskId == databaseBackupItemStatusInfo.DatabaseBackupTaskId &&
-                        history.StartTime >= databaseBackupItemStatusInfo.LastExecutionTime))).FirstOrDefault();
-                var lastExecutionRecord = (await _dbBackupHistoryRepositoryFactory.ScopeAsync(async repository =>
-                    await repository.QueryLazyAsync(history =>
+                        history.StartTime >= databaseBackupItemStatusInfo.LastExecutionTime))
+                    .OrderBy(history => history.StartTime.AddSeconds(history.Duration))
+                    .FirstOrDefault()
+                })).FirstOrDefault();
+                var lastExecutionRecord = (await _dbBackupHistoryRepositoryFactory.ScopeAsync(async repository => new[]
+                {
+                    (await repository.QueryLazyAsync(history =>
                         history.DatabaseBackupTaskId == databaseBackupItemStatusInfo.DatabaseBackupTaskId &&
-                        history.StartTime >= databaseBackupItemStatusInfo.LastExecutionTime))).LastOrDefault();
+                        history.StartTime >= databaseBackupItemStatusInfo.LastExecutionTime))
+                    .OrderBy(history => history.StartTime.AddSeconds(history.Duration))
+                    .LastOrDefault()
+                })).LastOrDefault();
                 // Progress comes from the upload task for the item's file, or is 0 when there is
                 // none.
                 databaseBackupItemStatusInfo.Progress = await GetProgressAsync(databaseBackupItemStatusInfo.FileId);
@@ -119,10 +127,10 @@ public partial class DatabaseBackupService : ServiceBase<IDatabaseBackupContext>
                 var endTime = Context.Data.Lookup.InProgressTaskStatusLookups
                     .Any(lookup =>
                         lookup.AsEnumeration<DatabaseBackupStatus>() == databaseBackupItemStatusInfo.TaskStatus)
-                    ? lastExecutionRecord == null
+                    ? DateTime.Now
+                    : lastExecutionRecord == null
                         ? lastExecutionTime
-                        : lastExecutionRecord.StartTime.AddSeconds(lastExecutionRecord.Duration)
-                    : DateTime.Now;
+                        : lastExecutionRecord.StartTime.AddSeconds(lastExecutionRecord.Duration);
 
                 databaseBackupItemStatusInfo.LastExecutionDuration = endTime - lastExecutionTime;
                 // Unlike tasks, an item with no stored time and no record reports now as its last
