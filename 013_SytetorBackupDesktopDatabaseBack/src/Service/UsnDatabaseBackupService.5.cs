@@ -68,8 +68,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                     throw exception;
                 }
 
-                // Takes one item out of the bag, which is not necessarily the run matched above.
-                _databaseBackupTaskRunBag.TryTake(out var _);
+                // Takes the run matched above out of the bag and puts back any other runs taken on the way.
+                var otherRuns = Enumerable.Repeat(response, 0).ToList();
+                while (_databaseBackupTaskRunBag.TryTake(out var takenRun) && !ReferenceEquals(takenRun, response)) otherRuns.Add(takenRun);
+                foreach (var otherRun in otherRuns) _databaseBackupTaskRunBag.Add(otherRun);
 
                 result = serviceResponse.Data;
             }
