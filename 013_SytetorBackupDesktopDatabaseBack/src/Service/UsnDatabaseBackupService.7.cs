@@ -89,6 +89,9 @@ public partial class UsnDatabaseBackupService : ServiceBase<IDatabaseBackupConte
                 // container's files; a container without it yields null here.
                 var history = histories.FirstOrDefault(history => history.Id == downloadItemInfo.FileVersion.HistoryId);
 
+                if (history == null)
+                    continue;
+
                 // Every download operation returned for the history's UniqueId is downloaded, each
                 // to its own LocalPath under the history's file name.
                 var usnFileDownloadOperations = await _usnFileApiClient.GetDownloadOperationsAsync(history.UniqueId);
