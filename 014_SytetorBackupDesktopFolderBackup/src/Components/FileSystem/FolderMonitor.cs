@@ -144,32 +144,32 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components.FileSystem
 
             _pathIdMap[folder.Path] = folder.Id;
 
-            var watcherFiles = _watchers.GetOrAdd(folder.Id, _ => new(folder.Path));
-            watcherFiles.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName;
-            watcherFiles.Changed += FileChangeHandler;
-            watcherFiles.Created += FileCreateHandler;
-            watcherFiles.Deleted += FileDeleteHandler;
-            watcherFiles.Renamed += FileRenameHandler;
-            watcherFiles.Error += ErrorHandler;
-            watcherFiles.IncludeSubdirectories = true;
-            // The default watcher buffer is 8 KB, so this gives 48 KB. Bursts of changes in large
-            // trees then overflow less often, since an overflow raises Error and loses events.
-            watcherFiles.InternalBufferSize *= 6;
-
-            // The key for the directory-name watcher is offset by long.MinValue. For folder Id 5
-            // the three keys are 5 (files), long.MinValue + 5 (directories) and -5 (the parent
-            // watcher). The three keys stay apart for any positive Id.
-            var watcherFolders = _watchers.GetOrAdd(long.MinValue + folder.Id, _ => new(folder.Path));
-            watcherFolders.NotifyFilter = NotifyFilters.DirectoryName;
-            watcherFolders.Changed += FileChangeHandler;
-            watcherFolders.Created += FileCreateHandler;
-            watcherFolders.Deleted += FileDeleteHandler;
-            watcherFolders.Renamed += FileRenameHandler;
-            watcherFolders.Error += ErrorHandler;
-            watcherFolders.IncludeSubdirectories = true;
-            
             try
             {
+                var watcherFiles = _watchers.GetOrAdd(folder.Id, _ => new(folder.Path));
+                watcherFiles.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName;
+                watcherFiles.Changed += FileChangeHandler;
+                watcherFiles.Created += FileCreateHandler;
+                watcherFiles.Deleted += FileDeleteHandler;
+                watcherFiles.Renamed += FileRenameHandler;
+                watcherFiles.Error += ErrorHandler;
+                watcherFiles.IncludeSubdirectories = true;
+                // The default watcher buffer is 8 KB, so this gives 48 KB. Bursts of changes in large
+                // trees then overflow less often, since an overflow raises Error and loses events.
+                watcherFiles.InternalBufferSize *= 6;
+
+                // The key for the directory-name watcher is offset by long.MinValue. For folder Id 5
+                // the three keys are 5 (files), long.MinValue + 5 (directories) and -5 (the parent
+                // watcher). The three keys stay apart for any positive Id.
+                var watcherFolders = _watchers.GetOrAdd(long.MinValue + folder.Id, _ => new(folder.Path));
+                watcherFolders.NotifyFilter = NotifyFilters.DirectoryName;
+                watcherFolders.Changed += FileChangeHandler;
+                watcherFolders.Created += FileCreateHandler;
+                watcherFolders.Deleted += FileDeleteHandler;
+                watcherFolders.Renamed += FileRenameHandler;
+                watcherFolders.Error += ErrorHandler;
+                watcherFolders.IncludeSubdirectories = true;
+                
                 // Raising events is switched on inside the try because a missing or inaccessible
                 // path throws here. If the parent watcher fails later in the block, the two inner
                 // watchers are already running and the method still returns false.
