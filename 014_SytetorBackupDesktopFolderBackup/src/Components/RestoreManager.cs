@@ -205,6 +205,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                 await _transferBlock.SendAsync(restoreData);
             }
 
+            _transferBlock.Complete();
+            var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
 
             await _dlConsumer.StartAsync(_downloadTopic, 1, async de =>
             {
@@ -237,14 +239,23 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
 
                     if (task.Data.All(d => d.Processed))
                     {
-                        task.IsCompleted = true;
-                        task.Data.ForEach(restoreData => restoreData.File.Parent = null);
-                        await _restoreRepo.UpdateAsync(task);
-                        await _dlConsumer.StopAsync();
-                        Logger.LogInformation("Restore to '{dest}' is completed.", dest);
+                        done.TrySetResult(true);
                     }
                 }
             });
+
+            await _transferBlock.Completion;
+            if (task.Data.All(d => d.Processed))
+            {
+                done.TrySetResult(true);
+            }
+
+            await done.Task;
+            task.IsCompleted = true;
+            task.Data.ForEach(restoreData => restoreData.File.Parent = null);
+            await _restoreRepo.UpdateAsync(task);
+            await _dlConsumer.StopAsync();
+            Logger.LogInformation("Restore to '{dest}' is completed.", dest);
         }
 
         private async Task<bool> ProcessDataAsync(string dest, RestoreTask task, RestoreData data, bool overwrite,
@@ -403,7 +414,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
 
 
             task.Stage++;
-            _reinstallRepo.UpdateAsync(task);
+            await _reinstallRepo.UpdateAsync(task);
         }
 
         private async Task DownloadFilesAsync(ReinstallTask task)
@@ -447,7 +458,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
 
 
             var checkList =
-                new HashSet<long>(files.Where(f => f.CloudId.HasValue).Select(f => f.Id));
+                new ConcurrentDictionary<long, bool>(files.Where(f => f.CloudId.HasValue)
+                    .Select(f => new KeyValuePair<long, bool>(f.Id, true)));
 
             if (checkList.Count == 0)
             {
@@ -470,13 +482,13 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                         file.ModifiedAt = fi.LastWriteTime;
                         file.Length = fi.Length;
                         await _fileRepo.UpdateAsync(file);
-                        checkList.Remove(file.Id);
+                        checkList.TryRemove(file.Id, out _);
                         if (checkList.Count == 0)
                         {
                             waitBlock.Complete();
                         }
                     }
-                    else if (checkList.Contains(file.Id))
+                    else if (checkList.ContainsKey(file.Id))
                     {
                         if (!System.IO.File.Exists(file.Path))
                         {
@@ -485,7 +497,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                         else
                         {
                             DeleteIfExist(tempPath);
-                            checkList.Remove(file.Id);
+                            checkList.TryRemove(file.Id, out _);
                             if (checkList.Count == 0)
                             {
                                 waitBlock.Complete();
@@ -514,13 +526,13 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                 else
                 {
                     DeleteIfExist(tempPath);
-                    checkList.Remove(file.Id);
+                    checkList.TryRemove(file.Id, out _);
                     file.Type = Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.File;
 
                     var fi = new FileInfo(file.Path);
                     file.ModifiedAt = fi.LastWriteTime;
                     file.Length = fi.Length;
-                    _fileRepo.UpdateAsync(file);
+                    await _fileRepo.UpdateAsync(file);
                 }
             }
 
@@ -562,9 +574,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                     : Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.File;
             }
 
-            _fileRepo.CreateRangeAsync(files);
+            await _fileRepo.CreateRangeAsync(files);
             task.FilesPage++;
-            _reinstallRepo.UpdateAsync(task);
+            await _reinstallRepo.UpdateAsync(task);
             return true;
         }
 
