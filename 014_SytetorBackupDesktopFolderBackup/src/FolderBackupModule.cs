@@ -200,8 +200,10 @@ namespace Sytetor.Backup.Desktop.FolderBackup
                         }
                         catch (TaskCanceledException) { }
 
-                        catch
+                        catch (Exception ex)
                         {
+                            Logger.LogError(ex, "Folder backup sync loop pass failed.");
+                            await Task.Delay(TimeSpan.FromSeconds(1), ct);
                         }
                     }
                 });
