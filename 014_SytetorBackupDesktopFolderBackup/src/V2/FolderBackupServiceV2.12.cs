@@ -30,7 +30,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                     cdo = await this.DataAccess.GetLocalBackupStorageActiveConfig();
                 }
 
-                var folderPath = Path.Combine(cdo!.LocalBackupPath!, request.Body!.Path!.Replace("/", @"\"));
+                var folderPath = Path.Combine(cdo!.LocalBackupPath!, request.Body!.Path!.Replace("/", @"\").Replace(":", string.Empty).TrimStart('\\'));
                 if (Directory.Exists(folderPath) == false)
                 {
                     Directory.CreateDirectory(folderPath);
