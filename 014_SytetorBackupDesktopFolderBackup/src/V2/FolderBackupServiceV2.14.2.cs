@@ -48,11 +48,11 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 Logger.LogDebug("Potential root folder: {folder}, MonitoringStatus: {folderMonitoringStatus}, ManagedType: {folderManagedType}, DeletedAt: {folderDeletedAt}", f, f.MonitoringStatus, f.ManagedType, f.DeletedAt);
             }
 
-            // The second query loads every record again, deleted or not. Each one goes through the
-            // checks below.
+            // The second query loads the records again, keeping only those that are not deleted and
+            // are both Enabled and User-managed. Each one goes through the checks below.
             IEnumerable<Folder> existentMonitoredFolders = await _folderRepositoryFactory.ScopeAsync(async repo =>
             {
-                return (await repo.GetAllAsync());
+                return (await repo.GetAllAsync()).Where(f => !f.DeletedAt.HasValue && f.MonitoringStatus == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Enabled && f.ManagedType == FileSystemModel.ManagedFileSystemEntry.ManagedFileSystemEntryType.User).ToList();
             });
 
             // Cleared before refilling so that entries from an earlier load are not kept twice.
