@@ -46,10 +46,11 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                                                   !existingPolicyFolders.Any(item => pathComparer.Equals(item.Path, folder.Path))
                                                   select folder).ToList();
 
-                    // A loaded folder missing from the policy list is treated as removed,
-                    // including one loaded only for its tracked entities.
+                    // A loaded policy folder missing from the policy list is treated as removed;
+                    // one loaded only for its tracked entities is left alone.
                     var removedPolcyFolders = (from folder in existingPolicyFolders
                                                where
+                                               folder.IsPolicyFolder &&
                                                false == cloudPolicyFolders.Any(item => pathComparer.Equals(item.Path, folder.Path))
                                                select folder).ToList();
 
@@ -120,10 +121,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                     foreach (var existingPolicyFolder in existingPolicyFolders)
                     {
-                        // This match uses plain string equality, unlike the comparer used above,
-                        // so a path that differs only in a way the comparer ignores finds no match
-                        // and its flags are left as they are.
-                        var match = cloudPolicyFolders.FirstOrDefault(i => i.Path == existingPolicyFolder.Path);
+                        // This match uses the same path comparer as above, so a path that differs
+                        // only in a way the comparer ignores still finds its match.
+                        var match = cloudPolicyFolders.FirstOrDefault(i => pathComparer.Equals(i.Path, existingPolicyFolder.Path));
 
                         if (match != null)
                         {
