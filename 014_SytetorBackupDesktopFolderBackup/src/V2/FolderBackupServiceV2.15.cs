@@ -50,7 +50,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             FolderConfiguration? config = this._folderConfiguration;
                 
             // Blocked folders must not be monitored 
-            if (config.BlockedDirectories.FirstOrDefault(d => d.Equals(folderPath)) != null)
+            if (config.BlockedDirectories.FirstOrDefault(d => d.Equals(folderPath, Context.Runtime.CurrentPlatform == Platform.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)) != null)
             {
                 throw Context.MessageFactory.CreateComponentException(this, "The blocked directory cannot be monitored! Path: " + folderPath);
             }
