@@ -67,13 +67,13 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                     // Clears any repair record from an earlier run before this preparation starts.
                     this._folderRepairHistory.TryRemove(input.Folder.Id, out _);
 
-                    await this.WaitForProceedSignalAsync($"Preparation of regular synchronization of folder: {monitoredFolder.Path}", input.CancellationToken);
-
-                    // Status is set only after the proceed signal, so a folder still waiting here
-                    // is not yet marked as in progress.
+                    // Status is set before the proceed signal, so a folder still waiting here
+                    // is already marked as in progress.
                     input.Folder.Status                                 = new FolderSynchronizationStatusInfo { 
                         SyncStatus                                      = "Discovering"
                     };
+
+                    await this.WaitForProceedSignalAsync($"Preparation of regular synchronization of folder: {monitoredFolder.Path}", input.CancellationToken);
 
                     this.Logger.LogDebug("Preparing folder for synchronization: {folderPath}", input.Folder.Path);
 
@@ -104,7 +104,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                     this.Logger.LogDebug("Discovery of folder '{folderPath}' took {timeSpan} ", folder.Path, endTime - startTime);
 
-                    if (!this.EvaluateCancellation(out _)) { return result; }
+                    if (!this.EvaluateCancellation(out _)) { input.Folder.Status = null; return result; }
 
                     // Only captured files go into the folder total; the status total adds admitted
                     // files as well. For example, 40 captured and 10 admitted files give 40 and
@@ -115,13 +115,13 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                     input.Folder.Status.TotalFileCount                  = input.Folder.TotalFileCount + input.Entries.Count(entry => 
                         entry.ManagedEntryType == FileSystemEntry.FileSystemEntryType.File && entry.SynchStatus == FileSystemEntryDiscoveryStatus.Admitted);
 
-                    if (!this.EvaluateCancellation(out _)) { return result; }
+                    if (!this.EvaluateCancellation(out _)) { input.Folder.Status = null; return result; }
 
                     input.Folder.Status.SyncStatus                      = "Waiting For Sync";
 
                     await EvalFolder(input.Folder, input.CancellationToken);
 
-                    if (!this.EvaluateCancellation(out _)) { return result; }
+                    if (!this.EvaluateCancellation(out _)) { input.Folder.Status = null; return result; }
 
                     // Entries.Count() is never negative, so this condition is always true.
                     this.Context.Runtime.CollectGarbage(input.Entries.Count() > -1, true);
