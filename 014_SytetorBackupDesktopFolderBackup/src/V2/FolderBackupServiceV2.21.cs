@@ -67,8 +67,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 return Context.MessageFactory.CreateServiceResponse(this, isIncluded);
             }
 
-            Folder parentFolder = await _folderRepo.GetAsync(folder.ParentId ?? -1);
-            if (parentFolder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.IncludedIntoBackup)
+            Folder? parentFolder = await _folderRepo.GetAsync(folder.ParentId ?? -1);
+            if (parentFolder is not null && parentFolder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.IncludedIntoBackup)
             {
                 // The trailing separator limits the prefix to descendants. For example, "C:\Docs"
                 // becomes "C:\Docs\", which matches "C:\Docs\Sub" but not the sibling "C:\Docs2".
