@@ -34,7 +34,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             var parentFolder = await _folderRepo.GetAsync(folder.ParentId ?? -1);
             // Reincluding is refused while the parent is still excluded, so an Active folder never
             // sits under an Excluded one. In that case res stays false and nothing is changed.
-            if (parentFolder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Excluded)
+            if (parentFolder?.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Excluded)
             {
                 // The trailing separator keeps a sibling such as "Docs2" from matching the prefix
                 // of "Docs". The prefix also leaves out the folder itself, which is why its own
