@@ -54,11 +54,11 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 // saved.
                 entity.Password = encryptedPassword;
 
-                await GetContext().Folders.AddAsync(entity);
+                var context = GetContext();
+                await context.Folders.AddAsync(entity);
 
-                // Saves through the context carried by the request, not the one the entity was
-                // added to.
-                await request.Context.SaveChangesAsync();
+                // Saves through the same context the entity was added to.
+                await context.SaveChangesAsync();
 
                 result.Data = entity;
                 result.Status = Interoperability.Domains.FolderBackup.Service.ServiceStatusType.Success;
