@@ -128,6 +128,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
         /// </summary>
         private async void OnFolderBackupMonitorChangedCallback(FileSystemMonitorBase sender, FileSystemChangeEvent arg)
         {
+            try
+            {
             // Store the event
             _backgroundThread.StoreObject(arg);
 
@@ -152,6 +154,12 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             var response = Context.MessageFactory.CreateEventMessage(arg: args);
 
             Context.Notify(inValue: response);
+            }
+            catch (Exception ex)
+            {
+                // An exception escaping an async void handler cannot be observed by the caller.
+                Logger.LogError(ex, "Filesystem change could not be handled: {argPath}", arg?.Path);
+            }
         }
 
         /// <summary>
