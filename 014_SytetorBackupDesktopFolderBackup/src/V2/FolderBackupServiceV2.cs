@@ -257,6 +257,8 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
             await _restoreManager.StopAsync();
             await _syncRequestEventConsumer.StopAsync();
+            await _syncEventConsumer.StopAsync();
+            await _fileSystemConsumer.StopAsync();
             return await base.StopInternalAsync(request);
         }
     }
