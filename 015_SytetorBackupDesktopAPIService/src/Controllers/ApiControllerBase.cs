@@ -169,9 +169,14 @@ public abstract class ApiControllerBase : ControllerBase
         {
             onErrorAction?.Invoke();
             Logger.LogComponentError(ex, null, "Unknown exception!");
-            return (TApiResponse)(object)StatusCode(
+            var errorResult = StatusCode(
                 (int)((ex as HttpRequestException)?.StatusCode).GetValueOrDefault(HttpStatusCode.InternalServerError),
                 new ApiResponse<TApiResponse>() { Data = onErrorResult, Message = ex?.Message ?? "Failed!", IsSuccessful = false });
+            if (errorResult is TApiResponse typedErrorResult)
+                return typedErrorResult;
+            var customErrorResult = (TApiResponse)Activator.CreateInstance(typeof(TApiResponse), errorResult.Value);
+            customErrorResult.StatusCode = errorResult.StatusCode;
+            return customErrorResult;
         }
     }
 
