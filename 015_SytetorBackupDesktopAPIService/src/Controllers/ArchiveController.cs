@@ -37,7 +37,7 @@ public class ArchiveController : ControllerBase
         if (!response.IsSuccessful)
         {
             _archiveService.Logger.LogComponentError(response.Exception, _archiveService, "Unknown exception!");
-            return StatusCode(StatusCodes.Status500InternalServerError, response.Exception);
+            return StatusCode(StatusCodes.Status500InternalServerError, response.Exception?.Message);
         }
 
         var apiResponse = _mapper.Map<IEnumerable<ArchiveFolderListResponse>>(response.Data);
@@ -55,7 +55,7 @@ public class ArchiveController : ControllerBase
         if (!response.IsSuccessful)
         {
             _archiveService.Logger.LogComponentError(response.Exception, _archiveService, "Unknown exception!");
-            return StatusCode(StatusCodes.Status500InternalServerError, response.Exception);
+            return StatusCode(StatusCodes.Status500InternalServerError, response.Exception?.Message);
         }
 
         var apiResponse = _mapper.Map<ArchiveStatusResponse>(response.Data);
@@ -73,7 +73,7 @@ public class ArchiveController : ControllerBase
         if (!response.IsSuccessful)
         {
             _archiveService.Logger.LogComponentError(response.Exception, _archiveService, "Unknown exception!");
-            return StatusCode(StatusCodes.Status500InternalServerError, response.Exception);
+            return StatusCode(StatusCodes.Status500InternalServerError, response.Exception?.Message);
         }
         
         return Ok(response.Data);
