@@ -167,7 +167,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
 
                       List<string> missingParents = new();
 
-                      while (!Directory.Exists(dir))
+                      while (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                       {
                         missingParents.Add(dir);
                         dir = Path.GetDirectoryName(dir)!;
