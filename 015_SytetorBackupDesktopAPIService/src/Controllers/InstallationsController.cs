@@ -168,9 +168,9 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             {
                 var serviceRequest = _installationService.Context.MessageFactory.CreateServiceRequest(this);
                 // This uses the reinstall service but builds its request from the installation
-                // service's factory. The response is not checked for failure, so a failed call
-                // maps whatever Data it carries.
+                // service's factory. A failed call is reported as an invalid response.
                 var serviceResponse = await _reinstallService.GetFoldersExistInTheCloudAsync(serviceRequest);
+                serviceResponse.ThrowIfFailed("Invalid response!");
                 var installation = _installationService.Context.Mapper.Map<IEnumerable<InstallationFolderDto>>(serviceResponse.Data);
                 return installation;
             }, default);
