@@ -13,7 +13,7 @@ namespace Sytetor.Backup.Desktop.APIService.TypeMappings;
 /// Translates agent records into web API responses and API requests into agent request data; status
 /// text is the enum name, so renaming an enum member changes the API output.
 /// </summary>
-public class ApiServiceTypeMappingProfile : Profile
+public partial class ApiServiceTypeMappingProfile : Profile
 {
     public ApiServiceTypeMappingProfile()
     {
