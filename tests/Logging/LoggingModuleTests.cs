@@ -63,4 +63,17 @@ public class LoggingModuleTests
         Assert.DoesNotContain($"dropped {marker}", log);
         runtime.LogLevelSwitch.MinimumLevel = LogEventLevel.Verbose;
     }
+
+    [Fact]
+    public async Task AppliedSettings_WithConsole_AreReportedAsApplied()
+    {
+        using var container = await StartAsync();
+        var service = container.Resolve<ILoggingService>();
+        var settings = service.Context.MessageFactory.CreateLoggingSettings(LogLevel.Trace, true, true, false);
+
+        var response = await service.ApplySettingsAsync(service.Context.MessageFactory.CreateServiceRequest(this, settings));
+
+        Assert.True(response.IsSuccessful);
+        Assert.True(response.Data);
+    }
 }
