@@ -166,6 +166,19 @@ public class CloudApiClientTests(CloudStandIn cloud) : IAsyncLifetime
     }
 
     [Fact]
+    public async Task VersionDownload_ThatTheCloudRefuses_FailsAndWritesNothing()
+    {
+        await SignInAsync(CloudStandIn.Password);
+        var destination = Path.GetTempFileName();
+        try
+        {
+            await Assert.ThrowsAsync<ActivityException>(() => _container.Resolve<IStreamApiClient>().DownloadVersionAsync("no-such-operation", destination));
+            Assert.Empty(await System.IO.File.ReadAllBytesAsync(destination));
+        }
+        finally { System.IO.File.Delete(destination); }
+    }
+
+    [Fact]
     public async Task SignIn_WithTheServerUnreachable_FailsWithoutAToken()
     {
         cloud.Stop();
