@@ -431,7 +431,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                 if (directive.SuggestedFlow == ActivityFlow.Abort)
                 {
                     Logger?.LogInformation("Cancelling upload token source due to ActivityFlow.Cancel directive. File: {file}", uploadTask?.File);
-                    this.CancellationTokenSource.Cancel();
+                    this.CancellationTokenSource?.Cancel();
                 }
             }
         }
