@@ -13,6 +13,8 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
 using Sytetor.Backup.Desktop.Tests.Share;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model.CommunicationModule;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Service;
 using Xunit;
 using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
@@ -145,6 +147,24 @@ public class CloudApiClientTests(CloudStandIn cloud) : IAsyncLifetime
 
             Assert.NotEqual(first, _container.Resolve<ICommunicationContext>().Runtime.CloudServiceToken);
             Assert.NotEqual(0, (await _container.Resolve<IFolderApiClient>().CreateFolderAsync(new Folder { Name = "Music" })).Id);
+        }
+        finally { cloud.Start(); }
+    }
+
+    [Fact]
+    public async Task RenewedToken_IsSavedWithTheNewRefreshToken()
+    {
+        cloud.Start(tokenTtl: 1);
+        try
+        {
+            await SignInAsync(CloudStandIn.Password);
+            await Task.Delay(1500);
+            Assert.True(await _container.Resolve<ITokenManager>().EnsureTokenAsync());
+
+            var configurationService = _container.Resolve<IConfigurationService>();
+            var saved = await configurationService.GetConfigurationAsync<TokenConfiguration>(
+                configurationService.Context.MessageFactory.CreateServiceRequest(this));
+            Assert.Equal(_container.Resolve<ICommunicationContext>().Runtime.CloudServiceRefreshToken, saved.Data.RefreshTokenString);
         }
         finally { cloud.Start(); }
     }
