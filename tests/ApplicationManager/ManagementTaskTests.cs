@@ -1,6 +1,7 @@
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Component.Management;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.RemoteManagement;
 using Sytetor.Backup.Desktop.Tests.Share;
@@ -38,5 +39,22 @@ public class ManagementTaskTests
 
         Assert.False(response.Data);
         Assert.Contains(agent.Log, line => line.Contains("No handler found for requested management task!"));
+    }
+
+    [Fact]
+    public async Task TaskThatFinishesBeforeItsContinuationIsSet_StillDeliversItsOutcome()
+    {
+        var request = new ManagementTaskRequest { Id = Guid.NewGuid(), TaskSubject = ManagementTaskSubject.Application, TaskAction = ManagementTaskAction.PerformanceProfiling };
+        var task = ManagementTask.RunAsync(request, (_, _) => Task.FromResult(42));
+        for (var i = 0; i < 500 && task.IsSuccessful == null; i++)
+            await Task.Delay(10);
+
+        ManagementTask? delivered = null;
+        task.ContinueWith(finished => delivered = finished);
+        for (var i = 0; i < 100 && delivered == null; i++)
+            await Task.Delay(10);
+
+        Assert.Same(task, delivered);
+        Assert.Equal(42, delivered!.Result);
     }
 }
