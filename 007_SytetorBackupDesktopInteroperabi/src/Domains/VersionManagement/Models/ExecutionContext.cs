@@ -27,7 +27,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.VersionManagement.Mode
         }
 
         public Guid Id { get; protected set; }
-        public virtual ExecutionStatus Status => StatusHistory.MaxBy(item => item.Key).Value;
+        public virtual ExecutionStatus Status => StatusHistory.Last().Value;
         public virtual DateTime StatusDate => StatusHistory.MaxBy(item => item.Key).Key;
         public virtual DateTime CreatedAt => StatusHistory.MinBy(item => item.Key).Key;
         /// <summary>
