@@ -41,6 +41,17 @@ public class ExtensionHelperTests
     }
 
     [Fact]
+    public void ClientPolicyApply_TakesTheNewMinimumFreeSpaceForDatabaseBackup()
+    {
+        var policy = new ClientPolicy { LanguageCode = "en", MinFreeSpaceForDatabaseBackup = 10485760 };
+
+        var applied = policy.Apply(null, new ClientPolicy { LanguageCode = "en", MinFreeSpaceForDatabaseBackup = 1073741824 }, out _, fireChangeEvent: false);
+
+        Assert.True(applied);
+        Assert.Equal(1073741824, policy.MinFreeSpaceForDatabaseBackup);
+    }
+
+    [Fact]
     public void JsonDeserialize_OfBlankTextGivesAnEmptyArray()
     {
         Assert.Empty("  ".JsonDeserialize<WorkScheduleItem[]>()!);

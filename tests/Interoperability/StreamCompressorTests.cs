@@ -1,7 +1,10 @@
 using System.Reflection;
 using Autofac;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Tools;
+using Sytetor.Backup.Desktop.Interoperability.Utility.Streams;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.Interoperability;
@@ -57,6 +60,24 @@ public class StreamCompressorTests
         var decompressed = new MemoryStream();
         await compressor.CreateDecompressionStream(output, CompressionAlgorithm.Zstd).CopyToAsync(decompressed);
         Assert.Equal(SampleContent(), decompressed.ToArray());
+    }
+
+    [Fact]
+    public void StreamBase_ClosedAfterARead_ClosesTheInnerStreamAndReportsSuccess()
+    {
+        if (IRuntimeInfo.CentralLoggerS is null)
+            IRuntimeInfo.SetCentralLoggerS(Microsoft.Extensions.Logging.Abstractions.NullLogger.Instance);
+        var inner = new MemoryStream(SampleContent());
+        var stream = new StreamBase(inner);
+        ActivityStatus? reported = null;
+        stream.StatusChangedAsync += (_, status, _) => { reported = status; return Task.CompletedTask; };
+
+        Assert.Equal(100, stream.Read(new byte[100], 0, 100));
+        stream.Close();
+
+        Assert.True(stream.IsClosed);
+        Assert.Equal(ActivityStatus.Successful, reported);
+        Assert.False(inner.CanRead);
     }
 
     [Fact]
