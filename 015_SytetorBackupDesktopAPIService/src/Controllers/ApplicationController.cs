@@ -219,7 +219,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             if (!response.IsSuccessful)
             {
                 _runtimeService.Logger.LogComponentError(response.Exception, _runtimeService, "Unknown exception!");
-                return StatusCode(500, response.Exception);
+                return StatusCode(500, response.Exception?.Message);
             }
 
             var featureListDto = _mapper.Map<FeatureListDto>(response.Data);
@@ -261,7 +261,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             if (!response.IsSuccessful)
             {
                 _runtimeService.Logger.LogComponentError(response.Exception, _runtimeService, "Unknown exception!");
-                return StatusCode(500, response.Exception);
+                return StatusCode(500, response.Exception?.Message);
             }
 
             return Ok(_mapper.Map<IEnumerable<ApplicationNotificationDto>>(response.Data).OrderByDescending(notification => (int)notification.Priority));
@@ -279,7 +279,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             if (!response.IsSuccessful)
             {
                 _runtimeService.Logger.LogComponentError(response.Exception, _runtimeService, "Unknown exception!");
-                return StatusCode(500, response.Exception);
+                return StatusCode(500, response.Exception?.Message);
             }
 
             return await GetApplicationNotificationsAsync();
@@ -340,7 +340,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             if (!response.IsSuccessful)
             {
                 _runtimeService.Logger.LogComponentError(response.Exception, _runtimeService, "Unknown exception!");
-                return StatusCode(500, response.Exception);
+                return StatusCode(500, response.Exception?.Message);
             }
 
             return Ok(new ApiResponse { IsSuccessful = response.IsSuccessful && response.Data });
@@ -357,7 +357,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             if (!response.IsSuccessful)
             {
                 _runtimeService.Logger.LogComponentError(response.Exception, _runtimeService, "Unknown exception!");
-                return StatusCode(500, response.Exception);
+                return StatusCode(500, response.Exception?.Message);
             }
 
             return Ok(new ApiResponse { IsSuccessful = response.IsSuccessful && response.Data });
