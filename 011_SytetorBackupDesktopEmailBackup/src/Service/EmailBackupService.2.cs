@@ -153,9 +153,10 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                             var deleteRequest = Context.MessageFactory.CreateDeleteRequest(this, emailFile, !emailFile.SynchedAt.HasValue, true, !emailFile.Exists() ? "The file doesn't exists physically anymore" : $"The file is in an excluded directory: {Context.Runtime.DirectoryExclusionKeywords.FirstOrDefault(exclusion => emailFile.Path.Contains(exclusion))}");
                             await _fileSystemCloudService.DeleteFileAsync(deleteRequest);
                         } 
-                        else if (emailFile.DeletedAt.HasValue && emailFile.Exists())
+                        else if (emailFile.DeletedAt.HasValue && emailFile.Exists() && !Context.Runtime.DirectoryExclusionKeywords.Any(exclusion => emailFile.Path.Contains(exclusion)))
                         {
-                            // A record marked deleted whose file exists again is restored.
+                            // A record marked deleted whose file exists again outside the excluded
+                            // directories is restored.
                             // Clearing DeletedAt puts it back in the result.
                             emailFile.DeletedAt = default;
                         }
