@@ -169,8 +169,9 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
                         continue;
                     }
 
-                    // A record marked deleted whose file exists again is revived.
-                    if (emailFile.DeletedAt != null && emailFile.Exists())
+                    // A record marked deleted whose file exists again outside the excluded
+                    // directories is revived.
+                    if (emailFile.DeletedAt != null && emailFile.Exists() && !Context.Runtime.DirectoryExclusionKeywords.Any(exclusion => emailFile.Path.Contains(exclusion)))
                     {
                         emailFile.DeletedAt = null;
                     }
