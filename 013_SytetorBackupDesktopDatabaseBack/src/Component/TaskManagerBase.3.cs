@@ -86,7 +86,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     dbBackupHistory.DatabaseBackupItem = null;
                 }
 
-                databaseBackupHistoryRepository.DeleteRangeAsync(dbHistoriesToDelete);
+                await databaseBackupHistoryRepository.DeleteRangeAsync(dbHistoriesToDelete);
             }
             catch (Exception ex)
             {
