@@ -103,7 +103,7 @@ public class FirebirdManagerExtended : FirebirdManager
                 await backupService.ExecuteAsync(ct);
             }
         }
-        catch (Exception e)
+        catch (Exception e) when (!(e is OperationCanceledException && ct.IsCancellationRequested))
         {
             Logger.LogError(e, "Firebird backup failed! Db: {DatabaseBackupItemName}", db.DbName);
             TryBackupFileDelete(db);
