@@ -123,9 +123,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                         exceptionMessage: $"Database backup task execution failed! Id: {databaseBackupTask.Id}");
                 }
 
-                // TryTake on a ConcurrentBag removes an arbitrary item, not necessarily the output
-                // matched above.
-                _databaseBackupTaskRunBag.TryTake(out _);
+                // Takes the output matched above out of the bag and puts back any other outputs
+                // taken on the way.
+                var otherOutputs = new List<IActivityOutput<DatabaseBackupTask>>();
+                while (_databaseBackupTaskRunBag.TryTake(out var takenOutput) && !ReferenceEquals(takenOutput, activityOutput)) otherOutputs.Add(takenOutput);
+                foreach (var otherOutput in otherOutputs) _databaseBackupTaskRunBag.Add(otherOutput);
 
                 // Get response value.
                 return response.Data;
