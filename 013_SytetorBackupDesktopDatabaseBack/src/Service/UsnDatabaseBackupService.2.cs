@@ -78,9 +78,11 @@ public partial class UsnDatabaseBackupService : ServiceBase<IDatabaseBackupConte
                         $"Database backup task execution failed! Id: {databaseBackupTask.Id}");
                 }
 
-                // Removes one entry from the bag after a successful run. TryTake does not choose
-                // which entry, so it may not be the one matched above.
-                _databaseBackupTaskRunBag.TryTake(out _);
+                // Removes the entry matched above from the bag after a successful run and puts
+                // back any other entries taken on the way.
+                var otherOutputs = new List<IActivityOutput<DatabaseBackupTask>>();
+                while (_databaseBackupTaskRunBag.TryTake(out var takenOutput) && !ReferenceEquals(takenOutput, isDatabaseBackupTaskRunSuccessful)) otherOutputs.Add(takenOutput);
+                foreach (var otherOutput in otherOutputs) _databaseBackupTaskRunBag.Add(otherOutput);
 
                 return scheduleDatabaseBackupTaskExecutionResponse.Data;
             }
