@@ -74,9 +74,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 throw activityOutput?.Exception ?? Context.MessageFactory.CreateComponentException( this, $"Database backup task execution failed! Id: {databaseBackupTask.Id}" );
             }
 
-            // Takes one item out of the bag after a successful run. TryTake removes whichever item
-            // the bag yields, which is not necessarily the output matched above.
-            _databaseBackupTaskRunBag.TryTake( out var _ );
+            // Takes the output matched above out of the bag after a successful run and puts back
+            // any other items taken on the way.
+            var otherOutputs = new List<IActivityOutput<DatabaseBackupTask>>();
+            while ( _databaseBackupTaskRunBag.TryTake( out var takenOutput ) && !ReferenceEquals( takenOutput, activityOutput ) ) otherOutputs.Add( takenOutput );
+            foreach ( var otherOutput in otherOutputs ) _databaseBackupTaskRunBag.Add( otherOutput );
             // This is the scheduling response, not the activity output; it is true whenever
             // execution reached this point.
             return response.Data;
