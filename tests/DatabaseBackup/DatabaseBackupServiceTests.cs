@@ -7,6 +7,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
 using Xunit;
@@ -211,6 +212,23 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
         Assert.True((await usn.DeleteUsnDbBackupTaskAsync(Request(created.Data.Id))).Data);
         Assert.Empty((await usn.GetUsnDbBackupTaskListAsync(Request(false))).Data);
         Assert.Equal("usn", Assert.Single((await usn.GetUsnDbBackupTaskListAsync(Request(true))).Data).TaskName);
+    }
+
+    [Fact]
+    public async Task UsnVssAttachRestore_RefusedByTheNativeEngine_FailsTheOrder()
+    {
+        var metaPath = Path.Join(_agent.TempDirectory, "sales.meta");
+        await System.IO.File.WriteAllTextAsync(metaPath, "");
+        var restoreManager = _agent.Resolve<IUsnRestoreManager>();
+
+        // The native engine's stand-in has no SQL Server VSS writer, so it refuses to submit the restore.
+        await Assert.ThrowsAnyAsync<Exception>(() => restoreManager.Restore(new UsnRestoreOrder
+        {
+            Type = UsnRestoreOrderType.VssBrowse, Items = [new UsnRestoreItem { MetaPath = metaPath }]
+        }));
+
+        Assert.Equal(RestoreOrderStatus.Fail, Assert.Single(await _agent.Resolve<IDataEntityRepository<RestoreOrder, long>>().GetAllAsync()).Status);
+        Assert.False(restoreManager.IsRestoreInProgress());
     }
 
     [Fact]
