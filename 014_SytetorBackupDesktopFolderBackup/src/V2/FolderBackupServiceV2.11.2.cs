@@ -27,7 +27,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         if (new Uri(folderPath).IsUnc || new DriveInfo(Path.GetPathRoot(folderPath)).DriveType != DriveType.Fixed)
             throw Context.MessageFactory.CreateComponentException(this, $"Only local paths are allowed! Rejected path: {folderPath}");
 
-        if (_folderConfiguration.BlockedDirectories.FirstOrDefault(p => p.Equals(folderPath)) is not null)
+        if (_folderConfiguration.BlockedDirectories.FirstOrDefault(p => p.Equals(folderPath, Context.Runtime.CurrentPlatform == Sytetor.Backup.Desktop.Interoperability.Domains.Common.Platform.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)) is not null)
             throw Context.MessageFactory.CreateComponentException(this, $"The blocked directory cannot be monitored! Path: {folderPath}");
         // User's profile directory
         if (!string.IsNullOrWhiteSpace(Context.Runtime.UserProfilesDirectoryPath) && folderPath.HasRelationTo(Context.Runtime.UserProfilesDirectoryPath, out var fsOwnerRelationship) && fsOwnerRelationship is Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship.Self or Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model.FileSystemEntry.FilesystemEntryRelationship.Child)
