@@ -138,9 +138,9 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             throw Context.MessageFactory.CreateComponentException(this,
                 $"Only local paths are allowed! Rejected path: {folderPath}");
 
-        // Blocked directories match only on exact string equality, so a subfolder of a blocked
-        // directory is not rejected by this check.
-        var permitted = _folderConfiguration.BlockedDirectories.FirstOrDefault(f => f.Equals(folderPath));
+        // Blocked directories match only on the whole path (ignoring case on Windows), so a
+        // subfolder of a blocked directory is not rejected by this check.
+        var permitted = _folderConfiguration.BlockedDirectories.FirstOrDefault(f => f.Equals(folderPath, Context.Runtime.CurrentPlatform == Platform.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
 
         if (permitted != null)
             throw Context.MessageFactory.CreateComponentException(this,
