@@ -44,9 +44,9 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                 "Only local paths are allowed! Rejected path: " + folderPath );
         }
 
-        // This uses exact, case-sensitive string equality. Subfolders of a blocked directory do
-        // not match here.
-        if( _folderConfiguration.BlockedDirectories.FirstOrDefault( f => f.Equals( folderPath ) ) != null )
+        // This matches the whole path, ignoring case on Windows. Subfolders of a blocked directory
+        // do not match here.
+        if( _folderConfiguration.BlockedDirectories.FirstOrDefault( f => f.Equals( folderPath, Context.Runtime.CurrentPlatform == Platform.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal ) ) != null )
         {
             throw Context.MessageFactory.CreateComponentException( this,
                 "The blocked directory cannot be monitored! Path: " + folderPath );
