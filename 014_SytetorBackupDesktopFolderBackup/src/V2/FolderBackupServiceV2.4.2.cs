@@ -47,7 +47,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
             // A child can only be re-included while its parent is not excluded itself; otherwise
             // the method returns false and nothing changes.
-            if (parentFolder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded)
+            if (parentFolder?.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.ManuallyExcluded)
             {
                 // The trailing separator keeps the prefix match to this folder's descendants;
                 // without it a sibling such as "Docs2" would also match "Docs".
