@@ -80,14 +80,15 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 		{
             _folderRepairHistory.TryRemove(input.Folder.Id, out _);
 
-            await WaitForProceedSignalAsync($"Preparation of regular synchronization of folder: {monitoredFolder.Path}", input.CancellationToken);
-
             // A non-null Status makes later calls skip this folder at the status check above. This
-            // is why the catch block resets it to null.
+            // is why the catch block and the cancelled returns reset it to null. It is set before
+            // the proceed signal, so a folder still waiting there is already marked in progress.
             input.Folder.Status = new FolderSynchronizationStatusInfo()
 			{
 				SyncStatus = "Discovering"
 			};
+
+            await WaitForProceedSignalAsync($"Preparation of regular synchronization of folder: {monitoredFolder.Path}", input.CancellationToken);
 
 			Logger.LogDebug("Preparing folder for synchronization: {folderPath}", input.Folder.Path);
 
@@ -126,7 +127,10 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 			Logger.LogDebug("Discovery of folder '{folderPath}' took {timeSpan} ", folder.Path, newDiscoveryEndDate - newDiscoveryStartDate);
 
 			if (CancellationTokenSource.IsCancellationRequested)
+			{
+				input.Folder.Status = null;
 				return null;
+			}
 
 			// The folder count covers only existing files, while the status count also adds
 			// new files. For example, 5 existing and 3 new files give 5 and 8.
@@ -134,14 +138,20 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 			input.Folder.Status.TotalFileCount = input.Folder.TotalFileCount + input.Entries.Count(entry => entry.ManagedEntryType == FileSystemEntryType.File && entry.SynchStatus == FileSystemEntryDiscoveryStatus.New);
 
 			if (CancellationTokenSource.IsCancellationRequested)
+			{
+				input.Folder.Status = null;
 				return null;
+			}
 
 			input.Folder.Status.SyncStatus = "Waiting For Sync";
 
 			await CalculateMonitoredFolderPropertiesAsync(input.Folder, input.CancellationToken);
 
 			if (CancellationTokenSource.IsCancellationRequested)
+			{
+				input.Folder.Status = null;
 				return null;
+			}
 
 			Context.Runtime.CollectGarbage(input.Entries.Count() > -1, true);
 
