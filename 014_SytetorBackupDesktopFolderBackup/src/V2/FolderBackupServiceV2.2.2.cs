@@ -74,13 +74,13 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                 // Clears any earlier repair record for this folder before a new pass starts.
                 _folderRepairHistory.TryRemove(input.Folder.Id, out _);
 
-                // Status is set only after the proceed signal. A folder that is cancelled while
-                // waiting therefore keeps a null Status.
-                await WaitForProceedSignalAsync($"Preparation of regular synchronization of folder: {monitoredFolder.Path}", input.CancellationToken);
+                // Status is set before the proceed signal, so a folder still waiting there is
+                // already marked as in progress.
                 input.Folder.Status = new()
                 {
                     SyncStatus = "Discovering"
                 };
+                await WaitForProceedSignalAsync($"Preparation of regular synchronization of folder: {monitoredFolder.Path}", input.CancellationToken);
 
                 Logger.LogDebug("Preparing folder for synchronization: {folderPath}", input.Folder.Path);
 
@@ -120,20 +120,20 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                 // This check and the ones below look only at the service-wide source, not at the
                 // per-folder token.
-                if (CancellationTokenSource.IsCancellationRequested) return null;
+                if (CancellationTokenSource.IsCancellationRequested) { input.Folder.Status = null; return null; }
 
                 // The folder total counts only files that are already current. The status total
                 // also adds new files. For example, 7 current and 3 new files give 7 and 10.
                 input.Folder.TotalFileCount = input.Entries.Count(entry => entry.ManagedEntryType == EntryType.File && entry.SynchStatus == FileSystemEntryDiscoveryStatus.Current);
                 input.Folder.Status.TotalFileCount = input.Folder.TotalFileCount + input.Entries.Count(entry => entry.ManagedEntryType == EntryType.File && entry.SynchStatus == FileSystemEntryDiscoveryStatus.New);
 
-                if (CancellationTokenSource.IsCancellationRequested) return null;
+                if (CancellationTokenSource.IsCancellationRequested) { input.Folder.Status = null; return null; }
 
                 input.Folder.Status.SyncStatus = "Waiting For Sync";
 
                 await EvalFolder(input.Folder, input.CancellationToken);
 
-                if (CancellationTokenSource.IsCancellationRequested) return null;
+                if (CancellationTokenSource.IsCancellationRequested) { input.Folder.Status = null; return null; }
 
                 Context.Runtime.CollectGarbage(input.Entries.Count() > -1, await_finalizers: true);
 
