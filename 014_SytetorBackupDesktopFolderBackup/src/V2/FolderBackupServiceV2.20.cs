@@ -89,14 +89,14 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             {
                 _folderRepairHistory.TryRemove(input.Folder.Id, out _);
 
-                await WaitForProceedSignalAsync($"Preparation of regular synchronization of folder: { monitoredFolder.Path}",input.CancellationToken);
-
                 // A non-null status marks the folder busy, so later calls skip it at the status
-                // check above.
+                // check above. It is set before the proceed signal, so a waiting folder is busy too.
                 input.Folder.Status = new FolderSynchronizationStatusInfo
                 {
                     SyncStatus = "Discovering"
                 };
+
+                await WaitForProceedSignalAsync($"Preparation of regular synchronization of folder: { monitoredFolder.Path}",input.CancellationToken);
 
                 // used when managed entries is expected to be inconsistent with other aspects
                 input.Folder.SyncStartedAt = DateTime.Now;
@@ -138,6 +138,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                 if (!CheckIsCanceled(out var message, true))
                 {
+                    input.Folder.Status = null;
                     return null;
                 }
 
@@ -148,6 +149,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                 if (!CheckIsCanceled(out message, true))
                 {
+                    input.Folder.Status = null;
                     return null;
                 }
 
@@ -157,6 +159,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                 if (!CheckIsCanceled(out message, true))
                 {
+                    input.Folder.Status = null;
                     return null;
                 }
 
