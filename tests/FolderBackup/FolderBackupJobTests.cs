@@ -389,6 +389,22 @@ public class FolderBackupJobTests : FolderBackupAgent
     }
 
     [Fact]
+    public async Task RestoredFolder_WhoseFilesAreAllInPlace_IsStoredAsCompleted()
+    {
+        Write("sub/a.txt", 5);
+        var added = await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+
+        // Restored in place without overwriting: the file is there already, so nothing is downloaded.
+        var restored = await Service.InitRestoreAsync(Request(new RestoreFolderRequest { FolderId = added.Data.Id, RestoreDate = DateTime.Now.AddMinutes(1) }));
+
+        Assert.True(restored.Data);
+        RestoreTask? task = null;
+        for (var i = 0; i < 50 && task?.IsCompleted != true; i++, await Task.Delay(200)) task = (await Service.GetRestoreTasksAsync()).Data.SingleOrDefault(t => t.RootPath == Root);
+        Assert.True(task?.IsCompleted);
+    }
+
+    [Fact]
     public async Task Reinstall_OnANewInstallation_TheCloudFolderAndItsFilesComeBack()
     {
         Write("sub/a.txt", 5);
