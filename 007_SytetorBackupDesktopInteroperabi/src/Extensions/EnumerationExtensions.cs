@@ -1,5 +1,6 @@
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -133,6 +134,16 @@ namespace Sytetor.Backup.Desktop.Interoperability.Extensions
             // Comparison ignores order but keeps duplicates, so {1,1,2} does not equal {1,2}.
             // Items must be comparable, otherwise the sort throws.
             return first.OrderBy(item => item).SequenceEqual(second.OrderBy(item => item));
+        }
+
+        /// <summary>
+        /// Takes the given item out of the bag and puts back any other items taken on the way.
+        /// </summary>
+        public static void Remove<TItem>(this ConcurrentBag<TItem> bag, TItem item) where TItem : class
+        {
+            var otherItems = new List<TItem>();
+            while (bag.TryTake(out var takenItem) && !ReferenceEquals(takenItem, item)) otherItems.Add(takenItem);
+            foreach (var otherItem in otherItems) bag.Add(otherItem);
         }
     }
 }

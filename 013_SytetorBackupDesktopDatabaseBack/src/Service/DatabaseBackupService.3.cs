@@ -123,11 +123,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                         exceptionMessage: $"Database backup task execution failed! Id: {databaseBackupTask.Id}");
                 }
 
-                // Takes the output matched above out of the bag and puts back any other outputs
-                // taken on the way.
-                var otherOutputs = new List<IActivityOutput<DatabaseBackupTask>>();
-                while (_databaseBackupTaskRunBag.TryTake(out var takenOutput) && !ReferenceEquals(takenOutput, activityOutput)) otherOutputs.Add(takenOutput);
-                foreach (var otherOutput in otherOutputs) _databaseBackupTaskRunBag.Add(otherOutput);
+                // Takes the output matched above out of the bag.
+                _databaseBackupTaskRunBag.Remove(activityOutput);
 
                 // Get response value.
                 return response.Data;

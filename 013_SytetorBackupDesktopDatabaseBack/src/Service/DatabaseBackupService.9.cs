@@ -74,11 +74,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 throw activityOutput?.Exception ?? Context.MessageFactory.CreateComponentException( this, $"Database backup task execution failed! Id: {databaseBackupTask.Id}" );
             }
 
-            // Takes the output matched above out of the bag after a successful run and puts back
-            // any other items taken on the way.
-            var otherOutputs = new List<IActivityOutput<DatabaseBackupTask>>();
-            while ( _databaseBackupTaskRunBag.TryTake( out var takenOutput ) && !ReferenceEquals( takenOutput, activityOutput ) ) otherOutputs.Add( takenOutput );
-            foreach ( var otherOutput in otherOutputs ) _databaseBackupTaskRunBag.Add( otherOutput );
+            // Takes the output matched above out of the bag after a successful run.
+            _databaseBackupTaskRunBag.Remove( activityOutput );
             // This is the scheduling response, not the activity output; it is true whenever
             // execution reached this point.
             return response.Data;

@@ -78,11 +78,8 @@ public partial class UsnDatabaseBackupService : ServiceBase<IDatabaseBackupConte
                         $"Database backup task execution failed! Id: {databaseBackupTask.Id}");
                 }
 
-                // Removes the entry matched above from the bag after a successful run and puts
-                // back any other entries taken on the way.
-                var otherOutputs = new List<IActivityOutput<DatabaseBackupTask>>();
-                while (_databaseBackupTaskRunBag.TryTake(out var takenOutput) && !ReferenceEquals(takenOutput, isDatabaseBackupTaskRunSuccessful)) otherOutputs.Add(takenOutput);
-                foreach (var otherOutput in otherOutputs) _databaseBackupTaskRunBag.Add(otherOutput);
+                // Removes the entry matched above from the bag after a successful run.
+                _databaseBackupTaskRunBag.Remove(isDatabaseBackupTaskRunSuccessful);
 
                 return scheduleDatabaseBackupTaskExecutionResponse.Data;
             }

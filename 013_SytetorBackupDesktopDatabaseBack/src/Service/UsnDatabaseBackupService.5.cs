@@ -68,10 +68,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                     throw exception;
                 }
 
-                // Takes the run matched above out of the bag and puts back any other runs taken on the way.
-                var otherRuns = Enumerable.Repeat(response, 0).ToList();
-                while (_databaseBackupTaskRunBag.TryTake(out var takenRun) && !ReferenceEquals(takenRun, response)) otherRuns.Add(takenRun);
-                foreach (var otherRun in otherRuns) _databaseBackupTaskRunBag.Add(otherRun);
+                // Takes the run matched above out of the bag.
+                _databaseBackupTaskRunBag.Remove(response);
 
                 result = serviceResponse.Data;
             }
