@@ -64,49 +64,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                         Paths = new HashSet<string>(request.Data.DatabaseConnectionInfo.Databases)
                     };
 
-                    foreach (var path in backupPathCollection.Paths)
-                    {
-                        var (absolutePath, resultAdd) = pathPool.TryAdd(databaseTask.Task.Path, path, backupPathCollection.Format);
-                        if (resultAdd is { Data: false })
-                        {
-                            var error = $"An error occurred while adding task with path '{databaseTask.Task.Path}' and path '{backupPathCollection.Format}'.";
-                            throw new Exception($"{error}. {resultAdd.Message}");
-                        }
-
-                        TaskBackupPathType pathType = default;
-
-                        if(File.Exists(absolutePath))
-                        {
-                            pathType = TaskBackupPathType.File;
-                        }
-                        else if (Directory.Exists(absolutePath))
-                        {
-                            pathType = TaskBackupPathType.Directory;
-                        }
-                        else
-                        {
-                            continue;
-                        }
-
-                        DatabaseBackupTaskItem databaseBackupTaskItem = new()
-                        {
-                            Task = databaseTask.Task,
-                            Path = path,
-                            PathType = pathType,
-                            OwnerUserId = request.OwnerUserId,
-                            TaskElement = databaseTask
-                        };
-
-                        if (taskItems.Any(t => t.Path.Equals(databaseBackupTaskItem.Path, StringComparison.OrdinalIgnoreCase) &&
-                                               t.Task.OwnerUserId.Equals(databaseBackupTaskItem.Task.OwnerUserId)))
-                            continue;
-
-                        var response = await _taskManager.SaveDatabaseBackupTaskItemAsync(databaseBackupTaskItem);
-                        if (response.ResponseType != EmResponse.Success)
-                            throw new TaskDomainException(TaskDomainFailCode.CreateBackupTaskItemFailed, $"Failed to save database backup task item '{databaseBackupTaskItem.Path}'.");
-
-                        taskItems.Add(databaseBackupTaskItem);
-                    }
+                    await SaveTaskItemsAsync(request, databaseTask, backupPathCollection, pathPool, taskItems);
 
                     Response transactionCommitResponse = await transactionProvider.CommitAsync();
                     if (transactionCommitResponse.ResponseType != EmResponse.Success)
@@ -117,6 +75,57 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
             });
         }
         #endregion
+
+        /// <summary>
+        /// Saves an item for each path that is a file or folder under the task's path and adds it to
+        /// taskItems; other paths are skipped, and so is a path that taskItems holds for the owner.
+        /// </summary>
+        private async Task SaveTaskItemsAsync(IServiceRequest request, DatabaseBackupTask databaseTask, RelativePathCollection backupPathCollection, HashSet<string> pathPool, List<DatabaseBackupTaskItem> taskItems)
+        {
+            foreach (var path in backupPathCollection.Paths)
+            {
+                var (absolutePath, resultAdd) = pathPool.TryAdd(databaseTask.Task.Path, path, backupPathCollection.Format);
+                if (resultAdd is { Data: false })
+                {
+                    var error = $"An error occurred while adding task with path '{databaseTask.Task.Path}' and path '{backupPathCollection.Format}'.";
+                    throw new Exception($"{error}. {resultAdd.Message}");
+                }
+
+                TaskBackupPathType pathType = default;
+
+                if(File.Exists(absolutePath))
+                {
+                    pathType = TaskBackupPathType.File;
+                }
+                else if (Directory.Exists(absolutePath))
+                {
+                    pathType = TaskBackupPathType.Directory;
+                }
+                else
+                {
+                    continue;
+                }
+
+                DatabaseBackupTaskItem databaseBackupTaskItem = new()
+                {
+                    Task = databaseTask.Task,
+                    Path = path,
+                    PathType = pathType,
+                    OwnerUserId = request.OwnerUserId,
+                    TaskElement = databaseTask
+                };
+
+                if (taskItems.Any(t => t.Path.Equals(databaseBackupTaskItem.Path, StringComparison.OrdinalIgnoreCase) &&
+                                       t.Task.OwnerUserId.Equals(databaseBackupTaskItem.Task.OwnerUserId)))
+                    continue;
+
+                var response = await _taskManager.SaveDatabaseBackupTaskItemAsync(databaseBackupTaskItem);
+                if (response.ResponseType != EmResponse.Success)
+                    throw new TaskDomainException(TaskDomainFailCode.CreateBackupTaskItemFailed, $"Failed to save database backup task item '{databaseBackupTaskItem.Path}'.");
+
+                taskItems.Add(databaseBackupTaskItem);
+            }
+        }
 
         #region Backup Task Update Async
         public async Task<IServiceResponse<DatabaseBackupTaskInfo>> UpdateTaskAsync(IServiceRequest<DatabaseBackupTaskUpdateRequestData> request)
@@ -148,45 +157,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                     HashSet<string> pathPool = new HashSet<string>();
                     List<DatabaseBackupTaskItem> taskItems = new();
 
-                    foreach (var path in backupPathCollection.Paths)
-                    {
-                        var (absolutePath, resultAdd) = pathPool.TryAdd(databaseBackupTask.Task.Path, path, backupPathCollection.Format);
-                        if (resultAdd is { Data: false })
-                        {
-                            var error = $"An error occurred while adding task with path '{databaseBackupTask.Task.Path}' and path '{backupPathCollection.Format}'.";
-                            throw new Exception($"{error}. {resultAdd.Message}");
-                        }
-
-                        TaskBackupPathType pathType = default;
-
-                        if (File.Exists(absolutePath))
-                        {
-                            pathType = TaskBackupPathType.File;
-                        }
-                        else if (Directory.Exists(absolutePath))
-                        {
-                            pathType = TaskBackupPathType.Directory;
-                        }
-                        else
-                        {
-                            continue;
-                        }
-
-                        DatabaseBackupTaskItem databaseBackupTaskItem = new()
-                        {
-                            Task = databaseBackupTask.Task,
-                            Path = path,
-                            PathType = pathType,
-                            OwnerUserId = request.OwnerUserId,
-                            TaskElement = databaseBackupTask
-                        };
-
-                        var response = await _taskManager.SaveDatabaseBackupTaskItemAsync(databaseBackupTaskItem);
-                        if (response.ResponseType != EmResponse.Success)
-                            throw new TaskDomainException(TaskDomainFailCode.CreateBackupTaskItemFailed, $"Failed to save database backup task item '{databaseBackupTaskItem.Path}'.");
-
-                        taskItems.Add(databaseBackupTaskItem);
-                    }
+                    await SaveTaskItemsAsync(request, databaseBackupTask, backupPathCollection, pathPool, taskItems);
 
                     Response transactionCommitResponse = await transactionProvider.CommitAsync();
                     if (transactionCommitResponse.ResponseType != EmResponse.Success)
