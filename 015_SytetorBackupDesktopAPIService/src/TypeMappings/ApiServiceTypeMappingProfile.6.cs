@@ -246,11 +246,11 @@ namespace Sytetor.Backup.Desktop.APIService.TypeMappings
             // comma-separated string in the same way as ScheduleData.
             CreateMap<UsnDbBackupTaskDto, DatabaseBackupTaskCreateRequestData>()
             .ForMember(destination => destination.Servers, options => options.MapFrom(source => source.USNDbBackupServerList))
-            .ForMember(destination => destination.ScheduleInfo.Days,
+            .ForPath(destination => destination.ScheduleInfo.Days,
             options => options.MapFrom(source => string.Join(',', source.ScheduleInfo.Days)))
-            .ForMember(destination => destination.ScheduleInfo.Minutes,
+            .ForPath(destination => destination.ScheduleInfo.Minutes,
             options => options.MapFrom(source => string.Join(',', source.ScheduleInfo.Minutes)))
-            .ForMember(destination => destination.ScheduleInfo.Months,
+            .ForPath(destination => destination.ScheduleInfo.Months,
             options => options.MapFrom(source => string.Join(',', source.ScheduleInfo.Months)));
 
             // Each server entry maps by matching member names only.
@@ -263,11 +263,11 @@ namespace Sytetor.Backup.Desktop.APIService.TypeMappings
             CreateMap<UsnDbBackupTaskDto, DatabaseBackupTaskUpdateRequestData>()
           .ForMember(destination => destination.BackupNewDbs,
           options => options.MapFrom(source => source.USNDbBackupServerList.Select(database => database.BackupNewDbs).FirstOrDefault()))
-          .ForMember(destination => destination.ScheduleInfo.Days,
+          .ForPath(destination => destination.ScheduleInfo.Days,
           options => options.MapFrom(source => string.Join(',', source.ScheduleInfo.Days)))
-          .ForMember(destination => destination.ScheduleInfo.Minutes,
+          .ForPath(destination => destination.ScheduleInfo.Minutes,
           options => options.MapFrom(source => string.Join(',', source.ScheduleInfo.Minutes)))
-          .ForMember(destination => destination.ScheduleInfo.Months,
+          .ForPath(destination => destination.ScheduleInfo.Months,
           options => options.MapFrom(source => string.Join(',', source.ScheduleInfo.Months)));
 
                     #endregion
