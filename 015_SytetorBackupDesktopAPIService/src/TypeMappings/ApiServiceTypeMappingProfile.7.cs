@@ -220,11 +220,11 @@ public partial class ApiServiceTypeMappingProfile : Profile
                 opt.MapFrom(src => string.Join(',', src.ScheduleInfo.Months))
         );
         
-        // DatabasesToBackupToDel receives only the database names from DatabasesToBackup, not the
+        // DatabasesToBackup receives only the database names from DatabasesToBackup, not the
         // full items.
         CreateMap<DatabaseBackupTaskDto, DatabaseBackupTaskUpdateRequestData>()
             .ForMember(
-                x => x.DatabasesToBackupToDel,
+                x => x.DatabasesToBackup,
                 opt =>
                     opt.MapFrom(source => source.DatabasesToBackup.Select(database => database.DatabaseName)))
             .ForMember(
