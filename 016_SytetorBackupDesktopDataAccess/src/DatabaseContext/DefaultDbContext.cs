@@ -40,23 +40,23 @@ namespace Sytetor.Backup.Desktop.DataAccess.DatabaseContext
         }
 
         public string PhysicalDatabaseFilePath { get; private set; }
-        public DbSet<Configuration> Configuration { get; }
-        public DbSet<File> File { get; }
-        public DbSet<FileHistory> FileHistory { get; }
-        public DbSet<Folder> Folder { get; }
-        public DbSet<Installation> Installation { get; }
-        public DbSet<Lookup> Lookup { get; }
-        public DbSet<PartInfo> PartInfo { get; }
-        public DbSet<TaskSchedule> TaskSchedule { get; }
-        public DbSet<TaskBase> TaskBase { get; }
-        public DbSet<TaskParameter> TaskParameter { get; }
-        public DbSet<UploadTask> UploadTasks { get; }
-        public DbSet<TempArchive> TempArchive { get; }
-        public DbSet<DbBackupHistory> DbBackupHistory { get; }
-        public DbSet<DatabaseBackupTask> DatabaseBackupTask { get; }
-        public DbSet<DatabaseBackupItem> DatabaseBackupItem { get; }
+        public DbSet<Configuration> Configuration { get; set; }
+        public DbSet<File> File { get; set; }
+        public DbSet<FileHistory> FileHistory { get; set; }
+        public DbSet<Folder> Folder { get; set; }
+        public DbSet<Installation> Installation { get; set; }
+        public DbSet<Lookup> Lookup { get; set; }
+        public DbSet<PartInfo> PartInfo { get; set; }
+        public DbSet<TaskSchedule> TaskSchedule { get; set; }
+        public DbSet<TaskBase> TaskBase { get; set; }
+        public DbSet<TaskParameter> TaskParameter { get; set; }
+        public DbSet<UploadTask> UploadTasks { get; set; }
+        public DbSet<TempArchive> TempArchive { get; set; }
+        public DbSet<DbBackupHistory> DbBackupHistory { get; set; }
+        public DbSet<DatabaseBackupTask> DatabaseBackupTask { get; set; }
+        public DbSet<DatabaseBackupItem> DatabaseBackupItem { get; set; }
 
-        public DbSet<RestoreTask> RestoreTasks { get; }
+        public DbSet<RestoreTask> RestoreTasks { get; set; }
         public DbSet<RestoreData> RestoreData { get; set; }
         public DbSet<ReinstallTask> ReinstallTasks { get; set; }
         public DbSet<RestoreOrder> RestoreOrder { get; set; }
