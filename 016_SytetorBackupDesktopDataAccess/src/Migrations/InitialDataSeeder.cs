@@ -34,7 +34,7 @@ public class InitialDataSeeder
         });
 
         //groupId : 1
-        var taskTypeCounter = 0;
+        var taskTypeCounter = databaseServerTypeCounter;
         TaskType.DatabaseBackupTask.GetAll().ToList().ForEach(enumItem =>
         {
             modelBuilder.Entity<Lookup>().HasData(new Lookup
@@ -50,7 +50,7 @@ public class InitialDataSeeder
         });
 
         //groupId : 2
-        var taskStatusCounter = 0;
+        var taskStatusCounter = taskTypeCounter;
         DatabaseBackupStatus.Active.GetAll().ToList().ForEach(enumItem =>
         {
             modelBuilder.Entity<Lookup>().HasData(new Lookup
