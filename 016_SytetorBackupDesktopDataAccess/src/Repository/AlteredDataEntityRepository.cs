@@ -16,6 +16,8 @@ public class AlteredDataEntityRepository<TEntity, TKey>
     : DefaultDataEntityRepository2<TEntity, TKey, DefaultDbContext>
     where TEntity : class, IEntity<TKey>
 {
+    private static readonly AsyncLocal<HashSet<object>> _processedItems = new();
+
     public AlteredDataEntityRepository(ILifetimeScope lifetimeScope,
         DataManipulationOptions defaultDataManipulationOptions)
         : base(lifetimeScope, defaultDataManipulationOptions)
@@ -67,8 +69,14 @@ public class AlteredDataEntityRepository<TEntity, TKey>
     Action<TItem, TItem> checkAction,
         DefaultDbContext dbContext, DataManipulationOptions options) where TItem : class
     {
+        var processedItems = _processedItems.Value ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
+
         foreach (var item in entities)
         {
+            if (!processedItems.Add(item))
+            {
+                continue;
+            }
             // The check action receives the stored row first and the incoming item second; it runs
             // only for items that implement the key interface.
             if (checkAction != null && item is IEntity<TKey> genericItem)
@@ -76,6 +84,11 @@ public class AlteredDataEntityRepository<TEntity, TKey>
                 var foundItem = dbContext.Find<TItem>(genericItem.Id);
 
                 checkAction(foundItem, item);
+
+                if (foundItem != null && !ReferenceEquals(foundItem, item))
+                {
+                    dbContext.Entry(foundItem).State = EntityState.Detached;
+                }
             }
 
             // Detached items are attached before their navigations are read.
