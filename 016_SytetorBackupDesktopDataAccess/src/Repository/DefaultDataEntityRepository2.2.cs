@@ -400,9 +400,8 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 		/// <inheritdoc cref="IDataEntityRepository{TEntity, TKey}.UpdateRangeAsync(IEnumerable{TEntity}, Action{DataManipulationOptions})"/>
 		public virtual async Task UpdateRangeAsync(IEnumerable<TEntity> entities, Action<DataManipulationOptions> configurator)
 		{
-			// The configurator argument is not passed on; the default configurator is used in its
-			// place.
-			await UpdateRangeCheckedAsync(entities, null, DefaultDataManipulationOptionsConfigurator);
+			// The configurator argument is passed on to the checked update.
+			await UpdateRangeCheckedAsync(entities, null, configurator);
 		}
 
 		/// <inheritdoc cref="IDataEntityRepository{TEntity, TKey}.UpdateCheckedAsync(TEntity, Action{TEntity, TEntity})"/>
@@ -451,9 +450,9 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 						//fetch the current database values in particular for overcommit handling..
 						if (checkAction != null)
 						{
-							// Find may return null when no row has this Id, and checkAction
+							// The lookup may return null when no row has this Id, and checkAction
 							// receives that null as its first argument.
-							var currentDatabaseValuesEntity = dbContext.Find<TEntity>(entity.Id);
+							var currentDatabaseValuesEntity = dbSet.AsNoTracking().FirstOrDefault(storedEntity => storedEntity.Id.Equals(entity.Id));
 							checkAction(currentDatabaseValuesEntity, entity);
 						}
 
