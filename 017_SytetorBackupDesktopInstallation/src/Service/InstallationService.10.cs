@@ -107,7 +107,8 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 ValidateInstallationRequest(request);
                 // Resolved from the context's lifetime scope on each call, not injected.
                 var databaseService = Context.LifetimeScope.Resolve<IDatabaseService>();
-                await databaseService.InitializeDatabaseAsync(request.Reuse(new object()));
+                var databaseResponse = await databaseService.InitializeDatabaseAsync(request.Reuse(new object()));
+                databaseResponse.ThrowIfFailed("Database initialization failed!");
                 await File.WriteAllTextAsync(Path.Join(Context.Runtime.WorkspacePath, "Data\\External\\init.config"), ServiceCommunicationTokenString);
                 return true;
             });
