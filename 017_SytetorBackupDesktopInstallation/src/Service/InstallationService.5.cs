@@ -88,7 +88,7 @@ public partial class InstallationService : ServiceBase<IInstallationContext>, II
                         request.Reuse(
                             new AutoInstallationRequestData
                             {
-                                DomainName = username[..username.IndexOf("\\")],
+                                DomainName = username[..Math.Max(username.IndexOf("\\"), 0)],
                                 UserName = username[(username.IndexOf("\\") + 1)..],
                             },
                             this)))
@@ -145,7 +145,7 @@ public partial class InstallationService : ServiceBase<IInstallationContext>, II
             {
                 Logger.LogWarning("Exiting known user profile retrival failed!");
             }
-            else if (profileListResult.Data.FirstOrDefault(knownProfile => knownProfile.UserName == username.Split('\\')[1])
+            else if (profileListResult.Data.FirstOrDefault(knownProfile => knownProfile.UserName == username.Split('\\').Last())
                         is { } knownProfile)
             {
                 Logger.LogDebug("The {faiRequestTypeName} sequence skipping known folder profile creation for user: {UserName}, Case: A known user profile is already exists:\n{KnownUserProfile}",
@@ -164,7 +164,7 @@ public partial class InstallationService : ServiceBase<IInstallationContext>, II
                 {
                     UserDnsDomain = username.Split('\\')[0],
                     UserDomain = username.Split('\\')[0],
-                    UserName = username.Split('\\')[1],
+                    UserName = username.Split('\\').Last(),
                     DesktopPath = OsEnvironment.GetFolderPath(username, Environment.SpecialFolder.Desktop),
                     DocumentsPath = OsEnvironment.GetFolderPath(username, Environment.SpecialFolder.MyDocuments),
                     ImagesPath = OsEnvironment.GetFolderPath(username, Environment.SpecialFolder.MyPictures),
