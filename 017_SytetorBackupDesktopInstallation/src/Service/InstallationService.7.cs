@@ -28,6 +28,8 @@ public partial class InstallationService : ServiceBase<IInstallationContext>, II
     {
         ValidateInstallationRequest(request);
         _isInstallationInProgress = true;
+        try
+        {
         Context.Runtime.ActiveInstallation.ThrowIfNotNull("Active installation is already set!");
         (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Unauthenticated).ThrowIf(true, "Login required!");
         var installationsTask = await GetInstallationsAsync(request.Reuse(request.Data, this));
@@ -72,9 +74,13 @@ public partial class InstallationService : ServiceBase<IInstallationContext>, II
 
         var activateInstallationTask = await _runtimeService.ActivateInstallationAsync(request);
         activateInstallationTask.ThrowIfFailedOrNot(true, "Couldn't activate selected installation!");
-        // The in-progress flag is only cleared after runtime activation succeeds; any earlier
-        // throw leaves it set.
-        _isInstallationInProgress = false;
+        }
+        finally
+        {
+            // The in-progress flag is cleared after runtime activation, or when any earlier
+            // step throws.
+            _isInstallationInProgress = false;
+        }
         var startEventTask = await _databaseBackupService.StartEventAsync(request);
 
         return true;
