@@ -111,9 +111,12 @@ namespace Sytetor.Backup.Desktop.RWDetection.Services
 
 					notification.DateTime = DateTime.Now;
 
-					// This Add runs on every detection, including repeats of the same extension,
-					// so the same notification object can be added more than once.
-					Context.Runtime.Notifications.Add(notification);
+					// A repeat of the same extension adds the notification only when it is no longer
+					// listed, so the same object is never listed twice.
+					if (!Context.Runtime.Notifications.Contains(notification))
+					{
+						Context.Runtime.Notifications.Add(notification);
+					}
 				}
 			});
 
