@@ -618,7 +618,7 @@ public class ConfigurationService
             : DateTime.Now);
 
         // The extension list is stored as one semicolon-separated string. If "Value" is absent,
-        // Split is called on null and throws, failing the whole read.
+        // an empty list is used.
         var accountPolicyMonitorableFilesExtensionFilter =
           Context.ObjectFactory.CreateExtensionFilter(
             accountPolicyExtensionFilterSection["Name"],
@@ -627,7 +627,7 @@ public class ConfigurationService
                   result20)
               ? result20
               : Interoperability.Base.Filter.FilterMode.Allowed,
-            accountPolicyExtensionFilterSection["Value"].Split(';'));
+            accountPolicyExtensionFilterSection["Value"]?.Split(';') ?? Array.Empty<string>());
 
         // The stored password may be encrypted. It is passed on as-is when it is empty, when no
         // encryption key is available, or when decryption fails.
