@@ -455,7 +455,7 @@ namespace Sytetor.Backup.Desktop.Configuration.Service
                     Enum.TryParse<FilterMode>(accountPolicyExtensionFilterSection["Mode"], out var mode)
                         ? mode
                         : FilterMode.BlackList,
-                    accountPolicyExtensionFilterSection["Value"].Split(';')
+                    accountPolicyExtensionFilterSection["Value"]?.Split(';') ?? []
                 );
                 
                 // Decryption is tried only for a non-blank value and only when the runtime has an
