@@ -57,9 +57,11 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryFilterer
                 }
                 else
                 {
-                    // The appended % turns the location into a prefix match, so the location
-                    // itself and every entry whose path begins with it are kept.
-                    fileSystemEntries = fileSystemEntries.Where(entry => EF.Functions.Like(entry.Path, string.Format("{0}%", options.Location.Path)));
+                    // The location itself and every entry whose path begins with the location
+                    // followed by a directory separator are kept.
+                    var locationPath = options.Location.Path;
+                    var locationPrefix = locationPath.EndsWith(System.IO.Path.DirectorySeparatorChar) ? locationPath : locationPath + System.IO.Path.DirectorySeparatorChar;
+                    fileSystemEntries = fileSystemEntries.Where(entry => entry.Path == locationPath || entry.Path.StartsWith(locationPrefix));
                 }
             }
             #endregion
