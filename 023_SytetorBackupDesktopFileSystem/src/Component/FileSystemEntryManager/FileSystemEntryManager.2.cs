@@ -413,6 +413,16 @@ public class FileSystemEntryManager : ComponentBase<IFileSystemContext>, IFileSy
             if (Context.Runtime.QuotaStatus == CloudServiceQuotaStatus.Unavailable)
             {
                 Logger.LogDebug("No quota available. Only deleted filesystem entries will be processed.");
+
+                // No quota, so filter everything out except for deleted entries for not to be processed later.
+                foreach (var fileSystemEntryDescriptor in entryDescriptorsWithManagedEntry!)
+                {
+                    if (fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.New ||
+                        fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.HasChanges)
+                    {
+                        fileSystemEntryDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.NoAction;
+                    }
+                }
             }
 
             Parallel.ForEach(entryDescriptorsWithManagedEntry, fileSystemEntryDescriptor =>
@@ -420,14 +430,6 @@ public class FileSystemEntryManager : ComponentBase<IFileSystemContext>, IFileSy
                 if (cancellationToken.IsCancellationRequested)
                 {
                     return;
-                }
-
-                // No quota, so filter everything out except for deleted entries for not to be processed later.
-                if (Context.Runtime.QuotaStatus == CloudServiceQuotaStatus.Unavailable &&
-                   (fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.New ||
-                    fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.HasChanges))
-                {
-                    fileSystemEntryDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.NoAction;
                 }
 
                 if (fileSystemEntryDescriptor.SynchStatus != FileSystemEntryDiscoveryStatus.NoAction)
