@@ -34,7 +34,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemSearcher
             var letters =
                 volumeLetter is null
                 ? GetPhysicalVolumeLetters()
-                : GetPhysicalVolumeLetters().Where(letter => letter == volumeLetter.Value);
+                : GetPhysicalVolumeLetters().Where(letter => char.ToUpperInvariant(letter) == char.ToUpperInvariant(volumeLetter.Value));
             ;
 
             foreach (var volumeLetterArrayItem in letters)
