@@ -75,8 +75,19 @@ namespace Sytetor.Backup.Desktop.FileSystem
                             // loop then exits because the token is set.
                             await Task.Delay(TimeSpan.FromHours(24) - diff, ct);
                         }
-                        catch
+                        catch (OperationCanceledException) when (ct.IsCancellationRequested)
                         {
+                        }
+                        catch (Exception ex)
+                        {
+                            Logger.LogError(ex, "Refreshing File Exception failed");
+                            try
+                            {
+                                await Task.Delay(TimeSpan.FromHours(24) - (DateTime.Now - startTime), ct);
+                            }
+                            catch (OperationCanceledException)
+                            {
+                            }
                         }
                 });
 
