@@ -82,7 +82,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                 // only, so the time of day in the request makes no difference.
                 var filteredData = await _fileExceptionRepository.QueryAsync(file => (file.CreatedDate.Date == secondDate.Date) || (file.CreatedDate.Date == firstDate.Date), $"{nameof(FileExceptionHistory.File)}");
                 // Groups are keyed by file and error type, so one file with two error types gives
-                // two entries. Ascending order plus Take(10) keeps the ten least frequent pairs.
+                // two entries. Descending order plus Take(10) keeps the ten most frequent pairs.
                 // FileExceptionId holds the local FileId here until the loop below replaces it.
                 // CreateAsync stores no record without a FileId.
                 var list = filteredData.GroupBy(op => new { op.FileId, op.Type }).Select(op =>
@@ -93,7 +93,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                                                                                      Type = Convert.ToInt32(op.First().Type),
                                                                                      Path = op.First().Path
                                                                                  })
-                                                                             .OrderBy(op => op.Count)
+                                                                             .OrderByDescending(op => op.Count)
                                                                              .Take(10)
                                                                              .ToList();
 
