@@ -36,8 +36,9 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
 
         if (options.IncludeLocalFileInstance)
         {
-            // ToDictionary throws if two items share a FileId.
-            var fileLocalIdCloudIdDictionary = fileTransferItems.ToDictionary(item => item.FileId, item => item.CloudFileId);
+            // Items sharing a FileId are grouped so each id appears once.
+            var fileLocalIdCloudIdDictionary = fileTransferItems.GroupBy(item => item.FileId).ToDictionary(group => group.Key,
+                group => group.Select(item => item.CloudFileId).FirstOrDefault(id => id is not null));
 
             var localFiles = (await _fileRepositoryFactory.ScopeAsync(async repository =>
                 (await repository.QueryLazyAsync(
@@ -86,13 +87,13 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         if (options.IncludeCloudFileVersions)
         {
             // Only items with a cloud id get versions; the request is keyed on the local record's
-            // id, so File must be set here.
+            // id, or on the bare FileId when no local record was loaded.
             foreach (var fileTransferItem in fileTransferItems.Where(fti => fti.CloudFileId is not null))
             {
                 var serviceRequest =
                     Context.MessageFactory.CreateServiceRequest(this,
                         Context.ObjectFactory.CreateDomainItemSet(ApplicationDomain.Unknown,
-                            fileTransferItem.File.Id));
+                            fileTransferItem.File?.Id ?? fileTransferItem.FileId));
 
                 // Created when absent so the versions have somewhere to go even if no cloud
                 // metadata was loaded.
