@@ -93,7 +93,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
             {
                 foreach (var fti in fileTransferItems.Where(fti => fti.CloudFileId.HasValue))
                 {
-                    var request = Context.MessageFactory.CreateServiceRequest<DomainItemSet<long>>(this, Context.ObjectFactory.CreateDomainItemSet<long>((ApplicationDomain)1, new long[1] { fti.File.Id }));
+                    var request = Context.MessageFactory.CreateServiceRequest<DomainItemSet<long>>(this, Context.ObjectFactory.CreateDomainItemSet<long>((ApplicationDomain)1, new long[1] { fti.File?.Id ?? fti.FileId }));
                     (fti.CloudFile ?? (fti.CloudFile = new FileInfo())).Versions = (await GetFileVersionsAsync(request)).Data;
                 }
             }
