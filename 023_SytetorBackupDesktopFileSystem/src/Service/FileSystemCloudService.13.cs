@@ -319,9 +319,14 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
                                 {
                                     Task.Run(async () =>
                                     {
-                                        await _versionManagementService.UpdateFileVersionInfoAsync(downloadMessage.Data.DownloadedCloudFile);
-
-                                        semaphore.Release();
+                                        try
+                                        {
+                                            await _versionManagementService.UpdateFileVersionInfoAsync(downloadMessage.Data.DownloadedCloudFile);
+                                        }
+                                        finally
+                                        {
+                                            semaphore.Release();
+                                        }
                                     }).RunAndForget();
                                 }
                                 else if(downloadMessage.Data.DownloadStatus is not DownloadStatus.Downloading and not DownloadStatus.Waiting)
@@ -332,9 +337,15 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
 
                             consumer.EventReceived += OnFileAssemblyNotificationReceived;
 
+                            var currentTransferStatuses = await GetFileTransferStatusAsync(new ServiceRequest<FileTransferQuery>(new FileTransferQuery { TransferIds = uploadingCloudItemsIds }));
+                            var currentTransfer = currentTransferStatuses.Data?.FirstOrDefault();
+
                             // This has no timeout. If no final download event ever matches the
                             // filter, synchronization of this file waits forever.
-                            await semaphore.WaitAsync();
+                            if(currentTransfer is null || _aliveFileTransferStatuses.Contains(currentTransfer.Status))
+                            {
+                                await semaphore.WaitAsync();
+                            }
 
                             // The handler is detached so a later event cannot release a semaphore
                             // that no longer has anyone waiting on it.
@@ -422,8 +433,10 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
                         storageItem.UploadStatusViewModel.PropertyChanged -= OnUploadStatusChanged;
                         SourceStream.PositionChanged -= OnProgressChanged;
                     }
-                    catch(Exception)
+                    catch(Exception exception)
                     {
+                        ContextData.AppendMessage($"Fragment upload error: {exception.Message}");
+                        return false;
                     }
                 }
 
@@ -432,8 +445,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
                 ContextData.ActiveFileVersion = null;
 
                 // Completion is reported only when every fragment reached Uploaded. A fragment
-                // that failed, whose exception is swallowed above, stops the completion message
-                // but not the rest of the method.
+                // whose upload threw has already ended the method above with false.
                 if(fileVersion.CloudItems.All(item => item.Item4.UploadStatus is UploadStatus.Uploaded))
                 {
                     var uploadCompleteMessage = await _fileApiClient.NotifyFileUploadCompleteAsync(fileVersion.ToUploadCompleteMessage());
