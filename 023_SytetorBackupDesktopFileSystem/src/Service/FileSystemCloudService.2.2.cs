@@ -125,8 +125,8 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
             // items. NotDownloaded and any unmapped value both become None.
             var calculatedDownloadStatus = downloadStatus switch
             {
-                DownloadStatus.Success => FileTransferStatus.Uploaded,
-                DownloadStatus.Downloading => FileTransferStatus.Uploading,
+                DownloadStatus.Success => FileTransferStatus.Downloaded,
+                DownloadStatus.Downloading => FileTransferStatus.Downloading,
                 DownloadStatus.Deleted => FileTransferStatus.Deleted,
                 DownloadStatus.NotDownloaded => FileTransferStatus.None,
                 _ => FileTransferStatus.None
