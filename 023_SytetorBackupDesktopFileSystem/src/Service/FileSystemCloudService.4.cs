@@ -147,7 +147,9 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         if ((versionInfo.Status & FileVersionInfo.FileVersionStatus.HashDetermined) != FileVersionInfo.FileVersionStatus.HashDetermined)
             await _nexusFileCloudStoreService.TransmitFileHashingRequest(versionInfo);
 
-        return await _nexusFileCloudStoreService.VerifyFileIntegrity(versionInfo);
+        var integrityResult = await _nexusFileCloudStoreService.VerifyFileIntegrity(versionInfo);
+
+        return integrityResult.Status == (int) HttpStatusCode.OK && integrityResult.Result == true;
     }
 
     /// <summary>
