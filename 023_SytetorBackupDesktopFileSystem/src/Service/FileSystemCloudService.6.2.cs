@@ -50,9 +50,8 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                     // queued items are still marked cancelled.
                     if ( status is DownloadStatus.BuildingVersion or DownloadStatus.DownloadingChunks )
                     {
-                        // An exception from the cancel call is swallowed and leaves
-                        // isCancellationFailed false, so the queued items are still marked as
-                        // cancelled.
+                        // An exception from the cancel call counts as a failed cancellation, so
+                        // the queued items are left untouched.
                         try
                         {
                             var response = await _versionManagementService.CancelDownloadAsync(fileIdMessage);
@@ -61,6 +60,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                         }
                         catch
                         {
+                            isCancellationFailed = true;
                         }
                     }
                 }
