@@ -128,10 +128,10 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
         public async Task<bool> DeleteFileTransferItemByFileSystemEntryLocationPath(IServiceRequest<string> request)
         {
             // Paths are compared in normalized form through ToPathString. If no file record
-            // matches, file is null and file.Id throws on the next line.
+            // matches, file is null and no transfer item is found.
             var file = _fileRepository.All().FirstOrDefault(file => file.Path.ToPathString() == request.Data.ToPathString());
 
-            var transferItem = _fileTransferItems.FirstOrDefault(transferItem => transferItem.FileId == file.Id);
+            var transferItem = _fileTransferItems.FirstOrDefault(transferItem => transferItem.FileId == file?.Id);
 
             // No transfer item for the file counts as success.
             if (transferItem is null)
@@ -176,6 +176,13 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
             while (_processingStatus == "Processing")
             {
                 await Task.Delay(250);
+            }
+
+            // Wait until the executing semaphore count drops to zero and _whileAIsEnabled is
+            // false, polling every 100 ms, before taking the lock.
+            while (_executingSemaphoreCount >= 1 || _whileAIsEnabled)
+            {
+                await Task.Delay(100);
             }
 
             lock (_lock)
@@ -273,15 +280,6 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                     if (synchInfo is not null)
                     {
                         _ = _emailBackupSynchronizeService.DeleteResultAsync(new ServiceRequest<long>(synchInfo.Id), CacheOptions.NoCache);
-                    }
-
-
-                    // This blocks inside the lock until the executing semaphore count drops to
-                    // zero and _whileAIsEnabled is false. It polls every 100 ms with a synchronous
-                    // wait, since await is not allowed inside a lock body.
-                    while (_executingSemaphoreCount >= 1 || _whileAIsEnabled)
-                    {
-                        Task.Delay(100).GetAwaiter().GetResult();
                     }
 
 
