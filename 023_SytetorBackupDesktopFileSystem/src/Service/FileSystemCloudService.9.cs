@@ -58,7 +58,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
             // once here.
             var files = (from item in await repository.QueryLazyAsync(
                 file => fileLocalIdCloudIdDictionary.Keys.Contains(file.Id) ||
-                        fileLocalIdCloudIdDictionary.Values.Contains(file.CloudId), nameof(File.Parent))
+                        (file.CloudId != null && fileLocalIdCloudIdDictionary.Values.Contains(file.CloudId)), nameof(File.Parent))
                          select item).ToList();
 
             return files;
