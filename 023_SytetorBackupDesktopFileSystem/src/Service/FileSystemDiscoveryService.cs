@@ -138,7 +138,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                             return Enumerable.Empty<ManagedFileSystemEntry>();
                         }
 
-                        return GetFileSystemEntriesAsync(request.Reuse(searchRequest)).Result.Data;
+                        return Task.Run(() => GetFileSystemEntriesAsync(request.Reuse(searchRequest))).GetAwaiter().GetResult().Data;
                     });
 
                 // Materialising the list here runs the deferred per-root searches inside the
