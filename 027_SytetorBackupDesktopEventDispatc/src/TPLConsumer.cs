@@ -26,14 +26,14 @@ namespace Sytetor.Backup.Desktop.EventDispatcher.TPL
         return;
       }
 
-      // The handler returns without awaiting the task from operation, so only exceptions thrown
-      // synchronously reach the catch.
+      // The handler awaits the task from operation, so both synchronous and asynchronous
+      // exceptions reach the catch.
       _consumerBlock = new ActionBlock<IEvent>(
-         e =>
+         async e =>
          {
            try
            {
-             operation((e as TEvent)!);
+             await operation((e as TEvent)!);
            }
            catch (Exception ex)
            {
