@@ -189,7 +189,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                     {
                         if (Context.Runtime.Application.Status is ApplicationStatus.RequiresAuthentication)
                         {
-                            var authenticationResult = await AuthenticateByAutoInstallationTokenAsync(request.Reuse(new AutoInstallationRequestData { DomainName = username[..username.IndexOf("\\")], UserName = username[(username.IndexOf("\\") + 1)..] }, this));
+                            var authenticationResult = await AuthenticateByAutoInstallationTokenAsync(request.Reuse(new AutoInstallationRequestData { DomainName = username[..Math.Max(username.IndexOf("\\"), 0)], UserName = username[(username.IndexOf("\\") + 1)..] }, this));
                             // A failed authentication throws, so neither installation nor the
                             // profile step runs on this attempt.
                             authenticationResult.ThrowIfFailedOrNot(true, $"Authentication part of {request.Data.TypeName} sequence was failed!");
@@ -234,7 +234,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                     }
                     else
                     {
-                        var knownUserProfile = knownUserProfilesRetrievalResult.Data.FirstOrDefault(item => item.UserDomain.Equals(username.Split('\\')[0], StringComparison.OrdinalIgnoreCase) && item.UserName.Equals(username.Split('\\')[1], StringComparison.OrdinalIgnoreCase));
+                        var knownUserProfile = knownUserProfilesRetrievalResult.Data.FirstOrDefault(item => item.UserDomain.Equals(username.Split('\\')[0], StringComparison.OrdinalIgnoreCase) && item.UserName.Equals(username.Split('\\').Last(), StringComparison.OrdinalIgnoreCase));
 
                         if (knownUserProfile is not null)
                         {
@@ -250,7 +250,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                             {
                                 UserDnsDomain = username.Split('\\')[0],
                                 UserDomain = username.Split('\\')[0],
-                                UserName = username.Split('\\')[1],
+                                UserName = username.Split('\\').Last(),
                                 DesktopPath = OsEnvironment.GetFolderPath(username, Environment.SpecialFolder.Desktop),
                                 DocumentsPath = OsEnvironment.GetFolderPath(username, Environment.SpecialFolder.MyDocuments),
                                 ImagesPath = OsEnvironment.GetFolderPath(username, Environment.SpecialFolder.MyPictures),
