@@ -81,6 +81,19 @@ public class ConfigurationServiceTests
     }
 
     [Fact]
+    public async Task AccountPolicyWithoutExtensionFilter_ReadsBackWithAnEmptyList()
+    {
+        // The cloud's account policy carries no extension filter.
+        using var container = await StartAsync();
+        var service = container.Resolve<IConfigurationService>();
+        var configuration = (await service.GetDefaultGlobalConfigurationAsync(service.Context.MessageFactory.CreateServiceRequest(service))).Data;
+        ((AccountPolicy)configuration.AccountPolicy).ExtensionFilter = null!;
+        await SaveAsync(service, configuration);
+
+        Assert.Empty((await GetGlobalAsync(service))!.AccountPolicy.ExtensionFilter.Value);
+    }
+
+    [Fact]
     public async Task WithoutEncryptionKey_ASecretIsNotStored()
     {
         using var container = await StartAsync(newDatabase: false);
