@@ -63,11 +63,12 @@ namespace msclr.interop
 
 		private void FreeString()
 		{
-			// Guards FreeHGlobal against a zero handle; _ip is not cleared afterwards, so Dispose
-			// must run only once.
+			// Guards FreeHGlobal against a zero handle; _ip is cleared afterwards, so a second
+			// Dispose frees nothing.
 			if (_ip != IntPtr.Zero)
 			{
 				Marshal.FreeHGlobal(_ip);
+				_ip = IntPtr.Zero;
 			}
 		}
 
