@@ -121,6 +121,19 @@ public class RWDetectionTests : IAsyncLifetime
         Assert.DoesNotContain(_container.Resolve<IRuntimeInfo>().Notifications, notification => notification.Content!.Contains(".locked"));
     }
 
+    [Fact]
+    public async Task ARepeatedDetection_IsListedOnce_AndClearedWhenTheCloudMarksItSafe()
+    {
+        await EncryptAsync(5, ".locked");
+        Assert.True(await AgentContainer.WaitUntilAsync(() => _cloud.Reported.Count(extension => extension == ".locked") == 2));
+        await Task.Delay(200);
+
+        _cloud.Safe.Add(".locked");
+        Assert.True((await _service.UpdateNotificationsAsync(null!)).Data);
+
+        Assert.DoesNotContain(_container.Resolve<IRuntimeInfo>().Notifications, notification => notification.Content!.Contains(".locked"));
+    }
+
     /// <summary>
     /// The cloud's side of ransomware detection: its safe and known-bad extension lists, and the
     /// reports and suppressions it received.
