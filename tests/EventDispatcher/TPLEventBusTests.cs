@@ -73,6 +73,27 @@ public class TPLEventBusTests : IDisposable
     }
 
     [Fact]
+    public async Task AsynchronousHandlers_RunOneAtATime_WhenOneIsAllowed()
+    {
+        await _eventBus.CreateTopicAsync<ApplicationExceptionEvent>("status");
+        int running = 0, mostRunning = 0, finished = 0;
+        await StartConsumerAsync("status", async e =>
+        {
+            mostRunning = Math.Max(mostRunning, Interlocked.Increment(ref running));
+            await Task.Delay(50);
+            Interlocked.Decrement(ref running);
+            Interlocked.Increment(ref finished);
+        });
+
+        await _eventBus.PublishAsync(NewEvent("first"), "status");
+        await _eventBus.PublishAsync(NewEvent("second"), "status");
+        await WaitForAsync(() => finished == 2);
+
+        Assert.Equal(2, finished);
+        Assert.Equal(1, mostRunning);
+    }
+
+    [Fact]
     public async Task FailingHandler_DoesNotStopLaterEvents_AndStoppedConsumerGetsNoMore()
     {
         await _eventBus.CreateTopicAsync<ApplicationExceptionEvent>("status");
