@@ -502,16 +502,19 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.FileSystemEntryManager
                 // With no quota left, New and Modified are downgraded to Unmodified. Only entries
                 // missing on disk still propagate changes up and get the Waiting mark.
                 if (Context.Runtime.QuotaStatus == Domains.Application.Model.CloudServiceQuotaStatus.NoQuota)
+                {
                     Logger.LogDebug("No quota available. Only deleted filesystem entries will be processed.");
+
+                    foreach (var fileSystemEntryDescriptor in entryDescriptorsWithManagedEntry!)
+                        if (fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Modified ||
+                            fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.New)
+                            fileSystemEntryDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Existing;
+                }
 
                 //By applying quota and configuration limitiations on to the entries
                 Parallel.ForEach(entryDescriptorsWithManagedEntry!, fileSystemEntryDescriptor =>
                 {
                     if (cancellationToken.IsCancellationRequested) return;
-                    if (Context.Runtime.QuotaStatus == Domains.Application.Model.CloudServiceQuotaStatus.NoQuota && (fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.Modified || 
-                                                                                             fileSystemEntryDescriptor.SynchStatus == FileSystemEntryDiscoveryStatus.New))
-                        fileSystemEntryDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.Existing;
-                    
                     if (fileSystemEntryDescriptor.SynchStatus != FileSystemEntryDiscoveryStatus.Existing)
                     {
                         var parent = fileSystemEntryDescriptor.Parent;
