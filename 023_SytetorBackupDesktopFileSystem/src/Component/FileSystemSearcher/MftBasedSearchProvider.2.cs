@@ -30,9 +30,9 @@ public class MftBasedSearchProvider : DefaultFileSystemSearchProvider
         // ".txt".
         var validatedExtensions = extensions.Select(ValidateExtension).ToList();
 
-        // Only fixed volumes with letters are searched; a requested letter must match case
-        // exactly, so 'c' finds nothing when the volume reports 'C'.
-        foreach (var letter in volumeLetter == null ? GetPhysicalVolumeLetters() : GetPhysicalVolumeLetters().Where(letter => letter == volumeLetter.Value))
+        // Only fixed volumes with letters are searched; a requested letter matches in either
+        // case, so 'c' finds the volume that reports 'C'.
+        foreach (var letter in volumeLetter == null ? GetPhysicalVolumeLetters() : GetPhysicalVolumeLetters().Where(letter => char.ToUpperInvariant(letter) == char.ToUpperInvariant(volumeLetter.Value)))
         {
             try
             {
