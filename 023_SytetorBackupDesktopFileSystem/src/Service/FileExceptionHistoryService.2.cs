@@ -64,7 +64,7 @@ public class FileExceptionHistoryService : Sytetor.Backup.Desktop.Interoperabili
 		});
 	}
 	/// <summary>
-	/// Builds the report for the request date and the day before: the ten least frequent (file,
+	/// Builds the report for the request date and the day before: the ten most frequent (file,
 	/// type) groups plus overall totals.
 	/// </summary>
 	public async Task<Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service.IServiceResponse<Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.FileExceptionApiContractV2>> GetExceptionReportAsync(Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service.IServiceRequest<DateTime> request)
@@ -92,7 +92,7 @@ public class FileExceptionHistoryService : Sytetor.Backup.Desktop.Interoperabili
 					Type = Convert.ToInt32(op.First().Type),
 					Path = op.First<FileExceptionHistory>().Path
 				} into op
-				orderby op.Count
+				orderby op.Count descending
 				select op).Take(10).ToList();
 			foreach (FileExceptionLogApiContractV2 item in list)
 			{
