@@ -124,7 +124,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                 
                     // This blocks on the async call because it runs inside a synchronous LINQ
                     // projection.
-                    return GetFileSystemEntriesAsync(request.Reuse(fileSystemEntriesRequestData)).Result.Data;
+                    return Task.Run(() => GetFileSystemEntriesAsync(request.Reuse(fileSystemEntriesRequestData))).GetAwaiter().GetResult().Data;
                 }
                 else return Enumerable.Empty<ManagedFileSystemEntry>();
             }).ToList().AsEnumerable()).AsTaskResult();
