@@ -74,6 +74,17 @@ public class FileExceptionSyncTests : IDisposable, IFileExceptionLogApiClientV2
     }
 
     [Fact]
+    public async Task OfMoreThanTenFilesWithErrors_TheTenMostFrequentAreReported()
+    {
+        var files = Enumerable.Range(0, 11).Select(i => Entry($"{i}.txt")).ToArray();
+        await SeedAsync([.. files, .. files.Select(file => Error(file, DateTime.Now)), Error(files[10], DateTime.Now)]);
+
+        Assert.True(await ((FileSystemModule)_container.Resolve<IFileSystemModule>()).SynchFileExceptionsAsync());
+
+        Assert.Contains(Assert.Single(_sent).Exceptions, entry => (entry.Path, entry.Count) == (files[10].Path, 2));
+    }
+
+    [Fact]
     public async Task WithNoRecentErrors_NothingIsSent_AndClearEmptiesTheHistory()
     {
         var old = Entry("old.txt");

@@ -78,6 +78,14 @@ public class FileSystemEntryFiltererTests : IDisposable
     }
 
     [Fact]
+    public async Task AFolderWhoseNameOnlyBeginsWithTheLocationsName_IsNotUnderIt()
+    {
+        AgentContainer.SeedDatabase(_container, Entry($"{_index}/backup_old/f.txt", 1));
+
+        Assert.DoesNotContain($"{_index}/backup_old/f.txt", await IndexedAsync($"{_index}/backup"));
+    }
+
+    [Fact]
     public async Task ExtensionsMatchWithoutCaseOrLeadingSeparators_AndSizeIsALowerOrUpperBound()
     {
         Assert.Equal(new[] { $"{_index}/backup/sub/b.DAT" }, await IndexedAsync($"{_index}/backup", extensionFilter: _context.ObjectFactory.CreateExtensionFilter("dat", FilterMode.WhiteList, " .dat")));
