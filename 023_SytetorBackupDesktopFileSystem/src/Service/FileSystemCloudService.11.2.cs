@@ -42,7 +42,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
 
             var localFiles = (await _fileRepositoryFactory.ScopeAsync(async repository =>
                 (await repository.QueryLazyAsync(
-                    file => fileLocalIdCloudIdDictionary.Keys.Contains(file.Id) || fileLocalIdCloudIdDictionary.Values.Contains(file.CloudId),
+                    file => fileLocalIdCloudIdDictionary.Keys.Contains(file.Id) || (file.CloudId != null && fileLocalIdCloudIdDictionary.Values.Contains(file.CloudId)),
                     "Parent")).ToList())).ToList();
 
             foreach (var fileTransferItem in fileTransferItems)
