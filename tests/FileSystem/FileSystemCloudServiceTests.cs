@@ -1,4 +1,5 @@
 using Autofac;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
@@ -68,6 +69,26 @@ public class FileSystemCloudServiceTests : IDisposable
             new FileTransferQuery { FileIds = [file.Id] }));
         Assert.Contains(item, status.Data);
         Directory.Delete(Path.GetDirectoryName(destination)!, true);
+    }
+
+    [Fact]
+    public async Task TransferStatus_WithoutTheLocalRecord_ListsTheCloudVersionsByFileId()
+    {
+        var (service, file, _) = await CloudFileAsync();
+        Task<IServiceResponse<IEnumerable<FileTransferItem>>> StatusAsync(bool cloudFile, bool versions) =>
+            service.GetFileTransferStatusAsync(service.Context.MessageFactory.CreateServiceRequest(this, new FileTransferQuery
+            {
+                FileIds = [file.Id],
+                TransferItemInformationOptions = new() { IncludeCloudFileInstance = cloudFile, IncludeCloudFileVersions = versions },
+            }));
+
+        await StatusAsync(true, false);
+        await _agent.Resolve<IFileVersionApiClient>().CreateFileVersionAsync(file,
+            new FileVersion { FileId = file.CloudId!.Value, Name = file.Name, Length = 7, VersionType = "delta" });
+        var status = await StatusAsync(false, true);
+
+        var item = Assert.Single(status.Data ?? throw status.Exception!);
+        Assert.Equal(2, item.CloudFile!.Versions.Count());
     }
 
     [Fact]
