@@ -56,7 +56,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                 var files = (await _fileRepositoryFactory.ScopeAsync(async repository => {
                     return (await repository.QueryLazyAsync(file => 
                         fileLocalIdCloudIdDictionary.Keys.Contains(file.Id) ||
-                        fileLocalIdCloudIdDictionary.Values.Contains(file.CloudId),
+                        (file.CloudId != null && fileLocalIdCloudIdDictionary.Values.Contains(file.CloudId)),
                         "Parent")).ToList();
                 })).ToList();
 
