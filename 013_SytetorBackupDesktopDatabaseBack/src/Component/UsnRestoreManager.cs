@@ -432,16 +432,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         }
 
                         //post operation
-                        if (restoreManager.PostOperation())
-                        {
-                            // The manager is freed here only when PostOperation returns true. The
-                            // catch also frees it on every failure path.
-                            restoreManager.FreeObject();
-                        }
-                        else
-                        {
-                            throw new Exception($"PostOperation failed! Enum {restoreManager.ErrorEnum}, description {restoreManager.ErrorDescription}");
-                        }
+                        PostOperationOrThrow(restoreManager);
                     }
                     else
                     {
@@ -554,14 +545,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         this.InProgressRestoreOrderItem.Description = "Ok.";
                         await UpdateRestoreOrderItem();
                     }
-                    if (restoreManager.PostOperation())
-                    {
-                        restoreManager.FreeObject();
-                    }
-                    else
-                    {
-                        throw new Exception($"PostOperation failed! Enum {restoreManager.ErrorEnum}, description {restoreManager.ErrorDescription}");
-                    }
+                    PostOperationOrThrow(restoreManager);
                 }
                 else
                 {
@@ -788,6 +772,18 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
         private void Reset()
         {
             this.InProgressRestoreOrder = null;
+        }
+
+        private static void PostOperationOrThrow(SQLRestoreManager restoreManager)
+        {
+            if (!restoreManager.PostOperation())
+            {
+                throw new Exception($"PostOperation failed! Enum {restoreManager.ErrorEnum}, description {restoreManager.ErrorDescription}");
+            }
+
+            // The manager is freed here only when PostOperation returns true. The catch also
+            // frees it on every failure path.
+            restoreManager.FreeObject();
         }
 
         public async Task<Dictionary<string, string>> DownloadAsync(long fileId, int? version, string folderPath, bool useOriginalPath, bool useActualPath, IEnumerable<UsnFileDownloadOperation>? operations = default)
