@@ -16,8 +16,6 @@ public class AlteredDataEntityRepository<TEntity, TKey>
     : DefaultDataEntityRepository2<TEntity, TKey, DefaultDbContext>
     where TEntity : class, IEntity<TKey>
 {
-    private static readonly AsyncLocal<HashSet<object>> _processedItems = new();
-
     public AlteredDataEntityRepository(ILifetimeScope lifetimeScope,
         DataManipulationOptions defaultDataManipulationOptions)
         : base(lifetimeScope, defaultDataManipulationOptions)
@@ -67,9 +65,11 @@ public class AlteredDataEntityRepository<TEntity, TKey>
 
     private async Task ProcessEntities<TItem>(IEnumerable<TItem> entities,
     Action<TItem, TItem> checkAction,
-        DefaultDbContext dbContext, DataManipulationOptions options) where TItem : class
+        DefaultDbContext dbContext, DataManipulationOptions options, HashSet<object> processedItems = null) where TItem : class
     {
-        var processedItems = _processedItems.Value ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
+        // Items already handled in this call are skipped, so a child that refers back to its
+        // parent does not recurse without end.
+        processedItems ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
 
         foreach (var item in entities)
         {
@@ -112,7 +112,7 @@ public class AlteredDataEntityRepository<TEntity, TKey>
                         }
 
                         await ProcessEntities(new object[] { referenceEntry.CurrentValue },
-                            null, dbContext, options);
+                            null, dbContext, options, processedItems);
                     }
 
                     foreach (var collection in entry.Collections)
@@ -141,7 +141,7 @@ public class AlteredDataEntityRepository<TEntity, TKey>
                             dbContext.Remove(notModifiedItem);
                         }
 
-                        await ProcessEntities(items, null, dbContext, options);
+                        await ProcessEntities(items, null, dbContext, options, processedItems);
                     }
                 }
 
