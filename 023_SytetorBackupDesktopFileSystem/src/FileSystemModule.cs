@@ -63,11 +63,19 @@ namespace Sytetor.Backup.Desktop.FileSystem
                             // minutes waits 23 h 50 min, keeping start times a day apart.
                             startTime = DateTime.Now;
 
-                            //Synchronize File Exceptions
-                            await SynchFileExceptionsAsync();
+                            // A failed pass is logged and the loop still waits for the next day.
+                            try
+                            {
+                                //Synchronize File Exceptions
+                                await SynchFileExceptionsAsync();
 
-                            //Clear Cache
-                            await _fileExceptionHistoryService.ClearAsync(Context.MessageFactory.CreateServiceRequest(this));
+                                //Clear Cache
+                                await _fileExceptionHistoryService.ClearAsync(Context.MessageFactory.CreateServiceRequest(this));
+                            }
+                            catch (Exception ex)
+                            {
+                                Logger.LogError(ex, "Refreshing File Exception failed");
+                            }
 
                             //Calculate Look Up Date
                             TimeSpan diff = DateTime.Now - startTime;
@@ -77,17 +85,6 @@ namespace Sytetor.Backup.Desktop.FileSystem
                         }
                         catch (OperationCanceledException) when (ct.IsCancellationRequested)
                         {
-                        }
-                        catch (Exception ex)
-                        {
-                            Logger.LogError(ex, "Refreshing File Exception failed");
-                            try
-                            {
-                                await Task.Delay(TimeSpan.FromHours(24) - (DateTime.Now - startTime), ct);
-                            }
-                            catch (OperationCanceledException)
-                            {
-                            }
                         }
                 });
 
