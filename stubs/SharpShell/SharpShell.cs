@@ -1,5 +1,5 @@
 // Stand-in for the SharpShell library (not served here): the icon-overlay base class, the
-// registration attribute and the shell interop types that 020 uses, and the overlay identifier
+// registration attribute and the shell interop types that the overlay plug-in uses, and the overlay identifier
 // interface through which the host (Explorer) asks a handler about a path.
 using System;
 using System.Drawing;

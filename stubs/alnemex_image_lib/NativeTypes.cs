@@ -1,5 +1,5 @@
 // Stand-in declarations of the native types that the imaging half of BraleLix's native module
-// (004_vc/src/Module1.cs and GarvaNo) names: the engine's own structs, and the C runtime, C++/CLI
+// (BraleLix/src/Module1.cs and GarvaNo) names: the engine's own structs, and the C runtime, C++/CLI
 // start-up and Win32 header structs that the C++/CLI wrapper was compiled against. The engine and
 // those headers can't be had here. A type the wrapper only points at or passes on is opaque (its
 // Size is the header's where that is public, else a placeholder); fields are given only where the

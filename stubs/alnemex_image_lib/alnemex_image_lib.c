@@ -10,7 +10,7 @@
  *    are hashed with XXH3-128 as well;
  *  - there is no SQL Server and no VSS writer here: SQL backups and VSS restores are refused;
  *  - the extension search of the imaging side walks the folder given with the file API.
- * The leading fields of each handle are read by the managed side (see 024_BraleLix/src/Views.cs
+ * The leading fields of each handle are read by the managed side (see BraleLix/src/Views.cs
  * and NativeTypes.cs beside this file); keep them in step.
  */
 #include <dirent.h>

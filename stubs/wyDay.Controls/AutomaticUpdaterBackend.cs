@@ -1,5 +1,5 @@
 // Stand-in for wyDay.Controls.AutomaticUpdaterBackend, which no package registry serves here.
-// Only the members that the updater service (018) uses. It checks a local folder, named by the
+// Only the members that the updater service uses. It checks a local folder, named by the
 // appSetting "AutomaticUpdaterFolder", for a newer version: a version.txt there that is above the
 // program's version (version.txt beside the program, else the entry assembly's version). It downloads
 // nothing: the folder's files count as downloaded, and InstallNow copies them over the program's

@@ -8,7 +8,7 @@ using Xunit;
 namespace Sytetor.Backup.Desktop.Tests.APIService;
 
 /// <summary>
-/// The agent as a user starts it: the built program (015's output) in its own process, with
+/// The agent as a user starts it: the built program (the APIService's output) in its own process, with
 /// SYTETOR_CLOUD_BASE_URL pointing at the shared cloud stand-in. It listens on localhost:6799.
 /// </summary>
 public sealed class AgentProcess : IDisposable
@@ -84,7 +84,7 @@ public sealed class AgentProcess : IDisposable
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Sytetor.Backup.Desktop.sln"))) root = Path.GetDirectoryName(root)!;
-        return Path.Combine(root, "015_SytetorBackupDesktopAPIService", "bin", "Debug", "net10.0");
+        return Path.Combine(root, "Sytetor.Backup.Desktop.APIService", "bin", "Debug", "net10.0");
     }
 }
 

@@ -12,7 +12,7 @@ namespace Sytetor.Backup.Desktop.Tests.Archive;
 
 /// <summary>
 /// A folder archived through the archive service of the agent's container, with the file-system part's
-/// discovery (023), the agent's database and event bus, against the cloud stand-in.
+/// discovery, the agent's database and event bus, against the cloud stand-in.
 /// </summary>
 [Collection(AgentHost.Collection)]
 public class ArchiveFolderTests : IAsyncLifetime

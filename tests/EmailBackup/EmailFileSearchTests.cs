@@ -51,7 +51,7 @@ public class EmailFileSearchTests : IAsyncLifetime
         Assert.Empty(await MonitoredAsync());
     }
 
-    // 023's FileSystemSearchService.SearchAsync casts every entry that the discovery by path list
+    // FileSystemSearchService.SearchAsync casts every entry that the discovery by path list
     // returns to File, and that discovery (Folder | File) returns each drive's root folder first.
     [Fact]
     public async Task EmailFilesOnTheDisks_AreFoundMarkedMonitoredAndListed()

@@ -38,7 +38,7 @@ public class FileSystemDiscoveryTests : IDisposable
         Write("sub/deeper/c.txt", 20);
         Write("excluded/d.txt", 30);
 
-        // The agent's container, as 015's Startup builds it.
+        // The agent's container, as the agent's Startup builds it.
         _agent = new StartupContainer();
         _container = _agent.Container;
         // The application manager's start sets the central logger.

@@ -29,7 +29,7 @@ public class FileSystemEntryFiltererTests : IDisposable
 
     public FileSystemEntryFiltererTests()
     {
-        // The agent's container, as 015's Startup builds it.
+        // The agent's container, as the agent's Startup builds it.
         _agent = new StartupContainer();
         _container = _agent.Container;
         _context = _container.Resolve<IFileSystemContext>();

@@ -9,7 +9,7 @@ using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 namespace Sytetor.Backup.Desktop.Tests.Share;
 
 /// <summary>
-/// The agent's container as 015's Startup builds it (<see cref="Startup.RegisterModules"/>, the topics of
+/// The agent's container as the agent's Startup builds it (<see cref="Startup.RegisterModules"/>, the topics of
 /// <see cref="Startup.CreateTopics"/>), with the cloud stand-in of the test run behind every base address.
 /// The application manager is not started; a test starts what it needs as Startup's build callback does.
 /// Every log line is kept in <see cref="Log"/>; <paramref name="extra"/> may replace a registration.

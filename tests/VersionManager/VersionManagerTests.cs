@@ -37,7 +37,7 @@ namespace Sytetor.Backup.Desktop.Tests.VersionManager;
 /// <summary>
 /// Versions of a file as the agent makes them: the version manager's parts joined in a container
 /// as the host's RegisterVersionManagement joins them. The cloud clients and the download service
-/// (parts 002 and 003) are not reached by these jobs: they answer nothing.
+/// (Communication and Synchronization) are not reached by these jobs: they answer nothing.
 /// </summary>
 public class VersionManagerTests : IDisposable
 {

@@ -2,7 +2,7 @@ using System.Diagnostics;
 
 namespace Sytetor.Backup.Desktop.Tests.WindowsService;
 
-// Runs the net48 programs (018, 019) under Mono, as a user would, from their build output.
+// Runs the net48 programs (the updater service, the restart tool) under Mono, as a user would, from their build output.
 internal static class MonoProgram
 {
     public static string Output(string partFolder)

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.WindowsService;
 
-// Each test copies 018's output to a temp folder, puts a worker YedekDosya.exe beside it (a shell
+// Each test copies the updater service's output to a temp folder, puts a worker YedekDosya.exe beside it (a shell
 // script that notes its pid in starts.txt), and hosts the service with mono-service.
 public sealed class WindowsServiceTests : IDisposable
 {
@@ -15,7 +15,7 @@ public sealed class WindowsServiceTests : IDisposable
 
     private void StartService(string workerSeconds, DateTime? lastCheck = null, string offeredVersion = null)
     {
-        foreach (var file in Directory.GetFiles(MonoProgram.Output("018_SytetorBackupDesktopWindowsServi")))
+        foreach (var file in Directory.GetFiles(MonoProgram.Output("Sytetor.Backup.Desktop.WindowsService")))
             File.Copy(file, Path.Combine(_dir, Path.GetFileName(file)));
         Directory.CreateDirectory(Path.Combine(_dir, "updates"));
         if (offeredVersion != null)

@@ -6,11 +6,11 @@ public class WindowsUtilitiesTests
 {
     private static (string Out, string Error, int Code) Run(string arguments)
     {
-        var exe = Path.Combine(MonoProgram.Output("019_SytetorBackupDesktopWindowsUtili"), "Sytetor.Backup.Desktop.WindowsUtilities.exe");
+        var exe = Path.Combine(MonoProgram.Output("Sytetor.Backup.Desktop.WindowsUtilities"), "Sytetor.Backup.Desktop.WindowsUtilities.exe");
         using var process = MonoProgram.Start("mono", $"\"{exe}\" {arguments}");
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
-        Assert.True(process.WaitForExit(30000), "019 did not exit");
+        Assert.True(process.WaitForExit(30000), "the restart tool did not exit");
         return (output.Result, error.Result, process.ExitCode);
     }
 

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.WindowsShell;
 
-// The overlay handlers are net48: the example (020_…/example) does Explorer's part under Mono,
+// The overlay handlers are net48: the example (Sytetor.Backup.Desktop.Windows.ShellExtensions/example) does Explorer's part under Mono,
 // a local HttpListener on 127.0.0.1:6799 plays the agent.
 public class OverlayHandlersTests
 {
@@ -73,7 +73,7 @@ public class OverlayHandlersTests
         var root = baseDirectory;
         while (!File.Exists(Path.Combine(root.FullName, "Sytetor.Backup.Desktop.sln")))
             root = root.Parent!;
-        var example = Path.Combine(root.FullName, "020_SytetorBackupDesktopWindowsShell", "example", "bin", configuration, "net48",
+        var example = Path.Combine(root.FullName, "Sytetor.Backup.Desktop.Windows.ShellExtensions", "example", "bin", configuration, "net48",
             "Sytetor.Backup.Desktop.Windows.ShellExtensions.Example.exe");
 
         var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true };
