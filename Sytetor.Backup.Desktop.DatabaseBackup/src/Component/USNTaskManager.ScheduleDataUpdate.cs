@@ -62,9 +62,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             });
             // Both directories are trimmed and null becomes empty, so whitespace-only differences
             // or a null versus empty path do not count as a temp directory change.
-            string text = (databaseBackupTask.BackupTempDirectory ?? string.Empty).Trim();
+            string oldTempDirectory = (databaseBackupTask.BackupTempDirectory ?? string.Empty).Trim();
             taskData.BackupTempDirectory = (taskData.BackupTempDirectory ?? string.Empty).Trim();
-            bool flag = !text.Equals(taskData.BackupTempDirectory);
+            bool isDatabaseFilePathChange = !oldTempDirectory.Equals(taskData.BackupTempDirectory);
             // One-time and daily schedules need a cron string, periodic schedules need a positive
             // period; other types are not checked here. These returns happen before the task is
             // registered as changing.
@@ -146,28 +146,28 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 // The request is mapped to a fresh ScheduleData before being turned into
                 // parameters.
                 AddTaskParameters(Context.Mapper.Map<ScheduleData>((object)taskData), task.TaskParameters as List<TaskParameter>);
-                IServiceResponse<TaskBase> val = await _taskSchedulingService.UpdateScheduledTaskAsync(((IComponent<ITaskSchedulingContext>)_taskSchedulingService).Context.MessageFactory.CreateServiceRequest<TaskBase>(this, task, default(CancellationToken)));
+                IServiceResponse<TaskBase> scheduleResponse = await _taskSchedulingService.UpdateScheduledTaskAsync(((IComponent<ITaskSchedulingContext>)_taskSchedulingService).Context.MessageFactory.CreateServiceRequest<TaskBase>(this, task, default(CancellationToken)));
                 // On scheduler failure the old schedule is restored and an exception is thrown;
                 // database changes made above are not rolled back.
-                if (!val.IsSuccessful)
+                if (!scheduleResponse.IsSuccessful)
                 {
                     Logger.LogWarning("Failed to reschedule scheduling task! Reverting to old schedule...");
-                    val = await _taskSchedulingService.UpdateScheduledTaskAsync(((IComponent<ITaskSchedulingContext>)_taskSchedulingService).Context.MessageFactory.CreateServiceRequest<TaskBase>(this, oldTask, default(CancellationToken)));
-                    if (!val.IsSuccessful)
+                    scheduleResponse = await _taskSchedulingService.UpdateScheduledTaskAsync(((IComponent<ITaskSchedulingContext>)_taskSchedulingService).Context.MessageFactory.CreateServiceRequest<TaskBase>(this, oldTask, default(CancellationToken)));
+                    if (!scheduleResponse.IsSuccessful)
                     {
                         Logger.LogError("Failed to revert old scheduler!");
                     }
-                    throw Context.MessageFactory.CreateComponentException(this, "Failed to reschedule schedule task!", val.Exception);
+                    throw Context.MessageFactory.CreateComponentException(this, "Failed to reschedule schedule task!", scheduleResponse.Exception);
                 }
-                task = val.Data;
-                TaskBaseInfo? obj = await _databaseBackupApiClient.UpdateTaskBaseAsync(task);
+                task = scheduleResponse.Data;
+                TaskBaseInfo? updatedTaskBaseInfo = await _databaseBackupApiClient.UpdateTaskBaseAsync(task);
                 // If the server rejects the update, only the local schedule is reverted and null
                 // is returned, leaving the saved task and item changes in place.
-                if (obj == null)
+                if (updatedTaskBaseInfo == null)
                 {
                     Logger.LogWarning("Task could not be updated! Reverting to the old schedule...");
-                    val = await _taskSchedulingService.UpdateScheduledTaskAsync(((IComponent<ITaskSchedulingContext>)_taskSchedulingService).Context.MessageFactory.CreateServiceRequest<TaskBase>(this, oldTask, default(CancellationToken)));
-                    if (!val.IsSuccessful)
+                    scheduleResponse = await _taskSchedulingService.UpdateScheduledTaskAsync(((IComponent<ITaskSchedulingContext>)_taskSchedulingService).Context.MessageFactory.CreateServiceRequest<TaskBase>(this, oldTask, default(CancellationToken)));
+                    if (!scheduleResponse.IsSuccessful)
                     {
                         Logger.LogError("Failed to revert old scheduler!");
                     }
@@ -176,7 +176,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 // Only when the temp directory changed are stored backup file paths repointed to
                 // the new directory, keeping each file name; items without a backup file or whose
                 // file record is gone are skipped.
-                if (flag)
+                if (isDatabaseFilePathChange)
                 {
                     foreach (DatabaseBackupItem item in backupEnabledBackupItems)
                     {
@@ -187,8 +187,8 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File file = await _fileRepo.GetAsync(item.BackupFileId.Value, Array.Empty<string>());
                         if (file != null)
                         {
-                            string text2 = Path.Combine(databaseBackupTask.BackupTempDirectory, Path.GetFileName(file.Path));
-                            file.Path = text2;
+                            string newFilePath = Path.Combine(databaseBackupTask.BackupTempDirectory, Path.GetFileName(file.Path));
+                            file.Path = newFilePath;
                             await _fileRepo.UpdateAsync(file, delegate(DataManipulationOptions options)
                             {
                                 // Turns off the default property ignoring so the changed Path is
