@@ -245,7 +245,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             databaseBackupTask.CloudId = databaseBackupTaskAtCloud?.Id ?? databaseBackupTask.CloudId;
 
-            var result2 = true;
+            var taskBaseUpdated = true;
 
             // The base task mirrors the status and status date of the database backup task; a
             // missing base task leaves the result true.
@@ -259,16 +259,16 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 {
                     taskBase.StatusType = databaseBackupTask.StatusType;
 
-                    result2 = await taskBaseRepository.UpdateAsync(taskBase) != null;
+                    taskBaseUpdated = await taskBaseRepository.UpdateAsync(taskBase) != null;
                 }
             }
 
             // Status updates are not written to the database backup task row here and their cloud
             // result is ignored; only the base task outcome is returned.
             if (!isStatusUpdate)
-                return await databaseBackupTaskRepository.UpdateAsync(databaseBackupTask) != null && databaseBackupTaskAtCloud != null && result2;
+                return await databaseBackupTaskRepository.UpdateAsync(databaseBackupTask) != null && databaseBackupTaskAtCloud != null && taskBaseUpdated;
 
-            return result2;
+            return taskBaseUpdated;
         }
 
         public virtual async Task<bool> PrepareDatabaseBackupItemsAsync(IEnumerable<DatabaseBackupItem> databaseBackupItems)

@@ -89,13 +89,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 "{OldTaskParameters}", taskBase.Name, taskData.TaskName, taskBase.Description, taskData.TaskDescription, taskBase.TaskSchedule.CronString, taskData.CronString, databaseBackupTask.UserName, taskData.UserName, databaseBackupTask.DatabaseFilePath, taskData.DatabaseFilePath, databaseBackupTask.BackupNewDbs, taskData.BackupNewDatabases, databaseBackupTask.BackupTempDirectory, taskData.BackupTempDirectory, string.Join(",", taskData.DatabaseList), taskData.TaskSchedulingEnabled, taskData.ScheduleType, taskData.StartTime, taskData.DailyTimeType, taskData.Days, taskData.Months, taskData.PeriodicTimeType, taskData.Period, taskData.WeeklyTimeType, taskData.WeeklyTimeDay, oldTaskParameters);
             // Holds the stored temp directory, trimmed, so that whitespace-only differences are
             // not treated as a directory change.
-            string lastBackupFileNameRegex = (databaseBackupTask.BackupTempDirectory ?? string.Empty).Trim();
+            string oldTempDirectory = (databaseBackupTask.BackupTempDirectory ?? string.Empty).Trim();
 
             taskData.BackupTempDirectory = (taskData.BackupTempDirectory ?? string.Empty).Trim();
 
             // Decides whether stored backup file paths are moved at the end; compared after both
             // sides are trimmed and null is mapped to empty.
-            bool isDatabaseFilePathChange = !lastBackupFileNameRegex.Equals(taskData.BackupTempDirectory);
+            bool isDatabaseFilePathChange = !oldTempDirectory.Equals(taskData.BackupTempDirectory);
             // At and Every schedules need a cron string; this check runs before the task is marked
             // as changing, so returning null leaves nothing to undo.
             if ((taskData.ScheduleType == Interoperability.Domains.TaskScheduling.Models.TaskScheduleType.Cron || taskData.ScheduleType == Interoperability.Domains.TaskScheduling.Models.TaskScheduleType.Calendar) && string.IsNullOrEmpty(taskData.CronString)) {
