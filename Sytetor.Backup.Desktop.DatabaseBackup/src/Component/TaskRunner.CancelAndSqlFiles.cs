@@ -43,7 +43,7 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
         // marked failed, not cancelled, and the method returns early without touching its items,
         // uploads or history.
         if (!_executionData.ContainsKey(databaseBackupTask.Id)
-            && databaseBackupTask.StatusTypeId == (long)Context.Data.Lookup.DatabaseBackupStatusInProgress.Id)
+            && databaseBackupTask.StatusTypeId == Context.Data.Lookup.DatabaseBackupStatusInProgress.Id)
         {
             // Task is stucked because of an unexpected case. Cancel directly.
             Logger.LogDebug("Task is stucked. Status will be failed directly.");
