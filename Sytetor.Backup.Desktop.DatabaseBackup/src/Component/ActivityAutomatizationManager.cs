@@ -300,8 +300,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 			var response = await _databaseBackupService.GetDatabaseBackupTaskAsync(request);
 			response.ThrowIfFailed("Couldn't get database backup task!");
 
-			var result = _mapper.Map<AutomatizationDatabaseBackupTaskDto>(response.Data);
-			return result;
+			return _mapper.Map<AutomatizationDatabaseBackupTaskDto>(response.Data);
 		}
 		public IEnumerable<AutomatizationDatabaseBackupItemSummaryDto> SetAllDatabase(DatabaseTaskConfig task)
 		{
@@ -329,8 +328,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 			var response = await _databaseBackupService.CreateDatabaseBackupTaskAsync(request);
 			response.ThrowIfFailedOrNull($"Invalid response!");
 
-			var result = _mapper.Map<AutomatizationDatabaseBackupTaskDto>(response.Data);
-			return result;
+			return _mapper.Map<AutomatizationDatabaseBackupTaskDto>(response.Data);
 		}
 
 		public async Task<AutomatizationDatabaseBackupTaskDto> UpdateDatabaseBackupTaskAsync(AutomatizationDatabaseBackupTaskDto databaseBackupTask)
@@ -341,8 +339,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 			var response = await _databaseBackupService.UpdateDatabaseBackupTaskAsync(request);
 			response.ThrowIfFailedOrNull($"Invalid response!");
 
-			var result = _mapper.Map<AutomatizationDatabaseBackupTaskDto>(response.Data);
-			return result;
+			return _mapper.Map<AutomatizationDatabaseBackupTaskDto>(response.Data);
 		}
 
 

@@ -257,8 +257,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 databaseBackupTask.Password,
                 databaseManagerBase is FirebirdManager ? databaseBackupItem.DbName : String.Empty);
 
-            var detectResult = await databaseManagerBase.DetectEncryptionAsync(connectionInfo, databaseBackupItem, ct);
-            return detectResult;
+            return await databaseManagerBase.DetectEncryptionAsync(connectionInfo, databaseBackupItem, ct);
         }
     }
 }

@@ -109,8 +109,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     // sort by their number. With "2.5" the order is 2.5, 5.0, 4.0, 3.0, 2.1, 2.0.
                     // If the version was never read, it stays empty and the order is newest to
                     // oldest.
-                    var version = item == $"Firebird_{fireBirdVersion}" ? 100.0f : float.Parse(item.Replace("Firebird_", ""));
-                    return version;
+                    return item == $"Firebird_{fireBirdVersion}" ? 100.0f : float.Parse(item.Replace("Firebird_", ""));
                 });
 
                 string firebirdBackupUtilityPath = string.Empty;

@@ -181,8 +181,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     var raw = await command.ExecuteScalarAsync(ct);
                     if (raw == null || raw == DBNull.Value) return (bool?)null;
 
-                    var encrypted = System.Convert.ToInt32(raw) == 1;
-                    return encrypted;
+                    return System.Convert.ToInt32(raw) == 1;
                 },
                 // Strategy 3: Database encryption key state.
                 async () =>

@@ -43,8 +43,7 @@ public class MsSqlUSNManager(ILifetimeScope lifetimeScope, IDataEntityRepository
         db.BackupFile = await _fileRepository.FirstOrDefaultAsync(item => item.Path == filePath) ??
                         Context.ObjectFactory.CreateBackupFileAsync(filePath);
         db.BackupFile.FileVersioningType = FileVersioningType.Usn;
-        db = await _taskDbRepo.UpdateAsync(db);
-        return db;
+        return await _taskDbRepo.UpdateAsync(db);
     }
 
     public override Task<ConnectionTestResult> CheckConnectionAsync(DatabaseConnectionInfo info)

@@ -120,9 +120,7 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
         // below enumerates it.
         var synchInfosOfConcern = dbe.Data.Where(synchInfo =>
                                                  {
-                                                     var anyFileExist = databaseBackupFilesOfConcern.Any(file => file.Path == synchInfo.Path);
-
-                                                     return anyFileExist;
+                                                     return databaseBackupFilesOfConcern.Any(file => file.Path == synchInfo.Path);
                                                  });
 
         // One request object is reused, and each call only sets its FileId.
@@ -206,10 +204,7 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
         // is empty when no other item shares it.
         var databaseBackupItemsByCloudFileId = (await _taskManager.GetDatabaseBackupItemsByCloudFileId(cloudFileId)).ToList();
 
-        var anotherDatabaseBackupItemsByCloudFileId = databaseBackupItemsByCloudFileId.Where(dbbi => dbbi.Id != databaseBackupItemId)
-                                                                                      .ToList();
-
-        return anotherDatabaseBackupItemsByCloudFileId;
+        return databaseBackupItemsByCloudFileId.Where(dbbi => dbbi.Id != databaseBackupItemId).ToList();
     }
 
     #endregion
