@@ -159,7 +159,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
             // When the root folder has its own sync token, the handler's token is linked to both
             // it and the service token, so stopping either cancels the handling.
-            var tkn = _cancellationData.TryGetValue(arg.RootFolderId, out var folderSyncCtsPair) ? CancellationTokenSource.CreateLinkedTokenSource(base.CancellationTokenSource.Token, folderSyncCtsPair.Token).Token : base.CancellationTokenSource.Token;;
+            var cancellationToken = _cancellationData.TryGetValue(arg.RootFolderId, out var folderSyncCtsPair) ? CancellationTokenSource.CreateLinkedTokenSource(base.CancellationTokenSource.Token, folderSyncCtsPair.Token).Token : base.CancellationTokenSource.Token;
 
             // Handle Folder Rename
             if (arg.ChangeType == FileSystemChangeTypes.Renamed && !arg.IsFile)
@@ -191,18 +191,18 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
                         // The discovery token has just been disposed, so only the service-wide
                         // token is used from here on.
-                        tkn = CancellationTokenSource.Token;
+                        cancellationToken = CancellationTokenSource.Token;
                     }
                 }
             }
 
             if (arg.IsFile)
             {
-                await _fileManager.HandleChangeAsync(arg, tkn);
+                await _fileManager.HandleChangeAsync(arg, cancellationToken);
             }
             else
             {
-                await _folderManager.HandleChangeAsync(arg, tkn);
+                await _folderManager.HandleChangeAsync(arg, cancellationToken);
             }
         }
         catch (Exception ex)

@@ -140,9 +140,9 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
         // Blocked directories match only on the whole path (ignoring case on Windows), so a
         // subfolder of a blocked directory is not rejected by this check.
-        var permitted = _folderConfiguration.BlockedDirectories.FirstOrDefault(f => f.Equals(folderPath, Context.Runtime.CurrentPlatform == Platform.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
+        var blockedDirectory = _folderConfiguration.BlockedDirectories.FirstOrDefault(f => f.Equals(folderPath, Context.Runtime.CurrentPlatform == Platform.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
 
-        if (permitted != null)
+        if (blockedDirectory != null)
             throw Context.MessageFactory.CreateComponentException(this,
                 $"The blocked directory cannot be monitored! Path: {folderPath}");
 
@@ -150,25 +150,25 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         {
             // The profile check rejects the profiles directory's parents and its contents,
             // according to the relationship HasRelationTo reports.
-            var result1 = folderPath.HasRelationTo(Context.Runtime.UserProfilesDirectoryPath,
-                out FileSystemEntry.FilesystemEntryRelationship relationship1);
+            var isRelatedToUserProfiles = folderPath.HasRelationTo(Context.Runtime.UserProfilesDirectoryPath,
+                out FileSystemEntry.FilesystemEntryRelationship userProfilesRelationship);
             
-            if (result1 && (relationship1 is FileSystemEntry.FilesystemEntryRelationship.Child or FileSystemEntry.FilesystemEntryRelationship.GrandChild
-                || relationship1 is FileSystemEntry.FilesystemEntryRelationship.Parent or FileSystemEntry.FilesystemEntryRelationship.GrandParent))
+            if (isRelatedToUserProfiles && (userProfilesRelationship is FileSystemEntry.FilesystemEntryRelationship.Child or FileSystemEntry.FilesystemEntryRelationship.GrandChild
+                || userProfilesRelationship is FileSystemEntry.FilesystemEntryRelationship.Parent or FileSystemEntry.FilesystemEntryRelationship.GrandParent))
                 throw Context.MessageFactory.CreateComponentException(this,
                     $"Monitoring of a user's profile root folder is disallowed! Path: {folderPath}");
         }
         
         if (!string.IsNullOrWhiteSpace(Context.Runtime.OrganizationWorkspacePath))
         {
-            var result2 = folderPath.HasRelationTo(Context.Runtime.OrganizationWorkspacePath,
-                out FileSystemEntry.FilesystemEntryRelationship relationship2);
+            var isRelatedToWorkspace = folderPath.HasRelationTo(Context.Runtime.OrganizationWorkspacePath,
+                out FileSystemEntry.FilesystemEntryRelationship workspaceRelationship);
 
             // Workspace paths are rejected when equal to, inside, or containing the workspace
             // directory.
-            if (result2 && (relationship2 is FileSystemEntry.FilesystemEntryRelationship.Child or FileSystemEntry.FilesystemEntryRelationship.GrandChild
-                || relationship2 == FileSystemEntry.FilesystemEntryRelationship.Self
-                || relationship2 is FileSystemEntry.FilesystemEntryRelationship.Parent or FileSystemEntry.FilesystemEntryRelationship.GrandParent))
+            if (isRelatedToWorkspace && (workspaceRelationship is FileSystemEntry.FilesystemEntryRelationship.Child or FileSystemEntry.FilesystemEntryRelationship.GrandChild
+                || workspaceRelationship == FileSystemEntry.FilesystemEntryRelationship.Self
+                || workspaceRelationship is FileSystemEntry.FilesystemEntryRelationship.Parent or FileSystemEntry.FilesystemEntryRelationship.GrandParent))
                 throw Context.MessageFactory.CreateComponentException(this,
                     $"Monitoring of the workspace directories of {Context.Runtime.Configuration.OrganizationName} apps is disallowed! Path: {folderPath}");
         }
@@ -177,11 +177,11 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             Context.MessageFactory.CreateServiceRequest(this));
             
         // Matching ignores case only on Windows, where file paths are case-insensitive.
-        var permitted2 = dataList.Data.FirstOrDefault(databaseBackupTask =>
+        var databaseBackupTaskUsingFolder = dataList.Data.FirstOrDefault(databaseBackupTask =>
             databaseBackupTask.BackupTempDirectory!.Contains(folderPath, 
                 Context.Runtime.CurrentPlatform == Platform.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal));
 
-        if (permitted2 != null)
+        if (databaseBackupTaskUsingFolder != null)
         {
             throw Context.MessageFactory.CreateComponentException(this,
                 $"The directory used as the temp directory in the database backup task cannot be monitored! Path: {folderPath}");

@@ -168,9 +168,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             // allocated heap estimate exceeds 900,000,000 bytes (about 858 MiB).
             // GetTotalMemory(false) does not wait for a collection first, so the estimate can
             // include garbage that is already unreachable.
-            _userFolderSyncGarbageCollectionBlock = new ActionBlock<int>((ic) =>
+            _userFolderSyncGarbageCollectionBlock = new ActionBlock<int>((itemCount) =>
             {
-                if (ic > MinItemCountSubjectToForcedGc && GC.GetTotalMemory(false) > 900000000)
+                if (itemCount > MinItemCountSubjectToForcedGc && GC.GetTotalMemory(false) > 900000000)
                 {
                     GC.Collect();
                 }
@@ -194,9 +194,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             _serviceFolderSyncExecutionBlock = new TransformBlock<FolderSyncInputV2, int>(StartFolderSyncAsync,
                 new ExecutionDataflowBlockOptions { MaxDegreeOfParallelism = 5, CancellationToken = CancellationTokenSource.Token });
 
-            _serviceFolderSyncGarbageCollectionBlock = new ActionBlock<int>((ic) =>
+            _serviceFolderSyncGarbageCollectionBlock = new ActionBlock<int>((itemCount) =>
             {
-                if (ic > MinItemCountSubjectToForcedGc && GC.GetTotalMemory(false) > 900000000)
+                if (itemCount > MinItemCountSubjectToForcedGc && GC.GetTotalMemory(false) > 900000000)
                 {
                     GC.Collect();
                 }
