@@ -40,7 +40,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             var pagination = Context.ObjectFactory.CreatePaginationInformation(
                 paginationRequest.Page,
                 paginationRequest.PerPage,
-                (long)totalRecords);
+                totalRecords);
 
             var response = Context.ObjectFactory.CreateFilesPageResponse(result, pagination);
 

@@ -57,8 +57,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
     public async Task<IServiceResponse<IEnumerable<MonitoredFolder>>> GetRootFoldersAsync(
         IServiceRequest<RootFoldersQuery> request)
     {
-        var result = await TryServiceResponseAsync(() => GetRootFoldersAsync((Interoperability.Base.Interaction.Message.IMessage<RootFoldersQuery>)request));
-        return result;
+        return await TryServiceResponseAsync(() => GetRootFoldersAsync((Interoperability.Base.Interaction.Message.IMessage<RootFoldersQuery>)request));
     }
 
     private async Task<bool> VerifyUploadAsync(SynchronizationEvent se)

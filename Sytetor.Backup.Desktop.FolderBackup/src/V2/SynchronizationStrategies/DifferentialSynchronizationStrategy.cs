@@ -771,7 +771,6 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
         _folderBackupService ??= Context.Services.FolderBackupService;
         var monitoredSyncResponse =
             await _folderBackupService.GetRootFoldersAsync(_getRootFoldersServiceRequest);
-        var monitoredFolder = monitoredSyncResponse.Data.FirstOrDefault(item => item.Id == monitoredFolderId);
-        return monitoredFolder;
+        return monitoredSyncResponse.Data.FirstOrDefault(item => item.Id == monitoredFolderId);
     }
 }
