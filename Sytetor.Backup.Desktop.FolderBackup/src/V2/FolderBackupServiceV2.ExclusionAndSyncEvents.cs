@@ -183,14 +183,14 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
     private void CollectGarbageOnFolderBackupStart(int numberOfItemsProcessed)
     {
-        // numberOfItemsProcessed > -1 is passed as the flag, so it is false only for negative
-        // counts.
-        Context.Runtime.CollectGarbage(numberOfItemsProcessed > -1);
+        // numberOfItemsProcessed > MinItemCountSubjectToForcedGc is passed as the flag, so it is
+        // false only for negative counts.
+        Context.Runtime.CollectGarbage(numberOfItemsProcessed > MinItemCountSubjectToForcedGc);
     }
 
     private void CollectGarbageOnFolderBackupEnd(int numberOfItemsProcessed)
     {
-        Context.Runtime.CollectGarbage(numberOfItemsProcessed > -1);
+        Context.Runtime.CollectGarbage(numberOfItemsProcessed > MinItemCountSubjectToForcedGc);
     }
 
     private async Task HandleSynchronizationStarted(SynchronizationEvent se)
