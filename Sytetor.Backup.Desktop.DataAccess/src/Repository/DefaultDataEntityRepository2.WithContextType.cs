@@ -211,8 +211,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 				{
 					// AsNoTracking means the returned entity is detached. Changes to it are stored
 					// only through the update methods.
-					var result = await IncludeNavigationProperties(dbSet.AsNoTracking(), navigationPropertyPathsToInclude).FirstOrDefaultAsync(entity => entity.Id.Equals(id));
-					return result;
+					return await IncludeNavigationProperties(dbSet.AsNoTracking(), navigationPropertyPathsToInclude).FirstOrDefaultAsync(entity => entity.Id.Equals(id));
 				},
 				false,
 				true
@@ -226,8 +225,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 				DataAccessMode.Read,
 				async (TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
-					var result = await IncludeNavigationProperties(dbSet.AsNoTracking(), navigationPropertyPathsToInclude).ToListAsync();
-					return result;
+					return await IncludeNavigationProperties(dbSet.AsNoTracking(), navigationPropertyPathsToInclude).ToListAsync();
 				},
 				false,
 				true
@@ -241,8 +239,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 				DataAccessMode.Read,
 				async (TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
-					var result = await IncludeNavigationProperties(dbSet.AsNoTracking().Where(predicate), navigationPropertyPathsToInclude).ToListAsync();
-					return result;
+					return await IncludeNavigationProperties(dbSet.AsNoTracking().Where(predicate), navigationPropertyPathsToInclude).ToListAsync();
 				},
 				false,
 				true
@@ -282,8 +279,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 				DataAccessMode.Read,
 				async (TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
-					var result = await IncludeNavigationProperties(dbSet.AsNoTracking(), navigationPropertyPaths).FirstOrDefaultAsync(predicate);
-					return result;
+					return await IncludeNavigationProperties(dbSet.AsNoTracking(), navigationPropertyPaths).FirstOrDefaultAsync(predicate);
 				},
 				false,
 				true
