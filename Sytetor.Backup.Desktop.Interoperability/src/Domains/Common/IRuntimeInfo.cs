@@ -216,12 +216,12 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common {
             _configurationBuilder.AddJsonFile("appsettings.json");
             var _configuration = _configurationBuilder.Build();
 
-            var builder0 = _configuration.GetSection("AppConfiguration").Get<AppConfiguration>();
+            var appConfiguration = _configuration.GetSection("AppConfiguration").Get<AppConfiguration>();
 
-            var builder1 = new AppConfiguration();
-            _configuration.GetSection("AppConfiguration").Bind(builder1);
+            var boundAppConfiguration = new AppConfiguration();
+            _configuration.GetSection("AppConfiguration").Bind(boundAppConfiguration);
 
-            return builder0;
+            return appConfiguration;
         }))();
 
         static CoreApiConfiguration CoreApiS { get; } = new();
