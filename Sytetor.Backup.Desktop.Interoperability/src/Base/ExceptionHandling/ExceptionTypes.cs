@@ -46,11 +46,8 @@ public class ComponentExceptionBase : Exception
 
     private string GenerateStackTrace()
     {
-        var enviroment = Environment.NewLine;
-
         var frames = (new StackTrace(true)).GetFrames()?.Select(frame => frame.ToString()).ToList();
-        var stackTrace = string.Join(enviroment, frames ?? Array.Empty<string>().AsEnumerable());
-        return stackTrace;
+        return string.Join(Environment.NewLine, frames ?? Array.Empty<string>().AsEnumerable());
     }
 
     private string GetStackTrace()
