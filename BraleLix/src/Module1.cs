@@ -1383,7 +1383,7 @@ internal partial class Module1
 		if (ManagedValueHandle != null)
 		{
 			IntPtr intPtr = new IntPtr(ManagedValueHandle);
-			return (ValueType)GCHandle.FromIntPtr(intPtr);
+			return GCHandle.FromIntPtr(intPtr);
 		}
 		return null;
 	}

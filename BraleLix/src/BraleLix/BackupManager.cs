@@ -123,10 +123,10 @@ namespace BraleLix
 		/// </summary>
 		public unsafe string End()
 		{
-			sbyte* text = stackalloc sbyte[80];
-			Module1.alnemex_end_hash_stream(context, text, 80UL);
+			sbyte* hashText = stackalloc sbyte[80];
+			Module1.alnemex_end_hash_stream(context, hashText, 80UL);
 			context = null;
-			return Module1.ToManaged(text);
+			return Module1.ToManaged(hashText);
 		}
 	}
 }

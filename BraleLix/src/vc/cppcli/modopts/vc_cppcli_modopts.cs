@@ -39,7 +39,7 @@ namespace msclr.interop {
 		/// </summary>
 		private unsafe void ReleaseBuffer()
 		{
-			Module1.iy((void*)_ptr);
+			Module1.iy(_ptr);
 			GC.KeepAlive(this);
 		}
 
@@ -50,7 +50,7 @@ namespace msclr.interop {
 			// from Dispose or from finalization.
 			if (disposing)
 			{
-				Module1.iy((void*)_ptr);
+				Module1.iy(_ptr);
 				GC.KeepAlive(this);
 			}
 			else
@@ -331,8 +331,8 @@ namespace BraleLix {
 		public unsafe bool QueueVersion(string metadata_path, ALNEMEX_COMPRESSION_TYPE type)
 		{
 			// Passes the first 8 bytes of the native manager struct along with the path.
-			sbyte* ptr = Module1.fq(metadata_path, *(long*)manager);
-			bool result = Module1.backup_manager_queue_version(manager, ptr, type);
+			sbyte* nativeMetadataPath = Module1.fq(metadata_path, *(long*)manager);
+			bool result = Module1.backup_manager_queue_version(manager, nativeMetadataPath, type);
 			GC.KeepAlive(this);
 			return result;
 		}
@@ -384,10 +384,9 @@ namespace BraleLix {
 		{
 			// Frees only a non-null context and always clears the field, so calling this twice is
 			// harmless.
-			Local_Restore_Ctx* ptr = internal_ctx;
-			if (ptr != null)
+			if (internal_ctx != null)
 			{
-				Module1.free_local_restore_ctx(ptr);
+				Module1.free_local_restore_ctx(internal_ctx);
 			}
 			internal_ctx = null;
 		}
@@ -509,10 +508,10 @@ namespace BraleLix {
 		{
 			// The ANSI copy is freed right after the init call returns, so the native library must
 			// copy the log path if it keeps it.
-			System.IntPtr ptr = Marshal.StringToHGlobalAnsi(log_file_path);
-			sbyte* ptr2 = (sbyte*)(void*)ptr;
-			Module1.init_alnemex_usn_library(ptr2);
-			Marshal.FreeHGlobal((System.IntPtr)((void*)ptr2));
+			System.IntPtr logFilePathHGlobal = Marshal.StringToHGlobalAnsi(log_file_path);
+			sbyte* ansiLogFilePath = (sbyte*)(void*)logFilePathHGlobal;
+			Module1.init_alnemex_usn_library(ansiLogFilePath);
+			Marshal.FreeHGlobal((System.IntPtr)((void*)ansiLogFilePath));
 		}
 
 		public static ulong get_cloud_transfer_size()
@@ -659,35 +658,35 @@ namespace b
 
 		public override string ToString()
 		{
-			string text;
+			string innerExceptionText;
 			if (InnerException != null)
 			{
-				text = InnerException.ToString();
+				innerExceptionText = InnerException.ToString();
 			}
 			else
 			{
-				text = string.Empty;
+				innerExceptionText = string.Empty;
 			}
-			string text2;
+			string nestedExceptionText;
 			if (NestedException != null)
 			{
-				text2 = NestedException.ToString();
+				nestedExceptionText = NestedException.ToString();
 			}
 			else
 			{
-				text2 = string.Empty;
+				nestedExceptionText = string.Empty;
 			}
 			// Null message and inner texts become empty strings so the format never prints a null
 			// in the primary or nested section.
-			string text3 = string.Format("\n{0}: {1}\n--- Start of primary exception ---\n{2}\n--- End of primary exception ---\n\n--- Start of nested exception ---\n{3}\n--- End of nested exception ---\n", new object[]
+			string formatted = string.Format(formatString, new object[]
 			{
 				GetType(),
 				(Message != null) ? Message : string.Empty,
-				(text != null) ? text : string.Empty,
-				(text2 != null) ? text2 : string.Empty
+				(innerExceptionText != null) ? innerExceptionText : string.Empty,
+				(nestedExceptionText != null) ? nestedExceptionText : string.Empty
 			});
 			GC.KeepAlive(this);
-			return text3;
+			return formatted;
 		}
 
 		[SecurityCritical]
@@ -722,16 +721,16 @@ namespace b
 		[SecuritySafeCritical]
 		internal void AddHandler(EventHandler handler)
 		{
-			bool flag = false;
+			bool lockTaken = false;
 			// Prepares the constrained region so the lock release in the finally block cannot fail
 			// from a late JIT or allocation.
 			PrepareConstrainedRegions();
 			try
 			{
 				PrepareConstrainedRegions();
-				// The ref flag records whether the lock was actually taken, so the finally block
+				// The ref argument records whether the lock was actually taken, so the finally block
 				// exits only a lock it holds.
-				Monitor.Enter(@lock, ref flag);
+				Monitor.Enter(@lock, ref lockTaken);
 				// Prepares the handler ahead of time so it can run during unload without needing
 				// to be compiled then.
 				PrepareDelegate(handler);
@@ -741,7 +740,7 @@ namespace b
 			}
 			finally
 			{
-				if (flag)
+				if (lockTaken)
 				{
 					Monitor.Exit(@lock);
 				}
