@@ -147,10 +147,10 @@ namespace Sytetor.Backup.Desktop.Archive.Components
                     await _archiveApiClient.UploadArchiveFileAsync(apiFileResponse);
                     await _repo.UpdateAsync(tempArchives[i]);
 
-                    var ske = Context.ObjectFactory.CreateVersionReadyEvent(apiFileResponse.CloudId.ToString(), (File)ascFileSystemEntryList[i], ascFileSystemEntryList[i].Path, ((File)ascFileSystemEntryList[i]).Hash, ascFileSystemEntryList[i].Length);
+                    var versionReadyEvent = Context.ObjectFactory.CreateVersionReadyEvent(apiFileResponse.CloudId.ToString(), (File)ascFileSystemEntryList[i], ascFileSystemEntryList[i].Path, ((File)ascFileSystemEntryList[i]).Hash, ascFileSystemEntryList[i].Length);
                     // Each uploaded file raises a version-ready event. Its synchronization result
                     // later comes back through CheckArchiveAsync.
-                    await Context.Publisher.PublishAsync(ske, ArchiveTopic.ArchiveItemUpload.ToString(), null);
+                    await Context.Publisher.PublishAsync(versionReadyEvent, ArchiveTopic.ArchiveItemUpload.ToString(), null);
                 }
             }
             // Uuid and InstallationId are cleared on the object that is sent with the finish call.
@@ -271,8 +271,8 @@ namespace Sytetor.Backup.Desktop.Archive.Components
                     // event, so its synchronization result can mark it done.
                     if (ascFileSystemEntryList[i].Type == Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.File)
                     {
-                        var ske = Context.ObjectFactory.CreateVersionReadyEvent(tempArchives[i].ArchiveCloudId.ToString(), (File)ascFileSystemEntryList[i], ascFileSystemEntryList[i].Path, ((File)ascFileSystemEntryList[i]).Hash, ascFileSystemEntryList[i].Length);
-                        await Context.Publisher.PublishAsync(ske, ske.Topic, null);
+                        var versionReadyEvent = Context.ObjectFactory.CreateVersionReadyEvent(tempArchives[i].ArchiveCloudId.ToString(), (File)ascFileSystemEntryList[i], ascFileSystemEntryList[i].Path, ((File)ascFileSystemEntryList[i]).Hash, ascFileSystemEntryList[i].Length);
+                        await Context.Publisher.PublishAsync(versionReadyEvent, versionReadyEvent.Topic, null);
                     }
                 }
             }
@@ -310,8 +310,8 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             }
             else
             {
-                var ske = Context.ObjectFactory.CreateVersionReadyEvent(se.File.CloudId.ToString(), se.File, se.File.Path, ((File)se.File).Hash, se.File.Length);
-                await Context.Publisher.PublishAsync(ske, ske.Topic, null);
+                var versionReadyEvent = Context.ObjectFactory.CreateVersionReadyEvent(se.File.CloudId.ToString(), se.File, se.File.Path, se.File.Hash, se.File.Length);
+                await Context.Publisher.PublishAsync(versionReadyEvent, versionReadyEvent.Topic, null);
             }
         }
 
@@ -337,10 +337,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
 
             var serviceRequest = Context.MessageFactory.CreateServiceRequest(this, discoveryRequestData);
 
-            var ftfl = (await _fileSystemDiscoveryService.GetFileSystemEntriesAsync(serviceRequest)).Data.OrderBy(x => x.ParentId).ToList();
-
-
-            return ftfl;
+            return (await _fileSystemDiscoveryService.GetFileSystemEntriesAsync(serviceRequest)).Data.OrderBy(x => x.ParentId).ToList();
         }
 
         private async Task<ArchiveInfo> CreateArchiveAsync(List<ManagedFileSystemEntry> ascFileSystemEntryList)
@@ -350,13 +347,13 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             // The first entry must be the root folder; the cast throws if it is not a Folder.
             var rootFolder = (Interoperability.Domains.DataAccess.Model.Folder)ascFileSystemEntryList.First();
 
-            var ras = await _archiveApiClient.GetArchiveFoldersAsync();
+            var archiveFolders = await _archiveApiClient.GetArchiveFoldersAsync();
 
             ArchiveInfo archive = null;
 
             // Paths are compared in their string form, so an existing archive folder for the same
             // path is reused instead of creating a new archive.
-            var rootArchiveItem = ras.FirstOrDefault(archiveFolder => archiveFolder.Path.ToPathString() == rootFolder.Path.ToPathString());
+            var rootArchiveItem = archiveFolders.FirstOrDefault(archiveFolder => archiveFolder.Path.ToPathString() == rootFolder.Path.ToPathString());
 
             if (rootArchiveItem != null)
             {
@@ -400,9 +397,9 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             // The root row is reused when it already exists for this path and archive, which
             // happens on a repeated run.
             var tempArchiveItem = await _repo.QueryAsync(item => (item.NativePath == rootFolder.Path && item.ArchiveCloudId == archive.Id)) ?? null;
-            var te = tempArchiveItem.FirstOrDefault();
+            var rootTempArchive = tempArchiveItem.FirstOrDefault();
 
-            if (te == null)
+            if (rootTempArchive == null)
             {
                 var tempArchive = await _repo.CreateAsync(new TempArchive()
                 {
@@ -413,7 +410,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
                     CloudParentId = rootArchiveItem?.Id
                 });
 
-                te = tempArchive;
+                rootTempArchive = tempArchive;
             }
 
             // Rows already stored under this root folder are kept. Only entries whose path has no

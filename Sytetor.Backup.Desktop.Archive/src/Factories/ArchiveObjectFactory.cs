@@ -17,20 +17,20 @@ namespace Sytetor.Backup.Desktop.Archive.Factories
         /// </summary>
         public new VersionReadyEvent CreateVersionReadyEvent(string operationId, File file, string versionPath, string hash, long versionLenght)
         {
-            var creareSaveSyncPointReadyEvent = new VersionReadyEvent
+            var versionReadyEvent = new VersionReadyEvent
             {
                 OperationId = operationId
             };
-            ((GetVersionReadyEvent)creareSaveSyncPointReadyEvent).File = file;
+            versionReadyEvent.File = file;
             // The path, hash and length are grouped as the local copy's version info;
             // versionLenght is passed through unchanged, with no check on its value.
-            creareSaveSyncPointReadyEvent.LocalVersionInfo = new VersionInfo
+            versionReadyEvent.LocalVersionInfo = new VersionInfo
             {
                 VersionPath = versionPath,
                 VersionHash = hash,
                 VersionLength = versionLenght
             };
-            return creareSaveSyncPointReadyEvent;
+            return versionReadyEvent;
         }
     }
 }

@@ -58,13 +58,13 @@ namespace Sytetor.Backup.Desktop.Archive.Services
         public async Task<IServiceResponse<ArchiveInfo>> GetArchiveAsync(IServiceRequest<long> request)
         {
             Logger.LogDebug("GetArchiveAsync called");
-            var m = Context.MessageFactory.CreateServiceResponse(this, await _archiveManager.GetArchiveAsync(request.Data));
+            var archiveResponse = Context.MessageFactory.CreateServiceResponse(this, await _archiveManager.GetArchiveAsync(request.Data));
             // TotalFile counts every TempArchive row in the repository, not only rows of the
             // archive requested; the list is fetched again for CurrentFile, so the two counts can
             // disagree if rows change in between.
-            m.Data.TotalFile = _repo.GetAllAsync().Result.Count();
-            m.Data.CurrentFile = _repo.GetAllAsync().Result.Where(x => x.IsUploaded).Count();
-            return m;
+            archiveResponse.Data.TotalFile = _repo.GetAllAsync().Result.Count();
+            archiveResponse.Data.CurrentFile = _repo.GetAllAsync().Result.Where(x => x.IsUploaded).Count();
+            return archiveResponse;
         }
 
         public async Task<IServiceResponse<bool>> StartAsync()
