@@ -33,8 +33,8 @@ namespace Sytetor.Backup.Desktop.Windows.ShellExtensions
             {
                 var ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
                 var tcpConnections = ipGlobalProperties.GetActiveTcpListeners();
-                var tcpInfo = tcpConnections.Any(endPoint => endPoint.Address.MapToIPv4().ToString() == "127.0.0.1" && endPoint.Port == 6799);
-                if (!tcpInfo)
+                var isListening = tcpConnections.Any(endPoint => endPoint.Address.MapToIPv4().ToString() == "127.0.0.1" && endPoint.Port == 6799);
+                if (!isListening)
                     return false;
 
                 var stopWatch = new Stopwatch();

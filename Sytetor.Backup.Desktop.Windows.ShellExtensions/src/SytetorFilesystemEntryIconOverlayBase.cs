@@ -105,8 +105,8 @@ namespace Sytetor.Backup.Desktop.Windows.ShellExtensions
         {
             lock (FileAccessLock)
             {
-                List<KeyValuePair<string, (FilesystemEntryInstantSyncStatus, DateTime)>> expiredPirOldPaths = FilesystemEntryInstantSyncStatusDictionary.Where(item => item.Value.Item2 < DateTime.Now.AddSeconds(-15)).ToList();
-                expiredPirOldPaths.ForEach(item =>
+                List<KeyValuePair<string, (FilesystemEntryInstantSyncStatus, DateTime)>> expiredEntries = FilesystemEntryInstantSyncStatusDictionary.Where(item => item.Value.Item2 < DateTime.Now.AddSeconds(-15)).ToList();
+                expiredEntries.ForEach(item =>
                 {
                     FilesystemEntryInstantSyncStatusDictionary.TryRemove(item.Key,
                         out (FilesystemEntryInstantSyncStatus, DateTime) _);
