@@ -38,10 +38,10 @@ public class LoggingModule : ModuleBase<ICommonContext>, ILoggingModule
 
     protected override async Task<Boolean> StartInternalAsync(Object requester)
     {
-        var aw = Context.MessageFactory.CreateServiceRequest(requester);
+        var serviceRequest = Context.MessageFactory.CreateServiceRequest(requester);
         // The logging service is started and awaited before the base startup runs, so the module
         // only finishes starting once logging is available.
-        await _loggingService.StartAsync(aw);
+        await _loggingService.StartAsync(serviceRequest);
 
         return await base.StartInternalAsync(requester);
     }

@@ -21,9 +21,9 @@ public class LoggingService : ServiceBase<ICommonContext>, ILoggingService
 
     private readonly ILogApiClient _logApiClient;
 
-    public LoggingService(ILifetimeScope lieLifetimeScope, ILogApiClient logApiClient,
+    public LoggingService(ILifetimeScope lifetimeScope, ILogApiClient logApiClient,
         IConsumer<SystemSettingsConfigurationChangedEvent> systemSettingsConfigurationChangeConsumer) : base(
-        lieLifetimeScope)
+        lifetimeScope)
     {
         _logApiClient = logApiClient;
         _systemSettingsConfigurationChangeConsumer = systemSettingsConfigurationChangeConsumer;
