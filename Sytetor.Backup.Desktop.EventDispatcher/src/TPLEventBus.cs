@@ -58,8 +58,7 @@ namespace Sytetor.Backup.Desktop.EventDispatcher.TPL
       // instance.
       Func<IEvent, IEvent> cloneFn = (e) =>
       {
-        var cloned = e.Clone();
-        return cloned;
+        return e.Clone();
       };
 
       var source = new BroadcastBlock<IEvent>(cloneFn, new() { CancellationToken = _cts.Token });
@@ -81,9 +80,9 @@ namespace Sytetor.Backup.Desktop.EventDispatcher.TPL
     {
 
       // Deleting an unknown topic does nothing.
-      if (_eventQueueMap.TryRemove((topicName), out var ok))
+      if (_eventQueueMap.TryRemove((topicName), out var removedQueue))
       {
-        ok.Item1.Complete();
+        removedQueue.Item1.Complete();
       }
 
       return Task.CompletedTask;
@@ -158,13 +157,13 @@ namespace Sytetor.Backup.Desktop.EventDispatcher.TPL
       var source = dataflowBlock.GetType().GetField("_source", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(dataflowBlock);
       (source?.GetType().GetField("_messages", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)?.GetValue(source) as Queue<IEvent>)?.Clear();
 
-      var scField = source?.GetType().GetField("_currentMessage", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-      scField?.GetValue(source)
+      var currentMessageField = source?.GetType().GetField("_currentMessage", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+      currentMessageField?.GetValue(source)
      ;
 
       // Clearing _currentMessage stops the broadcast block from handing the last event to newly
       // linked targets.
-      scField?.SetValue(source, null);
+      currentMessageField?.SetValue(source, null);
     }
   }
 }
