@@ -157,18 +157,18 @@ namespace Sytetor.Backup.Desktop.TaskScheduling.Components
 
                 // The new trigger starts from the old trigger's builder so settings not
                 // overwritten by the periodic or cron builder carry over.
-                TriggerBuilder tb = oldTrigger.GetTriggerBuilder();
+                TriggerBuilder triggerBuilder = oldTrigger.GetTriggerBuilder();
                 Logger.LogDebug("Old trigger and trigger builder received");
 
                 ITrigger trigger;
 
                 if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskScheduleType").Value == TaskScheduleType.Periodic.ToString())
                 {
-                    trigger = CreatePeriodicTrigger(taskBase, tb);
+                    trigger = CreatePeriodicTrigger(taskBase, triggerBuilder);
                 }
                 else
                 {
-                    trigger = CreateCronTrigger(taskBase, tb);
+                    trigger = CreateCronTrigger(taskBase, triggerBuilder);
                 }
 
                 Logger.LogDebug("Trigger updated");
