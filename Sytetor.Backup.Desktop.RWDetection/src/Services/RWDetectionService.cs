@@ -168,8 +168,7 @@ namespace Sytetor.Backup.Desktop.RWDetection.Services
 				{
 					await RefreshExtensionBaseAsync();
 				}
-				IEnumerable<string> extensions = _detector.DetectedSet.AsEnumerable();
-				return extensions;
+				return _detector.DetectedSet.AsEnumerable();
 			}, null);
 		}
 
