@@ -90,7 +90,7 @@ namespace Sytetor.Backup.Desktop.Security.Encryption
         public async Task<bool> RecoverOrRegisterKeyAsync(CancellationToken ct = default)
         {
             var (status, serverKey) = Context.Runtime.ActiveInstallation == null
-                ? (KeyRecoveryStatus.NotFound, (byte[])null)
+                ? (KeyRecoveryStatus.NotFound, null)
                 : await RecoverKeyAsync(ct);
             switch (status)
             {
