@@ -49,7 +49,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
         Task _runtimeTask;
 
         public InstallationService(
-            ILifetimeScope lieLifetimeScope,
+            ILifetimeScope lifetimeScope,
             IDataEntityRepository<Installation, long> installationRepository,
             IDataEntityRepository<Interoperability.Domains.DataAccess.Model.Configuration, long> configurationRepository,
             IUsersApiClient usersApiClient,
@@ -61,7 +61,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
             IConfigurationService configurationService,
             IDatabaseBackupService databaseBackupService,
             IOrganizationApiClient organizationApiClient,
-            IKeyManager keyManager) : base(lieLifetimeScope)
+            IKeyManager keyManager) : base(lifetimeScope)
         {
             _installationRepository = installationRepository;
             _configurationRepository = configurationRepository;
