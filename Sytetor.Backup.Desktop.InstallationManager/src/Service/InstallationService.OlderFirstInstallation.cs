@@ -24,7 +24,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                 || _context.LatestInstalationMinorVersion < _moduleAttribute.MinorVersion
                 || _context.LatestDatabaseScript != _moduleAttribute.DatabaseScript)
                 {
-                    var response1 = await _serviceManager
+                    var manualBackupResponse = await _serviceManager
                         .GetService<IBackupService>()
                         .CreateBackupManuallyAsync();
 
@@ -38,14 +38,14 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                     // The connection is closed before the full backup runs.
                     await databaseConnection.CloseAsync();
 
-                    var response2 = await _serviceManager.GetService<IBackupService>().FullBackupAsync();
+                    var fullBackupResponse = await _serviceManager.GetService<IBackupService>().FullBackupAsync();
 
                     // Each result gets its own folder backup, in turn.
-                    foreach (var response_1 in response2.Result)
+                    foreach (var backupResult in fullBackupResponse.Result)
                     {
                         await _serviceManager
                             .GetService<IBackupService>()
-                            .FolderBackupAsync(response_1.ID);
+                            .FolderBackupAsync(backupResult.ID);
                     }
                 }
 
