@@ -188,8 +188,7 @@ public abstract class ApiControllerBase : ControllerBase
     {
         try
         {
-            var result = await otherApi.Invoke();
-            return result;
+            return await otherApi.Invoke();
         }
         catch (Exception ex)
         {

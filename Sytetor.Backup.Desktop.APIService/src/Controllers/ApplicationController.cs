@@ -371,11 +371,11 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             return await TryApiResponseAsync(async () =>
             {
                 var request = _runtimeService.Context.MessageFactory.CreateServiceRequest(this, applicationStatus);
-                var changeStatusnResponse = await _runtimeService.ChangeApplicationStatusAsync(request);
+                var changeStatusResponse = await _runtimeService.ChangeApplicationStatusAsync(request);
 
-                changeStatusnResponse.ThrowIfFailedOrNot(true, "Invalid response!");
+                changeStatusResponse.ThrowIfFailedOrNot(true, "Invalid response!");
 
-                return changeStatusnResponse;
+                return changeStatusResponse;
             }, false);
         }
 

@@ -621,14 +621,14 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 var serviceResponse = await _databaseBackupService.GetDatabaseDownloadListAsync(serviceRequest);
 
 
-                IEnumerable<DatabaseBackupDownloadStatusDto> ackupItemStatusDto = null;
+                IEnumerable<DatabaseBackupDownloadStatusDto> downloadStatusDtos = null;
 
                 // Mapping failures are caught and written to the console, not thrown, so a bad
                 // mapping leaves the result null. ThrowIfFailed runs only after this block, so a
                 // failed service response still fails the call whether or not mapping worked.
                 try
                 {
-                    ackupItemStatusDto = _mapper.Map<IEnumerable<DatabaseBackupDownloadStatusDto>>(serviceResponse.Data);
+                    downloadStatusDtos = _mapper.Map<IEnumerable<DatabaseBackupDownloadStatusDto>>(serviceResponse.Data);
 
                 }
                 catch (System.Exception ex)
@@ -640,7 +640,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 // the same outcome for failed responses but skips the mapping work for them.
                 serviceResponse.ThrowIfFailed($"Invalid response!"); ;
 
-                return ackupItemStatusDto;
+                return downloadStatusDtos;
             }, null);
 
             return response;

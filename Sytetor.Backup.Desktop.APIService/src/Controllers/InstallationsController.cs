@@ -58,8 +58,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 // call is reported as an invalid response rather than as a missing installation.
                 serviceResponse.ThrowIfFailed("Invalid response!");
                 serviceResponse.ThrowIfNull("Current installation not found!");
-                var installation = _installationService.Context.Mapper.Map<InstallationResponseDto>(serviceResponse.Data);
-                return installation;
+                return _installationService.Context.Mapper.Map<InstallationResponseDto>(serviceResponse.Data);
             }, default);
         }
 
@@ -79,8 +78,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 serviceResponse.ThrowIfFailed("Invalid response!");
                 // No null check is made here, so an empty installation list is mapped and returned
                 // as a normal result.
-                var installation = _installationService.Context.Mapper.Map<IEnumerable<InstallationResponseDto>>(serviceResponse.Data);
-                return installation;
+                return _installationService.Context.Mapper.Map<IEnumerable<InstallationResponseDto>>(serviceResponse.Data);
             }, default);
         }
 
@@ -106,8 +104,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 // The response is read back through the GET action instead of echoing the request,
                 // so the caller sees the installation as the service now holds it. That action's
                 // ActionResult is returned as the payload.
-                var response = await GetCurrentInstallationAsync();
-                return response;
+                return await GetCurrentInstallationAsync();
             }, default);
         }
 
@@ -171,8 +168,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 // service's factory. A failed call is reported as an invalid response.
                 var serviceResponse = await _reinstallService.GetFoldersExistInTheCloudAsync(serviceRequest);
                 serviceResponse.ThrowIfFailed("Invalid response!");
-                var installation = _installationService.Context.Mapper.Map<IEnumerable<InstallationFolderDto>>(serviceResponse.Data);
-                return installation;
+                return _installationService.Context.Mapper.Map<IEnumerable<InstallationFolderDto>>(serviceResponse.Data);
             }, default);
         }
 

@@ -46,8 +46,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             {
                 var addressBooksResponse = await _shareService.GetAdressBooksAsync();
                 addressBooksResponse.ThrowIfFailed("Couldn't get address book list!");
-                var addressBookList = _mapper.Map<IEnumerable<AddressBookInfoDto>>(addressBooksResponse.Data);
-                return addressBookList;
+                return _mapper.Map<IEnumerable<AddressBookInfoDto>>(addressBooksResponse.Data);
             });
         }
         
@@ -64,8 +63,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 var serviceRequest = _shareService.Context.MessageFactory.CreateServiceRequest(this, addressBookSearchRequestInfo);
                 var addressBooksResponse = await _shareService.SearchAdressBooksAsync(serviceRequest);
                 addressBooksResponse.ThrowIfFailed("Couldn't get address book list!");
-                var addressBookList = _mapper.Map<IEnumerable<AddressBookInfoDto>>(addressBooksResponse.Data);
-                return addressBookList;
+                return _mapper.Map<IEnumerable<AddressBookInfoDto>>(addressBooksResponse.Data);
             });
         }
         
@@ -83,8 +81,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 // Create also rejects a null result, because an empty address book cannot be
                 // mapped to a response.
                 addressBookResponse.ThrowIfFailedOrNull("Couldn't create address book!");
-                var addressBook = _mapper.Map<AddressBookInfoDto>(addressBookResponse.Data);
-                return addressBook;
+                return _mapper.Map<AddressBookInfoDto>(addressBookResponse.Data);
             });
         }
         
@@ -114,8 +111,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 }
                 // An empty list passes this check; only a failed response throws.
                 sharingListResponse.ThrowIfFailed("Couldn't get sharing list!");
-                var sharingList = _mapper.Map<IEnumerable<SharingDto>>(sharingListResponse.Data);
-                return sharingList;
+                return _mapper.Map<IEnumerable<SharingDto>>(sharingListResponse.Data);
             });
         }
         
@@ -149,8 +145,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
                 // sees the concrete cause; the generic text is used only when no exception was
                 // recorded.
                 createShareResponse.ThrowIfFailedOrNull(createShareResponse.Exception == null ? "Couldn't create share!" : createShareResponse.Exception.Message);
-                var share = _mapper.Map<SharingDto>(createShareResponse.Data);
-                return share;
+                return _mapper.Map<SharingDto>(createShareResponse.Data);
             });
         }
         
