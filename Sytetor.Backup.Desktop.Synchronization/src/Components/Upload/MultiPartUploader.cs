@@ -135,7 +135,7 @@ public class MultiPartUploader : SinglePartUploaderSimple
     protected override async Task<bool> InitUploadAsync(UploadTask task, CancellationToken ct = default)
     {
         // A multipart session is opened up front for version files at a path (as the older copy in
-        // MultiPartUploader.2.cs has it), email backup or volume shadow files that have no UploadId
+        // MultiPartUploader.OlderCopy.cs has it), email backup or volume shadow files that have no UploadId
         // yet. The surrounding quotes in the returned id are trimmed.
         if (string.IsNullOrWhiteSpace(task.UploadId)
             && (task.UploadRequestEvent?.LocalVersionInfo?.ContentType is VersionContentType.Stream or VersionContentType.Path || task.File.FileVersioningType == FileVersioningType.Usn))
