@@ -80,8 +80,7 @@ public class FileExceptionHistoryService : Sytetor.Backup.Desktop.Interoperabili
 			// two entries.
 			List<FileExceptionLogApiContractV2> list = (from op in source.GroupBy(delegate(FileExceptionHistory op)
 				{
-					var o = new { op.FileId, op.Type };
-					return o;
+					return new { op.FileId, op.Type };
 				})
 				select new FileExceptionLogApiContractV2
 				{
@@ -110,8 +109,7 @@ public class FileExceptionHistoryService : Sytetor.Backup.Desktop.Interoperabili
 			// than the ten sent in the list.
 			int totalFileCount = (from op in (await _fileExceptionRepository.QueryAsync((FileExceptionHistory file) => file.CreatedDate.Date == secondDate.Date || file.CreatedDate.Date == firstDate.Date)).GroupBy(delegate(FileExceptionHistory op)
 				{
-					var o = new { op.FileId, op.Type };
-					return o;
+					return new { op.FileId, op.Type };
 				})
 				select op).Count();
 			return new FileExceptionApiContractV2

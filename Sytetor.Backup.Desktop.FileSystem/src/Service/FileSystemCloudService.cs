@@ -127,9 +127,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             var sourceId = data.Items.First();
 
             var file = await _fileRepository.GetAsync(sourceId);
-            var versionInfos = await GetCloudFileVersionsAsync(file);
-
-            return versionInfos;
+            return await GetCloudFileVersionsAsync(file);
         });
     }
 

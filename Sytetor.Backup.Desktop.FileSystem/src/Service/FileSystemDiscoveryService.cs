@@ -57,9 +57,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Service
                 return _physicalFileSystemDiscoverer;
             }
 
-            var mftFileSearcher = Context.Services.ServiceScope.Resolve<MftFileSystemDiscoverer>();
-
-            return mftFileSearcher;
+            return Context.Services.ServiceScope.Resolve<MftFileSystemDiscoverer>();
         }
 
         public async Task<IServiceResponse<bool>> HasMonitoredFileSystemEntriesAsync(IServiceRequest<FileSystemEntryReference> request)

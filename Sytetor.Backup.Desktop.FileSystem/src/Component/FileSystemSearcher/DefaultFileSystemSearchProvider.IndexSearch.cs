@@ -31,8 +31,7 @@ public class DefaultFileSystemSearchProvider : ComponentBase<IFileSystemContext>
 
         // Resolved from the service scope on each call, so each drive in a search asks for it
         // again.
-        IPhysicalFileSystemDiscoverer mftDiscoverer = Context.Services.ServiceScope.Resolve<MftFileSystemDiscoverer>();
-        return mftDiscoverer;
+        return Context.Services.ServiceScope.Resolve<MftFileSystemDiscoverer>();
     }
 
     /// <summary>

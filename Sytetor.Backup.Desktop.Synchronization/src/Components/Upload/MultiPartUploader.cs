@@ -622,8 +622,6 @@ public class MultiPartUploader : SinglePartUploaderSimple
             PartsInfo = uploadDescriptor.Parts.ToDictionary(p => p.PartNumber, p => p.ETag)
         };
 
-        var isSuccessful = await uploadDescriptor.FinalizeUploadAsync(finalizeUploadInfo,ct);
-        
-        return isSuccessful;
+        return await uploadDescriptor.FinalizeUploadAsync(finalizeUploadInfo,ct);
     }
 }

@@ -523,8 +523,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
 
         if (_taskExecutionData.Values.SelectMany(taskExecutionContext => taskExecutionContext.ItemExecutionData).Where(x => {
 
-            bool cond = x.Value.Status == ExecutionStatus.WaitingForUpload || x.Value.Status == ExecutionStatus.WaitingForRetry || x.Value.Status == ExecutionStatus.InProgress;
-            return cond;
+            return x.Value.Status == ExecutionStatus.WaitingForUpload || x.Value.Status == ExecutionStatus.WaitingForRetry || x.Value.Status == ExecutionStatus.InProgress;
         }).Count() >= 4)
         {
 
@@ -535,8 +534,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
                     (subject) => {
                        return subject._taskExecutionData.Values.SelectMany(taskExecutionContext => taskExecutionContext.ItemExecutionData).Where(x => {
 
-                           bool cond = x.Value.Status == ExecutionStatus.WaitingForUpload || x.Value.Status == ExecutionStatus.WaitingForRetry || x.Value.Status == ExecutionStatus.InProgress;
-                           return cond;
+                           return x.Value.Status == ExecutionStatus.WaitingForUpload || x.Value.Status == ExecutionStatus.WaitingForRetry || x.Value.Status == ExecutionStatus.InProgress;
                        }).Count() < 4
                        ;})
                 .WaitFor(true,
@@ -549,8 +547,7 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
             //Double check if slots are available.
             if (_taskExecutionData.Values.SelectMany(taskExecutionContext => taskExecutionContext.ItemExecutionData).Where(x =>    {
 
-                bool cond = x.Value.Status == ExecutionStatus.WaitingForUpload || x.Value.Status == ExecutionStatus.WaitingForRetry || x.Value.Status == ExecutionStatus.InProgress;
-                return cond;
+                return x.Value.Status == ExecutionStatus.WaitingForUpload || x.Value.Status == ExecutionStatus.WaitingForRetry || x.Value.Status == ExecutionStatus.InProgress;
             }).Count() >= 4)
             
             {
