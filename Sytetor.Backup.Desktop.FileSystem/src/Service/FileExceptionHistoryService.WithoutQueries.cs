@@ -78,40 +78,40 @@ public class FileExceptionHistoryService : Sytetor.Backup.Desktop.Interoperabili
 			IEnumerable<FileExceptionHistory> source = await _fileExceptionRepository.QueryAsync((FileExceptionHistory file) => file.CreatedDate.Date == secondDate.Date || file.CreatedDate.Date == firstDate.Date, "File");
 			// Rows are grouped by file and error type, so one file failing with two types yields
 			// two entries.
-			List<FileExceptionLogApiContractV2> list = (from op in source.GroupBy(delegate(FileExceptionHistory op)
+			List<FileExceptionLogApiContractV2> list = (from fileGroup in source.GroupBy(delegate(FileExceptionHistory history)
 				{
-					return new { op.FileId, op.Type };
+					return new { history.FileId, history.Type };
 				})
 				select new FileExceptionLogApiContractV2
 				{
 					// FileId is never null here because CreateAsync only stores records whose
 					// FileId has a value.
-					FileExceptionId = op.First().FileId.Value,
-					Count = op.Count(),
-					Type = Convert.ToInt32(op.First().Type),
-					Path = op.First<FileExceptionHistory>().Path
-				} into op
-				orderby op.Count descending
-				select op).Take(10).ToList();
+					FileExceptionId = fileGroup.First().FileId.Value,
+					Count = fileGroup.Count(),
+					Type = Convert.ToInt32(fileGroup.First().Type),
+					Path = fileGroup.First<FileExceptionHistory>().Path
+				} into exception
+				orderby exception.Count descending
+				select exception).Take(10).ToList();
 			foreach (FileExceptionLogApiContractV2 item in list)
 			{
 				// Each report entry costs one extra repository lookup; the group key guarantees
 				// the id came from an existing history row.
-				Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File file2 = await _fileRepository.GetAsync(item.FileExceptionId, new string[0]);
+				Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File localFile = await _fileRepository.GetAsync(item.FileExceptionId, new string[0]);
 				// The local file id is replaced by the server-side CloudId; a file never uploaded
 				// has no CloudId and is reported as 0.
-				item.FileExceptionId = file2.CloudId ?? 0;
+				item.FileExceptionId = localFile.CloudId ?? 0;
 			}
 			// Counts every history row in the two-day window, so repeated errors on one file each
 			// add to the total.
 			int totalRetriedCount = (await _fileExceptionRepository.QueryAsync((FileExceptionHistory file) => file.CreatedDate.Date == secondDate.Date || file.CreatedDate.Date == firstDate.Date)).Count();
 			// Number of distinct (file, type) pairs in the window, computed over all groups rather
 			// than the ten sent in the list.
-			int totalFileCount = (from op in (await _fileExceptionRepository.QueryAsync((FileExceptionHistory file) => file.CreatedDate.Date == secondDate.Date || file.CreatedDate.Date == firstDate.Date)).GroupBy(delegate(FileExceptionHistory op)
+			int totalFileCount = (from fileGroup in (await _fileExceptionRepository.QueryAsync((FileExceptionHistory file) => file.CreatedDate.Date == secondDate.Date || file.CreatedDate.Date == firstDate.Date)).GroupBy(delegate(FileExceptionHistory history)
 				{
-					return new { op.FileId, op.Type };
+					return new { history.FileId, history.Type };
 				})
-				select op).Count();
+				select fileGroup).Count();
 			return new FileExceptionApiContractV2
 			{
 				TotalRetriedCount = totalRetriedCount,

@@ -222,12 +222,12 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
                     {
                         await Task.Delay(10000);
 
-                        var result2 = await Try(() => _nexusFileCloudStoreService.VerifyFileIntegrity(cloudFileVersion), default);
+                        var retryResult = await Try(() => _nexusFileCloudStoreService.VerifyFileIntegrity(cloudFileVersion), default);
 
-                        if (result2.Status == (int) HttpStatusCode.OK)
+                        if (retryResult.Status == (int) HttpStatusCode.OK)
                         {
-                            Debug.Assert(result2.Result.HasValue);
-                            isValid = result2.Result!.Value;
+                            Debug.Assert(retryResult.Result.HasValue);
+                            isValid = retryResult.Result!.Value;
                         }
                     }
 

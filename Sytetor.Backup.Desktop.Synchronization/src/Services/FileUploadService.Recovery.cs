@@ -176,14 +176,14 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                         return uploadTaskParameter;
                     };
                     syncItem.Status = TaskStatus.Running;
-                    var uploadTask2 = uploader.StartNewAsync(uploadTask, CancellationTokenSource.Token);
+                    var uploadHandlingTask = uploader.StartNewAsync(uploadTask, CancellationTokenSource.Token);
                     // Finalization is chained to every outcome of the upload, whether it succeeds,
                     // fails or is canceled; the continuation is what goes into parallelUploads, so
                     // the throttle above and the final wait both count work that includes
                     // finalization.
-                    uploadTask2 = uploadTask2.ContinueWith(task => FinalizeSynchronizationAsync(uploadTask, task));
+                    uploadHandlingTask = uploadHandlingTask.ContinueWith(task => FinalizeSynchronizationAsync(uploadTask, task));
 
-                    parallelUploads.Add(uploadTask2);
+                    parallelUploads.Add(uploadHandlingTask);
                 }
                 catch (Exception ex)
                 {

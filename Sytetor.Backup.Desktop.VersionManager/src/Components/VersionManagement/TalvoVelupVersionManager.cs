@@ -161,10 +161,10 @@ public class TalvoVelupVersionManager : ComponentBase<IVersionManagementContext>
 
           // The target version is the highest VersionNumber across both Bases and Shifts, or -1
           // when both are empty; e.g. bases {1,3} and shifts {4,5} give 5.
-          var max = fileInfo.Bases.Any() ? fileInfo.Bases.Max(x => x.VersionNumber) : -1;
-          var max2 = fileInfo.Shifts.Any() ? fileInfo.Shifts.Max(x => x.VersionNumber) : -1;
+          var maxBaseVersion = fileInfo.Bases.Any() ? fileInfo.Bases.Max(x => x.VersionNumber) : -1;
+          var maxShiftVersion = fileInfo.Shifts.Any() ? fileInfo.Shifts.Max(x => x.VersionNumber) : -1;
 
-          var version = Math.Max(max, max2);
+          var version = Math.Max(maxBaseVersion, maxShiftVersion);
 
          Logger.LogInformation("Creating download operation for signature download for file: {file}",file);
           var downloadOperationResponse = await _pstFileApiClient.DownloadPstFileSignatureAsync(file.CloudId.GetValueOrDefault(-1L), version);

@@ -830,10 +830,10 @@ databaseBackupItem.CloudId, databaseBackupItem.DbName, caseDescription);
             var item = executionContext?.DatabaseBackupItem;
             item.ThrowIfNull(
                 $"No working set found for the native backup stream with id {backupStream.DatabaseBackupGuid}! Database Name: {backupStream.DatabaseName}");
-            var item1 = FindExecutionContext(item?.BackupFile?.Uuid)?.DatabaseBackupItem;
-            item1.ThrowIfNull(
+            var backupFileItem = FindExecutionContext(item?.BackupFile?.Uuid)?.DatabaseBackupItem;
+            backupFileItem.ThrowIfNull(
                 $"No context found for the backup file! Database: {item.DbName}, Task: {item.DatabaseBackupTask?.Task?.Name}");
-            item1.ThrowIfNot(item,
+            backupFileItem.ThrowIfNot(item,
                 $"The context found for the backup file mismatches with the context found for the native backup strqm! Database: {item.DbName}, Task: {item.DatabaseBackupTask?.Task?.Name}");
 
             #endregion
