@@ -823,7 +823,7 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
         {
             // The root folder is loaded again from the repository so the lambdas below use its
             // current Id and Path.
-            var folder = await _folderRepository.GetAsync((long) monitoredFolder.Id);
+            var folder = await _folderRepository.GetAsync(monitoredFolder.Id);
 
             var fileDiscoveryRequestData = _fileSystemDiscoveryService.Context.MessageFactory.CreateDiscoveryRequestData(folder, null, null, null, null, null, null, null, null, null, true, FileSystemEntryDiscoverySource.Physical, false, true, true, false, null, false, true, IndexAccessType.ByReference);
 

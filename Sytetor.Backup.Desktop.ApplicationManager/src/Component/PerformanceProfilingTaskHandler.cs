@@ -130,9 +130,9 @@ public class PerformanceProfilingTaskHandler : ManagementTaskHandlerBase<IFolder
                 options.RetryInterval   = TimeSpan.FromSeconds(5d);
             })).ThrowIfNot(true, "Unable to start profiling session!");
         }
-        catch (Exception exception2)
+        catch (Exception exception)
         {
-            LogTaskActivity(exception2, "Profiling task execution failed!");
+            LogTaskActivity(exception, "Profiling task execution failed!");
             return false;
         }
 

@@ -121,10 +121,10 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Service
 
                         this.Context.Configuration.ClientPolicy.UsernameChangeDate = DateTime.Now;
 
-                        var x = await this._configurationManager.SaveCurrentConfigurationAsync();
+                        var configurationSaved = await this._configurationManager.SaveCurrentConfigurationAsync();
                         // A failed save throws, so the login fails even though the cloud accepted
                         // it.
-                        x.ThrowIfNot(true, "Couldn't save configuration!");
+                        configurationSaved.ThrowIfNot(true, "Couldn't save configuration!");
                         break;
 
                     case AuthenticationResult.OtpRequired:

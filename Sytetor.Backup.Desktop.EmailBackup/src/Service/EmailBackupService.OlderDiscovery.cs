@@ -255,13 +255,13 @@ public partial class EmailBackupService : ServiceBase<IEmailBackupContext>, IEma
 
             // Only records that have a CloudId are written back to the local index, so DeletedAt
             // or ManagedType changes on never-uploaded records are not persisted by this call.
-            var result1 = await _fileSystemDiscoveryService.UpdateLocalFileSystemEntriesAsync(
+            var updateResult = await _fileSystemDiscoveryService.UpdateLocalFileSystemEntriesAsync(
                                                                                               request.Reuse(filesWithDuplication.Where(item => item.CloudId is not null))
                                                                                              );
 
             // A failed or null update result throws, so the caller gets no file list when the
             // index could not be updated.
-            result1.ThrowIfFailedOrNull("Invalid response!");
+            updateResult.ThrowIfFailedOrNull("Invalid response!");
         }
 
         // The result is lazy and reads DeletedAt only when enumerated, so later changes to these

@@ -115,7 +115,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
             // chain here; another enumeration would run it again.
             OnLogInformation($"Email backup started for [{duplicateResult.Count()}] duplicate items");
 
-            var serviceRequest2 = new ServiceRequest<Undefined>()
+            var fileTransferRequest = new ServiceRequest<Undefined>()
             {
                 IsCommand = false,
                 Model = Undefined.Instance,
@@ -125,7 +125,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
                 s => s.GetScoped<IFileTransferRepository>()
             );
 
-            var fileTransferResult = await fileTransferRepository.FetchAllAsync(serviceRequest2);
+            var fileTransferResult = await fileTransferRepository.FetchAllAsync(fileTransferRequest);
 
             // Only transfers whose File is a live, cloud-backed, Inherited File record are kept,
             // and of those only the ones whose File Id was requested. A requested Id with no such
