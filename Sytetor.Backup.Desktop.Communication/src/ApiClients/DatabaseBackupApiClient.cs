@@ -257,9 +257,9 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
 
             // Every item of the task is reset in one call. The error message is cleared and the
             // status id is set to 2.
-            var preareDbItems = new DatabaseBackupItemsUpdateRequest { LastErrorMessage = string.Empty, StatusTypeId = 2 };
+            var prepareDbItems = new DatabaseBackupItemsUpdateRequest { LastErrorMessage = string.Empty, StatusTypeId = 2 };
 
-            var apiRespInfo = await ApiClient.PutAsync<ApiResponseInfo, DatabaseBackupItemsUpdateRequest>($"db-backup/tasks/{dbBackupTaskCloudId}/items", _emptyQueryParametersCollection, preareDbItems, _cancellationTokenSource.Token);
+            var apiRespInfo = await ApiClient.PutAsync<ApiResponseInfo, DatabaseBackupItemsUpdateRequest>($"db-backup/tasks/{dbBackupTaskCloudId}/items", _emptyQueryParametersCollection, prepareDbItems, _cancellationTokenSource.Token);
             
             // Success requires the exact message "update success". The comparison is ordinal and
             // case-sensitive. A null response or a blank message gives false rather than an
