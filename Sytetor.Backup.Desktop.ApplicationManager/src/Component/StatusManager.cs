@@ -556,8 +556,8 @@ namespace Sytetor.Backup.Desktop.ApplicationManager.Component
             }
 
 
-            var paramDoor = await Context.MessageFactory.CreateHeartBeatAsync(Context.Runtime.Configuration.ProductVersionShort, Context.Runtime.CurrentPlatform);
-            var response = await _heartBeatApiClient.SendHeartBeatAsync(paramDoor);
+            var heartBeat = await Context.MessageFactory.CreateHeartBeatAsync(Context.Runtime.Configuration.ProductVersionShort, Context.Runtime.CurrentPlatform);
+            var response = await _heartBeatApiClient.SendHeartBeatAsync(heartBeat);
 
             // Ghost heartbeats do not move the send date or clear the unauthorized-call log, which
             // would restart the four-hour token window. Their response, even a null one, is still
