@@ -20,8 +20,8 @@ namespace Sytetor.Backup.Desktop.Synchronization
 
         private readonly IModuleDataManager _moduleDataManager;
 
-        public SynchronizationModule(ILifetimeScope lieLifetimeScope, IFileUploadService fileUploadService, IFileDownloadService fileDownloadService) :
-            base(lieLifetimeScope)
+        public SynchronizationModule(ILifetimeScope lifetimeScope, IFileUploadService fileUploadService, IFileDownloadService fileDownloadService) :
+            base(lifetimeScope)
         {
             Id = Guid.Parse("{A9886008-E3C9-4FF0-B3CD-DCF31B6FE457}");
             Name = "Synchronization Module";
@@ -34,7 +34,7 @@ namespace Sytetor.Backup.Desktop.Synchronization
 
             // The data manager is created here rather than injected, and it shares the upload
             // service instance held by this module.
-            _moduleDataManager = new ModuleDataManager(lieLifetimeScope, _fileUploadService);
+            _moduleDataManager = new ModuleDataManager(lifetimeScope, _fileUploadService);
         }
 
         protected override async Task<bool> InitializeInternalAsync(object requester)

@@ -14,7 +14,7 @@ public class DatabaseBackupContext : ContextBase<IDatabaseBackupObjectFactory, I
     /// The Autofac lifetime scope is handed to the base class, which resolves the factories from
     /// it.
     /// </summary>
-    public DatabaseBackupContext(ILifetimeScope lieLifetimeScope) : base(lieLifetimeScope)
+    public DatabaseBackupContext(ILifetimeScope lifetimeScope) : base(lifetimeScope)
     {
     }
 }

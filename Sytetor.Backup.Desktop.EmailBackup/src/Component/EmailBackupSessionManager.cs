@@ -27,16 +27,16 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
         public IList<EmailBackupFileInfo> CloudEmailFiles { get; private set; } = new List<EmailBackupFileInfo>();
         public IList<EmailBackupScheduleItemInfo> CloudScheduleItems { get; private set; } = new List<EmailBackupScheduleItemInfo>();
 
-        private readonly ILifetimeScope _lieLifetimeScope;
+        private readonly ILifetimeScope _lifetimeScope;
         private readonly IPstFileApiClient _emailBackupApiClient;
         private readonly IRepository<File, long> _fileRepository;
         private readonly IVSSHelper _vssHelper;
 
         private IEmailBackupService _emailBackupService;
 
-        public EmailBackupSessionManager(ILifetimeScope lieLifetimeScope, IPstFileApiClient emailBackupApiClient, IRepository<File, long> fileRepository, IVSSHelper vssHelper) : base(lieLifetimeScope)
+        public EmailBackupSessionManager(ILifetimeScope lifetimeScope, IPstFileApiClient emailBackupApiClient, IRepository<File, long> fileRepository, IVSSHelper vssHelper) : base(lifetimeScope)
         {
-            _lieLifetimeScope = lieLifetimeScope;
+            _lifetimeScope = lifetimeScope;
             _emailBackupApiClient = emailBackupApiClient;
             _fileRepository = fileRepository;
             _vssHelper = vssHelper;
@@ -49,7 +49,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
             _vssHelper.SessionManager.ReleaseAllSessionsNow();
 
             // Resolved from the lifetime scope on first use, then reused by later sessions.
-            _emailBackupService ??= _lieLifetimeScope.Resolve<IEmailBackupService>();
+            _emailBackupService ??= _lifetimeScope.Resolve<IEmailBackupService>();
 
             var localEmailFilesResponse = await _emailBackupService.GetAvailableEmailFilesAsync(Context.MessageFactory.CreateServiceRequest(this));
             // This throws before the cached lists are cleared, so a failed lookup leaves the
@@ -245,7 +245,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Component
 
                     if (emailFileIds.Any())
                     {
-                        var tasks = await _lieLifetimeScope.Resolve<IDataEntityRepository<UploadTask, long>>()
+                        var tasks = await _lifetimeScope.Resolve<IDataEntityRepository<UploadTask, long>>()
                             .QueryAsync(
                                 task => emailFileIds.Contains(task.FileId) && task.Status == FileTransferStatus.Waiting);
 

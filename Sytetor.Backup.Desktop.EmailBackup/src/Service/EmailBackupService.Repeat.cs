@@ -71,16 +71,16 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
         /// <summary>
         /// Constructs an instance of the EmailBackupService class.
         /// </summary>
-        /// <param name="lieLifetimeScope">The Autofac lifetime scope for resolving dependent services.</param>
+        /// <param name="lifetimeScope">The Autofac lifetime scope for resolving dependent services.</param>
         /// <param name="fileSystemDiscoveryService">The file system discovery service for searching files and directories.</param>
         /// <param name="fileSystemSearchService">The file system search service for searching files and directories.</param>
         /// <param name="fileSystemCloudService">The file system cloud service for interacting with the cloud file system.</param>
         /// <param name="installationService">The installation service for managing software installations.</param>
-        public EmailBackupService(ILifetimeScope lieLifetimeScope,
+        public EmailBackupService(ILifetimeScope lifetimeScope,
             IFileSystemDiscoveryService fileSystemDiscoveryService,
             IFileSystemSearchService fileSystemSearchService,
             IFileSystemCloudService fileSystemCloudService,
-            IInstallationService installationService) : base(lieLifetimeScope)
+            IInstallationService installationService) : base(lifetimeScope)
         {
             _fileSystemDiscoveryService = fileSystemDiscoveryService;
             _fileSystemCloudService = fileSystemCloudService;

@@ -40,14 +40,14 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
         DateTime _lastBackupDateTime = DateTime.MinValue;
 
         public EmailBackupService(
-            ILifetimeScope lieLifetimeScope,
+            ILifetimeScope lifetimeScope,
             IFileSystemDiscoveryService fileSystemDiscoveryService,
             IFileSystemSearchService fileSystemSearchService,
             IFileSystemCloudService fileSystemCloudService,
             IInstallationService installationService,
             IEmailBackupSessionManager emailBackupSessionManager,
             IRepository<File, long> fileRepository,
-            IConsumer<SynchronizationEvent> synchronizationEventConsumer) : base(lieLifetimeScope)
+            IConsumer<SynchronizationEvent> synchronizationEventConsumer) : base(lifetimeScope)
         {
             _fileSystemDiscoveryService = fileSystemDiscoveryService;
             _fileSystemCloudService = fileSystemCloudService;
