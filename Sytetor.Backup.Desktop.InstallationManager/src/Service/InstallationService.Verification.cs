@@ -75,7 +75,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                     throw new Exception("No auto installation token found!");
 
                 var login = _communicationService.Context.ObjectFactory
-                    .CreateLoginInfo(request.Data.DomainName, request.Data.UserName, externalToken, null);
+                    .CreateLoginInfo(request.Data.DomainName, request.Data.UserName, externalToken, (long?)null);
 
                 Logger.LogDebug("Initiating authentication by auto installation token..");
 
