@@ -153,9 +153,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                     // The handler replaces the captured response. A failed reply becomes an empty
                     // response that keeps the reply's state, so the caller can check its flags.
-                    var subscriber = new EventSubscriber<IMessage<IEnumerable<ManagedFileSystemEntry>>>("Folder-Discovery-Wait-Index-Inquiry-Response-Listener", message =>
+                    var subscriber = new EventSubscriber<IMessage<IEnumerable<ManagedFileSystemEntry>>>("Folder-Discovery-Wait-Index-Inquiry-Response-Listener", reply =>
                     {
-                        if (message is not IMessage msg)
+                        if (reply is not IMessage msg)
                         {
                             message = null!;
                             return;
