@@ -53,7 +53,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
         }
 
         /// <summary>
-        /// Returns true only when the folder exists, its parent is not included into backup, and
+        /// Returns true only when the folder exists, its parent is included into backup, and
         /// the subtree was marked NotMonitoredByUser. A missing folder returns false without
         /// touching the cloud.
         /// </summary>
@@ -68,7 +68,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             }
 
             Folder? parentFolder = await _folderRepo.GetAsync(folder.ParentId ?? -1);
-            if (parentFolder is not null && parentFolder.MonitoringStatus != ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.IncludedIntoBackup)
+            if (parentFolder is not null && parentFolder.MonitoringStatus == ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.IncludedIntoBackup)
             {
                 // The trailing separator limits the prefix to descendants. For example, "C:\Docs"
                 // becomes "C:\Docs\", which matches "C:\Docs\Sub" but not the sibling "C:\Docs2".
