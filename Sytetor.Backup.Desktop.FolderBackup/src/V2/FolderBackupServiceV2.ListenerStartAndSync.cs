@@ -12,6 +12,7 @@ using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using System.IO;
 using System.Threading;
 using FileSystemModel = Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
+using File = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.FolderBackup.V2;
 
@@ -218,6 +219,9 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             folder.Status = Folder.FolderStatus.Validating;
             await _folderRepositoryFactory().Update(folder, disposeRepository: false);
             assignMonitoredFolder(entries);
+            // The root is left out: its loaded copy predates the status saved above.
+            await _folderRepositoryFactory.ScopeAsync(repository => repository.UpdateRangeAsync(entries.OfType<Folder>().Where(entry => entry.Id != folder.Id)));
+            await _fileRepositoryFactory.ScopeAsync(repository => repository.UpdateRangeAsync(entries.OfType<File>()));
         }
 
         return CreateServiceResponse(true);
