@@ -232,8 +232,9 @@ namespace Sytetor.Backup.Desktop.Communication.ApiClients
         public async Task<bool> DownloadArchiveFolderAsync(ArchiveItemInfo folder, string downloadPath = null)
         {
             // FileMode.Create overwrites any existing file. When downloadPath is null, the
-            // folder's own Path is used, so the download lands over the original location.
-            var stream = new FileStream(downloadPath ?? folder.Path, FileMode.Create);
+            // folder's own Path is a directory, so the download is saved beside it as a .zip file
+            // of the same name.
+            var stream = new FileStream(downloadPath ?? folder.Path + ".zip", FileMode.Create);
 
             await ApiClient.DownloadAsync(
                 $"folders/{folder.CloudId}/download",

@@ -147,11 +147,11 @@ public class ArchiveApiClient : ApiClientBase, IArchiveApiClient
 
     public async Task<bool> DownloadArchiveFolderAsync(ArchiveItemInfo folder, string? downloadPath = null)
     {
-        // Without downloadPath the item's own Path is the target. FileMode.Create truncates any
-        // existing file there before bytes arrive, and FileShare.None keeps it locked until the
-        // stream is disposed.
+        // Without downloadPath the folder's own Path is a directory, so the download is saved
+        // beside it as a .zip file of the same name. FileMode.Create truncates any existing file
+        // there before bytes arrive, and FileShare.None keeps it locked until the stream is disposed.
         await using var downloadStream =
-            new FileStream(downloadPath ?? folder.Path, FileMode.Create, FileAccess.Write, FileShare.None);
+            new FileStream(downloadPath ?? folder.Path + ".zip", FileMode.Create, FileAccess.Write, FileShare.None);
 
         await ApiClient.DownloadAsync($"folders/{folder.CloudId}/download", _emptyQueryParametersCollection, downloadStream,
             true, _cancellationTokenSource.Token);
@@ -162,7 +162,8 @@ public class ArchiveApiClient : ApiClientBase, IArchiveApiClient
     
     public async Task<bool> DownloadArchiveFileAsync(ArchiveItemInfo file, string? downloadPath = null)
     {
-        // Same target and truncation rules as the folder download.
+        // Without downloadPath the file's own Path is the target; truncation and locking are as
+        // in the folder download.
         await using var downloadStream =
             new FileStream(downloadPath ?? file.Path, FileMode.Create, FileAccess.Write, FileShare.None);
 
