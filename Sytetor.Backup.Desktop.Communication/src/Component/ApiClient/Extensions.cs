@@ -174,8 +174,9 @@ namespace Sytetor.Backup.Desktop.Communication.Component.ApiClient
         }
 
         /// <summary>
-        /// The status and body checks are the same as in the other overloads; the final expression
-        /// is true only when ErrorCode is 0.
+        /// The status and body checks are the same as in the other overloads; a nonzero ErrorCode
+        /// must also equal the code in the body's data (the ApiErrorData form), and an unreadable
+        /// body does not match it.
         /// </summary>
         public static bool Matches<TResponse>(this ApiRequestRetryRule retryRule, ApiClientResponse<TResponse> responseMessage)
         {
@@ -194,7 +195,8 @@ namespace Sytetor.Backup.Desktop.Communication.Component.ApiClient
                     if (content == null || !content.Contains(retryRule.MessageContains))
                         return false;
                 }
-                return retryRule.ErrorCode == 0 || retryRule.ErrorCode == 0;
+                return retryRule.ErrorCode == 0 || retryRule.ErrorCode == responseMessage.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult()
+                    .TryJsonDeserialize<Interoperability.Domains.Communication.Model.ApiContract.ApiResponse<ApiErrorData>>()?.Data?.Code;
             }
             return false;
         }
