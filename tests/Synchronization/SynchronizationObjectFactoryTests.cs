@@ -109,5 +109,13 @@ public class SynchronizationObjectFactoryTests : IDisposable
         Assert.False(plainEntry.IsSuccessful);
     }
 
+    [Fact]
+    public void HistoryEntryOfAFailedUploadIsNotSuccessful()
+    {
+        var file = new File { Id = 5, Name = "b.txt", Path = "/data/b.txt", FileVersioningType = FileVersioningType.Normal };
+
+        Assert.False(CreateFactory().CreateSynchronizationInfo(new UploadTask { FileId = 5, File = file, Status = FileTransferStatus.Failed }).IsSuccessful);
+    }
+
     public void Dispose() => Directory.Delete(_folder, true);
 }

@@ -110,8 +110,7 @@ public class SynchronizationObjectFactory : ObjectFactory, ISynchronizationObjec
             FileId = task.FileId,
             FileName = task.File.Name,
             Path = task.File.Path,
-            IsSuccessful = task.Status == FileTransferStatus.Successful || task.Status == FileTransferStatus.Failed
-                                                                       || task.Status == FileTransferStatus.Waiting,
+            IsSuccessful = task.Status == FileTransferStatus.Successful || task.Status == FileTransferStatus.Waiting,
             Length = task.File.Length,
             Progress = task.Progress,
             SyncTime = DateTime.Now
