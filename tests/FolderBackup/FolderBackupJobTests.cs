@@ -434,4 +434,24 @@ public class FolderBackupJobTests : FolderBackupAgent
         for (var i = 0; i < 50 && task?.DownloadedFileCount != 1; i++, await Task.Delay(200)) task = Assert.Single((await reinstall.GetReinstallTasksAsync()).Data);
         Assert.Equal((Root, 1L, 1L), (task.Folder.Path, task.DownloadedFileCount, task.TotalFileCount));
     }
+
+    [Fact]
+    public async Task Reinstall_ACloudKnownFolderNoLongerInThePolicy_IsUpdatedInTheCloudAndStoredWithItsCloudId()
+    {
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken);
+        var path = Path.Join(Root, "Desktop");
+        var known = new System.Text.Json.Nodes.JsonObject { ["name"] = "Desktop", ["path"] = path, ["metas"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject { ["key"] = "known_folder", ["value"] = "Desktop" }) };
+        var created = await http.PostAsync($"{CloudStandIn.BaseUrl}/product/v1/folders", new StringContent(known.ToJsonString(), System.Text.Encoding.UTF8, "application/json"));
+        var id = (long)System.Text.Json.Nodes.JsonNode.Parse(await created.Content.ReadAsStringAsync())!["data"]!["id"]!;
+        try
+        {
+            var result = await Agent.Resolve<IReinstallService>().ReinstallAsync();
+
+            Assert.True(result.Data);
+            Assert.DoesNotContain(Agent.Log, line => line.Contains("Cloud Error: PUT"));
+            Assert.Equal(id, (await Agent.Resolve<IDataEntityRepository<Folder, long>>().FirstOrDefaultAsync(f => f.Path == path))?.CloudId);
+        }
+        finally { await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/folders/{id}"); } // the stand-in is shared with the other tests
+    }
 }

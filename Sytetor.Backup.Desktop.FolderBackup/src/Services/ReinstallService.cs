@@ -239,6 +239,9 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
         foreach (var unprocessedCloudKnownFolder in unprocessedCloudKnownFolders)
         {
             bool requiresUpdateInCloud = false;
+            // The cloud id moves to CloudId, so the cloud update below and the local row keep it
+            // once Id is cleared for the insert.
+            unprocessedCloudKnownFolder.CloudId = unprocessedCloudKnownFolder.Id;
             // A cloud known folder keeps its known status only if the active policy lists the same
             // known folder path, ignoring case.
             var isUnproccessedFolderKnownFolderInActivePolicy =
