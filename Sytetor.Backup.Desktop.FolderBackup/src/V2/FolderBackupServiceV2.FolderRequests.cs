@@ -91,10 +91,9 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                        Context.Repositories.GetRepository<IRepository<Folder, long>>(SytetorApplication
                            .DATABASE_CONTEXT_ID))
                 {
-                    // The cloud entry takes the stored row's Id, and the stored row is the one
-                    // written back.
+                    // The cloud entry takes the stored row's Id and is written back in its place.
                     cloudPolicyFolder.Id = existingPolicyFolder.Id;
-                    await folderRepository.UpdateAsync(existingPolicyFolder);
+                    await folderRepository.UpdateAsync(cloudPolicyFolder);
                 }
             }
 
