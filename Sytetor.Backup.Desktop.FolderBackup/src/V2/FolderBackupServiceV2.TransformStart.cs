@@ -148,11 +148,11 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 
     private async Task<int> SynchronizeFolderAsync(FolderSyncInputV2 input)
     {
-        // Only user folders have a strategy; service folders and unknown types throw
+        // User and service folders share the one strategy; unknown types throw
         // NotSupportedException, which faults the execution block that called this method.
         ISynchronizationStrategy synchronizationStrategy = input.MonitoredFolder.Type switch
         {
-            MonitoredFolderType.User => new UserFoldersSynchronization
+            MonitoredFolderType.User or MonitoredFolderType.Service => new UserFoldersSynchronization
             (
                 context: Context,
                 options: new()
@@ -162,7 +162,6 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
                     AdBlockRetryCount = 2,
                 }
             ),
-            MonitoredFolderType.Service => throw new NotSupportedException(),
             _ => throw new NotSupportedException(),
         };
 
