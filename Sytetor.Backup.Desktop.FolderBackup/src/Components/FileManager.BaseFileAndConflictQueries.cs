@@ -50,7 +50,8 @@ public partial class FileManager : ComponentBase<IFolderBackupContext>, IFileMan
     {
         async Task<IEnumerable<File>> SelectorAsync(IRepository<File, long> repository)
         {
-            // Only folder entries sharing the given file's CloudId count as clashing copies.
+            // Only monitored file entries (MonitoredChild) sharing the given file's CloudId count as
+            // clashing copies.
             return (await repository.QueryLazyAsync(item => 
                 item.ManagedType == ManagedFileSystemEntryType.MonitoredChild &&
                 item.CloudId == file.CloudId)).ToArray();
