@@ -171,16 +171,22 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Schedule_OfACronTaskGivesItsNextRunTime()
+    public async Task Schedule_OfACronTaskGivesItsNextRunTime_AnInvalidCronStringCreatesNoTask()
     {
         var connection = TestDatabases.Connection(DatabaseServerType.MySqlServer);
-        await _agent.Resolve<ITaskManager>().CreateTaskAsync(new DatabaseBackupTaskCreateRequestData
+        var request = new DatabaseBackupTaskCreateRequestData
         {
             TaskName = "at three", ServerType = DatabaseServerType.MySqlServer, ServerAddress = connection.ServerAddress,
             UserName = connection.UserName, Password = connection.Password, DatabaseList = [TestDatabases.Name],
-            TaskSchedulingEnabled = true, ScheduleType = TaskScheduleType.Cron, CronString = "0 0 3 * * ?", StartTime = DateTime.Now,
+            TaskSchedulingEnabled = true, ScheduleType = TaskScheduleType.Cron, CronString = "at three", StartTime = DateTime.Now,
             BackupTempDirectory = _agent.TempDirectory
-        });
+        };
+        // The scheduler refuses the cron string: the creation reports null and leaves no task.
+        Assert.Null(await _agent.Resolve<ITaskManager>().CreateTaskAsync(request));
+        Assert.Empty((await Service.GetDatabaseBackupTasksAsync(Request(false))).Data);
+
+        request.CronString = "0 0 3 * * ?";
+        await _agent.Resolve<ITaskManager>().CreateTaskAsync(request);
 
         var nextThree = DateTime.Today.AddHours(3);
         if (nextThree <= DateTime.Now) nextThree = nextThree.AddDays(1);

@@ -161,9 +161,10 @@ public partial class TaskManager
             IServiceResponse<TaskBase> scheduleTaskResult = await _taskSchedulingService.CreateScheduledTaskAsync(request: _taskSchedulingService.Context.MessageFactory.CreateServiceRequest(owner: this, 
                                                                                                                                                                                           data: newTask));
 
-            // The returned task replaces the local one before the success check, so the catch and
-            // finally blocks see the stored id even when creation reports failure.
-            newTask = scheduleTaskResult.Data;
+            // The returned task replaces the local one before the success check; a failed response
+            // carries none and the local one, which holds the id of any row saved, is kept, so the
+            // catch and finally blocks see the stored id even when creation reports failure.
+            newTask = scheduleTaskResult.Data ?? newTask;
 
             // The new id goes into the change list for the whole creation and is taken out again
             // in the finally block.

@@ -189,14 +189,15 @@ public partial class TaskManager : TaskManagerBase, ITaskManager
             Logger.LogDebug("Creating ScheduleTask and TaskBase...");
 
             // Saves and schedules the task locally. The returned Data replaces the local instance
-            // so that later steps use the stored id.
+            // so that later steps use the stored id; a failed response carries none, and the local
+            // instance, which holds the id of any row saved, is kept for the rollback.
             IServiceResponse<TaskBase> taskSchedulingServiceResponse =
                 await _taskSchedulingService.CreateScheduledTaskAsync(_taskSchedulingService.Context.MessageFactory.CreateServiceRequest(requester: this,
                                                                                                                                            requestData: taskBase));
 
 
 
-            taskBase = taskSchedulingServiceResponse.Data;
+            taskBase = taskSchedulingServiceResponse.Data ?? taskBase;
 
             // The id stays in the change list only while this method runs. The finally block
             // removes it on success and on failure alike.

@@ -136,7 +136,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
             {
                 var scheduledTaskResponse = await _taskSchedulingService.CreateScheduledTaskAsync(_taskSchedulingService.Context.MessageFactory.CreateServiceRequest(this, taskBase));
 
-                taskBase = scheduledTaskResponse.Data;
+                taskBase = scheduledTaskResponse.Data ?? taskBase;
                 // The Id goes into the change list before the success check, so the finally block
                 // has a matching entry to remove even if this step failed.
                 _taskChangeList.Add(taskBase.Id);
