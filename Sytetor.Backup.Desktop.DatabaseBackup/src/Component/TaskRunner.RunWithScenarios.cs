@@ -424,7 +424,7 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
                                     var databaseCountDatabaseBackupProgressInPercentage = (!databaseBackupTask.EnableSplitBackup ? databaseNames!.Count : databaseCount) / 100 * 50;
                                     var databaseBackupFilePathsProgressInPercentage = versionBaseDatabaseBackupFilePaths.Count / 100 * 50;
                                     var progressInPercentage = databaseNames is not null ? (databaseCountDatabaseBackupProgressInPercentage) + databaseBackupFilePathsProgressInPercentage : 0;
-                                    var completedBackupCountDatabaseFileCount = databaseNames!.Count - databaseBackupTask.SelectedDatabaseNames!.Length;
+                                    var completedBackupCountDatabaseFileCount = databaseNames!.Count - (databaseBackupTask.SelectedDatabaseNames?.Length ?? 0);
                                     var skippedFileInPercentage = ((databaseNames.Count) / 100) * 100;
                                     var versioningCountDatabaseFileCountInPercentage = (versioningCount / 100) * skippedFileInPercentage;
                                     var successfulVersioningCount = versioningCountDatabaseFileCountInPercentage - failedVersioningCount;
