@@ -61,10 +61,11 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup
             await _applicationStatusChangeConsumer.StartAsync(ApplicationStatusChangedEvent.TopicKey.ToString(),
                 1, async @event =>
                 {
-                    // The service starts only when the new status maps to Start and the user is
-                    // signed in with an installation and encryption key. A faulted service is not
-                    // restarted here.
-                    if (Context.Runtime.Application.ApplicationStatusActions[@event.NewValue] == ApplicationAction.Start &&
+                    // The service starts only while the module runs, when the new status maps to
+                    // Start and the user is signed in with an installation and encryption key. A
+                    // faulted service is not restarted here.
+                    if (Status == ModuleStatus.Running &&
+                        Context.Runtime.Application.ApplicationStatusActions[@event.NewValue] == ApplicationAction.Start &&
                         Context.Runtime.ActiveInstallation != null &&
                         Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated &&
                         Context.Runtime.HasEncryptionKey == true &&

@@ -63,9 +63,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup
             await _applicationStatusChangeConsumer.StartAsync(ApplicationStatusChangedEvent.TopicKey.ToString(), 1, async @event =>
             {
                 // Same gate as StartInternalAsync, applied on every application status change that
-                // maps to no action. It is skipped while the service is already starting, so a
-                // start in progress is not started twice.
-                if (Context.Runtime.Application.ApplicationStatusActions[@event.NewValue] == ApplicationAction.Run && Context.Runtime.ActiveInstallation != null && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated && Context.Runtime.HasEncryptionKey && _databaseBackupService.Status != ComponentStatus.Running)
+                // maps to Run while the module runs, so a stopped or paused module's service stays
+                // stopped. It is skipped while the service is already starting, so a start in
+                // progress is not started twice.
+                if (Status == ModuleStatus.Running && Context.Runtime.Application.ApplicationStatusActions[@event.NewValue] == ApplicationAction.Run && Context.Runtime.ActiveInstallation != null && Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Authenticated && Context.Runtime.HasEncryptionKey && _databaseBackupService.Status != ComponentStatus.Running)
                 {
                     try
                     {

@@ -1,15 +1,22 @@
 using System.Diagnostics;
 using Sytetor.Backup.Desktop.DatabaseBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model.Event;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Pagination;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN;
+using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
+using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Xunit;
 
 namespace Sytetor.Backup.Desktop.Tests.DatabaseBackup;
@@ -235,6 +242,23 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
 
         Assert.Equal(RestoreOrderStatus.Fail, Assert.Single(await _agent.Resolve<IDataEntityRepository<RestoreOrder, long>>().GetAllAsync()).Status);
         Assert.False(restoreManager.IsRestoreInProgress());
+    }
+
+    [Fact]
+    public async Task Module_ThatIsNotRunning_LeavesTheServiceStoppedOnAStatusChangeToARunStatus()
+    {
+        var module = _agent.Resolve<IDatabaseBackupModule>();
+        await module.InitializeAsync(this);
+        Assert.NotEqual(ModuleStatus.Running, module.Status);
+        // Signed in with an active installation and its key, as when the service is started.
+        var runtime = _agent.Resolve<IRuntimeInfo>();
+        runtime.AuthenticationStatus = CloudServiceAuthenticationStatus.Authenticated;
+        runtime.ActiveInstallation = new Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation { CloudId = 7 };
+
+        await _agent.Resolve<IEventBus>().PublishAsync(new ApplicationStatusChangedEvent { OldValue = ApplicationStatus.Running, NewValue = ApplicationStatus.FileSynchronizationInProgress },
+                                                      ApplicationStatusChangedEvent.TopicKey.ToString());
+        await Task.Delay(3000);
+        Assert.NotEqual(ComponentStatus.Running, Service.Status);
     }
 
     [Fact]
