@@ -190,7 +190,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
 
                 await _archiveApiClient.FinishArchiveProcessAsync(archive);
 
-                (await _repo.GetAllAsync()).ToList().ForEach((x) => _repo.DeleteAsync(x.Id));
+                await _repo.DeleteRangeAsync((await _repo.GetAllAsync()).ToList());
 
             }
         }
@@ -224,10 +224,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
                 currentArchive.IsFinish = true;
                 await _archiveApiClient.FinishArchiveProcessAsync(currentArchive);
 
-                tempArchives.ForEach(x =>
-                {
-                    _repo.DeleteAsync(x.Id);
-                });
+                await _repo.DeleteRangeAsync(tempArchives);
 
                 await ArchiveAsync(parentArchiveItem.NativePath);
             }
@@ -272,7 +269,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
                     if (ascFileSystemEntryList[i].Type == Interoperability.Domains.FileSystem.Model.FileSystemEntry.FileSystemEntryType.File)
                     {
                         var versionReadyEvent = Context.ObjectFactory.CreateVersionReadyEvent(tempArchives[i].ArchiveCloudId.ToString(), (File)ascFileSystemEntryList[i], ascFileSystemEntryList[i].Path, ((File)ascFileSystemEntryList[i]).Hash, ascFileSystemEntryList[i].Length);
-                        await Context.Publisher.PublishAsync(versionReadyEvent, versionReadyEvent.Topic, null);
+                        await Context.Publisher.PublishAsync(versionReadyEvent, ArchiveTopic.ArchiveItemUpload.ToString(), null);
                     }
                 }
             }
@@ -311,7 +308,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             else
             {
                 var versionReadyEvent = Context.ObjectFactory.CreateVersionReadyEvent(se.File.CloudId.ToString(), se.File, se.File.Path, se.File.Hash, se.File.Length);
-                await Context.Publisher.PublishAsync(versionReadyEvent, versionReadyEvent.Topic, null);
+                await Context.Publisher.PublishAsync(versionReadyEvent, ArchiveTopic.ArchiveItemUpload.ToString(), null);
             }
         }
 
