@@ -4,6 +4,9 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.Archive.Services;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.ApiClients;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Synchronization.Models;
+using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Interaction.TopicKeyStore;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Sytetor.Backup.Desktop.Tests.TaskScheduling;
 using Xunit;
@@ -79,5 +82,25 @@ public class ArchiveFolderTests : IAsyncLifetime
         foreach (var folder in (await cloud.GetArchiveFoldersAsync()).Where(folder => folder.Path == Path.Join(_root, "2025") && folder.Archive.Id == archiveId))
             items.AddRange((await cloud.GetArchiveItemsAsync(folder.Id)).Select(item => item.Path));
         Assert.Contains(added, items);
+    }
+
+    [Fact]
+    public async Task AResumedArchiveIsFinishedOnceItsFileIsSynchronized()
+    {
+        var file = Path.Join(_root, "late.pdf");
+        System.IO.File.WriteAllText(file, "late");
+        var archive = await _agent.Resolve<IArchiveApiClient>().CreateArchiveAsync();
+        var progress = _agent.Resolve<IDataEntityRepository<TempArchive, long>>();
+        var root = await progress.CreateAsync(new TempArchive { ArchiveCloudId = archive.Id, NativePath = _root, IsUploaded = true });
+        await progress.CreateAsync(new TempArchive { ParentId = root.Id, ArchiveCloudId = archive.Id, NativePath = file });
+        var service = _agent.Resolve<IArchiveService>();
+
+        // The pending run is resumed, then the file's upload succeeds; its file carries the archive's id, as every row does.
+        Assert.True((await service.StartAsync()).Data);
+        await _agent.Resolve<IPublisher>().PublishAsync(new SynchronizationEvent { IsSucceded = true, File = new Desktop.Interoperability.Domains.DataAccess.Model.File { Path = file, CloudId = archive.Id } },
+            SynchronizationTopic.SynchronizationResult.ToString());
+
+        for (var i = 0; i < 50 && (await progress.GetAllAsync()).Any(); i++) await Task.Delay(100);
+        Assert.Empty(await progress.GetAllAsync());
     }
 }

@@ -284,9 +284,10 @@ namespace Sytetor.Backup.Desktop.Archive.Components
         {
             if (se.IsSucceded)
             {
-                var tempArchives = await _repo.QueryAsync(x => se.File.CloudId == x.ArchiveCloudId);
+                // Every row of the run holds the same archive id, so the file's row is the one of its path.
+                var tempArchives = await _repo.QueryAsync(x => se.File.Path == x.NativePath);
 
-                // First throws if no row matches the file's cloud id.
+                // First throws if no row matches the file's path.
                 var tempArchive = tempArchives.First();
 
                 tempArchive.IsUploaded = true;
@@ -299,7 +300,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
                 {
                     await _archiveApiClient.FinishArchiveProcessAsync(archive);
 
-                    (await _repo.GetAllAsync()).ToList().ForEach(x => { _repo.DeleteAsync(x.Id); });
+                    await _repo.DeleteRangeAsync((await _repo.GetAllAsync()).ToList());
                     await _consumer.StopAsync();
                     _isConsumerStarting = false;
                 }
