@@ -189,21 +189,29 @@ public class FolderAndFileRoutesTests(AgentProcess agent)
     }
 
     [Fact]
-    public async Task DebugFilesystemRouteCreatesTheFileItDescribes()
+    public async Task DebugFilesystemRouteCreatesTheFileItDescribesInsideAMonitoredFolderOnly()
     {
-        var target = Path.Combine(Path.GetTempPath(), "agent-fs-test-" + Guid.NewGuid(), "made.bin");
-        var actions = JsonSerializer.Serialize(new[] { new { actions = new[] { new { actionType = 0, entryType = 1, source = target, contentAmount = 10 } } } });
+        await agent.SignInAsync();
+        var folder = Directory.CreateTempSubdirectory("agent-fs-test-").FullName;
+        var added = await agent.JsonAsync(HttpMethod.Post, "backup/folders", JsonSerializer.Serialize(new { path = folder }));
+        var target = Path.Combine(folder, "new", "made.bin");
+        var outside = Path.Combine(folder + "-outside", "made.bin");
+        string Actions(string path) => JsonSerializer.Serialize(new[] { new { actions = new[] { new { actionType = 0, entryType = 1, source = path, contentAmount = 10 } } } });
 
-        var fs = await agent.JsonAsync(HttpMethod.Post, "backup/files/fs_test", actions);
+        var refused = await agent.JsonAsync(HttpMethod.Post, "backup/files/fs_test", Actions(outside));
+        var fs = await agent.JsonAsync(HttpMethod.Post, "backup/files/fs_test", Actions(target));
         for (var waited = 0; waited < 50 && !File.Exists(target); waited++) await Task.Delay(100);
         var file = await agent.JsonAsync(HttpMethod.Post, "backup/files/file_test", "{\"DeleteFileId\":999999,\"SyncFileId\":999999}");
         var date = await agent.JsonAsync(HttpMethod.Post, "databasebackup/datetest", "\"2026-01-02T03:04:05+02:00\"");
 
+        Assert.Equal(HttpStatusCode.BadRequest, refused.Status);
+        Assert.False(Directory.Exists(folder + "-outside"));
         Assert.Equal(HttpStatusCode.OK, fs.Status);
         Assert.Equal(10, new FileInfo(target).Length);
         Assert.Equal(HttpStatusCode.OK, file.Status);
         Assert.Equal(new DateTime(2026, 1, 2, 1, 4, 5, DateTimeKind.Utc), date.Json!.Value.GetProperty("data").GetDateTime().ToUniversalTime());
-        Directory.Delete(Path.GetDirectoryName(target)!, true);
+        await agent.SendAsync(HttpMethod.Delete, "backup/folders/" + added.Json!.Value.GetProperty("id").GetInt64());
+        Directory.Delete(folder, true);
     }
 }
 

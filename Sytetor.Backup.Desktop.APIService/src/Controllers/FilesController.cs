@@ -42,11 +42,12 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
     readonly IDataEntityRepository<File, long> _fileRepository;
     readonly IFileApiClient _fileApiClient;
     readonly IVersionManagementService _versionManagementService;
+    readonly IDataEntityRepository<Folder, long> _folderRepository;
 
 
     public FilesController(IFileService fileService, IWebHostEnvironment env, IMapper mapper,
       IFileManager fileManager, IDataEntityRepository<File, long> fileRepository, IFileApiClient fileApiClient,
-      IVersionManagementService versionManagementService)
+      IVersionManagementService versionManagementService, IDataEntityRepository<Folder, long> folderRepository)
     {
       _fileService = fileService;
       _env = env;
@@ -55,6 +56,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
       _fileRepository = fileRepository;
       _fileApiClient = fileApiClient;
       _versionManagementService = versionManagementService;
+      _folderRepository = folderRepository;
     }
 
 
@@ -118,14 +120,26 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
 
 
     /// <summary>
-    /// For testing
+    /// For testing: the actions' paths (and a rename's or move's new path) must lie inside a monitored folder.
     /// </summary>
     /// <param name="actionSets"></param>
     /// <returns></returns>
     [HttpPost("fs_test")]
-    public Task<IActionResult> FilesystemActionChainAsync(IEnumerable<FilesystemActionSet> actionSets)
+    public async Task<IActionResult> FilesystemActionChainAsync(IEnumerable<FilesystemActionSet> actionSets)
     {
-      Task.Run(async () =>
+      List<Folder> monitoredFolders = (await _folderRepository.QueryAsync(FolderPredicates.IsActiveMonitoredRoot)).ToList();
+
+      if (actionSets.SelectMany(set => set.Actions)
+                    .SelectMany(action => (action.SourceList ?? []).Append(action.Source)
+                      .Append(action.Destination == null ? null : Path.Join(Path.GetDirectoryName(action.Source), Path.GetFileName(action.Destination))))
+                    .Where(path => path != null)
+                    .Any(path => !monitoredFolders.Any(folder => path.HasRelationTo(folder.Path, out FilesystemEntryRelationship relationship)
+                                                                 && relationship is FilesystemEntryRelationship.Child or FilesystemEntryRelationship.GrandChild)))
+      {
+        return BadRequest(new { Message = "paths must lie inside a monitored folder" });
+      }
+
+      _ = Task.Run(async () =>
       {
         try
         {
@@ -267,7 +281,7 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
         }
       });
 
-      return Task.FromResult<IActionResult>(Ok(new { Message = "you are good to go" }));
+      return Ok(new { Message = "you are good to go" });
     }
 
     [HttpPost("file_test")]
