@@ -81,6 +81,19 @@ public class StreamCompressorTests
     }
 
     [Fact]
+    public async Task WriteAmountHook_ReceivesTheWrittenTotal_NotTheReadTotal()
+    {
+        var monitor = new DataTransferMonitor();
+        long? hookInput = null;
+        monitor.AlterWrittenDataAmountAsync = total => { hookInput = total; return Task.FromResult(5L); };
+
+        await monitor.ExecuteStatisticalProcess(DataTransferStatisticsType.Read, () => Task.FromResult(100));
+        await monitor.ExecuteStatisticalProcess(DataTransferStatisticsType.Write, () => Task.FromResult(5));
+
+        Assert.Equal(0, hookInput);
+    }
+
+    [Fact]
     public async Task ContentIsNotReadableWithAnotherAlgorithm()
     {
         var compressor = CreateCompressor();

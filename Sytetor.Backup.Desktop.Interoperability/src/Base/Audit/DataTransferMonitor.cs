@@ -292,9 +292,9 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Audit
 
             stopwatch.Stop();
 
-            // An alter hook replaces the counted bytes; both hooks receive TotalBytesRead. Type
+            // An alter hook replaces the counted bytes; each hook receives its direction's total. Type
             // None skips hooks and samples as a write.
-            bytesTransferred = type == DataTransferStatisticsType.Read ? await (AlterReadDataAmountAsync?.Invoke(TotalBytesRead) ?? Task.FromResult<long>(bytesTransferred)) : type == DataTransferStatisticsType.Write ? await (AlterWrittenDataAmountAsync?.Invoke(TotalBytesRead) ?? Task.FromResult<long>(bytesTransferred)) : bytesTransferred;
+            bytesTransferred = type == DataTransferStatisticsType.Read ? await (AlterReadDataAmountAsync?.Invoke(TotalBytesRead) ?? Task.FromResult<long>(bytesTransferred)) : type == DataTransferStatisticsType.Write ? await (AlterWrittenDataAmountAsync?.Invoke(TotalBytesWritten) ?? Task.FromResult<long>(bytesTransferred)) : bytesTransferred;
 
             LastReadDateTime = type == DataTransferStatisticsType.Read ? DateTime.Now : LastReadDateTime;
             LastWriteDateTime = type == DataTransferStatisticsType.Write ? DateTime.Now : LastWriteDateTime;
