@@ -1,3 +1,4 @@
+using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
 using Xunit;
 
@@ -38,6 +39,26 @@ public class ApplicationStatusDescriptorTests
         Assert.Equal(ApplicationStatus.Running, descriptor.Status);
         Assert.True(descriptor.IsRunning());
         Assert.False(descriptor.IsPaused());
+    }
+
+    private class GatedComponent : ComponentBase
+    {
+        public Task<bool> ChangeAsync(ComponentStatus status, Func<Task<bool>> handler) => TryChangeStatusAsync(status, handler);
+    }
+
+    [Fact]
+    public async Task ComponentChange_IsRefusedWhileAnotherAwaitsItsHandler()
+    {
+        var component = new GatedComponent();
+        var gate = new TaskCompletionSource<bool>();
+        var toRunning = component.ChangeAsync(ComponentStatus.Running, () => gate.Task);
+
+        Assert.False(await component.ChangeAsync(ComponentStatus.Stopped, () => Task.FromResult(true)));
+        Assert.False(await component.ChangeAsync(ComponentStatus.Stopped, () => Task.FromResult(true)));
+        gate.SetResult(true);
+
+        Assert.True(await toRunning);
+        Assert.Equal(ComponentStatus.Running, component.Status);
     }
 
     [Fact]

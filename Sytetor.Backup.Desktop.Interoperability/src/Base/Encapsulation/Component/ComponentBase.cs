@@ -227,16 +227,18 @@ namespace Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component
         /// </summary>
         protected async Task<bool> TryChangeStatusAsync(ComponentStatus newStatus, Func<Task<bool>> statusChangeHandler, Microsoft.Extensions.Logging.ILogger logger = null)
         {
+            // Taken before the try, so a call that returns early leaves the ongoing transition's
+            // flag to the call that set it.
+            lock (StateLock)
+            {
+                if (Status == newStatus) return true;
+                if (IsInStateTransition) return false;
+
+                IsInStateTransition = true;
+            }
+
             try
             {
-                lock (StateLock)
-                {
-                    if (Status == newStatus) return true;
-                    if (IsInStateTransition) return false;
-
-                    IsInStateTransition = true;
-                }
-
                 var statusChangeHandlerResult = await statusChangeHandler();
                 if (!statusChangeHandlerResult) 
                     throw new Exception($"An attempt to put the component '{Name ?? GetType().Name}' into the state of {newStatus} is failed!");
