@@ -1,9 +1,13 @@
+using System.Reflection;
+using Autofac;
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Component.Management;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.RemoteManagement;
+using Sytetor.Backup.Desktop.Tests.Interoperability;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 
@@ -56,5 +60,32 @@ public class ManagementTaskTests
 
         Assert.Same(task, delivered);
         Assert.Equal(42, delivered!.Result);
+    }
+
+    private class WaitingHandler(ILifetimeScope lifetimeScope) : ManagementTaskHandlerBase<ICommonContext>(lifetimeScope)
+    {
+        public override bool CanHandle(ManagementTaskSubject managementTaskSubject, ManagementTaskAction managementTaskAction) => true;
+
+        protected override async Task<bool> HandleInternalAsync(ManagementTaskRequest request, CancellationToken cancellationToken)
+        {
+            await Task.Delay(Timeout.Infinite, cancellationToken);
+            return true;
+        }
+    }
+
+    [Fact]
+    public async Task RunningTask_IsCancelledThroughItsOriginalRequest()
+    {
+        var builder = new ContainerBuilder();
+        builder.RegisterInstance(DispatchProxy.Create<ICommonContext, StreamCompressorTests.UnusedContext>()).As<ICommonContext>();
+        var handler = new WaitingHandler(builder.Build());
+        var request = new ManagementTaskRequest { Id = Guid.NewGuid(), TaskSubject = ManagementTaskSubject.Application, TaskAction = ManagementTaskAction.Verify };
+
+        var task = handler.HandleAsync(request);
+
+        Assert.Same(task, await handler.CancelAsync(request));
+        for (var i = 0; i < 500 && task.Status < TaskStatus.RanToCompletion; i++)
+            await Task.Delay(10);
+        Assert.Equal(TaskStatus.Canceled, task.Status);
     }
 }

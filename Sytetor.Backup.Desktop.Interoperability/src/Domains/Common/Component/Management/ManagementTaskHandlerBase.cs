@@ -174,13 +174,15 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
     public Task<ManagementTask?> CancelAsync(ManagementTaskRequest? managementTaskRequest)
     {
         ManagementTask task = null;
-        // The lookup uses the request's Id as the key into _tasks and _cancellation.
-        if (managementTaskRequest != null && _tasks.TryGetValue(managementTaskRequest.Id, out task))
+        // _tasks and _cancellation are keyed by task id: a task passed in is found by its own Id, a
+        // request by the newest task made from it.
+        var taskId = managementTaskRequest is ManagementTask ? managementTaskRequest.Id : Tasks.OrderByDescending(item => item.RequestDate).FirstOrDefault(item => item.RequestId == managementTaskRequest?.Id)?.Id;
+        if (taskId != null && _tasks.TryGetValue(taskId.Value, out task))
         {
             // A task that has already finished is returned as it is, without being cancelled.
             if (task.Status < TaskStatus.RanToCompletion)
             {
-                if (_cancellation.TryGetValue(managementTaskRequest.Id, out var cancellationTokenSource))
+                if (_cancellation.TryGetValue(task.Id, out var cancellationTokenSource))
                 {
                     cancellationTokenSource.Cancel();
                 }
