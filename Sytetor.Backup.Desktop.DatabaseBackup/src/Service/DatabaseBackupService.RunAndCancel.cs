@@ -176,9 +176,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
                 // Run task.
                 bool result = await _taskRunner.RunDatabaseBackupTaskAsync(task: databaseBackupTask);
 
-                // Add result to bag.
+                // Add result to bag; a run that did not start is added as a failed output.
                 _databaseBackupTaskRunBag.Add(Context.MessageFactory.CreateActivityOutput(
-                    source: _taskRunner, outputData: databaseBackupTask));
+                    source: _taskRunner, outputData: databaseBackupTask,
+                    exception: result ? null : Context.MessageFactory.CreateComponentException(this, exceptionMessage: $"Database backup task could not be started! Id: {databaseBackupTask.Id}")));
 
                 // Logging.
                 Logger.LogDebug(message: "Database backup task '{Name}' start result: {Result}",

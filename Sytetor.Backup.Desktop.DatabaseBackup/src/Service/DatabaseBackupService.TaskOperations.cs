@@ -280,7 +280,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Service
 
                 bool startResult = await _taskRunner.RunDatabaseBackupTaskAsync(databaseBackupTask);
 
-                _databaseBackupTaskRunBag.Add(((IActivityMessageFactory)Context.MessageFactory).CreateActivityOutput(_taskRunner, databaseBackupTask, null, null, default(BehavioralCharacteristics)));
+                _databaseBackupTaskRunBag.Add(((IActivityMessageFactory)Context.MessageFactory).CreateActivityOutput(_taskRunner, databaseBackupTask, startResult ? null : new Exception($"Database backup task could not be started! Id: {databaseBackupTask.Id}"), null, default(BehavioralCharacteristics)));
 
                 Logger.LogDebug("Database backup task '{Name}' start result: {Result}", databaseBackupTask.Task.Name, startResult);
             }
