@@ -421,12 +421,12 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
                                         }
                                     }
     
-                                    var databaseCountDatabaseBackupProgressInPercentage = (!databaseBackupTask.EnableSplitBackup ? databaseNames!.Count : databaseCount) / 100 * 50;
-                                    var databaseBackupFilePathsProgressInPercentage = versionBaseDatabaseBackupFilePaths.Count / 100 * 50;
+                                    var databaseCountDatabaseBackupProgressInPercentage = (!databaseBackupTask.EnableSplitBackup ? databaseNames!.Count : databaseCount) * 50 / sourceDatabaseDatabaseBackupFilePaths.Count;
+                                    var databaseBackupFilePathsProgressInPercentage = versionBaseDatabaseBackupFilePaths.Count * 50 / sourceDatabaseDatabaseBackupFilePaths.Count;
                                     var progressInPercentage = databaseNames is not null ? (databaseCountDatabaseBackupProgressInPercentage) + databaseBackupFilePathsProgressInPercentage : 0;
                                     var completedBackupCountDatabaseFileCount = databaseNames!.Count - (databaseBackupTask.SelectedDatabaseNames?.Length ?? 0);
-                                    var skippedFileInPercentage = ((databaseNames.Count) / 100) * 100;
-                                    var versioningCountDatabaseFileCountInPercentage = (versioningCount / 100) * skippedFileInPercentage;
+                                    var skippedFileInPercentage = databaseNames.Count * 100 / sourceDatabaseDatabaseBackupFilePaths.Count;
+                                    var versioningCountDatabaseFileCountInPercentage = versioningCount * skippedFileInPercentage / 100;
                                     var successfulVersioningCount = versioningCountDatabaseFileCountInPercentage - failedVersioningCount;
     
                                     taskExecutionContext.SetProgress(progressInPercentage);
