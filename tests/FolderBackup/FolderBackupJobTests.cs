@@ -435,15 +435,20 @@ public class FolderBackupJobTests : FolderBackupAgent
         Assert.Equal((Root, 1L, 1L), (task.Folder.Path, task.DownloadedFileCount, task.TotalFileCount));
     }
 
-    [Fact]
-    public async Task Reinstall_ACloudKnownFolderNoLongerInThePolicy_IsUpdatedInTheCloudAndStoredWithItsCloudId()
+    /// <summary>Out of the policy it is updated in the cloud as a regular folder; in it, with no local profile naming its path, it keeps its cloud path.</summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Reinstall_ACloudKnownFolder_IsStoredAtItsCloudPathWithItsCloudId(bool inPolicy)
     {
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken);
+        async Task<long> CreateAsync(string route, System.Text.Json.Nodes.JsonObject body)
+            => (long)System.Text.Json.Nodes.JsonNode.Parse(await (await http.PostAsync($"{CloudStandIn.BaseUrl}/product/v1/{route}", new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync())!["data"]!["id"]!;
         var path = Path.Join(Root, "Desktop");
-        var known = new System.Text.Json.Nodes.JsonObject { ["name"] = "Desktop", ["path"] = path, ["metas"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject { ["key"] = "known_folder", ["value"] = "Desktop" }) };
-        var created = await http.PostAsync($"{CloudStandIn.BaseUrl}/product/v1/folders", new StringContent(known.ToJsonString(), System.Text.Encoding.UTF8, "application/json"));
-        var id = (long)System.Text.Json.Nodes.JsonNode.Parse(await created.Content.ReadAsStringAsync())!["data"]!["id"]!;
+        var id = await CreateAsync("folders", new() { ["name"] = "Desktop", ["path"] = path, ["metas"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject { ["key"] = "known_folder", ["value"] = "Desktop" }) });
+        var policy = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{CloudStandIn.BaseUrl}/product/v1/users/me/policy"))!["data"]!["id"]!;
+        var policyFolder = inPolicy ? await CreateAsync("policies/folders", new() { ["policyId"] = policy.DeepClone(), ["knownFolder"] = new System.Text.Json.Nodes.JsonObject { ["name"] = "Desktop", ["path"] = "Desktop" } }) : 0;
         try
         {
             var result = await Agent.Resolve<IReinstallService>().ReinstallAsync();
@@ -452,6 +457,10 @@ public class FolderBackupJobTests : FolderBackupAgent
             Assert.DoesNotContain(Agent.Log, line => line.Contains("Cloud Error: PUT"));
             Assert.Equal(id, (await Agent.Resolve<IDataEntityRepository<Folder, long>>().FirstOrDefaultAsync(f => f.Path == path))?.CloudId);
         }
-        finally { await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/folders/{id}"); } // the stand-in is shared with the other tests
+        finally // the stand-in is shared with the other tests
+        {
+            await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/folders/{id}");
+            if (inPolicy) await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/policies/folders/{policyFolder}");
+        }
     }
 }

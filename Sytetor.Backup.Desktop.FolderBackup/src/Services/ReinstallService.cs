@@ -249,10 +249,10 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
                     string.Equals(item.KnownFolderPath, unprocessedCloudKnownFolder.KnownFolderPath,
                         StringComparison.OrdinalIgnoreCase));
             // Trailing spaces and separators are trimmed so paths like "C:\Users\a\Desktop\" and
-            // "C:\Users\a\Desktop" compare equal. This value is null when no local profile
-            // resolves it.
-            var currentActualPathOfKnownFolder = unprocessedCloudKnownFolder
-                .ResolveActualPath(localKnownFolderPathDefinitions).FirstOrDefault()?.TrimEnd(' ', Path.DirectorySeparatorChar);
+            // "C:\Users\a\Desktop" compare equal. When no local profile resolves it, the cloud
+            // path stands.
+            var currentActualPathOfKnownFolder = (unprocessedCloudKnownFolder
+                .ResolveActualPath(localKnownFolderPathDefinitions).FirstOrDefault() ?? unprocessedCloudKnownFolder.Path)?.TrimEnd(' ', Path.DirectorySeparatorChar);
             if (!isUnproccessedFolderKnownFolderInActivePolicy)
             {
 
