@@ -312,6 +312,16 @@ public class FolderBackupJobTests : FolderBackupAgent
     }
 
     [Fact]
+    public async Task LastModifyDates_AreSynced_WhenAMonitoredFolderIsNoLongerStored()
+    {
+        var added = await AddAsync(Root);
+        await CloudFilesAsync(_ => true); // its first synchronisation has ended
+        await Agent.Resolve<IDataEntityRepository<Folder, long>>().DeleteAsync(added.Data.Id);
+
+        Assert.True((await Service.SyncMonitoredFolderLastModifyDates(Service.Context.MessageFactory.CreateServiceRequest(this))).Data);
+    }
+
+    [Fact]
     public async Task Repair_UploadsAFileThatNoChangeEventSaw_AndAnUnknownFolderIsRefused()
     {
         Write("a.txt", 5);

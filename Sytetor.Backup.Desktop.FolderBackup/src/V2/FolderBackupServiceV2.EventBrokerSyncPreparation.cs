@@ -238,7 +238,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
             DateTime newLastModifiedDate
                 = lastDate > newDate
-                ? loadedMonitoredFolder.LastModifiedAt.Value
+                ? lastDate
                 : newDate;
 
             // The in-memory value is only advanced, never set back to an earlier date.
@@ -246,6 +246,9 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             {
                 monitoredFolder.LastModifiedAt = newLastModifiedDate;
             }
+
+            // A folder the repository no longer holds keeps only the in-memory value.
+            if (loadedMonitoredFolder is null) return;
 
             loadedMonitoredFolder.LastModifiedAt = monitoredFolder.LastModifiedAt;
 

@@ -197,6 +197,9 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
         if (monitoredFolder.LastModifiedAt == null || monitoredFolder.LastModifiedAt < lastAccessTime)
                 monitoredFolder.LastModifiedAt = lastAccessTime;
 
+        // A folder the repository no longer holds keeps only the in-memory value.
+        if (folder is null) return;
+
         folder.LastModifiedAt = monitoredFolder.LastModifiedAt;
 
         await _folderRepo.UpdateAsync(folder);
