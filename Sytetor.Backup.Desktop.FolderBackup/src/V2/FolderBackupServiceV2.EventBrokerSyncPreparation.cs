@@ -150,6 +150,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                     Context.Runtime.CollectGarbage(runTwice: true);
 
                     var message = Context.MessageFactory.CreateResponse<IEnumerable<Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.ManagedFileSystemEntry>>(null);
+                    var replied = new TaskCompletionSource();
 
                     // The handler replaces the captured response. A failed reply becomes an empty
                     // response that keeps the reply's state, so the caller can check its flags.
@@ -158,6 +159,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                         if (reply is not IMessage msg)
                         {
                             message = null!;
+                            replied.TrySetResult();
                             return;
                         }
 
@@ -169,18 +171,19 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
                         {
                                 message = Context.MessageFactory.CreateResponse<IEnumerable<ManagedFileSystemEntry>>(null, msg.State);
                         }
+                        replied.TrySetResult();
 
+                    }, filter: (name, msg) => msg is IMessage<IEnumerable<ManagedFileSystemEntry>> { State: not MessageState.Continue });
 
-                    }, filter: (name, msg) => msg is IMessage<IEnumerable<ManagedFileSystemEntry>>);
+                    await Context.EventBroker.SubscribeAsync(subscriber);
 
-                    // Publishes an empty request marked Continue. The reply is expected to reach
-                    // the subscriber registered next.
+                    // Publishes an empty request marked Continue (the subscriber above leaves it
+                    // out) and waits for the reply to reach the subscriber.
                     await Context.EventBroker.PublishAsync<IMessage<IEnumerable<ManagedFileSystemEntry>>>(content: null, ev: (msg, evInfo) =>
                     {
                         msg.State = MessageState.Continue;
                     });
-
-                    await Context.EventBroker.SubscribeAsync(subscriber);
+                    await replied.Task.WaitAsync(input.CancellationToken);
 
                     ManagedFileSystemEntry?[] entries;
 
