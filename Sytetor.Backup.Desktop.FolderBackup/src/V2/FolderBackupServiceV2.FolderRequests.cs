@@ -285,7 +285,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
             var folderCopy = (MonitoredFolder)folder.Clone();
 
             var account = Context.Services.CloudDataService.GetAccountByPath(folder.Path);
-            var folderUrl = accountRoots?.FirstOrDefault(account)?.Subject.FolderUrl;
+            var folderUrl = accountRoots?.FirstOrDefault(root => Equals(root, account))?.Subject.FolderUrl;
 
             // The with expression builds a new instance, so the stored folders keep their own
             // fields.
