@@ -34,7 +34,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             if(!_isInitialized)
             {
                 IEnumerable<Folder> folders = await _folderRepositoryFactory.ScopeAsync((IRepository<Folder, long> repository) =>
-                    repository.Query((folder) => folder.Origin == AssetOrigin.LocalUser)
+                    repository.Query((folder) => folder.Origin == AssetOrigin.LocalUser || folder.Origin == AssetOrigin.LocalService)
                 );
 
                 foreach (Folder folder in folders)
