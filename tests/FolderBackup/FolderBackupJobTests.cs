@@ -297,18 +297,20 @@ public class FolderBackupJobTests : FolderBackupAgent
         Directory.Delete(other, true);
     }
 
-    [Fact]
-    public async Task DeletedFolder_IsGoneLocallyAndInTheCloud()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // kept in the cloud, still gone locally
+    public async Task DeletedFolder_IsGoneLocallyAndInTheCloud(bool removeFromCloud)
     {
         var added = await AddAsync(Root);
         await CloudFilesAsync(_ => true); // its first synchronisation has ended
 
-        var removed = await Service.RemoveAsync(Request(Service.Context.ObjectFactory.CreateRemoveFolderRequest(added.Data.Id, false, true)));
+        var removed = await Service.RemoveAsync(Request(Service.Context.ObjectFactory.CreateRemoveFolderRequest(added.Data.Id, false, removeFromCloud)));
 
         Assert.True(removed.Data);
         Assert.DoesNotContain(await RootFoldersAsync(), folder => folder.Id == added.Data.Id);
         Assert.NotNull((await Agent.Resolve<IDataEntityRepository<Folder, long>>().GetAsync(added.Data.Id)).DeletedAt);
-        Assert.NotNull((await Agent.Resolve<IFolderApiClient>().GetCloudFolderAsync(added.Data, added.Data.CloudId!.Value)).DeletedAt);
+        Assert.Equal(removeFromCloud, (await Agent.Resolve<IFolderApiClient>().GetCloudFolderAsync(added.Data, added.Data.CloudId!.Value)).DeletedAt != null);
     }
 
     [Fact]

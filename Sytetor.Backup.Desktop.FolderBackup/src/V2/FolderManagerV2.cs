@@ -908,9 +908,9 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                     folder.Path);
             }
 
-            // The local record and subtree are marked deleted only after a successful cloud
-            // delete. With no CloudId, or with deleteFromCloud false, nothing changes locally.
-            if (deletionFromCloudSucceeded)
+            // The local record and subtree are marked deleted when no cloud delete was asked for or
+            // possible (no CloudId), or after a successful cloud delete.
+            if (!deleteFromCloud || !folder.CloudId.HasValue || deletionFromCloudSucceeded)
             {
                 if (deleteFromCloud)
                 {
