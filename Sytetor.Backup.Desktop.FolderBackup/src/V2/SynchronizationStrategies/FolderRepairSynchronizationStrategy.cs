@@ -152,7 +152,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2.SynchronizationStrategies
             // as new, so it is re-added or expanded instead of staying deleted.
             if (folder.MonitoringStatus == ManagedFileSystemEntryMonitoringStatus.Monitored &&
                 folder.ManagedType == ManagedFileSystemEntryType.MonitoredChild &&
-                (folderFileSystemEntry != null || Directory.Exists(folder.Path)) &&
+                (folderFileSystemEntry?.Exists ?? Directory.Exists(folder.Path)) &&
                 folder.DeletedAt != null)
             {
                 folderDescriptor.SynchStatus = FileSystemEntryDiscoveryStatus.New;
