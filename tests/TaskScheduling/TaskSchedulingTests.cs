@@ -98,15 +98,19 @@ public class TaskSchedulingTests : IAsyncLifetime
         Assert.False(await PublishedWithinAsync(TimeSpan.FromSeconds(4)));
     }
 
-    [Fact]
-    public async Task PeriodicTaskStartingInThePast_StartsOneMinuteFromNow()
+    [Theory]
+    [InlineData(TaskPeriodicTimeType.Day, "1", 24)]
+    [InlineData(TaskPeriodicTimeType.Hour, "2", 2)]
+    public async Task PeriodicTaskStartingInThePast_StartsOneMinuteFromNow_AndRepeatsByItsPeriod(TaskPeriodicTimeType timeType, string period, int hours)
     {
         var task = await CreateAsync(Task(TaskScheduleType.Periodic.ToString(), new TaskSchedule(),
-            ("StartTime", DateTime.Now.AddHours(-3).ToString()), ("Period", "1"), ("TaskPeriodicTimeType", TaskPeriodicTimeType.Day.ToString())));
+            ("StartTime", DateTime.Now.AddHours(-3).ToString()), ("Period", period), ("TaskPeriodicTimeType", timeType.ToString())));
 
         var next = task.TaskSchedule.NextExecutionTime!.Value;
         Assert.InRange(next, DateTime.Now.AddSeconds(50), DateTime.Now.AddSeconds(61));
         Assert.Equal(next.ToString(), task.TaskParameters.Single(parameter => parameter.Name == "StartTime").Value);
+        var trigger = await ((QuartzTaskScheduling)_agent.Resolve<ITaskScheduling>())._scheduler!.GetTrigger(new Quartz.TriggerKey($"schedulerTask_{task.Id}", "sytetorTasks"));
+        Assert.Equal(TimeSpan.FromHours(hours), ((Quartz.ISimpleTrigger)trigger!).RepeatInterval);
     }
 
     [Fact]

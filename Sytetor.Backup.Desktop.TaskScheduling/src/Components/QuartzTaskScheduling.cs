@@ -345,10 +345,10 @@ namespace Sytetor.Backup.Desktop.TaskScheduling.Components
 
             var period = Convert.ToInt32(taskBase.TaskParameters.FirstOrDefault(x => x.Name == "Period").Value);
 
-            // When TaskPeriodicTimeType is Hour the period is multiplied by 24 before being used
-            // as an hour interval, so a Period of 2 gives a 48-hour interval; any other type uses
-            // Period as hours unchanged.
-            if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskPeriodicTimeType").Value == TaskPeriodicTimeType.Hour.ToString())
+            // When TaskPeriodicTimeType is Day the period is multiplied by 24 before being used
+            // as an hour interval, so a Period of 2 gives a 48-hour interval; Hour uses Period as
+            // hours unchanged.
+            if (taskBase.TaskParameters.FirstOrDefault(x => x.Name == "TaskPeriodicTimeType").Value == TaskPeriodicTimeType.Day.ToString())
             {
                 period *= 24;
             }
