@@ -74,6 +74,21 @@ public class CloudApiClientTests(CloudStandIn cloud) : IAsyncLifetime
         Assert.DoesNotContain(await folders.GetFoldersAsync(), folder => folder.Name == "Documents");
     }
 
+    [Fact]
+    public async Task FolderDownload_FetchesTheFolderByItsCloudId()
+    {
+        await SignInAsync(CloudStandIn.Password);
+        var folders = _container.Resolve<IFolderApiClient>();
+        var created = await folders.CreateFolderAsync(new Folder { Name = "Pictures" });
+        var compressed = ((MemoryStream)await _container.Resolve<IStreamCompressor>().CompressAsync(new MemoryStream([1, 2, 3]), _ => { })).ToArray();
+        using var http = new HttpClient { DefaultRequestHeaders = { Authorization = new("Bearer", _container.Resolve<ICommunicationContext>().Runtime.CloudServiceToken) } };
+        (await http.PutAsync($"http://127.0.0.1:{cloud.Port}/product/v1/folders/{created.Id}", new ByteArrayContent(compressed) { Headers = { ContentType = new("application/octet-stream") } })).EnsureSuccessStatusCode();
+        var destination = Path.GetTempFileName();
+
+        Assert.True(await folders.DownloadFolderAsync(new Folder { Id = created.Id + 1000, CloudId = created.Id }, destination));
+        Assert.Equal([1, 2, 3], await System.IO.File.ReadAllBytesAsync(destination));
+    }
+
     /// <summary>A file record with one version, and the operation its content is uploaded under.</summary>
     private async Task<(File File, string Operation)> NewVersionAsync(int length)
     {

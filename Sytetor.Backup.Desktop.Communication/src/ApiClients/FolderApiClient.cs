@@ -229,8 +229,7 @@ public class FolderApiClient : ApiClientBase<FolderSyncContext, Folder, CloudAct
         // the folder's own Path is the target.
         var stream = new FileStream(downloadPath ?? folder.Path, FileMode.Create);
 
-        // Uses folder.Id in the URL where the other calls use a cloud id.
-        await this.ApiClient.DownloadAsync($"{folder.Id}/download/", this._emptyQueryParametersCollection, stream, true, ct: this._cancellationTokenSource.Token);
+        await this.ApiClient.DownloadAsync($"{folder.CloudId}/download/", this._emptyQueryParametersCollection, stream, true, ct: this._cancellationTokenSource.Token);
 
         return true;
     }
