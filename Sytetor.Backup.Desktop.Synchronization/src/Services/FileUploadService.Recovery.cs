@@ -181,7 +181,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                     // fails or is canceled; the continuation is what goes into parallelUploads, so
                     // the throttle above and the final wait both count work that includes
                     // finalization.
-                    uploadHandlingTask = uploadHandlingTask.ContinueWith(task => FinalizeSynchronizationAsync(uploadTask, task));
+                    uploadHandlingTask = uploadHandlingTask.ContinueWith(task => FinalizeSynchronizationAsync(uploadTask, task)).Unwrap();
 
                     parallelUploads.Add(uploadHandlingTask);
                 }
