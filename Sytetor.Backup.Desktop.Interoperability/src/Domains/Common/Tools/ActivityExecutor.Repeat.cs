@@ -702,8 +702,9 @@ public class ActivityExecutor
             // Cleanup
             try {
                 // Faults from either task are already reflected in the result above, so they are
-                // swallowed here and the finally block runs cleanup.
-                await Task.WhenAll(activityTask,
+                // swallowed here and the finally block runs cleanup. An activity still running
+                // after the timeout is not awaited; the polls below warn of it.
+                await Task.WhenAll(activityTask.IsCompleted ? activityTask : Task.CompletedTask,
                                    timeoutTask);
             }
             catch (Exception ex) {
