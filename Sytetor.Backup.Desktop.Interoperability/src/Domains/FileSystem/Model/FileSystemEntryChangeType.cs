@@ -5,8 +5,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 [Flags]
 public enum FileSystemEntryChangeType
 {
-    Modify,
-    Move,
-    Rename,
-    Delete
+    Modify = 1,
+    Move = 2,
+    Rename = 4,
+    Delete = 8
 }
