@@ -52,6 +52,19 @@ public class DataAccessServiceTests
     }
 
     [Fact]
+    public async Task Update_KeepsTheStoredValueOfAnIgnoredProperty()
+    {
+        using var container = await StartAsync();
+        var configurations = container.Resolve<IRepository<DataConfiguration, long>>();
+        var created = await configurations.CreateAsync(new DataConfiguration { Key = "[IGNORED]", Value = "one", DataType = "String" });
+        created.Value = "two";
+        created.DataType = "Text";
+        await configurations.UpdateAsync(created, options => options.PropertiesToIgnore = [nameof(DataConfiguration.Value)]);
+        var stored = await configurations.FirstOrDefaultAsync(c => c.Key == "[IGNORED]");
+        Assert.Equal(("one", "Text"), (stored.Value, stored.DataType));
+    }
+
+    [Fact]
     public async Task SecondStart_KeepsTheDataAndAddsNoLookupTwice()
     {
         int lookupCount;

@@ -59,6 +59,12 @@ public class AlteredDataEntityRepository<TEntity, TKey>
         {
             await ProcessEntities(entities, checkAction, dbContext, options);
 
+            // Without SaveChanges the marked changes are dropped, so the commit writes nothing.
+            if (!options.SaveChanges)
+            {
+                dbContext.ChangeTracker.Clear();
+            }
+
             return true;
         });
     }

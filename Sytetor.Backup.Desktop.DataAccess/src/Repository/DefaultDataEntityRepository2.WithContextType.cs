@@ -474,6 +474,21 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 
 						//and signal the database its value should be modified
 						trackedEntityEntry.State = EntityState.Modified;
+
+						// Ignored properties keep their stored values: the type's default list when
+						// default ignorance is enabled, together with the caller's names.
+						var ignoredPropertyNames = (dataManipulationOptionInternal.DefaultPropertyIgnoranceEnabled && Sytetor.Backup.Desktop.DataAccess.DatabaseContext.DefaultDbContext.HasDefaultUpdateIgnorance<TEntity>(out var defaultIgnoredPropertyNames) ? defaultIgnoredPropertyNames : Enumerable.Empty<string>())
+							.Union(dataManipulationOptionInternal.PropertiesToIgnore ?? Enumerable.Empty<string>()).ToHashSet();
+						foreach (var ignoredProperty in trackedEntityEntry.Properties.Where(property => ignoredPropertyNames.Contains(property.Metadata.Name)))
+						{
+							ignoredProperty.IsModified = false;
+						}
+					}
+
+					// Without SaveChanges the marked changes are dropped, so the commit writes nothing.
+					if (!dataManipulationOptionInternal.SaveChanges)
+					{
+						dbContext.ChangeTracker.Clear();
 					}
 
 					return Task.FromResult(true);
