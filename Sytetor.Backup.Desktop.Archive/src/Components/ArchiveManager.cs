@@ -214,6 +214,10 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             var tempArchives = (await _repo.GetAllAsync()).ToList();
 
             var ascFileSystemEntryList = GetFilesAndFolderAsync(parentArchiveItem.NativePath).Result.ToList();
+            // The rows are paired with the listing by index below, so they are taken in the
+            // listing's order, as ArchiveAsync takes them.
+            var listingOrder = ascFileSystemEntryList.Select((entry, index) => (entry.Path, index)).ToDictionary(pair => pair.Path, pair => pair.index);
+            tempArchives = tempArchives.OrderBy(row => listingOrder.GetValueOrDefault(row.NativePath, -1)).ToList();
 
 
             // A different entry count means the folder changed since the run began. The current
