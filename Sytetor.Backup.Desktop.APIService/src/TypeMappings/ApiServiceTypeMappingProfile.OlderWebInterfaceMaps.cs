@@ -210,12 +210,12 @@ public partial class ApiServiceTypeMappingProfile : Profile
                 .ForMember(x => x.TaskType, opt => opt.MapFrom(src => src.TaskType.ToString()))
                 .ForMember(x => x.DatabaseBackupType, opt => opt.MapFrom(src => src.DatabaseBackupType.ToString()))
                 .ForMember(
-            x => x.DatabaseFilePath,
+            x => x.Days,
             opt =>
                 opt.MapFrom(src => string.Join(',', src.ScheduleInfo.Days))
             )
         .ForMember(
-            x => x.DatabaseFilePath,
+            x => x.Months,
             opt =>
                 opt.MapFrom(src => string.Join(',', src.ScheduleInfo.Months))
         );
@@ -228,12 +228,12 @@ public partial class ApiServiceTypeMappingProfile : Profile
                 opt =>
                     opt.MapFrom(source => source.DatabasesToBackup.Select(database => database.DatabaseName)))
             .ForMember(
-            x => x.DatabaseFilePath,
+            x => x.Days,
             opt =>
                 opt.MapFrom(src => string.Join(',', src.ScheduleInfo.Days))
             )
         .ForMember(
-            x => x.DatabaseFilePath,
+            x => x.Months,
             opt =>
                 opt.MapFrom(src => string.Join(',', src.ScheduleInfo.Months))
         );
@@ -402,12 +402,12 @@ public partial class ApiServiceTypeMappingProfile : Profile
                 opt =>
                     opt.MapFrom(source => source.DatabasesToBackup.Select(database => database.DatabaseName)))
             .ForMember(
-            x => x.DatabaseFilePath,
+            x => x.Days,
             opt =>
                 opt.MapFrom(src => string.Join(',', src.ScheduleInfo.Days))
             )
         .ForMember(
-            x => x.DatabaseFilePath,
+            x => x.Months,
             opt =>
                 opt.MapFrom(src => string.Join(',', src.ScheduleInfo.Months))
         );
@@ -418,12 +418,12 @@ public partial class ApiServiceTypeMappingProfile : Profile
                 opt =>
                     opt.MapFrom(source => source.DatabasesToBackup.Select(database => database.DatabaseName)))
             .ForMember(
-            x => x.DatabaseFilePath,
+            x => x.Days,
             opt =>
                 opt.MapFrom(source => string.Join(',', source.ScheduleInfo.Days))
             )
         .ForMember(
-            x => x.DatabaseFilePath,
+            x => x.Months,
             opt =>
                 opt.MapFrom(source => string.Join(',', source.ScheduleInfo.Months))
         );
