@@ -33,9 +33,9 @@ public partial class InstallationService : ServiceBase<IInstallationContext>, II
         Context.Runtime.ActiveInstallation.ThrowIfNotNull("Active installation is already set!");
         (Context.Runtime.AuthenticationStatus == CloudServiceAuthenticationStatus.Unauthenticated).ThrowIf(true, "Login required!");
         var installationsTask = await GetInstallationsAsync(request.Reuse(request.Data, this));
-        // Reuses the cloud id of an existing MainPc installation when one is listed; zero means
-        // none was found and a new cloud record is expected.
-        request.Data.CloudId = installationsTask.Data.FirstOrDefault(item => item.InstallationType == InstallationType.MainPc)?.CloudId ?? 0;
+        // Reuses the cloud id of the existing installation when one is listed (the list offers it
+        // as a reinstall); zero means none was found and a new cloud record is expected.
+        request.Data.CloudId = installationsTask.Data.FirstOrDefault(item => item.InstallationType == InstallationType.Reinstall)?.CloudId ?? 0;
 
         request.Data.InstallationStatus = request.Data.InstallationType == InstallationType.MainPc ? InstallationStatus.InDevelopment : InstallationStatus.Pending;
 
