@@ -4,6 +4,7 @@ using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Installation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using System;
 using System.Threading.Tasks;
 
@@ -27,11 +28,12 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                     var manualBackupResponse = await _serviceManager
                         .GetService<IBackupService>()
                         .CreateBackupManuallyAsync();
+                    manualBackupResponse.ThrowIfFailed("Couldn't create the manual backup!");
 
                     // Upgrade database
                     await using var databaseConnection = new SqliteConnection(_moduleAttribute.ConnectionString);
-                    // The manual backup above runs before the script, so the data is saved before
-                    // the database changes; if the script fails, the catch returns false.
+                    // The manual backup above runs, and must succeed, before the script, so the data
+                    // is saved before the database changes; if either fails, the catch returns false.
                     await databaseConnection.OpenAsync();
                     await new SqliteCommand(_moduleAttribute.DatabaseScript, databaseConnection)
                                 .ExecuteNonQueryAsync();
@@ -54,6 +56,7 @@ namespace Sytetor.Backup.Desktop.InstallationManager.Service
                     var response = await _serviceManager
                         .GetService<IBackupService>()
                         .CreateBackupManuallyAsync();
+                    response.ThrowIfFailed("Couldn't create the manual backup!");
                 }
 
                 // The record is written only after every step has succeeded. An exception skips
