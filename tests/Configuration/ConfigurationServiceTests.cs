@@ -1,4 +1,6 @@
 using Autofac;
+using Sytetor.Backup.Desktop.Configuration.Component.ConfigurationProvider;
+using Sytetor.Backup.Desktop.Interoperability.Base.Configuration;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Configuration.Model;
@@ -78,6 +80,20 @@ public class ConfigurationServiceTests
         ((ClientPolicy)configuration.ClientPolicy).ActiveInstallationId = 0;
         await SaveAsync(service, configuration, allowActiveInstallationReset: true);
         Assert.Equal(0, (await GetGlobalAsync(service))!.ClientPolicy.ActiveInstallationId);
+    }
+
+    [Theory]
+    [InlineData("test:ITEM", "Test:Item")]
+    public async Task PersistedItems_ReadBackAfterAReload(string readKey, params string[] keys)
+    {
+        using var container = await StartAsync();
+        var provider = container.Resolve<IConfigurationProvider>();
+        await provider.PersistConfigurationItemsAsync(keys.Select((key, i) => new ConfigurationItem { Key = key, Value = i.ToString(), IsValid = true }).ToArray());
+
+        await provider.Reload();
+
+        Assert.True(provider.TryGet(readKey, out var value));
+        Assert.Equal((keys.Length - 1).ToString(), value);
     }
 
     [Fact]

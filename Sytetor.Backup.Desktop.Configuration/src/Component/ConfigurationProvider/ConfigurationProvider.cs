@@ -78,11 +78,12 @@ public class ConfigurationProvider : Microsoft.Extensions.Configuration.Configur
         // dictionary that any earlier holder of the old reference sees.
         Data.Clear();
 
-        // ToDictionary throws on duplicate keys, so the repository must hold each key at most once
-        // or the reload fails.
+        // Keys are case-insensitive, as in the base provider. ToDictionary throws on duplicate keys,
+        // so the repository must hold each key at most once, in any letter case, or the reload fails.
         Data = configurationItems.ToDictionary(
             configuration => configuration.Key,
-            c => c.Value
+            c => c.Value,
+            StringComparer.OrdinalIgnoreCase
         );
     }
 
@@ -107,9 +108,9 @@ public class ConfigurationProvider : Microsoft.Extensions.Configuration.Configur
                 continue;
             }
             
-            // Keys are compared with ordinal equality here, while the configuration dictionary is
-            // normally case-insensitive, so differently cased keys create a second row.
-            var oldConfigurationItem = oldConfigurationItems.FirstOrDefault(config => config.Key == configurationItem.Key);
+            // Keys are compared ignoring letter case, as the configuration dictionary does, so a
+            // differently cased key updates the stored row.
+            var oldConfigurationItem = oldConfigurationItems.FirstOrDefault(config => string.Equals(config.Key, configurationItem.Key, StringComparison.OrdinalIgnoreCase));
 
             if (oldConfigurationItem is not null)
             {
