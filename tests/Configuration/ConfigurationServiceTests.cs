@@ -84,6 +84,7 @@ public class ConfigurationServiceTests
 
     [Theory]
     [InlineData("test:ITEM", "Test:Item")]
+    [InlineData("Test:Item", "Test:Item", "Test:Item")]
     public async Task PersistedItems_ReadBackAfterAReload(string readKey, params string[] keys)
     {
         using var container = await StartAsync();

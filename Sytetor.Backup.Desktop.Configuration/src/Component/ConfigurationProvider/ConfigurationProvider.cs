@@ -118,6 +118,10 @@ public class ConfigurationProvider : Microsoft.Extensions.Configuration.Configur
                 configuration.Value = configurationItem.Value;
                 needUpdateConfigurationItems.Add(configuration);
             }
+            else if (newConfigurationItems.FirstOrDefault(config => string.Equals(config.Key, configurationItem.Key, StringComparison.OrdinalIgnoreCase)) is { } queuedConfiguration)
+            {
+                queuedConfiguration.Value = configurationItem.Value;
+            }
             else
             {
                 var configuration =
@@ -127,8 +131,8 @@ public class ConfigurationProvider : Microsoft.Extensions.Configuration.Configur
             }
         }
 
-        // Updates run before inserts; if two input items share a new key, both are queued as
-        // separate new rows.
+        // Updates run before inserts; input items that share a new key make one new row, holding
+        // the last item's value.
         if (needUpdateConfigurationItems.Any())
         {
             await _configurationRepository.UpdateRangeAsync(needUpdateConfigurationItems);
