@@ -97,8 +97,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.Component.Manag
 
 		/// <summary>
 		/// Returns at once, so the returned task's status is still Created while the handler runs
-		/// on the thread pool; read the result through ContinueWith. If the token is already
-		/// cancelled before the pool starts the work, nothing runs and the status stays Created.
+		/// on the thread pool; read the result through ContinueWith. A token cancelled before the
+		/// pool starts the work still reaches the handler, so the task ends as Canceled.
 		/// </summary>
 		public static ManagementTask RunAsync<TResult>(ManagementTaskRequest managementTaskRequest,
 			Func<ManagementTaskRequest, CancellationToken, Task<TResult>> handler, CancellationToken cancellationToken = default)
@@ -107,7 +107,7 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.Common.Component.Manag
 
 			// Blocks a pool thread on the async handler so the same synchronous RunInternal path
 			// records the outcome.
-			Task.Run(() => { task.RunInternal((request, token) => handler(request, token).ConfigureAwait(false).GetAwaiter().GetResult(), cancellationToken); }, cancellationToken);
+			Task.Run(() => { task.RunInternal((request, token) => handler(request, token).ConfigureAwait(false).GetAwaiter().GetResult(), cancellationToken); });
 
 			return task;
 		}
