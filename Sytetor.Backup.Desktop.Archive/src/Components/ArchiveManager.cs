@@ -79,10 +79,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             }
             var ascFileSystemEntryList = await GetFilesAndFolderAsync(nativePath);
             var archive = await CreateArchiveAsync(ascFileSystemEntryList);
-            // The rows are taken in the listing's order: the database stores a row after the row of
-            // its parent folder, which on a repeated run is not always the listing's order.
-            var listingOrder = ascFileSystemEntryList.Select((entry, index) => (entry.Path, index)).ToDictionary(pair => pair.Path, pair => pair.index);
-            var tempArchives = (await _repo.GetAllAsync()).OrderBy(row => listingOrder.GetValueOrDefault(row.NativePath, -1)).ToList();
+            var tempArchives = InListingOrder(await _repo.GetAllAsync(), ascFileSystemEntryList);
             if (!_isConsumerStarting)
             {
                 Logger.LogDebug("Consumer is started");
@@ -214,10 +211,8 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             var tempArchives = (await _repo.GetAllAsync()).ToList();
 
             var ascFileSystemEntryList = GetFilesAndFolderAsync(parentArchiveItem.NativePath).Result.ToList();
-            // The rows are paired with the listing by index below, so they are taken in the
-            // listing's order, as ArchiveAsync takes them.
-            var listingOrder = ascFileSystemEntryList.Select((entry, index) => (entry.Path, index)).ToDictionary(pair => pair.Path, pair => pair.index);
-            tempArchives = tempArchives.OrderBy(row => listingOrder.GetValueOrDefault(row.NativePath, -1)).ToList();
+            // The rows are paired with the listing by index below.
+            tempArchives = InListingOrder(tempArchives, ascFileSystemEntryList);
 
 
             // A different entry count means the folder changed since the run began. The current
@@ -317,6 +312,16 @@ namespace Sytetor.Backup.Desktop.Archive.Components
             }
         }
 
+
+        /// <summary>
+        /// The rows in the listing's order, which the index pairing needs: the database stores a row
+        /// after the row of its parent folder, which on a repeated run is not always the listing's order.
+        /// </summary>
+        private static List<TempArchive> InListingOrder(IEnumerable<TempArchive> rows, List<ManagedFileSystemEntry> ascFileSystemEntryList)
+        {
+            var listingOrder = ascFileSystemEntryList.Select((entry, index) => (entry.Path, index)).ToDictionary(pair => pair.Path, pair => pair.index);
+            return rows.OrderBy(row => listingOrder.GetValueOrDefault(row.NativePath, -1)).ToList();
+        }
 
         /// <summary>
         /// Lists the whole tree under nativePath from the disk (the discovery indexes what it
