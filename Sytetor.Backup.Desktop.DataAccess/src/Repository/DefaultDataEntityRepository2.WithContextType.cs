@@ -437,6 +437,11 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 				configurator?.Invoke(dataManipulationOptionInternal);
 			}
 
+			// The properties an update leaves as stored: the type's default list when default
+			// ignorance is enabled, together with the caller's names.
+			var ignoredPropertyNames = (dataManipulationOptionInternal.DefaultPropertyIgnoranceEnabled && Sytetor.Backup.Desktop.DataAccess.DatabaseContext.DefaultDbContext.HasDefaultUpdateIgnorance<TEntity>(out var defaultIgnoredPropertyNames) ? defaultIgnoredPropertyNames : Enumerable.Empty<string>())
+				.Union(dataManipulationOptionInternal.PropertiesToIgnore ?? Enumerable.Empty<string>()).ToHashSet();
+
 			await EnqueueDatabaseAccessAsync(
 				DataAccessMode.Modify,
 				(TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
@@ -475,10 +480,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 						//and signal the database its value should be modified
 						trackedEntityEntry.State = EntityState.Modified;
 
-						// Ignored properties keep their stored values: the type's default list when
-						// default ignorance is enabled, together with the caller's names.
-						var ignoredPropertyNames = (dataManipulationOptionInternal.DefaultPropertyIgnoranceEnabled && Sytetor.Backup.Desktop.DataAccess.DatabaseContext.DefaultDbContext.HasDefaultUpdateIgnorance<TEntity>(out var defaultIgnoredPropertyNames) ? defaultIgnoredPropertyNames : Enumerable.Empty<string>())
-							.Union(dataManipulationOptionInternal.PropertiesToIgnore ?? Enumerable.Empty<string>()).ToHashSet();
+						// Ignored properties keep their stored values.
 						foreach (var ignoredProperty in trackedEntityEntry.Properties.Where(property => ignoredPropertyNames.Contains(property.Metadata.Name)))
 						{
 							ignoredProperty.IsModified = false;
