@@ -163,10 +163,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     this.Context.MetadataRetrievalTally++;
                 }
 
-                // The fetched profiles and items are saved locally. A later token-based run reads
-                // them from here.
-                this.Context.LocalConnection.BackupProfiles.AddRange(backupProfiles);
-                this.Context.LocalConnection.DatabaseBackupItems.AddRange(databaseBackupItems);
+                // The fetched profiles and items that are not stored yet are saved locally. A later
+                // token-based run reads them from here.
+                this.Context.LocalConnection.BackupProfiles.AddRange(backupProfiles.Where(bp => !this.Context.LocalConnection.BackupProfiles.Any(x => x.Id == bp.Id)));
+                this.Context.LocalConnection.DatabaseBackupItems.AddRange(databaseBackupItems.Where(dbi => !this.Context.LocalConnection.DatabaseBackupItems.Any(x => x.Id == dbi.Id)));
 
                 await this.Context.LocalConnection.SaveChangesAsync();
             }
