@@ -67,6 +67,13 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     await DeleteDatabaseBackupItemAsync(databaseBackupItem);
                 }
 
+                //ScheduledTask
+                var ct = await _taskSchedulingService.DeleteScheduledTaskAsync(_taskSchedulingService.Context.MessageFactory.CreateServiceRequest(this, taskBase));
+                // If the scheduled run cannot be cancelled, this throws. The catch below turns
+                // that into a false return before either record is saved as deleted.
+                if (!ct.IsSuccessful)
+                    throw Context.MessageFactory.CreateComponentException(this, $"ScheduledTask not deleted.", ct.Exception);
+
                 //DatabaseBackupTask
                 databaseBackupTask.StatusType = default;
                 databaseBackupTask.StatusTypeId = Context.Data.Lookup.DatabaseBackupStatusDeleted.Id;
@@ -76,13 +83,6 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 taskBase.StatusType = default;
                 taskBase.StatusTypeId = Context.Data.Lookup.DatabaseBackupStatusDeleted.Id;
                 taskBase = await _taskBaseRepo.UpdateAsync(taskBase);
-
-                //ScheduledTask
-                var ct = await _taskSchedulingService.DeleteScheduledTaskAsync(_taskSchedulingService.Context.MessageFactory.CreateServiceRequest(this, taskBase));
-                // If the scheduled run cannot be cancelled, this throws. The catch below turns
-                // that into a false return, but both records have already been saved as deleted.
-                if (!ct.IsSuccessful)
-                    throw Context.MessageFactory.CreateComponentException(this, $"ScheduledTask not deleted.", ct.Exception);
 
                 await _databaseBackupApiClient.DeleteBulkTaskAsync(taskBase.CloudId);
 
