@@ -71,6 +71,12 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 //delete local database backup items and database backup items on local storage
                 await DeleteDatabaseBackupItemsLocalBulkAsync(databaseBackupItemList);
 
+                //remove scheduled task
+                var isSuccessfulExecuted = await _taskSchedulingService.DeleteScheduledTaskAsync(_taskSchedulingService.Context.MessageFactory.CreateServiceRequest(this, taskBase));
+                // By the time this throws, the local items are gone, but neither local row is
+                // saved as deleted yet. The cloud task delete below is then not attempted.
+                if (!isSuccessfulExecuted.IsSuccessful) throw Context.MessageFactory.CreateComponentException(this, "ScheduledTask not deleted.", isSuccessfulExecuted.Exception);
+
                 //update database backup task
                 databaseBackupTask.StatusType = null;
                 databaseBackupTask.StatusTypeId = this.Context.Data.Lookup.DatabaseBackupStatusDeleted.Id;
@@ -80,12 +86,6 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 taskBase.StatusType = null;
                 taskBase.StatusTypeId = this.Context.Data.Lookup.DatabaseBackupStatusDeleted.Id;
                 taskBase = await _taskBaseRepository.UpdateAsync(taskBase);
-
-                //remove scheduled task
-                var isSuccessfulExecuted = await _taskSchedulingService.DeleteScheduledTaskAsync(_taskSchedulingService.Context.MessageFactory.CreateServiceRequest(this, taskBase));
-                // By the time this throws, the local items are gone and both local rows are
-                // already saved as deleted. The cloud task delete below is then not attempted.
-                if (!isSuccessfulExecuted.IsSuccessful) throw Context.MessageFactory.CreateComponentException(this, "ScheduledTask not deleted.", isSuccessfulExecuted.Exception);
 
                 //delete server task
                 await _databaseBackupApiClient.DeleteBulkTaskAsync(taskBase.CloudId);
