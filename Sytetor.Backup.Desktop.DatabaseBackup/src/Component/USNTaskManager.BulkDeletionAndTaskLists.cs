@@ -91,6 +91,17 @@ public partial class USNTaskManager : TaskManagerBase
                     await DeleteDatabaseBackupItemAsync(db);
                 }
 
+                var serviceResponse = await _taskSchedulingService.DeleteScheduledTaskAsync(
+                    _taskSchedulingService.Context.MessageFactory.CreateServiceRequest(this, taskBase));
+
+                // When unscheduling fails, the task is not marked deleted locally and its CloudId
+                // is left out of the bulk delete, so the cloud service is not told about it.
+                if (!serviceResponse.IsSuccessful)
+                {
+                    Logger.LogDebug("ScheduledTask not deleted. {Exception}", serviceResponse.Exception.ToString());
+                    continue;
+                }
+
                 // Clearing the navigation property lets the new StatusTypeId take effect on update
                 // instead of the previously loaded status object.
                 databaseBackupTask.StatusType = null;
@@ -100,18 +111,6 @@ public partial class USNTaskManager : TaskManagerBase
                 taskBase.StatusType = null;
                 taskBase.StatusTypeId = Context.Data.Lookup.DatabaseBackupStatusDeleted.Id;
                 taskBase = await _taskBaseRepo.UpdateAsync(taskBase);
-
-                var serviceResponse = await _taskSchedulingService.DeleteScheduledTaskAsync(
-                    _taskSchedulingService.Context.MessageFactory.CreateServiceRequest(this, taskBase));
-
-                // When unscheduling fails, the task is still marked deleted locally but its
-                // CloudId is left out of the bulk delete, so the cloud service is not told about
-                // it.
-                if (!serviceResponse.IsSuccessful)
-                {
-                    Logger.LogDebug("ScheduledTask not deleted. {Exception}", serviceResponse.Exception.ToString());
-                    continue;
-                }
 
                 cloudIds.Add(databaseBackupTask.CloudId);
             }
