@@ -105,12 +105,15 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                 if (!cloudSideDatabaseBackupItems.Any())
                     return false;
 
+                // A candidate the cloud returned no record for is not stored; it comes up again as
+                // a candidate on the next update.
+                newDatabasebackupItemCandidates.RemoveAll(candidate => !cloudSideDatabaseBackupItems.Any(cdbbi => cdbbi.DatabaseName.Equals(candidate.DbName.Trim())));
+
                 foreach (var newDatabaseItem in newDatabasebackupItemCandidates)
                 {
                     newDatabaseItem.DatabaseBackupTask = databaseBackupTask;
                     // Candidates are matched to cloud records by trimmed name, and the first match
-                    // wins. If no cloud record has that name, First throws and the remaining
-                    // candidates are never stored locally.
+                    // wins.
                     newDatabaseItem.CloudId = cloudSideDatabaseBackupItems.First(cdbbi => cdbbi.DatabaseName.Equals(newDatabaseItem.DbName.Trim())).Id;
                     await backupItemRepository.CreateAsync(newDatabaseItem);
                 }
