@@ -113,12 +113,14 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     return false;
                 }
 
+                // A name the cloud returned no record for is not stored; it comes up again as a
+                // new name on the next update.
+                newDatabaseBackupItems.RemoveAll(item => !newCloudSideDatabaseBackupItems.Any(cdbbi => cdbbi.DatabaseName.Equals(item.DbName.Trim())));
+
                 foreach (var newDatabaseItem in newDatabaseBackupItems)
                 {
                     newDatabaseItem.DatabaseBackupTask = databaseBackupTask;
-                    // Cloud and local items are paired by trimmed database name. First throws if
-                    // the cloud response has no item with that name, and items already saved in
-                    // this loop stay saved.
+                    // Cloud and local items are paired by trimmed database name.
                     newDatabaseItem.CloudId = newCloudSideDatabaseBackupItems.First(cdbbi => cdbbi.DatabaseName.Equals(newDatabaseItem.DbName.Trim())).Id;
 
                     await databaseBackupTaskItemRepository.CreateAsync(newDatabaseItem);
