@@ -81,11 +81,14 @@ public partial class TaskManager : TaskManagerBase
             if (!newCloudSideDatabaseBackupItems.Any())
                 return false;
 
+            // A name the cloud returned no record for is not stored; it comes up again as a
+            // new name on the next update.
+            newDatabaseBackupItems.RemoveAll(item => !newCloudSideDatabaseBackupItems.Any(cdbbi => cdbbi.DatabaseName.Equals(item.DbName.Trim())));
+
             foreach (var newDatabaseItem in newDatabaseBackupItems)
             {
                 newDatabaseItem.DatabaseBackupTask = databaseBackupTask;
-                // Each local item needs a cloud item whose name equals its trimmed name; First
-                // throws if none was returned, and items already stored in this loop stay stored.
+                // Each local item takes the cloud item whose name equals its trimmed name.
                 newDatabaseItem.CloudId = newCloudSideDatabaseBackupItems.First(cdbbi => cdbbi.DatabaseName.Equals(newDatabaseItem.DbName.Trim())).Id;
                 await _databaseBackupItemRepository.CreateAsync(newDatabaseItem);
             }
