@@ -86,12 +86,14 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     return false;
                 }
 
+                // A name the cloud returned no record for is not stored; it comes up again as a
+                // new name on the next update.
+                newDatabaseBackupItems.RemoveAll(item => !newCloudSideDatabaseBackupItems.Any(cdbbi => cdbbi.DatabaseName.Equals(item.DbName.Trim())));
+
                 foreach (var newDatabaseItem in newDatabaseBackupItems)
                 {
                     newDatabaseItem.DatabaseBackupTask = databaseBackupTask;
-                    // Matches the trimmed local name exactly against the cloud name. First throws
-                    // if the cloud returned no item for a name, leaving earlier items in this loop
-                    // already saved.
+                    // Matches the trimmed local name exactly against the cloud name.
                     newDatabaseItem.CloudId = newCloudSideDatabaseBackupItems.First(cdbbi => cdbbi.DatabaseName.Equals(newDatabaseItem.DbName.Trim())).Id;
                     await databaseBackupTaskItemRepository.CreateAsync(newDatabaseItem);
                 }
