@@ -3,6 +3,7 @@ using Sytetor.Backup.Desktop.DatabaseBackup.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Module;
+using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Model;
@@ -15,6 +16,7 @@ using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Models.USN;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DatabaseBackup.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Service;
 using Sytetor.Backup.Desktop.Interoperability.Domains.TaskScheduling.Models;
 using Sytetor.Backup.Desktop.Interoperability.EventDispatcher;
 using Xunit;
@@ -83,6 +85,10 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
     [Fact]
     public async Task Task_IsCreatedInTheCloudReadUpdatedAndDeleted()
     {
+        // A monitored folder that the temp directory's path only starts with does not hold the temp directory.
+        var beside = Directory.CreateDirectory(_agent.TempDirectory[..^1]).FullName;
+        var folders = _agent.Resolve<IFolderBackupService>();
+        Assert.True((await folders.AddAsync(Request(folders.Context.ObjectFactory.CreateAddFolderRequest(beside, Path.GetFileName(beside), AssetOrigin.LocalUser, false, null!, false, ActivityFireType.Manual)))).IsSuccessful);
         var task = await _agent.CreateTaskAsync(DatabaseServerType.MySqlServer, TestDatabases.Name);
         var cloudTask = await _agent.Resolve<IDatabaseBackupApiClient>().GetDatabaseBackupTaskAsync(task.CloudId);
         Assert.Equal(task.Task.CloudId, cloudTask.TaskBaseCloudId);
@@ -102,6 +108,7 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
 
         Assert.True((await Service.DeleteDatabaseBackupTaskAsync(Request(task.Id))).Data);
         Assert.Empty((await Service.GetDatabaseBackupTasksAsync(Request(false))).Data);
+        Directory.Delete(beside);
     }
 
     [Theory]

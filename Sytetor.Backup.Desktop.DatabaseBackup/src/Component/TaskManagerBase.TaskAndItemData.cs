@@ -145,9 +145,9 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
             var rootFoldersDataReq = _folderBackupService.Context.MessageFactory.CreateServiceRequest(this, _folderBackupService.Context.MessageFactory.CreateRootFoldersQuery(AssetOriginFilter.LocalUser));
 
-            // Matching is a plain substring test: a path counts as monitored when any local root
-            // folder path appears anywhere inside it, so "C:\Data" also matches "C:\Data2\x".
-            return (await _folderBackupService.GetRootFoldersAsync(rootFoldersDataReq)).Data.Any(monitoredFolder => folderPath?.Contains(monitoredFolder.Path) == true);
+            // A path counts as monitored when it is a local root folder or lies inside one, so
+            // "C:\Data" matches "C:\Data\x" but not "C:\Data2\x".
+            return (await _folderBackupService.GetRootFoldersAsync(rootFoldersDataReq)).Data.Any(monitoredFolder => folderPath != null && (folderPath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar).StartsWith(monitoredFolder.Path.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal));
         }
 
         public virtual async Task<bool> UpdateDatabaseBackupItemAsync(DatabaseBackupItem databaseBackupItem)
