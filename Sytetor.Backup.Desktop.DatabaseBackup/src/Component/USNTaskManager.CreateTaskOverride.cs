@@ -197,9 +197,8 @@ public partial class USNTaskManager : TaskManagerBase
 
             CreateTaskResponseData taskCreateResult;
 
-            // Only a null result counts as failure here. A non-null result is reported as success
-            // whatever its Data holds.
-            if (usnDatabaseBackupTaskResult != null)
+            // A null result or one that reports a failure is reported as a failure.
+            if (usnDatabaseBackupTaskResult?.IsSuccessful == true)
             {
                 taskCreateResult =
                     CreateTaskResponseData.BuildSuccess(
