@@ -528,7 +528,8 @@ public partial class TaskRunner : ComponentBase<IDatabaseBackupContext>, ITaskRu
     
                                                 if (Context.Configurations.SignatureConfiguration.EnableSignature)
                                                 {
-                                                    foreach (var talvoVelupFile in talvoVelupFiles)
+                                                    // The result's version is synchronized once, not once per file of its node.
+                                                    foreach (var talvoVelupFile in talvoVelupFiles.Take(1))
                                                     {
                                                         String logMessage;
                                         
