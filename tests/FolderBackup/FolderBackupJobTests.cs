@@ -447,6 +447,18 @@ public class FolderBackupJobTests : FolderBackupAgent
         Assert.Equal((Root, 1L, 1L), (task.Folder.Path, task.DownloadedFileCount, task.TotalFileCount));
     }
 
+    [Fact]
+    public async Task ReinstallTasks_OfAPickedFolderTheCloudDoesNotHold_AreListedWithNoCloudFiles()
+    {
+        var path = Path.Join(Root, "gone");
+        Agent.Resolve<IRuntimeInfo>().ReInstallFolders = [new Folder { Name = "gone", Path = path }];
+        var reinstall = Agent.Resolve<IReinstallService>();
+
+        Assert.True((await reinstall.ReinstallAsync()).Data);
+
+        Assert.Equal(0, Assert.Single((await reinstall.GetReinstallTasksAsync()).Data, task => task.Folder.Path == path).TotalFileCount);
+    }
+
     /// <summary>Out of the policy it is updated in the cloud as a regular folder; in it, with no local profile naming its path, it keeps its cloud path.</summary>
     [Theory]
     [InlineData(false)]

@@ -393,8 +393,11 @@ public class ReinstallService : ServiceBase<IFolderBackupContext>, IReinstallSer
             // folder id, compared with the cloud total below.
             reinstallTask.DownloadedFileCount = await this._fileRepo.CountAsync(x => x.MonitoredFolderId == reinstallTask.Folder.Id && x.Type == FileSystemEntryType.File);
 
-            // This needs a CloudId. A folder saved without a cloud match has a null CloudId here,
-            // so Value throws.
+            // This needs a CloudId. A folder saved without a cloud match has none, so it has no
+            // cloud files to count and its total stays 0.
+            if (reinstallTask.Folder.CloudId == null)
+                continue;
+
             var cloudFolder = await _folderApi.GetFolderAsync(reinstallTask.Folder, reinstallTask.Folder.CloudId.Value);
             reinstallTask.TotalFileCount = cloudFolder.TotalFileCount;
         }
