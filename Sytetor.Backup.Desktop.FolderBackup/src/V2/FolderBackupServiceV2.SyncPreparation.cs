@@ -67,13 +67,15 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 		}
 
 		// The token is cancelled when either the service-wide source or this folder's source is
-		// cancelled.
+		// cancelled. The input owns the linked source, so disposing the input releases its hold on
+		// both.
 		var linkedCancellationToken = CancellationTokenSource.CreateLinkedTokenSource(CancellationTokenSource.Token, applicationCancellationTokenSource.Token);
 
 		var input = new FolderSyncInputV2()
 		{
 			Folder = monitoredFolder,
-			CancellationToken = linkedCancellationToken.Token
+			CancellationToken = linkedCancellationToken.Token,
+			CancellationTokenSource = linkedCancellationToken
 		};
 
         try
@@ -129,6 +131,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 			if (CancellationTokenSource.IsCancellationRequested)
 			{
 				input.Folder.Status = null;
+				linkedCancellationToken.Dispose();
 				return null;
 			}
 
@@ -140,6 +143,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 			if (CancellationTokenSource.IsCancellationRequested)
 			{
 				input.Folder.Status = null;
+				linkedCancellationToken.Dispose();
 				return null;
 			}
 
@@ -150,6 +154,7 @@ public partial class FolderBackupServiceV2 : ServiceBase<IFolderBackupContext>, 
 			if (CancellationTokenSource.IsCancellationRequested)
 			{
 				input.Folder.Status = null;
+				linkedCancellationToken.Dispose();
 				return null;
 			}
 

@@ -7,7 +7,8 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model
 {
     /// <summary>
     /// Input for syncing one monitored folder. Entries is released on disposal or through Clear so
-    /// the descriptor list does not outlive the run.
+    /// the descriptor list does not outlive the run; CancellationTokenSource, the source of
+    /// CancellationToken, is disposed with the input.
     /// </summary>
     public class FolderSyncInputV2 : ComponentBase
     {
@@ -16,6 +17,13 @@ namespace Sytetor.Backup.Desktop.Interoperability.Domains.FolderBackup.Model
         public IEnumerable<FileSystemEntryDescriptor> Entries { get; set; }
 
         public CancellationToken CancellationToken { get; set; }
+
+        public CancellationTokenSource CancellationTokenSource { get; set; }
+
+        protected override IEnumerable<object> GetDisposableResources()
+        {
+            return new object[] { CancellationTokenSource };
+        }
 
         /// <summary>
         /// Empties Entries only when it is an ICollection. Other enumerables are just dropped, and
