@@ -59,14 +59,16 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
             }
 
             // The linked token fires when either the service-wide source or this folder's source
-            // is cancelled.
+            // is cancelled. The input owns the linked source, so disposing the input releases its
+            // hold on both.
             var linkedCancellationToken
                     = CancellationTokenSource.CreateLinkedTokenSource(CancellationTokenSource.Token, cancellationSource.Token);
 
             var input = new FolderSyncInputV2
             {
                 Folder = monitoredFolder,
-                CancellationToken = linkedCancellationToken.Token
+                CancellationToken = linkedCancellationToken.Token,
+                CancellationTokenSource = linkedCancellationToken
             };
 
             try
@@ -120,20 +122,20 @@ namespace Sytetor.Backup.Desktop.FolderBackup.V2
 
                 // This check and the ones below look only at the service-wide source, not at the
                 // per-folder token.
-                if (CancellationTokenSource.IsCancellationRequested) { input.Folder.Status = null; return null; }
+                if (CancellationTokenSource.IsCancellationRequested) { input.Folder.Status = null; linkedCancellationToken.Dispose(); return null; }
 
                 // The folder total counts only files that are already current. The status total
                 // also adds new files. For example, 7 current and 3 new files give 7 and 10.
                 input.Folder.TotalFileCount = input.Entries.Count(entry => entry.ManagedEntryType == EntryType.File && entry.SynchStatus == FileSystemEntryDiscoveryStatus.Current);
                 input.Folder.Status.TotalFileCount = input.Folder.TotalFileCount + input.Entries.Count(entry => entry.ManagedEntryType == EntryType.File && entry.SynchStatus == FileSystemEntryDiscoveryStatus.New);
 
-                if (CancellationTokenSource.IsCancellationRequested) { input.Folder.Status = null; return null; }
+                if (CancellationTokenSource.IsCancellationRequested) { input.Folder.Status = null; linkedCancellationToken.Dispose(); return null; }
 
                 input.Folder.Status.SyncStatus = "Waiting For Sync";
 
                 await EvalFolder(input.Folder, input.CancellationToken);
 
-                if (CancellationTokenSource.IsCancellationRequested) { input.Folder.Status = null; return null; }
+                if (CancellationTokenSource.IsCancellationRequested) { input.Folder.Status = null; linkedCancellationToken.Dispose(); return null; }
 
                 Context.Runtime.CollectGarbage(input.Entries.Count() > -1, await_finalizers: true);
 
