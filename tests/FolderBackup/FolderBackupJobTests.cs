@@ -4,6 +4,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
 using Sytetor.Backup.Desktop.DataAccess.Migrations;
+using Sytetor.Backup.Desktop.FolderBackup.V2;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Service;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
@@ -311,6 +312,23 @@ public class FolderBackupJobTests : FolderBackupAgent
         Assert.DoesNotContain(await RootFoldersAsync(), folder => folder.Id == added.Data.Id);
         Assert.NotNull((await Agent.Resolve<IDataEntityRepository<Folder, long>>().GetAsync(added.Data.Id)).DeletedAt);
         Assert.Equal(removeFromCloud, (await Agent.Resolve<IFolderApiClient>().GetCloudFolderAsync(added.Data, added.Data.CloudId!.Value)).DeletedAt != null);
+    }
+
+    [Fact]
+    public async Task SoftDeletedFolder_AddedTwiceAtOnce_IsGivenBackLiveToBothCallers()
+    {
+        var added = await AddAsync(Root);
+        await CloudFilesAsync(_ => true); // its first synchronisation has ended
+        var folders = Agent.Resolve<IDataEntityRepository<Folder, long>>();
+        var stored = await folders.GetAsync(added.Data.Id);
+        stored.DeletedAt = DateTime.Now;
+        await folders.UpdateAsync(stored);
+        var (first, second) = (await folders.GetAsync(added.Data.Id), await folders.GetAsync(added.Data.Id));
+        var manager = Agent.Resolve<IFolderManagerV2>();
+
+        var both = await Task.WhenAll(manager.AddAsync(first), manager.AddAsync(second));
+
+        Assert.All(both, folder => Assert.Equal((added.Data.Id, (DateTime?)null), (folder?.Id, folder?.DeletedAt)));
     }
 
     [Fact]

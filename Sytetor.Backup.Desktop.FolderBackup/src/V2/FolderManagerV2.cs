@@ -236,8 +236,8 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                 var stringComparison = Context.Runtime.CurrentPlatform == Platform.Windows ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
 
                 // The same folder is already being added. This call waits until that finishes and
-                // returns without doing the work again. The returned value comes from the failed
-                // TryGetValue, so it is the default and not that other call's result.
+                // returns without doing the work again. The returned value is the record that
+                // other call stored.
                 if (_foldersBeingProcessed.TryGetValue(folder.Id, out var folderBeingProcessed))
                 {
                     Logger.LogDebug("Waiting for the completion of already in-progress Add request for the folder: {folder}", folder);
@@ -246,7 +246,7 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                         await Task.Delay(TimeSpan.FromMilliseconds(200), ct);
                     }
 
-                    return folderBeingProcessed;
+                    return await _folderRepo.GetAsync(folder.Id);
                 }
 
                 // An ancestor counts as in progress when this path starts with the ancestor's path
