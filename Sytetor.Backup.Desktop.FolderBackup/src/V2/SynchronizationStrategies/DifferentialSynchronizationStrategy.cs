@@ -158,9 +158,12 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             // Uploads still pending for this group are subtracted from the shared counter here
             // because their results will no longer find the group; clamping at zero keeps a late
             // result or a double subtraction from driving the counter negative and opening extra
-            // upload slots.
-            _numberOfCurrentUploads = Math.Max(_numberOfCurrentUploads - syncGroup.SyncEvents.Count, 0);
-            syncGroup.SyncEvents.Clear();
+            // upload slots. The lock is the one the file workers and the result handler take.
+            lock (_orderedSynchronizations)
+            {
+                _numberOfCurrentUploads = Math.Max(_numberOfCurrentUploads - syncGroup.SyncEvents.Count, 0);
+                syncGroup.SyncEvents.Clear();
+            }
             // The group is removed last, so results that arrive afterwards find no group in
             // HandleSynchronizationResultAsync and are dropped.
             _orderedSynchronizations.TryRemove(subject.Folder.Id, out _);
@@ -698,11 +701,15 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
     private Task AddToSynchronizationPoolAsync(GetVersionReadyEvent getVersionReadyEvent)
     {
         // A version whose monitored folder has no running group is neither tracked nor counted
-        // against the upload limit.
+        // against the upload limit. Parallel file workers, the result handler and the end of a run
+        // all change the event sets and the shared counter, so each change is made under one lock.
         if (_orderedSynchronizations.TryGetValue((getVersionReadyEvent.File?.MonitoredFolderId ?? -1), out var syncGroup))
         {
-            syncGroup.SyncEvents.Add(getVersionReadyEvent.Id);
-            _numberOfCurrentUploads++;
+            lock (_orderedSynchronizations)
+            {
+                syncGroup.SyncEvents.Add(getVersionReadyEvent.Id);
+                _numberOfCurrentUploads++;
+            }
         }
 
         return Task.CompletedTask;
@@ -723,13 +730,16 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
 
             // Only the event this reply answers is removed; the returned count, usually 0 or 1,
             // advances progress and frees upload slots.
-            var numberOfRemoved =
-                syncGroup.SyncEvents.RemoveWhere(eventId => eventId == synchronizationEvent.ReplyFor?.Id);
+            int numberOfRemoved;
+            lock (_orderedSynchronizations)
+                numberOfRemoved =
+                    syncGroup.SyncEvents.RemoveWhere(eventId => eventId == synchronizationEvent.ReplyFor?.Id);
             if (syncGroup.FolderSyncInput?.Folder?.Status != null)
                 syncGroup.FolderSyncInput.Folder.Status.CurrentFile += numberOfRemoved;
             // A single failed result makes the whole group fail until the group is created again.
             syncGroup.AllUploadsSucceeded &= synchronizationEvent.IsSucceded;
-            _numberOfCurrentUploads -= numberOfRemoved;
+            lock (_orderedSynchronizations)
+                _numberOfCurrentUploads -= numberOfRemoved;
             var folderDiscoveryFiles =
                 syncGroup.FolderSyncInput?.Entries?.FirstOrDefault(item =>
                     item.ManagedEntryId == synchronizationEvent.File.Id);
