@@ -570,7 +570,7 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                     await _fileManager.DeleteAsync(file, false, request.Subject.CancellationToken);
                 }
 
-                request.Parent.NumberOfDeletedFiles++;
+                lock (request.Parent) request.Parent.NumberOfDeletedFiles++;
                 request.FileDescriptor.Trim(FilesystemEntryInstantSyncStatus.Synched);
                 return;
             }
@@ -672,9 +672,13 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
                     topicName: getVersionReadyEvent.Topic);
 
                 // New and modified counts depend on SynchedAt, so a file that was already
-                // synchronized counts as modified.
-                request.Parent.NumberOfNewFiles += file.SynchedAt == null ? 1 : 0;
-                request.Parent.NumberOfModifiedFiles += file.SynchedAt == null ? 0 : 1;
+                // synchronized counts as modified. Files of one folder run in parallel, so the
+                // counts are taken under the folder request's lock, as in the finally below.
+                lock (request.Parent)
+                {
+                    request.Parent.NumberOfNewFiles += file.SynchedAt == null ? 1 : 0;
+                    request.Parent.NumberOfModifiedFiles += file.SynchedAt == null ? 0 : 1;
+                }
             }
         }
         catch (Exception exception)
