@@ -106,6 +106,12 @@ public class FileSystemDiscoveryTests : IDisposable
         Assert.Equal(new[] { PathOf("a.txt"), PathOf("excluded/d.txt"), PathOf("sub/deeper/c.txt") },
             await DiscoverAsync(Request(_root, FileSystemEntryType.File, extensionFilter: _context.ObjectFactory.CreateExtensionFilter("txt", FilterMode.WhiteList, ".TXT"))));
 
+        Assert.Equal(new[] { PathOf("sub/b.dat") },
+            await DiscoverAsync(Request(_root, FileSystemEntryType.File, extensionFilter: _context.ObjectFactory.CreateExtensionFilter("no text", FilterMode.BlackList, ".txt", ".log"))));
+
+        Assert.Equal(new[] { PathOf("excluded/d.txt"), PathOf("sub/b.dat") },
+            await DiscoverAsync(Request(_root, FileSystemEntryType.File, nameFilter: _context.ObjectFactory.CreateNameFilter("not these", FilterMode.BlackList, "a.txt", "c.txt"))));
+
         Assert.Equal(new[] { PathOf("excluded/d.txt"), PathOf("sub/deeper/c.txt") },
             await DiscoverAsync(Request(_root, FileSystemEntryType.File, sizeFilter: _context.ObjectFactory.CreateSizeFilter("big", FilterMode.WhiteList, 20, FilterNumericBoundaryType.LowerBoundary))));
 

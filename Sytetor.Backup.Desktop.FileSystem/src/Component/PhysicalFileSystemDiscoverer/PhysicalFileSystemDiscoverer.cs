@@ -138,9 +138,9 @@ public class PhysicalFileSystemDiscoverer
                     fileInfo = new FileInfo(fileEnumerator.Current);
 
                     isIncluded =
-                        !(isNameFilteringRequested && !fileSystemDiscoveryRequestData.NameFilter.Value.Any(nameFilterValue => string.Equals(nameFilterValue, fileInfo.Name, StringComparison.InvariantCultureIgnoreCase) == (fileSystemDiscoveryRequestData.NameFilter.Mode == FilterMode.WhiteList)))
+                        !(isNameFilteringRequested && fileSystemDiscoveryRequestData.NameFilter.Value.Any(nameFilterValue => string.Equals(nameFilterValue, fileInfo.Name, StringComparison.InvariantCultureIgnoreCase)) != (fileSystemDiscoveryRequestData.NameFilter.Mode == FilterMode.WhiteList))
                         &&
-                        !(isExtensionFilteringRequested && !fileSystemDiscoveryRequestData.ExtensionFilter.Value.Any(extensionFilterValue => string.Equals(extensionFilterValue, fileInfo.Extension, StringComparison.InvariantCultureIgnoreCase) == (fileSystemDiscoveryRequestData.ExtensionFilter.Mode == FilterMode.WhiteList)))
+                        !(isExtensionFilteringRequested && fileSystemDiscoveryRequestData.ExtensionFilter.Value.Any(extensionFilterValue => string.Equals(extensionFilterValue, fileInfo.Extension, StringComparison.InvariantCultureIgnoreCase)) != (fileSystemDiscoveryRequestData.ExtensionFilter.Mode == FilterMode.WhiteList))
                         &&
                         !(isSizeFilteringRequested &&
                             !(
