@@ -1,6 +1,7 @@
 using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
+using Sytetor.Backup.Desktop.Interoperability.Base.Filter;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
@@ -50,12 +51,14 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscover
                 // A missing size filter or a size of zero or less means no size filtering.
                 var isSizeFilteringRequested = (fileSystemDiscoveryRequestData.SizeFilter?.Value ?? 0) > 0;
                 var isPathFilteringRequested = fileSystemDiscoveryRequestData.PathFilter?.Value is not null && fileSystemDiscoveryRequestData.PathFilter.Value.Any();
-                if (isExtensionFilteringRequested)
+                var isExtensionExclusionRequested = isExtensionFilteringRequested && fileSystemDiscoveryRequestData.ExtensionFilter.Mode == FilterMode.BlackList;
+                if (isExtensionFilteringRequested && !isExtensionExclusionRequested)
                 {
                     extensions = fileSystemDiscoveryRequestData.ExtensionFilter.Value.ToList();
                 }
 
-                // A null extension list means no extension filtering, so every entry is returned.
+                // A null extension list means no extension filtering, so every entry is returned;
+                // an excluding extension filter is applied to the found files below.
                 var searchResult = ExtensionSearchResult.SearchExtension(c, extensions, path, true);
 
                 if (searchResult.error)
@@ -65,11 +68,15 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscover
                 }
 
                 // Name and size filters only make this step run; the entries are then kept by
-                // exact path match, ignoring case, and by still existing on disk.
-                if (isNameFilteringRequested || isSizeFilteringRequested || isPathFilteringRequested)
+                // exact path match, ignoring case, by an excluded extension leaving files out
+                // (matched as the search matches it, without its dot and case), and by still
+                // existing on disk.
+                if (isNameFilteringRequested || isExtensionExclusionRequested || isSizeFilteringRequested || isPathFilteringRequested)
                 {
                     var result = searchResult.Files.Where(item =>
-                    !isPathFilteringRequested || fileSystemDiscoveryRequestData.PathFilter.Value.Any(f => string.Equals(f, item.FullName, StringComparison.OrdinalIgnoreCase))
+                    (!isPathFilteringRequested || fileSystemDiscoveryRequestData.PathFilter.Value.Any(f => string.Equals(f, item.FullName, StringComparison.OrdinalIgnoreCase)))
+                    && ((item.Attributes & FileAttributes.Directory) != 0
+                        || !(isExtensionExclusionRequested && fileSystemDiscoveryRequestData.ExtensionFilter.Value.Any(extension => string.Equals(extension.TrimStart('.'), item.Extension.TrimStart('.'), StringComparison.InvariantCultureIgnoreCase))))
                         ).Where(item => Directory.Exists(item.FullName) || File.Exists(item.FullName)).ToList();
 
                     searchResult.Files = result;

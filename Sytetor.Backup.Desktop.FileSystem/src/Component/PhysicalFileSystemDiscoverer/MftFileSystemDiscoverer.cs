@@ -7,6 +7,7 @@ using Autofac;
 using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component;
 using Sytetor.Backup.Desktop.Interoperability.Base.Encapsulation.Component.Utility;
+using Sytetor.Backup.Desktop.Interoperability.Base.Filter;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.FileSystem.Model;
 using Sytetor.Backup.Desktop.Interoperability.Extensions;
@@ -58,13 +59,15 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscover
                 var isExtensionFilteringRequested = fileSystemDiscoveryRequestData.ExtensionFilter?.Value != null && fileSystemDiscoveryRequestData.ExtensionFilter.Value.Any();
                 var isSizeFilteringRequested = (fileSystemDiscoveryRequestData.SizeFilter?.Value ?? 0) > 0;
                 var isPathFilteringRequested = fileSystemDiscoveryRequestData.PathFilter?.Value != null && fileSystemDiscoveryRequestData.PathFilter.Value.Any();
+                var isExtensionExclusionRequested = isExtensionFilteringRequested && fileSystemDiscoveryRequestData.ExtensionFilter.Mode == FilterMode.BlackList;
 
-                if (isExtensionFilteringRequested)
+                if (isExtensionFilteringRequested && !isExtensionExclusionRequested)
                 {
                     extensionFilter = fileSystemDiscoveryRequestData.ExtensionFilter.Value.ToList();
                 }
 
-                // A null extension filter is passed when none is requested.
+                // A null extension filter is passed when none is requested or when it excludes; an
+                // excluding one is applied to the found files below.
                 var searchResult = ExtensionSearchResult.SearchExtension(driveLetter, extensionFilter, path, true);
 
                 if (searchResult.error)
@@ -74,7 +77,7 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscover
                     return Enumerable.Empty<FileSystemInfo>();
                 }
 
-                if (isNameFilteringRequested || isSizeFilteringRequested || isPathFilteringRequested)
+                if (isNameFilteringRequested || isExtensionExclusionRequested || isSizeFilteringRequested || isPathFilteringRequested)
                 {
                     var filtered = searchResult.Files.Where(item =>
                     {
@@ -93,6 +96,14 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscover
                             {
                                 return false;
                             }
+                        }
+
+                        // An excluded extension leaves files out, matched as the search matches
+                        // it, without its dot and case.
+                        if ((item.Attributes & FileAttributes.Directory) == 0)
+                        {
+                            shouldBeIncluded =
+                                !(isExtensionExclusionRequested && fileSystemDiscoveryRequestData.ExtensionFilter!.Value!.Any(extension => string.Equals(extension.TrimStart('.'), item.Extension.TrimStart('.'), StringComparison.InvariantCultureIgnoreCase)));
                         }
 
                         return shouldBeIncluded;
