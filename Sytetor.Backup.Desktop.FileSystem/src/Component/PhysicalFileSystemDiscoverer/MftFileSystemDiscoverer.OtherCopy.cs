@@ -67,16 +67,19 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscover
                     return Enumerable.Empty<FileSystemInfo>();
                 }
 
-                // Name and size filters only make this step run; the entries are then kept by
-                // exact path match, ignoring case, by an excluded extension leaving files out
-                // (matched as the search matches it, without its dot and case), and by still
-                // existing on disk.
+                // The entries are kept by exact path match, ignoring case, by the name, excluded
+                // extension and size filters, which apply to files only, and by still existing on
+                // disk. The extension is matched as the search matches it, without its dot and case.
                 if (isNameFilteringRequested || isExtensionExclusionRequested || isSizeFilteringRequested || isPathFilteringRequested)
                 {
                     var result = searchResult.Files.Where(item =>
                     (!isPathFilteringRequested || fileSystemDiscoveryRequestData.PathFilter.Value.Any(f => string.Equals(f, item.FullName, StringComparison.OrdinalIgnoreCase)))
                     && ((item.Attributes & FileAttributes.Directory) != 0
-                        || !(isExtensionExclusionRequested && fileSystemDiscoveryRequestData.ExtensionFilter.Value.Any(extension => string.Equals(extension.TrimStart('.'), item.Extension.TrimStart('.'), StringComparison.InvariantCultureIgnoreCase))))
+                        || !(isNameFilteringRequested && fileSystemDiscoveryRequestData.NameFilter.Value.Any(name => string.Equals(name, item.Name, StringComparison.InvariantCultureIgnoreCase)) != (fileSystemDiscoveryRequestData.NameFilter.Mode == FilterMode.WhiteList))
+                        && !(isExtensionExclusionRequested && fileSystemDiscoveryRequestData.ExtensionFilter.Value.Any(extension => string.Equals(extension.TrimStart('.'), item.Extension.TrimStart('.'), StringComparison.InvariantCultureIgnoreCase)))
+                        && !(isSizeFilteringRequested && !(fileSystemDiscoveryRequestData.SizeFilter.BoundaryType == FilterNumericBoundaryType.LowerBoundary
+                            ? item.Length >= (ulong)fileSystemDiscoveryRequestData.SizeFilter.Value
+                            : item.Length <= (ulong)fileSystemDiscoveryRequestData.SizeFilter.Value)))
                         ).Where(item => Directory.Exists(item.FullName) || File.Exists(item.FullName)).ToList();
 
                     searchResult.Files = result;

@@ -98,12 +98,16 @@ namespace Sytetor.Backup.Desktop.FileSystem.Component.PhysicalFileSystemDiscover
                             }
                         }
 
-                        // An excluded extension leaves files out, matched as the search matches
-                        // it, without its dot and case.
+                        // Name, excluded extension and size filters apply to files only; the
+                        // extension is matched as the search matches it, without its dot and case.
                         if ((item.Attributes & FileAttributes.Directory) == 0)
                         {
                             shouldBeIncluded =
-                                !(isExtensionExclusionRequested && fileSystemDiscoveryRequestData.ExtensionFilter!.Value!.Any(extension => string.Equals(extension.TrimStart('.'), item.Extension.TrimStart('.'), StringComparison.InvariantCultureIgnoreCase)));
+                                !(isNameFilteringRequested && fileSystemDiscoveryRequestData.NameFilter!.Value!.Any(name => string.Equals(name, item.Name, StringComparison.InvariantCultureIgnoreCase)) != (fileSystemDiscoveryRequestData.NameFilter.Mode == FilterMode.WhiteList))
+                                && !(isExtensionExclusionRequested && fileSystemDiscoveryRequestData.ExtensionFilter!.Value!.Any(extension => string.Equals(extension.TrimStart('.'), item.Extension.TrimStart('.'), StringComparison.InvariantCultureIgnoreCase)))
+                                && !(isSizeFilteringRequested && !(fileSystemDiscoveryRequestData.SizeFilter!.BoundaryType == FilterNumericBoundaryType.LowerBoundary
+                                    ? item.Length >= (ulong)fileSystemDiscoveryRequestData.SizeFilter.Value
+                                    : item.Length <= (ulong)fileSystemDiscoveryRequestData.SizeFilter.Value));
                         }
 
                         return shouldBeIncluded;
