@@ -642,9 +642,9 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         if (fileTransferItem.VersionNumber > 0)
         {
             await InitializeFileTransferItemAsync(fileTransferItem, configurator);
-            // InitializeFileTransferItemAsync appends the item at the end of the queue, so Last()
-            // returns it.
-            handledTransferItems.Add(_fileTransferItems.Last());
+            // InitializeFileTransferItemAsync appends this item to the shared queue; the item itself
+            // is returned, as other requests may append theirs meanwhile.
+            handledTransferItems.Add(fileTransferItem);
         }
         else
         {
