@@ -47,6 +47,7 @@ public class DataAccessServiceTests
         created.Value = "two";
         await configurations.UpdateAsync(created);
         Assert.Equal("two", (await configurations.FirstOrDefaultAsync(c => c.Key == "[TEST]")).Value);
+        await Assert.ThrowsAsync<DbUpdateException>(() => container.Resolve<IRepository<DataConfiguration, long>>().CreateAsync(new DataConfiguration { Id = created.Id, Key = "[TEST]", Value = "three", DataType = "String" }));
         Assert.True(await configurations.DeleteAsync(created.Id));
         Assert.Null(await configurations.FirstOrDefaultAsync(c => c.Key == "[TEST]"));
     }

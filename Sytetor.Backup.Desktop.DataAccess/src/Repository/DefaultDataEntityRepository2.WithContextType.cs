@@ -524,7 +524,7 @@ namespace Sytetor.Backup.Desktop.DataAccess.Repository
 				(TDatabaseContext dbContext, DbSet<TEntity> dbSet) =>
 				{
 					// RemoveRange attaches detached entities as Deleted. The result is true
-					// whenever the handler ran, and default false when access was declined.
+					// once the removal is saved, and default false when access was declined.
 					dbSet.RemoveRange(entities);
 					return Task.FromResult(true);
 				},

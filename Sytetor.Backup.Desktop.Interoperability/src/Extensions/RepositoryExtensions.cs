@@ -83,12 +83,12 @@ public static class RepositoryExtensions
                     if (errorHandler != null)
                     {
                         // The false flag tells the caller no further attempt follows; the
-                        // exception itself is never rethrown, so the caller learns of the final
-                        // failure only through this callback.
+                        // exception is then rethrown to the caller.
                         await errorHandler(exception, false);
                     }
 
                     willRetry = false;
+                    throw;
                 }
                 else
                 {
@@ -125,8 +125,7 @@ public static class RepositoryExtensions
     }
 
     /// <summary>
-    /// The result stays null when every attempt fails, since errors are passed to the callback
-    /// rather than thrown.
+    /// The last failure is thrown once no attempt is left.
     /// </summary>
     public static async Task<IEnumerable<TEntity>> ScopeAsync<TEntity, TEntityKey>(this Func<IRepository<TEntity, TEntityKey>> repositoryFactory, Func<IRepository<TEntity, TEntityKey>, Task<IEnumerable<TEntity>>> handlerAsync)
     {
@@ -153,8 +152,8 @@ public static class RepositoryExtensions
 
         try
         {
-            // Disposes the last repository even when the error callback already disposed it, so
-            // the second dispose can throw; such exceptions are swallowed here.
+            // Disposes the repository of the attempt that succeeded; an exception from disposing
+            // is swallowed here.
             repository.Dispose();
         }
         catch (Exception ex) { }
