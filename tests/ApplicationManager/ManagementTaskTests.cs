@@ -3,10 +3,12 @@ using Autofac;
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
+using Sytetor.Backup.Desktop.Interoperability.Domains.Common;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Component.Management;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Context;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Common.Model;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Communication.Model.ApiContract.RemoteManagement;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Tests.Interoperability;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
@@ -71,6 +73,9 @@ public class ManagementTaskTests
             await Task.Delay(Timeout.Infinite, cancellationToken);
             return true;
         }
+
+        public Task<bool> PersistAsync(ManagementTask task) => PersistRequestAsync(task);
+        public Task<bool> DepersistAsync(ManagementTask task) => DepersistRequestAsync(task);
     }
 
     [Fact]
@@ -87,5 +92,26 @@ public class ManagementTaskTests
         for (var i = 0; i < 500 && task.Status < TaskStatus.RanToCompletion; i++)
             await Task.Delay(10);
         Assert.Equal(TaskStatus.Canceled, task.Status);
+    }
+
+    [Fact]
+    public async Task DepersistingOneTask_KeepsTheOtherPersistedTasks()
+    {
+        var builder = new ContainerBuilder();
+        builder.RegisterInstance(DispatchProxy.Create<ICommonContext, StreamCompressorTests.UnusedContext>()).As<ICommonContext>();
+        var handler = new WaitingHandler(builder.Build());
+        var path = Path.Join(IRuntimeInfo.WorkspacePathS, "Data", "management_task.data");
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var first = ManagementTask.Create(new ManagementTaskRequest { Id = Guid.NewGuid(), TaskSubject = ManagementTaskSubject.Application, TaskAction = ManagementTaskAction.Verify });
+        var second = ManagementTask.Create(new ManagementTaskRequest { Id = Guid.NewGuid(), TaskSubject = ManagementTaskSubject.Application, TaskAction = ManagementTaskAction.Verify });
+
+        await handler.PersistAsync(first);
+        await handler.PersistAsync(second);
+        await handler.DepersistAsync(first);
+        var kept = System.IO.File.Exists(path) ? (await System.IO.File.ReadAllTextAsync(path)).JsonDeserialize<List<ManagementTask>>()! : [];
+        await handler.DepersistAsync(second);
+
+        Assert.DoesNotContain(kept, task => task.Id == first.Id);
+        Assert.Contains(kept, task => task.Id == second.Id);
     }
 }

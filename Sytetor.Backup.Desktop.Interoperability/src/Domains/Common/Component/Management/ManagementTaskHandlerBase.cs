@@ -240,8 +240,8 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
     }
 
     /// <summary>
-    /// Removes the task from the list that was read, then deletes the whole file. Records of other
-    /// tasks are not kept.
+    /// Removes the task from the list that was read, then writes the rest back, so records of
+    /// other tasks are kept.
     /// </summary>
     protected virtual async Task<bool> DepersistRequestAsync(ManagementTask managementTaskRequest)
     {
@@ -255,7 +255,7 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
             {
                 managementTasks.Remove(existingManagementTask);
             }
-            File.Delete(ManagementTaskRequestPersistencyFilePath);
+            await File.WriteAllTextAsync(ManagementTaskRequestPersistencyFilePath, managementTasks.JsonSerialize(Formatting.None));
         }
         return true;
     }
