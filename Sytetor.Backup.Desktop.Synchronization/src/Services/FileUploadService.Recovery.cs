@@ -58,7 +58,7 @@ public partial class FileUploadService : ServiceBase<ISynchronizationServiceCont
                 // syncItem is also read by the null checks further down, so this lookup must run
                 // before them; an item whose status is below RanToCompletion is treated as still
                 // in progress and is left untouched.
-                if (_synchronizationQueue.TryGetValue(uploadTask.File.Id, out var syncItem) && syncItem.Status < TaskStatus.RanToCompletion)
+                if (_synchronizationQueue.TryGetValue(uploadTask.File?.Id ?? -1, out var syncItem) && syncItem.Status < TaskStatus.RanToCompletion)
                 {
                     Logger.LogDebug("Synchronization recovery skipped for file: {uploadTaskFilePath}. The file is already being uploaded right now.", uploadTask.File.Path);
                     continue;
