@@ -736,14 +736,15 @@ public class DifferentialSynchronizationStrategy : ComponentBase<IFolderBackupCo
             // advances progress and frees upload slots.
             int numberOfRemoved;
             lock (_orderedSynchronizations)
+            {
                 numberOfRemoved =
                     syncGroup.SyncEvents.RemoveWhere(eventId => eventId == synchronizationEvent.ReplyFor?.Id);
+                _numberOfCurrentUploads -= numberOfRemoved;
+            }
             if (syncGroup.FolderSyncInput?.Folder?.Status != null)
                 syncGroup.FolderSyncInput.Folder.Status.CurrentFile += numberOfRemoved;
             // A single failed result makes the whole group fail until the group is created again.
             syncGroup.AllUploadsSucceeded &= synchronizationEvent.IsSucceded;
-            lock (_orderedSynchronizations)
-                _numberOfCurrentUploads -= numberOfRemoved;
             var folderDiscoveryFiles =
                 syncGroup.FolderSyncInput?.Entries?.FirstOrDefault(item =>
                     item.ManagedEntryId == synchronizationEvent.File.Id);
