@@ -165,8 +165,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
 
                 // The fetched profiles and items that are not stored yet are saved locally. A later
                 // token-based run reads them from here.
-                this.Context.LocalConnection.BackupProfiles.AddRange(backupProfiles.Where(bp => !this.Context.LocalConnection.BackupProfiles.Any(x => x.Id == bp.Id)));
-                this.Context.LocalConnection.DatabaseBackupItems.AddRange(databaseBackupItems.Where(dbi => !this.Context.LocalConnection.DatabaseBackupItems.Any(x => x.Id == dbi.Id)));
+                var storedBackupProfileIds = this.Context.LocalConnection.BackupProfiles.Select(x => x.Id).ToHashSet();
+                var storedDatabaseBackupItemIds = this.Context.LocalConnection.DatabaseBackupItems.Select(x => x.Id).ToHashSet();
+                this.Context.LocalConnection.BackupProfiles.AddRange(backupProfiles.Where(bp => !storedBackupProfileIds.Contains(bp.Id)));
+                this.Context.LocalConnection.DatabaseBackupItems.AddRange(databaseBackupItems.Where(dbi => !storedDatabaseBackupItemIds.Contains(dbi.Id)));
 
                 await this.Context.LocalConnection.SaveChangesAsync();
             }
