@@ -374,13 +374,14 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         {
             var fileIdVersionPairs = request.Data.Items;
             var fileTransferItems = new List<FileTransferItem>();
+            var emailUploadItems = new List<FileTransferItem>();
 
             foreach (var pair in fileIdVersionPairs)
             {
                 var file = await _fileRepository.GetAsync(pair.FileId);
                 if (request.Data.TransferType == FileTransferType.Upload && IsEmailBackupFile(file))
                 {
-                    fileTransferItems.Add(await StartEmailFileUploadAsync(file, request.Data));
+                    emailUploadItems.Add(await StartEmailFileUploadAsync(file, request.Data));
                     continue;
                 }
 
@@ -409,7 +410,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
 
             await InitializeFileTransferItemsAsync(fileTransferItems);
 
-            return fileTransferItems.AsEnumerable();
+            return emailUploadItems.Concat(fileTransferItems);
         }, null, null, true);
     }
 
@@ -417,6 +418,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
     /// An e-mail file's upload: its new version is made and registered under the PST API, the
     /// upload operation is opened there, and the version is handed to the upload service on the
     /// version-ready topic, which uploads it and reports the result on the synchronization topic.
+    /// The item is tracked before the version is handed on, so that a quick result finds it.
     /// </summary>
     private async Task<FileTransferItem> StartEmailFileUploadAsync(File file, FileTransferRequest<FileIdVersionPair> request)
     {
@@ -426,9 +428,7 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
         var versionReadyEvent = _versionManagementService.Context.EventFactory.CreateVersionReadyEvent(operation.OperationId, file,
             Enum.Parse<VersionType>(version.VersionType, true), version.VersionPath, version.Hash, version.Length,
             version.RealLength, version.SignaturePath);
-        await _publisher.PublishAsync(versionReadyEvent, versionReadyEvent.Topic);
-
-        return new FileTransferItem
+        var fileTransferItem = new FileTransferItem
         {
             Id = Guid.NewGuid(),
             FileId = file.Id,
@@ -442,6 +442,10 @@ public partial class FileSystemCloudService : ServiceBase<IFileSystemContext>, I
             StartedAt = DateTime.Now,
             Request = request,
         };
+        await InitializeFileTransferItemAsync(fileTransferItem);
+        await _publisher.PublishAsync(versionReadyEvent, versionReadyEvent.Topic);
+
+        return fileTransferItem;
     }
 
     private static bool IsEmailBackupFile(File file) =>
