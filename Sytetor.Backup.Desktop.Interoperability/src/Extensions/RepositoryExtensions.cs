@@ -45,8 +45,9 @@ public static class RepositoryExtensions
 
     /// <summary>
     /// Runs the handler until it succeeds or the failure is not retryable. Only a SqliteException
-    /// whose code is in SqliteErrorRetryPeriodMap is retried, after that code's delay, up to its
-    /// count; e.g. code 10 gets 5 retries a minute apart, so 6 attempts in all.
+    /// (or a save failure that wraps one) whose code is in SqliteErrorRetryPeriodMap is retried,
+    /// after that code's delay, up to its count; e.g. code 10 gets 5 retries a minute apart, so 6
+    /// attempts in all.
     /// </summary>
     public static async Task ExecuteDatabaseActionAsync(this Func<Task> handler, Func<Exception, bool, Task>? errorHandler = null)
     {
@@ -75,7 +76,8 @@ public static class RepositoryExtensions
                 // first attempt; the 11th failure stops the loop.
                 retryNumber++;
 
-                if (exception is not SqliteException sqliteException ||
+                // A save's SqliteException comes wrapped in the DbUpdateException of EF Core.
+                if ((exception as SqliteException ?? exception.InnerException as SqliteException) is not { } sqliteException ||
                     !SqliteErrorRetryPeriodMap.TryGetValue(sqliteException.SqliteErrorCode,
                         out var specialHandlingRecord) || retryNumber > specialHandlingRecord.retryCount)
                 {
