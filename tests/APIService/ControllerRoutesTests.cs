@@ -349,11 +349,14 @@ public class DatabaseBackupRoutesTests(AgentProcess agent)
         var unknown = await agent.JsonAsync(HttpMethod.Get, "usndatabasebackup/task/999999");
         var deleted = await agent.JsonAsync(HttpMethod.Delete, "usndatabasebackup/task/999999");
         var history = await agent.JsonAsync(HttpMethod.Get, "usndatabasebackup/task/999999/history");
+        // A bulk delete without an id list fails in the service.
+        var bulk = await agent.JsonAsync(HttpMethod.Post, "usndatabasebackup/task/bulkDelete", "{}");
 
         Assert.Empty(tasks.Json!.Value.EnumerateArray());
         Assert.Equal("Database backup task not found!", unknown.Json!.Value.GetProperty("message").GetString());
         Assert.Equal(HttpStatusCode.InternalServerError, deleted.Status);
         Assert.Empty(history.Json!.Value.GetProperty("usnDatabaseBackupItemHistoryDto").EnumerateArray());
+        Assert.False(bulk.Json!.Value.GetProperty("isSuccessful").GetBoolean());
     }
 
     [Fact]

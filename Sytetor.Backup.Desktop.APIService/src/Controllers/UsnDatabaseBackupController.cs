@@ -186,13 +186,12 @@ namespace Sytetor.Backup.Desktop.APIService.Controllers
             return await TryApiResponseAsync(async () =>
             {
                 // No cancellation token is passed here, unlike the other requests in this
-                // controller. The service response is not checked, so a failed bulk delete still
-                // returns through the wrapper as success unless it throws.
+                // controller. A failed bulk delete is thrown, so the wrapper answers with a failure.
                 var taskIdList = _usnDatabaseBackupService.Context.MessageFactory.CreateServiceRequest(
                    requester: this,
                    requestData: request.IdList);
 
-                await this._usnDatabaseBackupService.DeleteUsnDbBackupTasksAsync(request: taskIdList);
+                (await this._usnDatabaseBackupService.DeleteUsnDbBackupTasksAsync(request: taskIdList)).ThrowIfFailed("Couldn't delete usn database backup tasks!");
 
             });
         }
