@@ -9,6 +9,7 @@ using Sytetor.Backup.Desktop.Interoperability.Extensions;
 using Sytetor.Backup.Desktop.Tests.Share;
 using Xunit;
 using DataConfiguration = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Configuration;
+using DataFile = Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.File;
 
 namespace Sytetor.Backup.Desktop.Tests.DataAccess;
 
@@ -63,6 +64,24 @@ public class DataAccessServiceTests
         await configurations.UpdateAsync(created, options => options.PropertiesToIgnore = [nameof(DataConfiguration.Value)]);
         var stored = await configurations.FirstOrDefaultAsync(c => c.Key == "[IGNORED]");
         Assert.Equal(("one", "Text"), (stored.Value, stored.DataType));
+    }
+
+    [Fact]
+    public async Task UpdateThroughAReference_KeepsTheStoredPathOfTheReferencedFile()
+    {
+        using var container = await StartAsync();
+        var files = container.Resolve<IDataEntityRepository<DataFile, long>>();
+        var file = await files.CreateAsync(new DataFile { Name = "a.txt", Path = "/data/a.txt", Hash = "old" });
+        var histories = container.Resolve<IDataEntityRepository<FileExceptionHistory, long>>();
+        var history = await histories.CreateAsync(new FileExceptionHistory(file.Id, file.Path, "locked", default));
+        file.Path = "/elsewhere/a.txt";
+        file.Hash = "new";
+        history.File = file;
+
+        await histories.UpdateAsync(history);
+
+        var stored = await files.FirstOrDefaultAsync(f => f.Id == file.Id);
+        Assert.Equal(("/data/a.txt", "new"), (stored.Path, stored.Hash));
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using Sytetor.Backup.Desktop.DataAccess.DatabaseContext;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Base;
 using Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model;
+using Sytetor.Backup.Desktop.Interoperability.Extensions;
 
 namespace Sytetor.Backup.Desktop.DataAccess.Repository;
 
@@ -182,7 +183,7 @@ public class AlteredDataEntityRepository<TEntity, TKey>
                         // The assignment inside the condition only runs when default ignorance is
                         // off or the entity type has no default list. The result is defaults
                         // alone, caller names alone, or their union.
-                        if (options.DefaultPropertyIgnoranceEnabled && DefaultDbContext.HasDefaultUpdateIgnorance<TItem>(out var defaultIgnoredProperties)
+                        if (options.DefaultPropertyIgnoranceEnabled && RepositoryExtensions.EntityUpdateIgnoranceDictionary.TryGetValue(entry.Metadata.ClrType, out var defaultIgnoredProperties)
                                     || (defaultIgnoredProperties = options.PropertiesToIgnore)?.Any() == true)
                         {
                             defaultIgnoredProperties = options.DefaultPropertyIgnoranceEnabled && options.PropertiesToIgnore != null ?
