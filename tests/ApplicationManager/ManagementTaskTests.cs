@@ -1,5 +1,6 @@
 using System.Reflection;
 using Autofac;
+using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.ApplicationManager.Component;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application;
 using Sytetor.Backup.Desktop.Interoperability.Domains.Application.Service;
@@ -76,6 +77,17 @@ public class ManagementTaskTests
 
         public Task<bool> PersistAsync(ManagementTask task) => PersistRequestAsync(task);
         public Task<bool> DepersistAsync(ManagementTask task) => DepersistRequestAsync(task);
+        public void Log(string template, params object[] args) => LogTaskActivity(LogLevel.Information, template, args);
+    }
+
+    [Fact]
+    public void ActivityWithAFormattedPlaceholder_IsLoggedWithItsValues()
+    {
+        using var agent = new StartupContainer();
+
+        new WaitingHandler(agent.Container).Log("Copied {Count:D3} files to {Path}", 7, "D:");
+
+        Assert.Contains(agent.Log, line => line.Contains("Copied 007 files to D:"));
     }
 
     [Fact]

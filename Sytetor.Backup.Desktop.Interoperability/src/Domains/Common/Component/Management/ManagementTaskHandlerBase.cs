@@ -284,9 +284,9 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
     /// </summary>
     internal static string FormatLogTemplate(string template, object[] args)
     {
-        // Also matches destructuring placeholders such as "{@Item}". Placeholders with format
-        // specifiers, like "{X:N2}", are not matched.
-        Match match = Regex.Match(template, "\\{@?\\w+}");
+        // Also matches destructuring placeholders such as "{@Item}", and placeholders with format
+        // specifiers, like "{X:N2}", whose specifier is kept.
+        Match match = Regex.Match(template, "\\{(@?\\w+)(:[^}]*)?}");
         if (!match.Success)
         {
             return template;
@@ -294,7 +294,7 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
 
         // Only the first placeholder is checked. If it is numeric, the whole template is treated
         // as positional.
-        if (int.TryParse(match.Value.Substring(1, match.Value.Length - 2), out _))
+        if (int.TryParse(match.Groups[1].Value, out _))
         {
             // string.Format throws a FormatException if there are fewer args than placeholder
             // indexes, or if the braces are malformed.
@@ -310,11 +310,11 @@ public abstract class ManagementTaskHandlerBase<TContext> : ComponentBase<TConte
             {
                 // Named placeholders are numbered in order of appearance. A name that repeats gets
                 // a new index, which uses up another argument.
-                segments.Add(template.Substring(position, match.Index - position) + $"{{{index}}}");
+                segments.Add(template.Substring(position, match.Index - position) + $"{{{index}{match.Groups[2].Value}}}");
             }
             else
             {
-                segments.Add($"{{{index}}}");
+                segments.Add($"{{{index}{match.Groups[2].Value}}}");
             }
             position = match.Index + match.Value.Length;
             match = match.NextMatch();
