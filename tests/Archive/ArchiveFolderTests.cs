@@ -102,5 +102,6 @@ public class ArchiveFolderTests : IAsyncLifetime
 
         for (var i = 0; i < 50 && (await progress.GetAllAsync()).Any(); i++) await Task.Delay(100);
         Assert.Empty(await progress.GetAllAsync());
+        Assert.True((await _agent.Resolve<IArchiveApiClient>().GetArchiveAsync(archive.Id)).IsFinish);
     }
 }

@@ -297,6 +297,7 @@ namespace Sytetor.Backup.Desktop.Archive.Components
 
                 if (!(await _repo.QueryAsync(x => x.IsUploaded == false)).Any())
                 {
+                    archive.IsFinish = true;
                     await _archiveApiClient.FinishArchiveProcessAsync(archive);
 
                     await _repo.DeleteRangeAsync((await _repo.GetAllAsync()).ToList());
