@@ -466,6 +466,39 @@ public class FolderBackupJobTests : FolderBackupAgent
     }
 
     [Fact]
+    public async Task Reinstall_AFileWhoseCloudVersionCannotBeDownloaded_IsGivenUpAndTheLocalCopyKept()
+    {
+        var added = await AddAsync(Root);
+        await CloudFilesAsync(_ => true); // its first synchronisation has ended
+        using var http = new HttpClient();
+        http.DefaultRequestHeaders.Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken);
+        async Task<long> CreateAsync(string route, System.Text.Json.Nodes.JsonObject body)
+            => (long)System.Text.Json.Nodes.JsonNode.Parse(await (await http.PostAsync($"{CloudStandIn.BaseUrl}/product/v1/{route}", new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync())!["data"]!["id"]!;
+        // The cloud lists a file whose only version has no content to download.
+        var id = await CreateAsync("files", new() { ["name"] = "a.txt", ["path"] = Path.Join(Root, "a.txt"), ["folderId"] = added.Data.CloudId, ["length"] = 5 });
+        await CreateAsync("versions", new() { ["fileId"] = id, ["statusId"] = 2 });
+        await StopAgentAsync();
+        Write("a.txt", 7);
+        var bytes = await System.IO.File.ReadAllBytesAsync(Path.Join(Root, "a.txt"));
+        await InitializeAsync();
+        var reinstall = Agent.Resolve<IReinstallService>();
+        var inCloud = (await reinstall.GetFoldersExistInTheCloudAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data;
+        var installations = Agent.Resolve<IInstallationService>();
+        var mapper = installations.Context.Mapper;
+        var picked = new InstallationRequestDto { InstallationType = InstallationType.Reinstall, Folders = mapper.Map<IEnumerable<InstallationFolderDto>>(inCloud.Where(folder => folder.Path == Root)) };
+        (await installations.SetActiveInstallationAsync(Request(mapper.Map<Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation>(picked))))
+            .ThrowIfFailedOrNot(true, "not set");
+
+        Assert.True((await reinstall.ReinstallAsync(true)).Data);
+
+        ReinstallTaskResponse? task = null;
+        for (var i = 0; i < 300 && task?.Stage != ReinstallStage.Completed; i++, await Task.Delay(200)) task = (await reinstall.GetReinstallTasksAsync()).Data.SingleOrDefault();
+        Assert.Equal(ReinstallStage.Completed, task?.Stage);
+        Assert.Equal(bytes, await System.IO.File.ReadAllBytesAsync(Path.Join(Root, "a.txt"))); // set aside for the download, then put back
+        await http.DeleteAsync($"{CloudStandIn.BaseUrl}/product/v1/files/{id}");
+    }
+
+    [Fact]
     public async Task ReinstallTasks_OfAPickedFolderTheCloudDoesNotHold_AreListedWithNoCloudFiles()
     {
         var path = Path.Join(Root, "gone");

@@ -467,6 +467,7 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
             }
 
             var waitBlock = new ActionBlock<object>(_ => { });
+            var retries = new ConcurrentDictionary<long, int>();
             await _dlConsumer.StartAsync(_downloadTopic, 1,
                 async de =>
                 {
@@ -490,12 +491,17 @@ namespace Sytetor.Backup.Desktop.FolderBackup.Components
                     }
                     else if (checkList.ContainsKey(file.Id))
                     {
-                        if (!System.IO.File.Exists(file.Path))
+                        if (!System.IO.File.Exists(file.Path) && retries.AddOrUpdate(file.Id, 1, (_, count) => count + 1) <= 4)
                         {
                             await _fileManager.DownloadVersionAsync(file, file.VersionNumber, file.Path);
                         }
                         else
                         {
+                            if (!System.IO.File.Exists(file.Path))
+                            {
+                                MoveIfExist(tempPath, file.Path);
+                            }
+
                             DeleteIfExist(tempPath);
                             checkList.TryRemove(file.Id, out _);
                             if (checkList.Count == 0)
