@@ -332,6 +332,24 @@ public class FolderBackupJobTests : FolderBackupAgent
     }
 
     [Fact]
+    public async Task RenamedFolder_ItsFilesGetTheNewPath_AndAPathHoldingItsOldPathFurtherIn_IsKept()
+    {
+        Write("x/a.txt", 5);
+        await AddAsync(Root);
+        await CloudFilesAsync(f => f.Count == 1);
+        var folders = Agent.Resolve<IDataEntityRepository<Folder, long>>();
+        var elsewhere = await folders.CreateAsync(new Folder { Name = "b", Path = "/copy" + Path.Join(Root, "x/b") });
+        var files = Agent.Resolve<IDataEntityRepository<File, long>>();
+
+        Directory.Move(Path.Join(Root, "x"), Path.Join(Root, "z"));
+
+        File? moved = null;
+        for (var i = 0; i < 50 && moved == null; i++, await Task.Delay(200)) moved = await files.FirstOrDefaultAsync(f => f.Path == Path.Join(Root, "z/a.txt"));
+        Assert.NotNull(moved);
+        Assert.Equal("/copy" + Path.Join(Root, "x/b"), (await folders.GetAsync(elsewhere.Id)).Path);
+    }
+
+    [Fact]
     public async Task LastModifyDates_AreSynced_WhenAMonitoredFolderIsNoLongerStored()
     {
         var added = await AddAsync(Root);

@@ -577,12 +577,12 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
                 var oldPathAsQueryValue = $"{oldPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)}{Path.DirectorySeparatorChar}";
                 var newPathAsQueryValue = $"{newPath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)}{Path.DirectorySeparatorChar}";
                 var startDateTime = DateTime.Now;
-                // replace() works on any occurrence of the substring anywhere in every row, not
-                // only at the start of the path. Single quotes are doubled below so the path
-                // literals stay valid SQL.
+                // Only rows whose path starts with the old prefix are updated, and only that
+                // prefix is replaced. Single quotes are doubled below so the path literals stay
+                // valid SQL.
                 var query = @"
-                update File set Path = replace(Path, '{OLD_PATH}', '{NEW_PATH}'); 
-                update Folder set Path = replace(Path, '{OLD_PATH}', '{NEW_PATH}'); 
+                update File set Path = '{NEW_PATH}' || substr(Path, length('{OLD_PATH}') + 1) where substr(Path, 1, length('{OLD_PATH}')) = '{OLD_PATH}'; 
+                update Folder set Path = '{NEW_PATH}' || substr(Path, length('{OLD_PATH}') + 1) where substr(Path, 1, length('{OLD_PATH}')) = '{OLD_PATH}'; 
             ";
                 query = query
                     .Replace("{OLD_PATH}", oldPathAsQueryValue.Replace("'", "''"))
