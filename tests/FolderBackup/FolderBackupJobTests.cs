@@ -350,6 +350,18 @@ public class FolderBackupJobTests : FolderBackupAgent
     }
 
     [Fact]
+    public async Task ReactivatedFolder_ReadFreshFromTheStore_IsEnsured()
+    {
+        var added = await AddAsync(Root);
+        await CloudFilesAsync(_ => true); // its first synchronisation has ended
+        var stored = await Agent.Resolve<IDataEntityRepository<Folder, long>>().GetAsync(added.Data.Id);
+
+        var reactivated = await Agent.Resolve<IFolderManagerV2>().ReactivateAsync(stored, false);
+
+        Assert.True(reactivated.IsEnsured);
+    }
+
+    [Fact]
     public async Task LastModifyDates_AreSynced_WhenAMonitoredFolderIsNoLongerStored()
     {
         var added = await AddAsync(Root);

@@ -494,9 +494,9 @@ where Id = {FOLDER_ID} or (Path like '{FOLDER_PATH}{DIRECTORY_SEPARATOR}%'
 
                 if (!folderInternal.IsEnsured)
                 {
-                    // This sets IsEnsured to true only when EnsureFolderAsync returns null. The
-                    // returned folder is not kept.
-                    folderInternal.IsEnsured = await EnsureFolderAsync(folderInternal) == null;
+                    // EnsureFolderAsync sets this folder's cloud metadata in place; a returned
+                    // folder means it succeeded.
+                    folderInternal.IsEnsured = await EnsureFolderAsync(folderInternal) != null;
                 }
 
                 folderInternal.MonitoringStatus = ManagedFileSystemEntry.ManagedFileSystemEntryMonitoringStatus.Monitored;
