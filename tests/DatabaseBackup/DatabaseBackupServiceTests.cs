@@ -252,6 +252,24 @@ public class DatabaseBackupServiceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task UsnAttachRestore_WhoseEveryItemFailsToAttach_FailsTheOrder()
+    {
+        var mdfPath = Path.Join(_agent.TempDirectory, "sales.mdf");
+        await System.IO.File.WriteAllTextAsync(mdfPath, "");
+        await System.IO.File.WriteAllTextAsync(Path.Join(_agent.TempDirectory, "sales_log.ldf"), "");
+        var restoreManager = _agent.Resolve<IUsnRestoreManager>();
+
+        // No SQL Server answers on this address, so the files cannot be attached.
+        await Assert.ThrowsAnyAsync<Exception>(() => restoreManager.Restore(new UsnRestoreOrder
+        {
+            Type = UsnRestoreOrderType.Browse, ServerAddress = "127.0.0.1,1", Items = [new UsnRestoreItem { MdfPath = mdfPath }]
+        }));
+
+        Assert.Equal(RestoreOrderStatus.Fail, Assert.Single(await _agent.Resolve<IDataEntityRepository<RestoreOrder, long>>().GetAllAsync()).Status);
+        Assert.False(restoreManager.IsRestoreInProgress());
+    }
+
+    [Fact]
     public async Task Module_ThatIsNotRunning_LeavesTheServiceStoppedOnAStatusChangeToARunStatus()
     {
         var module = _agent.Resolve<IDatabaseBackupModule>();

@@ -135,7 +135,10 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                     }
                 }
 
-                // The order is marked successful and Reset once, after all items.
+                // The order is marked successful and Reset once, after all items; with no item
+                // attached it fails with the last item's error.
+                if (!restoreOrder.RestoreOrderItems.Any(op => op.Status == Domains.DatabaseBackup.Models.RestoreOrderStatus.Success))
+                    throw new Exception(InProgressRestoreOrderItem.Description);
                 InProgressRestoreOrder.Status = Domains.DatabaseBackup.Models.RestoreOrderStatus.Success;
                 InProgressRestoreOrder.EndDate = DateTime.Now;
                 InProgressRestoreOrder.Description = "Ok.";

@@ -84,7 +84,7 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
         /// <summary>
         /// Attaches mdf and ldf files that are already on the server. A failing item is recorded as
         /// Fail and the loop continues. The order row is written as Success after each item that
-        /// succeeds.
+        /// succeeds; when no item succeeds, the order fails with the last item's error.
         /// </summary>
         private async Task<bool> BrowseRestore(UsnRestoreOrder usnRestoreOrder)
         {
@@ -166,11 +166,16 @@ namespace Sytetor.Backup.Desktop.DatabaseBackup.Component
                         }
                     }
                 }
+
+                if (this.InProgressRestoreOrder.Status != RestoreOrderStatus.Done)
+                {
+                    throw new Exception(this.InProgressRestoreOrderItem?.Description);
+                }
             }
             catch (Exception ex)
             {
-                // Reached only for failures outside the per-item try, such as building the
-                // connection string or creating the order rows.
+                // Reached for failures outside the per-item try, such as building the connection
+                // string or creating the order rows, and when no item was attached.
                 if (this.InProgressRestoreOrderItem != null)
                 {
                     this.InProgressRestoreOrderItem.Status = RestoreOrderStatus.Fail;
