@@ -1,4 +1,5 @@
 using Autofac;
+using Microsoft.Extensions.Logging;
 using Sytetor.Backup.Desktop.Interoperability.Base.Audit;
 using Sytetor.Backup.Desktop.Interoperability.Base.ExceptionHandling;
 using Sytetor.Backup.Desktop.Interoperability.Base.Repository;
@@ -78,6 +79,24 @@ public class FileUploadQueueTests : IDisposable
         Assert.Equal(5, starts.Count);
         Assert.Equal(5, ready.NumberOfRetries);
         Assert.False((await uploads.GetSynchronizationListAsync()).Data.Single(item => item.FileId == file.Id).IsSuccessful);
+    }
+
+    [Fact]
+    public async Task SinglePartUpload_OfATaskWithOnlyAFileId_FailsAsAnUploadAndNotOnTheMissingFile()
+    {
+        using var agent = await DataAccessServiceTests.StartAsync();
+        await CloudHost.SignInAsync(agent.Container);
+        var uploader = agent.Resolve<SinglePartUploaderSimple>();
+        uploader.Logger = agent.Resolve<ILogger<FileUploadQueueTests>>();
+        uploader.UploadTaskSaveHandler = Task.FromResult;
+        uploader.UploadExceptionHandlerAsync = _ => Task.FromResult(new ActivityDirective { SuggestedFlow = ActivityFlow.Abort });
+        var path = Path.Join(_folder, "report.docx");
+        System.IO.File.WriteAllText(path, "draft");
+
+        // The cloud knows no such operation, so it refuses the upload, and that refusal is what fails it.
+        var error = await Record.ExceptionAsync(() => uploader.StartNewAsync(new UploadTask { FileId = 7, VersionPath = path, OperationId = "unknown" }));
+
+        Assert.Equal("Unknown operation.", error?.Message);
     }
 
     /// <summary>The uploader, the outside edge: it cannot start, the version file being locked by another program.</summary>

@@ -108,7 +108,7 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                 fileStream ??=
                     new FileStream(descriptor.FileDescriptor.UploadTask.VersionPath, FileMode.Open, FileAccess.Read,
                         FileShare.None);
-                if (file.ManagedType == Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType
+                if (file?.ManagedType == Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType
                         .EmailBackup)
                 {
                     Logger.LogDebug(
@@ -202,8 +202,8 @@ namespace Sytetor.Backup.Desktop.Synchronization.Components.Upload
                 if (descriptor.SignatureDescriptor.IsUploadSuccessful == false)
                     throw new Exception("Single-part signature upload failed!");
 
-                if (file.ManagedType.HasFlag(
-                    Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup))
+                if (file?.ManagedType.HasFlag(
+                    Domains.FileSystem.Model.ManagedFileSystemEntry.ManagedFileSystemEntryType.EmailBackup) == true)
                 {
                     Logger.LogDebug(
                         "Singlepart upload for the file '{file}' is releasing the stream at path: {fileStreamPath}",
