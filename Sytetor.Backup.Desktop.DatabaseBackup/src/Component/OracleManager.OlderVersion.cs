@@ -25,7 +25,7 @@ public class OracleManager : DbManagerBase
                 $"User Id={info.UserName};Password={info.Password};Data Source={info.ServerAddress};";
             var oracleHome = GetOracleHome(connectionString);
 
-            var rmanPath = Path.Combine(oracleHome, @"bin\rman.exe");
+            var rmanPath = string.IsNullOrEmpty(oracleHome) ? "rman.exe" : Path.Combine(oracleHome, @"bin\rman.exe");
             var username = info.UserName;
             var password = info.Password;
             var serverAddress = info.ServerAddress;

@@ -24,8 +24,9 @@ public class OracleManager(ILifetimeScope lifetimeScope, IDataEntityRepository<D
         {
             var connectionString = $"User Id={info.UserName};Password={info.Password};Data Source={info.ServerAddress};";
             var oracleHome = GetOracleHome(connectionString);
-            // expdp is located under the bin folder of the path that GetOracleHome returns.
-            var expdpPath = Path.Combine(oracleHome, "bin", "expdp.exe");
+            // expdp is located under the bin folder of the path that GetOracleHome returns; without
+            // one it is started by name and found through PATH.
+            var expdpPath = string.IsNullOrEmpty(oracleHome) ? "expdp.exe" : Path.Combine(oracleHome, "bin", "expdp.exe");
 
             var username = info.UserName;
             var password = info.Password;
