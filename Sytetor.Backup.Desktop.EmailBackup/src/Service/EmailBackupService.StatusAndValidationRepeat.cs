@@ -34,7 +34,7 @@ namespace Sytetor.Backup.Desktop.EmailBackup.Service
             {
                 var fileTransferStatusQuery = _fileSystemCloudService.Context.MessageFactory.CreateFileTransferStatusQuery(
                     _fileTransferIdForEmailBackupDownloads,
-                    ApplicationDomain.Cloud,
+                    ApplicationDomain.EmailBackup,
                     FileTransferType.Download,
                     Array.Empty<long>(),
                     new FileTransferItemInformationOptions
