@@ -464,6 +464,23 @@ public class FolderBackupJobTests : FolderBackupAgent
         Assert.True(task?.IsCompleted);
     }
 
+    /// <summary>The folder the user picks from GET installations/folders (Root), sent back with the reinstall option as POST installations maps it.</summary>
+    private async Task<IReinstallService> PickRootForReinstallAsync()
+    {
+        var reinstall = Agent.Resolve<IReinstallService>();
+        var inCloud = (await reinstall.GetFoldersExistInTheCloudAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data;
+        var installations = Agent.Resolve<IInstallationService>();
+        var mapper = installations.Context.Mapper;
+        var picked = new InstallationRequestDto { InstallationType = InstallationType.Reinstall, Folders = mapper.Map<IEnumerable<InstallationFolderDto>>(inCloud.Where(folder => folder.Path == Root)) };
+        (await installations.SetActiveInstallationAsync(Request(mapper.Map<Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation>(picked))))
+            .ThrowIfFailedOrNot(true, "not set");
+        return reinstall;
+    }
+
+    /// <summary>Creates a record straight in the cloud stand-in's backup API and gives back its id.</summary>
+    private static async Task<long> CreateInCloudAsync(HttpClient http, string route, System.Text.Json.Nodes.JsonObject body)
+        => (long)System.Text.Json.Nodes.JsonNode.Parse(await (await http.PostAsync($"{CloudStandIn.BaseUrl}/product/v1/{route}", new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync())!["data"]!["id"]!;
+
     [Fact]
     public async Task Reinstall_OnANewInstallation_TheCloudFolderAndItsFilesComeBack()
     {
@@ -476,14 +493,7 @@ public class FolderBackupJobTests : FolderBackupAgent
         await StopAgentAsync();
         Directory.Delete(Path.Join(Root, "sub"), true);
         await InitializeAsync();
-        var reinstall = Agent.Resolve<IReinstallService>();
-        var inCloud = (await reinstall.GetFoldersExistInTheCloudAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data;
-        var installations = Agent.Resolve<IInstallationService>();
-        // The folder the user picks from GET installations/folders, sent back with the reinstall option as POST installations maps it.
-        var mapper = installations.Context.Mapper;
-        var picked = new InstallationRequestDto { InstallationType = InstallationType.Reinstall, Folders = mapper.Map<IEnumerable<InstallationFolderDto>>(inCloud.Where(folder => folder.Path == Root)) };
-        (await installations.SetActiveInstallationAsync(Request(mapper.Map<Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation>(picked))))
-            .ThrowIfFailedOrNot(true, "not set");
+        var reinstall = await PickRootForReinstallAsync();
 
         var result = await reinstall.ReinstallAsync(true);
 
@@ -502,22 +512,14 @@ public class FolderBackupJobTests : FolderBackupAgent
         await CloudFilesAsync(_ => true); // its first synchronisation has ended
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken);
-        async Task<long> CreateAsync(string route, System.Text.Json.Nodes.JsonObject body)
-            => (long)System.Text.Json.Nodes.JsonNode.Parse(await (await http.PostAsync($"{CloudStandIn.BaseUrl}/product/v1/{route}", new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync())!["data"]!["id"]!;
         // The cloud lists a file whose only version has no content to download.
-        var id = await CreateAsync("files", new() { ["name"] = "a.txt", ["path"] = Path.Join(Root, "a.txt"), ["folderId"] = added.Data.CloudId, ["length"] = 5 });
-        await CreateAsync("versions", new() { ["fileId"] = id, ["statusId"] = 2 });
+        var id = await CreateInCloudAsync(http, "files", new() { ["name"] = "a.txt", ["path"] = Path.Join(Root, "a.txt"), ["folderId"] = added.Data.CloudId, ["length"] = 5 });
+        await CreateInCloudAsync(http, "versions", new() { ["fileId"] = id, ["statusId"] = 2 });
         await StopAgentAsync();
         Write("a.txt", 7);
         var bytes = await System.IO.File.ReadAllBytesAsync(Path.Join(Root, "a.txt"));
         await InitializeAsync();
-        var reinstall = Agent.Resolve<IReinstallService>();
-        var inCloud = (await reinstall.GetFoldersExistInTheCloudAsync(Service.Context.MessageFactory.CreateServiceRequest(this))).Data;
-        var installations = Agent.Resolve<IInstallationService>();
-        var mapper = installations.Context.Mapper;
-        var picked = new InstallationRequestDto { InstallationType = InstallationType.Reinstall, Folders = mapper.Map<IEnumerable<InstallationFolderDto>>(inCloud.Where(folder => folder.Path == Root)) };
-        (await installations.SetActiveInstallationAsync(Request(mapper.Map<Sytetor.Backup.Desktop.Interoperability.Domains.DataAccess.Model.Installation>(picked))))
-            .ThrowIfFailedOrNot(true, "not set");
+        var reinstall = await PickRootForReinstallAsync();
 
         Assert.True((await reinstall.ReinstallAsync(true)).Data);
 
@@ -548,12 +550,10 @@ public class FolderBackupJobTests : FolderBackupAgent
     {
         using var http = new HttpClient();
         http.DefaultRequestHeaders.Authorization = new("Bearer", Agent.Resolve<IRuntimeInfo>().CloudServiceToken);
-        async Task<long> CreateAsync(string route, System.Text.Json.Nodes.JsonObject body)
-            => (long)System.Text.Json.Nodes.JsonNode.Parse(await (await http.PostAsync($"{CloudStandIn.BaseUrl}/product/v1/{route}", new StringContent(body.ToJsonString(), System.Text.Encoding.UTF8, "application/json"))).Content.ReadAsStringAsync())!["data"]!["id"]!;
         var path = Path.Join(Root, "Desktop");
-        var id = await CreateAsync("folders", new() { ["name"] = "Desktop", ["path"] = path, ["metas"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject { ["key"] = "known_folder", ["value"] = "Desktop" }) });
+        var id = await CreateInCloudAsync(http, "folders", new() { ["name"] = "Desktop", ["path"] = path, ["metas"] = new System.Text.Json.Nodes.JsonArray(new System.Text.Json.Nodes.JsonObject { ["key"] = "known_folder", ["value"] = "Desktop" }) });
         var policy = System.Text.Json.Nodes.JsonNode.Parse(await http.GetStringAsync($"{CloudStandIn.BaseUrl}/product/v1/users/me/policy"))!["data"]!["id"]!;
-        var policyFolder = inPolicy ? await CreateAsync("policies/folders", new() { ["policyId"] = policy.DeepClone(), ["knownFolder"] = new System.Text.Json.Nodes.JsonObject { ["name"] = "Desktop", ["path"] = "Desktop" } }) : 0;
+        var policyFolder = inPolicy ? await CreateInCloudAsync(http, "policies/folders", new() { ["policyId"] = policy.DeepClone(), ["knownFolder"] = new System.Text.Json.Nodes.JsonObject { ["name"] = "Desktop", ["path"] = "Desktop" } }) : 0;
         try
         {
             var result = await Agent.Resolve<IReinstallService>().ReinstallAsync();
